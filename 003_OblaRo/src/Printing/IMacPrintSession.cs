@@ -1,0 +1,14 @@
+namespace OblaRo.Printing;
+
+using Devices;
+
+/// <summary>
+/// A print session.
+/// </summary>
+public interface IMacPrintSession : IPrintSession
+{
+	/// <summary>
+	/// The associated printer.
+	/// </summary>
+	IMacPrinter Printer { get; }
+}

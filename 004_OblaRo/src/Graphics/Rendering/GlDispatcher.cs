@@ -1,0 +1,27 @@
+using OblaRo;
+using OblaRo.Threading;
+
+namespace OblaRo.Graphics.Rendering;
+
+/// <summary>
+/// Contract for a dedicated WPF dispatcher used for OpenGL
+/// rendering operations.
+/// </summary>
+public interface IGlDispatcher : IDispatcher
+{
+}
+
+/// <summary>
+/// A dedicated WPF dispatcher thread for OpenGL rendering.
+/// </summary>
+[OblaRo.ServiceRegistration(CreationPolicy.Singleton, typeof(IGlDispatcher))]
+public class GlDispatcher : WpfDispatcher, IGlDispatcher
+{
+    /// <summary>
+    /// Registered as a singleton, so the application gets one named dispatcher thread for all
+    /// OpenGL rendering.
+    /// </summary>
+    public GlDispatcher() : base(StartDispatcher("OblaRo OpenGL Render Thread"), false)
+    {
+    }
+}

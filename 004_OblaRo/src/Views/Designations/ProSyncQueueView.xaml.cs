@@ -1,0 +1,53 @@
+namespace OblaRo.Views.Designations;
+
+[ServiceRegistration(CreationPolicy.Isolated)]
+public partial class ProSyncQueueView : ProSyncQueueViewBase
+{
+    #region Construction
+
+    public ProSyncQueueView() => InitializeComponent();
+
+    #endregion
+
+    #region Event Handlers
+
+    /// <summary>
+    /// Enter selects the first deposition still shown by the filter, then closes the drop-down menu
+    /// that hosts the filter box, so one keystroke picks and dismisses.
+    /// </summary>
+    private void DepositionFilter_PreviewKeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.Enter)
+        {
+            var depo = ViewModel?.Depositions?.FirstOrDefault();
+            if (depo != null)
+            {
+                depo.IsSelected = true;
+            }
+
+            var menu = (sender as DependencyObject)?
+                .FindVisualAncestor<ContextMenu>();
+            if (menu != null)
+            {
+                menu.IsOpen = false;
+            }
+        }
+    }
+
+    private void Depositions_DropDownOpened(object sender, EventArgs e)
+    {
+        // Filters are cleared every time the list opens, so it always starts out unfiltered.
+        ViewModel?.ResetFilters();
+        var textbox = (sender as SplitToggleButton)?
+            .DropDownContextMenu?
+            .FindVisualChildren<TextBox>(null, true)
+            .FirstOrDefault();
+        if (textbox != null)
+        {
+            // Focus is set 100 ms later instead of while the drop-down is still opening.
+            this.InvokeDelayed(() => textbox.Focus(), 100);
+        }
+    }
+
+    #endregion
+}

@@ -1,0 +1,179 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using OblaRo.Controls;
+using OblaRo.Controls.Drawing;
+using OblaRo.Extensions;
+using OblaRo.Models;
+using OblaRo.ViewModels;
+using OblaRo.ViewModels.Designations;
+
+namespace OblaRo.Views.Designations;
+
+[ServiceRegistration]
+public partial class TranscriptSyncherView : TranscriptSyncherViewBase {
+    #region Private Fields
+
+    private Spatial.Extent _previousRenderBounds;
+
+    #endregion
+
+    #region Constructors
+
+    public TranscriptSyncherView() => InitializeComponent();
+
+    #endregion
+
+    #region Methods
+
+    private static async Task SeekToAndPlay(ITranscriptSyncherViewModel vm) {
+        // The seek must finish first so that playback starts at the selected line.
+        await vm.SeekToSelectedLine();
+        await vm.Play();
+    }
+
+    private void GoToText_PreviewKeyDown(object sender, KeyEventArgs e) {
+        if (e.Key == Key.Enter || e.Key == Key.Return) {
+            ViewModel?.GoToSelectedPage();
+        }
+    }
+
+    private void SearchText_PreviewKeyDown(object sender, KeyEventArgs e) {
+        if (e.Key == Key.Enter || e.Key == Key.Return) {
+            ViewModel?.Find();
+        }
+    }
+
+    private async void GoToText_GotFocus(object sender, RoutedEventArgs e) {
+        // The wait lets the click that gave focus finish first; otherwise it would place the caret
+        // and drop the selection.
+        await Task.Delay(100);
+        (sender as TextBox)?.SelectAll();
+    }
+
+    private void HandleLayoutUpdated(object sender, EventArgs e) {
+        var viewModel = ViewModel;
+
+        if (viewModel is null || !IsVisible) {
+            return;
+        }
+
+        // LayoutUpdated fires on every layout pass in the tree, so AvailableSize is only
+        // reassigned when the bounds move by more than 1 unit.
+        if (!CanvasControl.TryGetRenderBounds(out var renderBounds) || renderBounds.IsEquivalent(_previousRenderBounds,
+                Tolerance.Offset(1.0f))) {
+            return;
+        }
+
+        _previousRenderBounds = renderBounds;
+        viewModel.AvailableSize = renderBounds.Size;
+    }
+
+    private void SyncProblemBeginLine_MouseDown(object sender, MouseButtonEventArgs e) {
+        var element     = sender as FrameworkElement;
+        var problemView = element?.DataContext as ITranscriptSyncProblemViewModel;
+
+        if (problemView is null) {
+            return;
+        }
+
+        // Assumes Lines is non-empty; an empty list throws here.
+        ViewModel?.SelectLine(problemView.Lines[0], true);
+    }
+
+    private void SyncProblemEndLine_MouseDown(object sender, MouseButtonEventArgs e) {
+        var element     = sender as FrameworkElement;
+        var problemView = element?.DataContext as ITranscriptSyncProblemViewModel;
+
+        if (problemView is null) {
+            return;
+        }
+
+        // Assumes Lines is non-empty; ^1 takes the last line.
+        ViewModel?.SelectLine(problemView.Lines[^1], true);
+    }
+
+    private void TextBox_GotFocus(object sender, RoutedEventArgs e) {
+        var element = (FrameworkElement)sender;
+        if (element is TextBox textbox) {
+            // Deferred so that focus and selection apply after the current input event has been
+            // handled.
+            this.InvokeDelayed(delegate {
+                textbox.Focus();
+                textbox.SelectAll();
+            });
+        }
+
+        var viewModel = element.DataContext as IDesignationsTreeItemViewModel;
+
+        viewModel?.Root?.Children.SetSelection(viewModel.AsReadOnlyArrayOf(), default);
+    }
+
+    private void TextBox_LostFocus(object sender, RoutedEventArgs e) { }
+
+    private void HandleCloseProblemsMouseDown(object sender, MouseButtonEventArgs e) {
+        var viewModel = ViewModel;
+        if (viewModel is null) {
+            return;
+        }
+
+        viewModel.SyncProblems.Clear();
+    }
+
+    private void DepositionFilter_PreviewKeyDown(object sender, KeyEventArgs e) {
+        if (e.Key != Key.Enter) {
+            return;
+        }
+
+        // Enter picks the first listed deposition, then closes the drop-down menu.
+        var deportion = ViewModel?.Depositions?.FirstOrDefault();
+        if (deportion != null) {
+            deportion.IsSelected = true;
+        }
+
+        var parent = (sender as DependencyObject)?.FindVisualAncestor<ContextMenu>();
+
+        if (parent != null) {
+            parent.IsOpen = false;
+        }
+    }
+
+    private void Depositions_DropDownOpened(object sender, EventArgs e) {
+        // Filters are reset before the menu shows. The filter box is focused later, once the menu
+        // is open.
+        ViewModel?.ResetFilters();
+
+        if (sender is SplitToggleButton { DropDownContextMenu: { } menu }) {
+            if (menu.FindVisualChildren<TextBox>().FirstOrDefault() is { } textbox) {
+                this.InvokeDelayed(delegate { textbox.Focus(); });
+            }
+        }
+    }
+
+    private void Scrubber_DragStarted(object sender, DragStartedEventArgs e) {
+        ViewModel?.TimelineModel.BeginScrub();
+    }
+
+    private void Scrubber_DragCompleted(object sender, DragCompletedEventArgs e) {
+        ViewModel?.TimelineModel.EndScrub();
+    }
+
+    private void TranscriptGrid_ScrollChanged(object sender, ScrollChangedEventArgs e) {
+        // An offset of 4.6 truncates to 4, so top is 5. An index at or past Count leaves
+        // TranscriptTopLine unchanged.
+        var top   = (int)e.VerticalOffset + 1;
+        var lines = ViewModel?.TranscriptLines;
+        if (lines is null || top >= lines.Count) {
+            return;
+        }
+
+        ViewModel!.TranscriptTopLine = lines[top];
+    }
+    #endregion
+}
+
+public abstract class TranscriptSyncherViewBase : DialogViewBase<ITranscriptSyncherViewModel>;

@@ -1,0 +1,13 @@
+using System.Windows.Controls;
+
+namespace OblaRo.Views.Diagnostics
+{
+   [ServiceRegistration]
+   public partial class DatabaseOptimizeView : ViewBase<ViewModels.Diagnostics.IDatabaseOptimizeViewModel>
+   {
+      public DatabaseOptimizeView()
+      {
+         InitializeComponent();
+      }
+   }
+}

@@ -1,0 +1,18 @@
+namespace OblaRo.Views.Diagnostics;
+
+using System.Windows.Controls;
+using OblaRo.ViewModels.Diagnostics;
+
+[DockablePresentation( Position = DockPosition.Bottom, InsertAtBeginning = true, DesiredPaneHeight = 280 )]
+[ServiceRegistration]
+public partial class PerformanceMonitorView : DockableViewBase<IPerformanceMonitorViewModel>
+{
+    /// <summary>
+    /// Parameterless constructor is needed so XAML and the service container can create the view.
+    /// </summary>
+    public PerformanceMonitorView()
+    {
+        // Loads the XAML markup; lbl_Host is null until this runs.
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,34 @@
+using System.Windows;
+
+using OblaRo;
+using OblaRo.ViewModels.IO;
+
+namespace OblaRo.Views.IO
+{
+    /// <summary>
+    /// Interaction logic for ExportView.xaml
+    /// </summary>
+    [ServiceRegistration(CreationPolicy.Transient)]
+    public partial class ExportView
+        : ExportViewBase
+    {
+        public ExportView()
+        {
+            // Attaches Cancel and Yes by handler name, so HandleCancelClick and HandleYesClick
+            // must resolve on this class or its base.
+            InitializeComponent();
+        }
+    }
+
+    /// <summary>
+    /// Base class for views based on <see cref="IExportViewModel"/>, provided to support
+    /// discrete XAML namespaces.
+    /// </summary>
+    /// <remarks>
+    /// Do not remove even though it is empty.
+    /// </remarks>
+    public abstract class ExportViewBase : DialogViewBase<IExportViewModel>
+    {
+        // Empty
+    }
+}

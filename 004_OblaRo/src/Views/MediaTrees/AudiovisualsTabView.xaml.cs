@@ -1,0 +1,31 @@
+using System.Windows;
+using System.Windows.Controls;
+
+using Infragistics.Windows;
+using Infragistics.Windows.DockManager;
+using ICSharpCode.AvalonEdit;
+using ICSharpCode.AvalonEdit.Folding;
+using ICSharpCode.AvalonEdit.Highlighting;
+
+using OblaRo;
+using OblaRo.ViewModels.MediaTrees;
+
+namespace OblaRo.Views.MediaTrees
+{
+  /// <summary>
+  /// Interaction logic for AudiovisualsTabView
+  /// </summary>
+  [ServiceRegistration]
+  public partial class AudiovisualsTabView : TabItemViewBase<IAudiovisualsTabViewModel>
+  {
+    // MARK: - Construction
+
+    public AudiovisualsTabView()
+      :base()
+    {
+      // Builds the tab's content from its XAML markup. Skipping this call leaves the view empty
+      // and its named elements null.
+      this.InitializeComponent();
+    }
+  } // class AudiovisualsTabView
+} // namespace OblaRo.Views.MediaTrees

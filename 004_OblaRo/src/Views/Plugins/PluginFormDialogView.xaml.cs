@@ -1,0 +1,15 @@
+using OblaRo.ViewModels.Plugins;
+
+namespace OblaRo.Views.Plugins;
+
+[ServiceRegistration]
+public partial class PluginFormDialogView : PluginFormDialogViewBase
+{
+	/// <summary>
+	/// Registered as a service so the dialog is created through the container.
+	/// </summary>
+	public PluginFormDialogView()
+	{
+		InitializeComponent();
+	}
+}

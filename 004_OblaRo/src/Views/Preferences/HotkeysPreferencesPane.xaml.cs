@@ -1,0 +1,39 @@
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using OblaRo.Extensions;
+using OblaRo.ViewModels.Preferences;
+
+namespace OblaRo.Views.Preferences
+{
+	/// <summary>
+	/// Interaction logic for HotkeysPreferencesPane.xaml
+	/// </summary>
+	public partial class HotkeysPreferencesPane : UserControl
+	{
+		public HotkeysPreferencesPane()
+		{
+			InitializeComponent();
+		}
+
+        private static IKeyboardPreferencesViewModel? OwnerOf(object sender)
+            => (sender as FrameworkElement)?.DataContext as IKeyboardPreferencesViewModel;
+
+        /// <summary>
+        /// Keeps at most one hotkey selected across all the pane's lists: selecting in one list
+        /// clears the selection in every other list.
+        /// </summary>
+        private void HandleHotkeySelectionChanged(object sender, SelectionChangedEventArgs e) {
+            // Ignore a change that leaves this list with no selection; otherwise clearing the
+            // other lists would re-enter here and recurse.
+            if (sender is not ListBox changedList || changedList.SelectedItem is null) { return; }
+            // Materialize first, because setting SelectedItem on each list raises this handler
+            // again while the sequence is being walked.
+            var otherLists = this.FindVisualChildren<ListBox>(l => !ReferenceEquals(l, changedList) && l.SelectedItem is not null, true)
+                .ToList();
+            foreach (var otherList in otherLists) {
+                otherList.SelectedItem = null;
+            }
+        }
+    }
+}

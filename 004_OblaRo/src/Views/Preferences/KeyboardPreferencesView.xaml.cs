@@ -1,0 +1,31 @@
+using System.Diagnostics.CodeAnalysis;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+
+namespace OblaRo.Views.Preferences;
+
+[ServiceRegistration(CreationPolicy.Instance)]
+[SuppressMessage("ReSharper", "RedundantExtendsListEntry")]
+public partial class KeyboardPreferencesView : ScrollingViewBase<ViewModels.Preferences.IKeyboardPreferencesViewModel>
+{
+    public KeyboardPreferencesView()
+    {
+        InitializeComponent();
+    }
+    
+
+    /// <summary>
+    /// Re-raises the wheel as a plain MouseWheel on the sender so the nested hotkey DataGrids
+    /// cannot consume it. The sender must be a ScrollViewer.
+    /// </summary>
+    private void ScrollingViewBase_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
+    {
+        MouseWheelEventArgs e2 = new MouseWheelEventArgs(e.MouseDevice, e.Timestamp, e.Delta);
+        e2.RoutedEvent = UIElement.MouseWheelEvent;
+        e2.Source = e.Source;
+        ScrollViewer sv = (ScrollViewer)sender;
+        sv.RaiseEvent(e2);
+        e.Handled = true;
+    }
+}

@@ -1,0 +1,15 @@
+using OblaRo.ViewModels.Preferences;
+using OblaRo.Views.Infrastructure;
+
+namespace OblaRo.Views.Preferences
+{
+    /// <summary>
+    /// Fixes the dialog's view model type to IPreferencesViewModel for every subclass.
+    /// </summary>
+    public abstract class PreferencesViewBase : DialogViewBase<IPreferencesViewModel>
+    {
+        protected PreferencesViewBase()
+        {
+        }
+    }
+}

@@ -1,0 +1,73 @@
+using OblaRo.Extensions;
+using OblaRo.ViewModels.Presentation;
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using Action = System.Action;
+
+namespace OblaRo.Views.Presentation;
+
+[ServiceRegistration(CreationPolicy.Transient)]
+public partial class PresentationContextualMenuView : ContextualMenuViewBase<IPresentationContextualMenuViewModel>
+{
+    #region Constructors
+
+    public PresentationContextualMenuView()
+    {
+        InitializeComponent();
+
+        Closed += HandleClosed;
+    }
+
+    #endregion
+    #region Methods
+
+    private void HandleClosed(object sender, RoutedEventArgs e)
+    {
+        // Deferred to idle priority so a menu that reopens straight after closing is not reported
+        // as closed. IsOpen is checked again once pending work has run.
+        Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle, (Action)(() =>
+        {
+            if (!IsOpen)
+            {
+                ViewModel?.MenuClosed();
+            }
+        }));
+    }
+    private void HandleSliderPreviewLostKeyboardFocus(object source, KeyboardFocusChangedEventArgs eventArgs)
+    {
+        var sourceContextMenu = source as ContextMenu ?? (source as FrameworkElement)?.FindVisualAncestor<ContextMenu>();
+        if (sourceContextMenu?.IsKeyboardFocusWithin == true)
+        {
+            // Handling the preview event cancels the focus change, so the slider keeps focus while
+            // focus stays inside the menu.
+            eventArgs.Handled = true;
+        }
+    }
+    private void HandleForwardPlaybackSpeedChanged(object sender, RoutedPropertyChangedEventArgs<Double> e)
+    {
+        if (DataContext is not PresentationContextualMenuViewModel vm)
+        {
+            return;
+        }
+
+        // Rounds down to two decimals: 1.237 becomes 1.23.
+        var rate = (Single)Math.Floor(e.NewValue * 100) / 100f;
+        vm.PlaybackSpeed = rate;
+    }
+    private void HandlePlaybackSpeedSliderLoaded(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is not PresentationContextualMenuViewModel vm)
+        {
+            return;
+        }
+
+        var slider = (Slider)sender;
+        // Loads the slider from the current speed, since it is not otherwise set from the view
+        // model.
+        slider.Value = vm.PlaybackSpeed;
+    }
+
+    #endregion
+}

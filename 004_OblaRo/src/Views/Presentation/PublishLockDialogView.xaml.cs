@@ -1,0 +1,21 @@
+using OblaRo.ViewModels.Presentation;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace OblaRo.Views.Presentation;
+
+[ServiceRegistration(CreationPolicy.Transient)]
+public partial class PublishLockDialogView : PublishLockDialogViewBase
+{
+    #region Constructors
+
+    /// <summary>
+    /// Layout comes only from markup. The view model and result types come from the base class.
+    /// </summary>
+    public PublishLockDialogView()
+    {
+        InitializeComponent();
+    }
+
+    #endregion
+}

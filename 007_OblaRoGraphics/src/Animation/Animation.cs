@@ -1,0 +1,6 @@
+namespace OblaRo.Graphics.Animation;
+
+/// <summary>
+/// The base of every animation record.
+/// </summary>
+public abstract record Animation;

@@ -1,0 +1,10 @@
+using System.Text.Json.Serialization;
+using OblaRo.Http;
+using OblaRo.Json;
+
+namespace OblaRo.Graphics.Composition;
+
+/// <summary>
+/// Base for host messages that control playback.
+/// </summary>
+public abstract record PlaybackMessage : HostMessage;

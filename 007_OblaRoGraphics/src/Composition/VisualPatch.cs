@@ -1,0 +1,16 @@
+using OblaRo.Graphics.Composition.Ids;
+
+namespace OblaRo.Graphics.Composition;
+
+/// <summary>
+/// An update to a visual that already exists in the composition.
+/// </summary>
+public sealed record VisualPatch(
+    Id<Visual> VisualId,
+    Geometry? Geometry = null,
+    Layout? Layout = null,
+    Geometry? ClippingMask = null,
+    bool? IsVisible = null,
+    float? Opacity = null,
+    Reveal? Reveal = null,
+    ModelCamera? Camera = null);

@@ -1,0 +1,12 @@
+namespace OblaRo.Graphics.Rendering;
+
+/// <summary>Identifies the GL implementation, which determines the available extensions and debug-output availability.</summary>
+public enum GlBackend
+{
+	/// <summary>Native desktop OpenGL (WGL/GLX). Supports KHR_debug and all extension-based renderers.</summary>
+	Native,
+	/// <summary>ANGLE (Almost Native Graphics Layer Engine) over a host D3D11 device (ANGLE_d3d_share_handle). No KHR_debug.</summary>
+	Angle,
+	/// <summary>ANGLE over a host D3D11 device using ANGLE's built-in WARP software driver (ANGLE_platform_angle_device_type_warp).</summary>
+	AngleWarp,
+}

@@ -1,0 +1,14 @@
+using OblaRo.Extensions;
+using System.Threading.Tasks;
+using System.Windows.Threading;
+
+namespace OblaRo.Windows.Extensions
+{
+    public static class TaskExtensions
+    {
+        /// <summary>
+        /// A null operation or task is ignored.
+        /// </summary>
+        public static void HandleFaulted(this DispatcherOperation d, LogAspect aspect = AllLogAspects.Client) => d?.Task?.HandleFaulted(aspect);
+    }
+}

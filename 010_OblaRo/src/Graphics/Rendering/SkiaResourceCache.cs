@@ -1,0 +1,17 @@
+#region Using Directives
+
+using OblaRo.Graphics;
+using OblaRo.Graphics.Rendering.Participants;
+using OblaRo.Runtime;
+using OblaRo.Threading;
+using SkiaSharp;
+
+#endregion // Using Directives
+namespace OblaRo.Graphics.Rendering;
+
+/// <summary>
+/// Declared with no members.
+/// </summary>
+public class SkiaResourceCache
+{
+}

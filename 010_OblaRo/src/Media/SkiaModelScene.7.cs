@@ -1,0 +1,27 @@
+namespace OblaRo.Media;
+
+public sealed partial class SkiaModelScene: Disposable, IModelScene
+{
+  private readonly partial record struct GpuPrimitive
+  {
+    /// <summary>KHR_materials_specular specularTexture, or 0.</summary>
+    public uint SpecularTextureId
+    {
+      get => afe;
+      init => afe = value;
+    }
+
+    /// <summary>KHR_materials_specular specularColorTexture, or 0.</summary>
+    public uint SpecularColorTextureId
+    {
+      get => aff;
+      init => aff = value;
+    }
+
+    public bool Skinned
+    {
+      get => afg;
+      init => afg = value;
+    }
+  }
+}

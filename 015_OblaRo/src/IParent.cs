@@ -1,0 +1,16 @@
+using OblaRo.Collections;
+
+namespace OblaRo;
+
+/// <summary>
+/// A hierarchic object with strongly typed children.
+/// </summary>
+/// <typeparam name="TChild">Child type.</typeparam>
+public interface IParent<out TChild> : IParent, IHasChildren, IHierarchic
+   where TChild : IChild
+{
+   /// <summary>
+   /// The children of this object.
+   /// </summary>
+   IReadOnlyArray<TChild> Children { get; }
+}

@@ -1,0 +1,85 @@
+namespace OblaRo.Controls;
+using MvvmCross.Platforms.Wpf.Views;
+using System.Windows;
+using System.Windows.Interop;
+using System.Windows.Shell;
+using OblaRo.Extensions;
+using OblaRo.Globals.Platform;
+using OblaRo.Devices;
+using OblaRo.Spatial;
+
+/// <summary>
+/// Interaction logic for LoadingWindow_Xpf.xaml
+/// </summary>
+public partial class LoadingWindow_Xpf : MvxWindow, ILoadingWindow
+{
+    nint _hwnd;
+
+    public LoadingWindow_Xpf()
+    {
+        // On windows the window needs to be transparent so that it looks like
+        // a floating window
+        if (Runtime.IsMicrosoftWpf)
+        {
+            WindowChrome windowChrome = new WindowChrome { CaptionHeight = 0 };
+            WindowChrome.SetWindowChrome(this, windowChrome);
+        }
+
+        InitializeComponent();
+
+        // Position the window off of the desktop so that on Mac we don't notice.
+        Left = -10000;
+        Top = -10000;
+    }
+
+    protected override void OnSourceInitialized(EventArgs e)
+    {
+        // The handle exists only once the source is initialized; before that, Hwnd returns zero.
+        _hwnd = new WindowInteropHelper(this).Handle;
+
+        base.OnSourceInitialized(e);
+    }
+
+    private void MvxWindow_Loaded(object sender, RoutedEventArgs e)
+    {
+    }
+
+    protected override void OnContentRendered(EventArgs e)
+    {
+        base.OnContentRendered(e);
+
+        try
+        {
+            // On Windows, set the initial window position to the center
+            var displays = WindowsDisplay.AllDisplays;
+            // If no display is marked primary, the first one is used; with no displays at all, the
+            // window stays where it is.
+            var primaryDisplay = displays.FirstOrDefault(d => d.IsPrimary) ?? displays.FirstOrDefault();
+
+            if (primaryDisplay is null)
+                return;
+
+            var displayLocation = primaryDisplay.WorkingArea.Center;
+            var windowSize = new SizeI((int)Width, (int)Height);
+            // Width and Height are truncated to ints; a 400x300 window on a working area centred
+            // at (960,520) goes to (760,370).
+            var windowLocation = new PointI(displayLocation.X - windowSize.Width / 2, displayLocation.Y - windowSize.Height / 2);
+            var windowBounds = new ExtentI(windowLocation, windowSize);
+
+            // An empty extent, for example one of zero size, leaves the window off-screen.
+            if (!windowBounds.IsEmpty)
+                this.MoveWindow(windowBounds);
+        }
+        catch (Exception ex)
+        {
+            Log.Warning("Error occurred while setting initial window position.", ex.ToString());
+        }
+    }
+
+    public nint Hwnd => _hwnd;
+
+    void IWpfWindow.Close()
+    {
+        this.Close();
+    }
+}

@@ -1,0 +1,22 @@
+using System.Diagnostics.CodeAnalysis;
+
+namespace OblaRo.Commands.Annotations;
+
+[Service<IInvertToolCommand>(CreationPolicy.Singleton)]
+public class InvertToolCommand : PresentationCommandBase, IInvertToolCommand
+{
+    public InvertToolCommand(ICommandContext commandContext) : base(commandContext)
+    {
+        DisplayName = "Invert";
+        Category = CommandCategory.Annotation;
+    }
+
+    [SuppressMessage("Style", "U2U1004:Simplify Conditional Expression", Justification = "This can be safely ignored")]
+    protected override Task<CommandResult> ExecuteOverride(ICaseContext caseContext, IExecutionStatus status)
+    {
+        // Writes the active tool to the shared app settings; the case context is not used, so the
+        // choice holds across cases.
+        CommandContext.AppSettings.Presentation.ToolSettings.Tool = PresentationTool.Invert;
+        return Task.FromResult(CommandResult.Completed);
+    }
+}

@@ -1,0 +1,22 @@
+using System.Diagnostics.CodeAnalysis;
+
+namespace OblaRo.Commands.Annotations;
+
+[Service<ILineToolCommand>(CreationPolicy.Singleton)]
+public class LineToolCommand : PresentationCommandBase, ILineToolCommand
+{
+    public LineToolCommand(ICommandContext commandContext) : base(commandContext)
+    {
+        DisplayName = "Line";
+        Category = CommandCategory.Annotation;
+    }
+
+    [SuppressMessage("Style", "U2U1004:Simplify Conditional Expression", Justification = "This can be safely ignored")]
+    protected override Task<CommandResult> ExecuteOverride(ICaseContext caseContext, IExecutionStatus status)
+    {
+        // Writes the active tool to the shared app settings; the case context is not used, so the
+        // choice holds across cases.
+        CommandContext.AppSettings.Presentation.ToolSettings.Tool = PresentationTool.Line;
+        return Task.FromResult(CommandResult.Completed);
+    }
+}

@@ -1,0 +1,66 @@
+using OblaRo.Drawing.Animation;
+using OblaRo.Extensions;
+using OblaRo.Services;
+using OblaRo.ViewModels;
+using OblaRo.ViewModels.Media;
+using OblaRo.Threading;
+using System;
+using OblaRo.ViewModels.Presentation;
+
+namespace OblaRo.Commands.Playback
+{
+    /// <summary>
+    /// Represents a command that steps the playback backward by the small step interval.
+    /// </summary>
+    [ServiceRegistration(CreationPolicy.Singleton, typeof(IFrameStepBackward2Command))]
+    public class FrameStepBackward2Command : FrameStepCommandBase, IFrameStepBackward2Command
+    {
+        #region [====== CONSTRUCTORS ======]
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="FrameStepBackward2Command"/> class.
+        /// </summary>
+        /// <param name="commandContext">
+        /// The <see cref="ICommandContext"/> instance.
+        /// </param>
+        public FrameStepBackward2Command(ICommandContext commandContext) : base(commandContext)
+        {
+            DisplayName =
+                "Step Backward by One Frame (Alternate)";
+            DisplayNameMultiLine =
+                "Step Backward" + Str.Nl + 
+                "by One Frame (Alternate)";
+        }
+
+        #endregion
+
+        #region [====== PROTECTED OVERRIDES ======]
+
+        // @override
+        protected override bool TryPrepareParameter(ref ICanvasViewModel parameter)
+        {
+            // With no parameter, the hotkey-focused presentation display becomes the target before
+            // the base resolution runs. This is the only difference from the non-alternate
+            // backward step.
+            if (parameter == null)
+            {
+                if (CommandContext.NavigationService.HotkeyFocusedViewModel is IPresentationDisplayViewModel displayViewModel)
+                {
+                    parameter = displayViewModel;
+                }
+            }
+
+            return base.TryPrepareParameter(ref parameter);
+        }
+
+        // @override
+        protected override TimeSpan GetStep()
+        {
+            // The negated small step makes the relative seek move backward. This class keeps the
+            // base CanExecute.
+            return -CommandContext.AppSettings.Audiovisuals.StepSmall;
+        }
+
+        #endregion
+    }
+}

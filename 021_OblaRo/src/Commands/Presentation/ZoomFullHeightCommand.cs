@@ -1,0 +1,47 @@
+namespace OblaRo.Commands.Presentation;
+
+[ServiceRegistration(CreationPolicy.Singleton, typeof(IZoomFullHeightCommand))]
+public class ZoomFullHeightCommand : ZoomFullCommandBase, IZoomFullHeightCommand
+{
+    public ZoomFullHeightCommand(ICommandContext commandContext)
+        : base(commandContext)
+    {
+        DisplayName = "Full Height";
+    }
+
+    protected override Task<CommandResult> ExecuteOverride(IPresentationViewModel viewModel, ICaseContext caseContext, IExecutionStatus status)
+    {
+        // A null view model cancels instead of throwing.
+        if (viewModel == null)
+            return Task.FromResult(CommandResult.Cancelled);
+
+        // With the Obsidian feature this applies FullFit, the same fit that Reset Zoom uses.
+        if (Globals.HasFeature_Obsidian)
+            return ExecuteObsidian(viewModel, FullFit);
+
+        if (!viewModel.IsMediaLoaded)
+            return Task.FromResult(CommandResult.Cancelled);
+
+        // Media in the active pane wins; script canvas video is used only when no pane media
+        // exists.
+        var media = viewModel?.ActiveCanvas?.ActivePane?.ActiveMedia;
+        if (media != null)
+        {
+            var change = FitLayout.ShowFullHeight(media);
+            viewModel.AddUndoAction(change, this);
+        }
+        else if (viewModel?.ActiveCanvas is IScriptCanvas scriptCanvas)
+        {
+            var videoElement = scriptCanvas.VideoElementContainer.FindFirstDescendant<AudiovisualDrawing>();
+            // Script video gets ShowAll, and is skipped when already at full bounds, so no empty
+            // undo step is added.
+            if (videoElement != null && videoElement.Layout is FitLayout layout && !layout.FitRange.IsFullBounds)
+            {
+                var change = FitLayout.ShowAll(videoElement);
+                viewModel.AddUndoAction(change, this);
+            }
+        }
+
+        return Task.FromResult(CommandResult.Completed);
+    }
+}

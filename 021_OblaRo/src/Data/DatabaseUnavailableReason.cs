@@ -1,0 +1,17 @@
+namespace OblaRo.Data;
+
+/// <summary>
+/// Identifies the reason that a database is unavailable.
+/// </summary>
+public enum DatabaseUnavailableReason
+{
+    /// <summary>
+    /// The folder containing the database was not found.
+    /// </summary>
+    FolderNotFound,
+    
+    /// <summary>
+    /// The database file was not found.
+    /// </summary>
+    FileNotFound,
+}

@@ -1,0 +1,43 @@
+using OblaRo.Models;
+
+namespace OblaRo.Data
+{
+	/// <summary>
+	/// Represents a filter by record name.
+	/// </summary>
+	public class NotebookNameFilter : NameFilter<Notebook>
+	{
+		public NotebookNameFilter(string value)
+			: base(value, false)
+		{
+		}
+
+		public override IRecordFilter Clone()
+		{
+			return new NotebookNameFilter(Value);
+		}
+
+		/// <summary>
+		/// Notebooks that require an attachment never match by name; the attachment id filters
+		/// select those.
+		/// </summary>
+		public override bool TryGetRecordValue(IRecord record, out string recordValue)
+		{
+			if(record is not Notebook notebook || notebook.IsAttachmentRequired)
+			{
+				recordValue = null!;
+				return false;
+			}
+
+			return base.TryGetRecordValue(record, out recordValue);
+		}
+
+		public override string ToDataExpression(IDataExpressionProvider exp)
+		{
+			// The added flags predicate keeps the query in step with the in-memory exclusion
+			// above.
+			string namePredicate = base.ToDataExpression(exp);
+			return $"Flags<>{(long)NotebookFlags.IsAttachmentRequired} AND {namePredicate}";
+		}
+	}
+}

@@ -1,0 +1,7 @@
+namespace OblaRo.Drawing.Animation;
+
+/// <summary>
+/// Maps a linear progress percentage to an eased one; the result is passed to
+/// ICanInterpolate.Interpolate.
+/// </summary>
+public delegate float EasingFunction(float percent);

@@ -1,0 +1,13 @@
+using OblaRo.Drawing.Effects;
+using OblaRo.Drawing.Styles;
+
+namespace OblaRo.Drawing;
+
+/// <summary>
+/// Container drawing styled with FilledStyle; AutoGenerateMask is a settable flag with no logic
+/// shown here.
+/// </summary>
+public interface IDrawingContainer : ICanvasDrawing<FilledStyle>
+{
+    bool AutoGenerateMask { get; set; }
+}

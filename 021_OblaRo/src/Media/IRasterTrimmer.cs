@@ -1,0 +1,9 @@
+namespace OblaRo.Media;
+
+/// <summary>
+/// Contract for producing a trimmed version of a raster image.
+/// </summary>
+public interface IRasterTrimmer
+{
+    TrimmedRaster Trim(Raster raster);
+}

@@ -1,0 +1,10 @@
+namespace OblaRo.Media
+{
+    /// <summary>
+    /// Png is the only encoding this enum defines.
+    /// </summary>
+    public enum ImageEncoding
+    {
+        Png
+    }
+}

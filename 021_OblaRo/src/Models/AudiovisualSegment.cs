@@ -1,0 +1,11 @@
+using OblaRo.Data;
+using OblaRo.Media;
+
+namespace OblaRo.Models
+{
+    /// <summary>
+    /// Represents an OblaRo <see cref="AudiovisualSegment">AudiovisualSegment</see> record.
+    /// </summary>
+    public class AudiovisualSegment(IDataContext dataContext)
+        : SegmentBase<AudiovisualSegment, SegmentAttributes, Audiovisual, Clip>(MediaType.Audiovisual, dataContext);
+}

@@ -1,0 +1,109 @@
+namespace OblaRo.Models
+{
+	using System;
+	using IO;
+
+	/// <summary>
+	/// Base class for level 2 media records that may have a file attachment
+	/// </summary>
+	/// <typeparam name="TSelf">Type of this record</typeparam>
+	/// <typeparam name="TAttr">Type of caption attribute handled by this record</typeparam>
+	/// <typeparam name="TParent">Type of the parent record</typeparam>
+	/// <typeparam name="TChild">Type of the col (level) record</typeparam>
+	public abstract class L2MediaWithFile<TSelf, TAttr, TParent, TChild> :
+		L2Media<TSelf, TAttr, TParent, TChild>, IL2MediaWithFile
+		where TSelf : L2MediaWithFile<TSelf, TAttr, TParent, TChild>
+		where TAttr : MediaAttributes<TAttr>, new()
+		where TParent :
+			class, IL1Media<TParent, TSelf>, IL1MediaWithFile, IRecordWithFile
+		where TChild : class, IL3Media
+	{
+		/// <summary>
+		/// Create a new instance of a derived class
+		/// </summary>
+		/// <param name="mediaType">Media type</param>
+		/// <param name="dataContext">Data context</param>
+		protected L2MediaWithFile(Media.MediaType mediaType,
+			Data.IDataContext dataContext) : base(mediaType, dataContext)
+		{
+		}
+	
+
+		/// <summary>
+		/// Attempt to find any one existing media path that this media could reference
+		/// </summary>
+		/// <param name="absolutePath">Absolute path of the current media file,
+		/// if this method returns true</param>
+		public virtual bool TryFindExistingMediaPath(out string absolutePath)
+		{
+			// Each path method forwards to its own helper, so overriding one does not change the
+			// others. FileExists does follow any override of GetAbsoluteFilePath.
+			return MediaRecord.TryFindExistingMediaPath(this, out absolutePath);
+		}
+
+		/// <summary>
+		/// Gets the absolute path of the media attachment's folder
+		/// </summary>
+		/// <returns></returns>
+		public virtual string GetAbsoluteFolderPath()
+		{
+			// Absolute paths are resolved by the data context. Relative ones are resolved by
+			// MediaRecord with only this record as input.
+			return DataContext.GetAbsoluteFolderPath(this);
+		}
+
+		/// <summary>
+		/// Gets the absolute path of the media attachment file
+		/// </summary>
+		/// <returns></returns>
+		public virtual string GetAbsoluteFilePath()
+		{
+			// FileExists calls this on every read and asks the file manager each time, so repeated
+			// reads are not cached.
+			return DataContext.GetAbsoluteFilePath(this);
+		}
+
+		/// <summary>
+		/// Gets the relative path of the media attachment's folder
+		/// </summary>
+		/// <returns></returns>
+		public virtual string GetRelativeFolderPath()
+		{
+			return MediaRecord.GetRelativeFolderPath(this);
+		}
+
+		/// <summary>
+		/// Gets the relative path of the media attachment file
+		/// </summary>
+		/// <returns></returns>
+		public virtual string GetRelativeFilePath()
+		{
+			// OwnsFile defaults to true. MediaSourceRecord is this record only when the derived
+			// type implements IMediaSourceRecord, otherwise it is null.
+			return MediaRecord.GetRelativeFilePath(this);
+		}
+
+		/// <summary>
+		/// Gets the media source record that may contain the file path to this media
+		/// attachment
+		/// </summary>
+		/// <seealso cref="IMediaSourceRecord"/>
+		/// <seealso cref="IRecordWithFile.OwnsFile"/>
+		public override IMediaSourceRecord MediaSourceRecord =>
+				this as IMediaSourceRecord;
+
+		/// <summary>
+		/// Get whether the file attachment exists on disk
+		/// </summary>
+		public bool FileExists => DataContext.FileManager.IsFile(GetAbsoluteFilePath());
+
+		/// <summary>
+		/// Get whether this record owns its file, meaning it's stored in a location that's
+		/// physically tied to this record (e.g. in a media case folder with other media
+		/// records that use it), as opposed to a location that is currently shared among
+		/// other records (e.g. a media file on disk that is not associated with any
+		/// record)
+		/// </summary>
+		public virtual bool OwnsFile => true;
+	}
+}

@@ -1,0 +1,11 @@
+namespace OblaRo.Models
+{
+    /// <summary>
+    /// The two sides in a case.
+    /// </summary>
+    public enum Party
+    {
+        Plaintiff,
+        Defendant
+    }
+}

@@ -1,0 +1,12 @@
+namespace OblaRo.Models
+{
+    /// <summary>
+    /// Corner shape for timeline items.
+    /// </summary>
+    public enum TimelineItemStyle
+    {
+        Rounded,
+
+        Squared,
+    }
+}

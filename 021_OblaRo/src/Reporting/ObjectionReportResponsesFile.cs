@@ -1,0 +1,18 @@
+using OblaRo.IO;
+
+namespace OblaRo.Reporting
+{
+	/// <summary>
+	/// Pattern stays null unless set, unlike the counters file, which assigns one in its
+	/// constructor.
+	/// </summary>
+	public class ObjectionReportResponsesFile : ObjectionReportFile
+	{
+		// Public constructors
+
+		public ObjectionReportResponsesFile(string path, IFileManager fileManager)
+			: base(path, fileManager)
+		{
+		}
+	}
+}

@@ -1,0 +1,3 @@
+using OblaRo.Media;
+
+namespace OblaRo.Services.TextRecognition;

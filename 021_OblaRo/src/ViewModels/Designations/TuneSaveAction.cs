@@ -1,0 +1,13 @@
+namespace OblaRo.ViewModels.Designations;
+
+internal enum TuneSaveAction
+{
+    /// <summary>
+    /// None is the zero value, so default(TuneSaveAction) is None.
+    /// </summary>
+    None,
+
+    ConfirmThenSave,
+
+    Save,
+}

@@ -1,0 +1,16 @@
+using OblaRo.Configuration;
+using OblaRo.Devices;
+
+namespace OblaRo.ViewModels.IO;
+
+public interface IEncodingProfilesViewModel : IDialogViewModel<DialogResult>, IHasDisplay, IYesNoCancelCaptionConfig, ICanUndo
+{
+    /// <summary>
+    /// Only this is settable; SelectedProfileName and InitialProfileSavedName are read-only here.
+    /// </summary>
+    string? InitialProfileName { get; set; }
+
+    string? SelectedProfileName { get; }
+
+    string? InitialProfileSavedName { get; }
+}

@@ -1,0 +1,29 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using OblaRo.Environment;
+using OblaRo.Logging;
+using OblaRo.Validation;
+using System;
+
+namespace OblaRo.ViewModels;
+
+/// <summary>
+/// A contract for view models that represent dialog that prompts the user for a
+/// timecode offset value.
+/// </summary>
+public interface ITimecodeOffsetPromptDialogViewModel : IPromptDialogViewModel
+{
+	/// <summary>
+	/// The maximum allowed value of the dialog.
+	/// </summary>
+	TimeSpan Maximum { get; set; }
+
+	/// <summary>
+	/// The minimum allowed value of the dialog.
+	/// </summary>
+	TimeSpan Minimum { get; set; }
+
+	/// <summary>
+	/// The timecode offset value.
+	/// </summary>
+	TimeSpan OffsetValue { get; set; }
+}

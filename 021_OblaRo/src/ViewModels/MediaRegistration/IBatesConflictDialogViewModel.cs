@@ -1,0 +1,13 @@
+using OblaRo.Collections;
+using OblaRo.Configuration;
+using OblaRo.Devices;
+
+namespace OblaRo.ViewModels.MediaRegistration;
+
+public interface IBatesConflictDialogViewModel : IDialogViewModel<DialogResult>, IHasDisplay, IYesNoCancelCaptionConfig, ICanUndo
+{
+    /// <summary>
+    /// Get-only, so callers change the list's contents rather than replacing the list.
+    /// </summary>
+    IObservableList<string> BatesNumbers { get; }
+}

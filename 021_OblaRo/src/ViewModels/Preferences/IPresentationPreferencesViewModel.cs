@@ -1,0 +1,7 @@
+namespace OblaRo.ViewModels.Preferences;
+
+public interface IPresentationPreferencesViewModel :
+	IPreferencesSettingsViewModel
+{
+	Task EditHotkey(CommandHotkeyViewModel hotkeyModel);
+}

@@ -1,0 +1,10 @@
+namespace OblaRo.ViewModels.Preferences
+{
+	public enum PreferencesSearchMatchLocation
+	{
+		Pane,
+		Section,
+		Auxiliary,
+		Title
+	}
+}

@@ -1,0 +1,9 @@
+namespace OblaRo.ViewModels.Preferences
+{
+	public enum PreferencesSearchResultKind
+	{
+		Pane,
+		Section,
+		Entry
+	}
+}
