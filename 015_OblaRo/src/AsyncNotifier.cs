@@ -56,7 +56,7 @@ public class AsyncNotifier
         return NotifyOrSuspend(s);
     }
 
-    public Task InvokeThrottled(Action action, int milliseconds, bool waitIfNonePending = false)
+    public Task InvokeThrottled(Action action, int milliseconds = 100, bool waitIfNonePending = false)
     {
         // A zero or negative interval turns off throttling, and the action is invoked through the
         // normal suspension-aware path.
@@ -71,7 +71,7 @@ public class AsyncNotifier
         return NotifyThrottled(s, buffer, waitIfNonePending);
     }
 
-    public Task InvokeThrottled(Func<Task> asyncAction, int milliseconds, bool waitIfNonePending = false)
+    public Task InvokeThrottled(Func<Task> asyncAction, int milliseconds = 100, bool waitIfNonePending = false)
     {
         if (milliseconds <= 0)
         {
@@ -87,7 +87,7 @@ public class AsyncNotifier
     public Task InvokeThrottled<TArg>(
         TArg arg,
         Func<TArg, Task> asyncAction,
-        int milliseconds,
+        int milliseconds = 100,
         bool waitIfNonePending = false)
         where TArg : class, ICanCoalesceValue<TArg>
     {
@@ -103,7 +103,7 @@ public class AsyncNotifier
         return NotifyThrottled(s, buffer, waitIfNonePending);
     }
 
-    public Task InvokeThrottled<TArg>(TArg arg, Action<TArg> action, int milliseconds, bool waitIfNonePending = false)
+    public Task InvokeThrottled<TArg>(TArg arg, Action<TArg> action, int milliseconds = 100, bool waitIfNonePending = false)
         where TArg : class, ICanCoalesceValue<TArg>
     {
         if (milliseconds <= 0)

@@ -21,9 +21,9 @@ namespace OblaRo
 	{
 		[AssertionMethod]
 		public static void IsTrue(
-			[AssertionCondition( AssertionConditionType.IS_TRUE )]
+			[AssertionCondition( JetBrains.Annotations.AssertionConditionType.IS_TRUE )]
 			bool   expression,
-			string expressionString,
+			[CallerArgumentExpression( nameof( expression ) )] string? expressionString = null,
 			string?        message            = null,
 			LogLevel       priorityIfFail     = LogLevel.Error,
 			[CallerMemberName] string? memberName = null,
@@ -41,9 +41,9 @@ namespace OblaRo
 
 		[AssertionMethod]
 		public static void IsFalse(
-			[AssertionCondition( AssertionConditionType.IS_FALSE )]
+			[AssertionCondition( JetBrains.Annotations.AssertionConditionType.IS_FALSE )]
 			bool   expression,
-			string expressionString,
+			[CallerArgumentExpression( nameof( expression ) )] string? expressionString = null,
 			string?        message            = null,
 			LogLevel       priorityIfFail     = LogLevel.Error,
 			[CallerMemberName] string? memberName = null,
@@ -61,7 +61,7 @@ namespace OblaRo
 
 		[AssertionMethod]
 		public static void IsOfType<T>( object obj,
-				string         objName,
+				[CallerArgumentExpression( nameof( obj ) )] string? objName = null,
 				string?        message = null,
 				LogLevel       priorityIfFail = LogLevel.Error,
 				[CallerMemberName] string? memberName = null,
@@ -222,7 +222,7 @@ namespace OblaRo
 		public static void AreEqual(
 			string                     source,
 			string?                    expectedValue,
-			string                     sourceName,
+			[CallerArgumentExpression( nameof( source ) )] string? sourceName = null,
 			IEqualityComparer<string>? comparer = null,
 			string?                    message = null,
 			LogLevel                   priorityIfFail = LogLevel.Error,
@@ -246,7 +246,7 @@ namespace OblaRo
 		public static void AreEqual<T>(
 			T                                      source,
 			T                                      value,
-			string                                 sourceName, 
+			[CallerArgumentExpression( nameof( source ) )] string? sourceName = null,
 			IEqualityComparer<T>? comparer = null,
 			string?                                message                         = null,
 			LogLevel                               priorityIfFail                  = LogLevel.Error,
@@ -270,7 +270,7 @@ namespace OblaRo
 		public static void AreNotEqual<T>(
 			T                                      source,
 			T                                      value,
-			string                                 sourceName, 
+			[CallerArgumentExpression( nameof( source ) )] string? sourceName = null,
 			IEqualityComparer<T>?                  comparer                        = null,
 			string?                                message                         = null,
 			LogLevel                               priorityIfFail                  = LogLevel.Error,
@@ -293,7 +293,7 @@ namespace OblaRo
 		public static void AreNotEqual(
 			string                                 source,
 			string                                 value,
-			string                                 sourceName,
+			[CallerArgumentExpression( nameof( source ) )] string? sourceName = null,
 			IEqualityComparer<string>?             comparer                        = null,
 			string?                                message                         = null,
 			LogLevel                               priorityIfFail                  = LogLevel.Error,
@@ -385,7 +385,7 @@ namespace OblaRo
 
 		[AssertionMethod]
 		public static void IsNull( object? obj,
-				string             objectName,
+				[CallerArgumentExpression( nameof( obj ) )] string? objectName = null,
 				LogLevel           priorityIfFail = LogLevel.Error,
 				[CallerMemberName] string? memberName = null,
 				[CallerFilePath] string? sourceFilePath = null,
@@ -402,9 +402,9 @@ namespace OblaRo
 
 		[AssertionMethod]
 		public static void IsNotNull( 
-			[AssertionCondition( AssertionConditionType.IS_NOT_NULL )]
+			[AssertionCondition( JetBrains.Annotations.AssertionConditionType.IS_NOT_NULL )]
 			object?            obj,
-			string             objectName,
+			[CallerArgumentExpression( nameof( obj ) )] string? objectName = null,
 			LogLevel           priorityIfFail = LogLevel.Error,
 			[CallerMemberName] string? memberName = null,
 			[CallerFilePath] string? sourceFilePath = null,
@@ -423,7 +423,7 @@ namespace OblaRo
 		public static void IsCountBetween<T>( int                       min,
 				int                                                     max,
 				IReadOnlyArray<T>?                                      collection,
-				string                                                  collectionName,
+				[CallerArgumentExpression( nameof( collection ) )] string? collectionName = null,
 				string?                                                 message          = null,
 				LogLevel                                                priorityIfFail   = LogLevel.Error,
 				[CallerMemberName] string?                              memberName       = null,
@@ -446,7 +446,7 @@ namespace OblaRo
 		public static void IsCountBetween<T>( int min,
 				int                                                     max,
 				T[]?                                                    array,
-				string                                                  arrayName,
+				[CallerArgumentExpression( nameof( array ) )] string? arrayName = null,
 				string?                                                 message          = null,
 				LogLevel                                                priorityIfFail   = LogLevel.Error,
 				[CallerMemberName] string?                              memberName       = null,
@@ -469,7 +469,7 @@ namespace OblaRo
 		public static void IsCountBetween<T>( int min,
 				int                                                     max,
 				IReadOnlyList<T>?                                       collection,
-				string                                                  collectionName,
+				[CallerArgumentExpression( nameof( collection ) )] string? collectionName = null,
 				string?                                                 message          = null,
 				LogLevel                                                priorityIfFail   = LogLevel.Error,
 				[CallerMemberName] string?                              memberName       = null,
@@ -489,7 +489,7 @@ namespace OblaRo
 		public static void IsCountBetween( int min,
 				int                            max,
 				ICollection?                   collection,
-				string                         collectionName,
+				[CallerArgumentExpression( nameof( collection ) )] string? collectionName = null,
 				string?                        message          = null,
 				LogLevel                       priorityIfFail   = LogLevel.Error,
 				[CallerMemberName] string?     memberName       = null,
@@ -507,7 +507,7 @@ namespace OblaRo
 
 		[AssertionMethod]
 		public static void DoesNotContainNull<T>( IEnumerable<T> collection,
-				string?         collectionName,
+				[CallerArgumentExpression( nameof( collection ) )] string? collectionName = null,
 				string?         message        = null,
 				LogLevel        priorityIfFail = LogLevel.Error,
 				[CallerMemberName] string? memberName       = null,
@@ -528,7 +528,7 @@ namespace OblaRo
 
 		public static void IsNotNullOrEmpty<T>( 
 			ICollection<T>? collection,
-				string?             collectionName,
+				[CallerArgumentExpression( nameof( collection ) )] string? collectionName = null,
 				string?             message        = null,
 				LogLevel            priorityIfFail = LogLevel.Error,
 				[CallerMemberName] string? memberName       = null,
@@ -569,7 +569,7 @@ namespace OblaRo
 		}
 
 		public static void IsNotNullOrWhiteSpace( 
-			[AssertionCondition( AssertionConditionType.IS_NOT_NULL )]
+			[AssertionCondition( JetBrains.Annotations.AssertionConditionType.IS_NOT_NULL )]
 			string? str,
 			string                     strName,
 			string? message                 = null,
@@ -591,7 +591,7 @@ namespace OblaRo
 
 		public static void IsNotNullOrEmpty( 
 			ICanBeEmpty? item,
-				string? itemName,
+				[CallerArgumentExpression( nameof( item ) )] string? itemName = null,
 				string? message = null,
 				LogLevel priorityIfFail = LogLevel.Error,
 				[CallerMemberName] string? memberName = null,
@@ -611,7 +611,7 @@ namespace OblaRo
 
 		[AssertionMethod]
 		public static void IsNonNegative( int      value,
-				string                         valueName,
+				[CallerArgumentExpression( nameof( value ) )] string? valueName = null,
 				string?                        message        = null,
 				LogLevel                       priorityIfFail = LogLevel.Error,
 				[CallerMemberName] string?     memberName     = null,
@@ -628,7 +628,7 @@ namespace OblaRo
 		}
 		[AssertionMethod]
 		public static void IsNonZero( int      value,
-				string                         valueName,
+				[CallerArgumentExpression( nameof( value ) )] string? valueName = null,
 				string?                        message        = null,
 				LogLevel                       priorityIfFail = LogLevel.Error,
 				[CallerMemberName] string?     memberName     = null,
@@ -646,7 +646,7 @@ namespace OblaRo
 
 		[AssertionMethod]
 		public static void IsNonNegative( float      value,
-				string                         valueName,
+				[CallerArgumentExpression( nameof( value ) )] string? valueName = null,
 				string?                        message        = null,
 				LogLevel                       priorityIfFail = LogLevel.Error,
 				[CallerMemberName] string?     memberName     = null,
@@ -667,7 +667,7 @@ namespace OblaRo
 		public static void IsBetween( int                        min,
 				int                                             max,
 				int                                             value,
-				string?                                         valueName,
+				[CallerArgumentExpression( nameof( value ) )] string? valueName = null,
 				string?                                         message        = null,
 				LogLevel                                        priorityIfFail = LogLevel.Error,
 				[CallerMemberName] string?     memberName     = null,
@@ -694,7 +694,7 @@ namespace OblaRo
 		public static void IsBetween( float                     min,
 				float                                             max,
 				float                                             value,
-				string?                                           valueName,
+				[CallerArgumentExpression( nameof( value ) )] string? valueName = null,
 				string?                                           message        = null,
 				LogLevel                                          priorityIfFail = LogLevel.Error,
 				[CallerMemberName] string?     memberName     = null,
@@ -765,7 +765,7 @@ namespace OblaRo
 
 		[AssertionMethod]
 		public static void IsNotNanOrInfinity(	float value,
-				string valueName,
+				[CallerArgumentExpression( nameof( value ) )] string? valueName = null,
 				string? message = null,
 				LogLevel priorityIfFail = LogLevel.Error,
 				[CallerMemberName] string? memberName = null,
@@ -787,7 +787,7 @@ namespace OblaRo
 
 		[AssertionMethod]
 		public static void IsNotNanOrInfinity( Vector value,
-                string valueName,
+                [CallerArgumentExpression( nameof( value ) )] string? valueName = null,
                 string? message = null,
                 LogLevel priorityIfFail = LogLevel.Error,
                 [CallerMemberName] string? memberName = null,

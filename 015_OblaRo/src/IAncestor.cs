@@ -18,3 +18,11 @@ public interface IAncestor<out TDescendant>
     /// or direct. </remarks>
     IReadOnlyArray<TDescendant> Descendants { get; }
 }
+
+/// <summary>
+/// Represents an object that has descendants at any level, whatever their type.
+/// </summary>
+public interface IAncestor
+    : IParent, IHasDescendants
+{
+}

@@ -13,3 +13,11 @@ public interface IChild<TParent>
     /// </summary>
     new TParent? Parent { get; set; }
 }
+
+/// <summary>
+/// Represents an object that is contained by another, whatever the parent's type.
+/// </summary>
+public interface IChild
+    : IHasParent
+{
+}

@@ -14,3 +14,10 @@ public interface IParent<out TChild> : IParent, IHasChildren, IHierarchic
    /// </summary>
    IReadOnlyArray<TChild> Children { get; }
 }
+
+/// <summary>
+/// A hierarchic object with children, whatever their type.
+/// </summary>
+public interface IParent : IHasChildren
+{
+}

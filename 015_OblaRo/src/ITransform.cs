@@ -9,7 +9,6 @@ namespace OblaRo;
 /// <summary>
 /// A matrix transformation, whether affine or otherwise.
 /// </summary>
-[Pure]
 public interface ITransform
 {
    /// <summary>

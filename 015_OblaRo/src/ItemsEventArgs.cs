@@ -16,7 +16,7 @@ public class ItemsEventArgs
 	/// </summary>
 	/// <param name="items"></param>
 	public ItemsEventArgs(IReadOnlyArray items)
-		: base(items.ToReadOnly())
+		: base(items.ToReadOnly<object>())
 	{
 	}
 

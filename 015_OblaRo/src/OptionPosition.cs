@@ -1,7 +1,4 @@
 using OblaRo.Models;
-using OblaRo.Preferences;
-
-using static OblaRo.Models.ConvertibleItem;
 
 namespace OblaRo;
 

@@ -24,4 +24,16 @@ public static partial class PropertyHelper
         field = newValue;
         return true;
     }
+
+    /// <summary>
+    /// Whether setting <paramref name="newValue"/> over <paramref name="oldValue"/> is a change.
+    /// Floats and doubles within <see cref="FloatChangeTolerance"/> are not; other values are
+    /// compared with the default equality comparer.
+    /// </summary>
+    public static bool IsChanging<T>(this T oldValue, T newValue) => (oldValue, newValue) switch
+    {
+        (float o, float n) => !o.IsEquivalent(n, FloatChangeTolerance),
+        (double o, double n) => !o.IsEquivalent(n, FloatChangeTolerance),
+        _ => !EqualityComparer<T>.Default.Equals(oldValue, newValue),
+    };
 }

@@ -153,9 +153,7 @@ public class ReferenceHoldingList<TReferenceCounter> : ObservableList<TReference
         {
             foreach (var item in added)
             {
-                // AddReference is not awaited here, so it may still be running when the change
-                // notification goes out.
-                _ = item.AddReference();
+                item.AddReference();
             }
         }
 

@@ -178,7 +178,7 @@ public class Cache<TItem>
 			var matches = Entries.OrderBy( v => v.Value.DateTime ).Take( count ).ToList();
 			
 			foreach( var i in matches )
-				Entries.Remove( i.Key, out _ );
+				Entries.Remove( i.Key, out var _ );
 			
 			// Unlike the other removal paths, this notification is raised while SyncLock is still
 			// held.

@@ -12,7 +12,7 @@ namespace OblaRo.Collections;
 /// <typeparam name="T">
 /// The underlying list type
 /// </typeparam>
-public class IndexedList<T> : ListIndex<T>.IndexedListBase, IIndexedList<T>
+public class IndexedList<T> : ListIndex<T>.IndexedListBase, IIndexedList<T>, IIndexedList
 {
     private Comparison<T> _sorter;
 
@@ -840,7 +840,7 @@ public class IndexedList<T> : ListIndex<T>.IndexedListBase, IIndexedList<T>
         {
             return base.PropagateSuspension()
                 .Concat(ReadOnly.OfType<INotify>()
-                    .Select(v => v.BeginNotifySuspensionScope(suppressPropertyChanged: true)));
+                    .Select(v => v.BeginNotifySuspensionScope(true)));
         }
 
         return base.PropagateSuspension();
@@ -1098,7 +1098,7 @@ public class IndexedList<T> : ListIndex<T>.IndexedListBase, IIndexedList<T>
 /// <typeparam name="T">
 /// The item type
 /// </typeparam>
-public class CollectionChanges<T> : CollectionChanges, ICollectionChanges<T>
+public class CollectionChanges<T> : CollectionChanges, ICollectionChanges<T>, IEnumerable<ItemChange<T>>
 {
     /// <inheritdoc />
     public CollectionChanges()

@@ -10,7 +10,7 @@ namespace OblaRo.Collections;
 /// List that re-publishes every change as typed events, untyped events and a CollectionChanged
 /// notification for UI bindings.
 /// </summary>
-public class ObservableList<T> : IndexedList<T>, IObservableList<T>, INotifyItems<T>
+public class ObservableList<T> : IndexedList<T>, IObservableList<T>, IObservableList, INotifyItems<T>
 {
     /// <summary>
     /// Backing events for the explicit INotifyItems members, so non-generic subscribers get untyped

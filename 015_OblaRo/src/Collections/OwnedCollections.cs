@@ -131,7 +131,7 @@ public class DescendantList<TOwner, TChild, TDescendant> : ChildList<TOwner, TCh
 			// events quiet.
 			if( value.SequenceEqual( oldArray ) )
 				return;
-			if( !Notifier.SetProperty( ref _descendants, value, out var setArray, notifyOnChange: true ) )
+			if( !Notifier.SetProperty( ref _descendants, value, out var setArray, suppressPropertyChanged: false ) )
 				return;
 
 			// Changes are computed against the previous array so subscribers see only the items

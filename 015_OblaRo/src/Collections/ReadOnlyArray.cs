@@ -401,6 +401,9 @@ public static class ReadOnlyArray
         return - 1;
     }
 
+    public static void CopyTo<T>(this IReadOnlyArray<T> ro, Array array, int index)
+        => CopyTo(ro, 0, array, index, ro.Count);
+
     public static void CopyTo<T>(
         this IReadOnlyArray<T> ro,
         int sourceIndex,
@@ -514,7 +517,7 @@ public static class ReadOnlyArray
 
     public static IReadOnlyArray<TResult> ToReadOnlyWhereOfType<TResult>(this IEnumerable items)
     {
-        var array = items.ToReadOnlyList<TResult>(copyToList: true);
+        var array = items.ToReadOnlyList<TResult>(true, null);
 
         // When the converted list is the input itself, it is converted with ToReadOnly rather than
         // wrapped again.
@@ -525,7 +528,7 @@ public static class ReadOnlyArray
 
     public static IReadOnlyArray<TResult> ToReadOnlyWhereOfType<TResult>(this IReadOnlyArray items)
     {
-        var array = items.ToReadOnlyList<TResult>(copyToList: true);
+        var array = items.ToReadOnlyList<TResult>(true, null);
 
         return ReferenceEquals(array, items)
             ? array.ToReadOnly()

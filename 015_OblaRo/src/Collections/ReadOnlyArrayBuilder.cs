@@ -9,7 +9,7 @@ namespace OblaRo.Collections;
 /// Holds a mutable list and a change log until ToReadOnly freezes them; the next mutation copies
 /// the frozen state back into fresh mutable lists through Items and Changes.
 /// </summary>
-public class ReadOnlyArrayBuilder<T> : ICollectionBuilder<T>
+public class ReadOnlyArrayBuilder<T> : ICollectionBuilder<T>, IReadOnlyList<T>
 {
     private List<T>? _items;
     private List<ItemChange<T>>? _changes;
@@ -574,7 +574,7 @@ public class ReadOnlyArrayBuilder<T> : ICollectionBuilder<T>
     /// Reads go to the frozen array when one exists, so enumeration and lookup do not force a
     /// mutable copy.
     /// </summary>
-    protected IReadOnlyList<T> ItemsReader => _items ?? _readOnlyItems ?? ReadOnlyArray<T>.Empty;
+    protected IReadOnlyList<T> ItemsReader => (IReadOnlyList<T>?)_items ?? _readOnlyItems ?? ReadOnlyArray<T>.Empty;
 
     protected List<T> Items => _items ??= _readOnlyItems != null ? [.. _readOnlyItems] : [];
 

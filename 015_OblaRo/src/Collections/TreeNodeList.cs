@@ -136,9 +136,9 @@ public abstract class TreeNodeList<TTreeNode, TItem>
 
         // Parents, then selected nodes, then deselected nodes are suspended, so each node's flag
         // change is batched rather than notified one by one.
-        using (relatedOwners.BeginNotifySuspensionScopeOnEach(throttle: false))
-        using (newSelection.BeginNotifySuspensionScopeOnEach(throttle: false))
-        using (newDeselection.BeginNotifySuspensionScopeOnEach(throttle: false))
+        using (relatedOwners.BeginNotifySuspensionScopeOnEach(false))
+        using (newSelection.BeginNotifySuspensionScopeOnEach(false))
+        using (newDeselection.BeginNotifySuspensionScopeOnEach(false))
         {
             token.ThrowIfCancellationRequested();
 
@@ -503,7 +503,7 @@ public abstract class TreeNodeList<TTreeNode, TItem>
             count++;
         }
 
-        return new CompositeReadOnlyArray<TTreeNode>(shards, computeCounts: true);
+        return new CompositeReadOnlyArray<TTreeNode>(shards);
     }
 
     private void HandleOwnerExpandedChanged(object? sender, EventArgs e)

@@ -13,7 +13,7 @@ public class EquivalenceComparer<T> : IEqualityComparer<T> {
 	/// <summary>
 	/// Returns whether the two instances are equal.
 	///
-	/// First tries using Extensions.EquivalenceExtensions.TryCheckEquivalence to check for equivalence.
+	/// First tries using Extensions.EquivalenceExtensions.TryCheckEquivalence, with this comparer's Tolerance, to check for equivalence.
 	///
 	/// If TryCheckEquivalence fails for any reason, falls back to running EqualityComparer&lt;T&gt;.Default.Equals, 
 	/// which uses the mandatory (strict) IEquatable interface.
@@ -21,7 +21,7 @@ public class EquivalenceComparer<T> : IEqualityComparer<T> {
 	/// <param name="x">The left value to be compared.</param>
 	/// <param name="y">The right value to be compared.</param>
 	/// <returns><c>true</c> if the values are equal; otherwise <c>false</c>.</returns>
-	public bool Equals(T? x, T? y) => EquivalenceExtensions.TryCheckEquivalence(x, y, out var equal) ? equal : EqualityComparer<T>.Default.Equals(x, y);
+	public bool Equals(T? x, T? y) => EquivalenceExtensions.TryCheckEquivalence(x, y, Tolerance, out var equal) ? equal : EqualityComparer<T>.Default.Equals(x, y);
 
 	/// <summary>
 	/// Values inside the tolerance can hash differently, so equivalent items may not meet in hashed

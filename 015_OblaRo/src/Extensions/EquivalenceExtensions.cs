@@ -78,6 +78,36 @@ namespace OblaRo.Extensions
             return TryCheckEquivalence(t, other, Tolerance.DefaultOffset, out isEquivalent);
         }
 
+        /// <summary>
+        /// Returns false when <paramref name="t"/> cannot judge equivalence with
+        /// <paramref name="other"/>: it is null, or neither an <see cref="IEquivalence"/> nor a
+        /// number or time span of the same type as other. isEquivalent is then false.
+        /// </summary>
+        public static bool TryCheckEquivalence<T, U>(this T t, U other, Tolerance tolerance, out bool isEquivalent)
+        {
+            switch (t)
+            {
+                case IEquivalence e:
+                    isEquivalent = e.IsEquivalent(other, tolerance);
+                    return true;
+                case float f when other is float o:
+                    isEquivalent = f.IsEquivalent(o, tolerance);
+                    return true;
+                case double d when other is double o:
+                    isEquivalent = d.IsEquivalent(o, tolerance);
+                    return true;
+                case int i when other is int o:
+                    isEquivalent = i.IsEquivalent(o, tolerance);
+                    return true;
+                case TimeSpan s when other is TimeSpan o:
+                    isEquivalent = s.IsEquivalent(o, tolerance);
+                    return true;
+                default:
+                    isEquivalent = false;
+                    return false;
+            }
+        }
+
         public static bool TryCheckSequenceEquivalence<T>(this OblaRo.Collections.IReadOnlyArray<T> t, object other, out bool isEquivalent)
         {
             return TryCheckSequenceEquivalence(t, other, Tolerance.DefaultOffset, false, out isEquivalent);
@@ -264,10 +294,10 @@ namespace OblaRo.Extensions
             int tolerance_in_ms = -1;
             switch (tolerance.Mode)
             {
-                case Tolerance.ToleranceMode.Absolute:
+                case ToleranceMode.Offset:
                     tolerance_in_ms = tolerance.Value.ToInt32();
                     break;
-                case Tolerance.ToleranceMode.Relative:
+                case ToleranceMode.PercentDifference:
                 default:
                     // The cast truncates toward zero, so a relative tolerance that works out under
                     // 1 ms only allows exact matches.

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 
 namespace OblaRo.Extensions
@@ -36,6 +37,15 @@ namespace OblaRo.Extensions
             // exception is used.
             return FirstUserFacing( ex ) ?? ex.GetBaseException();
         }
+
+        /// <summary>
+        /// Logs the exception under <paramref name="aspect"/>, as <see cref="Log.Handle"/> does.
+        /// </summary>
+        public static void Handle( this Exception ex, LogAspect aspect, bool suppressDialog = false,
+            [CallerMemberName] string? memberName = null,
+            [CallerFilePath] string? sourceFilePath = null,
+            [CallerLineNumber] int sourceLineNumber = 0 )
+            => Log.Handle( ex, aspect, suppressDialog, memberName, sourceFilePath, sourceLineNumber );
 
         private static Exception FirstUserFacing( Exception ex )
         {

@@ -25,7 +25,7 @@ public static class ListExtensions
         list.AddRange(withAdded.Select(i => i.Item));
 
         // Reports only items whose new index differs from the index recorded before sorting.
-        changes = withAdded.Select((v, i) => i == v.CurrentIndex ? null : v.ChangeIndex(i, false)).WhereNotNull().ToReadOnly();
+        changes = withAdded.Select((v, i) => i == v.CurrentIndex ? null : v.ChangeIndex(i, false)).WhereNotNull().ToReadOnly<ItemChange<T>>();
     }
 
     public static int RemoveEach<T>(this ICollection<T> c, IEnumerable<T> toRemove, bool onlyRemoveFirstOfEach = false)

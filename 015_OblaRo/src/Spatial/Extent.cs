@@ -257,7 +257,7 @@ public readonly struct Extent : IBounded, IHasWidthAndHeight, ICanBeEmpty, IEqui
     }
 
     public Extent(Point topLeft, Point bottomRight)
-        : this(topLeft, bottomRight - topLeft)
+        : this(topLeft, (Size)(bottomRight - topLeft))
     {
     }
 

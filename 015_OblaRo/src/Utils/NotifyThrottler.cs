@@ -7,7 +7,7 @@ public class NotifyThrottler : IEquivalence
 		Operation = op;
 		Buffer = buffer;
 		Timer = new Timer(Buffer);
-		Task = Timer.Start();
+		Task = Timer.Start(CancellationToken.None);
 	}
 
 	public bool IsEquivalent(object other)

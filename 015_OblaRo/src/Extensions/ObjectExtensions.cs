@@ -1,0 +1,24 @@
+using System.Runtime.CompilerServices;
+
+namespace OblaRo.Extensions;
+
+public static class ObjectExtensions
+{
+    /// <summary>
+    /// A short text naming the object's type and identity, then any details, e.g.
+    /// "{Timer#02A4F1C3: 00:00:01, 00:00:05}", for ToString overrides and logs.
+    /// </summary>
+    public static string ToDiagnostic(this object o, params object?[] details)
+    {
+        var id = $"{o.GetType().Name}#{RuntimeHelpers.GetHashCode(o):X8}";
+        return details.Length == 0
+            ? "{" + id + "}"
+            : "{" + id + ": " + string.Join(", ", details.Select(d => d?.ToString() ?? "null")) + "}";
+    }
+
+    /// <summary>
+    /// Locks the object until the result is disposed. An urgent lock gives up with
+    /// <see cref="LockTimeoutException"/> rather than wait for good.
+    /// </summary>
+    public static TimedLocker Lock(this object o, bool isUrgent = false) => TimedLocker.Lock(o, isUrgent);
+}

@@ -1,0 +1,53 @@
+namespace OblaRo;
+
+public static class TaskHelper
+{
+    /// <summary>
+    /// Calls <paramref name="action"/> until it succeeds, waiting <paramref name="retryMilliseconds"/>
+    /// after each failure, which <paramref name="onError"/> sees. Past the timeout this throws
+    /// <see cref="OperationCanceledException"/>; after the last attempt, the last failure.
+    /// </summary>
+    public static async Task InvokeWithRetries(Action action, Action<Exception>? onError, int retryMilliseconds, int timeoutMilliseconds, int maxAttempts)
+    {
+        using var timeout = new CancellationTokenSource(timeoutMilliseconds);
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                action();
+                return;
+            }
+            catch (Exception ex) when (attempt < maxAttempts)
+            {
+                onError?.Invoke(ex);
+            }
+
+            await Task.Delay(retryMilliseconds, timeout.Token);
+        }
+    }
+
+    /// <summary>
+    /// Runs the action on the calling thread; its exception faults the returned task instead of
+    /// being thrown.
+    /// </summary>
+    public static Task InvokeAndReturnAsTask(Action action)
+    {
+        try
+        {
+            action();
+            return Task.CompletedTask;
+        }
+        catch (Exception ex)
+        {
+            return Task.FromException(ex);
+        }
+    }
+
+    public static Task InvokeAndReturnAsTask<TArg>(Action<TArg> action, TArg arg)
+        => InvokeAndReturnAsTask(() => action(arg));
+
+    /// <summary>
+    /// Runs the work on the thread pool, so none of it runs on the caller's thread.
+    /// </summary>
+    public static Task InvokeOnThreadPool(Func<Task> work) => Task.Run(work);
+}

@@ -1,0 +1,40 @@
+namespace OblaRo.Threading;
+
+/// <summary>
+/// Runs work on a dispatcher only when the caller is not already synchronized with it; a null
+/// dispatcher runs the work inline.
+/// </summary>
+public static class DispatcherExtensions
+{
+    public static void InvokeChecked(this IDispatcher? d, Action action)
+    {
+        if (d?.IsSynchronized ?? true)
+            action();
+        else
+            d.Invoke(action);
+    }
+
+    public static T InvokeChecked<T>(this IDispatcher? d, Func<T> func)
+        => d?.IsSynchronized ?? true ? func() : d.Invoke(func);
+
+    /// <summary>
+    /// Inline, the action runs before this returns and its exception reaches the caller.
+    /// </summary>
+    public static Task InvokeAsyncChecked(this IDispatcher? d, Action action)
+    {
+        if (!(d?.IsSynchronized ?? true))
+            return d.InvokeAsync(action);
+
+        action();
+        return Task.CompletedTask;
+    }
+
+    public static Task<T> InvokeAsyncChecked<T>(this IDispatcher? d, Func<T> func)
+        => d?.IsSynchronized ?? true ? Task.FromResult(func()) : d.InvokeAsync(func);
+
+    public static Task InvokeAsyncChecked(this IDispatcher? d, Func<Task> asyncAction)
+        => d?.IsSynchronized ?? true ? asyncAction() : d.InvokeAsync(asyncAction);
+
+    public static Task<T> InvokeAsyncChecked<T>(this IDispatcher? d, Func<Task<T>> asyncFunc)
+        => d?.IsSynchronized ?? true ? asyncFunc() : d.InvokeAsync(asyncFunc);
+}

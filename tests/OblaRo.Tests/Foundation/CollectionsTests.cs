@@ -1,0 +1,95 @@
+using OblaRo.Collections;
+using OblaRo.Collections.Specialized;
+
+namespace OblaRo.Tests.Foundation;
+
+public class CollectionsTests
+{
+    [Fact]
+    public void ObservableListReportsAddedAndRemovedItemsBeforeReturning()
+    {
+        var list = new ObservableList<string>();
+        list.Add("a");
+        var seen = new List<CollectionChangeEventArgs<string>>();
+        list.ItemsChanging += (_, e) => seen.Add(e);
+
+        list.SetItems(new[] { "b", "c" }.AsReadOnlyArray());
+
+        var change = Assert.Single(seen);
+        Assert.Equal(["b", "c"], change.Added);
+        Assert.Equal(["a"], change.Removed);
+        Assert.Equal(["b", "c"], list.ReadOnly);
+    }
+
+    [Fact]
+    public void AnItemAddedAndRemovedInOneBatchLeavesNoChange()
+    {
+        var changes = new CollectionChanges<string>([ItemChange.Add("x", 0), ItemChange.Remove("x", 0)]);
+
+        Assert.Equal(0, changes.Count);
+        Assert.Empty(changes.Added);
+    }
+
+    [Fact]
+    public void OptionsForwardSelectionThroughTheWeakSubscription()
+    {
+        var options = new Options<int>();
+        var option = Option.Create("One", 1);
+        options.SynchronizeNotificationsPermanently();
+        option.SynchronizeNotificationsPermanently();
+        options.Add(option);
+        var selected = new List<Option<int>>();
+        options.ItemSelectedChanged += (_, e) => selected.Add(e.Item);
+
+        option.IsSelected = true;
+
+        Assert.Equal([option], selected);
+    }
+
+    [Fact]
+    public void ADisposedWeakSubscriptionStopsForwarding()
+    {
+        var option = Option.Create("One", 1);
+        option.SynchronizeNotificationsPermanently();
+        var count = 0;
+        EventHandler handler = (_, _) => count++;
+        var subscription = option.WeakSubscribe(nameof(option.SelectedChanged), handler);
+
+        option.IsSelected = true;
+        subscription.Dispose();
+        option.IsSelected = false;
+
+        Assert.Equal(1, count);
+    }
+
+    [Fact]
+    public async Task ATimedLockGivesUpWhileAnotherThreadHoldsIt()
+    {
+        var target = new object();
+        using var held = new ManualResetEventSlim();
+        using var release = new ManualResetEventSlim();
+        var holder = Task.Run(() =>
+        {
+            using (TimedLocker.Lock(target))
+            {
+                held.Set();
+                release.Wait();
+            }
+        });
+        held.Wait();
+
+        Assert.Throws<LockTimeoutException>(() => TimedLocker.Lock(target, 50, true));
+
+        release.Set();
+        await holder;
+        using (TimedLocker.Lock(target, 50, true)) { }
+    }
+
+    [Fact]
+    public void GuardNamesTheFailedExpression()
+    {
+        var ex = Assert.Throws<AssertionFailureException>(() => Guard.IsTrue(1 > 2));
+
+        Assert.Contains("1 > 2", ex.Assertion);
+    }
+}
