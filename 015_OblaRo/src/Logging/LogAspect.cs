@@ -418,5 +418,18 @@ public enum LogAspect
    /// <summary>
    /// Open/close/focus/resize.
    /// </summary>
-   Workspaces
+   Workspaces,
+
+   // The aspects the other parts log under by their own names, each its own umbrella.
+   Account, All, Animation, AppState, Application, Audiovisual, Authorization, Cancel, Case,
+   CommandInvocations, Commands, Composition, ControlException, ControlTracing, Data, DataExchange, Database,
+   Default, DefaultErrorHandling, DelegateHandler, Designations, Device, Display, Displays, DragDrop,
+   Drawing, DrawingModel, ExceptMessage, Exception, Exceptional, Export, Extension, FileIO, FileSystem,
+   Files, FireAndForget, Graphics, Hardware, HighlightSnap, Hotkeys, Import, Initialization, Interface,
+   License, Licensing, LifeCycle, Lifecycle, LogOnly, Media, MediaRegistration, MediaTree, Menu, Messaging,
+   Notebooks, Placement, Platform, Playback, Plugin, Plugins, Preferences, Presentation, ProSync,
+   RecordInsert, RecordUpdate, RecordsChanged, RecordsCreated, RecordsDeleted, Render, Rendering, Runtime,
+   Scene, Script, Search, Section, Session, Startup, SuppressedException, System, SystemInfo, SystemMessages,
+   ThemeVisualStudio, ThreadPool, Threading, TranscriptHandling, Transcription, TreeView, UI, UISystemHost,
+   Ui, Unexpected, Updates, User, UserInterface, View, ViewModel, Viewer, Windowing, Workspace, Wpf
 }
