@@ -1,5 +1,3 @@
-using OblaRo.Foundation;
-
 namespace OblaRo.Media;
 
 /// <summary>

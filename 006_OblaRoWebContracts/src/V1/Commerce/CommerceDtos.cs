@@ -1,5 +1,3 @@
-using OblaRo.Web.Contracts.Auth;
-
 namespace OblaRo.Web.Contracts.V1.Commerce;
 
 /// <summary>

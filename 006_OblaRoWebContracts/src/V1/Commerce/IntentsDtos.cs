@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
-using OblaRo.Web.Contracts.V1.Parties;
 
 namespace OblaRo.Web.Contracts.V1.Commerce;
 

@@ -1,0 +1,6 @@
+namespace OblaRo.Web.Contracts.Auth;
+
+/// <summary>
+/// The nonce issued for a <see cref="CreateAuthChallenge"/>.
+/// </summary>
+public sealed record ChallengeResponse(string Nonce);
