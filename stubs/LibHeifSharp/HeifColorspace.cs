@@ -1,0 +1,7 @@
+// Stand-in for LibHeifSharp (not served here): the colorspace to decode to.
+namespace LibHeifSharp;
+
+public enum HeifColorspace
+{
+    Rgb,
+}
