@@ -15,7 +15,9 @@ namespace OblaRo.Graphics;
 /// <param name="Shape">Reveal shape used by the renderer</param>
 /// <param name="Progress">Normalized reveal progress in the range [0, 1]</param>
 /// <param name="Invert">When <c>true</c>, reveal direction is reversed</param>
+/// <param name="Feather">When <c>true</c>, the reveal's edge is softened</param>
 public sealed record Reveal(
     RevealShape Shape,
     float Progress,
-    bool Invert = false);
+    bool Invert = false,
+    bool Feather = false);

@@ -171,6 +171,11 @@ public class Clock : IPlaybackClock
 
     public void SettleSeek() => _seekSettleTarget = null;
 
+    /// <summary>
+    /// Whether a seek still waits for the source to reach its target.
+    /// </summary>
+    public bool IsSeekSettling => _seekSettleTarget is not null;
+
     public void SetDuration(TimeSpan duration) => Duration = duration;
 
     private void Settle()

@@ -1,5 +1,4 @@
 using OblaRo.Graphics.Media;
-using OblaRo.Infrastructure;
 
 namespace OblaRo.Graphics.Composition;
 

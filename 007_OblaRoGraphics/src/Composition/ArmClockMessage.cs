@@ -1,4 +1,3 @@
-using OblaRo.Graphics.Evaluation;
 
 namespace OblaRo.Graphics.Composition;
 

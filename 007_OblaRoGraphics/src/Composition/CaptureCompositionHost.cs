@@ -1,7 +1,6 @@
 using OblaRo.Graphics.Interaction;
 using OblaRo.Graphics.Rendering;
 using OblaRo.Media;
-using OblaRo.Visualization;
 
 namespace OblaRo.Graphics.Composition;
 

@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using OblaRo.Graphics.Composition.Ids;
 
 namespace OblaRo.Graphics.Composition;
 

@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using OblaRo.Graphics.Animation;
-using OblaRo.Graphics.Composition.Ids;
 using OblaRo.Graphics.Media;
 using OblaRo.Graphics.Media.Prefetch;
 

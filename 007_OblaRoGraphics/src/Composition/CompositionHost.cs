@@ -222,7 +222,7 @@ public abstract class CompositionHost<TFrameContext> : NotifyingDisposable, ICom
 			await Task.WhenAny(find, Task.Delay(StaleMediaProbeTimeout)).ConfigureAwait(false) != find)
 		{
 			// Fire-and-forget, but a faulted probe should still surface.
-			find.HandleFaulted(LogAspect.Graphics);
+			find.HandleFaulted(LogAspect.Drawing_Render);
 			return StaleSessions.None;
 		}
 
@@ -251,7 +251,7 @@ public abstract class CompositionHost<TFrameContext> : NotifyingDisposable, ICom
 		if (retired.Players.Any(p => live.Contains(p)))
 			ReapplyCompositionAfterRetire();
 
-		Task.Run(retired.DisposeSessions).HandleFaulted(LogAspect.Graphics);
+		Task.Run(retired.DisposeSessions).HandleFaulted(LogAspect.Drawing_Render);
 	}
 
 	/// <summary>Re-applies the mounted composition after staleness evicted a live session, to stop presenting it; clocks are preserved and no players are carried.</summary>
@@ -284,7 +284,7 @@ public abstract class CompositionHost<TFrameContext> : NotifyingDisposable, ICom
 
 		// Evicting released ownerless sessions (foreign staleness is resolved in `ReleaseStaleMedia`)
 		// runs in the background to keep this thread free.
-		Task.Run(() => _bindingContext.EvictUnusedSessions()).HandleFaulted(LogAspect.Graphics);
+		Task.Run(() => _bindingContext.EvictUnusedSessions()).HandleFaulted(LogAspect.Drawing_Render);
 	}
 
 	/// <summary>Pauses any playing root media and unbinds clocks; shared by <see cref="Detach"/> and <see cref="Dispose(bool)"/>.</summary>
@@ -408,7 +408,7 @@ public abstract class CompositionHost<TFrameContext> : NotifyingDisposable, ICom
 			// Failures other than disposal are logged, and the finally block still releases
 			// ownership.
 			Log.Warning($"Host {Id} could not pause a carried player: {ex.GetType().Name}: {ex.Message}",
-				aspect: LogAspect.Media, detailedMessage: ex.ToString());
+				LogAspect.Media_Playback, ex.ToString());
 		}
 		finally
 		{

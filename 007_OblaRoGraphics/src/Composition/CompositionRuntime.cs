@@ -1,7 +1,5 @@
 using OblaRo.Graphics.Media;
-using OblaRo.Graphics.Media.Bindings;
 using OblaRo.Graphics.Rendering;
-using OblaRo.Infrastructure;
 
 namespace OblaRo.Graphics.Composition;
 
@@ -71,14 +69,14 @@ public class CompositionRuntime
 
         if (PreviousBindings is { } bindings)
         {
-            // Both flags start false when the last render faulted. A Requested entry clears both
+            // Both flags start false when the last render faulted. An unresolved entry clears both
             // flags, and a non-final entry clears only ContentFinal. With no binding snapshot yet,
             // both stay false.
             contentReady = !LastRenderFaulted;
             contentFinal = !LastRenderFaulted;
             foreach (var entry in bindings.Entries.Values)
             {
-                if (entry.State == ICachingRenderBinding.BindingState.Requested)
+                if (entry.State == BindingState.Unresolved)
                 {
                     contentReady = false;
                     contentFinal = false;

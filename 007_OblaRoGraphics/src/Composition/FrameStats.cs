@@ -1,7 +1,5 @@
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
-using OblaRo.Graphics.Settings;
-using OblaRo.Infrastructure;
 
 namespace OblaRo.Graphics.Composition;
 

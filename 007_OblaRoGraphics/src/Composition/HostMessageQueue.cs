@@ -1,4 +1,3 @@
-using OblaRo.Graphics.Common;
 
 namespace OblaRo.Graphics.Composition;
 

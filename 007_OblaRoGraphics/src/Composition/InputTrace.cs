@@ -112,6 +112,6 @@ public static class InputTrace
             builder.AppendLine().Append(line);
         }
 
-        Log.Info(builder.ToString(), LogAspect.Snippet);
+        Log.Info(builder.ToString(), LogAspect.App_Performance);
     }
 }

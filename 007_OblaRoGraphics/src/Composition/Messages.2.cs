@@ -1,4 +1,3 @@
-using OblaRo.Foundation.Time;
 using OblaRo.Graphics.Media;
  
 namespace OblaRo.Graphics.Composition {

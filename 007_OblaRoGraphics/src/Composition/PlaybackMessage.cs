@@ -1,6 +1,4 @@
 using System.Text.Json.Serialization;
-using OblaRo.Http;
-using OblaRo.Json;
 
 namespace OblaRo.Graphics.Composition;
 

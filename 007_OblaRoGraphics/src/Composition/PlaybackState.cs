@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using OblaRo.Foundation.Time;
  
 namespace OblaRo.Graphics.Composition {
  

@@ -3,7 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using OblaRo.Graphics.Composition;
 using OblaRo.Graphics.Media;
-using OblaRo.Graphics.Rendering.GL;
 
 namespace OblaRo.Graphics.Composition;
 

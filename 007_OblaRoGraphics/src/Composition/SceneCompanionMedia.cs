@@ -1,4 +1,3 @@
-using OblaRo.Foundation;
 
 namespace OblaRo.Graphics.Composition;
 

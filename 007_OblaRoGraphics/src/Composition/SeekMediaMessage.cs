@@ -1,4 +1,3 @@
-using OblaRo.Foundation.Presentation;
 
 namespace OblaRo.Graphics.Composition;
 

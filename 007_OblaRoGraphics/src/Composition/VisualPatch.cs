@@ -1,4 +1,3 @@
-using OblaRo.Graphics.Composition.Ids;
 
 namespace OblaRo.Graphics.Composition;
 
@@ -13,4 +12,12 @@ public sealed record VisualPatch(
     bool? IsVisible = null,
     float? Opacity = null,
     Reveal? Reveal = null,
-    ModelCamera? Camera = null);
+    ModelCamera? Camera = null)
+{
+    /// <summary>
+    /// A patch that changes nothing until its members are given; set <see cref="VisualId"/>.
+    /// </summary>
+    public VisualPatch() : this(Id<Visual>.Empty)
+    {
+    }
+}

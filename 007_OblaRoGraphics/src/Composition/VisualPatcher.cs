@@ -1,6 +1,6 @@
 using System.Collections.Immutable;
 using OblaRo.Spatial;
-using Matrix = OblaRo.Spatial.Matrix;
+using Matrix = OblaRo.Matrix;
 using Vector = OblaRo.Spatial.Vector;
 
 namespace OblaRo.Graphics.Composition;

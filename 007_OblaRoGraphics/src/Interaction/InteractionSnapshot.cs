@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 
-using Id;
 
 using OblaRo.Graphics.Media;
 using OblaRo.Spatial;

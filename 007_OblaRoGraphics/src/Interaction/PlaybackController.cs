@@ -6,8 +6,6 @@ namespace OblaRo.Graphics.Interaction;
 
 using Composition;
 using Animation;
-using Composition.Primitives;
-using Foundation;
 
 /// <summary>
 /// Routes host playback messages to the controlled clock. When that clock drives the session, the

@@ -1,10 +1,8 @@
 using System.Collections.Immutable;
-using OblaRo.Foundation;
 using OblaRo.Spatial;
 
 namespace OblaRo.Graphics.Interaction;
 
-using Composition.Primitives;
 
 /// <summary>
 /// Identifies the source of an interaction event.

@@ -1,5 +1,3 @@
-using Compositional.Composition;
-using OblaRo.Math;
 using OblaRo.Media;
 using OblaRo.Spatial;
 using OblaRo.Threading;
@@ -24,7 +22,7 @@ namespace OblaRo.Graphics.Media
       var path = Descriptor.Path;
       // Sizing comes from the returned raster rather than the requested resolution, so the
       // rectangle matches the pixels actually produced.
-      var raster = context.HeicRasterizer.RasterizeHeic(path, RequestedResolution);
+      var raster = context.HeicRasterizer.Rasterize(path, RequestedResolution);
       var imageHeight = (float)792;
       // Width follows the raster's own aspect ratio at a fixed height of 792, so a 4:3 raster
       // gives 1056 by 792.

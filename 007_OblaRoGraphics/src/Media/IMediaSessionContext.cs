@@ -1,9 +1,7 @@
 namespace OblaRo.Graphics.Media;
 
 using System;
-using OblaRo.Diagnostics;
 using OblaRo.Media;
-using OblaRo.PdfInterop;
 using OblaRo.Spatial;
 using OblaRo.Threading;
 
@@ -19,6 +17,8 @@ public interface IMediaSessionContext
     IImageRasterizer ImageRasterizer { get; }
     IPdfRasterizer PdfRasterizer { get; }
     IModelLoader ModelLoader { get; }
+    IHeicRasterizer HeicRasterizer { get; }
+    ITiffRasterizer TiffRasterizer { get; }
 
     /// <summary>
     /// Expects a path already returned by PreparePath.

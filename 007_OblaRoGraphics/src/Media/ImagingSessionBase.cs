@@ -2,9 +2,7 @@ namespace OblaRo.Graphics.Media;
 
 using System.Threading.Tasks;
 using OblaRo;
-using OblaRo.Diagnostics;
 using OblaRo.Media;
-using OblaRo.PdfInterop;
 using OblaRo.Spatial;
 using OblaRo.Threading;
 using G = global::OblaRo.Graphics;

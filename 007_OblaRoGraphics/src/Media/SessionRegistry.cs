@@ -403,7 +403,7 @@ public sealed class SessionRegistry : AsyncDisposable, ISessionRegistry, ISessio
                     isReady = true;
                 }
                 else if (session.State == SessionState.Faulted
-                         && MediaFault.FromSessionFault(key.Descriptor, session.Exception).Kind is MediaFaultKind.Gone)
+                         && MediaFault.FromSessionFault(key.Descriptor, session.Exception).Kind is MediaFaultKind.Missing)
                 {
                     isReady = false;
                 }

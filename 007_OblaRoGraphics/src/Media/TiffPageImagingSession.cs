@@ -1,5 +1,3 @@
-using Compositional.Composition;
-using OblaRo.Math;
 using OblaRo.Media;
 using OblaRo.Spatial;
 using OblaRo.Threading;
@@ -24,7 +22,7 @@ namespace OblaRo.Graphics.Media
       var path = Descriptor.Path;
       // Sizing uses the rasterized page's resolution rather than the request, keeping the
       // rectangle's shape matched to the pixels actually produced.
-      var raster = context.TiffRasterizer.RasterizeTiff(path, RequestedResolution);
+      var raster = context.TiffRasterizer.Rasterize(path, RequestedResolution);
       var imageHeight = (float)792;
       // Width follows the page raster's aspect ratio at a fixed height of 792, so a 3:4 page gives
       // 594 by 792.

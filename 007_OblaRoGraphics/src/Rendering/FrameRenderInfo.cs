@@ -42,10 +42,7 @@ public sealed record FrameRenderInfo(
         // stay the same at every resolution; at 16:9 it is 1408 wide.
         const float mediaHeight = 792f;
         var mediaWidth = mediaHeight * aspect.Ratio;
-        var renderSize = new Size(
-            Width: mediaWidth,
-            Height: mediaHeight
-        );
+        var renderSize = new Size(mediaWidth, mediaHeight);
 
         return new FrameRenderInfo(renderSize, resolution);
     }

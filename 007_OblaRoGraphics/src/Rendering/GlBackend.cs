@@ -9,4 +9,12 @@ public enum GlBackend
 	Angle,
 	/// <summary>ANGLE over a host D3D11 device using ANGLE's built-in WARP software driver (ANGLE_platform_angle_device_type_warp).</summary>
 	AngleWarp,
+	/// <summary>Desktop OpenGL through WGL: the native backend.</summary>
+	Wgl = Native,
+	/// <summary>Desktop OpenGL through a GLFW window: the native backend.</summary>
+	Desktop = Native,
+	/// <summary>OpenGL ES, as ANGLE provides it.</summary>
+	OpenGLES = Angle,
+	/// <summary>ANGLE's WARP software rasterizer.</summary>
+	Warp = AngleWarp,
 }

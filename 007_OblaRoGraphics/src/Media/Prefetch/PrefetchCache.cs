@@ -237,7 +237,7 @@ public class PrefetchCache : AsyncDisposable
         catch (Exception ex)
         {
             Log.Warning($"Media prefetch failed ({request.Descriptor}): {ex.Message}",
-                aspects: LogAspect.Media, detail: ex.ToString());
+                LogAspect.Media_Lifecycle, ex.ToString());
             lock (_gate)
             {
                 if (_entries.TryGetValue(key, out var entry))

@@ -96,7 +96,7 @@ public class PrefetchCoordinator
             // scope is discarded.
             _cache.Retain(request, newPlan.Scope);
             _ = _cache.QueueAsync(request, newPlan.Scope, cancellationToken)
-                .HandleFaulted(aspect: LogAspect.Graphics);
+                .HandleFaulted(aspect: LogAspect.Drawing_Render);
         }
     }
 

@@ -1,0 +1,9 @@
+namespace OblaRo.Graphics;
+
+public enum HorizontalAlign
+{
+    Left,
+    Center,
+    Right,
+    Fit,
+}

@@ -1,0 +1,8 @@
+using OblaRo.Spatial;
+
+namespace OblaRo.Graphics.Media;
+
+public interface IBoundsSource : IContentSource
+{
+    Extent Bounds { get; }
+}

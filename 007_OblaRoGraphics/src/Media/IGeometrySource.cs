@@ -1,0 +1,6 @@
+namespace OblaRo.Graphics.Media;
+
+public interface IGeometrySource : IContentSource
+{
+    Geometry? Geometry { get; }
+}

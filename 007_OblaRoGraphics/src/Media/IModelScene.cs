@@ -1,0 +1,8 @@
+namespace OblaRo.Media;
+
+/// <summary>
+/// A loaded 3-D model, ready for a renderer to draw.
+/// </summary>
+public interface IModelScene : IDisposable
+{
+}

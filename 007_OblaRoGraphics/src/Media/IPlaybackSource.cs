@@ -1,0 +1,6 @@
+namespace OblaRo.Graphics.Media;
+
+public interface IPlaybackSource : IContentSource
+{
+    IAudiovisualSessionPlayer? Player { get; }
+}

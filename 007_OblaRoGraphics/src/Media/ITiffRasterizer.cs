@@ -1,0 +1,6 @@
+namespace OblaRo.Media;
+
+/// <summary>Decodes TIFF images.</summary>
+public interface ITiffRasterizer : IImageRasterizer
+{
+}

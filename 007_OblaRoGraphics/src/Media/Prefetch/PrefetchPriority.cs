@@ -1,0 +1,12 @@
+namespace OblaRo.Graphics.Media.Prefetch;
+
+/// <summary>
+/// How urgently a source is preloaded; later members are more urgent.
+/// </summary>
+public enum PrefetchPriority
+{
+    Low,
+    Normal,
+    High,
+    Immediate,
+}

@@ -1,0 +1,12 @@
+namespace OblaRo.Media;
+
+public enum RasterPixelFormat
+{
+    Undefined,
+    /// <summary>Four bytes a pixel: red, green, blue, alpha.</summary>
+    Rgba8888,
+    /// <summary>Four bytes a pixel: blue, green, red, alpha.</summary>
+    Bgra8888,
+    /// <summary>One alpha byte a pixel.</summary>
+    A8,
+}

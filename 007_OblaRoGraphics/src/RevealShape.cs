@@ -1,0 +1,14 @@
+namespace OblaRo.Graphics;
+
+/// <summary>
+/// The shape a reveal opens through.
+/// </summary>
+public enum RevealShape
+{
+    Circle,
+    Star,
+    WipeRight,
+    WipeLeft,
+    WipeUp,
+    WipeDown,
+}

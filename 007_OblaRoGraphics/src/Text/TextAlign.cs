@@ -1,0 +1,8 @@
+namespace OblaRo.Graphics.Text;
+
+public enum TextAlign
+{
+    Left,
+    Center,
+    Right,
+}

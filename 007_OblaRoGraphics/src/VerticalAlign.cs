@@ -1,0 +1,9 @@
+namespace OblaRo.Graphics;
+
+public enum VerticalAlign
+{
+    Top,
+    Middle,
+    Bottom,
+    Fit,
+}
