@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Humanizer;
-using OblaRo.BarcodeHelpers;
 using OblaRo.Collections;
 using OblaRo.Comparers;
 using OblaRo.Data;

@@ -1,6 +1,5 @@
 using OblaRo.Drawing;
 using OblaRo.IO;
-using OblaRo.Primitives;
 using OblaRo.Spatial;
 using System;
 using System.Diagnostics.CodeAnalysis;

@@ -1,5 +1,4 @@
 using OblaRo.Collections;
-using OblaRo.Primitives;
 using OblaRo.Spatial;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,6 +1,4 @@
 using System.Text.RegularExpressions;
-using OblaRo.Foundation;
-using OblaRo.Infrastructure;
 using OblaRo.Web.Contracts;
 
 namespace OblaRo.Application

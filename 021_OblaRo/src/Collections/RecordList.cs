@@ -13,7 +13,7 @@ namespace OblaRo.Collections;
 /// <typeparam name="TRecord">
 /// The type of elements in the list.
 /// </typeparam>
-public class RecordList<TRecord> : ObservableList<TRecord>, IRecordList<TRecord>, IRecordList
+public class RecordList<TRecord> : ObservableList<TRecord>, IRecordList<TRecord>, IRecordList, IReadOnlyRecordList<TRecord>
     where TRecord : class, IRecord
 {
     /// <summary>

@@ -10,7 +10,6 @@ using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Threading;
-using OblaRo.Setup;
 using OblaRo.ViewModels;
 
 

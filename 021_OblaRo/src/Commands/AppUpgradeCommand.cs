@@ -1,3 +1,5 @@
+using OblaRo.ViewModels;
+
 namespace OblaRo.Commands;
 
 public class CheckForUpdatesCommandParameter

@@ -1,6 +1,6 @@
 using System.Collections.Immutable;
 using OblaRo.Collections;
-using OblaRo.Diagnostics;
+using System.Diagnostics;
 using OblaRo.Licensing;
 using OblaRo.Logging;
 using OblaRo.Models;
@@ -510,11 +510,11 @@ public abstract class CommandBase : ObservableObject, ICommandBase
 
 	public string CommandName { get; protected set; }
 
-	public string DisplayName { get; protected set; }
+	public virtual string DisplayName { get; protected set; }
 
-	public string? SearchHints { get; protected set; }
+	public virtual string? SearchHints { get; protected set; }
 
-	public string DisplayNameMultiLine
+	public virtual string DisplayNameMultiLine
 	{
 		get => _displayNameMultiLine ?? DisplayName;
 		set => _displayNameMultiLine = value;

@@ -1,3 +1,6 @@
+using OblaRo.IO;
+using OblaRo.ViewModels;
+
 namespace OblaRo.Commands;
 
 public class CreateDocumentCommandParameter : RecordCommandParameter, ICreateDocumentCommandParameter

@@ -9,15 +9,16 @@ using OblaRo.Threading;
 namespace OblaRo.Commands;
 
 [ServiceRegistration<IDeskewPagesCommand>]
-public class DeskewPagesCommand(IMediaProvider mediaProvider, ICommandContext commandContext)
-    : BatchMediaRotateCommandBase<IRecordCommandParameter>(mediaProvider, commandContext), IDeskewPagesCommand
+public class DeskewPagesCommand : BatchMediaRotateCommandBase<IRecordCommandParameter>, IDeskewPagesCommand
 {
-    public override string DisplayName { get; } = "Deskew Pages";
+    public DeskewPagesCommand(IMediaProvider mediaProvider, ICommandContext commandContext)
+        : base(mediaProvider, commandContext)
+        => IsLongRunning = true;
 
-    public override string? SearchHints { get; } =
+    public override string DisplayName => "Deskew Pages";
+
+    public override string? SearchHints =>
         "crooked, tilted, slanted, straighten, scanned sideways";
-
-    public override bool IsLongRunning { get; } = true;
 
     protected override bool CanExecuteOverride(IRecordCommandParameter param, ICaseContext caseContext)
     {

@@ -11,8 +11,8 @@ public class EditHighlightersCommand(Func<ICaseContext, IEditHighlightersViewMod
 {
     private readonly Func<ICaseContext, IEditHighlightersViewModel> _editHighlightersFactory = editHighlightersFactory;
 
-    public override string DisplayName { get; } = "Edit Designation Highlighters";
-    public override string DisplayNameMultiLine { get; } = "Edit Designation" + Str.Nl + "Highlighters";
+    public override string DisplayName => "Edit Designation Highlighters";
+    public override string DisplayNameMultiLine => "Edit Designation" + Str.Nl + "Highlighters";
 
     protected override async Task<CommandResult> ExecuteOverride(ICaseContext caseContext,
         IExecutionStatus status)

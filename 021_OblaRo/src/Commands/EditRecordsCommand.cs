@@ -26,7 +26,7 @@ public class EditRecordsCommand : RecordCommandBase<IEditRecordsCommandParameter
     private readonly Func<ICaseContext, IBatchEditViewModel> _editMultipleFactory;
     private readonly IRecordEditSaver _recordEditSaver;
 
-    public override string? DisplayName { get; } = "Rename";
+    public override string? DisplayName => "Rename";
 
     public EditRecordsCommand(Func<ICaseContext, IBatchEditViewModel> editMultipleFactory,
         Func<ICaseContext, IEditRecordViewModel> editSingleFactory, IRecordEditSaver recordEditSaver,

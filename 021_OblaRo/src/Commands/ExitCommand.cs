@@ -12,7 +12,7 @@ public class ExitCommand : Command, IExitCommand
     /// </summary>
     private readonly Lazy<IOblaRoContext> _oblaRoContext;
 
-    public override string DisplayName { get; } = Globals.IsPlatformRuntimeMacOs ? "Quit OblaRo" : "Exit OblaRo";
+    public override string DisplayName => Globals.IsPlatformRuntimeMacOs ? "Quit OblaRo" : "Exit OblaRo";
 
     public ExitCommand(ICommandContext commandContext, Lazy<IOblaRoContext> oblaRoContext) : base(commandContext)
     {

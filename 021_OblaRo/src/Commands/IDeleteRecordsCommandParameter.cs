@@ -5,13 +5,6 @@ using Collections;
 using Data;
 using Designations;
 using Media;
-using Media.Segments.Annotations;
-using Media.Segments.Designations;
-using Media.Segments.ListItems;
-using Media.Segments.ListItems.Annotations;
-using Media.Segments.ListItems.Designations;
-using Notebooks;
-using Templates;
 
 public interface IDeleteRecordsCommandParameter : IRecordCommandParameter, IHasRecords
 {

@@ -5,7 +5,7 @@ namespace OblaRo.Commands;
 /// <summary>
 /// Represents required parameters for commands that act upon records.
 /// </summary>
-public interface IRecordCommandParameter : IHasRecords
+public partial interface IRecordCommandParameter : IHasRecords
 {
     /// <summary>
     /// Gets the minimum number of records required for the command. Defaults to 1.

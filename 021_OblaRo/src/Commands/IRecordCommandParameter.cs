@@ -8,7 +8,7 @@ namespace OblaRo.Commands;
 /// <summary>
 /// Base for every command parameter that acts on a set of records.
 /// </summary>
-public interface IRecordCommandParameter
+public partial interface IRecordCommandParameter
 {
     /// <summary>Gets a list of records used to create or manipulate objects.</summary>
     IReadOnlyArray<IRecord> Records { get; }

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using OblaRo.Commands.Contracts;
 using OblaRo.IO;
 using OblaRo.Messaging;
 using OblaRo.Plugins;

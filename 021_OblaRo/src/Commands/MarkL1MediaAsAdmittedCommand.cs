@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using OblaRo.Extensions;
 using OblaRo.Logging;
-using OblaRo.Commands.Parameters;
 using OblaRo.Collections;
 using OblaRo.Extensions;
 using OblaRo.Models;

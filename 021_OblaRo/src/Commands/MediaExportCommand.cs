@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Humanizer;
 using OblaRo.IO.Export;
 using OblaRo.Logging;
-using OblaRo.Commands.Parameters;
 using OblaRo.Collections;
 using OblaRo.Extensions;
 using OblaRo.Media;
@@ -22,11 +21,11 @@ namespace OblaRo.Commands
 	[ServiceRegistration(CreationPolicy.Singleton, new[] { typeof(IMediaExportCommand) })]
 	public class MediaExportCommand : RecordCommandBase<IRecordCommandParameter>, IMediaExportCommand
 	{
-		private readonly Func<ICaseContext, IMediaFileExportViewModel> _exportModelFactory;
+		private readonly Func<ICaseContext, ViewModels.IO.IMediaFileExportViewModel> _exportModelFactory;
 		private readonly Func<ExportSettings, ICaseContext, IExportContext> _exportContextFactory;
 
 		public MediaExportCommand(
-			Func<ICaseContext, IMediaFileExportViewModel> exportModelFactory,
+			Func<ICaseContext, ViewModels.IO.IMediaFileExportViewModel> exportModelFactory,
 			Func<ExportSettings, ICaseContext, IExportContext> exportContextFactory,
 			IMediaProvider mediaProvider,
 			ICommandContext commandContext)

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Threading.Tasks;
-using OblaRo.Commands.Parameters;
 using OblaRo.Data;
 using OblaRo.Extensions;
 using OblaRo.IO;

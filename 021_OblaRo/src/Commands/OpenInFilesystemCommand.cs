@@ -1,3 +1,4 @@
+using OblaRo.IO;
 using System.ComponentModel;
 
 namespace OblaRo.Commands;

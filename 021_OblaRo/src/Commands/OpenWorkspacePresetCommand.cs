@@ -1,3 +1,5 @@
+using OblaRo.Properties;
+
 namespace OblaRo.Commands;
 
 /// <summary>

@@ -1,6 +1,3 @@
-using OblaRo.Infrastructure.Commands;
-using OblaRo.Infrastructure.Services;
-using ICommand = OblaRo.Infrastructure.Commands.ICommand;
 
 namespace OblaRo.Commands;
 

@@ -1,5 +1,4 @@
 using System.Windows.Input;
-using OblaRo.Hotkeys;
 using OblaRo.Services;
 using OblaRo.Threading;
 

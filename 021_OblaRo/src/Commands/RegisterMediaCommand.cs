@@ -1,3 +1,5 @@
+using OblaRo.ViewModels.MediaRegistration;
+
 namespace OblaRo.Commands;
 
 [ServiceRegistration(CreationPolicy.Singleton, typeof(IRegisterMediaCommand))]

@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 
-using OblaRo.Infrastructure.DependencyInjection;
 using OblaRo.Licensing;
 using OblaRo.Messaging;
 using OblaRo.Threading;
@@ -8,7 +7,7 @@ using OblaRo.ViewModels;
 
 namespace OblaRo.Commands;
 
-[ServiceRegistration(CreationPolicy.Singleton, As = typeof(IReleaseLicenseCommand))]
+[ServiceRegistration(CreationPolicy.Singleton, As = [typeof(IReleaseLicenseCommand)])]
 public class ReleaseLicenseCommand : Command, IReleaseLicenseCommand
 {
     private readonly ILicenseService _licenseService;

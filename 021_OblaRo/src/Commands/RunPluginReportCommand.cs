@@ -1,14 +1,8 @@
 using System;
 using System.IO;
 using System.Threading.Tasks;
-using OblaRo.Commands.Menus;
 using OblaRo;
-using OblaRo.Contracts.CommandLine;
-using OblaRo.CommandLine;
-using OblaRo.Foundation;
-using OblaRo.Infrastructure;
 using OblaRo.Plugins;
-using OblaRo.Presenter;
 using OblaRo.Properties;
 using OblaRo.Threading;
 using OblaRo.ViewModels;

@@ -1,9 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using OblaRo;
-using OblaRo.Commands.Menus;
-using OblaRo.Contracts.CommandLine;
-using OblaRo.Foundation;
 using OblaRo.Properties;
 using OblaRo.Threading;
 using OblaRo.ViewModels;

@@ -8,9 +8,7 @@ using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Threading;
 using OblaRo.ViewModels;
-using OblaRo.ViewModels.Media;
 using OblaRo.ViewModels.MediaTrees;
-using OblaRo.ViewModels.Timelines;
 
 namespace OblaRo.Commands;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using OblaRo.Commands.Infrastructure;
 using OblaRo.Services;
 using OblaRo.Threading;
 

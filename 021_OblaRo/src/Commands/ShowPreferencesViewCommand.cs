@@ -3,7 +3,6 @@ using OblaRo.Messaging;
 using OblaRo.Services;
 using OblaRo.Threading;
 using OblaRo.ViewModels.Preferences;
-using Sentry;
 using System;
 using System.Threading.Tasks;
 using OblaRo.Models;

@@ -1,6 +1,5 @@
 using OblaRo.Data;
 using OblaRo.Extensions;
-using OblaRo.Interop.Display;
 using OblaRo.Presentation;
 using OblaRo.Presentation.Composition;
 using OblaRo.Services;
@@ -10,7 +9,6 @@ using OblaRo.Graphics.Composition;
 using OblaRo.Commands.Presentation;
 using Autofac;
 using OblaRo.Models;
-using OblaRo.Services.Mru;
 using System;
 using System.Threading.Tasks;
 

@@ -1,4 +1,3 @@
-using static OblaRo.Messenger;
 
 namespace OblaRo.Data;
 

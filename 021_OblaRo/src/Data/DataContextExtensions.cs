@@ -3,7 +3,6 @@ using OblaRo.Media;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Settings;
-using OblaRo.Transcribing;
 
 
 
@@ -113,16 +112,16 @@ public static class DataContextExtensions
     {
         IMediaRecord record = mediaType switch
         {
-            MediaType.MetadataDocument => new Document(dataContext),
-            MediaType.MetadataPage => new Page(dataContext),
-            MediaType.MetadataTreatment => new Treatment(dataContext),
+            MediaType.Document => new Document(dataContext),
+            MediaType.Page => new Page(dataContext),
+            MediaType.Treatment => new Treatment(dataContext),
 
             MediaType.Audiovisual => new Audiovisual(dataContext),
-            MediaType.Script => new MediaScript(dataContext),
+            MediaType.MediaScript => new MediaScript(dataContext),
             MediaType.AudiovisualSegment => new AudiovisualSegment(dataContext),
             MediaType.MediaScene => new MediaScene(dataContext),
 
-            MediaType.EvidenceClip => new Clip(dataContext),
+            MediaType.Clip => new Clip(dataContext),
 
             MediaType.Deposition => new Deposition(dataContext),
             MediaType.Designation => new Designation(dataContext),
@@ -134,7 +133,7 @@ public static class DataContextExtensions
             MediaType.TimelineScene => new TimelineScene(dataContext),
             MediaType.Model => new Model(dataContext),
             MediaType.ModelScene => new ModelScene(dataContext),
-            MediaType.ModelPage => new ModelTreatment(dataContext),
+            MediaType.ModelTreatment => new ModelTreatment(dataContext),
             _ => throw new ArgumentException($"Cannot create media type: {mediaType}")
         };
 

@@ -9,6 +9,7 @@ using OblaRo.Models;
 using OblaRo.Spatial;
 using OblaRo.Transcripts;
 using Humanizer;
+using Humanizer.Bytes;
 
 namespace OblaRo.Data
 {

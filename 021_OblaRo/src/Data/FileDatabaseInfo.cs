@@ -1,3 +1,5 @@
+using Humanizer.Bytes;
+
 namespace OblaRo.Data;
 
 

@@ -8,7 +8,6 @@ using OblaRo.Threading;
 using OblaRo.Settings;
 using OblaRo.Reporting;
 using OblaRo.Collections;
-using OblaRo.Diagnostics;
 using OblaRo.Services;
 using System.Threading;
 

@@ -2,7 +2,6 @@ namespace OblaRo.Data;
 
 using OblaRo;
 using OblaRo.Collections;
-using OblaRo.Core;
 using OblaRo.Media;
 using OblaRo.Models;
 using OblaRo.Threading;

@@ -42,7 +42,7 @@ namespace OblaRo.Data
 			{
 				if(includeDescendantFilters)
 				{
-					var mediaTypes = new[] { MediaType.Audiovisual, MediaType.AudioVisualSegment, MediaType.Clip };
+					var mediaTypes = new[] { MediaType.Audiovisual, MediaType.AudiovisualSegment, MediaType.Clip };
 					searchFilter = RecordSearchFilter.ForMediaType(mediaTypes);
 					return new MediaTypeInFilter(mediaTypes);
 				}
@@ -81,14 +81,14 @@ namespace OblaRo.Data
 			// type alone, so scenes still match even when their script is hidden.
 			if(recordType == typeof(MediaScript) || recordType == typeof(MediaScene))
 			{
-				var scriptFilters = new RecordFilterList(RecordFilterCombineMethod.And, new MediaTypeInFilter(MediaType.Script), new L1IsHiddenFilter(false));
+				var scriptFilters = new RecordFilterList(RecordFilterCombineMethod.And, new MediaTypeInFilter(MediaType.MediaScript), new L1IsHiddenFilter(false));
 				if(includeDescendantFilters)
 				{
-					searchFilter = RecordSearchFilter.ForMediaType(MediaType.Script, MediaType.Scene);
-					return new RecordFilterList(RecordFilterCombineMethod.Or, scriptFilters, new MediaTypeInFilter(MediaType.Scene));
+					searchFilter = RecordSearchFilter.ForMediaType(MediaType.MediaScript, MediaType.MediaScene);
+					return new RecordFilterList(RecordFilterCombineMethod.Or, scriptFilters, new MediaTypeInFilter(MediaType.MediaScene));
 				}
 
-				searchFilter = RecordSearchFilter.ForMediaType(MediaType.Script);
+				searchFilter = RecordSearchFilter.ForMediaType(MediaType.MediaScript);
 				return scriptFilters;
 			}
 

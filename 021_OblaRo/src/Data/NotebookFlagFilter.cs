@@ -1,4 +1,3 @@
-using OblaRo.Data.Validation;
 using OblaRo.Models;
 
 namespace OblaRo.Data

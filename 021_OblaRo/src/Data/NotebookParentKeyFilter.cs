@@ -1,5 +1,4 @@
 using OblaRo.Collections;
-using OblaRo.Data.Validation;
 using OblaRo.Models;
 
 namespace OblaRo.Data

@@ -13,7 +13,7 @@ using Log = OblaRo.Log;
 using System;
 using OblaRo.Models;
 using OblaRo.Collections;
-using OblaRo.Collections.ItemChange;
+using static OblaRo.Collections.ItemChange;
 
 namespace OblaRo.Data;
 

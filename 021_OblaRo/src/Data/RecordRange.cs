@@ -1,8 +1,6 @@
 using Humanizer;
 using OblaRo.Collections;
 using OblaRo.Data;
-using OblaRo.Decorators;
-using OblaRo.Errors;
 using OblaRo.Logging;
 using OblaRo.Media;
 using OblaRo.Models;

@@ -4,7 +4,6 @@ using System.Data;
 using System.Linq;
 using OblaRo.Collections;
 using OblaRo.Data;
-using OblaRo.Diagnostics;
 using OblaRo.Models;
 
 namespace OblaRo.Data

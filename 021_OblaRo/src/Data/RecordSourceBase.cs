@@ -1,30 +1,15 @@
-using OblaRo.Audio;
 using OblaRo.Collections;
-using OblaRo.Common.Plugins;
-using OblaRo.Components;
-using OblaRo.Dialog;
-using OblaRo.Errors;
 using OblaRo.Extensions;
 using OblaRo.Graphics;
 using OblaRo.Logging;
 using OblaRo.Media;
-using OblaRo.Media.Graphics;
 using OblaRo.Models;
-using OblaRo.Networking;
-using OblaRo.Project;
-using OblaRo.UI.Commands;
-using OblaRo.UI.Controls;
-using OblaRo.UI.Properties;
-using OblaRo.Utilities;
-using OblaRo.Utilities.Storage;
-using PLUSManaged;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Data;
 using System.Linq;
 using System.Runtime.InteropServices;
-using DatabaseErrorReason = OblaRo.Errors.DatabaseErrorReason;
 
 namespace OblaRo.Data;
 

@@ -341,9 +341,9 @@ public partial class SqliteCaseDatabase : SqliteDatabase, ISqliteCaseDatabase
 		// without touching the database.
 		switch (scriptMediaType)
 		{
-			case MediaType.LoadSync:
-			case MediaType.PlayScript:
-			case MediaType.PlayStep:
+			case MediaType.MediaScript:
+			case MediaType.DesignationScript:
+			case MediaType.TimelineScript:
 				try
 				{
 					// The Children column is replaced by a count of joined scenes. Every other

@@ -1,16 +1,10 @@
 using System.Data;
 using OblaRo.Application;
 using OblaRo.Collections;
-using OblaRo.ComponentModel;
-using OblaRo.Contracts.Data;
 using OblaRo.Extensions;
 using OblaRo.Logging;
 using OblaRo.Media;
 using OblaRo.Models;
-using OblaRo.UI;
-using SkiaSharp;
-using static OblaRo.Data.Expr;
-using Contracts = OblaRo.Contracts.Data;
 
 namespace OblaRo.Data;
 

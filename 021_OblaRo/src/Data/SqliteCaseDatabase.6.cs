@@ -52,6 +52,51 @@ public partial class SqliteCaseDatabase : SqliteDatabase, ISqliteCaseDatabase
         }
     }
 
+    #region Records with attachments
+
+    /// <summary>
+    /// The child notebooks of <paramref name="parent"/> (the root notebooks when null), in display
+    /// order, each with its attachment.
+    /// </summary>
+    public IReadOnlyArray<Notebook> SelectNotebooksWithAttachments(ITransaction txn, Notebook? parent = default, CancellationToken token = default)
+    {
+        var source = DataContext.RecordSources.Notebooks;
+        var range = new RecordRange(new ParentKeyFilter(source, parent?.AutoId ?? 0), RecordOrder.ByDisplayOrder());
+        var notebooks = Select(txn, source, range, token).OfType<Notebook>().ToReadOnly();
+        AssignAttachments(txn, notebooks, token);
+        return notebooks;
+    }
+
+    /// <summary>
+    /// The scenes of <paramref name="parent"/>, in display order, each with its attachment.
+    /// </summary>
+    public IReadOnlyArray<ISceneRecord> SelectScenesWithAttachments(ITransaction txn, IScriptRecord parent, CancellationToken token = default)
+    {
+        var source = DataContext.RecordSources.GetChildSource(parent, out var filter);
+        var scenes = Select(txn, source, new RecordRange(filter, RecordOrder.ByDisplayOrder()), token).OfType<ISceneRecord>().ToReadOnly();
+        AssignAttachments(txn, scenes, token);
+        return scenes;
+    }
+
+    /// <summary>
+    /// Reads the attachments of the records and assigns each to its record.
+    /// </summary>
+    void AssignAttachments(ITransaction txn, IReadOnlyArray<IRecordWithAttachment> records, CancellationToken token)
+    {
+        var ids = records.Select(r => r.AttachmentDatabaseId).Where(i => !i.IsEmpty).Distinct().ToReadOnly();
+        if (ids.Count == 0) return;
+
+        var attachments = Select(txn, ids, token).OfType<IMediaRecord>().ToReadOnly();
+        foreach (var record in records)
+        {
+            var attachment = attachments.FirstOrDefault(a => a.DatabaseId == record.AttachmentDatabaseId);
+            if (attachment is not null)
+                record.Attachment = attachment;
+        }
+    }
+
+    #endregion
+
     #region Delete Records
     
     void DeleteByPrimaryKey(IReadOnlyArray<int> keys, RecordSourceLocation location, IDbCommand cmd)

@@ -1,12 +1,8 @@
-using OblaRo.Ann;
 using OblaRo.Collections;
-using OblaRo.Data.Cases;
-using OblaRo.Data.Util;
 using OblaRo.Extensions;
 using OblaRo.Graphics;
 using OblaRo.Media;
 using OblaRo.Models;
-using OblaRo.Terms;
 using OblaRo.Threading;
 using System;
 using System.Collections.Generic;

@@ -5,7 +5,6 @@ namespace OblaRo.Data
 	/// <summary>
 	/// Provides a Sqlite-specific implementation of <see cref="ICaseDatabase"/>
 	/// </summary>
-	[ServiceRegistration(CreationPolicy.PerDependency, typeof(ISqliteCaseDatabase))]
 	public partial class SqliteCaseDatabase : SqliteDatabase, ISqliteCaseDatabase
 	{
 		/// <summary>

@@ -1,8 +1,5 @@
+using OblaRo.Drawing.Animation;
 using OblaRo.Drawing.Shapes;
-using OblaRo.Infrastructure.Drawing;
-using OblaRo.MediaLibrary;
-using OblaRo.Playback;
-using OblaRo.Playback.Graphs;
 
 namespace OblaRo.Drawing;
 
@@ -88,7 +85,7 @@ public class Canvas : DrawingContainer, ICanvas
 					continue;
 
 				// clone the av
-				var clonedMediaAV = mediaAV.Clone(deep: true);
+				var clonedMediaAV = mediaAV.Clone(deepCopy: true);
 				await clonedMediaAV.AddReference(token);
 				sharedMedia.Add(clonedMediaAV);
 

@@ -5,7 +5,6 @@ using OblaRo.Drawing.Effects;
 using OblaRo.Models;
 using OblaRo.Drawing.Animation;
 using OblaRo.Drawing.Shapes;
-using SkiaSharp;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -10,7 +10,6 @@ using OblaRo.Logging;
 using OblaRo.Media;
 using OblaRo.Spatial;
 using OblaRo.Utils;
-using OblaRo.Web.Contracts.Graphics;
 
 namespace OblaRo.Drawing;
 
@@ -19,7 +18,12 @@ namespace OblaRo.Drawing;
 /// </summary>
 public class CanvasDrawing :
 	PlatformBase<CanvasDrawing>,
-	ICanvasDrawing
+	ICanvasDrawing,
+	IParent<CanvasDrawing>,
+	IChild,
+	IHasDescendants,
+	IReferenceCounter,
+	ISerializable
 {
 	#region Attributes
 
@@ -60,7 +64,7 @@ public class CanvasDrawing :
 
 	private CanvasDrawing? _parent;
 
-	private CanvasDrawingRenderState? _renderState;
+	private CanvasDrawingRenderState _renderState;
 
 	private bool _isVisible = true;
 
@@ -1616,12 +1620,12 @@ public class CanvasDrawing :
 	/// <summary>
 	/// Use this to add custom fields that should affect rendering.
 	/// </summary>
-	public CanvasDrawingRenderState? RenderState
+	public CanvasDrawingRenderState RenderState
 	{
 		get => _renderState;
 		set
 		{
-			CanvasDrawingRenderState? oldValue = default;
+			CanvasDrawingRenderState oldValue = default;
 
 			if (!Notifier.SetProperty(ref _renderState, value, ref oldValue))
 				return;

@@ -1,3 +1,4 @@
+using OblaRo.Drawing.Shapes;
 using OblaRo.Media;
 
 namespace OblaRo.Drawing;

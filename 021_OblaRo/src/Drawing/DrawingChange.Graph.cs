@@ -1,7 +1,6 @@
 using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Drawing.Annotations;
-using SkiaSharp;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace OblaRo.Drawing;

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using OblaRo.Data;
 using OblaRo.Drawing.Shapes;
-using SkiaSharp;
 
 namespace OblaRo.Drawing;
 

@@ -9,9 +9,7 @@ using OblaRo.Spatial;
 using System.Runtime.CompilerServices;
 using OblaRo.Drawing;
 using LogAspect = OblaRo.Logging.LogAspect;
-using OblaRo.Drawing.Paint;
 using OblaRo.Utils;
-using OblaRo.Spatial.Transforms;
 
 namespace OblaRo.Drawing
 {

@@ -1,6 +1,5 @@
 namespace OblaRo.Drawing;
 
-using OblaRo.Configuration;
 using OblaRo.IO;
 using OblaRo.Media;
 using OblaRo.Messaging;

@@ -1,7 +1,6 @@
 namespace OblaRo.Drawing;
 
 using OblaRo.Collections;
-using OblaRo.Core;
 using OblaRo.Drawing.Effects;
 using OblaRo.Drawing.Shapes;
 using OblaRo.Media;

@@ -1,5 +1,4 @@
 using OblaRo.Drawing.Effects;
-using OblaRo.Drawing.Styles;
 
 namespace OblaRo.Drawing;
 

@@ -1,5 +1,3 @@
-using OblaRo.Events;
-using OblaRo.Rendering;
 using OblaRo.Services;
 using OblaRo.Spatial;
 

@@ -1,6 +1,7 @@
 using OblaRo.Collections;
 using OblaRo.Dto;
 using OblaRo.Dto.Drawing;
+using TreatmentDto = OblaRo.Dto.Drawing.TreatmentDto;
 using OblaRo.Drawing.Annotations;
 using OblaRo.Drawing.Shapes;
 using OblaRo.Extensions;
@@ -8,7 +9,6 @@ using OblaRo.IO;
 using OblaRo.Logging;
 using OblaRo.Media;
 using OblaRo.Models;
-using OblaRo.Models.Serialization;
 using OblaRo.Services;
 using OblaRo.Spatial;
 using OblaRo.Utils;
@@ -449,7 +449,7 @@ public class MediaDrawing : AnnotatedDrawing, IMediaRecordDrawing
     /// The same old id always maps to the same new id, so repeated ids in the file stay linked.
     /// Source and Connector ids go through Add, so each must not be in the map yet, or Add throws.
     /// </summary>
-    private void ReassignIds<TDrawing>(DrawingBaseDto<TDrawing> a, Dictionary<int, int> map) where TDrawing : CanvasDrawing
+    private void ReassignIds<TDrawing>(Dto.Drawing.DrawingBaseDto<TDrawing> a, Dictionary<int, int> map) where TDrawing : CanvasDrawing
     {
         if (a == null) {
             return;
@@ -495,7 +495,7 @@ public class MediaDrawing : AnnotatedDrawing, IMediaRecordDrawing
     /// Owner ids found in the map are rewritten. Unknown owners become null, so no effect keeps an
     /// id from the file that was not reassigned.
     /// </summary>
-    private void UpdateOwnerIds<TDrawing>(DrawingBaseDto<TDrawing> a, Dictionary<int, int> map) where TDrawing : CanvasDrawing
+    private void UpdateOwnerIds<TDrawing>(Dto.Drawing.DrawingBaseDto<TDrawing> a, Dictionary<int, int> map) where TDrawing : CanvasDrawing
     {
         if (a == null) {
             return;

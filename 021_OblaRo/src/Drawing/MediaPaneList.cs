@@ -1,3 +1,5 @@
+using OblaRo.Drawing.Effects;
+
 namespace OblaRo.Drawing;
 
 public class MediaPaneList : DrawingChildList

@@ -1,6 +1,5 @@
 using OblaRo.Collections;
 using OblaRo.Drawing.Shapes;
-using OblaRo.Models.Events;
 using OblaRo.Spatial;
 
 namespace OblaRo.Drawing
@@ -90,6 +89,6 @@ namespace OblaRo.Drawing
         }
 
         private void HandleViewportChanged(object? sender, EventArgs e)
-            => OnChanged(shouldCacheCopy: false);
+            => OnChanged();
     }
 }

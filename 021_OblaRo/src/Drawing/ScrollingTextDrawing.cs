@@ -1,13 +1,11 @@
 using OblaRo.Collections;
 using OblaRo.Drawing.Animation;
 using OblaRo.Drawing.Shapes;
-using OblaRo.Enumerations;
 using OblaRo.Extensions;
 using OblaRo.Models;
 using OblaRo.Settings;
 using OblaRo.Spatial;
 using OblaRo.Transcripts;
-using OblaRo.Utility;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -6,9 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using OblaRo.Drawing;
-using OblaRo.Drawing.Paint;
 using OblaRo.Utils;
-using OblaRo.Spatial.Transforms;
 
 namespace OblaRo.Drawing
 {

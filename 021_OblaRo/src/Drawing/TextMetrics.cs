@@ -1,7 +1,5 @@
 using OblaRo.Spatial;
 using OblaRo.Media;
-using OblaRo.Media.Paint;
-using OblaRo.Spatial.Transforms;
 using OblaRo.Drawing;
 
 namespace OblaRo.Drawing

@@ -3,7 +3,6 @@ using OblaRo.Spatial;
 using System;
 using OblaRo.Data;
 using OblaRo.Media;
-using OblaRo.Spatial.Transforms;
 using OblaRo.Drawing;
 
 namespace OblaRo.Drawing

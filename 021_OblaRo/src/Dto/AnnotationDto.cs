@@ -3,7 +3,6 @@ using OblaRo.Collections;
 using OblaRo.Drawing;
 using OblaRo.Drawing.Annotations;
 using OblaRo.Drawing.Effects;
-using OblaRo.Drawing.GraphicStyles;
 using OblaRo.Extensions;
 using OblaRo.Spatial;
 using System;

@@ -6,6 +6,7 @@ using OblaRo.Logging;
 using OblaRo.Models;
 using OblaRo.Settings;
 using OblaRo.Spatial;
+using OblaRo.Dto.Settings;
 
 namespace OblaRo.Dto;
 

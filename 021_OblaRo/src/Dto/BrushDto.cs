@@ -5,6 +5,7 @@ using System.Linq;
 using OblaRo.Drawing.Shapes;
 using System.Xml.Serialization;
 using System.Diagnostics.CodeAnalysis;
+using OblaRo.Dto.Drawing;
 
 namespace OblaRo.Dto
 {

@@ -10,8 +10,6 @@ using System.Diagnostics.Contracts;
 using OblaRo.Extensions;
 using Models = OblaRo.Models;
 using OblaRo.IO;
-using OblaRo.Standard;
-using OblaRo.Models.Extensions;
 
     public class DepositionSegmentDto : DataTransferObject<Models.DepositionSegment>
     {

@@ -3,6 +3,7 @@ using System.Xml.Serialization;
 using OblaRo.Drawing;
 using OblaRo.Settings;
 using OblaRo.ViewModels.Designations;
+using OblaRo.Dto.Settings;
 
 namespace OblaRo.Dto
 {

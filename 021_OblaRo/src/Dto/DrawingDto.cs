@@ -2,6 +2,7 @@ using System.Linq;
 using System.Xml.Serialization;
 using OblaRo.Drawing;
 using OblaRo.Drawing.Shapes;
+using OblaRo.Dto.Drawing;
 
 namespace OblaRo.Dto
 {

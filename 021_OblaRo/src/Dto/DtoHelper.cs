@@ -3,17 +3,13 @@ using System.IO;
 using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Drawing;
-using OblaRo.Encoding;
 using OblaRo.Extensions;
 using OblaRo.Graphics;
 using OblaRo.IO;
 using OblaRo.Models;
-using OblaRo.Models.Filters;
 using OblaRo.Printing;
-using OblaRo.Processes;
 using OblaRo.Settings;
 using OblaRo.Transcripts;
-using OblaRo.Upgrades;
 using OblaRo.Dto.Drawing;
 using OblaRo.Dto.Settings;
 

@@ -1,6 +1,7 @@
 using System.Xml.Serialization;
 using OblaRo.Dto;
 using OblaRo.Settings;
+using OblaRo.Dto.Settings;
 
 namespace OblaRo.Dto;
 

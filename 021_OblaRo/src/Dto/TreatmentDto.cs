@@ -4,6 +4,7 @@ using OblaRo.Drawing.Annotations;
 using OblaRo.Extensions;
 using OblaRo.Media;
 using OblaRo.Models;
+using OblaRo.Dto.Drawing;
 
 namespace OblaRo.Dto
 {
@@ -243,6 +244,6 @@ namespace OblaRo.Dto
 
         public LimitDto? Limit { get; set; }
 
-        public ObsidianSceneDto? Obsidian { get; set; }
+        public Graphics.PaneDto? Obsidian { get; set; }
     }
 }

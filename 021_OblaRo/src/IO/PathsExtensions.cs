@@ -1,4 +1,3 @@
-using OblaRo.Platform;
 
 namespace OblaRo.IO
 {

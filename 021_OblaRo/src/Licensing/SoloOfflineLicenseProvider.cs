@@ -1,4 +1,3 @@
-using com.softwarekey.Client.Collections;
 using com.softwarekey.Client.Compatibility.ProtectionPLUS4;
 using com.softwarekey.Client.Licensing;
 using OblaRo.IO;

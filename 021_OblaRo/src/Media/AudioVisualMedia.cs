@@ -1,12 +1,12 @@
 using OblaRo.Commands;
 using OblaRo.Drawing.Animation;
-using OblaRo.Drawing.Animation.Extensions;
 using OblaRo.Extensions;
 using OblaRo.Logging;
 using OblaRo.Spatial;
 using OblaRo.Threading;
 using OblaRo.Utils;
 using PlaybackStates = OblaRo.Drawing.Animation.PlaybackState;
+using Timer = System.Threading.Timer;
 
 namespace OblaRo.Media;
 

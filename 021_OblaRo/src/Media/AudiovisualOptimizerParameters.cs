@@ -1,6 +1,5 @@
 using OblaRo.Data;
 using OblaRo.IO;
-using OblaRo.ViewModels.Services;
 
 namespace OblaRo.Media;
 

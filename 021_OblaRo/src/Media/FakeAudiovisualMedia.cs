@@ -11,5 +11,9 @@ namespace OblaRo.Media
             : base(parameters, commandManager, mediaContext)
         {
         }
+
+        /// <summary>The clone starts from a copy of this media's parameters.</summary>
+        public override IAudiovisualMedia Clone(bool deepCopy = false)
+            => new FakeAudiovisualMedia((IAudiovisualParameters)Parameters.Clone(deepCopy), CommandManager, MediaContext);
     }
 }

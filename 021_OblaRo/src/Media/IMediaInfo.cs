@@ -3,6 +3,7 @@ namespace OblaRo.Media;
 public interface IMediaInfo
     : IHasPath
     , ICanCopyTo<IMediaInfo>
+    , ICanClone<IMediaInfo>
 {
     /// <summary>
     /// Time that was used to load the info, delaying operations that may

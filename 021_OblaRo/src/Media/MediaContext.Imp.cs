@@ -39,6 +39,8 @@ public class MediaContext : ContextBase, IMediaContext, IMediaSessionContext
 	private readonly Lazy<IAnnotationSerializer> _annotationSerializer;
 	private readonly Lazy<IPresentationBindingContext> _bindingContext;
 	private readonly Lazy<IModelLoader> _modelLoader;
+	private readonly Lazy<IHeicRasterizer> _heicRasterizer;
+	private readonly Lazy<ITiffRasterizer> _tiffRasterizer;
 	public ISerializer PdfContentSerializer { get; } = new JsonSerializer();
 
 	public MediaContext(IWorkList workList,
@@ -53,11 +55,15 @@ public class MediaContext : ContextBase, IMediaContext, IMediaSessionContext
 		Lazy<IPdfToolkit> pdfToolkit,
 		Lazy<IAnnotationSerializer> annotationSerializer,
 		Lazy<IModelLoader> modelLoader,
+		Lazy<IHeicRasterizer> heicRasterizer,
+		Lazy<ITiffRasterizer> tiffRasterizer,
 		Func<IAudiovisualSessionPlayer> playerFactory,
 		IOblaRoContext oblaRoContext) : base(oblaRoContext)
 	{
 		_bindingContext = bindingContext;
 		_modelLoader = modelLoader;
+		_heicRasterizer = heicRasterizer;
+		_tiffRasterizer = tiffRasterizer;
 		_mediaProvider = mediaProvider;
 		_fileManager = fileManager;
 		_imageToolkit = imageToolkit;
@@ -247,6 +253,8 @@ public class MediaContext : ContextBase, IMediaContext, IMediaSessionContext
 	IPdfRasterizer IMediaSessionContext.PdfRasterizer => PdfToolkit.Rasterizer;
 	IImageRasterizer IMediaSessionContext.ImageRasterizer => ImageToolkit.Rasterizer;
 	public IModelLoader ModelLoader => _modelLoader.Value;
+	IHeicRasterizer IMediaSessionContext.HeicRasterizer => _heicRasterizer.Value;
+	ITiffRasterizer IMediaSessionContext.TiffRasterizer => _tiffRasterizer.Value;
 
 	IAudiovisualSessionPlayer IMediaSessionContext.CreatePlayer() => MediaProvider.CreatePlayer();
 

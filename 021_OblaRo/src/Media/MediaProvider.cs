@@ -15,6 +15,7 @@ using Data;
 using Drawing;
 using Extensions;
 using Graphics;
+using Graphics.Media;
 using Messaging;
 using Models;
 using Services;

@@ -20,6 +20,12 @@ public enum PdfPageCheckOutcome
 
     /// <summary>The check couldn't read the document.</summary>
     Unreadable,
+
+    /// <summary>The user declined to take the changed pages in. Distinct from the change kinds.</summary>
+    Declined,
+
+    /// <summary>Zero means unchanged: the same as <see cref="Current"/>.</summary>
+    Unchanged = Current,
 }
 
 /// <summary>

@@ -2,7 +2,6 @@ using OblaRo.Collections;
 using OblaRo.Commands;
 using OblaRo.Data;
 using OblaRo.Extensions;
-using OblaRo.Heartbeats;
 using OblaRo.IO;
 using OblaRo.Models;
 using OblaRo.Services;

@@ -1,8 +1,6 @@
 using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.IO;
-using OblaRo.Models.Track;
-using OblaRo.Path;
 using OblaRo.Settings;
 using System;
 using System.Collections.Generic;

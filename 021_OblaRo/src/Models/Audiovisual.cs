@@ -18,9 +18,9 @@ public class Audiovisual : AudiovisualBase<Audiovisual, MediaAttributes, Audiovi
     #region Constructor(s)
 
     /// <summary>
-    /// Always passes MediaType.Audio, even for video files.
+    /// Always passes MediaType.Audiovisual, for audio and video files alike.
     /// </summary>
-    public Audiovisual(IDataContext dataContext) : base(MediaType.Audio, dataContext)
+    public Audiovisual(IDataContext dataContext) : base(MediaType.Audiovisual, dataContext)
     {
     }
 

@@ -7,5 +7,5 @@ namespace OblaRo.Models
     /// Represents an OblaRo <see cref="AudiovisualSegment">AudiovisualSegment</see> record.
     /// </summary>
     public class AudiovisualSegment(IDataContext dataContext)
-        : SegmentBase<AudiovisualSegment, SegmentAttributes, Audiovisual, Clip>(MediaType.Audiovisual, dataContext);
+        : SegmentBase<AudiovisualSegment, SegmentAttributes, Audiovisual, Clip>(MediaType.AudiovisualSegment, dataContext);
 }

@@ -1,10 +1,7 @@
 using OblaRo.Collections;
 using OblaRo.Models;
-using OblaRo.Models.Interfaces;
 using OblaRo.Media;
 using OblaRo.Extensions;
-using OblaRo.Models.Media;
-using OblaRo.Models.Media.L1;
 using System;
 using System.Collections.Generic;
 using System.Linq;

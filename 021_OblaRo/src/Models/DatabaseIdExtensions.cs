@@ -1,11 +1,6 @@
 using OblaRo.Collections;
 using OblaRo.Extensions;
 using OblaRo.Models;
-using OblaRo.Models.Media;
-using OblaRo.Models.Media.L1;
-using OblaRo.Models.Media.L2;
-using OblaRo.Models.Media.L3;
-using OblaRo.Models.Media.L4;
 using OblaRo.Media;
 using System;
 using System.Collections.Generic;

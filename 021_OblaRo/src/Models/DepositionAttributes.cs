@@ -1,8 +1,5 @@
 using System;
 using OblaRo.Data;
-using OblaRo.Models.Interfaces;
-using OblaRo.Models.Media.L1;
-using OblaRo.Web.Extensions;
 
 namespace OblaRo.Models;
 

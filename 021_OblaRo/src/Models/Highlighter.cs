@@ -7,7 +7,7 @@ namespace OblaRo.Models {
     /// Highlighter record with audit fields. AutoId is the storage key, and Id is the number shown
     /// to users.
     /// </summary>
-    public class Highlighter : OblaRo.Record<OblaRo.Models.Highlighter>, OblaRo.IHasColor {
+    public class Highlighter : Record<Highlighter>, OblaRo.IHasColor {
         private int _autoId;
         private int _id;
         private int _createdBy;

@@ -6,7 +6,7 @@ namespace OblaRo.Models
     /// <summary>
     /// A record that can be used in <c>Case</c> hierarchy.
     /// </summary>
-    public interface ICaseRecord : IRecord
+    public partial interface ICaseRecord : IRecord
     {
         /// <summary>
         /// Asynchronous counterpart of AssociatedChanged, declared with AsyncEventHandler rather

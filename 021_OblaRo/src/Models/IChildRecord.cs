@@ -10,7 +10,7 @@ namespace OblaRo.Models
     /// <summary>
     /// A record that has a parent, e.g., L1/L2/L3/L4 media, documents, analysis objects, outlines and bulk printing configurations (which are <see cref="IParentRecord"/>s).
     /// </summary>
-    public interface IChildRecord : ICaseRecord
+    public interface IChildRecord : ICaseRecord, IChild, IComparable
     {
         /// <summary>
         /// This is a separate event from the inherited AssociatedAncestorsChanged; every child
@@ -21,7 +21,7 @@ namespace OblaRo.Models
         /// <summary>
         /// Gets the parent of the record.
         /// </summary>
-        IParentRecord? Parent { get; set; }
+        new IParentRecord? Parent { get; set; }
 
         /// <summary>
         /// Gets or sets the display order, which can be re-sorted in UI contexts.

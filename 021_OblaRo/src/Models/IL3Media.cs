@@ -1,4 +1,3 @@
-using OblaRo.Audio;
 using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Settings;

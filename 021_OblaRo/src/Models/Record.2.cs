@@ -1,7 +1,5 @@
 using OblaRo.Media;
-using OblaRo.Models.Notification;
 using OblaRo.Settings;
-using OblaRo.Web.Annotation.V1;
 
 namespace OblaRo.Models;
 

@@ -221,6 +221,14 @@ public abstract class Record<TSelf> :
     #region methods
 
     /// <summary>
+    /// The next phantom key for a new, unsaved record (see <see cref="Record.GetNextPhantomPrimaryKey"/>).
+    /// </summary>
+    protected static int GetNextPhantomPrimaryKey()
+        => Record.GetNextPhantomPrimaryKey();
+
+    //--------------------------------------------------------------------------
+
+    /// <summary>
     /// Clears [is dirty].
     /// </summary>
     /// <remarks>

@@ -176,7 +176,7 @@ namespace OblaRo.Models
     /// <summary>
     /// Describes a record that can have a user assigned set of case attributes.
     /// </summary>
-    public interface ICaseRecord : IRecord
+    public partial interface ICaseRecord : IRecord
     {
     }
 
@@ -352,7 +352,7 @@ namespace OblaRo.Models
     /// Describes a record that is a parent of one ore more children records which are a specific
     /// <see cref="IChildRecord"/> type.
     /// </summary>
-    public interface IParentRecord<TSelf, TChild> : IParentRecordBase, IParent<TChild>
+    public interface IParentRecord<TSelf, TChild> : IParentRecordBase, IParentRecord, IParent<TChild>
         where TSelf : IParentRecord<TSelf, TChild>
         where TChild : class, IChildRecord
     {

@@ -1,5 +1,4 @@
 using OblaRo.Data;
-using OblaRo.Models.Notification;
 
 namespace OblaRo.Models;
 

@@ -5,7 +5,6 @@ using OblaRo.Extensions;
 using OblaRo.Transcripts;
 using OblaRo.Data;
 using OblaRo.Models;
-using OblaRo.Models.Notification;
 using OblaRo;
 
 namespace OblaRo.Models

@@ -1,7 +1,6 @@
 using System;
 using OblaRo.Data;
 using OblaRo.Models;
-using OblaRo.Models.Notification;
 using OblaRo;
 
 namespace OblaRo.Models

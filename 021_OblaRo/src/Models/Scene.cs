@@ -2,10 +2,8 @@ using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Media;
 using OblaRo.Settings;
-using OblaRo.Document;
 using OblaRo.Extensions;
 using System.Linq;
-using OblaRo.ObjectModel;
 using OblaRo.Logging;
 
 namespace OblaRo.Models
@@ -52,7 +50,7 @@ namespace OblaRo.Models
     public class MediaScene : SceneBase<MediaScene, SceneAttributes, MediaScript>
     {
         public MediaScene(IDataContext dataContext)
-            :base(MediaType.Scene, dataContext)
+            :base(MediaType.MediaScene, dataContext)
         { }
     }
 
@@ -62,7 +60,7 @@ namespace OblaRo.Models
     public class DesignationScene : SceneBase<DesignationScene, SceneAttributes, DesignationScript>
     {
         public DesignationScene(IDataContext dataContext)
-            : base(MediaType.Designation, dataContext)
+            : base(MediaType.DesignationScene, dataContext)
         {
             // Designation scenes start as auto-advancing; other scenes take their flag from
             // SetDefaults or stored data.

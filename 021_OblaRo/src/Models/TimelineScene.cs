@@ -11,7 +11,7 @@ namespace OblaRo.Models;
 public class TimelineScene : SceneBase<TimelineScene, TimelineSceneAttributes, TimelineScript>
 {
 	public TimelineScene([DisallowNull] IDataContext dataContext)
-		: base(MediaType.Timeline, dataContext)
+		: base(MediaType.TimelineScene, dataContext)
 	{
 	}
 

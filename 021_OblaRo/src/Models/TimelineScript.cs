@@ -9,7 +9,7 @@ namespace OblaRo.Models;
 public class TimelineScript : ScriptBase<TimelineScript, TimelineScene>
 {
 	public TimelineScript([DisallowNull] IDataContext dataContext)
-		: base(MediaType.TimelineSession, dataContext)
+		: base(MediaType.TimelineScript, dataContext)
 	{
 	}
 

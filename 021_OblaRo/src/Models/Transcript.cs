@@ -5,8 +5,6 @@ using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Extensions;
 using OblaRo.IO;
-using OblaRo.Tasks;
-using OblaRo.Text;
 using OblaRo.Transcripts;
 
 namespace OblaRo.Models;

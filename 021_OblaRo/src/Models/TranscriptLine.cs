@@ -1,9 +1,7 @@
 using System.Text.Json.Serialization;
 
 using OblaRo.Data;
-using OblaRo.Interfaces;
 using OblaRo.Transcripts;
-using OblaRo.Validation;
 
 namespace OblaRo.Models;
 

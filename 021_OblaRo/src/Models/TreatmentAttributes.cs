@@ -1,6 +1,5 @@
 using OblaRo.Data;
 using OblaRo.IO;
-using OblaRo.Tasks;
 
 namespace OblaRo.Models;
 

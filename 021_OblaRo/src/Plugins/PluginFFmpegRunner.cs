@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using OblaRo.Data;
 using OblaRo.IO;
-using OblaRo.IoC;
 using OblaRo.Media;
 using OblaRo.Models;
 using OblaRo.Services;

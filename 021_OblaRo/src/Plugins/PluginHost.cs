@@ -1,5 +1,4 @@
 using OblaRo.IO;
-using OblaRo.IoC;
 
 namespace OblaRo.Plugins;
 

@@ -291,7 +291,7 @@ public sealed class PluginSession : IDisposable
                 // values are globals at top level, and properties after a dot.
                 var kind = element.GetProperty("kind").GetString() == "function"
                     ? PluginCompletionKind.Function
-                    : target == null ? PluginCompletionKind.Global : PluginCompletionKind.Property;
+                    : target == null ? PluginCompletionKind.Variable : PluginCompletionKind.Property;
                 items.Add(new PluginCompletionItem(name, kind, PluginApiDocs.Lookup(target, name)));
             }
 

@@ -1,4 +1,3 @@
-using OblaRo.ComponentModel;
 using OblaRo.Media;
 using System;
 using System.Collections.Immutable;

@@ -16,7 +16,7 @@ internal static class NativeFilePresentation
 
     presentation.StopViewerPlaylist();
     // The playlist is stopped before the empty composition is attached.
-    presentation.ViewerHost.Attach(Composition.Composition.Empty, AttachMode.Default);
+    presentation.ViewerHost.Attach(Graphics.Composition.Composition.Empty, AttachMode.Default);
     return true;
   }
 
@@ -24,7 +24,7 @@ internal static class NativeFilePresentation
   /// True when a native file's *prompt* visual was replaced by a non-prompt (media)
   /// untrack target, read off the media visuals in the composition.
   /// </summary>
-  public static bool IsPromptReplacedBy(Composition.Composition composition)
+  public static bool IsPromptReplacedBy(Graphics.Composition.Composition composition)
   {
     return composition.Root.FindVisuals(v => v.IsMedia()).Count > 0;
   }
@@ -47,7 +47,7 @@ internal static class NativeFilePresentation
     var host = presentation.PresentationHost;
     var composition = host.State.Composition;
     // Nothing to hide when there is no composition, it is empty, or its root is already hidden.
-    if (composition is null || composition == Composition.Composition.Empty || !composition.Root.IsVisible) {
+    if (composition is null || composition == Graphics.Composition.Composition.Empty || !composition.Root.IsVisible) {
       return;
     }
 

@@ -4,6 +4,7 @@ using OblaRo.Graphics;
 using OblaRo.Graphics.Composition;
 using OblaRo.Settings;
 using OblaRo.Spatial;
+using Layout = OblaRo.Graphics.Layout;
 
 namespace OblaRo.Presentation;
 
@@ -81,7 +82,7 @@ public static class PaneContentInset
   /// Applies the inset to a composition when its theme draws a backing; panes get a zero
   /// inset where no backing is shown.
   /// </summary>
-  public static Composition.Composition Apply(Composition.Composition composition, float thickness)
+  public static Graphics.Composition.Composition Apply(Graphics.Composition.Composition composition, float thickness)
   {
     // Zero thickness or no visible backing resets every pane to a zero inset rather than leaving
     // earlier values.

@@ -3,9 +3,7 @@ using OblaRo.Graphics;
 using OblaRo.IO;
 using OblaRo.Models;
 using OblaRo.Settings;
-using OblaRo.Utilities;
 using OblaRo.Collections;
-using EventLog = OblaRo.Logging.EventLog;
 
 namespace OblaRo.Reporting
 {

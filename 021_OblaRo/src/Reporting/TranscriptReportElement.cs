@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using OblaRo.Graphics;
 using OblaRo.Models;
 using OblaRo.Collections;
-using EventLog = OblaRo.Logging.EventLog;
 
 namespace OblaRo.Reporting
 {

@@ -4,7 +4,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Threading.Tasks;
 
 using OblaRo.Collections;
-using OblaRo.DependencyInjection;
 using OblaRo.Logging;
 using OblaRo.Models;
 using OblaRo.Commands;

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Xml.Serialization;
 using Autofac;
-using OblaRo.AppMessages;
 using OblaRo.Drawing;
 using OblaRo.IO;
 using OblaRo.Messaging;

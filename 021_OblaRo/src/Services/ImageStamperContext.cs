@@ -1,3 +1,5 @@
+using OblaRo.ViewModels;
+
 namespace OblaRo.Services;
 
 /// <summary>

@@ -28,7 +28,7 @@ using OblaRo.Web;
 
 namespace OblaRo.Services;
 
-public interface IOblaRoContext : IAppContext { }
+public partial interface IOblaRoContext : IAppContext { }
 
 [ServiceRegistration(CreationPolicy.Singleton, typeof(IOblaRoContext))]
 public class OblaRoContext : ObservableObject, IOblaRoContext

@@ -1,7 +1,6 @@
 using OblaRo.Models;
 using OblaRo.Transcripts;
 using OblaRo.Collections;
-using OblaRo.Analysis;
 
 namespace OblaRo.Services;
 

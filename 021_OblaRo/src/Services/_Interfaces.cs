@@ -223,7 +223,7 @@ public interface INavigationService : INotify
     Task<bool> UpdateAllBindings(BindingUpdateDirection direction = BindingUpdateDirection.Both);
 }
 
-public interface IOblaRoContext : IAppContext
+public partial interface IOblaRoContext : IAppContext
 {
     /// <summary>
     /// Keep the returned handle for as long as sleep must be held off, then dispose it.

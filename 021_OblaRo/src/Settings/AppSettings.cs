@@ -1,7 +1,5 @@
 using OblaRo.Data;
-using OblaRo.Data.Conversion;
 using OblaRo.Dto.Settings;
-using OblaRo.Graphics.Imaging;
 using OblaRo.IO;
 using OblaRo.Logging;
 using OblaRo.Services;

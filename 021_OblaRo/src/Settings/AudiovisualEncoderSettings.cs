@@ -34,7 +34,7 @@ public class AudiovisualEncoderSettings : SettingsBase<AudiovisualEncoderSetting
         return new AudiovisualEncoderSettings();
     }
 
-    public sealed override void SetDefaults()
+    public override void SetDefaults()
     {
         // Profiles are reset before the name is set, so the SelectedProfile change raised by both
         // setters resolves against the built-in list.

@@ -20,7 +20,7 @@ public class AudiovisualPlayerSettings : SettingsBase<AudiovisualPlayerSettings>
         SetDefaults();
     }
 
-    public sealed override void SetDefaults()
+    public override void SetDefaults()
     {
         var hardware = new[] { Option.Create("Default", "default") };
         HardwareDecoderOptions.SetItems(hardware);

@@ -10,7 +10,7 @@ public class AudiovisualProbeSettings : SettingsBase<AudiovisualProbeSettings>
         return new AudiovisualProbeSettings();
     }
 
-    public sealed override void SetDefaults()
+    public override void SetDefaults()
     {
     }
 }

@@ -7,7 +7,6 @@ using OblaRo.Extensions;
 using OblaRo.IO;
 using OblaRo.Logging;
 using OblaRo.Models;
-using OblaRo.Printers;
 using OblaRo.Services;
 
 namespace OblaRo.Settings;

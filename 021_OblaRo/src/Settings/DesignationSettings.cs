@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
 using CommunityToolkit.Mvvm.ComponentModel;
+using JetBrains.Annotations;
 using OblaRo.Collections;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.Models;
-using OblaRo.Models.Configuration;
 using OblaRo.Properties;
 using OblaRo.Spatial;
 using OblaRo.ViewModels.Designations;

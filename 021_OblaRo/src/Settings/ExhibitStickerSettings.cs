@@ -5,8 +5,6 @@ using OblaRo.Models;
 using OblaRo.Spatial;
 using OblaRo.Drawing.Annotations;
 using OblaRo.Drawing.Shapes;
-using OblaRo.Objects.Texts;
-using static OblaRo.Extensions.VectorExtensions;
 using OblaRo.Extensions;
 using CommunityToolkit.Mvvm.ComponentModel;
 

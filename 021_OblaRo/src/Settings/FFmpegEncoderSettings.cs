@@ -3,7 +3,6 @@ using System.IO;
 
 using OblaRo.IO;
 using OblaRo.Media;
-using Version = OblaRo.Globals.Platform.Version;
 
 namespace OblaRo.Settings
 {

@@ -1,10 +1,7 @@
 using System.Collections.Generic;
 
 using OblaRo.IO;
-using OblaRo.Json;
-using OblaRo.Json.Serialization;
 using OblaRo.Media;
-using Version = OblaRo.Globals.Platform.Version;
 
 namespace OblaRo.Settings;
 

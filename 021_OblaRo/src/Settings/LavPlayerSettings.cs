@@ -2,7 +2,6 @@ using System;
 
 using OblaRo.Collections;
 using OblaRo.Media;
-using Version = OblaRo.Globals.Platform.Version;
 
 namespace OblaRo.Settings
 {

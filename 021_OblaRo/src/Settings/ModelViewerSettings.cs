@@ -2,6 +2,7 @@ using System;
 using OblaRo.Drawing;
 using OblaRo.Graphics;
 using OblaRo.Media;
+using Color = OblaRo.Drawing.Color;
 
 namespace OblaRo.Settings
 {

@@ -1,6 +1,5 @@
 using OblaRo.Collections;
 using OblaRo.Media;
-using Version = OblaRo.Globals.Platform.Version;
 
 namespace OblaRo.Settings
 {

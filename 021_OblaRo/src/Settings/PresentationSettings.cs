@@ -6,10 +6,8 @@ using System.Diagnostics;
 using Extensions;
 using Drawing;
 using Drawing.Effects;
-using Configuration;
 using Collections;
 using Media;
-using Model;
 using Models;
 using Spatial;
 

@@ -1,8 +1,6 @@
 namespace OblaRo.Settings;
 
-using OblaRo.Modeling;
 
-using Configuration;
 using Drawing;
 
 /// <summary>

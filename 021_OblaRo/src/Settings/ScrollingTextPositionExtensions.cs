@@ -2,7 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 using OblaRo.Collections;
 using OblaRo.Graphics;
 using OblaRo.Graphics.Interaction;
-using OblaRo.Persistence;
 
 namespace OblaRo.Settings;
 

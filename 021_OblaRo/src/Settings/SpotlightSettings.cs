@@ -1,7 +1,6 @@
 using OblaRo.Collections;
 using OblaRo.Extensions;
 using OblaRo.Graphics.Interaction;
-using OblaRo.Persistence;
 
 namespace OblaRo.Settings;
 

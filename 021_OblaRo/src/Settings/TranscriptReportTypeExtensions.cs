@@ -1,6 +1,4 @@
 using OblaRo.Extensions;
-using OblaRo.Sessions;
-using OblaRo.Studio;
 
 namespace OblaRo.Settings;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using OblaRo.Collections;
 using OblaRo.Media;
-using Version = OblaRo.Globals.Platform.Version;
 
 namespace OblaRo.Settings
 {

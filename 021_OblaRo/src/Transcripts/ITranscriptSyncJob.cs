@@ -1,5 +1,4 @@
 using OblaRo.Models;
-using OblaRo.Services.Background;
 using OblaRo.Settings;
 using OblaRo.Threading;
 using OblaRo.ViewModels.Designations;

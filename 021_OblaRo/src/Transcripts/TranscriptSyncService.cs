@@ -12,7 +12,6 @@ using OblaRo.Transcripts.Gentle;
 using OblaRo.ViewModels.Designations;
 using System.Diagnostics;
 using System.Globalization;
-using Str = OblaRo.Diagnostics.Str;
 
 namespace OblaRo.Transcripts;
 
@@ -21,7 +20,7 @@ namespace OblaRo.Transcripts;
 /// <summary>
 /// The default transcript syncing implementation.
 /// </summary>
-[ServiceRegistration(ServiceRegistrationAttribute.CreationPolicy.Singleton, typeof(ITranscriptSyncService))]
+[ServiceRegistration(CreationPolicy.Singleton, typeof(ITranscriptSyncService))]
 public class TranscriptSyncService
 	: ServiceBase
 	, ITranscriptSyncService

@@ -4,17 +4,11 @@ using System.Globalization;
 using System.Timers;
 using OblaRo.Collections;
 using OblaRo.Data;
-using OblaRo.Exceptions;
 using OblaRo.Extensions;
 using OblaRo.Media;
 using OblaRo.Models;
-using OblaRo.Models.Channels;
-using OblaRo.Models.Enums;
-using OblaRo.Models.Notification;
 using OblaRo.Services;
-using OblaRo.Services.Dispatcher;
 using OblaRo.Threading;
-using OblaRo.Utilities;
 using OblaRo.ViewModels.Designations;
 
 namespace OblaRo.Transcripts
@@ -22,7 +16,6 @@ namespace OblaRo.Transcripts
 	/// <summary>
 	/// Provides methods for managing/manipulating deposition transcripts.
 	/// </summary>
-	[ServiceRegistration(CreationPolicy.Singleton, typeof(ITranscriptToolkit))]
 	public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
 	{
 		private static readonly char[] Prefixes = { 'Q', 'A' };

@@ -5,15 +5,9 @@ using System.Linq;
 using System.Text.Json;
 using OblaRo.Collections;
 using OblaRo.Extensions;
-using OblaRo.Timeline;
 using OblaRo.Services;
-using OblaRo.Services.Graphics;
 using OblaRo.Data;
-using OblaRo.Data.Filters;
-using OblaRo.Mobile;
 using OblaRo.Models;
-using OblaRo.Web.Contracts.Media;
-using OblaRo.Services.Models;
 using OblaRo.Comparers;
 
 namespace OblaRo.Transcripts;

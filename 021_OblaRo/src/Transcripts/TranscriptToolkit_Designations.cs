@@ -1,4 +1,3 @@
-using OblaRo.Capabilities;
 using OblaRo.Collections;
 using OblaRo.Commands;
 using OblaRo.Data;
@@ -6,13 +5,11 @@ using OblaRo.Drawing;
 using OblaRo.Drawing.Animation;
 using OblaRo.Extensions;
 using OblaRo.Graphics.Composition;
-using OblaRo.Injection;
 using OblaRo.Logging;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.Designations;
-using OblaRo.ViewModels.Media.Models;
 using OblaRo.ViewModels.Presentation;
 
 namespace OblaRo.Transcripts;

@@ -1,3 +1,5 @@
+using OblaRo.ViewModels.Designations;
+
 namespace OblaRo.Transcripts;
 
 public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit

@@ -1,15 +1,7 @@
 using Autofac;
 using OblaRo.Extensions;
-using OblaRo.Foundation;
-using OblaRo.Foundation.Exceptions;
 using OblaRo.Models;
 using OblaRo.ViewModels.Designations;
-using OblaRo.ViewModels.Resources;
-using OblaRo.ViewModels.Transcripts;
-using OblaRo.Web.Contracts.InternalResources;
-using OblaRo.Web.Contracts.InternalResources.Access.Requests;
-using OblaRo.Web.Contracts.InternalResources.Transcripts.Models;
-using OblaRo.Web.Contracts.InternalResources.Transcripts.Requests;
 using TranscriptSyncProblem = OblaRo.ViewModels.Designations.TranscriptSyncProblem;
 
 namespace OblaRo.Transcripts;

@@ -5,21 +5,17 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using OblaRo.Collections;
 using OblaRo.Commands;
 using OblaRo.Data;
-using OblaRo.Diagnostics;
 using OblaRo.Dto;
 using OblaRo.IO;
 using OblaRo.Models;
 using OblaRo.Services;
-using OblaRo.Services.Diagnostics;
-using OblaRo.Services.Serialization;
-using OblaRo.Services.ViewModels;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.Designations;
 
 using System.Xml.Serialization;
 
 using Index = System.Index;
-using TimeRange = OblaRo.Models.TimeRange;
+using TimeRange = OblaRo.TimeRange;
 
 namespace OblaRo.Transcripts;
 

@@ -1,11 +1,8 @@
 using CommunityToolkit.Mvvm.Input;
-using OblaRo.Applications;
 using OblaRo.Collections;
-using OblaRo.ComponentModel;
 using OblaRo.Logging;
 using OblaRo.Models;
 using OblaRo.Services;
-using OblaRo.Threading.Tasks;
 
 namespace OblaRo.ViewModels;
 

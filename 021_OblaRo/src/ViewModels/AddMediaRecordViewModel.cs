@@ -1,13 +1,9 @@
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using OblaRo.Applications;
-using OblaRo.ComponentModel;
 using OblaRo.Devices;
-using OblaRo.DI;
 using OblaRo.IO;
 using OblaRo.Media;
 using OblaRo.Models;
-using OblaRo.Presentation.Controllers;
 using OblaRo.Services;
 using System.ComponentModel.DataAnnotations;
 using System.Threading.Tasks;

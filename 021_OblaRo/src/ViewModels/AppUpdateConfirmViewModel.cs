@@ -1,7 +1,6 @@
 using OblaRo.Collections;
 using OblaRo.Models;
 using OblaRo.Services;
-using OblaRo.Windows;
 
 namespace OblaRo.ViewModels;
 

@@ -5,10 +5,8 @@ using OblaRo.Collections;
 using OblaRo.Commands;
 using OblaRo.Extensions;
 using OblaRo.Models;
-using OblaRo.Patterns.DependencyInjection;
 using OblaRo.Services;
 using OblaRo.Threading;
-using OblaRo.Windows;
 
 namespace OblaRo.ViewModels;
 

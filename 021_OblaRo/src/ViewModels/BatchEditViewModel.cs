@@ -8,10 +8,8 @@ using OblaRo.Comparers;
 using OblaRo.Data;
 using OblaRo.Extensions;
 using OblaRo.Models;
-using OblaRo.Patterns.DependencyInjection;
 using OblaRo.Services;
 using OblaRo.Threading;
-using OblaRo.Windows;
 
 namespace OblaRo.ViewModels;
 

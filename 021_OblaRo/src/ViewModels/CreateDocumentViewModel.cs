@@ -8,7 +8,6 @@ using OblaRo.Settings;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using static OblaRo.Models.OblaRoSchema;
 using OblaRo.Commands;
 
 namespace OblaRo.ViewModels

@@ -4,7 +4,6 @@ using OblaRo.Services;
 using OblaRo.Settings;
 using System;
 using System.Threading.Tasks;
-using static OblaRo.Services.DocumentService;
 using OblaRo.Models;
 using OblaRo.Data;
 using OblaRo.Plugins;

@@ -1,5 +1,4 @@
 using OblaRo.Collections;
-using OblaRo.Collections.Extensions;
 using OblaRo.Devices;
 using OblaRo.Models;
 

@@ -8,7 +8,6 @@ using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Transcripts;
 using Autofac;
-using OblaRo.Dialogs;
 
 namespace OblaRo.ViewModels
 {

@@ -3,7 +3,6 @@ using OblaRo.Devices;
 using OblaRo.Extensions;
 using OblaRo.IO.Export;
 using OblaRo.Models;
-using OblaRo.Present;
 using OblaRo.Services;
 
 namespace OblaRo.ViewModels;

@@ -1,15 +1,12 @@
 using System.Linq;
 using OblaRo.Collections;
 using OblaRo.Commands;
-using OblaRo.Enums;
 using OblaRo.Extensions;
-using OblaRo.InversionOfControl;
 using OblaRo.IO;
 using OblaRo.Logging;
 using OblaRo.Messaging;
 using OblaRo.Models;
 using OblaRo.Threading;
-using OblaRo.TypeHandling;
 using OblaRo.Utils;
 
 namespace OblaRo.ViewModels;

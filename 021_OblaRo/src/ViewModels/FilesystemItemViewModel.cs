@@ -5,7 +5,6 @@ using OblaRo.IO;
 using OblaRo.Logging;
 using OblaRo.Media;
 using OblaRo.Services;
-using OblaRo.Services.Composition;
 using OblaRo.Threading;
 using System.ComponentModel;
 

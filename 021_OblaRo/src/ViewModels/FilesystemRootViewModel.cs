@@ -1,6 +1,5 @@
 using OblaRo.Collections;
 using OblaRo.Extensions;
-using OblaRo.InversionOfControl;
 using OblaRo.IO;
 using OblaRo.Media;
 using OblaRo.Models;

@@ -1,7 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using OblaRo.Environment;
 using OblaRo.Logging;
-using OblaRo.Validation;
 using System;
 using System.ComponentModel.DataAnnotations;
 

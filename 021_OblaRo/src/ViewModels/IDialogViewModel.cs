@@ -7,6 +7,13 @@ using System.Threading.Tasks;
 namespace OblaRo.ViewModels;
 
 /// <summary>
+/// A dialog that closes with a <see cref="DialogResult"/>.
+/// </summary>
+public interface IDialogViewModel : IDialogViewModel<DialogResult>
+{
+}
+
+/// <summary>
 /// A contract for view models with a view that can be shown and closed like a modal dialog.
 /// </summary>
 public interface IDialogViewModel<TResult> : IWindowViewModel

@@ -1,7 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using OblaRo.Applications;
-using OblaRo.ComponentModel;
 using OblaRo.Devices;
 using OblaRo.Models;
 using System.Threading.Tasks;

@@ -1,13 +1,10 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using OblaRo.Applications;
 using OblaRo.Collections;
-using OblaRo.ComponentModel;
 using OblaRo.Devices;
 using OblaRo.Logging;
 using OblaRo.Models;
 using OblaRo.Services;
-using OblaRo.Validation;
 
 namespace OblaRo.ViewModels;
 

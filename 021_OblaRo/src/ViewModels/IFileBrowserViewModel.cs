@@ -1,6 +1,4 @@
 using CommunityToolkit.Mvvm.Input;
-using OblaRo.ComponentModel;
-using OblaRo.Foundation.Extensions;
 using OblaRo.IO;
 using OblaRo.Media;
 using OblaRo.Services;

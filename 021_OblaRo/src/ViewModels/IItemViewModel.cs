@@ -37,3 +37,11 @@ public interface IItemViewModel : ISelectable
 	/// </summary>
 	bool HasItem { get; }
 }
+
+/// <summary>
+/// An item view model that wraps an item of type <typeparamref name="T"/>.
+/// </summary>
+public interface IItemViewModel<T> : IItemViewModelBase<T>
+    where T : class
+{
+}

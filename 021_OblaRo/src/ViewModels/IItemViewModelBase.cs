@@ -1,4 +1,3 @@
-using OblaRo.ComponentModel;
 using OblaRo.Devices;
 
 namespace OblaRo.ViewModels;

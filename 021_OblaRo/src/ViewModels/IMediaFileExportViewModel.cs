@@ -9,7 +9,7 @@ namespace OblaRo.ViewModels
     /// Defines a view model used by a user interface that allows the
     /// user to set up and perform an export.
     /// </summary>
-    public interface IMediaFileExportViewModel :
+    public partial interface IMediaFileExportViewModel :
         IDialogViewModel,
         IMvxViewModelResult<DialogResult>,
         OblaRo.Devices.IHasDisplay,

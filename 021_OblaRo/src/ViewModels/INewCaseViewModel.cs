@@ -1,7 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using OblaRo.Applications;
-using OblaRo.Foundation.Extensions;
 using OblaRo.IO;
 using OblaRo.Media;
 using OblaRo.Models;

@@ -1,10 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using OblaRo.Events;
-using OblaRo.Systems;
 using OblaRo.Threading;
-using OblaRo.Threading.Tasks;
-using OblaRo.Timing;
 
 namespace OblaRo.ViewModels;
 

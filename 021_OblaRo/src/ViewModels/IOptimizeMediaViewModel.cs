@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.Input;
 using OblaRo.Collections;
 using OblaRo.Media;
 using OblaRo.Models;
-using OblaRo.Threading.Tasks;
 
 namespace OblaRo.ViewModels;
 

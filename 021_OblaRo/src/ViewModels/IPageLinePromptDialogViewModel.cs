@@ -1,8 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using OblaRo.Environment;
 using OblaRo.Logging;
 using OblaRo.Media;
-using OblaRo.Validation;
 using System.ComponentModel.DataAnnotations;
 
 namespace OblaRo.ViewModels;

@@ -1,8 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Microsoft.IdentityModel.Tokens;
-using OblaRo.Environment;
-using OblaRo.Validation;
 using System.IO.Enumeration;
 
 namespace OblaRo.ViewModels;

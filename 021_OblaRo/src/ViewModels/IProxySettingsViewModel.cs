@@ -1,7 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using OblaRo.Environment;
-using OblaRo.Security;
 using OblaRo.Settings;
 
 namespace OblaRo.ViewModels;

@@ -5,7 +5,6 @@ using OblaRo.Media;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Threading;
-using OblaRo.Threading.Tasks;
 using System.Threading.Tasks;
 
 namespace OblaRo.ViewModels;

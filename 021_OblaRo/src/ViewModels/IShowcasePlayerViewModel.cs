@@ -1,10 +1,5 @@
-using OblaRo.Applications;
-using OblaRo.ComponentModel;
 using OblaRo.Models;
 using OblaRo.Presentation.Composition;
-using OblaRo.Presentation.Controllers;
-using OblaRo.Presentation.Layers;
-using OblaRo.Presentation.ViewModels;
 using System;
 using System.Threading.Tasks;
 

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using OblaRo.Collections;
-using OblaRo.Environment;
 using OblaRo.Logging;
 using OblaRo.Threading;
 
@@ -10,7 +9,7 @@ namespace OblaRo.ViewModels;
 /// <summary>
 /// A contract for view models with a task list view.
 /// </summary>
-public interface ITaskManagerViewModel : IDialogViewModel
+public partial interface ITaskManagerViewModel : IDialogViewModel
 {
     /// <summary>
     /// The collection of work the view displays.

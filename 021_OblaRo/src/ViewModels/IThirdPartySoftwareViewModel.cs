@@ -1,9 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using OblaRo.Environment;
 using OblaRo.Logging;
 using OblaRo.Models;
-using OblaRo.Security;
 
 namespace OblaRo.ViewModels;
 
@@ -13,7 +11,7 @@ namespace OblaRo.ViewModels;
 /// </summary>
 /// <remarks>The view may be displayed either as a modal dialog via <see cref="IDialogViewModel{TResult}.ShowDialog()"/>
 /// or inline, as a nested component within another view.</remarks>
-public interface IThirdPartySoftwareViewModel : IDialogViewModel
+public partial interface IThirdPartySoftwareViewModel : IDialogViewModel
 {
 	/// <summary>
 	/// Presents the licence of the given third-party software package from the list the dialog

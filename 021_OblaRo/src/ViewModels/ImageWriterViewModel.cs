@@ -6,7 +6,6 @@ using OblaRo.IO;
 using OblaRo.IO.Export;
 using OblaRo.Media;
 using OblaRo.Presentation.Composition;
-using OblaRo.Presentation.State;
 using OblaRo.Services;
 using OblaRo.Settings;
 

@@ -8,13 +8,9 @@ using OblaRo.IO;
 using OblaRo.IO.Import;
 using OblaRo.Logging;
 using OblaRo.Models;
-using OblaRo.Persistence;
-using OblaRo.Persistence.Contracts;
 using OblaRo.Settings;
 using OblaRo.Services;
 using OblaRo.Threading;
-using OblaRo.Threading.Models;
-using Str = OblaRo.StringConstants;
 
 namespace OblaRo.ViewModels;
 

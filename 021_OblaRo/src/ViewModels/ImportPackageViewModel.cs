@@ -1,8 +1,6 @@
 using Autofac;
 using OblaRo.IO;
 using OblaRo.Settings;
-using OblaRo.Threading.Models;
-using OblaRo.Timeline.Models;
 
 namespace OblaRo.ViewModels;
 

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Autofac;
 using MvvmCross.ViewModels;
 using OblaRo.Collections;
-using OblaRo.Collections.Extensions;
 using OblaRo.Comparers;
 using OblaRo.Data;
 using OblaRo.Extensions;
@@ -13,15 +12,9 @@ using OblaRo.IO;
 using OblaRo.IO.Import;
 using OblaRo.Logging;
 using OblaRo.Models;
-using OblaRo.Persistence;
-using OblaRo.Persistence.Contracts;
 using OblaRo.Services;
-using OblaRo.Showfiles;
-using OblaRo.Showfiles.Writers;
 using OblaRo.Settings;
 using OblaRo.Threading;
-using OblaRo.Threading.Models;
-using Str = OblaRo.StringConstants;
 
 namespace OblaRo.ViewModels;
 

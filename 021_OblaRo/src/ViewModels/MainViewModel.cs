@@ -12,7 +12,7 @@ namespace OblaRo.ViewModels
     /// <summary>
     /// Represents the primary app window.
     /// </summary>
-    [ServiceRegistration(CreationPolicy.Singleton, typeof(IMainViewModel))]
+    [ServiceRegistration(CreationPolicy.Singleton, typeof(IMainViewModel), typeof(IWindowViewModel))]
     public class MainViewModel : WindowViewModelBase, IMainViewModel
     {
         Color _borderColor;
@@ -24,7 +24,7 @@ namespace OblaRo.ViewModels
         /// <summary>
         /// Initializes a new instance of <see cref="MainViewModel" />.
         /// </summary>
-        public MainViewModel(ISystemInfo system, IThemeManager themeManager,
+        public MainViewModel(ISystemInfo system, Themes.IThemeManager themeManager,
             IStatusBarViewModel statusBarModel,
             IMenuViewModel menuModel,
             IWorkspacesViewModel workspacesModel,
@@ -209,7 +209,7 @@ namespace OblaRo.ViewModels
         /// <summary>
         /// Gets a value that indicates the current theme manager.
         /// </summary>
-        public IThemeManager ThemeManager { get; }
+        public Themes.IThemeManager ThemeManager { get; }
         /// <summary>
         /// Gets a value that indicates the current system information.
         /// </summary>

@@ -14,13 +14,13 @@ namespace OblaRo.ViewModels
 {
 	public abstract class MediaBarViewModelBase : DockableViewModelBase
 	{
-		private readonly IThemeManager _themes;
+		private readonly Themes.IThemeManager _themes;
 
 		protected MediaBarViewModelBase(IDocumentsTabViewModel documentsTabModel, IAudiovisualsTabViewModel videosTabModel,
 			ITranscriptsTabViewModel transcriptsTabModel, IDesignationsTabViewModel designationsTabModel,
 			IMediaScriptsTabViewModel mediaScriptsTabModel, ITimelineScriptsTabViewModel timelineScriptsTabModel,
 			INotebooksTabViewModel notebooksTabModel, IModelsTabViewModel modelsTabModel,
-			ITranscriptToolkit transcriptToolkit, IThemeManager themes, IViewModelContext viewModelContext)
+			ITranscriptToolkit transcriptToolkit, Themes.IThemeManager themes, IViewModelContext viewModelContext)
 			: base(viewModelContext)
 		{
 			TranscriptToolkit = transcriptToolkit;
@@ -371,7 +371,7 @@ namespace OblaRo.ViewModels
 			switch (e.PropertyName)
 			{
 				case null:
-				case nameof(IThemeManager.CurrentThemeId):
+				case nameof(Themes.IThemeManager.CurrentThemeId):
 					UpdateDisplayName();
 					break;
 			}

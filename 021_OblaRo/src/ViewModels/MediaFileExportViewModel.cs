@@ -9,9 +9,8 @@ using OblaRo.Settings;
 
 namespace OblaRo.ViewModels;
 
-public interface IMediaFileExportViewModel : IDialogViewModel<DialogResult>
+public partial interface IMediaFileExportViewModel : IDialogViewModel<DialogResult>
 {
-    Task<IReadOnlyArray<IMediaRecord>> GetRecordsToExport();
 }
 
 [ServiceRegistration(CreationPolicy.PerDependency, typeof(IMediaFileExportViewModel))]

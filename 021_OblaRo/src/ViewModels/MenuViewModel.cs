@@ -1,7 +1,5 @@
 using System.Linq;
 using OblaRo.Commands;
-using OblaRo.Dependencies;
-using OblaRo.Dependencies.Behaviors;
 using OblaRo.Extensions;
 using OblaRo.IO;
 using OblaRo.IO.Export;
@@ -32,7 +30,7 @@ namespace OblaRo.ViewModels
     private readonly Lazy<IPluginRegistry> _pluginRegistry;
     private IReadOnlyList<PluginReportMenuItem> _pluginReports = Array.Empty<PluginReportMenuItem>();
 
-    public MenuViewModel(IThemeManager themeManager, Lazy<IPluginRegistry> pluginRegistry, IViewModelContext viewModelContext)
+    public MenuViewModel(Themes.IThemeManager themeManager, Lazy<IPluginRegistry> pluginRegistry, IViewModelContext viewModelContext)
       : base(viewModelContext)
     {
       OblaRoContext.AppSettings.General.RecentCasePaths.ItemsChanged += HandleRecentCasePathsChanged;
@@ -129,7 +127,7 @@ namespace OblaRo.ViewModels
       }
     }
 
-    public IThemeManager ThemeManager { get; }
+    public Themes.IThemeManager ThemeManager { get; }
 
     public CheckForUpdatesCommandParameter CheckForUpdatesCommandParameter { get; } = new CheckForUpdatesCommandParameter
     {

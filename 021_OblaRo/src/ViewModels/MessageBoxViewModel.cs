@@ -1,7 +1,5 @@
 using OblaRo.Commands;
 using OblaRo.Devices;
-using OblaRo.Dependencies;
-using OblaRo.Dependencies.Behaviors;
 using OblaRo.Extensions;
 using OblaRo.Properties;
 using OblaRo.Services;

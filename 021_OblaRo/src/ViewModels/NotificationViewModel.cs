@@ -3,33 +3,14 @@ using System.Collections.Generic;
 using System.Linq;
 using OblaRo.Collections;
 using OblaRo.Commands;
-using OblaRo.Commands.Navigation;
 using OblaRo.Devices;
-using OblaRo.Eventing;
 using OblaRo.Extensions;
 using OblaRo.Graphics;
 using OblaRo.IO;
 using OblaRo.Logging;
 using OblaRo.Media;
-using OblaRo.Media.Backgrounds;
-using OblaRo.Models.Playback.RemoteSources;
-using OblaRo.Services.Filtering;
-using OblaRo.Services.Navigation;
-using OblaRo.Services.RemoteControl;
 using OblaRo.Threading;
-using OblaRo.Topics;
-using OblaRo.ViewModels.Dashboard;
-using OblaRo.ViewModels.Detail;
-using OblaRo.ViewModels.Messages;
-using OblaRo.ViewModels.Workspace;
-using OblaRo.ViewModels.Workspace.Media;
-using OblaRo.IO.Filters;
 using OblaRo.Data;
-using OblaRo.Data.Entities.CaseEntities;
-using OblaRo.Media.Extensions;
-using OblaRo.Threading.Tasks;
-using OblaRo.Data.Entities.CaseEntities.ClassRoster;
-using OblaRo.Data.Entities;
 using OblaRo.Services;
 
 namespace OblaRo.ViewModels;
@@ -38,7 +19,7 @@ namespace OblaRo.ViewModels;
 /// View model for one background work item in the notification list. It mirrors the work's progress
 /// into bindable flags and dismisses itself once the work finishes with nothing to show.
 /// </summary>
-[ServiceRegistration(Autofac.CreationPolicy.PerDependency, typeof(INotificationViewModel))]
+[ServiceRegistration(CreationPolicy.PerDependency, typeof(INotificationViewModel))]
 public class NotificationViewModel : ViewModelBase, INotificationViewModel
 {
     private IDisposable? _workProgressSubscription;

@@ -4,12 +4,10 @@ using Autofac;
 using OblaRo.Devices;
 using OblaRo.Extensions;
 using OblaRo.Media;
-using OblaRo.Modules;
-using OblaRo.Services.Navigation;
 
 namespace OblaRo.ViewModels;
 
-[ServiceRegistration(Autofac.CreationPolicy.PerDependency, typeof(INumericPromptDialogViewModel))]
+[ServiceRegistration(CreationPolicy.PerDependency, typeof(INumericPromptDialogViewModel))]
 public class NumericPromptDialogViewModel : PromptDialogViewModel, INumericPromptDialogViewModel
 {
     public NumericPromptDialogViewModel(IViewModelContext viewModelContext) : base(viewModelContext)

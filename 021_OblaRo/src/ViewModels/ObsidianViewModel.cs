@@ -9,10 +9,7 @@ using OblaRo.Extensions;
 using OblaRo.IO;
 using OblaRo.Logging;
 using OblaRo.Media;
-using OblaRo.Modules;
 using OblaRo.Services;
-using OblaRo.Services.Navigation;
-using OblaRo.ViewModels.Detail;
 
 namespace OblaRo.ViewModels;
 
@@ -20,7 +17,7 @@ namespace OblaRo.ViewModels;
 /// Developer playground dialog. It times PDF rendering over one file or a whole folder and plays a
 /// test video.
 /// </summary>
-[ServiceRegistration(Autofac.CreationPolicy.PerDependency, typeof(IObsidianViewModel))]
+[ServiceRegistration(CreationPolicy.PerDependency, typeof(IObsidianViewModel))]
 public class ObsidianViewModel : DialogViewModelBase, IObsidianViewModel
 {
     private IMediaProvider MediaProvider { get; }

@@ -3,7 +3,6 @@ using OblaRo.Collections;
 using OblaRo.Commands;
 using OblaRo.Extensions;
 using OblaRo.Media;
-using OblaRo.Modules;
 
 namespace OblaRo.ViewModels;
 
@@ -11,7 +10,7 @@ namespace OblaRo.ViewModels;
 /// Options dialog for optimizing media. It lets the user keep the original size or scale video to
 /// one preset height.
 /// </summary>
-[ServiceRegistration(Autofac.CreationPolicy.PerDependency, typeof(IOptimizeMediaViewModel))]
+[ServiceRegistration(CreationPolicy.PerDependency, typeof(IOptimizeMediaViewModel))]
 public class OptimizeMediaViewModel : DialogViewModelBase, IOptimizeMediaViewModel
 {
     public OptimizeMediaViewModel(IViewModelContext viewModelContext) : base(viewModelContext)

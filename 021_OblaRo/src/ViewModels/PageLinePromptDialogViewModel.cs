@@ -1,4 +1,3 @@
-using OblaRo.ServiceLayer;
 using OblaRo.Services;
 
 namespace OblaRo.ViewModels

@@ -8,7 +8,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Messaging;
 using Humanizer;
 using OblaRo.Collections;
-using OblaRo.ComponentModel;
 using OblaRo.Data;
 using OblaRo.Extensions;
 using OblaRo.Logging;

@@ -3,7 +3,7 @@ using OblaRo.Threading;
 
 namespace OblaRo.ViewModels;
 
-public interface ITaskManagerViewModel : IDialogViewModel { }
+public partial interface ITaskManagerViewModel : IDialogViewModel { }
 
 [ServiceRegistration(CreationPolicy.PerDependency, typeof(ITaskManagerViewModel))]
 public class TaskManagerViewModel : DialogViewModelBase, ITaskManagerViewModel

@@ -6,12 +6,11 @@ using OblaRo.Models;
 
 namespace OblaRo.ViewModels;
 
-public interface IThirdPartySoftwareViewModel : IDialogViewModel
+public partial interface IThirdPartySoftwareViewModel : IDialogViewModel
 {
 	ThirdPartySoftware SelectedSoftware { get; }
 	bool HasSelectedSoftware { get; }
 
-	void ShowLicense(ThirdPartySoftware software);
 	void HideLicense();
 }
 

@@ -1,5 +1,4 @@
 using OblaRo.Extensions;
-using OblaRo.ServiceLayer;
 using OblaRo.Services;
 
 namespace OblaRo.ViewModels

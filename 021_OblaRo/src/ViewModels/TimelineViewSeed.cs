@@ -1,4 +1,3 @@
-using OblaRo.Shared.Time;
 
 namespace OblaRo.ViewModels;
 

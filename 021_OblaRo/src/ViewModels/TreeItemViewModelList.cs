@@ -21,9 +21,11 @@ using OblaRo.ViewModels.MediaTrees;
 
 public class TreeItemViewModelList<TTreeNode, TItem>(
     ITreeItemViewModel owner)
-    : TreeNodeList<TTreeNode, TItem>(owner)
+    : TreeNodeList<TTreeNode, TItem>(owner), ITreeItemViewModelList
     where TTreeNode : class, ITreeItemViewModel
     where TItem : class, IEquivalence, IHierarchic {
+    IReadOnlyArray<ITreeItemViewModel> ITreeItemViewModelList.SelectedDescendants => SelectedDescendants;
+
     /// <summary>
     /// Reduces a selection to what the tree's selection mode allows. None gives an empty set,
     /// Single keeps only the first node, and Siblings keeps the nodes that share the first node's

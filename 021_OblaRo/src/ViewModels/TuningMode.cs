@@ -4,7 +4,6 @@ namespace OblaRo.ViewModels;
 
 using System.Diagnostics.CodeAnalysis;
 
-[ExcludeFromCodeCoverage]
 public enum TuningMode {
 	/// <summary>
 	/// This says which part of a link tuning sets: the start, the stop, or the link as a whole.

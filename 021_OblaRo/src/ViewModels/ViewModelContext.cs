@@ -14,8 +14,8 @@ namespace OblaRo.ViewModels;
 /// Registered as a singleton, so every view model resolved through the container shares this
 /// context. Per-view-model objects come from the factories instead.
 /// </summary>
-[ServiceRegistration(CreationPolicy.Singleton, new[] { typeof(IViewModelContext) })]
-public class ViewModelContext : ContextBase, IViewModelContext
+[ServiceRegistration(CreationPolicy.Singleton, new[] { typeof(IViewModelContext), typeof(ITreeItemContext) })]
+public class ViewModelContext : ContextBase, IViewModelContext, ITreeItemContext
 {
     private readonly Func<IUndoService> _undoServiceFactory;
 

@@ -5,7 +5,6 @@ namespace OblaRo.Web
 	using System.Threading.Tasks;
 
 	using OblaRo.Licensing;
-	using OblaRo.Web.Contracts.Auth.V2;
 	using OblaRo.Web.Contracts.V1.Catalog;
 	using OblaRo.Web.Contracts.V1.Commerce;
 	using OblaRo.Web.Contracts.V2.Commerce;

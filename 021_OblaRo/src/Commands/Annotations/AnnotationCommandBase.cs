@@ -1,16 +1,13 @@
+using OblaRo.Commands.Presentation;
 namespace OblaRo.Commands.Annotations;
 
-using OblaRo.Designations;
-using OblaRo.Messages;
 using OblaRo.Graphics;
 using OblaRo.Graphics.Composition;
 using OblaRo.Presentation;
 using OblaRo.Presentation.Composition;
 using OblaRo.Presentation.Commands;
-using OblaRo.Presentation.Visuals;
 using OblaRo.ViewModels.Presentation;
 using OblaRo.ViewModels;
-using OblaRo.Presentation.Visuals.Builders;
 
 public abstract class AnnotationCommandBase : PresentationViewModelCommandBase {
 	protected AnnotationCommandBase(ICommandContext commandContext)

@@ -3,7 +3,6 @@ namespace OblaRo.Commands.Annotations;
 using OblaRo.Drawing;
 using OblaRo.Presentation;
 using OblaRo.Presentation.Commands;
-using OblaRo.Presentation.Visuals;
 using OblaRo.ViewModels.Presentation;
 
 /// <summary>

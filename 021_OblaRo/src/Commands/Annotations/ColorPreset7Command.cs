@@ -1,5 +1,3 @@
-using OblaRo.Application.Commands.Annotations;
-using OblaRo.Application.Commands.Services;
 
 namespace OblaRo.Commands.Annotations;
 

@@ -1,3 +1,4 @@
+using OblaRo.Commands.Presentation;
 namespace OblaRo.Commands.Annotations;
 
 using OblaRo.Presentation;

@@ -1,3 +1,7 @@
+using OblaRo.ViewModels.Presentation;
+using OblaRo.Drawing;
+using OblaRo.Drawing.Annotations;
+
 namespace OblaRo.Commands.Annotations;
 
 [ServiceRegistration(CreationPolicy.Singleton, typeof(IDuplicateContextualCommand))]

@@ -1,3 +1,4 @@
+using OblaRo.Commands.Presentation;
 using OblaRo.Presentation;
 
 namespace OblaRo.Commands.Annotations;

@@ -1,3 +1,5 @@
+using OblaRo.Commands.Presentation;
+using OblaRo.ViewModels.Presentation;
 using OblaRo.Presentation;
 
 namespace OblaRo.Commands.Annotations;

@@ -1,3 +1,4 @@
+using OblaRo.ViewModels.Presentation;
 using OblaRo.Presentation;
 using OblaRo.Presentation.Composition;
 

@@ -1,3 +1,4 @@
+using OblaRo.ViewModels.Presentation;
 using OblaRo.Graphics;
 using OblaRo.Graphics.Composition;
 using OblaRo.Presentation;

@@ -1,3 +1,4 @@
+using OblaRo.ViewModels.Presentation;
 using OblaRo.Collections;
 
 namespace OblaRo.Commands.Annotations;

@@ -1,3 +1,4 @@
+using OblaRo.Commands.Presentation;
 using System.Diagnostics.CodeAnalysis;
 
 namespace OblaRo.Commands.Annotations;

@@ -1,3 +1,6 @@
+using OblaRo.Commands.Presentation;
+using OblaRo.Presentation;
+
 namespace OblaRo.Commands.Annotations;
 
 [Service<IRedactToolCommand>(CreationPolicy.Singleton)]

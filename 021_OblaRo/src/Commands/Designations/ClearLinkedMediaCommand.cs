@@ -6,7 +6,6 @@ using OblaRo.ViewModels.Presentation;
 
 namespace OblaRo.Commands.Designations;
 
-using OblaRo.Scripting;
 
 [ServiceRegistration(CreationPolicy.Singleton, typeof(IClearLinkedMediaCommand))]
 public class ClearLinkedMediaCommand : PresentationViewModelCommandBase, IClearLinkedMediaCommand

@@ -1,3 +1,6 @@
+using OblaRo.ViewModels;
+using OblaRo.ViewModels.Designations;
+
 namespace OblaRo.Commands.Designations;
 
 [ServiceRegistration(CreationPolicy.Singleton, typeof(ISaveTunePositionAndSelectNextCommand))]

@@ -1,3 +1,5 @@
+using OblaRo.ViewModels.Designations;
+
 namespace OblaRo.Commands.Designations;
 
 [ServiceRegistration(CreationPolicy.Singleton, typeof(ISplitDesignationListCommand))]

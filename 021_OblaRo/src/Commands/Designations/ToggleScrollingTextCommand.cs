@@ -1,3 +1,5 @@
+using OblaRo.Commands.Presentation;
+using OblaRo.ViewModels.Presentation;
 namespace OblaRo.Commands.Designations;
 
 [ServiceRegistration(CreationPolicy.Singleton, typeof(IToggleScrollingTextCommand))]

@@ -1,3 +1,5 @@
+using OblaRo.Commands.Presentation;
+using OblaRo.ViewModels.Presentation;
 namespace OblaRo.Commands.Designations;
 
 using OblaRo.Presentation;

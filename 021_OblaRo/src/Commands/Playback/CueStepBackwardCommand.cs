@@ -1,16 +1,12 @@
-using OblaRo.Documents;
 using OblaRo.Drawing.Animation;
 using OblaRo.Extensions;
 using OblaRo.Services;
 using OblaRo.ViewModels;
-using OblaRo.ViewModels.Effects;
-using OblaRo.ViewModels.Media;
 using OblaRo.ViewModels.Presentation;
 using OblaRo.Threading;
 using System;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
-using OblaRo.Presentation.Local.Media;
 
 namespace OblaRo.Commands.Playback
 {

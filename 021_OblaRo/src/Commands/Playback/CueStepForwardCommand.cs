@@ -2,12 +2,9 @@ using OblaRo.Drawing.Animation;
 using OblaRo.Extensions;
 using OblaRo.Services;
 using OblaRo.ViewModels;
-using OblaRo.ViewModels.Media;
 using OblaRo.Threading;
 using System.Threading.Tasks;
 using OblaRo.ViewModels.Presentation;
-using OblaRo.ViewModels.Effects;
-using OblaRo.Presentation.Local.Media;
 
 namespace OblaRo.Commands.Playback
 {

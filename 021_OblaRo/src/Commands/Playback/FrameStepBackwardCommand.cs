@@ -2,7 +2,6 @@ using OblaRo.Drawing.Animation;
 using OblaRo.Services;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.Designations;
-using OblaRo.ViewModels.Media;
 using OblaRo.ViewModels.Presentation;
 using OblaRo.Threading;
 using System;

@@ -2,12 +2,10 @@ using OblaRo.Drawing.Animation;
 using OblaRo.Services;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.Designations;
-using OblaRo.ViewModels.Media;
 using OblaRo.ViewModels.Presentation;
 using OblaRo.Threading;
 using System;
 using System.Threading.Tasks;
-using OblaRo.Presentation.Local.Media;
 
 namespace OblaRo.Commands.Playback
 {

@@ -2,7 +2,6 @@ using OblaRo.Drawing.Animation;
 using OblaRo.Extensions;
 using OblaRo.Services;
 using OblaRo.ViewModels;
-using OblaRo.ViewModels.Media;
 using OblaRo.Threading;
 using System;
 using OblaRo.ViewModels.Presentation;

@@ -3,7 +3,6 @@ using OblaRo.Extensions;
 using OblaRo.Services;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.Designations;
-using OblaRo.ViewModels.Media;
 using OblaRo.ViewModels.Presentation;
 using OblaRo.Threading;
 using System;

@@ -1,9 +1,7 @@
 using OblaRo.Collections;
-using OblaRo.Documents;
 using OblaRo.Drawing.Animation;
 using OblaRo.Services;
 using OblaRo.ViewModels;
-using OblaRo.ViewModels.Media;
 using OblaRo.Threading;
 
 namespace OblaRo.Commands.Playback

@@ -1,4 +1,3 @@
-using OblaRo.Commands.Contracts;
 using OblaRo.Data;
 using OblaRo.Graphics.Composition;
 using OblaRo.Graphics.Interaction;

@@ -1,4 +1,3 @@
-using OblaRo.Commands.Contracts;
 using OblaRo.Data;
 using OblaRo.Drawing.Animation;
 using OblaRo.Graphics.Interaction;

@@ -5,7 +5,6 @@ using OblaRo.ViewModels.Designations;
 
 namespace OblaRo.Commands.Playback;
 
-using OblaRo.Scripting;
 
 /// <summary>
 /// Moves playback to the end of the cue range, or to the clip's range end when the Obsidian feature

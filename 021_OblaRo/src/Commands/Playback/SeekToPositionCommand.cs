@@ -8,7 +8,6 @@ using OblaRo.ViewModels.Presentation;
 
 namespace OblaRo.Commands.Playback;
 
-using OblaRo.Scripting;
 
 [ServiceRegistration(CreationPolicy.Singleton, typeof(ISeekToPositionCommand))]
 public class SeekToPositionCommand : PresentationCommandBase, ISeekToPositionCommand

@@ -4,7 +4,6 @@ using OblaRo.ViewModels.Designations;
 
 namespace OblaRo.Commands.Playback;
 
-using OblaRo.Scripting;
 
 /// <summary>
 /// Each press moves forward playback to the next configured slow rate. After the last rate it

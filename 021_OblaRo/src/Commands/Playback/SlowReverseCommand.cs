@@ -4,7 +4,6 @@ using OblaRo.ViewModels.Designations;
 
 namespace OblaRo.Commands.Playback;
 
-using OblaRo.Scripting;
 
 /// <summary>
 /// Mirrors slow forward for reverse playback. The configured rates are positive and are negated

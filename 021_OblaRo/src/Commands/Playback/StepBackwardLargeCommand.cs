@@ -3,7 +3,6 @@ using OblaRo.ViewModels.Designations;
 
 namespace OblaRo.Commands.Playback;
 
-using OblaRo.Scripting;
 
 /// <summary>
 /// Seeks backward from the current position by the large step in the audiovisual settings.

@@ -3,7 +3,6 @@ using OblaRo.ViewModels.Designations;
 
 namespace OblaRo.Commands.Playback;
 
-using OblaRo.Scripting;
 
 /// <summary>
 /// Seeks forward from the current position by the medium step in the audiovisual settings.

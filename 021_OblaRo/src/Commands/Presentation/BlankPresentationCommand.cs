@@ -3,8 +3,6 @@ using OblaRo.Presentation.Commands;
 using OblaRo.Properties;
 using OblaRo.Services;
 using OblaRo.ViewModels.Presentation;
-using OblaRo.ViewModels.Records;
-using ViewModelBase = OblaRo.ViewModels.ViewModel;
 
 namespace OblaRo.Commands.Presentation;
 

@@ -4,7 +4,6 @@ using OblaRo.Graphics;
 using OblaRo.Presentation.Commands;
 using OblaRo.Services;
 using OblaRo.ViewModels.Presentation;
-using ViewModelBase = OblaRo.ViewModels.ViewModel;
 
 namespace OblaRo.Commands.Presentation;
 

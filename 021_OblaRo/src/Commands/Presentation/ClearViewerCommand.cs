@@ -4,7 +4,6 @@ using OblaRo.Messaging;
 using OblaRo.Graphics.Composition;
 using OblaRo.Graphics;
 using OblaRo.Presentation.Commands;
-using OblaRo.Presentation.Hosting;
 using OblaRo.Services;
 using OblaRo.ViewModels.Presentation;
 

@@ -1,10 +1,8 @@
 using OblaRo.Collections;
-using OblaRo.Commands.Presentation.Scripts;
 using OblaRo.Data;
 using OblaRo.Drawing;
 using OblaRo.Drawing.Animation;
 using OblaRo.Graphics.Composition;
-using OblaRo.Graphics.Composition.FrameworkElements;
 using OblaRo.Models;
 using OblaRo.Presentation;
 using OblaRo.Presentation.Composition;

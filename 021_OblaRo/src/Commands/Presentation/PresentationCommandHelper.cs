@@ -1,11 +1,9 @@
 using OblaRo.Collections;
-using OblaRo.Commands.Presentation.Scripts;
 using OblaRo.Data;
 using OblaRo.Drawing;
 using OblaRo.Drawing.Animation;
 using OblaRo.Graphics;
 using OblaRo.Graphics.Composition;
-using OblaRo.Graphics.Composition.FrameworkElements;
 using OblaRo.Logging;
 using OblaRo.Messaging;
 using OblaRo.Models;

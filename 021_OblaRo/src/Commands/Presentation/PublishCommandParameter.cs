@@ -1,4 +1,3 @@
-using OblaRo.Text;
 using OblaRo.ViewModels.Presentation;
 using OblaRo.Models;
 

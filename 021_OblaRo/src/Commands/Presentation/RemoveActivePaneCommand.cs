@@ -1,4 +1,3 @@
-using OblaRo.Infrastructure;
 using OblaRo.Presentation.Commands;
 using OblaRo.Presentation.Interaction;
 using OblaRo.Presentation.Composition;

@@ -1,11 +1,10 @@
 using OblaRo.Collections;
-using OblaRo.Commands.Core;
 using OblaRo.Data;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.Graphics;
 using OblaRo.Graphics.Composition;
-using OblaRo.Graphics.Layout;
+using static OblaRo.Graphics.Layout;
 using OblaRo.Graphics.Media;
 using OblaRo.IO;
 using OblaRo.Logging;
@@ -324,8 +323,8 @@ namespace OblaRo.Commands.Presentation
 
                 clipRecords.Add(clip);
 
-                mediaRecords.Add(drawing, new MediaRecordSet(MediaRecord: clip,
-                    SourceRecord: clip, ParentRecord: segment, ContentRecord: null));
+                mediaRecords.Add(drawing, new MediaRecordSet(clip,
+                    clip, segment, null));
             }
 
             // Drawings switch to their new clips only after every clip has committed. An exception

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using OblaRo;
-using OblaRo.Commands.Adapters;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.Graphics;

@@ -1,8 +1,6 @@
 using System.Threading.Tasks;
 using System.Windows;
 using OblaRo;
-using OblaRo.Annotation;
-using OblaRo.Commands.Adapters;
 using OblaRo.Extensions;
 using OblaRo.Models;
 using OblaRo.Services;

@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using OblaRo;
-using OblaRo.Commands.Adapters;
 using OblaRo.Extensions;
 using OblaRo.Models;
 using OblaRo.Services;

@@ -1,15 +1,12 @@
 using System.Threading.Tasks;
 using System.Windows;
 using OblaRo;
-using OblaRo.Commands.Adapters;
 using OblaRo.Drawing;
-using OblaRo.Enums;
 using OblaRo.Extensions;
 using OblaRo.Services;
 using OblaRo.Spatial;
 using OblaRo.Threading;
 using OblaRo.ViewModels.Presentation;
-using ReversePanningCanvas;
 
 namespace OblaRo.Commands.Presentation
 {

@@ -1,14 +1,12 @@
 using System.Linq;
 using System.Threading.Tasks;
 using OblaRo;
-using OblaRo.Commands.Adapters;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.Services;
 using OblaRo.Spatial;
 using OblaRo.Threading;
 using OblaRo.ViewModels.Presentation;
-using ReversePanningCanvas;
 
 namespace OblaRo.Commands.Presentation
 {

@@ -1,13 +1,11 @@
 using System.Linq;
 using System.Threading.Tasks;
 using OblaRo;
-using OblaRo.Commands.Adapters;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.Services;
 using OblaRo.Threading;
 using OblaRo.ViewModels.Presentation;
-using ReversePanningCanvas;
 
 namespace OblaRo.Commands.Presentation
 {

@@ -1,14 +1,11 @@
 using System.Threading.Tasks;
 using System.Windows;
 using OblaRo;
-using OblaRo.Commands.Adapters;
 using OblaRo.Drawing;
-using OblaRo.Enums;
 using OblaRo.Extensions;
 using OblaRo.Services;
 using OblaRo.Threading;
 using OblaRo.ViewModels.Presentation;
-using ReversePanningCanvas;
 
 namespace OblaRo.Commands.Presentation
 {

@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using OblaRo.Commands.Core;
 using OblaRo.Messaging;
 using OblaRo.Settings;
 using OblaRo.ViewModels;

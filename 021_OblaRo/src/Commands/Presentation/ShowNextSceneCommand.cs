@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using OblaRo.Collections;
-using OblaRo.Commands.Extensions;
 using OblaRo.Data;
 using OblaRo.Drawing;
 using OblaRo.Drawing.Animation;

@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using OblaRo.Collections;
-using OblaRo.Commands.Extensions;
 using OblaRo.Data;
 using OblaRo.Extensions;
 using OblaRo.Models;

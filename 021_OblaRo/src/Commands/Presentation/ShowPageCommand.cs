@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using OblaRo.Commands.Extensions;
-using OblaRo.Commands.InputParameters;
 using OblaRo.Data;
 using OblaRo.Drawing;
 using OblaRo.Drawing.Animation;

@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using OblaRo.Commands.Extensions;
 using OblaRo.Data;
 using OblaRo.Extensions;
 using OblaRo.Models;

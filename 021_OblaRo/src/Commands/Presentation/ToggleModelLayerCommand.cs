@@ -1,9 +1,8 @@
 using System.Linq;
 using System.Threading.Tasks;
 using OblaRo.Commands;
-using OblaRo.Foundation;
 using OblaRo.Graphics;
-using OblaRo.Graphics.Brush;
+using static OblaRo.Graphics.Brush;
 using OblaRo.Graphics.Composition;
 using OblaRo.Messaging;
 using OblaRo.Presentation;

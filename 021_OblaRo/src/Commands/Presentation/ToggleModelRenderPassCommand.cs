@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using OblaRo.Commands;
-using OblaRo.Foundation;
 using OblaRo.Settings;
 using OblaRo.ViewModels;
 

@@ -1,3 +1,4 @@
+using OblaRo.ViewModels.Presentation;
 namespace OblaRo.Commands.Presentation;
 
 [ServiceRegistration(CreationPolicy.Singleton, typeof(IZoomFullCommand))]

@@ -1,6 +1,7 @@
+using OblaRo.ViewModels.Presentation;
 using OblaRo.Graphics;
 using OblaRo.Graphics.Composition;
-using OblaRo.Graphics.Layout;
+using static OblaRo.Graphics.Layout;
 using OblaRo.Presentation;
 using OblaRo.Presentation.Commands;
 using OblaRo.Presentation.Composition;

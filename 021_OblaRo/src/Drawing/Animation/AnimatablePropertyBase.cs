@@ -1,5 +1,4 @@
 using System;
-using OblaRo.Values.Animation;
 
 namespace OblaRo.Drawing.Animation
 {

@@ -1,7 +1,6 @@
 using OblaRo.Collections;
 using OblaRo.Media;
 using OblaRo.Models;
-using OblaRo.Models.Graphics;
 
 namespace OblaRo.Drawing.Animation;
 

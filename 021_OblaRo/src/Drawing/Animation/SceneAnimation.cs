@@ -1,7 +1,6 @@
 using OblaRo.Extensions;
 using OblaRo.Logging;
 using OblaRo.Services;
-using Sentry;
 using System.Numerics;
 
 namespace OblaRo.Drawing.Animation;

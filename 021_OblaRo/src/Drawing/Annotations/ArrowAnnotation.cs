@@ -1,3 +1,4 @@
+using OblaRo.Drawing.Shapes;
 using Arrow=OblaRo.Drawing.Shapes.Arrow;
 
 namespace OblaRo.Drawing.Annotations;

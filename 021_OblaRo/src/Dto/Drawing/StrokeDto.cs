@@ -1,3 +1,4 @@
+using OblaRo.Drawing;
 namespace OblaRo.Dto.Drawing;
 
 using System.Xml.Serialization;

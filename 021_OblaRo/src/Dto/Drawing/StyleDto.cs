@@ -1,3 +1,5 @@
+using OblaRo.Drawing;
+
 namespace OblaRo.Dto.Drawing;
 
 using Style = OblaRo.Drawing.Style;

@@ -2,6 +2,7 @@ using System.Xml.Serialization;
 using OblaRo.Drawing;
 using OblaRo.Graphics;
 using OblaRo.Settings;
+using Color = OblaRo.Drawing.Color;
 
 namespace OblaRo.Dto.Settings;
 

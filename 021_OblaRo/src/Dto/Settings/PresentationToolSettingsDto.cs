@@ -152,7 +152,7 @@ public class PresentationToolSettingsDto : DataTransferObject<CanvasToolSettings
     public ValueDto<PresentationTool>? ActiveLineTool { get; set; }
     public ValueDto<PresentationTool>? ActiveBlurTool { get; set; }
     public ValueDto<PresentationTool>? MostRecentDrawingTool { get; set; }
-    public ValueDto<Drawing.Color>? RedactToolColor { get; set; }
+    public ValueDto<OblaRo.Drawing.Color>? RedactToolColor { get; set; }
     public AnnotationSettingsDto? HighlightSettings { get; set; }
     public AnnotationSettingsDto? StampSettings { get; set; }
     public AnnotationSettingsDto? RectangleSettings { get; set; }

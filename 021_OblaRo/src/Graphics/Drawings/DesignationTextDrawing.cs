@@ -1,3 +1,4 @@
+using OblaRo.Drawing;
 using OblaRo.Models;
 
 #nullable disable
@@ -19,6 +20,6 @@ namespace OblaRo.Graphics.Drawings
         /// <summary>
         /// This exposes the inherited CanvasContext through ICanvasDrawing.
         /// </summary>
-        ICanvasContext ICanvasDrawing.CanvasContext => CanvasContext;
+        ICanvasContext ICanvasDrawing.CanvasContext { get => CanvasContext; set => ((CanvasDrawing)this).CanvasContext = value; }
     }
 }

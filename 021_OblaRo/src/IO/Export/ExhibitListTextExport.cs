@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using OblaRo.Collections;
-using OblaRo.Collections.Extensions;
 using OblaRo.Comparers;
 using OblaRo.Data;
 using OblaRo.Media;

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Humanizer;
+using Humanizer.Bytes;
 using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Dto;

@@ -5,7 +5,6 @@ using OblaRo.Graphics.Brush;
 using OblaRo.Graphics.Composition;
 using OblaRo.Graphics.Layout;
 using OblaRo.Graphics.Media;
-using OblaRo.IO.Contracts;
 using OblaRo.Media;
 using OblaRo.Media.Timelines;
 using OblaRo.Presentation;

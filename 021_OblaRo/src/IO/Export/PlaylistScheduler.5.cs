@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using System.Runtime.InteropServices;
-using OblaRo.Audio;
 using OblaRo.Collections;
 using OblaRo.Graphics;
 using OblaRo.Graphics.Animation;
@@ -12,7 +11,6 @@ using OblaRo.Media;
 using OblaRo.Media.Timelines;
 using OblaRo.Spatial;
 using OblaRo.Threading;
-using Transform = OblaRo.Spatial.Transform;
 
 namespace OblaRo.IO.Export;
 

@@ -22,8 +22,6 @@ using OblaRo.Settings;
 using OblaRo.Spatial;
 using OblaRo.Threading;
 using OblaRo.Web;
-using OblaRo.Web.Contracts.Publishing;
-using PLUSAuth = OblaRo.Web.Auth;
 
 namespace OblaRo.IO.Export
 {

@@ -1,3 +1,5 @@
+using OblaRo.Dto;
+
 namespace OblaRo.IO.Export;
 
 /// <summary>

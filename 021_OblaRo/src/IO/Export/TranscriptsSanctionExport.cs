@@ -1,5 +1,4 @@
 using OblaRo.Data;
-using OblaRo.IO.Readers;
 using OblaRo.Models;
 using OblaRo.Threading;
 using OblaRo.Transcripts;

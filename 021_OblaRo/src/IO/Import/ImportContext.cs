@@ -26,8 +26,8 @@ namespace OblaRo.IO.Import
 	public class ImportContext : CaseScopedContext, IImportContext
 	{
 		private readonly IMediaContext _mediaContext;
-		private readonly Func<ICaseContext, IImportScriptsViewModel> _importScriptModel;
-		private readonly Func<IImportPackageViewModel> _importPackageModelFactory;
+		private readonly Func<ICaseContext, ViewModels.IO.IImportScriptsViewModel> _importScriptModel;
+		private readonly Func<ViewModels.IO.IImportPackageViewModel> _importPackageModelFactory;
 		/// <summary>
 		/// Null and false both mean "ask per script"; only a dialog choice ever sets it to true.
 		/// </summary>
@@ -35,8 +35,8 @@ namespace OblaRo.IO.Import
 
 		public ImportContext(ImportSettings settings,
 		                     ICaseContext caseContext,
-		                     Func<ICaseContext, IImportScriptsViewModel> importScriptModel,
-		                     Func<IImportPackageViewModel> importPackageModelFactory,
+		                     Func<ICaseContext, ViewModels.IO.IImportScriptsViewModel> importScriptModel,
+		                     Func<ViewModels.IO.IImportPackageViewModel> importPackageModelFactory,
 		                     INavigationService navigationService,
 		                     IBatesNumberingService batesService,
 		                     ITranscriptToolkit transcriptToolkit,
@@ -60,7 +60,7 @@ namespace OblaRo.IO.Import
 			_importPackageModelFactory = importPackageModelFactory;
 		}
 
-		public IImportPackageViewModel CreatePackageImportDialog()
+		public ViewModels.IO.IImportPackageViewModel CreatePackageImportDialog()
 		{
 			return _importPackageModelFactory();
 		}
@@ -179,7 +179,7 @@ namespace OblaRo.IO.Import
 			if( originalId == availableId ) // Id is valid
 				handling = IdImportStatus.Import_UsingOriginalId_WithoutBackup;
 
-			if( handling != IdImportStatus.Unknown )
+			if( handling != IdImportStatus.Unspecified )
 			{
 				// The stored mode can be "updated ID", so the new ID must be applied here as well
 				// as after the prompt.

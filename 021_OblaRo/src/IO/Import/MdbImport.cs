@@ -2,7 +2,6 @@ using System.Threading.Tasks;
 using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Extensions;
-using OblaRo.Infrastructure.Drives;
 using OblaRo.Logging;
 using OblaRo.Models;
 using OblaRo.Threading;

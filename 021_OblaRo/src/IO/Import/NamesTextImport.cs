@@ -7,7 +7,6 @@ using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Extensions;
 using OblaRo.IO;
-using OblaRo.IO.Text;
 using OblaRo.Logging;
 using OblaRo.Models;
 using OblaRo.Threading;

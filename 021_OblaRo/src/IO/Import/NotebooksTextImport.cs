@@ -1,5 +1,4 @@
 using OblaRo.Extensions;
-using OblaRo.IO.Text;
 using OblaRo.Models;
 
 namespace OblaRo.IO.Import;

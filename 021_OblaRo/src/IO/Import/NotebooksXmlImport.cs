@@ -2,7 +2,6 @@ using System.IO;
 using OblaRo.Collections;
 using OblaRo.Comparers;
 using OblaRo.Data;
-using OblaRo.Diagnostics;
 using OblaRo.Dto;
 using OblaRo.Extensions;
 using OblaRo.Models;

@@ -5,7 +5,6 @@ using OblaRo.Collections;
 using OblaRo.Comparers;
 using OblaRo.Data;
 using OblaRo.Models;
-using OblaRo.Styles;
 using OblaRo.Threading;
 
 namespace OblaRo.IO.Import;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using OblaRo.Collections;
-using OblaRo.Diagnostics;
 using OblaRo.Models;
 using OblaRo.Threading;
 using OblaRo.Utils;

@@ -32,3 +32,13 @@ public enum ManifestEntryKind
     CaseSettings = 11,
     CaseHighlighters = 12,
 }
+
+/// <summary>
+/// The table of contents of a package, saved in it as _manifest.json.
+/// </summary>
+public class Manifest
+{
+    public ManifestCreatorInfo? Creator { get; set; }
+
+    public List<ManifestEntry> Entries { get; set; } = [];
+}

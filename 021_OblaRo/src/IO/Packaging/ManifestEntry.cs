@@ -3,4 +3,4 @@ namespace OblaRo.IO.Packaging;
 /// <summary>
 /// Base class for all package manifest entries.
 /// </summary>
-public abstract record ManifestEntry(Guid EntryId, ManifestEntryKind Kind);
+public abstract record ManifestEntry(Guid EntryId, ManifestEntryKind Kind) : IManifestEntry;

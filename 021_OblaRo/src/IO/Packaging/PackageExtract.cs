@@ -1,9 +1,6 @@
 using System.IO.Compression;
 using System.Text.Json;
 using OblaRo.Collections;
-using OblaRo.IO.Audiovisuals;
-using OblaRo.IO.Documents;
-using OblaRo.IO.Images;
 
 namespace OblaRo.IO.Packaging;
 

@@ -24,7 +24,7 @@ internal static class SoloVersionEncoding
 	/// <summary>
 	/// Encode the Sku + Platform tuple into the <c>revision</c> value.
 	/// </summary>
-	internal static int GetRevision(Platform platform, Sku sku)
+	internal static int GetRevision(PlatformDescriptor platform, Sku sku)
 	{
 		int platformDigit = GetPlatformDigit(platform);
 		int skuCode = sku.Code;
@@ -41,7 +41,7 @@ internal static class SoloVersionEncoding
 		return platformDigit * 10 + skuCode;
 	}
 
-	internal static int GetPlatformDigit(Platform platform)
+	internal static int GetPlatformDigit(PlatformDescriptor platform)
 	{
 		if (platform.IsWindows && platform.IsX64)
 		{

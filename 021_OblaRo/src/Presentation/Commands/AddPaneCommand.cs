@@ -1,7 +1,7 @@
 using OblaRo.Graphics;
 using OblaRo.Graphics.Commands;
 using OblaRo.Graphics.Composition;
-using OblaRo.Graphics.Layout;
+using static OblaRo.Graphics.Layout;
 using OblaRo.Spatial;
 
 namespace OblaRo.Presentation.Commands;

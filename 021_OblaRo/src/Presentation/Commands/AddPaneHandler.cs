@@ -3,8 +3,8 @@ using OblaRo.Extensions;
 using OblaRo.Graphics;
 using OblaRo.Graphics.Commands;
 using OblaRo.Graphics.Composition;
-using OblaRo.Graphics.Geometry;
-using OblaRo.Graphics.Layout;
+using static OblaRo.Graphics.Geometry;
+using static OblaRo.Graphics.Layout;
 using OblaRo.Spatial;
 
 namespace OblaRo.Presentation.Commands;

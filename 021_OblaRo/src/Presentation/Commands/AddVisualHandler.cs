@@ -5,6 +5,8 @@ using OblaRo.Graphics.Composition;
 
 namespace OblaRo.Presentation.Commands;
 
+using Composition = OblaRo.Graphics.Composition.Composition;
+
 /// <summary>Add a visual to the parent</summary>
 [ServiceRegistration(CreationPolicy.Singleton, new[] { typeof(ICompositionCommandHandler<AddVisualCommand>) })]
 public sealed class AddVisualHandler : ICompositionCommandHandler<AddVisualCommand>

@@ -5,6 +5,8 @@ using OblaRo.Graphics.Composition;
 
 namespace OblaRo.Presentation.Commands;
 
+using Composition = OblaRo.Graphics.Composition.Composition;
+
 /// <summary>change a visual's z-order relative to its siblings — the ordering pool is determined by the target: an annotation is ranked among the annotations
 ///   of its parent in the same band; a callout popup is ranked among the callouts of its layer, all parts of one callout moving together and keeping their
 ///   relative order — other visuals are never reordered</summary>

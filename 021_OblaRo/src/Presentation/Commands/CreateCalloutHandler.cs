@@ -5,6 +5,8 @@ using OblaRo.Graphics.Composition;
 
 namespace OblaRo.Presentation.Commands;
 
+using Composition = OblaRo.Graphics.Composition.Composition;
+
 /// <summary>Create a callout — the source and the veil go on the media; the popup, the wire and the source highlight ride the overlays layer.</summary>
 [ServiceRegistration(CreationPolicy.Singleton, new[] { typeof(ICompositionCommandHandler<CreateCalloutCommand>) })]
 public sealed class CreateCalloutHandler : ICompositionCommandHandler<CreateCalloutCommand>

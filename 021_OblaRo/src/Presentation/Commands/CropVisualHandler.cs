@@ -5,6 +5,8 @@ using OblaRo.Graphics.Composition;
 
 namespace OblaRo.Presentation.Commands;
 
+using Composition = OblaRo.Graphics.Composition.Composition;
+
 /// <summary>Set or clear a visual's clipping mask and layout.</summary>
 [ServiceRegistration(CreationPolicy.Singleton, new[] { typeof(ICompositionCommandHandler<CropVisualCommand>) })]
 public sealed class CropVisualHandler : ICompositionCommandHandler<CropVisualCommand>

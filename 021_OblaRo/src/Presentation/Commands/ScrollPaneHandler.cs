@@ -3,7 +3,7 @@ using OblaRo.Extensions;
 using OblaRo.Graphics;
 using OblaRo.Graphics.Commands;
 using OblaRo.Graphics.Composition;
-using OblaRo.Graphics.Layout;
+using static OblaRo.Graphics.Layout;
 using OblaRo.Graphics.Media.Prefetch;
 using OblaRo.Presentation.Composition;
 

@@ -1,6 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using OblaRo.Graphics;
-using OblaRo.Graphics.Brush;
+using static OblaRo.Graphics.Brush;
 using OblaRo.Graphics.Commands;
 
 namespace OblaRo.Presentation.Commands;

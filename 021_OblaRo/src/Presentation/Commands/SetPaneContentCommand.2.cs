@@ -6,12 +6,6 @@ using OblaRo.Graphics.Commands;
 using OblaRo.Graphics.Composition;
 using OblaRo.Presentation.Composition;
 
-/// <summary>Replaces a pane's full content descriptor.</summary>
-/// <param name="PaneIndex">Zero-based pane index.</param>
-/// <param name="Descriptor">New pane content descriptor.</param>
-public sealed record SetPaneContentCommand(int PaneIndex, PaneContentDescriptor Descriptor)
-    : CompositionCommand;
-
 /// <summary>
 /// Applies <see cref="SetPaneContentCommand"/> by rebuilding the
 /// VisualBuilder tree with the new pane descriptor and recomputing the

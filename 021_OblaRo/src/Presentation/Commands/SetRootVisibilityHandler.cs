@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using OblaRo.Foundation.Lifecycle;
 using OblaRo.Graphics.Commands;
 
 namespace OblaRo.Presentation.Commands;

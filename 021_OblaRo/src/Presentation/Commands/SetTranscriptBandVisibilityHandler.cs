@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.InteropServices;
-using OblaRo.Foundation.Lifecycle;
 using OblaRo.Graphics;
 using OblaRo.Graphics.Animation;
 using OblaRo.Graphics.Commands;

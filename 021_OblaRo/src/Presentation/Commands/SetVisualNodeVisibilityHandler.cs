@@ -5,6 +5,8 @@ using OblaRo.Graphics.Composition;
 
 namespace OblaRo.Presentation.Commands;
 
+using Composition = OblaRo.Graphics.Composition.Composition;
+
 [ServiceRegistration(CreationPolicy.Singleton, typeof(ICompositionCommandHandler<SetVisualNodeVisibilityCommand>))]
 public sealed class SetVisualNodeVisibilityHandler : ICompositionCommandHandler<SetVisualNodeVisibilityCommand>
 {

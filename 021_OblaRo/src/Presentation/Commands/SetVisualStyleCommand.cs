@@ -5,6 +5,8 @@ using OblaRo.Graphics.Composition;
 
 namespace OblaRo.Presentation.Commands;
 
+using Composition = OblaRo.Graphics.Composition.Composition;
+
 /// <summary>
 /// Replaces the <c>Style</c> of the visual identified by
 /// <paramref name="VisualId"/>.

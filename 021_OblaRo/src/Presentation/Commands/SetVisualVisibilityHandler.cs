@@ -5,6 +5,8 @@ using System.Diagnostics.CodeAnalysis;
 
 namespace OblaRo.Presentation.Commands;
 
+using Composition = OblaRo.Graphics.Composition.Composition;
+
 [ServiceRegistration(CreationPolicy.Singleton, typeof(ICompositionCommandHandler<SetVisualVisibilityCommand>))]
 public sealed class SetVisualVisibilityHandler : ICompositionCommandHandler<SetVisualVisibilityCommand>
 {

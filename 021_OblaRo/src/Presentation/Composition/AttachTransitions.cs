@@ -1,6 +1,5 @@
 using OblaRo.Graphics;
 using OblaRo.Graphics.Animation;
-using OblaRo.Graphics.Animation.Adapters;
 using OblaRo.Graphics.Composition;
 using OblaRo.Graphics.Media;
 using OblaRo.Graphics.Media.Prefetch;

@@ -1,5 +1,5 @@
 using OblaRo.Graphics;
-using OblaRo.Graphics.Layout;
+using static OblaRo.Graphics.Layout;
 using OblaRo.Settings;
 using OblaRo.Spatial;
 

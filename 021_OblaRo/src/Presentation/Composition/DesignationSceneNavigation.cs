@@ -2,7 +2,6 @@ using OblaRo.Collections;
 using OblaRo.Graphics.Composition;
 using OblaRo.Media;
 using OblaRo.Models;
-using OblaRo.Threading.Tasks;
 using OblaRo.ViewModels.Presentation;
 
 namespace OblaRo.Presentation.Composition;

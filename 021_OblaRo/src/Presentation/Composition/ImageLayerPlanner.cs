@@ -1,5 +1,5 @@
 using OblaRo.Graphics;
-using OblaRo.Graphics.Brush;
+using static OblaRo.Graphics.Brush;
 using OblaRo.Graphics.Composition;
 
 namespace OblaRo.Presentation.Composition;

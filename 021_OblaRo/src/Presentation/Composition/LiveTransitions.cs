@@ -3,7 +3,7 @@ using System.Text.Json;
 using OblaRo.Extensions;
 using OblaRo.Graphics;
 using OblaRo.Graphics.Animation;
-using OblaRo.Graphics.Brush;
+using static OblaRo.Graphics.Brush;
 using OblaRo.Graphics.Composition;
 using static OblaRo.Graphics.Composition.SceneTransitions;
 using OblaRo.IO;

@@ -8,7 +8,7 @@ using OblaRo.Data;
 using OblaRo.Graphics;
 using OblaRo.Graphics.Animation;
 using OblaRo.Graphics.Composition;
-using OblaRo.Graphics.Layout;
+using static OblaRo.Graphics.Layout;
 using OblaRo.Graphics.Media;
 using OblaRo.Media;
 using OblaRo.Models;

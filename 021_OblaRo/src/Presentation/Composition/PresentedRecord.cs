@@ -1,7 +1,5 @@
 using OblaRo.Data;
 using OblaRo.Graphics.Composition;
-using OblaRo.Graphics.Scroller;
-using OblaRo.Graphics.Scroller.Media;
 using OblaRo.Media;
 using OblaRo.Models;
 

@@ -1,4 +1,3 @@
-using OblaRo.Graphics.Scroller.Media;
 using OblaRo.Models;
 
 namespace OblaRo.Presentation.Composition;

@@ -1,10 +1,7 @@
 using OblaRo.Graphics;
 using OblaRo.Graphics.Composition;
 using OblaRo.Graphics.Media.Prefetch;
-using OblaRo.Graphics.Media.Song;
-using OblaRo.Graphics.Scroller.Presentation;
 using OblaRo.Models;
-using OblaRo.Timeline.Fitting;
 
 namespace OblaRo.Presentation.Composition;
 

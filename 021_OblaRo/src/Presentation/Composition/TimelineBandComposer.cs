@@ -3,12 +3,8 @@ using CommunityToolkit.Mvvm.Input;
 using OblaRo.Graphics;
 using OblaRo.Graphics.Text;
 using OblaRo.Models;
-using OblaRo.Presentation.ViewModels;
 using OblaRo.Collections;
 using OblaRo.Spatial;
-using OblaRo.UI.Popovers;
-using OblaRo.UI.Settings;
-using OblaRo.UI.Views;
 using OblaRo.Extensions;
 using Color = OblaRo.Graphics.Color;
 

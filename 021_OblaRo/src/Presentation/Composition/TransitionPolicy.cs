@@ -1,5 +1,6 @@
 using OblaRo.Extensions;
 using OblaRo.Graphics;
+using OblaRo.Graphics.Animation;
 using OblaRo.Graphics.Composition;
 using OblaRo.Settings;
 

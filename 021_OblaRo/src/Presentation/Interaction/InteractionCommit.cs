@@ -2,6 +2,8 @@ using OblaRo.Graphics.Composition;
 
 namespace OblaRo.Presentation.Interaction;
 
+using Composition = OblaRo.Graphics.Composition.Composition;
+
 public sealed record InteractionCommit(
     Composition Detached,
     Composition Attached,

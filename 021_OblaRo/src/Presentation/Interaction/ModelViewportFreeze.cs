@@ -4,6 +4,8 @@ using OblaRo.Presentation.Commands;
 
 namespace OblaRo.Presentation.Interaction;
 
+using Composition = OblaRo.Graphics.Composition.Composition;
+
 /// <summary>
 /// Freezes the viewport of an interactive 3D model: a model whose geometry is a
 /// <see cref="Geometry.LayoutBounds"/> gets a concrete <see cref="Geometry.Rectangle"/>

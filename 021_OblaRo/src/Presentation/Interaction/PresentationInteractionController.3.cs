@@ -8,6 +8,7 @@ using OblaRo.Logging;
 using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Spatial;
+using TextRecognition = OblaRo.Services.TextRecognition;
 using System;
 using System.Collections.Immutable;
 using System.Linq;

@@ -6,7 +6,6 @@ using OblaRo.Graphics.Media;
 using OblaRo.Graphics.Rendering;
 using OblaRo.Presentation.Commands;
 using OblaRo.Presentation.Composition;
-using OblaRo.Presentation.ViewModels;
 using OblaRo.Extensions;
 using OblaRo.Settings;
 using OblaRo.Services;

@@ -5,15 +5,11 @@ using OblaRo.Graphics.Composition;
 using OblaRo.Graphics.Interaction;
 using OblaRo.Graphics.Media;
 using OblaRo.Graphics.Text;
-using OblaRo.Infrastructure;
-using OblaRo.PlatformLib;
 using OblaRo.Presentation.Commands;
 using OblaRo.Presentation.Interaction.HighlightSnap;
 using OblaRo.Services.TextRecognition;
 using OblaRo.Settings;
 using OblaRo.Spatial;
-using OblaRo.Webpresenter;
-using BlendMode = OblaRo.Graphics.Composition.Blending.BlendMode;
 using Composition = OblaRo.Graphics.Composition.Composition;
 
 namespace OblaRo.Presentation.Interaction;
@@ -322,7 +318,7 @@ public partial class PresentationInteractionController : Notifying, IPresentatio
         var probe = new NormalizedBox((edge.X - surface.X) / surface.Width, (edge.Y - surface.Y) / surface.Height,
             edge.Width / surface.Width, edge.Height / surface.Height);
         var pageProbe = probe.Rotate(-turn);
-        if (HighlightSnapper.WordAt(prepared, pageProbe, caret: !caret) is not { } anchor)
+        if (HighlightSnapper.WordAt(prepared, pageProbe, last: !caret) is not { } anchor)
             return null;
         var handleSurface = caret ? union.Rows[0].TopLeft : union.Rows[^1].BottomRight;
         return new SnapEdit(prepared, surface, layout.SurfaceTransform, turn, anchor,

@@ -73,7 +73,7 @@ public static class PageRasterizing
 	/// <summary>
 	/// Decodes an image file for recognition, within the pixel budget.
 	/// </summary>
-	public static Raster RasterizeImage(IImageRasterizerBase rasterizer, string path)
+	public static Raster RasterizeImage(IImageRasterizer rasterizer, string path)
 	{
 		return rasterizer.Rasterize(path, new SizeI(MaxPixels, MaxPixels));
 	}

@@ -1,4 +1,3 @@
-using OblaRo.Audio;
 using OblaRo.Extensions;
 using OblaRo.IO;
 using OblaRo.Logging;

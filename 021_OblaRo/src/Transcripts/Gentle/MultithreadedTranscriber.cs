@@ -101,13 +101,13 @@ public sealed class MultithreadedTranscriber
 
             var shiftedChunkWords = chunk.Words
                 .Select(w => new TranscribedWord(
-                        verbatim: TranscriptionMatchLevel.Decoded,
-                        transcriptStartWordIndex: null,
-                        transcriptEndWordIndex: null,
+                        result: TranscriptionMatchLevel.FoundInAudioOnly,
+                        startOffset: null,
+                        endOffset: null,
                         transcriptText: w.TranscriptText,
                         decodedText: w.DecodedText,
                         phones: w.Phones?.Select(p => new TranscribedPhone { Phone = p.Phone, Duration = p.Duration }).ToList(),
-                        defaultBackupRange: w.TranscriptTimeRange,
+                        timeRange: w.TranscriptTimeRange,
                         confidenceScore: w.ConfidenceScore)
                     .Shift(TimeSpan.FromSeconds(chunkStart)))
                 .ToList();
@@ -159,13 +159,13 @@ public sealed class MultithreadedTranscriber
         // Sentinel gives the last real word a successor to compare with. It is never copied,
         // because the loop stops before the final element.
         allWordsList.Add(new TranscribedWord(
-            verbatim: TranscriptionMatchLevel.MatchLess,
-            transcriptStartWordIndex: null,
-            transcriptEndWordIndex: null,
+            result: TranscriptionMatchLevel.None,
+            startOffset: null,
+            endOffset: null,
             transcriptText: "__dummy__",
             decodedText: null,
             phones: null,
-            defaultBackupRange: null));
+            timeRange: null));
 
         var dedupedWordsList = new List<TranscribedWord>(allWordsList.Count);
         for (int i = 0; i < allWordsList.Count - 1; i++)
@@ -212,7 +212,7 @@ public sealed class MultithreadedTranscriber
             }
             else
             {
-                words = worker.GetFinal(finalize: true);
+                words = worker.GetFinal(includeScore: true);
             }
         }
 

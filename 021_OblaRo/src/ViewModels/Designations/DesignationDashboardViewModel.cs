@@ -1,11 +1,11 @@
 using System.ComponentModel;
 using System.Timers;
 using OblaRo.Commands.Presentation;
+using OblaRo.Drawing;
 using OblaRo.Drawing.Animation;
 using OblaRo.Extensions;
 using OblaRo.Logging;
 using OblaRo.Services;
-using OblaRo.Services.UndoActions;
 using OblaRo.ViewModels.Presentation;
 using Timer = System.Timers.Timer;
 using SystemTimeSpan = System.TimeSpan;

@@ -1,3 +1,6 @@
+using OblaRo.Drawing;
+using OblaRo.Presentation.Composition;
+
 namespace OblaRo.ViewModels.Designations;
 
 /// <summary>

@@ -3147,7 +3147,7 @@ public class DesignationEditorViewModel : CanvasViewModel, IDesignationEditorVie
         return TrySetActive(ActiveRecordSet, true);
     }
 
-    private void Designation_ChildCollectionChanged(object? sender, CollectionChangeEventArgs e)
+    private void Designation_ChildCollectionChanged(object? sender, Collections.Specialized.CollectionChangeEventArgs e)
     {
         TaskExtensions.HandleFaulted(OnActiveLinksChanged(e.Changes));
     }

@@ -8,7 +8,6 @@ using OblaRo.Logging;
 using OblaRo.Models;
 using OblaRo.Transcripts;
 
-using static OblaRo.App.Services.ServiceRegistrationAttribute;
 
 #nullable enable
 

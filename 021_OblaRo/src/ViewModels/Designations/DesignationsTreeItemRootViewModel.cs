@@ -1,7 +1,5 @@
-using OblaRo.Common;
 using OblaRo.Data;
 
-using static OblaRo.App.Services.ServiceRegistrationAttribute;
 
 #nullable enable
 

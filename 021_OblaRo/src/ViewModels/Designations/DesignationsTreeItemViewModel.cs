@@ -2,7 +2,6 @@ using OblaRo.Data;
 using OblaRo.Models;
 using OblaRo.ViewModels.MediaTrees;
 
-using static OblaRo.App.Services.ServiceRegistrationAttribute;
 
 #nullable enable
 

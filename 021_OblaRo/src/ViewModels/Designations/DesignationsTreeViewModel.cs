@@ -2,7 +2,6 @@ using OblaRo.Models;
 using OblaRo.Transcripts;
 using OblaRo.ViewModels.MediaTrees;
 
-using static OblaRo.App.Services.ServiceRegistrationAttribute;
 
 namespace OblaRo.ViewModels.Designations;
 

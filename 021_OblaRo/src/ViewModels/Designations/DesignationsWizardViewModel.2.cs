@@ -1,33 +1,13 @@
-using OblaRo.Api;
-using OblaRo.Base;
 using OblaRo.Collections;
-using OblaRo.Converters;
 using OblaRo.Data;
 using OblaRo.Extensions;
-using OblaRo.Graphics.XR;
 using OblaRo.Logging;
 using OblaRo.Models;
-using OblaRo.Reports;
-using OblaRo.Threading.Tasks;
 using OblaRo.Transcripts;
-using OblaRo.UX.DataTransfer.Reports;
-using OblaRo.UX.Extensions;
-using OblaRo.UX.Pickers;
-using OblaRo.UX.Pickers.Depositions;
-using OblaRo.UX.Pickers.UserPrefs;
-using OblaRo.UX.Printing;
-using OblaRo.UX.Reports.Printing;
-using OblaRo.UX.Reports.Rendering;
-using OblaRo.UX.Reports.Templates;
-using OblaRo.UX.Validation;
-using OblaRo.UX.ViewModels;
-using OblaRo.UX.ViewModels.Navigation;
-using OblaRo.UX.ViewModels.UserPrefs;
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using System.ComponentModel;
 using System.Text.Json.Serialization;
-using ReportLine = OblaRo.UX.Reports.DesignationReportLine;
 
 namespace OblaRo.ViewModels.Designations;
 

@@ -1,6 +1,5 @@
 using OblaRo.Extensions;
 using OblaRo.Transcripts;
-using OblaRo.ViewModels.Services;
 
 namespace OblaRo.ViewModels.Designations;
 

@@ -2,7 +2,6 @@ using Humanizer;
 using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Models;
-using OblaRo.Rendering;
 using OblaRo.Services;
 using OblaRo.Transcripts;
 

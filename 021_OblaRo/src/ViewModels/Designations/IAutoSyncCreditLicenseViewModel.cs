@@ -1,4 +1,3 @@
-using Localizer;
 using OblaRo.Devices;
 using OblaRo.Licensing;
 

@@ -1,11 +1,7 @@
 using Autofac;
 using OblaRo.Collections;
 using OblaRo.Drawing;
-using OblaRo.Media.Video;
 using OblaRo.Models;
-using OblaRo.ViewModels.MediaTrees.Designations.DesignationOptions;
-using OblaRo.ViewModels.Queues;
-using OblaRo.Web.WebApi.Controllers;
 
 namespace OblaRo.ViewModels.Designations
 {
@@ -49,7 +45,7 @@ namespace OblaRo.ViewModels.Designations
         /// </summary>
         ITuningViewModel TuningModel { get; }
 
-        DesignationRecordSet? ActiveRecordSet { get; }
+        DesignationRecordSet ActiveRecordSet { get; }
 
         /// <summary>
         /// Nullable and settable, so readers must allow it to be unset.

@@ -1,4 +1,5 @@
 using OblaRo.Devices;
+using OblaRo.Drawing;
 using OblaRo.Models;
 
 namespace OblaRo.ViewModels.Designations

@@ -1,5 +1,4 @@
 using OblaRo.Collections;
-using OblaRo.Configuration;
 using OblaRo.Devices;
 using OblaRo.Models;
 

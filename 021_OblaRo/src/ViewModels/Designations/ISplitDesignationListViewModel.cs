@@ -1,4 +1,3 @@
-using OblaRo.Configuration;
 using OblaRo.Devices;
 using OblaRo.Models;
 using OblaRo.Settings;

@@ -1,10 +1,8 @@
 using CommunityToolkit.Mvvm.Input;
 using OblaRo.Extensions;
-using OblaRo.Localization;
 using OblaRo.Logging;
 using OblaRo.Models;
 using OblaRo.Services;
-using OblaRo.ViewModels.Activation;
 using Humanizer;
 using System.ComponentModel;
 

@@ -1,7 +1,6 @@
 using OblaRo.Collections;
 using OblaRo.Comparers;
 using OblaRo.Data;
-using OblaRo.Dependencies;
 using OblaRo.Extensions;
 using OblaRo.Logging;
 using OblaRo.Models;

@@ -1,7 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
 
-using OblaRo.Event;
 using OblaRo.IO;
 using OblaRo.Media;
 using OblaRo.Models;

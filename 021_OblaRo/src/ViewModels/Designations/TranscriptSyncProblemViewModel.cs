@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using OblaRo.Models.Transcripts;
-using OblaRo.Tools.Messaging;
 
 namespace OblaRo.ViewModels.Designations
 {

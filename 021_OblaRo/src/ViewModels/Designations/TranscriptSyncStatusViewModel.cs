@@ -4,7 +4,7 @@ namespace OblaRo.ViewModels.Designations;
 /// Registered as a singleton, so scores, settings and the current job persist across view
 /// appearances.
 /// </summary>
-[ServiceRegistration(CreationPolicy.Singleton, implement: typeof(ITranscriptSyncStatusViewModel))]
+[ServiceRegistration(CreationPolicy.Singleton, typeof(ITranscriptSyncStatusViewModel))]
 public class TranscriptSyncStatusViewModel : DockableViewModelBase, ITranscriptSyncStatusViewModel
 {
 	private bool                _isSynching;

@@ -1,5 +1,5 @@
 using System.Diagnostics;
-using static OblaRo.Logging.Log;
+using static OblaRo.Log;
 
 namespace OblaRo.ViewModels.Diagnostics;
 

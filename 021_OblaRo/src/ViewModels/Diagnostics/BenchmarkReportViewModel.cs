@@ -1,7 +1,6 @@
 namespace OblaRo.ViewModels.Diagnostics;
 
 using Autofac;
-using OblaRo.Contracts;
 using OblaRo.Messaging;
 using OblaRo.Services;
 using System.Threading.Tasks;

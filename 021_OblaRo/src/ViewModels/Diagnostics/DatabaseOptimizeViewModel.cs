@@ -1,9 +1,7 @@
-using OblaRo.ComponentModel;
 using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Threading;
 using OblaRo.IO.Export;
-using OblaRo.Linq;
 using OblaRo.Models;
 using OblaRo.Services;
 

@@ -1,4 +1,5 @@
 using OblaRo.Data;
+using OblaRo.IO;
 
 namespace OblaRo.ViewModels.Diagnostics;
 

@@ -1,3 +1,4 @@
+using System.Text;
 using OblaRo.Logging;
 
 namespace OblaRo.ViewModels.Diagnostics;

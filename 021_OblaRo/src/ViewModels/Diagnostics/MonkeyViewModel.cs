@@ -18,18 +18,12 @@ using OblaRo.IO;
 using OblaRo.Logging;
 using OblaRo.Media;
 using OblaRo.Messaging;
-using OblaRo.Messaging.Interfaces;
-using OblaRo.Messaging.Validation;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Spatial;
-using OblaRo.Text;
 using OblaRo.Transcripts;
 using OblaRo.ViewModels;
-using OblaRo.ViewModels.Popups;
 using OblaRo.ViewModels.Presentation;
-using OblaRo.ViewModels.Windows;
-using OblaRo.WorkerServices;
 
 #endregion
 

@@ -3,7 +3,7 @@ using OblaRo.Graphics.Media;
 using OblaRo.Graphics.Rendering;
 using OblaRo.Logging;
 using OblaRo.Presentation.Composition;
-using static OblaRo.Logging.Log;
+using static OblaRo.Log;
 
 using OblaRo.Commands.Playback;
 

@@ -1,6 +1,5 @@
 using OblaRo.Collections;
 using OblaRo.Devices;
-using OblaRo.Dialogs;
 using OblaRo.Media;
 using OblaRo.Media.Timelines;
 using OblaRo.Services;

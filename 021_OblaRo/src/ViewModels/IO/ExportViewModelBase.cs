@@ -5,7 +5,6 @@ using OblaRo.IO;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Settings;
-using Str = OblaRo.Strings.StringIndex;
 
 namespace OblaRo.ViewModels.IO
 {

@@ -1,4 +1,3 @@
-using OblaRo.Configuration;
 using OblaRo.Devices;
 
 namespace OblaRo.ViewModels.IO;

@@ -1,5 +1,7 @@
 namespace OblaRo.ViewModels.IO;
 
+using OblaRo.IO;
+using OblaRo.IO.Import;
 using OblaRo.Data;
 using OblaRo.Services;
 

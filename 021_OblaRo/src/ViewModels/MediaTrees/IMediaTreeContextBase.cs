@@ -77,4 +77,13 @@ namespace OblaRo.ViewModels.MediaTrees
         /// </summary>
         string DisplayName { get; }
     }
+
+    /// <summary>
+    /// The context of a media tree whose root lists records of <typeparamref name="TRootData"/>.
+    /// </summary>
+    public interface IMediaTreeContextBase<TRootData> : IMediaTreeContext,
+        ITreeContext<ITreeRecordRootViewModel, TRootData, ITreeRecordViewModel>
+        where TRootData : class, ICaseRecord
+    {
+    }
 }

@@ -4,7 +4,6 @@ using OblaRo.Data;
 using OblaRo.IO.Import;
 using OblaRo.Media;
 using OblaRo.Settings;
-using LabelField = OblaRo.Data.RecordSearchLabelField;
 using MediaLabelField = OblaRo.Models.MediaLabelField;
 
 namespace OblaRo.ViewModels.MediaTrees;

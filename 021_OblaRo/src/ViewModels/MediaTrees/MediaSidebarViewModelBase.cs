@@ -7,7 +7,6 @@ using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Threading;
-using OblaRo.ViewModels.Views;
 using Task = System.Threading.Tasks.Task;
 
 namespace OblaRo.ViewModels.MediaTrees;

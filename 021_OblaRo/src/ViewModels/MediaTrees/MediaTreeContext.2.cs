@@ -4,7 +4,6 @@ using OblaRo.Data;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Threading;
-using OblaRo.ViewModels.Files;
 using OblaRo.Transcripts;
 
 namespace OblaRo.ViewModels.MediaTrees;

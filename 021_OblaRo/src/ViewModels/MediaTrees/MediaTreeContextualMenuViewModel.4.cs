@@ -15,12 +15,7 @@ using OblaRo.Messaging;
 using OblaRo.Models;
 using OblaRo.Plugins;
 using OblaRo.Services;
-using OblaRo.Services.Conversion;
-using OblaRo.ViewModels.Case;
-using OblaRo.ViewModels.Drawing;
-using OblaRo.ViewModels.Messages;
 using OblaRo.ViewModels.Presentation;
-using OblaRo.Web.Contracts.Dto;
 using Directory = System.IO.Directory;
 
 #endregion

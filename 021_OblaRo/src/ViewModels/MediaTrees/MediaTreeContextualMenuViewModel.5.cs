@@ -2,29 +2,13 @@ using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Runtime.CompilerServices;
 using Humanizer;
-using OblaRo.Controls.Media;
 using OblaRo.Data;
 using OblaRo.Dto.Drawing;
-using OblaRo.Graphics.Views.Treatments;
 using OblaRo.IO;
-using OblaRo.IPC.Transcript;
 using OblaRo.Media;
-using OblaRo.Messaging.Chat;
 using OblaRo.Messaging;
 using OblaRo.Models;
-using OblaRo.Models.Converters;
-using OblaRo.Models.Extractors;
 using OblaRo.Services;
-using OblaRo.Validation;
-using OblaRo.ViewModels.Analysis;
-using OblaRo.ViewModels.Analysis.Segments;
-using OblaRo.ViewModels.Base;
-using OblaRo.ViewModels.Cases;
-using OblaRo.ViewModels.Dialogs;
-using OblaRo.ViewModels.Fga;
-using OblaRo.ViewModels.Media;
-using OblaRo.ViewModels.Media.LivenoteCommands;
-using OblaRo.Views.Media;
 
 #pragma warning disable CA1416
 

@@ -1,9 +1,7 @@
 using System.Linq;
-using OblaRo.Btw;
 using OblaRo.Collections;
 using OblaRo.Commands;
 using OblaRo.Data;
-using OblaRo.Dialogs;
 using OblaRo.Extensions;
 using OblaRo.IO;
 using OblaRo.Models;
@@ -16,7 +14,6 @@ using OblaRo.ViewModels.Designations;
 
 using Humanizer;
 
-using Log = OblaRo.Logging.Log;
 using OblaRo.Logging;
 
 namespace OblaRo.ViewModels.MediaTrees;

@@ -6,7 +6,6 @@ using OblaRo.Commands.Presentation;
 using OblaRo.Data;
 using OblaRo.Extensions;
 using OblaRo.Models;
-using OblaRo.Models.Menu;
 using OblaRo.ViewModels.Presentation;
 
 namespace OblaRo.ViewModels.MediaTrees;

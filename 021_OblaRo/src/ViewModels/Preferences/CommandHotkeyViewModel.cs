@@ -1,6 +1,5 @@
 using OblaRo.Commands;
 using OblaRo.Commands.Annotations;
-using OblaRo.ComponentModel;
 using OblaRo.Drawing;
 
 namespace OblaRo.ViewModels.Preferences

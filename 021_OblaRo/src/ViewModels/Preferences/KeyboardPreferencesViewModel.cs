@@ -1,9 +1,7 @@
 using OblaRo.Collections;
 using OblaRo.Commands;
-using OblaRo.Dialogs;
 using OblaRo.Extensions;
 using OblaRo.Logging;
-using OblaRo.Navigation;
 using OblaRo.Settings;
 using OblaRo.Threading;
 

@@ -1,8 +1,4 @@
-using OblaRo.Localization.Services;
-using OblaRo.Plugin.Infrastructure.Services;
-using OblaRo.Resources;
 using OblaRo.Services;
-using OblaRo.Validation;
 
 namespace OblaRo.ViewModels.Preferences;
 

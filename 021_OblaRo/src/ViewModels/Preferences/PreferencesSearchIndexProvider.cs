@@ -1,7 +1,5 @@
 using OblaRo.Extensions;
 using OblaRo.Logging;
-using OblaRo.Plugin.Infrastructure.Services;
-using OblaRo.Validation;
 
 namespace OblaRo.ViewModels.Preferences;
 

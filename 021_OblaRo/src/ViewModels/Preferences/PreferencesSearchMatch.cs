@@ -1,4 +1,3 @@
-using OblaRo.Localization.Services;
 
 namespace OblaRo.ViewModels.Preferences;
 

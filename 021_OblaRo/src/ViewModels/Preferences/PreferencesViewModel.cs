@@ -2,7 +2,6 @@ using System.Collections;
 using System.ComponentModel;
 using System.IO;
 using OblaRo.Collections;
-using OblaRo.Collections.Generics;
 using OblaRo.Commands;
 using OblaRo.Data;
 using OblaRo.Extensions;

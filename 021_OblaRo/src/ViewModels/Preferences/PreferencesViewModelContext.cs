@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using OblaRo.Collections;
-using OblaRo.ComponentModel;
-using OblaRo.Infrastructure;
 using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Threading;

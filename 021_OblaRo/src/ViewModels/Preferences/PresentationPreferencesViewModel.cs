@@ -6,9 +6,7 @@ using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.IO;
 using OblaRo.Logging;
-using OblaRo.Scripting;
 using OblaRo.Services;
-using OblaRo.Services.Initialization;
 using OblaRo.Settings;
 using OblaRo.Spatial;
 using System;
@@ -16,7 +14,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using static OblaRo.Logging.LoggingService;
 
 namespace OblaRo.ViewModels.Preferences
 {

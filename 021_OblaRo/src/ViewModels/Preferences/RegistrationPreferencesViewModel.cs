@@ -4,7 +4,6 @@ using global::OblaRo.Collections;
 using global::OblaRo.Extensions;
 using global::OblaRo.IO;
 using global::OblaRo.Settings;
-using global::OblaRo.Specifications;
 
 using System.IO;
 

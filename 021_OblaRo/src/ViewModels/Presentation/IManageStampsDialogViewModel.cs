@@ -1,3 +1,5 @@
+using OblaRo.Presentation.Stamps;
+
 namespace OblaRo.ViewModels.Presentation
 {
 	/// <summary>

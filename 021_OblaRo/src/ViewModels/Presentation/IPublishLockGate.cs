@@ -1,3 +1,5 @@
+using OblaRo.Graphics.Composition;
+
 namespace OblaRo.ViewModels.Presentation
 {
 	/// <summary>

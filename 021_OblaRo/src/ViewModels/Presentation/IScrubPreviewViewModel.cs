@@ -1,3 +1,6 @@
+using System.ComponentModel;
+using OblaRo.Graphics.Rendering;
+
 namespace OblaRo.ViewModels.Presentation
 {
 	/// <summary>

@@ -1,5 +1,4 @@
 using OblaRo.Collections;
-using OblaRo.Enums;
 using OblaRo.IO;
 using OblaRo.Logging;
 using OblaRo.Media;

@@ -6,14 +6,12 @@ using System.Threading.Tasks;
 using OblaRo.Collections;
 using OblaRo.Devices;
 using OblaRo.Drawing;
-using OblaRo.Drawing.Graphics;
 using OblaRo.Extensions;
 using OblaRo.Graphics;
 using OblaRo.Graphics.Composition;
 using OblaRo.Logging;
 using OblaRo.Messaging;
 using OblaRo.Models;
-using OblaRo.Platform;
 using OblaRo.Services;
 using OblaRo.Threading;
 

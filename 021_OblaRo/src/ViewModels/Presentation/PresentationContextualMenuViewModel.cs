@@ -1,4 +1,3 @@
-using OblaRo.ComponentModel;
 using OblaRo.Drawing;
 using OblaRo.Drawing.Animation;
 using OblaRo.Drawing.Annotations;
@@ -8,10 +7,10 @@ using OblaRo.Graphics;
 using OblaRo.Presentation;
 using OblaRo.Presentation.Interaction;
 using OblaRo.Services;
-using OblaRo.ViewModels.Events;
-using OblaRo.WebApis.Helpers.Endpoints;
 
 using System.ComponentModel;
+using BlendMode = OblaRo.Drawing.BlendMode;
+using Color = OblaRo.Drawing.Color;
 
 
 

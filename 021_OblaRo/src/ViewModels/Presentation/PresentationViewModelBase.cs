@@ -8,7 +8,6 @@ using OblaRo.Graphics.Composition;
 using OblaRo.Logging;
 using OblaRo.Messaging;
 using OblaRo.Presentation;
-using OblaRo.ViewModels.Presentation.Flyouts;
 using OblaRo.Presentation.Composition;
 using OblaRo.Settings;
 using OblaRo.Spatial;

@@ -3,7 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 using OblaRo.Collections;
 using OblaRo.Extensions;
 using OblaRo.Graphics.Composition;
-using OblaRo.Graphics.Elements;
 using OblaRo.Graphics.Rendering;
 using OblaRo.Logging;
 using OblaRo.Presentation;

@@ -1,9 +1,6 @@
 using System.Linq;
 using OblaRo.Collections;
-using OblaRo.Graphics.Content;
-using OblaRo.Graphics.Documents;
 using OblaRo.Graphics.Composition;
-using OblaRo.Graphics.Elements;
 using OblaRo.Models;
 using OblaRo.Presentation;
 using OblaRo.Presentation.Composition;

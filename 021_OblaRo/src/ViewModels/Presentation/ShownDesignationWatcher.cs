@@ -4,13 +4,11 @@ using System.Threading;
 using System.Threading.Tasks;
 using OblaRo.Collections.Specialized;
 using OblaRo.Extensions;
-using OblaRo.Graphics.Documents;
 using OblaRo.Graphics.Composition;
 using OblaRo.Logging;
 using OblaRo.Models;
 using OblaRo.Presentation;
 using OblaRo.Settings;
-using OblaRo.Tasks;
 using OblaRo.Transcripts;
 
 namespace OblaRo.ViewModels.Presentation {

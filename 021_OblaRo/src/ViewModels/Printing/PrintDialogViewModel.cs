@@ -15,7 +15,6 @@ using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Spatial;
 using OblaRo.Threading;
-using OblaRo.ViewModels.Dialogs;
 
 namespace OblaRo.ViewModels.Printing;
 

@@ -1,9 +1,6 @@
 using OblaRo.Devices;
-using OblaRo.Drawing.Processors;
 using OblaRo.Settings;
 using OblaRo.Spatial;
-using OblaRo.UI;
-using PLUSManaged.Utilities;
 
 namespace OblaRo.ViewModels.Printing;
 

@@ -3,16 +3,12 @@ using Autofac;
 using Humanizer;
 using OblaRo.Collections;
 using OblaRo.Models;
-using OblaRo.Models.Overlap;
-using OblaRo.Multimedia.MediaTime;
 using OblaRo.Settings;
 using Deposition = OblaRo.Models.Deposition;
-using IDeposition = OblaRo.Models.IDeposition;
 using OblaRo.Data;
 
 namespace OblaRo.ViewModels.Reporting;
 
-using Multimedia.Sync.Services;
 using static Services.NavigationServiceExtensions;
 
 /// <summary>

@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Text;
-using OblaRo.Diagnostics;
 
 namespace OblaRo.IO.Import.Transcripts;
 

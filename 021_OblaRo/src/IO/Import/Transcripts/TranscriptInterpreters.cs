@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Text.RegularExpressions;
-using OblaRo.Diagnostics;
 using OblaRo.Threading;
 using OblaRo.Transcripts;
 

@@ -539,7 +539,7 @@ namespace OblaRo.Presentation.Interaction.HighlightSnap
             return PageRasterizing.RasterizePage(pdf, session, page.PageNumber, _options.Dpi);
         }
 
-        private IImageRasterizerBase PickImageRasterizer(MediaDescriptor.Image page)
+        private IImageRasterizer PickImageRasterizer(MediaDescriptor.Image page)
         {
             if (page.IsHeic()) return _heic.Value;
             if (page.IsTiff()) return _tiff.Value;

@@ -1,0 +1,5 @@
+namespace OblaRo.Commands.Annotations;
+
+public interface ILaserPointerToolCommand : ICommand
+{
+}

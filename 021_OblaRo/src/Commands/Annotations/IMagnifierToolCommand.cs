@@ -1,0 +1,5 @@
+namespace OblaRo.Commands.Annotations;
+
+public interface IMagnifierToolCommand : ICommand
+{
+}

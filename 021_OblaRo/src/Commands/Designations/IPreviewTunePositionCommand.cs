@@ -1,0 +1,5 @@
+namespace OblaRo.Commands.Designations;
+
+public interface IPreviewTunePositionCommand : ICommand
+{
+}

@@ -1,0 +1,5 @@
+namespace OblaRo.Commands;
+
+public interface IAddExhibitStickerCommand : ICommand<IRecordCommandParameter>
+{
+}

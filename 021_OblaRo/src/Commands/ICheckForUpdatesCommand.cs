@@ -1,0 +1,5 @@
+namespace OblaRo.Commands;
+
+public interface ICheckForUpdatesCommand : ICommand<CheckForUpdatesCommandParameter>
+{
+}

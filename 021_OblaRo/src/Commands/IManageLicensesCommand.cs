@@ -1,0 +1,7 @@
+using OblaRo.Licensing;
+
+namespace OblaRo.Commands;
+
+public interface IManageLicensesCommand : ICommand<ILicenseActivationParameters>
+{
+}

@@ -1,0 +1,7 @@
+using OblaRo.Models;
+
+namespace OblaRo.Commands;
+
+public interface IOpenWorkspaceCommand : ICommand<Workspace>
+{
+}

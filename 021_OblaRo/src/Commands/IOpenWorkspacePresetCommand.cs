@@ -1,0 +1,7 @@
+using OblaRo.Models;
+
+namespace OblaRo.Commands;
+
+public interface IOpenWorkspacePresetCommand : ICommand<IBoxed<WorkspacePresetKind>>
+{
+}

@@ -1,0 +1,7 @@
+using OblaRo.Devices;
+
+namespace OblaRo.Commands;
+
+public interface IRenameDisplayCommand : ICommand<IDisplay>
+{
+}

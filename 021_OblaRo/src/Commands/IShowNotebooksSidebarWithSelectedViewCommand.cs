@@ -1,0 +1,5 @@
+namespace OblaRo.Commands;
+
+public interface IShowNotebooksSidebarWithSelectedViewCommand : ICommand<IShowMediaSidebarViewCommandParameter>
+{
+}

@@ -1,0 +1,5 @@
+namespace OblaRo.Commands;
+
+public interface IShowPreferencesViewCommand : ICommand<ShowPreferencesViewCommandParameter>
+{
+}

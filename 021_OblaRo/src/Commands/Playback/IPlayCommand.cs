@@ -1,0 +1,7 @@
+using OblaRo.ViewModels;
+
+namespace OblaRo.Commands.Playback;
+
+public interface IPlayCommand : ICommand<ICanvasViewModel>
+{
+}

@@ -1,0 +1,5 @@
+namespace OblaRo.Commands.Playback;
+
+public interface ISeekToPositionCommand : ICommand
+{
+}

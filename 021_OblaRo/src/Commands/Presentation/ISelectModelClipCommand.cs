@@ -1,0 +1,7 @@
+using OblaRo.ViewModels;
+
+namespace OblaRo.Commands.Presentation;
+
+public interface ISelectModelClipCommand : ICommand<ModelClipItem>
+{
+}

@@ -1,0 +1,5 @@
+namespace OblaRo.Commands.Presentation;
+
+public interface IToggleToolbarCommand : ICommand
+{
+}

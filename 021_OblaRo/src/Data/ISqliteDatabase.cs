@@ -1,0 +1,8 @@
+namespace OblaRo.Data;
+
+/// <summary>
+/// A SQLite database file.
+/// </summary>
+public interface ISqliteDatabase : IFileDatabase
+{
+}

@@ -1,0 +1,8 @@
+namespace OblaRo.Models;
+
+/// <summary>
+/// An audiovisual file registered in the case.
+/// </summary>
+public interface IAudiovisualRecord : IL1MediaWithFile
+{
+}

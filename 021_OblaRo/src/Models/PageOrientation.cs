@@ -1,0 +1,7 @@
+namespace OblaRo.Models;
+
+public enum PageOrientation
+{
+    Portrait,
+    Landscape,
+}

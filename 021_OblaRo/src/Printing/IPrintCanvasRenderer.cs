@@ -1,0 +1,10 @@
+using OblaRo.Drawing;
+
+namespace OblaRo.Printing;
+
+/// <summary>
+/// The canvas renderer that draws print pages.
+/// </summary>
+public interface IPrintCanvasRenderer : ICanvasRenderer
+{
+}

@@ -1,0 +1,8 @@
+namespace OblaRo.Reporting;
+
+/// <summary>
+/// Writes reports as a Excel workbook.
+/// </summary>
+public interface IMsExcelReportingEngine : IReportingEngine
+{
+}

@@ -1,0 +1,5 @@
+namespace OblaRo.ViewModels.Designations;
+
+public interface ITranscriptSyncStatusViewModel : IDockableViewModel
+{
+}

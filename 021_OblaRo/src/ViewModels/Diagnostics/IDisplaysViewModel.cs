@@ -1,0 +1,5 @@
+namespace OblaRo.ViewModels.Diagnostics;
+
+public interface IDisplaysViewModel : IDockableViewModel
+{
+}

@@ -1,0 +1,7 @@
+using OblaRo.ViewModels.Presentation;
+
+namespace OblaRo.ViewModels.Diagnostics;
+
+public interface IFloatingPresentationDisplayViewModel : IPresentationDisplayViewModelBase
+{
+}

@@ -1,0 +1,5 @@
+namespace OblaRo.ViewModels;
+
+public interface IMainViewModel : IWindowViewModel
+{
+}

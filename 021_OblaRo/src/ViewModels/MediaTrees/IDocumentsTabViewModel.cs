@@ -1,0 +1,5 @@
+namespace OblaRo.ViewModels.MediaTrees;
+
+public interface IDocumentsTabViewModel : IMediaTabViewModel
+{
+}

@@ -1,0 +1,5 @@
+namespace OblaRo.ViewModels.Preferences;
+
+public interface ICasePreferencesViewModel : IPreferencesSettingsViewModel
+{
+}

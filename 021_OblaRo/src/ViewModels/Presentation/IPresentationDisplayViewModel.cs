@@ -1,0 +1,5 @@
+namespace OblaRo.ViewModels.Presentation;
+
+public interface IPresentationDisplayViewModel : IPresentationDisplayViewModelBase
+{
+}

@@ -1,0 +1,5 @@
+namespace OblaRo.ViewModels.Printing;
+
+public interface IPrintPageViewModel : IPrintPageViewModelBase
+{
+}
