@@ -32,8 +32,22 @@ public class ChangeEventArgs<T> : EventArgs
     private bool _isCancelled;
 }
 
-public static class ChangeEventArgs
+/// <summary>
+/// Event data for an untyped value that changed from <see cref="PreviousValue"/> to <see cref="Value"/>,
+/// such as the item of an item view model.
+/// </summary>
+public class ChangeEventArgs : EventArgs
 {
+    public ChangeEventArgs(object? previousValue, object? value)
+    {
+        PreviousValue = previousValue;
+        Value = value;
+    }
+
+    public object? PreviousValue { get; }
+
+    public object? Value { get; }
+
     public static ChangeEventArgs<T> Create<T>(T value, T previousValue, bool cancelable = false) =>
         new(value, previousValue, cancelable);
 }

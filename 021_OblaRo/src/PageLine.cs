@@ -50,9 +50,10 @@ public readonly struct PageLine : IEquatable<PageLine>, IComparable<PageLine>, I
         if (linesPerPage <= 0)
             return new PageLine(Page, Line + lines);
 
+        // Line n of page p is index p * linesPerPage + n - 1; moving back stops at 1:1.
         var index = (long)Page * linesPerPage + (Line - 1) + lines;
-        if (index < 0)
-            index = 0;
+        if (index < linesPerPage)
+            index = linesPerPage;
         return new PageLine((int)(index / linesPerPage), (int)(index % linesPerPage) + 1);
     }
 

@@ -28,6 +28,14 @@ public class ServiceRegistrationAttribute : Attribute
     /// <summary>
     /// Registers the class under the specified contract types with the specified creation policy.
     /// </summary>
+    public ServiceRegistrationAttribute(Type[] interfaceTypes, CreationPolicy creationPolicy)
+        : this(creationPolicy, interfaceTypes)
+    {
+    }
+
+    /// <summary>
+    /// Registers the class under the specified contract types with the specified creation policy.
+    /// </summary>
     public ServiceRegistrationAttribute(CreationPolicy creationPolicy, params Type[] interfaceTypes)
     {
         CreationPolicy = creationPolicy;

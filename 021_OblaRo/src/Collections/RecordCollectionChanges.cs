@@ -6,7 +6,7 @@ namespace OblaRo.Collections;
 /// <summary>
 /// Manages a collection of <see cref="RecordCollectionChange"/>s that represent changes made to a <see cref="IRecordCollection"/>.
 /// </summary>
-public class RecordCollectionChanges : CollectionChanges, IRecordCollectionChanges
+public class RecordCollectionChanges : CollectionChanges, IRecordCollectionChanges, IEnumerable<RecordCollectionChange>
 {
     /// <summary>
     /// Initializes a new instance of the <see cref="RecordCollectionChanges"/> class that contains the specified
@@ -39,7 +39,7 @@ public class RecordCollectionChanges : CollectionChanges, IRecordCollectionChang
                 case ItemChange.ItemChangeType.Add when change.Item is IRecord addedRecord:
                     added.Add(addedRecord);
                     break;
-                case ItemChange.ItemChangeType.IndexChange when change.Item is IRecord indexedRecord:
+                case ItemChange.ItemChangeType.ChangeIndex when change.Item is IRecord indexedRecord:
                     indexChanges.Add(indexedRecord);
                     break;
                 // Any other change type, or a change whose item has the wrong type for its kind,

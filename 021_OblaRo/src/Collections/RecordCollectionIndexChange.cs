@@ -26,7 +26,7 @@ public class RecordCollectionIndexChange : RecordCollectionChange
     /// <paramref name="previousIndex"/> is less than zero. - OR - <paramref name="currentIndex"/> is less than zero.
     /// </exception>
     public RecordCollectionIndexChange(IRecord item, int previousIndex, int currentIndex)
-        : base(item, ItemChangeType.IndexChange, previousIndex, currentIndex)
+        : base(item, ItemChangeType.ChangeIndex, previousIndex, currentIndex)
     {
         // Instances are never mutated. ChangeIndex builds a new one, so a 2→5 change given
         // ChangeIndex(7) yields 5→7, or 2→7 when doNotChangePreviousIndex is true.

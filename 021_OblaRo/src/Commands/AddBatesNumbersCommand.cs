@@ -34,7 +34,7 @@ public class AddBatesNumbersCommand : RecordCommandBase<IRecordCommandParameter>
 
   protected override async Task<CommandResult> ExecuteOverride(IRecordCommandParameter parameter, ICaseContext caseContext, IExecutionStatus status)
   {
-    var records = GetRecords<ICaseRecord>(parameter, allowMixed: true, allowEmpty: true);
+    var records = GetRecords<ICaseRecord>(parameter);
     var recordsToBates = new List<ICaseRecord>();
 
     using (var repo = await caseContext.Repository.OpenRead())

@@ -42,7 +42,7 @@ public class AddExhibitStickerCommand : RecordCommandBase<IRecordCommandParamete
 	{
 		// Descendants are included and visited breadth-first, so each document gets a placement in
 		// that order.
-		IReadOnlyArray<Document> docs = GetRecords<Document>(parameter, recursive: true, breadthFirst: true);
+		IReadOnlyArray<Document> docs = GetRecords<Document>(parameter, includeDescendants: true, breadthFirst: true);
 		using ILifetimeScoped<IExhibitStickerViewModel> stickerViewLifetime = CommandContext.NavigationService.CreateScoped<IExhibitStickerViewModel>(caseContext);
 		IExhibitStickerViewModel stickerViewModel = stickerViewLifetime.Value;
 

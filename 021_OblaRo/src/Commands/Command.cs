@@ -7,6 +7,7 @@ using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Threading;
 using OblaRo.ViewModels;
+using Humanizer;
 
 namespace OblaRo.Commands;
 
@@ -307,7 +308,7 @@ public abstract class CommandBase : ObservableObject, ICommandBase
 	protected IReadOnlyArray<IRecord> GetRecords(
 		object? parameter,
 		bool getAttachmentsIfPossible,
-		bool fallbackToMediaBarSelection)
+		bool fallbackToMediaBarSelection = true)
 		=> GetRecords<IRecord>(parameter, getAttachmentsIfPossible, fallbackToMediaBarSelection, out _);
 
 	protected IReadOnlyArray<IRecord> GetRecords(
@@ -324,6 +325,42 @@ public abstract class CommandBase : ObservableObject, ICommandBase
 		bool fallbackToMediaBarSelection)
 		where TRecord : class, IRecord
 		=> GetRecords<TRecord>(parameter, getAttachmentsIfPossible, fallbackToMediaBarSelection, out _);
+
+	/// <summary>
+	/// With includeDescendants, each record is followed by its loaded descendants: depth first,
+	/// or level by level with breadthFirst. A record reached twice is listed once.
+	/// </summary>
+	protected IReadOnlyArray<TRecord> GetRecords<TRecord>(
+		object? parameter,
+		bool getAttachmentsIfPossible = false,
+		bool fallbackToMediaBarSelection = true,
+		bool includeDescendants = false,
+		bool breadthFirst = false)
+		where TRecord : class, IRecord
+	{
+		if (!includeDescendants)
+			return GetRecords<TRecord>(parameter, getAttachmentsIfPossible, fallbackToMediaBarSelection, out _);
+
+		var pending = new LinkedList<IRecord>(GetRecords<IRecord>(parameter, getAttachmentsIfPossible, fallbackToMediaBarSelection, out _));
+		var visited = new List<IRecord>();
+		while (pending.First is { } node)
+		{
+			pending.RemoveFirst();
+			if (visited.Any(v => v.IsEquivalent(node.Value)))
+				continue;
+
+			visited.Add(node.Value);
+			var children = (node.Value as IParentRecord)?.Children?.OfType<IRecord>() ?? [];
+			if (breadthFirst)
+				foreach (var child in children)
+					pending.AddLast(child);
+			else
+				foreach (var child in children.Reverse())
+					pending.AddFirst(child);
+		}
+
+		return visited.ToReadOnlyWhereOfType<TRecord>();
+	}
 
 	protected virtual IReadOnlyArray<TRecord> GetRecords<TRecord>(
 		object? parameter,

@@ -41,7 +41,7 @@ public class EditRecordsCommand : RecordCommandBase<IEditRecordsCommandParameter
     {
         // This check takes the selection without ensureParents. The bulk path fetches again with
         // parents ensured.
-        var selection = GetRecords<ICaseRecord>(parameter, ensureParents: false);
+        var selection = GetRecords<ICaseRecord>(parameter);
         if (selection.Count == 0)
         {
             return false;

@@ -127,7 +127,7 @@ namespace OblaRo.Commands
 			var format = (ExportFormat)(param?.Format ?? default);
 
 			// Check for same records of the compatible type first
-			var records = GetRecords<ICaseRecord>(param, selectFirstIfNone: true);
+			var records = GetRecords<ICaseRecord>(param, getAttachmentsIfPossible: true);
 			// Only a selection of a single runtime type is checked, using its first record; an
 			// empty selection gives 0 types and falls through.
 			var recordCount = records.SelectDistinctToArray(r => r.GetType()).Length;
@@ -137,7 +137,7 @@ namespace OblaRo.Commands
 			if (format.IsExhibitList()) return records;
 
 			// Check for selected derivatives since parent selections take precedence when determining compatibility
-			records = GetRecords<ICaseRecord>(param, selectFirstIfNone: false);
+			records = GetRecords<ICaseRecord>(param, getAttachmentsIfPossible: false);
 			recordCount = records.SelectDistinctToArray(r => r.GetType()).Length;
 			if (recordCount == 1 && format.IsCompatible(records[0])) return records;
 

@@ -127,7 +127,7 @@ namespace OblaRo.Commands
 		{
 			// Nothing is auto-selected, so an empty selection yields no records and disables the
 			// command.
-			var selectedRecords = GetRecords<IMediaRecord>(param, selectFirstIfNone: false);
+			var selectedRecords = GetRecords<IMediaRecord>(param, getAttachmentsIfPossible: false);
 
 			var allowableMediaTypes = new[] { MediaType.Image, MediaType.MdcImage, MediaType.PdfImage, MediaType.Document, MediaType.DocMdcImage, MediaType.Song, MediaType.Html };
 			var mediaRecords = selectedRecords.Where(m => m.MediaType.EqualsAny(allowableMediaTypes)).ToReadOnly();
@@ -135,7 +135,7 @@ namespace OblaRo.Commands
 			// instead.
 			if (mediaRecords.Any()) return mediaRecords;
 
-			return GetRecords<Notebook>(param, selectFirstIfNone: false);
+			return GetRecords<Notebook>(param, getAttachmentsIfPossible: false);
 		}
 	}
 }

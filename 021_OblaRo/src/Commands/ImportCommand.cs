@@ -65,7 +65,7 @@ namespace OblaRo.Commands
 
 			try
 			{
-				var records = GetRecords<IRecord>(param, selectFirstIfNone: true);
+				var records = GetRecords<IRecord>(param, getAttachmentsIfPossible: true);
 				// There is a parent only when exactly one record is selected and it is an
 				// IParentRecord.
 				IParentRecord parent = records.Count == 1 ? records[0] as IParentRecord : null;

@@ -1,4 +1,5 @@
 using OblaRo.Properties;
+using OblaRo.IO;
 
 namespace OblaRo.Commands;
 

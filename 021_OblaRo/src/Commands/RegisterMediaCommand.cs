@@ -1,4 +1,6 @@
 using OblaRo.ViewModels.MediaRegistration;
+using OblaRo.IO;
+using OblaRo.IO.Import;
 
 namespace OblaRo.Commands;
 

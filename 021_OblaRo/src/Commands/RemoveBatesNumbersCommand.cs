@@ -46,7 +46,7 @@ namespace OblaRo.Commands
 		{
 			// Attachments and single-parent expansion are applied here, so the counts and media
 			// below come from this expanded set.
-			var records = GetRecords<ICaseRecord>(parameter, includeAttachments: true, includeSingleParentRecursive: true);
+			var records = GetRecords<ICaseRecord>(parameter, getAttachmentsIfPossible: true);
 
 			var recordsToBates = new List<ICaseRecord>();
 			var allL2 = new List<IL2Media>();
@@ -68,7 +68,7 @@ namespace OblaRo.Commands
 							recordsToBates.Add(record);
 							break;
 						case IL1Media l1:
-							var l1Records = GetRecords<IL1Media>(l1, includeAttachments: true, includeSingleParentRecursive: true);
+							var l1Records = GetRecords<IL1Media>(l1, getAttachmentsIfPossible: true);
 							foreach (var item in l1Records)
 							{
 								// Children must be loaded before reading Children, or the list is

@@ -58,7 +58,7 @@ namespace OblaRo.Commands
 		/// <returns>
 		///   <c>true</c> if this instance can execute the specified parameter; otherwise, <c>false</c>.
 		/// </returns>
-		protected override bool CanExecuteOverride(IRecordCommandParameter param, ICaseContext caseContext) => GetRecords(param, includeAttachments: true, includeSingleParentRecursive: true).All(r => r is IParentMediaRecord mr && mr.HasChildren);
+		protected override bool CanExecuteOverride(IRecordCommandParameter param, ICaseContext caseContext) => GetRecords(param, getAttachmentsIfPossible: true).All(r => r is IParentMediaRecord mr && mr.HasChildren);
 
 		/// <summary>
 		/// Executes the logic encapsulated by the <see cref="Command" />. Implementers
@@ -77,7 +77,7 @@ namespace OblaRo.Commands
 			{
 				// Parents without children are left out, so they take no progress share and keep
 				// their IDs.
-				var parents = GetRecords<IParentRecord>(param, includeAttachments: true, includeSingleParentRecursive: true).Where(p => p.HasChildren).ToList();
+				var parents = GetRecords<IParentRecord>(param, getAttachmentsIfPossible: true).Where(p => p.HasChildren).ToList();
 
 				status.Message = "Renumbering IDs...";
 				// Loading and renumbering each get half the bar. For example, 4 parents give 0.125

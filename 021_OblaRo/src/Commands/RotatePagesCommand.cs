@@ -67,7 +67,7 @@ namespace OblaRo.Commands
 		/// </returns>
 		protected override async Task<CommandResult> ExecuteOverride(IRotatePagesCommandParameter param, ICaseContext caseContext, IExecutionStatus status)
 		{
-			var records = GetRecords(param, includeAttachments: true, includeSingleParentRecursive: true);
+			var records = GetRecords(param, getAttachmentsIfPossible: true);
 
 			var documents = records.OfType<Document>().ToList();
 			var pages = records.OfType<Page>().ToList();

@@ -279,8 +279,8 @@ public static class CaseDatabaseExtensions
         if (result.Major == 1 && result.Minor < 3)
         {
             var source = sources.GetSource<IL1Media>();
-            if (!db.HasColumn(source, nameof(IL1Media.Options), status.CancellationToken))
-                db.AddTextColumn(source, nameof(IL1Media.Options), null, status.CancellationToken);
+            if (!db.HasColumn(source, "Options", status.CancellationToken))
+                db.AddTextColumn(source, "Options", null, status.CancellationToken);
             result = UpdateCaseVersion("1.3", caseVersion, db, sources, status);
         }
 
@@ -352,10 +352,10 @@ public static class CaseDatabaseExtensions
         if (result.Major == 1 && result.Minor < 9)
         {
             var l4 = sources.GetSource<IL4Media>();
-            if (!db.HasColumn(l4, nameof(IL4Media.Filename), status.CancellationToken))
-                db.AddTextColumn(l4, nameof(IL4Media.Filename), null, status.CancellationToken);
-            if (!db.HasColumn(l4, nameof(IL4Media.Children), status.CancellationToken))
-                db.AddIntegerColumn(l4, nameof(IL4Media.Children), nullable: true, 0, status.CancellationToken);
+            if (!db.HasColumn(l4, "Filename", status.CancellationToken))
+                db.AddTextColumn(l4, "Filename", null, status.CancellationToken);
+            if (!db.HasColumn(l4, "Children", status.CancellationToken))
+                db.AddIntegerColumn(l4, "Children", nullable: true, 0, status.CancellationToken);
 
             var users = sources.GetSource<User>();
             if (!db.HasColumn(users, nameof(User.Machine), status.CancellationToken))
@@ -402,8 +402,8 @@ public static class CaseDatabaseExtensions
         if (result.Major == 1 && result.Minor < 14)
         {
             var source = sources.GetSource<Notebook>();
-            if (!db.HasColumn(source, nameof(Notebook.Options), status.CancellationToken))
-                db.AddTextColumn(source, nameof(Notebook.Options), null, status.CancellationToken);
+            if (!db.HasColumn(source, "Options", status.CancellationToken))
+                db.AddTextColumn(source, "Options", null, status.CancellationToken);
 
             result = UpdateCaseVersion("1.14", caseVersion, db, sources, status);
         }

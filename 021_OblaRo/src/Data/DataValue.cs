@@ -965,7 +965,7 @@ namespace OblaRo.Data
             return TryDeserializeEach<TimeSpan>(str, out value);
         }
 
-        private static bool TryDeserializeEach<T>(string str, [NotNullWhen(true)] out IReadOnlyArray<T>? value) where T : struct
+        public static bool TryDeserializeEach<T>(string str, [NotNullWhen(true)] out IReadOnlyArray<T>? value) where T : struct
         {
             // On failure the out value is the empty array, not null.
             value = ReadOnlyArray<T>.Empty;

@@ -2,6 +2,11 @@ namespace OblaRo.Data
 {
     public enum DatabaseHealthCheckLevel
     {
+        /// <summary>
+        /// No check: health results at this level list no tables.
+        /// </summary>
+        None = -1,
+
         QuickCheck,
         IntegrityCheck,
         IntegrityCheckTables,

@@ -52,7 +52,7 @@ public class DatabaseInfo : ObservableObject
         get => _health;
         set
         {
-            if (!Notifier.SetProperty(ref _health, value, saveOld: true))
+            if (!Notifier.SetProperty(ref _health, value))
                 return;
 
             // The description is updated before the notifications, so listeners see matching text.

@@ -24,7 +24,7 @@ namespace OblaRo.Data
     public DatabaseUnavailableException(DatabaseUnavailableReason reason, string databasePath,
       string syncProvider = null, Exception innerException = null)
       : base(BuildMessage(reason, databasePath, syncProvider),
-        isTransient: false,
+        canRetry: false,
         errorCode: ((innerException as SqliteException)?.SqliteErrorCode ?? 0),
         innerException: innerException)
     {

@@ -14,4 +14,9 @@ public enum DatabaseUnavailableReason
     /// The database file was not found.
     /// </summary>
     FileNotFound,
+
+    /// <summary>
+    /// Writing to the database keeps conflicting with another process.
+    /// </summary>
+    WriteConflict,
 }

@@ -169,7 +169,7 @@ namespace OblaRo.Data
         /// <param name="disallowRetries">If true, retries are not allowed.</param>
         /// <param name="userId">An optional <see cref="Int32"/> user Id with which to register the transaction.</param>
         /// <param name="transactionId">An optional unique identifier to the transaction</param>
-        public abstract ITransaction BeginTransaction(DatabaseAccess access, bool disallowRetries = false, int? userId = null, int? transactionId = null);
+        public abstract ITransaction BeginTransaction(DatabaseAccess access = DatabaseAccess.Unspecified, bool disallowRetries = false, int? userId = null, int? transactionId = null);
 
         /// <summary>
         /// Finalizes and ends the specified <see cref="ITransaction"/> instance.

@@ -16,7 +16,7 @@ public class FileDatabaseInfo : DatabaseInfo
         {
             // Filename is recomputed only when Path actually changes. A null or whitespace-only
             // path clears it.
-            if (!Notifier.SetProperty(ref _path, value, saveOld: true))
+            if (!Notifier.SetProperty(ref _path, value))
                 return;
 
             if (!string.IsNullOrWhiteSpace(value))

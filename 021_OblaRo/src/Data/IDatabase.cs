@@ -25,7 +25,7 @@ public interface IDatabase : ITransactionSource
     /// <returns>A transaction.</returns>
     /// <exception cref="DatabaseUnavailableException">The database is not available.</exception>
     ITransaction BeginTransaction(
-        DatabaseAccess access,
+        DatabaseAccess access = DatabaseAccess.Unspecified,
         bool disallowRetries = false,
         int? userId = null,
         int? transactionId = null);

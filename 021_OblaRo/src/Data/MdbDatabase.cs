@@ -118,7 +118,7 @@ public class MdbDatabase : FileDatabase, IMdbDatabase
         return records.AsReadOnlyArray();
     }
 
-    public override ITransaction BeginTransaction(DatabaseAccess access, bool disallowRetries = false, int? userId = null, int? transactionId = null)
+    public override ITransaction BeginTransaction(DatabaseAccess access = DatabaseAccess.Unspecified, bool disallowRetries = false, int? userId = null, int? transactionId = null)
     {
         // Hands out a stub with a fresh id and the caller's user id, or 0 when none is given. No
         // real transaction is needed because writes are refused.

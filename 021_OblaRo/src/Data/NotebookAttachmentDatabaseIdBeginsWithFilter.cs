@@ -12,7 +12,7 @@ namespace OblaRo.Data
         /// the Name field.
         /// </summary>
         public NotebookAttachmentDatabaseIdBeginsWithFilter(string value)
-            : base(nameof(FileRecordBase.Name), value)
+            : base(nameof(Notebook.Name), value)
         {
         }
 
@@ -38,8 +38,8 @@ namespace OblaRo.Data
         public override string ToDataExpression(IDataExpressionProvider exp)
         {
             string predicate = base.ToDataExpression(exp);
-            // Narrows the base predicate to rows whose Flags equal IsAttachmentRequired exactly.
-            return $"Flags={(long)NotebookFlags.IsAttachmentRequired} AND {predicate}";
+            // Narrows the base predicate to rows whose Flags equal IsMedia exactly.
+            return $"Flags={(long)NotebookFlags.IsMedia} AND {predicate}";
         }
     }
 }

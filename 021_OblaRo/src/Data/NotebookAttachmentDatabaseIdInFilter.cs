@@ -12,12 +12,12 @@ namespace OblaRo.Data
         /// values or as strings.
         /// </summary>
         public NotebookAttachmentDatabaseIdInFilter(params DatabaseId[] matchValues)
-            : base(nameof(FileRecordBase.Name), matchValues)
+            : base(nameof(Notebook.Name), matchValues)
         {
         }
 
         public NotebookAttachmentDatabaseIdInFilter(params string[] matchValues)
-            : base(nameof(FileRecordBase.Name), matchValues)
+            : base(nameof(Notebook.Name), matchValues)
         {
         }
 
@@ -43,8 +43,8 @@ namespace OblaRo.Data
         public override string ToDataExpression(IDataExpressionProvider exp)
         {
             string predicate = base.ToDataExpression(exp);
-            // Narrows the base predicate to rows whose Flags equal IsAttachmentRequired exactly.
-            return $"Flags={(long)NotebookFlags.IsAttachmentRequired} AND {predicate}";
+            // Narrows the base predicate to rows whose Flags equal IsMedia exactly.
+            return $"Flags={(long)NotebookFlags.IsMedia} AND {predicate}";
         }
     }
 }

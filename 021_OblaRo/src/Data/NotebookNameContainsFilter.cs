@@ -38,7 +38,7 @@ namespace OblaRo.Data
 
 			// Besides rows flagged IsAttachmentRequired, the query also leaves out rows whose
 			// Flags equal IsNative.
-			return $"Flags<>{(long)NotebookFlags.IsAttachmentRequired} AND Flags<>{(long)NotebookFlags.IsNative} AND {namePredicate}";
+			return $"Flags<>{(long)NotebookFlags.IsMedia} AND Flags<>{(long)NotebookFlags.IsNative} AND {namePredicate}";
 		}
 	}
 }

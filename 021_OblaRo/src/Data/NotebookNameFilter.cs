@@ -37,7 +37,7 @@ namespace OblaRo.Data
 			// The added flags predicate keeps the query in step with the in-memory exclusion
 			// above.
 			string namePredicate = base.ToDataExpression(exp);
-			return $"Flags<>{(long)NotebookFlags.IsAttachmentRequired} AND {namePredicate}";
+			return $"Flags<>{(long)NotebookFlags.IsMedia} AND {namePredicate}";
 		}
 	}
 }

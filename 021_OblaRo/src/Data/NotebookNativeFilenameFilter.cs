@@ -14,7 +14,7 @@ namespace OblaRo.Data
         /// in the data expression.
         /// </summary>
         public NotebookNativeFilenameFilter(string value)
-            : base(nameof(FileRecordBase.Name), value)
+            : base(nameof(Notebook.Name), value)
 		{
 		}
 

@@ -9,7 +9,7 @@ namespace OblaRo.Data
 	public class NotebookParentKeyFilter : IntegerRecordFilter
 	{
 		public NotebookParentKeyFilter(int parentId)
-			: base(nameof(IParentKey.ParentId), parentId)
+			: base(nameof(Notebook.ParentId), parentId)
 		{
 		}
 

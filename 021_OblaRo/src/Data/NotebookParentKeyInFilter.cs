@@ -9,7 +9,7 @@ namespace OblaRo.Data
 	public class NotebookParentKeyInFilter : IntegerInRecordFilter
 	{
 		public NotebookParentKeyInFilter(params int[] parentIds)
-			: base(nameof(IParentKey.ParentId), parentIds)
+			: base(nameof(Notebook.ParentId), parentIds)
 		{
 		}
 

@@ -206,7 +206,7 @@ public class RecordChangeNotifier
             .Where(d => !d.IsEmpty)
             .ToReadOnly();
 
-        Dictionary<RecordKey, IRecordCollectionChanges> changes = GetChildCollectionChanges(records, ItemChangeType.Added);
+        Dictionary<RecordKey, IRecordCollectionChanges> changes = GetChildCollectionChanges(records, ItemChangeType.Add);
 
         foreach (IRecord record in records)
         {
@@ -463,7 +463,7 @@ public class RecordChangeNotifier
         {
             switch (knownChangeType)
             {
-                case ItemChangeType.Added:
+                case ItemChangeType.Add:
                 {
                     foreach (IGrouping<DatabaseId, IChildRecord> changedGroup in changedGroups)
                     {
@@ -472,7 +472,7 @@ public class RecordChangeNotifier
                     }
                     break;
                 }
-                case ItemChangeType.Removed:
+                case ItemChangeType.Remove:
                 {
                     foreach (IGrouping<DatabaseId, IChildRecord> changedGroup in changedGroups)
                     {
@@ -481,7 +481,7 @@ public class RecordChangeNotifier
                     }
                     break;
                 }
-                case ItemChangeType.DisplayOrder:
+                case ItemChangeType.ChangeIndex:
                 {
                     foreach (IGrouping<DatabaseId, IChildRecord> changedGroup in changedGroups)
                     {
@@ -489,7 +489,7 @@ public class RecordChangeNotifier
                         foreach (IChildRecord dirtyChild in changedGroup.Where(i => i.IsDisplayOrderDirty))
                         {
                             var change = new RecordCollectionIndexChange(dirtyChild,
-                                from: dirtyChild.PreviousDisplayOrder - 1, to: dirtyChild.DisplayOrder);
+                                previousIndex: dirtyChild.PreviousDisplayOrder - 1, currentIndex: dirtyChild.DisplayOrder);
                             indexChanges.Add(change);
                         }
 
@@ -524,12 +524,12 @@ public class RecordChangeNotifier
                     {
                         // DisplayOrder is 1-based and collection positions are 0-based, so a
                         // DisplayOrder of 3 is added at index 2.
-                        indexChanges.Add(new RecordCollectionAdd(dirtyChild, to: dirtyChild.DisplayOrder - 1));
+                        indexChanges.Add(new RecordCollectionAdd(dirtyChild, currentIndex: dirtyChild.DisplayOrder - 1));
                     }
                     else if (dirtyChild.IsDisplayOrderDirty)
                     {
                         indexChanges.Add(new RecordCollectionIndexChange(dirtyChild,
-                            from: dirtyChild.PreviousDisplayOrder - 1, to: dirtyChild.DisplayOrder - 1));
+                            previousIndex: dirtyChild.PreviousDisplayOrder - 1, currentIndex: dirtyChild.DisplayOrder - 1));
                     }
                 }
 

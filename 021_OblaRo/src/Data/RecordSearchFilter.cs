@@ -39,7 +39,7 @@ namespace OblaRo.Data
             }.AsReadOnlyArray();
 
         public static RecordSearchFilter ForDeposition(bool? hasSynchedTranscript = null) =>
-            new(MediaType.Deposition, null, null,
+            new(Media.MediaType.Deposition, null, null,
                 hasSynchedTranscript);
 
         public static RecordSearchFilter ForMedia(
@@ -86,14 +86,14 @@ namespace OblaRo.Data
             foreach (var mediaType in Enum.GetValues<MediaType>())
             {
                 // some generic and catalogue references are filtered out by design:
-                if (mediaType is MediaType.Undefined or MediaType.Alias or MediaType.Catalogue)
+                if (mediaType is Media.MediaType.Undefined or Media.MediaType.Alias or Media.MediaType.Catalogue)
                     continue;
                 filters.Add(new(mediaType));
             }
             // add named scenes, marks:
-            filters.Add(new(MediaType.Alias, MediaType.Scene));
-            filters.Add(new(MediaType.Alias, MediaType.Clip));
-            filters.Add(new(MediaType.Alias, MediaType.MarkBin));
+            filters.Add(new(Media.MediaType.Alias, Media.MediaType.Scene));
+            filters.Add(new(Media.MediaType.Alias, Media.MediaType.Clip));
+            filters.Add(new(Media.MediaType.Alias, Media.MediaType.MarkBin));
 
             filters.Add(new(null, null, null, null, RecordSearchNotebookType.Container));
             filters.Add(new(null, null, null, null, RecordSearchNotebookType.NativeFile));
@@ -174,7 +174,7 @@ namespace OblaRo.Data
         /// </summary>
         public static IReadOnlyArray<RecordSearchFilter> AllMediaTypes { get; }
             = ForMediaType(Enum.GetValues<MediaType>()
-                .Where(i => i != MediaType.Undefined)
+                .Where(i => i != Media.MediaType.Undefined)
                 .ToArray());
 
         /// <summary>

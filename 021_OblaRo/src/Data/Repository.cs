@@ -83,12 +83,10 @@ public class Repository : CaseScopedService, IRepository
     protected WorkOperation QueryOp { get; }
 
     internal TransactionQueue ReadTransactions { get; } = new TransactionQueue(
-        allowConcurrent: true,
-        captureReadState: true);
+        allowConcurrentTransactions: true);
 
     internal TransactionQueue WriteTransactions { get; } = new TransactionQueue(
-        allowConcurrent: false,
-        captureReadState: false);
+        allowConcurrentTransactions: false);
 
     #endregion
 
@@ -108,7 +106,7 @@ public class Repository : CaseScopedService, IRepository
         {
             var latest = new RecordRange
             {
-                Order = RecordOrder.ByPrimaryKey(Sources.Changes, isReversed: true),
+                Order = RecordOrder.ByPrimaryKey(Sources.Changes, isDescending: true),
                 MaxCount = 1
             };
             var latestIds = await repo.SelectPrimaryKeys<RecordSourceChange>(latest).ConfigureAwait(false);
@@ -475,7 +473,7 @@ public class Repository : CaseScopedService, IRepository
                         _changeWatermark.LastChangeId,
                         ComparisonOperator.GreaterThan))
                     {
-                        Order = RecordOrder.ByPrimaryKey(Sources.Changes, isReversed: false)
+                        Order = RecordOrder.ByPrimaryKey(Sources.Changes, isDescending: false)
                     };
 
                     newRows = await repo.Select<RecordSourceChange>(range).ConfigureAwait(false);
@@ -489,7 +487,7 @@ public class Repository : CaseScopedService, IRepository
                         // table, which is compared with the watermark.
                         var latestRange = new RecordRange
                         {
-                            Order = RecordOrder.ByPrimaryKey(Sources.Changes, isReversed: false),
+                            Order = RecordOrder.ByPrimaryKey(Sources.Changes, isDescending: false),
                             MaxCount = 1
                         };
 
@@ -927,7 +925,9 @@ public class Repository : CaseScopedService, IRepository
                     // Queue retries are off so a busy case surfaces here at once and this loop's
                     // pauses govern the retrying.
                     await repo.BeginTransaction(RepositoryOpenOptions.DisallowRetries).ConfigureAwait(false);
-                    await repo.CommitChanges(resetSearchLog: true).ConfigureAwait(false);
+                    // Committing a write transaction takes the logged search changes into the
+                    // index (SqliteCaseDatabase.CommitTransaction).
+                    await repo.CommitChanges().ConfigureAwait(false);
                     return;
                 }
                 catch (DatabaseBusyException)

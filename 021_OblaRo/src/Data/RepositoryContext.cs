@@ -91,7 +91,7 @@ internal abstract class RepositoryContext : Repository.RepositoryContextInternal
 			// Cleared first so a repeated EndTransaction, including the one from Dispose, returns
 			// early instead of disposing and releasing twice.
 			_transaction = null;
-			_ = TransactionQueue.Dequeue(txn.Id);
+			TransactionQueue.Dequeue(txn.Id);
 		}
 		finally
 		{
@@ -169,7 +169,7 @@ internal abstract class RepositoryContext : Repository.RepositoryContextInternal
 		{
 			try
 			{
-				AcquireLock(ladder[i].Timeout, ladder[i].RetryInterval, token);
+				AcquireLock(ladder[i].Window, ladder[i].Poll, token);
 				break;
 			}
 			catch (DatabaseBusyException e)
@@ -184,7 +184,7 @@ internal abstract class RepositoryContext : Repository.RepositoryContextInternal
 				var busyEx = e.InnerException as IO.LockFileBusyException;
 				// Without a LockFileBusyException, the rung's full timeout is counted as waited
 				// and no attempts are added.
-				totalWaited += busyEx?.Duration ?? ladder[i].Timeout;
+				totalWaited += busyEx?.Duration ?? ladder[i].Window;
 				totalAttempts += busyEx?.Attempts ?? 0;
 
 				// Re-throw on last attempt with cumulative duration since the
@@ -196,7 +196,7 @@ internal abstract class RepositoryContext : Repository.RepositoryContextInternal
 						throw new DatabaseBusyException(
 							new IO.LockFileBusyException(busyEx.LockPath, busyEx.Mode,
 								totalWaited, totalAttempts, busyEx.InnerException),
-							disallowRetries: false);
+							doNotRetry: false);
 
 					throw;
 				}
@@ -216,8 +216,8 @@ internal abstract class RepositoryContext : Repository.RepositoryContextInternal
 		}
 
 		var mode = IsWriteable
-			? IO.LockFileMode.Writable
-			: IO.LockFileMode.Readable;
+			? IO.LockFileMode.WriteExclusive
+			: IO.LockFileMode.ReadShared;
 
 		var lockFile = new IO.LockFile(LockFilePath, mode, DataContext.FileManager);
 		bool acquired = false;
@@ -259,7 +259,7 @@ internal abstract class RepositoryContext : Repository.RepositoryContextInternal
 			// contention.
 			var unavailable = DatabaseUnavailableException.TryCreate(
 				Database.Path, DataContext.FileManager, busyEx);
-			if (unavailable is not null && unavailable.Reason == DatabaseUnavailabilityReason.WriteConflict)
+			if (unavailable is not null && unavailable.Reason == DatabaseUnavailableReason.WriteConflict)
 			{
 				// False when called with a zero timeout, as with DisallowRetries, meaning the
 				// conflict was hit without any wait.
@@ -267,7 +267,7 @@ internal abstract class RepositoryContext : Repository.RepositoryContextInternal
 				throw unavailable;
 			}
 
-			throw new DatabaseBusyException(busyEx, disallowRetries: false);
+			throw new DatabaseBusyException(busyEx, doNotRetry: false);
 		}
 	}
 

@@ -405,7 +405,7 @@ public static class RepositoryExtensions
         status ??= ExecutionStatus.None;
 
         // The target parent plus its ancestors. This is empty when the clones go to the root.
-        var parentAncestors = parentOfClones?.FindRelations<Notebook>(RelationScope.AllIncludeSelfAndIsNotebook) ?? ReadOnlyArray<Notebook>.Empty;
+        var parentAncestors = parentOfClones?.FindRelations<Notebook>(RelationScope.CurrentAndAncestors) ?? ReadOnlyArray<Notebook>.Empty;
 
         // Dropping the target and its ancestors means a notebook is never copied into itself or
         // below itself.

@@ -23,6 +23,6 @@ internal sealed class RepositoryReadOnlyContext : RepositoryReadContextBase
     {
         // Every token from this context comes from the shared work operation and is created with
         // false, alongside the read-only access given to the base.
-        return Operation.CreateToken(false);
+        return ((WorkOperation)Operation).CreateToken(false);
     }
 }

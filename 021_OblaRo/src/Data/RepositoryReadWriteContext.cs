@@ -206,7 +206,7 @@ namespace OblaRo.Data
 				record.CreatedBy = User.AutoId;
 				record.CreatedOn = DateTime.UtcNow;
 				// Logs a warning but still inserts a record that is not phantom.
-				Guard.IsTrue(record.IsPhantom, "isPhantom", level: LogLevel.Warning);
+				Guard.IsTrue(record.IsPhantom, "isPhantom", priorityIfFail: LogLevel.Warning);
 			}
 
 			await Run(_ =>

@@ -641,11 +641,11 @@ public abstract class SqlFileDatabase : FileDatabase
 
 	#region Transactions
 
-	public override ITransaction BeginTransaction(DatabaseAccess access, bool disallowRetries = false, int? userId = null, int? transactionId = null)
+	public override ITransaction BeginTransaction(DatabaseAccess access = DatabaseAccess.Unspecified, bool disallowRetries = false, int? userId = null, int? transactionId = null)
 	{
 		// A zero timeout is passed when retries are disallowed. The catch below disposes the
 		// connection if the transaction cannot begin, so it is not left open.
-		var cnn = Connect(access, timeout: disallowRetries ? TimeSpan.Zero : null, persist: true);
+		var cnn = Connect(access, disallowRetries ? TimeSpan.Zero : null);
 		// Unspecified access is the global, writing case and uses WriteIsolationLevel. Every other
 		// access uses ReadIsolationLevel.
 		var isolation = access == DatabaseAccess.Unspecified ? WriteIsolationLevel : ReadIsolationLevel;
@@ -662,7 +662,7 @@ public abstract class SqlFileDatabase : FileDatabase
 			return BeginTransaction(access, disallowRetries, userId, transactionId);
 
 		var isGlobal = access == DatabaseAccess.Unspecified;
-		var cnn = Connect(access, timeout: null, persist: false);
+		var cnn = Connect(access, null);
 		IDbTransaction? txn = null;
 		try
 		{
@@ -839,7 +839,7 @@ public abstract class SqlFileDatabase : FileDatabase
 		return $"SELECT {fieldsList} FROM {tableName} {where} {groupBy} {order} {limit} {offset}";
 	}
 
-	protected virtual string CreateCountSql(string tableName, IRecordRange range)
+	protected virtual string CreateCountSql(string tableName, IRecordRange? range = null)
 	{
 		var where = range?.HasFilter == true ? "WHERE " + range!.Filter!.ToDataExpression(Expr) : string.Empty;
 		var limit = range?.HasMaxCount == true ? $"LIMIT {range.MaxCount}" : string.Empty;

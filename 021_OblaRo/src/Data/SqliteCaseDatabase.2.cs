@@ -461,7 +461,7 @@ FROM
                 // deduped here. They are sorted and deduped once more at the end, since batches
                 // can overlap too.
                 records.Sort();
-                _ = records.Dedupe();
+                records.Dedupe();
 
                 var absoluteDocuments = casePaths.GetAbsoluteFolderPath(CaseFolder.Documents);
                 var absoluteAudiovisuals = casePaths.GetAbsoluteFolderPath(CaseFolder.Audiovisuals);
@@ -497,7 +497,7 @@ FROM
             }
 
             result.Sort();
-            _ = result.Dedupe();
+            result.Dedupe();
 
             return result.AsReadOnlyArray();
         }
@@ -620,7 +620,7 @@ WHERE
                 IsSearchReplayDue = true;
             }
 
-            var sql = CreateSelectIdsSql(options, queryTable: true, readSearchIndex: readIndex);
+            var sql = CreateSelectIdsSql(options, useIndexHints: true, useSearchIndex: readIndex);
             // A null statement means no query is run and no ids are returned.
             if (sql == null)
             {
@@ -645,7 +645,7 @@ WHERE
                 // failure of this retry, reach HandleError below.
                 _ = SelectValue(
                     txn,
-                    CreateSelectIdsSql(options, queryTable: false, readSearchIndex: false)!,
+                    CreateSelectIdsSql(options, useIndexHints: false, useSearchIndex: false)!,
                     TryGetRecordSearchResult,
                     result,
                     token: token);

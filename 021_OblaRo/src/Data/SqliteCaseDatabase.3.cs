@@ -267,7 +267,7 @@ public partial class SqliteCaseDatabase : SqliteDatabase, ISqliteCaseDatabase
 			// built is skipped rather than queried unfiltered.
 			foreach (var args in scriptOrSceneIds.Batch(MaxInArgumentCount))
 			{
-				if (!TryGetWhereClauseForScriptOrScene("l1Id", nameof(DatabaseId.AutoId), args,
+				if (!TryGetWhereClauseForScriptOrScene("l1Id", "AutoId", args,
 					    out var whereClause)) continue;
 
 				// SourceId holds a dotted id. Appending '.0.0.0' guarantees enough dots, so
@@ -534,7 +534,7 @@ public partial class SqliteCaseDatabase : SqliteDatabase, ISqliteCaseDatabase
 		var ids = new List<MediaDatabaseKey>();
 		foreach (var args in scriptOrSceneIds.Batch(MaxInArgumentCount))
 		{
-			if (!TryGetWhereClauseForScriptOrScene("l1Id", nameof(DatabaseId.AutoId), args,
+			if (!TryGetWhereClauseForScriptOrScene("l1Id", "AutoId", args,
 				    out var whereClause)) continue;
 
 			// Rows are restricted to VideoClip, Camera and Prototype items matching the script or

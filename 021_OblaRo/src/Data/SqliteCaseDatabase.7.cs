@@ -41,11 +41,7 @@ namespace OblaRo.Data
         /// <summary>
         /// Dynamically compensate for SQLITE internal overhead when using larger page sizes.
         /// </summary>
-        internal static int GetSearchIndexBlockSize(int pageSize) => pageSize switch
-        {
-            < 4096 => pageSize - 124,
-            _ => 4050
-        };
+        internal static int GetSearchIndexBlockSize(int pageSize) => CaseDatabaseSchema.GetSearchIndexBlockSize(pageSize);
 
         public void EnsureSearchIndex(bool rebuild, IExecutionStatus status)
         {

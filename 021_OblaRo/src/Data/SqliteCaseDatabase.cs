@@ -44,27 +44,27 @@ public partial class SqliteCaseDatabase : SqliteDatabase, ISqliteCaseDatabase
     /// <summary>
     /// The name of the search index table.
     /// </summary>
-    internal const string SearchIndexTable = "L2PageSearch";
+    internal const string SearchIndexTable = CaseDatabaseSchema.SearchIndexTable;
 
     /// <summary>
     /// The name of the search log table.
     /// </summary>
-    internal const string SearchLogTable = "L2SearchLog";
+    internal const string SearchLogTable = CaseDatabaseSchema.SearchLogTable;
 
     /// <summary>
     /// The name of the legacy search index table.
     /// </summary>
-    internal const string LegacySearchIndexTable = "L2Search";
+    internal const string LegacySearchIndexTable = CaseDatabaseSchema.LegacySearchIndexTable;
 
     /// <summary>
     /// The integer value within the search log to perform a remove operation.
     /// </summary>
-    internal const int SearchLogRemove = 0;
+    internal const int SearchLogRemove = CaseDatabaseSchema.SearchLogRemove;
 
     /// <summary>
     /// The integer value within the search log to perform a add operation.
     /// </summary>
-    internal const int SearchLogAdd = 1;
+    internal const int SearchLogAdd = CaseDatabaseSchema.SearchLogAdd;
 
     /// <summary>
     /// The WHERE-clause fragment that restricts results to admitted records.
@@ -118,7 +118,7 @@ public partial class SqliteCaseDatabase : SqliteDatabase, ISqliteCaseDatabase
         var keyToIndexMap = keys.Distinct().Select((k, i) => (k, i)).ToDictionary();
 
         // A location column is needed because the query will have result of different types.
-        var sources = new[]
+        var sources = new IRecordSource[]
         {
             DataContext.RecordSources.L1Media,
             DataContext.RecordSources.L2Media,
@@ -159,7 +159,7 @@ public partial class SqliteCaseDatabase : SqliteDatabase, ISqliteCaseDatabase
                 cancellationToken.ThrowIfCancellationRequested();
 
                 // A row with an unknown location yields no record.
-                if (sourcesByLocation.TryGetValue(reader.GetString(locationColumn), out var source) == false)
+                if (sourcesByLocation.TryGetValue(reader.GetString(reader.GetOrdinal(locationColumn)), out var source) == false)
                 {
                     // This should not happen but just it case.
                     record = null;
@@ -171,16 +171,9 @@ public partial class SqliteCaseDatabase : SqliteDatabase, ISqliteCaseDatabase
                     throw new Exception("Could not find keys for the source.");
                 }
 
-                if (source.TryGetValueById(transaction, reader, keys, out record, cancellationToken))
-                {
-                    if (source == recordSource)
-                    {
-                        return false;
-                    }
-
-                    recordSource = source;
-                }
-
+                // Every row is read: rows of ids that were not asked for (ancestors) are needed by
+                // AssignAssociatedRecords and are dropped from the result below.
+                record = source.CreateRecord(reader);
                 return true;
             }, records, token);
         }

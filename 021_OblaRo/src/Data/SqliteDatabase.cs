@@ -218,7 +218,7 @@ public class SqliteDatabase : SqlFileDatabase, ISqliteDatabase
 		}
 	}
 
-	public override ITransaction BeginTransaction(DatabaseAccess access, bool disallowRetries = false, int? userId = null, int? transactionId = null)
+	public override ITransaction BeginTransaction(DatabaseAccess access = DatabaseAccess.Unspecified, bool disallowRetries = false, int? userId = null, int? transactionId = null)
 	{
 		try
 		{
@@ -341,7 +341,7 @@ public class SqliteDatabase : SqlFileDatabase, ISqliteDatabase
 		return new SqliteConnection(builder.ToString());
 	}
 
-	protected override IDbConnection Connect(DatabaseAccess access)
+	protected override IDbConnection Connect(DatabaseAccess access = DatabaseAccess.Unspecified)
 		=> Connect(access, waitTimeout: null);
 
 	/// <summary>

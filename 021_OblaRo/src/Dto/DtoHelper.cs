@@ -311,14 +311,14 @@ public static class DtoHelper
         return dto;
     }
 
-    public static void ApplyUpgrades(AppSettingsDto s)
+    public static void ApplyUpgrades(Settings.AppSettingsDto s)
     {
         // The v4 steps run first, so v5 steps see settings already brought up to 4.x.
         ApplyUpgrades_v4(s);
         ApplyUpgrades_v5(s);
     }
 
-    public static void ApplyUpgrades_v4(AppSettingsDto s)
+    public static void ApplyUpgrades_v4(Settings.AppSettingsDto s)
     {
         // new Version throws when the stored version string is null or not a valid version, so
         // settings must carry a parseable version before upgrading. Each block below runs for
@@ -596,7 +596,7 @@ public static class DtoHelper
         }
     }
 
-    public static void ApplyUpgrades_v5(AppSettingsDto s)
+    public static void ApplyUpgrades_v5(Settings.AppSettingsDto s)
     {
         // When the running app is below 5.0.0, every 5.x step is skipped, even for settings saved
         // by a 5.x release.

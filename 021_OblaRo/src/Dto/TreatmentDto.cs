@@ -5,6 +5,7 @@ using OblaRo.Extensions;
 using OblaRo.Media;
 using OblaRo.Models;
 using OblaRo.Dto.Drawing;
+using static OblaRo.Dto.Dto;
 
 namespace OblaRo.Dto
 {

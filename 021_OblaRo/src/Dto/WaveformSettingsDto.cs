@@ -2,6 +2,7 @@ using System.Xml.Serialization;
 using OblaRo.Drawing;
 using OblaRo.Settings;
 using OblaRo.Spatial;
+using static OblaRo.Dto.Dto;
 
 namespace OblaRo.Dto
 {

@@ -10,4 +10,32 @@ public static class DateTimeExtensions
     /// </summary>
     public static string ToIso8601(this DateTime value, bool dateOnly = false)
         => value.ToString(dateOnly ? "yyyy-MM-dd" : "yyyy-MM-dd'T'HH:mm:ss.fff", CultureInfo.InvariantCulture);
+
+    /// <summary>
+    /// The form transcripts show a date in, one that TranscriptToolkit.TryParseTranscriptDate
+    /// reads back: "2024-03-05", with <paramref name="showTime"/> "2024-03-05 2:30 PM" when the
+    /// value has a time of day, and "2:30 PM" without <paramref name="includeDate"/>.
+    /// </summary>
+    public static string ToTranscriptDateTimeString(this DateTime value, bool showTime = false, bool includeDate = true)
+    {
+        var hasTime = value.TimeOfDay != TimeSpan.Zero;
+        var date = value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+        var time = value.ToString("h:mm tt", CultureInfo.InvariantCulture);
+        if (!includeDate)
+            return time;
+        return showTime && hasTime ? date + " " + time : date;
+    }
+
+    /// <summary>
+    /// As <see cref="ToTranscriptDateTimeString(DateTime, bool, bool)"/>; an empty string when
+    /// there is no value.
+    /// </summary>
+    public static string ToTranscriptDateTimeString(this DateTime? value, bool showTime = false, bool includeDate = true)
+        => value.HasValue ? value.Value.ToTranscriptDateTimeString(showTime, includeDate) : string.Empty;
+
+    /// <summary>The date alone in the transcript form, "2024-03-05".</summary>
+    public static string ToTranscriptDateString(this DateTime value) => value.ToTranscriptDateTimeString();
+
+    /// <summary>The date alone in the transcript form; an empty string when there is no value.</summary>
+    public static string ToTranscriptDateString(this DateTime? value) => value.ToTranscriptDateTimeString();
 }

@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.Xml;
 using System.Xml.Serialization;
-using OblaRo.Serialization;
 
 namespace OblaRo.Extensions
 {

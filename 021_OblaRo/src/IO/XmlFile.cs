@@ -26,9 +26,17 @@ public class XmlFile : FileBase
         }
         catch (Exception e)
         {
-            Log.Warning($"Unable to read '{Path}'.", LogAspect.Other, e.Message);
+            OnLoadError(e);
         }
 
         return value is not null;
+    }
+
+    /// <summary>
+    /// Called when the file cannot be read; logs it unless overridden.
+    /// </summary>
+    protected virtual void OnLoadError(Exception ex)
+    {
+        Log.Warning($"Unable to read '{Path}'.", LogAspect.Other, ex.Message);
     }
 }

@@ -9,6 +9,8 @@ using OblaRo.Extensions;
 
 namespace OblaRo.Licensing;
 
+using JsonSerializer = System.Text.Json.JsonSerializer;
+
 /// <summary>
 /// Keeps license files named LicenseFilename in the user license folder and, on Windows, also in
 /// the machine license folder.

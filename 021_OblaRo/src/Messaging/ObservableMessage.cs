@@ -7,7 +7,7 @@ namespace OblaRo.Messaging;
 /// <summary>
 /// Each message has its own AsyncNotifier, which raises its property changes.
 /// </summary>
-public class ObservableMessage : Message, INotify
+public class ObservableMessage : Message, INotify, ISender
 {
     public event PropertyChangedEventHandler? PropertyChanged;
 

@@ -43,7 +43,7 @@ public class CaseActivity(IDataContext dataContext) : Record<CaseActivity>(dataC
         {
             // SetProperty returns false when the value is unchanged, so assigning the same key
             // raises no key-change notifications.
-            if (!Notifier.SetProperty(ref _autoId, value, out var oldValue, isPrimaryKey: true))
+            if (!Notifier.SetProperty(ref _autoId, value, out var oldValue))
                 return;
 
             // A key may go from unset (zero or less) to set, or back to unset, but never from one

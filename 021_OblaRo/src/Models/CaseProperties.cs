@@ -71,7 +71,7 @@ public class CaseProperties : CasePropertiesBase<CaseProperties>
         get => _id;
         set
         {
-            if (!Notifier.SetProperty(ref _id, value, out var oldValue, isPrimaryKey: true))
+            if (!Notifier.SetProperty(ref _id, value, out var oldValue))
                 return;
 
             // A null or empty Id leaves Guid as it was. Text that parses as a GUID sets Guid to
@@ -93,7 +93,7 @@ public class CaseProperties : CasePropertiesBase<CaseProperties>
         get => _name;
         set
         {
-            if (!Notifier.SetProperty(ref _name, value, out var oldValue, isPrimaryKey: true))
+            if (!Notifier.SetProperty(ref _name, value, out var oldValue))
                 return;
 
             SetDirty();
@@ -106,7 +106,7 @@ public class CaseProperties : CasePropertiesBase<CaseProperties>
         get => _briefName;
         set
         {
-            if (!Notifier.SetProperty(ref _briefName, value, out var oldValue, isPrimaryKey: true))
+            if (!Notifier.SetProperty(ref _briefName, value, out var oldValue))
                 return;
 
             SetDirty();
@@ -119,7 +119,7 @@ public class CaseProperties : CasePropertiesBase<CaseProperties>
         get => _createdBy;
         set
         {
-            if (!Notifier.SetProperty(ref _createdBy, value, out var oldValue, isPrimaryKey: true))
+            if (!Notifier.SetProperty(ref _createdBy, value, out var oldValue))
                 return;
 
             SetDirty();
@@ -132,7 +132,7 @@ public class CaseProperties : CasePropertiesBase<CaseProperties>
         get => _createdOn;
         set
         {
-            if (!Notifier.SetProperty(ref _createdOn, value, out var oldValue, isPrimaryKey: true))
+            if (!Notifier.SetProperty(ref _createdOn, value, out var oldValue))
                 return;
 
             SetDirty();
@@ -149,7 +149,7 @@ public class CaseProperties : CasePropertiesBase<CaseProperties>
             if (value == null)
                 value = new();    // This should never happen
 
-            if (!Notifier.SetProperty(ref _settings, value, out var oldValue, isPrimaryKey: true))
+            if (!Notifier.SetProperty(ref _settings, value, out var oldValue))
                 return;
 
             SetDirty();

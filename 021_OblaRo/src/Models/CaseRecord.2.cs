@@ -484,7 +484,7 @@ public abstract class CaseRecord<TOwner, TChild> : CaseRecord<TOwner>, IParentRe
     set {
       int temp = default;
       // Nothing below runs when the value is unchanged. temp is the prior count.
-      if (!Notifier.SetProperty(ref _childCount, value, ref temp))
+      if (!Notifier.SetProperty(ref _childCount, value, out temp))
         return;
       // Children considered loaded while the count was zero are stale now.
       if (temp == 0 && value > 0 && HasLoadedChildren) {

@@ -47,7 +47,7 @@ public abstract class CaseRecord<TSelf> : Record<TSelf>, ICaseRecord
         get => _autoId;
         set
         {
-            if (!Notifier.SetProperty(ref _autoId, value, out var oldValue, isPrimaryKey: true))
+            if (!Notifier.SetProperty(ref _autoId, value, out var oldValue))
                 return;
 
             OnPrimaryKeyChanged(value, oldValue);

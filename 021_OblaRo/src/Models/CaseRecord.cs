@@ -279,7 +279,7 @@ public abstract class CaseRecord<TSelf, TParent, TChild>(IDataContext dataContex
         get => _parent;
         set
         {
-            if (!Notifier.SetProperty(ref _parent, value, out var oldValue, isPrimaryKey: true))
+            if (!Notifier.SetProperty(ref _parent, value, out var oldValue))
                 return;
 
             // Unbind before bind so the old parent's events no longer reach this record.

@@ -51,7 +51,7 @@ public class Limit : Record<Limit>, IHasDuration, ILimit
         {
             // SetProperty returns false when the value is unchanged, so dirty marking and
             // notifications happen only on a real change.
-            if (!Notifier.SetProperty(ref _flags, value, true)) return;
+            if (!Notifier.SetProperty(ref _flags, value, out _, suppressPropertyChanged: true)) return;
             SetDirty();
             OnPropertyChanged();
         }
@@ -62,7 +62,7 @@ public class Limit : Record<Limit>, IHasDuration, ILimit
         get => _autoId;
         set
         {
-            if (!Notifier.SetProperty(ref _autoId, value, true)) return;
+            if (!Notifier.SetProperty(ref _autoId, value, out _, suppressPropertyChanged: true)) return;
             SetDirty();
             OnPropertyChanged();
         }
@@ -73,7 +73,7 @@ public class Limit : Record<Limit>, IHasDuration, ILimit
         get => _l2Id;
         set
         {
-            if (!Notifier.SetProperty(ref _l2Id, value, true)) return;
+            if (!Notifier.SetProperty(ref _l2Id, value, out _, suppressPropertyChanged: true)) return;
             SetDirty();
             OnPropertyChanged();
         }
@@ -84,7 +84,7 @@ public class Limit : Record<Limit>, IHasDuration, ILimit
         get => _l3Id;
         set
         {
-            if (!Notifier.SetProperty(ref _l3Id, value, true)) return;
+            if (!Notifier.SetProperty(ref _l3Id, value, out _, suppressPropertyChanged: true)) return;
             SetDirty();
             OnPropertyChanged();
         }
@@ -104,7 +104,7 @@ public class Limit : Record<Limit>, IHasDuration, ILimit
         get => _startTime;
         set
         {
-            if (!Notifier.SetProperty(ref _startTime, value, true)) return;
+            if (!Notifier.SetProperty(ref _startTime, value, out _, suppressPropertyChanged: true)) return;
             SetDirty();
             // Duration, TimeRange and Start are derived from StartTime, so bindings to them are
             // refreshed here too.
@@ -126,7 +126,7 @@ public class Limit : Record<Limit>, IHasDuration, ILimit
         get => _stopTime;
         set
         {
-            if (!Notifier.SetProperty(ref _stopTime, value, true)) return;
+            if (!Notifier.SetProperty(ref _stopTime, value, out _, suppressPropertyChanged: true)) return;
             SetDirty();
             OnPropertyChanged(nameof(Duration));
             OnPropertyChanged(nameof(TimeRange));
@@ -142,7 +142,7 @@ public class Limit : Record<Limit>, IHasDuration, ILimit
         {
             // Zero means no page-line is set.
             var orig = _firstPageLine;
-            if (!Notifier.SetProperty(ref _firstPageLine, value, true)) return;
+            if (!Notifier.SetProperty(ref _firstPageLine, value, out _, suppressPropertyChanged: true)) return;
             // Moving an already set page-line drops the start tuning. Going from zero keeps it, so
             // a flag loaded before FirstPGLN survives loading.
             if (orig != 0 && orig != value) IsStartTuned = false;
@@ -159,7 +159,7 @@ public class Limit : Record<Limit>, IHasDuration, ILimit
         set
         {
             var orig = _lastPageLine;
-            if (!Notifier.SetProperty(ref _lastPageLine, value, true)) return;
+            if (!Notifier.SetProperty(ref _lastPageLine, value, out _, suppressPropertyChanged: true)) return;
             // Same rule as FirstPgLn, applied to the stop tuning.
             if (orig != 0 && orig != value) IsStopTuned = false;
             SetDirty();

@@ -60,7 +60,7 @@ public class Link : L4Media<Link, LinkAttributes, Designation>, ILinkRecord
         set
         {
             var orig = _attachment;
-            if (!Notifier.SetProperty(ref _attachment, value, true)) return;
+            if (!Notifier.SetProperty(ref _attachment, value, out _, suppressPropertyChanged: true)) return;
             // The previous record is unbound before the new one is bound.
             if (orig != null)
                 UnbindAssociatedRecord(orig);
@@ -97,7 +97,7 @@ public class Link : L4Media<Link, LinkAttributes, Designation>, ILinkRecord
     public override IMediaSourceRecord? MediaSourceRecord => Attachment?.MediaSourceRecord;
 
     public static bool IsLinkableTarget([NotNullWhen(true)] IMediaRecord? record) =>
-        record is Document or Page or Treatment || IsLinkableAudiovisualTarget(record);
+        record is Document or OblaRo.Models.Page or Treatment || IsLinkableAudiovisualTarget(record);
 
     public static bool IsLinkableAudiovisualTarget([NotNullWhen(true)] IMediaRecord? record) =>
         record is Audiovisual or AudiovisualSegment or Clip;

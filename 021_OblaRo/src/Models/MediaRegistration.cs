@@ -164,7 +164,7 @@ namespace OblaRo.Models
             set
             {
                 // Unchanged values return early, so dependent properties are not re-raised.
-                if (!Notifier.SetProperty(ref _isSelected, value, allowNullAndEqual: true))
+                if (!Notifier.SetProperty(ref _isSelected, value))
                     return;
                 OnPropertyChanged(nameof(DisplayStatus));
                 OnPropertyChanged(nameof(IsSelected));
@@ -175,7 +175,7 @@ namespace OblaRo.Models
             get { return _status; }
             set
             {
-                if (!Notifier.SetProperty(ref _status, value, allowNullAndEqual: true))
+                if (!Notifier.SetProperty(ref _status, value))
                     return;
 
                 OnPropertyChanged(nameof(Count));   // Display PageCount.

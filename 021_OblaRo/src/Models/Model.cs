@@ -81,7 +81,7 @@ namespace OblaRo.Models
         }
     }
 
-    public class ModelScene : L2MediaWithFile<ModelScene, ModelSceneAttributes, Model, ModelTreatment>, IAnnotateableRecord
+    public class ModelScene : L2MediaWithFile<ModelScene, ModelSceneAttributes, Model, ModelTreatment>, IAnnotateableRecord, IMediaSourceRecord
     {
         public ModelScene(IDataContext dataContext) : base(MediaType.ModelScene, dataContext)
         {

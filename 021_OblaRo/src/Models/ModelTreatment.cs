@@ -47,6 +47,9 @@ namespace OblaRo.Models
         /// Null unless there is both a non-negative index and a positive duration, so a cleared
         /// clip never yields a playable animation.
         /// </summary>
+        /// <summary>Whether the treatment plays an animation of the model.</summary>
+        public bool IsAnimated => PlayableAnimationIndex.HasValue;
+
         public int? PlayableAnimationIndex => AnimationIndex >= 0 && AnimationDurationSeconds > 0
             ? AnimationIndex
             : null;

@@ -135,7 +135,7 @@ namespace OblaRo.Models
             fields.ForType<Notebook>()
                 .Add(nameof(ParentId),
                     r => r.ParentId,
-                    (r, v) => r.ParentId = v, keyfield: DataKeyField.AssociatedPrimaryKey)
+                    (r, v) => r.ParentId = v, keyField: DataKeyField.AssociatedPrimaryKey)
                 .Add(nameof(Flags),
                     r => (int)r.Flags,
                     (r, v) => r.Flags = (NotebookFlags)v)

@@ -36,7 +36,7 @@ namespace OblaRo.Models
             // NOTE: IsSelected is ignored so that a change of the monitor
             //       configuration can be detected even if the selection differs.
 
-            if (tolerance.Mode == ToleranceMode.Percentage)
+            if (tolerance.Mode == ToleranceMode.PercentDifference)
                 if (rhs.PixelBounds.GetPercentOverlap(PixelBounds) >= tolerance.Value)
                     return true;
 

@@ -322,8 +322,8 @@ public abstract class Record<TSelf> :
             from df in DataFields
             where !doNotSetPrimaryKey || !df.IsPrimaryKey
             select df;
-        dataFields
-            .Do(df => df.CopyValue(this, destination, deepCopy));
+        foreach (var df in dataFields)
+            df.CopyValue(this, destination, deepCopy);
 
         if (addChangeReg)
         {
@@ -481,9 +481,7 @@ public abstract class Record<TSelf> :
 
         // Build the key outside the lock. The lock guards only DataMessenger and _registeredKey.
         var recordId = OblaRo.Models.RecordKey.Create(this);
-        using (var locker = TimedLocker.Lock(
-            SyncLock,
-            waitForLock: true))
+        using (var locker = TimedLocker.Lock(SyncLock))
         {
             // A record binds to at most one messenger. A second, different messenger fails the
             // guard.
@@ -517,7 +515,7 @@ public abstract class Record<TSelf> :
         // GetChangeRegistrations must run again.
         var recordId = OblaRo.Models.RecordKey.Create(this);
 
-        return new[]
+        return new ChangeRegistration[]
         {
             new ChangeRegistration<RecordChangingDataMessage>(
                 this,
@@ -641,9 +639,7 @@ public abstract class Record<TSelf> :
         object a,
         RecordDeletedDataMessage msg)
     {
-        using (var locker = TimedLocker.Lock(
-            SyncLock,
-            waitForLock: true))
+        using (var locker = TimedLocker.Lock(SyncLock))
         {
             // With the key cleared, a later GetChangeRegistrations under the same key registers
             // again. DataMessenger stays set, so only the same messenger can be used.

@@ -57,7 +57,7 @@ public class RecordSourceChange : Record<RecordSourceChange>
 		{
 			// Returns early when the value is unchanged, so the key-change and property
 			// notifications below fire only on a real change.
-			if (!Notifier.SetProperty(ref _autoId, value, out Int32 old, this))
+			if (!Notifier.SetProperty(ref _autoId, value, out Int32 old))
 				return;
 			// A positive key can never be replaced by another positive key. For example, 0 to 7,
 			// -3 to 7 and 7 to 0 pass, but 7 to 9 fails.

@@ -92,7 +92,7 @@ namespace OblaRo.Models
 
 		public string DateText
 		{
-			get { return TimeExtensions.ToTranscriptDateString(Date); }
+			get { return Date.ToTranscriptDateString(); }
 			set
 			{
 				// Text that does not parse is ignored, leaving Date unchanged and raising no
@@ -106,7 +106,7 @@ namespace OblaRo.Models
 			get => _date;
 			set
 			{
-				if (!Notifier.SetProperty(ref _date, value, out _, this))
+				if (!Notifier.SetProperty(ref _date, value, out _))
 					return;
 				// DateText is derived from Date, so bindings to the text form are told to refresh
 				// as well.

@@ -326,7 +326,7 @@ namespace OblaRo.Models
         public static async Task<List<ISceneRecord>> GetAutoAdvanceGroup(this ISceneRecord scene
           , IRepositoryReadContext repo)
         {
-            var scenes = (await ((IL1Media)scene.Parent).GetChildren(repo)).ToReadOnly();
+            var scenes = (await ((IL1Media)scene.Parent).GetChildren(repo)).OfType<ISceneRecord>().ToReadOnly();
             // Matched by equivalence, not reference; a scene not found comes back alone.
             var i = scenes.IndexOfEquivalent(scene); // Just in case.
             if (i < 0)

@@ -16,7 +16,7 @@ namespace OblaRo.Models
         /// </summary>
         public int CompareTo(ISegmentSummary? other)
         {
-            return Key.CompareTo(other?.Key);
+            return other is null ? 1 : Key.CompareTo(other.Key);
         }
     }
 }

@@ -145,7 +145,7 @@ public class Transcript : Record<Transcript>, IRecordWithFile
         get => _autoId;
         set
         {
-            if (Notifier.SetProperty(ref _autoId, value, checkDirty: true))
+            if (Notifier.SetProperty(ref _autoId, value))
             {
                 SetDirty();
                 OnPropertyChanged();
@@ -158,7 +158,7 @@ public class Transcript : Record<Transcript>, IRecordWithFile
         get => _l1Id;
         set
         {
-            if (Notifier.SetProperty(ref _l1Id, value, checkDirty: true))
+            if (Notifier.SetProperty(ref _l1Id, value))
             {
                 SetDirty();
                 OnPropertyChanged();
@@ -171,7 +171,7 @@ public class Transcript : Record<Transcript>, IRecordWithFile
         get => _filename;
         set
         {
-            if (Notifier.SetProperty(ref _filename, value, checkDirty: true))
+            if (Notifier.SetProperty(ref _filename, value))
             {
                 SetDirty();
                 OnPropertyChanged();
@@ -184,7 +184,7 @@ public class Transcript : Record<Transcript>, IRecordWithFile
         get => _deponent;
         set
         {
-            if (Notifier.SetProperty(ref _deponent, value, checkDirty: true))
+            if (Notifier.SetProperty(ref _deponent, value))
             {
                 SetDirty();
                 OnPropertyChanged();
@@ -197,7 +197,7 @@ public class Transcript : Record<Transcript>, IRecordWithFile
         get => _dateTime;
         set
         {
-            if (Notifier.SetProperty(ref _dateTime, value, checkDirty: true))
+            if (Notifier.SetProperty(ref _dateTime, value))
             {
                 SetDirty();
                 OnPropertyChanged();
@@ -212,7 +212,7 @@ public class Transcript : Record<Transcript>, IRecordWithFile
         get => _firstPgLn > 101 ? _firstPgLn : 101;
         set
         {
-            if (Notifier.SetProperty(ref _firstPgLn, value, checkDirty: true))
+            if (Notifier.SetProperty(ref _firstPgLn, value))
             {
                 SetDirty();
                 // PageLineRange is built from both ends, so it is raised on either change.
@@ -227,7 +227,7 @@ public class Transcript : Record<Transcript>, IRecordWithFile
         get => _lastPgLn > 101 ? _lastPgLn : 101;
         set
         {
-            if (Notifier.SetProperty(ref _lastPgLn, value, checkDirty: true))
+            if (Notifier.SetProperty(ref _lastPgLn, value))
             {
                 SetDirty();
                 OnPropertyChanged(nameof(PageLineRange));
@@ -256,7 +256,7 @@ public class Transcript : Record<Transcript>, IRecordWithFile
         get => _linesPerPage;
         set
         {
-            if (Notifier.SetProperty(ref _linesPerPage, value, checkDirty: true))
+            if (Notifier.SetProperty(ref _linesPerPage, value))
             {
                 SetDirty();
                 OnPropertyChanged();

@@ -110,7 +110,7 @@ public class User : Record<User>
             int oldValue = default;
             // SetDirty and the change notification run only when SetProperty reports a new value,
             // so assigning the current value leaves the record clean.
-            if ( this.Notifier.SetProperty( ref this._autoId, value, ref oldValue ) )
+            if ( this.Notifier.SetProperty( ref this._autoId, value, out oldValue) )
             {
                 this.SetDirty();
                 this.OnPropertyChanged();
@@ -127,7 +127,7 @@ public class User : Record<User>
         set
         {
             string? oldValue = default;
-            if ( this.Notifier.SetProperty( ref this._name, value, ref oldValue ) )
+            if ( this.Notifier.SetProperty( ref this._name, value, out oldValue) )
             {
                 this.SetDirty();
                 this.OnPropertyChanged();
@@ -144,7 +144,7 @@ public class User : Record<User>
         set
         {
             string? oldValue = default;
-            if ( this.Notifier.SetProperty( ref this._machine, value, ref oldValue ) )
+            if ( this.Notifier.SetProperty( ref this._machine, value, out oldValue) )
             {
                 this.SetDirty();
                 this.OnPropertyChanged();
@@ -163,7 +163,7 @@ public class User : Record<User>
             DateTime? oldValue = default;
             // Same rule as AutoId: assigning an unchanged value neither dirties the record nor
             // sends a notification.
-            if ( this.Notifier.SetProperty( ref this._lastTime, value, ref oldValue ) )
+            if ( this.Notifier.SetProperty( ref this._lastTime, value, out oldValue) )
             {
                 this.SetDirty();
                 this.OnPropertyChanged();

@@ -9,6 +9,8 @@ using OblaRo.Services;
 
 namespace OblaRo.Plugins;
 
+using JsonSerializer = System.Text.Json.JsonSerializer;
+
 /// <summary>Open-case read access for sidecar plugins.</summary>
 /// <remarks>
 /// <para>The one <see cref="IPluginDataReader"/> implementation - registered as a singleton, where

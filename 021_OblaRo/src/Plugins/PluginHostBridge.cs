@@ -7,6 +7,8 @@ using OblaRo.IO;
 
 namespace OblaRo.Plugins;
 
+using JsonSerializer = System.Text.Json.JsonSerializer;
+
 /// <summary>
 /// The host object a plugin session's script reaches as <c>__oblaroHost</c>. The bootstrap builds
 /// the <c>oblaro</c> api over it; every call checks the session's permissions here again, so an

@@ -5,6 +5,7 @@ using OblaRo.Media;
 
 namespace OblaRo.Plugins
 {
+	using JsonSerializer = System.Text.Json.JsonSerializer;
 	/// <summary>
 	/// Permissions an extension can request (its `manifest.json` `permissions`).
 	/// <see cref="All"/> lists the current names; older spellings are folded into them by

@@ -9,6 +9,7 @@ using OblaRo.Spatial;
 
 namespace OblaRo.Plugins
 {
+	using JsonSerializer = System.Text.Json.JsonSerializer;
 	/// <summary>
 	/// The <c>media:read</c> permission: read-only access to the open case's media files — media info,
 	/// raw bytes, or a bounded chunk — resolved by database id or barcode. Also offers

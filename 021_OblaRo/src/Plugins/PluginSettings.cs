@@ -3,6 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace OblaRo.Plugins
 {
+	using JsonSerializer = System.Text.Json.JsonSerializer;
 	/// <summary>
 	/// One field of a plugin's settings form (`settingsForm` of its manifest).
 	/// </summary>

@@ -1,3 +1,4 @@
+using OblaRo.Drawing.Annotations;
 using OblaRo.Settings;
 
 namespace OblaRo.Services;

@@ -2,7 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Humanizer;
 using OblaRo.Collections;
 using OblaRo.Logging;
-using OblaRo.Serialization;
+using Humanizer.Bytes;
 
 namespace OblaRo.Settings;
 
@@ -26,6 +26,19 @@ public class DiagnosticSettings : Settings<DiagnosticSettings>
 	/// Occurs when the property <see cref="MeasureGpuTime"/> changes.
 	/// </summary>
 	public event EventHandler? MeasureGpuTimeChanged;
+
+	/// <summary>
+	/// Five log files of ten megabytes each at most; the log view levels are left as they are.
+	/// </summary>
+	public override void SetDefaults()
+	{
+		LogLevel = LogLevel.Info;
+		LogFileMaxSizeEach = ByteSize.FromMegabytes(10);
+		LogFileMaxCount = 5;
+		AutomaticallySendErrorTelemetry = false;
+		ShowFeedbackOptions = false;
+		MeasureGpuTime = false;
+	}
 
 	/// <summary>
 	/// Copies the values of each property to the specified destination.

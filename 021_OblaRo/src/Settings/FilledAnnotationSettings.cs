@@ -67,7 +67,7 @@ public class FilledAnnotationSettings : StrokedAnnotationSettings
 			return false;
 		
 		if (FillPattern is not null 
-		 && !FillPattern.IsEquivalent(s.FillPattern, tolerance))
+		 && !FillPattern.IsEquivalent(s.FillPattern, tolerance ?? DefaultEquivalencyTolerance))
 		{
 		 	return false;
 		}

@@ -1,3 +1,9 @@
+using OblaRo.Drawing;
+using OblaRo.Drawing.Annotations;
+using OblaRo.Drawing.Shapes;
+using LineDecoration = OblaRo.Graphics.LineDecoration;
+using LineDecorations = OblaRo.Graphics.LineDecorations;
+
 namespace OblaRo.Settings;
 
 /// <summary>

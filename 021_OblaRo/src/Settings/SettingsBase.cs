@@ -11,4 +11,14 @@ public abstract class SettingsBase<TSelf> : SerializableBase<TSelf>
     protected SettingsBase() : base( DataObjectType.SettingsBasedType ) { }
 
     public abstract void SetDefaults();
+
+    /// <summary>
+    /// Settings compare through the overload with an optional tolerance, so a type can override either.
+    /// </summary>
+    public override bool IsEquivalent(object? other, Tolerance tolerance) => IsEquivalent(other, (Tolerance?)tolerance);
+
+    /// <summary>
+    /// Compares every field; a null tolerance means the default one.
+    /// </summary>
+    public virtual bool IsEquivalent(object? other, Tolerance? tolerance) => base.IsEquivalent(other, tolerance ?? DefaultEquivalencyTolerance);
 }

@@ -8,7 +8,7 @@ using OblaRo.Collections;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.Graphics;
-using OblaRo.Graphics.Geometry;
+using Path = OblaRo.Graphics.Geometry.Path;
 using OblaRo.Presentation.Stamps;
 
 namespace OblaRo.Settings;

@@ -5,6 +5,7 @@ using System.Text.Json.Serialization;
 
 namespace OblaRo.Transcripts
 {
+	using JsonSerializer = System.Text.Json.JsonSerializer;
     /// <summary>
     /// Durable pause checkpoint for ProSync, serialized as JSON. <see cref="Fingerprint"/> identifies the
     /// run; <see cref="MachineName"/> records the computer that paused it.

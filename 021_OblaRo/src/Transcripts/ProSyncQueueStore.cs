@@ -7,6 +7,7 @@ using System.Text.Json;
 
 namespace OblaRo.Transcripts
 {
+	using JsonSerializer = System.Text.Json.JsonSerializer;
 	public static class ProSyncQueueStore
 	{
 		public const int FormatVersion = 1;

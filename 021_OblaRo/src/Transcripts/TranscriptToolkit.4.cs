@@ -14,6 +14,9 @@ namespace OblaRo.Transcripts;
 
 public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
 {
+    public Task<List<ISceneRecord>> InsertDesignationScenes(int index, IScriptRecord script, Deposition deposition, Highlighter highlighter, IReadOnlyList<TranscriptLine> transcriptLines, IRepositoryReadWriteContext repo)
+        => GenerateSceneRecords(deposition, highlighter, script, repo, transcriptLines, index);
+
     public async Task<List<ISceneRecord>> GenerateSceneRecords(Deposition deposition, Highlighter highlighter, IScriptRecord script, IRepositoryReadWriteContext repo, IReadOnlyList<TranscriptLine> transcriptLines, int index)
     {
         var transcript = deposition.Transcript;

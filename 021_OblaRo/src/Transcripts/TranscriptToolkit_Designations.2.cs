@@ -12,7 +12,6 @@ using System.Threading.Tasks;
 
 namespace OblaRo.Transcripts
 {
-	using static AutofacConfiguration;
 
 	public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
 	{

@@ -201,7 +201,7 @@ public partial class CanvasViewModelContext : ViewModelContext, ICanvasViewModel
 
   protected virtual SizeI GetNearestResolution(Size pixelSize)
   {
-    return MediaContext.GetNearestResolution(pixelSize.Height.ToInt32(), pixelSize.Aspect, Settings.ResolutionChangeThreshold, Settings.MinVerticalResolution, Settings.MaxVerticalResolution);
+    return MediaContext.GetNearestResolution(pixelSize.Height.ToInt32(), pixelSize.Aspect, Settings.ResolutionChangeThreshold, Settings.MinVerticalResolution, Settings.MaxVerticalResolution, Settings.MediaMaxPixelCount);
   }
 
   protected virtual void OnViewModelRegistered(ICanvasViewModel viewModel)

@@ -1,6 +1,7 @@
 using OblaRo.Data;
 using OblaRo.Models;
 using OblaRo.Services;
+using OblaRo.IO;
 
 namespace OblaRo.ViewModels;
 

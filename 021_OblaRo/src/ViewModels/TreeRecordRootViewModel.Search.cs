@@ -144,7 +144,7 @@ public static class TreeRecordRootSearchExtensions
                 {
                     // Partial or looser match levels use substring filters; stricter levels
                     // require the whole name to match.
-                    if(options.QueryMatchLevel >= RecordQueryMatchLevel.Partial)
+                    if(options.QueryMatchLevel >= RecordSearchQueryMatchLevel.BeginsWith)
                         matchingNotebookSearch.Add(new NotebookNameContainsFilter(options.Query));
                     else
                         matchingNotebookSearch.Add(new NotebookNameFilter(options.Query));
@@ -159,7 +159,7 @@ public static class TreeRecordRootSearchExtensions
             {
                 if(string.IsNullOrWhiteSpace(options.Query) == false)
                 {
-                    if(options.QueryMatchLevel >= RecordQueryMatchLevel.Partial)
+                    if(options.QueryMatchLevel >= RecordSearchQueryMatchLevel.BeginsWith)
                         matchingNotebookSearch.Add(new NotebookNativeFilenameContainsFilter(options.Query));
                     else
                         matchingNotebookSearch.Add(new NotebookNativeFilenameFilter(options.Query));

@@ -86,6 +86,6 @@ public class CompositionTests
 
         var resolver = container.Resolve<ICompositionCommandHandlerResolver>();
 
-        Assert.IsType<ScrollTranscriptTextHandler>(resolver.Resolve<ScrollTranscriptTextCommand>());
+        Assert.IsType<RemoveVisualHandler>(resolver.Resolve<RemoveVisualCommand>());
     }
 }

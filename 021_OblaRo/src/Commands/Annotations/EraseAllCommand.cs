@@ -1,6 +1,8 @@
 using OblaRo.ViewModels.Presentation;
 using OblaRo.Presentation;
 using OblaRo.Presentation.Composition;
+using OblaRo.Drawing;
+using OblaRo.Drawing.Annotations;
 
 namespace OblaRo.Commands.Annotations;
 

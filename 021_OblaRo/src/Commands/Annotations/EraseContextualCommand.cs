@@ -1,5 +1,7 @@
 using OblaRo.ViewModels.Presentation;
 using OblaRo.Collections;
+using OblaRo.Drawing;
+using OblaRo.Drawing.Annotations;
 
 namespace OblaRo.Commands.Annotations;
 

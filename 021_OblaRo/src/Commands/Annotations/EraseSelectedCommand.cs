@@ -1,5 +1,7 @@
 using System.Diagnostics.CodeAnalysis;
 using OblaRo.ViewModels.Presentation;
+using OblaRo.Drawing;
+using OblaRo.Drawing.Annotations;
 
 namespace OblaRo.Commands.Annotations;
 

@@ -1,5 +1,6 @@
 using OblaRo.Commands.Presentation;
 using System.Diagnostics.CodeAnalysis;
+using OblaRo.Presentation;
 
 namespace OblaRo.Commands.Annotations;
 

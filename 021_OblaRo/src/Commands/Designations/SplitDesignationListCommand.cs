@@ -47,7 +47,7 @@ public class SplitDesignationListCommand : CaseScopedCommand<IRecordCommandParam
     protected override async Task<CommandResult> ExecuteOverride(IRecordCommandParameter param, ICaseContext caseContext, IExecutionStatus status)
     {
         // Resolution runs again because the selection can change after enablement was checked.
-        IReadOnlyArray<DesignationScript> records = GetRecords<DesignationScript>(param, moveToAttachedScript: true, resolveAttachments: true);
+        IReadOnlyArray<DesignationScript> records = GetRecords<DesignationScript>(param, getAttachmentsIfPossible: true);
 
         if (records.Count != 1)
         {

@@ -1,5 +1,6 @@
 using OblaRo.Commands.Presentation;
 using OblaRo.ViewModels.Presentation;
+using OblaRo.Drawing.Animation;
 namespace OblaRo.Commands.Designations;
 
 [ServiceRegistration(CreationPolicy.Singleton, typeof(IToggleScrollingTextCommand))]

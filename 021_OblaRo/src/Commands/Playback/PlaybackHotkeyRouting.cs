@@ -13,8 +13,8 @@ internal static class PlaybackHotkeyRouting
     /// <summary>The presenting display's viewmodel to route to, or <c>null</c> for the open canvas.</summary>
     public static ICanvasViewModel? GetPresentationTarget(ICommandContext ctx)
     {
-        // CanvasOnly keeps hotkeys on the canvas even while presenting.
-        if (ctx.AppSettings.Presentation.PlaybackMode == HotkeyPlaybackMode.CanvasOnly)
+        // AllowAll keeps hotkeys on the canvas even while presenting.
+        if (ctx.AppSettings.Presentation.PlaybackMode == PresentationPlaybackMode.AllowAll)
             return null;
 
         var presentation = ctx.NavigationService.Presentation;

@@ -46,9 +46,9 @@ namespace OblaRo.Commands.Presentation
             // Records are gathered in one of two ways depending on the feature flag. Both ways may
             // show a dialog.
             if (Globals.HasFeature_Obsidian)
-                records = await GetShownRecordsObsidian<IMediaRecord>(viewModel, showDialog: true, caseContext);
+                records = await GetShownRecordsObsidian<IMediaRecord>(viewModel, getAttachmentsIfPossible: true, caseContext);
             else
-                records = GetRecords<IMediaRecord>(viewModel, showDialog: true);
+                records = GetRecords<IMediaRecord>(viewModel, getAttachmentsIfPossible: true);
             // An empty set cancels the command before anything is added.
             if (records.Count == 0)
                 return CommandResult.Cancelled;

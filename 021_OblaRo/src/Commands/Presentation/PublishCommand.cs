@@ -49,14 +49,14 @@ public class PublishCommand : RecordCommandBase<IPublishCommandParameter>, IPubl
         if (param == null || param.FindRecordsIfNone)
             return true;
 
-        var records = GetRecords<IMediaRecord>(param, getMobileRecords: true, getCaseRecords: false);
+        var records = GetRecords<IMediaRecord>(param, getAttachmentsIfPossible: true, fallbackToMediaBarSelection: false);
 
         param.GetMinMaxCounts(out var minCount, out var maxCount);
 
         if (records.Count.IsBetween(minCount, maxCount))
             return true;
 
-        var notebooks = GetRecords<Notebook>(param, getMobileRecords: false, getCaseRecords: true);
+        var notebooks = GetRecords<Notebook>(param, getAttachmentsIfPossible: false, fallbackToMediaBarSelection: true);
 
         // The list pattern matches only a single non-null notebook. Two notebooks, or one null
         // entry, do not match.
@@ -112,7 +112,7 @@ public class PublishCommand : RecordCommandBase<IPublishCommandParameter>, IPubl
         }
 
         // Unlike CanExecuteOverride, mobile records are never gathered here.
-        var records = GetRecords<ICaseRecord>(param, getMobileRecords: false, getCaseRecords: findContentToPublish);
+        var records = GetRecords<ICaseRecord>(param, getAttachmentsIfPossible: false, fallbackToMediaBarSelection: findContentToPublish);
 
         if (records.Count == 0)
             return CommandResult.Cancelled;

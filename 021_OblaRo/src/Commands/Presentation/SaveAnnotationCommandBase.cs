@@ -1108,9 +1108,9 @@ namespace OblaRo.Commands.Presentation
                     var paneTree = new AnnotationWriterContext(
                         Pane: content.Pane,
                         Media: paneMedia,
-                        Overlays: overlayMediaVisuals,
-                        OverlayRange: overlayLayout,
-                        Raster: IsAudiovisualContent(content));
+                        OverlayParts: overlayMediaVisuals,
+                        OverlaysBounds: overlayLayout,
+                        IsVideo: IsAudiovisualContent(content));
                     TreatmentDto dto = TreatmentDto.CreateForRecord(annotation);
                     new AnnotationWriter().Write(dto, paneTree);
                     dtosByFilePath.Add(filePath, dto);

@@ -11,6 +11,7 @@ using OblaRo.ViewModels.Presentation;
 using static OblaRo.Properties.Resources;
 
 using Composition = OblaRo.Graphics.Composition.Composition;
+using OblaRo.Graphics.Composition;
 
 namespace OblaRo.Commands.Presentation;
 

@@ -1,4 +1,5 @@
 using OblaRo.Presentation.Composition;
+using OblaRo.Drawing.Animation;
 namespace OblaRo.Commands.Presentation;
 
 [ServiceRegistration(CreationPolicy.Singleton, typeof(IToggleOnAirCommand))]

@@ -1,4 +1,6 @@
 using OblaRo.ViewModels.Presentation;
+using OblaRo.Drawing;
+using OblaRo.Drawing.Animation;
 namespace OblaRo.Commands.Presentation;
 
 [ServiceRegistration(CreationPolicy.Singleton, typeof(IZoomFullHeightCommand))]

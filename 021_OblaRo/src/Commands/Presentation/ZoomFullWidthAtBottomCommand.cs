@@ -1,4 +1,5 @@
 using OblaRo.ViewModels.Presentation;
+using OblaRo.Drawing;
 namespace OblaRo.Commands.Presentation;
 
 [ServiceRegistration(CreationPolicy.Singleton, typeof(IZoomFullWidthAtBottomCommand))]

@@ -1,3 +1,4 @@
+using static OblaRo.Dto.Dto;
 namespace OblaRo.Dto.Drawing;
 
 using OblaRo.Drawing;

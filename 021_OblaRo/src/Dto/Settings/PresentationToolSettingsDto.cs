@@ -3,6 +3,7 @@
 using System.Xml.Serialization;
 using OblaRo.Presentation;
 using OblaRo.Settings;
+using static OblaRo.Dto.Dto;
 
 namespace OblaRo.Dto.Settings;
 

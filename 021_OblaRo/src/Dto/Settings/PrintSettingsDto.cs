@@ -5,6 +5,7 @@ using OblaRo.Extensions;
 using OblaRo.Models;
 using OblaRo.Settings;
 using OblaRo.Spatial;
+using static OblaRo.Dto.Dto;
 
 namespace OblaRo.Dto.Settings;
 

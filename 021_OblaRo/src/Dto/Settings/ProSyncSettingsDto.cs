@@ -2,6 +2,7 @@
 
 using System.Xml.Serialization;
 using OblaRo.Settings;
+using static OblaRo.Dto.Dto;
 
 namespace OblaRo.Dto.Settings;
 

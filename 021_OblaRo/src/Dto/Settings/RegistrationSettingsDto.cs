@@ -4,6 +4,7 @@ using System.Linq;
 using System.Xml.Serialization;
 using OblaRo.Extensions;
 using OblaRo.Settings;
+using static OblaRo.Dto.Dto;
 
 namespace OblaRo.Dto.Settings;
 

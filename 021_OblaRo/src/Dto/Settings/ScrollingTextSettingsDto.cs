@@ -6,6 +6,7 @@ using OblaRo.Extensions;
 using OblaRo.Spatial;
 using OblaRo.Dto.Drawing;
 using OblaRo.Settings;
+using static OblaRo.Dto.Dto;
 
 namespace OblaRo.Dto.Settings;
 

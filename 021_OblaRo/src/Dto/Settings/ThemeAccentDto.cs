@@ -2,6 +2,7 @@ using System.Xml.Serialization;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.Themes;
+using static OblaRo.Dto.Dto;
 
 namespace OblaRo.Dto.Settings;
 

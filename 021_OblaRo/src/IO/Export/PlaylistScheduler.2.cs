@@ -3,7 +3,7 @@ using System.Collections.Immutable;
 using System.Runtime.InteropServices;
 using OblaRo.Graphics;
 using OblaRo.Graphics.Animation;
-using OblaRo.Graphics.Brush;
+using static OblaRo.Graphics.Brush;
 using OblaRo.Graphics.Composition;
 using OblaRo.Graphics.Media;
 using OblaRo.Media;

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using OblaRo.Graphics;
 using OblaRo.Graphics.Animation;
-using OblaRo.Graphics.Brush;
+using static OblaRo.Graphics.Brush;
 using OblaRo.Graphics.Composition;
 using OblaRo.Graphics.Media;
 using OblaRo.Media;

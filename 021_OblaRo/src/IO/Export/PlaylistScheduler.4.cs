@@ -1,9 +1,9 @@
 using System.Collections.Immutable;
 using System.Globalization;
 using OblaRo.Graphics;
-using OblaRo.Graphics.Brush;
+using static OblaRo.Graphics.Brush;
 using OblaRo.Graphics.Composition;
-using OblaRo.Graphics.Layout;
+using static OblaRo.Graphics.Layout;
 using OblaRo.Graphics.Media;
 using OblaRo.Media;
 using OblaRo.Media.Timelines;

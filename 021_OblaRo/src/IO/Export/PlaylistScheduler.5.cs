@@ -6,7 +6,6 @@ using OblaRo.Graphics.Animation;
 using OblaRo.Graphics.Composition;
 using OblaRo.Graphics.Media;
 using OblaRo.Graphics.Text;
-using OblaRo.Graphics.Text.Styling;
 using OblaRo.Media;
 using OblaRo.Media.Timelines;
 using OblaRo.Spatial;

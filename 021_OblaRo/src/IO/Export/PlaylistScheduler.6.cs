@@ -1,8 +1,8 @@
 using OblaRo.Graphics;
 using OblaRo.Graphics.Animation;
-using OblaRo.Graphics.Brush;
+using static OblaRo.Graphics.Brush;
 using OblaRo.Graphics.Composition;
-using OblaRo.Graphics.Layout;
+using static OblaRo.Graphics.Layout;
 using OblaRo.Graphics.Media;
 using OblaRo.Media;
 using OblaRo.Media.Timelines;
@@ -12,7 +12,7 @@ using MediaDescriptor = OblaRo.Graphics.Media.MediaDescriptor;
 using OblaRo.Spatial;
 using System.Collections.Immutable;
 using System.Threading.Tasks;
-using Layout = OblaRo.Graphics.Layout.Layout;
+using Layout = OblaRo.Graphics.Layout;
 using Timeline = OblaRo.Media.Timelines.Timeline;
 
 namespace OblaRo.IO.Export;

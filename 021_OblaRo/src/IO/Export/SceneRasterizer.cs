@@ -1,3 +1,7 @@
+using OblaRo.Graphics;
+using OblaRo.Graphics.Composition;
+using OblaRo.Presentation.Composition;
+
 namespace OblaRo.IO.Export;
 
 /// <summary>

@@ -1,4 +1,4 @@
-using OblaRo.Graphics.Brush;
+using Transcript = OblaRo.Graphics.Brush.Transcript;
 using OblaRo.Spatial;
 using SizeI = OblaRo.Spatial.SizeI;
 

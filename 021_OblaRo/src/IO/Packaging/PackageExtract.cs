@@ -4,6 +4,8 @@ using OblaRo.Collections;
 
 namespace OblaRo.IO.Packaging;
 
+using JsonSerializer = System.Text.Json.JsonSerializer;
+
 public class PackageExtract : TempFolder
 {
 	private readonly string DocumentsPackagePath = "_documents";

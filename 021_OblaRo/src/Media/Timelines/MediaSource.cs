@@ -7,11 +7,11 @@ namespace OblaRo.Media.Timelines;
 /// Where a timeline element's picture or sound comes from.
 /// </summary>
 [JsonPolymorphic]
-[JsonDerivedType(typeof(VideoFile), "videoFile")]
-[JsonDerivedType(typeof(VideoFrame), "videoFrame")]
-[JsonDerivedType(typeof(ImageFile), "imageFile")]
-[JsonDerivedType(typeof(ImageSequence), "imageSequence")]
-[JsonDerivedType(typeof(PipeVideo), "pipeVideo")]
+[JsonDerivedType(typeof(MediaSource.VideoFile), "videoFile")]
+[JsonDerivedType(typeof(MediaSource.VideoFrame), "videoFrame")]
+[JsonDerivedType(typeof(MediaSource.ImageFile), "imageFile")]
+[JsonDerivedType(typeof(MediaSource.ImageSequence), "imageSequence")]
+[JsonDerivedType(typeof(MediaSource.PipeVideo), "pipeVideo")]
 public abstract record MediaSource
 {
     /// <summary>

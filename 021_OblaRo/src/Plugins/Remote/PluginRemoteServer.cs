@@ -9,6 +9,8 @@ using OblaRo.Logging;
 
 namespace OblaRo.Plugins.Remote;
 
+using JsonSerializer = System.Text.Json.JsonSerializer;
+
 /// <summary>
 /// A named pipe OblaRo holds open, for an editor to ask it the things it can ask.
 /// <para>

@@ -7,6 +7,8 @@ using System.Text.Json;
 
 namespace OblaRo.Plugins.Remote;
 
+using JsonSerializer = System.Text.Json.JsonSerializer;
+
 /// <summary>
 /// The tools a plugin offers the model.
 ///

@@ -1,17 +1,36 @@
+using System.Diagnostics.CodeAnalysis;
 using OblaRo.Extensions;
 using OblaRo.Graphics;
+using OblaRo.Graphics.Commands;
 using OblaRo.Graphics.Composition;
 using OblaRo.Graphics.Media;
 using OblaRo.Settings;
 
 namespace OblaRo.Presentation.Composition;
 
+using Composition = OblaRo.Graphics.Composition.Composition;
+
 /// <summary>
 /// Builds presentation compositions. These helpers keep a composition's media consistent after a
 /// command has changed its panes.
 /// </summary>
-public partial class PresentationComposer
+public partial class PresentationComposer : IComposer
 {
+    private readonly ICompositionCommandHandlerResolver _handlers;
+
+    public PresentationComposer(ICompositionCommandHandlerResolver handlers)
+    {
+        _handlers = handlers;
+    }
+
+    /// <summary>
+    /// Applies <paramref name="command"/> through the handler registered for its type; false, with
+    /// a null result, when the handler does not apply it. A command type with no handler throws.
+    /// </summary>
+    public bool TryApply<TCommand>(Composition composition, TCommand command, [NotNullWhen(true)] out Composition? result)
+        where TCommand : CompositionCommand
+        => _handlers.Resolve<TCommand>().TryApply(composition, command, out result);
+
     /// <summary>
     /// The key of the media whose clock drives the cue: the first time-based media in the tree, a
     /// node before its children. Linked documents keep clocks of their own and outgoing transition

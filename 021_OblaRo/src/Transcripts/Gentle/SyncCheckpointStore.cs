@@ -14,6 +14,7 @@ using OblaRo.ViewModels;
 
 namespace OblaRo.Transcripts.Gentle
 {
+	using JsonSerializer = System.Text.Json.JsonSerializer;
     /// <summary>
     /// <see cref="ISyncCheckpointStore"/> implementation that persists sync results to a folder on
     /// disk, so work is not lost when the app is interrupted and can be resumed on a later run.

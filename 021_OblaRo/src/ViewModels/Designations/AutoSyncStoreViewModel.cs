@@ -1072,6 +1072,68 @@ public partial class AutoSyncStoreViewModel : ViewModelBase, IAutoSyncStoreViewM
 		}
 	}
 
+	/// <summary>
+	/// Redeems one free sync of the wallet's entitlement per transcript. A transcript that fails is
+	/// reported on its own, so the ones already activated stay reported as activated.
+	/// </summary>
+	public async Task<IReadOnlyList<ProSyncActivationResult>> ActivateUsingEntitlementFor(IReadOnlyList<ProSyncActivationRequest> requests)
+	{
+		if (requests.Count == 0)
+		{
+			return Array.Empty<ProSyncActivationResult>();
+		}
+
+		if (!ProSyncReferenceCodes.IsValid(ReferenceCode))
+		{
+			await NavigationService.ShowWarningDialog("The reference code must be 64 characters or fewer.", "Error");
+			return Array.Empty<ProSyncActivationResult>();
+		}
+
+		var referenceCode = ProSyncReferenceCodes.Normalize(ReferenceCode);
+		IsProSyncActivationPending = true;
+
+		try
+		{
+			if (requests.Any(r => r.Duration <= TimeSpan.Zero))
+			{
+				throw new Exception("Cannot activate ProSync. Segment duration is zero.");
+			}
+
+			var walletId = await GetWalletId() ?? throw new Exception("Cannot activate ProSync. No wallet found.");
+			var policyId = Entitlements.FirstOrDefault()?.PolicyId ?? throw new Exception("Cannot activate ProSync. No free syncs found.");
+			var results = new List<ProSyncActivationResult>(requests.Count);
+
+			foreach (var request in requests)
+			{
+				try
+				{
+					await _featureActivationService.ActivateProSync(request.Deposition, request.Duration, walletId, policyId, referenceCode);
+					results.Add(new ProSyncActivationResult(request.Deposition, true, 0m));
+				}
+				catch (Exception ex)
+				{
+					results.Add(new ProSyncActivationResult(request.Deposition, false, 0m, ex.Message));
+				}
+			}
+
+			IsWebApiUnavailable = false;
+
+			await ReportOutcome(results);
+			// The count of free syncs left comes with the wallet refresh.
+			await RefreshWalletBalance();
+			return results;
+		}
+		catch (Exception ex)
+		{
+			OnStoreException(ex);
+			return await ReportBatchFailure(requests);
+		}
+		finally
+		{
+			IsProSyncActivationPending = false;
+		}
+	}
+
 	internal static string DescribeEntitlementShortfall(int available, int needed)
 	{
 		var have = available == 1 ? "1 free sync" : $"{available:N0} free syncs";

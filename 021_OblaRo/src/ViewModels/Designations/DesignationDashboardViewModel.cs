@@ -9,6 +9,8 @@ using OblaRo.Services;
 using OblaRo.ViewModels.Presentation;
 using Timer = System.Timers.Timer;
 using SystemTimeSpan = System.TimeSpan;
+using OblaRo.Graphics.Composition;
+using OblaRo.Presentation.Composition;
 
 namespace OblaRo.ViewModels.Designations;
 

@@ -5,6 +5,7 @@ using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Transcripts;
 using OblaRo.ViewModels.MediaTrees;
+using OblaRo.IO.Import;
 
 namespace OblaRo.ViewModels.Designations;
 

@@ -1,3 +1,4 @@
+using System.Text;
 namespace OblaRo.ViewModels.Designations;
 
 /// <summary>

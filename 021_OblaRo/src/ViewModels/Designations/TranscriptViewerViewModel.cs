@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Text;
+using OblaRo.Utils;
 
 namespace OblaRo.ViewModels.Designations;
 

@@ -1,4 +1,5 @@
 using System.Collections.Immutable;
+using System.Text;
 
 namespace OblaRo.ViewModels.Diagnostics;
 

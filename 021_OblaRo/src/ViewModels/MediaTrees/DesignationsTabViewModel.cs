@@ -1,3 +1,4 @@
+using OblaRo.IO.Import;
 namespace OblaRo.ViewModels.MediaTrees;
 
 /// <summary>

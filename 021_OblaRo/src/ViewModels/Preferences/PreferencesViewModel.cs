@@ -928,13 +928,13 @@ public class PreferencesViewModel : DialogViewModelBase, IPreferencesViewModel
         // Names and checkbox captions carry meaning at item depth, so only
         // those keep the item mark; interior matches show on the section alone.
         SearchMarkedEntries = matches
-            .Where(m => m.MatchedOn >= PreferencesSearchField.Name)
+            .Where(m => m.MatchedOn >= PreferencesSearchMatchLocation.Title)
             .Select(m => m.Entry)
             .ToList();
 
         // The column marks follow the same rule, at column depth.
         SearchMarkedSectionKeys = matches
-            .Where(m => m.MatchedOn >= PreferencesSearchField.Column && m.Entry.SectionKey.Length > 0)
+            .Where(m => m.MatchedOn >= PreferencesSearchMatchLocation.Section && m.Entry.SectionKey.Length > 0)
             .Select(m => m.Entry.SectionKey)
             .ToHashSet(StringComparer.Ordinal);
 
@@ -992,7 +992,7 @@ public class PreferencesViewModel : DialogViewModelBase, IPreferencesViewModel
                 // only at column depth gets a node with no setting rows.
                 var sectionMatches = paneMatches
                     .Where(m => string.Equals(m.Entry.SectionKey, section.Key, StringComparison.Ordinal)
-                        && m.MatchedOn >= PreferencesSearchField.Column)
+                        && m.MatchedOn >= PreferencesSearchMatchLocation.Section)
                     .ToList();
                 if (sectionMatches.Count == 0)
                 {
@@ -1002,7 +1002,7 @@ public class PreferencesViewModel : DialogViewModelBase, IPreferencesViewModel
                 // Interior matches count as section hits; only name and
                 // caption matches become setting rows.
                 var settings = sectionMatches
-                    .Where(m => m.MatchedOn >= PreferencesSearchField.Name)
+                    .Where(m => m.MatchedOn >= PreferencesSearchMatchLocation.Title)
                     .Select(m => PreferencesSearchResultNode.ForEntry(m.Entry))
                     .ToList();
                 sections.Add(PreferencesSearchResultNode.ForSection(section, settings));
@@ -1011,7 +1011,7 @@ public class PreferencesViewModel : DialogViewModelBase, IPreferencesViewModel
             // Matches straight on a pane row.
             sections.AddRange(paneMatches
                 .Where(m => string.Equals(m.Entry.SectionKey, "", StringComparison.Ordinal)
-                    && m.MatchedOn >= PreferencesSearchField.Name)
+                    && m.MatchedOn >= PreferencesSearchMatchLocation.Title)
                 .Select(m => PreferencesSearchResultNode.ForEntry(m.Entry)));
 
             tree.Add(PreferencesSearchResultNode.ForPane(pane, sections));

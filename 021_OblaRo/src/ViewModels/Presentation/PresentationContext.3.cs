@@ -170,7 +170,7 @@ public partial class PresentationContext : CanvasViewModelContext, IPresentation
     /// </summary>
     private async Task<(SceneComposeContext Context, TimeSpan? Start)> CaptureRunState(PlaylistRun run)
     {
-        var state = SceneComposeContext.Empty;
+        var state = SceneComposeContext.Initial;
         TimeSpan? start = null;
 
         try
@@ -196,6 +196,47 @@ public partial class PresentationContext : CanvasViewModelContext, IPresentation
         }
 
         return (state, start);
+    }
+
+    /// <summary>
+    /// How the run's current scene stands, for composing it again where it is: the linked media
+    /// it shows, the run's overrides, and the position on the scene's clock to resume at. Also
+    /// records where the current scene's run began. A run without a current scene gives only its
+    /// overrides and no position.
+    /// </summary>
+    private async Task<(SceneComposeContext Context, TimeSpan? Start)> GetRunState(PlaylistRun run, IRepositoryReadContext repo)
+    {
+        var orchestrator = run.Orchestrator;
+        if (!orchestrator.TryGetCurrentScene(out var current, out var position))
+        {
+            run.CurrentSceneRunStartTime = null;
+            return (SceneComposeContext.Initial with { RunState = orchestrator.RunState }, null);
+        }
+
+        run.CurrentSceneRunStartTime = SceneTransitions.GetClockBegin(current.Clock);
+
+        // The linked document shown last wins, as it is the one on top.
+        var state = run.Host.State;
+        LinkedMediaCarry? carry = null;
+        if (PresentationSceneReader.FindShownLinkedContainers(state.Composition, state.Clocks).LastOrDefault() is { } container
+            && state.Composition.ItemDisplayInfo.TryGetValue(container.Id, out var info)
+            && !string.IsNullOrWhiteSpace(info.MediaId)
+            && (await repo.FindByMediaId(info.MediaId, new FindMediaOptions(RecordRange.First))).FirstOrDefault() is IChildMediaRecord linked)
+        {
+            carry = new LinkedMediaCarry(
+                linked,
+                PresentationSceneReader.IsSplitScreenLinkedContainer(container),
+                PresentationSceneReader.IsLinkedWithVideoHidden(state.Composition, container));
+        }
+
+        var context = new SceneComposeContext
+        {
+            LinkedMedia = carry,
+            LinkedMediaFrom = carry is null ? null : position,
+            RunState = orchestrator.RunState
+        };
+
+        return (context, position);
     }
 
     private void OnPresentationSceneChanged()

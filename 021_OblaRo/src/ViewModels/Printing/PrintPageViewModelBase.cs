@@ -1,6 +1,7 @@
 using OblaRo.Devices;
 using OblaRo.Settings;
 using OblaRo.Spatial;
+using OblaRo.Drawing;
 
 namespace OblaRo.ViewModels.Printing;
 

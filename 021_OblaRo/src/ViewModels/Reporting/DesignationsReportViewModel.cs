@@ -6,6 +6,7 @@ using OblaRo.Models;
 using OblaRo.Settings;
 using Deposition = OblaRo.Models.Deposition;
 using OblaRo.Data;
+using OblaRo.IO;
 
 namespace OblaRo.ViewModels.Reporting;
 

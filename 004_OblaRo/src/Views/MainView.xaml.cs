@@ -1,0 +1,16 @@
+using OblaRo.ViewModels;
+
+namespace OblaRo.Views;
+
+/// <summary>
+/// The main window: the menu, the command, workflow and workspace toolbars, the dock host and the
+/// status bar, each bound to the part of <see cref="IMainViewModel"/> that serves it.
+/// </summary>
+[ServiceRegistration]
+public partial class MainView : WindowViewBase<IMainViewModel>
+{
+    public MainView()
+    {
+        InitializeComponent();
+    }
+}
