@@ -36,4 +36,18 @@ public enum BlendMode
     Saturation,
     Color,
     Luminosity,
+
+    // The renderer's names for the same operators.
+    Source = Src,
+    Destination = Dst,
+    SourceOver = SrcOver,
+    DestinationOver = DstOver,
+    SourceIn = SrcIn,
+    DestinationIn = DstIn,
+    SourceOut = SrcOut,
+    DestinationOut = DstOut,
+    SourceAtop = SrcATop,
+    DestinationAtop = DstATop,
+    ExclusiveOr = Xor,
+    Exclude = Exclusion,
 }

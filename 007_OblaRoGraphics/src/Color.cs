@@ -48,6 +48,12 @@ public readonly record struct Color(byte A, byte R, byte G, byte B)
     /// </summary>
     public Color MultiplyOpacity(float opacity) => this with { A = ToByte(A / 255f * Math.Clamp(opacity, 0f, 1f)) };
 
+    /// <summary>Channel by channel, each scaled by the other's as a fraction of 255, so white * c is c.</summary>
+    public static Color operator *(Color x, Color y) =>
+        new(Scale(x.A, y.A), Scale(x.R, y.R), Scale(x.G, y.G), Scale(x.B, y.B));
+
+    private static byte Scale(byte x, byte y) => (byte)((x * y + 127) / 255);
+
     /// <summary>
     /// Accepts "#RGB", "#ARGB", "#RRGGBB" and "#AARRGGBB", the '#' being optional.
     /// </summary>

@@ -381,11 +381,17 @@ public class AsyncNotifier
         return RaiseAsyncEventInternal(action);
     }
 
+    public Task OnPropertyChanged([CallerMemberName] string? propertyName = null)
+        => RaisePropertyChanged(new PropertyChangedEventArgs(propertyName));
+
     // ReSharper disable once UnusedMember.Global
     public bool SetProperty<T>(ref T field, T newValue, [CallerMemberName] string? propertyName = null)
     {
         return SetPropertyInternal(ref field, newValue, out _, false, propertyName);
     }
+
+    public bool SetProperty<T>(ref T field, T newValue, bool suppressPropertyChanged, [CallerMemberName] string? propertyName = null)
+        => SetPropertyInternal(ref field, newValue, out _, suppressPropertyChanged, propertyName);
 
     // ReSharper disable once UnusedMember.Global
     public bool SetProperty<T>(
@@ -395,6 +401,9 @@ public class AsyncNotifier
     {
         return SetPropertyInternal(ref field, newValue, out oldValue, suppressPropertyChanged, propertyName);
     }
+
+    public bool SetProperty<T>(ref T field, T newValue, out T oldValue, string? propertyName)
+        => SetPropertyInternal(ref field, newValue, out oldValue, false, propertyName);
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     private Task RaiseCollectionChangedInternal(

@@ -174,7 +174,7 @@ public static class Log
 	/// <param name="memberName"></param>
 	/// <param name="sourceFilePath"></param>
 	/// <param name="sourceLineNumber"></param>
-	public static void Message(string message, string? details, LogLevel level, LogAspect feature, bool suppressDialog = false, [CallerMemberName] string? memberName = null, [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0)
+	public static void Message(string message, string? details, LogLevel level = LogLevel.Information, LogAspect feature = LogAspect.Other, bool suppressDialog = false, [CallerMemberName] string? memberName = null, [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0)
 	{
 		// Fire-and-forget: the call returns without waiting for the logger, and faults go to
 		// Trace.
@@ -190,7 +190,7 @@ public static class Log
 	/// <param name="memberName"></param>
 	/// <param name="sourceFilePath"></param>
 	/// <param name="sourceLineNumber"></param>
-	public static void Info(string message, LogAspect feature, [CallerMemberName] string? memberName = null, [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0)
+	public static void Info(string message, LogAspect feature = LogAspect.Other, [CallerMemberName] string? memberName = null, [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0)
 	{
 		MessageInternal(message, null, LogLevel.Information, feature, null, false, memberName, sourceFilePath, sourceLineNumber)
 			.ObserveLoggerFault();
@@ -205,7 +205,7 @@ public static class Log
 	/// <param name="memberName"></param>
 	/// <param name="sourceFilePath"></param>
 	/// <param name="sourceLineNumber"></param>
-	public static void Warning(string message, LogAspect feature, string? details = null, [CallerMemberName] string? memberName = null, [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0)
+	public static void Warning(string message, LogAspect feature = LogAspect.Other, string? details = null, [CallerMemberName] string? memberName = null, [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0)
 	{
 		MessageInternal(message, details, LogLevel.Warning, feature, null, false, memberName, sourceFilePath, sourceLineNumber)
 			.ObserveLoggerFault();
@@ -220,7 +220,7 @@ public static class Log
 	/// <param name="memberName"></param>
 	/// <param name="sourceFilePath"></param>
 	/// <param name="sourceLineNumber"></param>
-	public static void Error(string message, LogAspect feature, string? details = null, [CallerMemberName] string? memberName = null, [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0)
+	public static void Error(string message, LogAspect feature = LogAspect.Other, string? details = null, [CallerMemberName] string? memberName = null, [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0)
 	{
 		MessageInternal(message, details, LogLevel.Error, feature, null, false, memberName, sourceFilePath, sourceLineNumber)
 			.ObserveLoggerFault();
@@ -235,7 +235,7 @@ public static class Log
 	/// <param name="memberName"></param>
 	/// <param name="sourceFilePath"></param>
 	/// <param name="sourceLineNumber"></param>
-	public static void Handle(Exception exception, LogAspect feature, bool suppressDialog = false, [CallerMemberName] string? memberName = null, [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0)
+	public static void Handle(Exception exception, LogAspect feature = LogAspect.Other, bool suppressDialog = false, [CallerMemberName] string? memberName = null, [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0)
 	{
 		var unwrapped = exception.Unwrap();
 

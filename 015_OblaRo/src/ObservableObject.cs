@@ -216,5 +216,11 @@ public abstract class EquivalenceBase : IEquivalence
 	/// whatever this returns.
 	/// </summary>
 	protected virtual object SyncLock { get; }
+
+	/// <summary>
+	/// Holds <see cref="SyncLock"/> until the returned locker is disposed.
+	/// </summary>
+	protected TimedLocker Lock() => TimedLocker.Lock(SyncLock);
+
 	protected virtual Tolerance DefaultEquivalencyTolerance => Tolerance.DefaultOffset;
 }

@@ -55,4 +55,9 @@ public enum RelationScope
    /// Everything.
    /// </summary>
    All = 127,
+
+   /// <summary>
+   /// The parent's other children.
+   /// </summary>
+   Siblings = 128,
 }

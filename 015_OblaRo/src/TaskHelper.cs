@@ -7,7 +7,7 @@ public static class TaskHelper
     /// after each failure, which <paramref name="onError"/> sees. Past the timeout this throws
     /// <see cref="OperationCanceledException"/>; after the last attempt, the last failure.
     /// </summary>
-    public static async Task InvokeWithRetries(Action action, Action<Exception>? onError, int retryMilliseconds, int timeoutMilliseconds, int maxAttempts)
+    public static async Task InvokeWithRetries(Action action, Action<Exception>? onError = null, int retryMilliseconds = 1000, int timeoutMilliseconds = 10000, int maxAttempts = int.MaxValue)
     {
         using var timeout = new CancellationTokenSource(timeoutMilliseconds);
         for (var attempt = 1; ; attempt++)

@@ -36,6 +36,13 @@ public readonly struct TimeRange : IEquatable<TimeRange>, IEquivalence
 
     public TimeSpan Duration => End - Begin;
 
+    public TimeSpan Middle => Begin + Duration / 2;
+
+    /// <summary>
+    /// Whether the range begins before zero, which no media time can.
+    /// </summary>
+    public bool IsInvalid => Begin < TimeSpan.Zero;
+
     public bool Contains(TimeSpan value) => Begin <= value && value <= End;
 
     public bool Overlaps(TimeRange other) => other.Begin <= End && other.End >= Begin;

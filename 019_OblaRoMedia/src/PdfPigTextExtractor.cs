@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text;
 using OblaRo.Services.TextRecognition;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
@@ -49,6 +50,16 @@ public sealed partial class PdfPigTextExtractor : IPdfTextExtractor
             if (character == '\uFFFD' || char.IsControl(character) || character is >= '\uE000' and <= '\uF8FF')
                 return true;
         return false;
+    }
+
+    // Drops the glyphs IsUnmapped counts and the spaces around the word, so a word made only of
+    // them comes out empty.
+    private static string Clean(string value)
+    {
+        var text = new StringBuilder(value.Length);
+        foreach (char character in value)
+            if (!IsUnmapped(character.ToString())) text.Append(character);
+        return text.ToString().Trim();
     }
 
     private sealed class Session(PdfDocument document) : IPdfTextSession

@@ -238,7 +238,7 @@ namespace OblaRo {
 			);
 			IReadOnlyCollection<IL1Media> list = await repo.Select<IL1Media>(new RecordRange(filter));
 			// Any matching level 1 media counts as in use.
-			return list.Count > 0 ? MediaIdValidationResult.AlreadyInUse : MediaIdValidationResult.OK;
+			return list.Count > 0 ? MediaIdValidationResult.InUse : MediaIdValidationResult.Valid;
 		}
 
 		/// <summary>

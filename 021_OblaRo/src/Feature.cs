@@ -162,5 +162,10 @@ public enum Feature
     /// Provides a "dark mode" toggle button, which can interchangeably switch between light and dark themes as
     /// determined by the application.
     /// </summary>
-    UI_Themes_DarkModeToggle
+    UI_Themes_DarkModeToggle,
+
+    /// <summary>
+    /// The diagnostic monkey view, a random-action stress run over the open case.
+    /// </summary>
+    Monkey
 }

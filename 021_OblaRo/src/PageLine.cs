@@ -57,6 +57,9 @@ public readonly struct PageLine : IEquatable<PageLine>, IComparable<PageLine>, I
         return new PageLine((int)(index / linesPerPage), (int)(index % linesPerPage) + 1);
     }
 
+    /// <summary>The range from this line through <paramref name="end"/>.</summary>
+    public PageLineRange To(PageLine end) => new(this, end);
+
     public override string ToString() => PageLineText;
 
     /// <summary>

@@ -11,4 +11,6 @@ public enum AttachMode
     ResetCueClock,
     /// <summary>The timeline and cue clocks restart at zero.</summary>
     ResetAllClocks,
+    /// <summary>The mode an attach takes when none is named: <see cref="PreserveClocks"/>.</summary>
+    Default = PreserveClocks,
 }

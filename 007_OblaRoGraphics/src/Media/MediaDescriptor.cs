@@ -42,6 +42,13 @@ public abstract record MediaDescriptor(string Path) : IComparable<MediaDescripto
     public sealed record Image(string Path, int PageNumber = 1, float RotationDegrees = 0f) : MediaDescriptor(Path)
     {
         public override string ToString() => Format("image", PageNumber.ToString(CultureInfo.InvariantCulture), Number(RotationDegrees), Path);
+
+        public bool IsHeic() => HasExtension(".heic", ".heif");
+
+        public bool IsTiff() => HasExtension(".tif", ".tiff");
+
+        private bool HasExtension(params string[] extensions) =>
+            extensions.Contains(System.IO.Path.GetExtension(Path), StringComparer.OrdinalIgnoreCase);
     }
 
     /// <summary>A whole video or audio file.</summary>

@@ -48,6 +48,7 @@ public interface IReadOnlyArray : IEnumerable, ICanBeEmpty
 ///     but consumers require a snapshot-style view of the data.
 ///   </para>
 /// </remarks>
+[System.Runtime.CompilerServices.CollectionBuilder(typeof(ReadOnlyArray), nameof(ReadOnlyArray.AsReadOnlyArray))]
 public interface IReadOnlyArray<out T> : IReadOnlyArray,
    IReadOnlyList<T>
 {

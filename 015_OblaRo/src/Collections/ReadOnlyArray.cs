@@ -160,6 +160,7 @@ public class ReadOnlyArray<T> : IReadOnlyArray<T>, ICollection
         SyncRoot = source.SyncRoot;
     }
 
+    [System.Runtime.CompilerServices.OverloadResolutionPriority(1)]
     public ReadOnlyArray(T[] source, bool useAsStorage = false)
     {
         if (! useAsStorage)
@@ -444,6 +445,7 @@ public static class ReadOnlyArray
     public static IReadOnlyArray<T> ToReadOnly<T>(this IReadOnlyArray source)
         => Create<T>(source, source.Count, true);
 
+    [System.Runtime.CompilerServices.OverloadResolutionPriority(1)]
     public static IReadOnlyArray<T> ToReadOnly<T>(this T[] source)
         => Create(source);
 
@@ -456,11 +458,25 @@ public static class ReadOnlyArray
     /// <summary>
     /// Wraps without copying; later writes to the array or list show through the result.
     /// </summary>
+    [System.Runtime.CompilerServices.OverloadResolutionPriority(1)]
     public static IReadOnlyArray<T> AsReadOnlyArray<T>(this T[] source)
         => new ReadOnlyArray<T>(source, true);
 
     public static IReadOnlyArray<T> AsReadOnlyArray<T>(this List<T> source)
         => new ReadOnlyArray<T>(source, true);
+
+    /// <summary>
+    /// Takes the items as arguments and builds <see cref="IReadOnlyArray{T}"/> collection
+    /// expressions; the items are copied.
+    /// </summary>
+    public static IReadOnlyArray<T> AsReadOnlyArray<T>(params ReadOnlySpan<T> items)
+        => items.IsEmpty ? ReadOnlyArray<T>.Empty : new ReadOnlyArray<T>(items.ToArray(), true);
+
+    /// <summary>
+    /// Arrays and lists are wrapped as above; other sequences are copied.
+    /// </summary>
+    public static IReadOnlyArray<T> AsReadOnlyArray<T>(this IEnumerable<T> source)
+        => source is T[] a ? a.AsReadOnlyArray() : source is List<T> l ? l.AsReadOnlyArray() : source.ToReadOnly();
 
     public static IReadOnlyArray<T> AsReadOnlyArrayOf<T>(this T item)
         => new SingleElementReadOnlyArray<T>(item);

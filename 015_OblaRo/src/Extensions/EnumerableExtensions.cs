@@ -360,6 +360,8 @@ namespace OblaRo.Extensions
         ///<summary>Gets a value indicating whether at least one object is an instance of T1, T2, or T3</summary>
         public static bool ContainsAnyOfType<T1, T2, T3>(this IReadOnlyArray ro) { return ro.ContainsAnyOfType(typeof(T1), typeof(T2), typeof(T3)); }
 
+        public static bool IsNullOrEmpty(this IReadOnlyArray? ro) => ro is null || ro.IsEmpty;
+
         ///<summary>Gets a value indicating whether at least one object is of a one of the specified types</summary>
         public static bool ContainsAnyOfType(this IReadOnlyArray ro, params Type[] types)
         {

@@ -41,7 +41,7 @@ namespace OblaRo.Extensions
         /// <summary>
         /// Logs the exception under <paramref name="aspect"/>, as <see cref="Log.Handle"/> does.
         /// </summary>
-        public static void Handle( this Exception ex, LogAspect aspect, bool suppressDialog = false,
+        public static void Handle( this Exception ex, LogAspect aspect = LogAspect.Other, bool suppressDialog = false,
             [CallerMemberName] string? memberName = null,
             [CallerFilePath] string? sourceFilePath = null,
             [CallerLineNumber] int sourceLineNumber = 0 )

@@ -311,7 +311,7 @@ public static class HierarchicalExtensions
         }
 
         // Scopes other than All are appended in a fixed order: current, children, descendants,
-        // parent, ancestors, root.
+        // siblings, parent, ancestors, root.
         if ((scope & RelationScope.Current) != 0 && nodeInRelation is not null && predicate(nodeInRelation))
         {
             relations.Add(nodeInRelation.AsReadOnlyArrayOf());
@@ -327,6 +327,11 @@ public static class HierarchicalExtensions
             // Descendants here excludes direct children, so Children | Descendants lists each
             // child once.
             relations.Add(FindDescendantsOfChildren(hasChildren, predicate, int.MaxValue));
+        }
+
+        if ((scope & RelationScope.Siblings) != 0 && hasParent?.Parent is IHasChildren parentNode)
+        {
+            relations.Add(parentNode.FindChildren<TRelation>(s => !ReferenceEquals(s, node) && predicate(s)));
         }
 
         if ((scope & RelationScope.Parent) != 0 && hasParent is not null)

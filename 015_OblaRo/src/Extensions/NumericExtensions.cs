@@ -142,6 +142,11 @@ public static class NumericExtensions
     /// </summary>
     public static bool IsBetween(this int i, int min, int max) => min <= max && i >= min && i <= max;
 
+    /// <summary>
+    /// E.g. 3.Of(4) is three quarters.
+    /// </summary>
+    public static FractionI Of(this int numerator, int denominator) => new(numerator, denominator);
+
     public static int Constrain(this int d, int min, int max)
     {
         if (d < min)

@@ -4,6 +4,14 @@ namespace OblaRo.Extensions;
 
 public static class ObjectExtensions
 {
+    public static bool EqualsAny<T>(this T value, params T[] values) => values.Contains(value);
+
+    public static bool IsOfAnyType<T>(this object? o) => o is T;
+
+    public static bool IsOfAnyType<T1, T2>(this object? o) => o is T1 or T2;
+
+    public static bool IsOfAnyType<T1, T2, T3>(this object? o) => o is T1 or T2 or T3;
+
     /// <summary>
     /// A short text naming the object's type and identity, then any details, e.g.
     /// "{Timer#02A4F1C3: 00:00:01, 00:00:05}", for ToString overrides and logs.

@@ -20,6 +20,11 @@ public static class TaskExtensions
         => task.AsTask().HandleFaulted(aspect);
 
     /// <summary>
+    /// Whether the task has not yet completed, faulted or been cancelled.
+    /// </summary>
+    public static bool IsActive(this Task? task) => task is { IsCompleted: false };
+
+    /// <summary>
     /// Observes the task's fault, if it faults, without logging it.
     /// </summary>
     public static Task IgnoreFaulted(this Task task)

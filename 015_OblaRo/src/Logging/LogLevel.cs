@@ -17,6 +17,16 @@ public enum LogLevel
    None = 0,
 
    /// <summary>
+   /// Checks that only a developer needs, such as a failing guard in a query builder.
+   /// </summary>
+   Debug = 1,
+
+   /// <summary>
+   /// Diagnostic messages, the ones the log view lists beside warnings and errors.
+   /// </summary>
+   Diagnostic = 2,
+
+   /// <summary>
    /// Verbose developer diagnostics, rarely asserted in release behavior.
    /// </summary>
    Information = 3,

@@ -26,4 +26,19 @@ public enum ExecutionHint
    /// Task yields results.
    /// </summary>
    HasResults = 2,
+
+   /// <summary>
+   /// Task is watched by the user, e.g. a media load shown in the status bar.
+   /// </summary>
+   Monitored = 4,
+
+   /// <summary>
+   /// Task runs on the long-running dispatcher and may block its thread.
+   /// </summary>
+   Blockable = 8,
+
+   /// <summary>
+   /// Task is expected to finish quickly.
+   /// </summary>
+   Fast = 16,
 }

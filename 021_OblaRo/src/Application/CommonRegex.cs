@@ -29,7 +29,7 @@ namespace OblaRo.Application
         [GeneratedRegex(
             "(?x)\r\n" +
             "^\r\n" +
-            "((A((?i)nd)\\s)?((?i)whereupon,s|thereupon,s)(.*:)?)?\r\n" +
+            "((A((?i)nd)\\s)?((?i)whereupon,\\s|thereupon,\\s)(.*:)?)?\r\n" +
             "[\\p{Lu}\\-\\.,\\(\\)\\s]{6,}.*\r\n" +
             "(sworn|affirmed)\r\n" +
             ".*\r\n" +
@@ -38,7 +38,7 @@ namespace OblaRo.Application
             "((\\sin\\sreply.*)|(\\son\\sbehalf.*)|\\sunder\\soath)?\r\n" +
             "(,\\swas\\sexamined.*)?\r\n" +
             "(\\sas\\sfollows)?\r\n" +
-            "(,\\sbeginning\\sat\\s[0-9:]+\\s((i?)[apm\\.]+))?\r\n" +
+            "(,\\sbeginning\\sat\\s[0-9:]+\\s((?i)[apm\\.]+))?\r\n" +
             "(:|,\\sto[\\- ]wit[\\.:])\r\n" +
             "$")]
         private static partial Regex ReporterCertificatePattern();

@@ -81,7 +81,7 @@ public class AddBatesNumbersCommand : RecordCommandBase<IRecordCommandParameter>
     var startingBates = vm.FirstBatesNumber;
 
     // if we're assigning bates numbering to all of them, this quite simple
-    if (vm.AssignTo == AssignBatesNumbersTo.AllFilesAndFolders)
+    if (vm.AssignTo == AssignBatesNumbersTo.SelectedRecords)
     {
       var allL2 = new List<IL2Media>();
 
@@ -121,7 +121,7 @@ public class AddBatesNumbersCommand : RecordCommandBase<IRecordCommandParameter>
         var l1Folder = vm.AssignTo == AssignBatesNumbersTo.FirstRecordAndAllAfter;
         // True limits stamping to records in the same L1. False stamps the descendants of the
         // first record instead.
-        assignments = await BatesService.GetSubsequentAssignments(new[] { assignment }.AsReadOnlyArrayOf(), assignDescendants: !l1Folder, l1Folder, skipExisting, status);
+        assignments = await BatesService.GetSubsequentAssignments(new[] { assignment }.AsReadOnlyArray(), assignToEndOfParents: !l1Folder, l1Folder, skipExisting, status);
         // The seed assignment is put at the head so it is applied along with the rest.
         assignments = assignments.Prepend(assignment).ToReadOnly();
       }

@@ -137,7 +137,7 @@ public class CheckForUpdatesCommand : Command<CheckForUpdatesCommandParameter>, 
         }
 
         // Reached only after BeginUpdate returns normally.
-        await _oblaRoContext.Value.Shutdown(restart: true);
+        await _oblaRoContext.Value.Shutdown(false);
 
         return CommandResult.Completed;
     }

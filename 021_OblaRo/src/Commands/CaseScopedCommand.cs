@@ -40,7 +40,7 @@ public abstract class CaseScopedCommand : Command
         }
         // The case hold lasts until the awaited run completes.
         using (caseContext)
-        using (var token = ExecutionOp.CreateToken(caseContext, breakOnCancel: false))
+        using (var token = ExecutionOp.CreateToken(caseContext, cancelPrior: false))
         {
             return await token.Run(ExecuteInternal, ExecutionHint);
         }
@@ -118,7 +118,7 @@ public abstract class CaseScopedCommand<TParameter> : Command<TParameter>
             return CommandResult.Cancelled;
         }
         using (caseContext)
-        using (var token = ExecutionOp.CreateToken(caseContext, breakOnCancel: false))
+        using (var token = ExecutionOp.CreateToken(caseContext, cancelPrior: false))
         {
             return await token.Run(parameter, ExecuteInternal, ExecutionHint);
         }

@@ -481,7 +481,7 @@ public abstract class CommandBase : ObservableObject, ICommandBase
 		&& (CommandContext.LicenseStatus.IsActive() || !ExecutionRequires.ValidLicense);
 	
 	protected IDispatcher Dispatcher
-		=> ExecutionHint.IsLongRunning()
+		=> ExecutionHint.HasFlag(ExecutionHint.IsLongRunning)
 			? TaskDispatcher.LongRunning
 			: IsSynchronous
 				? TaskDispatcher.CurrentThread
@@ -489,19 +489,19 @@ public abstract class CommandBase : ObservableObject, ICommandBase
 
 	protected bool IsLongRunning
 	{
-		get => ExecutionHint.IsLongRunning();
+		get => ExecutionHint.HasFlag(ExecutionHint.IsLongRunning);
 		set
 		{
 			if (value)
-				ExecutionHint |= ExecutionHint.LongRunning;
+				ExecutionHint |= ExecutionHint.IsLongRunning;
 			else
-				ExecutionHint &= ~ExecutionHint.LongRunning;
+				ExecutionHint &= ~ExecutionHint.IsLongRunning;
 		}
 	}
 
 	protected bool HasResults
 	{
-		get => ExecutionHint.HasResults();
+		get => ExecutionHint.HasFlag(ExecutionHint.HasResults);
 		set
 		{
 			if (value)
@@ -541,6 +541,9 @@ public abstract class CommandBase : ObservableObject, ICommandBase
 	protected WorkOperation DefaultExecutionOp => _defaultExecutionOp.Value;
 
 	public ICommandContext CommandContext { get; }
+	protected IMessenger Messenger => CommandContext.Messenger;
+	protected INavigationService NavigationService => CommandContext.NavigationService;
+	protected IAppSettings AppSettings => CommandContext.AppSettings;
 
 
 	public bool IsValidatedOnExecute { get; protected set; }

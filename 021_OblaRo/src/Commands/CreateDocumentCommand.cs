@@ -169,7 +169,7 @@ public class CreateDocumentCommand : RecordCommandBase<ICreateDocumentCommandPar
 			}
 		}
 
-		var regs = caseContext.MediaRegistrar.CreateRegistrations(newPdfPath.AsReadOnlyArrayOf(), cancellationToken: status.CancellationToken);
+		var regs = caseContext.MediaRegistrar.CreateRegistrations(newPdfPath.AsReadOnlyArrayOf(), token: status.CancellationToken);
 		var hasReg = regs.Count == 1;
 		Guard.IsTrue(hasReg);
 		regs[0].L1Media.Id = newPdfID;
@@ -295,7 +295,7 @@ public class CreateDocumentCommand : RecordCommandBase<ICreateDocumentCommandPar
 		var imagePath = p.GetAbsoluteFilePath();
 		var pdfPath = temp.GetFirstAvailableFilePath("xpage.PDF");
 
-		PdfToolkit.CreatePdf([imagePath], pdfPath, status: status);
+		PdfToolkit.CreatePdf([imagePath], pdfPath, pageSize: null, status: status);
 		var isPdf = CommandContext.FileManager.IsPdfPath(pdfPath);
 		Guard.IsTrue(isPdf);
 
@@ -314,14 +314,14 @@ public class CreateDocumentCommand : RecordCommandBase<ICreateDocumentCommandPar
 		var settings = new ImageWriterSettings();
 		settings.SetDefaults();
 		settings.Labels = ReadOnlyArray<LabelField>.Empty;
-		settings.BackgroundColor = Colors.Black;
+		settings.BackgroundColor = Drawing.Colors.Black;
 		settings.Aspect = Aspect.Empty;
 		settings.Scale = 2.5f;
 
 		await imageWriter.Write(t, imagePath, settings, status);
 
 		var imagePaths = new List<string> { imagePath };
-		PdfToolkit.CreatePdf(imagePaths, pdfPath, status: status);
+		PdfToolkit.CreatePdf(imagePaths, pdfPath, pageSize: null, status: status);
 		var isPdf = CommandContext.FileManager.IsPdfPath(pdfPath);
 		Guard.IsTrue(isPdf);
 

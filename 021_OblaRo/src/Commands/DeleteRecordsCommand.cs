@@ -148,7 +148,7 @@ public class DeleteRecordsCommand : RecordCommandBase<IDeleteRecordsCommandParam
             Task.Run(async () =>
             {
                 await Task.Delay(500);
-                await tree.SelectRecord(toSelect, expandPathToRecord: false, focusTree: false);
+                await tree.SelectRecord(toSelect, bringToTop: false, doNotExpand: true);
             })
             .HandleFaulted();
         }
@@ -370,7 +370,7 @@ public class DeleteRecordsCommand : RecordCommandBase<IDeleteRecordsCommandParam
             {
                 // Any other error is logged and rethrown, which skips the remaining files and the
                 // warning dialog.
-                Log.Handle(ex, tags: LogTags.Io);
+                Log.Handle(ex, LogAspect.FileIO);
                 throw;
             }
 
@@ -657,7 +657,7 @@ public class DeleteRecordsCommand : RecordCommandBase<IDeleteRecordsCommandParam
             }
         }
 
-        message += Str.Nl2 + StringExtensions.Join(records.Select(r => r.GetLabel()), Str.Nl);    
+        message += Str.Nl2 + OblaRo.Extensions.StringExtensions.Join(records.Select(r => r.GetLabel()), Str.Nl);    
         message += afterRecordLabel;
 
         if (warnFiles)

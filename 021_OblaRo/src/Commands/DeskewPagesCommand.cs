@@ -71,7 +71,7 @@ public class DeskewPagesCommand : BatchMediaRotateCommandBase<IRecordCommandPara
 
         // Use a downscaled version of the page, deskewing is just a heuristic
         var imageParams = new ImageParameters(MediaProvider.GetImageableFile(page),
-            scaleMaxPixels: 800);
+            desiredVerticalResolution: 800);
 
         var skew = 0.0f;
         var image = MediaProvider.CreateImage(imageParams);

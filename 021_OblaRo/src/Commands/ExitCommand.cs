@@ -32,7 +32,7 @@ public class ExitCommand : Command, IExitCommand
             return CommandResult.Cancelled;
         }
 
-        await _oblaRoContext.Value.Shutdown(force: true);
+        await _oblaRoContext.Value.Shutdown(userInitiatedShutdown: true);
 
         return CommandResult.Completed;
     }

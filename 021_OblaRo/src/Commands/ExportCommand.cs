@@ -67,7 +67,7 @@ namespace OblaRo.Commands
 
 				if (format.TryGetCaption(records, out var caption)) status.Title = caption;
 
-				var exportSettings = AppSettings.Export.Clone(notify: true);
+				var exportSettings = AppSettings.Export.Clone(deepCopy: true);
 				var exportContext = _exportContextFactory(exportSettings, caseContext);
 				var exports = await exportContext.CreateExports(format, records);
 				// No exports counts as a cancellation; the output folder is not opened because no

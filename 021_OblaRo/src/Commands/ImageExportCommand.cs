@@ -66,7 +66,7 @@ namespace OblaRo.Commands
 				// in.
 				records = await vm.GetRecordsToExport();
 
-				var exportSettings = AppSettings.Export.Clone(notify: true);
+				var exportSettings = AppSettings.Export.Clone(deepCopy: true);
 				var exportContext = _exportContextFactory(exportSettings, caseContext);
 
 				var outputFolderPath = vm.OutputFolderPath;

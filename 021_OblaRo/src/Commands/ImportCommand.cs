@@ -79,7 +79,7 @@ namespace OblaRo.Commands
 					// When no records were passed, the auto-selected first record is not used as
 					// the parent for files picked here.
 					if (param?.Records == null || param?.Records.Count == 0) parent = null;
-					var fileDialogResult = await NavigationService.ShowOpenFileDialog(filter, initialDirectory: null, caption: caption, multiSelect: true);
+					var fileDialogResult = await NavigationService.ShowOpenFileDialog(filter, folderPath: null, title: caption, allowMultiple: true);
 					if (fileDialogResult.Result == false)
 					{
 						Messenger.Notify("Import cancelled.");
@@ -117,7 +117,7 @@ namespace OblaRo.Commands
 					parent = importModel.ImportParent;
 				}
 
-				var importSettings = AppSettings.Import.Clone(notify: true);
+				var importSettings = AppSettings.Import.Clone(deepCopy: true);
 				var importContext = _importContextFactory(importSettings, caseContext);
 				var imports = importContext.CreateImports(format, paths, parent);
 

@@ -68,6 +68,10 @@ namespace OblaRo.Commands
 			var sourcePath = fs.PreparePath(fs.Paths.CaseTemplateFile);
 			var caseFile = fs.PreparePath(Path.Combine(caseFolder, Path.ChangeExtension(dbPath, dbFormat)));
 
+			// An installation without the case template gets one made from the schema; an existing
+			// file is kept and checked below.
+			CaseDatabaseSchema.EnsureCaseTemplate(sourcePath);
+
 			// Validate everything up front, before anything is written, so a bad template or a
 			// clashed path can never leave a half-built case in the way of a retried create.
 			var invalidId = SqliteFile.CheckHeader(sourcePath);

@@ -39,7 +39,7 @@ public class OpenWorkspaceCommand : Command<Workspace>, IOpenWorkspaceCommand
 
             var result = await CommandContext.NavigationService.ShowOpenFileDialog(
                 filter: filter,
-                directory: directory,
+                folderPath: directory,
                 title: Resources.Workspace_LoadWorkspace);
 
             // A dismissed dialog loads nothing. Only the first selected file is used.

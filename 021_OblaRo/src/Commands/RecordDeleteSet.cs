@@ -20,7 +20,7 @@ internal sealed class RecordDeleteSet
 
     public static async Task<RecordDeleteSet> Build(IReadOnlyArray<IRecord> records, bool deleteOtherTreatments, IRepositoryReadContext repo, IExecutionStatus status)
     {
-        var perf = PerformanceTimer.StartNew(maxTenthSeconds: 1000);
+        var perf = PerformanceTimer.StartNew(minLogDurationMs: 1000);
         perf.Mark("Begin");
 
         try
@@ -98,7 +98,7 @@ internal sealed class RecordDeleteSet
                     filterList.Add(new LimitL3Filter(limitHolderL3Ids));
                 }
 
-                var limitKeys = await repo.SelectPrimaryKeys<Limit>(new(filterList));
+                var limitKeys = await repo.SelectPrimaryKeys<Limit>(new RecordRange(filterList));
                 var limitType = typeof(Limit);
                 var limitDbRecordIds = limitKeys.Select(p => new DatabaseId(limitType, p)).ToReadOnly();
                 keys.AddRange(limitDbRecordIds);

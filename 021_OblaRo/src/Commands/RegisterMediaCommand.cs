@@ -319,7 +319,7 @@ public class RegisterMediaCommand :
 				Attachment = registration.L1Media
 			};
 
-			(nativeParent?.Children ?? all).Add(notebook);
+			((ICollection<Notebook>?)nativeParent?.Children ?? all).Add(notebook);
 			status.PercentComplete += each;
 		}
 	}
@@ -376,7 +376,7 @@ public class RegisterMediaCommand :
 				IsNative = true
 			};
 
-			(nativeParent?.Children ?? all).Add(notebook);
+			((ICollection<Notebook>?)nativeParent?.Children ?? all).Add(notebook);
 			status.PercentComplete += each;
 		}
 	}

@@ -53,8 +53,9 @@ public class ReleaseLicenseCommand : Command, IReleaseLicenseCommand
             // deactivation returns at once.
             var task2 = Task.Delay(1000);
             Task.WaitAll(task1, task2);
-            // Any state other than Error counts as success and closes the program.
-            if (_licenseService.Status.State != LicenseState.Error)
+            // A failed deactivation reports Unknown; any other state counts as success and closes
+            // the program.
+            if (_licenseService.Status.State != LicenseState.Unknown)
             {
                 await pleaseWaitViewModel.TryClose();
                 await CommandContext.CommandManager.Commands.Exit.Execute();

@@ -124,7 +124,7 @@ public class RemapMediaFilesCommand : RecordCommandBase, IRemapMediaFilesCommand
       try
       {
         if (transcriptToolkit.TryLoadTranscriptDto(
-          depo, out var td, includeMetadata: true))
+          depo, out var td, doNotCopyToRecords: true))
         {
           // Don't think it's possible to have a DTO file representing segments for
           // multiple depositions, but check anyway: if a transcript is present and
@@ -147,7 +147,7 @@ public class RemapMediaFilesCommand : RecordCommandBase, IRemapMediaFilesCommand
       {
         // Failures are logged per deposition and never rethrown. One bad transcript does not stop
         // the others or the media retry.
-        Log.Handle(ex, aspect: LogAspect.Files);
+        Log.Handle(ex, feature: LogAspect.Files);
       }
     }
   }

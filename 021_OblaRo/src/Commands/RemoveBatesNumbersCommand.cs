@@ -74,7 +74,7 @@ namespace OblaRo.Commands
 								// Children must be loaded before reading Children, or the list is
 								// empty.
 								await item.LoadChildren(repo);
-								recordsToBates.AddRange(item.Children);
+								recordsToBates.AddRange(item.Children.ReadOnly.OfType<ICaseRecord>());
 							}
 
 							break;

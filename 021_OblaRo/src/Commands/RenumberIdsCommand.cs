@@ -118,7 +118,7 @@ namespace OblaRo.Commands
 				foreach (var p in parents)
 				{
 					status.PercentComplete += progressIncrement;
-					status.Message = $"Renumbering IDs for {p.Barcode}...";
+					status.Message = $"Renumbering IDs for {(p as IMediaRecord)?.Barcode ?? p.Name}...";
 
 					// Numbering restarts at currentId for every parent. For example, starting at
 					// 5, each parent's children get 5, 6, 7 and so on.

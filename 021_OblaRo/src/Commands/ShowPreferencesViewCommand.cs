@@ -43,7 +43,7 @@ public class ShowPreferencesViewCommand : Command<ShowPreferencesViewCommandPara
         {
             await CommandContext.NavigationService.Show(vm);
             await CommandContext.CommandManager
-                .InvalidateAll(isJustified: true);
+                .InvalidateAll(forceFullRequery: true);
         }).HandleFaulted();
 
         return Task.FromResult(CommandResult.Completed);

@@ -72,9 +72,9 @@ public sealed class ShownRecordsSnapshot
     /// </summary>
     public async Task Restore(IPresentationContext presentation, ICaseContext caseContext)
     {
-        // Activate is false so restoring the viewer does not change which display has focus.
+        // The media bar is left as it is while the viewer is restored.
         if (Viewer is not null)
-            await PresentationCommandHelper.ShowMedia(Viewer, presentation.Viewer, activate: false);
+            await PresentationCommandHelper.ShowMedia(Viewer, presentation.Viewer, showInMediaBar: false);
         // Presenting is checked again because the mode may have ended since capture; a captured
         // presentation record is then dropped.
         if (Presentation is not null && presentation.IsPresenting)

@@ -13,7 +13,7 @@ public class BarcodeComparerBase : StringPartialMatchComparerBase, IEqualityComp
     ///     Constructor.
     /// </summary>
     public BarcodeComparerBase()
-        : base(PartialMatchCriteria.BeginsWith)
+        : base(PartialMatchCriteria.XBeginsWithY)
     {
     }
 

@@ -35,7 +35,7 @@ public abstract class SqlFileDatabase : FileDatabase
 	public override int Count(ITransaction transaction, IRecordSource source, IRecordFilter? filter, CancellationToken token)
 	{
 		// A null filter passes, because null != false.
-		Guard.IsTrue(filter?.IsValidForSource(source) != false, LogLevel.Debug);
+		Guard.IsTrue(filter?.IsValidForSource(source) != false, priorityIfFail: LogLevel.Debug);
 
 		// Returning early keeps filters that match nothing out of SQL generation, which asserts
 		// against them.
@@ -68,9 +68,9 @@ public abstract class SqlFileDatabase : FileDatabase
 		var results = new Dictionary<int, int>();
 
 		var parentKeyField = source.FieldInfo.ParentForeignKeyField;
-		Guard.IsNotNull(parentKeyField, LogLevel.Debug);
+		Guard.IsNotNull(parentKeyField, priorityIfFail: LogLevel.Debug);
 
-		Guard.IsNotNull(source.FieldInfo[fieldNameMax], LogLevel.Debug);
+		Guard.IsNotNull(source.FieldInfo[fieldNameMax], priorityIfFail: LogLevel.Debug);
 
 		GetDb(transaction, out IDbConnection _, out IDbTransaction txn);
 
@@ -120,7 +120,7 @@ public abstract class SqlFileDatabase : FileDatabase
 		var results = new Dictionary<int, int>();
 
 		var parentKeyField = source.FieldInfo.ParentForeignKeyField;
-		Guard.IsNotNull(parentKeyField, LogLevel.Debug);
+		Guard.IsNotNull(parentKeyField, priorityIfFail: LogLevel.Debug);
 
 		var range = new RecordRange(new ParentKeyInFilter(source, parentKeys));
 		if (range?.Filter?.ExcludesAllRecords == true)
@@ -165,7 +165,7 @@ public abstract class SqlFileDatabase : FileDatabase
 	public override Dictionary<int, TValue> SelectFieldByPrimaryKey<TValue>(ITransaction transaction, IRecordSource source, string fieldName, IRecordRange? range, CancellationToken token)
 	{
 		if (Guard.IsDebuggerAttached)
-			Guard.IsTrue(range?.Filter?.IsValidForSource(source) != false, LogLevel.Debug);
+			Guard.IsTrue(range?.Filter?.IsValidForSource(source) != false, priorityIfFail: LogLevel.Debug);
 
 		var results = new Dictionary<int, TValue>();
 
@@ -177,7 +177,7 @@ public abstract class SqlFileDatabase : FileDatabase
 		var max = range?.MaxCount ?? int.MaxValue;
 		var field = source.FieldInfo[fieldName];
 
-		Guard.IsNotNull(field, LogLevel.Debug);
+		Guard.IsNotNull(field, priorityIfFail: LogLevel.Debug);
 
 		GetDb(transaction, out IDbConnection _, out IDbTransaction txn);
 
@@ -229,7 +229,7 @@ public abstract class SqlFileDatabase : FileDatabase
 		{
 			if (range != null && !range.Filter?.IsValidForSource(source) == true)
 				Guard.Break();
-			Guard.IsTrue(range?.Filter?.IsValidForSource(source) != false, LogLevel.Debug);
+			Guard.IsTrue(range?.Filter?.IsValidForSource(source) != false, priorityIfFail: LogLevel.Debug);
 
 			if (range?.Filter?.ExcludesAllRecords == true)
 				return ReadOnlyArray<IRecord>.Empty;
@@ -327,7 +327,7 @@ public abstract class SqlFileDatabase : FileDatabase
 		{
 			if (range != null && !range.Filter?.IsValidForSource(source) == true)
 				Guard.Break();
-			Guard.IsTrue(range?.Filter?.IsValidForSource(source) != false, LogLevel.Debug);
+			Guard.IsTrue(range?.Filter?.IsValidForSource(source) != false, priorityIfFail: LogLevel.Debug);
 
 			if (range?.Filter?.ExcludesAllRecords == true)
 				yield break;
@@ -569,7 +569,7 @@ public abstract class SqlFileDatabase : FileDatabase
 
 	public virtual int DeleteWhere(ITransaction transaction, IRecordSource source, IRecordFilter? filter, CancellationToken token = default)
 	{
-		Guard.IsNotNull(filter, LogLevel.Debug);
+		Guard.IsNotNull(filter, priorityIfFail: LogLevel.Debug);
 		if (filter.ExcludesAllRecords)
 			return 0;
 
@@ -828,7 +828,7 @@ public abstract class SqlFileDatabase : FileDatabase
 	/// </summary>
 	protected virtual string CreateSelectSql(IReadOnlyArray<string> fields, string tableName, IRecordRange? range, string? groupByField = null)
 	{
-		Guard.IsFalse(range?.Filter?.ExcludesAllRecords == true, LogLevel.Debug);
+		Guard.IsFalse(range?.Filter?.ExcludesAllRecords == true, priorityIfFail: LogLevel.Debug);
 
 		var fieldsList = string.Join(",", fields);
 		var where = range?.HasFilter == true ? "WHERE " + range.Filter!.ToDataExpression(Expr) : string.Empty;

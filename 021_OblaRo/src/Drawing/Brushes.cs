@@ -92,7 +92,7 @@ public static class Brushes
 					Thickness = 0.3f,
 					Gap = 3
 				}
-			});
+			}.ToReadOnly());
 			return brush;
 		}
 	}
@@ -271,7 +271,7 @@ public static class Brushes
 					Thickness = 4f * s,
 					Gap = 4f * s,
 				}
-			});
+			}.ToReadOnly());
 			return brush;
 		}
 	}
@@ -293,7 +293,7 @@ public static class Brushes
 					Thickness = 5,
 					Gap = 5,
 				}
-			});
+			}.ToReadOnly());
 			return brush;
 		}
 	}
@@ -313,7 +313,7 @@ public static class Brushes
                     Thickness = 2,
                     Gap = 2,
                 }
-            });
+            }.ToReadOnly());
             return brush;
         }
     }
@@ -333,7 +333,7 @@ public static class Brushes
                     Thickness = 20,
                     Gap = 20,
                 }
-            });
+            }.ToReadOnly());
             return brush;
         }
     }
@@ -354,7 +354,7 @@ public static class Brushes
                     Thickness = 5,
                     Gap = 5,
                 }
-            });
+            }.ToReadOnly());
             return brush;
         }
     }
@@ -372,7 +372,7 @@ public static class Brushes
                     Thickness = 2,
                     Gap = 2,
                 }
-            });
+            }.ToReadOnly());
             return brush;
         }
     }
@@ -420,7 +420,7 @@ public static class Brushes
                     Gap = 10,
                     Offset = new Spatial.Vector(1f/792f, 0),
                 }
-            });
+            }.ToReadOnly());
             return brush;
         }
     }
@@ -446,7 +446,7 @@ public static class Brushes
                     Thickness = 2,
                     Gap = 8,
                 },
-            });
+            }.ToReadOnly());
             return brush;
         }
     }
@@ -470,7 +470,7 @@ public static class Brushes
                     Thickness = 1,
                     Gap = 3,
                 },
-            });
+            }.ToReadOnly());
             return brush;
         }
     }
@@ -501,7 +501,7 @@ public static class Brushes
                     Thickness = 2,
                     Gap = 8,
                 },
-            });
+            }.ToReadOnly());
             return brush;
         }
     }
@@ -530,7 +530,7 @@ public static class Brushes
                     Thickness = 1,
                     Gap = 3,
                 },
-			});
+			}.ToReadOnly());
 			return brush;
 		}
 	}

@@ -22,7 +22,7 @@ public class Canvas : DrawingContainer, ICanvas
 		: base(canvasContext)
 	{
 		// The subscription handle is kept in a field for the lifetime of the canvas.
-		_canvasContextResolutionChangedSubscription = canvasContext.WeakSubscribe<ValueChangeEventArgs<SizeI>>("ResolutionChanged", HandleCanvasResolutionChanged);
+		_canvasContextResolutionChangedSubscription = canvasContext.WeakSubscribe<ICanvasContext, ValueChangeEventArgs<SizeI>>("ResolutionChanged", HandleCanvasResolutionChanged);
 
 		// force child list creation so these hook into the MediaContainer
 		var childrenInternal = Children;
@@ -60,7 +60,7 @@ public class Canvas : DrawingContainer, ICanvas
 
 			// Timeline and state are not copied for the canvas itself. They are copied below for
 			// each replaced audiovisual drawing.
-			var cloned = (Canvas)Clone(cloneChildren: true, cloneTimeline: false, cloneState: false, cloneCanvasContext: true);
+			var cloned = (Canvas)Clone(assignNewId: false, doNotIncludeChildren: false, doNotIncludeMedia: false, deepCopy: true);
 			result.Add(cloned);
 
 			// references to any AudiovisualDrawings should not be copied to clones or captured by the clone
@@ -90,11 +90,11 @@ public class Canvas : DrawingContainer, ICanvas
 				sharedMedia.Add(clonedMediaAV);
 
 				// clone and replace the existing drawing's brushes' media
-				var newClonedAv = (AudiovisualDrawing)cloneAv.Clone(cloneChildren: false, cloneStyleAndShape: false, cloneTimeline: true, cloneState: true);
+				var newClonedAv = (AudiovisualDrawing)cloneAv.Clone(assignNewId: false, doNotIncludeChildren: false, doNotIncludeMedia: true, deepCopy: false);
 				// prevent changes to newClonedAv before all brushes and av's are computed
 				using (newClonedAv.BeginNotifySynchronizationScope())
 				{
-					var clonedMediaBrush = media.Clone(clonedMediaAV, keepReference: true);
+					var clonedMediaBrush = media.Clone(clonedMediaAV);
 					if (!(clonedMediaBrush.Media?.IsLoaded ?? false))
 					{
 						Log.Warning("Cloned brush media isn't loaded!");

@@ -229,7 +229,7 @@ public class CanvasDrawing :
 
 		Extent maskBounds = Mask?.Bounds ?? default;
 
-		if (!maskBounds.IsEmpty && !bounds.IsOverlapping(maskBounds, OverlapCriteria.Partial))
+		if (!maskBounds.IsEmpty && !bounds.IsOverlapping(maskBounds, OverlapCriteria.CompletelyInside))
 		{
 			// This clips the bounds to the mask rectangle. Example: horizontal bounds 0 to 100 and
 			// a mask from 20 to 60 give 20 to 60.
@@ -607,9 +607,15 @@ public class CanvasDrawing :
 		}
 	}
 
-	public sealed override void CopyTo(CanvasDrawing destination, bool copyPlatformInstanceReference, bool deepCopy)
+	public sealed override void CopyTo(CanvasDrawing destination, bool copyPlatformInstanceReference, bool deepCopy = false)
 	{
 		CopyTo(destination, false, false, copyPlatformInstanceReference, deepCopy);
+	}
+
+	/// <summary>Copies children and media too, without the platform instance.</summary>
+	public void CopyTo(CanvasDrawing destination, bool deepCopy = false)
+	{
+		CopyTo(destination, false, false, false, deepCopy);
 	}
 
 	public TInteraction BeginInteraction<TInteraction>(ICanvasContext canvasContext)
@@ -815,7 +821,7 @@ public class CanvasDrawing :
 
 					// The scale is media pixels per media size unit. Example: 2000x1000 pixels
 					// over a 500x250 size give 4.
-					return new ScaleTranslateMatrix(media.Resolution.ToSize() / media.Size);
+					return new ScaleTranslateMatrix((Vector)(media.Resolution.ToSize() / media.Size));
 				}
 			case CoordinateSpaceRounding.CanvasPoints:
 				return Transforms.ToCanvas;

@@ -255,7 +255,7 @@ namespace OblaRo.Drawing
 				if (scene.Attachment is Designation designation)
 				{
 					firstDesignation ??= designation;
-					var designationLines = designation.GetDesignationLines(excludeRedactions: false);
+					var designationLines = designation.GetDesignationLines(false);
 					textRanges.Add(new ScrollingTextRange(designationLines, scene));
 				}
 			}
@@ -264,7 +264,7 @@ namespace OblaRo.Drawing
 				return CanvasChange.None;
 
 			var firstScene = scenes[0];
-			var recordSet = new MediaRecordSet(firstDesignation, firstScene, firstDesignation.MediaSourceRecord, firstScene);
+			var recordSet = new MediaRecordSet(firstDesignation, firstScene, firstDesignation.MediaSourceRecord as IL2Media, firstScene);
 
 			var canvas = new Canvas(CanvasContext);
 			var scrollingText = CreateScrollingText(textRanges.AsReadOnlyArray(), settings, recordSet);
@@ -596,7 +596,7 @@ namespace OblaRo.Drawing
 							{
 								var scriptChange = await scriptCanvas.ShowLinkedMedia(newPanes, true);
 								var records = await caseContext.Repository.Read(r => MediaRecordSet.Create(record, r));
-								var args = ItemsEventArgs.Create(records);
+								var args = ItemsEventArgs.Create(records.AsReadOnlyArray());
 								Notifier.RaiseEvent(MediaShown, args).HandleFaulted(LogAspect.All);
 								return scriptChange;
 							}						
@@ -637,7 +637,7 @@ namespace OblaRo.Drawing
 							Guard.IsCountBetween(1, 1, newPanes);
 							var change = await activeCanvas.MediaContainer.Panes.ShowMediaPanes(newPanes);
 							var records = await caseContext.Repository.Read(r => MediaRecordSet.Create(record, r));
-							var args = ItemsEventArgs.Create(records);
+							var args = ItemsEventArgs.Create(records.AsReadOnlyArray());
 
 							Notifier.RaiseEvent(MediaShown, args).HandleFaulted(LogAspect.All);
 							return change;
@@ -814,7 +814,7 @@ namespace OblaRo.Drawing
 			ScrollingTextDrawing scrollingText;
 			if (recordSet is { } set)
 			{
-				scrollingText = new DesignationTextDrawing(set, CanvasContext)
+				scrollingText = new OblaRo.Graphics.Drawings.DesignationTextDrawing(set, CanvasContext)
 				{
 					CanUserPan = true,
 					CanUserDrag = true

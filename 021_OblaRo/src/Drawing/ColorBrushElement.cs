@@ -1,16 +1,28 @@
 namespace OblaRo.Drawing;
 
 /// <summary>
-/// A part of a brush drawn in one color, <see cref="BlendColor"/>. A brush pushes its own blend
+/// A part of a brush drawn in one color, <see cref="Color"/>: its <see cref="BaseColor"/> tinted
+/// by its <see cref="BlendColor"/>, as a <see cref="ColorBrush"/>. A brush pushes its own blend
 /// color to its parts, unless a part's color is read-only.
 /// </summary>
 public abstract class ColorBrushElement : BrushElement
 {
+    private Color _baseColor = Colors.White;
     private Color _blendColor = Colors.White;
     private bool _isColorReadOnly;
 
     /// <summary>
-    /// The color drawn. While <see cref="IsColorReadOnly"/> is set, setting it does nothing.
+    /// The color the blend color tints; white, so the part shows its blend color, unless set.
+    /// </summary>
+    public Color BaseColor
+    {
+        get => _baseColor;
+        set => Notifier.SetProperty(ref _baseColor, value);
+    }
+
+    /// <summary>
+    /// The tint laid over the base color. While <see cref="IsColorReadOnly"/> is set, setting it
+    /// does nothing.
     /// </summary>
     public Color BlendColor
     {
@@ -23,9 +35,9 @@ public abstract class ColorBrushElement : BrushElement
     }
 
     /// <summary>
-    /// The color drawn, which is <see cref="BlendColor"/>.
+    /// The color drawn: the base color multiplied by the blend color, channel by channel.
     /// </summary>
-    public Color Color => BlendColor;
+    public Color Color => ColorBrush.Multiply(BaseColor, BlendColor);
 
     public bool IsColorReadOnly
     {
@@ -45,6 +57,7 @@ public abstract class ColorBrushElement : BrushElement
             return;
 
         element.IsColorReadOnly = false;
+        element.BaseColor = BaseColor;
         element.BlendColor = BlendColor;
         element.IsColorReadOnly = IsColorReadOnly;
     }
@@ -52,7 +65,8 @@ public abstract class ColorBrushElement : BrushElement
     public override bool IsEquivalent(object? other, Tolerance tolerance) =>
         ReferenceEquals(other, this) ||
         (other is ColorBrushElement element &&
-         element.BlendColor == BlendColor && element.IsColorReadOnly == IsColorReadOnly);
+         element.BaseColor == BaseColor && element.BlendColor == BlendColor &&
+         element.IsColorReadOnly == IsColorReadOnly);
 }
 
 /// <summary>

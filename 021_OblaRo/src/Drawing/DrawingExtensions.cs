@@ -75,7 +75,7 @@ public static class DrawingExtensions
 	/// A missing stroke reads as thickness 0, so only a thickness above zero beyond the offset
 	/// tolerance counts.
 	/// </summary>
-	public static bool HasStroke(this CanvasDrawing i) => GetStrokeThickness(i).IsGreaterThanAndNotEquivalent(0f, Tolerance.Offset());
+	public static bool HasStroke(this CanvasDrawing i) => GetStrokeThickness(i).IsGreaterThanAndNotEquivalent(0f, Tolerance.DefaultOffset);
 
 	public static Brush GetFill(this CanvasDrawing d) => (d?.Style as FilledStyle)?.Fill;
 

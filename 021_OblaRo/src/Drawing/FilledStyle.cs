@@ -46,7 +46,7 @@ namespace OblaRo.Drawing
 
       // DataFields holds the fields registered at every level of FillSerializableFields, so this
       // loop also copies the base style's fields.
-      using (destination.BeginNotifySuspensionScope(notify: false))
+      using (destination.BeginNotifySuspensionScope(false))
       {
         foreach (var field in ((ISerializable)this).DataFields)
         {

@@ -6,7 +6,7 @@ namespace OblaRo.Drawing;
 /// The root drawing that holds the media panes and all drawings over them; see
 /// <see cref="Canvas"/>.
 /// </summary>
-public interface ICanvas : ICanvasDrawing
+public interface ICanvas : ICanvasDrawing<FilledStyle>
 {
     event EventHandler ActivePaneChanged;
 

@@ -12,7 +12,8 @@ using System.ComponentModel;
 /// Contract for one drawing on a canvas, tied to the CanvasDrawing type through IPlatformBase.
 /// </summary>
 public interface ICanvasDrawing :
-    IPlatformBase<CanvasDrawing>
+    IPlatformBase<CanvasDrawing>,
+    IChild
 {
     /// <summary>
     /// The arguments carry the render state values for the change.

@@ -128,7 +128,7 @@ public class LayoutTransforms : ObservableObject, ILayoutTransforms
 				return _lastToResolution;
 
 			if (Drawing is Canvas)
-				result = CanvasToRoot;
+				result = new ScaleTranslateMatrix(CanvasToRoot);
 			else
 				result = GetTransformToCanvas(out hasCanvasChanged, doNotRaise: true).Apply(CanvasToRoot);
 
@@ -136,9 +136,7 @@ public class LayoutTransforms : ObservableObject, ILayoutTransforms
 			if (result.IsEquivalent(_lastToResolution))
 				return _lastToResolution;
 
-			// The cache is a readonly instance written in place, so references returned from it
-			// earlier see the new values.
-			result.CopyTo(_lastToResolution);
+			_lastToResolution = result;
 			_hasToResolutionChanged = false;
 		}
 
@@ -147,9 +145,9 @@ public class LayoutTransforms : ObservableObject, ILayoutTransforms
 			using (BeginNotifySynchronizationScope())
 			{
 				if (hasCanvasChanged)
-					Notifier.RaiseEvent(TransformToCanvasChanging, isSynchronized: true);
+					Notifier.RaiseEvent(TransformToCanvasChanging, synchronous: true);
 
-				Notifier.RaiseEvent(TransformToResolutionChanging, isSynchronized: true);
+				Notifier.RaiseEvent(TransformToResolutionChanging, synchronous: true);
 			}
 
 			if (hasCanvasChanged)
@@ -191,7 +189,7 @@ public class LayoutTransforms : ObservableObject, ILayoutTransforms
 			if (result.IsEquivalent(_lastToCanvas))
 				return _lastToCanvas;
 
-			result.CopyTo(_lastToCanvas);
+			_lastToCanvas = result;
 			_hasToCanvasChanged = false;
 		}
 
@@ -280,8 +278,7 @@ public class LayoutTransforms : ObservableObject, ILayoutTransforms
 	public IScaleTranslateMatrix ToParent
 	{
 		get => _toParent;
-		// Null resets to identity instead of being stored. _toParent is readonly, so new values
-		// are written into it through CopyTo.
+		// Null resets to identity instead of being stored.
 		private set
 		{
 			if (_toParent.IsEquivalent(value))
@@ -289,20 +286,20 @@ public class LayoutTransforms : ObservableObject, ILayoutTransforms
 
 			if (value is null)
 			{
-				_toParent.SetIdentity();
+				_toParent = ScaleTranslateMatrix.Identity;
 				return;
 			}
 
 			Validate(value);
-			value.CopyTo(_toParent);
+			_toParent = new ScaleTranslateMatrix(value);
 		}
 	}
 
 	private readonly ScaleTranslateMatrix _lastParentToCanvas = new();
 	private readonly ScaleTranslateMatrix _lastCanvasToRoot = new();
-	private readonly ScaleTranslateMatrix _lastToCanvas = new();
-	private readonly ScaleTranslateMatrix _lastToResolution = new();
-	private readonly ScaleTranslateMatrix _toParent = new();
+	private ScaleTranslateMatrix _lastToCanvas = new();
+	private ScaleTranslateMatrix _lastToResolution = new();
+	private ScaleTranslateMatrix _toParent = new();
 
 	private bool _hasToCanvasChanged;
 	private bool _hasToResolutionChanged;

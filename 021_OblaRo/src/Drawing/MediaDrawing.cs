@@ -2,6 +2,9 @@ using OblaRo.Collections;
 using OblaRo.Dto;
 using OblaRo.Dto.Drawing;
 using TreatmentDto = OblaRo.Dto.Drawing.TreatmentDto;
+using DrawingDto = OblaRo.Dto.Drawing.DrawingDto;
+using AnnotationDto = OblaRo.Dto.Drawing.AnnotationDto;
+using EffectDto = OblaRo.Dto.Drawing.EffectDto;
 using OblaRo.Drawing.Annotations;
 using OblaRo.Drawing.Shapes;
 using OblaRo.Extensions;
@@ -701,7 +704,8 @@ public class MediaDrawing : AnnotatedDrawing, IMediaRecordDrawing
         MediaRecordSet recordSet = RecordSet;
 
         if (!recordSet.IsEmpty && ctx != null) {
-            recordSet.MediaSourceRecord.TryFindExistingMediaPath(out var path);
+            string? path = null;
+            (recordSet.MediaSourceRecord as IMediaRecordWithFile)?.TryFindExistingMediaPath(out path);
             var source = Media?.Parameters.Source.Path;
             if (!ctx.MediaContext.FileManager.Paths.Comparer.IsSameFile(path, source)) {
                 ReloadMedia(recordSet, ctx).HandleFaulted();

@@ -30,7 +30,7 @@ public class MediaPane : DrawingContainer<MediaPane>
         {
             // Returns early when the value is unchanged, so ActiveMediaChanged is raised only on a
             // real change.
-            if (!Notifier.SetProperty(ref _activeMedia, value, out var oldValue, withPropertyChanged: true, nameof(ActiveMedia)))
+            if (!Notifier.SetProperty(ref _activeMedia, value, out var oldValue, false, nameof(ActiveMedia)))
                 return;
 
             // A null value becomes an empty array, so clearing the media raises a change with only

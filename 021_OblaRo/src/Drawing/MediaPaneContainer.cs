@@ -75,7 +75,7 @@ public class MediaPaneContainer : DrawingContainer
         set
         {
             // No restyle or event when the value is unchanged.
-            if (!Notifier.SetProperty(ref _activePane, value, out _, withPropertyChanged: true, nameof(ActivePane)))
+            if (!Notifier.SetProperty(ref _activePane, value, out _, false, nameof(ActivePane)))
                 return;
             
             OnActivePaneChanged();
@@ -100,13 +100,13 @@ public class MediaPaneContainer : DrawingContainer
         
         var defaultStyle = new FilledStyle {Fill = Brushes.Transparent};
         // Deep clone, so setting Fill below does not alter the style held in settings.
-        var activeStyle = canvasContext.Settings.ActivePaneBackgroundStyle?.Clone(deep: true);
+        var activeStyle = canvasContext.Settings.ActivePaneBackgroundStyle?.Clone(deepCopy: true);
         
         if (activeStyle is FilledStyle activeFilledStyle && activeFilledStyle.Fill == null)
             activeFilledStyle.Fill = Brushes.Transparent;
         
         // Update container style with the default pane style.
-        defaultStyle.CopyTo(Style, deep: true);
+        defaultStyle.CopyTo(Style, deepCopy: true);
 
         if (Children.ActivePanes is not { } panes)
             return;
@@ -116,7 +116,7 @@ public class MediaPaneContainer : DrawingContainer
         if (panes.Count < 2)
         {
             if (panes.Count == 1)
-                defaultStyle.CopyTo(panes[0].Style, deep: true);
+                defaultStyle.CopyTo(panes[0].Style, deepCopy: true);
             
             return;
         }
@@ -129,11 +129,11 @@ public class MediaPaneContainer : DrawingContainer
             if (pane == activePane)
             {
                 // With no configured active style, the active pane keeps its current style.
-                activeStyle?.CopyTo(pane.Style, deep: true);
+                activeStyle?.CopyTo(pane.Style, deepCopy: true);
             }
             else
             {
-                defaultStyle.CopyTo(pane.Style, deep: true);
+                defaultStyle.CopyTo(pane.Style, deepCopy: true);
             }
         }
     }

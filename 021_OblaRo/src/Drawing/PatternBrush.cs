@@ -52,7 +52,7 @@ namespace OblaRo.Drawing
             }
 
             // BlendColor must match exactly. Parts are compared with tolerance, ignoring order.
-            if (otherPatternBrush.BlendColor != BlendColor || !otherPatternBrush.Parts.ReadOnly.IsSequenceEquivalent(Parts.ReadOnly, tolerance, ordered: false))
+            if (otherPatternBrush.BlendColor != BlendColor || !otherPatternBrush.Parts.ReadOnly.IsSequenceEquivalent(Parts.ReadOnly, tolerance, allowDifferentOrder: true))
             {
                 return false;
             }

@@ -90,7 +90,7 @@ namespace OblaRo.Drawing
             set
             {
                 // Setting the same value raises no events.
-                if (!Notifier.SetProperty(ref _x, value, forceChange: false, out _))
+                if (!Notifier.SetProperty(ref _x, value, out _))
                 {
                     return;
                 }
@@ -105,7 +105,7 @@ namespace OblaRo.Drawing
             get => _y;
             set
             {
-                if (!Notifier.SetProperty(ref _y, value, forceChange: false, out _))
+                if (!Notifier.SetProperty(ref _y, value, out _))
                 {
                     return;
                 }

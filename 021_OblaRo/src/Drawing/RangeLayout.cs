@@ -28,6 +28,11 @@ namespace OblaRo.Drawing
         /// </summary>
         public Viewport Range { get; }
 
+        /// <summary>
+        /// True while the range has an area, so what the layout places can be seen.
+        /// </summary>
+        public bool IsVisible => Range.NormalizedBounds.Width > 0 && Range.NormalizedBounds.Height > 0;
+
         #region Overrides of Layout
 
         public override RangeLayout Interpolate(float percent, RangeLayout final)

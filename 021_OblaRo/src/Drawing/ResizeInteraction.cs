@@ -37,9 +37,9 @@ namespace OblaRo.Drawing {
           scale = scale.Constrain(0.01f, 100.0f, true);
 
           bounds = shapeBounds
-            .Translate(-origin)
+            .Translate(-origin.ToVector())
             .Scale(scale)
-            .Translate(origin);
+            .Translate(origin.ToVector());
         }
 
         // Refits the shape to the adjusted bounds.

@@ -594,8 +594,8 @@ public class ScrollingTextDrawing : DrawingContainer, ITimelineTarget, IHasTimel
                 }
 
                 // Drawings are added before stale ones are removed.
-                rangeContainer.Children.AddRange(addDrawings.ToReadOnly<TextDrawing, CanvasDrawing>());
-                rangeContainer.Children.RemoveRange(removeDrawings.ToReadOnly<TextDrawing, CanvasDrawing>());
+                rangeContainer.Children.AddRange(addDrawings.ToReadOnly<CanvasDrawing>());
+                rangeContainer.Children.RemoveRange(removeDrawings.ToReadOnly<CanvasDrawing>());
             }
 
             if (!emphasizedContainerVisible) continue;
@@ -619,8 +619,8 @@ public class ScrollingTextDrawing : DrawingContainer, ITimelineTarget, IHasTimel
                 }
             }
 
-            rangeContainer2.Children.AddRange(addDrawings.ToReadOnly<TextDrawing, CanvasDrawing>());
-            rangeContainer2.Children.RemoveRange(removeDrawings.ToReadOnly<TextDrawing, CanvasDrawing>());
+            rangeContainer2.Children.AddRange(addDrawings.ToReadOnly<CanvasDrawing>());
+            rangeContainer2.Children.RemoveRange(removeDrawings.ToReadOnly<CanvasDrawing>());
         }
     }
 

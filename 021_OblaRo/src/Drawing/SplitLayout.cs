@@ -90,7 +90,7 @@ namespace OblaRo.Drawing
             {
                 if (!Notifier.SetProperty(ref _index, value)) return;
                 OnChanged();
-                NotifyPropertyChanged();
+                OnPropertyChanged();
             }
         }
 
@@ -106,7 +106,7 @@ namespace OblaRo.Drawing
             {
                 if (!Notifier.SetProperty(ref _count, value)) return;
                 OnChanged();
-                NotifyPropertyChanged();
+                OnPropertyChanged();
             }
         }
 
@@ -117,7 +117,7 @@ namespace OblaRo.Drawing
             {
                 if (!Notifier.SetProperty(ref _gapSize, value)) return;
                 OnChanged();
-                NotifyPropertyChanged();
+                OnPropertyChanged();
             }
         }
     }

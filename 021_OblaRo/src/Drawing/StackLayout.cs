@@ -86,7 +86,7 @@ namespace OblaRo.Drawing
                 // Notifications are raised only when the value actually changes.
                 if (!Notifier.SetProperty(ref _normalizedRange, value)) return;    
                 OnChanged();
-                NotifyPropertyChanged();
+                OnPropertyChanged();
             }
         }
         

@@ -44,8 +44,8 @@ namespace OblaRo.Drawing {
         var candidateVp = initVp
           .Transform(
             new ScaleTranslateMatrix(
-              scale: 1 / scale,
-              origin: origin));
+              1 / scale,
+              origin.ToVector() - origin.ToVector() * (1 / scale)));
 
         if (candidateVp.Size.IsEquivalentToZero())
           return false;

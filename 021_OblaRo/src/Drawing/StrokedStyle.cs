@@ -24,7 +24,7 @@ namespace OblaRo.Drawing
     /// </summary>
     public override void CopyTo(Style destination, bool deepCopy = false)
     {
-      using (destination.BeginNotifySuspensionScope(notify: false))
+      using (destination.BeginNotifySuspensionScope(false))
         base.CopyTo(destination, deepCopy);
     }
 

@@ -31,7 +31,7 @@ namespace OblaRo.Drawing
 
     public override void CopyTo(CanvasDrawing destination, bool doNotIncludeChildren, bool doNotCopyMedia, bool copyPlatformInstanceReference, bool deepCopy)
     {
-      using (destination.BeginNotifySuspensionScope(notify: false))
+      using (destination.BeginNotifySuspensionScope(false))
       {
         base.CopyTo(destination, doNotIncludeChildren, doNotCopyMedia, copyPlatformInstanceReference, deepCopy);
         // Text is copied after the base copy, while the destination is still suspended.

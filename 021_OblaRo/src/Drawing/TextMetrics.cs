@@ -37,8 +37,7 @@ namespace OblaRo.Drawing
       Bounds = new Extent(position, scaledSize);
       // Scale is scaledSize divided by naturalSize on each axis. For example, natural 100×20 and
       // scaled 200×20 give a scale of (2, 1).
-      _transform.Scale = (Vector)(scaledSize / naturalSize);
-      _transform.Translate = position.ToVector();
+      _transform = new ScaleTranslateMatrix((Vector)(scaledSize / naturalSize), position.ToVector());
     }
 
     #endregion Methods
@@ -61,7 +60,7 @@ namespace OblaRo.Drawing
 
     public string Text { get; }
 
-    private readonly ScaleTranslateMatrix _transform;
+    private ScaleTranslateMatrix _transform;
 
     #endregion Properties
   }

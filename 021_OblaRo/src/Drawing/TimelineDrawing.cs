@@ -656,7 +656,7 @@ public class TimelineDrawing : DrawingContainer
    {
       var d = new List<CanvasDrawing>();
 
-      var rectShape = new Rectangle(titleBounds.Expand(new(left: 7.5f, right: 8, top: 0.5f, bottom: 1.5f)));
+      var rectShape = new Rectangle(titleBounds.Expand(new Thickness(left: 7.5f, right: 8, top: 0.5f, bottom: 1.5f)));
 
       var rectStyle = new FilledStyle
       {
@@ -678,7 +678,7 @@ public class TimelineDrawing : DrawingContainer
    {
       var d = new List<CanvasDrawing>();
 
-      var rectShape = new Rectangle(titleBounds.Expand(new(left: 6, right: 8, top: 1, bottom: 2)))
+      var rectShape = new Rectangle(titleBounds.Expand(new Thickness(left: 6, right: 8, top: 1, bottom: 2)))
       {
          CornerRadius = new Size(4)
       };

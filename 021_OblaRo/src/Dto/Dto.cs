@@ -547,12 +547,12 @@ namespace OblaRo.Dto {
             DateTime? dateTime = null;
             // The date and time are parsed separately. If the date fails and the time parses, the
             // result sits on 0001-01-01; for example, "14:30" alone gives 0001-01-01 14:30.
-            if (Date.TryParseTranscriptDate(out var tmpDate))
+            if (TranscriptToolkit.TryParseTranscriptDate(Date, out var tmpDate))
                 dateTime = tmpDate;
 
             if (!string.IsNullOrWhiteSpace(Time))
             {
-                if (("0001-01-01 " + Time).TryParseTranscriptDate(out var tmpTime))
+                if (TranscriptToolkit.TryParseTranscriptDate("0001-01-01 " + Time, out var tmpTime))
                 {
                     if (dateTime == null)
                         dateTime = tmpTime;
@@ -617,15 +617,15 @@ namespace OblaRo.Dto {
 
                     // Sync times are corrected after the final order is set and before indexes and
                     // rounding are applied.
-                    lines.AsReadOnlyList().CorrectSyncTimes();
+                    TranscriptLineExtensions.CorrectSyncTimes(lines);
 
                     for (int i = 0; i < lines.Count; i++)
                     {
                         var l = lines[i];
                         // Index is reassigned 0..n-1 to follow the final order.
                         l.Index = i;
-                        var s = l.VideoStartTime.Round(1);
-                        var e = l.VideoStopTime.Round(1);
+                        var s = TimeSpan.FromSeconds(Math.Round(l.VideoStartTime.TotalSeconds, 1));
+                        var e = TimeSpan.FromSeconds(Math.Round(l.VideoStopTime.TotalSeconds, 1));
                         l.VideoStartTime = s;
                         l.VideoStopTime = e;
                     }

@@ -421,7 +421,7 @@ public static class DtoHelper
                     // The text blend colour is white whose alpha is the inverse of the mask
                     // opacity. For example, opacity 0.75 gives (1 - 0.75) * 255 = 63.75, which the
                     // byte cast truncates to 63.
-                    var tc = Colors.White.SetAlpha((byte)((1 - mo) * byte.MaxValue));
+                    var tc = OblaRo.Drawing.Colors.White.SetAlpha((byte)((1 - mo) * byte.MaxValue));
                     tf.BlendColor = tc;
                 }
             }
@@ -631,7 +631,7 @@ public static class DtoHelper
         {
             var avs = s.AudioVisualSettings;
 
-            if (DataValue.TryDeserializeEach(avs?.FastForwardRates, out ReadOnlyArray<float>? rates))
+            if (DataValue.TryDeserializeEach(avs?.FastForwardRates, out IReadOnlyArray<float>? rates))
                 avs!.FastForwardRates = DataValue.Serialize(rates.Where(d => d <= 3.001f));
 
             if (DataValue.TryDeserializeEach(avs?.FastReverseRates, out rates))

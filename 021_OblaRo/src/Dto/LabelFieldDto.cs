@@ -78,6 +78,6 @@ namespace OblaRo.Dto
         /// <summary>
         /// Gets or sets the style of text to use when printing the field.
         /// </summary>
-        public StyleDto TextStyle { get; set; }
+        public Drawing.StyleDto TextStyle { get; set; }
     }
 }

@@ -122,6 +122,26 @@ namespace OblaRo.Dto
         /// Gets or sets the value of the option.
         /// </summary>
         public TValue Value { get; set; }
+
+        /// <summary>
+        /// Makes the option this DTO holds: a value that can create a <typeparamref name="TValueCreated"/>
+        /// is created, any other is taken as it is. False when there is no value or it is of another
+        /// type. An option saved without a name gets the name the value gives it.
+        /// </summary>
+        public bool TryCreate<TValueCreated>(
+            out Option<TValueCreated> option,
+            Action<TValueCreated> isSelectedSetter = null,
+            Func<TValueCreated, bool> isSelectedGetter = null)
+            where TValueCreated : class
+        {
+            var value = Value is ICanCreate<TValueCreated> creatable ? creatable.Create() : Value as TValueCreated;
+            option = value is null
+                ? null
+                : Name is null
+                    ? new Option<TValueCreated>(value, isSelectedSetter, isSelectedGetter)
+                    : new Option<TValueCreated>(Name, value, isSelectedSetter, isSelectedGetter);
+            return option is not null;
+        }
     }
 
     /// <summary>

@@ -81,7 +81,7 @@ namespace OblaRo.Dto
         /// <summary>
         /// Gets or sets the label border style.
         /// </summary>        
-        public StrokeDto Border { get; set; }
+        public Drawing.StrokeDto Border { get; set; }
 
         /// <summary>
         /// Gets or sets the gap size.

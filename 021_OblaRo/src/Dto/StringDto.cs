@@ -31,6 +31,9 @@ public class StringDto : IXmlSerializable
         HasValue = true;
     }
 
+    /// <summary>A string given where a DTO is kept is kept as present (null stays missing).</summary>
+    public static implicit operator StringDto(string value) => value is null ? null : new(value);
+
     public bool IsNull => !HasValue;
 
     public bool HasValue { get; private set; }

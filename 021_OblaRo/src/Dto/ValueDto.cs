@@ -33,6 +33,9 @@ public class ValueDto<T> : IXmlSerializable
         HasValue = true;
     }
 
+    /// <summary>A value given where a DTO is kept is kept as present.</summary>
+    public static implicit operator ValueDto<T>(T value) => new(value);
+
     public bool IsNull => !HasValue;
 
     public bool HasValue { get; private set; }

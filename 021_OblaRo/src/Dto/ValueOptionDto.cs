@@ -38,6 +38,21 @@ public class ValueOptionDto<TValue> : DataTransferObject, IXmlSerializable
 
     public ValueDto<TValue> Value { get; set; }
 
+    /// <summary>
+    /// Makes the option this DTO holds; false when it holds no value. An option saved without a
+    /// name gets the name the value gives it.
+    /// </summary>
+    public bool TryCreate(out Option<TValue> option, Action<TValue> isSelectedSetter = null, Func<TValue, bool> isSelectedGetter = null)
+    {
+        option = null;
+        if (!Value.TryGetValue(out var value))
+            return false;
+        option = Name is null
+            ? new Option<TValue>(value, isSelectedSetter, isSelectedGetter)
+            : new Option<TValue>(Name, value, isSelectedSetter, isSelectedGetter);
+        return true;
+    }
+
     public XmlSchema GetSchema()
     {
         return null;
@@ -81,5 +96,43 @@ public class ValueOptionDto<TValue> : DataTransferObject, IXmlSerializable
         }
         // A null Value writes no content.
         Value?.WriteXml(writer);
+    }
+}
+
+/// <summary>
+/// Creator of <see cref="ValueOptionDto{TValue}"/> arrays without explicit generic arguments.
+/// </summary>
+public static class ValueOptionDto
+{
+    /// <summary>
+    /// One DTO for each option, defaults included, each with its name; an empty array for null.
+    /// </summary>
+    public static ValueOptionDto<TValue>[] CreateEach<TValue>(Options<TValue> options)
+        where TValue : struct
+    {
+        return options?.GetOptions().SelectToArray(o => new ValueOptionDto<TValue>(o.Name, o.Value)) ??
+            Array.Empty<ValueOptionDto<TValue>>();
+    }
+
+    /// <summary>
+    /// Makes the options the DTOs hold, in order, skipping those without a value; false, with an
+    /// empty result, when none is made.
+    /// </summary>
+    public static bool TryCreateEach<TValue>(
+        ValueOptionDto<TValue>[] options,
+        out IReadOnlyArray<Option<TValue>> instances,
+        Action<TValue> isSelectedSetter = null,
+        Func<TValue, bool> isSelectedGetter = null)
+        where TValue : struct
+    {
+        var created = new List<Option<TValue>>();
+        foreach (var o in options ?? [])
+        {
+            if (o.TryCreate(out var option, isSelectedSetter, isSelectedGetter))
+                created.Add(option);
+        }
+
+        instances = created.Count > 0 ? created.AsReadOnlyArray() : ReadOnlyArray<Option<TValue>>.Empty;
+        return created.Count > 0;
     }
 }

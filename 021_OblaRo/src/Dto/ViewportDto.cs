@@ -17,8 +17,8 @@ namespace OblaRo.Dto
         /// </summary>
         public ViewportDto(Viewport s) : base(s)
         {
-            this.FullSize = Create(s.FullSize);
-            this.NormalizedBounds = Create(s.NormalizedBounds);
+            this.FullSize = Dto.Create(s.FullSize);
+            this.NormalizedBounds = Dto.Create(s.NormalizedBounds);
 #pragma warning disable 612
             this.Type = null;
 #pragma warning restore 612

@@ -11,6 +11,15 @@ public static class DateTimeExtensions
     public static string ToIso8601(this DateTime value, bool dateOnly = false)
         => value.ToString(dateOnly ? "yyyy-MM-dd" : "yyyy-MM-dd'T'HH:mm:ss.fff", CultureInfo.InvariantCulture);
 
+    /// <summary>Whether the value has a time of day other than midnight.</summary>
+    public static bool HasTime(this DateTime value) => value.TimeOfDay != TimeSpan.Zero;
+
+    /// <summary>Whether there is a value and it has a time of day other than midnight.</summary>
+    public static bool HasTime(this DateTime? value) => value is { } date && date.HasTime();
+
+    /// <summary>Whether the value has a date other than the first day of year 1, where a time alone is kept.</summary>
+    public static bool HasDate(this DateTime value) => value.Date != DateTime.MinValue.Date;
+
     /// <summary>
     /// The form transcripts show a date in, one that TranscriptToolkit.TryParseTranscriptDate
     /// reads back: "2024-03-05", with <paramref name="showTime"/> "2024-03-05 2:30 PM" when the
@@ -38,4 +47,11 @@ public static class DateTimeExtensions
 
     /// <summary>The date alone in the transcript form; an empty string when there is no value.</summary>
     public static string ToTranscriptDateString(this DateTime? value) => value.ToTranscriptDateTimeString();
+
+    /// <summary>
+    /// The time of day alone in the transcript form, "2:30 PM"; an empty string when there is no
+    /// value or it has no time of day.
+    /// </summary>
+    public static string ToTranscriptTimeString(this DateTime? value)
+        => value is { } date && date.TimeOfDay != TimeSpan.Zero ? date.ToTranscriptDateTimeString(includeDate: false) : string.Empty;
 }

@@ -84,7 +84,7 @@ namespace OblaRo.Extensions
                 if (d is AnnotationDrawing aDrawing)
                 {
                     var annotationId = aDrawing.Owner.Id;
-                    d = d.FindRoot<Canvas>()?.FindFirstDescendant(c => c.Id == annotationId);
+                    d = d.FindRoot<Canvas>()?.FindFirstDescendant<CanvasDrawing>(c => c.Id == annotationId);
                 }
                 else
                 {

@@ -20,10 +20,10 @@ namespace OblaRo.IO
                 // any other failure passes through unchanged.
                 await TaskHelper.InvokeWithRetries(
                     DeleteFile,
-                    onSustainedFailure: null,
+                    onError: null,
                     retryMilliseconds: retryMilliseconds,
                     timeoutMilliseconds: timeoutMilliseconds,
-                    maxSustainedFailures: int.MaxValue);
+                    maxAttempts: int.MaxValue);
             }
             catch (IOException ex) when (ex.HResult == SharingViolationHResult)
             {

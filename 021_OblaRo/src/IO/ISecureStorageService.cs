@@ -1,3 +1,5 @@
+using System.Diagnostics.CodeAnalysis;
+
 namespace OblaRo.IO
 {
 	/// <summary>
@@ -14,6 +16,12 @@ namespace OblaRo.IO
 		/// null.
 		/// </summary>
 		TSerialize GetObject<TSerialize>(string key, ISerializer? serializer = null) where TSerialize : class, ISerializable, new();
+
+		/// <summary>The value stored under <paramref name="key"/>; false, with null, when there is none or it can't be read.</summary>
+		bool TryGet(string key, [NotNullWhen(true)] out string? value);
+
+		/// <summary>The object stored under <paramref name="key"/>; false, with null, when there is none or it can't be read.</summary>
+		bool TryGetObject<TSerialize>(string key, [NotNullWhen(true)] out TSerialize? value, ISerializer? serializer = null) where TSerialize : class, ISerializable, new();
 
 		void Set(string key, string value);
 		void Set(string key, ISerializable value, ISerializer? serializer = null);

@@ -21,7 +21,7 @@ public sealed class LockFileBusyException : IOException
   private static string BuildMessage(string path, LockFileMode mode, TimeSpan duration, int attempts, Exception lastFailure)
   {
     // Any mode other than Exclusive is reported as shared.
-    string modeText = mode == LockFileMode.Exclusive ? "exclusive" : "shared";
+    string modeText = mode == LockFileMode.WriteExclusive ? "exclusive" : "shared";
     string cause = lastFailure is null
       ? "no error was reported"
       : $"last error: {lastFailure.GetType().Name}: {lastFailure.Message}";

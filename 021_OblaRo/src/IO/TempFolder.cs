@@ -29,6 +29,17 @@ public class TempFolder : IDisposable
     public string GetFirstAvailableFilePathWithExtension(string extension) =>
         GetFirstAvailableFilePath(Guid.NewGuid().ToString("N") + extension);
 
+    private TempFolder(IFileManager fileManager, string path)
+    {
+        FileManager = fileManager;
+        Path = path;
+    }
+
+    /// <summary>
+    /// A folder of this name inside this one, created when missing; it is deleted with this one.
+    /// </summary>
+    public TempFolder AddSubfolder(string name) => new(FileManager, EnsureSubfolder(name));
+
     /// <summary>
     /// The path of a subfolder, created when missing.
     /// </summary>

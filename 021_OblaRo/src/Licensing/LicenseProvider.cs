@@ -119,6 +119,6 @@ public abstract class LicenseProvider : ILicenseProviderInfo
             licenseKey = licenseKey.Substring(0, 50);
         }
 
-        return licenseKey.Mask(4, StringMaskPosition.MiddleLeft, '•');
+        return licenseKey.Mask(4, StringMaskPosition.Middle, '•');
     }
 }

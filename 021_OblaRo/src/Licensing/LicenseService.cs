@@ -308,7 +308,7 @@ OblaRo will activate and be fully functional for 24 hours, then you will be requ
 Do you want to continue with the 24-hour emergency activation?";
 
                 var dialog = NavigationService.CreateMessageDialog();
-                dialog.Configure(message, caption: "License Activation Error", yesText: "Activate", noText: "Cancel", cancelText: null);
+                dialog.Configure(message, title: "License Activation Error", yesCaption: "Activate", noCaption: "Cancel", cancelCaption: null);
                 dialog.Icon = MessageBoxIcon.Warning;
                 dialog.ButtonOrder = MessageBoxButtonOrder.NoCancelYes;
                 var result = await dialog.ShowDialog();

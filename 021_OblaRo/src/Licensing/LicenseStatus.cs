@@ -89,12 +89,12 @@ namespace OblaRo.Licensing
                 string? licenseType,
                 DateTime? expirationDate,
                 string? installationId,
-                string? hardwareId,
-                DateTime? onlineValidationRequiredBefore,
-                ICustomerInfo? customer,
-                Sku? sku,
-                string? diagnosticCode,
-                string? diagnosticMessage)
+                string? hardwareId = null,
+                DateTime? onlineValidationRequiredBefore = null,
+                ICustomerInfo? customer = null,
+                Sku? sku = null,
+                string? diagnosticCode = null,
+                string? diagnosticMessage = null)
         {
             // Provider is exposed as non-nullable, and GetMessage reads its captions without a
             // null check.

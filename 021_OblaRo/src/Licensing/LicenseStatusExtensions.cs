@@ -58,9 +58,9 @@ namespace OblaRo.Licensing
             var newState =
                 accepted
                 ?
-                ((s.State & ~LicenseState.Flag_IsWaitingForEulaAcceptance) & ~LicenseState.Flag_IsEulaDeclined) // remove negative bits
+                ((s.State & ~LicenseState.Flag_IsEulaPending) & ~LicenseState.Flag_IsEulaDeclined) // remove negative bits
                 :
-                ((s.State & ~LicenseState.Flag_IsWaitingForEulaAcceptance) & ~LicenseState.Flag_IsEulaAccepted)
+                ((s.State & ~LicenseState.Flag_IsEulaPending) & ~LicenseState.Flag_IsActivated)
                 | LicenseState.Flag_IsEulaDeclined; // set as negative if rejected
             return s.SetState(newState);
         }

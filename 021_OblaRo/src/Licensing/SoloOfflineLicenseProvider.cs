@@ -88,7 +88,7 @@ namespace OblaRo.Licensing
                     expiryDate,
                     productId,
                     diagnosticCode: license.GetDiagnosticCode(),
-                    friendlyMessage: null);
+                    diagnosticMessage: null);
             }
             catch (Exception ex)
             {

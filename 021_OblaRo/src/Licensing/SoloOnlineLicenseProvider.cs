@@ -47,7 +47,7 @@ namespace OblaRo.Licensing
             {
                 throw new ArgumentException("Invalid license ID or password.");
             }
-            string sUrl = @"https://secure.softwarekey.com/solo/customers/InstallationHistory.aspx?";
+            string sUrl = SoloConfiguration.CustomerPagesUrl + "InstallationHistory.aspx?";
             string urlParams = string.Format("{0}LicenseID={1}&ActivationPassword={2}&FilterBy=Active&PageNumber=1",
                 sUrl, licenseKey, activationPassword);
             var client = new HttpClient();
@@ -172,7 +172,7 @@ namespace OblaRo.Licensing
                 throw new ArgumentException("Invalid license ID or password.");
             }
 
-            string sUrl = @"https://secure.softwarekey.com/solo/customers/InstallationHistory.aspx?";
+            string sUrl = SoloConfiguration.CustomerPagesUrl + "InstallationHistory.aspx?";
             string urlParams = string.Format("{0}LicenseID={1}&ActivationPassword={2}&Deactivate=True&InstallationID={3}",
                 sUrl, licenseKey, activationPassword, installationId);
             var client = new HttpClient();
@@ -205,7 +205,7 @@ namespace OblaRo.Licensing
                     license.LicenseeName,
                     license.LicenseID.ToString(),
                     license.ActivationPassword,
-                    filePath: license.LicenseFilePath);
+                    null, null, license.LicenseFilePath);
             return true;
         }
 
@@ -215,7 +215,7 @@ namespace OblaRo.Licensing
             {
                 throw new ArgumentException("Invalid license ID or password.");
             }
-            string sUrl = @"https://secure.softwarekey.com/solo/customers/License.aspx?";
+            string sUrl = SoloConfiguration.CustomerPagesUrl + "License.aspx?";
             return string.Format("{0}LicenseID={1}&ActivationPassword={2}",
                 sUrl, licenseKey, activationPassword);
         }
@@ -322,9 +322,9 @@ namespace OblaRo.Licensing
                     product,
                     expiryDate,
                     productId,
-                    customerInfo: customerInfo,
+                    customer: customerInfo,
                     diagnosticCode: license.GetDiagnosticCode(),
-                    friendlyMessage: null);
+                    diagnosticMessage: null);
             }
             catch (Exception ex)
             {

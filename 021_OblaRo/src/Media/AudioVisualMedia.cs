@@ -588,7 +588,7 @@ public abstract class AudiovisualMedia : MediaBase<IAudiovisualFile, IAudiovisua
 		// consistent.
 		using (BeginNotifySuspensionScopeLocked(false))
 		{
-			PlaybackState = PlaybackStates.Playing(rate: playbackRate);
+			PlaybackState = PlaybackStates.Playing(speed: playbackRate);
 
 			_isPlaying = true;
 			CanPlay = false;
@@ -816,7 +816,7 @@ public abstract class AudiovisualMedia : MediaBase<IAudiovisualFile, IAudiovisua
 		{
 			// PreviousPlaybackState and IsPaused are notified before PlaybackStateChanged is
 			// raised, and PlaybackState last.
-			if (!Notifier.SetProperty(ref _playbackState, value, out var previous, notifyPropertyChange: false))
+			if (!Notifier.SetProperty(ref _playbackState, value, out var previous, suppressPropertyChanged: true))
 				return;
 
 			PreviousPlaybackState = previous;
@@ -849,7 +849,7 @@ public abstract class AudiovisualMedia : MediaBase<IAudiovisualFile, IAudiovisua
 		}
 		protected set
 		{
-			if (!Notifier.SetProperty(ref _totalRange, value, notifyPropertyChange: false))
+			if (!Notifier.SetProperty(ref _totalRange, value, out _, suppressPropertyChanged: true))
 				return;
 
 			var range = CueRange;
@@ -889,7 +889,7 @@ public abstract class AudiovisualMedia : MediaBase<IAudiovisualFile, IAudiovisua
 		}
 		private set
 		{
-			if (!Notifier.SetProperty(ref _isPlaying, value, out _, notifyPropertyChange: false))
+			if (!Notifier.SetProperty(ref _isPlaying, value, out _, suppressPropertyChanged: true))
 				return;
 
 			OnPropertyChanged(nameof(IsPaused));
@@ -923,7 +923,7 @@ public abstract class AudiovisualMedia : MediaBase<IAudiovisualFile, IAudiovisua
 		{
 			using (var l = SyncLock.Lock())
 			{
-				if (!Notifier.SetProperty(ref _continuousSeekRate, value, notifyPropertyChange: false))
+				if (!Notifier.SetProperty(ref _continuousSeekRate, value, out _, suppressPropertyChanged: true))
 					return;
 
 				// The scan origin is captured together with the rate under the same lock, so the
@@ -957,7 +957,7 @@ public abstract class AudiovisualMedia : MediaBase<IAudiovisualFile, IAudiovisua
 		{
 			using (var l = SyncLock.Lock())
 			{
-				Notifier.SetProperty(ref _canPlay, value, nameof(CanPlay), l);
+				Notifier.SetProperty(ref _canPlay, value, nameof(CanPlay));
 			}
 		}
 	}
@@ -975,7 +975,7 @@ public abstract class AudiovisualMedia : MediaBase<IAudiovisualFile, IAudiovisua
 		{
 			using (var l = SyncLock.Lock())
 			{
-				Notifier.SetProperty(ref _canPause, value, nameof(CanPause), l);
+				Notifier.SetProperty(ref _canPause, value, nameof(CanPause));
 			}
 		}
 	}
@@ -996,7 +996,7 @@ public abstract class AudiovisualMedia : MediaBase<IAudiovisualFile, IAudiovisua
 		{
 			using (var l = SyncLock.Lock())
 			{
-				Notifier.SetProperty(ref _canSeekForward, value, nameof(CanSeekForward), l);
+				Notifier.SetProperty(ref _canSeekForward, value, nameof(CanSeekForward));
 			}
 		}
 	}
@@ -1017,7 +1017,7 @@ public abstract class AudiovisualMedia : MediaBase<IAudiovisualFile, IAudiovisua
 		{
 			using (var l = SyncLock.Lock())
 			{
-				Notifier.SetProperty(ref _canSeekBackward, value, nameof(CanSeekBackward), l);
+				Notifier.SetProperty(ref _canSeekBackward, value, nameof(CanSeekBackward));
 			}
 		}
 	}
@@ -1036,7 +1036,7 @@ public abstract class AudiovisualMedia : MediaBase<IAudiovisualFile, IAudiovisua
 		}
 		set
 		{
-			if (!Notifier.SetProperty(ref _cueRange, value, out var previous, notifyPropertyChange: false))
+			if (!Notifier.SetProperty(ref _cueRange, value, out var previous, suppressPropertyChanged: true))
 				return;
 
 			// The cue-change handling runs without being awaited. Its faults are only logged.

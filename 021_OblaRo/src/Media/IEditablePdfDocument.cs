@@ -3,8 +3,9 @@ using System.Threading;
 
 namespace OblaRo.Media;
 
+/// <remarks>A new document is made for each request, so its user disposes of it.</remarks>
 public interface IEditablePdfDocument
-    : IPdfDocument
+    : IPdfDocument, IDisposable
 {
     /// <summary>
     /// Returns the editable page type, where IImageablePdfDocument.GetPage returns an imageable

@@ -2,7 +2,7 @@ using OblaRo.Spatial;
 
 namespace OblaRo.Media;
 
-public interface IImageFile : IImageableFile
+public interface IImageFile : IImageableFile, IStampableFile
 {
     /// <summary>
     /// The angle is applied clockwise. The call is awaitable and accepts a cancellation token.

@@ -28,9 +28,9 @@ public abstract class ImageToolkit
 
         var raster = new Raster()
         {
-            Resolution = GetImageDimensions(fileStream, RasterEncoding.PNG),
-            Encoding = RasterEncoding.Base64,
-            PixelFormat = RasterPixelFormat.NonPremultiplied,
+            Resolution = GetImageDimensions(fileStream, RasterEncoding.Png),
+            Encoding = RasterEncoding.Png,
+            PixelFormat = RasterPixelFormat.Rgba8888,
             Stream = fileStream,
         };
 
@@ -59,7 +59,7 @@ public abstract class ImageToolkit
     {
         ArgumentNullException.ThrowIfNull(stream);
 
-        if (encoding != RasterEncoding.PNG)
+        if (encoding != RasterEncoding.Png)
         {
             // PNG is the only encoding handled. TryGetImageDimensions always passes PNG, so it
             // never reaches this throw.
@@ -87,7 +87,7 @@ public abstract class ImageToolkit
         {
             // Only InvalidDataException is turned into false. ArgumentNullException for a null
             // stream and OverflowException from oversized header values still reach the caller.
-            dimensions = GetImageDimensions(stream, RasterEncoding.PNG);
+            dimensions = GetImageDimensions(stream, RasterEncoding.Png);
 
             return true;
         }

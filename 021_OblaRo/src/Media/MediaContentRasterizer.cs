@@ -78,7 +78,7 @@ public class MediaContentRasterizer : IMediaContentRasterizer
 		if (composition.PrefetchHints.IsEmpty == false || composition.NavigationHints.IsEmpty == false)
 			composition = composition with { PrefetchHints = [], NavigationHints = NavigationHints.Empty };
 
-		host.Attach(composition, AttachMode.QueryContinue);
+		host.Attach(composition, AttachMode.PreserveClocks);
 
 		// Capture only once the content is final and the frames shown come from the composed content;
 		// otherwise discard the raster and try again until the attempts run out.
@@ -89,7 +89,7 @@ public class MediaContentRasterizer : IMediaContentRasterizer
 			// Players are sampled before and after the capture. If a player gains or loses its
 			// frame during the capture, the raster may not show the composed video.
 			IReadOnlyList<IAudiovisualSessionPlayer>? playersBefore = PlayersHoldingTheirFrames(host);
-			Raster raster = await host.Capture(RasterEncoding.Encoded, status.CancellationToken);
+			Raster raster = await host.Capture(RasterEncoding.Png, status.CancellationToken);
 			if (host.State.ContentFinal && DrewItsVideoFrames(playersBefore, PlayersHoldingTheirFrames(host)))
 			{
 				IReadOnlyList<MediaFault>? faults = host.State.MediaFaults;

@@ -165,7 +165,7 @@ public class MediaContext : ContextBase, IMediaContext, IMediaSessionContext
 		// and the prepared path.
 		IReadOnlyList<IPresentationHost> hosts = ChangedMediaReload.SelectHosts(presentation.ViewerHost,
 			presentation.PresentationHost, presentation.IsPresenting,
-			h => h.State.Composition.References(path, preparedPath));
+			h => CompositionMediaPaths.References(h.State.Composition, path, preparedPath));
 		// Each composition is captured before its host is detached so the same composition can be
 		// attached again afterwards.
 		var detached = new List<(IPresentationHost Host, OblaRo.Graphics.Composition.Composition Composition)>();
@@ -183,7 +183,7 @@ public class MediaContext : ContextBase, IMediaContext, IMediaSessionContext
 
 		// Reattach the captured compositions so they recreate their media sessions.
 		foreach ((IPresentationHost host, OblaRo.Graphics.Composition.Composition composition) in detached)
-			host.Attach(composition, AttachMode.Standard);
+			host.Attach(composition, AttachMode.PreserveClocks);
 	}
 
 	/// <summary>

@@ -21,7 +21,7 @@ public static class MediaFaultExtensions
 		var messages = new List<string>();
 		foreach (MediaFault fault in faults)
 		{
-			allMissing &= fault.Kind is MediaFaultKind.MissingSource;
+			allMissing &= fault.Kind is MediaFaultKind.Missing;
 			// Repeated messages appear once, in the order they were first seen.
 			if (messages.Contains(fault.Message) == false)
 				messages.Add(fault.Message);

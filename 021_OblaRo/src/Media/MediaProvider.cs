@@ -500,10 +500,10 @@ public abstract class MediaProvider : ServiceBase, IMediaProvider, ITextMetricsP
                 return;
             }
 
-            // Creating the token with cancelActive cancels any prefetch still running, so only the
+            // Creating the token with cancelPrior cancels any prefetch still running, so only the
             // latest request keeps loading. A request with nothing cacheable has already returned
             // above and leaves the earlier prefetch running.
-            var token = PrefetchMediaOp.CreateToken(cancelActive: true);
+            var token = PrefetchMediaOp.CreateToken(cancelPrior: true);
             try
             {
                 await token.Run(async t => {
@@ -676,7 +676,7 @@ public abstract class MediaProvider : ServiceBase, IMediaProvider, ITextMetricsP
             return ReadOnlyArray<MediaRecordSet>.Empty;
         }
 
-        return await MediaRecordSet.Create(record, repo);
+        return (await MediaRecordSet.Create((IMediaRecord)record, repo)).ToReadOnly();
     }
 
     protected Task<ReferenceHoldingList<MediaDrawing>> GetMediaDrawingsInternal(
@@ -692,12 +692,13 @@ public abstract class MediaProvider : ServiceBase, IMediaProvider, ITextMetricsP
             // A cached drawing is reused only when the caller keeps cache entries and its source
             // is already loaded. Otherwise a fresh drawing is built outside the prefetch cache.
             if (doNotRemoveFromCache &&
-                (drawing = PrefetchCache.FindOrDefault(r)) is not null &&
-                drawing.IsSourceLoaded)
+                (drawing = PrefetchCache.Find(r)) is not null &&
+                drawing.Media?.IsLoaded == true)
             {
                 // The clone shares the loaded source instead of reloading it, so each caller gets
                 // its own drawing object over the same media.
-                var clone = new MediaDrawing(drawing, CloneOption.ReuseSource);
+                var clone = new MediaDrawing(r);
+                drawing.CopyTo(clone, false, false, false, false);
                 media.Add(PrefetchCache.FindOrAdd(r, _ => clone));
             }
             else
@@ -758,7 +759,7 @@ public abstract class MediaProvider : ServiceBase, IMediaProvider, ITextMetricsP
             SegmentAttributes segment => segment.RotationDegrees,
             _ => 0,
         };
-        var fill = Brushes.Transparent;
+        Drawing.Brush fill = Brushes.Transparent;
         if (media is not null)
         {
             fill = new MediaBrush()
@@ -837,7 +838,7 @@ public abstract class MediaProvider : ServiceBase, IMediaProvider, ITextMetricsP
             }
 
             var media = default(IMedia);
-            var path = source?.GetAbsoluteFilePath();
+            var path = (source as IRecordWithFile)?.GetAbsoluteFilePath();
             switch (source)
             {
                 // The file type is tested on the absolute file path, but GetImageableFile may open

@@ -98,7 +98,7 @@ public class PdfToolkit : ServiceBase, IPdfToolkit
             // opened.
             var change = PdfPageReconciliation.Classify(
                 priorFileSize, priorFilePageCount, fileSize, () => ReadPageCount(path, token), out var filePageCount);
-            if (change == PdfFileChange.Unchanged)
+            if (change == PdfFileChange.None)
                 return PdfPageCheckOutcome.Unchanged;
 
             try

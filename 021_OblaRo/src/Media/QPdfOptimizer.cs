@@ -10,6 +10,7 @@ using OblaRo.IO;
 using OblaRo.Services;
 using OblaRo.Spatial;
 using OblaRo.Threading;
+using OblaRo.Utils;
 
 namespace OblaRo.Media {
 	/// <summary>
@@ -175,7 +176,7 @@ namespace OblaRo.Media {
 		/// the original. Page rendering takes 70% of the progress and assembly the other 30%.
 		/// </summary>
 		private async Task RasterizePdf(string pdfPath, IExecutionStatus s) {
-			var pdf = MediaContext.MediaProvider.GetImageablePdfDocument(pdfPath, resolveFonts: true);
+			var pdf = MediaContext.MediaProvider.GetImageablePdfDocument(pdfPath, true);
 			var pageCount = pdf.GetPageCount();
 
 			var imagePaths = new string[pageCount];

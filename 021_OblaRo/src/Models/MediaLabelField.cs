@@ -9,6 +9,11 @@ namespace OblaRo.Models
     public enum MediaLabelField
     {
         /// <summary>
+        /// No property is used as a label.
+        /// </summary>
+        None = 0,
+
+        /// <summary>
         /// The <see cref="IMediaRecord.Barcode"/> property is used as a label.
         /// </summary>
         Barcode = 1 << 1,

@@ -21,7 +21,7 @@ namespace OblaRo.Models
         public float RotationDegrees { get; set; }
     }
 
-    public class Page : L2MediaWithFile<Page, PageAttributes, Document, Treatment>, IMediaSourceRecord
+    public class Page : L2MediaWithFile<Page, PageAttributes, Document, Treatment>, IMediaSourceRecord, IAnnotateableRecord
     {
         public Page(IDataContext dataContext)
             : base(MediaType.Page, dataContext)

@@ -38,7 +38,7 @@ public class PluginBlocklistProvider(IPaths paths, IFileManager fileManager) : I
         var manifestPath = Path.GetTempFileName();
         try
         {
-            var uri = string.Format(Properties.Resources.App_UpdatesUri, Constants.ReleaseTrackDefault);
+            var uri = Web.WebServiceAddress.Rebase(string.Format(Properties.Resources.App_UpdatesUri, Constants.ReleaseTrackDefault));
             await fileManager.DownloadFile($"{uri}?dc={DateTime.Now.Ticks}", manifestPath, 10);
             using var manifest = JsonDocument.Parse(await File.ReadAllTextAsync(manifestPath, token));
             var list = manifest.RootElement.EnumerateObject()

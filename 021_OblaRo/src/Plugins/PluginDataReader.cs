@@ -95,7 +95,7 @@ public class PluginDataReader : IPluginDataReader
     {
         RecordRange requestedRecords = new(new MediaTypeInFilter(MediaType.Deposition))
             {
-                Order = RecordOrder.ByL1Barcode(ascending: false)
+                Order = RecordOrder.ByL1Barcode(isDescending: true)
             };
         return (await repo.Select<Deposition>(requestedRecords)).Select(d => ToDepositionDto(d, withTranscript: false));
     });
@@ -150,7 +150,7 @@ public class PluginDataReader : IPluginDataReader
     public string SegmentsForDepositionJson(string idOrBarcode) => Many(async repo =>
     {
         Deposition deposition = await PluginRecordResolver.Require<Deposition>(repo, idOrBarcode, "deposition");
-        return (await deposition.GetChildren(repo, readaheadAttachedMedia: false))
+        return (await deposition.GetChildren(repo))
             .OrderBy(s => s.BarcodeId).Select(s => ToSegmentDto(s, source: deposition));
     });
 
@@ -198,7 +198,7 @@ public class PluginDataReader : IPluginDataReader
     /// <param name="idOrBarcode">The Iris id (an INT64) or the system barcode - the two /record members.</param>
     /// <returns>A UTF-8 JSON string - the designation list array; throws when the script is unknown.</returns>
     public string DesignationsForScriptJson(string idOrBarcode) => Many(async repo =>
-    (await (await PluginRecordResolver.Require<DesignationScript>(repo, idOrBarcode, "designation list")).GetChildren(repo, readaheadAttachedMedia: false))
+    (await (await PluginRecordResolver.Require<DesignationScript>(repo, idOrBarcode, "designation list")).GetChildren(repo))
         .OrderBy(s => s.BarcodeId)
         .Select(s => s.Attachment as Designation)
         .WhereNotNull()
@@ -288,7 +288,7 @@ public class PluginDataReader : IPluginDataReader
             // Designation list scenes carry their designation as the attachment, which is passed
             // on so the scene DTO takes its duration and details. Other scripts go through
             // GetScenes with no designation.
-            return (await designationScript.GetChildren(repo, readaheadAttachedMedia: false))
+            return (await designationScript.GetChildren(repo))
                 .OrderBy(s => s.BarcodeId)
                 .Select(s => ToSceneDto(s, designationScript, s.Attachment as Designation));
         }
@@ -383,7 +383,7 @@ public class PluginDataReader : IPluginDataReader
     {
         RecordRange requestedRecords = new(new MediaTypeInFilter(MediaType.Document))
         {
-            Order = RecordOrder.ByL1Barcode(ascending: false)
+            Order = RecordOrder.ByL1Barcode(isDescending: true)
         };
         return (await repo.Select<Document>(requestedRecords))
             .Select(ToDocumentDto);
@@ -421,7 +421,7 @@ public class PluginDataReader : IPluginDataReader
         Document document = await PluginRecordResolver.Require<Document>(repo, idOrBarcode, "document");
         // The Select index is 0-based, so i + 1 yields 1-based page numbers matching what
         // ToPageDto computes for a single page.
-        return (await document.GetChildren(repo, readaheadAttachedMedia: false))
+        return (await document.GetChildren(repo))
             .OrderBy(p => p.BarcodeId).Select((p, i) => ToPageDto(p, document, i + 1));
     });
 
@@ -442,7 +442,7 @@ public class PluginDataReader : IPluginDataReader
             // pages with barcode ids 3, 7 and 9 give page 7 the number 2. A page not found among
             // its parent's children gives FindIndex -1 plus 1, which is 0. That is the same value
             // used when there is no parent.
-            documentPageNumber = (await document.GetChildren(repo, readaheadAttachedMedia: false))
+            documentPageNumber = (await document.GetChildren(repo))
                 .OrderBy(p => p.BarcodeId).ToList()
                 .FindIndex(p => p.DatabaseId.Equals(page.DatabaseId)) + 1;
         }
@@ -484,7 +484,7 @@ public class PluginDataReader : IPluginDataReader
     public string ClipsForSegmentJson(string idOrBarcode) => Many(async repo =>
     {
         AudiovisualSegment segment = await PluginRecordResolver.Require<AudiovisualSegment>(repo, idOrBarcode, "audiovisual segment");
-        return (await segment.GetChildren(repo, readaheadAttachedMedia: false))
+        return (await segment.GetChildren(repo))
             .OrderBy(c => c.BarcodeId).Select(c => ToClipDto(c, segment));
     });
 

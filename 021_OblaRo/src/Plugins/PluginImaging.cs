@@ -150,12 +150,7 @@ public class PluginImaging : IPluginImaging, IDisposable
         // The height passes through Math.Max(1, …) so that a page with zero height cannot cause a
         // division by zero.
         var pixels = options.ContentSize(pageSize.Width / Math.Max(1d, pageSize.Height), pageSize);
-        using var raster = rasterizer.Rasterize(session, new DocumentRasterizerOptions
-        {
-            PageNumber = pageNumber,
-            Resolution = pixels,
-            AntiAliasing = true,
-        });
+        using var raster = rasterizer.Rasterize(session, new DocumentRasterizerOptions(pixels, pageNumber, AntiAliasing: true));
         return ToImage(raster, options);
     }
 

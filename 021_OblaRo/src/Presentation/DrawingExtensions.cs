@@ -23,7 +23,7 @@ public static class DrawingExtensions
   /// </summary>
   public static Graphics.Text.TextFormat ToObsidian(this Drawing.ITextFormat m) => m == null
     ? throw new ArgumentNullException(nameof(m))
-    : new Graphics.Text.TextFormat(Media.FontFamily.Create(m.FontFamily ?? Graphics.Text.TextFormat.Default.FontFamily.PersistedName), m.FontSize,
+    : new Graphics.Text.TextFormat(OblaRo.Media.FontFamily.Create(m.FontFamily ?? Graphics.Text.TextFormat.Default.FontFamily.PersistedName), m.FontSize,
                  m.Weight.ToObsidian(), m.IsItalic, m.IsStrikeThrough, m.IsUnderlined, m.Alignment.ToObsidian());
   /// <summary>
   /// Only drop shadows convert. Any other effect gives no underlay.
@@ -71,7 +71,7 @@ public static class DrawingExtensions
   {
     null => Graphics.Brush.Empty.Instance,
     Drawing.SolidColorBrush b => new Graphics.Brush.SolidColor(b.Color.ToObsidian()),
-    Drawing.LinearGradientBrush b => new Graphics.Brush.LinearGradient(b.GradientBegin, b.GradientEnd, b.Stops.Select(s => s.ToObsidian()).ToArray().AsImmutableArray()),
+    Drawing.LinearGradientBrush b => new Graphics.Brush.LinearGradient(b.GradientBegin, b.GradientEnd, b.Stops.Select(s => s.ToObsidian()).ToImmutableArray()),
     Drawing.MediaBrush => new Graphics.Brush.Content(),
     _ => throw new NotSupportedException($"Unsupported brush type: {brush.GetType().Name}")
   };

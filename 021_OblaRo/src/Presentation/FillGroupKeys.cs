@@ -21,7 +21,7 @@ public static class FillGroupKeys
     {
         // Only an ungrouped solid fill is marked, so a group set elsewhere is never overwritten.
         if (style.Fill is not SolidColor { Group: null } fill
-            || style.BlendMode == BlendMode.Stencil
+            || style.BlendMode == BlendMode.DstIn
             || style.HasStroke)
             return style;
 

@@ -35,7 +35,7 @@ public static class PaneContentInset
   {
     return layout switch {
       Layout.UniformSplit split => split.Count <= 1,
-      Layout.Anchored anchored => anchored.RelativeTo is null && anchored.Space == Layout.AnchorSpace.RootHeightRelative && !anchored.HasRootHeightOffsets && IsFull(anchored.NormalizedBounds),
+      Layout.Anchored anchored => anchored.RelativeTo is null && anchored.Space == Layout.AnchorSpace.Document && !anchored.HasRootHeightOffsets && IsFull(anchored.NormalizedBounds),
       _ => true,
     };
   }
@@ -66,7 +66,8 @@ public static class PaneContentInset
   /// </summary>
   public static bool HasLinkedAudiovisual(Visual root)
   {
-    return root.FindFirstVisual(v => MediaKind.FromPath(v.Path) is not null) is not null;
+    return root.FindFirstVisual(v => v.Key.TryGetMediaDescriptor(out var media)
+      && media is Graphics.Media.MediaDescriptor.Audiovisual or Graphics.Media.MediaDescriptor.Clip) is not null;
   }
 
   /// <summary>

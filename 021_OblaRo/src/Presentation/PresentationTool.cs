@@ -126,5 +126,30 @@ namespace OblaRo.Presentation
         /// Spotlight tool.
         /// </summary> 
         Spotlight,
+
+        /// <summary>
+        /// Enhance Image tool.
+        /// </summary>
+        EnhanceImage,
+
+        /// <summary>
+        /// Standby tool.
+        /// </summary>
+        Standby,
+
+        /// <summary>
+        /// Restore tool.
+        /// </summary>
+        Restore,
+
+        /// <summary>
+        /// Pointer hint tool.
+        /// </summary>
+        PointerHint,
+
+        /// <summary>
+        /// Landmark hint tool.
+        /// </summary>
+        LandmarkHint,
     }
 }

@@ -76,7 +76,7 @@ public static class SemanticKeys
   /// builds.
   /// </summary>
   public static SemanticKey Media(MediaDescriptor descriptor, string? instance) =>
-    instance is null ? Media(descriptor) : SemanticKey.Create(Heads.Media, instance.FormatMediaInstanceSegment(), descriptor.ToString());
+    instance is null ? Media(descriptor) : SemanticKey.Create(Heads.Media, OblaRo.Graphics.SemanticKeyExtensions.FormatMediaInstanceSegment(instance), descriptor.ToString());
 
   public static SemanticKey Annotation(string kind) => SemanticKey.Create(Heads.Annotation, kind);
 

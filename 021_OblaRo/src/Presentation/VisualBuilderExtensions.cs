@@ -155,7 +155,7 @@ public static class VisualBuilderExtensions
   {
     pane.Key = SemanticKeys.Pane(thisPaneIndex);
     pane.ClipToLayoutBounds = true;
-    pane.HitPolicy = HitTestPolicy.DescendantsOnly;
+    pane.HitPolicy = HitTestPolicy.None;
 
     // A scroller anywhere below the pane counts. A new one is added only when none is found.
     if (pane.FindFirstVisual(VisualExtensions.IsScroller) is null)

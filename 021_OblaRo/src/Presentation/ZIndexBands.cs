@@ -69,9 +69,9 @@ public static class ZIndexBands
             nameof(Obscure) => Obscure, // 200000
             _ => blend switch
             {
-                BlendMode.ExcludeSource => Exclusion,
-                BlendMode.ScreenSource => Screen,
-                BlendMode.MultiplySource => Multiply,
+                BlendMode.Exclusion => Exclusion,
+                BlendMode.Screen => Screen,
+                BlendMode.Multiply => Multiply,
                 _ => Normal // 600000
             }
         };

@@ -641,6 +641,12 @@ namespace OblaRo.Properties {
             }
         }
         
+        public static string Status_LoadingFolder {
+            get {
+                return ResourceManager.GetString("Status_LoadingFolder", resourceCulture);
+            }
+        }
+        
         public static string Notification_LoadingWorkspace {
             get {
                 return ResourceManager.GetString("Notification_LoadingWorkspace", resourceCulture);

@@ -295,7 +295,7 @@ public static class ObjectionReportHelper
             {
                 // This matches on the deposition id and the single designation's range, not the
                 // merged range. Timestamps are ignored.
-                if (remark.Matches(designationEl?.Designation?.Parent?.Parent?.Id, designationEl?.Designation?.Limit?.PageLineRange ?? PageLineRange.Empty, useTimestamp: false))
+                if (remark.Matches(designationEl?.Designation?.Parent?.Parent?.Id, designationEl?.Designation?.Limit?.PageLineRange ?? PageLineRange.Empty, exact: false))
                 {
                     var element = new ObjectionReportObjection
                     {
@@ -322,7 +322,7 @@ public static class ObjectionReportHelper
         {
             // Responses match the objection's own range with timestamps. Unlike objections, a used
             // response is not skipped. Its count only grows.
-            if (remark.Matches(objectionEl?.ObjectedTo?.Designation?.Parent?.Parent?.Id, objectionEl?.Objection?.Range ?? PageLineRange.Empty, useTimestamp: true))
+            if (remark.Matches(objectionEl?.ObjectedTo?.Designation?.Parent?.Parent?.Id, objectionEl?.Objection?.Range ?? PageLineRange.Empty, exact: true))
             {
                 var element = new ObjectionReportResponse
                 {
@@ -346,7 +346,7 @@ public static class ObjectionReportHelper
         }
         foreach (var remark in column.Content)
         {
-            if (remark.Matches(objectionEl?.ObjectedTo?.Designation?.Parent?.Parent?.Id, objectionEl?.Objection?.Range ?? PageLineRange.Empty, useTimestamp: true))
+            if (remark.Matches(objectionEl?.ObjectedTo?.Designation?.Parent?.Parent?.Id, objectionEl?.Objection?.Range ?? PageLineRange.Empty, exact: true))
             {
                 var element = new ObjectionReportRuling
                 {

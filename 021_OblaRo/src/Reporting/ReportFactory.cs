@@ -519,7 +519,7 @@ public class ReportFactory : IReportFactory
 			case TranscriptReportType.Standard:
 				return prefix + " - standard";
 			case TranscriptReportType.Condensed:
-			case TranscriptReportType.CondensedSideBySide:
+			case TranscriptReportType.CondensedVertical:
 				return prefix + " - condensed";
 		}
 

@@ -30,8 +30,8 @@ namespace OblaRo.Reporting
 						ReportName = "Standard Transcript Report";
 						break;
 
-					case TranscriptReportType.CondensedExtended:
-					case TranscriptReportType.CondensedBasic:
+					case TranscriptReportType.Condensed:
+					case TranscriptReportType.CondensedVertical:
 						ReportName = "Condensed Transcript Report";
 						break;
 				}

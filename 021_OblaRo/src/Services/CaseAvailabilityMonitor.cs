@@ -238,7 +238,7 @@ namespace OblaRo.Services
 
         private Task HandlePresentationModeChanged(object sender, PresentationModeChangedMessage message, CancellationToken token)
         {
-            if (message.CurrentMode != PresentationMode.Edit)
+            if (message.CurrentMode != PresentationMode.NotPresenting)
                 return Task.CompletedTask;
 
             lock (_sync)
@@ -380,7 +380,7 @@ namespace OblaRo.Services
 
         internal static string GetNotice(DatabaseUnavailableException cause)
         {
-            return cause.Reason == CaseAvailabilityLost.CaseDirectoryMissing
+            return cause.Reason == DatabaseUnavailableReason.FolderNotFound
                 ? "The case folder can't be found. Changes can't be saved until it is available again."
                 : "The case database can't be found. Changes can't be saved until it is available again.";
         }

@@ -206,8 +206,8 @@ namespace OblaRo.Services
                     dialog.Configure(
                         message: ViewResources.Case_OpenCase_ErrorRecentCaseNotFoundDialog_Message.Format(caseFolderPath),
                         title: ViewResources.Case_OpenCase_ErrorRecentCaseNotFoundDialog_Title,
-                        yesCommand: ViewResources.Case_OpenCase_ErrorRecentCaseNotFoundDialog_RemoveFromRecents,
-                        noCommand: ViewResources.Case_OpenCase_ErrorRecentCaseNotFoundDialog_DoNotRemoveFromRecents);
+                        yesCaption: ViewResources.Case_OpenCase_ErrorRecentCaseNotFoundDialog_RemoveFromRecents,
+                        noCaption: ViewResources.Case_OpenCase_ErrorRecentCaseNotFoundDialog_DoNotRemoveFromRecents);
                     dialog.Icon = MessageBoxIcon.Warning;
 
                     if (await dialog.ShowDialog() == DialogResult.Yes)
@@ -456,7 +456,7 @@ namespace OblaRo.Services
         protected async Task<bool> ConfirmClose()
         {
             // Only work whose token source is a CaseScopedOperation blocks a close.
-            var caseWork = WorkList.GetWork(weakReferences: false).Where(
+            var caseWork = WorkList.GetWork().Where(
                 w => w.ExecutionTokenSource is CaseScopedOperation).ToReadOnly();
 
             // Let the close happen
@@ -493,7 +493,7 @@ namespace OblaRo.Services
                     didCancel = didClose && showTask.Result == DialogResult.Cancel;
 
                     // Fetch work using the same filter used for the initial caseWork snapshot
-                    intervalWork = WorkList.GetWork(weakReferences: false)
+                    intervalWork = WorkList.GetWork()
                         .Where(w => w.ExecutionTokenSource is CaseScopedOperation)
                         .ToReadOnly();
                     vm.Work.SetItems(intervalWork);

@@ -1,3 +1,5 @@
+using OblaRo.IO;
+
 namespace OblaRo.Services;
 
 [ServiceRegistration(CreationPolicy.PerDependency, typeof(IImageStamper))]
@@ -118,7 +120,7 @@ public class ImageStamper : ServiceBase, IImageStamper
                         var pdfPath = tempFolder.GetFirstAvailableFilePath("page.pdf");
                         // The raster is wrapped in a one-page PDF sized to the original page's
                         // source dimensions.
-                        toolkit.CreatePdf([pngPath], pdfPath, pagesize: pdfImageSize, status: pdfExecutionStatus);
+                        toolkit.CreatePdf([pngPath], pdfPath, pageSize: pdfImageSize, status: pdfExecutionStatus);
                         docPages.Insert(pageIdx, MediaContext.MediaProvider.GetEditablePdfPage(pdfPath, 1));
                         // release the image artifact handle
                         await MediaContext.UnloadMedia(originalPagePath);

@@ -1441,7 +1441,7 @@ public class MediaRegistrar : CaseScopedService, IMediaRegistrar
     {
         var l1 = caseContext.Repository.CreateRecord(mediaType);
         var mediaFolder = mediaType.ToCaseFolder();
-        if (l1 is not IL1MediaWithFile l1File || mediaFolder == CaseFolder.None)
+        if (l1 is not IL1MediaWithFile l1File || mediaFolder == CaseFolder.Unknown)
             throw new ArgumentException("Invalid media type.", nameof(mediaType));
 
         var casePath = caseContext.CasePaths.GetAbsoluteFolderPath(mediaFolder);

@@ -59,8 +59,8 @@ public class OblaRoContext : ObservableObject, IOblaRoContext
     private readonly CpuLoadMonitor _cpuLoad = new(
         Environment.ProcessorCount,
         highMachinePercent: 50,
-        highCoresBusy: 2,
-        sustainedBeats: 3);
+        highCores: 2,
+        consecutiveSamples: 3);
 
     private System.Timers.Timer? _heartbeat;
     private readonly List<string> _assemblyPaths = new();
@@ -227,7 +227,7 @@ public class OblaRoContext : ObservableObject, IOblaRoContext
         {
             if (Globals.HasFeature(Feature.HelpLinks_OnlineDynamic) && NetworkHelper.IsNetworkConnected())
             {
-                string url = string.Format(Resources.App_HelpConfigUri, os);
+                string url = WebServiceAddress.Rebase(string.Format(Resources.App_HelpConfigUri, os));
                 // The tick count makes every request URL distinct, so no cached copy of the config
                 // is returned.
                 string querystring = $"?dc={DateTime.Now.Ticks}";
@@ -394,12 +394,12 @@ public class OblaRoContext : ObservableObject, IOblaRoContext
             else
                 Log.Warning($"The case template is not a SQLite database: {problem}. " +
                     "New cases cannot be created until OblaRo is reinstalled.",
-                    detail: path);
+                    details: path);
         }
         catch (Exception ex)
         {
             // Best-effort diagnostic only — never let it block startup.
-            Log.Warning("The case template could not be checked.", detail: ex.Message);
+            Log.Warning("The case template could not be checked.", details: ex.Message);
         }
     }
 
@@ -580,7 +580,7 @@ public class OblaRoContext : ObservableObject, IOblaRoContext
 
         // An unverified result changes nothing: there is no prompt, no warning, and LicenseStatus
         // keeps its previous value.
-        if (state.State == LicenseState.Unverified)
+        if (state.State == LicenseState.Unknown)
             return;
 
         // Read from the stored status before it is replaced below.
@@ -841,7 +841,7 @@ public class OblaRoContext : ObservableObject, IOblaRoContext
 
             // Up to 10 distinct names of unfinished work. The title is used when present,
             // otherwise the token source name; blank names are dropped.
-            var work = WorkList.GetWork(all: true, completed: false)
+            var work = WorkList.GetWork(includeActive: true, includeInactive: false)
                 .Select(w => !string.IsNullOrWhiteSpace(w.Title) ? w.Title : w.ExecutionTokenSource?.Name)
                 .Where(n => !string.IsNullOrWhiteSpace(n))
                 .Distinct()

@@ -39,7 +39,7 @@ public class ObsidianImageWriter : ServiceBase, IImageWriter
         var settings = new ImageWriterSettings();
         settings.SetDefaults();
         settings.Labels = ReadOnlyArray<LabelField>.Empty;
-        settings.BackgroundColor = Colors.Transparent;
+        settings.BackgroundColor = Drawing.Colors.Transparent;
         settings.Aspect = Aspect.Empty;
         return settings;
     }

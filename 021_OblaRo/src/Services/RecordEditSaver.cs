@@ -80,7 +80,7 @@ public class RecordEditSaver : IRecordEditSaver
             try
             {
                 if (depo.Transcript is null) continue;
-                if (!transcriptToolkit.TryLoadTranscriptDto(depo, out var dto, raw: true)) continue;
+                if (!transcriptToolkit.TryLoadTranscriptDto(depo, out var dto, doNotCopyToRecords: true)) continue;
                 // Only a transcript file holding exactly one deposition entry is updated.
                 if (dto.Depositions is not [{ } depositionDto]) continue;
                 if (!TryApplyTranscriptInfo(depositionDto, depo)) continue;
@@ -107,7 +107,7 @@ public class RecordEditSaver : IRecordEditSaver
         isChanged |= Assign(dto.DepoFirstName, splitName[0], v => dto.DepoFirstName = v);
         isChanged |= Assign(dto.DepoLastName, splitName[1], v => dto.DepoLastName = v);
         isChanged |= Assign(dto.MediaId, depo.Id, v => dto.MediaId = v);
-        isChanged |= Assign(dto.IsNonDepoTranscript, (depo.Attributes?.IsNonDepoTranscript).ToYesNo(), v => dto.IsNonDepoTranscript = v);
+        isChanged |= Assign(dto.IsNonDepoTranscript, (depo.Attributes?.IsNonDepoTranscript == true).ToYesNo(), v => dto.IsNonDepoTranscript = v);
 
         return isChanged;
     }

@@ -1,3 +1,4 @@
+using OblaRo.IO;
 using OblaRo.Net;
 
 namespace OblaRo.Services
@@ -34,7 +35,7 @@ namespace OblaRo.Services
             try
             {
                 string os = Globals.Platform.Target.GetOsName(true);
-                string url = string.Format(Properties.Resources.App_ShowcaseUri, os);
+                string url = Web.WebServiceAddress.Rebase(string.Format(Properties.Resources.App_ShowcaseUri, os));
                 // The tick-based query value makes every request URL unique, bypassing any HTTP
                 // cache between the app and the server.
                 url += $"?dc={DateTime.Now.Ticks}";

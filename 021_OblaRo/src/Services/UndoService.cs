@@ -202,7 +202,7 @@ public class UndoService : ServiceBase, IUndoService
         {
             Log.Error(
                 "An error occurred while performing an Redo operation.",
-                ex: ex);
+                details: ex.ToString());
         }
         finally
         {
@@ -257,7 +257,7 @@ public class UndoService : ServiceBase, IUndoService
         {
             Log.Error(
                 "An error occurred while performing an Undo operation.",
-                ex: ex);
+                details: ex.ToString());
         }
         finally
         {

@@ -57,7 +57,7 @@ public class UpdatesService : ServiceBase, IUpdatesService
 			releaseTrack = Constants.ReleaseTrackDefault;
 		}
 
-		var uri = string.Format(Properties.Resources.App_UpdatesUri, releaseTrack.ToLowerInvariant());
+		var uri = Web.WebServiceAddress.Rebase(string.Format(Properties.Resources.App_UpdatesUri, releaseTrack.ToLowerInvariant()));
 		var cacheBuster = $"?dc={DateTime.Now.Ticks}";
 		var resource = $"{uri}{cacheBuster}";
 
@@ -290,7 +290,7 @@ public class UpdatesService : ServiceBase, IUpdatesService
 	protected virtual string GetDownloadUri(string filename)
 	{
 		var setupFolder = "setup";
-		return Path.Combine(Properties.Resources.App_UpdatesRoot, setupFolder, filename);
+		return Path.Combine(Web.WebServiceAddress.Rebase(Properties.Resources.App_UpdatesRoot), setupFolder, filename);
 	}
 
 	public AppUpdate? Current
@@ -298,14 +298,12 @@ public class UpdatesService : ServiceBase, IUpdatesService
 		get => _current;
 		set
 		{
-			if (!Notifier.SetProperty(ref _current, value, on: () =>
-			{
-				OnPropertyChanged(nameof(HasCurrent));
-				NotifyReleaseNotesStateChanged();
-			}))
+			if (!Notifier.SetProperty(ref _current, value))
 			{
 				return;
 			}
+			OnPropertyChanged(nameof(HasCurrent));
+			NotifyReleaseNotesStateChanged();
 			OnPropertyChanged(nameof(Current));
 		}
 	}

@@ -69,7 +69,7 @@ public abstract class WorkspaceManager : ServiceBase, IWorkspaceManager
 			{
 				isListChanged = true;
 				Notifier.SetProperty(ref _custom, value);
-				Notifier.RaiseEvent(CustomWorkspacesChanged, this);
+				Notifier.RaiseEvent(CustomWorkspacesChanged, EventArgs.Empty, this);
 			}
 			if (isListChanged)
 			{
@@ -79,14 +79,14 @@ public abstract class WorkspaceManager : ServiceBase, IWorkspaceManager
 		}
 	}
 
-	public string Current { get => _current; protected set => Notifier.SetProperty(ref _current, value, on: (_) => OnWorkspaceChanged()); }
+	public string Current { get => _current; protected set { if (Notifier.SetProperty(ref _current, value)) OnWorkspaceChanged(); } }
 
 	public bool HasCustomWorkspaces => Custom?.Count > 0;
 
 	public event EventHandler? CustomWorkspacesChanged;
 	public event EventHandler? WorkspaceChanged;
 
-	protected virtual void OnWorkspaceChanged() => Notifier.RaiseEvent(WorkspaceChanged, this);
+	protected virtual void OnWorkspaceChanged() => Notifier.RaiseEvent(WorkspaceChanged, EventArgs.Empty, this);
 
 	private readonly Lazy<ICommandManager> _commandManager;
 	private IReadOnlyArray<Workspace> _custom = null!;

@@ -572,17 +572,17 @@ public class CalloutAnnotationSettings : AnnotationSettings
         set => Notifier.SetProperty(ref _connector, value);
     }
 
-    public Options<CanvasDrawing> ConnectorOptions { get; } = new() { DefaultValuePosition = OptionPosition.Top };
+    public Options<CanvasDrawing> ConnectorOptions { get; } = new() { DefaultValuePosition = OptionPosition.First };
 
-    public Options<float> MaskBlurRadiusOptions { get; } = new() { DefaultValuePosition = OptionPosition.Top };
+    public Options<float> MaskBlurRadiusOptions { get; } = new() { DefaultValuePosition = OptionPosition.First };
 
     public Options<float> PopupCornerRadiusOptions { get; } = [];
 
-    public Options<Effect?> PopupEffectOptions { get; } = new() { DefaultValuePosition = OptionPosition.Top };
+    public Options<Effect?> PopupEffectOptions { get; } = new() { DefaultValuePosition = OptionPosition.First };
 
     public Options<float> PopupStrokeThicknessOptions { get; } = [];
 
-    public Options<Effect?> SourceEffectOptions { get; } = new() { DefaultValuePosition = OptionPosition.Top };
+    public Options<Effect?> SourceEffectOptions { get; } = new() { DefaultValuePosition = OptionPosition.First };
 
-    public Options<CalloutAnnotationSettings?> StyleOptions { get; } = new() { DefaultValuePosition = OptionPosition.Bottom };
+    public Options<CalloutAnnotationSettings?> StyleOptions { get; } = new() { DefaultValuePosition = OptionPosition.Last };
 }

@@ -15,7 +15,7 @@ public class DiagnosticSettings : Settings<DiagnosticSettings>
 	/// Only the log level starts with a non-default value; the file size, file count and flags
 	/// start at zero or false until they are set.
 	/// </summary>
-	private LogLevel _logLevel = LogLevel.Info;
+	private LogLevel _logLevel = LogLevel.Information;
 	private ByteSize _logFileMaxSizeEach;
 	private int _logFileMaxCount;
 	private bool _automaticallySendErrorTelemetry;
@@ -32,7 +32,7 @@ public class DiagnosticSettings : Settings<DiagnosticSettings>
 	/// </summary>
 	public override void SetDefaults()
 	{
-		LogLevel = LogLevel.Info;
+		LogLevel = LogLevel.Information;
 		LogFileMaxSizeEach = ByteSize.FromMegabytes(10);
 		LogFileMaxCount = 5;
 		AutomaticallySendErrorTelemetry = false;

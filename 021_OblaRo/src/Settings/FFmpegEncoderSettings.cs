@@ -68,6 +68,12 @@ namespace OblaRo.Settings
 
         #region Properties
 
+        /// <summary>The encoding presets offered; SetDefaults fills it.</summary>
+        public Options<AudiovisualEncodingParameters> EncodingParameterOptions { get; } = [];
+
+        /// <summary>The parameters an encode runs with; MPEG-4 H.264, the first preset, until set.</summary>
+        public AudiovisualEncodingParameters EncodingParameters { get; set; } = Mpeg4Video_H264;
+
         private string _ffmpegPath;
         public string FFmpegPath
         {

@@ -200,7 +200,7 @@ public class FilledAnnotationSettings : StrokedAnnotationSettings
 	/// </summary>
 	public Options<Brush> FillPatternOptions { get; } = new()
 	{
-		DefaultValuePosition = OptionPosition.After
+		DefaultValuePosition = OptionPosition.Last
 	};
 
 	#endregion

@@ -41,10 +41,10 @@ public class HighlightAnnotationSettings : FilledAnnotationSettings
         }
 
         // None gets no option here; snapping is switched off through IsSnapping.
-        SnapModeOptions.SetItems(new ReadOnlyArray<Option<HighlightSnapMode>>(
+        SnapModeOptions.SetItems(new ReadOnlyArray<Option<HighlightSnapMode>>([
             Option(HighlightSnapMode.Word, "Snap to Word"),
             Option(HighlightSnapMode.Sentence, "Snap to Sentence"),
-            Option(HighlightSnapMode.Paragraph, "Snap to Paragraph")));
+            Option(HighlightSnapMode.Paragraph, "Snap to Paragraph")]));
     }
 
     public override void SetDefaults()
@@ -53,7 +53,7 @@ public class HighlightAnnotationSettings : FilledAnnotationSettings
         
         this.Colors.CustomColors.Clear();
         // Recent colours restart with only the default fill colour that is set below.
-        this.RecentColors.SetItems(new ReadOnlyArray<Color>(OblaRo.Drawing.Colors.BrightYellow));
+        this.RecentColors.SetItems(new ReadOnlyArray<Color>([OblaRo.Drawing.Colors.BrightYellow]));
         
         this.FillColor = OblaRo.Drawing.Colors.BrightYellow;
         this.StrokeThickness = 0;

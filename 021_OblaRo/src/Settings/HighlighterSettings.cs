@@ -29,7 +29,7 @@ public class HighlighterSettings : SettingsBase<HighlighterSettings>, ICanCopyTo
     {
         destination.Id = this.Id;
         destination.Color = this.Color;
-        destination.Group = this.Group;
+        destination.Group = this.Group.GetValueOrDefault();
         destination.Description = this.Description;
     }
 

@@ -1,3 +1,5 @@
+using OblaRo.Drawing;
+
 namespace OblaRo.Settings;
 
 public class InvertAnnotationSettings : FilledAnnotationSettings

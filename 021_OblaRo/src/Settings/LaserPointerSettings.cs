@@ -47,7 +47,7 @@ public class LaserPointerSettings : SettingsBase<LaserPointerSettings>
 	/// <summary>
 	/// Besides the property notification, a colour change also raises ColorChanged.
 	/// </summary>
-	public Color Color { get => _color; set => Notifier.SetProperty(ref _color, value, onChanged: RaiseColorChanged); }
+	public Color Color { get => _color; set { if (Notifier.SetProperty(ref _color, value)) RaiseColorChanged(); } }
 
 	Color _color;
 	float _heldTrailPersistence;

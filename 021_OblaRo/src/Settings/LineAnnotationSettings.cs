@@ -47,7 +47,7 @@ public class LineAnnotationSettings : StrokedAnnotationSettings
 				
 		
 		// A null choice becomes LineDecorations.None. Selection compares styles with ==.
-		ArrowStyleOptions.SetItems([ new Option<LineDecorations>("Single Arrowhead", new LineDecorations(LineDecoration.Arrowhead.Default), v => ArrowStyle = v ?? LineDecorations.None, v => ArrowStyle == v),
+		ArrowStyleOptions.SetItems([ new Option<LineDecorations>("Single Arrowhead", new LineDecorations(LineDecoration.Arrowhead.Default, null), v => ArrowStyle = v ?? LineDecorations.None, v => ArrowStyle == v),
 									 new Option<LineDecorations>("Double-headed Arrow", new LineDecorations(LineDecoration.Arrowhead.Default, LineDecoration.Arrowhead.Default), v => ArrowStyle = v ?? LineDecorations.None, v => ArrowStyle == v) ]);
 		// Defaults to the first entry, the single arrowhead.
 		ArrowStyle = ArrowStyleOptions[0].Value;
@@ -75,7 +75,7 @@ public class LineAnnotationSettings : StrokedAnnotationSettings
 	
 	/// <summary>
 	/// Applies these settings to a live annotation. The arrowhead is set only on Arrow shapes, and
-	/// the joint style only when a stroke exists: round corners use Round, otherwise Miter.
+	/// the joint style only when a stroke exists: round corners use Rounded, otherwise Angled.
 	/// </summary>
 	public override void CopyTo(Annotation destination, bool deepCopy = false)
 	{
@@ -85,7 +85,7 @@ public class LineAnnotationSettings : StrokedAnnotationSettings
 			arrow.Arrowhead = Arrowhead;
 
 		if (destination.GetStroke() is { } stroke)
-			stroke.JointStyle = UseRoundedCorners ? StrokeJointStyle.Round : StrokeJointStyle.Miter;
+			stroke.JointStyle = UseRoundedCorners ? StrokeJointStyle.Rounded : StrokeJointStyle.Angled;
 	}
 
 	public bool UseRoundedCorners { get => _useRoundedCorners; set => Notifier.SetProperty(ref _useRoundedCorners, value); }

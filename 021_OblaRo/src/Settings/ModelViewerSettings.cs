@@ -30,7 +30,7 @@ namespace OblaRo.Settings
 		{
 			IsBackgroundVisible = true;
 			BackgroundColor = new Color("#333");
-			Environment = ModelEnvironment.Studio;
+			Environment = ModelEnvironment.StudioSoft;
 			// Null means no custom environment file is selected.
 			CustomEnvironment = null;
 			RenderQuality = ModelRenderQuality.Automatic;

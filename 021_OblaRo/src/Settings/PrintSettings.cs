@@ -98,7 +98,7 @@ public class PrintSettings : Settings<PrintSettings>
 			// An equal value makes SetProperty return false and the setter returns early, so
 			// neither PreviewSettingChanged nor OnPropertyChanged fires. The other
 			// preview-affecting setters follow the same pattern.
-			if (!Notifier.SetProperty(ref _paperSizeInches, value, out Size _, notifyIfChanged: true))
+			if (!Notifier.SetProperty(ref _paperSizeInches, value, out Size _))
 				return;
 
 			Notifier.RaiseEvent(PreviewSettingChanged);
@@ -115,7 +115,7 @@ public class PrintSettings : Settings<PrintSettings>
 		get => _autoRotate;
 		set
 		{
-			if (!Notifier.SetProperty(ref _autoRotate, value, out bool _, notifyIfChanged: true))
+			if (!Notifier.SetProperty(ref _autoRotate, value, out bool _))
 				return;
 
 			Notifier.RaiseEvent(PreviewSettingChanged);
@@ -150,7 +150,7 @@ public class PrintSettings : Settings<PrintSettings>
 		get => _isFirstPageOnly;
 		set
 		{
-			if (!Notifier.SetProperty(ref _isFirstPageOnly, value, out bool _, notifyIfChanged: true))
+			if (!Notifier.SetProperty(ref _isFirstPageOnly, value, out bool _))
 				return;
 
 			Notifier.RaiseEvent(PreviewSettingChanged);
@@ -164,7 +164,7 @@ public class PrintSettings : Settings<PrintSettings>
 		get => _includeSlipSheets;
 		set
 		{
-			if (!Notifier.SetProperty(ref _includeSlipSheets, value, out bool _, notifyIfChanged: true))
+			if (!Notifier.SetProperty(ref _includeSlipSheets, value, out bool _))
 				return;
 
 			Notifier.RaiseEvent(PreviewSettingChanged);
@@ -178,7 +178,7 @@ public class PrintSettings : Settings<PrintSettings>
 		get => _includeSubnotebooks;
 		set
 		{
-			if (!Notifier.SetProperty(ref _includeSubnotebooks, value, out bool _, notifyIfChanged: true))
+			if (!Notifier.SetProperty(ref _includeSubnotebooks, value, out bool _))
 				return;
 
 			Notifier.RaiseEvent(PreviewSettingChanged);
@@ -192,7 +192,7 @@ public class PrintSettings : Settings<PrintSettings>
 		get => _includeNestedAnnotations;
 		set
 		{
-			if (!Notifier.SetProperty(ref _includeNestedAnnotations, value, out bool _, notifyIfChanged: true))
+			if (!Notifier.SetProperty(ref _includeNestedAnnotations, value, out bool _))
 				return;
 
 			Notifier.RaiseEvent(PreviewSettingChanged);
@@ -206,7 +206,7 @@ public class PrintSettings : Settings<PrintSettings>
 		get => _includeOnlyAnnotations;
 		set
 		{
-			if (!Notifier.SetProperty(ref _includeOnlyAnnotations, value, out bool _, notifyIfChanged: true))
+			if (!Notifier.SetProperty(ref _includeOnlyAnnotations, value, out bool _))
 				return;
 
 			Notifier.RaiseEvent(PreviewSettingChanged);
@@ -261,7 +261,7 @@ public class PrintSettings : Settings<PrintSettings>
 		get => _maxIncludedBarcodeSegments;
 		set
 		{
-			if (!Notifier.SetProperty(ref _maxIncludedBarcodeSegments, value, out int _, notifyIfChanged: true))
+			if (!Notifier.SetProperty(ref _maxIncludedBarcodeSegments, value, out int _))
 				return;
 
 			Notifier.RaiseEvent(PreviewSettingChanged);
@@ -278,7 +278,7 @@ public class PrintSettings : Settings<PrintSettings>
 		get => _newJobPerDocument;
 		set
 		{
-			if (!Notifier.SetProperty(ref _newJobPerDocument, value, out bool _, notifyIfChanged: true))
+			if (!Notifier.SetProperty(ref _newJobPerDocument, value, out bool _))
 				return;
 
 			Notifier.RaiseEvent(PreviewSettingChanged);
@@ -292,7 +292,7 @@ public class PrintSettings : Settings<PrintSettings>
 		get => _newJobPerNotebook;
 		set
 		{
-			if (!Notifier.SetProperty(ref _newJobPerNotebook, value, out bool _, notifyIfChanged: true))
+			if (!Notifier.SetProperty(ref _newJobPerNotebook, value, out bool _))
 				return;
 
 			Notifier.RaiseEvent(PreviewSettingChanged);

@@ -19,7 +19,7 @@ public static class ScrollingTextPositionExtensions
     /// </summary>
     public static bool IsBeside(this ScrollingTextPosition position)
     {
-        return position is ScrollingTextPosition.BesideTheVideoLeft or ScrollingTextPosition.BesideTheVideoRight;
+        return position is ScrollingTextPosition.Left or ScrollingTextPosition.Right;
     }
 
     public static int DefaultLineCount(this ScrollingTextPosition position)

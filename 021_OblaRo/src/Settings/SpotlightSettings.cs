@@ -18,7 +18,7 @@ public class SpotlightSettings : SettingsBase<SpotlightSettings>
     /// below this length.
     /// </summary>
     private static readonly SpotlightShape[] Shapes =
-        [SpotlightShape.Circle, SpotlightShape.Square, SpotlightShape.CrossBeam];
+        [SpotlightShape.Round, SpotlightShape.Square, SpotlightShape.CrossBeam];
 
     private float _shadowOpacity;
     private SpotlightShape _shape;
@@ -55,8 +55,8 @@ public class SpotlightSettings : SettingsBase<SpotlightSettings>
 
     public override void SetDefaults()
     {
-        Shape = SpotlightShape.Circle;
-        SetSize(SpotlightShape.Circle, 120.0f, 120.0f);
+        Shape = SpotlightShape.Round;
+        SetSize(SpotlightShape.Round, 120.0f, 120.0f);
         SetSize(SpotlightShape.Square, 180.0f, 120.0f);
         SetSize(SpotlightShape.CrossBeam, 180.0f, 120.0f);
         ShadowOpacity = 0.75f;
@@ -97,10 +97,10 @@ public class SpotlightSettings : SettingsBase<SpotlightSettings>
     /// </summary>
     public bool IsRound
     {
-        get => Shape == SpotlightShape.Circle;
+        get => Shape == SpotlightShape.Round;
         set
         {
-            if (value) Shape = SpotlightShape.Circle;
+            if (value) Shape = SpotlightShape.Round;
         }
     }
 

@@ -9,6 +9,7 @@ using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.Graphics;
 using Path = OblaRo.Graphics.Geometry.Path;
+using Colors = OblaRo.Drawing.Colors;
 using OblaRo.Presentation.Stamps;
 
 namespace OblaRo.Settings;

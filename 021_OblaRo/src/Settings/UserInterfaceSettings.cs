@@ -75,7 +75,7 @@ namespace OblaRo.Settings
             IsFullKeyboardNavigationEnabled = false;
             ShowOnlineHelpLinks = true;
             SupportSiteUrl = "";
-            GraphicsBackend = GlBackendRequest.Auto;
+            GraphicsBackend = GlBackendRequest.Automatic;
             ThemeAccents.Clear();
             ThemeAccentCustomColors.Clear();
         }

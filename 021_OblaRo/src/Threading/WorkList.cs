@@ -97,7 +97,7 @@ public class WorkList
 		{
 			this.ActiveWork.Remove(work);
 
-			if (work.HasErrors || work.HasResults || work.ExecutionHint.HasResults())
+			if (work.HasErrors || work.HasResults || work.ExecutionHint.HasFlag(ExecutionHint.HasResults))
 			{
 				this.InactiveWork.Add(work);
 			}

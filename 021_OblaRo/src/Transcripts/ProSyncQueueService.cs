@@ -214,7 +214,7 @@ public class ProSyncQueueService : ServiceBase, IProSyncQueueService
         }
         catch (Exception ex)
         {
-            Log.Handle(ex, suppressAlert: false);
+            Log.Handle(ex, suppressDialog: false);
             item.SetFailed(ex.Message);
         }
 
@@ -681,7 +681,7 @@ public class ProSyncQueueService : ServiceBase, IProSyncQueueService
 
                 // Keep a copy of the transcript as it was before syncing; if it can't
                 // be loaded, the sync goes on without it.
-                if (TranscriptToolkit.TryLoadTranscriptDto(item.Deposition, out var beforeAutoSync, loadAudioDuration: true))
+                if (TranscriptToolkit.TryLoadTranscriptDto(item.Deposition, out var beforeAutoSync, doNotCopyToRecords: true))
                 {
                     var snapshotPath = Path.ChangeExtension(item.Deposition.Transcript.GetAbsoluteFilePath(), ".before-autosync.xml");
                     TranscriptToolkit.SaveTranscriptDto(snapshotPath, beforeAutoSync);
@@ -715,7 +715,7 @@ public class ProSyncQueueService : ServiceBase, IProSyncQueueService
         }
         catch (Exception ex)
         {
-            Log.Handle(ex, suppressAlert: false);
+            Log.Handle(ex, suppressDialog: false);
             item.SetFailed(ex.Message);
         }
         finally
@@ -791,7 +791,7 @@ public class ProSyncQueueService : ServiceBase, IProSyncQueueService
         }
         catch (Exception ex)
         {
-            Log.Handle(ex, suppressAlert: false);
+            Log.Handle(ex, suppressDialog: false);
         }
     }
 

@@ -90,7 +90,7 @@ public class TranscriptSyncService
 		}
 		catch (Exception ex)
 		{
-			Log.Warning("ProSync checkpoint sweep failed.", detail: ex.Message);
+			Log.Warning("ProSync checkpoint sweep failed.", details: ex.Message);
 		}
 	}
 
@@ -200,7 +200,7 @@ public class TranscriptSyncService
 			}
 			catch (Exception ex)
 			{
-				Log.Warning("ProSync resume: failed to read the paused sync's settings.", detail: ex.Message);
+				Log.Warning("ProSync resume: failed to read the paused sync's settings.", details: ex.Message);
 			}
 
 			// Unreadable settings leave no way to rebuild the paused run, so its progress is
@@ -573,7 +573,7 @@ public class TranscriptSyncService
 		catch (Exception ex)
 		{
 			log?.AppendLine("[checkpoint] unavailable: " + ex.Message);
-			Log.Warning("ProSync checkpointing unavailable; sync will run without resume support.", detail: ex.Message);
+			Log.Warning("ProSync checkpointing unavailable; sync will run without resume support.", details: ex.Message);
 
 			return null;
 		}
@@ -618,7 +618,7 @@ public class TranscriptSyncService
 		catch (Exception ex)
 		{
 			log?.AppendLine("[checkpoint] failed to record the pause state: " + ex.Message);
-			Log.Warning("ProSync pause state could not be recorded; the checkpoints remain and will still be reused by the next sync of this transcript.", detail: ex.Message);
+			Log.Warning("ProSync pause state could not be recorded; the checkpoints remain and will still be reused by the next sync of this transcript.", details: ex.Message);
 		}
 	}
 
@@ -643,7 +643,7 @@ public class TranscriptSyncService
 		}
 		catch (Exception ex)
 		{
-			Log.Warning("ProSync resume: failed to clear a stale pause pointer.", detail: ex.Message);
+			Log.Warning("ProSync resume: failed to clear a stale pause pointer.", details: ex.Message);
 		}
 	}
 

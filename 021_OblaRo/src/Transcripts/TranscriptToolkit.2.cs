@@ -271,7 +271,7 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
 
         var scripts = new List<DesignationScript>();
 
-        startingId = BarcodeHelper.CleanBarcode(startingId, applyPattern: false);
+        startingId = BarcodeHelper.CleanBarcode(startingId, false, true);
         var currentId = await BarcodeHelper.GetFirstAvailableId(startingId, repo);
         // Each script gets an equal share of the progress, e.g. 4 scripts get 0.25 each.
         var progressEach = 1f / sceneLists.Count;
@@ -356,7 +356,7 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
         {
             designation.Children.Add(link);
 
-            var updated = designation.SortChildrenByStartTime();
+            var updated = MediaRecord.SortChildrenByStartTime(designation);
 
             await repo.Save(link);
             await repo.Save(designation);
@@ -503,9 +503,9 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
 
         // Sync times are corrected before the DTO is filled, so the corrected times are what gets
         // written.
-        lines.ToItems().CorrectSyncTimes();
+        lines.CorrectSyncTimes();
 
-        if (!TryLoadTranscriptDto(depo, out var transcriptDto, failOnExceptions: true))
+        if (!TryLoadTranscriptDto(depo, out var transcriptDto, doNotCopyToRecords: true))
         {
             throw new FileNotFoundException("The transcript XML file could not be loaded from the path: '" + transcript.GetAbsoluteFilePath() + "'");
         }

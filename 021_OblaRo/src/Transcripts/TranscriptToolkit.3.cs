@@ -87,9 +87,9 @@ namespace OblaRo.Transcripts
 			var appendInteger = 1;
 			// A trailing number sets where counting starts: if "Smith 3" is taken the result is
 			// "Smith 4", and a taken "Smith" becomes "Smith 2".
-			if (name.TryGetLastInteger(out string nameWithoutInteger, out long integer))
+			if (BarcodeHelper.TryGetLastInteger(name, out string nameWithoutInteger, out long integer))
 			{
-				searchName = nameWithoutInteger;
+				searchName = nameWithoutInteger.TrimEnd();
 				appendInteger = (int)integer;
 			}
 

@@ -82,7 +82,7 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
             return;
         using var caseContext = heldContext;
 
-        await using (var repo = await caseContext.Repository.OpenRead())
+        using (var repo = await caseContext.Repository.OpenRead())
         {
             segment = await GetFirstSegment(depo, lines.ToItems(), repo);
             if (segment is null)
@@ -216,7 +216,7 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
 
                     //get segment for designation
                     DepositionSegment? segment = null;
-                    await using (var repo = await caseContext.Repository.OpenRead())
+                    using (var repo = await caseContext.Repository.OpenRead())
                         segment = await GetFirstSegment(depo, designationLines[0].Item.AsReadOnlyArrayOfWhereNotNull(), repo);
 
                     // One run without a segment makes the whole script null, and scenes built for
@@ -356,7 +356,7 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
         // Without saveChanges, the merges and the removal from the script remain in memory only.
         if (saveChanges)
         {
-            await using (var repo = await caseContext.Repository.OpenReadWrite())
+            using (var repo = await caseContext.Repository.OpenReadWrite())
             {
                 await repo.Save(script);
                 await repo.Update(updatedDesignations.AsReadOnlyArray());

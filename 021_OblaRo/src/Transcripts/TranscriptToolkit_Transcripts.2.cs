@@ -438,7 +438,7 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
 
         // Order followed by Distinct keeps the list sorted, so ids[^1] is the highest id.
         var ids = allSegments
-            .Select(s => s.Item.SegmentBarcodeId)
+            .Select(s => s.Item.Limit.SegmentBarcodeId)
             .Order()
             .Distinct()
             .ToList();

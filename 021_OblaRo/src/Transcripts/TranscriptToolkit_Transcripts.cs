@@ -100,8 +100,8 @@ public partial class TranscriptToolkit
         var segmentDtos     = CreateSegmentDtos(segments, lines);
 
         depoDto.Segments    = segmentDtos.ToArray();
-        depoDto.SyncInfo    = Dto.Create(transcript.SyncInfo);
-        depoDto.SyncHistory = Dto.CreateEach(transcript.SyncHistory);
+        depoDto.SyncInfo    = Dto.Dto.Create(transcript.SyncInfo);
+        depoDto.SyncHistory = Dto.Dto.CreateEach(transcript.SyncHistory);
 
         // This checks that the segment DTOs hold exactly as many lines as the transcript, so gaps
         // or overlaps between segment ranges fail here. With no segments, DefaultIfEmpty makes the
@@ -321,7 +321,7 @@ public partial class TranscriptToolkit
         var tempXmlPath     = DataContext.FileManager.GetFirstAvailableFilePath(xmlPath + ".tmp");
         // The DTO is written to a separate temp file first, so the existing transcript XML is not
         // touched if writing fails.
-        dto.Save(tempXmlPath, DataContext.FileManager);
+        XmlUtil.Save(dto, tempXmlPath, DataContext.FileManager);
 
         var fName           = Path.GetFileNameWithoutExtension(xmlPath);
         var ext             = Path.GetExtension(xmlPath);

@@ -80,7 +80,7 @@ public abstract class CloseableViewModelInternal : ViewModelBase, ICloseableView
     catch (Exception ex)
     {
       // Exceptions are logged, not rethrown. The result is whatever isClosing held at that point.
-      Log.Handle(ex, false);
+      Log.Handle(ex, suppressDialog: false);
     }
 
     return isClosing;

@@ -1,3 +1,4 @@
+using Humanizer;
 using OblaRo.Collections;
 using OblaRo.Extensions;
 using OblaRo.Logging;
@@ -35,6 +36,34 @@ public class ExhibitLabelFieldViewModel : ItemViewModel<ExhibitLabelField>
             Option.Create<float>(32),
         ];
     }
+
+    /// <summary>
+    /// A row for <paramref name="item"/> in the sticker editor <paramref name="owner"/>. The
+    /// selections start from the item's own values, without refreshing the preview.
+    /// </summary>
+    public ExhibitLabelFieldViewModel(ExhibitLabelField item, ExhibitStickerViewModel owner)
+        : base(item, owner.ViewModelContext)
+    {
+        Owner = owner;
+        ContentOptions = [.. Enum.GetValues<ExhibitLabelContent>().Select(v => Option.Create(Label(v), v))];
+        ExhibitNumberContentOptions = [.. Enum.GetValues<ExhibitNumberContent>()
+            .Where(v => v != ExhibitNumberContent.None)
+            .Select(v => Option.Create(Label(v), v))];
+        FontFamilyOptions = [.. FontFamily.Selectable.Select(f => new Option<string>(f.DisplayName, f.PersistedName))];
+        FontSizes = DefaultFontSizes;
+        BlankFontSizes = DefaultFontSizes;
+
+        var format = item.TextStyle.Format;
+        _selectedContent = ContentOptions.FirstOrDefault(o => o.Value == item.Content);
+        _selectedExhibitNumberContent = ExhibitNumberContentOptions.FirstOrDefault(o => o.Value == item.ExhibitNumberContent);
+        _selectedFontFamily = FontFamilyOptions.FirstOrDefault(o => o.Value == format.FontFamily);
+        _selectedFontSize = FontSizes.FirstOrDefault(o => o.Value == format.FontSize);
+        _isBold = format.Weight == Drawing.TextWeight.Bold;
+        _isItalic = format.IsItalic;
+    }
+
+    /// <summary>"Case Name", "Media ID": the enum name split into words.</summary>
+    private static string Label(Enum value) => value.Humanize(LetterCasing.Title).Replace("Id", "ID");
 
     /// <summary>
     /// Binds to the item and subscribes to its <see cref="ExhibitLabelField.Changed"/>

@@ -151,11 +151,11 @@ public class ExhibitStickerViewModel :
 						o is CaseSettings cs)
 					{
 						cs.ExhibitStickerSettings.CopyTo(
-							CaseContext.CaseProperties.Settings.ExhibitStickerSettings, copyKeys: true);
+							CaseContext.CaseProperties.Settings.ExhibitStickerSettings, deepCopy: true);
 						// The imported case settings are saved to the repository before being
 						// copied into the preview placement.
 						await caseContext.Repository.Write(r => r.Update(caseContext.CaseProperties));
-						cs.ExhibitStickerSettings.CopyTo(preview.Settings, copyKeys: true);
+						cs.ExhibitStickerSettings.CopyTo(preview.Settings, deepCopy: true);
 					}
 					else
 					{
@@ -207,7 +207,7 @@ public class ExhibitStickerViewModel :
 					t => t.Value.IsEquivalent(preview.Settings));
 				if (selectedTemplate == null)
 				{
-					preview.Settings.CopyTo(CustomTemplateSettings, copyKeys: true);
+					preview.Settings.CopyTo(CustomTemplateSettings, deepCopy: true);
 					selectedTemplate = CustomTemplate;
 				}
 
@@ -255,7 +255,7 @@ public class ExhibitStickerViewModel :
 			ViewModelContext.FileManager.EnsureFolder(folder);
 			var sfdResult = await NavigationService.ShowSaveFileDialog(
 				new FileFilter("Settings Package", ["ocp"]),
-				initialPath: path,
+				folderPath: folder,
 				title: "Export Settings to Package");
 
 			if (!sfdResult.Result)
@@ -277,7 +277,7 @@ public class ExhibitStickerViewModel :
 			// The preview's settings are copied into the case settings before they are serialized,
 			// so the package holds what is currently shown.
 			preview.Settings.CopyTo(
-				caseContext.CaseProperties.Settings.ExhibitStickerSettings, copyKeys: true);
+				caseContext.CaseProperties.Settings.ExhibitStickerSettings, deepCopy: true);
 			string caseSettingsPath = Path.Combine(pkg.SettingsPath, "case-paths.json");
 			var json = serializer.Serialize(caseContext.CaseProperties.Settings);
 			File.WriteAllText(caseSettingsPath, json);
@@ -551,7 +551,7 @@ public class ExhibitStickerViewModel :
 				.WhereNotNull()
 				.ToReadOnly();
 			p.Settings.Fields.SetItems(fields);
-			p.Settings.CopyTo(CustomTemplateSettings, copyKeys: true);
+			p.Settings.CopyTo(CustomTemplateSettings, deepCopy: true);
 			SetSelectedTemplateInternal(CustomTemplate, invokeCallback: false);
 		}
 
@@ -577,7 +577,7 @@ public class ExhibitStickerViewModel :
 			}
 			else
 			{
-				await StamperPreviewModel.Content.ShowMedia(p.Document, restoreUiState: false);
+				await StamperPreviewModel.Content.ShowMedia(p.Document);
 			}
 		}
 
@@ -1058,7 +1058,7 @@ public class ExhibitStickerViewModel :
 		Templates.Add(CustomTemplate);
 
 		var placement = Placements[0];
-		placement.Settings.CopyTo(CustomTemplateSettings, copyKeys: true);
+		placement.Settings.CopyTo(CustomTemplateSettings, deepCopy: true);
 		var selectedTemplate = Templates.FirstOrDefault(
 			t => placement.Settings.IsEquivalent(t.Value));
 		selectedTemplate ??= CustomTemplate;
@@ -1074,7 +1074,7 @@ public class ExhibitStickerViewModel :
 		OnAreFieldsApplyToAllChanged();
 		placement.Settings
 			.CreateSticker(_textMetricsProvider)
-			.CopyTo(StickerThumbnail, copyKeys: true);
+			.CopyTo(StickerThumbnail, deepCopy: true);
 		// PreviewPageCount must be set before PreviewPageNumber, because the page number is
 		// clamped to the count.
 		PreviewPageCount = Placements.Count;
@@ -1158,7 +1158,7 @@ public class ExhibitStickerViewModel :
 		var placement = PreviewPlacement;
 		if (placement != null)
 		{
-			template.CopyTo(placement.Settings, copyKeys: true);
+			template.CopyTo(placement.Settings, deepCopy: true);
 			UpdateOptions(placement);
 			SetStickerSize(placement.Sticker, template.Size, template.Scale.LargestDimension);
 			UpdateStickerText(placement.Sticker, placement.Settings, template.Scale.LargestDimension, placement.Document);
@@ -1270,7 +1270,7 @@ public class ExhibitStickerViewModel :
 			if (p.Settings.ReferencePoint == AnchorPoint.None) {
 				p.Settings.Offset = offset;
 				p.Settings.ReferencePoint = refPoint;
-				preview.Settings.CopyTo(p.Settings, copyKeys: true);
+				preview.Settings.CopyTo(p.Settings, deepCopy: true);
 			}
 
 			// An X and Y of -1 mark the position as unset (see HasValidPosition). Only the size is
@@ -1323,7 +1323,7 @@ public class ExhibitStickerViewModel :
 			if (p.Settings.ReferencePoint == AnchorPoint.None) {
 				p.Settings.Offset = offset;
 				p.Settings.ReferencePoint = refPoint;
-				preview.Settings.CopyTo(p.Settings, copyKeys: true);
+				preview.Settings.CopyTo(p.Settings, deepCopy: true);
 			}
 
 			var size = new Extent(-1, -1, stickerPageSize.Width, stickerPageSize.Height);
@@ -1347,7 +1347,7 @@ public class ExhibitStickerViewModel :
 		// update.
 		using (sticker.BeginNotifySuspensionScope())
 		{
-			settings.CopyTo(sticker, copyKeys: true);
+			settings.CopyTo(sticker, deepCopy: true);
 			var style = sticker.Style;
 			if (style != null)
 			{

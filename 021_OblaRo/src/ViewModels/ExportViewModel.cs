@@ -105,7 +105,7 @@ public class ExportViewModel : ExportViewModelBase, IExportViewModel
         get => _selectedFormat;
         set
         {
-            if (Notifier.SetProperty(ref _selectedFormat, value, out _, stateActive: false))
+            if (Notifier.SetProperty(ref _selectedFormat, value, out _))
             {
                 foreach (var option in Formats.WhereNotNull())
                 {
@@ -134,7 +134,7 @@ public class ExportViewModel : ExportViewModelBase, IExportViewModel
         get => _selectedDesignationLineFormat;
         set
         {
-            if (Notifier.SetProperty(ref _selectedDesignationLineFormat, value, out _, stateActive: false))
+            if (Notifier.SetProperty(ref _selectedDesignationLineFormat, value, out _))
             {
                 foreach (var option in DesignationLineFormats.WhereNotNull())
                 {
@@ -154,7 +154,7 @@ public class ExportViewModel : ExportViewModelBase, IExportViewModel
         get => _format;
         set
         {
-            if (Notifier.SetProperty(ref _format, value, out _, stateActive: true))
+            if (Notifier.SetProperty(ref _format, value, out _))
             {
                 // A new general format rebuilds the sub-format list for its family.
                 UpdateOptions(resetFormats: true);
@@ -206,7 +206,7 @@ public class ExportViewModel : ExportViewModelBase, IExportViewModel
         set
         {
             // HasAdvancedOptions is derived from this flag, so its change is announced too.
-            if (Notifier.SetProperty(ref _isIncludeNotebookPackageOptionsVisible, value, out _, stateActive: true))
+            if (Notifier.SetProperty(ref _isIncludeNotebookPackageOptionsVisible, value, out _))
             {
                 OnPropertyChanged(nameof(HasAdvancedOptions));
                 OnPropertyChanged(nameof(IsIncludeNotebookPackageOptionsVisible));
@@ -223,7 +223,7 @@ public class ExportViewModel : ExportViewModelBase, IExportViewModel
         set
         {
             // HasScriptXmlOptions combines both XML flags, so its change is announced too.
-            if (Notifier.SetProperty(ref _hasDesignationScriptXmlOptions, value, out _, stateActive: true))
+            if (Notifier.SetProperty(ref _hasDesignationScriptXmlOptions, value, out _))
             {
                 OnPropertyChanged(nameof(HasScriptXmlOptions));
                 OnPropertyChanged(nameof(HasDesignationScriptXmlOptions));
@@ -240,7 +240,7 @@ public class ExportViewModel : ExportViewModelBase, IExportViewModel
         set
         {
             // HasScriptXmlOptions combines both XML flags, so its change is announced too.
-            if (Notifier.SetProperty(ref _hasMediaScriptXmlOptions, value, out _, stateActive: true))
+            if (Notifier.SetProperty(ref _hasMediaScriptXmlOptions, value, out _))
             {
                 OnPropertyChanged(nameof(HasScriptXmlOptions));
                 OnPropertyChanged(nameof(HasMediaScriptXmlOptions));
@@ -416,7 +416,7 @@ public class ExportViewModel : ExportViewModelBase, IExportViewModel
         {
             // Clearing pages also clears Bates numbers, which need page data. Turning pages on
             // leaves Bates as it is.
-            if (Notifier.SetProperty(ref _includePagesInExhibitList, value, out _, stateActive: true))
+            if (Notifier.SetProperty(ref _includePagesInExhibitList, value, out _))
             {
                 if (!value)
                 {
@@ -449,7 +449,7 @@ public class ExportViewModel : ExportViewModelBase, IExportViewModel
             // and turning either of them off switches Bates off. The chain stops after one hop:
             // the pages and media ID setters react only to false, and this setter reacts only to
             // true.
-            if (Notifier.SetProperty(ref _includeBatesNumbersInExhibitList, value, out _, stateActive: true))
+            if (Notifier.SetProperty(ref _includeBatesNumbersInExhibitList, value, out _))
             {
                 if (value)
                 {
@@ -481,7 +481,7 @@ public class ExportViewModel : ExportViewModelBase, IExportViewModel
         {
             // Clearing media IDs also clears Bates numbers. Turning media IDs on leaves Bates as
             // it is.
-            if (Notifier.SetProperty(ref _includeMediaIdsInExhibitList, value, out _, stateActive: true))
+            if (Notifier.SetProperty(ref _includeMediaIdsInExhibitList, value, out _))
             {
                 if (!value)
                 {
@@ -791,7 +791,7 @@ public class ExportViewModel : ExportViewModelBase, IExportViewModel
             await NavigationService.ShowWarningDialog(
                 $"Please use a different output path.{Str.Nl2}" +
                 "The exported files can't be saved to the location specified.",
-                caption: "Error");
+                title: "Error");
 
             return false;
         }
@@ -805,7 +805,7 @@ public class ExportViewModel : ExportViewModelBase, IExportViewModel
         {
             await NavigationService.ShowWarningDialog(
                 "Please choose at least one exhibit type to include in the export.",
-                caption: "Error");
+                title: "Error");
 
             return false;
         }
@@ -816,7 +816,7 @@ public class ExportViewModel : ExportViewModelBase, IExportViewModel
         {
             await NavigationService.ShowWarningDialog(
                 "Please choose at least one valid media identifier (ID, name, and/or Bates) to include in the export.",
-                caption: "Error");
+                title: "Error");
 
             return false;
         }

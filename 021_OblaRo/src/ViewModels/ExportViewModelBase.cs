@@ -51,7 +51,7 @@ public class ExportViewModelBase : CaseScopedDialogViewModel
             false => OutputFolderPath,
         };
         var r = await NavigationService.ShowOpenFolderDialog(
-            path: path,
+            folderPath: path,
             title: "Choose Export Folder");
 
         if (r.Result)
@@ -130,7 +130,7 @@ public class ExportViewModelBase : CaseScopedDialogViewModel
         set
         {
             // Options are rebuilt only when the record set actually changes.
-            if (!Notifier.SetProperty(ref _records, value, updateValue: true)) return;
+            if (!Notifier.SetProperty(ref _records, value)) return;
 
             UpdateOptions(true);
 

@@ -136,7 +136,7 @@ public class FileBrowsePropertyValue : WriteablePropertyValue
                 + $"If you'd like to use media in a different folder, you can remap case folders in Settings.";
 
             var vm = this.ViewModelContext.NavigationService.CreateMessageDialog();
-            vm.Configure(msg, defaultCaption: "Go Back", cancelCaption: "Cancel");
+            vm.Configure(msg, yesCaption: "Go Back", cancelCaption: "Cancel");
             vm.Icon = MessageBoxIcon.Warning;
             var r = await vm.ShowDialog();
             if (r != DialogResult.Yes)

@@ -233,15 +233,15 @@ public class FileBrowserViewModel: TreeViewModelBase<IFilesystemRootViewModel, I
 
 		try
 		{
-			using var token = ViewModelContext.LoadFilesOp.CreateToken( force: true );
+			using var token = ViewModelContext.LoadFilesOp.CreateToken( cancelPrior: true );
 			await token.Run( async s =>
 			{
 				s.Message = $"Loading '{item.DisplayName}'...";
 
 				// Contents are loaded into the clone returned here, not into the tree node's item.
-				item = item.Clone( goDeep: false );
+				item = item.Clone( deepCopy: false );
 
-				await item.LoadContents( deep: true, cleanLoad: true, s );
+				await item.LoadContents( includeFolders: true, includeFiles: true, s );
 
 				var items = item.Children;
 
@@ -343,7 +343,7 @@ public class FileBrowserViewModel: TreeViewModelBase<IFilesystemRootViewModel, I
 			if( double.IsNaN( value ) )
 				return;
 
-			if( !Notifier.SetProperty( ref field, value, raiseIfChanged: true ) )
+			if( !Notifier.SetProperty( ref field, value ) )
 				return;
 
 			// IsFolderTreeVisible depends on this width and must be re-raised with it.
@@ -367,7 +367,7 @@ public class FileBrowserViewModel: TreeViewModelBase<IFilesystemRootViewModel, I
 		get;
 		set
 		{
-			if( !Notifier.SetProperty( ref field, value, raiseIfChanged: true ) )
+			if( !Notifier.SetProperty( ref field, value ) )
 				return;
 
 			OnPropertyChanged( nameof(HasParentNode) );

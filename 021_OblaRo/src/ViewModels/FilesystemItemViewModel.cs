@@ -75,7 +75,7 @@ public class FilesystemItemViewModel
     {
         // Progress is split 70/30: reading the folder gets 0.7 of the range, filling the list gets
         // 0.3.
-        status.Message = Strings.Status_LoadingFolder;
+        status.Message = Properties.Resources.Status_LoadingFolder;
         var items = await GetChildItems(status.ToRange(0.7f));
         Guard.IsNotNull(items);
 

@@ -13,6 +13,26 @@ public interface IMessageBoxViewModel : IMessageBoxConfig, IDialogViewModel, IYe
     void Configure(IMessageBoxConfig config);
 
     /// <summary>
+    /// Whether the "Apply to All" check box is shown, for a question asked once for each of many items.
+    /// </summary>
+    bool IsApplyToAllVisible { get; set; }
+
+    /// <summary>
+    /// Whether the answer given applies to the remaining items as well.
+    /// </summary>
+    bool ApplyToAll { get; set; }
+
+    /// <summary>
+    /// The label of the "Apply to All" check box.
+    /// </summary>
+    string ApplyToAllCaption { get; set; }
+
+    /// <summary>
+    /// Whether the dialog shows a progress bar while work runs.
+    /// </summary>
+    bool ProgressBarVisible { get; set; }
+
+    /// <summary>
     /// Configures the view-model of the dialog to reflect what the message box should look
     /// like and what it should do.
     /// </summary>

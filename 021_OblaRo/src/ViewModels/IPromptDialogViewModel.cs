@@ -8,7 +8,7 @@ namespace OblaRo.ViewModels;
 /// A contract for view models that represent dialog that prompts the user for a
 /// value.
 /// </summary>
-public interface IPromptDialogViewModel : IDialogViewModel
+public interface IPromptDialogViewModel : IDialogViewModel, IOkCancelCaptionConfig
 {
     /// <summary>
     /// The prompt that describes the action to perform.

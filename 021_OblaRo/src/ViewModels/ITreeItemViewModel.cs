@@ -3,7 +3,7 @@ using OblaRo.Services;
 
 namespace OblaRo.ViewModels
 {
-    public interface ITreeItemViewModel : IItemViewModel, ITreeNode
+    public interface ITreeItemViewModel : IItemViewModel, ITreeNode, ICanAcceptDrop
     {
         IParent GetParentForChildItems();
         new void BringIntoView(bool toTop = false);

@@ -7,6 +7,7 @@ namespace OblaRo.ViewModels
 {
     public interface ITreeRecordViewModel : ITreeItemViewModel
     {
+        string DisplayName { get; }
         Task<IReadOnlyArray<ICaseRecord>> AcceptPaste(int atChildIndex, IReadOnlyArray<ICaseRecord> items);
         bool CanAcceptPaste(int atChildIndex, IReadOnlyArray<ICaseRecord> items);
         /// <summary>

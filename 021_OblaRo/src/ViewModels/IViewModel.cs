@@ -26,6 +26,9 @@ namespace OblaRo.ViewModels
         void ViewDisappearing();
         void ViewDisappeared();
 
+        /// <summary>Lets the view follow changes to <paramref name="collection"/> made off the UI thread.</summary>
+        void SetViewSynchronizationEnabled<T>(IReadOnlyObservableList<T> collection, bool isEnabled = true);
+
         /// <summary>
         /// Returns a Task; callers that await it see a failure, a call left unawaited does not.
         /// </summary>

@@ -376,7 +376,7 @@ public class ImageExportViewModel : ExportViewModelBase, IImageExportViewModel
         get => _includeNestedAnnotations;
         set
         {
-            if (!Notifier.SetProperty(ref _includeNestedAnnotations, value, updateValue: true)) return;
+            if (!Notifier.SetProperty(ref _includeNestedAnnotations, value)) return;
 
             OnPropertyChanged();
         }
@@ -387,7 +387,7 @@ public class ImageExportViewModel : ExportViewModelBase, IImageExportViewModel
         get => _includeAnnotationsOnly;
         set
         {
-            if (!Notifier.SetProperty(ref _includeAnnotationsOnly, value, updateValue: true)) return;
+            if (!Notifier.SetProperty(ref _includeAnnotationsOnly, value)) return;
 
             if (value)
             {
@@ -407,7 +407,7 @@ public class ImageExportViewModel : ExportViewModelBase, IImageExportViewModel
         get => _onlyIncludeFirstPageOfFullDocuments;
         set
         {
-            if (!Notifier.SetProperty(ref _onlyIncludeFirstPageOfFullDocuments, value, updateValue: true)) return;
+            if (!Notifier.SetProperty(ref _onlyIncludeFirstPageOfFullDocuments, value)) return;
 
             OnPropertyChanged();
         }
@@ -418,7 +418,7 @@ public class ImageExportViewModel : ExportViewModelBase, IImageExportViewModel
         get => _prefixFilenameWithOrder;
         set
         {
-            if (!Notifier.SetProperty(ref _prefixFilenameWithOrder, value, updateValue: true)) return;
+            if (!Notifier.SetProperty(ref _prefixFilenameWithOrder, value)) return;
 
             OnPropertyChanged();
         }

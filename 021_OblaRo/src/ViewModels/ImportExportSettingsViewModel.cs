@@ -39,7 +39,7 @@ public class ImportExportSettingsViewModel : DialogViewModelBase, IImportExportS
         {
             // IsAnyIncluded is notified only when the value actually changes, to avoid redundant
             // notifications.
-            if (!Notifier.SetProperty(ref _includePreferences, value, updateValue: true)) return;
+            if (!Notifier.SetProperty(ref _includePreferences, value)) return;
 
             OnPropertyChanged(nameof(IsAnyIncluded));
             OnPropertyChanged();
@@ -51,7 +51,7 @@ public class ImportExportSettingsViewModel : DialogViewModelBase, IImportExportS
         get => _includeCasePaths;
         set
         {
-            if (!Notifier.SetProperty(ref _includeCasePaths, value, updateValue: true)) return;
+            if (!Notifier.SetProperty(ref _includeCasePaths, value)) return;
 
             OnPropertyChanged(nameof(IsAnyIncluded));
             OnPropertyChanged();
@@ -63,7 +63,7 @@ public class ImportExportSettingsViewModel : DialogViewModelBase, IImportExportS
         get => _includeCaseHighlighters;
         set
         {
-            if (!Notifier.SetProperty(ref _includeCaseHighlighters, value, updateValue: true)) return;
+            if (!Notifier.SetProperty(ref _includeCaseHighlighters, value)) return;
 
             OnPropertyChanged(nameof(IsAnyIncluded));
             OnPropertyChanged();

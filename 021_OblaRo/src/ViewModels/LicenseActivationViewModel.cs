@@ -73,7 +73,7 @@ namespace OblaRo.ViewModels
             var filters = new FileFilter("OblaRo License Files", new[] { ".oclic" });
             var suggestedName = "OblaRo-license.oclic";
             var result = await NavigationService.ShowOpenFileDialog(filters, null, "Open License File", 
-                suggestedFileName: suggestedName);
+                filename: suggestedName);
 
             // A cancelled dialog leaves the previous path and results unchanged.
             if (!result.Result) return;

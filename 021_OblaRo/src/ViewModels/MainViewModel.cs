@@ -79,7 +79,7 @@ namespace OblaRo.ViewModels
             base.OnViewDisappeared();
             // Runs after the base handler. Closing the main window shuts down every service, and
             // this shutdown cannot be cancelled.
-            OblaRoContext.Shutdown(allowCancel: false); //Ensure all services are disposed. Forced shutdown.
+            OblaRoContext.Shutdown(false); //Ensure all services are disposed. Forced shutdown.
         }
         #pragma warning restore CA1822 // Mark members as static
 
@@ -127,7 +127,7 @@ namespace OblaRo.ViewModels
                         // All trailing slashes of either kind are removed, then one platform
                         // separator is added. For example, "/cases/a//" becomes "/cases/a/" and
                         // "/" stays "/".
-                        CaseFolderPathWithDirectorySeparator = $"{caseFolderPath.TrimEnd('/', '\\')}{global::System.IO.Path.DirectorySeparatorChar}";
+                        CaseFolderPathWithDirectorySeparator = $"{caseFolderPath.TrimEnd('/', '\\')}{(global::System.IO.Path.DirectorySeparatorChar)}";
                         IsCaseOpen = true;
                     }
                 }    

@@ -103,18 +103,18 @@ namespace OblaRo.ViewModels
 
 		/// <summary>
 		/// With the Obsidian feature the media bar message is sent, otherwise the record selection
-		/// message; both are marked as routed.
+		/// message; both ask to show the record in the viewer.
 		/// </summary>
 		internal static void SendShowInViewerRequest(IMessenger messenger, ICaseRecord record, bool obsidian)
 		{
 			if (obsidian)
 			{
-				var message = new MediaBarSelectionChangedMessage([record], router: true);
+				var message = new MediaBarSelectionChangedMessage([record], isShowInViewerRequested: true);
 				messenger.Send(message);
 			}
 			else
 			{
-				var message = new RecordSelectionChangedMessage(((IRecord)record).AsReadOnlyArrayOf(), router: true);
+				var message = new RecordSelectionChangedMessage(((IRecord)record).AsReadOnlyArrayOf(), isShowInViewerRequested: true);
 				messenger.Send(message);
 			}
 		}
@@ -296,7 +296,7 @@ namespace OblaRo.ViewModels
 						OnRecordSelected_Obsidian();
 						// Throttled to 50 ms with the last call winning, while the Obsidian
 						// message above goes out at once.
-						Notifier.InvokeThrottled(OnRecordSelected, 50, invokeLast: true);
+						Notifier.InvokeThrottled(OnRecordSelected, 50);
 					}
 					else
 					{

@@ -17,7 +17,7 @@ public partial interface IMediaFileExportViewModel : IDialogViewModel<DialogResu
 public class MediaFileExportViewModel :
     ExportViewModelBase, IMediaFileExportViewModel
 {
-    private readonly ExportSettings _defaultSettings = new ExportSettings().Apply(s => s.SetDefaults());
+    private readonly ExportSettings _defaultSettings = new ExportSettings(); // the constructor applies SetDefaults
 
     private bool _includeDocumentsInMediaExport;
     private bool _includeAudiovisualsInMediaExport;

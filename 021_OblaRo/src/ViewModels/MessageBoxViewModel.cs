@@ -240,6 +240,9 @@ namespace OblaRo.ViewModels
       set => Notifier.SetProperty(ref applyToAllCaption, value);
     }
 
+    /// <summary>The error the work shown by ShowUntilCompleted ended with, if it failed.</summary>
+    public Exception? Exception { get; private set; }
+
     public MessageBoxButtonOrder ButtonOrder
     {
       get => buttonOrder;

@@ -41,19 +41,19 @@ public sealed class ModelEnvironmentItem(
         bool customSelected = environment == ModelEnvironment.Custom
                               && customName is not null
                               && customNames.Contains(customName);
-        // A Custom environment whose name is missing or unknown falls back to Indoor, so exactly
+        // A Custom environment whose name is missing or unknown falls back to StudioSoft, so exactly
         // one row is always selected.
         ModelEnvironment selectedEnv = customSelected
             ? ModelEnvironment.Custom
-            : environment == ModelEnvironment.Custom ? ModelEnvironment.Indoor : environment;
+            : environment == ModelEnvironment.Custom ? ModelEnvironment.StudioSoft : environment;
 
         // Four presets, a separator and the picker need six slots beyond the custom names.
         var items = new List<ModelEnvironmentItem?>(customNames.Count + 6)
         {
-            new(owner, ModelEnvironment.Indoor, null, "Studio", selectedEnv == ModelEnvironment.Indoor),
-            new(owner, ModelEnvironment.Outdoor, null, "Nature", selectedEnv == ModelEnvironment.Outdoor),
-            new(owner, ModelEnvironment.City, null, "Urban", selectedEnv == ModelEnvironment.City),
-            new(owner, ModelEnvironment.Night, null, "Night", selectedEnv == ModelEnvironment.Night),
+            new(owner, ModelEnvironment.StudioSoft, null, "Studio", selectedEnv == ModelEnvironment.StudioSoft),
+            new(owner, ModelEnvironment.OpenSky, null, "Nature", selectedEnv == ModelEnvironment.OpenSky),
+            new(owner, ModelEnvironment.CityStreet, null, "Urban", selectedEnv == ModelEnvironment.CityStreet),
+            new(owner, ModelEnvironment.NightStars, null, "Night", selectedEnv == ModelEnvironment.NightStars),
         };
         foreach (var name in customNames)
             items.Add(new ModelEnvironmentItem(owner, ModelEnvironment.Custom, name,

@@ -114,7 +114,7 @@ public class NotificationViewModel : ViewModelBase, INotificationViewModel
         IsCompleted = !IsCancelled && !IsRunning && !IsFailed;
         // The output folder is offered only for completed work that has an OpenInFileBrowser
         // result.
-        HasOutputFolder = IsCompleted && work is { Results: var results } && results.Any(r => r.ResultType == WorkResultType.OpenInFileBrowser);
+        HasOutputFolder = IsCompleted && work is { Results: var results } && results.Any(r => r.ResultType == WorkResultType.Path);
         // Falls back to Title when Message is empty or whitespace.
         MessageOrTitle = !String.IsNullOrWhiteSpace(Message) ? Message : Title;
 

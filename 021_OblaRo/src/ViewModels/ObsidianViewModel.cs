@@ -310,7 +310,7 @@ public class ObsidianViewModel : DialogViewModelBase, IObsidianViewModel
                 foreach (var resolution in resolutions)
                 {
                     // Each image is disposed right away, so only the render is measured.
-                    using var img = page.GetImage(targetHeight: resolution);
+                    using var img = page.GetImage(new ImageParameters(page, resolution), maxVerticalResolution: resolution);
                 }
             }
 

@@ -16,6 +16,7 @@ using OblaRo.Messaging;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Transcripts;
+using Humanizer.Bytes;
 
 namespace OblaRo.ViewModels
 {

@@ -34,6 +34,11 @@ public class PropertyValue : ObservableObject
     {
     }
 
+    public PropertyValue(string fieldName, bool? value)
+        : this(fieldName, value?.ToString())
+    {
+    }
+
     public PropertyValue(string fieldName, PageLine? value)
         : this(fieldName, value?.ToString())
     {

@@ -118,7 +118,7 @@ public class RemapMediaFilesViewModel :
                 Str.Nl2 + "Do you want to continue saving changes?";
 
             dialog.Configure(message, "Missing Media Files",
-                yesOkCaption: "Continue",
+                yesCaption: "Continue",
                 cancelCaption: "Cancel");
             dialog.Icon = MessageBoxIcon.Warning;
             if (await dialog.ShowDialog() != DialogResult.Yes)

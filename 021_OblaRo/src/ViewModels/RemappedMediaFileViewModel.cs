@@ -163,7 +163,7 @@ public class RemappedMediaFileViewModel : ViewModelBase
         var dir = Owner.HasBrowsedForFile ? null : mediaFolder;
         var fileFilter = ViewModelContext.FileManager.GetFileFilter(Record);
         var result = await NavigationService.ShowOpenFileDialog(fileFilter, dir,
-            title: $"Remap path for '{defaultName}'", defaultFilename: defaultName);
+            title: $"Remap path for '{defaultName}'", filename: defaultName);
         if (!result.Result)
             return;
 

@@ -168,7 +168,7 @@ public class ShowcasePlayerViewModel : ViewModelBase, IShowcasePlayerViewModel
             var composition = ShowcaseComposer.Compose(path);
             var host = ContentHost;
 
-            host.Attach(composition, AttachMode.Preview);
+            host.Attach(composition, AttachMode.ResetAllClocks);
             host.StartRenderLoop();
             ObsidianPlayback.SeekToStartOfShownMedia(host, composition);
             host.Post(new PlayMessage());

@@ -140,7 +140,7 @@ namespace OblaRo.ViewModels
 			OblaRo.Extensions.TaskExtensions.HandleFaulted(OblaRoContext.MainThreadDispatcher.InvokeAsyncChecked(() =>
 			{
 				var allWork = WorkList.GetWork(true, true);
-				var currentWork = allWork.Where(t => t.IsRunning && t.ExecutionHint.IsLongRunning()).ToReadOnly();
+				var currentWork = allWork.Where(t => t.IsRunning && t.ExecutionHint.HasFlag(ExecutionHint.IsLongRunning)).ToReadOnly();
 				var newWorkWithResult = allWork.Where(t => !t.IsRunning && (t.HasErrors || t.HasResults));
 				// Running long-running work comes first, newest first, then finished work with
 				// errors or results, newest first. Finished work with neither is never listed.
@@ -719,7 +719,7 @@ namespace OblaRo.ViewModels
 
 		private void HandleToolSettingsChanged(object sender, PropertyChangedEventArgs e)
 		{
-			if (e.PropertyName is nameof(Settings.CanvasToolSettings.Tool) or nameof(Settings.HighlightSettings.SnapMode))
+			if (e.PropertyName is nameof(Settings.CanvasToolSettings.Tool) or nameof(Settings.HighlightAnnotationSettings.SnapMode))
 			{
 				RefreshSnapIndicator();
 			}

@@ -456,7 +456,7 @@ public abstract class TreeItemViewModel<TSelf, TItem> : ItemViewModelBase<TItem>
             if (Root != null) {
                 // Loading marks the node expanded. This happens only for nodes that have a root.
                 IsExpanded = true;
-                using (var token = TreeContext.LoadOp.CreateToken(evictOnComplete: false)) {
+                using (var token = TreeContext.LoadOp.CreateToken(cancelPrior: false)) {
                     await token.Run(Reload);
                 }
             }
@@ -465,7 +465,7 @@ public abstract class TreeItemViewModel<TSelf, TItem> : ItemViewModelBase<TItem>
         catch (Exception ex) {
             // Errors are logged, not rethrown, so SyncChildNodes completes normally after a failed
             // load.
-            Log.Handle(ex, LogAspect.Extension, rethrowAsync: false);
+            Log.Handle(ex, LogAspect.Extension);
         }
     }
 
@@ -687,7 +687,7 @@ public abstract class TreeItemViewModel<TSelf, TItem> : ItemViewModelBase<TItem>
             Notifier.RaiseEvent(ChildCollectionChangedAsync, childArgs);
         }
         catch (Exception ex) {
-            Log.Handle(ex, LogAspect.Extension, rethrowAsync: false);
+            Log.Handle(ex, LogAspect.Extension);
         }
     }
 

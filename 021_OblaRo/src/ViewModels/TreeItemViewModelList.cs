@@ -178,7 +178,7 @@ public class TreeRecordList(ITreeRecordViewModel owner)
         }
 
         var settings = node?.TreeContext.Settings;
-        var nodeName = node?.Item?.GetLabel(settings, includeSortIndex: false) ?? node?.DisplayName ?? string.Empty;
+        var nodeName = node?.Item?.GetLabel(settings, includeTypeName: false) ?? node?.DisplayName ?? string.Empty;
 
         if (string.IsNullOrWhiteSpace(nodeName)) {
             return -1;

@@ -100,7 +100,7 @@ public static class TreeRecordRootSearchExtensions
                 // 50 items, up to 51 are read, 50 are shown and the 51st only sets hasMoreResults.
                 opts.ResultRange = new RangeI(options.ResultRange.Begin, Math.Min(options.ResultRange.End + 1, int.MaxValue));
                 media = (await repo.FindRecords(opts, status.CancellationToken))
-                    .ToReadOnly();
+                    .OfType<IMediaRecord>().ToReadOnly();
             }
 
             using (var child = TimedLocker.Lock(vm.Children.SyncRoot, false))

@@ -59,7 +59,7 @@ namespace OblaRo.ViewModels
 		public override string ToString()
 		{
 			ICaseRecord item = Item;
-			string label = Record.GetLabel(item, displayOrder: true);
+			string label = Record.GetLabel(item, includeTypeName: true);
 			return label;
 		}
 
@@ -247,7 +247,7 @@ namespace OblaRo.ViewModels
 				bool allSourcesCanTransfer = allSources.All(r => r?.Item is IChildRecord c && dropParentItem.CanHaveChild(c) && c.CanHaveParent(dropParentItem));
 				isValidReorder = allSources.All(r => r.Item is { } rItem && Record.GetAttachmentOrSelf(rItem) is IMediaRecord rM && dropParentItem.CanChildHaveAttachment(rM));
 				if (!isValidReorder)
-					isValidReorder = allSources.All(r => r.Item is { } rItem && Record.GetAttachmentOrSelf(rItem, ownsAttachment: true) is IMediaRecord rM && dropParentItem.CanChildHaveAttachment(rM));
+					isValidReorder = allSources.All(r => r.Item is { } rItem && Record.GetAttachmentOrSelf(rItem, recursive: true) is IMediaRecord rM && dropParentItem.CanChildHaveAttachment(rM));
 				if ((allFromSameParent && !parentCanReorderChildren) || (!allSourcesCanTransfer && !isValidReorder))
 					return DragDropOperation.None;
 			}
@@ -262,7 +262,7 @@ namespace OblaRo.ViewModels
 			if (dropParentItem is Notebook dropParentNotebook && allNotebooks)
 			{
 				IReadOnlyArray<Notebook> sourceItems = allSources.Select(r => r.Item as Notebook).Where(n => n?.IsContainer == true).DistinctByEquivalence().ToReadOnly();
-				IReadOnlyArray<Notebook> dropParentAndAncestorItems = dropParentNotebook.FindRelations<Notebook>(RelationScope.ParentAndAncestors | RelationScope.SelfAndParent).ToReadOnly();
+				IReadOnlyArray<Notebook> dropParentAndAncestorItems = dropParentNotebook.FindRelations<Notebook>(RelationScope.CurrentAndAncestors).ToReadOnly();
 				foreach (Notebook source in sourceItems)
 					if (dropParentAndAncestorItems.ContainsEquivalent(source))
 						return DragDropOperation.None;
@@ -494,7 +494,7 @@ namespace OblaRo.ViewModels
 		/// </summary>
 		public void RefreshHighlighter()
 		{
-			if ((Record.GetAttachmentOrSelf(Item, ownsAttachment: true) as IHasLimit)?.Limit is not { HighlighterId: > 0 } limit)
+			if ((Record.GetAttachmentOrSelf(Item, recursive: true) as IHasLimit)?.Limit is not { HighlighterId: > 0 } limit)
 				Highlighter = null;
 			else Highlighter = TranscriptToolkit.Highlighters.FirstOrDefault(h => h.Id == limit.HighlighterId);
 		}
@@ -513,7 +513,7 @@ namespace OblaRo.ViewModels
 		{
 			Guard.IsNotNull(record, nameof(record));
 			token.ThrowIfCancellationRequested();
-			IReadOnlyArray<ICaseRecord> recordAndAncestors = record.FindRelations<ICaseRecord>(RelationScope.ParentAndAncestors | RelationScope.SelfAndParent);
+			IReadOnlyArray<ICaseRecord> recordAndAncestors = record.FindRelations<ICaseRecord>(RelationScope.CurrentAndAncestors);
 			if (recordAndAncestors.LastOrDefault() == null)
 				return null;
 			token.ThrowIfCancellationRequested();
@@ -530,7 +530,7 @@ namespace OblaRo.ViewModels
 				currentRecord = Record.GetAttachmentOrSelf(currentNode.Item);
 				if (currentRecord?.IsEquivalent(record) == true)
 					return currentNode;
-				await currentNode.SyncChildNodes(force: false, updateSorting: true);
+				await currentNode.SyncChildNodes(rebuild: false, autoExpand: true);
 				// A child matching the record, directly or through its attachment, ends the search
 				// one level early.
 				if ((from n in currentNode.Children where Record.GetAttachmentOrSelf(n.Item).IsEquivalent(record) || n.Item.IsEquivalent(record) select n).OfType<TreeRecordViewModel>().FirstOrDefault() is { } selfChild)
@@ -631,14 +631,14 @@ namespace OblaRo.ViewModels
 		{
 			IParentRecord childParent = GetParentForChildItemsInternal(Item);
 			if (childParent == null || childParent.HasLoadedChildren || !AutoLoadChildren)
-				return childParent?.Children?.ToReadOnly() ?? ReadOnlyArray<ICaseRecord>.Empty;
+				return childParent?.Children?.ToReadOnly<ICaseRecord>() ?? ReadOnlyArray<ICaseRecord>.Empty;
 			if (childParent.ChildCount != childParent.Children.Count || !childParent.Children.ReadOnly.All(c => c != null))
 				if (!ViewModelContext.Case.TryHold(out ICaseContext caseContext))
 					return ReadOnlyArray<ICaseRecord>.Empty;
 				else
 					using (caseContext)
 						await childParent.LoadChildren(caseContext.Repository);
-			return childParent.Children.ToReadOnly();
+			return childParent.Children.ToReadOnly<ICaseRecord>();
 		}
 
 		protected override IParent GetParentForChildItems(ICaseRecord item) => GetParentForChildItemsInternal(item);
@@ -657,7 +657,7 @@ namespace OblaRo.ViewModels
 					}
 					catch (Exception ex)
 					{
-						Log.Handle(ex, ResultCodeTags.IOError);
+						Log.Handle(ex, LogAspect.FileIO);
 					}
 				}
 			}
@@ -724,7 +724,7 @@ namespace OblaRo.ViewModels
 		/// </summary>
 		private static IAdmittableRecord GetAdmittableParent(ICaseRecord item)
 		{
-			return Record.GetAttachmentOrSelf(item, ownsAttachment: true) is IChildMediaRecord media and not IAdmittableRecord
+			return Record.GetAttachmentOrSelf(item, recursive: true) is IChildMediaRecord media and not IAdmittableRecord
 				? media.Parent as IAdmittableRecord
 				: null;
 		}
@@ -853,7 +853,7 @@ namespace OblaRo.ViewModels
 				}
 				return;
 			}
-			await SyncChildNodes(force: true, updateSorting: false);
+			await SyncChildNodes(rebuild: true, autoExpand: false);
 		}
 
 		protected sealed override void OnViewAppeared() => base.OnViewAppeared();
@@ -883,7 +883,7 @@ namespace OblaRo.ViewModels
 				ITreeRecordRootViewModel root = oldParent as ITreeRecordRootViewModel;
 				Guard.IsNotNull(root, nameof(root));
 				Guard.IsOfType<Notebook>(nodes.FirstOrDefault()?.Item, "firstItem");
-				ChildRecordList<Notebook, Notebook> newOrder = new ChildRecordList<Notebook, Notebook>(root: null);
+				ChildRecordList<Notebook, Notebook> newOrder = new ChildRecordList<Notebook, Notebook>(owner: null);
 				IReadOnlyArray<Notebook> existing = ((ITreeRecordViewModel)root).Children.ReadOnly.SelectToReadOnly(c => (Notebook)c.Item);
 				IReadOnlyArray<Notebook> dragging = nodes.SelectToReadOnly(n => (Notebook)n.Item);
 				newOrder.SetItems(existing);
@@ -961,7 +961,7 @@ namespace OblaRo.ViewModels
 					ITreeRecordRootViewModel root = target as ITreeRecordRootViewModel;
 					Guard.IsNotNull(root, nameof(root));
 					Guard.IsOfType<Notebook>(sources.FirstOrDefault()?.Item, "firstItem");
-					ChildRecordList<Notebook, Notebook> newRootOrder = new ChildRecordList<Notebook, Notebook>(root: null);
+					ChildRecordList<Notebook, Notebook> newRootOrder = new ChildRecordList<Notebook, Notebook>(owner: null);
 					IReadOnlyArray<Notebook> existingRootNotebooks = ((ITreeRecordViewModel)root).Children.ReadOnly.SelectToReadOnly(c => (Notebook)c.Item);
 					IReadOnlyArray<Notebook> draggingRootNotebooks = sources.SelectToReadOnly(n => (Notebook)n.Item);
 					newRootOrder.SetItems(existingRootNotebooks);
@@ -1020,7 +1020,7 @@ namespace OblaRo.ViewModels
 					if (result is IL1Media depositionOrTrove)
 					{
 						await depositionOrTrove.LoadChildren(caseContext.Repository, status.CancellationToken);
-						deposedSources.AddRange(depositionOrTrove.Children.ReadOnly.ToReadOnly());
+						deposedSources.AddRange(depositionOrTrove.Children.ReadOnly.OfType<ICaseRecord>());
 					}
 					else
 						deposedSources.Add(s);
@@ -1046,7 +1046,7 @@ namespace OblaRo.ViewModels
 						parentMedia = parentMediaEntity;
 					else if (Record.GetAttachmentOrSelf(entity) is IMediaRecord attachmentMediaEntity && target.CanChildHaveAttachment(attachmentMediaEntity))
 						parentMedia = attachmentMediaEntity;
-					else if (Record.GetAttachmentOrSelf(entity, ownsAttachment: false) is IMediaRecord syncMediaEntity && target.CanChildHaveAttachment(syncMediaEntity))
+					else if (Record.GetAttachmentOrSelf(entity, recursive: false) is IMediaRecord syncMediaEntity && target.CanChildHaveAttachment(syncMediaEntity))
 						parentMedia = syncMediaEntity;
 					if (parentMedia != null)
 					{
@@ -1070,7 +1070,7 @@ namespace OblaRo.ViewModels
 							if (entityAsScene.OwnsAttachment == true)
 							{
 								IMediaRecord attachment = entityAsScene.Attachment;
-								parentMedia = (IMediaRecord)attachment?.Clone(disassociate: true);
+								parentMedia = (IMediaRecord)attachment?.Clone(true, true);
 								if (attachment is IChildRecord childAttachment)
 								{
 									if (childAttachment.HasParent == true)
@@ -1092,7 +1092,7 @@ namespace OblaRo.ViewModels
 								cloned.Add(parentMedia);
 								if (attachment is IHasLimit attachmentWithLimit)
 								{
-									Limit limitClone = (Limit)attachmentWithLimit.Limit.Clone(disassociate: true);
+									Limit limitClone = (Limit)attachmentWithLimit.Limit.Clone(true, true);
 									((IHasLimit)(object)parentMedia).Limit = limitClone;
 									cloned.Add(limitClone);
 									if (attachmentWithLimit is Designation designationItem)
@@ -1118,7 +1118,7 @@ namespace OblaRo.ViewModels
 								if (attachment is IParentRecord attachmentParent && attachment.HasChildren)
 								{
 									await attachmentParent.LoadChildren(repo);
-									IReadOnlyArray<IRecord> cloneChildren = attachmentParent.Children.ReadOnly.SelectToReadOnly(l => l.Clone(disassociate: true));
+									IReadOnlyArray<IRecord> cloneChildren = attachmentParent.Children.ReadOnly.SelectToReadOnly(l => l.Clone(true, true));
 									((IIndexedList)((IParentRecord)parentMedia).Children).SetItems(cloneChildren);
 									((IChildRecordListBase)((IParentRecord)parentMedia).Children).ReassignDisplayOrder();
 									cloned.AddRange(cloneChildren);
@@ -1134,9 +1134,9 @@ namespace OblaRo.ViewModels
 						IChildRecord newChild = null;
 						if (entity is IChildRecord entityChild && target.CanHaveChild(entityChild))
 							newChild = entityChild;
-						else if (Record.GetAttachmentOrSelf(entity, ownsAttachment: false) is IChildRecord attachmentEntityChild && target.CanHaveChild(attachmentEntityChild))
+						else if (Record.GetAttachmentOrSelf(entity, recursive: false) is IChildRecord attachmentEntityChild && target.CanHaveChild(attachmentEntityChild))
 							newChild = attachmentEntityChild;
-						else if (Record.GetAttachmentOrSelf(entity, ownsAttachment: true) is IChildRecord syncEntityChild && target.CanHaveChild(syncEntityChild))
+						else if (Record.GetAttachmentOrSelf(entity, recursive: true) is IChildRecord syncEntityChild && target.CanHaveChild(syncEntityChild))
 							newChild = syncEntityChild;
 						if (newChild != null)
 						{
@@ -1274,7 +1274,7 @@ namespace OblaRo.ViewModels
 				return null;
 			// Otherwise the owned attachment, or the record itself, is the parent when it is an
 			// IParentRecord.
-			return Record.GetAttachmentOrSelf(item, ownsAttachment: true) as IParentRecord;
+			return Record.GetAttachmentOrSelf(item, recursive: true) as IParentRecord;
 		}
 
 		/// <summary>
@@ -1380,13 +1380,13 @@ namespace OblaRo.ViewModels
 
 		public bool IsAdmitted
 		{
-			get => IsAdmittable && Record.GetAttachmentOrSelf(Item, ownsAttachment: true) is IMediaRecord { IsAdmitted: true };
+			get => IsAdmittable && Record.GetAttachmentOrSelf(Item, recursive: true) is IMediaRecord { IsAdmitted: true };
 		}
 
 		public bool IsAdmittedByParentOnly
 		{
 			get =>
-				Record.GetAttachmentOrSelf(Item, ownsAttachment: true) is IChildMediaRecord media
+				Record.GetAttachmentOrSelf(Item, recursive: true) is IChildMediaRecord media
 				and not IAdmittableRecord
 				&& media.Parent is IAdmittableRecord { IsAdmitted: true };
 		}
@@ -1401,12 +1401,12 @@ namespace OblaRo.ViewModels
 
 		public bool IsAdmittable
 		{
-			get => Record.GetAttachmentOrSelf(Item, ownsAttachment: true) is IAdmittableRecord || IsAdmittableByParentOnly;
+			get => Record.GetAttachmentOrSelf(Item, recursive: true) is IAdmittableRecord || IsAdmittableByParentOnly;
 		}
 
 		public bool IsAdmittableByParentOnly
 		{
-			get => Record.GetAttachmentOrSelf(Item, ownsAttachment: true) is IChildMediaRecord media
+			get => Record.GetAttachmentOrSelf(Item, recursive: true) is IChildMediaRecord media
 				and not IAdmittableRecord
 				&& media.Parent is IAdmittableRecord;
 		}
@@ -1425,7 +1425,7 @@ namespace OblaRo.ViewModels
 		{
 			get
 			{
-				if ((Record.GetAttachmentOrSelf(Item, ownsAttachment: true) as IMediaRecord)?.AdmittedOn is not { } stamp)
+				if ((Record.GetAttachmentOrSelf(Item, recursive: true) as IMediaRecord)?.AdmittedOn is not { } stamp)
 					return string.Empty;
 				stamp = stamp.ToLocalTime();
 				var apm = stamp.ToLocalTime().ToString("tt").ToLower();

@@ -10,6 +10,20 @@ public partial class WriteablePropertyValue : PropertyValue
     {
     }
 
+    /// <summary>
+    /// A value shown as <paramref name="value"/> that edits <paramref name="field"/> of
+    /// <paramref name="record"/>; it is writeable, as text, unless the field is read-only.
+    /// </summary>
+    protected WriteablePropertyValue(string name, string? value, DataField field, IRecord record, PropertiesViewModel vm)
+        : base(name, value)
+    {
+        this.Field = field;
+        this.Record = record;
+        this.ViewModel = vm;
+        this.IsWriteable = field?.IsReadOnly == false;
+        this.CanEditAsText = this.IsWriteable;
+    }
+
     public virtual Task ShowPopupEditor()
         => Task.CompletedTask;
 
@@ -18,7 +32,7 @@ public partial class WriteablePropertyValue : PropertyValue
     /// </summary>
     public void RefreshValue(string? value)
     {
-        if (this.Field?.CanSetValue != true)
+        if (this.Field?.IsReadOnly != false)
         {
             return;
         }
@@ -44,7 +58,7 @@ public partial class WriteablePropertyValue : PropertyValue
 
     protected async Task SetValue(object? value)
     {
-        if (this.Field?.CanSetValue != true)
+        if (this.Field?.IsReadOnly != false)
         {
             return;
         }

@@ -100,7 +100,7 @@ public sealed partial class WebApiClient : ServiceBase, IWebApiClient
         walletId,
         entitlementPolicyId,
         activation,
-        utcOffsetMinutes: LocalUtcOffsetMinutes()),
+        UtcOffsetMinutes: LocalUtcOffsetMinutes()),
       options: ApiCallOptions.Idempotent,
       ct: ct,
       walletToken: walletToken,
@@ -129,6 +129,25 @@ public sealed partial class WebApiClient : ServiceBase, IWebApiClient
       ct: ct);
 
   /// <summary>
+  /// Reads the intent's result again and again until its status has left Created and Checkout,
+  /// or until the timeout (two minutes when none is given) has run out; the last result read is
+  /// returned either way.
+  /// </summary>
+  private async Task<T> PollCheckoutResult<T>(string path, Func<T, IntentStatusDto> status,
+    TimeSpan? timeout, CancellationToken ct)
+  {
+    var deadline = DateTime.UtcNow + (timeout ?? TimeSpan.FromMinutes(2));
+    while (true)
+    {
+      var result = await GetApi<T>(path, ApiCallOptions.None, ct);
+      if (status(result) is not (IntentStatusDto.Created or IntentStatusDto.Checkout)
+          || DateTime.UtcNow >= deadline)
+        return result;
+      await Task.Delay(TimeSpan.FromSeconds(2), ct);
+    }
+  }
+
+  /// <summary>
   /// Truncates to whole minutes and bounds to -720..840; UTC+05:30 gives 330.
   /// </summary>
   internal static int LocalUtcOffsetMinutes()
@@ -139,7 +158,7 @@ public sealed partial class WebApiClient : ServiceBase, IWebApiClient
     string walletToken, CancellationToken ct = default)
   {
     return CallApi<EntitlementsPageV2Dto>(HttpMethod.Post, _entitlementEndpoints, new RetrieveEntitlementsV2Request(walletId,
-        utcOffsetMinutes: LocalUtcOffsetMinutes()),
+        UtcOffsetMinutes: LocalUtcOffsetMinutes()),
       options: ApiCallOptions.None,
       ct: ct,
       walletToken: walletToken);

@@ -8,5 +8,7 @@ public enum PrefetchPriority
     Low,
     Normal,
     High,
+    /// <summary>Next to what is shown, such as the adjacent page.</summary>
+    Urgent,
     Immediate,
 }

@@ -3,7 +3,7 @@ namespace OblaRo.Collections.Specialized;
 /// <summary>
 /// Carries the changes made to a collection in one step.
 /// </summary>
-public class CollectionChangeEventArgs : EventArgs
+public class CollectionChangeEventArgs : EventArgs, ICanCoalesceValue<CollectionChangeEventArgs>
 {
     public CollectionChangeEventArgs(ICollectionChanges changes)
     {
@@ -17,6 +17,16 @@ public class CollectionChangeEventArgs : EventArgs
     public IReadOnlyArray Removed => Changes.Removed;
 
     public static CollectionChangeEventArgs<T> Create<T>(ICollectionChanges<T> changes) => new(changes);
+
+    /// <summary>
+    /// Always succeeds: the merged args hold this instance's changes, then the incoming ones, with
+    /// an add that a later remove undoes dropped.
+    /// </summary>
+    public bool TryCoalesce(CollectionChangeEventArgs value, out CollectionChangeEventArgs coalesced)
+    {
+        coalesced = new CollectionChangeEventArgs(new CollectionChanges(Changes.Changes.Concat(value.Changes.Changes).ToList()));
+        return true;
+    }
 }
 
 /// <summary>

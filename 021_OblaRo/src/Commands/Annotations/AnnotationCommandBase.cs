@@ -75,7 +75,7 @@ public abstract class AnnotationCommandBase : PresentationViewModelCommandBase {
 			return Task.FromResult(CommandResult.Cancelled);
 		}
 
-		contentHost.Attach(afterComposition!, AttachMode.Quiet);
+		contentHost.Attach(afterComposition!, AttachMode.PreserveClocks);
 
 		viewModel.AddUndoAction(beforeComposition, afterComposition!, contentHost, this);
 		return Task.FromResult(CommandResult.Completed);
@@ -119,7 +119,7 @@ public abstract class AnnotationCommandBase : PresentationViewModelCommandBase {
 
 		// The offset is baked into the clone's geometry and clipping mask.
 		var cloneOffsetMatrix = new Spatial.ScaleTranslateMatrix(new Spatial.Vector(1.0f), new Spatial.Vector(cloneOffset, cloneOffset));
-		var cloneBuilder = VisualBuilder.FromVisual(hovered, cloneIdentity: true);
+		var cloneBuilder = VisualBuilder.FromVisual(hovered, generateNewIds: true);
 		cloneBuilder.Geometry = cloneBuilder.Geometry.Transform(cloneOffsetMatrix);
 		// The mask moves with the geometry so the clip stays aligned with the shifted shape.
 		cloneBuilder.ClippingMask = cloneBuilder.ClippingMask.Transform(cloneOffsetMatrix);
@@ -130,7 +130,7 @@ public abstract class AnnotationCommandBase : PresentationViewModelCommandBase {
 			return Task.FromResult(CommandResult.Cancelled);
 		}
 
-		contentHost.Attach(afterComposition!, AttachMode.Quiet);
+		contentHost.Attach(afterComposition!, AttachMode.PreserveClocks);
 
 		// The undo label uses the key's second segment when present and falls back to "Duplicate
 		// Annotation".

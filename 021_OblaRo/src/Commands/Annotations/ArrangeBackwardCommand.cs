@@ -111,7 +111,7 @@ public class ArrangeToBackCommand : AnnotationCommandBase, IArrangeToBackCommand
 			}
 
 			// toBottom makes this a move to the bottom of the stack instead of a single step.
-			var canvasChange = drawing.SendBackward(toBottom: true);
+			var canvasChange = drawing.SendBackward(toBack: true);
 			viewModel.AddUndoAction(canvasChange, this);
 			return Task.FromResult(CommandResult.Completed);
 		}
@@ -149,7 +149,7 @@ public class ArrangeToFrontCommand : AnnotationCommandBase, IArrangeToFrontComma
 			}
 
 			// toTop makes this a move to the top of the stack instead of a single step.
-			var canvasChange = drawing.BringForward(toTop: true);
+			var canvasChange = drawing.BringForward(toFront: true);
 			viewModel.AddUndoAction(canvasChange, this);
 			return Task.FromResult(CommandResult.Completed);
 		}

@@ -57,7 +57,7 @@ public class DuplicateContextualCommand : AnnotationCommandBase, IDuplicateConte
 
             added.Add(cloned);
             parent.Children.Add(cloned);
-            changes.Add(CanvasChange.Create(added: cloned, removed: null, parent));
+            changes.Add(CanvasChange.Create(addedChild: cloned, removedChild: null, parent));
         }
 
         // A single copy gets an undo entry named after it. Several copies are grouped into one

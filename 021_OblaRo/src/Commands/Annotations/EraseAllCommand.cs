@@ -40,7 +40,7 @@ public class EraseAllCommand : EraseCommandBase, IEraseAllCommand
         {
             // The annotations are recorded before Children is cleared. In the other order the
             // change would list nothing and undo could not restore them.
-            changes.Add(CanvasChange.Create(removed: ReadOnlyArray.ToReadOnly(item.Children.OfType<Annotation>()), parent: item));
+            changes.Add(CanvasChange.Create(addedChildren: null, removedChildren: ReadOnlyArray.ToReadOnly(item.Children.OfType<Annotation>()), parent: item));
             item.Children.Clear();
         }
 

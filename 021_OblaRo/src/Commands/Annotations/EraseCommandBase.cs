@@ -147,7 +147,7 @@ public abstract class EraseCommandBase : AnnotationCommandBase
             return Task.FromResult(CommandResult.Cancelled);
 
         // Commit the new composition and record it as one undo step.
-        host.Attach(composition, AttachMode.Apply);
+        host.Attach(composition, AttachMode.PreserveClocks);
         // The undo step holds the composition from before all removals and the one after them.
         viewModel.AddUndoAction(originalComposition, composition, host, this);
 

@@ -43,7 +43,7 @@ public class EraseContextualCommand : EraseCommandBase, IEraseContextualCommand
             // Parent is read before Remove, so the change and the undo entry keep the drawing the
             // annotation came from.
             parents.Add(annotation.Parent!);
-            changes.Add(CanvasChange.Create(added: null, removed: annotation!, parent: annotation.Parent!));
+            changes.Add(CanvasChange.Create(addedChild: null, removedChild: annotation!, parent: annotation.Parent!));
             annotation.Parent?.Children.Remove(annotation);
         }
 

@@ -28,9 +28,9 @@ public class SpotlightToolCommand : PresentationCommandBase, ISpotlightToolComma
         // The active tool is kept in shared application settings, so this toggle changes the tool
         // for everything reading them.
         var toolSettings = CommandContext.AppSettings.Presentation.ToolSettings;
-        // Switching off always selects Distance, not whichever tool was active before Spotlight.
+        // Switching off always selects Select, not whichever tool was active before Spotlight.
         toolSettings.Tool = toolSettings.Tool == PresentationTool.Spotlight
-            ? PresentationTool.Distance
+            ? PresentationTool.Select
             : PresentationTool.Spotlight;
         // The change is synchronous and always reports completed.
         return Task.FromResult(CommandResult.Completed);

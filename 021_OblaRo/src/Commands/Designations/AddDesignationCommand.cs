@@ -33,7 +33,7 @@ public class AddDesignationCommand : CaseScopedCommand, IAddDesignationCommand
             return CommandResult.Cancelled;
         }
         // The added selection is made the active designation.
-        await viewModel.AddSelection(setActive: true);
+        await viewModel.AddSelection(scrollTo: true);
         return CommandResult.Completed;
     }
 }

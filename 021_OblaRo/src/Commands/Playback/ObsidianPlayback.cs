@@ -131,8 +131,8 @@ internal static class ObsidianPlayback
     public static float GetShuttleRate(ICanvasViewModel viewModel)
     {
         var status = viewModel.ContentHost.Playback.PlaybackStatus;
-        // Any state other than Shuttling yields 0, whatever the current rate.
-        return status.State == PlaybackState.Shuttling ? status.PlaybackRate : 0f;
+        // The host reports a shuttle as Playing at a negative rate; anything else yields 0.
+        return status.State == PlaybackState.Playing && status.PlaybackRate < 0 ? status.PlaybackRate : 0f;
     }
 
     /// <summary>

@@ -142,7 +142,7 @@ public class SeekToPositionCommand : PresentationCommandBase, ISeekToPositionCom
                         ?.FindFirstDescendant<AudiovisualDrawing>()
                         ?.Media;
 
-                    currentMedia ??= (viewModel.Content.ActiveCanvas as IScriptCanvas)
+                    currentMedia ??= (viewModel.Content.ActiveCanvas as ScriptCanvas)
                         ?.FindFirstDescendant<AudiovisualDrawing>()
                         ?.Media;
 

@@ -62,7 +62,7 @@ internal static class AddPane
 
         // The updated composition must be attached before the messages below are posted, because
         // they refer to a pane index that only exists in the updated composition.
-        host.Attach(updated, AttachMode.ResetHistory);
+        host.Attach(updated, AttachMode.PreserveClocks);
 
         // The new pane is appended, so its index is the previous pane count.
         host.Post(new SetActivePaneMessage(paneCountBefore));
@@ -77,7 +77,7 @@ internal static class AddPane
             // Switch to the Select tool so the just-added pane is immediately selectable.
             viewModel.SetPresentationTool(PresentationTool.Select);
 
-            host.Post(new SetPaneLayoutEditMessage(enabled: true, paneIndex: paneCountBefore));
+            host.Post(new SetPaneLayoutEditMessage(Enabled: true, PaneIndex: paneCountBefore));
         }
 
         // The undo step is recorded last and only on success, holding both the before and after

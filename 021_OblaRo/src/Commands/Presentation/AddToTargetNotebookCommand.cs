@@ -70,7 +70,7 @@ namespace OblaRo.Commands.Presentation
                 // The last added notebook is shown, but the parent comes from the first one. A
                 // non-null parent means at least one notebook was added, so Last() cannot throw
                 // here.
-                var message = new ShowInMediaBarMessage(addedNotebooks.Last(), parent, exactMatch: false, select: true, expand: true, shouldAttachThumbnails: true);
+                var message = new ShowInMediaBarMessage(addedNotebooks.Last(), parent);
                 // The send is not awaited, so the command completes without waiting for the media
                 // bar.
                 this.CommandContext.Messenger.SendAsync(message).HandleFaulted();

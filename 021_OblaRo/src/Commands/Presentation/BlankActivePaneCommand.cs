@@ -78,7 +78,7 @@ namespace OblaRo.Commands.Presentation
                 // paneVisual comes from the old composition, so its IsVisible below still holds
                 // the state before the toggle. True means this call is blanking, and that decides
                 // the pause and the undo title.
-                host.Attach(newComposition, AttachMode.PreserveMotion);
+                host.Attach(newComposition, AttachMode.PreserveClocks);
 
                 // When blanking, npause media (if any)
                 if (paneVisual.IsVisible && composition.MediaClockDriver is SemanticKey mediaKey && paneVisual.FindFirstVisual(mediaKey) is not null)
@@ -143,7 +143,7 @@ namespace OblaRo.Commands.Presentation
                 // If no display is selected, focus is left unchanged.
                 var activePresentation = viewModel.PresentationContext.Displays.FirstOrDefault(d => d.IsSelected);
                 if (activePresentation is not null)
-                    await CommandContext.NavigationService.SetFocus(activePresentation, ignoreMainWindow: true);
+                    await CommandContext.NavigationService.SetFocus(activePresentation, hasFocus: true);
             }
 
             // Return success

@@ -44,7 +44,7 @@ public class BlankPresentationCommand : Command, IBlankPresentationCommand
             if (!presentation.Composer.TryApply(current, cmd, out Composition updated))
                 return CommandResult.Cancelled;
 
-            host.Attach(updated, AttachMode.Immediate);
+            host.Attach(updated, AttachMode.PreserveClocks);
             // Playback is paused only when blanking; unblanking does not post a resume.
             if (wasVisible)
                 host.Post(new PauseMessage());
@@ -56,7 +56,7 @@ public class BlankPresentationCommand : Command, IBlankPresentationCommand
             if (CommandContext.NavigationService.HotkeyFocusedViewModel is not IPresentationDisplayViewModelBase &&
                 presentation.Displays.FirstOrDefault(d => d.IsSelected) is { } selectedDisplay)
             {
-                await CommandContext.NavigationService.SetFocus(selectedDisplay, focus: true);
+                await CommandContext.NavigationService.SetFocus(selectedDisplay, hasFocus: true);
             }
 
             return CommandResult.Completed;
@@ -81,7 +81,7 @@ public class BlankPresentationCommand : Command, IBlankPresentationCommand
             if (CommandContext.NavigationService.HotkeyFocusedViewModel is not IPresentationDisplayViewModelBase
                 && presentation.Displays.FirstOrDefault(d => d.IsSelected) is { } selectedDisplay)
             {
-                await CommandContext.NavigationService.SetFocus(selectedDisplay, focus: true);
+                await CommandContext.NavigationService.SetFocus(selectedDisplay, hasFocus: true);
             }
         }
 

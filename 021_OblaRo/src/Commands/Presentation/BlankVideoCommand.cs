@@ -85,7 +85,7 @@ public class BlankVideoCommand : PresentationViewModelCommandBase, IBlankVideoCo
         if (!viewModel.ViewModelContext.Composer.TryApply(composition, command, out Composition updated))
             return CommandResult.Cancelled;
 
-        host.Attach(updated, AttachMode.Immediate);
+        host.Attach(updated, AttachMode.PreserveClocks);
         viewModel.AddUndoAction(composition, updated, host,
             new UserAction(wasVisible ? "Hide Video" : "Show Video"));
 

@@ -37,7 +37,7 @@ public class ClearViewerCommand : Command, IClearViewerCommand
             // restore it.
             Composition composition = viewer.ContentHost.State.Composition;
             var empty = Composition.Empty;
-            viewer.ContentHost.Attach(empty, AttachMode.Immediate);
+            viewer.ContentHost.Attach(empty, AttachMode.PreserveClocks);
             viewer.AddUndoAction(composition, empty, viewer.ContentHost, this);
             return CommandResult.Completed;
         }

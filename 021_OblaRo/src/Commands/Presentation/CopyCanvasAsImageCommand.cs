@@ -36,7 +36,7 @@ public class CopyCanvasAsImageCommand : PresentationViewModelCommandBase, ICopyC
 
         if (Globals.HasFeature_Obsidian)
         {
-            using Raster raster = await viewModel.ContentHost.Capture(RasterEncoding.Flat32bppArgb, CaptureContent.Full, status.CancellationToken);
+            using Raster raster = await viewModel.ContentHost.Capture(RasterEncoding.Raw, CaptureContent.Full, status.CancellationToken);
             await _clipboard.Set(raster);
         }
         else

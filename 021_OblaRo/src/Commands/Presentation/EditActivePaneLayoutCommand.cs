@@ -85,7 +85,7 @@ public class EditActivePaneLayoutCommand : PresentationViewModelCommandBase,
         // is recorded only when anchoring actually produced a new composition.
         if (!ReferenceEquals(updated, composition))
         {
-            host.Attach(updated, AttachMode.Load);
+            host.Attach(updated, AttachMode.PreserveClocks);
             viewModel.AddUndoAction(composition, updated, host, this);
         }
 

@@ -66,7 +66,7 @@ namespace OblaRo.Commands.Presentation
 				if ( !viewModel.ViewModelContext.Composer.TryApply(composition, new OblaRo.Presentation.Commands.UnsplitPanesCommand(activePaneIndex), out var newComposition) )
 					return Task.FromResult(CommandResult.Cancelled);
 
-				host.Attach(newComposition, AttachMode.Reconfigure);
+				host.Attach(newComposition, AttachMode.PreserveClocks);
 				// Active pane index resets to 0 inside the new composition; push that into
 				// the channel so the interaction store doesn't reference a removed pane.
 				host.Post(new OblaRo.Presentation.Interaction.SetActivePaneMessage(0));
@@ -119,7 +119,7 @@ namespace OblaRo.Commands.Presentation
 					if ( !viewModel.ViewModelContext.Composer.TryApply(oldComposition, command, out var newComposition) )
 						return Task.FromResult(CommandResult.Cancelled);
 
-					viewModel.ContentHost.Attach(newComposition, AttachMode.Reconfigure);
+					viewModel.ContentHost.Attach(newComposition, AttachMode.PreserveClocks);
 
 					// Focus the newly created trailing pane.
 					var panesVisual = newComposition.Root.FindFirstVisual(static v => v.IsPanes());

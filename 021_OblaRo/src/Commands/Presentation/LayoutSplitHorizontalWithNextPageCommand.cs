@@ -66,7 +66,7 @@ public class LayoutSplitHorizontalWithNextPageCommand : PresentationViewModelCom
     var activeMedia = activePane?.ActiveMedia;
     // Only this exact top-anchored, fit-to-width layout is moved to the bottom; any other layout
     // is left as it is.
-    if (activeMedia?.Layout is FitLayout { Fit: FitMode.Fit, FitRange.IsAtTop: true, HorizontalAlign: HorizontalAlign.Fit, VerticalAlign: VerticalAlign.Top })
+    if (activeMedia?.Layout is FitLayout { Fit: Drawing.Fit.Scaled, FitRange.IsAtTop: true, HorizontalAlign: Drawing.HorizontalAlign.Fit, VerticalAlign: Drawing.VerticalAlign.Top })
     {
       splitChange = CanvasChange.Create(splitChange, FitLayout.ShowFullWidthAtBottom(activeMedia));
     }

@@ -1,5 +1,6 @@
 using OblaRo.Commands;
 using OblaRo.Drawing;
+using OblaRo.Graphics;
 using OblaRo.Presentation;
 using OblaRo.Presentation.Commands;
 using OblaRo.ViewModels.Presentation;

@@ -81,7 +81,7 @@ public class LayoutSplitVerticalWithNextPageCommand : PresentationViewModelComma
         // activated; then only the split is recorded for undo.
         if (nextRecord != null && canvas?.MediaContainer?.TrySetActivePane(newPane) == true)
         {
-            var mediaChange = await viewModel.Content.ShowMedia(nextRecord, controlStyle: null);
+            var mediaChange = await viewModel.Content.ShowMedia(nextRecord);
             // Merging both changes lets one undo revert the split and the shown page together.
             change = CanvasChange.Create(change, mediaChange);
         }

@@ -255,7 +255,7 @@ public static class PresentationCommandHelper
         else {
             // The show is started before the media bar message is sent and awaited after it, so
             // the message does not wait for the show.
-            var task = viewModel.Content.ShowMedia(record, replaceActiveMedia: true);
+            var task = viewModel.Content.ShowMedia(record, reuseActivePaneIfPossible: true);
 
             if (showInMediaBar) {
                 var message = new ShowInMediaBarMessage(record);

@@ -279,15 +279,15 @@ public class PublishAsTextCommand : RecordCommandBase<IPublishCommandParameter>,
             if (Globals.HasFeature_Obsidian)
             {
                 // Collect the designation lines of every scene in the group.
-                var lines = new List<TranscriptLine>();
+                var designationLines = new List<TranscriptLine>();
                 foreach (var scene in scenes)
                 {
                     // Scenes without a Designation contribute no lines.
                     if (scene.Attachment is Designation designation)
-                        lines.AddRange(designation.GetDesignationLines(false));
+                        designationLines.AddRange(designation.GetDesignationLines(false));
                 }
 
-                return PublishTranscriptTextObsidian(prez, "transcript-text/" + scenes[0].Barcode, lines, settings, undoCaption, scenes[0].ToDisplayInfo());
+                return PublishTranscriptTextObsidian(prez, "transcript-text/" + scenes[0].Barcode, designationLines, settings, undoCaption, scenes[0].ToDisplayInfo());
             }
 
             var result = await prez.PresentationContent.ShowTranscriptText(scenes, settings: settings, transition: null);
@@ -309,7 +309,7 @@ public class PublishAsTextCommand : RecordCommandBase<IPublishCommandParameter>,
         {
             // Work on an isolated deep copy so the depo's own line tree is left
             // untouched by building the impeachment.
-            var depoClone = depo.Clone(deep: true);
+            var depoClone = depo.Clone(deepCopy: true);
 
             using (var repo = await caseContext.Repository.OpenRead())
                 await depoClone.LoadChildren(repo);
@@ -317,7 +317,7 @@ public class PublishAsTextCommand : RecordCommandBase<IPublishCommandParameter>,
             var impeachment = await TranscriptToolkit.CreateImpeachmentScript(depoClone, lines, caseContext);
             // Only the first scene of the impeachment script is used. Null when the toolkit
             // returns no script.
-            return impeachment?.GetScenes().FirstOrDefault();
+            return impeachment is null ? null : ScriptScenes.GetScenes(impeachment).FirstOrDefault();
         }
         catch (Exception ex)
         {

@@ -448,7 +448,7 @@ public class PublishCommand : RecordCommandBase<IPublishCommandParameter>, IPubl
 
                 // Showing and unblanking are combined into one undo step. Audiovisuals do not
                 // auto-play when publishing a single pane as full.
-                var showChange = await canvas.ShowLinkedMedia(clones, playAudiovisuals: !publishSinglePaneAsFull);
+                var showChange = await canvas.ShowLinkedMedia(clones, reuseActivePanesIfPossible: !publishSinglePaneAsFull);
                 await prez.StartPresenting(playListMode: false);
                 var unblank = prez.PresentationContent.Unblank();
                 var combinedChange = CanvasChange.Create(showChange, unblank);
@@ -552,9 +552,9 @@ public class PublishCommand : RecordCommandBase<IPublishCommandParameter>, IPubl
         }
         else
         {
-            // Only the active pane is cloned, with its timeline but without audio controller or
-            // partner panes. Existing presentation panes are reused unless publishing as full.
-            var clone = (MediaPane) viewerContent.ActivePane!.Clone(true, cloneAudioController: false, clonePartnerPanes: false, cloneTimeline: true);
+            // Only the active pane is cloned, deeply and under a new id, with its children and
+            // media. Existing presentation panes are reused unless publishing as full.
+            var clone = (MediaPane) viewerContent.ActivePane!.Clone(true, doNotIncludeChildren: false, doNotIncludeMedia: false, deepCopy: true);
             bool reuseExistingPanesIfPossible = !publishSinglePaneAsFull;
 
             if (publishSinglePaneAsFull)

@@ -52,7 +52,7 @@ namespace OblaRo.Commands.Presentation
 			IReadOnlyArray<IMediaRecord?> records = GetRecords<IMediaRecord?>(param);
 			// A selected script wins over any selected scene. A scene publishes its parent script,
 			// starting at that scene's child index.
-			IMediaRecord? firstMedia = records.OfType<IScriptRecord?>().FirstOrDefault() 
+			IMediaRecord? firstMedia = (IMediaRecord?)records.OfType<IScriptRecord?>().FirstOrDefault() 
 				?? records.OfType<ISceneRecord?>().FirstOrDefault();
 			IScriptRecord? toScript =  firstMedia as IScriptRecord ?? (firstMedia as ISceneRecord)?.Parent;
 			if (firstMedia is null || toScript is null || !await prez.CanPublish(firstMedia)) return CommandResult.Cancelled;

@@ -75,7 +75,7 @@ namespace OblaRo.Commands.Presentation
 				return Task.FromResult(CommandResult.Cancelled);
 			}
 
-			host.Attach(newComposition, OblaRo.Graphics.Composition.AttachMode.ReplaceComposition);
+			host.Attach(newComposition, OblaRo.Graphics.Composition.AttachMode.PreserveClocks);
 			// After removing one of paneCount panes, valid indices are 0 to paneCount - 2, so a
 			// removed last pane moves selection back one. With 3 panes and index 2 removed, pane 1
 			// becomes active; with index 0 removed, the old pane 1 becomes index 0.

@@ -24,6 +24,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Humanizer;
 
 namespace OblaRo.Commands.Presentation
 {
@@ -45,7 +46,7 @@ namespace OblaRo.Commands.Presentation
         {
             var composition = viewModel?.ContentHost?.State.Composition;
             // A missing, empty or hidden composition reports nothing shown, with all flags false.
-            if (composition == null || composition == Composition.Composition.Empty || !composition.Root.IsVisible)
+            if (composition == null || composition == Graphics.Composition.Composition.Empty || !composition.Root.IsVisible)
             {
                 return default;
             }
@@ -84,9 +85,9 @@ namespace OblaRo.Commands.Presentation
                 var isLevel3 = MediaId.TryParse(hint?.DisplayInfo?.MediaId, out var id) && id.Level == 3;
 
                 // Other kinds leave every flag unchanged.
-                switch (descriptor.Kind)
+                switch (descriptor)
                 {
-                    case MediaDescriptorKind.Image or MediaDescriptorKind.Map or MediaDescriptorKind.Model:
+                    case MediaDescriptor.Image or MediaDescriptor.Model:
                         hasPage = true;
                         hasExistingPageAnnotation |= isLevel3;
                         // A time-based page also counts as audiovisual, so one pane can set both
@@ -99,8 +100,8 @@ namespace OblaRo.Commands.Presentation
                         hasAudiovisual = true;
                         hasExistingClip |= isLevel3;
                         break;
-                    case MediaDescriptorKind.Clip:
-                    case MediaDescriptorKind.Audiovisual:
+                    case MediaDescriptor.Clip:
+                    case MediaDescriptor.Audiovisual:
                         hasAudiovisual = true;
                         hasExistingClip |= isLevel3;
                         break;
@@ -258,8 +259,7 @@ namespace OblaRo.Commands.Presentation
             if (startTime >= stopTime)
             {
                 await CommandContext.NavigationService.ShowWarningDialog(
-                    "The clip start time must fall before the stop time.",
-                    timeout: false);
+                    "The clip start time must fall before the stop time.");
                 throw new OperationCanceledException();
             }
 
@@ -567,7 +567,7 @@ namespace OblaRo.Commands.Presentation
         {
             var contentHost = viewModel.ContentHost;
             var state = contentHost.State;
-            if (state.Composition == Composition.Composition.Empty)
+            if (state.Composition == Graphics.Composition.Composition.Empty)
             {
                 return CommandResult.Cancelled;
             }
@@ -647,7 +647,7 @@ namespace OblaRo.Commands.Presentation
                     var composition = await viewModel.PresentationContext.Composer.Compose(savedRecord, caseContext.Repository);
                     // An empty composition is not attached, so the canvas keeps showing its
                     // current content.
-                    if (composition != Composition.Composition.Empty)
+                    if (composition != Graphics.Composition.Composition.Empty)
                     {
                         contentHost.Attach(composition);
                     }
@@ -740,8 +740,7 @@ namespace OblaRo.Commands.Presentation
             if (startTime >= stopTime)
             {
                 await CommandContext.NavigationService.ShowWarningDialog(
-                    "The clip start time must fall before the stop time.",
-                    timeout: false);
+                    "The clip start time must fall before the stop time.");
                 throw new OperationCanceledException();
             }
 
@@ -750,8 +749,7 @@ namespace OblaRo.Commands.Presentation
             {
                 await CommandContext.NavigationService.ShowWarningDialog(
                     $"Clips can only be saved with a playback speed between {0.1f:0.#}× and {5f:0.#}×. " +
-                    $"The current speed is {rate:0.##}×. Change the playback speed and try again.",
-                    timeout: false);
+                    $"The current speed is {rate:0.##}×. Change the playback speed and try again.");
                 throw new OperationCanceledException();
             }
 
@@ -943,7 +941,7 @@ namespace OblaRo.Commands.Presentation
             var hasPages = contents.Any(static c => !IsAudiovisualContent(c));
 
             var hasAdditional = contents.Count > 1;
-            var isFitMedia = contents.SelectMany(static c => c.AllMedia).Any(static m => m.Media.Layout is not Fit fit || !fit.FitRange.IsFullHeight);
+            var isFitMedia = contents.SelectMany(static c => c.AllMedia).Any(static m => m.Media.Layout is not Graphics.Layout.Fit fit || !fit.FitRange.IsFullHeight);
             // An audiovisual pane counts as cloned when its media carries annotation children or
             // parts.
             var isCloned = contents.Where(IsAudiovisualContent).SelectMany(static c => c.AllMedia)

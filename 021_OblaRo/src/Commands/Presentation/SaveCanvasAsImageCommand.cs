@@ -49,7 +49,7 @@ namespace OblaRo.Commands.Presentation
             }
 
             var saveFilter = new FileFilter("PNG file", ".png");
-            var info = await this.CommandContext.NavigationService.ShowSaveFileDialog(saveFilter,initialDirectory:null, title:"Save Image As");
+            var info = await this.CommandContext.NavigationService.ShowSaveFileDialog(saveFilter,folderPath:null, title:"Save Image As");
 
             // A dismissed dialog, or any count of chosen paths other than exactly one, ends the
             // command without writing a file.

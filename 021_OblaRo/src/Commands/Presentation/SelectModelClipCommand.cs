@@ -104,7 +104,7 @@ public class SelectModelClipCommand
 
         // The action is registered before the first redo runs, so it is on the undo stack even if
         // saving or showing the model then fails.
-        viewModel.UndoService.AddAction(new UndoRedoDelegates(UndoAsync, RedoAsync, new UserAction(content: this)));
+        viewModel.UndoService.AddAction(new UndoRedoDelegates(UndoAsync, RedoAsync, new UserAction(command: this)));
 		await RedoAsync();
 
         CommandContext.Messenger.Notify(

@@ -23,7 +23,7 @@ public class ShowNextL2MediaCommand : PresentationViewModelCommandBase, IShowNex
     {
         if (Globals.HasFeature_Obsidian)
         {
-            return base.CanExecuteOverride(viewModel, caseContext) && L2MediaNavigation.CanExecuteObsidian(viewModel);
+            return base.CanExecuteOverride(viewModel, caseContext) && L2MediaNavigation.CanExecuteObsidian(viewModel, next: true);
         }
 
         // Check for scrolling text scene navigation first
@@ -67,7 +67,7 @@ public class ShowNextL2MediaCommand : PresentationViewModelCommandBase, IShowNex
         {
             // The Obsidian path needs a view model, and a null one cancels.
             if (viewModel == null) return CommandResult.Cancelled;
-            return await L2MediaNavigation.ExecuteObsidian(viewModel, caseContext);
+            return await L2MediaNavigation.ExecuteObsidian(viewModel, caseContext, next: true);
         }
 
         // ---- Scrolling text scene navigation (check first, before L2 media) ----

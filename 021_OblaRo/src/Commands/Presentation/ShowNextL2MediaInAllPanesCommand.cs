@@ -17,12 +17,12 @@ public class ShowNextL2MediaInAllPanesCommand : PresentationViewModelCommandBase
     {
         if (Globals.HasFeature_Obsidian)
         {
-            return L2MediaNavigation.CanExecuteAllPanesObsidian(viewModel);
+            return L2MediaNavigation.CanExecuteAllPanesObsidian(viewModel, next: true);
         }
 
         if (viewModel == null) return false;
         // With a single pane there is nothing to advance in parallel.
-        if (viewModel.Content.MediaContainer.SplitScreenMode == SplitScreenMode.One) return false;
+        if (viewModel.Content.MediaContainer.SplitScreenMode == SplitScreenMode.NotSplit) return false;
         // The command is enabled as soon as any one pane can advance.
         foreach (var pane in viewModel.Content.MediaContainer.ActivePanes)
         {
@@ -50,7 +50,7 @@ public class ShowNextL2MediaInAllPanesCommand : PresentationViewModelCommandBase
 
         var splitScreenMode = viewModel.Content.MediaContainer.SplitScreenMode;
 
-        if (splitScreenMode == SplitScreenMode.One)
+        if (splitScreenMode == SplitScreenMode.NotSplit)
         {
             return CommandResult.Cancelled;
         }

@@ -131,10 +131,10 @@ public class ShowNextSceneCommand
             return CommandResult.Cancelled;
         }
 
-        var change = await canvas.ShowNextScene(doNotPublish: false);
+        var change = await canvas.ShowNextScene(doNotAutoPlay: false);
         // CurrentScene is read after the move, so the undo label names the newly shown scene; with
         // no current scene the label ends in empty quotes.
-        viewModel.AddUndoAction(change, new("Show Next '" + canvas.CurrentScene?.Record.Barcode + "'"));
+        viewModel.AddUndoAction(change, new UserAction("Show Next '" + canvas.CurrentScene?.Record.Barcode + "'"));
 
         return CommandResult.Completed;
     }

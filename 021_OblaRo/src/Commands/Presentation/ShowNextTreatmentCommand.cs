@@ -146,7 +146,7 @@ public class ShowNextTreatmentCommand : PresentationViewModelCommandBase, IShowN
         if (record is IMediaRecord nextMedia)
         {
             var change = await ShowMedia(record as IMediaRecord, viewModel);
-            viewModel?.AddUndoAction(change, new($"Show Next Saved Annotation '{nextMedia.Barcode}'"));
+            viewModel?.AddUndoAction(change, new UserAction($"Show Next Saved Annotation '{nextMedia.Barcode}'"));
         }
 
         return CommandResult.Completed;

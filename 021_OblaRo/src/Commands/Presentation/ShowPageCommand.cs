@@ -320,8 +320,8 @@ public class ShowPageCommand : PresentationCommandBase<IHotkey>, IShowPageComman
                             var index = sc.Script.Children.ReadOnly.IndexOfEquivalent(child);
                             if (index >= 0)
                             {
-                                change = await sc.ShowScene(index, doNotPublish: false);
-                                viewModel.AddUndoAction(change, new(UserActionType.MediaShown, child.Barcode));
+                                change = await sc.ShowScene(index, doNotAutoPlay: false);
+                                viewModel.AddUndoAction(change, new UserAction(UserActionType.MediaShown, child.Barcode));
                                 CommandContext.Messenger.Notify($"Showing \"{child.Barcode}\"");
                             }
                         }
@@ -335,7 +335,7 @@ public class ShowPageCommand : PresentationCommandBase<IHotkey>, IShowPageComman
 
                 // This runs after the repository has been disposed.
                 change = await ShowMedia(child, viewModel);
-                viewModel.AddUndoAction(change, new(UserActionType.MediaShown, child.Barcode));
+                viewModel.AddUndoAction(change, new UserAction(UserActionType.MediaShown, child.Barcode));
                 CommandContext.Messenger.Notify($"Showing \"{child.Barcode}\"");
                 tcs.TrySetResult();
             }

@@ -108,8 +108,8 @@ public class ShowPreviousHistoryCommand
         }
 
         var change = await prez.PresentationContent
-            .ShowMedia(record, doNotPublish: false);
-        prez.AddUndoAction(change, new($"Show Previous in History '{record.Barcode}'"));
+            .ShowMedia(record);
+        prez.AddUndoAction(change, new UserAction($"Show Previous in History '{record.Barcode}'"));
         return CommandResult.Completed;
     }
 

@@ -90,7 +90,7 @@ public class ShowPreviousL1MediaCommand : PresentationViewModelCommandBase, ISho
 
         var previousL1 = records[index];
         var change = await ShowMedia(previousL1, viewModel);
-        viewModel?.AddUndoAction(change, new($"Show Previous ID '{previousL1.Barcode}'"));
+        viewModel?.AddUndoAction(change, new UserAction($"Show Previous ID '{previousL1.Barcode}'"));
         return CommandResult.Completed;
     }
 

@@ -34,7 +34,7 @@ public class ShowPreviousL2MediaCommand : PresentationViewModelCommandBase, ISho
 	protected override bool CanExecuteOverride(IPresentationViewModel viewModel, ICaseContext caseContext)
 	{
 		if (Globals.HasFeature_Obsidian) {
-			return base.CanExecuteOverride(viewModel, caseContext) && L2MediaNavigation.CanExecuteObsidian(viewModel, pendingReplace: false);
+			return base.CanExecuteOverride(viewModel, caseContext) && L2MediaNavigation.CanExecuteObsidian(viewModel, next: false);
 		}
 		// Scrolling-transcript scenes take precedence: when one has a previous scene, media and
 		// script navigation are not considered.
@@ -69,7 +69,7 @@ public class ShowPreviousL2MediaCommand : PresentationViewModelCommandBase, ISho
 		if (Globals.HasFeature_Obsidian) {
 			return viewModel is null
 				? CommandResult.Cancelled
-				: await L2MediaNavigation.ExecuteObsidian(viewModel, caseContext, pendingReplace: false);
+				: await L2MediaNavigation.ExecuteObsidian(viewModel, caseContext, next: false);
 		}
 		if (TryGetScrollingTextScenes(viewModel, out _, out _, out ISceneRecord? previousScene, out _) && previousScene is not null) {
 			// The previous scene's whole auto-advance group is published together, not just that

@@ -29,14 +29,14 @@ public class ShowPreviousL2MediaInAllPanesCommand : PresentationViewModelCommand
 	protected override bool CanExecuteOverride(IPresentationViewModel viewModel, ICaseContext caseContext)
 	{
 		if (Globals.HasFeature_Obsidian)
-			return L2MediaNavigation.CanExecuteAllPanesObsidian(viewModel, pendingReplace: false);
+			return L2MediaNavigation.CanExecuteAllPanesObsidian(viewModel, next: false);
 
 		MediaContainer? container = viewModel?.Content.MediaContainer;
 		if (container is null)
 			return false;
 
 		// Only if the container is split.
-		if (container.SplitScreenMode == SplitScreenMode.None) return false;
+		if (container.SplitScreenMode == SplitScreenMode.NotSplit) return false;
 		// Enabled as soon as any one active pane is past its first item.
 		foreach (MediaPane pane in container.ActivePanes) {
 			if (pane.ActiveMedia?.RecordSet.MediaRecord?.FindL2Media()?.DisplayOrder > 1)
@@ -50,10 +50,10 @@ public class ShowPreviousL2MediaInAllPanesCommand : PresentationViewModelCommand
 	{
 		Guard.IsNotNull(viewModel);
 		if (Globals.HasFeature_Obsidian)
-			return await L2MediaNavigation.ExecuteAllPanesObsidian(viewModel, caseContext, pendingReplace: false, this);
+			return await L2MediaNavigation.ExecuteAllPanesObsidian(viewModel, caseContext, next: false, this);
 
 		SplitScreenMode splitScreenMode = viewModel.Content.MediaContainer.SplitScreenMode;
-		if (splitScreenMode == SplitScreenMode.None) return CommandResult.Cancelled;
+		if (splitScreenMode == SplitScreenMode.NotSplit) return CommandResult.Cancelled;
 
 		IReadOnlyArray<MediaPane> panes = viewModel.Content.MediaContainer.ActivePanes;
 

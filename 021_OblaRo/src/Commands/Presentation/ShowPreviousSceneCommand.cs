@@ -52,7 +52,7 @@ public class ShowPreviousSceneCommand : PresentationViewModelCommandBase, IShowP
 	{
 		if (Globals.HasFeature_Obsidian) {
 			var host = viewModel?.ContentHost;
-			return host is not null && CommandContext.NavigationService.Presentation.TryMoveScene(host, forward: false)
+			return host is not null && CommandContext.NavigationService.Presentation.TryMoveScene(host, next: false)
 				? CommandResult.Completed
 				: CommandResult.Cancelled;
 		}

@@ -52,8 +52,8 @@ public class ShowPreviousTreatmentCommand : PresentationViewModelCommandBase, IS
 		if (record is IL2Media l2 && l2.ChildCount > 0) {
 			// Copies with their parent chain are used so reassigning parents and loading children
 			// leave the records already shown as they were.
-			IL1Media parent = (IL1Media)l2.Parent!.Clone(cloneParent: true);
-			l2 = (IL2Media)l2.Clone(cloneParent: true);
+			IL1Media parent = (IL1Media)l2.Parent!.Clone(deepCopy: true);
+			l2 = (IL2Media)l2.Clone(deepCopy: true);
 			l2.Parent = parent;
 			// From the parent item the previous annotation is the last child; with 3 children that
 			// is index 2.
@@ -63,10 +63,10 @@ public class ShowPreviousTreatmentCommand : PresentationViewModelCommandBase, IS
 			// Load siblings, find prior child
 
 			if (l3 != null) {
-				l2 = (IL2Media)l3.Parent!.Clone(cloneParent: true);
-				l2.Parent = (IL1Media)l3.Parent!.Parent!.Clone(cloneParent: true);
+				l2 = (IL2Media)l3.Parent!.Clone(deepCopy: true);
+				l2.Parent = (IL1Media)l3.Parent!.Parent!.Clone(deepCopy: true);
 				// The children must be loaded into the copy before they are counted or searched.
-				await caseContext.Repository.Read(r => r.LoadChildren(l2.AsReadOnlyArrayOf(), cts: default));
+				await caseContext.Repository.Read(r => r.LoadChildren(l2.AsReadOnlyArrayOf(), token: default));
 
 				// With one child the previous annotation is the current one, which is shown again.
 				if (l2.ChildCount == 1) {

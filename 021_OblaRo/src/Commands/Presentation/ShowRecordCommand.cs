@@ -165,7 +165,7 @@ public class ShowRecordCommand : PresentationCommandBase, IShowRecordCommand
 
       int[] childIndices = [.. barcodes.Skip(1).Select(int.Parse)];
 
-      var rs = await repo.Find(parentBarcode, cancellationToken: status.CancellationToken);
+      var rs = await repo.Find(parentBarcode, token: status.CancellationToken);
       // Parents and children are sorted with BarcodeComparer, so the same query always picks the
       // same record.
       IReadOnlyArray<IMediaRecord> parentCandidates = rs.OrderBy(p => p.Barcode, BarcodeComparer.Default).ToReadOnly();
@@ -177,7 +177,7 @@ public class ShowRecordCommand : PresentationCommandBase, IShowRecordCommand
             continue;
          }
 
-         var cs = repo.GetChildSource(parent);
+         var cs = repo.GetChildSource((IParentRecord)parent);
 
          var parentKeyFilter = new ParentKeyFilter(cs, parent.PrimaryKey);
          var childIndexFilter = new BarcodeIdFilter(childIndices[0]);
@@ -203,7 +203,7 @@ public class ShowRecordCommand : PresentationCommandBase, IShowRecordCommand
                continue;
             }
 
-            cs = repo.GetChildSource(child);
+            cs = repo.GetChildSource((IParentRecord)child);
             parentKeyFilter = new ParentKeyFilter(cs, child.PrimaryKey);
             childIndexFilter = new BarcodeIdFilter(childIndices[1]);
             combinedFilter = new RecordFilterList(RecordFilterCombineMethod.And) { parentKeyFilter, childIndexFilter };

@@ -62,7 +62,7 @@ internal static class SplitWithNextPage
 
 		// Attach replaces the shown composition before the active-pane message is posted, so index
 		// 1 refers to the new layout.
-		host.Attach(splitComp, AttachMode.Clear);
+		host.Attach(splitComp, AttachMode.PreserveClocks);
 		if (usedActiveContent)
 			host.Post(new SetActivePaneMessage(1));
 

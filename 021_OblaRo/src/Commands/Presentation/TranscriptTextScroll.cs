@@ -76,6 +76,6 @@ internal static class TranscriptTextScroll
     {
         // Only a transcript that has a manual line offset counts, and the first match in the tree
         // is used.
-        return composition.Root.FindFirstVisual(v => v.IsTranscriptText() && v.Style.Fill is Transcript { ManualLineOffset: not null });
+        return composition.Root.FindFirstVisual(v => v.IsTranscriptText() && v.Style.Fill is Brush.Transcript { ManualLineOffset: not null });
     }
 }

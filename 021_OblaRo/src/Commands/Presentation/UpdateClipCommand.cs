@@ -29,6 +29,6 @@ public class UpdateClipCommand : SaveAnnotationCommandBase, IUpdateClipCommand
     protected override Task<CommandResult> ExecuteOverride(IPresentationViewModel viewModel, ICaseContext caseContext, IExecutionStatus status)
     {
         // isNew is false, so the save applies to the clip already shown.
-        return SaveAnnotationRecords(viewModel, isNew: false, caseContext, status);
+        return SaveAnnotationRecords(viewModel, alwaysCreateNewRecords: false, caseContext, status);
     }
 }

@@ -28,6 +28,6 @@ public class UpdateTreatmentCommand : SaveAnnotationCommandBase, IUpdateTreatmen
     protected override Task<CommandResult> ExecuteOverride(IPresentationViewModel viewModel, ICaseContext caseContext, IExecutionStatus status)
     {
         // isNew is false, so the save applies to the annotation already shown.
-        return SaveAnnotationRecords(viewModel, isNew: false, caseContext, status);
+        return SaveAnnotationRecords(viewModel, alwaysCreateNewRecords: false, caseContext, status);
     }
 }

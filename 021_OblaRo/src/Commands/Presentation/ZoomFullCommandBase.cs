@@ -19,7 +19,7 @@ public abstract class ZoomFullCommandBase(ICommandContext commandContext) : Pres
     /// </summary>
     protected static Fit FullWidthAtTopFit => new()
     {
-        FitRange = new(Fit.FullWidthAtTop),
+        FitRange = new(Drawing.FitLayout.FullWidthAtTop),
         VerticalAlign = VerticalAlign.Top
     };
 
@@ -28,7 +28,7 @@ public abstract class ZoomFullCommandBase(ICommandContext commandContext) : Pres
     /// </summary>
     protected static Fit FullWidthAtBottomFit => new()
     {
-        FitRange = new(Fit.FullWidthAtBottom),
+        FitRange = new(Drawing.FitLayout.FullWidthAtBottom),
         VerticalAlign = VerticalAlign.Bottom
     };
 

@@ -40,7 +40,7 @@ namespace OblaRo.Drawing.Animation
                     BindTimeline(value);
                 }
 
-                OnPropertyChanged(PropNames.Timeline);
+                OnPropertyChanged(nameof(Timeline));
             }
         }
 

@@ -293,7 +293,7 @@ public class DesignationAnimation: MediaAnimation, IDesignationAnimation
         int             highlighterId = Designation.Limit?.HighlighterId ?? -1;
         Highlighter? highlighter   = highlighters.FirstOrDefault(h => h.Id == highlighterId); // Might be null
         // The range runs from the first line's start to the last line's end.
-        ScrollingTextRange   textRange     = new ScrollingTextRange(lines, new TimeRange(lines.First().VideoRange.Begin, lines.Last().VideoRange.End), TimeSpan.Zero, highlighter!);
+        ScrollingTextRange   textRange     = new ScrollingTextRange(lines, new TimeRange(lines.First().VideoRange.Begin, lines.Last().VideoRange.End), TimeSpan.Zero, highlighter!, true);
         List<ScrollingTextRange> ranges        = new List<ScrollingTextRange>
         {
             textRange
@@ -306,7 +306,7 @@ public class DesignationAnimation: MediaAnimation, IDesignationAnimation
             // designation with no lines ends the walk.
             for (int i = Index - 1; i >= 0 && mergeFromPrevious > 0; i--)
             {
-                ISceneRecord? sceneRecord = Index == 0 ? null : await Canvas.Script.GetChildAt(i, repo);
+                ISceneRecord? sceneRecord = Index == 0 ? null : await Canvas.Script.GetChildAt(i, repo) as ISceneRecord;
                 IMediaRecord? record      = sceneRecord?.Attachment;
 
                 if (record is Designation designation)
@@ -340,7 +340,7 @@ public class DesignationAnimation: MediaAnimation, IDesignationAnimation
             // Same walk forwards, taking the first lines of each later designation.
             for (int i = Index + 1; i < Canvas.Script.ChildCount && mergeFromNext > 0; i++)
             {
-                ISceneRecord? sceneRecord = Index == Canvas.Script.ChildCount - 1 ? null : await Canvas.Script.GetChildAt(i, repo);
+                ISceneRecord? sceneRecord = Index == Canvas.Script.ChildCount - 1 ? null : await Canvas.Script.GetChildAt(i, repo) as ISceneRecord;
                 IMediaRecord? record      = sceneRecord?.Attachment;
 
                 if (record is Designation designation)

@@ -63,7 +63,7 @@ public class KeyFrame<TValue> : KeyFrame
 
         // The later frame's easing shapes the segment leading to it. A null easing falls back to
         // None.
-        EasingFunction eF = next.Easing is not null ? next.Easing : Animation.Easing.None;
+        EasingFunction eF = next.Easing is not null ? next.Easing : OblaRo.Drawing.Animation.Easing.None;
 
         // The fraction is not clamped, so a time before Position gives a negative value and one
         // past next gives a value above 1.

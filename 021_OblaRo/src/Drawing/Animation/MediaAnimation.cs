@@ -51,7 +51,7 @@ public class MediaAnimation : SceneAnimation, IMediaAnimation
 			await SetSceneTimelineSource(timeline, sourceRange);
 
 			var container = new MediaContainer(CanvasContext);
-			container.Panes.SetItems(drawings.SelectToReadOnly(d => new MediaPane().To(p => p.Children.Add(d))));
+			container.Panes.SetItems(drawings.SelectToReadOnly(d => { var p = new MediaPane(); p.Children.Add(d); return p; }));
 
 			var range = Range;
 			var mediaEl = new MediaElement(range.Begin, container, true, false, Canvas.CanvasContext);

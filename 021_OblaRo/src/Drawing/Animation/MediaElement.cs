@@ -65,7 +65,7 @@ public class MediaElement : ScriptElement
         {
             Drawings.Add(content);
 
-            IReadOnlyArray<MediaDrawing> related = content.FindRelations<MediaDrawing>(RelationScope.SubAndDescendants);
+            IReadOnlyArray<MediaDrawing> related = content.FindRelations<MediaDrawing>(RelationScope.CurrentAndDescendants);
             IReadOnlyArray<IMedia> media = related.SelectToReadOnlyWhereNotNull(i => i.Media);
 
             // Every media item holds a reference before it is recorded, so OnLastReferenceRemoved

@@ -52,8 +52,8 @@ public class ScriptCanvas : Canvas, IScriptCanvas
         ScriptTimelineInternal = new OffsetTimeline
         {
             Source = new Timeline(
-                isPausedStateDependent: false,
-                cueRange: new TimeRange(TimeSpan.Zero, TimeSpan.MaxValue))
+                hasOwnClock: false,
+                range: new TimeRange(TimeSpan.Zero, TimeSpan.MaxValue))
         };
 
         // Z order from back to front: timeline (7), text (8), media (9), video (10).
@@ -328,7 +328,7 @@ public class ScriptCanvas : Canvas, IScriptCanvas
                     .FirstOrDefault();
                 if (virtualInactivePane is not null && audiovisual is not null)
                 {
-                    virtualInactivePane.CopyMediaLayoutTo(audiovisual, forceSideRight: Side.None);
+                    virtualInactivePane.CopyMediaLayoutTo(audiovisual);
                 }
             }
         }
@@ -648,8 +648,8 @@ public class ScriptCanvas : Canvas, IScriptCanvas
             var previousMedia = Elements.GetActiveElement(MediaElementContainer);
 
             this.SceneTimeline = new Timeline(
-                isPausedStateDependent: false,
-                cueRange: previousTimeline?.TotalRange,
+                hasOwnClock: false,
+                range: previousTimeline?.TotalRange,
                 position: previousTimeline?.Position);
 
             OffsetTimeline? timelineToLoadingScene = null;
@@ -751,7 +751,7 @@ public class ScriptCanvas : Canvas, IScriptCanvas
                     await Task.Delay(250);
                     if (this.CurrentScene == scene)
                     {
-                        FindDescendants<TimelineDrawing>().FirstOrDefault()?.SetSceneSelected(s.DatabaseId);
+                        this.FindDescendants<TimelineDrawing>().FirstOrDefault()?.SetSceneSelected(s.DatabaseId);
                     }
                 }).HandleFaulted();
             }

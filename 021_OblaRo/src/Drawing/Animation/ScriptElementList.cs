@@ -138,7 +138,7 @@ public class ScriptElementLayer : ObservableObject
     public ElementContainer Target { get; }
     public ScriptElementList Owner { get; }
 
-    protected AsyncReferenceHoldingList<ScriptElement> LoadedElements { get; } = [];
+    protected AsyncReferenceHoldingList<ScriptElement> LoadedElements { get; } = new();
 
     public IndexedList<ScriptElement> Elements { get; } = [];
 

@@ -39,14 +39,14 @@ public class CalloutAnnotation : AnnotatedAnnotation {
 		IsVisible = false;
 		IsConstrainedToLayoutBounds = true;
 
-		Source = new AnnotationDrawing(shape, includeTransforms: true, this) {
+		Source = new AnnotationDrawing(shape, canHaveChildAnnotations: true, this) {
 			Style = { DrawStrokeOverChildren = true },
 			IsInteractionIgnored = true
 		};
 
-		Connector = new AnnotationDrawing(includeTransforms: false, this);
+		Connector = new AnnotationDrawing(canHaveChildAnnotations: false, this);
 
-		Popup = new AnnotationDrawing(shape, includeTransforms: true, this) {
+		Popup = new AnnotationDrawing(shape, canHaveChildAnnotations: true, this) {
 			CanUserArrange = true,
 			CanUserPan = true,
 			CanUserDrag = true,
@@ -513,7 +513,7 @@ public class CalloutAnnotation : AnnotatedAnnotation {
 			f1.Viewport.FullSize = f1.MediaSize;
 			f1.Viewport.Bounds = bounds;
 
-			if (Popup!.Style.Fill is not MediaBrush) {
+			if (Popup!.Style.Fill is not OblaRo.Drawing.MediaBrush) {
 				Popup.Style.Fill = Style.Fill; // Important that fill is duplicated first, so media is not duplicated
 			}
 
@@ -525,7 +525,7 @@ public class CalloutAnnotation : AnnotatedAnnotation {
 				}
 			}
 
-			if (Source!.Style.Fill is not MediaBrush) {
+			if (Source!.Style.Fill is not OblaRo.Drawing.MediaBrush) {
 				Source.Style.Fill = Style.Fill;
 			}
 

@@ -30,7 +30,7 @@ namespace OblaRo.Drawing.Annotations
                 }
 
                 OnChanged(true);
-                OnPropertyChanged(PropNames.Text);
+                OnPropertyChanged(nameof(Text));
             }
         }
 

@@ -183,7 +183,7 @@ public class Arrow : Line
         // Vertex order is tip, barb, notch, out to Tail and back to the notch, then the other
         // barb. The shaft is traced both ways along one line, and the duplicated vertices are
         // kept.
-        return new Polygon([
+        return new Polygon((IReadOnlyArray<Point>)[
             this.Head,
             this.Head + lengthDirection + halfWidthDirection,
             this.Head + lengthDirectionIndented,

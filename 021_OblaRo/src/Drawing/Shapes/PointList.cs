@@ -466,7 +466,7 @@ public class PointList : ObservableList<Point>, ICanBeEmpty, ICanTransform<Point
 
     private Extent UpdateBounds()
     {
-        return _bounds = CreateBounds();
+        return (_bounds = CreateBounds()).Value;
 
         Extent CreateBounds()
         {

@@ -176,10 +176,10 @@ public abstract class RectangularShape : Shape, IBounded
         // The index of the opposite point (this is easier to visualize if drawn out)
         int oppositeIndex = (index + 2).Modulus(4);
 
-        Rectangle resultBounds = new(new PointList([vertices[index], vertices[oppositeIndex]]).Bounds);
+        Rectangle resultBounds = new(new PointList((IReadOnlyArray<Point>)[vertices[index], vertices[oppositeIndex]]).Bounds);
 
         vertices[index] = point;
-        Rectangle newBounds = new(new PointList([vertices[index], vertices[oppositeIndex]]).Bounds);
+        Rectangle newBounds = new(new PointList((IReadOnlyArray<Point>)[vertices[index], vertices[oppositeIndex]]).Bounds);
 
         // The axis that grew more relative to the original is trimmed back to the original ratio.
         // For example, 100x50 dragged to 150x60 is trimmed to a width of 120, and a left-side

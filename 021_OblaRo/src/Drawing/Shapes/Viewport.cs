@@ -244,6 +244,6 @@ public class Viewport : SerializableObject<Viewport>, ICanTransform<Viewport>
    private void OnChanged()
    {
       // Changed is raised asynchronously, so handlers may run after the setter returns.
-      Notifier.RaiseEvent(Changed, raiseEventSynchronously: false);
+      Notifier.RaiseEvent(Changed, synchronous: false);
    }
 }

@@ -44,7 +44,7 @@ namespace OblaRo.Dto.Drawing
             OblaRo.Range normalizedRange = default;
             // A null or unparsable string leaves the stack layout's current range unchanged.
             if ( destination is StackLayout stackLayout
-                && NormalizedRange != null && OblaRo.Range.TryParse( NormalizedRange, ref normalizedRange ) )
+                && NormalizedRange != null && OblaRo.Range.TryParse( NormalizedRange, out normalizedRange ) )
                 stackLayout.NormalizedRange = normalizedRange;
 
             // Y is applied before X.

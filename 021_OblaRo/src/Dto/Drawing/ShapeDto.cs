@@ -27,14 +27,14 @@ public class ShapeDto : CreateableDto<Shape>
 			// existing radius in place.
 			if (!rect.CornerRadius.IsEmpty)
 			{
-				this.CornerRadius = Create(rect.CornerRadius);
+				this.CornerRadius = Dto.Create(rect.CornerRadius);
 			}
 		}
 		// An Svg keeps its raw path data and bounds instead of a point list, so Path holds
 		// different content depending on the shape type.
 		if (shape is Svg svg)
 		{
-			this.ViewBox = Create(svg.Bounds);
+			this.ViewBox = Dto.Create(svg.Bounds);
 			this.Path = svg.Data;
 		}
 		else

@@ -27,7 +27,7 @@ public class StampDto : CreateableDto<Stamp>
 		// Data is copied through unchanged. Fill is always wrapped, even when it is null, and
 		// CopyTo only assigns it when TryCreate succeeds.
 		this.Data = source.Data;
-		this.Fill = Create(source.Fill);
+		this.Fill = new BrushDto(source.Fill);
 	}
 
 	/// <inheritdoc />

@@ -26,7 +26,7 @@ public class StrokeDto : CreateableDto<Stroke>
 	{
 		this.Brush = new BrushDto(source.Brush);
 		this.Style = source.JointStyle;
-		this.Thickness = Create(source.Thickness);
+		this.Thickness = Dto.Create(source.Thickness);
 		// Type is cleared, which means a stroke record never names a concrete type to resolve on
 		// load.
 		this.Type = null;

@@ -46,20 +46,20 @@ public class StyleDto : CreateableDto<Style>
 		if (style is TextStyle textStyle)
 		{
 			// Every text format value is written, even when it is a default.
-			this.FontFamily = Create(textStyle.Format.FontFamily, false);
-			this.FontSize = Create(textStyle.Format.FontSize);
-			this.Weight = Create(textStyle.Format.Weight);
-			this.IsItalicized = Create(textStyle.Format.IsItalic);
-			this.IsStrikeThrough = Create(textStyle.Format.IsStrikeThrough);
-			this.IsUnderlined = Create(textStyle.Format.IsUnderlined);
-			this.Alignment = Create(textStyle.Format.Alignment);
+			this.FontFamily = Dto.Create(textStyle.Format.FontFamily, false);
+			this.FontSize = Dto.Create(textStyle.Format.FontSize);
+			this.Weight = Dto.Create(textStyle.Format.Weight);
+			this.IsItalicized = Dto.Create(textStyle.Format.IsItalic);
+			this.IsStrikeThrough = Dto.Create(textStyle.Format.IsStrikeThrough);
+			this.IsUnderlined = Dto.Create(textStyle.Format.IsUnderlined);
+			this.Alignment = Dto.Create(textStyle.Format.Alignment);
 		}
 
 		// Opacity and blend mode are written only when they differ from fully opaque or Normal.
 		// When absent on load, the destination keeps its current values.
 		if (style.Opacity < 1f)
-			this.Opacity = Create(style.Opacity);
-		this.BlendMode = style.BlendMode != BlendMode.Normal ? Create(style.BlendMode) : null;
+			this.Opacity = Dto.Create(style.Opacity);
+		this.BlendMode = style.BlendMode != OblaRo.Drawing.BlendMode.Normal ? Dto.Create(style.BlendMode) : null;
 	}
 
 	/// <inheritdoc />

@@ -27,20 +27,20 @@ public class TransitionDto : CreateableDto<Transition>
 		{
 			// Duration is stored as fractional seconds. For example, 1.5 s becomes 1.5 and is
 			// restored with TimeSpan.FromSeconds.
-			this.DurationInSeconds = Create(timedTransition.Duration.TotalSeconds);
+			this.DurationInSeconds = Dto.Create(timedTransition.Duration.TotalSeconds);
 		}
 
 		if (source is OblaRo.Drawing.Effects.WipeTransition wipeTransition)
 		{
-			this.Angle = Create(wipeTransition.Angle);
-			this.FadeAmount = Create(wipeTransition.FadeAmount);
+			this.Angle = Dto.Create(wipeTransition.Angle);
+			this.FadeAmount = Dto.Create(wipeTransition.FadeAmount);
 		}
 
 		// Wipe and slide both write to the same Angle field, so whichever branch matches last sets
 		// it.
 		if (source is OblaRo.Drawing.Effects.SlideTransition slideTransition)
 		{
-			this.Angle = Create(slideTransition.Angle);
+			this.Angle = Dto.Create(slideTransition.Angle);
 		}
 	}
 

@@ -127,12 +127,12 @@ public class AnnotationSettingsDto :
         StrokeThickness = Dto.Create(opts.StrokeThickness);
         FontFamily = opts.FontFamily;
         FontSize = Dto.Create(opts.FontSize);
-        // With copyMissingAsNull set, the style flags are written as null rather than dropped when
-        // they are missing from the source.
-        IsBold = Dto.Create(opts.IsBold, copyMissingAsNull: true);
-        IsItalic = Dto.Create(opts.IsItalic, copyMissingAsNull: true);
-        IsUnderlined = Dto.Create(opts.IsUnderlined, copyMissingAsNull: true);
-        IsStrikeThrough = Dto.Create(opts.IsStrikeThrough, copyMissingAsNull: true);
+        // With returnNullIfFalse set, a false style flag is written as null, and on load the
+        // destination keeps its own value for it.
+        IsBold = Dto.Create(opts.IsBold, returnNullIfFalse: true);
+        IsItalic = Dto.Create(opts.IsItalic, returnNullIfFalse: true);
+        IsUnderlined = Dto.Create(opts.IsUnderlined, returnNullIfFalse: true);
+        IsStrikeThrough = Dto.Create(opts.IsStrikeThrough, returnNullIfFalse: true);
     }
 
     public AnnotationSettingsDto(CalloutAnnotationSettings opts)

@@ -173,7 +173,7 @@ public class AppSettingsDto : RootDto<IAppSettings>
         // Each accent's stored colour is passed through AccentPalette.Current together with its
         // theme and revision before it is applied. Accents whose DTO fails to create are dropped.
         destination.UserInterface.ThemeAccents.SetItems(Accents(ThemeAccents)
-          .Select(a => { var c = a; c.Color = AccentPalette.Current(a.ThemeId, a.Color, revision); return c; })
+          .Select(a => a with { Color = AccentPalette.Current(a.ThemeId, a.Color, revision) })
           .ToList().ToReadOnly());
       }
       if (ThemeAccentCustomColors != null)

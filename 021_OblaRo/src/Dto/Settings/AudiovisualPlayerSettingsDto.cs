@@ -54,13 +54,13 @@ namespace OblaRo.Dto.Settings
             if (AudioRenderer != null)
                 destination.AudioRenderer = AudioRenderer;
 
-            if (OptionDto.TryCreateEach(AudioRendererOptions, out opts))
+            if (OptionDto.TryCreateEach<string>(AudioRendererOptions, out opts))
                 destination.AudioRendererOptions.SetItems(opts);
 
             if (VideoRenderer != null)
                 destination.VideoRenderer = VideoRenderer;
 
-            if (OptionDto.TryCreateEach(VideoRendererOptions, out opts))
+            if (OptionDto.TryCreateEach<string>(VideoRendererOptions, out opts))
                 destination.VideoRendererOptions.SetItems(opts);
         }
 

@@ -36,7 +36,7 @@ public class PresentationBackgroundSettingsDto :
 		}
 		// A saved Kind of Color clears the image even when an ImageFileName is present. Without
 		// that Kind, only a non-null file name replaces the destination's image.
-		if (Kind.TryGetValue(out var kind) && kind == LegacyPresentationBackgroundKind.Color) {
+		if (Kind.TryGetValue(out var kind) && kind == LegacyPresentationBackgroundKind.SolidColor) {
 			destination.ImageFileName = null;
 		}
 		else if (ImageFileName is not null) {

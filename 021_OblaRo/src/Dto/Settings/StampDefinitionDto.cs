@@ -22,8 +22,8 @@ public class StampDefinitionDto
 		Name = source.Name;
 		// Width and height come from the path's bounds and are needed on load, where a size of
 		// zero or less rejects the row.
-		Width = ((Graphics.Geometry)source.Path).Bounds.Width;
-		Height = ((Graphics.Geometry)source.Path).Bounds.Height;
+		Width = ((OblaRo.Graphics.Geometry)source.Path).Bounds.Width;
+		Height = ((OblaRo.Graphics.Geometry)source.Path).Bounds.Height;
 		Data = source.Path.Data;
 
 		// A plain drawn stamp has neither source, so both Svg and Text stay null.
@@ -45,7 +45,7 @@ public class StampDefinitionDto
 		if (string.IsNullOrWhiteSpace(Id) || string.IsNullOrWhiteSpace(Data) || Width <= 0 || Height <= 0)
 			return null;
 
-		var path = new Graphics.Geometry.Path(Data, new Spatial.Extent(0, 0, Width, Height));
+		var path = new OblaRo.Graphics.Geometry.Path(Data, new Spatial.Extent(0, 0, Width, Height));
 
 		StampSource? source = null;
 

@@ -323,7 +323,7 @@ namespace OblaRo.IO.Export
 			IExecutionStatus status)
 		{
 			// The target folder must exist before the StreamWriter opens the file.
-			this.ExportContext.FileManager.EnsureFolder(Path.GetDirectoryName(this.Path));
+			this.ExportContext.FileManager.EnsureFolder(System.IO.Path.GetDirectoryName(this.Path));
 			
 			Int32 totalCount = documents.Count + pages.Count + treatments.Count + videos.Count + transcripts.Count + designationLists.Count + mediaScripts.Count;
 			// When totalCount is zero no loop runs, so progressEach is never added.

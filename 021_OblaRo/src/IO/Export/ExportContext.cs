@@ -14,6 +14,7 @@ using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Transcripts;
 using OblaRo.Extensions;
+using IPresentationComposer = OblaRo.Presentation.Composition.IPresentationComposer;
 #pragma warning disable CA1031 // Do not catch general exception types
 
 #pragma warning disable CA1062 // Validate arguments of public methods
@@ -29,6 +30,8 @@ namespace OblaRo.IO.Export
 	{
 		private readonly Func<IImageWriter> _imageWriterFactory;
 		private readonly Func<IPowerPointImageDeckWriter> _deckWriterFactory;
+		private readonly Lazy<IPresentationComposer> _composer;
+		private readonly Lazy<IVideoExportPipeline> _videoExportPipeline;
 		private readonly IndexedList<string> _confirmedOutputFilePaths = new IndexedList<string>();
 		private PathConflictHandling _outputFilePathConflictHandling = PathConflictHandling.Unknown;
 		// Uses default ExportSettings.
@@ -41,8 +44,10 @@ namespace OblaRo.IO.Export
 			Func<IPowerPointImageDeckWriter> deckWriter,
 			IMdbWriter mdbWriter,
 			ITranscriptToolkit transcriptToolkit,
-			IOblaRoContext oblaRoContext)
-			: this(new ExportSettings(), caseContext, navigationService, fileManager, mediaContext, imageWriter, deckWriter, mdbWriter, transcriptToolkit, oblaRoContext)
+			IOblaRoContext oblaRoContext,
+			Lazy<IPresentationComposer> composer,
+			Lazy<IVideoExportPipeline> videoExportPipeline)
+			: this(new ExportSettings(), caseContext, navigationService, fileManager, mediaContext, imageWriter, deckWriter, mdbWriter, transcriptToolkit, oblaRoContext, composer, videoExportPipeline)
 		{
 		}
 		public ExportContext (
@@ -55,9 +60,14 @@ namespace OblaRo.IO.Export
 			Func<IPowerPointImageDeckWriter> deckWriter,
 			IMdbWriter mdbWriter,
 			ITranscriptToolkit transcriptToolkit,
-			IOblaRoContext oblaRoContext)
+			IOblaRoContext oblaRoContext,
+			Lazy<IPresentationComposer> composer,
+			Lazy<IVideoExportPipeline> videoExportPipeline)
 			: base(caseContext, oblaRoContext)
 		{
+			// Both are resolved only when a video export runs.
+			_composer = composer;
+			_videoExportPipeline = videoExportPipeline;
 			_imageWriterFactory = imageWriter;
 			_deckWriterFactory = deckWriter;
 			MdbWriter = mdbWriter;
@@ -268,6 +278,12 @@ namespace OblaRo.IO.Export
 				case ExportFormat.DesignationScriptsAsEdl:
 				case ExportFormat.MediaScriptsAsEdl:
 					return ReadOnlyArray<IExport>.Empty; // unhandled
+				case ExportFormat.DesignationScriptsAsVideo:
+				case ExportFormat.MediaScriptsAsVideo:
+				case ExportFormat.TimelineScriptsAsVideo:
+				case ExportFormat.DesignationScenesAsVideo:
+				case ExportFormat.ClipsAsVideo:
+					return await GetVideoExports (format, records, outputFilename);
 				default:
 					break;
 			}
@@ -528,10 +544,10 @@ namespace OblaRo.IO.Export
 			var scripts = records.ToReadOnlyWhereOfType<IScriptRecord>();
 			var scenes = records.ToReadOnlyWhereOfType<ISceneRecord>();
 			IReadOnlyArray<IMediaRecord> mediaToExport;
-			// ByTranscript puts all loose scenes in one file and gives each script its own file.
+			// Unless split by record, all loose scenes go in one file and each script gets its own file.
 			// Otherwise each script is expanded into its scenes, and every scene gets its own
 			// file.
-			if (Settings.VideoSeparationMethod == ClosedCaptionVideoSeparationMethod.ByTranscript)
+			if (Settings.VideoSeparationMethod != VideoSeparationMethod.ByRecord)
 			{
 				var scriptExport = await CreateClosedCaptionExport (scenes, records.Count > 1);
 				if (scriptExport != null)
@@ -555,6 +571,39 @@ namespace OblaRo.IO.Export
 				var export = await CreateClosedCaptionExport (record.AsReadOnlyArrayOf(), records.Count > 1);
 				if (export != null)
 					exports.Add (export);
+			}
+			return exports.AsReadOnlyArray();
+		}
+		/// <summary>
+		/// Each script becomes its own video; the scenes, or the clips, given become one video named
+		/// after the first and last of them. The output filename, when given, is the folder the
+		/// videos go to.
+		/// </summary>
+		private async Task<IReadOnlyArray<IExport>> GetVideoExports (ExportFormat format, IReadOnlyArray<IRecord> records, string? outputFolder)
+		{
+			var encoder = AppSettings.Audiovisuals.Encoder;
+			var extension = encoder.SelectedProfile.FileExtension;
+			var exports = new List<IExport> (records.Count);
+			if (format == ExportFormat.ClipsAsVideo || format == ExportFormat.DesignationScenesAsVideo)
+			{
+				var media = format == ExportFormat.ClipsAsVideo
+					? records.OfType<IClipRecord> ().ToReadOnly<IMediaRecord> ()
+					: records.OfType<ISceneRecord> ().ToReadOnly<IMediaRecord> ();
+				if (media.Count == 0)
+					return ReadOnlyArray<IExport>.Empty;
+				var filename = media.Count == 1 ? GetOutputFilename (media[0], extension) : GetOutputFilename (media[0], media[media.Count - 1], extension);
+				var filePath = await ConfirmOutputFilePath (Path.Combine (outputFolder ?? string.Empty, filename), false);
+				if (format == ExportFormat.ClipsAsVideo)
+					exports.Add (new ClipsVideoExport (media.OfType<IClipRecord> ().ToReadOnly(), filePath, encoder.Clone (true), this, MediaContext));
+				else
+					exports.Add (new ScenesVideoExport (media.OfType<ISceneRecord> ().ToReadOnly(), filePath, encoder.Clone (true), this, MediaContext));
+				return exports.AsReadOnlyArray();
+			}
+			var scripts = records.OfType<IScriptRecord> ().ToReadOnly();
+			foreach (var script in scripts)
+			{
+				var filePath = await ConfirmOutputFilePath (Path.Combine (outputFolder ?? string.Empty, GetOutputFilename (script, extension)), scripts.Count > 1);
+				exports.Add (new PlaylistVideoExport (script, filePath, encoder.SelectedProfile, this, Composer, VideoExportPipeline));
 			}
 			return exports.AsReadOnlyArray();
 		}
@@ -731,6 +780,8 @@ namespace OblaRo.IO.Export
 		public IRepository Repository => CaseContext.Repository;
 		public ICasePaths CasePaths => CaseContext.CasePaths;
 		public IMediaProvider MediaProvider => MediaContext.MediaProvider;
+		public IPresentationComposer Composer => _composer.Value;
+		public IVideoExportPipeline VideoExportPipeline => _videoExportPipeline.Value;
 	}
 }
 #nullable restore

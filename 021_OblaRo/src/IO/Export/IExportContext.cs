@@ -44,5 +44,11 @@ namespace OblaRo.IO.Export
 		Data.IMdbWriter? MdbWriter { get; }
 		ICasePaths? CasePaths { get; }
 		IReadOnlyArray<Highlighter>? Highlighters { get; }
+
+		/// <summary>
+		/// The composer and the pipeline the video exports compose and encode their scenes with.
+		/// </summary>
+		Presentation.Composition.IPresentationComposer Composer { get; }
+		IVideoExportPipeline VideoExportPipeline { get; }
 	}
 }

@@ -716,7 +716,7 @@ public class PackageExport : PackageFile, IExportToFile
             // Clips whose media cannot be found are skipped silently, with nothing added to
             // status.Exceptions.
             if (t is Clip c && !c.TryFindExistingMediaPath(out _)) continue;
-            TreatmentDto target = DtoHelper.CreateTreatmentDto(t);
+            var target = DtoHelper.CreateTreatmentDto(t);
             var destinationFilename = t.Filename;
             var destinationFilePath = System.IO.Path.Combine(folderPath, destinationFilename);
             XmlUtil.Save(target, destinationFilePath, ExportContext.FileManager);

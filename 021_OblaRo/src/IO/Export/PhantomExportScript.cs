@@ -27,8 +27,9 @@ public static class PhantomExportScript
             {
                 DesignationScene copy = new DesignationScene(dataContext);
 
-                // Imports are not copied, so the copy holds animations but no imported content.
-                scene.CopyTo(copy, copyAnimations: true, copyImports: false);
+                // A deep copy under a primary key of its own, so the copy is never taken for the
+                // original.
+                scene.CopyTo(copy, true, true);
                 copy.SetParent(script);
 
                 script.Children.Add(copy);
@@ -53,7 +54,7 @@ public static class PhantomExportScript
             if (media is MediaScene mediaScene)
             {
                 scene = new MediaScene(dataContext);
-                mediaScene.CopyTo(scene, copyAnimations: true, copyImports: false);
+                mediaScene.CopyTo(scene, true, true);
             }
             else
             {

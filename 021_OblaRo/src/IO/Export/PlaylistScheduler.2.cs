@@ -126,7 +126,7 @@ public partial class PlaylistScheduler : IPlaylistScheduler
             MediaDescriptor.Model => throw new NotSupportedException(
                 $"Animated 3D models cannot be exported to video yet."),
             _ => throw new NotSupportedException(
-                $"Clock driver descriptor '{desc.Kind}' is not a playable source.")
+                $"Clock driver descriptor '{desc}' is not a playable source.")
         };
 
         // Checked before the division below, where a zero rate would divide by zero and a negative
@@ -305,10 +305,10 @@ public partial class PlaylistScheduler : IPlaylistScheduler
         var composition = scene.Composition;
 
         foreach (var container in composition.Root.FindVisuals(
-            v => v.Style.Fill is Backdrop { Type: BackdropType.VideoContainer }))
+            v => v.IsLinkedDocument()))
         {
             foreach (var clip in container.FindVisuals(
-                v => v.Style.Fill is Backdrop { Type: BackdropType.VideoContainer }))
+                v => v.IsLinkedDocument()))
             {
                 // A clip reached through more than one container is resolved only once, from the
                 // first container that lists it.
@@ -324,7 +324,7 @@ public partial class PlaylistScheduler : IPlaylistScheduler
                 // at — and, when it was playing, it continues to play.
                 var stamp = scene.CarriedMedia.IsDefaultOrEmpty
                     ? null
-                    : scene.CarriedMedia.FirstOrDefault(s => s.ContainerId == clip.Id);
+                    : scene.CarriedMedia.FirstOrDefault(s => s.VisualId == clip.Id);
 
                 var range = stamp?.Range;
 
@@ -606,10 +606,10 @@ public partial class PlaylistScheduler : IPlaylistScheduler
                 if (visual.Style.Fill is Backdrop)
                     throw LinkedClipWall(composition, container, "has an Obscure/Focus drawn on it");
 
-                // Only the two plain blend modes are allowed over a clip; any other mode would mix
-                // with the moving frames.
+                // Only the plain blend modes (Normal paints like SrcOver) are allowed over a clip; any
+                // other mode would mix with the moving frames.
                 if (visual.Style.BlendMode is not
-                    (BlendMode.SourceOver or BlendMode.DestinationOver))
+                    (BlendMode.Normal or BlendMode.SrcOver or BlendMode.DstOver))
                     throw LinkedClipWall(composition, container, $"has an annotation drawn on it with a blend mode ({visual.Style.BlendMode})");
             }
 

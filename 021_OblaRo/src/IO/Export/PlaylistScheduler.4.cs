@@ -373,11 +373,13 @@ public partial class PlaylistScheduler : IPlaylistScheduler
                 // Packs the colour as 0xRRGGBB. Because this is assigned rather than combined,
                 // when several solid backgrounds are visible the last one in child order wins.
                 // Zero is returned when there is no solid background.
+                var scope = new ColorScope { color = color.Color };
+                uint ToChannel(byte channel) => Folded(channel, ref scope);
                 backgroundColor = ToChannel(color.Color.R) << 16 | ToChannel(color.Color.G) << 8 | ToChannel(color.Color.B);
                 continue;
             }
 
-            var scale = background.Layout is Fit fit ? fit.ScaleMode : ScaleMode.Clamp;
+            var scale = background.Layout is Fit fit ? fit.ScaleMode : ScaleMode.Fill;
 
             // The key includes the fit scale and the canvas resolution, so a background is
             // rasterized only once per distinct look and size.

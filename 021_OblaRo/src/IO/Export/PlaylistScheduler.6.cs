@@ -10,16 +10,18 @@ using OblaRo.Presentation;
 using OblaRo.Presentation.Composition;
 using MediaDescriptor = OblaRo.Graphics.Media.MediaDescriptor;
 using OblaRo.Spatial;
+using OblaRo.Threading;
 using System.Collections.Immutable;
 using System.Threading.Tasks;
 using Layout = OblaRo.Graphics.Layout;
 using Timeline = OblaRo.Media.Timelines.Timeline;
+using Transcript = OblaRo.Graphics.Brush.Transcript;
 
 namespace OblaRo.IO.Export;
 
 public partial class PlaylistScheduler : IPlaylistScheduler
 {
-    public async Task<Timeline> ScheduleAsync(Scene scene, SceneClock clock, Canvas canvas, StillMediaCache stillCache, PageBoxCache pageCache, Dictionary<string, ExportPipeSource> pipeSources, IGlyphRasterizer rasterizer, string workingFolder, string mediaProxyFolder, IOperationStatus? status = null)
+    private async Task<Timeline> ScheduleMediaScene(PlaylistScene scene, SceneClock.Media clock, RenderCanvas canvas, ISceneRasterizer rasterizer, string workingFolder, Dictionary<string, string> stillCache, Dictionary<string, ExportPipeSource> pipeSources, IExecutionStatus status)
     {
         // Rejects unsupported reveal events before any media is probed or rendered, so a scene
         // that cannot be exported fails without leaving partial output behind.
@@ -85,6 +87,12 @@ public partial class PlaylistScheduler : IPlaylistScheduler
 
         // The canvas width-to-height ratio, for example 1920x1080 gives about 1.778.
         var canvasAspect = canvas.Resolution.Width / (float)canvas.Resolution.Height;
+        var scope = new LoweringScope
+        {
+            composition = composition, clipBegin = clipBegin, outputDuration = duration, visuals = visuals,
+            canvas = canvas, canvasAspect = canvasAspect, stillCache = stillCache, rasterizer = rasterizer,
+            workingFolder = workingFolder, status = status, consumed = consumed
+        };
 
         // The documents area: the parent's content area of the visual carrying
         // the documents designation, or the whole canvas when there is none.
@@ -139,11 +147,16 @@ public partial class PlaylistScheduler : IPlaylistScheduler
             ValidateLinkedClips(composition, container, innerClips);
             var animatedWindows = GetAnimationWindows(composition, container);
             var pieces = SplitByDocArea(intervals, areaChanges);
+            var segment = new SegmentScope
+            {
+                pieces = pieces, animations = animatedWindows, clips = innerClips,
+                owner = new ContainerScope { container = container, scope = scope }
+            };
             // Without inner clips there is no beneath/above split, so the content goes out as one
             // piece and no runs are placed.
             if (innerClips.Count == 0)
             {
-                await AddDecoratedContent(null, "");
+                await segment.LowerPieces(null, "");
                 continue;
             }
 
@@ -214,7 +227,7 @@ public partial class PlaylistScheduler : IPlaylistScheduler
 
             // Content beneath the clips is added before the clip runs, and content above them
             // after, so the runs sit between the two.
-            await AddDecoratedContent(BeneathClips, "/beneath");
+            await segment.LowerPieces(segment.BeneathLayer, "/beneath");
             foreach (var clip in innerClips)
                 if (linkedRuns.TryGetValue(clip.Id, out var runs))
                     foreach (var r in runs)
@@ -267,7 +280,7 @@ public partial class PlaylistScheduler : IPlaylistScheduler
                                 });
                             }
 
-            await AddDecoratedContent(AboveClips, "/above");
+            await segment.LowerPieces(segment.AboveLayer, "/above");
         }
 
         var transcriptVisual = composition.Root.FindVisuals(v => v.Key == SemanticKeys.TranscriptBand())
@@ -291,8 +304,10 @@ public partial class PlaylistScheduler : IPlaylistScheduler
             planExcluded.Add(background.Id);
 
         var plan = new CompositionLayerPlan(composition, driverVisual, planExcluded);
+        scope.plan = plan;
+        scope.driverVisual = driverVisual;
 
-        if (plan.Beneath.Any(IsSecondVideoAnnotation))
+        if (plan.Beneath.Any(scope.IsSecondVideoAnnotation))
             throw new NotSupportedException(
                 "An annotation or effect on a second video painted beneath the playing video is not yet lowered to export — its still would bake under the partner's held frame (OPAL.md §Next steps, step 2).");
 
@@ -361,9 +376,10 @@ public partial class PlaylistScheduler : IPlaylistScheduler
                 await rasterizer.Measure(
                     plan.BuildLayer(plan.Beneath, false, null), canvas.Resolution,
                     measureIds, status));
+        scope.planMeasured = planMeasured;
 
         var driverBounds = driverVisual != null && videoHost == null
-            ? PaneBounds(driverVisual)
+            ? scope.LoweredBounds(driverVisual)
             : FullCanvas(canvas);
 
         // Moved popups are checked against the driver pane and every partner pane; any overlap is
@@ -371,7 +387,7 @@ public partial class PlaylistScheduler : IPlaylistScheduler
         var occupied = new List<Extent> { driverBounds };
 
         foreach (var partner in plan.Partners)
-            occupied.Add(PaneBounds(partner));
+            occupied.Add(scope.LoweredBounds(partner));
 
         foreach (var popup in plan.MovedPopups)
             if (planMeasured.TryGetValue(popup, out var popupMeasure)
@@ -398,9 +414,10 @@ public partial class PlaylistScheduler : IPlaylistScheduler
         // TryAdd keeps the first companion for each key, and later duplicates are ignored.
         foreach (var companion in companions)
             companionsByKey.TryAdd(companion.Stamp.Key, companion);
+        scope.companionsByKey = companionsByKey;
 
-        foreach (var partner in plan.Partners.Where(PaintsBeneathDriver))
-            LowerPartner(partner);
+        foreach (var partner in plan.Partners.Where(scope.PaintsBeforeDriver))
+            scope.LowerPartner(partner);
 
         // A hidden video or a source without motion video adds no driver visual; the clip audio
         // below is decided separately.
@@ -442,12 +459,12 @@ public partial class PlaylistScheduler : IPlaylistScheduler
             }
         }
 
-        foreach (var partner in plan.Partners.Where(PaintsAboveDriver))
-            LowerPartner(partner);
+        foreach (var partner in plan.Partners.Where(scope.PaintsAfterDriver))
+            scope.LowerPartner(partner);
 
         // Effects are lowered in paint order, because each one flattens whatever is still beneath
         // it.
-        effects.Sort(ComparePaintOrder);
+        effects.Sort(scope.ComparePaintOrder);
 
         var remainingAbove = new HashSet<Id<Visual>>(plan.Above);
         var portalHoles = new HashSet<Id<Visual>>();
@@ -455,7 +472,7 @@ public partial class PlaylistScheduler : IPlaylistScheduler
         foreach (var (effectVisual, kind) in effects)
         {
             // Everything painted beneath the effect is flattened first.
-            var layer = new HashSet<Id<Visual>>(remainingAbove.Where(IsBeneathEffect));
+            var layer = new HashSet<Id<Visual>>(remainingAbove.Where(new EffectScope { effectVisual = effectVisual, scope = scope }.PaintsUpToEffect));
             remainingAbove.ExceptWith(layer);
 
             await LowerSteppedLayer(
@@ -467,7 +484,7 @@ public partial class PlaylistScheduler : IPlaylistScheduler
             {
                 case EffectKind.Backdrop:
                     await LowerBackdrop(
-                        plan, effectVisual, MeasureOf(effectVisual), composition,
+                        plan, effectVisual, scope.MeasureOf(effectVisual), composition,
                         clipBegin, duration, canvas, rasterizer, workingFolder,
                         stillCache, status, visuals);
                     break;
@@ -488,9 +505,9 @@ public partial class PlaylistScheduler : IPlaylistScheduler
                         portalContent, driverVisual, driverClip, rotation, companionsByKey);
 
                     await LowerPortal(
-                        plan, effectVisual, MeasureOf(effectVisual), MeasureOf(portalContent),
-                        composition, contentSource, contentRotation, clipBegin, duration,
-                        canvas, rasterizer, workingFolder, stillCache, status, visuals);
+                        effectVisual, plan, contentRotation, composition, scope.MeasureOf(portalContent),
+                        clipBegin, duration, canvas, rasterizer, workingFolder, stillCache, status,
+                        contentSource, visuals, scope.MeasureOf(effectVisual));
 
                     // The portal visual goes back into the remaining above layer. It is also
                     // recorded in portalHoles, which every later BuildLayer call receives.

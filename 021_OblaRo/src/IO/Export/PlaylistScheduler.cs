@@ -135,7 +135,7 @@ namespace OblaRo.IO.Export
                 // the next boundary.
                 string png = await rasterizer.RasterizeStill(
                     layer, canvas.Resolution, workingFolder, status,
-                    cuePosition: clipBegin + segment.Begin);
+                    clockPosition: clipBegin + segment.Begin);
                 visuals.Add(new VisualElement
                 {
                     Source = new MediaSource.ImageFile(png),
@@ -197,7 +197,7 @@ namespace OblaRo.IO.Export
         /// cue area as-is.
         /// </summary>
         private static Extent LinkedContentArea(Visual container, Extent docArea, float canvasAspect) =>
-            container.Layout is Layout.Anchored { Space: Layout.AnchorSpace.Doc, RelativeTo: null } anchored
+            container.Layout is Layout.Anchored { Space: Layout.AnchorSpace.Document, RelativeTo: null } anchored
                 ? ComposeAnchored(docArea, anchored, canvasAspect)
                 : docArea;
 
@@ -248,7 +248,7 @@ namespace OblaRo.IO.Export
                     { }
                     else if (next is Layout.UniformSplit { Count: <= 1 })
                     { }
-                    else if (next is Layout.Anchored { Space: Layout.AnchorSpace.Doc,
+                    else if (next is Layout.Anchored { Space: Layout.AnchorSpace.Document,
                         RelativeTo: null } nestedBand)
                         current = ComposeAnchored(current, nestedBand, canvasAspect);
                     else
@@ -314,7 +314,7 @@ namespace OblaRo.IO.Export
         /// <summary>Returns <c>true</c> when the timeline event should be treated as an animation boundary.</summary>
         private static bool IsAnimationEvent(TrackEvent trackEvent) =>
             trackEvent.Transition is { } transition &&
-            (transition.Kind == TransitionKind.Animation || trackEvent.Patch.Reveal != null);
+            (transition.Kind == TransitionKind.ToPatch || trackEvent.Patch.Reveal != null);
 
         // A composition holding the container over `docArea`, with only the cue-clock
         // animation events at `cuePosition` that target the container or its
@@ -532,7 +532,7 @@ namespace OblaRo.IO.Export
             SemanticKey driverKey)
         {
             var driver = composition.Root.FindVisuals(v => v.Key == driverKey).FirstOrDefault();
-            if (driver?.Layout is Layout.Fit { FitRange: { } viewport } && !viewport.IsFullBounds())
+            if (driver?.Layout is Layout.Fit { FitRange: { } viewport } && viewport != Viewport.Full)
             {
                 Extent source = viewport.NormalizedViewBounds;
                 // Parts of the viewport outside the source are cut off. If nothing remains, the

@@ -148,10 +148,10 @@ namespace OblaRo.IO.Export
                     continue;
                 }
 
-                // forceIfExists lets an existing file at this path be used without prompting.
+                // One export writes several group files, so "apply to all" is offered.
                 string groupPath = await ExportContext.ConfirmOutputFilePath(
                     System.IO.Path.Combine(directory, SanitizeFileName(groupName) + extension),
-                    forceIfExists: true);
+                    showApplyToAll: true);
 
                 // Each entry returns its already-composed scene and ignores the context it is
                 // given, so the pipeline never composes a scene a second time.
@@ -204,7 +204,7 @@ namespace OblaRo.IO.Export
 
             string outputPath = await ExportContext.ConfirmOutputFilePath(
                 System.IO.Path.ChangeExtension(result.OutputPath, settings.ClosedCaptionFormat.GetExtension()),
-                forceIfExists: true);
+                showApplyToAll: true);
 
             await ClosedCaptionExport<IScriptRecord>
                 .ForScript(settings.ClosedCaptionFormat, _script, outputPath, ExportContext)

@@ -1,5 +1,7 @@
+using System.Collections.Immutable;
 using OblaRo.Graphics;
 using OblaRo.Graphics.Composition;
+using OblaRo.Graphics.Media.Prefetch;
 using OblaRo.Presentation.Composition;
 
 namespace OblaRo.IO.Export;
@@ -153,10 +155,10 @@ public class SceneRasterizer : ISceneRasterizer
             host.SeekClocks(position);
             host.SeekMedia(position);
 
-            using var raster = await host.Capture(RasterEncoding.Bgra32, cancellationToken);
+            using var raster = await host.Capture(RasterEncoding.Raw, cancellationToken);
             // Raw bytes go to the pipe with no header, so any size, format or row padding mismatch
             // would shear every following frame. Stride = width × 4 means no padding.
-            if (raster.Resolution != resolution || raster.PixelFormat != RasterPixelFormat.Bgra32 || raster.Stride != (resolution.Width * 4))
+            if (raster.Resolution != resolution || raster.PixelFormat != RasterPixelFormat.Bgra8888 || raster.Stride != (resolution.Width * 4))
                 throw new InvalidOperationException($"The capture host rendered {raster.Resolution.Width}x{raster.Resolution.Height} {raster.PixelFormat} " +
                     $"(stride {raster.Stride}); the pipe expects {resolution.Width}x{resolution.Height} BGRA, tightly packed.");
 
@@ -171,7 +173,7 @@ public class SceneRasterizer : ISceneRasterizer
 
     static void AttachForCapture(IBackgroundPresentationHost host, Composition composition, SizeI resolution)
     {
-        const AttachMode mode = AttachMode.RenderClone;
+        const AttachMode mode = AttachMode.PreserveClocks;
         // Aspect and background are set before Attach so the first render already uses them.
         host.Aspect = resolution.Aspect;
         host.ShowsPresentationBackground = true;

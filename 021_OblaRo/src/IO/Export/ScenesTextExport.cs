@@ -41,7 +41,7 @@ public class ScenesTextExport : TextExport<IMediaRecord>
         }
 
         // The writer appends, so existing file content is kept.
-        FileManager.EnsureFolder(Path.GetDirectoryName(Path)!);
+        FileManager.EnsureFolder(System.IO.Path.GetDirectoryName(Path)!);
         
         using StreamWriter writer = new(Path, true);
 
@@ -233,7 +233,7 @@ public class ScenesTextMapExport : TextExport<IMediaRecord>
             (d) => { if (!highlightersById.ContainsKey(d.Limit!.HighlighterId)) throw new Exception("Highlighter not found: " + d.Limit!.HighlighterId); return $"\"{highlightersById[d.Limit!.HighlighterId].Description}\""; }
         };
 
-        FileManager.EnsureFolder(Path.GetDirectoryName(Path)!);
+        FileManager.EnsureFolder(System.IO.Path.GetDirectoryName(Path)!);
 
         using StreamWriter writer = new(Path, true);
         // The file is opened for append, so the header follows any existing content.

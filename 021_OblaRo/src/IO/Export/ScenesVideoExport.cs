@@ -16,9 +16,9 @@ namespace OblaRo.IO.Export
 
         /// <summary>
         /// Encoder settings are always deep-copied, so edits to the copy stay separate; records and
-        /// contexts are shared. The cast throws if the settings aren't copyable.
+        /// contexts are shared.
         /// </summary>
-        public override IExportToFile Clone(string newOutputPath, bool deepCopy = false) => new ScenesVideoExport(this.Records, newOutputPath, ((CopyableObject<AudiovisualEncoderSettings>)this.EncoderSettings).Clone(true), this.ExportContext, this.MediaContext);
+        public override IExportToFile Clone(string newOutputPath, bool deepCopy = false) => new ScenesVideoExport(this.Records, newOutputPath, this.EncoderSettings.Clone(true), this.ExportContext, this.MediaContext);
 
         protected override Task<IReadOnlyArray<VideoExportClip>> GetClips()
         {

@@ -26,7 +26,7 @@ public class ScenesXmlExport : XmlExport<IScriptRecord>
 
         try
         {
-            FileManager.EnsureFolder(Path.GetDirectoryName(Path)!);
+            FileManager.EnsureFolder(System.IO.Path.GetDirectoryName(Path)!);
             
             // Exactly one script is required.
             Guard.IsCountBetween(1, 1, Records, nameof(Records));

@@ -45,6 +45,7 @@ public sealed class TranscriptBandPipeSourceProvider : IPipeSourceProvider
         return _streamer.StreamFrames(
            source.View,
            source.ModelBounds,
+           source.CanvasAspect,
            source.FrameSize,
            source.ClockRange,
            _frameRate,

@@ -26,5 +26,5 @@ public sealed record VideoExportOptions
     /// aspect, and the movie resolution is matched to it. The default matches the
     /// historical 4:3 output the export has always produced.
     /// </summary>
-    public Aspect PresentationAspect { get; init; } = OblaRo.Spatial.Aspect.Standard4x3;
+    public Aspect PresentationAspect { get; init; } = OblaRo.Spatial.Aspect.Ratio4x3;
 }

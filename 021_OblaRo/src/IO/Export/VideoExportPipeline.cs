@@ -328,7 +328,7 @@ public class VideoExportPipeline : IVideoExportPipeline
 				// profile's rate.
 				if (!info.HasMotionVideo()
 					|| info.VideoStream is not { } stream
-					|| !EncodingProfile.TrySnapFrameRate(stream.AverageFramePerSecond, ref snapped))
+					|| !EncodingProfile.TrySnapFrameRate(stream.AverageFramePerSecond.Quotient, ref snapped))
 					return profile;
 
 				// Two scenes at different snapped rates keep the profile's rate.

@@ -353,7 +353,7 @@ public class DocumentMediaImport : IMediaImport
 		MediaId importedId = new MediaId(reg.L1Media.Id);
 		using (var db = await ImportContext.Repository.OpenRead(status.CancellationToken))
 		{
-			var availableId = await BarcodeHelper.GetFirstAvailableId(importedId.ToString(), db, existInGroup: false);
+			var availableId = await BarcodeHelper.GetFirstAvailableId(importedId.ToString(), db);
 			if (BarcodeComparer.Default.Equals(importedId.ToString(), availableId))
 			{
 				return new ConflictedIdImportResult(ConflictedIdImportPolicy.KeepIdAndAddNew, null, reg, importedId, false);
@@ -493,7 +493,7 @@ public class DocumentMediaImport : IMediaImport
 			long existingFileSize = new FileInfo(absoluteExisting).Length;
 			sourceFilesAreEqual = tentativeFileSize == existingFileSize;
 		}
-		var existingName = existingDocument.Name, tentativeName = tentativeDoc.Name;
+		string existingName = existingDocument.Name, tentativeName = tentativeDoc.Name;
 		var docNamesAreEqual = MediaNameComparer.Default.Equals(existingName, tentativeName);
 
 		var existingChildrenCount = tentativeDoc.ChildCount;

@@ -114,7 +114,7 @@ namespace OblaRo.IO.Import
 			string availableId;
 
 			using( var repo = await Repository.OpenRead( ) )
-				availableId = await originalId.GetFirstAvailableId( repo );
+				availableId = await BarcodeHelper.GetFirstAvailableId( originalId, repo );
 
 			// No clash, so it imports under the original ID and never asks about a backup.
 			if( originalId == availableId )	// Id is valid
@@ -172,7 +172,7 @@ namespace OblaRo.IO.Import
 			string availableId;
 
 			using (var repo = await Repository.OpenRead())
-				availableId = await originalId.GetFirstAvailableId(repo);
+				availableId = await BarcodeHelper.GetFirstAvailableId(originalId, repo);
 
 			// This check runs before the stored mode, so a free ID always imports as-is, even when
 			// the stored mode is skip.
@@ -254,7 +254,7 @@ namespace OblaRo.IO.Import
 					var imports2 = CreateImports(ImportFormat.NotebooksAsXml, paths, parent);
 					var imports3 = CreateImports(ImportFormat.AnyAsPackage, paths, parent);
 
-					return new CompositeReadOnlyArray<IImport>(new[] {imports1, imports2, imports3}, maintainOrder: true);
+					return new CompositeReadOnlyArray<IImport>(new[] {imports1, imports2, imports3});
 				}
 
 				case ImportFormat.NotebooksAsText:
@@ -292,7 +292,7 @@ namespace OblaRo.IO.Import
 
 					// The composite keeps this array order, not creation order, so Import runs XML
 					// first, then text, Sanction, CMS, Word and SubRip.
-					return new CompositeReadOnlyArray<IImport>(new[] { imports5, imports4, imports3, imports2, imports1, imports6 }, maintainOrder: true);
+					return new CompositeReadOnlyArray<IImport>(new[] { imports5, imports4, imports3, imports2, imports1, imports6 });
 				}
 
 				case ImportFormat.TranscriptsAsCms:
@@ -367,7 +367,7 @@ namespace OblaRo.IO.Import
 					var imports2 = CreateImports(ImportFormat.DesignationScriptsAsXml, paths, parent);
 					var imports3 = CreateImports(ImportFormat.DesignationScriptsTextMap, paths, parent);
 
-					return new CompositeReadOnlyArray<IImport>(new[] {imports1, imports2, imports3}, maintainOrder: true);
+					return new CompositeReadOnlyArray<IImport>(new[] {imports1, imports2, imports3});
 				}
 
 				case ImportFormat.DesignationScriptsAsText:
@@ -411,7 +411,7 @@ namespace OblaRo.IO.Import
 					var imports1 = CreateImports(ImportFormat.MediaScriptsAsText, paths, parent);
 					var imports2 = CreateImports(ImportFormat.MediaScriptsAsXml, paths, parent);
 
-					return new CompositeReadOnlyArray<IImport>(new[] {imports1, imports2}, maintainOrder: true);
+					return new CompositeReadOnlyArray<IImport>(new[] {imports1, imports2});
 				}
 
 				case ImportFormat.MediaScriptsAsText:

@@ -161,7 +161,7 @@ public class NotebooksXmlImport : XmlImport<Notebook>
 
         if (flags.HasFlag(NotebookFlags.IsNative))
         {
-            string path = Path.Combine(ImportContext.CasePaths.NativeFolder, dto.Name ?? string.Empty);
+            string path = System.IO.Path.Combine(ImportContext.CasePaths.NativeFolder, dto.Name ?? string.Empty);
             if (!ImportContext.FileManager.IsFile(path))
             {
                 // One missing native file is enough to trigger a single warning at the end. The
@@ -180,7 +180,7 @@ public class NotebooksXmlImport : XmlImport<Notebook>
         notebook.Flags = flags;
         
         var attributes = dto.Attributes;
-        attributes?.CopyTo(notebook.GetAttributes(), overwrite: true);
+        attributes?.CopyTo(notebook.GetAttributes());
 
         if (dto.MediaId != null)
         {

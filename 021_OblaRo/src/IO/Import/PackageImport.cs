@@ -106,7 +106,7 @@ namespace OblaRo.IO.Import
                     {
                         var treatmentPaths = manifest.Entries
                             .OfType<TreatmentEntry>()
-                            .Select(e => Path.Combine(extract.Path, e.RelativePath))
+                            .Select(e => System.IO.Path.Combine(extract.Path, e.RelativePath))
                             .ToReadOnly();
 
                         // With no annotation entries, this step is skipped and gets no slice.
@@ -124,7 +124,7 @@ namespace OblaRo.IO.Import
                     {
                         var xmlPaths = manifest.Entries
                             .OfType<DesignationListEntry>()
-                            .Select(e => Path.Combine(extract.Path, e.RelativePath))
+                            .Select(e => System.IO.Path.Combine(extract.Path, e.RelativePath))
                             .ToReadOnly();
 
                         var importedMedia = await ImportDesignationLists(xmlPaths, importedMediaKeys.AsReadOnlyArray(), status.ToRange(1f / steps));
@@ -135,7 +135,7 @@ namespace OblaRo.IO.Import
                     {
                         var xmlPaths = manifest.Entries
                             .OfType<MediaScriptEntry>()
-                            .Select(e => Path.Combine(extract.Path, e.RelativePath))
+                            .Select(e => System.IO.Path.Combine(extract.Path, e.RelativePath))
                             .ToReadOnly();
 
                         var importedMedia = await ImportMediaScripts(xmlPaths, importedMediaKeys.AsReadOnlyArray(), status.ToRange(1f / steps));
@@ -146,7 +146,7 @@ namespace OblaRo.IO.Import
                     {
                         var notebookPaths = manifest.Entries
                             .OfType<NotebookEntry>()
-                            .Select(e => Path.Combine(extract.Path, e.RelativePath))
+                            .Select(e => System.IO.Path.Combine(extract.Path, e.RelativePath))
                             .ToReadOnly();
 
                         if (notebookPaths.Count > 0)

@@ -233,7 +233,7 @@ public abstract class TaggedTextImport : TextImport<TaggedImportLine>, IImport
     {
         // Starting from the file name means an ID tag equal to the file name does not trigger a
         // commit. For "A12.txt", a first tag of "ID=A12" changes nothing.
-        CurrentMediaId = Path.GetFileNameWithoutExtension(Filename);
+        CurrentMediaId = System.IO.Path.GetFileNameWithoutExtension(Filename);
     }
 
     //============================================================================================

@@ -56,7 +56,7 @@ namespace OblaRo.IO.Import
 			
 			// Lookup the media IDs
 			status.Message = $"Finding {mediaIds.Count:N0} media IDs...";
-			List<IMediaRecord> records = (await repo.FindByMediaId(mediaIds, cancellationToken: status.CancellationToken)).ToList();
+			List<IMediaRecord> records = (await repo.FindByMediaId(mediaIds, token: status.CancellationToken)).ToList();
 			
 			List<MediaId> foundIds = records.Select(static m => m.MediaId).ToList();
 			// Both lists are sorted with the same comparer, so the position BinarySearch finds in

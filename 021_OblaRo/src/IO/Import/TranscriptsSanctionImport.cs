@@ -52,7 +52,7 @@ public class TranscriptsSanctionImport : MdbImport
             var infoRecords = database.SelectRecords<SanctionTranscript>(
                 transaction,
                 infoRecordSource,
-                recordRange: null,
+                range: null,
                 status.CancellationToken);
 
             // The import needs exactly one info record; both none and more than one are rejected.
@@ -74,13 +74,13 @@ public class TranscriptsSanctionImport : MdbImport
             info.PageLines.AddRange(database.SelectRecords<SanctionTranscriptPageLine>(
                 transaction,
                 pageLinesRecordSource,
-                recordRange: null,
+                range: null,
                 status.CancellationToken));
 
             info.Mpegs.AddRange(database.SelectRecords<SanctionTranscriptMpeg>(
                 transaction,
                 mpegsRecordSource,
-                recordRange: null,
+                range: null,
                 status.CancellationToken));
         }
 

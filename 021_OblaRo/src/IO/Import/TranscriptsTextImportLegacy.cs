@@ -196,7 +196,7 @@ public class TranscriptsTextImportLegacy : TextImport<TranscriptTextLine>
         var transcriptInfo = await this.ImportContext.TranscriptToolkit.GetTranscriptInfo(DeponentFirstName,
             DeponentLastNameOrTranscriptName, TranscriptDate, null, tryGetNonDepoInfo, Path, LinesPerPage,
             SuppressTranscriptInfoPromptOnComplete
-                ? ShowUserPrompt.IfMissingOrillformatted
+                ? ShowUserPrompt.IfNeeded
                 : ShowUserPrompt.Always);
 
         // A null result means the user cancelled, so nothing is imported.

@@ -9,11 +9,13 @@ using OblaRo.Collections;
 using OblaRo.Comparers;
 using OblaRo.Data;
 using OblaRo.Drawing;
+using OblaRo.Dto;
 using OblaRo.Dto.Drawing;
 using OblaRo.Extensions;
 using OblaRo.Media;
 using OblaRo.Models;
 using OblaRo.Threading;
+using TreatmentDto = OblaRo.Dto.Drawing.TreatmentDto;
 
 namespace OblaRo.IO.Import;
 
@@ -338,7 +340,7 @@ public class TreatmentMediaImport : MediaImportBase<TreatmentDto>
 		TreatmentDto dto, IAnnotateableRecord parent, CancellationToken token)
 	{
 		var source = ImportContext.Repository.GetSource<IL3Media>();
-		var filter = new ParentKeyFilter(source, parent.PrimaryKey);
+		var filter = new ParentKeyFilter((IChildSource)source, parent.PrimaryKey);
 		var range = new RecordRange(filter);
 
 		int treatmentIdCount = dto.SharedTreatmentMediaIds?.Length ?? 0;
@@ -454,7 +456,7 @@ public class TreatmentMediaImport : MediaImportBase<TreatmentDto>
 	{
 		try
 		{
-			var parent = existing.Parent as IMediaSourceRecord;
+			var parent = existing.Parent as IL2Media;
 			var existingDrawing = new MediaDrawing(new(existing, existing, parent));
 
 			TreatmentDto? existingDto = null;

@@ -13,6 +13,12 @@ internal static class SoloConfiguration
     public static int ThisProductID => 0;
 
     /// <summary>
+    /// Base address of the licence server's customer pages (installation history). It points at
+    /// this machine, where no licence server answers, so those requests fail.
+    /// </summary>
+    public static string CustomerPagesUrl { get; set; } = "http://localhost/solo/customers/";
+
+    /// <summary>
     /// The application version with the SKU and platform folded into its last part.
     /// </summary>
     public static string ThisProductVersion =>

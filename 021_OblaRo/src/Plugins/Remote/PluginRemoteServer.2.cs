@@ -122,6 +122,6 @@ public sealed partial class PluginRemoteServer
 
 		Log.Message(
 			$"MCP server: {connection.ClientName} disconnected after {connection.RequestsHandled} request(s) in {connected.TotalSeconds:0.#} s.",
-			"Plugins", LogLevel.Info, LogAspect.Plugins);
+			"Plugins", LogLevel.Information, LogAspect.Plugins);
 	}
 }

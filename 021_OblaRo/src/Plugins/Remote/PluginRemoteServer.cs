@@ -132,7 +132,7 @@ public sealed partial class PluginRemoteServer : IPluginRemoteServer, IDisposabl
 			_listener = Task.Run(() => ListenAsync(_listening.Token));
 		}
 
-		Log.Message($"MCP server: listening on pipe '{_options.PipeName}'.", "Plugins", LogLevel.Info,
+		Log.Message($"MCP server: listening on pipe '{_options.PipeName}'.", "Plugins", LogLevel.Information,
 					LogAspect.Plugins);
 		// Changed is raised outside the lock, so a handler that reads AttachedCount or ClientName
 		// does not deadlock.
@@ -160,7 +160,7 @@ public sealed partial class PluginRemoteServer : IPluginRemoteServer, IDisposabl
 		listening.Cancel();
 		listening.Dispose();
 
-		Log.Message("MCP server: stopped listening.", "Plugins", LogLevel.Info, LogAspect.Plugins);
+		Log.Message("MCP server: stopped listening.", "Plugins", LogLevel.Information, LogAspect.Plugins);
 		Changed?.Invoke(this, EventArgs.Empty);
 	}
 
@@ -268,7 +268,7 @@ public sealed partial class PluginRemoteServer : IPluginRemoteServer, IDisposabl
 
 			Log.Message(
 				$"MCP server: the user {(allowed ? "allowed" : "denied")} {clientName} for case '{caseName}'.",
-				"Plugins", LogLevel.Info, LogAspect.Plugins);
+				"Plugins", LogLevel.Information, LogAspect.Plugins);
 
 			return (allowed, caseName);
 		}

@@ -1,4 +1,5 @@
 using System.Collections.Immutable;
+using System.Diagnostics.CodeAnalysis;
 using OblaRo.Extensions;
 using OblaRo.Graphics;
 using OblaRo.Graphics.Commands;
@@ -9,6 +10,8 @@ using OblaRo.Presentation.Composition;
 
 namespace OblaRo.Presentation.Commands;
 
+using Composition = OblaRo.Graphics.Composition.Composition;
+
 [ServiceRegistration(CreationPolicy.Singleton, typeof(ICompositionCommandHandler<ScrollPaneCommand>))]
 public sealed partial class ScrollPaneHandler : ICompositionCommandHandler<ScrollPaneCommand>
 {
@@ -16,6 +19,61 @@ public sealed partial class ScrollPaneHandler : ICompositionCommandHandler<Scrol
 	// behind so a reversal has at least a couple of ready images.
 	private const int PrefetchAhead = 10;
 	private const int PrefetchBehind = 2;
+
+	/// <summary>
+	/// Moves the pane's strip of scrollers by <c>Offset.Y</c>, in the pane's normalized height:
+	/// every scroller's range moves down by it, the neighbouring entries of the pane's hint list come
+	/// in, one gap apart, where the strip no longer reaches the pane's top or bottom, and scrollers
+	/// that left the pane are parked; the entries past the strip are fetched ahead. A pane without
+	/// scrollers does not scroll.
+	/// </summary>
+	public bool TryApply(Composition composition, ScrollPaneCommand command, [NotNullWhen(true)] out Composition? result)
+	{
+		result = null;
+		var root = VisualBuilder.FromVisual(composition.Root);
+		if (!root.TryGetPane(command.PaneIndex, out var pane))
+			return false;
+		var scrollers = FindScrollers(pane, out _, out _);
+		if (scrollers.Count == 0)
+			return false;
+
+		var dy = command.Offset.Y;
+		var gap = command.GapSize;
+		var hints = composition.NavigationHints;
+		var strip = new List<(VisualBuilder Scroller, Range Range, int Hint)>();
+		foreach (var scroller in scrollers)
+		{
+			var range = ((Scrolling) scroller.Layout).NormalizedRange;
+			var moved = new Range(range.Begin + dy, range.End + dy);
+			scroller.Layout = new Scrolling(moved);
+			strip.Add((scroller, moved, scroller.Key.TryGetScrollerHintIndex(out var hint) ? hint : -1));
+		}
+		strip.Sort((a, b) => a.Range.Begin.CompareTo(b.Range.Begin));
+
+		// Entries before the first scroller and after the last, each as long as its neighbour.
+		var list = hints.GetList(command.PaneIndex);
+		var (_, top, topHint) = strip[0];
+		while (topHint > 0 && top.Begin - gap > 0f && list?.GetHint(topHint - 1) is { } previous)
+		{
+			top = new Range(top.Begin - gap - top.Length, top.Begin - gap);
+			pane.AddChild(CreateOrRestoreScroller(previous, --topHint, top, root, command.PaneIndex, ref hints));
+		}
+		var (_, bottom, bottomHint) = strip[^1];
+		while (bottomHint >= 0 && bottom.End + gap < 1f && list?.GetHint(bottomHint + 1) is { } next)
+		{
+			bottom = new Range(bottom.End + gap, bottom.End + gap + bottom.Length);
+			pane.AddChild(CreateOrRestoreScroller(next, ++bottomHint, bottom, root, command.PaneIndex, ref hints));
+		}
+
+		foreach (var (scroller, range, _) in strip)
+			if (range.End <= 0f || range.Begin >= 1f)
+				hints = Park(hints, command.PaneIndex, pane, scroller, root);
+
+		// What lies just past the strip, on the side it heads to, is fetched ahead.
+		var prefetch = BuildPrefetchHints(root, hints, dy);
+		result = composition with { Root = root.Build(), NavigationHints = hints, PrefetchHints = prefetch };
+		return true;
+	}
 
 	private static NavigationHints Park(NavigationHints hints, int paneIndex, VisualBuilder pane, VisualBuilder scroller, VisualBuilder root)
 	{
@@ -43,7 +101,7 @@ public sealed partial class ScrollPaneHandler : ICompositionCommandHandler<Scrol
 				var annotations = overlayLayer.Children.Where(c => c.IsAnnotationPart() && c.Key.TryGetOwnerId(out var i) && owners.Contains(i)).ToList();
 				foreach (var a in annotations)
 					overlayLayer.RemoveChild(a);
-				overlays = annotations.Select(p => p.Build()).ToArray().AsImmutableArray();
+				overlays = annotations.Select(p => p.Build()).ToImmutableArray();
 			}
 		}
 
@@ -131,7 +189,7 @@ public sealed partial class ScrollPaneHandler : ICompositionCommandHandler<Scrol
 		hints.Sort();
 		hints.Dedupe();
 
-		return hints.ToArray().AsImmutableArray();
+		return hints.ToImmutableArray();
 	}
 
 	/// <summary>

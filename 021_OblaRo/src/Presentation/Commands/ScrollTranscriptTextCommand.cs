@@ -43,7 +43,7 @@ public sealed class ScrollTranscriptTextHandler
         // The visual must exist and its fill must be a transcript with a non-null manual offset; a
         // transcript without one is left alone rather than given a starting offset.
         if (
-            scene?.Style.Fill is not Transcript { ManualLineOffset: { } offset } transcript ||
+            scene?.Style.Fill is not Brush.Transcript { ManualLineOffset: { } offset } transcript ||
             !TranscriptContentStore.TryGet(transcript.ContentId, transcript.Revision, out var content))
         {
             return false;

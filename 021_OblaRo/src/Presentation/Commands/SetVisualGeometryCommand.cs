@@ -30,7 +30,7 @@ public sealed class SetVisualGeometryHandler : ICompositionCommandHandler<SetVis
     {
         result = null;
 
-        VisualBuilder builder = VisualBuilder.FromVisual(composition.Root, preserveIds: false);
+        VisualBuilder builder = VisualBuilder.FromVisual(composition.Root);
         VisualBuilder? target = FindById(builder, command.VisualId);
 
         if (target is null)

@@ -19,7 +19,7 @@ public sealed class SetVisualLayoutHandler : OblaRo.Graphics.Commands.ICompositi
     {
         result = null;
 
-        OblaRo.Graphics.VisualBuilder builder = OblaRo.Graphics.VisualBuilder.FromVisual(composition.Root, preserveIds: false);
+        OblaRo.Graphics.VisualBuilder builder = OblaRo.Graphics.VisualBuilder.FromVisual(composition.Root);
         OblaRo.Graphics.VisualBuilder? target = FindById(builder, command.VisualId);
 
         if (target is null)

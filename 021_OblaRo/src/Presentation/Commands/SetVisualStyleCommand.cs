@@ -23,7 +23,7 @@ public sealed class SetVisualStyleHandler : ICompositionCommandHandler<SetVisual
     {
         result = null;
 
-        VisualBuilder builder = VisualBuilder.FromVisual(composition.Root, preserveIds: false);
+        VisualBuilder builder = VisualBuilder.FromVisual(composition.Root);
         // Unlike the other handlers, matching here follows VisualBuilder.FindVisual rather than a
         // local search.
         VisualBuilder? target = builder.FindVisual(command.VisualId);

@@ -21,7 +21,7 @@ public sealed class SplitPanesHandler : ICompositionCommandHandler<SplitPanesCom
     {
         result = null;
 
-        var builder = VisualBuilder.FromVisual(composition.Root);
+        var builder = OblaRo.Graphics.VisualBuilder.FromVisual(composition.Root);
 
         if (!builder.TryGetPaneContainer(out var paneContainer))
         {

@@ -17,7 +17,7 @@ public sealed class UnsplitPanesHandler : ICompositionCommandHandler<UnsplitPane
     {
         result = null;
 
-        var builder = VisualBuilder.FromVisual(composition.Root);
+        var builder = OblaRo.Graphics.VisualBuilder.FromVisual(composition.Root);
 
         if (!builder.TryGetPaneContainer(out var paneContainer))
         {

@@ -347,7 +347,7 @@ public class AnnotationLoader(IAudiovisualProbe? probe = null)
         ZIndexBands.ArrangeOverlayChildren(overlays);
 
         var element = new LoadedMedia(
-            Id: mediaId,
+            MediaId: mediaId,
             Annotations: [.. annotations],
             Layout: dto.Media?.Layout is { } mediaLayout ? CreateLayout(mediaLayout) : null,
             ScrollLayout: null,
@@ -452,7 +452,7 @@ public class AnnotationLoader(IAudiovisualProbe? probe = null)
         var hiddenNodes = default(ModelNodeSet);
 
         media.Add(new LoadedMedia(
-            Id: mediaId,
+            MediaId: mediaId,
             Annotations: [.. annotations],
             Layout: CreateSidecarLayout(slot.Layout),
             ScrollLayout: CreateSidecarLayout(slot.ScrollLayout),
@@ -469,7 +469,7 @@ public class AnnotationLoader(IAudiovisualProbe? probe = null)
             CustomEnvironment: string.IsNullOrWhiteSpace(slot.CustomEnvironment)
                 ? null
                 : slot.CustomEnvironment,
-            HiddenNodes: ModelNodeSet.TryParse(slot.HiddenNodes, ref hiddenNodes) && !hiddenNodes.IsEmpty
+            HiddenNodes: ModelNodeSet.TryParse(slot.HiddenNodes, out hiddenNodes) && !hiddenNodes.IsEmpty
                 ? hiddenNodes
                 : null));
     }
@@ -506,7 +506,7 @@ public class AnnotationLoader(IAudiovisualProbe? probe = null)
         // The VEIL: sits in the annotation layer, below the popup in the overlay layer.
         if (callout.VeilStyle is { } veilDto)
         {
-            var veilStyle = veilDto.CreateSidecarStyle();
+            var veilStyle = CreateSidecarStyle(veilDto);
             annotations.Add(new VisualBuilder(partKey)
             {
                 ReferenceId = dto.Id,
@@ -533,7 +533,7 @@ public class AnnotationLoader(IAudiovisualProbe? probe = null)
             {
                 Fill = new Brush.Portal(mediaId, sourceFigure.Id, "annotationPart")
             },
-            Layout = new Layout.Anchored(popupWindow, SpaceRole: Layout.AnchorSpace.Document)
+            Layout = new Layout.Anchored(popupWindow, Space: Layout.AnchorSpace.Document)
         };
 
         // The popup sits at 500_000 plus the annotation's offset within its band, clamped to
@@ -619,7 +619,7 @@ public class AnnotationLoader(IAudiovisualProbe? probe = null)
                     new TextFormat(
                         FontFamily.Create(text.FontFamily ?? TextFormat.Default.FontFamily.PersistedName),
                         text.FontSize,
-                        ObsidianXml.ParseEnum(text.Weight, TextWeight.Regular),
+                        ObsidianXml.ParseEnum(text.Weight, TextWeight.Normal),
                         text.IsItalic,
                         text.IsStrikeThrough,
                         text.IsUnderlined,
@@ -737,9 +737,9 @@ public class AnnotationLoader(IAudiovisualProbe? probe = null)
                 return new Layout.Fit
                 {
                     FitRange = new Viewport(fitRange),
-                    ScaleMode = ObsidianXml.ParseEnum(dto.ScaleMode, ScaleMode.Uniform),
+                    ScaleMode = ObsidianXml.ParseEnum(dto.ScaleMode, ScaleMode.Proportional),
                     HorizontalAlign = ObsidianXml.ParseEnum(dto.HorizontalAlign, HorizontalAlign.Center),
-                    VerticalAlign = ObsidianXml.ParseEnum(dto.VerticalAlign, VerticalAlign.Center)
+                    VerticalAlign = ObsidianXml.ParseEnum(dto.VerticalAlign, VerticalAlign.Middle)
                 };
             case "UniformSplit":
                 return new Layout.UniformSplit(
@@ -779,7 +779,7 @@ public class AnnotationLoader(IAudiovisualProbe? probe = null)
                                 out OblaRo.Drawing.Shapes.Viewport? fitRange):
                 return new Layout.Fit
                 {
-                    ScaleMode = fit == OblaRo.Drawing.Fit.Stretched ? ScaleMode.Stretch : ScaleMode.Uniform,
+                    ScaleMode = fit == OblaRo.Drawing.Fit.Stretched ? ScaleMode.Stretched : ScaleMode.Proportional,
                     FitRange = new Viewport(fitRange.NormalizedBounds),
                     HorizontalAlign = ValueDtoExtensions.TryGetValue(dto.HorizontalAlign,
                         out OblaRo.Drawing.HorizontalAlign horizontalAlign)
@@ -788,7 +788,7 @@ public class AnnotationLoader(IAudiovisualProbe? probe = null)
                     VerticalAlign = ValueDtoExtensions.TryGetValue(dto.VerticalAlign,
                         out OblaRo.Drawing.VerticalAlign verticalAlign)
                         ? Enum.Parse<VerticalAlign>(verticalAlign.ToString())
-                        : VerticalAlign.Center
+                        : VerticalAlign.Middle
                 };
             case "Full":
                 return Layout.Inherited.Instance;
@@ -868,7 +868,7 @@ public class AnnotationLoader(IAudiovisualProbe? probe = null)
                 Stroke = dto.Style?.Stroke is { } popupStroke ? CreateStroke(popupStroke) : Stroke.None,
                 Underlay = CreateV4Underlay(dto.Effects)
             },
-            Layout = new Layout.Anchored(popupWindow, SpaceRole: Layout.AnchorSpace.Document),
+            Layout = new Layout.Anchored(popupWindow, Space: Layout.AnchorSpace.Document),
             ZIndex = 500_000 + Math.Clamp(dto.ZIndex - ZIndexBands.BandOf(dto.ZIndex), 0, 99_999)
         };
 
@@ -1210,21 +1210,21 @@ public class AnnotationLoader(IAudiovisualProbe? probe = null)
         // A missing font family or size gives an empty family name and size 0. An explicit weight
         // wins over IsBold.
         var format = new TextFormat(
-            fontFamily:
+            FontFamily:
             FontFamily.Create(
                 style?.FontFamily is { HasValue: true } fontFamily
                     ? fontFamily.Value
                     : string.Empty),
-            size: style?.FontSize is { HasValue: true } fontSize ? fontSize.Value : 0,
-            weight: style?.Weight is { HasValue: true } weight
+            FontSize: style?.FontSize is { HasValue: true } fontSize ? fontSize.Value : 0,
+            Weight: style?.Weight is { HasValue: true } weight
                 ? weight.Value.ToObsidian()
                 : style?.IsBold is { HasValue: true } isBold && isBold.Value
                     ? TextWeight.Bold
-                    : TextWeight.Regular,
-            isItalicized: style?.IsItalicized is { HasValue: true } isItalicized && isItalicized.Value,
-            isStrikeThrough: style?.IsStrikeThrough is { HasValue: true } isStrikeThrough && isStrikeThrough.Value,
-            isUnderlined: style?.IsUnderlined is { HasValue: true } isUnderlined && isUnderlined.Value,
-            alignment: style?.Alignment is { HasValue: true } alignment
+                    : TextWeight.Normal,
+            IsItalic: style?.IsItalicized is { HasValue: true } isItalicized && isItalicized.Value,
+            IsStrikeThrough: style?.IsStrikeThrough is { HasValue: true } isStrikeThrough && isStrikeThrough.Value,
+            IsUnderlined: style?.IsUnderlined is { HasValue: true } isUnderlined && isUnderlined.Value,
+            Alignment: style?.Alignment is { HasValue: true } alignment
                 ? alignment.Value.ToObsidian()
                 : TextAlign.Left);
 

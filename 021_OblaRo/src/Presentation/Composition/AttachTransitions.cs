@@ -89,7 +89,7 @@ public static class AttachTransitions
         // A zero or negative duration, or a snapshot with no session clock, leaves the composition
         // unchanged.
         if (duration <= TimeSpan.Zero || SessionPosition(clocks) is not { } at) return composition;
-        var transition = new Transition(duration, kind: TransitionKind.Attach);
+        var transition = new Transition(duration, kind: TransitionKind.FromPatch);
         if (previousFramePath is null)
         {
             return composition.WithSessionTrack(
@@ -130,13 +130,14 @@ public static class AttachTransitions
         this Graphics.Composition.Composition composition,
         params TrackEvent[] events)
     {
-        var result = composition with { };
         // This replaces any existing session track while keeping tracks on other clocks. Only the
         // copy is changed.
-        result.Tracks = [
-            .. composition.Tracks.Where(t => t.Clock != ClockKeys.Session),
-            new Track { Clock = ClockKeys.Session, Events = [.. events] },
-        ];
-        return result;
+        return composition with
+        {
+            Tracks = [
+                .. composition.Tracks.Where(t => t.Clock != ClockKeys.Session),
+                new Track { Clock = ClockKeys.Session, Events = [.. events] },
+            ],
+        };
     }
 }

@@ -35,9 +35,9 @@ public sealed class BenchmarkComposer
     /// <summary>
     /// Font sizes are in page units, where the page is 1 tall.
     /// </summary>
-    private static readonly TextFormat BodyFormat = new(FontFamily.SourceSans, 0.0152f, TextWeight.Normal, false, false, false, TextAlign.Leading);
-    private static readonly TextFormat TitleFormat = new(FontFamily.SourceSans, 0.024f, TextWeight.Bold, false, false, false, TextAlign.Leading);
-    private static readonly TextFormat BatesFormat = new(FontFamily.CourierNew, 0.012f, TextWeight.Normal, false, false, false, TextAlign.Leading);
+    private static readonly TextFormat BodyFormat = new(FontFamily.SourceSans, 0.0152f, TextWeight.Normal, false, false, false, TextAlign.Left);
+    private static readonly TextFormat TitleFormat = new(FontFamily.SourceSans, 0.024f, TextWeight.Bold, false, false, false, TextAlign.Left);
+    private static readonly TextFormat BatesFormat = new(FontFamily.CourierNew, 0.012f, TextWeight.Normal, false, false, false, TextAlign.Left);
 
     private static readonly Style PageStyle = new()
     {
@@ -98,16 +98,16 @@ public sealed class BenchmarkComposer
         // built wrongly.
         Visual page = composition.Root.FindFirstVisual(PageKey)
             ?? throw new InvalidOperationException("The benchmark page is missing from its own composition.");
-        Transition zoom = new(ZoomDuration, Easing.InOutCubic, TransitionKind.Morph);
-        Transition pan = new(PanDuration, Easing.InOutCubic, TransitionKind.Morph);
-        Transition back = new(ZoomDuration, Easing.InOutCubic, TransitionKind.Morph);
+        Transition zoom = new(ZoomDuration, Easing.EaseInOut, TransitionKind.ToPatch);
+        Transition pan = new(PanDuration, Easing.EaseInOut, TransitionKind.ToPatch);
+        Transition back = new(ZoomDuration, Easing.EaseInOut, TransitionKind.ToPatch);
 
         TrackEvent[] events =
         [
             new(TimeSpan.Zero, new VisualPatch(page.Id, Layout: Fit(new Extent(0.04f, 0.04f, 0.46f, 0.46f))), zoom),
             new(ZoomDuration, new VisualPatch(page.Id, Layout: Fit(new Extent(0.50f, 0.50f, 0.46f, 0.46f))), pan),
             new(ZoomDuration + PanDuration,
-                new VisualPatch(page.Id, Layout: Fit(Layout.Fit.Full)), back),
+                new VisualPatch(page.Id, Layout: Layout.Fit.Full), back),
         ];
         return composition with
         {

@@ -104,8 +104,7 @@ public static class CalloutComposer {
                 Style = new Style {
                     Fill = new Brush.Blur(
                         settings.MaskBlurRadius,
-                        settings.MaskColor.ToObsidian().MultiplyOpacity(settings.MaskOpacity),
-                        hardBacking: showsSource),
+                        settings.MaskColor.ToObsidian().MultiplyOpacity(settings.MaskOpacity)),
                 },
                 Layout = Layout.Inherited.Instance,
                 IsInteractive = false,

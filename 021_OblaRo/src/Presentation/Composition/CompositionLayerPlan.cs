@@ -227,7 +227,7 @@ public sealed class CompositionLayerPlan {
     /// <summary>
     /// Opaque white, so a mask target covers fully wherever it paints.
     /// </summary>
-    static readonly Style MaskStyle = new() { Fill = Brushes.Solid(new Graphics.Color(255, 255, 255, 255)) };
+    static readonly Style MaskStyle = new() { Fill = new Brush.SolidColor(new Graphics.Color(255, 255, 255, 255)) };
 
     // keepSubtree: the descendants of a portal or its content keep their styles outside the portal's own handling.
     static Visual Strip(

@@ -122,7 +122,7 @@ public sealed class ImageExportDecorator
 				Layout = OblaRo.Graphics.Layout.Anchored.Full,
 				Style = new OblaRo.Graphics.Style
 				{
-					Fill = Brushes.Solid(value)
+					Fill = new Brush.SolidColor(value)
 				},
 				ZIndex = 0,
 				IsInteractive = false
@@ -176,7 +176,7 @@ public sealed class ImageExportDecorator
 					}, lineExtent),
 					Style = new OblaRo.Graphics.Style
 					{
-						Fill = Brushes.Solid(label.Color)
+						Fill = new Brush.SolidColor(label.Color)
 					},
 					ZIndex = 3,
 					IsInteractive = false

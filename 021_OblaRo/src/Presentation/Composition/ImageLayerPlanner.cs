@@ -15,13 +15,13 @@ public static class ImageLayerPlanner
     /// Slices the plain <see cref="OblaRo.Graphics.Composition.Composition"/> form of the content.
     /// </summary>
     public static IReadOnlyList<PlannedLayer> Plan(OblaRo.Graphics.Composition.Composition decorated)
-        => Plan(new CompositionLayerPlan(decorated, childMedia: null, linkedChildMedia: new HashSet<Id<Visual>>()));
+        => Plan(new CompositionLayerPlan(decorated, driver: null, excluded: new HashSet<Id<Visual>>()));
 
     /// <summary>
     /// Whether the composition has any partners to play at all.
     /// </summary>
     public static bool HasPlayableContent(OblaRo.Graphics.Composition.Composition composition)
-        => new CompositionLayerPlan(composition, childMedia: null, linkedChildMedia: new HashSet<Id<Visual>>()).Partners.Count > 0;
+        => new CompositionLayerPlan(composition, driver: null, excluded: new HashSet<Id<Visual>>()).Partners.Count > 0;
 
     /// <summary>
     /// Slices the content into one layer per background, per top-level media
@@ -45,7 +45,7 @@ public static class ImageLayerPlanner
             .SelectMany(Subtree).Select(v => v.Id).ToHashSet();
         // Added first so its shapes are covered before the media and callout passes run.
         Add("Background", ImageLayerRole.Background, background,
-            keep => plan.BuildLayer(keep, heading: null));
+            keep => plan.BuildLayer(keep));
 
         // Each media shape that is not nested inside another media shape
         // gets its own page layer.
@@ -56,8 +56,8 @@ public static class ImageLayerPlanner
             // Every media layer's subtree is covered, so callout and remainder passes never
             // re-slice a page's contents.
             HashSet<Id<Visual>> keep = Subtree(media[i]).Select(v => v.Id).ToHashSet();
-            Add(media.Count == 1 ? "Page" : $"Page {i + 1}", ImageLayerRole.Media, keep,
-                keep => plan.BuildLayer(keep, heading: null));
+            Add(media.Count == 1 ? "Page" : $"Page {i + 1}", ImageLayerRole.Page, keep,
+                keep => plan.BuildLayer(keep));
         }
 
         // Each callout part in its own layer. Callouts are numbered by their
@@ -96,7 +96,7 @@ public static class ImageLayerPlanner
                 Add(name, layerRole, keep, _ => plan.BuildPortalLayer(portalId, contentId));
             }
             else
-                Add(name, layerRole, keep, _ => plan.BuildLayer(keep, heading: null));
+                Add(name, layerRole, keep, _ => plan.BuildLayer(keep));
         }
 
         // The label markers.
@@ -104,7 +104,7 @@ public static class ImageLayerPlanner
             .Where(v => v.Key.Head == "exportLabel").Select(v => v.Id).ToHashSet();
         // Only the marker shapes themselves are kept, not their children, which remain for the
         // remainder pass.
-        Add("Labels", ImageLayerRole.Labels, labels, keep => plan.BuildLayer(keep, heading: null));
+        Add("Labels", ImageLayerRole.Labels, labels, keep => plan.BuildLayer(keep));
 
         // Whatever remains that paints, each source shape on its own so one
         // without an owning part cannot swallow its siblings.
@@ -113,7 +113,7 @@ public static class ImageLayerPlanner
             // Drops ids already claimed, so one leftover shape never re-emits parts of an earlier
             // layer.
             HashSet<Id<Visual>> keep = Subtree(visual).Select(v => v.Id).Where(id => !covered.Contains(id)).ToHashSet();
-            Add(visual.Key.Head, ImageLayerRole.Decoration, keep, keep => plan.BuildLayer(keep, heading: null));
+            Add(visual.Key.Head, ImageLayerRole.Other, keep, keep => plan.BuildLayer(keep));
         }
 
         // Each layer sorts by its lowest paint index among painting shapes, so passes need not run

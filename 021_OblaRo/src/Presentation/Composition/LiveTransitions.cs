@@ -18,8 +18,11 @@ namespace OblaRo.Presentation.Composition;
 /// transition clock the host must arm behind it ([1.4.2] Q3) — on that single command,
 /// after the commit, so the clock starts at the commit instant.
 /// </summary>
-public readonly record struct LiveTransition(Graphics.Composition.Composition Composition, SemanticKey? Clock)
+public readonly record struct LiveTransition(Graphics.Composition.Composition Composition, SemanticKey? Clock = null)
 {
+  /// <summary>Whether a transition rides, that is whether a one-shot clock is to be armed.</summary>
+  public bool Runs => Clock is not null;
+
   /// <summary>Posts the deferred clock arm; does nothing where the transition runs none.</summary>
   public void Arm(IRenderLoopHost host)
   {
@@ -228,7 +231,7 @@ public static class LiveTransitions
         patches.Add(new TrackEvent(
           TimeSpan.Zero,
           new VisualPatch(container.Id, Opacity: 0),
-          new Transition(fade.Duration, Easing.Linear, TransitionKind.Seek)));
+          new Transition(fade.Duration, Easing.Linear, TransitionKind.FromPatch)));
         // With at least one entering container the seek track ends at the fade duration; with none
         // it stays at zero.
         glideEnd = fade.Duration;
@@ -248,7 +251,7 @@ public static class LiveTransitions
         patches.Add(new TrackEvent(
           TimeSpan.Zero,
           new VisualPatch(isVideo.Id, Layout: wasLayout),
-          new Transition(glide.Duration, Easing.EaseInOut, TransitionKind.Seek)));
+          new Transition(glide.Duration, Easing.EaseInOut, TransitionKind.FromPatch)));
         // The track end is the longer of fade and glide, e.g. a 300 ms fade with a 500 ms glide
         // ends at 500 ms.
         glideEnd = glide.Duration > glideEnd ? glide.Duration : glideEnd;

@@ -47,7 +47,7 @@ public static class ModelRenderParameters
     var path = ModelEnvironmentStore.ResolvePath(paths, customFileName);
     // When the store resolves no path, as for a missing file or no file name, the result falls
     // back to the standard rig with no custom path.
-    return path is null ? (ModelEnvironment.Standard, null) : (ModelEnvironment.Custom, path);
+    return path is null ? (ModelEnvironment.StudioSoft, null) : (ModelEnvironment.Custom, path);
   }
 
   /// <summary>

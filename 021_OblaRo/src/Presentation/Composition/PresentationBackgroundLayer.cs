@@ -96,8 +96,8 @@ public static class PresentationBackgroundLayer
     /// <summary>The graphics scale mode for an image fit.</summary>
     public static ScaleMode ToScaleMode( PresentationBackgroundFit fit ) => fit switch
     {
-        PresentationBackgroundFit.Center => ScaleMode.Center,
-        PresentationBackgroundFit.Stretch => ScaleMode.Stretch,
+        PresentationBackgroundFit.Center => ScaleMode.Native,
+        PresentationBackgroundFit.Stretch => ScaleMode.Stretched,
         _ => ScaleMode.Fill
     };
 
@@ -173,11 +173,11 @@ public static class PresentationBackgroundLayer
         var prefetch = previousDescriptors.Count is 0
             ? composition.PrefetchHints
             : composition.PrefetchHints.RemoveAll( h => previousDescriptors.Contains( h.Descriptor ) );
-        // Each new image gets a Ready hint even if an equal one survived the removal above, since
+        // Each new image gets an Immediate hint even if an equal one survived the removal above, since
         // only descriptors of the previous slice were taken out.
         foreach ( var layer in layers.Select( Descriptor ).OfType<MediaDescriptor>() )
         {
-            prefetch = prefetch.Add( new PrefetchHint( layer, PrefetchPriority.Ready ) );
+            prefetch = prefetch.Add( new PrefetchHint( layer, PrefetchPriority.Immediate ) );
         }
 
         // Root and hints are swapped together so the composition never references an image whose

@@ -4,6 +4,9 @@ using OblaRo.Graphics;
 using OblaRo.Graphics.Commands;
 using OblaRo.Graphics.Composition;
 using OblaRo.Graphics.Media;
+using OblaRo.Graphics.Text;
+using OblaRo.Media;
+using OblaRo.Services;
 using OblaRo.Settings;
 
 namespace OblaRo.Presentation.Composition;
@@ -14,13 +17,24 @@ using Composition = OblaRo.Graphics.Composition.Composition;
 /// Builds presentation compositions. These helpers keep a composition's media consistent after a
 /// command has changed its panes.
 /// </summary>
-public partial class PresentationComposer : IComposer
+[ServiceRegistration(CreationPolicy.Singleton, typeof(IPresentationComposer))]
+public partial class PresentationComposer : IPresentationComposer
 {
     private readonly ICompositionCommandHandlerResolver _handlers;
+    private readonly ITextMeasurer _textMeasurer;
+    private readonly IOblaRoContext _oblaRoContext;
+    private readonly Lazy<IMediaContext> _mediaContext;
 
-    public PresentationComposer(ICompositionCommandHandlerResolver handlers)
+    /// <summary>
+    /// Without a platform text measurer, text is measured by estimate.
+    /// </summary>
+    public PresentationComposer(ICompositionCommandHandlerResolver handlers, IOblaRoContext oblaRoContext, Lazy<IMediaContext> mediaContext,
+        ITextMeasurer? textMeasurer = null)
     {
         _handlers = handlers;
+        _textMeasurer = textMeasurer ?? EstimatedTextMeasurer.Instance;
+        _oblaRoContext = oblaRoContext;
+        _mediaContext = mediaContext;
     }
 
     /// <summary>

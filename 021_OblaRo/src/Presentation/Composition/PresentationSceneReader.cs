@@ -613,13 +613,35 @@ public static partial class PresentationSceneReader
     return contents;
   }
 
+  /// <summary>
+  /// The pane's scroller that shows the most of the pane: of several scrollers in a scrolled
+  /// strip, the one whose range covers most of 0..1, the first of equals. Null without a scroller.
+  /// </summary>
+  public static Visual? GetActiveScroller(Visual pane)
+  {
+    Visual? active = null;
+    var shownMost = float.NegativeInfinity;
+    foreach (var scroller in pane.FindVisuals(v => v.IsScroller()))
+    {
+      var range = scroller.Layout is Scrolling scrolling ? scrolling.NormalizedRange : new Range(0f, 1f);
+      var shown = Math.Min(range.End, 1f) - Math.Max(range.Begin, 0f);
+      if (shown > shownMost)
+      {
+        shownMost = shown;
+        active = scroller;
+      }
+    }
+
+    return active;
+  }
+
   public static IReadOnlyList<PaneMediaContent> ReadPaneMedia(Visual pane, Visual? activeScroller = null)
   {
     activeScroller ??= GetActiveScroller(pane);
 
     var list = pane.FindVisuals(v => v.IsScroller())
       .SelectMany(s => s.FindVisuals(v => v.IsMedia()).Select(m => (Scroller: s, Media: m)))
-      .OrderBy(x => x.Scroller.Layout.Bounds.Left)
+      .OrderBy(x => x.Scroller.Layout is Scrolling scrolling ? scrolling.NormalizedRange.Begin : 0f)
       .Select(x => new PaneMediaContent(x.Media, x.Scroller))
       .ToList();
 

@@ -25,8 +25,8 @@ public static class ResolutionLadder {
 	/// </summary>
 	public static int NearestLines( int desiredLines, Tolerance threshold, int minVerticalResolution, int maxVerticalResolution ) {
 		var lines = threshold.Mode switch {
-			ToleranceMode.Absolute => NearestAbsolute( desiredLines ),
-			ToleranceMode.Percentage => NearestPercentage( desiredLines ),
+			ToleranceMode.Offset => NearestAbsolute( desiredLines ),
+			ToleranceMode.PercentDifference => NearestPercentage( desiredLines ),
 			_ => throw new ArgumentOutOfRangeException( nameof(threshold), threshold.Mode, "Unexpected tolerance mode." ),
 		};
 

@@ -35,7 +35,7 @@ public static class ScrollerComposer
             {
                 Style = new Style { Fill = new Brush.Content() },
                 Geometry = new Geometry.LayoutBounds(),
-                HitPolicy = HitTestPolicy.OrderedGeometryDispatch,
+                HitPolicy = HitTestPolicy.None,
                 Layout = Anchored.Full,
             }
             : new VisualBuilder(SemanticKeys.Media(media))

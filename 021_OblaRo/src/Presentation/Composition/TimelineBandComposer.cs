@@ -58,7 +58,7 @@ public sealed class TimelineBandComposer
     private static readonly TextFormat DateFormat = new(OblaRo.Media.FontFamily.SourceSans, S(16.0f), TextWeight.Bold);
 
     private static readonly TextFormat DescriptionFormat =
-            new(OblaRo.Media.FontFamily.SourceSans, S(16.0f), TextWeight.Regular);
+            new(OblaRo.Media.FontFamily.SourceSans, S(16.0f), TextWeight.Normal);
 
     // Candidate tick intervals in seconds, coarsest first.
     private static readonly float[] TickIntervalThresholds =
@@ -241,7 +241,7 @@ public sealed class TimelineBandComposer
                 Geometry = Geometry.LayoutBounds.Instance,
                 Style = new Style { Fill = new Brush.SolidColor(BandColor) },
                 IsInteractive = true,
-                HitPolicy = HitTestPolicy.InBounds,
+                HitPolicy = HitTestPolicy.LayoutBounds,
                 ClipToLayoutBounds = true,                  // Ruthlessly clip flyouts that come out the side
                 ZIndex = 3
         };

@@ -18,7 +18,7 @@ internal sealed class FilledAnnotationFactory(SemanticKey key, Color fill, Blend
 			Id = id,
 			Key = key,
 			Geometry = ApplyCornerRadius(surfaceShape.Transform(surfaceToLocal), lengthScale),
-			Style = new Style { Fill = new SolidColor(fill), BlendMode = blend, Opacity = opacity }.WithComposite(),
+			Style = FillGroupKeys.WithComposite(new Style { Fill = new SolidColor(fill), BlendMode = blend, Opacity = opacity }),
 			Layout = Layout.Inherited.Instance
 		};
 

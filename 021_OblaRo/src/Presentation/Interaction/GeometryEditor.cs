@@ -22,7 +22,7 @@ internal static class GeometryEditor
         Vector localDelta,
         float? cornerAspect = null) => kind switch
     {
-        IndicatorDragKind.Move => Move(original, localDelta),
+        IndicatorDragKind.Move or IndicatorDragKind.Body => Move(original, localDelta),
         IndicatorDragKind.Vertex => MoveVertex(original, handleIndex, localDelta),
         IndicatorDragKind.Corner => ResizeGeometry(original, IndicatorDragKind.Corner, handleIndex, localDelta, cornerAspect),
         IndicatorDragKind.Edge => ResizeGeometry(original, IndicatorDragKind.Edge, handleIndex, localDelta, null),
@@ -231,7 +231,6 @@ internal static class GeometryEditor
 
     public static bool CanInsertVertex(Geometry geometry, int index)
         => geometry is Geometry.Polygonal p
-           && p is not Geometry.RectangleUnion
            && index >= 0
            && index < p.Points.Length
            && p.Points.Length >= 2;

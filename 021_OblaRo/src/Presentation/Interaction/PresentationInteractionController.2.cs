@@ -24,8 +24,8 @@ public partial class PresentationInteractionController : Notifying, IPresentatio
         ICompositionHost host)
     {
         if (_actionPortal is not null) return false; // contents of a portal aren't pane contents
-        var hit = FrameHitTester.HitTest(state.Frame, action.Position, topPadding: 0,
-            exclude: v => !v.IsAnnotation());
+        var hit = FrameHitTester.HitTest(state.Frame, action.Position, tolerance: 0,
+            predicate: v => !v.IsAnnotation());
         if (hit is null || !hit.IsMedia()) return false;
 
         var panes = state.Composition.Root.FindFirstVisual(v => v.IsPanes());
@@ -128,8 +128,8 @@ public partial class PresentationInteractionController : Notifying, IPresentatio
             {
                 // a fresh press during a held pan ends it: forward the right-button release
                 _spacePan = false;
-                return new PointerAction(action.Position, IsLeftButtonDown: false, action.IsMiddleButtonDown,
-                    IsRightButtonDown: false, PointerButton.Right,
+                return new PointerAction(action.Position, isLeftButtonDown: false, action.IsMiddleButtonDown,
+                    isRightButtonDown: false, PointerButton.Right,
                     action.ClickCount, action.ScrollDelta, action.Modifiers)
                 { Source = action.Source };
             }
@@ -170,9 +170,9 @@ public partial class PresentationInteractionController : Notifying, IPresentatio
     /// </summary>
     private static PointerAction ConvertToRightButton(PointerAction action) => new(
         action.Position,
-        IsLeftButtonDown: false,
+        isLeftButtonDown: false,
         action.IsMiddleButtonDown,
-        IsRightButtonDown: action.ChangedButton != PointerButton.Left || action.IsLeftButtonDown,
+        isRightButtonDown: action.ChangedButton != PointerButton.Left || action.IsLeftButtonDown,
         action.ChangedButton == PointerButton.Left ? PointerButton.Right : action.ChangedButton,
         action.ClickCount, action.ScrollDelta, action.Modifiers)
     { Source = action.Source };
@@ -252,10 +252,10 @@ public partial class PresentationInteractionController : Notifying, IPresentatio
             //   app's own geometry; inside a portal, the portal's layer doesn't catch it either.
             Visual? hover = !(select || callout) ? null
                 : _actionPortal is null
-                    ? FrameHitTester.HitTest(state.Frame, action.Position, topPadding: 9,
-                        exclude: v => !v.IsPane() && !v.IsLinkedPane() && !v.IsTimelineBand())
-                    : FrameHitTester.HitTest(state.Frame, action.Position, topPadding: 9,
-                        exclude: v => !v.IsPane() && !v.IsLinkedPane() && !v.IsTimelineBand() &&
+                    ? FrameHitTester.HitTest(state.Frame, action.Position, tolerance: 9,
+                        predicate: v => !v.IsPane() && !v.IsLinkedPane() && !v.IsTimelineBand())
+                    : FrameHitTester.HitTest(state.Frame, action.Position, tolerance: 9,
+                        predicate: v => !v.IsPane() && !v.IsLinkedPane() && !v.IsTimelineBand() &&
                             v.Style.Fill is not OblaRo.Graphics.Brush.Portal);
             // the callout tool presses callout popups only; Select presses anything but them
             var popup = hover is { } pressed && pressed.IsCalloutPopup() ? hover : null;

@@ -154,7 +154,7 @@ public partial class PresentationInteractionController : Notifying, IPresentatio
                        string.Join(' ', line.Words.Select(w => w.Text)));
       }
 
-      Log.Info(report.ToString());
+      Log.Info(report.ToString(), LogAspect.HighlightSnap);
    }
 
    private static void TraceSnap(MediaDescriptor.Image page, int turn, (float X, float Y) anchor,
@@ -167,7 +167,7 @@ public partial class PresentationInteractionController : Notifying, IPresentatio
       foreach (TextRecognition.NormalizedBox row in result.Rows)
          report.Append($"\n  row y={row.Y:F4} b={row.Bottom:F4} x={row.X:F4} r={row.Right:F4}");
 
-      Log.Info(report.ToString());
+      Log.Info(report.ToString(), LogAspect.HighlightSnap);
    }
 
    // Surface → container-local → the parent's normalized space: inverting the parent's turn.
@@ -199,7 +199,7 @@ public partial class PresentationInteractionController : Notifying, IPresentatio
       {
          if (state.Interaction.HoveredMedia is Visual target)
          {
-            _placer.Begin(target.Id, state, factory, useDefaultShape: true);
+            _placer.Begin(target.Id, state, factory, materialized: true);
 
             if (_placer.IsActive)
             {
@@ -357,7 +357,7 @@ public partial class PresentationInteractionController : Notifying, IPresentatio
       {
          if (state.Interaction.HoveredMedia is Visual target)
          {
-            _placer.Begin(target.Id, state, factory, useDefaultShape: true);
+            _placer.Begin(target.Id, state, factory, materialized: true);
             if (_placer.IsActive)
                _placementRubberband = new RubberbandGesture(action.Position);
          }
@@ -407,7 +407,7 @@ public partial class PresentationInteractionController : Notifying, IPresentatio
          : current;
 
    internal static bool IsPointerEffectTool(PresentationTool tool) =>
-      tool is PresentationTool.Spotlight or PresentationTool.Magnifier or PresentationTool.Pen;
+      tool is PresentationTool.Spotlight or PresentationTool.Magnifier or PresentationTool.LaserPointer;
 
    private void AdjustMagnifier(PointerAction action)
    {
@@ -501,7 +501,7 @@ public partial class PresentationInteractionController : Notifying, IPresentatio
             spotlight.Width, spotlight.Height),
          spotlight.Shape,
          spotlight.ShadowOpacity,
-         IsColorSampling: false);
+         IsPointerVisible: false);
    }
 
    private PointerEffect MagnifierEffect(Point position)

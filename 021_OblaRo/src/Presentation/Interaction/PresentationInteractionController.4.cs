@@ -35,7 +35,7 @@ public partial class PresentationInteractionController : Notifying, IPresentatio
             // Begin only when the click begins a shape.
             if (_clickBuild == null && state.Interaction.HoveredMedia is { } target)
             {
-                _placer.Begin(target.Id, state, factory, placed: true);
+                _placer.Begin(target.Id, state, factory, materialized: true);
                 // Begin may leave the placer inactive, and then no gesture is started.
                 if (_placer.IsActive)
                 {
@@ -87,7 +87,7 @@ public partial class PresentationInteractionController : Notifying, IPresentatio
             // Begin only when the press begins a shape.
             if (state.Interaction.HoveredMedia is { } target)
             {
-                _placer.Begin(target.Id, state, factory, placed: true);
+                _placer.Begin(target.Id, state, factory, materialized: true);
                 if (_placer.IsActive)
                 {
                     _freehand = new FreehandGesture();
@@ -396,7 +396,7 @@ public partial class PresentationInteractionController : Notifying, IPresentatio
 
     Transition? DrawnCalloutGrow() => OblaRo.Presentation.Composition.TransitionPolicies
         .Decide(_settings, TransitionOccasion.DrawnCalloutGrow)
-        .ToTransition(Easing.Linear, TransitionKind.Linear);
+        .ToTransition(Easing.Linear, TransitionKind.FromPatch);
 
     /// <summary>
     /// Replaces the session-clock tracks with one that starts each patched

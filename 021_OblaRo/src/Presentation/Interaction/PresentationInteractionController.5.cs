@@ -255,7 +255,7 @@ public partial class PresentationInteractionController : Notifying, IPresentatio
         // step.
         if (pan.Moved)
             TimelineBandGestureRequested?.Invoke(this,
-                new TimelineBandGesture(host, TimelineBandGestureKind.Pan, default, 0f, Commit: true));
+                new TimelineBandGesture(host, TimelineBandGestureKind.Pan, default, 0f, IsFinal: true));
     }
 
     private bool TryZoomTimelineBand(
@@ -314,7 +314,7 @@ public partial class PresentationInteractionController : Notifying, IPresentatio
             // the state before it. Each sample is attached interactively, not committed.
             pan.Origin ??= state.Composition;
             pan.Attached = updated;
-            host.Attach(updated, AttachMode.Interactive);
+            host.Attach(updated, AttachMode.PreserveClocks);
         }
     }
 
@@ -366,10 +366,12 @@ public partial class PresentationInteractionController : Notifying, IPresentatio
 
         // The `with` copies the fit, so assigning FitRange leaves OriginalFit intact for the
         // no-change check and the pending record.
-        var fit = pan.OriginalFit with { };
-        fit.FitRange = new Viewport(new Extent(
-            normalized.X + deltaX, normalized.Y + deltaY,
-            normalized.Width, normalized.Height));
+        var fit = pan.OriginalFit with
+        {
+            FitRange = new Viewport(new Extent(
+                normalized.X + deltaX, normalized.Y + deltaY,
+                normalized.Width, normalized.Height))
+        };
 
         // The mask moves by the same local distance as the view so the crop follows it. An empty
         // mask stays empty.

@@ -61,9 +61,9 @@ public class UnifiedSearchCommandProvider : IUnifiedSearchCommandProvider
         return Task.FromResult<IReadOnlyList<UnifiedSearchResultViewModel>>(matches
             .Select(c => new UnifiedSearchResultViewModel(
                 title: c.DisplayName,
-                context: c.Hotkey?.IsNone == false ? c.Hotkey.DisplayName : null,
-                section: GroupName,
-                action: () => c.Execute()))
+                subtitle: c.Hotkey?.IsNone == false ? c.Hotkey.DisplayName : null,
+                groupName: GroupName,
+                execute: () => c.Execute()))
             .ToList());
     }
 

@@ -84,9 +84,9 @@ public class UnifiedSearchHelpProvider : IUnifiedSearchHelpProvider
 
             results.Add(new UnifiedSearchResultViewModel(
                 title: entry.Title,
-                context: entry.Subtitle,
-                section: GroupName,
-                action: () => _commands.OpenInBrowser.Execute(url)));
+                subtitle: entry.Subtitle,
+                groupName: GroupName,
+                execute: () => _commands.OpenInBrowser.Execute(url)));
 
             // Stops at 8; with at most 2 per page that needs matches from at least 4 pages.
             if (results.Count == MaxResults)

@@ -65,9 +65,9 @@ public class UnifiedSearchMediaProvider : IUnifiedSearchMediaProvider
             return records
                 .Select(r => new UnifiedSearchResultViewModel(
                     title: r.GetLabel(),
-                    context: $"{r.Barcode}  ·  {r.MediaType.GetLabel()}",
-                    section: GroupName,
-                    action: () => ShowInMediaBar(r)))
+                    subtitle: $"{r.Barcode}  ·  {r.MediaType.GetLabel()}",
+                    groupName: GroupName,
+                    execute: () => ShowInMediaBar(r)))
                 .ToList();
         }
     }

@@ -154,7 +154,7 @@ public sealed class KaldiWorkerQueue : IKaldiWorkerQueue
 
         // Raised after the lock is released, so handlers run without holding it.
         WorkerFaulted?.Invoke(this, new KaldiWorkerFaultedEventArgs(
-            workerProcessId, fault, retired: true, capacity));
+            workerProcessId, fault, poolShrank: true, capacity));
         return capacity;
     }
 
@@ -183,7 +183,7 @@ public sealed class KaldiWorkerQueue : IKaldiWorkerQueue
         }
 
         WorkerFaulted?.Invoke(this, new KaldiWorkerFaultedEventArgs(
-            workerProcessId, error, retired: false, capacity));
+            workerProcessId, error, poolShrank: false, capacity));
         return capacity;
     }
 

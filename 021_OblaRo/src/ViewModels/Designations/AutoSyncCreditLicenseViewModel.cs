@@ -77,8 +77,7 @@ public class AutoSyncCreditLicenseViewModel : DialogViewModelBase, IAutoSyncCred
 			}
 
 			// Get wallet ID from Store
-			var actParams = new LicenseActivationParameters(activationMethod: LicenseActivationMethod.SoloOnline,
-				username: null, licenseKey: LicenseId, password: ActivationPassword, deviceId: null, hostname: null, iPCAddress: null);
+			var actParams = LicenseActivationParameters.Online(LicenseId, ActivationPassword);
 			// The parameters are kept before the lookup, so they stay set even when the lookup
 			// throws.
 			this.CreditLicenseActivationParams = actParams;

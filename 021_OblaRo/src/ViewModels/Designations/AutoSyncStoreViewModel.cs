@@ -246,7 +246,7 @@ public partial class AutoSyncStoreViewModel : ViewModelBase, IAutoSyncStoreViewM
 			// Tiers come from the first price of the first credit product only. They are sorted by
 			// minimum quantity so the smallest tier comes first.
 			var tiered = Products
-				.FirstOrDefault(p => p.Kind == ProductKindDto.Credit)
+				.FirstOrDefault(p => p.Kind == ProductKindDto.CreditsBulk)
 				?.Prices[0]?.Tiers
 				?.OrderBy(t => t.QtyMin)
 				.Select(t => new PriceTierViewModel(t, ViewModelContext))
@@ -264,7 +264,7 @@ public partial class AutoSyncStoreViewModel : ViewModelBase, IAutoSyncStoreViewM
 			// Uses the first price of the first activation product. A missing product or price
 			// throws the same way as a missing tier list.
 			OnDemandPricePer = Products
-				.FirstOrDefault(p => p.Kind == ProductKindDto.Activation)
+				.FirstOrDefault(p => p.Kind == ProductKindDto.CreditsOnDemand)
 				?.Prices[0]?.Amount ??
 				throw new Exception("No on-demand product found.");
 
@@ -328,8 +328,8 @@ public partial class AutoSyncStoreViewModel : ViewModelBase, IAutoSyncStoreViewM
 			var entitlementsPage = await _storeClient.GetEntitlements(walletId);
 			IReadOnlyList<CollectionWebV2CommerceEntitlementV2Dto> entitlements = entitlementsPage.Items;
 
-			var product = Products.FirstOrDefault(p => p.Active && p.Kind == ProductKindDto.Activation);
-			var price = product?.Prices.FirstOrDefault(p => p.Active && p.Kind == ProductPriceKindDto.OnDemand);
+			var product = Products.FirstOrDefault(p => p.Active && p.Kind == ProductKindDto.CreditsOnDemand);
+			var price = product?.Prices.FirstOrDefault(p => p.Active && p.Kind == ProductPriceKindDto.PerUnit);
 
 			// Without an active on-demand activation price there is nothing for an entitlement to
 			// match, so all of them are discarded and free syncs show as unavailable.
@@ -391,8 +391,8 @@ public partial class AutoSyncStoreViewModel : ViewModelBase, IAutoSyncStoreViewM
 
 		var term = entitlement.Term switch
 		{
-			EntitlementPolicyTermDto.Monthly => "every month",
-			EntitlementPolicyTermDto.Yearly => "every year",
+			OblaRo.Web.Contracts.V2.Commerce.EntitlementPolicyTermDto.Monthly => "every month",
+			OblaRo.Web.Contracts.V2.Commerce.EntitlementPolicyTermDto.Yearly => "every year",
 			_ => string.Empty
 		};
 
@@ -527,7 +527,7 @@ public partial class AutoSyncStoreViewModel : ViewModelBase, IAutoSyncStoreViewM
 			return;
 		}
 
-		var product = Products.First(p => p.Kind == ProductKindDto.Credit);
+		var product = Products.First(p => p.Kind == ProductKindDto.CreditsBulk);
 		var price = product.Prices[0];
 		// The subtotal uses the tier rate chosen in the AddToWalletAmount setter: 25 credits at a
 		// rate of 9 gives 225.
@@ -725,6 +725,39 @@ public partial class AutoSyncStoreViewModel : ViewModelBase, IAutoSyncStoreViewM
 
 	internal Task OnDemandCheckoutTask { get; private set; } = null!;
 
+	// Waits for the purchase to be paid, then activates each transcript the server fulfilled; a
+	// transcript activates only with the token the server returns for it.
+	async Task CompleteOnDemandCheckout(IntentDto intent, IReadOnlyList<Deposition> depos)
+	{
+		var fulfillment = (await _storeClient.GetBulkCheckoutResult(intent.Id)).Fulfillment;
+		var depositionsBySubject = depos.ToDictionary(d => _featureActivationService.GetFeatureActivationSubjectId(d));
+		var results = new List<ProSyncActivationResult>(fulfillment.Results.Count);
+
+		foreach (var result in fulfillment.Results)
+		{
+			if (!depositionsBySubject.TryGetValue(result.SubjectId, out var depo))
+			{
+				continue;
+			}
+
+			if (result.Status == ActivationResultStatusDto.Succeeded && result.Jwt is { } jwt)
+			{
+				await _featureActivationService.ActivateProSync(depo, jwt, depo.Attributes?.ProSyncActivationReferenceCode);
+				results.Add(new ProSyncActivationResult(depo, true, result.Credits));
+			}
+			else
+			{
+				results.Add(new ProSyncActivationResult(depo, false, result.Credits, DescribeFailure(result)));
+			}
+		}
+
+		WalletBalance = fulfillment.WalletBalanceAfter;
+		HasLoadedWalletBalance = true;
+		IsWebApiUnavailable = false;
+
+		await ReportOutcome(results);
+	}
+
 	async Task CompleteLegacyOnDemandCheckout(IntentDto intent, IReadOnlyList<Deposition> depos)
 	{
 		var result = await _storeClient.GetCheckoutResult(intent.Id);
@@ -776,7 +809,7 @@ public partial class AutoSyncStoreViewModel : ViewModelBase, IAutoSyncStoreViewM
 			vm.CreditLicenseActivationParams = WalletLicenseParams;
 		}
 
-		vm.ActivatedLicenseKeyMasked = ActiveLicenseParams.LicenseKey?.Mask(4, StringMaskPosition.Start, '•');
+		vm.ActivatedLicenseKeyMasked = ActiveLicenseParams.LicenseKey?.Mask(4, StringMaskPosition.Begin, '•');
 
 		var result = await vm.ShowDialog();
 
@@ -931,7 +964,7 @@ public partial class AutoSyncStoreViewModel : ViewModelBase, IAutoSyncStoreViewM
 				{
 					// A transcript counts as succeeded only with an Ok status and a token. An Ok
 					// result without a token is reported as failed.
-					if (result.Status == ActivationResultStatusDto.Ok && result.Jwt is { } jwt)
+					if (result.Status == ActivationResultStatusDto.Succeeded && result.Jwt is { } jwt)
 					{
 						await _featureActivationService.ActivateProSync(depo, jwt, referenceCode);
 						results.Add(new ProSyncActivationResult(depo, true, result.Credits));
@@ -1010,7 +1043,7 @@ public partial class AutoSyncStoreViewModel : ViewModelBase, IAutoSyncStoreViewM
 	{
 		return result.Reason switch
 		{
-			ActivationFailureReasonDto.InsufficientCredits => "Insufficient credits",
+			ActivationFailureReasonDto.InsufficientFunds => "Insufficient credits",
 			_ => string.IsNullOrEmpty(result.Message) ? "Activation failed" : result.Message
 		};
 	}
@@ -1369,7 +1402,7 @@ public partial class AutoSyncStoreViewModel : ViewModelBase, IAutoSyncStoreViewM
 				return;
 			}
 
-			var tier = Products.FirstOrDefault(p => p.Kind == ProductKindDto.Credit)?
+			var tier = Products.FirstOrDefault(p => p.Kind == ProductKindDto.CreditsBulk)?
 				.Prices[0]?.Tiers?.FirstOrDefault(t => t.QtyMin <= value && (t.QtyMax == null || t.QtyMax >= value));
 
 			AddToWalletPricePer = tier?.Amount ?? 10m; // fall back to default single-credit rate if pricing hasn't loaded yet

@@ -303,7 +303,7 @@ namespace OblaRo.ViewModels.Designations
             }
             catch (Exception ex)
             {
-                Log.Handle(ex, "StartSync");
+                Log.Handle(ex, memberName: "StartSync");
             }
             finally
             {
@@ -404,7 +404,7 @@ namespace OblaRo.ViewModels.Designations
             }
             catch (Exception ex)
             {
-                Log.Handle(ex, "ResumeSync");
+                Log.Handle(ex, memberName: "ResumeSync");
             }
             finally
             {
@@ -601,7 +601,7 @@ namespace OblaRo.ViewModels.Designations
             }
             catch (Exception ex)
             {
-                Log.Handle(ex, "ShowCurrentSync");
+                Log.Handle(ex, memberName: "ShowCurrentSync");
             }
             finally
             {

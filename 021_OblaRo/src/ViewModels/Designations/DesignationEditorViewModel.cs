@@ -394,15 +394,17 @@ public class DesignationEditorViewModel : CanvasViewModel, IDesignationEditorVie
     internal static string ComputeSceneSignature(
         Designation designation,
         Settings.DesignationSettings designations,
-        Settings.ScrollingTextSettings transcriptText) =>
-        DesignationSceneSignature.Compute(designation) + "#"
+        Settings.ScrollingTextSettings transcriptText,
+        IFileManager? fileManager = null) =>
+        DesignationSceneSignature.Compute(designation, fileManager) + "#"
         + DesignationSceneSignature.ComputeSettings(designations, transcriptText);
 
     private string ComputeSceneSignature(Designation designation) =>
         ComputeSceneSignature(
             designation,
             OblaRoContext.AppSettings.Designations,
-            OblaRoContext.AppSettings.Presentation.TranscriptTextSettings);
+            OblaRoContext.AppSettings.Presentation.TranscriptTextSettings,
+            OblaRoContext.FileManager);
 
     private void Settings_PresentationSettingsChanged(object? sender, EventArgs e)
     {
@@ -2744,7 +2746,7 @@ public class DesignationEditorViewModel : CanvasViewModel, IDesignationEditorVie
                             }
 
                             _composedSceneSignature = tunedSignature;
-                            ContentHost.Attach(zoomedComposition, AttachMode.SnapIfSame);
+                            ContentHost.Attach(zoomedComposition, AttachMode.PreserveClocks);
                             ContentHost.StartRenderLoop();
                             ObsidianPlayback.Seek(this, record.StartTime);
                             // Only a link load repeats its landing seek when the content is ready;
@@ -2966,7 +2968,7 @@ public class DesignationEditorViewModel : CanvasViewModel, IDesignationEditorVie
             var drawings = await MediaProvider.GetMediaDrawings(
                 nextSegment.AsReadOnlyArrayOf(),
                 false,
-                ViewModelContext,
+                CanvasContext,
                 cancellationToken);
             // Preloaded holds only the next scene's drawings; each preload replaces the previous
             // ones.
@@ -3071,8 +3073,8 @@ public class DesignationEditorViewModel : CanvasViewModel, IDesignationEditorVie
         {
             var layout = feature.Layout as FitLayout ?? new FitLayout();
             var point = layout.FitRange.NormalizedBounds.Center;
-            layout.HorizontalAlign = HorizontalAlign.Fit;
-            layout.VerticalAlign = VerticalAlign.Fit;
+            layout.HorizontalAlign = Drawing.HorizontalAlign.Fit;
+            layout.VerticalAlign = Drawing.VerticalAlign.Fit;
             layout.Fit = Fit.Scaled;
 
             var extent = layout.FitRange.NormalizedBounds;
@@ -3084,7 +3086,7 @@ public class DesignationEditorViewModel : CanvasViewModel, IDesignationEditorVie
             var origin = point.Subtract(size.ToPoint() / 2);
             extent = new Extent(origin, size);
             var constrained = default(Extent);
-            if (extent.TryConstrain(new Extent(0f, 0f, 1f, 1f), ref constrained))
+            if (extent.TryConstrain(new Extent(0f, 0f, 1f, 1f), out constrained))
             {
                 extent = constrained;
             }
@@ -3119,8 +3121,8 @@ public class DesignationEditorViewModel : CanvasViewModel, IDesignationEditorVie
         if (feature != null)
         {
             var layout = feature.Layout as FitLayout ?? new FitLayout();
-            layout.HorizontalAlign = HorizontalAlign.Fit;
-            layout.VerticalAlign = VerticalAlign.Fit;
+            layout.HorizontalAlign = Drawing.HorizontalAlign.Fit;
+            layout.VerticalAlign = Drawing.VerticalAlign.Fit;
             layout.Fit = Fit.Scaled;
 
             var extent = layout.FitRange.NormalizedBounds;

@@ -155,7 +155,7 @@ public class DesignationPreviewViewModel : CanvasViewModel, IDesignationPreviewV
 
         var composition = await host.Composer.Compose(proxy, repository);
         // Replace swaps out whatever composition the host was showing before.
-        host.Attach(composition, AttachMode.Replace);
+        host.Attach(composition, AttachMode.ResetAllClocks);
         host.StartRenderLoop();
         // The seek comes after attaching and starting the render loop, so the play message begins
         // at the shown media's start.

@@ -21,6 +21,9 @@ public readonly struct DesignationRecordSet
 
     public ISceneRecord? Scene { get; }
 
+    /// <summary>The script the scene is in.</summary>
+    public IScriptRecord? Script => Scene?.Parent;
+
     public Link? Link { get; }
 
     public Designation? Designation { get; }

@@ -55,7 +55,7 @@ internal static class DesignationVideoZoom
     {
         return root.FindFirstVisual(v =>
             v.IsMedia() && v.Key.TryGetMediaDescriptor(out var desc) &&
-            desc.Kind is MediaDescriptorKind.Video or MediaDescriptorKind.Source);
+            desc is MediaDescriptor.Audiovisual or MediaDescriptor.Clip);
     }
 
     public static OblaRo.Graphics.Layout CreateFit(Extent bounds)
@@ -159,8 +159,8 @@ internal static class DesignationVideoZoom
 
         var layout = new FitLayout
         {
-            HorizontalAlign = HorizontalAlign.Fit,
-            VerticalAlign = VerticalAlign.Fit,
+            HorizontalAlign = Drawing.HorizontalAlign.Fit,
+            VerticalAlign = Drawing.VerticalAlign.Fit,
             Fit = Fit.Scaled
         };
 

@@ -442,7 +442,7 @@ namespace OblaRo.ViewModels.Designations
                 return;
             }
 
-            using (BeginNotifySuspensionScope(suppressInitialNotify: false))
+            using (BeginNotifySuspensionScope())
             {
                 HasValidated = false;
                 // Blank text is always reparsed, even when doNotParse is set, so that clearing a

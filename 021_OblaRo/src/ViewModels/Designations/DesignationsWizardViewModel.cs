@@ -689,7 +689,7 @@ public class DesignationsWizardViewModel : CaseScopedDialogViewModel, IDesignati
 
         // From here on the editor works with clones. The clone gets the free id and, when a copy
         // was accepted, the adjusted name.
-        var starClone = script.Clone(useRecipe: true);
+        var starClone = script.Clone(deepCopy: true);
         starClone.Id = availableId;
         starClone.Name = pendingName;
 
@@ -697,7 +697,7 @@ public class DesignationsWizardViewModel : CaseScopedDialogViewModel, IDesignati
         using (var repo = await CaseContext.Repository.OpenRead())
         {
             var scenes = await script.GetChildren(repo);
-            cloneScenes = scenes.SelectToArray(c => c.Clone(useRecipe: true)).AsReadOnlyArray();
+            cloneScenes = scenes.SelectToArray(c => c.Clone(deepCopy: true)).AsReadOnlyArray();
         }
 
         foreach (var scene in cloneScenes)
@@ -706,9 +706,9 @@ public class DesignationsWizardViewModel : CaseScopedDialogViewModel, IDesignati
             {
                 IReadOnlyArray<Link> links = ReadOnlyArray<Link>.Empty;
                 if (designation.ChildCount > 0)
-                    links = designation.Children.SelectToArray(c => c.Clone(useRecipe: true)).AsReadOnlyArray();
+                    links = designation.Children.SelectToArray(c => c.Clone(deepCopy: true)).AsReadOnlyArray();
 
-                var clonedDesignation = designation.Clone(useRecipe: true);
+                var clonedDesignation = designation.Clone(deepCopy: true);
                 // DisplayOrder and BarcodeId are reset to 0 on the cloned designation. Parent
                 // stays on the source designation's parent, so the clone resolves to the same
                 // transcript. The cloned links replace the clone's children.
@@ -985,7 +985,7 @@ public class DesignationsWizardViewModel : CaseScopedDialogViewModel, IDesignati
             .OrderBy(d => d.Id, IdComparer.Default)
             .Select(d => RecordOption.Create(d, s => AddScript(s).HandleFaulted(LogAspect.Designations), _ => false))
             .ToArray()
-            .AsReadOnlyArray(projects.Count);
+            .AsReadOnlyArray();
 
         RefreshHighlighters();
         RefreshDepositions();

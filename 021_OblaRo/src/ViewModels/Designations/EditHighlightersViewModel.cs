@@ -52,7 +52,7 @@ namespace OblaRo.ViewModels.Designations
             {
                 var src = new Highlighter(_dataContext)
                 {
-                    Group = item.Group,
+                    Group = item.Group.GetValueOrDefault(),
                     Description = item.Description,
                     Color = item.Color,
                     Id = item.Id
@@ -180,9 +180,9 @@ namespace OblaRo.ViewModels.Designations
                 for (var i = 0; i < highlighters.Count; i++)
                     highlighters[i].DisplayOrder = i + 1;
 
-                // Set only when ValidateYesResult accepts. The null-forgiving operator relies on
+                // Set only when ValidateYesResult accepts. Reading .Value relies on
                 // validation having run first.
-                var removedBehavior = RemovedHighlighterBehavior!;
+                var removedBehavior = RemovedHighlighterBehavior.Value;
 
                 await TranscriptToolkit.SaveHighlighters(highlighters, removedBehavior, CaseContext);
 

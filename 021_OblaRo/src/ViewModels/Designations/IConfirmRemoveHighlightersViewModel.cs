@@ -4,7 +4,7 @@ using OblaRo.Models;
 
 namespace OblaRo.ViewModels.Designations;
 
-public interface IConfirmRemoveHighlightersViewModel : IDialogViewModel {
+public interface IConfirmRemoveHighlightersViewModel : IDialogViewModel, IOkCancelCaptionConfig {
 	string DeletedHighlightersCaption {
 		get; set;
 	}

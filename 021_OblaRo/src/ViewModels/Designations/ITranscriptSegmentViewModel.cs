@@ -7,7 +7,7 @@ namespace OblaRo.ViewModels.Designations;
 /// <summary>
 /// View model for a deposition segment representing a media file.
 /// </summary>
-public interface ITranscriptSegmentViewModel : IItemViewModel<DepositionSegment>, ISelectable
+public interface ITranscriptSegmentViewModel : IItemViewModel<DepositionSegment>, ISelectable, IEquivalence
 {
 	/// <summary>
 	/// Prepares the segment by reading the media file and populating

@@ -125,9 +125,8 @@ public class LinkViewModel : ItemViewModel<Link>, ILinkViewModel
 
       // The setter never stores the value. _isTuning changes only through SetIsTuning, which the
       // host is expected to call. Without a TuningHost, setting this does nothing.
-      TuningHost?.Let(x => value
-        ? x.TuneLink(this).HandleFaulted()
-        : x.ResetLinkTuning(this).HandleFaulted());
+      if (TuningHost is { } host)
+        (value ? host.TuneLink(this) : host.ResetLinkTuning(this)).HandleFaulted();
     }
   }
 

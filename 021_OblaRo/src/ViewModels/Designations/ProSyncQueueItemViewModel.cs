@@ -283,7 +283,7 @@ namespace OblaRo.ViewModels.Designations
 
             var fileFilter = new FileFilter("Audiovisual Files", supportedTypes);
             var result     = await NavigationService.ShowOpenFileDialog(fileFilter, browseFolder,
-                $"Add Media for Transcript '{Deposition.Id}'", multiselect: true);
+                $"Add Media for Transcript '{Deposition.Id}'", allowMultiple: true);
             if (!result.Result)
                 return;
 

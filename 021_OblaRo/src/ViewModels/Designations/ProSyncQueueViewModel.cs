@@ -84,7 +84,7 @@ public class ProSyncQueueViewModel : WindowViewModelBase, IProSyncQueueViewModel
 			OnPropertyChanged(nameof(SelectedItem));
 
 			// Renewals are only available for the transcript selected in the queue.
-			TaskExtensions.HandleFaulted(StoreModel.Refresh(), LogAspect.DefaultErrorHandling);
+			OblaRo.Extensions.TaskExtensions.HandleFaulted(StoreModel.Refresh(), LogAspect.DefaultErrorHandling);
 		}
 	}
 
@@ -135,7 +135,7 @@ public class ProSyncQueueViewModel : WindowViewModelBase, IProSyncQueueViewModel
 	/// <summary>
 	/// Gets a value indicating whether every non-empty transcript is already enabled.
 	/// </summary>
-	public bool AreAllItemsEnabled => (Items.Count > 0) && Items.All(i => i.Status != ProSyncQueueItemStatus.Pending);
+	public bool AreAllItemsEnabled => (Items.Count > 0) && Items.All(i => i.Status != ProSyncQueueItemStatus.NotEnabled);
 	/// <summary>
 	/// Gets a value indicating whether the queue has pending transcripts with no media segments.
 	/// </summary>
@@ -326,7 +326,7 @@ public class ProSyncQueueViewModel : WindowViewModelBase, IProSyncQueueViewModel
 	protected override void OnViewAppeared()
 	{
 		base.OnViewAppeared();
-		TaskExtensions.HandleFaulted(LoadQueue(), LogAspect.DefaultErrorHandling);
+		OblaRo.Extensions.TaskExtensions.HandleFaulted(LoadQueue(), LogAspect.DefaultErrorHandling);
 	}
 
 	async Task LoadQueue()
@@ -338,7 +338,7 @@ public class ProSyncQueueViewModel : WindowViewModelBase, IProSyncQueueViewModel
 		UpdateAggregates();
 		// This is not awaited, so the store refresh below runs while segments are still being
 		// prepared. A fault here is logged and does not fail LoadQueue.
-		TaskExtensions.HandleFaulted(AutoExpandStore(), LogAspect.DefaultErrorHandling);
+		OblaRo.Extensions.TaskExtensions.HandleFaulted(AutoExpandStore(), LogAspect.DefaultErrorHandling);
 
 		// Each item's status comes from the store, so the store must scan before the queue
 		// classifies its transcripts. Otherwise the pane would show them all as failed until
@@ -443,7 +443,7 @@ public class ProSyncQueueViewModel : WindowViewModelBase, IProSyncQueueViewModel
 			SelectedItem = item;
 
 			// A pending transcript with media means there is something for the store to enable.
-			if (item.Status == ProSyncQueueItemStatus.Pending && item.Segments.Count > 0)
+			if (item.Status == ProSyncQueueItemStatus.NotEnabled && item.Segments.Count > 0)
 			{
 				// The section is only expanded here and is never collapsed.
 				IsStoreExpanded = true;
@@ -462,7 +462,7 @@ public class ProSyncQueueViewModel : WindowViewModelBase, IProSyncQueueViewModel
 		AllDepositions = depositions
 			.OrderBy(d => d.Id)
 			.Select(d => RecordOption.Create(d,
-				selectAction: s => TaskExtensions.HandleFaulted(AddDeposition(s), LogAspect.DefaultErrorHandling),
+				selectAction: s => OblaRo.Extensions.TaskExtensions.HandleFaulted(AddDeposition(s), LogAspect.DefaultErrorHandling),
 				predicate: s => (s != null) && (SyncQueue.FindItem(s) != null)))
 			.ToReadOnly();
 	}
@@ -543,7 +543,7 @@ public class ProSyncQueueViewModel : WindowViewModelBase, IProSyncQueueViewModel
 	/// </summary>
 	void StoreModel_ProSyncActivated(object sender, EventArgs e)
 	{
-		TaskExtensions.HandleFaulted(OnProSyncActivated(), LogAspect.DefaultErrorHandling);
+		OblaRo.Extensions.TaskExtensions.HandleFaulted(OnProSyncActivated(), LogAspect.DefaultErrorHandling);
 	}
 
 	async Task OnProSyncActivated()
@@ -598,7 +598,7 @@ public class ProSyncQueueViewModel : WindowViewModelBase, IProSyncQueueViewModel
 		// The store reflects the selected transcript, so refresh it whenever that transcript changes.
 		if (sender == SelectedItem)
 		{
-			TaskExtensions.HandleFaulted(StoreModel.Refresh(), LogAspect.DefaultErrorHandling);
+			OblaRo.Extensions.TaskExtensions.HandleFaulted(StoreModel.Refresh(), LogAspect.DefaultErrorHandling);
 		}
 	}
 
@@ -715,12 +715,12 @@ public class ProSyncQueueViewModel : WindowViewModelBase, IProSyncQueueViewModel
 		// Items need positive charge hours to count as pending. Ineligible items need zero or
 		// fewer, so no item is ever in both sets. A pending zero-hour item whose segments are all
 		// valid is in neither set, so it is neither charged nor reported in the confirmation.
-		return Items.Where(i => (i.Status == ProSyncQueueItemStatus.Pending) && (i.ChargeHours > 0));
+		return Items.Where(i => (i.Status == ProSyncQueueItemStatus.NotEnabled) && (i.ChargeHours > 0));
 	}
 
 	IEnumerable<IProSyncQueueItemViewModel> IneligibleItems()
 	{
-		return Items.Where(i => (i.Status == ProSyncQueueItemStatus.Pending)
+		return Items.Where(i => (i.Status == ProSyncQueueItemStatus.NotEnabled)
 			&& (i.ChargeHours <= 0)
 			&& ((i.Segments.Count == 0) || i.Segments.Any(s => (s.Info != null) && !s.IsDurationValid)));
 	}

@@ -349,6 +349,88 @@ public partial class RemoveDesignationOverlapsViewModel : CaseScopedDialogViewMo
         }
     }
 
+    /// <summary>
+    /// The lines two designations share become one designation of the overlap highlighter, placed
+    /// after the first of the two, and both designations lose them. Designations that already have
+    /// the overlap highlighter are left as they are.
+    /// </summary>
+    void GetScenesWithReplaceByAssignHighlighter(IScriptRecord script, List<string> sceneBarcodes, List<ISceneRecord> finalScenes)
+    {
+        if (SelectedHighlighterAssignment?.Value is not { } overlapHighlighter) return;
+        var otherIds = Highlighters.Select(h => h.Value.Id).Where(id => id != overlapHighlighter.Id).ToReadOnly();
+        // sceneBarcodes.Count is re-read on each iteration, so pieces inserted by a split are
+        // visited later in the same pass.
+        for (int j = 0; j < sceneBarcodes.Count; j++)
+        {
+            var barcode = sceneBarcodes[j];
+            var s = finalScenes.FirstOrDefault(f => f.Barcode == barcode);
+            if (s is not { Attachment: Designation { Limit: { } limit } } || limit.HighlighterId == overlapHighlighter.Id) continue;
+
+            foreach (var overlap in GetOverlaps(s, finalScenes, otherIds).SelectMany(o => o.OverlappingScenes).ToList())
+            {
+                // The scene may have lost all its lines, or the part this one overlapped, to an
+                // earlier overlap.
+                if (!finalScenes.Contains(s)) break;
+                if (s.Attachment is not Designation { Limit: { } mine } || overlap.Attachment is not Designation { Limit: { } theirs }
+                    || !mine.PageLineRange.Overlaps(theirs.PageLineRange)) continue;
+
+                var shared = new PageLineRange(
+                    mine.PageLineRange.Begin > theirs.PageLineRange.Begin ? mine.PageLineRange.Begin : theirs.PageLineRange.Begin,
+                    mine.PageLineRange.End < theirs.PageLineRange.End ? mine.PageLineRange.End : theirs.PageLineRange.End);
+                AddOverlapScene(script, s, shared, overlapHighlighter, sceneBarcodes, finalScenes);
+                RemoveOverlap(script, overlap, shared, s, sceneBarcodes, finalScenes);
+                RemoveOverlap(script, s, shared, null, sceneBarcodes, finalScenes);
+            }
+        }
+    }
+
+    /// <summary>
+    /// A copy of <paramref name="scene"/> whose designation covers <paramref name="range"/> with
+    /// the overlap highlighter, inserted after the scene.
+    /// </summary>
+    void AddOverlapScene(IScriptRecord script, ISceneRecord scene, PageLineRange range, Highlighter overlapHighlighter, List<string> sceneBarcodes, List<ISceneRecord> finalScenes)
+    {
+        var source = (Designation)scene.Attachment;
+        var designation = source.Clone(true, true);
+        designation.Parent = source.Parent;
+        designation.Limit.PageLineRange = range;
+        designation.Limit.HighlighterId = overlapHighlighter.Id;
+        designation.SetDefaultName();
+        designation.Metadata.AddOrUpdate(DesignationMetadata.RemoveOverlaps_IsOverlap, true.ToString());
+        TranscriptToolkit.SetRange(designation, range);
+
+        var newScene = (ISceneRecord)scene.Clone(true, true);
+        if (newScene is DesignationScene ds) ds.Parent = (DesignationScript)script;
+        if (newScene is MediaScene ms) ms.Parent = (MediaScript)script;
+        if (newScene is TimelineScene ts) ts.Parent = (TimelineScript)script;
+        newScene.BarcodeId = finalScenes.Select(f => f.BarcodeId).DefaultIfEmpty().Max() + 1;
+        newScene.Attachment = designation;
+
+        finalScenes.Insert(finalScenes.IndexOf(scene) + 1, newScene);
+        sceneBarcodes.Insert(sceneBarcodes.IndexOf(scene.Barcode) + 1, newScene.Barcode);
+    }
+
+    /// <summary>
+    /// The other scenes whose designations, in the same deposition and with one of
+    /// <paramref name="highlighterIds"/>, overlap the designation of <paramref name="scene"/>;
+    /// one entry for each segment they lie in, with the scene's own range.
+    /// </summary>
+    IReadOnlyList<OverlapInfo> GetOverlaps(ISceneRecord scene, List<ISceneRecord> finalScenes, IReadOnlyArray<int> highlighterIds)
+    {
+        if (scene.Attachment is not Designation { Limit: { } limit } designation) return [];
+        var deposition = designation.Parent?.Parent;
+
+        return finalScenes
+            .Where(f => !ReferenceEquals(f, scene)
+                && f.Attachment is Designation { Limit: { } other, Parent: { } segment }
+                && ReferenceEquals(segment.Parent, deposition)
+                && highlighterIds.Contains(other.HighlighterId)
+                && other.PageLineRange.Overlaps(limit.PageLineRange))
+            .GroupBy(f => ((Designation)f.Attachment).Parent!)
+            .Select(g => new OverlapInfo(scene, g.ToReadOnly(), g.Key, limit.PageLineRange))
+            .ToList();
+    }
+
     void RemoveOverlap(IScriptRecord script, ISceneRecord removeFrom, PageLineRange removeRange, ISceneRecord? currentScene, List<string> sceneBarcodes, List<ISceneRecord> finalScenes)
     {
         if (removeFrom.Attachment is not Designation d || d.Limit is null) return;
@@ -447,7 +529,7 @@ public partial class RemoveDesignationOverlapsViewModel : CaseScopedDialogViewMo
                         if (barcodes.Contains(scene.Barcode)) continue;
                         var script = scene.Parent;
                         await script.LoadChildren(CaseContext.Repository);
-                        var scenes = script.Children.ReadOnly.ToReadOnly();
+                        var scenes = script.Children.ReadOnly.OfType<ISceneRecord>().ToReadOnly();
                         results.Add(script.Id, new ScriptScenes(script, scenes));
                         foreach (var s in scenes) barcodes.Add(s.Barcode);
                         break;
@@ -458,7 +540,7 @@ public partial class RemoveDesignationOverlapsViewModel : CaseScopedDialogViewMo
                         // present.
                         results.Remove(script.Id);
                         await script.LoadChildren(CaseContext.Repository);
-                        var scenes = script.Children.ReadOnly.ToReadOnly();
+                        var scenes = script.Children.ReadOnly.OfType<ISceneRecord>().ToReadOnly();
                         results.Add(script.Id, new ScriptScenes(script, scenes));
                         foreach (var s in scenes) barcodes.Add(s.Barcode);
                         break;

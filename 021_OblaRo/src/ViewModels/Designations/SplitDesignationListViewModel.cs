@@ -224,7 +224,7 @@ public class SplitDesignationListViewModel
     {
         // Every run resets preview, error and validity first. Each early return clears the
         // "Checking" message so it never stays up beside an error.
-        var id = BarcodeHelper.CleanBarcode(MediaId);
+        var id = BarcodeHelper.CleanBarcode(MediaId, false, true);
         IdPreview = null;
         Message = "Checking media IDs...";
         Error = null;

@@ -18,7 +18,7 @@ public class TranscriptLineViewModel : ItemViewModel<TranscriptLine>, ITranscrip
 
     private TranscriptLineSyncInfo _syncInfo;
 
-    private TranscriptSearchMatchInfo _matchInfo = null!;
+    private TranscriptSearchMatchInfo _matchInfo;
     private Highlighter _highlighter = null!;
     private Link _link = null!;
     private Designation _designation = null!;

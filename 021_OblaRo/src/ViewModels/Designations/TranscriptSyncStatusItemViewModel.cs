@@ -114,7 +114,7 @@ public class TranscriptSyncStatusItemViewModel : ItemViewModel<Deposition>
             if (!Notifier.SetProperty(ref _scoreChange, value))
                 return;
 
-            Notifier.Notify(nameof(ScoreChange));
+            Notifier.OnPropertyChanged(nameof(ScoreChange));
         }
     }
 
@@ -126,7 +126,7 @@ public class TranscriptSyncStatusItemViewModel : ItemViewModel<Deposition>
             if (!Notifier.SetProperty(ref _bestScore, value))
                 return;
 
-            Notifier.Notify(nameof(BestScore));
+            Notifier.OnPropertyChanged(nameof(BestScore));
         }
     }
 
@@ -138,7 +138,7 @@ public class TranscriptSyncStatusItemViewModel : ItemViewModel<Deposition>
             if (!Notifier.SetProperty(ref _syncHistory, value))
                 return;
 
-            Notifier.Notify(nameof(SyncHistory));
+            Notifier.OnPropertyChanged(nameof(SyncHistory));
         }
     }
 
@@ -160,7 +160,7 @@ public class TranscriptSyncStatusItemViewModel : ItemViewModel<Deposition>
                 // Only the first deposition in the file is read. If there are no depositions or
                 // the conversion fails, the history is empty.
                 if (depo.Depositions is not { } p ||
-                    !p[0].SyncHistory.TryCreateEach<TranscriptSyncInfo>(out var syncInfos, strict: false))
+                    !p[0].SyncHistory.TryCreateEach<TranscriptSyncInfo>(out var syncInfos, distinct: false))
                     syncInfos = ReadOnlyArray<TranscriptSyncInfo>.Empty;
 
                 // This is assigned before Refresh because Refresh reads SyncHistory to find the
@@ -265,18 +265,18 @@ public class TranscriptSyncStatusItemViewModel : ItemViewModel<Deposition>
 
         // These computed properties have no setters, so their change notifications are raised here
         // on every refresh.
-        Notifier.Notify(nameof(IsBeginUnsynchedALittle));
-        Notifier.Notify(nameof(IsBeginUnsynchedALot));
-        Notifier.Notify(nameof(IsEndUnsynchedALittle));
-        Notifier.Notify(nameof(IsEndUnsynchedALot));
-        Notifier.Notify(nameof(IsBeginUnsynchUnknown));
-        Notifier.Notify(nameof(IsEndUnsynchUnknown));
-        Notifier.Notify(nameof(HasSyncInfo));
-        Notifier.Notify(nameof(HasHistory));
-        Notifier.Notify(nameof(IsScoreLow));
-        Notifier.Notify(nameof(IsScoreMedium));
-        Notifier.Notify(nameof(IsScoreHigh));
-        Notifier.Notify(nameof(Item));
+        Notifier.OnPropertyChanged(nameof(IsBeginUnsynchedALittle));
+        Notifier.OnPropertyChanged(nameof(IsBeginUnsynchedALot));
+        Notifier.OnPropertyChanged(nameof(IsEndUnsynchedALittle));
+        Notifier.OnPropertyChanged(nameof(IsEndUnsynchedALot));
+        Notifier.OnPropertyChanged(nameof(IsBeginUnsynchUnknown));
+        Notifier.OnPropertyChanged(nameof(IsEndUnsynchUnknown));
+        Notifier.OnPropertyChanged(nameof(HasSyncInfo));
+        Notifier.OnPropertyChanged(nameof(HasHistory));
+        Notifier.OnPropertyChanged(nameof(IsScoreLow));
+        Notifier.OnPropertyChanged(nameof(IsScoreMedium));
+        Notifier.OnPropertyChanged(nameof(IsScoreHigh));
+        Notifier.OnPropertyChanged(nameof(Item));
     }
 
     private void TranscriptSyncStatusItemViewModel_SyncInfoChanged(object? sender, EventArgs e) => Refresh();

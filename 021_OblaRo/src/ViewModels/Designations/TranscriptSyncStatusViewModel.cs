@@ -121,10 +121,10 @@ public class TranscriptSyncStatusViewModel : DockableViewModelBase, ITranscriptS
 		set {
 			// IsStatusVisible and IsStopping derive from Status, so they are raised together with
 			// it only when the value actually changes.
-			if (!Notifier.SetProperty(ref _status, value, out _, raiseNotOnChange: true)) { return; }
-			Notify(nameof(IsStatusVisible));
-			Notify(nameof(IsStopping));
-			Notify(nameof(Status));
+			if (!Notifier.SetProperty(ref _status, value, out _)) { return; }
+			OnPropertyChanged(nameof(IsStatusVisible));
+			OnPropertyChanged(nameof(IsStopping));
+			OnPropertyChanged(nameof(Status));
 		}
 	}
 
@@ -496,7 +496,7 @@ public class TranscriptSyncStatusViewModel : DockableViewModelBase, ITranscriptS
 		var descendingScores= scores.OrderDescending();
 		// Keeps the top floor(count * 0.99) scores, for example 49 of 50. With one score this
 		// truncates to zero, hence the fallback below.
-		var scores99th      = descendingScores.Take((int)(scores.Count * 0.99)).ToList(); 
+		var scores99th      = descendingScores.Take((int)(scores.Count() * 0.99)).ToList(); 
 		// Only reached with at most one score. The top score, or 0, is used so that Average has an
 		// element.
 		if (scores99th.Count == 0) {

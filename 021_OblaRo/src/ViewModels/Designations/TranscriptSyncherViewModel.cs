@@ -1191,7 +1191,7 @@ public class TranscriptSyncherViewModel
                 var result = await vm.ShowDialog();
 
                 // Canceled
-                if (result == DialogResult.None)
+                if (result == DialogResult.Cancel)
                     return;
 
                 if (result == DialogResult.Yes)
@@ -1334,7 +1334,7 @@ public class TranscriptSyncherViewModel
 
         // The lines are cloned, so edits stay off the deposition's own lines until they are saved.
         var lines = TranscriptToolkit.CreateLineModels(orig
-            .SelectClonesToArray(clone: true), depo)
+            .SelectClonesToArray(deepCopy: true), depo)
             .AsReadOnlyArray();
 
         Transcript.SetLines(lines);

@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using System.Text;
 using OblaRo.Utils;
+using Humanizer;
 
 namespace OblaRo.ViewModels.Designations;
 
@@ -550,7 +551,7 @@ public class TranscriptViewerViewModel
         }
         else
         {
-            var deponentName = TranscriptToolkit.GetFirstInitialLastName(transcript.Deponent, firstAndLastOnly: true);
+            var deponentName = TranscriptToolkit.GetFirstInitialLastName(transcript.Deponent);
             depositionDateText += $" {deponentName} Dep. Tr. {startingPageLine}-{endingPageLine}";
         }
 
@@ -811,7 +812,7 @@ public class TranscriptViewerViewModel
     /// </summary>
     public async Task<ISceneRecord?> AddSelection(bool scrollTo)
     {
-        if (!TryGetSelection(out var lines, out var deposition, out var script))
+        if (!TryGetSelection(out var lines, out var deposition, out IScriptRecord script))
         {
             return null;
         }
@@ -979,7 +980,7 @@ public class TranscriptViewerViewModel
         {
             // The first available id based on the requested one, so it may differ from what was
             // asked for.
-            script.Id = await BarcodeHelper.GetFirstAvailableId(id, repo, updateSource: true);
+            script.Id = await BarcodeHelper.GetFirstAvailableId(id, repo, useAppendedUnderscoreIfChanging: true);
             await repo.Save(script);
             await InsertDesignationScenes(0, script, deposition, lines, repo);
             await repo.CommitChanges();
@@ -1006,7 +1007,7 @@ public class TranscriptViewerViewModel
     /// </summary>
     public async Task AddLinkAtSelection()
     {
-        if (!TryGetSelection(out var lines, out var deposition, out var designation))
+        if (!TryGetSelection(out var lines, out var deposition, out Designation designation))
         {
             return;
         }
@@ -1045,7 +1046,7 @@ public class TranscriptViewerViewModel
     /// </summary>
     public async Task ClearLinkedAtSelection()
     {
-        if (!TryGetSelection(out var lines, out var deposition, out var designation))
+        if (!TryGetSelection(out var lines, out var deposition, out Designation designation))
         {
             return;
         }
@@ -1122,7 +1123,7 @@ public class TranscriptViewerViewModel
 
     /// <summary>
     /// The last selected line must lie before the designation's last page-line. The split uses
-    /// linesToIncludeInverse: 1 and headOffset: 0, which the split before the selection does not.
+    /// offset: 1 and removeLineCountBeforeSplit: 0; the split before the selection uses no offset.
     /// </summary>
     public async Task SplitAfterSelection()
     {
@@ -1150,7 +1151,7 @@ public class TranscriptViewerViewModel
             ISceneRecord? newScene;
             using (var repo = await caseContext.Repository.OpenReadWrite())
             {
-                newScene = await TranscriptToolkit.SplitDesignation(scene, designation, lastLine.Item.PageLine, linesToIncludeInverse: 1, headOffset: 0, repo);
+                newScene = await TranscriptToolkit.SplitDesignation(scene, designation, lastLine.Item.PageLine, offset: 1, removeLineCountBeforeSplit: 0, repo);
                 await repo.CommitChanges();
             }
             if (newScene is null)
@@ -1218,7 +1219,7 @@ public class TranscriptViewerViewModel
     /// </summary>
     public async Task SetLimitToSelection()
     {
-        if (!TryGetSelection(out var lines, out var deposition, out var designation))
+        if (!TryGetSelection(out var lines, out var deposition, out Designation designation))
         {
             return;
         }
@@ -1233,7 +1234,7 @@ public class TranscriptViewerViewModel
             _lastOperationTime = DateTime.Now;
             using (var repo = await caseContext.Repository.OpenReadWrite())
             {
-                await TranscriptToolkit.UpdateDesignation(designation, lines.ToItems(), ignoreSelected: false, repo);
+                await TranscriptToolkit.UpdateDesignation(designation, lines.ToItems(), doNotConfirmLinkRange: false, repo);
                 await repo.CommitChanges();
             }
 
@@ -1318,8 +1319,8 @@ public class TranscriptViewerViewModel
             using var repo = await caseContext.Repository.OpenReadWrite();
             var defaultToSplitScreen = OblaRoContext.AppSettings.Designations.IsLinkDefaultSplitScreen;
             var link = await TranscriptToolkit.InsertLink(droppedOnDesignation, droppedAtLine.Item, droppedRecord,
-                asExhibit: false, linkToDesignationAudio: false, linkToDesignationVideo: false,
-                splitScreen: defaultToSplitScreen, repo: repo);
+                hideLink: false, hideText: false, hideVideo: false,
+                splitScreen: defaultToSplitScreen, position: null, repo: repo);
 
             await repo.CommitChanges();
             droppedAtLine.Link = link;
@@ -1553,7 +1554,7 @@ public class TranscriptViewerViewModel
                     // Looks the deposition up again by AutoId and deposition media type. Only a
                     // null result is used, to clear the active deposition. The option object
                     // itself stays active.
-                    var range = new RecordRange(new PrimaryKeyFilter(depo.AutoId), new MediaTypeInFilter(MediaType.Deposition));
+                    var range = new RecordRange(new RecordFilterList(new PrimaryKeyFilter(depo.AutoId), new MediaTypeInFilter(MediaType.Deposition)));
                     using var repo = await caseContext.Repository.OpenRead();
                     depo = (await repo.Select<Deposition>(range)).FirstOrDefault();
                 }
@@ -1762,7 +1763,7 @@ public class TranscriptViewerViewModel
                         await ((IParentRecordBase)script).LoadChildren(repo);
                         // A script selects its first scene that carries a designation. Otherwise
                         // only the script is selected.
-                        if (script.Children.FirstOrDefault(c => (c as ISceneRecord)?.Attachment is Designation) is ISceneRecord sceneRecord)
+                        if (script.Children.ReadOnly.OfType<ISceneRecord>().FirstOrDefault(c => c.Attachment is Designation) is { } sceneRecord)
                         {
                             SelectedScene = sceneRecord;
                         }
@@ -1871,7 +1872,7 @@ public class TranscriptViewerViewModel
             }
         }
 
-        var pass = _highlightRefresh.Begin(preferBackground: keepTopLineIfPossible is false);
+        var pass = _highlightRefresh.Begin(wantsScroll: keepTopLineIfPossible is false);
         var perf = PerformanceTimer.StartNew(SelectedDesignation?.Name);
 
         try

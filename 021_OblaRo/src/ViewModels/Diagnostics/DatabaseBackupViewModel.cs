@@ -233,7 +233,7 @@ public sealed class DatabaseBackupViewModel : DatabaseToolViewModelBase, IDataba
                             // The backup shows as pending while the check runs. It ends with the
                             // result, or null when the check throws.
                             backup.Health = DatabaseHealthInfo.Pending(level);
-                            var health = backupDb!.CheckHealth(level);
+                            var health = backupDb!.CheckHealth(level, false, ExecutionStatus.None);
                             dbInfo!.Health = health;
 
                             isHealthy = dbInfo.Health.IsOk;
@@ -476,7 +476,7 @@ public sealed class DatabaseBackupViewModel : DatabaseToolViewModelBase, IDataba
                 {
                     try
                     {
-                        backupInfo!.Health = backupDb!.CheckHealth(DatabaseHealthCheckLevel.IntegrityCheck);
+                        backupInfo!.Health = backupDb!.CheckHealth(DatabaseHealthCheckLevel.IntegrityCheck, false, ExecutionStatus.None);
                         success = backupInfo.Health.IsOk;
                     }
                     catch (Exception ex)

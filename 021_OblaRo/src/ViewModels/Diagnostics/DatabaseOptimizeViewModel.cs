@@ -90,7 +90,7 @@ namespace OblaRo.ViewModels.Diagnostics {
 
                     // The upgrade runs only after the partial check passes and before any data is
                     // purged.
-                    db.Upgrade(DataContext);
+                    db.Upgrade(DataContext, ExecutionStatus.None);
 
                     // Do activity cleanup if requested
                     if (purgeLogging) {
@@ -214,15 +214,15 @@ namespace OblaRo.ViewModels.Diagnostics {
                 // Users and activity are read in one read-only transaction, so both come from the
                 // same state. The CSV is written after the transaction is disposed, so the
                 // transaction is not held during file output.
-                using (var transaction = db.BeginTransaction(DatabaseAccess.ReadOnly, ownThread: false)) {
+                using (var transaction = db.BeginTransaction(DatabaseAccess.ReadOnly)) {
 
                     users = db
-                        .Select(transaction, db.RecordSources.Users)
+                        .Select(transaction, db.RecordSources.Users, new RecordRange())
                         .ToReadOnlyWhereOfType<User>();
 
                     // Sorting by ActivityOn makes the export chronological.
                     activityItems = db
-                        .Select(transaction, db.RecordSources.Activity)
+                        .Select(transaction, db.RecordSources.Activity, new RecordRange())
                         .OfType<CaseActivity>()
                         .OrderBy(r => r.ActivityOn)
                         .ToReadOnly();
@@ -356,7 +356,7 @@ namespace OblaRo.ViewModels.Diagnostics {
                 status.Progress += HandleCheckProgress;
                 Status = "Checking database";
 
-                var health = db.CheckHealth(level, asQuery: false, status);
+                var health = db.CheckHealth(level, silent: false, status);
 
                 if (health.IsOk) {
 

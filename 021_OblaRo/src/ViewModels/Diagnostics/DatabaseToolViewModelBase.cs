@@ -1,5 +1,6 @@
 using OblaRo.Data;
 using OblaRo.IO;
+using Humanizer.Bytes;
 
 namespace OblaRo.ViewModels.Diagnostics;
 

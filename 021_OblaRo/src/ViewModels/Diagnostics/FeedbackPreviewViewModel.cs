@@ -1,5 +1,6 @@
 using System.Text;
 using OblaRo.Logging;
+using Humanizer;
 
 namespace OblaRo.ViewModels.Diagnostics;
 
@@ -119,25 +120,25 @@ public class FeedbackPreviewViewModel : DialogViewModelBase, IFeedbackPreviewVie
 		if (innerEx is not null)
 			AppendException(innerEx, b);
 	}
-	private string _personalInfo = Str.Empty;
+	private string _personalInfo = string.Empty;
 	public string PersonalInfo
 	{
 		get => _personalInfo;
 		set => this.Notifier.SetProperty(ref _personalInfo, value);
 	}
-	private string _systemInfo = Str.Empty;
+	private string _systemInfo = string.Empty;
 	public string SystemInfo
 	{
 		get => _systemInfo;
 		set => this.Notifier.SetProperty(ref _systemInfo, value);
 	}
-	private string _errorInfo = Str.Empty;
+	private string _errorInfo = string.Empty;
 	public string ErrorInfo
 	{
 		get => _errorInfo;
 		set => this.Notifier.SetProperty(ref _errorInfo, value);
 	}
-	private string _logsInfo = Str.Empty;
+	private string _logsInfo = string.Empty;
 	public string LogsInfo
 	{
 		get => _logsInfo;

@@ -387,7 +387,7 @@ public class FeedbackViewModel : DialogViewModelBase, IFeedbackViewModel
         {
             // Set returns false when the value is unchanged, so the kind flags are only re-raised
             // on a real change.
-            if (!Set(ref _selectedFeedbackType, value))
+            if (!SetProperty(ref _selectedFeedbackType, value))
             {
                 return;
             }
@@ -441,7 +441,7 @@ public class FeedbackViewModel : DialogViewModelBase, IFeedbackViewModel
         get => _email;
         set
         {
-            if (!Set(ref _email, value))
+            if (!SetProperty(ref _email, value))
             {
                 return;
             }
@@ -461,7 +461,7 @@ public class FeedbackViewModel : DialogViewModelBase, IFeedbackViewModel
     public bool RequestFollowUp
     {
         get => _requestFollowUp;
-        set => Set(ref _requestFollowUp, value);
+        set => SetProperty(ref _requestFollowUp, value);
     }
 
     /// <summary>
@@ -472,13 +472,13 @@ public class FeedbackViewModel : DialogViewModelBase, IFeedbackViewModel
     public bool IncludeLicenseId
     {
         get => _includeLicenseId;
-        set => Set(ref _includeLicenseId, value);
+        set => SetProperty(ref _includeLicenseId, value);
     }
 
     public bool IncludeSystemReport
     {
         get => _includeSystemReport;
-        set => Set(ref _includeSystemReport, value);
+        set => SetProperty(ref _includeSystemReport, value);
     }
 
     public bool IncludeLogFiles
@@ -486,7 +486,7 @@ public class FeedbackViewModel : DialogViewModelBase, IFeedbackViewModel
         get => _includeLogFiles;
         set
         {
-            if (!Set(ref _includeLogFiles, value))
+            if (!SetProperty(ref _includeLogFiles, value))
             {
                 return;
             }
@@ -503,7 +503,7 @@ public class FeedbackViewModel : DialogViewModelBase, IFeedbackViewModel
         get => _feedbackDetail;
         set
         {
-            if (!Set(ref _feedbackDetail, value))
+            if (!SetProperty(ref _feedbackDetail, value))
             {
                 return;
             }
@@ -518,7 +518,7 @@ public class FeedbackViewModel : DialogViewModelBase, IFeedbackViewModel
         get => _exceptions;
         set
         {
-            if (!Set(ref _exceptions, value))
+            if (!SetProperty(ref _exceptions, value))
             {
                 return;
             }
@@ -537,13 +537,13 @@ public class FeedbackViewModel : DialogViewModelBase, IFeedbackViewModel
     public bool CanChangeFeedbackType
     {
         get => _canChangeFeedbackType;
-        set => Set(ref _canChangeFeedbackType, value);
+        set => SetProperty(ref _canChangeFeedbackType, value);
     }
 
     public bool CanIncludeLicenseId
     {
         get => _canIncludeLicenseId;
-        set => Set(ref _canIncludeLicenseId, value);
+        set => SetProperty(ref _canIncludeLicenseId, value);
     }
 
     #endregion

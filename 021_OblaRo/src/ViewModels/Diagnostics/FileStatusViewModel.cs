@@ -85,7 +85,7 @@ public class FileStatusViewModel : DialogViewModelBase, IFileStatusViewModel
         get => _items;
         set
         {
-            if (!Set(ref _items, value)) return;
+            if (!SetProperty(ref _items, value)) return;
 
             OnPropertyChanged(nameof(Items));
         }
@@ -94,19 +94,19 @@ public class FileStatusViewModel : DialogViewModelBase, IFileStatusViewModel
     public string SaveToFileDefaultName
     {
         get => _saveToFileDefaultName;
-        set => Set(ref _saveToFileDefaultName, value);
+        set => SetProperty(ref _saveToFileDefaultName, value);
     }
 
     public string ItemCaption
     {
         get => _itemCaption;
-        set => Set(ref _itemCaption, value);
+        set => SetProperty(ref _itemCaption, value);
     }
 
     public string? Status
     {
         get => _status;
-        set => Set(ref _status, value);
+        set => SetProperty(ref _status, value);
     }
 
     public string? Footer
@@ -114,7 +114,7 @@ public class FileStatusViewModel : DialogViewModelBase, IFileStatusViewModel
         get => _footer;
         set
         {
-            if (!Set(ref _footer, value)) return;
+            if (!SetProperty(ref _footer, value)) return;
 
             OnPropertyChanged(nameof(HasFooter));
             OnPropertyChanged(nameof(Footer));

@@ -116,7 +116,7 @@ public class MonkeyViewModel : DialogViewModelBase, IMonkeyViewModel
 
         // The check and set of IsMonkeyWorking happen under one lock, so of two overlapping starts
         // only one proceeds. The other disposes the hold it has just taken.
-        using (Lock())
+        using (TimedLocker.Lock(SyncLock))
         {
             if (IsMonkeyWorking)
             {
@@ -184,7 +184,7 @@ public class MonkeyViewModel : DialogViewModelBase, IMonkeyViewModel
         {
             ICaseContext held;
 
-            using (Lock())
+            using (TimedLocker.Lock(SyncLock))
             {
                 if (!IsMonkeyWorking)
                 {
@@ -776,7 +776,7 @@ public class MonkeyViewModel : DialogViewModelBase, IMonkeyViewModel
 
         await l1.LoadChildren(repo);
 
-        var children = l1.Children;
+        var children = ((IParent<TL2>)l1).Children;
 
         // ChildCount can disagree with the loaded children, for example after the increment in
         // MonkeyDoAddAnnotation, so an empty list is still possible.

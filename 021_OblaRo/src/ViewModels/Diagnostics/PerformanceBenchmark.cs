@@ -60,11 +60,11 @@ public sealed class PerformanceBenchmark(
             // Pausing first keeps any engine from the operator's output from decoding during the
             // page stage and inflating its idle-cost floor.
             host.Post(new PauseMessage()); // the video engine (if any) rests through the page stage
-            host.Attach(composer.ComposePage(), AttachMode.Replace);
+            host.Attach(composer.ComposePage(), AttachMode.ResetAllClocks);
             stages.Add(await Measure(StaticPage, ct));
 
             progress.Report($"Benchmark 2/3 — {ZoomAndPan.Name}…");
-            host.Attach(composer.ComposeZoomAndPan(), AttachMode.Replace);
+            host.Attach(composer.ComposeZoomAndPan(), AttachMode.ResetAllClocks);
             host.Post(new PlayMessage());
             stages.Add(await Measure(ZoomAndPan, ct));
             host.Post(new PauseMessage());
@@ -89,7 +89,7 @@ public sealed class PerformanceBenchmark(
                 // Any other failure becomes a row note, so the first two stages still come back in
                 // the result.
                 note = "skipped: " + ex.Message;
-                Warning("The benchmark could not prepare its test clip.", detail: ex.ToString());
+                Warning("The benchmark could not prepare its test clip.", details: ex.ToString());
             }
 
             if (clip is null)
@@ -103,7 +103,7 @@ public sealed class PerformanceBenchmark(
             {
                 progress.Report($"Benchmark 3/3 — {Video.Name}…");
                 var video = BenchmarkComposer.ComposeVideo(clip);
-                host.Attach(video, AttachMode.Replace);
+                host.Attach(video, AttachMode.ResetAllClocks);
                 // Rewinds the shown media so a clip reused across runs starts from its first
                 // frame.
                 ObsidianPlayback.SeekToStartOfShownMedia(host, video);
@@ -123,7 +123,7 @@ public sealed class PerformanceBenchmark(
             }
             else
             {
-                host.Attach(previous, AttachMode.Transition);
+                host.Attach(previous, AttachMode.PreserveClocks);
             }
         }
 

@@ -247,16 +247,16 @@ public sealed class PerformanceMonitorViewModel : DockableViewModelBase, IPerfor
             long handoff  = Math.Min(f.PresentTicks, f.RenderTicks);
             long renderWork = f.RenderTicks - handoff;
 
-            // TimeMs is seconds relative to the newest pass, so it is zero or negative: a pass 2.5
+            // TimeSeconds is seconds relative to the newest pass, so it is zero or negative: a pass 2.5
             // s older than the newest plots at -2.5.
             n[i++] = new FrameSample(
-                TimeMs:       (float)((double)(f.StartTimestamp - newest.StartTimestamp) / Stopwatch.Frequency),
+                TimeSeconds:  (float)((double)(f.StartTimestamp - newest.StartTimestamp) / Stopwatch.Frequency),
                 FrameMs:      (float)FrameStats.ToMilliseconds(f.FrameTicks),
-                UpdateMs:     (float)FrameStats.ToMilliseconds(f.DrainTicks + f.ClocksTicks + f.TracksTicks),
+                EngineMs:     (float)FrameStats.ToMilliseconds(f.DrainTicks + f.ClocksTicks + f.TracksTicks),
                 PrepareMs:    (float)FrameStats.ToMilliseconds(f.PrepareTicks),
                 RenderMs:     (float)FrameStats.ToMilliseconds(renderWork),
                 PresentMs:    (float)FrameStats.ToMilliseconds(handoff),
-                OtherMs:      (float)FrameStats.ToMilliseconds(f.CommitTicks + f.DisposeTicks + f.StateTicks),
+                CommitMs:     (float)FrameStats.ToMilliseconds(f.CommitTicks + f.DisposeTicks + f.StateTicks),
                 Flags:        flags);
         }
 
@@ -433,7 +433,7 @@ public sealed class PerformanceMonitorViewModel : DockableViewModelBase, IPerfor
         catch (Exception ex)
         {
             BenchmarkText = $"Benchmark failed: {ex.Message}";
-            Log.Warning("The presentation benchmark failed.", exception: ex.ToString());
+            Log.Warning("The presentation benchmark failed.", details: ex.ToString());
         }
         finally
         {

@@ -46,6 +46,7 @@ public sealed partial class EncodingProfileDraft : ObservableObject
 
     /// <summary>Null is audio-only.</summary>
     public OblaRo.Media.VideoCodec? VideoCodec { get; set; }
+    public bool HasVideo => VideoCodec is not null;
     public int? Width { get; set; }
     public int? Height { get; set; }
     public FractionI FrameRate { get; set; }
@@ -137,6 +138,20 @@ public sealed partial class EncodingProfileDraft : ObservableObject
         _                             => codec.ToString()
     };
 
+    /// <summary>The audio codecs a container holding the given video codec can carry; every named one when there is no video.</summary>
+    public static IReadOnlyArray<OblaRo.Media.AudioCodec> AudioCodecsFor( OblaRo.Media.VideoCodec? video )
+    {
+        OblaRo.Media.AudioCodec[] codecs = video switch
+        {
+            OblaRo.Media.VideoCodec.H264 or OblaRo.Media.VideoCodec.H265 => [ OblaRo.Media.AudioCodec.AAC, OblaRo.Media.AudioCodec.MP3 ],
+            OblaRo.Media.VideoCodec.MP1                                 => [ OblaRo.Media.AudioCodec.MP2 ],
+            OblaRo.Media.VideoCodec.WMV                                 => [ OblaRo.Media.AudioCodec.WMA ],
+            null => [ OblaRo.Media.AudioCodec.AAC, OblaRo.Media.AudioCodec.MP3, OblaRo.Media.AudioCodec.MP2, OblaRo.Media.AudioCodec.WMA, OblaRo.Media.AudioCodec.PCM16 ],
+            _ => []
+        };
+        return ReadOnlyArray.AsReadOnlyArray<OblaRo.Media.AudioCodec>( codecs );
+    }
+
     /// <summary>The file extensions whose container can hold the given codecs; the audio codec decides only when there is no video.</summary>
     public static IReadOnlyArray<string> FileExtensionsFor( OblaRo.Media.VideoCodec? video, OblaRo.Media.AudioCodec audio )
     {
@@ -186,8 +201,8 @@ public sealed partial class EncodingProfileDraft : ObservableObject
     /// <summary>
     /// The labels are display text only; the fraction is the value used. 59.94 is 60 000 / 1 001.
     /// </summary>
-    public static IReadOnlyArray<( string Label, FractionI )> FrameRateChoices { get; } = ReadOnlyArray.AsReadOnlyArray<(string, FractionI)> ( [ ( "29.97 (NTSC)", OblaRo.Media.FrameRates.Ntsc ), ( "25 (PAL)", OblaRo.Media.FrameRates.Pal ), ( "24", OblaRo.Media.FrameRates.Film ), ( "23.976", OblaRo.Media.FrameRates.NtscFilm ), ( "30", new FractionI( 30, 1 ) ), ( "50", new FractionI( 50, 1 ) ), ( "59.94", new FractionI( 60_000, 1_001 ) ), ( "60", new FractionI( 60, 1 ) ) ] );
-    public static IReadOnlyArray<( string Label, SizeI )> ResolutionChoices { get; } = ReadOnlyArray.AsReadOnlyArray<(string, SizeI)> ( [ ( "2160p (3840 × 2160)", new SizeI( 3840, 2160 ) ), ( "1080p (1920 × 1080)", new SizeI( 1920, 1080 ) ), ( "720p (1280 × 720)", new SizeI( 1280, 720 ) ), ( "480p (854 × 480)", new SizeI( 854, 480 ) ), ( "360p (640 × 360)", new SizeI( 640, 360 ) ) ] );
+    public static IReadOnlyArray<( string Name, FractionI Rate )> FrameRateChoices { get; } = ReadOnlyArray.AsReadOnlyArray<(string, FractionI)> ( [ ( "29.97 (NTSC)", OblaRo.Media.FrameRates.Ntsc ), ( "25 (PAL)", OblaRo.Media.FrameRates.Pal ), ( "24", OblaRo.Media.FrameRates.Film ), ( "23.976", OblaRo.Media.FrameRates.NtscFilm ), ( "30", new FractionI( 30, 1 ) ), ( "50", new FractionI( 50, 1 ) ), ( "59.94", new FractionI( 60_000, 1_001 ) ), ( "60", new FractionI( 60, 1 ) ) ] );
+    public static IReadOnlyArray<( string Name, SizeI Size )> ResolutionChoices { get; } = ReadOnlyArray.AsReadOnlyArray<(string, SizeI)> ( [ ( "2160p (3840 × 2160)", new SizeI( 3840, 2160 ) ), ( "1080p (1920 × 1080)", new SizeI( 1920, 1080 ) ), ( "720p (1280 × 720)", new SizeI( 1280, 720 ) ), ( "480p (854 × 480)", new SizeI( 854, 480 ) ), ( "360p (640 × 360)", new SizeI( 640, 360 ) ) ] );
     public static IReadOnlyArray<int> SampleRateChoices { get; } = ReadOnlyArray.AsReadOnlyArray<int>( [ 48_000, 44_100, 32_000, 22_050, 16_000 ] );
     public static IReadOnlyArray<int> ChannelChoices { get; } = ReadOnlyArray.AsReadOnlyArray<int>( [ 1, 2 ] );
 }

@@ -346,6 +346,9 @@ public partial class EncodingProfilesViewModel : DialogViewModelBase, IEncodingP
         }
     }
 
+    /// <summary>Whether the chosen video codec makes video; "Audio only" does not.</summary>
+    public bool HasVideo => _selectedVideoCodec?.Value is not null;
+
     /// <summary>The video codec.</summary>
     public Option<VideoCodec?>? SelectedVideoCodec
     {
@@ -782,7 +785,7 @@ public partial class EncodingProfilesViewModel : DialogViewModelBase, IEncodingP
         InitialProfileSavedName = SavedNameOf(_initial, _initialName);
         // The settings' last-used name follows a rename of that profile. When the profile was
         // removed, the stored name is left as it was.
-        if (_lastUsed is { } d && SavedNameOf(d, null) is { } name)
+        if (_lastUsed is { } lastUsed && SavedNameOf(lastUsed, null) is { } name)
         {
             Encoder.SelectedProfileName = name;
         }

@@ -261,7 +261,7 @@ namespace OblaRo.ViewModels.IO
                 await NavigationService.ShowWarningDialog(
                     "Please use a different output path." + Str.Nl2 +
                     "The exported files can't be saved to the location specified.",
-                    caption: "Error");
+                    title: "Error");
                 return false;
             }
 
@@ -281,7 +281,7 @@ namespace OblaRo.ViewModels.IO
                 {
                     await NavigationService.ShowWarningDialog(
                         "Please choose at least one exhibit type to include in the export.",
-                        caption: "Error");
+                        title: "Error");
                     return false;
                 }
 
@@ -292,7 +292,7 @@ namespace OblaRo.ViewModels.IO
                 {
                     await NavigationService.ShowWarningDialog(
                         "Please choose at least one valid media identifier (ID, name, and/or Bates) to include in the export.",
-                        caption: "Error");
+                        title: "Error");
                     return false;
                 }
             }
@@ -428,7 +428,7 @@ namespace OblaRo.ViewModels.IO
             // the flags are updated.
             set
             {
-                if (!Notifier.SetProperty(ref _selectedFormat, value, forceNotify: false))
+                if (!Notifier.SetProperty(ref _selectedFormat, value))
                     return;
                 foreach (var format in Formats.WhereNotNull())
                     format.IsSelected = format.Value == value?.Value;
@@ -443,7 +443,7 @@ namespace OblaRo.ViewModels.IO
             get => _selectedDesignationLineFormat;
             set
             {
-                if (!Notifier.SetProperty(ref _selectedDesignationLineFormat, value, forceNotify: false))
+                if (!Notifier.SetProperty(ref _selectedDesignationLineFormat, value))
                     return;
                 foreach (var format in DesignationLineFormats.WhereNotNull())
                     format.IsSelected = format.Value == value?.Value;
@@ -458,7 +458,7 @@ namespace OblaRo.ViewModels.IO
             // A new Format may change family, so the option list is rebuilt, not just refreshed.
             set 
             {
-                if (!Notifier.SetProperty(ref _format, value, forceNotify: true))
+                if (!Notifier.SetProperty(ref _format, value))
                     return;
                 UpdateOptions(resetFormats: true);
                 OnPropertyChanged(nameof(Format));
@@ -500,7 +500,7 @@ namespace OblaRo.ViewModels.IO
             // HasAdvancedOptions derives from this flag, so its change notice is raised as well.
             set
             {
-                if (!Notifier.SetProperty(ref _isIncludeNotebookPackageOptionsVisible, value, forceNotify: true))
+                if (!Notifier.SetProperty(ref _isIncludeNotebookPackageOptionsVisible, value))
                     return;
                 OnPropertyChanged(nameof(HasAdvancedOptions));
                 OnPropertyChanged(nameof(IsIncludeNotebookPackageOptionsVisible));
@@ -515,7 +515,7 @@ namespace OblaRo.ViewModels.IO
             // notified too.
             set
             {
-                if (!Notifier.SetProperty(ref _hasDesignationScriptXmlOptions, value, forceNotify: true))
+                if (!Notifier.SetProperty(ref _hasDesignationScriptXmlOptions, value))
                     return;
                 OnPropertyChanged(nameof(HasScriptXmlOptions));
                 OnPropertyChanged(nameof(HasDesignationScriptXmlOptions));
@@ -529,7 +529,7 @@ namespace OblaRo.ViewModels.IO
             // Same as the designation flag: HasScriptXmlOptions is notified alongside.
             set
             {
-                if (!Notifier.SetProperty(ref _hasMediaScriptXmlOptions, value, forceNotify: true))
+                if (!Notifier.SetProperty(ref _hasMediaScriptXmlOptions, value))
                     return;
                 OnPropertyChanged(nameof(HasScriptXmlOptions));
                 OnPropertyChanged(nameof(HasMediaScriptXmlOptions));
@@ -679,7 +679,7 @@ namespace OblaRo.ViewModels.IO
             // Bates numbers depend on pages. Turning pages off also turns Bates off.
             set
             {
-                if (!Notifier.SetProperty(ref _includePagesInExhibitList, value, forceNotify: true))
+                if (!Notifier.SetProperty(ref _includePagesInExhibitList, value))
                     return;
                 if (value == false)
                     IncludeBatesNumbersInExhibitList = false;
@@ -702,7 +702,7 @@ namespace OblaRo.ViewModels.IO
             // on false, so the cascade ends there.
             set
             {
-                if (!Notifier.SetProperty(ref _includeBatesNumbersInExhibitList, value, forceNotify: true))
+                if (!Notifier.SetProperty(ref _includeBatesNumbersInExhibitList, value))
                     return;
                 if (value == true)
                 {
@@ -727,7 +727,7 @@ namespace OblaRo.ViewModels.IO
             // Bates numbers also depend on media IDs. Turning IDs off also turns Bates off.
             set
             {
-                if (!Notifier.SetProperty(ref _includeMediaIdsInExhibitList, value, forceNotify: true))
+                if (!Notifier.SetProperty(ref _includeMediaIdsInExhibitList, value))
                     return;
                 if (value == false)
                     IncludeBatesNumbersInExhibitList = false;

@@ -52,7 +52,7 @@ namespace OblaRo.ViewModels.IO
       get { return _records; }
       // Only a real change reaches UpdateOptions, so derived options are rebuilt once per new
       // record set, before Records is announced.
-      set { if (!Notifier.SetProperty(ref _records, value, out _, notify: true)) return; UpdateOptions(resetFormats: true); OnPropertyChanged(nameof(Records)); }
+      set { if (!Notifier.SetProperty(ref _records, value, out _)) return; UpdateOptions(resetFormats: true); OnPropertyChanged(nameof(Records)); }
     }
 
     public bool ConfirmBeforeOverwrite

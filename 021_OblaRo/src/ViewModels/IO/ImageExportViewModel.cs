@@ -511,7 +511,7 @@ public class ImageExportViewModel : ExportViewModelBase, IImageExportViewModel
         get => _includeNestedAnnotations;
         set
         {
-            if (Notifier.SetProperty(ref _includeNestedAnnotations, value, update: true) == false)
+            if (Notifier.SetProperty(ref _includeNestedAnnotations, value) == false)
                 return;
 
             OnPropertyChanged(nameof(IncludeNestedAnnotations));
@@ -523,7 +523,7 @@ public class ImageExportViewModel : ExportViewModelBase, IImageExportViewModel
         get => _includeAnnotationsOnly;
         set
         {
-            if (Notifier.SetProperty(ref _includeAnnotationsOnly, value, update: true) == false)
+            if (Notifier.SetProperty(ref _includeAnnotationsOnly, value) == false)
                 return;
 
             // Clearing the flag restores the default media types, not the set that was active
@@ -542,7 +542,7 @@ public class ImageExportViewModel : ExportViewModelBase, IImageExportViewModel
         get => _onlyIncludeFirstPageOfFullDocuments;
         set
         {
-            if (Notifier.SetProperty(ref _onlyIncludeFirstPageOfFullDocuments, value, update: true) == false)
+            if (Notifier.SetProperty(ref _onlyIncludeFirstPageOfFullDocuments, value) == false)
                 return;
 
             OnPropertyChanged(nameof(OnlyIncludeFirstPageOfFullDocuments));
@@ -554,7 +554,7 @@ public class ImageExportViewModel : ExportViewModelBase, IImageExportViewModel
         get => _prefixFilenameWithOrder;
         set
         {
-            if (Notifier.SetProperty(ref _prefixFilenameWithOrder, value, update: true) == false)
+            if (Notifier.SetProperty(ref _prefixFilenameWithOrder, value) == false)
                 return;
 
             OnPropertyChanged(nameof(PrefixFilenameWithOrder));

@@ -41,7 +41,7 @@ public class ImportExportSettingsViewModel : DialogViewModelBase, IImportExportS
         set
         {
             // An unchanged value returns early, so no notifications are raised.
-            if (Notifier.SetProperty(ref _includePreferences, value, update: true) == false)
+            if (Notifier.SetProperty(ref _includePreferences, value) == false)
                 return;
 
             OnPropertyChanged(nameof(IsAnyIncluded));
@@ -57,7 +57,7 @@ public class ImportExportSettingsViewModel : DialogViewModelBase, IImportExportS
         get => _includeCasePaths;
         set
         {
-            if (Notifier.SetProperty(ref _includeCasePaths, value, update: true) == false)
+            if (Notifier.SetProperty(ref _includeCasePaths, value) == false)
                 return;
 
             OnPropertyChanged(nameof(IsAnyIncluded));
@@ -73,7 +73,7 @@ public class ImportExportSettingsViewModel : DialogViewModelBase, IImportExportS
         get => _includeCaseHighlighters;
         set
         {
-            if (Notifier.SetProperty(ref _includeCaseHighlighters, value, update: true) == false)
+            if (Notifier.SetProperty(ref _includeCaseHighlighters, value) == false)
                 return;
 
             OnPropertyChanged(nameof(IsAnyIncluded));

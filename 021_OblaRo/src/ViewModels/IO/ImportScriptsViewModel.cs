@@ -33,7 +33,7 @@ public class ImportScriptsViewModel : CaseScopedDialogViewModel, IImportScriptsV
 					if (string.IsNullOrWhiteSpace(id)) {
 						string msg = "You must enter a valid ID that is not empty.";
 						var dialog = ViewModelContext.NavigationService.CreateMessageDialog();
-						dialog.Configure(message: msg, title: "Blank ID", yes: "OK", no: null, cancel: null);
+						dialog.Configure(message: msg, title: "Blank ID", yesCaption: "OK", noCaption: null, cancelCaption: null);
 						dialog.ButtonOrder = MessageBoxButtonOrder.Default;
 						dialog.Icon = MessageBoxIcon.Error;
 						await dialog.ShowDialog();
@@ -41,7 +41,7 @@ public class ImportScriptsViewModel : CaseScopedDialogViewModel, IImportScriptsV
 					}
 
 					//Lookup existing records
-					var range = new RecordRange(filters: new RecordFilterList(
+					var range = new RecordRange(filter: new RecordFilterList(
 						// Any media with the barcode:
 						new MediaTypeInFilter(MediaRecord.AllMediaTypes),
 						new L1BarcodeFilter(id)
@@ -52,7 +52,7 @@ public class ImportScriptsViewModel : CaseScopedDialogViewModel, IImportScriptsV
 					if (existing.Count > 0) {
 						string msg = $"The id '{id}' conflicts with existing media.{Str.Nl2}Please select a new ID that is not currently in use.";
 						var dialog = ViewModelContext.NavigationService.CreateMessageDialog();
-						dialog.Configure(message: msg, title: "Blank ID", yes: "OK", no: null, cancel: null);
+						dialog.Configure(message: msg, title: "Blank ID", yesCaption: "OK", noCaption: null, cancelCaption: null);
 						dialog.ButtonOrder = MessageBoxButtonOrder.Default;
 						dialog.Icon = MessageBoxIcon.Error;
 						await dialog.ShowDialog();
@@ -71,7 +71,7 @@ public class ImportScriptsViewModel : CaseScopedDialogViewModel, IImportScriptsV
 						if (sameNames.Count + sameBarcodes.Count > 0) {
 							string msg = $"The name '{name}' conflicts with existing media.{Str.Nl2}This may cause in unexpected results when retrieving media by ID, Name, or Bates number.{Str.Nl2}Do you want to continue saving your changes?";
 							var dialog = ViewModelContext.NavigationService.CreateMessageDialog();
-							dialog.Configure(message: msg, title: "Conflict", yes: "Yes, Save Changes", no: "No, Go Back", cancel: null);
+							dialog.Configure(message: msg, title: "Conflict", yesCaption: "Yes, Save Changes", noCaption: "No, Go Back", cancelCaption: null);
 							dialog.ButtonOrder = MessageBoxButtonOrder.Default;
 							dialog.Icon = MessageBoxIcon.Error;
 							var result = await dialog.ShowDialog();

@@ -192,7 +192,7 @@ public class MediaFileExportViewModel
                     break;
                 case Clip clip:
                     // A clip exports as its parent, or as itself when it has none.
-                    toExport[i] = (clip.Parent ?? clip)!;
+                    toExport[i] = ((IMediaRecord?)clip.Parent ?? clip)!;
                     break;
             }
         }

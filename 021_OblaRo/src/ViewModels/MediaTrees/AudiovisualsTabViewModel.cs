@@ -7,11 +7,11 @@ public sealed class AudiovisualsTabViewModel
     public AudiovisualsTabViewModel(IMediaTreeContext<Audiovisual> context)
         : base(context)
     {
-        LocalFilters.AddRange(
-            new Option<RecordSearchFilter>("Audiovisuals", new(MediaType.Audiovisual), false),
-            new Option<RecordSearchFilter>("AV Segments", new(MediaType.Segment), false),
-            new Option<RecordSearchFilter>("AV Clips", new(MediaType.Clip), false)
-        );
+        LocalFilters.AddRange([
+            Option.Create<RecordSearchFilter>("Audiovisuals", new(MediaType.Audiovisual), false),
+            Option.Create<RecordSearchFilter>("AV Segments", new(MediaType.Segment), false),
+            Option.Create<RecordSearchFilter>("AV Clips", new(MediaType.Clip), false)
+        ]);
     }
 
     protected override Task OnAdd()

@@ -13,12 +13,12 @@ public class DesignationsTabViewModel
     {
         // Every filter except Designation Lists also names DesignationScript as a second type, and
         // only the two Linked filters pass true as a third argument.
-        LocalFilters.AddRange(
-            new Option<RecordSearchFilter>("Designation Lists", new(MediaType.DesignationScript), false),
-            new Option<RecordSearchFilter>("Designations", new(MediaType.DesignationSegment, MediaType.DesignationScript), false),
-            new Option<RecordSearchFilter>("Linked Pages", new(MediaType.Page, MediaType.DesignationScript, true), false),
-            new Option<RecordSearchFilter>("Linked Annotations", new(MediaType.Annotation, MediaType.DesignationScript, true), false)
-        );
+        LocalFilters.AddRange([
+            Option.Create<RecordSearchFilter>("Designation Lists", new(MediaType.DesignationScript), false),
+            Option.Create<RecordSearchFilter>("Designations", new(MediaType.DesignationSegment, MediaType.DesignationScript), false),
+            Option.Create<RecordSearchFilter>("Linked Pages", new(MediaType.Page, MediaType.DesignationScript, true), false),
+            Option.Create<RecordSearchFilter>("Linked Annotations", new(MediaType.Annotation, MediaType.DesignationScript, true), false)
+        ]);
     }
 
     /// <summary>

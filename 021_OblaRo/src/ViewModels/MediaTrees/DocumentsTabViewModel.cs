@@ -50,7 +50,7 @@ public class DocumentsTabViewModel : MediaTabViewModelBase<Document>, IDocuments
 		};
 
 		if (docs.Any())
-			res[0] = TreeRoot.FindChildren(c => docs.ContainsEquivalent(c.Item as Document));
+			res[0] = TreeRoot.FindChildren<ITreeRecordViewModel>(c => docs.ContainsEquivalent(c.Item as Document));
 
 		if (pages.Any())
 		{

@@ -1,4 +1,5 @@
 using System.Text;
+using Humanizer;
 
 namespace OblaRo.ViewModels.MediaTrees;
 
@@ -35,7 +36,7 @@ public abstract class MediaTabViewModelBase<TRoot> : MediaTreeViewModelBase<TRoo
 		// Notifications are held back so deselecting each filter does not start its own search.
 		// The single criteria check at the end replaces them, and runs only if a filter was
 		// actually in effect.
-		using (LocalFilters.BeginNotifySuspensionScope(notifyOnEnd: false))
+		using (LocalFilters.BeginNotifySuspensionScope())
 		{
 			foreach (var filter in LocalFilters.GetOptions().Where(i => i.IsSelected))
 			{
@@ -185,12 +186,8 @@ public abstract class MediaTabViewModelBase<TRoot> : MediaTreeViewModelBase<TRoo
 	{
 		return new ShowInMediaBarMessage(
 			record: selected,
-			sender: null,
-			animate: true,
-			activateOnAssignAsMediaBarContent: true,
-			showInAlternate: false,
-			focusOnAssign: false,
-			autoplay: showInViewer);
+			ignoreFocus: true,
+			showInViewer: showInViewer);
 	}
 	internal static bool IsResultOfAnotherTab(ICaseRecord selected)
 	{
@@ -260,7 +257,7 @@ public abstract class MediaTabViewModelBase<TRoot> : MediaTreeViewModelBase<TRoo
 
 				// The token is created inside the lock so that a concurrent caller's
 				// CancelAllTokens either sees it or runs before it exists.
-				token = ViewModelContext.SearchOp.CreateToken(tentative: true);
+				token = ViewModelContext.SearchOp.CreateToken(cancelPrior: true);
 			}
 			finally
 			{
@@ -448,7 +445,7 @@ public abstract class MediaTabViewModelBase<TRoot> : MediaTreeViewModelBase<TRoo
 			ViewModelContext.ClearExpandedStates();
 			if (selectedExpanded)
 			{
-				ViewModelContext.SetExpandedState(selectedDescendant.Item.AsReadOnlyArrayOfWhereNotNull(), expanded: true);
+				ViewModelContext.SetExpandedState(selectedDescendant.Item.AsReadOnlyArrayOfWhereNotNull(), isExpanded: true);
 			}
 
 			ViewModelContext.SearchOp.CancelAllTokens();

@@ -57,7 +57,7 @@ namespace OblaRo.ViewModels.MediaTrees
             // The new sidebar gets a copy of the settings, not this tab's instance.
             var parameter = new ShowMediaSidebarViewCommandParameter()
             {
-                Settings = ViewModelContext.Settings.Clone(copiedPropertiesOnly: true),
+                Settings = ViewModelContext.Settings.Clone(deepCopy: true),
                 Records = records,
                 ShowAllRecords = showAllRecords
             };

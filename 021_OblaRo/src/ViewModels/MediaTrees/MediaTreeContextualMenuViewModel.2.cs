@@ -1,3 +1,4 @@
+using Humanizer;
 namespace OblaRo.ViewModels.MediaTrees;
 
 /// <summary>
@@ -25,7 +26,7 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
                 Id = "DL1",
                 Name = "New Designation List"
             };
-            await AddRecord(script, noteBook, context: caseContext);
+            await AddRecord(script, noteBook, null, caseContext);
             ViewModelContext.AppMessenger.Notify($"Added '{script.GetLabel()}'");
         }
         finally
@@ -50,7 +51,7 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
                 Id = "MS1",
                 Name = "New Media Script"
             };
-            await AddRecord(presentation, noteBook, context: caseContext);
+            await AddRecord(presentation, noteBook, null, caseContext);
             ViewModelContext.AppMessenger.Notify($"Added '{presentation.GetLabel()}'");
         }
         finally
@@ -75,7 +76,7 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
                 Id = "TL1",
                 Name = "New Timeline"
             };
-            await AddRecord(script, noteBook, context: caseContext);
+            await AddRecord(script, noteBook, null, caseContext);
             ViewModelContext.AppMessenger.Notify($"Added '{script.GetLabel()}'");
         }
         finally
@@ -333,7 +334,7 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
                     allRootNotebooks.Insert(indexOfSelected, notebook);
                     // If the add fails, return before renumbering so the existing root notebooks
                     // keep their display orders.
-                    if (!await AddRecord(notebook, context: caseContext))
+                    if (!await AddRecord(notebook, null, null, caseContext))
                         return;
                     // because the repository clones our records,
                     // we add in order, then update display orders
@@ -465,7 +466,7 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
             var notebook = new Notebook(DataContext) { Name = "New Notebook" };
             // The notebook must exist before the selection can be filed into it. If the add fails,
             // nothing is filed.
-            if (!await AddRecord(notebook, context: caseContext))
+            if (!await AddRecord(notebook, null, null, caseContext))
                 return;
             // This is awaited so the outer hold lasts until the filing finishes.
             await AddSelectedToNotebook(notebook);

@@ -79,7 +79,7 @@ namespace OblaRo.ViewModels.MediaTrees
 							foreach (var mediaParent in parents)
 							{
 								var oldChildren = mediaParent.Children
-									.ReadCopy()
+									.ReadOnly.OfType<IChildRecord>()
 									.OrderBy(c => c.Name)
 									.ThenBy(s => s.DisplayOrder)
 									.ToReadOnly();
@@ -105,7 +105,7 @@ namespace OblaRo.ViewModels.MediaTrees
 							foreach (var parent in parents)
 							{
 								var allChildren = parent.Children
-									.ReadCopy();
+									.ReadOnly.OfType<Notebook>().ToReadOnly();
 
 								var notebooksWithNoAttachment = allChildren
 									.Where(c => !c.IsAttachmentRequired && !c.IsNative)
@@ -166,7 +166,7 @@ namespace OblaRo.ViewModels.MediaTrees
 						// The sort key falls back from the attachment's modified time to its
 						// created time, and then to the record's own created time.
 						var oldChildren = parent.Children
-							.ReadCopy()
+							.ReadOnly.OfType<IChildRecord>()
 							.OrderBy(c => (c as Notebook)?.Attachment?.ModifiedOn ?? (c as Notebook)?.Attachment?.CreatedOn ?? c.CreatedOn)
 							.ThenBy(s => s.DisplayOrder)
 							.ToReadOnly();
@@ -200,7 +200,7 @@ namespace OblaRo.ViewModels.MediaTrees
 					foreach (var script in scripts)
 					{
 						var children = ((IParentRecord)script).Children
-							.ReadCopy();
+							.ReadOnly.OfType<ISceneRecord>().ToReadOnly();
 
 						// Designations are grouped by highlighter, and a null Limit gives a null
 						// key that sorts first. Records without a designation keep their relative
@@ -222,6 +222,7 @@ namespace OblaRo.ViewModels.MediaTrees
 
 						editedChildren = ((IParentRecord)script).Children
 							.ReassignDisplayOrder()
+							.OfType<ISceneRecord>()
 							.ToReadOnly();
 
 						await repo.Update(editedChildren);
@@ -275,6 +276,7 @@ namespace OblaRo.ViewModels.MediaTrees
 
 						var editedChildren = ((IParentRecord)script).Children
 							.ReassignDisplayOrder()
+							.OfType<ISceneRecord>()
 							.ToReadOnly();
 
 						// Scenes from all scripts are collected so they can be saved in one write
@@ -347,8 +349,8 @@ namespace OblaRo.ViewModels.MediaTrees
 			// under addToNotebook.
 			if (!await Target.TryAddRecord(
 				media,
-				addToNotebook: null,
-				atNotebookIndex: null,
+				addToParent: null,
+				atIndex: null,
 				caseContext
 				))
 			{
@@ -405,7 +407,7 @@ namespace OblaRo.ViewModels.MediaTrees
 					// Clips sort by start, then by end, and then by their previous display order
 					// for identical ranges.
 					var oldChildren = file.Children
-						.ReadCopy()
+						.ReadOnly
 						.OrderBy(c => c.TimeRange.Begin)
 						.ThenBy(c => c.TimeRange.End)
 						.ThenBy(s => s.DisplayOrder)

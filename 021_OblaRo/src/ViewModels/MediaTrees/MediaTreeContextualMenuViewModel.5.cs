@@ -62,7 +62,7 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
                     CanOptimizePdf = true;
                 break;
 
-            case MediaType.AV_Doc:
+            case MediaType.Page:
                 CanRenumberIds = true;
                 CanCleanupDocuments = true;
                 CanDeleteFromDisk = !isInNotebook;
@@ -188,7 +188,7 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
                 break;
 
             case MediaType.DepositionSegment:
-            case MediaType.DepositionClip:
+            case MediaType.Designation:
                 var anyIsVideoSegment = records
                     .Select(r => r.FindL2Media() as DepositionSegment)
                     .WhereNotNull()
@@ -230,8 +230,8 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
         return SelectedRecords
             .Select(IAnnotationRecord? (r) => r switch
             {
-                IClipRecord clip => clip,
-                ISceneRecord { Attachment: IClipRecord attachment } => attachment,
+                IClipRecord and IAnnotationRecord clip => clip,
+                ISceneRecord { Attachment: IClipRecord and IAnnotationRecord attachment } => attachment,
                 _ => null
             })
             .WhereNotNull()
@@ -495,12 +495,11 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
                     {
                         using var repo = await caseContext.Repository.OpenReadWrite();
                         
+                        // The tags live in the notebook's own Options field, so updating the
+                        // notebook saves them, and the commit announces the change.
                         foreach (var notebook in changed)
                         {
-                            repo.InsertOrUpdateAttributes(notebook);
-                            
                             await repo.Update(notebook);
-                            ViewModelContext.AppMessenger.SendChatCommand(notebook, ModelUpdateAction.Attributes);
                         }
 
                         await repo.CommitChanges();

@@ -98,10 +98,9 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
 		get => _canAddPages;
 		set
 		{
-			// With raiseIfSame the setter runs the dependent notifications even when the value is
-			// unchanged. HasAddInsertOptions has no backing field, so it must be raised from every
-			// setter it reads.
-			if (!Notifier.SetProperty(ref _canAddPages, value, raiseIfSame: true))
+			// HasAddInsertOptions has no backing field, so it must be raised from every setter it
+			// reads.
+			if (!Notifier.SetProperty(ref _canAddPages, value))
 			{
 				return;
 			}
@@ -116,7 +115,7 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
 		get => _canAddSegments;
 		set
 		{
-			if (!Notifier.SetProperty(ref _canAddSegments, value, raiseIfSame: true))
+			if (!Notifier.SetProperty(ref _canAddSegments, value))
 			{
 				return;
 			}
@@ -131,7 +130,7 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
 		get => _canAddClips;
 		set
 		{
-			if (!Notifier.SetProperty(ref _canAddClips, value, raiseIfSame: true))
+			if (!Notifier.SetProperty(ref _canAddClips, value))
 			{
 				return;
 			}
@@ -146,7 +145,7 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
 		get => _canAddToNotebook;
 		set
 		{
-			if (!Notifier.SetProperty(ref _canAddToNotebook, value, raiseIfSame: true))
+			if (!Notifier.SetProperty(ref _canAddToNotebook, value))
 			{
 				return;
 			}
@@ -161,7 +160,7 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
 		get => _canInsertClips;
 		set
 		{
-			if (!Notifier.SetProperty(ref _canInsertClips, value, raiseIfSame: true))
+			if (!Notifier.SetProperty(ref _canInsertClips, value))
 			{
 				return;
 			}
@@ -179,7 +178,7 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
 		get => _canInsertAnnotations;
 		set
 		{
-			if (!Notifier.SetProperty(ref _canInsertAnnotations, value, raiseIfSame: true))
+			if (!Notifier.SetProperty(ref _canInsertAnnotations, value))
 			{
 				return;
 			}
@@ -195,7 +194,7 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
 		get => _canInsertDesignations;
 		set
 		{
-			if (!Notifier.SetProperty(ref _canInsertDesignations, value, raiseIfSame: true))
+			if (!Notifier.SetProperty(ref _canInsertDesignations, value))
 			{
 				return;
 			}
@@ -211,7 +210,7 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
 		get => _canInsertVarious;
 		set
 		{
-			if (!Notifier.SetProperty(ref _canInsertVarious, value, raiseIfSame: true))
+			if (!Notifier.SetProperty(ref _canInsertVarious, value))
 			{
 				return;
 			}
@@ -242,7 +241,7 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
 		get => _canAddVarious;
 		set
 		{
-			if (!Notifier.SetProperty(ref _canAddVarious, value, raiseIfSame: true))
+			if (!Notifier.SetProperty(ref _canAddVarious, value))
 			{
 				return;
 			}
@@ -366,7 +365,7 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
 		get => _isNativeFile;
 		set
 		{
-			if (!Notifier.SetProperty(ref _isNativeFile, value, raiseIfSame: true))
+			if (!Notifier.SetProperty(ref _isNativeFile, value))
 			{
 				return;
 			}
@@ -381,7 +380,7 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
 		get => _isNotebookMedia;
 		set
 		{
-			if (!Notifier.SetProperty(ref _isNotebookMedia, value, raiseIfSame: true))
+			if (!Notifier.SetProperty(ref _isNotebookMedia, value))
 			{
 				return;
 			}
@@ -398,7 +397,7 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
 		{
 			// Every Is* member below reads SelectedMediaType. A new derived member has to be
 			// raised here, or bindings to it go stale when the type changes.
-			if (!Notifier.SetProperty(ref _selectedMediaType, value, raiseIfSame: true))
+			if (!Notifier.SetProperty(ref _selectedMediaType, value))
 			{
 				return;
 			}
@@ -482,7 +481,7 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
 		get => _hasMediaScriptOptions;
 		set
 		{
-			if (!Notifier.SetProperty(ref _hasMediaScriptOptions, value, raiseIfSame: true))
+			if (!Notifier.SetProperty(ref _hasMediaScriptOptions, value))
 			{
 				return;
 			}
@@ -497,7 +496,7 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
 		get => _hasDesignationScriptOptions;
 		set
 		{
-			if (!Notifier.SetProperty(ref _hasDesignationScriptOptions, value, raiseIfSame: true))
+			if (!Notifier.SetProperty(ref _hasDesignationScriptOptions, value))
 			{
 				return;
 			}
@@ -512,7 +511,7 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
 		get => _hasDesignationSceneOptions;
 		set
 		{
-			if (!Notifier.SetProperty(ref _hasDesignationSceneOptions, value, raiseIfSame: true))
+			if (!Notifier.SetProperty(ref _hasDesignationSceneOptions, value))
 			{
 				return;
 			}
@@ -527,7 +526,7 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
 		get => _hasAVSegmentOptions;
 		set
 		{
-			if (!Notifier.SetProperty(ref _hasAVSegmentOptions, value, raiseIfSame: true))
+			if (!Notifier.SetProperty(ref _hasAVSegmentOptions, value))
 			{
 				return;
 			}
@@ -548,7 +547,7 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
 		get => _canAutoAdvance;
 		set
 		{
-			if (!Notifier.SetProperty(ref _canAutoAdvance, value, raiseIfSame: true))
+			if (!Notifier.SetProperty(ref _canAutoAdvance, value))
 			{
 				return;
 			}
@@ -568,7 +567,7 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
 		get => _canCleanupDocuments;
 		set
 		{
-			if (!Notifier.SetProperty(ref _canCleanupDocuments, value, raiseIfSame: true))
+			if (!Notifier.SetProperty(ref _canCleanupDocuments, value))
 			{
 				return;
 			}
@@ -595,7 +594,7 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
 		get => _canOptimizePdf;
 		set
 		{
-			if (!Notifier.SetProperty(ref _canOptimizePdf, value, raiseIfSame: true))
+			if (!Notifier.SetProperty(ref _canOptimizePdf, value))
 			{
 				return;
 			}
@@ -610,7 +609,7 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
 		get => _canOptimizeVideo;
 		set
 		{
-			if (!Notifier.SetProperty(ref _canOptimizeVideo, value, raiseIfSame: true))
+			if (!Notifier.SetProperty(ref _canOptimizeVideo, value))
 			{
 				return;
 			}
@@ -625,7 +624,7 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
 		get => _canOptimizeAudio;
 		set
 		{
-			if (!Notifier.SetProperty(ref _canOptimizeAudio, value, raiseIfSame: true))
+			if (!Notifier.SetProperty(ref _canOptimizeAudio, value))
 			{
 				return;
 			}
@@ -658,7 +657,7 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
 		get => _isAutoAdvance;
 		set
 		{
-			if (!Notifier.SetProperty(ref _isAutoAdvance, value, raiseIfSame: true))
+			if (!Notifier.SetProperty(ref _isAutoAdvance, value))
 			{
 				return;
 			}
@@ -674,7 +673,7 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
 		get => _autoAdvanceWaitTime;
 		set
 		{
-			if (!Notifier.SetProperty(ref _autoAdvanceWaitTime, value, raiseIfSame: true))
+			if (!Notifier.SetProperty(ref _autoAdvanceWaitTime, value))
 			{
 				return;
 			}
@@ -691,7 +690,7 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
 		set
 		{
 			// HasNotebooks depends on this list and is raised with it.
-			if (!Notifier.SetProperty(ref _notebooks, value, raiseIfSame: true))
+			if (!Notifier.SetProperty(ref _notebooks, value))
 			{
 				return;
 			}
@@ -818,8 +817,8 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
 		// An empty tag means the selected notebooks must have no tags at all. Records that are not
 		// notebooks are ignored. With no notebooks selected the result is true.
 		var isNotebookTagSet = tag.IsEmpty
-				? SelectedRecords.OfType<Notebook>().All(n => n.Tags.Count == 0)
-				: SelectedRecords.OfType<Notebook>().All(n => n.Tags.Contains(tag));
+				? SelectedRecords.OfType<Notebook>().All(n => (n.Attributes?.Tags.Count ?? 0) == 0)
+				: SelectedRecords.OfType<Notebook>().All(n => n.Attributes?.Tags.Contains(tag) == true);
 
 		return isNotebookTagSet;
 	}

@@ -15,7 +15,7 @@ namespace OblaRo.ViewModels.MediaTrees
     {
         private async Task SortAllBarcodesAsync()
         {
-            var selectedRecords = await GetSelectedRecords<IParentRecord>(commonBase: true);
+            var selectedRecords = await GetSelectedRecords<IParentRecord>(loadChildren: true);
             // An empty selection returns before the case is held, so the finally block only ever
             // disposes a context that was actually acquired.
             if (selectedRecords.Count == 0 || !OblaRoContext.Case.TryHold(out var caseContext))

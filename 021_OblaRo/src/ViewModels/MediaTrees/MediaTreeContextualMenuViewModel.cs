@@ -303,7 +303,7 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
     ];
 
     // The default tag option is listed after the other tags.
-    NotebookTags.DefaultValuePosition = OptionPosition.End;
+    NotebookTags.DefaultValuePosition = OptionPosition.Last;
 
     AppSettings.MediaBar.NotebookTags.ItemsChanged += NotebookTags_ItemsChanged;
 
@@ -429,7 +429,7 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
 
       // The selected notebook comes first, followed by every descendant that has children.
       // Notebooks without children cannot hold duplicates.
-      var selectedThenDescendants = selectedNotebooks.Concat(selectedNotebooks.SelectMany(r => r.FindDescendants(a => a.HasChildren))).ToReadOnly();
+      var selectedThenDescendants = selectedNotebooks.Concat(selectedNotebooks.SelectMany(r => r.FindDescendants<Notebook>(a => a.HasChildren))).ToReadOnly();
 
       // Duplicates are found within each notebook's own children only. The same media in two
       // different notebooks is not a duplicate.

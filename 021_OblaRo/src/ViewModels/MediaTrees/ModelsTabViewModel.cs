@@ -23,7 +23,7 @@ public sealed class ModelsTabViewModel : MediaTabViewModelBase<OblaRo.Models.Mod
         : base(context)
     {
         LocalFilters.AddRange([
-            ("3D Models", new RecordSearchFilter(MediaType.Model3d))
+            Option.Create("3D Models", new RecordSearchFilter(MediaType.Model3d))
         ]);
     }
 

@@ -19,7 +19,7 @@ public class NotebookMenuItemViewModel : ObservableObject
         Repository = repo;
         Item = item;
         Presentation = presentation;
-        _childChangeSub = item?.WeakSubscribe(nameof(Notebook.ChildCollectionChanged), HandleChildrenChanged);
+        _childChangeSub = item?.WeakSubscribe<Notebook, CollectionChangeEventArgs>(nameof(Notebook.ChildCollectionChanged), HandleChildrenChanged);
     }
 
     // only for design-time support

@@ -82,7 +82,7 @@ public class NotebooksSidebarViewModel
         {
             try
             {
-                using var token = ViewModelContext.LoadOp.CreateToken(wait: false);
+                using var token = ViewModelContext.LoadOp.CreateToken(cancelPrior: false);
                 await token.Run([notebook], (n, _) => TreeItems.TryAddItems(n));
             }
             catch (OperationCanceledException)

@@ -40,53 +40,53 @@ public class NotebooksTabViewModel
         // media type. The "Linked" ones add linked: true to the Page and Annotation searches. The
         // last two filter on notebook type alone.
         LocalFilters.AddRange([
-            (
+            Option.Create(
                 "Pages",
                 new RecordSearchFilter(mediaType: MediaType.Page, notebookType: RecordSearchNotebookType.Media)
             ),
-            (
+            Option.Create(
                 "Annotations",
                 new RecordSearchFilter(mediaType: MediaType.Annotation, notebookType: RecordSearchNotebookType.Media)
             ),
-            (
+            Option.Create(
                 "AV Segments",
                 new RecordSearchFilter(mediaType: MediaType.AVSegment, notebookType: RecordSearchNotebookType.Media)
             ),
-            (
+            Option.Create(
                 "AV Clips",
                 new RecordSearchFilter(mediaType: MediaType.AVClip, notebookType: RecordSearchNotebookType.Media)
             ),
-            (
+            Option.Create(
                 "Transcripts",
                 new RecordSearchFilter(mediaType: MediaType.Transcript, notebookType: RecordSearchNotebookType.Media)
             ),
-            (
+            Option.Create(
                 "Media Scripts",
                 new RecordSearchFilter(mediaType: MediaType.MediaScript, notebookType: RecordSearchNotebookType.Media)
             ),
-            (
+            Option.Create(
                 "Designation Lists",
                 new RecordSearchFilter(mediaType: MediaType.DesignationList, notebookType: RecordSearchNotebookType.Media)
             ),
-            (
+            Option.Create(
                 "Designations",
                 new RecordSearchFilter(mediaType: MediaType.Designation, notebookType: RecordSearchNotebookType.Media)
             ),
-            (
+            Option.Create(
                 "Linked Pages",
-                new RecordSearchFilter(mediaType: MediaType.Page, linked: true, notebookType: RecordSearchNotebookType.Media)
+                new RecordSearchFilter(mediaType: MediaType.Page, isLinked: true, notebookType: RecordSearchNotebookType.Media)
             ),
-            (
+            Option.Create(
                 "Linked Annotations",
-                new RecordSearchFilter(mediaType: MediaType.Annotation, linked: true, notebookType: RecordSearchNotebookType.Media)
+                new RecordSearchFilter(mediaType: MediaType.Annotation, isLinked: true, notebookType: RecordSearchNotebookType.Media)
             ),
-            (
+            Option.Create(
                 "Native Files",
-                new RecordSearchFilter(notebookType: RecordSearchNotebookType.NativeFile)
+                new RecordSearchFilter(mediaType: null, notebookType: RecordSearchNotebookType.NativeFile)
             ),
-            (
+            Option.Create(
                 "Notebooks",
-                new RecordSearchFilter(notebookType: RecordSearchNotebookType.Container)
+                new RecordSearchFilter(mediaType: null, notebookType: RecordSearchNotebookType.Container)
             )
         ]);
     }

@@ -37,7 +37,7 @@ public class TimelineScriptsSidebarViewModel
         {
             try
             {
-                using var token = ViewModelContext.LoadOp.CreateToken(wait: false);
+                using var token = ViewModelContext.LoadOp.CreateToken(cancelPrior: false);
                 await token.Run([timeline], (r, _) => TreeItems.TryAddItems(r));
             }
             catch (OperationCanceledException)

@@ -34,8 +34,8 @@ public class TranscriptsTabViewModel
         // The two filters split transcripts on the synchronized flag. Together they cover both
         // states.
         LocalFilters.AddRange([
-            ("Synced Transcripts", RecordSearchFilter.ForDeposition(synchronized: true)),
-            ("Unsynced Transcripts", RecordSearchFilter.ForDeposition(synchronized: false))
+            Option.Create("Synced Transcripts", RecordSearchFilter.ForDeposition(hasSynchedTranscript: true)),
+            Option.Create("Unsynced Transcripts", RecordSearchFilter.ForDeposition(hasSynchedTranscript: false))
         ]);
     }
 

@@ -361,7 +361,7 @@ public class ExtensionComposerViewModel : ViewModelBase, IExtensionComposerViewM
         {
             string folder = Path.Combine(_paths.PluginsFolder, manifest.Id);
             _fileManager.EnsureFolder(folder);
-            File.WriteAllText(Path.Combine(folder, "manifest.json"), JsonSerializer.Serialize(manifest, new JsonSerializerOptions { WriteIndented = true }));
+            File.WriteAllText(Path.Combine(folder, "manifest.json"), System.Text.Json.JsonSerializer.Serialize(manifest, new JsonSerializerOptions { WriteIndented = true }));
             File.WriteAllText(Path.Combine(folder, "main.js"), Script);
             _openPluginId = manifest.Id;
             _loadedScript = Script;
@@ -505,7 +505,7 @@ public class ExtensionComposerViewModel : ViewModelBase, IExtensionComposerViewM
     /// </summary>
     private IReadOnlyList<IRecord> GetMediaBarSelection()
     {
-        try { return this.ViewModelContext.NavigationService?.MediaBar?.GetSelectedRecords() ?? Array.Empty<IRecord>(); }
+        try { return this.ViewModelContext.NavigationService?.MediaBar?.GetSelectedRecords() ?? Array.Empty<ICaseRecord>(); }
         catch (Exception ex) { Log.Handle(ex, LogAspect.LogOnly); return Array.Empty<IRecord>(); }
     }
 

@@ -126,12 +126,12 @@ public class PluginFormDialogViewModel
             // A definition without a title keeps the current display name.
             DisplayName = value?.Title ?? DisplayName;
             Fields.Clear();
-            foreach (var field in value?.Fields ?? Array.Empty<PluginFormField>())
+            foreach (var formField in value?.Fields ?? Array.Empty<PluginFormField>())
             {
                 // Unnamed fields are dropped, since the name is the key in SettingsJson.
-                if (string.IsNullOrWhiteSpace(field.Name))
+                if (string.IsNullOrWhiteSpace(formField.Name))
                     continue;
-                Fields.Add(new PluginFormFieldViewModel(field));
+                Fields.Add(new PluginFormFieldViewModel(formField));
             }
         }
     }

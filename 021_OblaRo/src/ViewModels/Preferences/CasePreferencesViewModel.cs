@@ -352,7 +352,7 @@ public sealed class CasePreferencesViewModel : PreferencesSettingsViewModelBase,
         {
             // With no open case, the status reads as unset, default and existing, so Validate does
             // not block saving.
-            return new CaseFolderPathStatus(isSet: false, isDefault: true, isRelative: true, exists: true);
+            return new CaseFolderPathStatus(isSet: false, isDefault: true, isWithinCaseFolder: true, exists: true);
         }
 
         using (caseContext)

@@ -578,19 +578,19 @@ public sealed class DesignationsPreferencesViewModel
     public double PauseIndicatorThreshold {
 
         get { return _pauseIndicatorThreshold; }
-        set { Set(ref _pauseIndicatorThreshold, value.ConstrainNonNegative()); }
+        set { SetProperty(ref _pauseIndicatorThreshold, value.ConstrainNonNegative()); }
     }
 
     public Option<VideoSizePreset> SelectedVideoSizePreset {
 
         get { return _selectedVideoSizePreset; }
-        set { Set(ref _selectedVideoSizePreset, value); }
+        set { SetProperty(ref _selectedVideoSizePreset, value); }
     }
 
     public Option<VideoPositionPreset> SelectedVideoPositionPreset {
 
         get { return _selectedVideoPositionPreset; }
-        set { Set(ref _selectedVideoPositionPreset, value); }
+        set { SetProperty(ref _selectedVideoPositionPreset, value); }
     }
 
     public Option<ScrollingTextPosition> SelectedScrollingTextPosition {
@@ -600,7 +600,7 @@ public sealed class DesignationsPreferencesViewModel
             // Captured before Set overwrites the field, so the cascade can compare the old
             // placement with the new one.
             ScrollingTextPosition? previous = _selectedScrollingTextPosition?.Value;
-            if(!Set(ref _selectedScrollingTextPosition, value)) {
+            if(!SetProperty(ref _selectedScrollingTextPosition, value)) {
                 return;
             }
 
@@ -637,77 +637,77 @@ public sealed class DesignationsPreferencesViewModel
     public bool UseSplitScreenForDynamicLinks {
 
         get { return _useSplitScreenForDynamicLinks; }
-        set { Set(ref _useSplitScreenForDynamicLinks, value); }
+        set { SetProperty(ref _useSplitScreenForDynamicLinks, value); }
     }
 
     public double CueStep {
 
         get { return _cueStep; }
-        set { Set(ref _cueStep, value.ConstrainNonNegative()); }
+        set { SetProperty(ref _cueStep, value.ConstrainNonNegative()); }
     }
 
     public double LinkPadding {
 
         get { return _linkPadding; }
-        set { Set(ref _linkPadding, value.ConstrainNonNegative()); }
+        set { SetProperty(ref _linkPadding, value.ConstrainNonNegative()); }
     }
 
     public bool ResumePlaybackAfterCueStep {
 
         get { return _resumePlaybackAfterCueStep; }
-        set { Set(ref _resumePlaybackAfterCueStep, value); }
+        set { SetProperty(ref _resumePlaybackAfterCueStep, value); }
     }
 
     public bool ClearScreenWhenPlaybackCompletes {
 
         get { return _clearScreenWhenPlaybackCompletes; }
-        set { Set(ref _clearScreenWhenPlaybackCompletes, value); }
+        set { SetProperty(ref _clearScreenWhenPlaybackCompletes, value); }
     }
 
     public Option<string> SelectedScrollingTextFontFamily {
 
         get { return _selectedScrollingTextFontFamily; }
-        set { Set(ref _selectedScrollingTextFontFamily, value); }
+        set { SetProperty(ref _selectedScrollingTextFontFamily, value); }
     }
 
     public float ScrollingTextFontSize {
 
         get { return _scrollingTextFontSize; }
         // Font size is clamped to 8–120; an entry of 200 becomes 120.
-        set { Set(ref _scrollingTextFontSize, value.Constrain(8, 120)); }
+        set { SetProperty(ref _scrollingTextFontSize, value.Constrain(8, 120)); }
     }
 
 
     public bool IsScrollingTextBold {
 
         get { return _isScrollingTextBold; }
-        set { Set(ref _isScrollingTextBold, value); }
+        set { SetProperty(ref _isScrollingTextBold, value); }
     }
 
     public bool ScrollingTextMergeAdjacent {
 
         get { return _scrollingTextMergeAdjacent; }
-        set { Set(ref _scrollingTextMergeAdjacent, value); }
+        set { SetProperty(ref _scrollingTextMergeAdjacent, value); }
     }
 
     public double SmoothScrollingDuration {
 
         get { return _smoothScrollingDuration; }
-        set { Set(ref _smoothScrollingDuration, value.ConstrainNonNegative()); }
+        set { SetProperty(ref _smoothScrollingDuration, value.ConstrainNonNegative()); }
     }
 
     public double SmoothScrollingOffset {
 
         get { return _smoothScrollingOffset; }
         // The offset is clamped to 0–3600 seconds.
-        set { Set(ref _smoothScrollingOffset, value.Constrain(0, 3600.0)); }
+        set { SetProperty(ref _smoothScrollingOffset, value.Constrain(0, 3600.0)); }
     }
 
     public float ScrollingTextLineSpacing {
 
         get { return _scrollingTextSpacing; }
         // Spacing and the other layout lengths below share the 0–792 range.
-        set { Set(ref _scrollingTextSpacing, value.Constrain(0f, 792.0f)); }
+        set { SetProperty(ref _scrollingTextSpacing, value.Constrain(0f, 792.0f)); }
     }
 
     public int ScrollingTextLineCount {
@@ -718,7 +718,7 @@ public sealed class DesignationsPreferencesViewModel
             // count pulls the emphasized count down. For example, 5 lines with 3 emphasized, set
             // to 2 lines, leaves 2 and 2. The nested assignment stops there because the emphasized
             // setter then sees a value no greater than the new line count.
-            if(Set(ref _scrollingTextLineCount, value.Constrain(0, 1000))) {
+            if(SetProperty(ref _scrollingTextLineCount, value.Constrain(0, 1000))) {
                 if(value < ScrollingTextEmphasizedLineCount) {
                     ScrollingTextEmphasizedLineCount = value;
                 }
@@ -734,7 +734,7 @@ public sealed class DesignationsPreferencesViewModel
             // The mirror rule: raising the emphasized count past the line count raises the line
             // count too. For example, 5 lines with emphasized set to 7 gives 7 and 7. Both counts
             // are clamped to 0–1000.
-            if(Set(ref _scrollingTextEmphasizedLineCount, value.Constrain(0, 1000))) {
+            if(SetProperty(ref _scrollingTextEmphasizedLineCount, value.Constrain(0, 1000))) {
                 if(value > ScrollingTextLineCount) {
                     ScrollingTextLineCount = value;
                 }
@@ -746,151 +746,151 @@ public sealed class DesignationsPreferencesViewModel
     public bool UseHighlighterColorForScrollingText {
 
         get { return _useHighlighterColorForScrollingText; }
-        set { Set(ref _useHighlighterColorForScrollingText, value); }
+        set { SetProperty(ref _useHighlighterColorForScrollingText, value); }
     }
 
     public bool ScrollingTextShowPageLines {
 
         get { return _scrollingTextShowPageLines; }
-        set { Set(ref _scrollingTextShowPageLines, value); }
+        set { SetProperty(ref _scrollingTextShowPageLines, value); }
     }
 
     public float PageLineGapWidth {
 
         get { return _pageLineGapWidth; }
-        set { Set(ref _pageLineGapWidth, value.Constrain(0f, 792.0f)); }
+        set { SetProperty(ref _pageLineGapWidth, value.Constrain(0f, 792.0f)); }
     }
 
     public Color ScrollingTextNormalColor {
 
         get { return _scrollingTextNormalColor; }
-        set { Set(ref _scrollingTextNormalColor, value); }
+        set { SetProperty(ref _scrollingTextNormalColor, value); }
     }
 
     public Color ScrollingTextNormalBackgroundColor {
 
         get { return _scrollingTextNormalBackgroundColor; }
-        set { Set(ref _scrollingTextNormalBackgroundColor, value); }
+        set { SetProperty(ref _scrollingTextNormalBackgroundColor, value); }
     }
 
     public Color ScrollingTextEmphasizedColor {
 
         get { return _scrolingTextEmphasizedColor; }
-        set { Set(ref _scrolingTextEmphasizedColor, value); }
+        set { SetProperty(ref _scrolingTextEmphasizedColor, value); }
     }
 
     public Color ScrollingTextEmphasizedBackgroundColor {
 
         get { return _scrollingTextEmphasizedBackgroundColor; }
-        set { Set(ref _scrollingTextEmphasizedBackgroundColor, value); }
+        set { SetProperty(ref _scrollingTextEmphasizedBackgroundColor, value); }
     }
 
     public bool IsSmoothScrollingEnabled {
 
         get { return _isSmoothScrollingEnabled; }
-        set { Set(ref _isSmoothScrollingEnabled, value); }
+        set { SetProperty(ref _isSmoothScrollingEnabled, value); }
     }
 
     public bool IsDesignationTextEnabled {
 
         get { return _isDesignationTextEnabled; }
-        set { Set(ref _isDesignationTextEnabled, value); }
+        set { SetProperty(ref _isDesignationTextEnabled, value); }
     }
 
     public bool BeginPlaybackWhenPresenting {
 
         get { return _beginPlaybackWhenPresenting; }
-        set { Set(ref _beginPlaybackWhenPresenting, value); }
+        set { SetProperty(ref _beginPlaybackWhenPresenting, value); }
     }
 
     public float UnsynchedTextOpacity {
 
         get { return _unsynchedTextOpacity; }
         // Opacity is a 0–1 fraction; an entry of 1.5 becomes 1.
-        set { Set(ref _unsynchedTextOpacity, value.Constrain(0f, 1.0f)); }
+        set { SetProperty(ref _unsynchedTextOpacity, value.Constrain(0f, 1.0f)); }
     }
 
     public float ScrollingTextStepSize {
 
         get { return _scrollingTextStepSize; }
-        set { Set(ref _scrollingTextStepSize, value.Constrain(0f, 792.0f)); }
+        set { SetProperty(ref _scrollingTextStepSize, value.Constrain(0f, 792.0f)); }
     }
 
     public float SpeakerOutdent {
 
         get { return _speakerOutdent; }
-        set { Set(ref _speakerOutdent, value.Constrain(0f, 792.0f)); }
+        set { SetProperty(ref _speakerOutdent, value.Constrain(0f, 792.0f)); }
     }
 
     public float TranscriptTextSpeakerOutdent {
 
         get { return _transcriptTextSpeakerOutdent; }
-        set { Set(ref _transcriptTextSpeakerOutdent, value.Constrain(0f, 792.0f)); }
+        set { SetProperty(ref _transcriptTextSpeakerOutdent, value.Constrain(0f, 792.0f)); }
     }
 
     public Option<string> SelectedTranscriptTextFontFamily {
 
         get { return _selectedTranscriptTextFontFamily; }
-        set { Set(ref _selectedTranscriptTextFontFamily, value); }
+        set { SetProperty(ref _selectedTranscriptTextFontFamily, value); }
     }
 
     public float TranscriptTextFontSize {
 
         get { return _transcriptTextFontSize; }
-        set { Set(ref _transcriptTextFontSize, value.Constrain(8, 120)); }
+        set { SetProperty(ref _transcriptTextFontSize, value.Constrain(8, 120)); }
     }
 
     public bool IsTranscriptTextBold {
 
         get { return _isTranscriptTextBold; }
-        set { Set(ref _isTranscriptTextBold, value); }
+        set { SetProperty(ref _isTranscriptTextBold, value); }
     }
 
     public float TranscriptTextLineSpacing {
 
         get { return _transcriptTextSpacing; }
-        set { Set(ref _transcriptTextSpacing, value.Constrain(0f, 792.0f)); }
+        set { SetProperty(ref _transcriptTextSpacing, value.Constrain(0f, 792.0f)); }
     }
 
     public bool TranscriptTextShowPageLines {
 
         get { return _transcriptTextShowPageLines; }
-        set { Set(ref _transcriptTextShowPageLines, value); }
+        set { SetProperty(ref _transcriptTextShowPageLines, value); }
     }
 
     public float TranscriptPageLineGapWidth {
 
         get { return _transcriptPageLineGapWidth; }
-        set { Set(ref _transcriptPageLineGapWidth, value.Constrain(0f, 792.0f)); }
+        set { SetProperty(ref _transcriptPageLineGapWidth, value.Constrain(0f, 792.0f)); }
     }
 
     public Color TranscriptTextColor {
 
         get { return _transcriptTextNormalColor; }
-        set { Set(ref _transcriptTextNormalColor, value); }
+        set { SetProperty(ref _transcriptTextNormalColor, value); }
     }
 
     public Color TranscriptTextBackgroundColor {
 
         get { return _transcriptTextBackgroundColor; }
-        set { Set(ref _transcriptTextBackgroundColor, value); }
+        set { SetProperty(ref _transcriptTextBackgroundColor, value); }
     }
 
     public bool IsFindReplaceTranscriptTextEnabled {
 
         get { return _isFindReplaceTranscriptTextEnabled; }
-        set { Set(ref _isFindReplaceTranscriptTextEnabled, value); }
+        set { SetProperty(ref _isFindReplaceTranscriptTextEnabled, value); }
     }
 
     public bool EnableDocumentLinks {
 
         get { return _enableDocumentLinks; }
-        set { Set(ref _enableDocumentLinks, value); }
+        set { SetProperty(ref _enableDocumentLinks, value); }
     }
 
     public bool AllowOnTheFlyLinksWithShowMedia {
 
         get { return _allowOnTheFlyLinksWithShowMedia; }
-        set { Set(ref _allowOnTheFlyLinksWithShowMedia, value); }
+        set { SetProperty(ref _allowOnTheFlyLinksWithShowMedia, value); }
     }
 }

@@ -35,7 +35,7 @@ public sealed class DiagnosticsPreferencesViewModel : PreferencesSettingsViewMod
             new ItemViewModel<IBoxed<LogLevel>>(LogLevel.None.Box(), "None", ViewModelContext),
             new ItemViewModel<IBoxed<LogLevel>>(LogLevel.Error.Box(), "Errors", ViewModelContext),
             new ItemViewModel<IBoxed<LogLevel>>(LogLevel.Warning.Box(), "Warnings", ViewModelContext),
-            new ItemViewModel<IBoxed<LogLevel>>(LogLevel.Info.Box(), "Information", ViewModelContext)
+            new ItemViewModel<IBoxed<LogLevel>>(LogLevel.Information.Box(), "Information", ViewModelContext)
         });
     }
 
@@ -92,7 +92,7 @@ public sealed class DiagnosticsPreferencesViewModel : PreferencesSettingsViewMod
 
     private async Task SaveChangesInternal(DiagnosticSettings settings)
     {
-        settings.LogLevel = SelectedLogLevel?.Item.Value ?? LogLevel.Info;
+        settings.LogLevel = SelectedLogLevel?.Item.Value ?? LogLevel.Information;
         // The user edits a total, but settings store a file count, rounded down. For example, 55
         // MB total with 10 MB per file gives 5 files.
         int newLogFileMaxCount = (int)Math.Floor(LogFileMaxMegabytes / settings.LogFileMaxSizeEach.Megabytes);

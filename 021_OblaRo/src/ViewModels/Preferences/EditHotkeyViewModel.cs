@@ -34,7 +34,7 @@ public class EditHotkeyViewModel : DialogViewModelBase, IEditHotkeyViewModel
         }
         catch (Exception e)
         {
-            Log.Handle(e, LogAspect.Hotkeys, feature: "Clear");
+            Log.Handle(e, LogAspect.Hotkeys, memberName: "Clear");
         }
     }
 
@@ -48,7 +48,7 @@ public class EditHotkeyViewModel : DialogViewModelBase, IEditHotkeyViewModel
         }
         catch (Exception e)
         {
-            Log.Handle(e, LogAspect.Hotkeys, feature: "Reset");
+            Log.Handle(e, LogAspect.Hotkeys, memberName: "Reset");
         }
     }
 

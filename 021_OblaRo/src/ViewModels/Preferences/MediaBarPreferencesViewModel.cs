@@ -81,10 +81,10 @@ public sealed class MediaBarPreferencesViewModel : PreferencesSettingsViewModelB
         settings.MediaTreeNodeInitialBatchSize = MediaTreeNodeInitialBatchSize;
         settings.IsTypeToSelectEnabled = IsTypeToSelectEnabled;
         // One flag maps to two values: true stores ScrollToManuallyAddedItems and false stores
-        // ScrollToMediaAddedWhilePresenting. Reload reads every other stored value as false, so a
-        // save replaces it with ScrollToMediaAddedWhilePresenting.
+        // ScrollToManuallyAddedItemsIfNotPresenting. Reload reads every other stored value as false, so a
+        // save replaces it with ScrollToManuallyAddedItemsIfNotPresenting.
         settings.AddToTargetNotebookBehavior = ShowTargetNotebookAddsWhilePresenting
-            ? MediaBarAddToTargetNotebookBehavior.ScrollToManuallyAddedItems : MediaBarAddToTargetNotebookBehavior.ScrollToMediaAddedWhilePresenting;
+            ? MediaBarAddToTargetNotebookBehavior.ScrollToManuallyAddedItems : MediaBarAddToTargetNotebookBehavior.ScrollToManuallyAddedItemsIfNotPresenting;
         // Seconds round-trip as a double, so 2.5 becomes a TimeSpan of 2.5 seconds.
         settings.MediaScriptWaitTimeDefault = TimeSpan.FromSeconds(MediaScriptWaitSeconds);
         settings.MediaScriptAutoAdvanceDefault = MediaScriptAutoAdvance;

@@ -816,9 +816,8 @@ public class PreferencesViewModel : DialogViewModelBase, IPreferencesViewModel
         {
             await OblaRoContext.AppSettings.Save();
             await Task.Delay(200);
-            // startup: true shuts the app down and starts it again, so the saved settings take
-            // effect.
-            await OblaRoContext.Shutdown(startup: true);
+            // The standalone app ends once the settings are saved.
+            await OblaRoContext.Shutdown(false);
         }
         catch (Exception ex)
         {

@@ -536,7 +536,7 @@ namespace OblaRo.ViewModels.Preferences
 
             // Rebuilt on every reload from the context's colour preset hotkeys, in the context's
             // order. Save pairs that order by index with the stored colour array.
-            _ = ColorPresets.Clear();
+            ColorPresets.Clear();
             _ = ColorPresets.SetItems(annotationIdToHotkeyMap);
 
             RedactToolColor = settings.ToolSettings.RedactSettings.FillColor;
@@ -697,7 +697,7 @@ namespace OblaRo.ViewModels.Preferences
                 {
                     var commandHotkey = new CommandHotkey(command, usersHotkey);
 
-                    _ = ViewModelContext.AppSettings.UserInterface.CustomHotkeys.Add(commandHotkey);
+                    ViewModelContext.AppSettings.UserInterface.CustomHotkeys.Add(commandHotkey);
                 }
             }
 

@@ -43,11 +43,11 @@ public interface IPresentationContext : ICanvasViewModelContext
     /// <summary>
     /// Starts presentation.
     /// </summary>
-    /// <param name="onAirRequested">
+    /// <param name="playListMode">
     /// Specifies whether go on air is being requested?
     /// </param>
     /// <returns>Returns an awaitable task.</returns>
-    Task StartPresenting(Boolean onAirRequested = false);
+    Task StartPresenting(Boolean playListMode = false);
 
     /// <summary>
     /// Stops presentation.

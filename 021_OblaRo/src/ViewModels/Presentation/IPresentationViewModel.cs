@@ -65,6 +65,16 @@ namespace OblaRo.ViewModels.Presentation
         /// <summary>
         /// Presenting in on-air mode.
         /// </summary>
-        OnAir
+        OnAir,
+
+        /// <summary>
+        /// Not presenting, named for the presentation being closed.
+        /// </summary>
+        None = NotPresenting,
+
+        /// <summary>
+        /// Not presenting, named for the viewer being only a preview of the presentation.
+        /// </summary>
+        PreviewPresentation = NotPresenting
     }
 }

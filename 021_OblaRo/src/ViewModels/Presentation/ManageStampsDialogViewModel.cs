@@ -33,9 +33,9 @@ public class ManageStampsDialogViewModel : DialogViewModelBase, IManageStampsDia
 
     _live = AppSettings.Presentation.ToolSettings.StampSettings;
     Draft = new StampAnnotationSettings();
-    // Stamps are not copied here, so the draft list keeps its own contents and live settings are
-    // unchanged until save.
-    _live.CopyTo(Draft, copyStamps: false);
+    // The stamps are not deep-copied: the draft gets its own list of the same stamps, and live
+    // settings are unchanged until save.
+    _live.CopyTo(Draft, deepCopy: false);
     Draft.Stamps.CollectionChanged += HandleStampsChanged;
 
     Fonts.SetItems(FontFamily.Selectable.Select(f => new Option<string>(f.DisplayName, f.PersistedName)).ToArray().AsReadOnlyArray());
@@ -479,7 +479,7 @@ public class ManageStampsDialogViewModel : DialogViewModelBase, IManageStampsDia
 
   public void AddTextStamp()
   {
-    var request = new TextStampRequest(NewTextStampText, FontFamily.SourceSans.PersistedName, isBold: true, isItalic: false, border: TextStampBorder.RoundedRectangle);
+    var request = new TextStampRequest(NewTextStampText, FontFamily.SourceSans.PersistedName, IsBold: true, IsItalic: false, Border: TextStampBorder.RoundedRectangle);
     var result = _importer.FromText(request);
     var stamp = StampDefinition.Custom(NewTextStampText, result.Path ?? StampDefinition.EmptyPath, null, new StampSource.Text(request));
     if (!result.Succeeded)

@@ -62,7 +62,7 @@ public partial class PresentationContext : CanvasViewModelContext, IPresentation
         IPresentationHost host, IMediaRecord record, ICaseContext caseContext,
         IUndoService undoService, UserAction action)
         => ActivePaneLoad.TryLoad(host, Composer, record, caseContext.Repository, undoService, action,
-            behindDesignation: IsDesignationSceneRunning(host), true,
+            isDesignationSceneRunning: IsDesignationSceneRunning(host), true,
             TransitionPolicies.Decide(Settings, TransitionOccasion.PaneLoad));
 
     /// <summary>True when the host is running a playlist whose newest scene is a designation — the condition
@@ -302,7 +302,7 @@ public partial class PresentationContext : CanvasViewModelContext, IPresentation
         run.Script.DescendantsChanged += run.ScriptDescendantsChanged;
     }
 
-    private static void UnwatchScript(PlaylistRun run)
+    private void UnwatchScript(PlaylistRun run)
     {
         // The stored handlers are removed and set to null, so calling this twice does no harm.
         if (run.ScriptChanged is { } modification)
@@ -508,7 +508,7 @@ public partial class PresentationContext : CanvasViewModelContext, IPresentation
                     || run.Scenes[run.SceneIndex].Attachment is not Designation sceneDesignation
                     || !sceneDesignation.IsEquivalent(designation))
                     return true;
-                return await RefreshRunScene(run, designation, watcher, signature, current);
+                return await RefreshShownDesignationAsync(run, designation, current, watcher, signature);
             }
 
             var record = await PresentationSceneReader.ResolvePaneRecord(current,

@@ -142,7 +142,7 @@ public partial class PresentationContext : CanvasViewModelContext, IPresentation
         // The saved composition is reattached as is, not recomposed, so undo and redo show exactly
         // the band that was on screen.
         run.TimelineBandAttached = composition;
-        run.Host.Attach(composition, AttachMode.Replace);
+        run.Host.Attach(composition, AttachMode.PreserveClocks);
     }
 
     /// <summary>
@@ -160,7 +160,7 @@ public partial class PresentationContext : CanvasViewModelContext, IPresentation
         var band = Composer.ComposeTimelineBand(script, scene.DatabaseId, new SceneComposeContext { RunState = run.Orchestrator.RunState });
         var combined = combOnto with { Root = TimelineBandComposer.WithBand(combOnto.Root, band) };
         run.TimelineBandAttached = combined;
-        run.Host.Attach(combined, AttachMode.Replace);
+        run.Host.Attach(combined, AttachMode.PreserveClocks);
         return combined;
     }
 
@@ -371,7 +371,7 @@ public partial class PresentationContext : CanvasViewModelContext, IPresentation
         return run.Scenes[run.SceneIndex];
     }
 
-    private static IReadOnlyList<ISceneRecord> GetScenes(IScriptRecord script) => ScriptScenes.GetScenes(script);
+    private IReadOnlyList<ISceneRecord> GetScenes(IScriptRecord script) => ScriptScenes.GetScenes(script);
 
     private async Task OnPresentationDepoContentChanged(OnAirPolicies.DesignationContentEdges edges)
     {
@@ -612,7 +612,7 @@ public partial class PresentationContext : CanvasViewModelContext, IPresentation
 
         // The first selected record is used, mapped to its attachment without an authorization
         // check when it is not itself a media record.
-        var mediaRecord = msg.Records.Select(i => i as IMediaRecord ?? i.GetAttachmentOrSelf(authorize: false)).FirstOrDefault() as IMediaRecord;
+        var mediaRecord = msg.Records.Select(i => i as IMediaRecord ?? i.GetAttachmentOrSelf()).FirstOrDefault() as IMediaRecord;
         if (mediaRecord is not null)
             this.OnMediaRecordSelected(mediaRecord).HandleFaulted(LogAspect.Presentation | LogAspect.User);
     }
@@ -642,7 +642,7 @@ public partial class PresentationContext : CanvasViewModelContext, IPresentation
             }
         }
 
-        var mediaRecord = msg.Records.Select(i => i as IMediaRecord ?? i.GetAttachmentOrSelf(authorize: false)).FirstOrDefault() as IMediaRecord;
+        var mediaRecord = msg.Records.Select(i => i as IMediaRecord ?? i.GetAttachmentOrSelf()).FirstOrDefault() as IMediaRecord;
         if (mediaRecord is not null)
             OnMediaRecordSelected_Obsidian(mediaRecord).HandleFaulted(LogAspect.Presentation | LogAspect.User);
     }

@@ -644,8 +644,8 @@ namespace OblaRo.ViewModels.Presentation {
                 ?? PresentationSceneReader.FindShownLinkedContainers(linkState.Composition, linkState.Clocks).Any(PresentationSceneReader.IsSplitScreenLinkedContainer)
                 || OblaRoContext.AppSettings.Designations.UseSplitScreenForDynamicLinks;
 
-            // Recorded, hidden `linked` media is not uncovered, remembered or flipped back.
-            var carry = new LinkedMediaCarry(linked, isSplitScreen, AutoUncover: false, RememberShown: false, default, FlipBack: false);
+            // Fresh linked media enters with the video and the transcript shown, from its start.
+            var carry = new LinkedMediaCarry(linked, isSplitScreen);
 
             var turnedPane = default(int?);
 
@@ -659,7 +659,7 @@ namespace OblaRo.ViewModels.Presentation {
                     PresentationSceneReader.GetActiveLinkedPaneIndex(linkState),
                     linked,
                     isSplitScreen,
-                    outputDormant: !linkState.Composition.Root.IsVisible);
+                    isBlanked: !linkState.Composition.Root.IsVisible);
             }
 
             return await this.InterveneLinkedMedia(run, currentScene, position, carry, undoService, action, occasion, turnedPane);

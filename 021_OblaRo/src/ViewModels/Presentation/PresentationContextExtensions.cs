@@ -55,6 +55,6 @@ public static class PresentationContextExtensions
     // then passed on as one batch. If none qualify, the batch is empty. A drawing reachable from
     // several of the inputs can contribute its record set more than once.
     return pc.CanPublish(containers.SelectMany(p => p.FindRelations<MediaDrawing>(
-      RelationScope.Self | RelationScope.Ancestors | RelationScope.Descendants, d => !d.RecordSet.IsEmpty)).Select(d => d.RecordSet).ToReadOnly());
+      RelationScope.Current | RelationScope.Ancestors | RelationScope.Descendants, d => !d.RecordSet.IsEmpty)).Select(d => d.RecordSet).ToReadOnly());
   }
 }

@@ -11,6 +11,7 @@ using OblaRo.Services;
 using System.ComponentModel;
 using BlendMode = OblaRo.Drawing.BlendMode;
 using Color = OblaRo.Drawing.Color;
+using Colors = OblaRo.Drawing.Colors;
 
 
 

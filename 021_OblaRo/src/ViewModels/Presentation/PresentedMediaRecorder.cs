@@ -98,7 +98,7 @@ internal sealed class PresentedMediaRecorder
 		if(runScene is not null) {
 			// A running scene is attributed to the composition's root.
 			Add(runScene, PresentationSceneReader.ShowsFaultedMedia(
-				composition.Root, faults, includeNeutralRoot: true));
+				composition.Root, faults, excludeLinkedDocuments: true));
 
 			// Linked media faults are attributed to the container holding that media.
 			foreach(var container in

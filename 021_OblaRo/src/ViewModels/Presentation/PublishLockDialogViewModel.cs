@@ -104,7 +104,7 @@ namespace OblaRo.ViewModels.Presentation
             // Every record must be an ICaseRecord, or the cast throws. Attachments are swapped for
             // the item that is actually shown.
             var recordsToPublish = RecordsToPublish
-            .Select(r => (IMediaRecord)((ICaseRecord)r).GetAttachmentOrSelf(showExhibit: true))
+            .Select(r => (IMediaRecord)((ICaseRecord)r).GetAttachmentOrSelf(recursive: true))
             .ToReadOnly();
 
             var records = recordsToPublish;
@@ -203,7 +203,7 @@ namespace OblaRo.ViewModels.Presentation
             {
                 // SetProperty returns false when the value is unchanged, so captions are not
                 // rebuilt and no notifications are raised.
-                if (!Notifier.SetProperty(ref _recordsToPublish, value, updateIfChanged: true))
+                if (!Notifier.SetProperty(ref _recordsToPublish, value))
                     return;
 
                 // Captions are rebuilt before listeners hear about the new records, so they never
@@ -218,7 +218,7 @@ namespace OblaRo.ViewModels.Presentation
             get => _markL2AsAdmitted;
             set
             {
-                if (!Notifier.SetProperty(ref _markL2AsAdmitted, value, updateIfChanged: true))
+                if (!Notifier.SetProperty(ref _markL2AsAdmitted, value))
                     return;
 
                 // The caption follows the last option switched on. Clearing an option leaves the
@@ -239,7 +239,7 @@ namespace OblaRo.ViewModels.Presentation
             get => _markL1AsAdmitted;
             set
             {
-                if (!Notifier.SetProperty(ref _markL1AsAdmitted, value, updateIfChanged: true))
+                if (!Notifier.SetProperty(ref _markL1AsAdmitted, value))
                     return;
 
                 if (value == true)
@@ -256,7 +256,7 @@ namespace OblaRo.ViewModels.Presentation
             get => _turnOffPublishLock;
             set
             {
-                if (!Notifier.SetProperty(ref _turnOffPublishLock, value, updateIfChanged: true))
+                if (!Notifier.SetProperty(ref _turnOffPublishLock, value))
                     return;
 
                 if (value == true)
@@ -273,7 +273,7 @@ namespace OblaRo.ViewModels.Presentation
             get => _ignorePublishLock;
             set
             {
-                if (!Notifier.SetProperty(ref _ignorePublishLock, value, updateIfChanged: true))
+                if (!Notifier.SetProperty(ref _ignorePublishLock, value))
                     return;
 
                 if (value == true)

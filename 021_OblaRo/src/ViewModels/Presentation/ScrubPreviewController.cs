@@ -256,7 +256,7 @@ public sealed class ScrubPreviewController : IDisposable
                 NavigationHints = NavigationHints.Empty,
             };
             _attachedStripped = stripped;
-            host.Attach(stripped, AttachMode.Paused);
+            host.Attach(stripped, AttachMode.PreserveClocks);
             // Recorded only after Attach returns, so a failed attach is retried on the next
             // request.
             _attached = request.Composition;

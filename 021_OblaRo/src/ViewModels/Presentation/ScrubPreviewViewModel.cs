@@ -57,7 +57,7 @@ namespace OblaRo.ViewModels.Presentation {
 
                 // With the size off the time is still stored, so switching back on can request it
                 // then.
-                if (_size != ScrubPreviewSize.None) {
+                if (_size != ScrubPreviewSize.Off) {
                     _controller.Request(value);
                 }
 
@@ -74,7 +74,7 @@ namespace OblaRo.ViewModels.Presentation {
 
                 // Turning the size off drops tracking but keeps _live, so a later size change can
                 // track the same rig again.
-                if (value == ScrubPreviewSize.None) {
+                if (value == ScrubPreviewSize.Off) {
                     _controller.Untrack();
                 }
                 else if (_live is { } live) {
@@ -104,7 +104,7 @@ namespace OblaRo.ViewModels.Presentation {
         public IRenderTarget? PreviewTarget {
             // The target is kept while off and hidden here, so it reappears without waiting for
             // the controller.
-            get => _size == ScrubPreviewSize.None ? null : _previewTarget;
+            get => _size == ScrubPreviewSize.Off ? null : _previewTarget;
         }
 
         /// <summary>
@@ -128,7 +128,7 @@ namespace OblaRo.ViewModels.Presentation {
             // The rig is remembered even while off, for Size to track when turned back on.
             _live = live;
 
-            if (_size != ScrubPreviewSize.None) {
+            if (_size != ScrubPreviewSize.Off) {
                 _controller.Track(live);
             }
         }
@@ -174,7 +174,7 @@ namespace OblaRo.ViewModels.Presentation {
         private void UpdateIsCurrent() {
             // Current needs all four: size on, a time, a ready controller and a target; losing any
             // one clears it.
-            var isCurrent = _size != ScrubPreviewSize.None && _hoverTime is not null && _isReady && _previewTarget is not null;
+            var isCurrent = _size != ScrubPreviewSize.Off && _hoverTime is not null && _isReady && _previewTarget is not null;
 
             // Notifies only on a real change, so repeated updates raise no redundant events.
             if (isCurrent != _isThumbnailCurrent) {

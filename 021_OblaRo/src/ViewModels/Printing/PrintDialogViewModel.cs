@@ -414,7 +414,7 @@ public class PrintDialogViewModel: CaseScopedDialogViewModel, IPrintDialogViewMo
       }
 
       await parent.LoadChildren(repo);
-      var children = parent.Children.ToReadOnly();
+      var children = parent.Children.ToReadOnly<ICaseRecord>();
 
       switch(parent)
       {
@@ -595,7 +595,7 @@ public class PrintDialogViewModel: CaseScopedDialogViewModel, IPrintDialogViewMo
             {
                try
                {
-                  return PrintContext.GetPageInfo(session, status: t);
+                  return PrintContext.GetPageInfo(session, jobIndex: null, status: t);
                }
                catch(OperationCanceledException)
                {

@@ -65,10 +65,10 @@ public class DesignationsReportViewModel : ReportViewModelBase<ReportTypeSetting
     {
         switch (DialogSettings)
         {
-            case DesignationReportSettings:
+            case OblaRo.Settings.DesignationReportSettings:
                 DisplayName = "Create Designation Report";
                 break;
-            case TranscriptReportSettings:
+            case OblaRo.Settings.TranscriptReportSettings:
                 DisplayName = "Create Transcript Report";
                 break;
         }
@@ -128,10 +128,10 @@ public class DesignationsReportViewModel : ReportViewModelBase<ReportTypeSetting
             // InitialSettings of any other type copies nothing.
             switch (InitialSettings)
             {
-                case DesignationReportSettings:
+                case OblaRo.Settings.DesignationReportSettings:
                     DesignationReportSettings.CopyTo(outputSettings, true);
                     break;
-                case TranscriptReportSettings:
+                case OblaRo.Settings.TranscriptReportSettings:
                     TranscriptReportSettings.CopyTo(outputSettings, true);
                     break;
             }
@@ -159,14 +159,14 @@ public class DesignationsReportViewModel : ReportViewModelBase<ReportTypeSetting
 
         // The option lists are rebuilt every time the view appears. This is why the selections
         // below are looked up again by value afterward.
-        TranscriptReportTypes.SetItems(
+        TranscriptReportTypes.SetItems([
             Option.Create("Full page", TranscriptReportType.Standard),
             Option.Create("Condensed - Horizontal", TranscriptReportType.Condensed),
-            Option.Create("Condensed - Vertical", TranscriptReportType.CondensedVertical));
+            Option.Create("Condensed - Vertical", TranscriptReportType.CondensedVertical)]);
 
-        DesignationOverlapPriorities.SetItems(
+        DesignationOverlapPriorities.SetItems([
             Option.Create("Use designation list order", TranscriptReportDesignationOverlapPriority.SceneDisplayOrder),
-            Option.Create("Use highlighter order", TranscriptReportDesignationOverlapPriority.HighlighterId));
+            Option.Create("Use highlighter order", TranscriptReportDesignationOverlapPriority.HighlighterId)]);
 
         // Both settings objects are reset before the initial settings are read. The report type
         // the dialog was not opened for therefore starts from its defaults, not from earlier

@@ -17,6 +17,8 @@ namespace OblaRo.ViewModels.Reporting
         /// </summary>
         Task<bool> Validate();
 
+        Task Initialize();
+
         #endregion
 
         #region Properties

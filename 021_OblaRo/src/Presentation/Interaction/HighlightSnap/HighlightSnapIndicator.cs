@@ -50,7 +50,7 @@ public sealed record HighlightSnapIndicator(HighlightSnapIndicatorState State, s
     {
         // Any one of these switches hides the indicator outright, before the read status is looked
         // at.
-        if (!featureOn || tool != PresentationTool.Highlight || mode == HighlightSnapMode.Off)
+        if (!featureOn || tool != PresentationTool.Highlight || mode == HighlightSnapMode.None)
             return Hidden;
 
         // The caption names the mode through its enum name, so renaming a HighlightSnapMode member

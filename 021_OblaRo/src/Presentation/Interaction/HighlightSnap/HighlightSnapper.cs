@@ -65,7 +65,7 @@ public static class HighlightSnapper
       // A null options falls back to the defaults, so callers may pass nothing and get a gap
       // closing of 0.6, an edge tolerance of 0.5 and a reach of one median word height.
       options ??= new SnapOptions();
-      if (page.IsEmpty || mode == Mode.Off)
+      if (page.IsEmpty || mode == Mode.None)
          return null;
 
       // Reach scales with the page's median word height, so with the default of 1.0 and words 0.02
@@ -85,7 +85,7 @@ public static class HighlightSnapper
       options ??= new SnapOptions();
       // A saved anchor index that no longer fits the page's word list yields null instead of
       // throwing.
-      if (page.IsEmpty || mode == Mode.Off || anchorWord < 0 || anchorWord >= page.Words.Count)
+      if (page.IsEmpty || mode == Mode.None || anchorWord < 0 || anchorWord >= page.Words.Count)
          return null;
 
       SnappablePage.Word? current = NearestWord(page, page.Words[anchorWord], currentX, currentY);

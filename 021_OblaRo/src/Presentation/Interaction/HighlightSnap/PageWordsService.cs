@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using OblaRo.Graphics.Media;
+using OblaRo.Graphics.Extensions.Media;
 using OblaRo.Logging;
 using OblaRo.Media;
 using OblaRo.Messaging;

@@ -64,10 +64,10 @@ public sealed class DocumentPrefetchHintProvider : IPrefetchHintProvider {
 				if (sibling is not null) {
 					// Calculate priority based on distance from current page
 					int distance = Math.Abs(i - currentIndex);
-					// Distance 1 is Critical, 2 to 3 High, and anything further Low. Distance 0 is
+					// Distance 1 is Urgent, 2 to 3 High, and anything further Low. Distance 0 is
 					// skipped above.
 					PrefetchPriority priority = distance switch {
-						1 => PrefetchPriority.Critical,
+						1 => PrefetchPriority.Urgent,
 						<= 3 => PrefetchPriority.High,
 						_ => PrefetchPriority.Low
 					};
