@@ -197,6 +197,15 @@ public static class Log
 	}
 
 	/// <summary>
+	/// Logs a named state and its value, only when <see cref="Verbose"/> is on.
+	/// </summary>
+	public static void State(string message, object? value, LogAspect feature = LogAspect.Other, [CallerMemberName] string? memberName = null, [CallerFilePath] string? sourceFilePath = null, [CallerLineNumber] int sourceLineNumber = 0)
+	{
+		if (Verbose)
+			Info($"{message}: {value}", feature, memberName, sourceFilePath, sourceLineNumber);
+	}
+
+	/// <summary>
 	/// Logs a message to the logger.
 	/// </summary>
 	/// <param name="message"></param>

@@ -47,7 +47,28 @@ public static class TaskHelper
         => InvokeAndReturnAsTask(() => action(arg));
 
     /// <summary>
+    /// As above, for work with a result.
+    /// </summary>
+    public static Task<T> InvokeAndReturnAsTask<T>(Func<T> work)
+    {
+        try
+        {
+            return Task.FromResult(work());
+        }
+        catch (Exception ex)
+        {
+            return Task.FromException<T>(ex);
+        }
+    }
+
+    /// <summary>
     /// Runs the work on the thread pool, so none of it runs on the caller's thread.
     /// </summary>
     public static Task InvokeOnThreadPool(Func<Task> work) => Task.Run(work);
+
+    public static Task InvokeOnThreadPool(Action work) => Task.Run(work);
+
+    public static Task<T> InvokeOnThreadPool<T>(Func<T> work) => Task.Run(work);
+
+    public static Task<T> InvokeOnThreadPool<T>(Func<Task<T>> work) => Task.Run(work);
 }

@@ -57,7 +57,7 @@ namespace OblaRo {
 					groupings[i] = number.ToString($"D{digits}");
 				}
 			}
-			return StringExtensions.Join(groupings, string.Empty, int.MaxValue).ToUpper();
+			return Extensions.StringExtensions.Join(groupings, string.Empty, int.MaxValue).ToUpper();
 		}
 
 		/// <summary>

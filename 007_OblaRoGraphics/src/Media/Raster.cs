@@ -16,8 +16,8 @@ public sealed class Raster : IDisposable
 
     public RasterPixelFormat PixelFormat { get; init; }
 
-    /// <summary>Bytes a row for raw rasters; 0 for encoded ones.</summary>
-    public int Stride { get; init; }
+    /// <summary>Bytes a row for raw rasters; null for encoded ones, or where rows are tightly packed.</summary>
+    public int? Stride { get; init; }
 
     /// <summary>Encoding quality, 0..1.</summary>
     public float Quality { get; init; } = 1f;

@@ -9,4 +9,6 @@ public enum RasterPixelFormat
     Bgra8888,
     /// <summary>One alpha byte a pixel.</summary>
     A8,
+    /// <summary>No raw layout: the pixels are held in an encoded image (see <see cref="Raster.Encoding"/>).</summary>
+    BitmapEncoded,
 }

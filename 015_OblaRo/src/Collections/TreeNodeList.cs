@@ -59,6 +59,23 @@ public abstract class TreeNodeList<TTreeNode, TItem>
     public virtual bool TryAddItems(IReadOnlyArray<TItem> items)
         => TryAddTreeNodeItemsInternal(items);
 
+    /// <summary>
+    /// Removes the items equivalent to any of <paramref name="items"/> under the lock and rebuilds
+    /// the nodes outside it; false when none was listed.
+    /// </summary>
+    public bool TryRemoveItems(IReadOnlyArray<TItem> items)
+    {
+        using (TimedLocker.Lock(SyncRoot, false))
+        {
+            if (items.Count is 0 || ItemsInternal.RemoveAll(i => items.ContainsEquivalent(i)) is 0)
+                return false;
+        }
+
+        RebuildChildNodesThrottled();
+
+        return true;
+    }
+
     public IReadOnlyArray<TTreeNode> FindByItems(IReadOnlyArray<TItem> items)
     {
         using (TimedLocker.Lock(SyncRoot, false))

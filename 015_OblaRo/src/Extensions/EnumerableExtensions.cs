@@ -428,7 +428,7 @@ namespace OblaRo.Extensions
         ///<summary>Iterates a collection <paramref name="items" /> evaluating each one ensuring each is not null, calling the Create method,
         ///and putting the nonnull result into <paramref name="instances" />. If <paramref name="items" /> is null the returned collection
         ///is an empty <see cref="OblaRo.Collections.ReadOnlyArray{T}.Empty" />.</summary>
-        public static bool TryCreateEach<T>(this IReadOnlyCollection<ICanCreate<T>> items, out IReadOnlyArray<T> instances, bool distinct) where T : class { return TryCreateEach(items, out instances, out _, distinct); }
+        public static bool TryCreateEach<T>(this IReadOnlyCollection<ICanCreate<T>> items, out IReadOnlyArray<T> instances, bool distinct = false) where T : class { return TryCreateEach(items, out instances, out _, distinct); }
 
         ///<summary>Iterates a collection <paramref name="items" /> evaluating each one ensuring each is not null, calling the Create method,
         ///and putting the nonnull result into <paramref name="instances" />. If <paramref name="items" /> is null the returned collection

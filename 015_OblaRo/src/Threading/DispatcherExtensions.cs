@@ -6,12 +6,21 @@ namespace OblaRo.Threading;
 /// </summary>
 public static class DispatcherExtensions
 {
-    public static void InvokeChecked(this IDispatcher? d, Action action)
+    public static void InvokeChecked(this IDispatcher? d, Action action, CancellationToken token = default)
     {
         if (d?.IsSynchronized ?? true)
             action();
         else
-            d.Invoke(action);
+            d.Invoke(action, token);
+    }
+
+    /// <summary>
+    /// Throws unless the caller is synchronized with the dispatcher; a null dispatcher passes.
+    /// </summary>
+    public static void ThrowIfNotSynchronized(this IDispatcher? d)
+    {
+        if (!(d?.IsSynchronized ?? true))
+            throw new InvalidOperationException("This must be called on the dispatcher's thread.");
     }
 
     public static T InvokeChecked<T>(this IDispatcher? d, Func<T> func)

@@ -356,9 +356,9 @@ namespace OblaRo.Drawing {
         if (!Notifier.SetProperty(
           ref _fit,
           value,
-          default,
+          out _,
           true,
-          nameof(Fit))) {
+          propertyName: nameof(Fit))) {
           return;
         }
 
@@ -372,9 +372,9 @@ namespace OblaRo.Drawing {
         if (!Notifier.SetProperty(
           ref _horizontalAlign,
           value,
-          default,
+          out _,
           true,
-          nameof(HorizontalAlign))) {
+          propertyName: nameof(HorizontalAlign))) {
           return;
         }
 
@@ -388,9 +388,9 @@ namespace OblaRo.Drawing {
         if (!Notifier.SetProperty(
           ref _verticalAlign,
           value,
-          default,
+          out _,
           true,
-          nameof(VerticalAlign))) {
+          propertyName: nameof(VerticalAlign))) {
           return;
         }
 

@@ -461,7 +461,7 @@ public static class DtoHelper
         if (sv < new Version("4.1.24"))
         {
             if (s.DesignationSettings != null
-                && s.DesignationSettings.DefaultHighlighters.TryCreateEach(out var hs, keepDefaults: true))
+                && s.DesignationSettings.DefaultHighlighters.TryCreateEach(out var hs, distinct: false))
             {
                 // A highlighter list without id 9 gets the default overlap highlighter appended,
                 // and the whole list is written back.

@@ -56,6 +56,11 @@ public enum AudiovisualFileFormat
     Wmv,
 
     /// <summary>
+    ///     No format was reported.
+    /// </summary>
+    None,
+
+    /// <summary>
     ///     Other format (custom interface).
     /// </summary>
     Other = int.MaxValue

@@ -21,6 +21,10 @@ namespace OblaRo.Media
         /// <summary>
         /// Indicates that this layer contains both video and audio.
         /// </summary>
-        VideoAndAudio = 4
+        VideoAndAudio = 4,
+        /// <summary>
+        /// The layer fills a stretch with no media of its own, such as a black background.
+        /// </summary>
+        Gap = 5
     }
 }

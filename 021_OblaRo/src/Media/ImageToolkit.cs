@@ -30,7 +30,7 @@ public abstract class ImageToolkit
         {
             Resolution = GetImageDimensions(fileStream, RasterEncoding.Png),
             Encoding = RasterEncoding.Png,
-            PixelFormat = RasterPixelFormat.Rgba8888,
+            PixelFormat = RasterPixelFormat.BitmapEncoded,
             Stream = fileStream,
         };
 

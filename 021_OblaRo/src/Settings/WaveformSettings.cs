@@ -49,11 +49,11 @@ namespace OblaRo.Settings
         /// <inheritdoc/>
         public override void SetDefaults()
         {
-            TopPeakFill = Brushes.Solid("#999");
+            TopPeakFill = new Brush.SolidColor(new Color("#999"));
             // Both properties start out holding the same brush; assigning either one later
             // replaces only that property.
             BottomPeakFill = TopPeakFill;
-            Background = Brushes.Solid("#000");
+            Background = new Brush.SolidColor(new Color("#000"));
             PeakMagnitudeThreshold = 0;
             PeakHeightScale = 1f;
             PeakWidth = 1f;
@@ -64,9 +64,9 @@ namespace OblaRo.Settings
             VerticalAlignment = WaveformAlignment.Center;
             RulerHeight = 0;
             ShowZeroLine = true;
-            ZeroLine = new Stroke(Brushes.Solid("#33FFFFFF"));
-            TickLine = new Stroke(Brushes.Solid("#33FFFFFF"));
-            MinorTickLine = new Stroke(Brushes.Solid("#1AFFFFFF"));
+            ZeroLine = new Stroke(new Brush.SolidColor(new Color("#33FFFFFF")));
+            TickLine = new Stroke(new Brush.SolidColor(new Color("#33FFFFFF")));
+            MinorTickLine = new Stroke(new Brush.SolidColor(new Color("#1AFFFFFF")));
         }
 
         /// <inheritdoc/>

@@ -34,7 +34,7 @@ public class PlayCommand : MediaPlaybackCommandBase, IPlayCommand
             // because IsMediaUnavailable is false when there is no driver.
             return playback is not null
                    && !playback.IsShuttling
-                   && playback.PlaybackStatus.State == PlaybackState.Paused
+                   && playback.PlaybackStatus.State == Graphics.Media.PlaybackState.Paused
                    && !ObsidianPlayback.IsMediaUnavailable(viewModel!);
         }
 

@@ -83,7 +83,7 @@ public class NotebooksSidebarViewModel
             try
             {
                 using var token = ViewModelContext.LoadOp.CreateToken(cancelPrior: false);
-                await token.Run([notebook], (n, _) => TreeItems.TryAddItems(n));
+                await token.Run<IReadOnlyArray<ICaseRecord>>([notebook], (n, _) => TreeItems.TryAddItems(n));
             }
             catch (OperationCanceledException)
             {

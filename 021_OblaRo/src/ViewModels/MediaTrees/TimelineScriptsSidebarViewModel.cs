@@ -38,7 +38,7 @@ public class TimelineScriptsSidebarViewModel
             try
             {
                 using var token = ViewModelContext.LoadOp.CreateToken(cancelPrior: false);
-                await token.Run([timeline], (r, _) => TreeItems.TryAddItems(r));
+                await token.Run<IReadOnlyArray<ICaseRecord>>([timeline], (r, _) => TreeItems.TryAddItems(r));
             }
             catch (OperationCanceledException)
             {

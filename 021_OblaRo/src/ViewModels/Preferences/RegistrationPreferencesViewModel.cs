@@ -236,15 +236,15 @@ public sealed class RegistrationPreferencesViewModel : PreferencesSettingsViewMo
         get => _tempFolderPath;
         set
         {
-            // The condition passed here is met only by a non-empty string. Whenever SetProperty
+            // Only a non-empty string is stored. Whenever it is not, or SetProperty
             // returns false, neither HasTempFolderPath nor TempFolderPath is announced.
-            if (!Notifier.SetProperty(ref _tempFolderPath, value, s => !string.IsNullOrEmpty(s)))
+            if (string.IsNullOrEmpty(value) || !Notifier.SetProperty(ref _tempFolderPath, value))
             {
                 return;
             }
 
-            OnPropertyChanged(() => HasTempFolderPath);
-            OnPropertyChanged(() => TempFolderPath);
+            OnPropertyChanged(nameof(HasTempFolderPath));
+            OnPropertyChanged(nameof(TempFolderPath));
         }
     }
 
@@ -255,13 +255,13 @@ public sealed class RegistrationPreferencesViewModel : PreferencesSettingsViewMo
         {
             // Same rule as TempFolderPath. HasSettingsFilePath is re-raised only when SetProperty
             // returns true.
-            if (!Notifier.SetProperty(ref _settingsFilePath, value, s => !string.IsNullOrEmpty(s)))
+            if (string.IsNullOrEmpty(value) || !Notifier.SetProperty(ref _settingsFilePath, value))
             {
                 return;
             }
 
-            OnPropertyChanged(() => HasSettingsFilePath);
-            OnPropertyChanged(() => SettingsFilePath);
+            OnPropertyChanged(nameof(HasSettingsFilePath));
+            OnPropertyChanged(nameof(SettingsFilePath));
         }
     }
 

@@ -48,7 +48,7 @@ public abstract class PrintPageViewModelBase : CanvasViewModel, IPrintPageViewMo
             // Sizes of zero or less are ignored, and a refresh runs only when the value actually
             // changes.
             if (value <= 0f) return;
-            if (!Notifier.SetProperty(ref _previewWidth, value, [nameof(PreviewWidth)]))
+            if (!Notifier.SetProperty(ref _previewWidth, value, nameof(PreviewWidth)))
                 return;
             OnPreviewSizeChanged();
         }
@@ -60,7 +60,7 @@ public abstract class PrintPageViewModelBase : CanvasViewModel, IPrintPageViewMo
         set
         {
             if (value <= 0f) return;
-            if (!Notifier.SetProperty(ref _previewHeight, value, [nameof(PreviewHeight)]))
+            if (!Notifier.SetProperty(ref _previewHeight, value, nameof(PreviewHeight)))
                 return;
             OnPreviewSizeChanged();
         }

@@ -19,7 +19,7 @@ public class PrintPreviewViewModel : PrintPageViewModelBase, IPrintPreviewViewMo
             if (_page?.IsEquivalent(value) is true)
                 return;
 
-            if (!Notifier.SetProperty(ref _page, value, [nameof(Page)]))
+            if (!Notifier.SetProperty(ref _page, value, nameof(Page)))
                 return;
         }
     }
