@@ -1,10 +1,8 @@
 using System.Linq;
 using System.Text;
-using OblaRo.Accessibility;
 using OblaRo.Collections;
 using OblaRo.Extensions;
 using OblaRo.Spatial;
-using OblaRo.UI;
 using static OblaRo.Media.FFmpegAudiovisualEncoder;
 
 namespace OblaRo.Media;
@@ -733,6 +731,36 @@ internal partial class CommandBuilder
         }
 
         return acodec.Length > 0;
+    }
+
+    /// <summary>
+    /// The input options that decode a layer on the devices' decoder, e.g. " -hwaccel cuda
+    /// -hwaccel_output_format cuda "; none for still images or a software decoder.
+    /// </summary>
+    private static bool TryGetInputHwAccelArg(AudiovisualLayerType layerType, FFmpegDevices devices, out string hwAccelArg)
+    {
+        var hwaccel = devices.Decoder switch
+        {
+            FFmpegDecodeDevice.Auto => "auto",
+            FFmpegDecodeDevice.Cuda => "cuda",
+            FFmpegDecodeDevice.D3d11va => "d3d11va",
+            FFmpegDecodeDevice.Dxva2 => "dxva2",
+            FFmpegDecodeDevice.OpenCl => "opencl",
+            FFmpegDecodeDevice.IntelQsv => "qsv",
+            FFmpegDecodeDevice.Vulkan => "vulkan",
+            _ => null,
+        };
+
+        if (hwaccel is null || layerType == AudiovisualLayerType.Image)
+        {
+            hwAccelArg = string.Empty;
+            return false;
+        }
+
+        hwAccelArg = $" -hwaccel {hwaccel} ";
+        if (devices.DecoderOutputFormat == FFmpegDecodeOutputFormat.Cuda)
+            hwAccelArg += "-hwaccel_output_format cuda ";
+        return true;
     }
 
     /// <summary>

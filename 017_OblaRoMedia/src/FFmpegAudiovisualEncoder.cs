@@ -19,13 +19,16 @@ public sealed class FFmpegAudiovisualEncoder : ServiceBase, IFFmpegAudiovisualEn
 		/// <summary>
 		/// This is a shallow copy, so the clone shares the same Metadata instance.
 		/// </summary>
-		public EngineParameters Clone() { return new EngineParameters { InputPaths = InputPaths, OutputFile = OutputFile, Metadata = Metadata, Task = Task, SuppressLogging = SuppressLogging }; }
+		public EngineParameters Clone() { return new EngineParameters { InputPaths = InputPaths, OutputFile = OutputFile, Metadata = Metadata, Task = Task, SuppressLogging = SuppressLogging, Layers = Layers, ConversionOptions = ConversionOptions, Devices = Devices }; }
 
 		internal IReadOnlyArray<string> InputPaths { get; set; } = ReadOnlyArray<string>.Empty;
 		internal FFmpegAudiovisualMetadata Metadata { get; set; } = new FFmpegAudiovisualMetadata();
 		internal IFile OutputFile { get; set; }
 		internal FFmpegTask Task { get; set; }
 		internal bool SuppressLogging { get; set; }
+		internal IReadOnlyList<AudiovisualLayer> Layers { get; set; } = ReadOnlyArray<AudiovisualLayer>.Empty;
+		internal AudiovisualEncodingParameters ConversionOptions { get; set; }
+		internal FFmpegDevices Devices { get; set; } = FFmpegDevices.SoftwareOnly;
 	}
 
 	internal enum FFmpegTask
@@ -324,7 +327,7 @@ public sealed class FFmpegAudiovisualEncoder : ServiceBase, IFFmpegAudiovisualEn
 
 		args.Append(" -c:a ").Append(Media.Timelines.TimelineCompiler.AudioEncoderName(profile.AudioCodec));
 		// FLAC is lossless and takes no bitrate.
-		if (profile.AudioCodec != Media.Timelines.AudioCodec.Flac)
+		if (profile.AudioCodec != AudioCodec.Flac)
 			args.Append(" -b:a ").Append(profile.AudioBitsPerSecond.ToStringInvariant());
 
 		args.Append(" -ar ").Append(profile.AudioSamplesPerSecond.ToStringInvariant())
@@ -519,7 +522,7 @@ public sealed class FFmpegAudiovisualEncoder : ServiceBase, IFFmpegAudiovisualEn
 
 					// The encode log is deleted only once an output was created. A thrown failure
 					// skips this block, so its log is kept.
-					if ((didError.Not() || didCancel)
+					if ((!didError || didCancel)
 					&& File.Exists(encodingLogPath)) // Keep encode log if output file has error.
 					{
 						try { File.Delete(encodingLogPath); }
@@ -643,7 +646,7 @@ public sealed class FFmpegAudiovisualEncoder : ServiceBase, IFFmpegAudiovisualEn
 
 	private ProcessStartInfo GenerateStartInfo(string ffmpegArgs)
 	{
-		if (File.Exists(_ffmpegExePath).Not())
+		if (!File.Exists(_ffmpegExePath))
 			throw new InvalidOperationException("Can't locate ffmpeg.");
 
 		return new ProcessStartInfo

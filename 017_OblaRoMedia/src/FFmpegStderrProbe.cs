@@ -78,7 +78,7 @@ internal static class FFmpegStderrProbe
 		};
 		// Called before Streams and durations are set, so format-derived values are in place
 		// before stream data.
-		FFprobeInfo.ApplyFormat(info, formatDescription, hasVideoStream: videoStream != null);
+		FFprobeInfo.ApplyFormat(info, formatDescription, hasVideo: videoStream != null);
 
 		var streams = new List<IAudiovisualStreamInfo>();
 		if(videoStream != null)
@@ -102,7 +102,7 @@ internal static class FFmpegStderrProbe
 		return info;
 	}
 
-	private static VideoStreamInfo TryParseVideoStream(string line)
+	internal static VideoStreamInfo TryParseVideoStream(string line)
 	{
 		var match = RegexEngine.Index[RegexEngine.Find.MetaVideo].Match(line);
 		if(!match.Success)
@@ -167,9 +167,9 @@ internal static class FFmpegStderrProbe
 			var tags = sarDar.Value.Trim('[', ']').Split(' ');
 			if(tags.Length == 4)
 			{
-				if(Spatial.Aspect.TryParse(tags[1], ref sar))
+				if(Spatial.Aspect.TryParse(tags[1], out sar))
 					stream.SampleAspect = sar;
-				if(Spatial.Aspect.TryParse(tags[3], ref dar))
+				if(Spatial.Aspect.TryParse(tags[3], out dar))
 					stream.DisplayAspect = dar;
 			}
 		}
@@ -177,7 +177,7 @@ internal static class FFmpegStderrProbe
 		return stream;
 	}
 
-	private static AudioStreamInfo TryParseAudioStream(string line)
+	internal static AudioStreamInfo TryParseAudioStream(string line)
 	{
 		var match = RegexEngine.Index[RegexEngine.Find.MetaAudio].Match(line);
 		if(!match.Success)

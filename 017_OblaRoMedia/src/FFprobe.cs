@@ -176,7 +176,7 @@ namespace OblaRo.Media
             if (info is null)
             {
                 Log.Warning($"ffmpeg could not identify '{filePath}'.",
-                    description: probe.Trim());
+                    details: probe.Trim());
                 throw CreateProbeFailureException(filePath, probe);
             }
 
@@ -469,11 +469,11 @@ namespace OblaRo.Media
         {
             if (formatName == "asf")
             {
-                destination.Format = AudiovisualFileFormat.ASF;
+                destination.Format = AudiovisualFileFormat.Asf;
             }
             else if (formatName == "gif")
             {
-                destination.Format = AudiovisualFileFormat.GIF;
+                destination.Format = AudiovisualFileFormat.Gif;
                 // The GIF branch overrides the long name that CopyFormat copied from ffprobe.
                 destination.FormatDescription = "Graphics Interchange Format (GIF)";
             }
@@ -483,26 +483,26 @@ namespace OblaRo.Media
                 // are told apart from video files by whether a video stream exists.
                 if (!hasVideo)
                 {
-                    destination.Format = AudiovisualFileFormat.MP4Audio;
+                    destination.Format = AudiovisualFileFormat.Mpeg4Audio;
                     destination.FormatDescription = "MP4 Audio";
                 }
                 else
                 {
-                    destination.Format = AudiovisualFileFormat.MP4Video;
+                    destination.Format = AudiovisualFileFormat.Mpeg4Video;
                     destination.FormatDescription = "MP4 / MOV";
                 }
             }
             else if (formatName == "mp3")
             {
-                destination.Format = AudiovisualFileFormat.MP3;
+                destination.Format = AudiovisualFileFormat.Mp3;
             }
             else if (formatName == "mpeg")
             {
-                destination.Format = AudiovisualFileFormat.MPEG;
+                destination.Format = AudiovisualFileFormat.Mpeg1Video;
             }
             else if (formatName == "wav")
             {
-                destination.Format = AudiovisualFileFormat.WAV;
+                destination.Format = AudiovisualFileFormat.Wav;
             }
             else
             {

@@ -119,5 +119,19 @@ namespace OblaRo.Media
             if (v > _max) _max = v;
             _sampleIndex++;
         }
+
+        /// <summary>
+        /// Emits the current bucket, at its start time within the range, and opens the next one.
+        /// A bucket that took no samples is emitted flat, with Min and Max both zero.
+        /// </summary>
+        private void CloseBucket()
+        {
+            _completed.Add(new PeakInfo(_min, _max, _range.Begin + TimeSpan.FromSeconds(_bucketIndex * _secondsPerPeak)));
+            _min = 0;
+            _max = 0;
+            _bucketIndex++;
+            // Boundaries are truncated the same way as the first one.
+            _nextBoundary = (long)((_bucketIndex + 1) * _samplesPerPeak);
+        }
     }
 }

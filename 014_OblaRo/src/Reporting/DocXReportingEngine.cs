@@ -7,7 +7,6 @@ using OblaRo.Drawing;
 using OblaRo.IO;
 using OblaRo.Logging;
 using OblaRo.Models;
-using OblaRo.Reporting.ObjectionReportExtensions;
 using OblaRo.Services;
 using OblaRo.Threading;
 
@@ -25,9 +24,9 @@ public class DocXReportingEngine : ServiceBase, IMsWordReportingEngine
         IExecutionStatus status)
     {
         // Exactly one report is accepted; anything else fails here.
-        reports.IsCountBetween(1, 1, nameof(reports));
+        Guard.IsCountBetween(1, 1, reports, nameof(reports));
         var report = reports[0];
-        report.IsNotNull(nameof(report));
+        Guard.IsNotNull(report, nameof(report));
 
         return report switch
         {
@@ -178,9 +177,9 @@ public class DocXReportingEngine : ServiceBase, IMsWordReportingEngine
             boldedFindingColumns.Add(elementColumn + i);
         }
 
-        // In DesignationOnly the transcript lines themselves are bold and no page/line heading row
+        // In Transcript the transcript lines themselves are bold and no page/line heading row
         // is written. Otherwise a heading row goes first and the lines under it stay plain.
-        var findingsBolded = report.DesignationArrangement == DesignationArrangement.DesignationOnly;
+        var findingsBolded = report.DesignationArrangement == DesignationArrangement.Transcript;
 
         if (!findingsBolded)
         {
@@ -253,8 +252,8 @@ public class DocXReportingEngine : ServiceBase, IMsWordReportingEngine
                 // The range placeholder is replaced with the objection's range. The format is then
                 // split at the text placeholder, and the part before it is written in bold in
                 // front of the objection text. Text after the placeholder is not written.
-                var splitFormat = format.Replace($"<{ObjectionReportFieldType.Range}>", el1.Objection.Range.ToString())
-                    .Split(new[] { $"<{ObjectionReportFieldType.Text}>" }, StringSplitOptions.RemoveEmptyEntries);
+                var splitFormat = format.Replace($"<{ObjectionReportFieldType.ObjectionToPgLnRange}>", el1.Objection.Range.ToString())
+                    .Split(new[] { $"<{ObjectionReportFieldType.Objection}>" }, StringSplitOptions.RemoveEmptyEntries);
 
                 if (!first)
                 {
@@ -306,8 +305,8 @@ public class DocXReportingEngine : ServiceBase, IMsWordReportingEngine
                 color = el1.Response.Side == Party.Plaintiff
                     ? column.PlaintiffColor
                     : column.DefendantColor;
-                var splitFormat = format.Replace($"<{ObjectionReportFieldType.ResponseRange}>", el1.Response.Range.ToString())
-                    .Split(new[] { $"<{ObjectionReportFieldType.ResponseText}>" }, StringSplitOptions.RemoveEmptyEntries);
+                var splitFormat = format.Replace($"<{ObjectionReportFieldType.ResponseToPgLnRange}>", el1.Response.Range.ToString())
+                    .Split(new[] { $"<{ObjectionReportFieldType.Response}>" }, StringSplitOptions.RemoveEmptyEntries);
 
                 if (!first)
                 {
@@ -353,8 +352,8 @@ public class DocXReportingEngine : ServiceBase, IMsWordReportingEngine
                 color = el1.Ruling.Side == Party.Plaintiff
                     ? column.PlaintiffColor
                     : column.DefendantColor;
-                var splitFormat = format.Replace($"<{ObjectionReportFieldType.RulingRange}>", el1.Ruling.Range.ToString())
-                    .Split(new[] { $"<{ObjectionReportFieldType.RulingText}>" }, StringSplitOptions.RemoveEmptyEntries);
+                var splitFormat = format.Replace($"<{ObjectionReportFieldType.RulingOnPgLnRange}>", el1.Ruling.Range.ToString())
+                    .Split(new[] { $"<{ObjectionReportFieldType.Ruling}>" }, StringSplitOptions.RemoveEmptyEntries);
 
                 if (!first)
                 {
@@ -826,9 +825,9 @@ public class DocXReportingEngine : ServiceBase, IMsWordReportingEngine
     /// <summary>
     /// Works out the first table row for element currentElementIndex. It reads VerticalRange from
     /// earlier elements, so those must already be written, which is why the generator assigns each
-    /// range straight after writing. Unified stacks elements sharing a column under one another.
-    /// AlternateRows starts each element below the previous one, whatever its column.
-    /// DesignationOnly places transcript text right under the last element in its column.
+    /// range straight after writing. Stacked stacks elements sharing a column under one another.
+    /// StackedOffset starts each element below the previous one, whatever its column.
+    /// Transcript places transcript text right under the last element in its column.
     /// </summary>
     public static int GetCurrentRow(int startRow, int currentElementIndex, IReadOnlyList<ObjectionReportDeposition> elements, ObjectionReport report)
     {
@@ -837,7 +836,7 @@ public class DocXReportingEngine : ServiceBase, IMsWordReportingEngine
 
         switch (report.DesignationArrangement)
         {
-            case DesignationArrangement.Unified:
+            case DesignationArrangement.Stacked:
                 if (currentElementIndex == 0)
                 {
                     return startRow;
@@ -853,7 +852,7 @@ public class DocXReportingEngine : ServiceBase, IMsWordReportingEngine
                 }
 
                 return startRow;
-            case DesignationArrangement.AlternateRows:
+            case DesignationArrangement.StackedOffset:
                 if (currentElementIndex == 0)
                 {
                     return startRow;
@@ -862,7 +861,7 @@ public class DocXReportingEngine : ServiceBase, IMsWordReportingEngine
                 // Uses the immediately preceding element even if it sits in another column, so
                 // rows never overlap across columns.
                 return elements[currentElementIndex - 1].VerticalRange.End + 1;
-            case DesignationArrangement.DesignationOnly:
+            case DesignationArrangement.Transcript:
                 if (currentElementIndex == 0 || el is ObjectionReportTranscriptText)
                 {
                     for (var i = currentElementIndex - 1; i >= 0; i--)
@@ -877,7 +876,7 @@ public class DocXReportingEngine : ServiceBase, IMsWordReportingEngine
                     return startRow;
                 }
 
-                // For other elements in DesignationOnly, the walk goes back through earlier
+                // For other elements in Transcript, the walk goes back through earlier
                 // elements of the same column. It stops at the nearest ObjectionReportDesignation
                 // and takes the lower of that position and the first row found below a later
                 // element, so the element never lands above the nearest same-column element. If no

@@ -4,7 +4,6 @@ using OblaRo.IO;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Threading;
-using OblaRo.Windows;
 using OfficeOpenXml;
 using OfficeOpenXml.Style;
 using System.Text;
@@ -77,22 +76,22 @@ public class EPPlusReportingEngine : ServiceBase, IMsExcelReportingEngine
 		switch (report.DesignationArrangement)
 		{
 			// The first element always starts on the row just after the header.
-			case DesignationArrangement.LongitudinalDesignationOnLeft
+			case DesignationArrangement.Stacked
 				when currentElementIndex == 0:
-			case DesignationArrangement.LongitudinalDesignationOnRight
+			case DesignationArrangement.StackedOffset
 				when currentElementIndex == 0:
-			case DesignationArrangement.Latitudinal
+			case DesignationArrangement.Transcript
 				when currentElementIndex == 0:
 				return startRow;
-			case DesignationArrangement.LongitudinalDesignationOnRight:
+			case DesignationArrangement.StackedOffset:
 				// Here every element simply follows the previous one, whatever its column.
 				return elements[currentElementIndex - 1].VerticalRange.End + 1;
-			case DesignationArrangement.LongitudinalDesignationOnLeft:
-			case DesignationArrangement.Latitudinal:
+			case DesignationArrangement.Stacked:
+			case DesignationArrangement.Transcript:
 			{
 				// Check backwards in the same column; return the row after the previous element,
 				// otherwise return startRow.
-				if (report.DesignationArrangement == DesignationArrangement.LongitudinalDesignationOnLeft ||
+				if (report.DesignationArrangement == DesignationArrangement.Stacked ||
 				    el is ObjectionReportTranscriptText)
 				{
 					for (int i = currentElementIndex - 1; i >= 0; i--)
@@ -211,8 +210,8 @@ public class EPPlusReportingEngine : ServiceBase, IMsExcelReportingEngine
 		int column = GetColumnNumber(el.Column!, report);
 
 		int orig = row;
-		bool longitudinal = report.DesignationArrangement == DesignationArrangement.LongitudinalDesignationOnLeft ||
-		                    report.DesignationArrangement == DesignationArrangement.LongitudinalDesignationOnRight;
+		bool longitudinal = report.DesignationArrangement == DesignationArrangement.Stacked ||
+		                    report.DesignationArrangement == DesignationArrangement.StackedOffset;
 		bool tight   = !longitudinal;
 		bool quotify = !longitudinal;
 		if (tight)
@@ -266,9 +265,9 @@ public class EPPlusReportingEngine : ServiceBase, IMsExcelReportingEngine
 		var col    = el.Column;
 		var fmt    = el.Objection.Side == Models.Party.Plaintiff ? col!.PlaintiffFormat : col!.DefendantFormat;
 		var color  = el.Objection.Side == Models.Party.Plaintiff ? col.PlaintiffColor : col.DefendantColor;
-		var fmtFmt = fmt.Replace($"<{ObjectionReportFieldType.ObjectionRange}>", el.Objection.Range.ToString());
+		var fmtFmt = fmt.Replace($"<{ObjectionReportFieldType.ObjectionToPgLnRange}>", el.Objection.Range.ToString());
 		var cell = worksheet.Cells[row, column];
-		var split = fmtFmt.Split([$"<{ObjectionReportFieldType.ObjectionText}>" ], StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
+		var split = fmtFmt.Split([$"<{ObjectionReportFieldType.Objection}>" ], StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
 		int linePos = 0;
 		int lineW = 30;
 		if (split != null) WriteSplit(split, ref cell, column, ref row, ref linePos, lineW, bold: true, color: color);
@@ -321,9 +320,9 @@ public class EPPlusReportingEngine : ServiceBase, IMsExcelReportingEngine
 		var col    = el.Column;
 		var fmt    = el.Response.Side == Models.Party.Plaintiff ? col!.PlaintiffFormat : col!.DefendantFormat;
 		var color  = el.Response.Side == Models.Party.Plaintiff ? col.PlaintiffColor : col.DefendantColor;
-		var fmtFmt = fmt.Replace($"<{ObjectionReportFieldType.ResponseRange}>", el.Response.Range.ToString());
+		var fmtFmt = fmt.Replace($"<{ObjectionReportFieldType.ResponseToPgLnRange}>", el.Response.Range.ToString());
 		var cell = worksheet.Cells[row, column];
-		var split = fmtFmt.Split([$"<{ObjectionReportFieldType.ResponsePrefix }>"], StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
+		var split = fmtFmt.Split([$"<{ObjectionReportFieldType.Response}>"], StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
 		int linePos = 0;
 		int lineW = 30;
 		if (split != null) WriteSplit(split, ref cell, column, ref row, ref linePos, lineW, bold: true, color: color);
@@ -338,9 +337,9 @@ public class EPPlusReportingEngine : ServiceBase, IMsExcelReportingEngine
 		var col    = el.Column;
 		var fmt    = el.Ruling.Side == Models.Party.Plaintiff ? col!.PlaintiffFormat : col!.DefendantFormat;
 		var color  = el.Ruling.Side == Models.Party.Plaintiff ? col.PlaintiffColor : col.DefendantColor;
-		var fmtFmt = fmt.Replace($"<{ObjectionReportFieldType.RulingRange}>", el.Ruling.Range.ToString());
+		var fmtFmt = fmt.Replace($"<{ObjectionReportFieldType.RulingOnPgLnRange}>", el.Ruling.Range.ToString());
 		var cell = worksheet.Cells[row, column];
-		var split = fmtFmt.Split([$"<{ObjectionReportFieldType.RulingPrefix }>"], StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
+		var split = fmtFmt.Split([$"<{ObjectionReportFieldType.Ruling}>"], StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
 		int linePos = 0;
 		int lineW = 30;
 		if (split != null) WriteSplit(split, ref cell, column, ref row, ref linePos, lineW, bold: true, color: color);
@@ -586,7 +585,7 @@ public class EPPlusReportingEngine : ServiceBase, IMsExcelReportingEngine
 		if (color != null)
 		{
 			// Goes through ARGB to convert from the OblaRo colour to System.Drawing.Color.
-			txt.Color  = System.Drawing.Color.FromArgb(color.Value.ToArgb());
+			txt.Color  = System.Drawing.Color.FromArgb((int)color.Value.Argb);
 		}
 	}
 

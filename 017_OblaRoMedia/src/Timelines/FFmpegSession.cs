@@ -14,6 +14,11 @@ public sealed class FFmpegSessionException : Exception
 {
 	public FFmpegSessionFailure Kind { get; init; }
 
+	public FFmpegSessionException(string message, string arguments, int? exitCode)
+		: this(message, arguments, exitCode, Array.Empty<string>())
+	{
+	}
+
 	public FFmpegSessionException(string message, string arguments, int? exitCode, IReadOnlyList<string> stderrTail, string diagnosticsPath = null)
 		: base(BuildMessage(message, stderrTail, diagnosticsPath))
 	{

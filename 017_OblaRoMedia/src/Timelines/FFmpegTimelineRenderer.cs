@@ -197,13 +197,13 @@ namespace OblaRo.Media.Timelines
             var sound = Path.Combine(temp.Path, "sound.txt");
             // Audio is always joined from its own list; the video list is written only when the
             // profile carries video.
-            File.WriteAllText(sound, TimelineCompiler.JoinList(scenes, withVideo: false));
+            File.WriteAllText(sound, TimelineCompiler.JoinList(scenes, picture: false));
 
             string? picture = null;
             if (profile.HasVideo)
             {
                 picture = Path.Combine(temp.Path, "picture.txt");
-                File.WriteAllText(picture, TimelineCompiler.JoinList(scenes, withVideo: true));
+                File.WriteAllText(picture, TimelineCompiler.JoinList(scenes, picture: true));
             }
 
             var session = CreateSession();
@@ -227,7 +227,7 @@ namespace OblaRo.Media.Timelines
             var session = CreateSession();
             await session.Run(
                     TimelineCompiler.LastFrameArguments(videoPath, outputPath, stage),
-                    outputPath: outputPath, status: status);
+                    expectedDuration: null, outputPath: outputPath, status: status);
         }
 
         internal static void ValidateSources(Timeline timeline)
