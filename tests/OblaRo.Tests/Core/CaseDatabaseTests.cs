@@ -1,0 +1,153 @@
+using Autofac;
+using Microsoft.Data.Sqlite;
+using OblaRo.Collections;
+using OblaRo.Commands;
+using OblaRo.Data;
+using OblaRo.IO;
+using OblaRo.Logging;
+using OblaRo.Models;
+using OblaRo.Services;
+using OblaRo.Settings;
+using OblaRo.Threading;
+
+namespace OblaRo.Tests.Core;
+
+/// <summary>
+/// The case database job behind the licence gate of NewCaseCommand: a case made from the schema,
+/// opened, and records written and read through transactions, over the core's own registration.
+/// </summary>
+public sealed class CaseDatabaseTests : IDisposable
+{
+    /// <summary>The settings class a shell registers; the core's is abstract.</summary>
+    public sealed class ShellAppSettings(ISettingsSerializer serializer, IOblaRoContext context) : AppSettings(serializer, context);
+
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "OblaRo.Tests." + Guid.NewGuid().ToString("N"));
+    private readonly IContainer _container;
+    private readonly IDataContext _data;
+
+    public CaseDatabaseTests()
+    {
+        var builder = new ContainerBuilder();
+        builder.Register(new[] { typeof(ServiceRegistration).Assembly }.AsReadOnlyArray());
+        // What the shell gives beside the core: files and settings; the rest is not used here.
+        builder.RegisterType<FileManager>().As<IFileManager>().SingleInstance();
+        builder.RegisterType<ShellAppSettings>().As<IAppSettings>().SingleInstance();
+        Absent<ICommandManager>(builder);
+        Absent<IKeyHookService>(builder);
+        Absent<ILogger>(builder);
+        Absent<ISystemInfo>(builder);
+        Absent<INavigationService>(builder);
+        Absent<IMainThreadDispatcher>(builder);
+        Absent<ISignatureValidator>(builder);
+        Absent<IAppDiagnostics>(builder);
+        _container = builder.Build();
+        _data = _container.Resolve<IDataContext>();
+    }
+
+    private static void Absent<T>(ContainerBuilder builder) where T : notnull =>
+        builder.Register<T>(_ => throw new NotSupportedException(typeof(T).Name));
+
+    public void Dispose()
+    {
+        _container.Dispose();
+        SqliteConnection.ClearAllPools();
+        if (Directory.Exists(_folder))
+            Directory.Delete(_folder, true);
+    }
+
+    /// <summary>The steps NewCaseCommand takes once its licence gate is passed.</summary>
+    private string NewCase(string name)
+    {
+        var template = Path.Combine(_folder, "template.sqlite");
+        CaseDatabaseSchema.EnsureCaseTemplate(template);
+        var caseFile = Path.Combine(_folder, name, "oc_dbase.sqlite");
+        Directory.CreateDirectory(Path.GetDirectoryName(caseFile)!);
+        File.Copy(template, caseFile);
+        var db = Open(caseFile);
+        Assert.True(db.CheckCanOpen().IsOk);
+        db.Initialize(_data);
+        return caseFile;
+    }
+
+    private ICaseDatabase Open(string caseFile) => _data.GetCaseDatabase(caseFile, _data.AppSettings.Database.Clone(true));
+
+    private void Insert(ICaseDatabase db, params string[] ids)
+    {
+        using var t = db.BeginTransaction();
+        db.Insert(t, _data.RecordSources.Documents,
+            ids.Select(id => (IRecord)new Document(_data) { Id = id, Filename = id + ".pdf" }).ToArray().AsReadOnlyArray());
+        db.CommitTransaction(t);
+    }
+
+    private IReadOnlyArray<IRecord> Select(ICaseDatabase db, IRecordSource source, IRecordRange range)
+    {
+        using var t = db.BeginTransaction(DatabaseAccess.ReadOnly);
+        return db.Select(t, source, range);
+    }
+
+    [Fact]
+    public void ANewCaseOpensAtTheSchemaVersionAndKeepsOnlyCommittedRecords()
+    {
+        var caseFile = NewCase("Alpha");
+
+        var db = Open(caseFile);
+        Assert.True(db.Upgrade(_data, ExecutionStatus.None));
+        var props = Assert.IsType<CaseProperties>(Assert.Single(Select(db, _data.RecordSources.CaseProperties, RecordRange.Default)));
+        Assert.Equal("Alpha", props.Name);
+        Assert.Equal(Constants.CaseDatabaseSchemaVersion, props.Version);
+
+        Insert(db, "ABC-0001");
+        using (var t = db.BeginTransaction())
+            db.Insert(t, _data.RecordSources.Documents, new IRecord[] { new Document(_data) { Id = "ABC-0002" } }.AsReadOnlyArray());
+
+        var read = Select(Open(caseFile), _data.RecordSources.L1Media, RecordRange.Default);
+        var document = Assert.IsType<Document>(Assert.Single(read));
+        // Ids are stored cleaned of their leading zeros.
+        Assert.Equal("ABC-1", document.Id);
+        Assert.Equal("ABC-0001.pdf", document.Filename);
+        Assert.True(document.PrimaryKey > 0);
+        Assert.Single(Select(db, _data.RecordSources.L1Media, new RecordRange(new L1BarcodeFilter("ABC-1"))));
+    }
+
+    [Fact]
+    public void RecordsComeBackInTheOrderAndRangeAsked()
+    {
+        var db = Open(NewCase("Beta"));
+        Insert(db, "K", "L", "M", "N");
+        var source = _data.RecordSources.L1Media;
+
+        // Newest first, the first one skipped and two taken.
+        var range = new RecordRange(null, RecordOrder.ByPrimaryKey(source, isDescending: true), new RangeI(1, 2));
+        Assert.Equal(["M", "L"], Select(db, source, range).Cast<IL1Media>().Select(d => d.Id));
+        Assert.Equal(["K", "L"], Select(db, source, new RecordRange(2)).Cast<IL1Media>().Select(d => d.Id));
+    }
+
+    [Fact]
+    public void UpgradingACaseOfTheVersionBeforeBuildsItsSearchIndex()
+    {
+        var caseFile = NewCase("Gamma");
+        using (var connection = new SqliteConnection($"Data Source={caseFile};Pooling=False"))
+        {
+            connection.Open();
+            using var cmd = connection.CreateCommand();
+            cmd.CommandText = $"DROP TABLE {CaseDatabaseSchema.SearchIndexTable}; DROP TABLE {CaseDatabaseSchema.SearchLogTable}; UPDATE CaseProperties SET Version = '1.19'";
+            cmd.ExecuteNonQuery();
+        }
+
+        var db = Open(caseFile);
+        Assert.True(db.Upgrade(_data, ExecutionStatus.None));
+
+        var props = (CaseProperties)Select(db, _data.RecordSources.CaseProperties, RecordRange.Default)[0];
+        Assert.Equal("1.20", props.Version);
+        using var check = new SqliteConnection($"Data Source={caseFile};Pooling=False");
+        check.Open();
+        using var query = check.CreateCommand();
+        query.CommandText = "SELECT name FROM sqlite_master";
+        using var reader = query.ExecuteReader();
+        var names = new List<string>();
+        while (reader.Read())
+            names.Add(reader.GetString(0));
+        foreach (var name in CaseDatabaseSchema.SearchIndexObjects)
+            Assert.Contains(name, names);
+    }
+}
