@@ -30,8 +30,7 @@ internal static class Mpv
         }
       }
 
-      // Returning zero lets the runtime try its own search for the bare name, which is the only
-      // route on Linux since no candidates exist there.
+      // Returning zero lets the runtime try its own search for the bare name.
       return nint.Zero;
     });
   }
@@ -110,6 +109,7 @@ internal static class Mpv
   /// <summary>
   /// Gets the candidate libmpv file names to try.
   /// Windows: relative path to libmpv folder. macOS: application folder and common Homebrew paths.
+  /// Linux: the system's versioned library name.
   /// </summary>
   private static IEnumerable<string> GetLibMpvCandidates()
   {
@@ -124,6 +124,11 @@ internal static class Mpv
       yield return Path.Combine(AppContext.BaseDirectory, "libmpv.2.dylib");
       yield return "/opt/homebrew/lib/libmpv.dylib";
       yield return "/opt/homebrew/lib/libmpv.2.dylib";
+    }
+    else if (OperatingSystem.IsLinux())
+    {
+      // Debian's libmpv2 installs only the versioned name; libmpv.so comes with libmpv-dev.
+      yield return "libmpv.so.2";
     }
   }
 }

@@ -1124,6 +1124,34 @@ public partial class MpvSessionPlayer
 	/// </summary>
 	internal static byte[] Utf8Z(string value) => Encoding.UTF8.GetBytes(value + '\0');
 
+	/// <summary>
+	/// Queues <c>loadfile</c>; how it goes arrives as StartFile, FileLoaded and VideoReconfig events.
+	/// </summary>
+	private static void SendLoadFile(IntPtr mpv, string path) => SendCommand(mpv, string.Join('\0', "loadfile", path), 0);
+
+	/// <summary>
+	/// Queues a command given as NUL-separated arguments; mpv parses it before returning, and its
+	/// result comes back as a CommandReply event tagged with <paramref name="replyUserData"/>.
+	/// </summary>
+	private static unsafe void SendCommand(IntPtr mpv, string command, ulong replyUserData = SeekReplyUserData)
+	{
+		var args = command.Split('\0').Select(Utf8Z).ToArray();
+		var pins = args.Select(a => GCHandle.Alloc(a, GCHandleType.Pinned)).ToArray();
+		try
+		{
+			var pointers = stackalloc IntPtr[args.Length + 1];
+			for (var i = 0; i < args.Length; i++)
+				pointers[i] = pins[i].AddrOfPinnedObject();
+			pointers[args.Length] = IntPtr.Zero;
+			CheckMpv(Mpv.mpv_command_async(mpv, replyUserData, (IntPtr)pointers), $"mpv_command_async {command.Split('\0')[0]}");
+		}
+		finally
+		{
+			foreach (var pin in pins)
+				pin.Free();
+		}
+	}
+
 	private static void CheckMpv(int result, string operation)
 	{
 		if (result < 0)

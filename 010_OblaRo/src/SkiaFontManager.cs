@@ -42,7 +42,7 @@ public static class SkiaFontManager
     /// <summary>
     /// The family/weight/slant-aware replacement for the convenience properties.
     /// Known families resolve through <see cref="Typefaces"/>;
-    /// <see cref="OblaRo.Media.KnownFontFamily.BarcodeSystem"/> keeps its own embedded face;
+    /// <see cref="OblaRo.Media.KnownFontFamily.Barcode"/> keeps its own embedded face;
     /// unknown families are resolved by name through Skia's font provider.
     /// </summary>
     public static SKTypeface GetTypeface(
@@ -52,7 +52,7 @@ public static class SkiaFontManager
     {
         // The barcode family never goes through Resolve, because its face comes from an embedded
         // resource, not a registered file.
-        if (family.KnownFamily == Media.KnownFontFamily.BarcodeSystem)
+        if (family.KnownFamily == Media.KnownFontFamily.Barcode)
         {
             // With system fonts on, a missing barcode face yields null. Only the browser path
             // substitutes Source Sans.
@@ -189,8 +189,8 @@ public sealed class SkiaTypefaceRegistry
     /// <summary>
     /// Returns null for an unregistered cut or a non-bundled family.
     /// </summary>
-    public SKTypeface Get(Media.KnownFontFamily family, bool bold, bool italic)
-        => FacesOf(family)?[Index(bold, italic)];
+    public SKTypeface Get(Media.KnownFontFamily family, bool isBold, bool isItalic)
+        => FacesOf(family)?[Index(isBold, isItalic)];
 
     /// <summary>
     /// Picks the requested cut, else drops italic, then bold, then takes the

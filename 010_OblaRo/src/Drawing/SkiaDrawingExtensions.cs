@@ -22,7 +22,7 @@ namespace OblaRo.Drawing
         public static SKRoundRect ToSKRoundRect(this RectangularShape rect, float radiusX, float radiusY) => new SKRoundRect(rect.Bounds.ToSKRect(), radiusX, radiusY);
         public static SKColor   ToSKColor(this Color color) => new SKColor(color.R, color.G, color.B, color.A);
         public static SKColor?  ToSKColor(this Color? color) => color == null ? null : color.Value.ToSKColor();
-        public static SKEncodedImageFormat ToSKEncodedImageFormat(this ImageEncoding encoding) => encoding == ImageEncoding.PNG ? SKEncodedImageFormat.Png : SKEncodedImageFormat.Png;
+        public static SKEncodedImageFormat ToSKEncodedImageFormat(this ImageEncoding encoding) => encoding == ImageEncoding.Png ? SKEncodedImageFormat.Png : SKEncodedImageFormat.Png;
 
         public static SKPaint ToSKPaintStroke(this Style style)
         {
@@ -54,7 +54,11 @@ namespace OblaRo.Drawing
         /// Subpixel positioning is on, so glyphs keep fractional x positions rather than snapping
         /// to whole pixels.
         /// </summary>
-        public static SKFont ToSKFont(this TextStyle style) => new SKFont(style.Format.ToSKTypeface(), style.Format.FontSize) { Subpixel = true };
+        /// <summary>
+        /// A missing bundled face falls back to Skia's default one: SkiaSharp draws nothing with a
+        /// null typeface.
+        /// </summary>
+        public static SKFont ToSKFont(this TextStyle style) => new SKFont(style.Format.ToSKTypeface() ?? SKTypeface.Default, style.Format.FontSize) { Subpixel = true };
 
         public static SKBlendMode ToSKBlendMode(this BlendMode b)
         {
@@ -193,9 +197,9 @@ namespace OblaRo.Drawing
         #endregion
 
         /// <summary>
-        /// Only Unorm has a colour type; any other format maps to Unknown.
+        /// Only Rgba8888 has a colour type; any other format maps to Unknown.
         /// </summary>
-        public static SKColorType ToSKColorType(this ImagePixelFormat f) => f == ImagePixelFormat.Unorm ? SKColorType.Rgba8888 : SKColorType.Unknown;
+        public static SKColorType ToSKColorType(this ImagePixelFormat f) => f == ImagePixelFormat.Rgba8888 ? SKColorType.Rgba8888 : SKColorType.Unknown;
 
         public static SKFontStyleWeight ToSKFontWeight(this TextWeight w)
         {
@@ -792,7 +796,7 @@ namespace OblaRo.Drawing
         }
 
 
-        public static IReadOnlyArray<CanvasDrawing> WhereOverlapping(this IEnumerable<CanvasDrawing> other, CanvasDrawing d, OverlapCriteria criteria = OverlapCriteria.Either) => other.WhereOverlapping(d.Bounds, criteria);
+        public static IReadOnlyArray<CanvasDrawing> WhereOverlapping(this IEnumerable<CanvasDrawing> other, CanvasDrawing d, OverlapCriteria criteria = OverlapCriteria.Any) => other.WhereOverlapping(d.Bounds, criteria);
 
         /// <summary>
         /// Evaluates the given collection of <see cref="CanvasDrawing"/> for overlaps using the specified <see cref="Extent"/> bounds and criteria,
@@ -800,9 +804,9 @@ namespace OblaRo.Drawing
         /// </summary>
         /// <param name="items">The collection to filter for overlaps.</param>
         /// <param name="bounds">The bounds to check for overlaps against.</param>
-        /// <param name="criteria">The criteria used to determine overlaps, from <see cref="OverlapCriteria"/>. Default is <see cref="OverlapCriteria.Either"/>.</param>
+        /// <param name="criteria">The criteria used to determine overlaps, from <see cref="OverlapCriteria"/>. Default is <see cref="OverlapCriteria.Any"/>.</param>
         /// <returns>A read-only array of overlapping <see cref="CanvasDrawing"/> items based on the evaluation.</returns>
-        public static IReadOnlyArray<CanvasDrawing> WhereOverlapping(this IEnumerable<CanvasDrawing> items, Extent bounds, OverlapCriteria criteria = OverlapCriteria.Either) =>
+        public static IReadOnlyArray<CanvasDrawing> WhereOverlapping(this IEnumerable<CanvasDrawing> items, Extent bounds, OverlapCriteria criteria = OverlapCriteria.Any) =>
             GetOverlapping(bounds, drawings: new List<CanvasDrawing>(items), criteria);
 
 

@@ -84,7 +84,7 @@ public static class SkiaExtensions {
 		return points.SelectToReadOnly( p => new SKPoint( p.X, p.Y ) );
 	}
 
-	public static SKPath ToSkPath( this IReadOnlyList<Point> points, bool close, bool reverseWinding = false ) {
+	public static SKPath ToSkPath( this IReadOnlyList<Point> points, bool isClosed = true, bool reverseWinding = false ) {
 		var path = new SKPath();
 		// An empty list yields an empty path, and the caller disposes the returned path.
 		if( points.Count == 0 )
@@ -95,7 +95,7 @@ public static class SkiaExtensions {
 		foreach( var point in points.Skip( 1 ) ) {
 			path.LineTo( point.X, point.Y );
 		}
-		if( close )
+		if( isClosed )
 			path.Close();
 
 		return path;

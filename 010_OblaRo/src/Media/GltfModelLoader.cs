@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 
 using SharpGLTF.Schema2;
 
+using OblaRo.Threading;
 using SkiaSharp;
 
 namespace OblaRo.Media;

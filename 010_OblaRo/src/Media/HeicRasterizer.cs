@@ -151,7 +151,7 @@ public class HeicRasterizer : IHeicRasterizer
         return new() { 
             Resolution  = resizedSize, 
             Encoding    = RasterEncoding.Png, 
-            PixelFormat = RasterPixelFormat.Rgba32, 
+            PixelFormat = RasterPixelFormat.Rgba8888, 
             Stream      = stream };
     }
 }

@@ -1,3 +1,4 @@
+using OblaRo.Data;
 using OblaRo.Drawing;
 using OblaRo.Media;
 using OblaRo.Settings;
@@ -41,7 +42,7 @@ namespace OblaRo.Media
                         {
                             Stream = new MemoryStream(bytes),
                             Encoding = RasterEncoding.Png,
-                            PixelFormat = RasterPixelFormat.BGRA8888,
+                            PixelFormat = RasterPixelFormat.Bgra8888,
                             Resolution = new SizeI(original.Width, original.Height)
                         };
                     }
@@ -157,7 +158,7 @@ namespace OblaRo.Media
                                 RegionCrc = crc,
                                 SettingsJson = settings == null
                                     ? ""
-                                    : OblaRo.IO.SerializerExtensions.Serialize(MediaContext.PdfContentSerializer, settings),
+                                    : MediaContext.PdfContentSerializer.Serialize(settings.ToDataObject().ToDataValue()),
                                 PatchPng = EncodePng(patch)
                             };
 

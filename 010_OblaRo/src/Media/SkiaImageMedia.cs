@@ -180,7 +180,7 @@ public class SkiaImageMedia : ImageMedia, ISkiaImageMedia
 				throw new ReferenceRequiredException();
 			try
 			{
-				using (SyncLock.Lock(readOnly: true))
+				using (SyncLock.Lock())
 				{
 					// The newest entry, which is the highest resolution opened; this throws before
 					// any open has succeeded.
@@ -227,6 +227,39 @@ public class SkiaImageMedia : ImageMedia, ISkiaImageMedia
 				return new Color(color.Alpha, color.Red, color.Green, color.Blue);
 			}
 		}
+
+		/// <summary>Pixels are indexed row by row: index = y * Width + x.</summary>
+		public Color GetPixel(int index) => GetPixel(index % Width, index / Width);
+
+		public Color[] GetAllPixels()
+		{
+			var colors = new Color[PixelCount];
+			for (var i = 0; i < colors.Length; i++)
+				colors[i] = GetPixel(i);
+			return colors;
+		}
+
+		public void SetPixel(int index, Color color)
+		{
+			using (SyncLock.Lock())
+				Pixmap.Erase(ToSKColor(color), SKRectI.Create(index % Width, index / Width, 1, 1));
+		}
+
+		public void SetAllPixels(Color color)
+		{
+			using (SyncLock.Lock())
+				Pixmap.Erase(ToSKColor(color));
+		}
+
+		/// <summary>Takes the colors in the order <see cref="GetAllPixels"/> gives them.</summary>
+		public void SetAllPixels(Color[] colors)
+		{
+			Guard.IsTrue(colors.Length == PixelCount);
+			for (var i = 0; i < colors.Length; i++)
+				SetPixel(i, colors[i]);
+		}
+
+		private static SKColor ToSKColor(Color color) => new(color.R, color.G, color.B, color.A);
 
 		protected override void Dispose(bool disposing)
 		{

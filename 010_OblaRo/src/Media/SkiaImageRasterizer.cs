@@ -28,7 +28,7 @@ namespace OblaRo.Media
 			if (_tiffRasterizer.CanHandle(imagePath))
 				return true;
 
-			return imagePath.HasExtension(".jpg", ".jpeg", ".png", ".bmp", ".gif", ".ico", ".webp");
+			return PathHelper.HasExtension(imagePath, ".jpg", ".jpeg", ".png", ".bmp", ".gif", ".ico", ".webp");
 		}
 
 		public bool CanHandle(Stream input)
@@ -83,7 +83,7 @@ namespace OblaRo.Media
 			{
 				Resolution = GetSizeInternal(input),
 				Encoding = encoding,
-				PixelFormat = RasterPixelFormat.Bgra8,
+				PixelFormat = RasterPixelFormat.Bgra8888,
 				Stream = input,
 			};
 		}
@@ -107,7 +107,7 @@ namespace OblaRo.Media
 			{
 				Resolution = GetSizeInternal(ms),
 				Encoding = encoding,
-				PixelFormat = RasterPixelFormat.Bgra8,
+				PixelFormat = RasterPixelFormat.Bgra8888,
 				Stream = ms,
 			};
 		}
@@ -125,7 +125,7 @@ namespace OblaRo.Media
 			// full decode.
 			var pos = stream.Position;
 
-			using var managed = new SKManagedStream(stream, disposeStream: false);
+			using var managed = new SKManagedStream(stream, false);
 			using var codec = SKCodec.Create(managed);
 
 			// An unrecognised stream yields a 0 by 0 size rather than an exception.

@@ -65,7 +65,7 @@ public class SkiaImageToolkit : ServiceBase, IImageToolkit
 			Stream = ms,
 			Resolution = resolution,
 			Encoding = RasterEncoding.Png,
-			PixelFormat = RasterPixelFormat.Rgba8
+			PixelFormat = RasterPixelFormat.Rgba8888
 		};
 	}
 

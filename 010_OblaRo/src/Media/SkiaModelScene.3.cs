@@ -180,7 +180,7 @@ public sealed partial class SkiaModelScene : Disposable, IModelScene
         if (_glDevice.GlContext.IsExtensionSupported("GL_EXT_texture_filter_anisotropic"))
         {
             var supported = 0f;
-            gl.GetFloat(GLEnum.MaxTextureMaxAnisotropy, ref supported);
+            gl.GetFloat(GLEnum.MaxTextureMaxAnisotropy, out supported);
             // Anisotropy is limited to 8 even when the driver allows more. It stays 0 when the
             // extension is missing.
             _maxAnisotropy = Math.Min(8f, supported);
@@ -307,8 +307,8 @@ public sealed partial class SkiaModelScene : Disposable, IModelScene
         }
         _groundCache.Invalidate();
         EnsureShadowMap(gl,
-            Switches.Shadow == Switches.ShadowOption.Off ? MaxSceneCopies
-            : ModelShadowMap.SizeFor(_glDevice.GlContext.Backend == GlBackend.WebGl2));
+            Switches.Shadow == ModelShadowMode.Off ? MaxSceneCopies
+            : ModelShadowMap.SizeFor(_glDevice.GlContext.Backend == GlBackend.Warp));
         _gpuReady = true;
         GrContext.ResetContext();
     }
@@ -536,7 +536,7 @@ public sealed partial class SkiaModelScene : Disposable, IModelScene
         var index = (int)environment;
         if (index < 0 || index >= s_environmentMaps.Length || environment == ModelEnvironment.Custom)
         {
-            index = (int)ModelEnvironment.Neutral;
+            index = (int)ModelEnvironment.StudioSoft;
         }
         if (!s_environmentMaps[index].IsEmpty)
         {
@@ -571,7 +571,7 @@ public sealed partial class SkiaModelScene : Disposable, IModelScene
         var found = ModelEnvironmentMaps.GetCustomEnvironment(path);
         // A failed custom path is cached as the neutral map, so loading is not retried for that
         // path.
-        cached = found is null ? ResolveEnvironmentMap(gl, ModelEnvironment.Neutral) : UploadEnvironment(gl, found);
+        cached = found is null ? ResolveEnvironmentMap(gl, ModelEnvironment.StudioSoft) : UploadEnvironment(gl, found);
         s_customEnvironmentMaps[path] = cached;
         return cached;
     }

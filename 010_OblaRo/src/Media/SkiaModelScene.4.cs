@@ -1,4 +1,3 @@
-using OblaRo.Content;
 using OblaRo.Graphics;
 using SkiaSharp;
 using Silk.NET.OpenGL;
@@ -318,7 +317,7 @@ public sealed partial class SkiaModelScene : Disposable, IModelScene
         // Values of 1 or below mean no anisotropy, so the extension parameter is only set when it
         // has an effect.
         if (anisotropy > 1f)
-            gl.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMaxAnisotropyExt, anisotropy);
+            gl.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMaxAnisotropy, anisotropy);
         gl.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureWrapS, (int)data.WrapS);
         gl.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureWrapT, (int)data.WrapT);
         gl.BindTexture(TextureTarget.Texture2D, 0);

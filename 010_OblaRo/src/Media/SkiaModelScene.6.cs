@@ -515,7 +515,7 @@ public sealed partial class SkiaModelScene : Disposable, IModelScene
     }
 
     /// <summary>One primitive's GPU buffers and material textures.</summary>
-    private readonly partial struct GpuPrimitive : IEquatable<GpuPrimitive>
+    private readonly partial record struct GpuPrimitive : IEquatable<GpuPrimitive>
     {
         public uint Vao { get; init; }
         public uint Vbo { get; init; }

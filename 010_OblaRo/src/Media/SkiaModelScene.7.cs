@@ -4,6 +4,10 @@ public sealed partial class SkiaModelScene: Disposable, IModelScene
 {
   private readonly partial record struct GpuPrimitive
   {
+    private readonly uint afe;
+    private readonly uint aff;
+    private readonly bool afg;
+
     /// <summary>KHR_materials_specular specularTexture, or 0.</summary>
     public uint SpecularTextureId
     {

@@ -496,7 +496,7 @@ public sealed partial class SkiaModelScene : Disposable, IModelScene
     internal IReadOnlyList<ModelPrimitiveData> Primitives => _primitives;
 
     public SKImage EnsureRendered(ModelCamera camera, SizeI viewportPixels, ModelPose? pose = null,
-        ModelEnvironment environment = ModelEnvironment.Studio, string customEnvironment = null)
+        ModelEnvironment environment = ModelEnvironment.StudioSoft, string customEnvironment = null)
     {
         return EnsureRendered(default, camera, viewportPixels, pose, environment, customEnvironment, default);
     }
@@ -540,7 +540,7 @@ public sealed partial class SkiaModelScene : Disposable, IModelScene
     /// its cached frame. Must be called from the dispatcher thread.
     /// </summary>
     public SKImage EnsureRendered(ModelViewportKey viewportKey, ModelCamera camera, SizeI viewportPixels, ModelPose? pose = null,
-        ModelEnvironment environment = ModelEnvironment.Studio, string customEnvironment = null,
+        ModelEnvironment environment = ModelEnvironment.StudioSoft, string customEnvironment = null,
         ModelNodeSet hiddenNodes = default)
     {
         // Normalized before the cache comparison. A non-Custom environment always stores a null
@@ -551,7 +551,7 @@ public sealed partial class SkiaModelScene : Disposable, IModelScene
             // than failing the frame.
             customEnvironment = null;
             if (environment == ModelEnvironment.Custom)
-                environment = ModelEnvironment.Studio;
+                environment = ModelEnvironment.StudioSoft;
         }
         Dispatcher.ThrowIfNotSynchronized();
         if (IsDisposed)

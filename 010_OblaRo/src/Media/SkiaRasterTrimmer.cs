@@ -1,3 +1,4 @@
+using OblaRo.Spatial;
 using SkiaSharp;
 
 namespace OblaRo.Media;
@@ -50,9 +51,9 @@ public sealed class SkiaRasterTrimmer: IRasterTrimmer
   {
     if (raster.Encoding == RasterEncoding.Raw)
     {
-      // Only RGBA raw input is accepted, and it is described to SkiaSharp as premultiplied
-      // Bgra8888 without any channel swap.
-      if (raster.PixelFormat != RasterPixelFormat.RGBA)
+      // Only BGRA raw input, the render target's capture format, is accepted; it is described
+      // to SkiaSharp as premultiplied Bgra8888.
+      if (raster.PixelFormat != RasterPixelFormat.Bgra8888)
         throw new NotSupportedException($"A raw {raster.PixelFormat} raster cannot be trimmed.");
 
       SKImageInfo info = new(raster.Resolution.Width, raster.Resolution.Height, SKColorType.Bgra8888, SKAlphaType.Premul);

@@ -88,7 +88,8 @@ namespace OblaRo.Services
         {
           // Each source file is opened once, however many of its pages are chosen, and it is
           // closed before the next file is opened.
-          var reader = new iTextSharp.text.pdf.PdfReader(outPgGrp.Key, status.CancellationToken);
+          status.CancellationToken.ThrowIfCancellationRequested();
+          var reader = new iTextSharp.text.pdf.PdfReader(outPgGrp.Key);
           try
           {
             foreach (var pg in outPgGrp)

@@ -426,13 +426,13 @@ public class QuestPdfPrinter : IPdfPrinter
 			float left = printBounds.X;
 			switch (label.Position)
 			{
-				case LabelPosition.HorizontalCenterTop:
-				case LabelPosition.HorizontalCenterBottom:
+				case LabelPosition.TopCenter:
+				case LabelPosition.BottomCenter:
 					left = printBounds.Center.X - (text_width / 2);
 					break;
 
-				case LabelPosition.RightTop:
-				case LabelPosition.RightBottom:
+				case LabelPosition.TopRight:
+				case LabelPosition.BottomRight:
 					left = printBounds.Right - text_width;
 					break;
 			}
@@ -440,9 +440,9 @@ public class QuestPdfPrinter : IPdfPrinter
 			float top = printBounds.Y;
 			switch (label.Position)
 			{
-				case LabelPosition.LeftTop:
-				case LabelPosition.RightTop:
-				case LabelPosition.HorizontalCenterTop:
+				case LabelPosition.TopLeft:
+				case LabelPosition.TopRight:
+				case LabelPosition.TopCenter:
 					// A top label reserves its line height from the cell top. Inner bounds shrink
 					// only if that reaches further down than any previous top label, so stacked
 					// top labels do not add up.
@@ -455,9 +455,9 @@ public class QuestPdfPrinter : IPdfPrinter
 					}
 					break;
 
-				case LabelPosition.LeftBottom:
-				case LabelPosition.RightBottom:
-				case LabelPosition.HorizontalCenterBottom:
+				case LabelPosition.BottomLeft:
+				case LabelPosition.BottomRight:
+				case LabelPosition.BottomCenter:
 					top = printBounds.Bottom - text_height;
 					// Bottom labels are handled the same way: the inner bottom moves up to the
 					// label's top, but only if that is higher than the current bottom.

@@ -172,7 +172,7 @@ public class SkiaTranscriptLineRenderer : CaseScopedService, ITranscriptLineRend
             // order.
             for (int i = sceneIndex - 1; i >= 0 && mergeFromPrevious > 0; i--)
             {
-                var previousScene = sceneIndex == 0 ? null : await script.GetChildAt(i, repo);
+                var previousScene = sceneIndex == 0 ? null : await script.GetChildAt(i, repo) as ISceneRecord;
                 var previousScript = previousScene?.Attachment as Designation;
 
                 if (previousScript != null)
@@ -223,7 +223,7 @@ public class SkiaTranscriptLineRenderer : CaseScopedService, ITranscriptLineRend
         {
             for (int i = sceneIndex + 1; i < script.ChildCount && mergeFromNext > 0; i++)
             {
-                var nextScene = sceneIndex == script.ChildCount - 1 ? null : await script.GetChildAt(i, repo);
+                var nextScene = sceneIndex == script.ChildCount - 1 ? null : await script.GetChildAt(i, repo) as ISceneRecord;
                 var nextScript = nextScene?.Attachment as Designation;
 
                 if (nextScript != null)
@@ -641,7 +641,7 @@ public class SkiaTranscriptLineRenderer : CaseScopedService, ITranscriptLineRend
         var videoStartTime = firstRenderLine?.VideoStartTime ?? TimeSpan.Zero;
         // Holds the initial offset from time zero until the first line starts speaking.
         var propertyKeyFrames = new List<AnimatablePropertyKeyFrame<TranscriptLineRender, IBoxed<float>>>() {
-            producerRender.OffsetYAnimation.CreateKeyFrame(Boxed.Box<float>(priorOffset)),
+            producerRender.OffsetYAnimation.CreateKeyFrame(Boxed.Box<float>(priorOffset), TimeSpan.Zero),
             producerRender.OffsetYAnimation.CreateKeyFrame(Boxed.Box<float>(priorOffset), videoStartTime)
         };
 

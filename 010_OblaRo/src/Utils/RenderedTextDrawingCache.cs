@@ -29,9 +29,7 @@ public static class RenderedTextDrawingCache
 
 	private static SKImage CreateRenderedTextDrawing(TextDrawing drawing, Canvas canvas)
 	{
-		TransformationMatrix transform = new TransformationMatrix(
-				Matrix.CreateScaleMatrix(drawing.Transforms.ToResolution.Scale, Spatial.Point.Origin)
-			);
+		Matrix transform = Matrix.CreateScaleMatrix(drawing.Transforms.ToResolution.Scale, Spatial.Point.Origin);
 		TextStyle transformedStyle = (TextStyle)drawing.Style.Transform(transform);
 
 		using SKPaint paint = transformedStyle.ToSKPaint();
@@ -49,7 +47,7 @@ public static class RenderedTextDrawingCache
 		using ICachedSKSurface surface = SKSurfaceCache.GetSKSurface(width, height);
 		SKCanvas skCanvas = surface.Canvas;
 
-		SKMatrix transformMatrix = transform.Inverse.ToSKMatrix();
+		SKMatrix transformMatrix = transform.Invert().ToSKMatrix();
 		skCanvas.SetMatrix(ref transformMatrix);
 
 		surface.Canvas.Clear();

@@ -44,4 +44,10 @@ public interface IAudiovisualEncoder
     /// intact, where a raw byte concatenation of two encoded files of the same codec is invalid.
     /// </summary>
     Task Concatenate(IReadOnlyList<string> inputFilePaths, string outputFilePath, IExecutionStatus status);
+
+    /// <summary>
+    /// Encodes a numbered image sequence (<paramref name="inputPath"/> is a pattern such as
+    /// <c>%09d.png</c>) into a video at <paramref name="param"/>'s frame rate.
+    /// </summary>
+    Task EncodeFramesToVideo(string inputPath, string outputFilePath, AudiovisualEncodingParameters param, IExecutionStatus status);
 }

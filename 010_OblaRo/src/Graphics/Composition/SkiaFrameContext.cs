@@ -3,7 +3,6 @@ using OblaRo.Graphics.Composition;
 using OblaRo.Graphics.Media;
 using OblaRo.Graphics.Rendering;
 using OblaRo.Media;
-using OblaRo.ServiceModel;
 using OblaRo.Spatial;
 using SkiaSharp;
 using System.Diagnostics.CodeAnalysis;
@@ -146,7 +145,7 @@ public sealed class SkiaFrameContext : FrameContext, ISkiaFrameContext
    )
    {
       // Image content takes priority over video and model content for the same visual.
-      if (TryResolveImage(visualId, out var imageResult))
+      if (this.TryResolveImage(visualId, out var imageResult))
       {
          var image = imageResult.Image;
          if (image != null)
@@ -159,7 +158,7 @@ public sealed class SkiaFrameContext : FrameContext, ISkiaFrameContext
                : new SkiaContent.Image(sk);
          }
       }
-      if (TryResolveContent<IPlaybackSource>(visualId, ResourceKind.Texture, out var playbackSource)
+      if (this.TryResolveContent<IPlaybackSource>(visualId, ResourceKind.Fill, out var playbackSource)
        && playbackSource?.Player is ISkiaAudiovisualSessionPlayer player)
       {
          // The set is shared with TakeUndrawnFrames, so each player is rendered or skipped at most
@@ -169,12 +168,12 @@ public sealed class SkiaFrameContext : FrameContext, ISkiaFrameContext
          if (player.CurrentFrameImage is { } skiaFrame)
             return new SkiaContent.Video(skiaFrame);
       }
-      if (TryResolveContent<IModelSource>(visualId, ResourceKind.Texture, out var modelSource)
+      if (this.TryResolveContent<IModelSource>(visualId, ResourceKind.Fill, out var modelSource)
        && modelSource?.Model is SkiaModelScene skiaModel)
       {
          // Out is explicitly allowed to be null; in this case take a default 4:3 landscape viewport.
          var viewport = ResolvedBindings
-                      .FirstOrDefault(b => b.Kind == ResourceKind.Texture
+                      .FirstOrDefault(b => b.Kind == ResourceKind.Fill
                                         && b.Request.VisualId == visualId)
                      ?.Request.KnownOutputResolution;
          // A missing, zero or negative resolution falls back to 1440x1080, a 4:3 landscape
@@ -185,7 +184,7 @@ public sealed class SkiaFrameContext : FrameContext, ISkiaFrameContext
          // A pose needs both an animation index on the descriptor and a playback position from a
          // player bound to the same visual; otherwise the model renders unposed.
          if (media is MediaDescriptor.Model { AnimationIndex: { } animationIndex }
-          && TryResolveContent<IPlaybackSource>(visualId, ResourceKind.Texture, out var animSource)
+          && this.TryResolveContent<IPlaybackSource>(visualId, ResourceKind.Fill, out var animSource)
           && animSource?.Player?.Position is { } animPosition)
             pose = new ModelPose(animationIndex, animPosition);
          // The viewport key includes the current render target, so TryBeginRender must have

@@ -75,6 +75,56 @@ namespace OblaRo.Graphics.Rendering
 		}
 
 		/// <summary>
+		/// Brings up an ES 3 context on a 1x1 pbuffer over a Direct3D 11 device: WARP (software)
+		/// when <paramref name="warp"/> is set, the GPU otherwise. Leaves the context current.
+		/// </summary>
+		private unsafe void CreateOn(bool warp)
+		{
+			int* displayAttribs = stackalloc int[]
+			{
+				Egl.PlatformAngleType, Egl.PlatformAngleTypeD3D11,
+				Egl.PlatformAngleDeviceType, warp ? Egl.PlatformAngleDeviceTypeD3DWarp : Egl.PlatformAngleDeviceTypeHardware,
+				Egl.None,
+			};
+			_display = Egl.GetPlatformDisplayExt(Egl.PlatformAngle, 0, displayAttribs);
+			if (_display == 0)
+				throw Failed("eglGetPlatformDisplayEXT");
+
+			int major, minor;
+			if (Egl.Initialize(_display, &major, &minor) != Egl.True)
+				throw Failed("eglInitialize");
+
+			int* configAttribs = stackalloc int[]
+			{
+				Egl.RedSize, 8, Egl.GreenSize, 8, Egl.BlueSize, 8, Egl.AlphaSize, 8,
+				Egl.DepthSize, 24, Egl.StencilSize, 8,
+				Egl.SurfaceType, Egl.PbufferBit,
+				Egl.RenderableType, Egl.OpenGlEs3Bit,
+				Egl.None,
+			};
+			nint config;
+			int count;
+			if (Egl.ChooseConfig(_display, configAttribs, &config, 1, &count) != Egl.True || count < 1)
+				throw Failed("eglChooseConfig");
+			_config = config;
+
+			int* surfaceAttribs = stackalloc int[] { Egl.Width, 1, Egl.Height, 1, Egl.None };
+			_surface = Egl.CreatePbufferSurface(_display, _config, surfaceAttribs);
+			if (_surface == 0)
+				throw Failed("eglCreatePbufferSurface");
+
+			if (Egl.BindApi(Egl.OpenGlEsApi) != Egl.True)
+				throw Failed("eglBindAPI");
+
+			int* contextAttribs = stackalloc int[] { Egl.ContextClientVersion, 3, Egl.None };
+			_context = Egl.CreateContext(_display, _config, 0, contextAttribs);
+			if (_context == 0)
+				throw Failed("eglCreateContext");
+
+			MakeCurrent();
+		}
+
+		/// <summary>
 		/// Reads the EGL error at once, since a later EGL call would replace it.
 		/// </summary>
 		private static InvalidOperationException Failed(string call)
@@ -170,6 +220,9 @@ namespace OblaRo.Graphics.Rendering
 
 		[DllImport(Library, EntryPoint = "EGL_GetProcAddress")]
 		public static extern nint GetProcAddress([MarshalAs(UnmanagedType.LPStr)] string name);
+
+		[DllImport(Library, EntryPoint = "EGL_GetPlatformDisplayEXT")]
+		public static extern unsafe nint GetPlatformDisplayExt(int platform, nint nativeDisplay, int* attribs);
 
 		[DllImport(Library, EntryPoint = "EGL_Initialize")]
 		public static extern unsafe int Initialize(nint display, int* major, int* minor);

@@ -196,7 +196,7 @@ namespace OblaRo.Graphics.Rendering
 
 			return request switch
 			{
-				GlBackendRequest.Auto => new AngleContextBackend(GlBackendRequest.Angle),
+				GlBackendRequest.Automatic => new AngleContextBackend(GlBackendRequest.Angle),
 
 				GlBackendRequest.Native => new GlfwContextBackend(),
 

@@ -83,6 +83,99 @@ public sealed partial class GlFrameTimer : IDisposable
             (delegate* unmanaged[Stdcall]<uint, uint, ulong*, void>)getUint64);
     }
 
+    private unsafe GlFrameTimer(GL gl, bool disjointAware,
+        delegate* unmanaged[Stdcall]<uint, uint*, void> genQueries,
+        delegate* unmanaged[Stdcall]<uint, uint*, void> deleteQueries,
+        delegate* unmanaged[Stdcall]<uint, uint, void> beginQuery,
+        delegate* unmanaged[Stdcall]<uint, void> endQuery,
+        delegate* unmanaged[Stdcall]<uint, uint, uint*, void> getQueryObjectuiv,
+        delegate* unmanaged[Stdcall]<uint, uint, ulong*, void> getQueryObjectui64v)
+    {
+        _gl = gl;
+        _disjointAware = disjointAware;
+        _genQueries = genQueries;
+        _deleteQueries = deleteQueries;
+        _beginQuery = beginQuery;
+        _endQuery = endQuery;
+        _getQueryObjectuiv = getQueryObjectuiv;
+        _getQueryObjectui64v = getQueryObjectui64v;
+
+        fixed (uint* ids = _ids)
+            _genQueries(QueryCount, ids);
+    }
+
+    /// <summary>
+    /// Starts timing a frame's GL work and returns its tag, or 0 (untimed) while every query of the
+    /// ring is still in flight.
+    /// </summary>
+    public unsafe long Begin()
+    {
+        if (_disposed || _inFrame)
+            return 0;
+
+        Poll();
+        if (Outstanding >= QueryCount)
+            return 0;
+
+        var slot = (int)(_issued % QueryCount);
+        var tag = ++_nextTag;
+        _tags[slot] = tag;
+        _beginQuery(TimeElapsed, _ids[slot]);
+        _inFrame = true;
+        return tag;
+    }
+
+    /// <summary>Ends the query Begin started; nothing happens for an untimed frame.</summary>
+    public unsafe void End()
+    {
+        if (!_inFrame)
+            return;
+
+        _endQuery(TimeElapsed);
+        _inFrame = false;
+        _issued++;
+    }
+
+    /// <summary>
+    /// Moves every finished query, oldest first, to the resolved queue; stops at the first one
+    /// still pending. A result taken while the GPU reports a disjoint event is dropped.
+    /// </summary>
+    private unsafe void Poll()
+    {
+        while (_polled < _issued)
+        {
+            var slot = (int)(_polled % QueryCount);
+            uint available = 0;
+            _getQueryObjectuiv(_ids[slot], QueryResultAvailable, &available);
+            if (available == 0)
+                return;
+
+            ulong nanoseconds = 0;
+            _getQueryObjectui64v(_ids[slot], QueryResult, &nanoseconds);
+            _polled++;
+
+            if (_disjointAware && _gl.GetInteger((GetPName)GpuDisjoint) != 0)
+                continue;
+
+            lock (_resolvedGate)
+                _resolved.Enqueue((_tags[slot], (long)nanoseconds));
+        }
+    }
+
+    /// <summary>Deletes the queries; must run on the context's thread.</summary>
+    public unsafe void Dispose()
+    {
+        if (_disposed)
+            return;
+
+        _disposed = true;
+        if (_inFrame)
+            End();
+
+        fixed (uint* ids = _ids)
+            _deleteQueries(QueryCount, ids);
+    }
+
     /// <summary>Kyselyjä, jotka on julkaistu ja joita ei ole vielä luettu.</summary>
     public int Outstanding => (int)(_issued - _polled);
 

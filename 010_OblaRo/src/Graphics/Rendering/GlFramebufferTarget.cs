@@ -14,7 +14,7 @@ namespace OblaRo.Graphics.Rendering
 	{
 		private readonly IGlRenderDevice _glDevice;
 
-		public GlFramebufferTarget(IGlRenderDevice glDevice, int width, int height, bool withDepth = false)
+		public GlFramebufferTarget(IGlRenderDevice glDevice, int width, int height, bool useDepth = false)
 		{
 			_glDevice = glDevice;
 			Width = width;
@@ -25,7 +25,7 @@ namespace OblaRo.Graphics.Rendering
 			Dispatcher.Invoke(() =>
 			{
 				TextureId = CreateTexture(width, height);
-				FramebufferId = CreateFramebuffer(TextureId, withDepth);
+				FramebufferId = CreateFramebuffer(TextureId, useDepth);
 			});
 		}
 

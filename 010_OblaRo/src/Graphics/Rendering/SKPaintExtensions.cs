@@ -1,4 +1,4 @@
-using OblaRo.Graphics.Brush;
+using static OblaRo.Graphics.Brush;
 using SkiaSharp;
 
 namespace OblaRo.Graphics.Rendering;

@@ -699,7 +699,7 @@ public static class SkiaEffectExtensions
     {
         switch (shape)
         {
-            case SpotlightShape.Ellipse:
+            case SpotlightShape.Round:
                 canvas.DrawSpotlightEllipse(bounds, shadowOpacity);
                 break;
             case SpotlightShape.CrossBeam:

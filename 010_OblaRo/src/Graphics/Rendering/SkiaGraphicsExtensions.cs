@@ -127,8 +127,9 @@ public static class SkiaGraphicsExtensions
     /// Converts a <see cref="TextFormat"/> to an <see cref="SKFont"/>.
     /// </summary>
     /// <param name="format">The text format.</param>
-    /// <returns>The Skia font.</returns>
-    public static SKFont ToSKFont(this TextFormat format) => new(format.ToSKTypeface(), format.FontSize, 1.0f, 0.0f) { Subpixel = true };
+    /// <returns>The Skia font; in Skia's default face when the family's bundled face is missing,
+    /// as SkiaSharp draws nothing with a null typeface.</returns>
+    public static SKFont ToSKFont(this TextFormat format) => new(format.ToSKTypeface() ?? SKTypeface.Default, format.FontSize, 1.0f, 0.0f) { Subpixel = true };
 
     /// <summary>
     /// Converts a <see cref="Geometry"/> to an <see cref="SKPath"/>.

@@ -36,8 +36,8 @@ public static class SkiaRasterDecoder
     {
         var colorType = raster.PixelFormat switch
         {
-            RasterPixelFormat.B8G8R8A8 => SKColorType.Bgra8888,
-            RasterPixelFormat.R8G8B8A8 => SKColorType.Rgba8888,
+            RasterPixelFormat.Bgra8888 => SKColorType.Bgra8888,
+            RasterPixelFormat.Rgba8888 => SKColorType.Rgba8888,
             RasterPixelFormat.A8 => SKColorType.Gray8,
             _ => SKColorType.Unknown
         };

@@ -11,8 +11,6 @@ using OblaRo.Graphics.Composition;
 using OblaRo.Graphics.Media;
 using OblaRo.Logging;
 using OblaRo.Media;
-using OblaRo.Numerics;
-using OblaRo.Runtime;
 using OblaRo.Spatial;
 using OblaRo.Threading;
 using OblaRo.Graphics.Rendering;
@@ -246,12 +244,10 @@ public class SkiaRenderTarget : Disposable, ISkiaRenderTarget, IGpuTimingSource
                         throw new InvalidOperationException("Could not read pixels from SKSurface.");
             }
 
-            // PixelFormat is labeled Rgba8888 while the bytes are BGRA order, so consumers must go
-            // by the stated channel order.
             return new Raster
                    {
                        Encoding    = RasterEncoding.Raw,
-                       PixelFormat = RasterPixelFormat.Rgba8888,
+                       PixelFormat = RasterPixelFormat.Bgra8888,
                        Resolution  = new SizeI(info.Width, info.Height),
                        Stride      = info2.RowBytes,
                        Stream      = new MemoryStream(pixels, false),    // owns the buffer; disposed with the stream

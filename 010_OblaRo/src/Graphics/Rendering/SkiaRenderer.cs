@@ -319,9 +319,9 @@ public class SkiaRenderer : Renderer<ISkiaFrameContext>
         Geometry parentGeometry, bool inPortal, BackdropGroups backdropGroups, FillGroups fillGroups)
     {
         ImmutableArray<Visual> backdropGroupMembers = default;
-        var role = backdropGroups.GetRole(child.Id, ref backdropGroupMembers);
+        var role = backdropGroups.GetRole(child.Id, out backdropGroupMembers);
         ImmutableArray<Visual> fillGroupMembers = default;
-        var fillGroupRole = fillGroups.GetRole(child.Id, ref fillGroupMembers);
+        var fillGroupRole = fillGroups.GetRole(child.Id, out fillGroupMembers);
 
         // Members still record a valid hit geometry, so they stay clickable.
         if (role == BackdropGroupRole.Member || fillGroupRole == FillGroupRole.Member)

@@ -1,8 +1,6 @@
 #region Using Directives
 
 using OblaRo.Graphics;
-using OblaRo.Graphics.Rendering.Participants;
-using OblaRo.Runtime;
 using OblaRo.Threading;
 using SkiaSharp;
 

@@ -6,11 +6,9 @@ using System.Linq;
 
 using OblaRo.Collections;
 using OblaRo.Extensions;
-using OblaRo.Graphics.Brush;
-using OblaRo.Graphics.Geometry;
-using OblaRo.Numerics;
+using static OblaRo.Graphics.Brush;
+using static OblaRo.Graphics.Geometry;
 using OblaRo.Spatial;
-using OblaRo.Spatial.Geometry;
 
 using SkiaSharp;
 
@@ -63,7 +61,7 @@ public static class SkiaSpatialExtensions
     /// <summary>
     /// An empty list gives an empty path, with no MoveTo and no Close.
     /// </summary>
-    public static SKPath ToSKPath(this IReadOnlyList<Point> points, bool close, bool reverseWinding = false)
+    public static SKPath ToSKPath(this IReadOnlyList<Point> points, bool close = false, bool reverseWinding = false)
     {
         var path = new SKPath();
         if (points.Count == 0)

@@ -1,7 +1,7 @@
 using OblaRo.Graphics.Animation;
-using OblaRo.Graphics.Brush;
+using static OblaRo.Graphics.Brush;
 using OblaRo.Graphics.Composition;
-using OblaRo.Graphics.Geometry;
+using static OblaRo.Graphics.Geometry;
 using OblaRo.Graphics.Media.Transcripts;
 using OblaRo.Spatial;
 
@@ -62,7 +62,7 @@ public sealed class SkiaTranscriptFrameStreamer : ITranscriptFrameStreamer
                 new PlaybackClockInfo(
                     clockId,
                     view.Clock,
-                    ClockKind.RangeRoot,
+                    ClockKind.Media,
                     time,
                     null,
                     1,

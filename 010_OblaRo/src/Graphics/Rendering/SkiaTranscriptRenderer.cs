@@ -1,7 +1,7 @@
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using OblaRo.Graphics;
-using OblaRo.Graphics.Brush;
+using static OblaRo.Graphics.Brush;
 using OblaRo.Graphics.Composition;
 using OblaRo.Graphics.Media.Transcripts;
 using OblaRo.Graphics.Text;

@@ -1,4 +1,3 @@
-using OblaRo.Application.Presentation.Services;
 using SkiaSharp;
 
 namespace OblaRo.Presentation.Stamps;
@@ -18,9 +17,9 @@ public sealed class SkiaStampImporter : IStampImporter
     public StampImportResult FromText(TextStampRequest request)
     {
         // A blank or whitespace family name means Source Sans.
-        var family = Media.FontFamily.Create(
+        var family = OblaRo.Media.FontFamily.Create(
             string.IsNullOrWhiteSpace(request.FontFamily)
-                ? Media.FontFamily.SourceSans.PersistedName
+                ? OblaRo.Media.FontFamily.SourceSans.PersistedName
                 : request.FontFamily);
 
         // Only two weights are requested, Bold or Normal.

@@ -1,4 +1,4 @@
-using OblaRo.Graphics.Geometry;
+using static OblaRo.Graphics.Geometry;
 using OblaRo.Spatial;
 using SkiaSharp;
 using System;
