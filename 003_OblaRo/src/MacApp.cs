@@ -90,7 +90,7 @@ public class MacApp<TSetup, TAppContext> : MvxApplication<TSetup, App<TAppContex
                     {
                     }
                     Guard.Break();
-                    MessageBox.Show(owner, ex.Message, "Error");
+                    System.Windows.MessageBox.Show(owner, ex.Message, "Error");
                     Environment.Exit(1);
                 });
             }

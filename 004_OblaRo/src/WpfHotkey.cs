@@ -2,7 +2,6 @@ using OblaRo.Extensions;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows.Input;
-using OblaRo.ObjectModel;
 
 namespace OblaRo;
 

@@ -1,5 +1,4 @@
 using OblaRo.Extensions;
-using OblaRo.ObjectModel;
 using System.Collections.Generic;
 using System.Windows.Input;
 

@@ -10,5 +10,6 @@ public enum StrokeJointStyle
     Round = Rounded,
     Miter,
     Angled = Miter,
+    Mitered = Miter,
     Circular,
 }

@@ -12,5 +12,11 @@ public enum KnownFontFamily
     CourierNew,
     SourceSans,
     TimesNewRoman,
-    Barcode
+    Barcode,
+
+    /// <summary>The WPF resources' name for <see cref="SourceSans"/>.</summary>
+    SourceSansPro = SourceSans,
+
+    /// <summary>The semi-condensed Source Sans family, which WPF takes from the application's resources.</summary>
+    SourceSansProSemiCond = Barcode + 1,
 }

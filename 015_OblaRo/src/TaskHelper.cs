@@ -7,14 +7,18 @@ public static class TaskHelper
     /// after each failure, which <paramref name="onError"/> sees. Past the timeout this throws
     /// <see cref="OperationCanceledException"/>; after the last attempt, the last failure.
     /// </summary>
-    public static async Task InvokeWithRetries(Action action, Action<Exception>? onError = null, int retryMilliseconds = 1000, int timeoutMilliseconds = 10000, int maxAttempts = int.MaxValue)
+    public static Task InvokeWithRetries(Action action, Action<Exception>? onError = null, int retryMilliseconds = 1000, int timeoutMilliseconds = 10000, int maxAttempts = int.MaxValue)
+        => InvokeWithRetries(() => InvokeAndReturnAsTask(action), onError, retryMilliseconds, timeoutMilliseconds, maxAttempts);
+
+    /// <summary>As above, for asynchronous work: each attempt is awaited.</summary>
+    public static async Task InvokeWithRetries(Func<Task> action, Action<Exception>? onError = null, int retryMilliseconds = 1000, int timeoutMilliseconds = 10000, int maxAttempts = int.MaxValue)
     {
         using var timeout = new CancellationTokenSource(timeoutMilliseconds);
         for (var attempt = 1; ; attempt++)
         {
             try
             {
-                action();
+                await action();
                 return;
             }
             catch (Exception ex) when (attempt < maxAttempts)

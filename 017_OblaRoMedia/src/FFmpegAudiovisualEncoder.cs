@@ -383,6 +383,20 @@ public sealed class FFmpegAudiovisualEncoder : ServiceBase, IFFmpegAudiovisualEn
 		return Task.CompletedTask;
 	}
 
+	public Task EncodeFramesToVideo(string inputPath, string outputFilePath, AudiovisualEncodingParameters param, IExecutionStatus status)
+	{
+		var engineParameters = new EngineParameters
+		{
+			InputPaths = inputPath.AsReadOnlyArrayOf(),
+			OutputFile = MediaProvider.GetAudiovisualFile(outputFilePath),
+			Task = FFmpegTask.EncodeImages,
+			ConversionOptions = param
+		};
+
+		FFmpegInvokeInternal(GenerateStartInfo(CommandBuilder.Serialize(engineParameters, MediaContext)), engineParameters, status);
+		return Task.CompletedTask;
+	}
+
 	#region Private Methods
 
 	private static void KillFFmpegProcess(Process? ffmpegProcess)

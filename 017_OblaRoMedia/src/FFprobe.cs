@@ -10,6 +10,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.Json;
+using JsonSerializer = System.Text.Json.JsonSerializer;
 using System.Text.RegularExpressions;
 using System.Threading;
 
@@ -34,7 +35,9 @@ namespace OblaRo.Media
         // last-write time changes.
         private readonly ConcurrentDictionary<string, CachedProbe> _cache = new();
 
-        public FFprobe(AudiovisualProbeSettings settings, Lazy<IOblaRoContext> oblaRoContext) : base(oblaRoContext)
+        // The media context's factory hands the settings on; the services that take the probe
+        // directly (export scheduling and rendering) resolve it without them.
+        public FFprobe(Lazy<IOblaRoContext> oblaRoContext, AudiovisualProbeSettings settings = null) : base(oblaRoContext)
         {
             Settings = settings;
         }

@@ -56,6 +56,9 @@ public abstract class SetupBase<TAppContext>: AppSetup<TAppContext> where TAppCo
             typeof(PdfPigTextExtractor).Assembly // the searchable text extractor
         ];
 
+    /// <summary>Starts the application through the core's <see cref="AppStart"/>: the context's startup runs on the thread pool.</summary>
+    public Task StartAppAsync() => new AppStart(AppContext!).StartAsync();
+
     /// <inheritdoc cref="AppSetup.RegisterServices"/>
     protected override void RegisterServices(ContainerBuilder builder)
     {

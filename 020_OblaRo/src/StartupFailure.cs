@@ -46,9 +46,9 @@ internal static class StartupFailure
         try
         {
             if (owner is { IsVisible: true })
-                _ = MessageBox.Show(owner, Describe(exception), Caption, MessageBoxButton.OK, MessageBoxImage.Error);
+                _ = System.Windows.MessageBox.Show(owner, Describe(exception), Caption, MessageBoxButton.OK, MessageBoxImage.Error);
             else
-                _ = MessageBox.Show(Describe(exception), Caption, MessageBoxButton.OK, MessageBoxImage.Error);
+                _ = System.Windows.MessageBox.Show(Describe(exception), Caption, MessageBoxButton.OK, MessageBoxImage.Error);
         }
         catch
         {

@@ -13,7 +13,7 @@ namespace OblaRo;
 
 /// <summary>The WPF-based platform-specific implementation of <see cref="Application"/> for Windows-based operating systems.</summary>
 /// <remarks>Ensures that an application initialization method is called after the <see cref="Application.MainWindow"/> is loaded.</remarks>
-public class WindowsApp<TSetup, TAppContext> : Application where TSetup: SetupBase<TAppContext>, new()
+public class WindowsApp<TSetup, TAppContext> : System.Windows.Application where TSetup: SetupBase<TAppContext>, new()
                                                                  where TAppContext: class, IAppContext
 {
     /// <summary>Marks the beginning of the host's window, so that only a startup failure shows the startup message.</summary>
@@ -33,7 +33,7 @@ public class WindowsApp<TSetup, TAppContext> : Application where TSetup: SetupBa
         {
             var productName = Globals.Platform.Runtime.GetName(false);
 
-            _ = MessageBox.Show("OblaRo can't start because this version does not work on a 32-bit operating system. OblaRo will now close." + Str.Nl2 + " " + productName);
+            _ = System.Windows.MessageBox.Show("OblaRo can't start because this version does not work on a 32-bit operating system. OblaRo will now close." + Str.Nl2 + " " + productName);
             // The process ends here, so base startup and the splash never run.
             Environment.Exit(1);
         }
@@ -195,7 +195,7 @@ public class WindowsApp<TSetup, TAppContext> : Application where TSetup: SetupBa
                     if (StartupFailure.FindLoadFailure(exception) != null)
                         StartupFailure.Show(exception, owner);
                     else
-                        _ = MessageBox.Show(owner, exception.Message, "Error");
+                        _ = System.Windows.MessageBox.Show(owner, exception.Message, "Error");
 
                     Environment.Exit(0);
                 });

@@ -8,5 +8,10 @@ namespace OblaRo
         Cancel,
         No,
         Yes,
+
+        /// <summary>
+        /// The name the dialogs' confirming buttons use for <see cref="Yes"/>.
+        /// </summary>
+        Ok = Yes,
     }
 }

@@ -133,7 +133,7 @@ public partial class DockManager : ResourceDictionary
 
         // Without the shell window or its screen position, only the size is kept and the window
         // opens where the library puts it.
-        if (Window.GetWindow(pane) is { } shell
+        if (System.Windows.Window.GetWindow(pane) is { } shell
             && WpfOblaRoContext.Instance?.GetWindowPosition(shell) is { } screen)
         {
             var local = pane.TransformToAncestor(shell).Transform(new Point(0, 0));
@@ -167,7 +167,7 @@ public partial class DockManager : ResourceDictionary
             }
 
             if (pane.FindVisualAncestor<PaneToolWindow>() is { } toolWindow
-                && Window.GetWindow(toolWindow) is { } window)
+                && System.Windows.Window.GetWindow(toolWindow) is { } window)
             {
                 timer.Stop();
 

@@ -20,6 +20,23 @@ namespace OblaRo.IO
         {
         }
 
+        /// <summary>
+        /// Whether another handle holds the file: it exists but can't be opened unshared (for
+        /// writing when <paramref name="write"/>).
+        /// </summary>
+        private static bool IsFileLocked(string path, bool write)
+        {
+            try
+            {
+                using var stream = new FileStream(path, FileMode.Open, write ? FileAccess.ReadWrite : FileAccess.Read, FileShare.None);
+                return false;
+            }
+            catch (IOException)
+            {
+                return File.Exists(path);
+            }
+        }
+
         /// <inheritdoc/>
         public override async Task ReplaceWithRetries(string sourcePath, string destinationPath, string destinationBackupPath = null, int retryMilliseconds = 1_000, int timeoutMilliseconds = 10_000)
         {
@@ -39,8 +56,8 @@ namespace OblaRo.IO
             {
                 // Both files are unloaded first because media still open on either path can hold
                 // the file and make the delete or move fail.
-                await MediaContext.UnloadMedia(sourcePath);
-                await MediaContext.UnloadMedia(destinationPath);
+                await MediaContext.Value.UnloadMedia(sourcePath);
+                await MediaContext.Value.UnloadMedia(destinationPath);
 
                 var hasBackup = destinationBackupPath != null;
 

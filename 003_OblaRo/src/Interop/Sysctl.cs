@@ -119,6 +119,42 @@ internal static class Sysctl
         }
     }
 
+    // The raw bytes of a sysctl (a struct such as vm.swapusage), sized by the kernel's own length.
+    public static bool TryGetBytes(string name, out byte[] value)
+    {
+        value = null;
+        var size = (nuint)0;
+
+        try
+        {
+            if (_sysctlbyname.Value(name, IntPtr.Zero, ref size, IntPtr.Zero, (nuint)0) != 0 || size == 0 || size > int.MaxValue)
+            {
+                return false;
+            }
+
+            var buffer = Marshal.AllocHGlobal((IntPtr)(long)size);
+            try
+            {
+                if (_sysctlbyname.Value(name, buffer, ref size, IntPtr.Zero, (nuint)0) != 0)
+                {
+                    return false;
+                }
+
+                value = new byte[(int)size];
+                Marshal.Copy(buffer, value, 0, (int)size);
+                return true;
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(buffer);
+            }
+        }
+        catch (EntryPointNotFoundException)
+        {
+            return false;
+        }
+    }
+
     // String version that returns null on failure.
     public static string GetString(string name) => TryGetString(name, out var value) ? value : null;
 }

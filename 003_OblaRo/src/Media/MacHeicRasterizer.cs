@@ -146,7 +146,7 @@ public class MacHeicRasterizer : IHeicRasterizer
 				{
 					Resolution = size,
 					Encoding = RasterEncoding.Png,
-					PixelFormat = RasterPixelFormat.Rgba,
+					PixelFormat = RasterPixelFormat.Rgba8888,
 					Stream = png,
 				};
 			}

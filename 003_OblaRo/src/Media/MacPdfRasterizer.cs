@@ -157,7 +157,7 @@ public class MacPdfRasterizer : IPdfRasterizer
 					{
 						// This is BGRA in memory with premultiplied alpha, which matches the Bgra
 						// pixel format reported below.
-						var bitmapInfo = CG.kCGBitmapByteOrder32Little | CG.kCGImageAlphaPremultipliedFirst;
+						var bitmapInfo = CG.BitmapInfoBgraPremultiplied;
 						var ctx = CG.CGBitmapContextCreate(
 							pin.AddrOfPinnedObject(), w, px, 8, stride, colorSpace, bitmapInfo);
 						if (ctx == IntPtr.Zero)
@@ -191,7 +191,7 @@ public class MacPdfRasterizer : IPdfRasterizer
 								{
 									Resolution = size,
 									Encoding = RasterEncoding.Raw,
-									PixelFormat = RasterPixelFormat.Bgra,
+									PixelFormat = RasterPixelFormat.Bgra8888,
 									Stride = stride,
 									Stream = raw,
 								};
@@ -208,7 +208,7 @@ public class MacPdfRasterizer : IPdfRasterizer
 								{
 									Resolution = size,
 									Encoding = RasterEncoding.Png,
-									PixelFormat = RasterPixelFormat.Bgra,
+									PixelFormat = RasterPixelFormat.Bgra8888,
 									Stream = png,
 								};
 							}

@@ -40,9 +40,9 @@ public sealed class MacVisionOcrEngine : IOcrEngine
 			width = (int) ImageIO.CGImageGetWidth(image);
 			height = (int) ImageIO.CGImageGetHeight(image);
 
-			var accurate = Vision.RecognizeText(image, Vision.Accurate, languageCorrection: true);
+			var accurate = Vision.RecognizeText(image, Vision.RecognitionLevelAccurate, languageCorrection: true);
 			ct.ThrowIfCancellationRequested();
-			var fast = Vision.RecognizeText(image, Vision.Fast, languageCorrection: false);
+			var fast = Vision.RecognizeText(image, Vision.RecognitionLevelFast, languageCorrection: false);
 
 			var index = 0;
 			foreach (var line in Merge(accurate, fast))
@@ -97,7 +97,7 @@ public sealed class MacVisionOcrEngine : IOcrEngine
 		{
 			Stream = stream,
 			Encoding = RasterEncoding.Png,
-			PixelFormat = RasterPixelFormat.Bgra,
+			PixelFormat = RasterPixelFormat.Bgra8888,
 			Resolution = new SizeI(1700, 2200),
 		};
 		Recognize(raster, ct);
@@ -131,8 +131,8 @@ public sealed class MacVisionOcrEngine : IOcrEngine
 
 		var bitmapInfo = raster.PixelFormat switch
 		{
-			RasterPixelFormat.Rgba => CG.kCGBitmapByteOrder32Big | CG.kCGImageAlphaLast,
-			RasterPixelFormat.Bgra => CG.kCGBitmapByteOrder32Little | CG.kCGImageAlphaPremultipliedFirst,
+			RasterPixelFormat.Rgba8888 => CG.BitmapInfoRgbaLast,
+			RasterPixelFormat.Bgra8888 => CG.BitmapInfoBgraPremultiplied,
 			_ => throw new NotSupportedException($"Raw raster pixel format {raster.PixelFormat} is not supported for OCR."),
 		};
 

@@ -8,7 +8,6 @@ using CynoNor.Xpf.WpfAbstractions;
 using OblaRo.Collections;
 using OblaRo.Commands;
 using OblaRo.Devices;
-using OblaRo.Diagnostics.Exceptions;
 using OblaRo.Drawing.Animation;
 using OblaRo.Extensions;
 using OblaRo.IO;
@@ -31,7 +30,7 @@ public class MacNavigationService : NavigationService, IMacNavigationService
 		Func<IMessageBoxViewModel> messageDialogFactory,
 		Func<IErrorViewModel> errorDetailDialogFactory,
 		Func<IEditColorViewModel> editColorDialogFactory,
-		MvvmCross.Navigation.IMvxNavigationService mvxNavigationService,
+		IViewPresenter presenter,
 		Lazy<IPrintContext> printContext,
 		Lazy<IMainViewModel> mainModel,
 		Lazy<IMediaBarViewModel> mediaBarModel,
@@ -40,7 +39,7 @@ public class MacNavigationService : NavigationService, IMacNavigationService
 		Lazy<ICommandManager> commandManager,
 		Lazy<IOblaRoContext> oblaRoContext,
 		ILifetimeScope lifetimeScope)
-		: base(messageDialogFactory, errorDetailDialogFactory, editColorDialogFactory, mvxNavigationService, mainModel, mediaBarModel, presentation, workspaceManager, commandManager, oblaRoContext, lifetimeScope)
+		: base(messageDialogFactory, errorDetailDialogFactory, editColorDialogFactory, presenter, mainModel, mediaBarModel, presentation, workspaceManager, commandManager, oblaRoContext, lifetimeScope)
 	{
 		_printContext = printContext;
 	}
@@ -240,7 +239,7 @@ public class MacNavigationService : NavigationService, IMacNavigationService
 	#endregion
 
 	#region Binding Updates
-	public override async Task<bool> UpdateBindings(IViewModel viewModel, BindingUpdateDirection direction = BindingUpdateDirection.SourceToTarget | BindingUpdateDirection.TargetToSource)
+	public override async Task<bool> UpdateBindings(IViewModel viewModel, BindingUpdateDirection direction = BindingUpdateDirection.Both)
 	{
 		// None does no work, and a view model whose platform view is not a DependencyObject cannot
 		// be updated; both return false.
@@ -256,7 +255,7 @@ public class MacNavigationService : NavigationService, IMacNavigationService
 		return true;
 	}
 
-	public override async Task<bool> UpdateAllBindings(BindingUpdateDirection direction = BindingUpdateDirection.SourceToTarget | BindingUpdateDirection.TargetToSource)
+	public override async Task<bool> UpdateAllBindings(BindingUpdateDirection direction = BindingUpdateDirection.Both)
 	{
 		var main = this.MainViewModel;
 		if (main is null)
@@ -284,7 +283,7 @@ public class MacNavigationService : NavigationService, IMacNavigationService
 		await Task.Delay(msDelay);
 
 		// Not awaited; the method returns true once the update is queued, not once it finishes.
-		_ = UpdateBindings(viewModel, BindingUpdateDirection.SourceToTarget | BindingUpdateDirection.TargetToSource);
+		_ = UpdateBindings(viewModel, BindingUpdateDirection.Both);
 		return true;
 	}
 	#endregion
@@ -358,7 +357,7 @@ public class MacNavigationService : NavigationService, IMacNavigationService
 	#endregion
 
 	#region Helper Methods
-	private Window? FindOwnerWindow(IViewModel? vm = null)
+	private System.Windows.Window? FindOwnerWindow(IViewModel? vm = null)
 	{
 		// Without an explicit view model, the most recently focused one is used.
 		vm ??= FocusHistory.ReadOnly.LastOrDefault();

@@ -31,6 +31,7 @@ public class MacSystemInfo : MacSystemInfoBase, IMacSystemInfo
     private const byte PciDisplayControllerBaseClass = 0x03; // PCI display controller
     private const int DisplayLinkUsbVendorId = 0x17e9;       // DisplayLink, Inc.
     private const string DisplayLinkManagerBundle = "/Applications/DisplayLink Manager.app";
+    private const string Unknown = "Unknown";
 
     #endregion
 
@@ -171,7 +172,7 @@ public class MacSystemInfo : MacSystemInfoBase, IMacSystemInfo
             return;
         }
 
-        GpuAccelerationStatus = GpuAccelerationStatus.Enabled; // Assume enabled on macOS
+        GpuAccelerationStatus = GpuAccelerationStatus.SupportedAndFullyEnabled; // Assume enabled on macOS
     }
 
     /// <summary>
@@ -253,8 +254,8 @@ public class MacSystemInfo : MacSystemInfoBase, IMacSystemInfo
                 // list briefly empty.
                 using ( DisplaysInternal.BeginNotifySuspensionScope( false ) )
                 {
-                    _ = DisplaysInternal.Clear();
-                    _ = DisplaysInternal.SetItems( displays );
+                    DisplaysInternal.Clear();
+                    DisplaysInternal.SetItems( displays );
                 }
             }
         } ).HandleFaulted( LogAspect.Displays );

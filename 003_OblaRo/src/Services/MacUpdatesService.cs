@@ -91,7 +91,7 @@ public class MacUpdatesService : UpdatesService
             expectedTeamId = ExpectedTeamId
         };
 
-        File.WriteAllText( path, JsonSerializer.Serialize( config ) );
+        File.WriteAllText( path, System.Text.Json.JsonSerializer.Serialize( config ) );
     }
 
     private string GetCurrentBundlePath()

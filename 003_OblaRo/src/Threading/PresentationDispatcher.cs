@@ -11,12 +11,12 @@ namespace OblaRo.Threading;
 public class PresentationDispatcher : WpfDispatcher, IPresentationDispatcher
 {
 	public PresentationDispatcher()
-	  : this(Application.Current.Dispatcher)
+	  : this(System.Windows.Application.Current.Dispatcher)
 	{
 	}
 
 	protected PresentationDispatcher(Dispatcher source)
-	  : base(source, shutdown: false)
+	  : base(source, false)
 	{
 	}
 }

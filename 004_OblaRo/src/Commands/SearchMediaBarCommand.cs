@@ -10,6 +10,8 @@ using System.Windows.Threading;
 
 namespace OblaRo.Commands;
 
+using Application = System.Windows.Application;
+
 [ServiceRegistration(CreationPolicy.NonShared, typeof(ISearchMediaBarCommand))]
 public class SearchMediaBarCommand : SearchMediaBarCommandBase
 {

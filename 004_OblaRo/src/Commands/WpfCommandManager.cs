@@ -13,6 +13,8 @@ using OblaRo.Views.Designations;
 
 namespace OblaRo.Commands
 {
+	using Application = System.Windows.Application;
+
 	public abstract partial class WpfCommandManager : CommandManager
 	{
 		private readonly Func<KeyEventArgs, IWpfHotkey> _wpfHotkeyFactory;

@@ -4,7 +4,7 @@ using System.Windows.Controls;
 
 namespace OblaRo.Controls;
 
-public partial class SimpleErrorDialog : Window, INotifyPropertyChanged
+public partial class SimpleErrorDialog : System.Windows.Window, INotifyPropertyChanged
 {
     private string _message;
     private string _detail;

@@ -5,7 +5,7 @@ using OblaRo.Controls.Images;
 
 namespace OblaRo.Controls;
 
-public partial class SimpleMessageBox : Window, INotifyPropertyChanged
+public partial class SimpleMessageBox : System.Windows.Window, INotifyPropertyChanged
 {
     private string _message;
 

@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using OblaRo.Collections;
+using OblaRo.Collections.Specialized;
 using OblaRo.Extensions;
 using OblaRo.Logging;
 using OblaRo.Models;

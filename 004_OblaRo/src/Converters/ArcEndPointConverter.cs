@@ -5,6 +5,7 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Data;
 using OblaRo.Spatial;
+using Point = System.Windows.Point;
 
 #endregion
 

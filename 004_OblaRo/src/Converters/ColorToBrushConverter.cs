@@ -7,6 +7,8 @@ using System.Windows.Media;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.Graphics;
+using SolidColorBrush = System.Windows.Media.SolidColorBrush;
+using Brush = System.Windows.Media.Brush;
 
 #endregion
 

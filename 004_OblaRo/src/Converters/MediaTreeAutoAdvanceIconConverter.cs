@@ -3,7 +3,6 @@ using OblaRo.Models;
 using System.Globalization;
 using System.Windows.Data;
 
-using static OblaRo.Logging.LogHelper;
 
 namespace OblaRo.Converters;
 
@@ -32,7 +31,7 @@ public class MediaTreeAutoAdvanceIconConverter : IValueConverter
         }
         catch (Exception thrown)
         {
-            _ = Log.Handle(thrown);
+            Log.Handle(thrown);
         }
 
         return null;

@@ -4,7 +4,6 @@ using OblaRo.Models;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Data;
-using static OblaRo.Logging.LogHelper;
 
 namespace OblaRo.Converters;
 
@@ -49,7 +48,7 @@ public class MediaTreeIconConverter : Freezable, IValueConverter
         }
         catch (Exception thrown)
         {
-            _ = Log.Handle(thrown);
+            Log.Handle(thrown);
         }
 
         return null;

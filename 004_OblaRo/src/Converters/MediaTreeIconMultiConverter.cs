@@ -4,7 +4,6 @@ using OblaRo.Logging;
 using OblaRo.Media;
 using OblaRo.Models;
 
-using static OblaRo.Logging.LogHelper;
 
 namespace OblaRo.Converters;
 
@@ -60,7 +59,7 @@ public class MediaTreeIconMultiConverter : IMultiValueConverter
         }
         catch (Exception thrown)
         {
-            _ = Log.Handle(thrown);
+            Log.Handle(thrown);
         }
 
         return null;

@@ -3,7 +3,6 @@ using System.Windows.Data;
 using OblaRo.Extensions;
 using OblaRo.Logging;
 using OblaRo.Models;
-using static OblaRo.Logging.LogHelper;
 using System.Windows.Media;
 using System.Windows.Documents;
 using System.Windows;
@@ -57,7 +56,7 @@ public class MediaTreeInlinesConverter : Freezable, IValueConverter
         }
         catch (Exception thrown)
         {
-            _ = Log.Handle(thrown);
+            Log.Handle(thrown);
         }
 
         return null;
@@ -223,7 +222,7 @@ public class MediaTreeInlinesConverter : Freezable, IValueConverter
         }
 
         // Fallback for all other records, truncated to 200 characters like non-record values.
-        string label = record.GetLabel(settings, pluralize: false);
+        string label = record.GetLabel(settings);
 
         if (label.Length > 200)
         {

@@ -4,7 +4,6 @@ using System.Windows.Documents;
 using OblaRo.Extensions;
 using OblaRo.Logging;
 using OblaRo.Models;
-using static OblaRo.Logging.LogHelper;
 
 namespace OblaRo.Converters;
 
@@ -56,7 +55,7 @@ public class MediaTreeInlinesMultiConverter : IMultiValueConverter
         }
         catch (Exception thrown)
         {
-            _ = Log.Handle(thrown);
+            Log.Handle(thrown);
         }
 
         return null;

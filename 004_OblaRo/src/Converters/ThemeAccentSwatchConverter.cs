@@ -9,6 +9,8 @@ using OblaRo.Extensions;
 using OblaRo.Models;
 
 using Color = OblaRo.Drawing.Color;
+using Brush = System.Windows.Media.Brush;
+using SolidColorBrush = System.Windows.Media.SolidColorBrush;
 
 namespace OblaRo.Converters;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Text;
 using System.Windows.Input;
-using OblaRo.Globals;
+using static OblaRo.Globals;
 using OblaRo.Win32;
 
 namespace OblaRo.Extensions;

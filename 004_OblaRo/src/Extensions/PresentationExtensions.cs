@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
-using OblaRo.Foundation;
 using OblaRo.Controls.Composition;
 using OblaRo.Controls.Drawing;
 using OblaRo.Devices;

@@ -2,7 +2,6 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Concurrency;
 using System.Reactive;
-using OblaRo.Foundation;
 using OblaRo.Graphics.Interaction;
 
 namespace OblaRo.Extensions;

@@ -49,6 +49,9 @@ using TileMode = System.Windows.Media.TileMode;
 using Transform = System.Windows.Media.Transform;
 using Typeface = System.Windows.Media.Typeface;
 using Vector = OblaRo.Spatial.Vector;
+using Window = System.Windows.Window;
+using static OblaRo.Windows.Extensions.TaskExtensions;
+using IWpfWindow = OblaRo.Windows.Controls.IWpfWindow;
 
 namespace OblaRo.Extensions;
 
@@ -1131,7 +1134,7 @@ public static partial class WpfExtensions
     /// </summary>
     public static FontFamily ToFontFamily(this Graphics.Text.TextFormat format)
     {
-        return ResolveFontFamily(format.FontFamily.PersistedName, format.Weight >= TextWeight.W700, format.IsItalic);
+        return ResolveFontFamily(format.FontFamily.PersistedName, format.Weight >= Graphics.Text.TextWeight.Bold, format.IsItalic);
     }
 
     internal static FontFamily ResolveFontFamily(string fontFamilyName, bool isBold, bool isItalic)
@@ -1816,7 +1819,7 @@ public static partial class WpfExtensions
     /// <summary>
     /// Converts the source matrix to a WPF transform.
     /// </summary>
-    public static Transform ToWpfTransform(this Spatial.ITransformationMatrix matrix)
+    public static Transform ToWpfTransform(this IMatrix matrix)
     {
         // WPF's MatrixTransform takes M11, M12, M21, M22, OffsetX, OffsetY in that order. The
         // source's M21 and M12 swap places and M13 and M23 become the offsets, so the source
@@ -2165,6 +2168,18 @@ public static partial class WpfExtensions
     /// <summary>
     /// Tests whether a WPF geometry is hit (either fill or stroke) in the bounds of the specified rectangle.
     /// </summary>
+    /// <summary>
+    /// Whether the hit geometry touches the inside of the geometry.
+    /// </summary>
+    static bool IsFillHit(Geometry geometry, Geometry hitGeometry)
+        => geometry.FillContainsWithDetail(hitGeometry) != IntersectionDetail.Empty;
+
+    /// <summary>
+    /// Whether the hit geometry touches the outline the pen draws; no pen, no outline.
+    /// </summary>
+    static bool IsStrokeHit(Geometry geometry, Geometry hitGeometry, Pen? pen)
+        => pen is not null && geometry.StrokeContainsWithDetail(pen, hitGeometry) != IntersectionDetail.Empty;
+
     public static bool IsHit(this Geometry geometry, Pen pen, Extent hitRect, HittablePart hitPart)
     {
         RectangleGeometry hitGeometry = new(hitRect.ToRect());

@@ -2,7 +2,6 @@ namespace OblaRo.Media;
 
 using Collections;
 using Drawing;
-using FFmpeg;
 using IO;
 using Services;
 using Spatial;

@@ -26,6 +26,8 @@ using OblaRo.Views.Presentation;
 
 namespace OblaRo.Services;
 
+using Application = System.Windows.Application;
+
 public class ViewPresenter : IViewPresenter
 {
     /// <summary>
@@ -321,7 +323,7 @@ public class ViewPresenter : IViewPresenter
             element != main &&
             element is Window window &&
             !window.IsVisible &&
-            element is not PresentationDisplayView)
+            element is not PresentationDisplayViewBase)
         {
             try
             {
@@ -452,7 +454,7 @@ public class ViewPresenter : IViewPresenter
 
     private Window? FindOwner(Window main)
     {
-        var context = WpfOblaRoContext.Instance;
+        var context = IWpfOblaRoContext.Current;
 
         // Prefer the window that OS currently marks as active, or the last window if none is active
         var owners = _shownWindows.Where(s => s.Window.IsVisible).ToList();
@@ -468,7 +470,7 @@ public class ViewPresenter : IViewPresenter
 
     private IDisposable BlockInput(Window dialog, params Window[] windows)
     {
-        var context = WpfOblaRoContext.Instance;
+        var context = IWpfOblaRoContext.Current;
 
         // Distinct makes the common case where the owner is the main window acquire one block
         // instead of two. Disposing the returned action disposes every handle.

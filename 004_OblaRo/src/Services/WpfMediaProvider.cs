@@ -2,7 +2,6 @@ using OblaRo.Commands;
 using OblaRo.Drawing;
 using OblaRo.Drawing.Effects;
 using OblaRo.Drawing.Shapes;
-using OblaRo.Drawing.Text;
 using OblaRo.Extensions;
 using OblaRo.Graphics.Media;
 using OblaRo.Media;
@@ -68,7 +67,7 @@ public class WpfMediaProvider : MediaProvider, IWpfMediaProvider
     /// </summary>
     public override object? GetPlatformDrawing(CanvasDrawing drawing, ICanvasContext canvasContext) => ((IWpfMediaProvider)this).GetPlatformDrawing(drawing, canvasContext);
 
-    public MediaTransform GetPlatformTransform(ITransformationMatrix transform, ICanvasContext canvasContext)
+    public MediaTransform GetPlatformTransform(IMatrix transform, ICanvasContext canvasContext)
     {
         // A null transform renders as identity.
         var media = transform?.ToWpfTransform() ?? MediaTransform.Identity;

@@ -34,7 +34,12 @@ using OblaRo.Win32;
 using Infragistics.Windows.DockManager;
 using SkiaSharp;
 
+using Point = System.Windows.Point;
+using Size = System.Windows.Size;
+
 namespace OblaRo.Services;
+
+using Application = System.Windows.Application;
 
 /// <summary>The WPF platform implementation of the application context.</summary>
 [ServiceRegistration(CreationPolicy.Singleton, typeof(IWpfOblaRoContext), typeof(IOblaRoContext), typeof(IAppContext))]
@@ -75,6 +80,7 @@ public partial class WpfOblaRoContext : OblaRoContext, IWpfOblaRoContext
         // A singleton registration is expected, and the last instance constructed becomes
         // Instance.
         Instance = this;
+        IWpfOblaRoContext.Current = this;
 
         RegisterAssembly<WpfOblaRoContext>(); // Register this assembly.
 

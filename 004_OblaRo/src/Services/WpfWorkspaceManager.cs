@@ -10,6 +10,7 @@ using System.Windows.Threading;
 using Infragistics.Windows.DockManager;
 using Commands;
 using OblaRo;
+using OblaRo.Collections;
 using OblaRo.Extensions;
 
 [ServiceRegistration(CreationPolicy.SingleInstance, new[] { typeof(IWorkspaceManager) })]
@@ -55,7 +56,7 @@ public class WpfWorkspaceManager : WorkspaceManager
         {
             // Cancellation that was not ours (e.g. an inner task was already cancelled);
             // missing the workspace is not fatal, so log it instead of crashing the app.
-            Log.Warning($"Workspace load of '{path}' was aborted by a cancellation the command did not request.", exception: oce.ToString());
+            Log.Warning($"Workspace load of '{path}' was aborted by a cancellation the command did not request.", details: oce.ToString());
             return false;
         }
         catch (Exception e)
@@ -96,7 +97,7 @@ public class WpfWorkspaceManager : WorkspaceManager
         catch (OperationCanceledException oce)
         {
             // Cancellation that was not ours; missing the workspace is not fatal.
-            Log.Warning($"Workspace save to '{path}' was aborted by a cancellation the command did not request.", exception: oce.ToString());
+            Log.Warning($"Workspace save to '{path}' was aborted by a cancellation the command did not request.", details: oce.ToString());
             return false;
         }
         catch (Exception e)

@@ -3,8 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
-using OblaRo.Attributes;
-using OblaRo.Foundation.Input;
 using OblaRo.ViewModels;
 
 namespace OblaRo.Views;

@@ -1,4 +1,3 @@
-using OblaRo.Attributes;
 using OblaRo.Extensions;
 using OblaRo.ViewModels;
 

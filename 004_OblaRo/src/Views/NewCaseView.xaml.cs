@@ -1,4 +1,6 @@
-using OblaRo.Attributes;
+using System.Windows;
+using OblaRo.Extensions;
+using OblaRo.Logging;
 using OblaRo.ViewModels;
 
 namespace OblaRo.Views;
@@ -9,6 +11,11 @@ public partial class NewCaseView : NewCaseViewBase
     public NewCaseView( )
     {
         InitializeComponent( );
+    }
+
+    private void HandleBrowseClick( object sender, RoutedEventArgs e )
+    {
+        ViewModel?.BrowseForCaseFolder( ).HandleFaulted( LogAspect.View );
     }
 }
 

@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using System.Windows;
-using OblaRo.Attributes;
 using OblaRo.ViewModels;
 
 namespace OblaRo.Views;

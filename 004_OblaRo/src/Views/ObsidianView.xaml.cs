@@ -1,4 +1,3 @@
-using OblaRo.Attributes;
 using OblaRo.ViewModels;
 
 namespace OblaRo.Views;

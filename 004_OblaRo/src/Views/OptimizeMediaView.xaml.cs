@@ -1,5 +1,4 @@
 using System.Windows;
-using OblaRo.Attributes;
 using OblaRo.Media;
 using OblaRo.ViewModels;
 

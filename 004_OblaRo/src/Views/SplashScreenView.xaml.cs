@@ -1,9 +1,10 @@
-using OblaRo.Globals.Platform;
+using static OblaRo.Globals;
 using OblaRo.Graphics;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using System.Windows.Shell;
 using System.Windows.Threading;
+using System.Windows;
 
 namespace OblaRo.Views;
 
@@ -17,7 +18,7 @@ public partial class SplashScreenView : SplashScreenViewBase
     {
         // A zero caption height leaves no system drag strip. It is applied only on the Microsoft
         // WPF runtime.
-        if (Runtime.IsMicrosoftWpf)
+        if (Platform.Runtime.IsMicrosoftWpf)
         {
             WindowChrome chrome = new WindowChrome { CaptionHeight = 0 };
             WindowChrome.SetWindowChrome(this, chrome);

@@ -3,6 +3,7 @@ using OblaRo.ViewModels;
 using System.ComponentModel;
 using System.Windows.Automation.Peers;
 using System.Windows.Input;
+using System.Windows.Controls;
 
 namespace OblaRo.Views;
 

@@ -1,4 +1,6 @@
 using OblaRo.ViewModels;
+using System.Windows;
+using System.Windows.Controls;
 
 namespace OblaRo.Views;
 

@@ -1,5 +1,6 @@
 using OblaRo.Graphics;
 using System.Windows.Media.Animation;
+using System.Windows;
 
 namespace OblaRo.Views;
 

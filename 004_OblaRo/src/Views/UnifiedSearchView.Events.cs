@@ -2,6 +2,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using OblaRo.Extensions;
+using OblaRo.Logging;
 using OblaRo.ViewModels;
 using UserControl = System.Windows.Controls.UserControl;
 
@@ -112,5 +114,13 @@ public partial class UnifiedSearchView : UnifiedSearchViewBase
     {
         if (ResultsList.SelectedItem is { } selected)
             ResultsList.ScrollIntoView(selected);
+    }
+
+    /// <summary>
+    /// Runs the selected result; the view model closes the palette first.
+    /// </summary>
+    private static void ExecuteSelectedVM(IUnifiedSearchViewModel vm)
+    {
+        vm.ExecuteSelected().HandleFaulted(LogAspect.UnifiedSearch);
     }
 }

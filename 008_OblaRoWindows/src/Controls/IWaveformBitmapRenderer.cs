@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Media.Imaging;
+using OblaRo.Media;
 using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Spatial;

@@ -1,4 +1,5 @@
 using System;
+using System.Windows;
 using System.Windows.Threading;
 
 namespace OblaRo.Windows.Controls;
@@ -17,4 +18,13 @@ public interface IWpfWindow
 	///   Gets the window's native handle.
 	/// </summary>
 	IntPtr Hwnd { get; }
+
+	double Left { get; set; }
+	double Top { get; set; }
+	double Width { get; set; }
+	double Height { get; set; }
+	WindowState WindowState { get; set; }
+	ResizeMode ResizeMode { get; set; }
+
+	void Close();
 }

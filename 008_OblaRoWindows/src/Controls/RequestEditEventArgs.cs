@@ -4,9 +4,7 @@ using Windows = System.Windows;
 using Media = System.Windows.Media;
 
 using OblaRo.Extensions;
-using OblaRo.Media.MediaEditor;
 using OblaRo.Models;
-using OblaRo.Platforms;
 using OblaRo.Spatial;
 
 

@@ -15,6 +15,12 @@ using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.Settings;
 using OblaRo.Windows.Extensions;
+using Brush = System.Windows.Media.Brush;
+using Canvas = System.Windows.Controls.Canvas;
+using Color = System.Windows.Media.Color;
+using SolidColorBrush = System.Windows.Media.SolidColorBrush;
+using OblaRo.Controls;
+using OblaRo.Logging;
 
 /// <summary>
 /// Slider whose Value, Minimum and Maximum are in seconds; Minimum and Maximum track ViewRange, so
@@ -420,6 +426,17 @@ protected override void OnRender(DrawingContext drawingContext) {
             context.DrawRectangle(rangeBorderBrush, null, bottomBorderRect);
         }
     }
+}
+
+/// <summary>
+/// Lays out a tick label in the style's font.
+/// </summary>
+private static FormattedText FormatText(TextStyle style, String text, Brush brush, Double pixelsPerDip) {
+    TextFormat format = style.Format;
+    Typeface typeface = new Typeface(string.IsNullOrEmpty(format.FontFamily) ? SystemFonts.MessageFontFamily : new FontFamily(format.FontFamily),
+        FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
+    return new FormattedText(text, System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typeface,
+        format.FontSize > 0 ? format.FontSize : 12, brush, pixelsPerDip);
 }
 
 private String FormatTickLabel(TimeSpan t, Double tickIntervalMs) {

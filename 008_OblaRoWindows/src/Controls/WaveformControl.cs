@@ -9,7 +9,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 
 using OblaRo.Extensions;
-using OblaRo.Platforms;
 using OblaRo.Spatial;
 using OblaRo.Windows.Extensions;
 
@@ -356,7 +355,7 @@ namespace OblaRo.Windows.Controls
             public bool IsEquivalent(string source, TimeSpan duration, Aspect aspect)
             {
                 if (Source == source && Range.Duration.IsEquivalent(duration))
-                    return Size.Aspect.IsEquivalent(aspect, Spatial.Tolerance.Offset(0.1f));
+                    return Size.Aspect.IsEquivalent(aspect, Tolerance.Offset(0.1f));
 
                 return false;
             }
@@ -364,7 +363,7 @@ namespace OblaRo.Windows.Controls
             public bool IsEquivalent(string source, TimeRange range, Aspect aspect)
             {
                 if (Source == source && Range.IsEquivalent(range))
-                    return Size.Aspect.IsEquivalent(aspect, Spatial.Tolerance.Offset(0.1f));
+                    return Size.Aspect.IsEquivalent(aspect, Tolerance.Offset(0.1f));
 
                 return false;
             }

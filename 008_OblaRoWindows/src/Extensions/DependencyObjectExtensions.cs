@@ -250,14 +250,14 @@ namespace OblaRo.Windows.Extensions
         /// <summary>
         /// Pushes pending edits from every open window of the application into their sources.
         /// </summary>
-        public static void UpdateBindingSources(this Application application)
+        public static void UpdateBindingSources(this System.Windows.Application application)
         {
             foreach (Window w in application.Windows)
             {
                 w.UpdateBindingSources();
             }
         }
-        public static void UpdateBindingTargets(this Application application)
+        public static void UpdateBindingTargets(this System.Windows.Application application)
         {
             foreach (Window w in application.Windows)
             {

@@ -1,5 +1,5 @@
 using OblaRo.Extensions;
-using OblaRo.Windows.Win32;
+using OblaRo.Win32;
 using System.Text;
 using System.Windows.Input;
 

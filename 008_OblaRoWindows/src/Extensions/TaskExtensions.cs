@@ -1,4 +1,5 @@
 using OblaRo.Extensions;
+using OblaRo.Logging;
 using System.Threading.Tasks;
 using System.Windows.Threading;
 

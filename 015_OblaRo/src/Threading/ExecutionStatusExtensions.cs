@@ -9,10 +9,10 @@ public static class ExecutionStatusExtensions
     /// Sets progress to <paramref name="done"/> of <paramref name="total"/>, e.g. 3 of 4 gives
     /// 0.75; a total of zero or less leaves progress alone.
     /// </summary>
-    public static void SetPercentComplete(this IExecutionStatus status, int done, int total)
+    public static void SetPercentComplete(this IExecutionStatus status, float done, float total)
     {
         if (total > 0)
-            status.PercentComplete = (float)done / total;
+            status.PercentComplete = done / total;
     }
 
     public static void SetPercentComplete(this IExecutionStatus status, float percentComplete)

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Shell;
 using OblaRo.Extensions;
-using OblaRo.Globals.Platform;
 using OblaRo.Devices;
 using OblaRo.Spatial;
 
@@ -19,7 +18,7 @@ public partial class LoadingWindow : MvxWindow, ILoadingWindow
     {
         // On windows the window needs to be transparent so that it looks like
         // a floating window
-        if (Runtime.IsMicrosoftWpf)
+        if (Globals.Platform.Runtime.IsMicrosoftWpf)
         {
             WindowChrome windowChrome = new WindowChrome { CaptionHeight = 0 };
             WindowChrome.SetWindowChrome(this, windowChrome);

@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
-using OblaRo.Globals.Platform;
 using OblaRo.IO;
 
 [ServiceRegistration(CreationPolicy.Instanced, typeof(IMdbWriter))]

@@ -10,7 +10,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.VisualBasic.FileIO;
 using OblaRo.Extensions;
-using OblaRo.Globals.Platform;
 using OblaRo.IO;
 using OblaRo.Logging;
 using static OblaRo.Guard;
@@ -163,18 +162,18 @@ public class MdbReader : Disposable, IMdbReader
             return actualLength;
 
         var isFieldOffsetTooLarge = fieldOffset > int.MaxValue / 2;
-        IsFalse(isFieldOffsetTooLarge, then: LogLevel.Error);
+        IsFalse(isFieldOffsetTooLarge, priorityIfFail: LogLevel.Error);
 
         // Get the HEX physical offset.
         var hexOffset = (int)(fieldOffset * 2);
 
         // This is untrusted data, must be handled without error
-        IsBetween(0, hexString.Length - 1, hexOffset, then: LogLevel.Error);
+        IsBetween(0, hexString.Length - 1, hexOffset, priorityIfFail: LogLevel.Error);
 
         // Likewise, we need to know we cannot return more bytes than
         // we got to make this library safe.
         var isBufferLongEnough = bufferoffset + length <= buffer.Length;
-        IsTrue(isBufferLongEnough, then: LogLevel.Error);
+        IsTrue(isBufferLongEnough, priorityIfFail: LogLevel.Error);
 
         // Start at the offset
         var stringOffset = hexOffset;
@@ -360,7 +359,7 @@ public class MdbReader : Disposable, IMdbReader
     private void ExportDatabase()
     {
         // The export tool is chosen by process architecture from the install folder.
-        var exePath = System.IO.Path.Combine(FileManager.Paths.InstallFolder, "mdb-export-" + Runtime.GetArchitectureName(true), "mdb-export");
+        var exePath = System.IO.Path.Combine(FileManager.Paths.InstallFolder, "mdb-export-" + Globals.Platform.Runtime.GetArchitectureName(true), "mdb-export");
 
         var startInfo = new ProcessStartInfo
         {

@@ -1,6 +1,7 @@
 using System.Printing;
 using System.Text;
 using OblaRo.Printing;
+using PageOrientation = OblaRo.Models.PageOrientation;
 
 namespace OblaRo.Extensions;
 

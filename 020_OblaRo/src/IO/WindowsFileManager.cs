@@ -104,7 +104,7 @@ public class WindowsFileManager : FileManager
 		string relativePath = Path.GetFullPath(path).Substring(Path.GetPathRoot(path).Length);
 
 		path = Path.Combine(netPath.ToString().TrimEnd(), relativePath);
-		uncPath = FileManager.TrimPath(path);
+		uncPath = TrimPath(path);
 		return true;
 	}
 

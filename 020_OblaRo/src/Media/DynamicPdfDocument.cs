@@ -12,6 +12,7 @@ namespace OblaRo.Media;
 /// the rasterizer, and the last one disposes both. Pages are cached by page number for the life of
 /// the document.
 /// </summary>
+[ServiceRegistration(CreationPolicy.PerDependency, typeof(IImageablePdfDocument))]
 public class DynamicPdfDocument : FileBase, IImageablePdfDocument
 {
     private readonly ReferenceCounter _referenceCounter;

@@ -13,6 +13,7 @@ namespace OblaRo.Media;
 /// One page of a DynamicPdfDocument. Each call takes its own reference on the document for as long
 /// as the call runs.
 /// </summary>
+[ServiceRegistration(CreationPolicy.PerDependency, typeof(IImageablePdfPage))]
 public class DynamicPdfPage : MediaFile<IImageMedia>, IImageablePdfPage
 {
     private Size? _size;
@@ -130,7 +131,7 @@ public class DynamicPdfPage : MediaFile<IImageMedia>, IImageablePdfPage
             {
                 Resolution = MediaContext.ImageToolkit.Rasterizer.GetSize(memoryStream),
                 Encoding = RasterEncoding.Png,
-                PixelFormat = RasterPixelFormat.Bgra,
+                PixelFormat = RasterPixelFormat.Bgra8888,
                 Stream = memoryStream
             };
 

@@ -214,8 +214,8 @@ public sealed class WindowsOcrEngine : IOcrEngine
         var height = raster.Resolution.Height;
         var channels = raster.PixelFormat switch
         {
-            RasterPixelFormat.Bgra => 4,
-            RasterPixelFormat.Rgba => 4,
+            RasterPixelFormat.Bgra8888 => 4,
+            RasterPixelFormat.Rgba8888 => 4,
             RasterPixelFormat.Rgb => 3,
             RasterPixelFormat.Grayscale => 1,
             _ => throw new NotSupportedException($"Raw raster pixel format {raster.PixelFormat} is not supported for OCR."),
@@ -248,11 +248,11 @@ public sealed class WindowsOcrEngine : IOcrEngine
 
                 switch (raster.PixelFormat)
                 {
-                    case RasterPixelFormat.Bgra:
+                    case RasterPixelFormat.Bgra8888:
                         // BGRA source bytes already match the target order.
                         source.Slice(from, 4).CopyTo(target.Slice(to, 4));
                         break;
-                    case RasterPixelFormat.Rgba:
+                    case RasterPixelFormat.Rgba8888:
                         target[to] = source[from + 2];
                         target[to + 1] = source[from + 1];
                         target[to + 2] = source[from];

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
@@ -126,7 +127,7 @@ public partial class WindowsGpuPreferenceStore : IGpuPreferenceStore
                 break;
             // A Specific choice with a blank adapter id drops to the default branch and is written
             // as GpuPreference=0.
-            case GpuPreferenceMode.Specific when !string.IsNullOrWhiteSpace(preference.AdapterId):
+            case GpuPreferenceMode.SpecificAdapter when !string.IsNullOrWhiteSpace(preference.AdapterId):
                 // The adapter id is stored trimmed and upper-cased, the same form
                 // AdapterIdFromPnpDeviceId returns.
                 entries.Add(new(AdapterName, preference.AdapterId!.Trim().ToUpperInvariant()));

@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using Microsoft.Win32;
 using OblaRo.Models;
+using OblaRo.Threading;
 using OblaRo.ViewModels;
 using System.Text.RegularExpressions;
 

@@ -19,7 +19,7 @@ public class PresentationDispatcher : WpfDispatcher, IPresentationDispatcher
     /// </summary>
     public PresentationDispatcher()
         : this(Globals.IsUISingleThreadedOnly ?
-            Application.Current.Dispatcher : StartDispatcher("OblaRo Presentation Thread"))
+            System.Windows.Application.Current.Dispatcher : StartDispatcher("OblaRo Presentation Thread"))
     {
     }
 

@@ -594,7 +594,7 @@ public abstract class CommandBase : ObservableObject, ICommandBase
 
 public static class CommandExtensions
 {
-	public static bool TrySetHotkey(this ICommand c, string hotkey, bool isDefault, bool forceUnsetReadOnly = false)
+	public static bool TrySetHotkey(this ICommand c, string hotkey, bool isDefault = true, bool forceUnsetReadOnly = false)
 	{
 		try
 		{

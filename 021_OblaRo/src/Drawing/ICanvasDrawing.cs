@@ -230,7 +230,12 @@ public enum HittablePart
     /// </summary>
     Fill = 1 << 0,
     Stroke = 1 << 1,
-    Any = Fill | Stroke
+    Any = Fill | Stroke,
+
+    // The names the WPF hit tests use.
+    Body = Fill,
+    Outline = Stroke,
+    All = Any
 }
 
 /// <summary>

@@ -9,5 +9,6 @@ public enum StrokeJointStyle
     Rounded,
     Angled,
     Round = Rounded,
-    Miter = Angled
+    Miter = Angled,
+    Mitered = Angled
 }

@@ -15,7 +15,19 @@ public enum TextWeight
     Bold = 700,
     ExtraBold = 800,
     Black = 900,
-    ExtraBlack = 1000
+    ExtraBlack = 1000,
+
+    // The numeric names the WPF font mapping uses.
+    W100 = Thin,
+    W200 = ExtraLight,
+    W300 = Light,
+    W400 = Normal,
+    W500 = Medium,
+    W600 = SemiBold,
+    W700 = Bold,
+    W800 = ExtraBold,
+    W900 = Black,
+    W1000 = ExtraBlack
 }
 
 public enum TextAlign

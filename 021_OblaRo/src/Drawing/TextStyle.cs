@@ -75,6 +75,15 @@ namespace OblaRo.Drawing
       }
     }
 
+    /// <summary>
+    /// The font size of <see cref="Format"/>.
+    /// </summary>
+    public float FontSize
+    {
+      get => Format.FontSize;
+      set => Format.FontSize = value;
+    }
+
     private TextFormat _format;
   }
 }

@@ -27,10 +27,10 @@ public class AudioVisualEncodingParametersDto : CreateableDto< AudiovisualEncodi
   public AudioVisualEncodingParametersDto( AudiovisualEncodingParameters s )
     : base( s )
   {
-    this.VideoMaxLines = s.VideoMaxLines.Create();
-    this.AudioEncoding = s.AudioEncoding.Create();
-    this.VideoEncoding = s.VideoEncoding.Create();
-    this.Format = s.Format.Create();
+    this.VideoMaxLines = Dto.Create( s.VideoMaxLines );
+    this.AudioEncoding = Dto.Create( s.AudioEncoding );
+    this.VideoEncoding = Dto.Create( s.VideoEncoding );
+    this.Format = Dto.Create( s.Format );
 
     // One option is made per key in s.Options, so names are unique when saved.
     var options = new List< OptionDto< string > >();

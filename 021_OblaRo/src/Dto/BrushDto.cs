@@ -48,7 +48,7 @@ namespace OblaRo.Dto
 
             if (s is IHasViewport hasViewport)
             {
-                Viewport = new ViewportDto(hasViewport.Viewport);
+                Viewport = new Drawing.ViewportDto(hasViewport.Viewport);
             }
 
             if (s is MediaBrush mediaBrush)
@@ -126,7 +126,7 @@ namespace OblaRo.Dto
         public GradientStopDto[]? Stops { get; set; }
         public PatternElementDto[]? Parts { get; set; }
         public ValueDto<float>? RotationDegrees { get; set; }
-        public ViewportDto? Viewport { get; set; }
+        public Drawing.ViewportDto? Viewport { get; set; }
 
         #endregion
     }

@@ -276,9 +276,9 @@ public static class DtoHelper
             MediaId = source.Barcode,
         };
 
-    public static TreatmentDto CreateTreatmentDto(IAnnotationRecord source)
+    public static Drawing.TreatmentDto CreateTreatmentDto(IAnnotationRecord source)
     {
-        TreatmentDto? dto = null;
+        Drawing.TreatmentDto? dto = null;
 
         // A missing saved file is tolerated only for a clip whose file is not required. Any other
         // case throws InvalidOperationException.
@@ -286,7 +286,7 @@ public static class DtoHelper
         {
             if (!source.IsTreatmentFileRequired() && source is Clip clip)
             {
-                dto = new TreatmentDto(clip);
+                dto = new Drawing.TreatmentDto(clip);
                 path = source.GetAbsoluteFilePath();
             }
             else
@@ -294,7 +294,7 @@ public static class DtoHelper
         }
 
         if (dto == null)
-            dto = XmlUtil.Load<TreatmentDto>(path);
+            dto = XmlUtil.Load<Drawing.TreatmentDto>(path);
 
         var fill = dto.Media?.Style?.Fill;
         // The rotation comes from the parent's attributes, not from the saved file.

@@ -34,7 +34,7 @@ namespace OblaRo.Dto
             // Value is a plain string rather than a wrapper, so CopyTo judges its presence by a
             // null check.
             this.Value = s.Value;
-            this.TextStyle = new Drawing.StyleDto(s.TextStyle);
+            this.TextStyle = new StyleDto(s.TextStyle);
         }
 
         /// <summary>
@@ -78,6 +78,6 @@ namespace OblaRo.Dto
         /// <summary>
         /// Gets or sets the style of text to use when printing the field.
         /// </summary>
-        public Drawing.StyleDto TextStyle { get; set; }
+        public StyleDto TextStyle { get; set; }
     }
 }

@@ -93,8 +93,8 @@ namespace OblaRo.Dto
                     reader.Read();
 
                 // A further end element is read only when it carries the option's own name, so a
-                // parent's end element is never consumed here.
-                if (reader.Name == n)
+                // parent's end element, or a next option's start element, is never consumed here.
+                if (reader.NodeType == XmlNodeType.EndElement && reader.Name == n)
                     reader.ReadEndElement();
             }
            

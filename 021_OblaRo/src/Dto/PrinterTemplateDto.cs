@@ -26,7 +26,7 @@ namespace OblaRo.Dto
         public PrinterTemplateDto(PrintTemplate s)
         {
             // A template without a border exports no Border element.
-            this.Border = s.Border != null ? new Drawing.StrokeDto(s.Border) : null;
+            this.Border = s.Border != null ? new StrokeDto(s.Border) : null;
             this.Gap = Dto.Create(s.Gap);
             this.Orientation = Dto.Create(s.Orientation);
             this.ColumnCount = Dto.Create(s.ColumnCount);
@@ -81,7 +81,7 @@ namespace OblaRo.Dto
         /// <summary>
         /// Gets or sets the label border style.
         /// </summary>        
-        public Drawing.StrokeDto Border { get; set; }
+        public StrokeDto Border { get; set; }
 
         /// <summary>
         /// Gets or sets the gap size.

@@ -40,7 +40,7 @@ public class SceneTreatmentDto : DataTransferObject<IAnnotationRecord>
     public string Ocz { get; set; }
 
     [XmlElement("OblaRoMediaTreatment")]
-    public TreatmentDto Treatment { get; set; }
+    public Drawing.TreatmentDto Treatment { get; set; }
 
     /// <summary>
     /// Only the nested Treatment reaches the destination. Flags, order, barcode and data are not

@@ -20,6 +20,21 @@ public enum AnnouncementPriority
     /// Reserved for critical prompts and problems; use sparingly.
     /// </summary>
     Error,
+
+    /// <summary>
+    /// Below ordinary status, such as a mode change; announced after everything else.
+    /// </summary>
+    Low,
+
+    /// <summary>
+    /// The WPF announcer's name for <see cref="Status"/>.
+    /// </summary>
+    Normal = Status,
+
+    /// <summary>
+    /// The WPF announcer's name for <see cref="Important"/>.
+    /// </summary>
+    High = Important,
 }
 
 /// <summary>

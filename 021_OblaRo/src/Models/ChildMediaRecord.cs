@@ -321,7 +321,8 @@ public abstract class ChildMediaRecord<TSelf, TAttr, TParent, TChild>
     protected override void UnbindParent(TParent parent)
     {
         base.UnbindParent(parent);
-        parent.BarcodeChanged -= HandleParentBarcodeChanged;
+        if (parent != null)
+            parent.BarcodeChanged -= HandleParentBarcodeChanged;
     }
 
     /// <summary>

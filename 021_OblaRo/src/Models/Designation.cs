@@ -8,7 +8,7 @@ namespace OblaRo.Models;
 /// A designation: a run of transcript lines of a deposition segment, with the video time they
 /// play (its limit) and its links to exhibits.
 /// </summary>
-public class Designation : L3Media<Designation, DesignationAttributes, DepositionSegment, Link>, IClipRecord
+public class Designation : L3MediaWithFile<Designation, DesignationAttributes, DepositionSegment, Link>, IClipRecord
 {
     private Limit? _limit;
 

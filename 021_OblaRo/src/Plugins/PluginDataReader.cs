@@ -56,7 +56,7 @@ public class PluginDataReader : IPluginDataReader
     /// <summary>
     /// The open case's identity: whether a case is open, and its name.
     /// </summary>
-    /// <returns>A UTF-8 JSON string - <c>{"case": bool, "case_name": string|null}</c>.</returns>
+    /// <returns>A UTF-8 JSON string - <c>{"isOpen": bool, "name": string|null}</c>.</returns>
     public string CaseInfoJson()
     {
         // When no case is open this returns a JSON answer rather than throwing. It is the one
@@ -64,11 +64,11 @@ public class PluginDataReader : IPluginDataReader
         if (!_caseProvider.TryHold(out ICaseContext? heldCase))
         {
             // The explicit string? cast gives the anonymous type a nullable string member, so
-            // case_name serialises as JSON null.
-            return JsonSerializer.Serialize(new { @case = false, case_name = (string?)null }, JsonOptions);
+            // name serialises as JSON null.
+            return JsonSerializer.Serialize(new { isOpen = false, name = (string?)null }, JsonOptions);
         }
         using ICaseContext caseContext = heldCase;
-        return JsonSerializer.Serialize(new { @case = true, case_name = caseContext.CaseName }, JsonOptions);
+        return JsonSerializer.Serialize(new { isOpen = true, name = caseContext.CaseName }, JsonOptions);
     }
 
     /// <summary>Case record (§3.5.2): any case record, by Iris id or system barcode.</summary>

@@ -9,5 +9,11 @@ public enum BindingUpdateDirection
     None,
     UpdateViewModelFromView,
     UpdateViewFromViewModel,
-    Both
+    Both,
+
+    /// <summary>
+    /// The names the WPF binding helpers use: the sources are the view models, the targets the views.
+    /// </summary>
+    TowardsSources = UpdateViewModelFromView,
+    TowardsTargets = UpdateViewFromViewModel,
 }

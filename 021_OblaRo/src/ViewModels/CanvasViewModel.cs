@@ -33,6 +33,7 @@ public abstract class CanvasViewModel : CloseableViewModelBase, ICanvasViewModel
         ReadOnlyArray.AsReadOnlyArray(new[] { 0.25f, 0.5f, 0.75f, 1f, 1.25f, 1.5f, 2f });
 
     private ICanvasList _content;
+    private IPresentationHost _contentHost;
     private Size _availableSize;
     private Size _availableResolution;
     private IScaleTranslateMatrix _transformToScreen = ScaleTranslateMatrix.Identity;
@@ -102,10 +103,6 @@ public abstract class CanvasViewModel : CloseableViewModelBase, ICanvasViewModel
 
         // Subclasses see the host bind before their own constructor body runs.
         ContentHost = host;
-        if (host is not null)
-        {
-            BindHost(host);
-        }
 
         RefreshModelRenderQualities();
     }
@@ -951,7 +948,30 @@ public abstract class CanvasViewModel : CloseableViewModelBase, ICanvasViewModel
         }
     }
 
-    public IPresentationHost ContentHost { get; }
+    /// <summary>
+    /// The host the pane renders through. Replacing it moves the pane's handlers to the new host.
+    /// </summary>
+    public IPresentationHost ContentHost
+    {
+        get => _contentHost;
+        set
+        {
+            if (!Notifier.SetProperty(ref _contentHost, value, out var previous))
+            {
+                return;
+            }
+
+            if (previous is not null)
+            {
+                UnbindHost(previous);
+            }
+
+            if (value is not null)
+            {
+                BindHost(value);
+            }
+        }
+    }
 
     public ICanvas ActiveCanvas => Content?.ActiveCanvas;
 

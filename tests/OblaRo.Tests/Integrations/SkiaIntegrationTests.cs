@@ -62,7 +62,7 @@ public sealed class SkiaIntegrationTests : IDisposable
     }
 
     /// <summary>The shell's context: files only.</summary>
-    private static IOblaRoContext Context(ICaseContext? openCase = null) => Fake.Of<IOblaRoContext>(
+    internal static IOblaRoContext Context(ICaseContext? openCase = null) => Fake.Of<IOblaRoContext>(
         ("FileManager", _ => new FileManager(null!, null!, null!, null!)),
         ("Case", _ => Fake.Of<ICaseProvider>(("TryHold", args =>
         {
@@ -291,13 +291,10 @@ public sealed class SkiaIntegrationTests : IDisposable
     }
 
     /// <summary>
-    /// The objection report for one designation of two transcript lines and a defendant's
-    /// objection: a cover with the title and the highlighter's name, then the table with the
-    /// column headers, a heading row, the lines in order and the objection beside them. A report
-    /// already on disk is not overwritten.
+    /// The objection report for one designation of two transcript lines (12:3 and 12:4 of SMITH
+    /// JOHN's deposition) with a defendant's objection, in a designations and an objections column.
     /// </summary>
-    [Fact]
-    public async Task WritesThePdfObjectionReportForADesignationList()
+    internal static ObjectionReport DesignationListReport()
     {
         var data = Fake.Of<IDataContext>();
         var deposition = new Deposition(data) { Id = "SMITH JOHN" };
@@ -308,6 +305,7 @@ public sealed class SkiaIntegrationTests : IDisposable
         {
             CoverPage = new ReportCoverPageOptions { Title = "Smith Objections" },
             DesignationArrangement = DesignationArrangement.Stacked,
+            Script = Fake.Of<IScriptRecord>(("Id", _ => "S-1"), ("Name", _ => "Smith")),
         };
         report.Columns.Add(designations);
         report.Columns.Add(objections);
@@ -324,6 +322,19 @@ public sealed class SkiaIntegrationTests : IDisposable
             Objection = new Remark { Range = new PageLineRange(12, 3, 12, 4), Text = "Hearsay", Side = Party.Defendant },
         });
         report.Elements.Add(block);
+        return report;
+    }
+
+    /// <summary>
+    /// The objection report for one designation of two transcript lines and a defendant's
+    /// objection: a cover with the title and the highlighter's name, then the table with the
+    /// column headers, a heading row, the lines in order and the objection beside them. A report
+    /// already on disk is not overwritten.
+    /// </summary>
+    [Fact]
+    public async Task WritesThePdfObjectionReportForADesignationList()
+    {
+        var report = DesignationListReport();
         var engine = Build(b =>
         {
             b.RegisterInstance(Context());

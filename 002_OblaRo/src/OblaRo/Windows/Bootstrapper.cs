@@ -10,13 +10,15 @@ using System.Security.Policy;
 using System.Text;
 using System.Threading;
 using System.Windows;
-using OblaRo.Windows.Controls;
+using OblaRo.Controls;
 using Task = System.Threading.Tasks.Task;
 
 namespace OblaRo.Windows
 {
 	internal static class Bootstrapper
 	{
+#if NETFRAMEWORK
+		// Separate app domains exist only on .NET Framework; the program starts through StartLegacy.
 		/// <summary>
 		/// Initializes a new app domain and loads and executes the specified entry point.
 		/// </summary>
@@ -78,6 +80,7 @@ namespace OblaRo.Windows
 				HandleError(ex);
 			}
 		}
+#endif
 
 		/// <summary>
 		/// Executes the specified entry point in the default app domain.
@@ -177,7 +180,7 @@ namespace OblaRo.Windows
 				info = info.Substring(0, 1000) + "...";
 			}
 
-			MessageBox.Show(info, $"Critical Error");
+			System.Windows.MessageBox.Show(info, $"Critical Error");
 		}
 
 		/// <summary>

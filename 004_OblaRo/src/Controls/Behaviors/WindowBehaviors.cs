@@ -8,7 +8,7 @@ namespace OblaRo.Controls.Behaviors;
 /// <summary>
 /// Provides optional behaviors for a <see cref="Window"/>.
 /// </summary>
-public class WindowBehaviors : Behavior<Window>
+public class WindowBehaviors : Behavior<System.Windows.Window>
 {
     public static readonly DependencyProperty ResizeConstraintProperty =
         DependencyProperty.Register(

@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
 using OblaRo.Drawing;
-using OblaRo.Drawing.Text;
 using OblaRo.Extensions;
 using OblaRo.Logging;
 using OblaRo.Spatial;

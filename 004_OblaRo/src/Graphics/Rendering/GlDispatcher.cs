@@ -4,14 +4,6 @@ using OblaRo.Threading;
 namespace OblaRo.Graphics.Rendering;
 
 /// <summary>
-/// Contract for a dedicated WPF dispatcher used for OpenGL
-/// rendering operations.
-/// </summary>
-public interface IGlDispatcher : IDispatcher
-{
-}
-
-/// <summary>
 /// A dedicated WPF dispatcher thread for OpenGL rendering.
 /// </summary>
 [OblaRo.ServiceRegistration(CreationPolicy.Singleton, typeof(IGlDispatcher))]

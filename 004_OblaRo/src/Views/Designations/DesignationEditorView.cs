@@ -2,9 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
-using System.Reactive;
-using System.Reactive.Disposables;
-using System.Reactive.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -13,10 +10,10 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Threading;
 using OblaRo.Collections;
+using OblaRo.Collections.Specialized;
 using OblaRo.Controls;
 using OblaRo.Controls.Composition;
 using OblaRo.Extensions;
-using OblaRo.Foundation.Mathematics;
 using OblaRo.Logging;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.Designations;
@@ -74,7 +71,95 @@ namespace OblaRo.Views.Designations
             await Task.Delay(500);
             await Dispatcher.InvokeAsync(() =>
             {
+                // Only a press that is still held after 500 ms starts playing; a release or a
+                // newer press in the meantime changes _mouseDownTime.
+                if (_mouseDownTime != time || ViewModel is not IDesignationEditorViewModel viewModel)
+                {
+                    return;
+                }
+
+                _playingByLongPress = true;
+                viewModel.BeginHoldToPlay().HandleFaulted();
             });
+        }
+
+        /// <summary>
+        /// Holding the button plays until it is released; the release ends the hold.
+        /// </summary>
+        private void HandleSeekForwardSmallPreviewMouseDown(object sender, MouseButtonEventArgs e)
+        {
+            if (e.ChangedButton != MouseButton.Left || sender is not UIElement button)
+            {
+                return;
+            }
+
+            DateTime time = DateTime.Now;
+            _mouseDownTime = time;
+            button.PreviewMouseUp += HandleSeekForwardSmallPreviewMouseUp;
+            PlayWhileLongPressed(time).HandleFaulted();
+        }
+
+        private void HandleSeekForwardSmallPreviewMouseUp(object sender, MouseButtonEventArgs e)
+        {
+            ((UIElement)sender).PreviewMouseUp -= HandleSeekForwardSmallPreviewMouseUp;
+            _mouseDownTime = null;
+            if (_playingByLongPress)
+            {
+                _playingByLongPress = false;
+                ViewModel?.EndHoldToPlay().HandleFaulted();
+            }
+        }
+
+        private void HandleEditStartPageLineClick(object sender, RoutedEventArgs e)
+        {
+            ViewModel?.EditStartPageLine().HandleFaulted();
+        }
+
+        private void HandleEditStopPageLineClick(object sender, RoutedEventArgs e)
+        {
+            ViewModel?.EditStopPageLine().HandleFaulted();
+        }
+
+        private void SaveZoomButton_Click(object sender, RoutedEventArgs e)
+        {
+            ViewModel?.SaveZoom().HandleFaulted();
+        }
+
+        /// <summary>
+        /// The save command runs from the button's binding; a link label still being edited is
+        /// committed first, so the save sees it.
+        /// </summary>
+        private void HandleTuneSaveClick(object sender, RoutedEventArgs e)
+        {
+            LinksGrid.CommitEdit(DataGridEditingUnit.Row, true);
+        }
+
+        private void HandleAddLinkClick(object sender, RoutedEventArgs e)
+        {
+            e.Handled = true;
+            AddLinkAndBeginEdit().HandleFaulted();
+        }
+
+        /// <summary>
+        /// Insert adds a link and opens it for editing; Escape cancels an edit in progress.
+        /// </summary>
+        private void HandleLinksGridPreviewKeyDown(object sender, KeyEventArgs e)
+        {
+            if (sender is not DataGrid grid)
+            {
+                return;
+            }
+
+            if (e.Key == Key.Insert)
+            {
+                e.Handled = true;
+                AddLinkAndBeginEdit().HandleFaulted();
+            }
+            else if (e.Key == Key.Escape && _editingCell != null)
+            {
+                _editingCell = null;
+                grid.CancelEdit();
+            }
         }
 
         private Task AddLinkAndBeginEdit()
@@ -240,7 +325,7 @@ namespace OblaRo.Views.Designations
                 grid.ScrollIntoView(itemVm);
                 grid.FindVisualChildren<TextBox>(t => t.IsVisible && t.Name == "PART_LinkedLabel")
                     .FirstOrDefault()?.Focus();
-            }).HandleFaulted();
+            }).Task.Unwrap().HandleFaulted();
         }
 
         private void LinksGrid_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)

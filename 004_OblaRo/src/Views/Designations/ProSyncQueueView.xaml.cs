@@ -1,3 +1,10 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+
+using OblaRo.Controls;
+using OblaRo.Extensions;
+
 namespace OblaRo.Views.Designations;
 
 [ServiceRegistration(CreationPolicy.Isolated)]

@@ -1,8 +1,16 @@
 namespace OblaRo.Views.Designations;
 
 using System.ComponentModel;
-using System.Reactive.Linq;
 using System.Runtime.CompilerServices;
+using OblaRo.Utils;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Threading;
+
+using Microsoft.Xaml.Behaviors;
+
+using OblaRo.Extensions;
 
 using ViewModels.Designations;
 
@@ -150,6 +158,35 @@ public partial class TranscriptLineViewModelBehaviors : Behavior<RichTextBox>, I
     }
 
     private bool IsUpdatingLines { get; set; }
+
+    /// <summary>
+    /// Writes the box's text back into the line, marking it modified when the text changed.
+    /// </summary>
+    private void UpdateLinesFromText()
+    {
+        if (AssociatedObject?.Document is not FlowDocument doc || GetLine() is not ITranscriptLineViewModel line || line.Item is null)
+        {
+            return;
+        }
+
+        string text = new TextRange(doc.ContentStart, doc.ContentEnd).Text.TrimEnd('\r', '\n');
+        if (text == (line.Item.Text ?? string.Empty))
+        {
+            return;
+        }
+
+        IsUpdatingLines = true;
+        try
+        {
+            line.Item.Text = text;
+            line.IsTextModified = true;
+            line.RaisePropertyChanged();
+        }
+        finally
+        {
+            IsUpdatingLines = false;
+        }
+    }
 
     public bool IsNotifyingSynchronously => Notifier.IsNotifyingSynchronously;
 }

@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using OblaRo.Collections;
 using OblaRo.Controls;
 using OblaRo.Controls.Drawing;
 using OblaRo.Extensions;
@@ -160,6 +161,18 @@ public partial class TranscriptSyncherView : TranscriptSyncherViewBase {
 
     private void Scrubber_DragCompleted(object sender, DragCompletedEventArgs e) {
         ViewModel?.TimelineModel.EndScrub();
+    }
+
+    private void TranscriptGrid_MouseDoubleClick(object sender, MouseButtonEventArgs e) {
+        if (ViewModel is { } viewModel) {
+            _ = SeekToAndPlay(viewModel);
+        }
+    }
+
+    private void PART_Time_PreviewMouseDown(object sender, MouseButtonEventArgs e) {
+        if ((sender as FrameworkElement)?.DataContext is ITranscriptLineViewModel line) {
+            ViewModel?.SelectLine(line);
+        }
     }
 
     private void TranscriptGrid_ScrollChanged(object sender, ScrollChangedEventArgs e) {

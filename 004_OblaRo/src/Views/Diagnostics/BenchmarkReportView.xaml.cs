@@ -1,6 +1,4 @@
 using System.Windows;
-using OblaRo.Applications;
-using OblaRo.Applications.Windows;
 
 namespace OblaRo.Views.Diagnostics;
 

@@ -1,4 +1,3 @@
-using OblaRo.Applications.Windows;
 using OblaRo.ViewModels.Diagnostics;
 
 namespace OblaRo.Views.Diagnostics;

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using Infragistics.Windows;
 using Infragistics.Windows.DockManager;
 using ICSharpCode.AvalonEdit;
-using ICSharpCode.AvalonEdit.Folding;
 using ICSharpCode.AvalonEdit.Highlighting;
 
 using OblaRo;

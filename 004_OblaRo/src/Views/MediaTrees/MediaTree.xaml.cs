@@ -1,3 +1,13 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Data;
+using System.Windows.Input;
+
+using OblaRo.Collections;
+using OblaRo.Controls;
+using OblaRo.ViewModels;
+using OblaRo.ViewModels.MediaTrees;
+
 namespace OblaRo.Views.MediaTrees;
 
 /// <summary>

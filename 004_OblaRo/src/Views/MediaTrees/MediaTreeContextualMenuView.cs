@@ -1,3 +1,10 @@
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+
+using OblaRo.Commands;
+using OblaRo.ViewModels.MediaTrees;
+
 namespace OblaRo.Views.MediaTrees;
 
 /// <summary>

@@ -1,3 +1,5 @@
+using System.Windows.Controls;
+
 namespace OblaRo.Views.MediaTrees;
 
 /// <summary>

@@ -1,3 +1,5 @@
+using OblaRo.ViewModels.MediaTrees;
+
 namespace OblaRo.Views.MediaTrees;
 
 [ServiceRegistration(CreationPolicy.Isolated)]

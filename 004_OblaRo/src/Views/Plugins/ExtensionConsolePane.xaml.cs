@@ -38,6 +38,52 @@ public partial class ExtensionConsolePane : UserControl
             OutputScroll.ScrollToEnd();
     }
 
+    /// <summary>
+    /// With the list open, Up and Down move through it, Enter or Tab inserts the pick and Escape
+    /// closes it. Otherwise Enter evaluates the input, Up and Down walk the history, Ctrl+Space
+    /// opens the list and Escape clears the input.
+    /// </summary>
+    private void HandleInputKeyDown(object sender, KeyEventArgs e)
+    {
+        if (CompletionPopup.IsOpen)
+        {
+            switch (e.Key)
+            {
+                case Key.Up: MoveSelection(-1); e.Handled = true; return;
+                case Key.Down: MoveSelection(1); e.Handled = true; return;
+                case Key.Enter or Key.Tab: InsertSelectedCompletion(); e.Handled = true; return;
+                case Key.Escape: CloseCompletion(); e.Handled = true; return;
+            }
+        }
+
+        if (Model is not { } model) return;
+        switch (e.Key)
+        {
+            case Key.Enter when Keyboard.Modifiers == ModifierKeys.None:
+                e.Handled = true;
+                _ = model.Evaluate();
+                break;
+            case Key.Up:
+                e.Handled = true;
+                model.HistoryPrevious();
+                InputBox.CaretIndex = InputBox.Text.Length;
+                break;
+            case Key.Down:
+                e.Handled = true;
+                model.HistoryNext();
+                InputBox.CaretIndex = InputBox.Text.Length;
+                break;
+            case Key.Space when Keyboard.Modifiers == ModifierKeys.Control:
+                e.Handled = true;
+                ShowCompletion();
+                break;
+            case Key.Escape:
+                e.Handled = true;
+                model.Input = string.Empty;
+                break;
+        }
+    }
+
     private void HandleInputTextInput(object sender, TextCompositionEventArgs e)
     {
         if (e.Text.Length == 0) return;

@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using OblaRo.Extensions;
 using OblaRo.ViewModels.Preferences;
 
@@ -18,6 +19,24 @@ namespace OblaRo.Views.Preferences
 
         private static IKeyboardPreferencesViewModel? OwnerOf(object sender)
             => (sender as FrameworkElement)?.DataContext as IKeyboardPreferencesViewModel;
+
+        /// <summary>A double-clicked hotkey opens the hotkey editor for it.</summary>
+        private void HandleHotkeyDoubleClick(object sender, MouseButtonEventArgs e) {
+            e.Handled = EditSelectedHotkey(sender);
+        }
+
+        /// <summary>Enter on a selected hotkey opens the hotkey editor for it.</summary>
+        private void HandleHotkeyKeyDown(object sender, KeyEventArgs e) {
+            if (e.Key == Key.Enter) {
+                e.Handled = EditSelectedHotkey(sender);
+            }
+        }
+
+        private static bool EditSelectedHotkey(object sender) {
+            if (sender is not ListBox { SelectedItem: CommandHotkeyViewModel hotkey } || OwnerOf(sender) is not { } owner) { return false; }
+            _ = owner.EditHotkey(hotkey);
+            return true;
+        }
 
         /// <summary>
         /// Keeps at most one hotkey selected across all the pane's lists: selecting in one list

@@ -28,4 +28,16 @@ public partial class KeyboardPreferencesView : ScrollingViewBase<ViewModels.Pref
         sv.RaiseEvent(e2);
         e.Handled = true;
     }
+
+    /// <summary>
+    /// A double-clicked hotkey row opens the hotkey editor for it.
+    /// </summary>
+    private void HandleHotkeyDoubleClick(object sender, MouseButtonEventArgs e)
+    {
+        if (sender is DataGrid { SelectedItem: ViewModels.Preferences.CommandHotkeyViewModel hotkey } && ViewModel is { } viewModel)
+        {
+            e.Handled = true;
+            _ = viewModel.EditHotkey(hotkey);
+        }
+    }
 }

@@ -83,6 +83,28 @@ public partial class PreferencesView : PreferencesViewBase
     }
 
     /// <summary>
+    /// Builds the landmarks, hooks the sizing handler on the panes panel and subscribes to the view
+    /// model; <see cref="OnUnloaded"/> undoes each.
+    /// </summary>
+    public override void OnLoaded()
+    {
+        base.OnLoaded();
+
+        PanesPanel.SizeChanged += HandlePanesPanelSizeChanged;
+        _landmarks = BuildLandmarks();
+
+        UnhookViewModel();
+        if (ViewModel is INotifyPropertyChanged subscription)
+        {
+            _subscription = subscription;
+            _subscription.PropertyChanged += HandleViewModelPropertyChanged;
+        }
+
+        UpdateBottomSpacer();
+        UpdatePinnedTitle();
+    }
+
+    /// <summary>
     /// Releases the sizing handler on the panes panel, the view-model subscription and the match
     /// indicators, and drops the landmarks.
     /// </summary>
@@ -583,6 +605,82 @@ public partial class PreferencesView : PreferencesViewBase
                 ScrollToLandmark(pane);
                 break;
         }
+    }
+
+    /// <summary>
+    /// A new search lays down its indicators; a pending search target is navigated to.
+    /// </summary>
+    private void HandleViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        switch (e.PropertyName)
+        {
+            case nameof(IPreferencesViewModel.SearchMarkedEntries):
+            case nameof(IPreferencesViewModel.SearchMarkedSectionKeys):
+                ApplySearchIndicators();
+                break;
+
+            case nameof(IPreferencesViewModel.PendingNavigationTarget):
+                _ = NavigateToPendingSearchTarget();
+                break;
+        }
+    }
+
+    /// <summary>
+    /// A chosen search result goes to its entry; a pane or section result is handled like the
+    /// same node chosen in the outline.
+    /// </summary>
+    private void SearchResultSelected(object sender, RoutedPropertyChangedEventArgs<object?> e)
+    {
+        switch (e.NewValue)
+        {
+            case PreferencesSearchResultNode { Target: PreferencesSearchEntry entry }:
+                _ = NavigateToEntry(entry, focus: false);
+                break;
+
+            case PreferencesSearchResultNode { Target: var node }:
+                SelectedPreferencePaneChanged(sender, new RoutedPropertyChangedEventArgs<object?>(null, node));
+                break;
+        }
+    }
+
+    /// <summary>Enter on a search result moves focus to its element.</summary>
+    private void HandleSearchResultsKeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key != Key.Enter || sender is not TreeView { SelectedItem: PreferencesSearchResultNode node })
+            return;
+
+        e.Handled = true;
+        if (node.Target is PreferencesSearchEntry entry)
+            _ = NavigateToEntry(entry, focus: true);
+        else if (FirstFocusableIn(node.Target) is { } target)
+            Keyboard.Focus(target);
+    }
+
+    /// <summary>Down moves from the search box into the results; Escape clears the search.</summary>
+    private void HandleSearchBoxKeyDown(object sender, KeyEventArgs e)
+    {
+        if (ViewModel is not { } viewModel)
+            return;
+
+        switch (e.Key)
+        {
+            case Key.Down when viewModel.IsSearching:
+                e.Handled = true;
+                FocusTree(SearchResultsTree);
+                break;
+
+            case Key.Escape when !string.IsNullOrEmpty(viewModel.SearchText):
+                e.Handled = true;
+                viewModel.SearchText = string.Empty;
+                break;
+        }
+    }
+
+    /// <summary>An element focused inside a pane is kept clear of the pinned title.</summary>
+    private void HandlePanesGotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
+    {
+        if (e.NewFocus is FrameworkElement element)
+            RevealFromPinnedTitle(element);
     }
 
     /// <summary>Enter on a tree node moves focus into that node's content.</summary>

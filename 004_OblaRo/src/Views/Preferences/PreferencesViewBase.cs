@@ -1,5 +1,4 @@
 using OblaRo.ViewModels.Preferences;
-using OblaRo.Views.Infrastructure;
 
 namespace OblaRo.Views.Preferences
 {

@@ -1,7 +1,3 @@
-using OblaRo.Platforms.Platform.IO;
-using OblaRo.Controllers;
-using OblaRo.Models.Locations;
-using OblaRo.Models.Notes;
 using Microsoft.Win32;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,4 +1,3 @@
-using OblaRo.StringPaths;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

@@ -5,12 +5,9 @@ using System.Windows.Input;
 using OblaRo.Extensions;
 using OblaRo.Devices;
 using OblaRo.ViewModels;
-using OblaRo.ViewModels.Publication;
 using OblaRo.ViewModels.Presentation;
 using OblaRo.Spatial;
 using System.Windows.Interop;
-using NotificationResources = OblaRo.Resources.Strings.Notifications;
-using MessageResources = OblaRo.Resources.Strings.MessageInfo;
 
 namespace OblaRo.Views.Presentation;
 

@@ -11,6 +11,7 @@ using OblaRo.Threading;
 using OblaRo.ViewModels.Designations;
 using OblaRo.ViewModels;
 using System.Linq;
+using TreatmentDto = OblaRo.Dto.Drawing.TreatmentDto;
 
 namespace OblaRo.IO.Import
 {

@@ -1,3 +1,5 @@
+using TreatmentDto = OblaRo.Dto.Drawing.TreatmentDto;
+
 namespace OblaRo.IO.Import
 {
     /// <summary>
@@ -19,7 +21,7 @@ namespace OblaRo.IO.Import
 
             // Null entries are dropped before the media import sees the array. Passing this import
             // makes it the context of the media import.
-            TreatmentMediaImport mediaImport = new(arrayOfData.AsReadOnlyArrayOfWhereNotNull(), this);         
+            TreatmentMediaImport mediaImport = new(arrayOfData.WhereNotNull().ToReadOnly(), this);         
 
             await mediaImport.Import(status);
         }

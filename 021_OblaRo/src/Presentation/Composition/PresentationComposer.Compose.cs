@@ -332,12 +332,14 @@ public partial class PresentationComposer
             return;
         }
 
-        // The video is wrapped, so what hides it hides its whole frame.
+        // The video's frame (its scroller) is wrapped, so what hides it hides the whole frame, and
+        // the export places the wrapper against the pane.
         var frame = video.Parent!;
-        frame.RemoveChild(video);
+        var pane = frame.Parent!;
+        pane.RemoveChild(frame);
         var designationVideo = new VisualBuilder(SemanticKeys.DesignationVideo()) { Layout = Anchored.Full };
-        designationVideo.AddChild(video);
-        frame.AddChild(designationVideo);
+        designationVideo.AddChild(frame);
+        pane.AddChild(designationVideo);
 
         var carry = sceneContext.LinkedMedia is null ? null : LinkedMediaCarry.From(sceneContext.LinkedMedia);
         designationVideo.IsVisible = carry is not { IsVideoHidden: true };

@@ -7,7 +7,7 @@ namespace OblaRo.ViewModels.Designations;
 /// <summary>
 /// View model for the Remove Overlapping Designations dialog.
 /// </summary>
-public interface IRemoveDesignationOverlapsViewModel : IDialogViewModel<DialogResult>, IHasDisplay, IYesNoCancelCaptionConfig, ICanUndo
+public interface IRemoveDesignationOverlapsViewModel : IDialogViewModel, IHasDisplay, IYesNoCancelCaptionConfig, ICanUndo
 {
     /// <summary>
     /// Gets or sets the media records to process.

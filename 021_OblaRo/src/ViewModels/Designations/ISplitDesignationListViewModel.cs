@@ -4,7 +4,7 @@ using OblaRo.Settings;
 
 namespace OblaRo.ViewModels.Designations;
 
-public interface ISplitDesignationListViewModel : IDialogViewModel<DialogResult>, IHasDisplay, IYesNoCancelCaptionConfig, ICanUndo
+public interface ISplitDesignationListViewModel : IDialogViewModel, IHasDisplay, IYesNoCancelCaptionConfig, ICanUndo
 {
     /// <summary>
     /// Source is the only settable member; NameFormat, SplitMethod and BeginMediaId are read-only

@@ -5,7 +5,7 @@ namespace OblaRo.ViewModels.Diagnostics;
 /// <summary>
 /// Owns the read-only benchmark report surface.
 /// </summary>
-public interface IBenchmarkReportViewModel : IDialogViewModel<DialogResult>, IHasDisplay, IYesNoCancelCaptionConfig, ICanUndo
+public interface IBenchmarkReportViewModel : IDialogViewModel, IHasDisplay, IYesNoCancelCaptionConfig, ICanUndo
 {
     /// <summary>
     /// Gets or sets the benchmark report text.

@@ -2,7 +2,7 @@ using OblaRo.Devices;
 
 namespace OblaRo.ViewModels.Diagnostics;
 
-public interface IDatabaseToolsViewModel : IDialogViewModel<DialogResult>, IHasDisplay, IYesNoCancelCaptionConfig, ICanUndo
+public interface IDatabaseToolsViewModel : IDialogViewModel, IHasDisplay, IYesNoCancelCaptionConfig, ICanUndo
 {
     IDatabaseOptimizeViewModel OptimizeModel { get; }
 

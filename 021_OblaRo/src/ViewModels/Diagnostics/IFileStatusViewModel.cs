@@ -4,7 +4,7 @@ using OblaRo.IO;
 
 namespace OblaRo.ViewModels.Diagnostics;
 
-public interface IFileStatusViewModel : IDialogViewModel<DialogResult>, IHasDisplay, IYesNoCancelCaptionConfig, ICanUndo
+public interface IFileStatusViewModel : IDialogViewModel, IHasDisplay, IYesNoCancelCaptionConfig, ICanUndo
 {
     IReadOnlyArray<IFileStatus> Items { get; set; }
 

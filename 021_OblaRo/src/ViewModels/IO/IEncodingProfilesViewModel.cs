@@ -2,7 +2,7 @@ using OblaRo.Devices;
 
 namespace OblaRo.ViewModels.IO;
 
-public interface IEncodingProfilesViewModel : IDialogViewModel<DialogResult>, IHasDisplay, IYesNoCancelCaptionConfig, ICanUndo
+public interface IEncodingProfilesViewModel : IDialogViewModel, IHasDisplay, IYesNoCancelCaptionConfig, ICanUndo
 {
     /// <summary>
     /// Only this is settable; SelectedProfileName and InitialProfileSavedName are read-only here.

@@ -3,7 +3,7 @@ using OblaRo.Devices;
 
 namespace OblaRo.ViewModels.MediaRegistration;
 
-public interface IBatesConflictDialogViewModel : IDialogViewModel<DialogResult>, IHasDisplay, IYesNoCancelCaptionConfig, ICanUndo
+public interface IBatesConflictDialogViewModel : IDialogViewModel, IHasDisplay, IYesNoCancelCaptionConfig, ICanUndo
 {
     /// <summary>
     /// Get-only, so callers change the list's contents rather than replacing the list.

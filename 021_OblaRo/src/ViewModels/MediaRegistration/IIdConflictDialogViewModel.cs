@@ -2,7 +2,7 @@ using OblaRo.Devices;
 
 namespace OblaRo.ViewModels.MediaRegistration;
 
-public interface IIdConflictDialogViewModel : IDialogViewModel<DialogResult>, IHasDisplay, IYesNoCancelCaptionConfig, ICanUndo
+public interface IIdConflictDialogViewModel : IDialogViewModel, IHasDisplay, IYesNoCancelCaptionConfig, ICanUndo
 {
     string Barcode { get; set; }
 

@@ -3,7 +3,7 @@ using OblaRo.Devices;
 
 namespace OblaRo.ViewModels.MediaRegistration;
 
-public interface IMediaRegistrationViewModel : IDialogViewModel<DialogResult>, IHasDisplay, IYesNoCancelCaptionConfig, ICanUndo
+public interface IMediaRegistrationViewModel : IDialogViewModel, IHasDisplay, IYesNoCancelCaptionConfig, ICanUndo
 {
     IReadOnlyArray<OblaRo.Models.MediaRegistration> Registrations { get; }
 

@@ -6,7 +6,6 @@ using OblaRo.Commands;
 using OblaRo.Drawing;
 using OblaRo.IO;
 using OblaRo.Logging;
-using OblaRo.Platforms.MacOs;
 using OblaRo.Services;
 using OblaRo.Settings;
 

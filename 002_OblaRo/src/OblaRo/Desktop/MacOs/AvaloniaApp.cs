@@ -1,11 +1,9 @@
-using System.Windows.Input;
+using ICommand = System.Windows.Input.ICommand;
 using Avalonia;
 using Avalonia.Themes.Simple;
 using Avalonia.Markup.Xaml;
 using CommunityToolkit.Mvvm.Input;
-using Infragistics.Windows.DockManager.Serialization;
 using OblaRo.Commands;
-using OblaRo.Foundation;
   using OblaRo.IO;
 using OblaRo.Services;
 

@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
 using OblaRo.Services;
 using OblaRo.Spatial;
-using static OblaRo.Globals.Application.Globals;
 
 namespace OblaRo.Desktop.MacOs;
 

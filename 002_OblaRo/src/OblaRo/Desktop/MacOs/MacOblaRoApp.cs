@@ -1,4 +1,3 @@
-using OblaRo.Platforms.MacOs;
 using OblaRo.Services;
 
 namespace OblaRo.Desktop.MacOs;

@@ -23,6 +23,15 @@ namespace OblaRo.Desktop.MacOs
         /// objc_msgSend gets called through the target method's own signature, so every overload's
         /// parameter and return types must match the selector exactly.
         /// </summary>
+        /// <summary>
+        /// The forms that take a UTF-8 literal ("name"u8) for the name or type string.
+        /// </summary>
+        public static IntPtr objc_getClass(ReadOnlySpan<byte> className) => objc_getClass(System.Text.Encoding.UTF8.GetString(className));
+        public static IntPtr sel_getUid(ReadOnlySpan<byte> selectorName) => sel_getUid(System.Text.Encoding.UTF8.GetString(selectorName));
+        public static IntPtr sel_registerName(ReadOnlySpan<byte> selectorName) => sel_registerName(System.Text.Encoding.UTF8.GetString(selectorName));
+        public static IntPtr objc_allocateClassPair(IntPtr superclass, ReadOnlySpan<byte> name, IntPtr extraBytes) => objc_allocateClassPair(superclass, System.Text.Encoding.UTF8.GetString(name), extraBytes);
+        public static bool class_addMethod(IntPtr cls, IntPtr selector, IntPtr imp, ReadOnlySpan<byte> types) => class_addMethod(cls, selector, imp, System.Text.Encoding.UTF8.GetString(types));
+
         [DllImport(libobjc, EntryPoint = "objc_msgSend")]
         public static extern IntPtr intptr_objc_msgSend(IntPtr classOrInstance, IntPtr selector);
 

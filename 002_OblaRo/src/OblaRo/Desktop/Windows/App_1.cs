@@ -6,9 +6,9 @@ using OblaRo.Platforms.Windows.Services;
 using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Sku;
-using Sentry;
 using System.Runtime.CompilerServices;
 using System.Threading;
+using System.Windows;
 
 namespace OblaRo.Desktop.Windows;
 

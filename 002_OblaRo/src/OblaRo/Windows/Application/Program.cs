@@ -1,3 +1,4 @@
+using OblaRo.Desktop.Windows;
 using OblaRo.Windows;
 using System;
 using System.IO;

@@ -1,0 +1,8 @@
+namespace OblaRo.Devices;
+
+/// <summary>
+/// A display of this Mac, as AppKit's NSScreen reports it.
+/// </summary>
+public interface IMacDisplay : IDisplay
+{
+}

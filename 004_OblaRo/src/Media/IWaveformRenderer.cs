@@ -1,0 +1,8 @@
+namespace OblaRo.Media;
+
+/// <summary>
+/// Draws waveforms from peaks.
+/// </summary>
+public interface IWaveformRenderer
+{
+}

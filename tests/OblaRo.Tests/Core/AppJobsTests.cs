@@ -1,0 +1,55 @@
+using OblaRo.Commands;
+using OblaRo.Licensing;
+using OblaRo.Settings;
+
+namespace OblaRo.Tests.Core;
+
+/// <summary>The application jobs that need no open case: the licence gate and preferences.</summary>
+public class AppJobsTests
+{
+    /// <summary>The product the program starts as, with its licence providers; what the program's SkuInfo gives.</summary>
+    private sealed class ShellSku : ISkuInfo
+    {
+        public void SetSkuDefaults(IAppSettings appSettings) { }
+        public Sku Sku { get; } = new("Test", 0);
+        public IReadOnlyList<Feature> Features { get; } = [Feature.Licensing_Provider_SoloOnline, Feature.Licensing_Provider_SoloOffline];
+        public IReadOnlyList<Feature> UserGrantableFeatures => [];
+        public string DefaultThemeId => "";
+        public string AppName => "OblaRo";
+        public string AppDescription => "";
+    }
+
+    [Fact]
+    public async Task WithTheRefusingLicenceServerACommandThatNeedsALicenceDoesNotRunAndSaysWhy()
+    {
+        Globals.Init(new ShellSku(), true);
+        using var app = new CoreApp();
+        var licence = app.Get<ILicenseService>();
+        var newCase = app.Get<INewCaseCommand>();
+
+        await licence.Validate(true);
+
+        Assert.False(licence.Status.IsActive());
+        Assert.NotEmpty(licence.Status.GetMessage());
+        Assert.True(newCase.ExecutionRequires.ValidLicense);
+        Assert.False(newCase.CanExecute(new NewCaseCommandParameter("Blocked", app.Folder)));
+        Assert.True((await newCase.Execute(new NewCaseCommandParameter("Blocked", app.Folder))).IsCancelled);
+        Assert.False(Directory.Exists(Path.Combine(app.Folder, "Blocked")));
+    }
+
+    [Fact]
+    public async Task PreferencesSavedAreLoadedBack()
+    {
+        using var app = new CoreApp();
+        var file = Path.Combine(app.Folder, "settings.xml");
+        var settings = app.Get<IAppSettings>();
+        settings.General.RecentCasePaths.Insert(0, "/cases/Smith v Jones");
+
+        await settings.Save(file);
+        await settings.LoadDefaults();
+        Assert.Empty(settings.General.RecentCasePaths);
+        await settings.Load(file);
+
+        Assert.Equal(["/cases/Smith v Jones"], settings.General.RecentCasePaths);
+    }
+}

@@ -1,0 +1,125 @@
+using System.Reflection;
+using Autofac;
+using Microsoft.Data.Sqlite;
+using OblaRo.Collections;
+using OblaRo.Commands;
+using OblaRo.Data;
+using OblaRo.IO;
+using OblaRo.Logging;
+using OblaRo.Media;
+using OblaRo.Printing;
+using OblaRo.Services;
+using OblaRo.Settings;
+using OblaRo.Threading;
+
+namespace OblaRo.Tests.Core;
+
+/// <summary>
+/// The core as the program composes it, with the platform services a shell gives (files, settings, commands'
+/// hotkeys, path comparison; the rest absent), and a temporary folder for cases; shared by the job tests.
+/// </summary>
+public sealed class CoreApp : IDisposable
+{
+    /// <summary>The command manager class a shell registers; the core's is abstract.</summary>
+    public sealed class ShellCommandManager(Lazy<ICommands> commands, Func<IHotkey> hotkey, Func<string, IHotkey> namedHotkey,
+        Lazy<ICommandContext> context, Lazy<IOblaRoContext> app) : CommandManager(commands, hotkey, namedHotkey, context, app);
+
+    /// <summary>A keyboard shortcut as a shell gives it, here only its text.</summary>
+    public sealed class ShellHotkey(string? keys = null) : Hotkey
+    {
+        public override bool TryGetDigit(out int digit) => int.TryParse(keys, out digit);
+        public override void CopyTo(IHotkey destination, bool deepCopy = false) { }
+        public override IHotkey Clone(bool deepCopy) => new ShellHotkey(keys);
+        public override bool IsNone => string.IsNullOrEmpty(keys);
+        public override string DisplayName => keys ?? "";
+    }
+
+    /// <summary>
+    /// A platform service the job does not use: its properties read as empty, its Try methods find nothing, any other
+    /// call fails naming itself.
+    /// </summary>
+    public class Absent : DispatchProxy
+    {
+        protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.IsSpecialName || method.Name.StartsWith("Try")
+            ? (method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null)
+            : throw new NotSupportedException($"{method.DeclaringType!.Name}.{method.Name}({string.Join(", ", args ?? [])})");
+    }
+
+    /// <summary>
+    /// The shell's navigation as far as the jobs need it: a dialog is answered by <see cref="Answer"/> (the user's
+    /// choice), if it gives one; anything else as <see cref="Absent"/>.
+    /// </summary>
+    public class ShellNavigation : Absent
+    {
+        public Func<object, object?>? Answer;
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args) =>
+            method!.Name == "Show" && method.IsGenericMethod && Answer?.Invoke(args![0]) is { } answer
+                ? typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(method.ReturnType.GetGenericArguments()[0]).Invoke(null, [answer])
+                : base.Invoke(method, args);
+    }
+
+    /// <summary>Paths compared as a Linux shell compares them: whole paths, case-sensitively.</summary>
+    public sealed class ShellPathComparer : IPathComparer
+    {
+        public bool Equals(string? x, string? y) => x == y || x is not null && y is not null && Path.GetFullPath(x) == Path.GetFullPath(y);
+        public int GetHashCode(string path) => Path.GetFullPath(path).GetHashCode();
+        public bool IsSameFile(string path1, string path2) => Equals(path1, path2);
+        public bool IsSameVolume(string path1, string path2) => true;
+        public bool PathBeginsWith(string path, string beginsWith) => Path.GetFullPath(path).StartsWith(Path.GetFullPath(beginsWith));
+        public bool IsCaseSensitive => true;
+    }
+
+    public readonly string Folder = Directory.CreateTempSubdirectory("oblaro-jobs-").FullName;
+    public readonly IContainer Container;
+    public readonly ShellNavigation Navigation = (ShellNavigation)DispatchProxy.Create(typeof(INavigationService), typeof(ShellNavigation));
+
+    public CoreApp()
+    {
+        var builder = new ContainerBuilder();
+        // The core and the program's other service assemblies that this test project loads.
+        builder.Register(new[] { typeof(ServiceRegistration), typeof(SkiaImageToolkit), typeof(PdfiumPdfRasterizer), typeof(PdfPigTextExtractor),
+            typeof(TextSharpPdfDocument) }.Select(t => t.Assembly).ToArray().AsReadOnlyArray());
+        builder.RegisterType<FileManager>().As<IFileManager>().SingleInstance();
+        builder.RegisterType<CaseDatabaseTests.ShellAppSettings>().As<IAppSettings>().SingleInstance();
+        builder.RegisterType<ShellPathComparer>().As<IPathComparer>();
+        builder.RegisterType<ShellHotkey>().As<IHotkey>();
+        builder.RegisterType<ShellCommandManager>().As<ICommandManager>().SingleInstance();
+        builder.RegisterInstance((INavigationService)Navigation).ExternallyOwned();
+        foreach (var absent in new[] { typeof(IKeyHookService), typeof(ILogger), typeof(ISystemInfo),
+                     typeof(IMainThreadDispatcher), typeof(IDragDropListener), typeof(OblaRo.ViewModels.IViewModelThreadDispatcher), typeof(ISignatureValidator), typeof(IAppDiagnostics),
+                     typeof(IMediaProvider), typeof(ITextMetricsProvider), typeof(ISecureStorageService), typeof(IPrintService),
+                     typeof(IClipboard), typeof(ISearchMediaBarCommand), typeof(IHotkeyCardGenerator),
+                     typeof(IAudiovisualProbe), typeof(OblaRo.Graphics.Media.IAudiovisualSessionPlayer) })
+            builder.RegisterInstance(DispatchProxy.Create(absent, typeof(Absent))).As(absent).ExternallyOwned();
+        Container = builder.Build();
+    }
+
+    public T Get<T>() where T : notnull => Container.Resolve<T>();
+
+    /// <summary>The steps NewCaseCommand takes behind its licence gate, then the case opened as OpenCaseCommand opens it.</summary>
+    public async Task<ICaseContext> OpenNewCase(string name)
+    {
+        var data = Get<IDataContext>();
+        var template = Path.Combine(Folder, "template.sqlite");
+        CaseDatabaseSchema.EnsureCaseTemplate(template);
+        var caseFolder = Path.Combine(Folder, name);
+        var caseFile = Path.Combine(caseFolder, Path.ChangeExtension(Properties.Resources.Database_FilenameWithoutExtension, ".sqlite"));
+        Directory.CreateDirectory(caseFolder);
+        File.Copy(template, caseFile);
+        data.GetCaseDatabase(caseFile, data.AppSettings.Database.Clone(true)).Initialize(data);
+
+        var cases = Get<ICaseProvider>();
+        Assert.True(await cases.OpenCase(caseFolder, ExecutionStatus.None));
+        Assert.True(cases.TryHold(out var held));
+        return held;
+    }
+
+    public void Dispose()
+    {
+        Get<ICaseProvider>().CloseCase().Wait();
+        Container.Dispose();
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(Folder, true);
+    }
+}

@@ -1,0 +1,74 @@
+using OblaRo.IO.Import.Transcripts;
+using OblaRo.Threading;
+
+namespace OblaRo.Tests.Core;
+
+public class TranscriptImportTests
+{
+    /// <summary>Two numbered pages of 25 lines, each headed "Page n", split by a form feed.</summary>
+    private static List<string> TwoPages(int firstPage)
+    {
+        var raw = new List<string>();
+        for (int page = 0; page < 2; page++)
+        {
+            if (page > 0)
+                raw.Add("\f");
+            raw.Add($"                    Page {firstPage + page}");
+            for (int line = 1; line <= 25; line++)
+                raw.Add($"{line,2}      Q.   Question {page}-{line} about the contract?");
+        }
+
+        return raw;
+    }
+
+    private static TranscriptEngineResult Parse(IEnumerable<string> raw) =>
+        new TranscriptImportEngine().Parse(
+            new TranscriptSourceDocument { Lines = TextTranscriptSourceReader.ToSourceLines(raw) },
+            ExecutionStatus.None);
+
+    [Fact]
+    public void PageLineTranscriptKeepsItsPrintedPagesAndLines()
+    {
+        var best = Parse(TwoPages(firstPage: 7)).Best!;
+
+        Assert.False(best.StructureIsFabricated);
+        Assert.Equal(25, best.LinesPerPage);
+        Assert.Equal(50, best.Lines.Count);
+        Assert.Equal((7, 1), (best.Lines[0].Page, best.Lines[0].Line));
+        Assert.Equal((8, 25), (best.Lines[^1].Page, best.Lines[^1].Line));
+        Assert.Equal("Q", best.Lines[0].Prefix);
+        Assert.StartsWith("Question 0-1", best.Lines[0].Text);
+    }
+
+    [Fact]
+    public void UnnumberedTextContinuesTheLineBeforeIt()
+    {
+        var raw = TwoPages(firstPage: 1);
+        raw.Insert(raw.IndexOf(raw.First(l => l.StartsWith(" 3 "))), "             and the lease?");
+        var best = Parse(raw).Best!;
+
+        Assert.Equal(50, best.Lines.Count);
+        Assert.EndsWith("and the lease?", best.Lines[1].Text);
+        Assert.Equal(3, best.Lines[2].Line);
+    }
+
+    [Fact]
+    public void ALineNumberThatRestartsOpensTheNextPage()
+    {
+        var raw = TwoPages(firstPage: 1).Where(l => l != "\f" && !l.Contains("Page")).ToList();
+        var best = Parse(raw).Best!;
+
+        Assert.Equal(2, best.Lines[25].Page);
+        Assert.Equal(1, best.Lines[25].Line);
+    }
+
+    [Fact]
+    public void TextWithoutNumbersIsReflowedIntoMadeUpPages()
+    {
+        var raw = Enumerable.Range(1, 40).Select(i => $"Speaker {i % 2}: sentence number {i} of the hearing.");
+        var best = Parse(raw).Best!;
+
+        Assert.True(best.StructureIsFabricated);
+        Assert.NotNull(best.ReflowInputs);
+    }
+}
