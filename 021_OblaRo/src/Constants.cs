@@ -181,6 +181,14 @@ namespace OblaRo
 
         public static readonly float DesignationPrerollThresholdLimit = 0.5f;
         
+        /// <summary>
+        /// Window messages sent to native windows.
+        /// </summary>
+        public static class WM
+        {
+            public const int SIZE = 0x0005;
+        }
+
         public static class Windows
         {
             /// <summary>

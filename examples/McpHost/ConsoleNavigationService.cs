@@ -4,13 +4,17 @@ using OblaRo.Commands;
 using OblaRo.IO;
 using OblaRo.Services;
 using OblaRo.ViewModels;
+using OblaRo.ViewModels.Designations;
 using OblaRo.ViewModels.Diagnostics;
 using OblaRo.ViewModels.Presentation;
 using OblaRo.Views;
 
 namespace OblaRo.Examples.McpHost;
 
-/// <summary>The core's navigation with no windows: a dialog asked for is cancelled, nothing is found on screen.</summary>
+/// <summary>
+/// The core's navigation with no windows: nothing is found on screen, and a dialog asked for is cancelled but the
+/// transcript details, which the user accepts as the import fills them from the file's name.
+/// </summary>
 sealed class ConsoleNavigationService(
     Func<IMessageBoxViewModel> messageDialogFactory, Func<IErrorViewModel> errorDialogFactory, Func<IEditColorViewModel> editColorDialogFactory,
     IViewPresenter presenter, Lazy<IMainViewModel> mainModel, Lazy<IMediaBarViewModel> mediaBarModel, Lazy<IPresentationContext> presentation,
@@ -28,6 +32,8 @@ sealed class ConsoleNavigationService(
     public override Task<bool> UpdateAllBindings(BindingUpdateDirection direction = BindingUpdateDirection.Both) => Task.FromResult(false);
     public override Task<bool> RefreshView(IViewModel viewModel) => Task.FromResult(false);
     protected override Task<bool> CheckApplicationFocused() => Task.FromResult(false);
+    protected override Task<TResult> Navigate<TResult>(IDialogViewModel<TResult> viewModel) =>
+        Task.FromResult(viewModel is IEditTranscriptInfoViewModel ? (TResult)(object)DialogResult.Yes : default!);
 
     static readonly Task<FileDialogResult> Cancelled = Task.FromResult(new FileDialogResult(false));
 }

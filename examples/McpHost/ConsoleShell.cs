@@ -1,7 +1,10 @@
+using System.Reflection;
 using Autofac;
 using OblaRo.Commands;
 using OblaRo.IO;
 using OblaRo.Logging;
+using OblaRo.Media;
+using OblaRo.Printing;
 using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Threading;
@@ -12,8 +15,9 @@ namespace OblaRo.Examples.McpHost;
 /// <summary>
 /// What OblaRo's shell (the Windows or macOS program) registers beside the core, in the plainest form a
 /// console allows: commands with text hotkeys, files and paths as .NET sees them, no views and no
-/// dialogs (each one asked for is cancelled). The services a console has nothing for (a main thread,
-/// keyboard hooks, a log, system facts, signatures, diagnostics, docking) throw when the core uses them.
+/// dialogs but the transcript details (see <see cref="ConsoleNavigationService"/>). The services a console has
+/// nothing for (a main thread, keyboard hooks, a log, system facts, signatures, diagnostics, docking, media,
+/// printing, the clipboard) read as empty and fail when called.
 /// </summary>
 static class ConsoleShell
 {
@@ -26,17 +30,21 @@ static class ConsoleShell
         builder.RegisterType<OrdinalPathComparer>().As<IPathComparer>().SingleInstance();
         builder.RegisterType<ConsoleNavigationService>().As<INavigationService>().SingleInstance();
         builder.RegisterType<ConsoleViewPresenter>().As<IViewPresenter>().SingleInstance();
-        Absent<IMainThreadDispatcher>(builder);
-        Absent<IKeyHookService>(builder);
-        Absent<ILogger>(builder);
-        Absent<ISystemInfo>(builder);
-        Absent<ISignatureValidator>(builder);
-        Absent<IAppDiagnostics>(builder);
-        Absent<IWorkspaceManager>(builder);
+        foreach (var absent in new[] { typeof(IMainThreadDispatcher), typeof(ViewModels.IViewModelThreadDispatcher), typeof(IKeyHookService),
+                     typeof(ILogger), typeof(ISystemInfo), typeof(ISignatureValidator), typeof(IAppDiagnostics), typeof(IWorkspaceManager),
+                     typeof(IDragDropListener), typeof(IMediaProvider), typeof(ITextMetricsProvider), typeof(ISecureStorageService),
+                     typeof(IPrintService), typeof(IClipboard), typeof(ISearchMediaBarCommand), typeof(IHotkeyCardGenerator),
+                     typeof(IAudiovisualProbe), typeof(Graphics.Media.IAudiovisualSessionPlayer) })
+            builder.RegisterInstance(DispatchProxy.Create(absent, typeof(Absent))).As(absent).ExternallyOwned().PreserveExistingDefaults();
     }
 
-    static void Absent<T>(ContainerBuilder builder) where T : notnull =>
-        builder.Register<T>(_ => throw new NotSupportedException($"This console shell has no {typeof(T).Name}.")).PreserveExistingDefaults();
+    /// <summary>A service a console has nothing for: its properties read as empty, its Try methods find nothing, any other call fails naming itself.</summary>
+    public class Absent : DispatchProxy
+    {
+        protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.IsSpecialName || method.Name.StartsWith("Try")
+            ? (method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null)
+            : throw new NotSupportedException($"This console shell has no {method.DeclaringType!.Name}.{method.Name}.");
+    }
 }
 
 sealed class ConsoleAppSettings(ISettingsSerializer serializer, IOblaRoContext oblaRoContext) : AppSettings(serializer, oblaRoContext)

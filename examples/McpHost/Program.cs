@@ -1,17 +1,20 @@
 using Autofac;
 using OblaRo.Collections;
-using OblaRo.Commands;
+using OblaRo.Data;
+using OblaRo.IO;
 using OblaRo.IO.Import;
 using OblaRo.Plugins.Remote;
 using OblaRo.Services;
+using OblaRo.Settings;
+using OblaRo.Threading;
 
 namespace OblaRo.Examples.McpHost;
 
 /// <summary>
 /// The README's example: what OblaRo's shell does for oblaro-mcp, on a console. It builds the core
-/// through the program's own registration, lets the program's commands make a case of the transcripts
-/// given and import them, and starts the "oblaro-mcp" pipe server as the status bar does. Answering the
-/// consent prompt (<c>--consent</c>) is its only other part.
+/// through the program's own registration, makes a case of the transcripts given and imports them by the
+/// steps the program's commands take behind their licence gate, and starts the "oblaro-mcp" pipe server as
+/// the status bar does. Answering the consent prompt (<c>--consent</c>) is its only other part.
 /// </summary>
 public static class Program
 {
@@ -44,9 +47,11 @@ public static class Program
             }
         }
 
-        // The core, registered as the program registers it, with what a shell supplies.
+        // The core, registered as the program registers it, with its image library and a PDF rasterizer (a case's
+        // media context needs both), and what a shell supplies.
         var builder = new ContainerBuilder();
-        builder.Register(new[] { typeof(ServiceRegistration).Assembly }.AsReadOnlyArray());
+        builder.Register(new[] { typeof(ServiceRegistration), typeof(OblaRo.Media.SkiaImageToolkit), typeof(OblaRo.Media.PdfiumPdfRasterizer) }
+            .Select(t => t.Assembly).ToArray().AsReadOnlyArray());
         ConsoleShell.Register(builder);
         builder.RegisterInstance(new AnsweredConsent(allow)).As<IPluginRemoteConsent>();
         await using var container = builder.Build();
@@ -57,20 +62,25 @@ public static class Program
         await context.AppSettings.Load();
         Globals.SetFeatureFlags(context.AppSettings.General.FeatureFlags);
 
-        // The case: made and opened by the program's commands, then the transcripts imported into it.
+        // The case: made and opened, and the transcripts imported into it, by the steps NewCaseCommand and
+        // ImportCommand take behind their licence gate (the commands themselves refuse without a licence).
         caseName ??= transcripts.Count > 0 ? Path.GetFileNameWithoutExtension(transcripts[0]) : "Example";
         folder ??= Directory.CreateTempSubdirectory("oblaro-example-").FullName;
-        var result = await container.Resolve<INewCaseCommand>().Execute(new NewCaseCommandParameter(caseName, folder));
-        if (result.IsCompleted && transcripts.Count > 0)
-            result = await container.Resolve<IImportCommand>().Execute(new ImportCommandParameter
+        var cases = container.Resolve<ICaseProvider>();
+        var status = new ExecutionStatus();
+        if (await cases.OpenCase(NewCase(container, caseName, folder), status) && cases.TryHold(out var held))
+        {
+            using (held)
             {
-                Format = ImportFormat.TranscriptsAsText,
-                Paths = transcripts.ToArray().AsReadOnlyArray(),
-            });
-        Console.WriteLine(context.Case.IsCaseOpen
-            ? $"Case '{caseName}' is open in {folder}."
-            : "No case is open: OblaRo's commands did not make it"
-              + (context.IsLicensed ? $" ({result.Status})." : ", as they need an active licence and this copy has none."));
+                var import = container.Resolve<Func<ImportSettings, ICaseContext, IImportContext>>()(
+                    context.AppSettings.Import.Clone(true), held);
+                if (transcripts.Count > 0)
+                    await import.Import(import.CreateImports(ImportFormat.Transcripts, transcripts.ToArray().AsReadOnlyArray(), null), status);
+            }
+        }
+        Console.WriteLine(cases.IsCaseOpen ? $"Case '{caseName}' is open in {folder}." : "No case is open.");
+        foreach (var error in status.Exceptions)
+            Console.WriteLine("Error: " + error.Message);
 
         // The pipe server, started as the status bar starts it.
         if (!Globals.CanGrantFeature_Extensions_Mcp || !Globals.HasFeature_Extensions_Mcp)
@@ -83,6 +93,22 @@ public static class Program
         Console.WriteLine($"Listening on pipe '{PluginRemoteProtocol.PipeNameFromEnvironment()}'; end the input (Ctrl+D) to stop.");
         await Console.In.ReadToEndAsync();
         server.Stop();
+        await cases.CloseCase();
         return 0;
+    }
+
+    /// <summary>NewCaseCommand's steps: the case database copied from the template into the case's folder and set up.</summary>
+    static string NewCase(IContainer container, string caseName, string folder)
+    {
+        var data = container.Resolve<IDataContext>();
+        var files = container.Resolve<IFileManager>();
+        var template = files.PreparePath(files.Paths.CaseTemplateFile);
+        CaseDatabaseSchema.EnsureCaseTemplate(template);
+        var caseFolder = Path.Combine(folder, PathHelper.SanitizeFilename(caseName, '_', false));
+        var caseFile = Path.Combine(caseFolder, Path.ChangeExtension(Properties.Resources.Database_FilenameWithoutExtension, ".sqlite"));
+        files.EnsureFolder(caseFolder);
+        File.Copy(template, caseFile);
+        data.GetCaseDatabase(caseFile, data.AppSettings.Database.Clone(true)).Initialize(data);
+        return caseFolder;
     }
 }

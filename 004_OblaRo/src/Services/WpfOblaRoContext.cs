@@ -36,6 +36,7 @@ using SkiaSharp;
 
 using Point = System.Windows.Point;
 using Size = System.Windows.Size;
+using SolidColorBrush = System.Windows.Media.SolidColorBrush;
 
 namespace OblaRo.Services;
 
@@ -254,6 +255,28 @@ public partial class WpfOblaRoContext : OblaRoContext, IWpfOblaRoContext
         await RestoreMainViewPositionAsync();
     }
 
+    /// <summary>Restores the main view's saved maximized state once it is fully initialized; the platform contexts place its bounds as they bind it.</summary>
+    /// <returns>A <see cref="Task" />.</returns>
+    protected virtual async Task RestoreMainViewPositionAsync()
+    {
+        var main = MainView;
+
+        if (main is null || Globals.UserInterfaceState.MainWindow is not { IsMaximized: true })
+        {
+            return;
+        }
+
+        await Application.Current.Dispatcher.InvokeAsync(() => main.WindowState = WindowState.Maximized);
+    }
+
+    /// <summary>Marks the displays for a refresh on the next heartbeat and restarts the render watchdog's budget.</summary>
+    private void HandleSystemEventsDisplaySettingsChanged(object? sender, EventArgs e)
+    {
+        _isDisplaysInvalidated = true;
+
+        _displayRenderWatchdog?.OnDisplaySettingsChanged();
+    }
+
     /// <summary>Adopts the start-up splash window, if one is open.</summary>
     /// <returns><see langword="true" /> if there was a splash to adopt.</returns>
     private bool AttachStartupSplash()
@@ -433,7 +456,7 @@ public partial class WpfOblaRoContext : OblaRoContext, IWpfOblaRoContext
     /// <summary>Handles <em>shutdown</em> sequence.</summary>
     protected override void OnShutdown(bool userInitiatedShutdown)
     {
-        Notifier.Shutdown();
+        OblaRo.Notifier.Shutdown();
 
         // Shut down WPF message dispatchers to allow other threads to exit...
         WpfDispatcher.ShutdownAll();
@@ -600,7 +623,7 @@ public partial class WpfOblaRoContext : OblaRoContext, IWpfOblaRoContext
         }
         catch (Exception ex)
         {
-            ex.Handle(ensure: true);
+            ex.Handle(suppressDialog: true);
         }
     }
 
@@ -673,13 +696,13 @@ public partial class WpfOblaRoContext : OblaRoContext, IWpfOblaRoContext
 
             if (IsCompositorRestartException(ex))
             {
-                ex.Handle(ensure: true);
+                ex.Handle(suppressDialog: true);
                 return true;
             }
 
             if (IsPenStackComException(ex))
             {
-                ex.Handle(ensure: true);
+                ex.Handle(suppressDialog: true);
                 return true;
             }
 
@@ -704,7 +727,7 @@ public partial class WpfOblaRoContext : OblaRoContext, IWpfOblaRoContext
         }
         catch (Exception handlerException)
         {
-            handlerException.Handle(ensure: true);
+            handlerException.Handle(suppressDialog: true);
         }
 
         // Every path returns true, so the dispatcher always marks UI exceptions handled and the
@@ -757,10 +780,10 @@ public partial class WpfOblaRoContext : OblaRoContext, IWpfOblaRoContext
         };
 
         var watchdog = new DisplayRenderWatchdog(
-            sample: () => RenderCapability.Tier >> 16,
-            mark: () => User32.GetSystemMetrics(80), // SM_CMONITORS
+            getTier: () => RenderCapability.Tier >> 16,
+            getDisplayCount: () => User32.GetSystemMetrics(80), // SM_CMONITORS
             nudge: WpfOblaRoContext.NudgeWindowsForRepaint,
-            pause: running => timer.IsEnabled = running,
+            setTimerRunning: running => timer.IsEnabled = running,
             30);
 
         timer.Tick += (_, _) => { watchdog.Tick(); };

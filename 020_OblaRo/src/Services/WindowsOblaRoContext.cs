@@ -9,11 +9,14 @@ using OblaRo.Extensions;
 using OblaRo.Logging;
 using OblaRo.Utils;
 using OblaRo.Win32;
+using OblaRo.Threading;
 using System.Windows.Shell;
 using OblaRo.Views.Presentation;
-using OblaRo.Win32.Extensions;
 
 namespace OblaRo.Services;
+
+using Window = System.Windows.Window;
+using Thickness = System.Windows.Thickness;
 
 /// <summary>
 /// Provides a bridge between the <see cref="Models.ApplicationModel"/> and its underlying platform.

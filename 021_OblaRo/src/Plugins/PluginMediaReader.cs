@@ -206,6 +206,8 @@ namespace OblaRo.Plugins
 				Designation { Parent: { Parent: { } grand } } => grand,
 				_ => throw new InvalidOperationException($"'{record.Barcode}' is {PluginRecordResolver.Describe(record.MediaType)} — a transcript belongs to a deposition."),
 			};
+			// Its transcript is an associated record, read with it only on request.
+			await repo.LoadAssociatedRecords(new IRecord[] { deposition });
 			// A deposition without transcript lines is an error, not an empty array.
 			if (!deposition.TryGetTranscriptLines(out var lines))
 				throw new InvalidOperationException($"No transcript is available for '{deposition.Barcode}'.");

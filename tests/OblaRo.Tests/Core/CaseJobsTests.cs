@@ -1,11 +1,14 @@
-
 using OblaRo.Collections;
 using OblaRo.Data;
+using OblaRo.IO.Export;
 using OblaRo.IO.Import;
 using OblaRo.Models;
+using OblaRo.Plugins;
 using OblaRo.Services;
+using OblaRo.Services.UnifiedSearch;
 using OblaRo.Settings;
 using OblaRo.Threading;
+using OblaRo.Transcripts;
 using OblaRo.ViewModels.Designations;
 
 namespace OblaRo.Tests.Core;
@@ -26,4 +29,141 @@ public class CaseJobsTests
         Assert.Equal(Path.Combine(app.Folder, "Smith v Jones", Constants.DefaultTranscriptsFolder), held.CasePaths.TranscriptsFolder);
     }
 
+    [Fact]
+    public async Task ATextTranscriptImportsAsADepositionWithItsPageLineText()
+    {
+        using var app = new CoreApp();
+        using var held = await app.OpenNewCase("Smith v Jones");
+
+        var (depo, lines) = await ImportTranscript(app, held);
+
+        Assert.Contains("Doe", depo.Transcript!.Deponent);
+        Assert.Equal((7, 1), (lines[0].Page, lines[0].Line));
+        Assert.Equal(25, lines.Count);
+        Assert.Contains("Question 25 about the contract?", lines[^1].Text);
+    }
+
+    [Fact]
+    public async Task ADesignationOnAPageLineRangeIsStoredAndExportsAsText()
+    {
+        using var app = new CoreApp();
+        using var held = await app.OpenNewCase("Smith v Jones");
+        var (depo, lines) = await ImportTranscript(app, held);
+
+        var script = await Designate(app, held, depo, lines, new PageLine(7, 3), new PageLine(7, 5));
+        var designation = Assert.Single(await held.Repository.Read(async r =>
+        {
+            var designations = await r.Select<Designation>();
+            await r.LoadAssociatedRecords(designations);
+            return designations;
+        }));
+        Assert.Equal(new PageLineRange(new PageLine(7, 3), new PageLine(7, 5)), designation.Limit!.PageLineRange);
+
+        var text = File.ReadAllText(Assert.Single(await Export(app, held, ExportFormat.DesignationScriptsAsText, script)));
+        Assert.Contains("[ID=DL1 Doe designations]", text);
+        Assert.Contains("7 3 7 5", text);
+    }
+
+    [Fact]
+    public async Task CaptionsExportForADesignationListAsWebVtt()
+    {
+        using var app = new CoreApp();
+        using var held = await app.OpenNewCase("Smith v Jones");
+        var (depo, lines) = await ImportTranscript(app, held, synced: true);
+        var script = await Designate(app, held, depo, lines, new PageLine(7, 3), new PageLine(7, 5));
+
+        var path = Assert.Single(await Export(app, held, ExportFormat.DesignationScriptsAsClosedCaptions, script));
+
+        Assert.Equal(".vtt", Path.GetExtension(path));
+        var text = File.ReadAllText(path);
+        Assert.StartsWith("WEBVTT", text);
+        Assert.Contains("-->", text);
+        Assert.Contains("Question 4 about the contract?", text);
+    }
+
+    [Fact]
+    public async Task CaseSearchFindsTheDepositionByItsDeponent()
+    {
+        using var app = new CoreApp();
+        using var held = await app.OpenNewCase("Smith v Jones");
+        var (depo, _) = await ImportTranscript(app, held);
+        var search = app.Get<IUnifiedSearchMediaProvider>();
+
+        search.BeginSession();
+        var found = await search.Search("Doe", CancellationToken.None);
+
+        Assert.True(search.IsAvailable);
+        Assert.Contains(found, r => r.Subtitle.StartsWith(depo.Barcode + " "));
+        Assert.Empty(await search.Search("Roe", CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task APluginSessionScriptReadsTheOpenCasesDepositions()
+    {
+        using var app = new CoreApp();
+        using var held = await app.OpenNewCase("Smith v Jones");
+        await ImportTranscript(app, held);
+        using var session = app.Get<IPluginHost>().CreateSession(null);
+
+        var result = session.Evaluate("oblaro.case.info().name + ': ' + JSON.stringify(oblaro.case.depositions.all())");
+
+        Assert.False(result.IsError, result.Output);
+        Assert.Contains("Smith v Jones: ", result.Output);
+        Assert.Contains("Doe", result.Output);
+    }
+
+    /// <summary>A 25-line transcript of page 7 (text, or synced XML) imported as ImportCommand imports it behind its licence gate, the user naming the deponent John Doe.</summary>
+    private static async Task<(Deposition Depo, IReadOnlyList<TranscriptLine> Lines)> ImportTranscript(CoreApp app, ICaseContext held, bool synced = false)
+    {
+        app.Navigation.Answer = dialog => dialog is IEditTranscriptInfoViewModel info
+            ? (info.IsNonDepoTranscript = false, info.DeponentFirstName = "John", info.DeponentLastName = "Doe", DialogResult.Yes).Item4 : null;
+        var path = Path.Combine(app.Folder, synced ? "transcript.xml" : "transcript.txt");
+        var text = Enumerable.Range(1, 25).Select(line => synced
+            ? $"<depoLine prefix=\"Q\" text=\"Question {line} about the contract?\" page=\"7\" line=\"{line}\" videoID=\"1\" videoStart=\"{2 * line}\" videoStop=\"{2 * line + 2}\" isSynched=\"yes\" />"
+            : $"7:{line}      Q.   Question {line} about the contract?");
+        // A synced transcript in the program's own transcript file format, its lines timed two seconds apart.
+        File.WriteAllLines(path, synced ? ["<oblaRo><deposition mediaId=\"DoeJohn\" depoLastName=\"Doe\" depoFirstName=\"John\" linesPerPage=\"25\">",
+            "<depoVideo filename=\"doe.mpg\" ID=\"1\" startTime=\"0\" stopTime=\"60\" firstPGLN=\"701\" lastPGLN=\"725\">", ..text, "</depoVideo></deposition></oblaRo>"] : text);
+
+        // With the format the transcripts tab asks for.
+        var import = app.Get<Func<ImportSettings, ICaseContext, IImportContext>>()(app.Get<IAppSettings>().Import.Clone(true), held);
+        var status = new ExecutionStatus();
+        await import.Import(import.CreateImports(ImportFormat.Transcripts, new[] { path }.AsReadOnlyArray(), null), status);
+
+        Assert.False(status.HasErrors, string.Join("; ", status.Exceptions));
+        var depo = Assert.Single(await held.Repository.Read(async r =>
+        {
+            var depos = await r.Select<Deposition>();
+            await r.LoadAssociatedRecords(depos);
+            return depos;
+        }));
+        Assert.True(depo.TryGetTranscriptLines(out var lines));
+        return (depo, lines);
+    }
+
+    /// <summary>A designation list holding the range, as the transcript viewer makes one from a selection with the first highlighter.</summary>
+    private static async Task<IScriptRecord> Designate(CoreApp app, ICaseContext held, Deposition depo, IReadOnlyList<TranscriptLine> lines, PageLine first, PageLine last)
+    {
+        var toolkit = app.Get<ITranscriptToolkit>();
+        var script = held.Repository.CreateRecord<DesignationScript>();
+        script.Name = "Doe designations";
+        using var repo = await held.Repository.OpenReadWrite();
+        script.Id = await BarcodeHelper.GetFirstAvailableId("DL1", repo, useAppendedUnderscoreIfChanging: true);
+        await repo.Save(script);
+        var scenes = await toolkit.InsertDesignationScenes(0, script, depo, toolkit.Highlighters[0],
+            lines.Where(l => l.PageLine >= first && l.PageLine <= last).ToReadOnly(), repo);
+        await repo.CommitChanges();
+        Assert.Single(scenes);
+        return script;
+    }
+
+    /// <summary>The steps ExportCommand takes behind its licence gate once its dialog is answered; gives the files written.</summary>
+    private static async Task<string[]> Export(CoreApp app, ICaseContext held, ExportFormat format, IRecord record)
+    {
+        var export = app.Get<Func<ExportSettings, ICaseContext, IExportContext>>()(app.Get<IAppSettings>().Export.Clone(true), held);
+        var status = new ExecutionStatus();
+        await export.Export(await export.CreateExports(format, record.AsReadOnlyArrayOf()), status);
+        Assert.False(status.HasErrors, string.Join("; ", status.Exceptions));
+        return Directory.GetFiles(held.CasePaths.ExportsFolder);
+    }
 }

@@ -74,7 +74,8 @@ public sealed class CoreApp : IDisposable
     public readonly IContainer Container;
     public readonly ShellNavigation Navigation = (ShellNavigation)DispatchProxy.Create(typeof(INavigationService), typeof(ShellNavigation));
 
-    public CoreApp()
+    /// <param name="shell">What a job's test adds to the shell's part: a platform service, an integration.</param>
+    public CoreApp(Action<ContainerBuilder>? shell = null)
     {
         var builder = new ContainerBuilder();
         // The core and the program's other service assemblies that this test project loads.
@@ -90,8 +91,9 @@ public sealed class CoreApp : IDisposable
                      typeof(IMainThreadDispatcher), typeof(IDragDropListener), typeof(OblaRo.ViewModels.IViewModelThreadDispatcher), typeof(ISignatureValidator), typeof(IAppDiagnostics),
                      typeof(IMediaProvider), typeof(ITextMetricsProvider), typeof(ISecureStorageService), typeof(IPrintService),
                      typeof(IClipboard), typeof(ISearchMediaBarCommand), typeof(IHotkeyCardGenerator),
-                     typeof(IAudiovisualProbe), typeof(OblaRo.Graphics.Media.IAudiovisualSessionPlayer) })
+                     typeof(IAudiovisualProbe), typeof(OblaRo.Graphics.Media.IAudiovisualSessionPlayer), typeof(IPowerPointImageDeckWriter), typeof(IMdbWriter) })
             builder.RegisterInstance(DispatchProxy.Create(absent, typeof(Absent))).As(absent).ExternallyOwned();
+        shell?.Invoke(builder);
         Container = builder.Build();
     }
 

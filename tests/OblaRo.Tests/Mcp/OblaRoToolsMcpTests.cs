@@ -1,27 +1,96 @@
 using System.Diagnostics;
 using System.IO;
-using System.IO.Pipes;
-using System.Text.Json.Nodes;
+using ModelContextProtocol.Client;
+using ModelContextProtocol.Protocol;
+using OblaRo.Properties;
 
 namespace OblaRo.Tests.Mcp;
 
-/// <summary>oblaro-mcp run as its own process, probing a pipe.</summary>
+/// <summary>
+/// oblaro-mcp run as its own process against the README's example host, which serves the app's
+/// "oblaro-mcp" pipe from the core, each test on a pipe of its own.
+/// </summary>
 public class OblaRoToolsMcpTests
 {
+    static readonly string Dotnet = Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet";
+
     static string NewPipeName() => "oblaro-test-" + Guid.NewGuid().ToString("N")[..12];
 
     static async Task<(int ExitCode, string Output)> ProbeAsync(string pipeName)
     {
-        var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
-        {
-            RedirectStandardOutput = true,
-        };
+        var start = new ProcessStartInfo(Dotnet) { RedirectStandardOutput = true };
         foreach (var argument in new[] { typeof(OblaRo.Tools.Mcp.Program).Assembly.Location, "--probe", "--pipe", pipeName })
             start.ArgumentList.Add(argument);
         using var process = Process.Start(start)!;
         var output = await process.StandardOutput.ReadToEndAsync();
         await process.WaitForExitAsync();
         return (process.ExitCode, output);
+    }
+
+    static Task<McpClient> ConnectAsync(string pipeName) => McpClient.CreateAsync(new StdioClientTransport(new StdioClientTransportOptions
+    {
+        Name = "oblaro-mcp",
+        Command = Dotnet,
+        Arguments = [typeof(OblaRo.Tools.Mcp.Program).Assembly.Location, "--pipe", pipeName],
+    }));
+
+    static string TextOf(CallToolResult result) => string.Join("\n", result.Content.OfType<TextContentBlock>().Select(b => b.Text));
+
+    /// <summary>
+    /// The example host with a transcript made into its case, its settings (their feature flags turn the MCP server on)
+    /// in a folder of its own, serving until its input ends.
+    /// </summary>
+    sealed class Host : IAsyncDisposable
+    {
+        readonly Process _process;
+        readonly DirectoryInfo _home;
+
+        public string PipeName { get; } = NewPipeName();
+        public List<string> Output { get; } = [];
+
+        Host(DirectoryInfo home, string consent)
+        {
+            _home = home;
+            var start = new ProcessStartInfo(Dotnet) { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var argument in new[] { typeof(OblaRo.Examples.McpHost.Program).Assembly.Location,
+                         "--consent", consent, "--case", "Smith v. Jones", "--folder", home.FullName, Path.Combine(home.FullName, "Smith.txt") })
+                start.ArgumentList.Add(argument);
+            start.Environment["XDG_CONFIG_HOME"] = home.FullName;
+            start.Environment["OBLARO_MCP_PIPE"] = PipeName;
+            _process = Process.Start(start)!;
+        }
+
+        public static async Task<Host> StartAsync(string consent = "yes")
+        {
+            var home = Directory.CreateTempSubdirectory("oblaro-host-");
+            // The example starts no product edition (Globals.Init), so its settings folder has no app name in it.
+            var settings = Path.Combine(home.FullName, Resources.Path_StorageFolderPath, Resources.Path_SettingsFilename);
+            Directory.CreateDirectory(Path.GetDirectoryName(settings)!);
+            await File.WriteAllTextAsync(settings, "<OblaRoSettings><FeatureFlags>Extensions Extensions.Mcp</FeatureFlags></OblaRoSettings>");
+            await File.WriteAllTextAsync(Path.Combine(home.FullName, "Smith.txt"),
+                "1:1   Q.  Where were you on the night of May 4th?\n1:2   A.  At home.\n1:3   Q.  Alone?\n");
+            var host = new Host(home, consent);
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+            while (await host._process.StandardOutput.ReadLineAsync(timeout.Token) is { } line)
+            {
+                host.Output.Add(line);
+                if (line.StartsWith("Listening on pipe"))
+                    return host;
+            }
+            var error = await host._process.StandardError.ReadToEndAsync();
+            await host.DisposeAsync();
+            throw new InvalidOperationException("The example host ended: " + string.Join("\n", host.Output) + error);
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            _process.StandardInput.Close();
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+            try { await _process.WaitForExitAsync(timeout.Token); }
+            catch (OperationCanceledException) { _process.Kill(true); }
+            _process.Dispose();
+            _home.Delete(true);
+        }
     }
 
     [Fact]
@@ -38,32 +107,48 @@ public class OblaRoToolsMcpTests
     [Fact]
     public async Task ProbeReportsTheAppAndItsCase()
     {
-        var pipeName = NewPipeName();
-        await using var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1,
-            PipeTransmissionMode.Byte, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
-        var probe = ProbeAsync(pipeName);
+        await using var host = await Host.StartAsync();
 
-        // The app's side of one describe, as the wire protocol has it.
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-        await pipe.WaitForConnectionAsync(timeout.Token);
-        using var reader = new StreamReader(pipe);
-        var request = JsonNode.Parse((await reader.ReadLineAsync())!)!;
-        Assert.Equal("describe", (string?)request["method"]);
-        var answer = new JsonObject
-        {
-            ["id"] = (long)request["id"]!,
-            ["result"] = new JsonObject
-            {
-                ["apiVersion"] = "1.2", ["appName"] = "OblaRo", ["appVersion"] = "9.1", ["instanceId"] = "a1",
-                ["isCaseOpen"] = true, ["caseName"] = "Smith v. Jones",
-                ["tools"] = new JsonArray(new JsonObject { ["name"] = "case_summary", ["inputSchema"] = new JsonObject { ["type"] = "object" } }),
-            },
-        };
-        await using var writer = new StreamWriter(pipe) { AutoFlush = true };
-        await writer.WriteLineAsync(answer.ToJsonString());
+        var (exitCode, output) = await ProbeAsync(host.PipeName);
 
-        var (exitCode, output) = await probe;
         Assert.Equal(0, exitCode);
-        Assert.Equal("Connected to OblaRo 9.1, API 1.2, case: Smith v. Jones, 1 tools.", output.Trim());
+        Assert.Matches(@"^Connected to .* API 1\.\d+, case: Smith v\. Jones, \d+ tools\.$", output.Trim());
+    }
+
+    [Fact]
+    public async Task CaseToolsReadTheExampleCase()
+    {
+        await using var host = await Host.StartAsync();
+        await using var client = await ConnectAsync(host.PipeName);
+
+        var summary = await client.CallToolAsync("case_summary");
+        var transcript = await client.CallToolAsync("get_transcript", new Dictionary<string, object?> { ["id"] = "Smith", ["limit"] = 3 });
+
+        Assert.Contains("\"depositions\": 1,", TextOf(summary));
+        Assert.StartsWith("1:01 Q Where were you on the night of May 4th?\n1:02 A At home.\n1:03 Q Alone?\n", TextOf(transcript));
+    }
+
+    [Fact]
+    public async Task EvalReturnsTheScriptsValue()
+    {
+        await using var host = await Host.StartAsync();
+        await using var client = await ConnectAsync(host.PipeName);
+
+        var result = await client.CallToolAsync("oblaro_eval", new Dictionary<string, object?> { ["code"] = "var n = 6; n * 7" });
+
+        Assert.NotEqual(true, result.IsError);
+        Assert.Equal("42", TextOf(result));
+    }
+
+    [Fact]
+    public async Task ARefusedConsentIsReportedAsRefused()
+    {
+        await using var host = await Host.StartAsync(consent: "no");
+        await using var client = await ConnectAsync(host.PipeName);
+
+        var result = await client.CallToolAsync("case_summary");
+
+        Assert.True(result.IsError);
+        Assert.Contains("did not allow", TextOf(result));
     }
 }

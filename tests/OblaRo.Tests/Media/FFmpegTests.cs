@@ -18,6 +18,7 @@ using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Spatial;
 using OblaRo.Threading;
+using OblaRo.Tests.Core;
 using Color = OblaRo.Drawing.Color;
 
 namespace OblaRo.Tests.Media;
@@ -29,22 +30,20 @@ namespace OblaRo.Tests.Media;
 public sealed class FFmpegTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("oblaro-ffmpeg-").FullName;
-    private readonly IContainer _container;
+    private readonly CoreApp _app;
     private readonly string _video;
 
     public FFmpegTests()
     {
-        var builder = new ContainerBuilder();
-        builder.Register(new[] { typeof(ServiceRegistration).Assembly, typeof(SkiaTranscriptFrameStreamer).Assembly, typeof(FFprobe).Assembly }.AsReadOnlyArray());
-        // What the shell gives beside the core: the README example's console shell, and the shell's media provider.
-        typeof(OblaRo.Examples.McpHost.Program).Assembly.GetType("OblaRo.Examples.McpHost.ConsoleShell")!.GetMethod("Register")!.Invoke(null, [builder]);
-        builder.RegisterType<ShellMediaProvider>().As<IMediaProvider>().As<IDrawingProvider>().As<IDocumentProvider>().As<IAudiovisualProvider>()
-            .As<ITextMetricsProvider>().SingleInstance();
-        foreach (var absent in new[] { typeof(IImageProbe), typeof(IAnnotationSerializer), typeof(IEditablePdfPage), typeof(IImageablePdfPage),
-                     typeof(IEditablePdfDocument), typeof(IImageablePdfDocument), typeof(IWordDocument), typeof(IAudiovisualSessionPlayer),
-                     typeof(IBackgroundPresentationHost) })
-            builder.Register<object>(_ => throw new NotSupportedException(absent.Name)).As(absent);
-        _container = builder.Build();
+        // The shell's part as the job tests give it, with the ffmpeg integration and the shell's media provider.
+        _app = new CoreApp(builder =>
+        {
+            builder.Register(new[] { typeof(FFprobe).Assembly }.AsReadOnlyArray());
+            builder.RegisterType<ShellMediaProvider>().As<IMediaProvider>().As<IDrawingProvider>().As<IDocumentProvider>().As<IAudiovisualProvider>()
+                .As<ITextMetricsProvider>().SingleInstance();
+            foreach (var absent in new[] { typeof(IImageablePdfPage), typeof(IImageablePdfDocument), typeof(IWordDocument), typeof(IBackgroundPresentationHost) })
+                builder.Register<object>(_ => throw new NotSupportedException(absent.Name)).As(absent);
+        });
 
         // The install folder's "ffmpeg" folder holds the system's programs.
         var install = Path.Combine(_folder, "install");
@@ -61,11 +60,11 @@ public sealed class FFmpegTests : IDisposable
 
     public void Dispose()
     {
-        _container.Dispose();
+        _app.Dispose();
         Directory.Delete(_folder, true);
     }
 
-    private T Get<T>() where T : notnull => _container.Resolve<T>();
+    private T Get<T>() where T : notnull => _app.Get<T>();
 
     private IAudiovisualInfo Probe(string path) => Get<IMediaContext>().AudiovisualProbe.GetMediaInfo(path);
 

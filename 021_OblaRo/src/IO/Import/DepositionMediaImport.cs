@@ -45,8 +45,16 @@ public class DepositionMediaImport : MediaImportBase<DepositionDto>
 
                 var transcript = deposition.Transcript!;
                 var segments = deposition.Children.ReadOnly;
-                ImportContext.TranscriptToolkit.SaveTranscriptDto(
-                    TranscriptDto.Create(deposition, segments, ImportContext.FileManager), transcript);
+                var saved = TranscriptDto.Create(deposition, segments, ImportContext.FileManager);
+                // A new transcript has no file yet to read its lines from: each segment takes them
+                // from the imported one with its barcode, keeping its own Id and Filename.
+                foreach (var segment in saved.Depositions[0].Segments.Where(s => s.TranscriptLines == null))
+                {
+                    var (id, filename) = (segment.Id, segment.Filename);
+                    dto.Segments?.FirstOrDefault(s => s.Id == id)?.CopyTo(segment);
+                    (segment.Id, segment.Filename) = (id, filename);
+                }
+                ImportContext.TranscriptToolkit.SaveTranscriptDto(saved, transcript);
 
                 imported.Add(deposition);
                 keys.Add(new MediaDatabaseKey(deposition.DatabaseId, sourceMediaId));

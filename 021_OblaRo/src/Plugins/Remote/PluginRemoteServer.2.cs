@@ -41,6 +41,9 @@ public sealed partial class PluginRemoteServer
 						ResultLimit = PluginRemoteProtocol.ResultLimit,
 					});
 
+				// The catalog's helpers (__page, __compact, __transcript), which the tools' scripts call.
+				session.Evaluate(PluginToolCatalog.HelpersScript);
+
 				connection = new Connection { Session = session, Console = console, ClientName = _options.ClientName };
 				lock (_lock)
 					_connections.Add(connection);

@@ -1,0 +1,117 @@
+using OblaRo.Drawing.Annotations;
+using OblaRo.Drawing.Shapes;
+using OblaRo.Services;
+using OblaRo.Spatial;
+
+namespace OblaRo.Tests.Core;
+
+/// <summary>The rules the presentation and annotation jobs rest on: annotation geometry, its transforms, and undo.</summary>
+public class PresentationRulesTests
+{
+    [Fact]
+    public void ARectangleCornerDraggedKeepsItsRatioWithTheConstraintAndFlipsPastTheOppositeCorner()
+    {
+        var shape = new RectangleAnnotation(new Extent(0, 0, 100, 50)).Shape;
+        int corner = 2;
+        shape.SetPoint(ref corner, new Point(150, 60), isAngleConstraintPreferred: true);
+        Assert.Equal(new Extent(0, 0, 120, 60), shape.Bounds);
+
+        var flipped = new RectangleAnnotation(new Extent(0, 0, 100, 50)).Shape;
+        corner = 0;
+        flipped.SetPoint(ref corner, new Point(130, 10));
+        Assert.Equal(1, corner);
+        Assert.Equal(new Extent(100, 10, 30, 40), flipped.Bounds);
+    }
+
+    [Fact]
+    public void ALineEndDraggedWithTheConstraintSnapsVerticalHorizontalOrDiagonal()
+    {
+        var line = new LineAnnotation(new Point(0, 0), new Point(10, 0)).Shape;
+        int tail = 1;
+
+        line.Contrain(ref tail, new Point(1, 10), true);
+        Assert.Equal(new Point(0, 10), line.Points[1]);
+        line.Contrain(ref tail, new Point(10, 2), true);
+        Assert.Equal(new Point(10, 0), line.Points[1]);
+        line.Contrain(ref tail, new Point(3, 4), true);
+        Assert.Equal(new Point(3, 3), line.Points[1]);
+    }
+
+    [Fact]
+    public void ScalingARoundedRectangleScalesItsCornersAndTheInverseTakesItBack()
+    {
+        var rounded = new Rectangle(10, 20, 100, 50) { CornerRadius = new Size(5) };
+        var toScreen = new ScaleTranslateMatrix(new Vector(2), new Vector(30, 40));
+
+        var onScreen = (Rectangle)rounded.Transform(toScreen);
+
+        Assert.Equal(new Extent(50, 80, 200, 100), onScreen.Bounds);
+        Assert.Equal(new Size(10), onScreen.CornerRadius);
+        Assert.True(onScreen.Transform(toScreen.Inverse).IsEquivalent(rounded, Tolerance.DefaultOffset));
+        Assert.True(toScreen.Apply(toScreen.Inverse).IsIdentity);
+    }
+
+    [Fact]
+    public async Task UndoAndRedoMoveAnActionBetweenTheStacksAndANewActionDropsTheRedos()
+    {
+        using var app = new CoreApp();
+        var undo = app.Get<IUndoService>();
+        undo.MaxItems = 10;
+        var value = 0;
+        undo.AddAction(() => value = 0, () => value = 1, new UserAction(UserActionType.AnnotationAdded, "Arrow"));
+        value = 1;
+        undo.AddAction(() => value = 1, () => value = 2, new UserAction(UserActionType.AnnotationMoved, "Arrow"));
+        value = 2;
+
+        await undo.Undo();
+        Assert.Equal(1, value);
+        Assert.Equal("Undo Arrow Added", undo.UndoCaption);
+        Assert.Equal("Redo Arrow Moved", undo.RedoCaption);
+        await undo.Redo();
+        Assert.Equal(2, value);
+        Assert.False(undo.CanRedo);
+
+        await undo.Undo();
+        undo.AddAction(() => value = 1, () => value = 3, new UserAction(UserActionType.AnnotationChanged, "Arrow"));
+        Assert.False(undo.CanRedo);
+        Assert.Equal("Redo", undo.RedoCaption);
+    }
+
+    [Fact]
+    public async Task StepsAppendedToTheLastActionOfItsTypeAreUndoneInReverseAsOneEntry()
+    {
+        using var app = new CoreApp();
+        var undo = app.Get<IUndoService>();
+        undo.MaxItems = 10;
+        var steps = new List<string>();
+        undo.AddAction(() => steps.Add("undo move 1"), () => steps.Add("redo move 1"), new UserAction(UserActionType.AnnotationMoved));
+
+        Assert.False(undo.TryAppendToLastAction(() => steps.Add("x"), () => steps.Add("x"), UserActionType.AnnotationChanged));
+        Assert.True(undo.TryAppendToLastAction(() => steps.Add("undo move 2"), () => steps.Add("redo move 2"), UserActionType.AnnotationMoved));
+
+        await undo.Undo();
+        Assert.False(undo.CanUndo);
+        await undo.Redo();
+        Assert.Equal(["undo move 2", "undo move 1", "redo move 1", "redo move 2"], steps);
+    }
+
+    [Fact]
+    public async Task LoweringMaxItemsDropsTheOldestActions()
+    {
+        using var app = new CoreApp();
+        var undo = app.Get<IUndoService>();
+        undo.MaxItems = 10;
+        var undone = new List<int>();
+        for (var i = 1; i <= 5; i++)
+        {
+            var n = i;
+            undo.AddAction(() => undone.Add(n), () => { }, new UserAction(UserActionType.AnnotationAdded));
+        }
+
+        undo.MaxItems = 3;
+        while (undo.CanUndo)
+            await undo.Undo();
+
+        Assert.Equal([5, 4, 3], undone);
+    }
+}
