@@ -36,6 +36,9 @@ public abstract class SetupBase<TAppContext> : MvxWpfSetup<App<TAppContext>>
     public static Assembly MacAssembly { get; } = typeof(Setup).Assembly;
     public static Assembly AppAssembly { get; } = Assembly.GetEntryAssembly()!;
 
+    /// <summary>The view-model-to-view pairs that the view presenter looks views up in.</summary>
+    public ViewRegistry Views { get; } = new();
+
     public override IEnumerable<Assembly> GetViewModelAssemblies() => [LibAssembly];
     public override IEnumerable<Assembly> GetViewAssemblies() => [WpfAssembly];
 
@@ -74,12 +77,13 @@ public abstract class SetupBase<TAppContext> : MvxWpfSetup<App<TAppContext>>
 
         var viewsContainer = Mvx.IoCProvider!.Resolve<IMvxViewsContainer>();
         viewsContainer.AddAll(viewModelViewLookup);
+        Views.AddAll(viewModelViewLookup);
         return viewsContainer;
     }
 
     protected override IMvxWpfViewPresenter CreateViewPresenter(ContentControl root)
     {
-        return new ViewPresenter(root);
+        return new MacViewPresenter(root, Views);
     }
 
     // Supplies the IoC container up front, so all service registrations are
@@ -97,6 +101,10 @@ public abstract class SetupBase<TAppContext> : MvxWpfSetup<App<TAppContext>>
         var assemblies = GetServiceAssemblies().ToArray().AsReadOnlyArray();
 
         ServiceRegistrationExtensions.Register(builder, assemblies);
+
+        // The presenter and view registry that the setup creates, for the services that take them.
+        builder.Register(_ => (IViewPresenter)Mvx.IoCProvider!.Resolve<IMvxWpfViewPresenter>()).As<IViewPresenter>().SingleInstance();
+        builder.RegisterInstance(Views).As<IViewRegistry>().ExternallyOwned();
 
         // Mac services (registered explicitly)
         builder.RegisterType<MacHeicRasterizer>().As<IHeicRasterizer>().InstancePerDependency();

@@ -69,4 +69,9 @@ public interface IInteropHelper
 	/// <param name="green">Green component [0, 1].</param>
 	/// <param name="blue">Blue component [0, 1].</param>
 	void SetWindowBackgroundColor(nint nsWindow, double red, double green, double blue);
+
+	/// <summary>
+	/// Gets or sets whether the window is extended over the whole screen.
+	/// </summary>
+	bool ExtendWindowToFullScreen { get; set; }
 }

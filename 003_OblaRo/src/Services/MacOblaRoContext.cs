@@ -1,3 +1,10 @@
+using System.Windows;
+using System.Windows.Input;
+using Avalonia.Platform;
+using OblaRo.Drawing;
+using OblaRo.Extensions;
+using OblaRo.Views;
+
 namespace OblaRo.Services;
 
 /// <summary>
@@ -28,8 +35,9 @@ public class MacOblaRoContext : WpfOblaRoContext, IMacOblaRoContext
         Lazy<ICaseProvider> caseProvider,
         Lazy<IHelpDirectory> help,
         Lazy<IAppDiagnostics> diag,
+        Lazy<IUpdatesService> updates,
         IInteropHelper interop,
-        Lazy<IThemeManager> themeManager,
+        Lazy<Themes.IThemeManager> themeManager,
         Lazy<IPluginRegistry> pluginRegistry)
         : base(
             fileBrowserModel,
@@ -51,7 +59,8 @@ public class MacOblaRoContext : WpfOblaRoContext, IMacOblaRoContext
             signatureValidator,
             caseProvider,
             help,
-            diag)
+            diag,
+            updates)
     {
         Interop = interop;
         _themeManager = themeManager;
@@ -795,7 +804,7 @@ public class MacOblaRoContext : WpfOblaRoContext, IMacOblaRoContext
         // alive for the life of the theme manager.
         _themeManager.Value.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName is nameof(IThemeManager.CurrentThemeId) or nameof(IThemeManager.IsDark))
+            if (e.PropertyName is nameof(Themes.IThemeManager.CurrentThemeId) or nameof(Themes.IThemeManager.IsDark))
             {
                 Avalonia.Threading.Dispatcher.UIThread.Post(ApplyTrafficLightOffset);
             }
@@ -929,7 +938,7 @@ public class MacOblaRoContext : WpfOblaRoContext, IMacOblaRoContext
                             new Avalonia.Controls.NativeMenuItem("Import Designations...")
                             {
                                 Command = CommandManager.Commands.Import,
-                                CommandParameter = new OblaRo.Commands.ImportCommandParameter { Format = OblaRo.IO.Import.ImportFormat.Designations },
+                                CommandParameter = new OblaRo.Commands.ImportCommandParameter { Format = OblaRo.IO.Import.ImportFormat.DesignationScripts },
                             },
                             new Avalonia.Controls.NativeMenuItem("Import Media Scripts...")
                             {
@@ -946,12 +955,12 @@ public class MacOblaRoContext : WpfOblaRoContext, IMacOblaRoContext
                             new Avalonia.Controls.NativeMenuItem("Import Bates Numbers...")
                             {
                                 Command = CommandManager.Commands.Import,
-                                CommandParameter = new OblaRo.Commands.ImportCommandParameter { Format = OblaRo.IO.Import.ImportFormat.BatesNumbers },
+                                CommandParameter = new OblaRo.Commands.ImportCommandParameter { Format = OblaRo.IO.Import.ImportFormat.MediaBatesNumbers },
                             },
                             new Avalonia.Controls.NativeMenuItem("Import Names...")
                             {
                                 Command = CommandManager.Commands.Import,
-                                CommandParameter = new OblaRo.Commands.ImportCommandParameter { Format = OblaRo.IO.Import.ImportFormat.Names },
+                                CommandParameter = new OblaRo.Commands.ImportCommandParameter { Format = OblaRo.IO.Import.ImportFormat.MediaNames },
                             },
                             new Avalonia.Controls.NativeMenuItemSeparator(),
                             new Avalonia.Controls.NativeMenuItem("Extension...")
@@ -1043,7 +1052,7 @@ public class MacOblaRoContext : WpfOblaRoContext, IMacOblaRoContext
         var workflowRibbon = BuildSettingsToggle(
             "Show Workflow Ribbon",
             AppSettings.UserInterface,
-            nameof(OblaRo.Settings.IUserInterfaceSettings.IsWorkspaceToolbarVisible),
+            nameof(OblaRo.Settings.UserInterfaceSettings.IsWorkspaceToolbarVisible),
             () => AppSettings.UserInterface.IsWorkspaceToolbarVisible,
             value => AppSettings.UserInterface.IsWorkspaceToolbarVisible = value);
         // This sets the starting visibility. The NeedsUpdate handler below refreshes it each time
@@ -1137,7 +1146,7 @@ public class MacOblaRoContext : WpfOblaRoContext, IMacOblaRoContext
         menu.Add(BuildSettingsToggle(
             "Lock Panes in Place",
             AppSettings.UserInterface,
-            nameof(OblaRo.Settings.IUserInterfaceSettings.LockPanes),
+            nameof(OblaRo.Settings.UserInterfaceSettings.LockPanes),
             () => AppSettings.UserInterface.LockPanes,
             value => AppSettings.UserInterface.LockPanes = value));
 
@@ -1285,7 +1294,7 @@ public class MacOblaRoContext : WpfOblaRoContext, IMacOblaRoContext
             // Any item whose hotkey is missing, invalid or None has its gesture cleared, so a
             // removed hotkey is not still shown.
             item.Gesture = hotkey is IWpfHotkey { IsValid: true } wpfHotkey && !hotkey.IsNone
-                ? new Avalonia.Input.KeyGesture(wpfHotkey.Key, wpfHotkey.ModifierKeys)
+                ? new Avalonia.Input.KeyGesture((Avalonia.Input.Key)wpfHotkey.Key, (Avalonia.Input.KeyModifiers)wpfHotkey.ModifierKeys)
                 : null;
         }
     }
@@ -1487,7 +1496,7 @@ public class MacOblaRoContext : WpfOblaRoContext, IMacOblaRoContext
 
     private bool _isMainViewPositioned;
     private bool _isNativeQuitWired;
-    private readonly Lazy<IThemeManager> _themeManager;
+    private readonly Lazy<Themes.IThemeManager> _themeManager;
     private readonly Lazy<IPluginRegistry> _pluginRegistry;
     private Avalonia.PixelRect? _startupSplashBounds;
     private readonly HashSet<Avalonia.Controls.Window> _trafficLightWindows = [];

@@ -11,4 +11,8 @@ public enum RasterPixelFormat
     A8,
     /// <summary>No raw layout: the pixels are held in an encoded image (see <see cref="Raster.Encoding"/>).</summary>
     BitmapEncoded,
+    /// <summary>Three bytes a pixel: red, green, blue.</summary>
+    Rgb,
+    /// <summary>One gray byte a pixel.</summary>
+    Grayscale,
 }

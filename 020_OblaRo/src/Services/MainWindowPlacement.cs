@@ -116,7 +116,7 @@ public static class MainWindowPlacement
 
         // Padding is 50 DIPs scaled to pixels; at 1.5x DPI that is 75 pixels per side.
         var minPadding = new Vector(50) * primary.DpiScale;
-        var extent = primary.WorkingArea.ToExtent().Inset(in minPadding);
+        var extent = primary.WorkingArea.ToExtent().Inset(ref minPadding);
 
         // Oversize widths are re-centred at the cap; a 3000-wide area centred at 1500 becomes X
         // 220, width 2560.

@@ -28,10 +28,9 @@ using JsonSerializer = System.Text.Json.JsonSerializer;
 public class PluginDataReader : IPluginDataReader
 {
     /// <summary>
-    /// Default options: member names are serialised as written, so the snake_case names in the
-    /// anonymous types become the JSON keys.
+    /// Member names are serialised camelCase, so the anonymous types' members are the API docs' keys.
     /// </summary>
-    private static readonly JsonSerializerOptions JsonOptions = new();
+    private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
 
     /// <summary>
     /// The position in this array sets the group order in ScriptsJson.
@@ -97,7 +96,10 @@ public class PluginDataReader : IPluginDataReader
             {
                 Order = RecordOrder.ByL1Barcode(isDescending: true)
             };
-        return (await repo.Select<Deposition>(requestedRecords)).Select(d => ToDepositionDto(d, withTranscript: false));
+        IReadOnlyArray<Deposition> depositions = await repo.Select<Deposition>(requestedRecords);
+        // Their transcripts (deponent, date) are associated records, read with them only on request.
+        await repo.LoadAssociatedRecords(depositions);
+        return depositions.Select(d => ToDepositionDto(d, withTranscript: false));
     });
 
     /// <summary>Deposition record (§3.5.2): a deposition, by Iris id or system barcode.</summary>
@@ -108,12 +110,12 @@ public class PluginDataReader : IPluginDataReader
 
     private static object ToDepositionDto(Deposition d, bool withTranscript) => new
     {
-        id = PluginRecordResolver.IdOf(d), d.Barcode, d.Name, media_type = d.MediaType.ToString(),
-        transcript_name = d.Transcript?.Deponent,
-        transcript_date = d.Transcript?.Date,
-        transcript_date_string = d.Transcript is null ? null : d.Transcript.Date.ToTranscriptDateTimeString(false),
+        id = PluginRecordResolver.IdOf(d), d.Barcode, d.Name, mediaType = d.MediaType.ToString(),
+        deponent = d.Transcript?.Deponent,
+        date = d.Transcript?.Date,
+        friendlyDate = d.Transcript is null ? null : d.Transcript.Date.ToTranscriptDateTimeString(false),
         filename = d.Filename,
-        child_count = d.ChildCount,
+        segmentCount = d.ChildCount,
         transcript = withTranscript ? ToTranscriptDto(d) : null,
     };
 
@@ -125,16 +127,16 @@ public class PluginDataReader : IPluginDataReader
         PageLineRange? range = d.Transcript?.PageLineRange;
         d.TryGetTranscriptLines(out IReadOnlyArray<TranscriptLine> lines);
         // The count is taken even when TryGetTranscriptLines fails, so lines is assumed to be an
-        // empty array in that case. is_synced is true when at least one line is synced.
+        // empty array in that case. isSynced is true when at least one line is synced.
         int syncedLineCount = lines.Count(l => l.IsSynced);
         return new
             {
-                line_count = lines.Count,
-                synced_line_count = syncedLineCount,
-                is_synced = syncedLineCount > 0,
-                lines_per_page = d.Transcript?.LinesPerPage,
-                first_page = range?.Begin.Page,
-                last_page = range?.End.Page,
+                lineCount = lines.Count,
+                syncedLineCount = syncedLineCount,
+                isSynced = syncedLineCount > 0,
+                linesPerPage = d.Transcript?.LinesPerPage,
+                firstPage = range?.Begin.Page,
+                lastPage = range?.End.Page,
             };
     }
 
@@ -159,21 +161,21 @@ public class PluginDataReader : IPluginDataReader
         // Falls back to the segment's own loaded parent when the caller supplies none. The cast
         // assumes every segment record also implements IL2Media.
         source ??= ((IL2Media)s).Parent; // the record's own load parent - no repository read
-        // When no parent record is loaded, parent_id still comes from the parent part of the
+        // When no parent record is loaded, sourceId still comes from the parent part of the
         // segment's database id, so it is not null just because the graph is unhydrated.
         string? sourceId = source is null ? PluginRecordResolver.IdOf(s.DatabaseId.Parent) : PluginRecordResolver.IdOf(source);
         bool isDeposition = s is DepositionSegment;
         return new
             {
-                id = PluginRecordResolver.IdOf(s), s.Barcode, s.Name, media_type = s.MediaType.ToString(),
-                parent_id = sourceId,
-                parent_barcode = source?.Barcode,
-                deposition_id = isDeposition ? sourceId : null,
-                sequence_number = s.BarcodeId,
+                id = PluginRecordResolver.IdOf(s), s.Barcode, s.Name, mediaType = s.MediaType.ToString(),
+                sourceId = sourceId,
+                sourceBarcode = source?.Barcode,
+                depositionId = isDeposition ? sourceId : null,
+                videoId = s.BarcodeId,
                 filename = s.Filename,
-                has_transcript_sync = !string.Equals(s.Filename, Constants.FilenameNoSync, StringComparison.OrdinalIgnoreCase),
-                file_exists = s.TryFindExistingMediaPath(out _),
-                duration_seconds = s.Duration.TotalSeconds,
+                hasVideo = !string.Equals(s.Filename, Constants.FilenameNoSync, StringComparison.OrdinalIgnoreCase),
+                fileExists = s.TryFindExistingMediaPath(out _),
+                durationSeconds = s.Duration.TotalSeconds,
             };
     }
 
@@ -223,23 +225,23 @@ public class PluginDataReader : IPluginDataReader
         Limit? limit = d.Limit as Limit;
         return new
             {
-                id = PluginRecordResolver.IdOf(d), d.Barcode, d.Name, media_type = d.MediaType.ToString(),
-                deposition_id = deposition is null ? null : PluginRecordResolver.IdOf(deposition),
-                deposition_barcode = deposition?.Barcode,
-                segment_id = segment is null ? PluginRecordResolver.IdOf(d.DatabaseId.Parent) : PluginRecordResolver.IdOf(segment),
+                id = PluginRecordResolver.IdOf(d), d.Barcode, d.Name, mediaType = d.MediaType.ToString(),
+                depositionId = deposition is null ? null : PluginRecordResolver.IdOf(deposition),
+                depositionBarcode = deposition?.Barcode,
+                segmentId = segment is null ? PluginRecordResolver.IdOf(d.DatabaseId.Parent) : PluginRecordResolver.IdOf(segment),
                 deponent = deposition?.Transcript?.Deponent,
-                page_line_range = limit?.PageLineRange.ToString(),
-                first_page_line = limit?.FirstPgLn,
-                last_page_line = limit?.LastPgLn,
-                start_seconds = limit?.Start,
-                stop_seconds = limit?.Stop,
-                is_start_tuned = limit?.IsStartTuned,
-                is_stop_tuned = limit?.IsStopTuned,
-                duration_seconds = d.Duration.TotalSeconds,
-                highlighter_id = limit?.HighlighterId,
-                attributes_scroll_text = d.Attributes?.ScrollText,
-                attributes_hide_video = d.Attributes?.HideVideo,
-                attributes_is_read_only = d.Attributes?.IsReadOnly,
+                pageLineRange = limit?.PageLineRange.ToString(),
+                firstPgLn = limit?.FirstPgLn,
+                lastPgLn = limit?.LastPgLn,
+                startSeconds = limit?.Start,
+                stopSeconds = limit?.Stop,
+                isStartTuned = limit?.IsStartTuned,
+                isStopTuned = limit?.IsStopTuned,
+                durationSeconds = d.Duration.TotalSeconds,
+                highlighterId = limit?.HighlighterId,
+                scrollText = d.Attributes?.ScrollText,
+                hideVideo = d.Attributes?.HideVideo,
+                isReadOnly = d.Attributes?.IsReadOnly,
             };
     }
 
@@ -260,14 +262,14 @@ public class PluginDataReader : IPluginDataReader
 
     /// <summary>Script record (§3.5.2): a designation list, media script or timeline, by Iris id or system barcode.</summary>
     /// <param name="idOrBarcode">The Iris id (an INT64) or the system barcode - the two /record members.</param>
-    /// <returns>A UTF-8 JSON string - the <c>entry_count</c> record, or <c>null</c> when absent or not a script.</returns>
+    /// <returns>A UTF-8 JSON string - the <c>sceneCount</c> record, or <c>null</c> when absent or not a script.</returns>
     public string ScriptJson(string idOrBarcode) => One(async repo =>
         (await PluginRecordResolver.Find<IScriptRecord>(repo, idOrBarcode)) is { } script ? ToScriptDto(script) : null);
 
     private static object ToScriptDto(IScriptRecord s) => new
     {
-        id = PluginRecordResolver.IdOf(s), s.Barcode, s.Name, media_type = s.MediaType.ToString(),
-        entry_count = s.ChildCount,
+        id = PluginRecordResolver.IdOf(s), s.Barcode, s.Name, mediaType = s.MediaType.ToString(),
+        sceneCount = s.ChildCount,
     };
 
     /// <summary>Scene record (§3.5.2): a designation list or media script scene, by Iris id or system barcode.</summary>
@@ -346,17 +348,17 @@ public class PluginDataReader : IPluginDataReader
     }
 
     /// <summary>
-    /// When a designation is known, its duration wins over the scene's own. script_id falls back to
+    /// When a designation is known, its duration wins over the scene's own. scriptId falls back to
     /// the scene's database-id parent when no script record is loaded.
     /// </summary>
     private static object ToSceneDto(ISceneRecord scene, IScriptRecord? script, Designation? designation) => new
     {
-        id = PluginRecordResolver.IdOf(scene), scene.Barcode, scene.Name, media_type = scene.MediaType.ToString(),
-        script_id = script is null ? PluginRecordResolver.IdOf(scene.DatabaseId.Parent) : PluginRecordResolver.IdOf(script),
-        script_barcode = script?.Barcode,
-        script_name = script?.Name,
-        designation_id = PluginRecordResolver.IdOf(scene.AttachmentDatabaseId),
-        duration_seconds = designation is not null ? designation.Duration.TotalSeconds : DurationOf(scene),
+        id = PluginRecordResolver.IdOf(scene), scene.Barcode, scene.Name, mediaType = scene.MediaType.ToString(),
+        scriptId = script is null ? PluginRecordResolver.IdOf(scene.DatabaseId.Parent) : PluginRecordResolver.IdOf(script),
+        scriptBarcode = script?.Barcode,
+        scriptName = script?.Name,
+        attachmentId = PluginRecordResolver.IdOf(scene.AttachmentDatabaseId),
+        durationSeconds = designation is not null ? designation.Duration.TotalSeconds : DurationOf(scene),
         designation = designation is null ? null : ToDesignationDto(designation),
     };
 
@@ -397,14 +399,14 @@ public class PluginDataReader : IPluginDataReader
 
     private static object ToDocumentDto(Document d) => new
     {
-        id = PluginRecordResolver.IdOf(d), d.Barcode, d.Name, media_type = d.MediaType.ToString(),
+        id = PluginRecordResolver.IdOf(d), d.Barcode, d.Name, mediaType = d.MediaType.ToString(),
         filename = d.Filename,
-        page_count = d.ChildCount,
-        file_page_count = d.Attributes?.FilePageCount,
-        file_size = d.Attributes?.FileSize,
-        is_pdf = d.IsPdf,
-        is_admitted = d.IsAdmitted,
-        admitted_on = d.AdmittedOn,
+        pageCount = d.ChildCount,
+        filePageCount = d.Attributes?.FilePageCount,
+        fileSize = d.Attributes?.FileSize,
+        isPdf = d.IsPdf,
+        isAdmitted = d.IsAdmitted,
+        admittedOn = d.AdmittedOn,
     };
 
     /// <summary>Page record (§3.5.2): a document page, by Iris id or system barcode.</summary>
@@ -451,16 +453,16 @@ public class PluginDataReader : IPluginDataReader
 
     private static object ToPageDto(Page p, Document? document, int pageNumber) => new
     {
-        id = PluginRecordResolver.IdOf(p), p.Barcode, p.Name, media_type = p.MediaType.ToString(),
-        bates_number = string.IsNullOrEmpty(p.BatesNumber) ? null : p.BatesNumber,
-        page_number = pageNumber,
-        file_page_number = p.GetPageNumberInFile(),
-        parent_id = document is not null ? PluginRecordResolver.IdOf(document) : PluginRecordResolver.IdOf(p.DatabaseId.Parent),
-        parent_barcode = document?.Barcode,
-        parent_name = document?.Name,
-        rotation_degrees = p.Attributes?.RotationDegrees ?? 0.0f,
-        is_admitted = p.IsAdmitted,
-        admitted_on = p.AdmittedOn,
+        id = PluginRecordResolver.IdOf(p), p.Barcode, p.Name, mediaType = p.MediaType.ToString(),
+        batesNumber = string.IsNullOrEmpty(p.BatesNumber) ? null : p.BatesNumber,
+        pageNumber = pageNumber,
+        pageNumberInFile = p.GetPageNumberInFile(),
+        documentId = document is not null ? PluginRecordResolver.IdOf(document) : PluginRecordResolver.IdOf(p.DatabaseId.Parent),
+        documentBarcode = document?.Barcode,
+        documentName = document?.Name,
+        rotationDegrees = p.Attributes?.RotationDegrees ?? 0.0f,
+        isAdmitted = p.IsAdmitted,
+        admittedOn = p.AdmittedOn,
     };
 
     /// <summary>Case clips (§3.5.2).</summary>
@@ -493,19 +495,19 @@ public class PluginDataReader : IPluginDataReader
     private static object ToClipDto(Clip c, AudiovisualSegment? segment)
     {
         // The audiovisual is the segment's parent. With no loaded segment, the audiovisual fields
-        // are null while parent_id still comes from the clip's database id.
+        // are null while segmentId still comes from the clip's database id.
         Audiovisual? audiovisual = segment?.Parent; // Both parents off the hydrated graph, no repository read (§3.5.2)
         return new
             {
-                id = PluginRecordResolver.IdOf(c), c.Barcode, c.Name, media_type = c.MediaType.ToString(),
-                parent_id = segment is not null ? PluginRecordResolver.IdOf(segment) : PluginRecordResolver.IdOf(c.DatabaseId.Parent),
-                parent_barcode = segment?.Barcode,
-                audiovisual_id = audiovisual is not null ? PluginRecordResolver.IdOf(audiovisual) : null,
-                audiovisual_barcode = audiovisual?.Barcode,
-                audiovisual_filename = segment?.Filename,
-                start_seconds = c.Limit?.Start,
-                stop_seconds = c.Limit?.Stop,
-                duration_seconds = c.Duration.TotalSeconds,
+                id = PluginRecordResolver.IdOf(c), c.Barcode, c.Name, mediaType = c.MediaType.ToString(),
+                segmentId = segment is not null ? PluginRecordResolver.IdOf(segment) : PluginRecordResolver.IdOf(c.DatabaseId.Parent),
+                segmentBarcode = segment?.Barcode,
+                sourceId = audiovisual is not null ? PluginRecordResolver.IdOf(audiovisual) : null,
+                sourceBarcode = audiovisual?.Barcode,
+                filename = segment?.Filename,
+                startSeconds = c.Limit?.Start,
+                stopSeconds = c.Limit?.Stop,
+                durationSeconds = c.Duration.TotalSeconds,
             };
     }
 
@@ -533,19 +535,19 @@ public class PluginDataReader : IPluginDataReader
 
     private static object ToMissingMediaDto(ISegmentRecord s)
     {
-        // This is the same parent fallback as the segment DTO, so parent_id comes from the
+        // This is the same parent fallback as the segment DTO, so sourceId comes from the
         // database id when no parent is loaded.
         IMediaRecord? parent = ((IL2Media)s).Parent; // the record's own load parent - no repository read
         string parentId = parent is null ? PluginRecordResolver.IdOf(s.DatabaseId.Parent) : PluginRecordResolver.IdOf(parent);
         return new
         {
-            id = PluginRecordResolver.IdOf(s), s.Barcode, s.Name, media_type = s.MediaType.ToString(),
-            parent_id = parentId,
-            parent_barcode = parent?.Barcode,
-            parent_name = parent?.Name,
-            deposition_id = s is DepositionSegment ? parentId : null,
+            id = PluginRecordResolver.IdOf(s), s.Barcode, s.Name, mediaType = s.MediaType.ToString(),
+            sourceId = parentId,
+            sourceBarcode = parent?.Barcode,
+            sourceName = parent?.Name,
+            depositionId = s is DepositionSegment ? parentId : null,
             filename = s.Filename,
-            expected_path = s.GetAbsoluteFilePath(),
+            expectedPath = s.GetAbsoluteFilePath(),
         };
     }
 
@@ -609,7 +611,7 @@ public class PluginDataReader : IPluginDataReader
                     || Contains(deponent, needle) || Contains(filename, needle))
                 {
                     hits.Add(new { id = PluginRecordResolver.IdOf(record), record.Barcode, record.Name,
-                        media_type = record.MediaType.ToString(), deponent, filename });
+                        mediaType = record.MediaType.ToString(), deponent, filename });
                     // The limit is checked after each hit is added, so a limit of 0 or less still
                     // returns one hit. Results stop at the first limit hits in family order, not
                     // the best matches.
@@ -628,7 +630,7 @@ public class PluginDataReader : IPluginDataReader
 
     private static object ToRecordDto(IMediaRecord record) => new
     {
-        id = PluginRecordResolver.IdOf(record), record.Barcode, record.Name, media_type = record.MediaType.ToString(),
+        id = PluginRecordResolver.IdOf(record), record.Barcode, record.Name, mediaType = record.MediaType.ToString(),
         parent_id = PluginRecordResolver.IdOf(record.DatabaseId.Parent),
     };
 

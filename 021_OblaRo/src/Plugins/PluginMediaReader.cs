@@ -191,7 +191,7 @@ namespace OblaRo.Plugins
 		/// <summary>
 		/// The transcript of a deposition (or of one of its segments or designations). Per line:
 		/// <c>index</c>, <c>page</c>, <c>line</c>, <c>pgLn</c>, <c>prefix</c> · <c>text</c> ·
-		/// <c>videoId</c> · <c>videoStart</c> · <c>videoStop</c> · <c>isSynced</c> · <c>isEdited</c> ·
+		/// <c>videoId</c> · <c>videoStartSeconds</c> · <c>videoStopSeconds</c> · <c>isSynced</c> · <c>isEdited</c> ·
 		/// <c>isRedacted</c>.
 		/// </summary>
 		public string TranscriptJson(string idOrBarcode) => Query(async repo =>
@@ -248,8 +248,8 @@ namespace OblaRo.Plugins
 			prefix = line.Prefix,
 			text = line.Text,
 			videoId = line.VideoId,
-			videoStart = line.VideoStart,
-			videoStop = line.VideoStop,
+			videoStartSeconds = line.VideoStart,
+			videoStopSeconds = line.VideoStop,
 			isSynced = line.IsSynced,
 			isEdited = line.IsEdited,
 			isRedacted = line.IsRedacted,

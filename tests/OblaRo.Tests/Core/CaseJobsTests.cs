@@ -105,7 +105,7 @@ public class CaseJobsTests
         await ImportTranscript(app, held);
         using var session = app.Get<IPluginHost>().CreateSession(null);
 
-        var result = session.Evaluate("oblaro.case.info().name + ': ' + JSON.stringify(oblaro.case.depositions.all())");
+        var result = session.Evaluate("oblaro.case.info().name + ': ' + oblaro.case.depositions.all()[0].deponent");
 
         Assert.False(result.IsError, result.Output);
         Assert.Contains("Smith v Jones: ", result.Output);

@@ -123,8 +123,10 @@ public class OblaRoToolsMcpTests
 
         var summary = await client.CallToolAsync("case_summary");
         var transcript = await client.CallToolAsync("get_transcript", new Dictionary<string, object?> { ["id"] = "Smith", ["limit"] = 3 });
+        var depositions = await client.CallToolAsync("list_depositions");
 
         Assert.Contains("\"depositions\": 1,", TextOf(summary));
+        Assert.Contains("\"deponent\": \"Smith\"", TextOf(depositions));
         Assert.StartsWith("1:01 Q Where were you on the night of May 4th?\n1:02 A At home.\n1:03 Q Alone?\n", TextOf(transcript));
     }
 

@@ -8,6 +8,7 @@ using OblaRo.IO;
 using OblaRo.Logging;
 using OblaRo.Services;
 using OblaRo.Settings;
+using OblaRo.Sku;
 
 namespace OblaRo.Desktop.MacOs;
 
@@ -70,7 +71,7 @@ public partial class App : MacOblaRoApp
       themeId = defaultThemeId;
     }
 
-    return ThemeManager.SetTheme(themeId, false);
+    return ThemeManager.SetTheme(themeId);
   }
 
   static void PatchFloatingPaneMinSizeCoercion()

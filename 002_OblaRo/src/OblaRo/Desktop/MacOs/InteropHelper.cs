@@ -567,6 +567,8 @@ public class InteropHelper : IInteropHelper
         MacInteropHelper.Void_objc_msgSend_NSRect_Bool_Bool(nsWindow, MacInteropHelper.sel_registerName("setFrame:display:animate:"u8), newFrame, true, false);
     }
 
+    public bool ExtendWindowToFullScreen { get; set; }
+
     public void SetWindowBackgroundColor(nint nsWindow, double red, double green, double blue)
     {
         nint color = MacInteropHelper.intptr_objc_msgSend_4Double(MacInteropHelper.objc_getClass("NSColor"u8), MacInteropHelper.sel_registerName("colorWithSRGBRed:green:blue:alpha:"u8), red, green, blue, 1.0);

@@ -2,10 +2,10 @@ using OblaRo.Controls;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.Logging;
-using OblaRo.Platforms.Windows.Services;
 using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Sku;
+using OblaRo.Windows.Extensions;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows;
@@ -131,7 +131,7 @@ public partial class App : WindowsOblaRoApp
                 // dispatcher.
                 Dispatcher
                     .InvokeAsync(() => MainWindow.Activate())
-                    .HandleFaulted(Log.Aspect.System);
+                    .HandleFaulted(LogAspect.System);
             }
         })
         {
