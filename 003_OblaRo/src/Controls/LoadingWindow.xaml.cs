@@ -1,5 +1,5 @@
 using MvvmCross.Platforms.Wpf.Views;
-using OblaRo.Media.Playback;
+using OblaRo.Windows.Controls;
 using OblaRo.Views;
 using System;
 using System.Windows;

@@ -6,6 +6,7 @@ using System.Windows.Shell;
 using OblaRo.Extensions;
 using OblaRo.Devices;
 using OblaRo.Spatial;
+using OblaRo.Windows.Controls;
 
 /// <summary>
 /// Interaction logic for LoadingWindow.xaml
@@ -70,7 +71,7 @@ public partial class LoadingWindow : MvxWindow, ILoadingWindow
         }
         catch (Exception ex)
         {
-            Log.Warning("Error occurred while setting initial window position.", ex.ToString());
+            Log.Warning("Error occurred while setting initial window position.", details: ex.ToString());
         }
     }
 

@@ -1,5 +1,7 @@
+using Autofac;
 using OblaRo.Commands;
 using OblaRo.Licensing;
+using OblaRo.Services;
 using OblaRo.Settings;
 
 namespace OblaRo.Tests.Core;
@@ -19,19 +21,28 @@ public class AppJobsTests
         public string AppDescription => "";
     }
 
+    /// <summary>The installation check of a shell whose builds are unsigned, as the macOS shell's: no file is refused.</summary>
+    private sealed class UnsignedShell : ISignatureValidator
+    {
+        public bool Validate(params string[] paths) => true;
+    }
+
     [Fact]
     public async Task WithTheRefusingLicenceServerACommandThatNeedsALicenceDoesNotRunAndSaysWhy()
     {
         Globals.Init(new ShellSku(), true);
-        using var app = new CoreApp();
-        var licence = app.Get<ILicenseService>();
+        using var app = new CoreApp(shell => shell.RegisterType<UnsignedShell>().As<ISignatureValidator>());
+        var context = app.Get<IOblaRoContext>();
         var newCase = app.Get<INewCaseCommand>();
 
-        await licence.Validate(true);
+        // The program's own start, which validates the licence before it lets commands run.
+        await context.Startup();
 
-        Assert.False(licence.Status.IsActive());
-        Assert.NotEmpty(licence.Status.GetMessage());
-        Assert.True(newCase.ExecutionRequires.ValidLicense);
+        Assert.False(context.IsBusy);
+        Assert.True(app.Get<ICommands>().ManageLicenses.CanExecute());
+        Assert.False(context.LicenseStatus.IsActive());
+        Assert.Equal(app.Get<ILicenseService>().Status.GetMessage(), context.LicenseStatus.GetMessage());
+        Assert.NotEmpty(context.LicenseStatus.GetMessage());
         Assert.False(newCase.CanExecute(new NewCaseCommandParameter("Blocked", app.Folder)));
         Assert.True((await newCase.Execute(new NewCaseCommandParameter("Blocked", app.Folder))).IsCancelled);
         Assert.False(Directory.Exists(Path.Combine(app.Folder, "Blocked")));

@@ -45,9 +45,16 @@ public sealed class CoreApp : IDisposable
             : throw new NotSupportedException($"{method.DeclaringType!.Name}.{method.Name}({string.Join(", ", args ?? [])})");
     }
 
+    /// <summary>A platform service that the program's start calls and no job reads: every call does nothing.</summary>
+    public class Quiet : DispatchProxy
+    {
+        protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.ReturnType == typeof(Task) ? Task.CompletedTask
+            : method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
+    }
+
     /// <summary>
     /// The shell's navigation as far as the jobs need it: a dialog is answered by <see cref="Answer"/> (the user's
-    /// choice), if it gives one; anything else as <see cref="Absent"/>.
+    /// choice), if it gives one; the main window is shown with no view, its workspaces quiet; anything else as <see cref="Absent"/>.
     /// </summary>
     public class ShellNavigation : Absent
     {
@@ -56,7 +63,28 @@ public sealed class CoreApp : IDisposable
         protected override object? Invoke(MethodInfo? method, object?[]? args) =>
             method!.Name == "Show" && method.IsGenericMethod && Answer?.Invoke(args![0]) is { } answer
                 ? typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(method.ReturnType.GetGenericArguments()[0]).Invoke(null, [answer])
+                : method.Name == "SetViewSynchronizationEnabled" ? null
+                : method.Name == "get_Workspaces" ? DispatchProxy.Create(method.ReturnType, typeof(Quiet))
+                : method.Name == "Show" && args![0] is OblaRo.ViewModels.IWindowViewModel ? Task.CompletedTask
                 : base.Invoke(method, args);
+    }
+
+    /// <summary>The shell's main thread: work sent to it runs inline on the caller's thread.</summary>
+    public sealed class ShellMainThread : IMainThreadDispatcher
+    {
+        public void Invoke(Action action, CancellationToken token = default) => action();
+        public T Invoke<T>(Func<T> func, CancellationToken token = default) => func();
+        public Task InvokeAsync(Action action, CancellationToken token = default) { action(); return Task.CompletedTask; }
+        public Task InvokeAsync(Func<Task> asyncAction, CancellationToken token = default) => asyncAction();
+        public Task<T> InvokeAsync<T>(Func<T> func, CancellationToken token = default) => Task.FromResult(func());
+        public Task<T> InvokeAsync<T>(Func<Task<T>> asyncFunc, CancellationToken token = default) => asyncFunc();
+        public bool IsSynchronized => true;
+    }
+
+    /// <summary>The shell's media bar search; with no media bar view here it finds nothing.</summary>
+    public sealed class ShellSearchMediaBar(ICommandContext context) : SearchMediaBarCommandBase(context)
+    {
+        protected override Task<CommandResult> ExecuteOverride(string parameter, IExecutionStatus progress) => Task.FromResult(CommandResult.Cancelled);
     }
 
     /// <summary>Paths compared as a Linux shell compares them: whole paths, case-sensitively.</summary>
@@ -87,10 +115,13 @@ public sealed class CoreApp : IDisposable
         builder.RegisterType<ShellHotkey>().As<IHotkey>();
         builder.RegisterType<ShellCommandManager>().As<ICommandManager>().SingleInstance();
         builder.RegisterInstance((INavigationService)Navigation).ExternallyOwned();
-        foreach (var absent in new[] { typeof(IKeyHookService), typeof(ILogger), typeof(ISystemInfo),
-                     typeof(IMainThreadDispatcher), typeof(IDragDropListener), typeof(OblaRo.ViewModels.IViewModelThreadDispatcher), typeof(ISignatureValidator), typeof(IAppDiagnostics),
+        builder.RegisterType<ShellMainThread>().As<IMainThreadDispatcher>().SingleInstance();
+        builder.RegisterType<ShellSearchMediaBar>().As<ISearchMediaBarCommand>();
+        foreach (var quiet in new[] { typeof(IKeyHookService), typeof(ILogger), typeof(ISystemInfo), typeof(IAppDiagnostics) })
+            builder.RegisterInstance(DispatchProxy.Create(quiet, typeof(Quiet))).As(quiet).ExternallyOwned();
+        foreach (var absent in new[] { typeof(IDragDropListener), typeof(OblaRo.ViewModels.IViewModelThreadDispatcher), typeof(ISignatureValidator),
                      typeof(IMediaProvider), typeof(ITextMetricsProvider), typeof(ISecureStorageService), typeof(IPrintService),
-                     typeof(IClipboard), typeof(ISearchMediaBarCommand), typeof(IHotkeyCardGenerator),
+                     typeof(IClipboard), typeof(IHotkeyCardGenerator), typeof(OblaRo.Themes.IThemeManager),
                      typeof(IAudiovisualProbe), typeof(OblaRo.Graphics.Media.IAudiovisualSessionPlayer), typeof(IPowerPointImageDeckWriter), typeof(IMdbWriter) })
             builder.RegisterInstance(DispatchProxy.Create(absent, typeof(Absent))).As(absent).ExternallyOwned();
         shell?.Invoke(builder);
