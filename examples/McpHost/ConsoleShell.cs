@@ -19,7 +19,7 @@ namespace OblaRo.Examples.McpHost;
 /// nothing for (a main thread, keyboard hooks, a log, system facts, signatures, diagnostics, docking, media,
 /// printing, the clipboard) read as empty and fail when called.
 /// </summary>
-static class ConsoleShell
+public static class ConsoleShell
 {
     public static void Register(ContainerBuilder builder)
     {

@@ -11,6 +11,7 @@ using OblaRo.Printing;
 using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Threading;
+using OblaRo.Examples.McpHost;
 
 namespace OblaRo.Tests.Core;
 
@@ -20,31 +21,6 @@ namespace OblaRo.Tests.Core;
 /// </summary>
 public sealed class CoreApp : IDisposable
 {
-    /// <summary>The command manager class a shell registers; the core's is abstract.</summary>
-    public sealed class ShellCommandManager(Lazy<ICommands> commands, Func<IHotkey> hotkey, Func<string, IHotkey> namedHotkey,
-        Lazy<ICommandContext> context, Lazy<IOblaRoContext> app) : CommandManager(commands, hotkey, namedHotkey, context, app);
-
-    /// <summary>A keyboard shortcut as a shell gives it, here only its text.</summary>
-    public sealed class ShellHotkey(string? keys = null) : Hotkey
-    {
-        public override bool TryGetDigit(out int digit) => int.TryParse(keys, out digit);
-        public override void CopyTo(IHotkey destination, bool deepCopy = false) { }
-        public override IHotkey Clone(bool deepCopy) => new ShellHotkey(keys);
-        public override bool IsNone => string.IsNullOrEmpty(keys);
-        public override string DisplayName => keys ?? "";
-    }
-
-    /// <summary>
-    /// A platform service the job does not use: its properties read as empty, its Try methods find nothing, any other
-    /// call fails naming itself.
-    /// </summary>
-    public class Absent : DispatchProxy
-    {
-        protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.IsSpecialName || method.Name.StartsWith("Try")
-            ? (method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null)
-            : throw new NotSupportedException($"{method.DeclaringType!.Name}.{method.Name}({string.Join(", ", args ?? [])})");
-    }
-
     /// <summary>A platform service that the program's start calls and no job reads: every call does nothing.</summary>
     public class Quiet : DispatchProxy
     {
@@ -54,9 +30,9 @@ public sealed class CoreApp : IDisposable
 
     /// <summary>
     /// The shell's navigation as far as the jobs need it: a dialog is answered by <see cref="Answer"/> (the user's
-    /// choice), if it gives one; the main window is shown with no view, its workspaces quiet; anything else as <see cref="Absent"/>.
+    /// choice), if it gives one; the main window is shown with no view, its workspaces quiet; anything else as <see cref="ConsoleShell.Absent"/>.
     /// </summary>
-    public class ShellNavigation : Absent
+    public class ShellNavigation : ConsoleShell.Absent
     {
         public Func<object, object?>? Answer;
 
@@ -87,17 +63,6 @@ public sealed class CoreApp : IDisposable
         protected override Task<CommandResult> ExecuteOverride(string parameter, IExecutionStatus progress) => Task.FromResult(CommandResult.Cancelled);
     }
 
-    /// <summary>Paths compared as a Linux shell compares them: whole paths, case-sensitively.</summary>
-    public sealed class ShellPathComparer : IPathComparer
-    {
-        public bool Equals(string? x, string? y) => x == y || x is not null && y is not null && Path.GetFullPath(x) == Path.GetFullPath(y);
-        public int GetHashCode(string path) => Path.GetFullPath(path).GetHashCode();
-        public bool IsSameFile(string path1, string path2) => Equals(path1, path2);
-        public bool IsSameVolume(string path1, string path2) => true;
-        public bool PathBeginsWith(string path, string beginsWith) => Path.GetFullPath(path).StartsWith(Path.GetFullPath(beginsWith));
-        public bool IsCaseSensitive => true;
-    }
-
     public readonly string Folder = Directory.CreateTempSubdirectory("oblaro-jobs-").FullName;
     public readonly IContainer Container;
     public readonly ShellNavigation Navigation = (ShellNavigation)DispatchProxy.Create(typeof(INavigationService), typeof(ShellNavigation));
@@ -109,21 +74,17 @@ public sealed class CoreApp : IDisposable
         // The core and the program's other service assemblies that this test project loads.
         builder.Register(new[] { typeof(ServiceRegistration), typeof(SkiaImageToolkit), typeof(PdfiumPdfRasterizer), typeof(PdfPigTextExtractor),
             typeof(TextSharpPdfDocument) }.Select(t => t.Assembly).ToArray().AsReadOnlyArray());
-        builder.RegisterType<FileManager>().As<IFileManager>().SingleInstance();
+        // The shell's part as the README's example gives it, with the navigation, main thread and services a job's
+        // test answers or quiets in place of the console's.
+        ConsoleShell.Register(builder);
         builder.RegisterType<CaseDatabaseTests.ShellAppSettings>().As<IAppSettings>().SingleInstance();
-        builder.RegisterType<ShellPathComparer>().As<IPathComparer>();
-        builder.RegisterType<ShellHotkey>().As<IHotkey>();
-        builder.RegisterType<ShellCommandManager>().As<ICommandManager>().SingleInstance();
         builder.RegisterInstance((INavigationService)Navigation).ExternallyOwned();
         builder.RegisterType<ShellMainThread>().As<IMainThreadDispatcher>().SingleInstance();
         builder.RegisterType<ShellSearchMediaBar>().As<ISearchMediaBarCommand>();
         foreach (var quiet in new[] { typeof(IKeyHookService), typeof(ILogger), typeof(ISystemInfo), typeof(IAppDiagnostics) })
             builder.RegisterInstance(DispatchProxy.Create(quiet, typeof(Quiet))).As(quiet).ExternallyOwned();
-        foreach (var absent in new[] { typeof(IDragDropListener), typeof(OblaRo.ViewModels.IViewModelThreadDispatcher), typeof(ISignatureValidator),
-                     typeof(IMediaProvider), typeof(ITextMetricsProvider), typeof(ISecureStorageService), typeof(IPrintService),
-                     typeof(IClipboard), typeof(IHotkeyCardGenerator), typeof(OblaRo.Themes.IThemeManager),
-                     typeof(IAudiovisualProbe), typeof(OblaRo.Graphics.Media.IAudiovisualSessionPlayer), typeof(IPowerPointImageDeckWriter), typeof(IMdbWriter) })
-            builder.RegisterInstance(DispatchProxy.Create(absent, typeof(Absent))).As(absent).ExternallyOwned();
+        foreach (var absent in new[] { typeof(OblaRo.Themes.IThemeManager), typeof(IPowerPointImageDeckWriter), typeof(IMdbWriter) })
+            builder.RegisterInstance(DispatchProxy.Create(absent, typeof(ConsoleShell.Absent))).As(absent).ExternallyOwned();
         shell?.Invoke(builder);
         Container = builder.Build();
     }
