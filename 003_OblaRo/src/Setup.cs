@@ -40,7 +40,7 @@ public abstract class SetupBase<TAppContext> : MvxWpfSetup<App<TAppContext>>
     public ViewRegistry Views { get; } = new();
 
     public override IEnumerable<Assembly> GetViewModelAssemblies() => [LibAssembly];
-    public override IEnumerable<Assembly> GetViewAssemblies() => [WpfAssembly];
+    public override IEnumerable<Assembly> GetViewAssemblies() => [WpfAssembly, MacAssembly];
 
     protected virtual IEnumerable<Assembly> GetServiceAssemblies() =>
         [

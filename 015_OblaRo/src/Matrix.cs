@@ -30,7 +30,7 @@ public readonly struct Matrix
 	/// Only the constructors set _isInitialized. default(Matrix) has every field zero and
 	/// _isInitialized false, and every member then treats it as Identity, not as the zero matrix.
 	/// </summary>
-	private Matrix(float m11, float m12, float m13, float m21, float m22, float m23)
+	public Matrix(float m11, float m12, float m13, float m21, float m22, float m23)
 	{
 		_m11 = m11;
 		_m12 = m12;

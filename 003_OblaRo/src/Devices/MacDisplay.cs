@@ -33,13 +33,21 @@ public class MacDisplay : Display, IMacDisplay
       public double X, Y, Width, Height;
    }
 
-   public MacDisplay(string name, ExtentI pixelBounds, double backingScale, bool isPrimary)
+   public MacDisplay(string name, ExtentI pixelBounds, ExtentI workingArea, double backingScale, bool isPrimary, nint screen)
    {
       Name = name;
       PixelBounds = pixelBounds;
+      WorkingArea = workingArea;
+      MonitorHandle = screen;
       DpiScale = new Vector((float)(1 / backingScale));
       IsPrimary = isPrimary;
    }
+
+   /// <summary>The screen less the menu bar and the Dock (NSScreen's visibleFrame), in device pixels.</summary>
+   public ExtentI WorkingArea { get; }
+
+   /// <summary>The NSScreen.</summary>
+   public nint MonitorHandle { get; }
 
    /// <summary>The displays, read from AppKit on first use after <see cref="Invalidate"/>.</summary>
    public static IReadOnlyArray<IMacDisplay> AllDisplays
@@ -104,12 +112,12 @@ public class MacDisplay : Display, IMacDisplay
             primaryTop = frame.Y + frame.Height;
 
          var name = Marshal.PtrToStringUTF8(send(send(screen, sel("localizedName")), sel("UTF8String"))) ?? $"Display {i + 1}";
-         var bounds = new ExtentI(
-            (int)Math.Round(frame.X * scale),
-            (int)Math.Round((primaryTop - frame.Y - frame.Height) * scale),
-            (int)Math.Round(frame.Width * scale),
-            (int)Math.Round(frame.Height * scale));
-         result[i] = new MacDisplay(name, bounds, scale, i == 0);
+         ExtentI ToPixels(NSRect r) => new ExtentI(
+            (int)Math.Round(r.X * scale),
+            (int)Math.Round((primaryTop - r.Y - r.Height) * scale),
+            (int)Math.Round(r.Width * scale),
+            (int)Math.Round(r.Height * scale));
+         result[i] = new MacDisplay(name, ToPixels(frame), ToPixels(GetFrame(screen, sel("visibleFrame"))), scale, i == 0, screen);
       }
 
       return new ReadOnlyArray<IMacDisplay>(result, true);

@@ -5,7 +5,7 @@ using Devices;
 /// <summary>
 /// A print session.
 /// </summary>
-public interface IMacPrintSession : IPrintSession
+public interface IMacPrintSession : IPrintSession, IDisposable
 {
 	/// <summary>
 	/// The associated printer.

@@ -6,12 +6,21 @@ using System.Windows;
 using System.Windows.Media;
 using Humanizer;
 using OblaRo.Drawing;
+using OblaRo.Drawing.Effects;
 using OblaRo.Extensions;
 using OblaRo.Media;
 using OblaRo.Models;
 using OblaRo.Settings;
+using OblaRo.Spatial;
 using OblaRo.Threading;
 using OblaRo.ViewModels.Printing;
+
+using Brushes = System.Windows.Media.Brushes;
+using FontFamily = System.Windows.Media.FontFamily;
+using ImageDrawing = System.Windows.Media.ImageDrawing;
+using Point = OblaRo.Spatial.Point;
+using Size = OblaRo.Spatial.Size;
+using Thickness = OblaRo.Spatial.Thickness;
 
 namespace OblaRo.Printing;
 
@@ -33,7 +42,7 @@ public class MacPrintService : ServiceBase, IWpfPrintService
         _printContext = printContext;
         _pdfPrinter = pdfPrinter;
 
-        var typefaceResource = Application.Current.Resources["OblaRo.FontFamily.Barcode"] as FontFamily;
+        var typefaceResource = System.Windows.Application.Current.Resources["OblaRo.FontFamily.Barcode"] as FontFamily;
         BarcodeTypeface = new(typefaceResource, FontStyles.Normal, FontWeights.Regular, FontStretches.Normal);
 
         SessionFactory = sessionFactory;
@@ -140,8 +149,8 @@ public class MacPrintService : ServiceBase, IWpfPrintService
         var settings = pageModel.Settings;
 
         var paperSizeInPixels = new Size(
-            x: settings.PaperSizeInches.Width * 96f,
-            y: settings.PaperSizeInches.Height * 96f);
+            width: settings.PaperSizeInches.Width * 96f,
+            height: settings.PaperSizeInches.Height * 96f);
 
         var template = settings.Template;
         // Margins only apply when the template scales to fit. Otherwise records use the whole
@@ -178,18 +187,18 @@ public class MacPrintService : ServiceBase, IWpfPrintService
         }
 
         var availableSpacePerRecord = new Size(
-            x: (paperSizeInPixels.Width - margins.Horizontal) / template.ColumnCount,
-            y: (paperSizeInPixels.Height - margins.Vertical) / template.RowCount);
+            width: (paperSizeInPixels.Width - margins.Horizontal) / template.ColumnCount,
+            height: (paperSizeInPixels.Height - margins.Vertical) / template.RowCount);
 
         // update page model for live preview
         pageModel.SetPageSize(
-            width: paperSizeInPixels.Width / 96f,
-            height: paperSizeInPixels.Height / 96f);
+            widthInches: paperSizeInPixels.Width / 96f,
+            heightInches: paperSizeInPixels.Height / 96f);
         pageModel.SetPageMargin(
-            left: margins.Left / 96f,
-            top: margins.Top / 96f,
-            right: margins.Right / 96f,
-            bottom: margins.Bottom / 96f);
+            leftInches: margins.Left / 96f,
+            topInches: margins.Top / 96f,
+            rightInches: margins.Right / 96f,
+            bottomInches: margins.Bottom / 96f);
 
         using var context = visual.RenderOpen();
 
@@ -288,7 +297,7 @@ public class MacPrintService : ServiceBase, IWpfPrintService
         if (status.CancellationToken.IsCancellationRequested) return default;
 
         var innerBounds = bounds;
-        var position = OblaRo.Spatial.TransformationMatrix.Identity;
+        var position = OblaRo.Matrix.Identity;
 
         // Each field can shrink innerBounds, so the image area left over is only known once every
         // field has been laid out.
@@ -338,7 +347,7 @@ public class MacPrintService : ServiceBase, IWpfPrintService
                     var wpfMatrix = rotation.Value;
                     // The WPF matrix is copied in the same order, so the returned bounds describe
                     // where the image actually appears on the page.
-                    var matrix = new OblaRo.Spatial.TransformationMatrix(
+                    var matrix = new OblaRo.Matrix(
                         (float)wpfMatrix.M11, (float)wpfMatrix.M21, (float)wpfMatrix.OffsetX,
                         (float)wpfMatrix.M12, (float)wpfMatrix.M22, (float)wpfMatrix.OffsetY);
 

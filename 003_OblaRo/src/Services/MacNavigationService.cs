@@ -19,6 +19,8 @@ using OblaRo.ViewModels.Presentation;
 using OblaRo.Views;
 using OblaRo.Views.Presentation;
 
+using Window = System.Windows.Window;
+
 namespace OblaRo.Services;
 
 [ServiceRegistration(CreationPolicy.SingleInstance, typeof(IMacNavigationService), typeof(INavigationService))]
@@ -85,7 +87,7 @@ public class MacNavigationService : NavigationService, IMacNavigationService
 		catch (System.Exception ex)
 		{
 			Log.Warning("Could not resolve the display behind a window; using the primary.",
-				exception: ex.ToString(), tag: nameof(GetDisplay));
+				LogAspect.Platform, ex.ToString());
 		}
 
 		return MacDisplay.Resolve(displays, workingArea, center);

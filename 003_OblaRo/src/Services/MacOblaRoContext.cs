@@ -3,6 +3,7 @@ using System.Windows.Input;
 using Avalonia.Platform;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
+using OblaRo.Graphics.Rendering;
 using OblaRo.Views;
 
 namespace OblaRo.Services;

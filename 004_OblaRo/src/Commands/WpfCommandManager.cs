@@ -370,6 +370,23 @@ namespace OblaRo.Commands
 		}
 
 		/// <summary>
+		/// Gives each editable command its custom hotkey, matched by command name, and resets the
+		/// others to their defaults.
+		/// </summary>
+		private void HandleCustomHotkeysChanged(object sender, OblaRo.Collections.Specialized.CollectionChangeEventArgs<CommandHotkey> e)
+		{
+			var customHotkeys = OblaRoContext.AppSettings.UserInterface.CustomHotkeys;
+			foreach (var command in base.Commands.All.Where(c => !c.IsHotkeyReadOnly))
+			{
+				var custom = customHotkeys.FirstOrDefault(h => h.Command == command.CommandName);
+				if (custom is null)
+					command.ResetHotkey();
+				else
+					command.TrySetHotkey(custom.Hotkey, isDefault: false);
+			}
+		}
+
+		/// <summary>
 		/// Hides base.Commands with the WPF interface. The cast throws InvalidCastException if the
 		/// base instance is not an IWpfCommands.
 		/// </summary>

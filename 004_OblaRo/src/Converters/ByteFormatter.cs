@@ -52,9 +52,9 @@ namespace OblaRo.Converters
 				long val = (long)value;
 				bytes = val;
 			}
-			else if (value is Humanizer.ByteSize)
+			else if (value is Humanizer.Bytes.ByteSize)
 			{
-				Humanizer.ByteSize val = (Humanizer.ByteSize)value;
+				Humanizer.Bytes.ByteSize val = (Humanizer.Bytes.ByteSize)value;
 				bytes = (long)val.Bytes;
 			}
 			else if (value is IFilesystemItem file && !file.IsFolder)

@@ -27,7 +27,7 @@ public class WpfMouseAction : MouseAction
         IsShiftPressed = isShiftPressed;
     }
 
-    public static WpfMouseAction Create(MouseEventArgs e, IInputElement el, ITransform? positionTransform = null)
+    public static WpfMouseAction Create(MouseEventArgs e, System.Windows.IInputElement el, ITransform? positionTransform = null)
     {
         var isLeftButtonDown = e.LeftButton == System.Windows.Input.MouseButtonState.Pressed;
         var isMiddleButtonDown = e.MiddleButton == System.Windows.Input.MouseButtonState.Pressed;

@@ -20,6 +20,8 @@ using Vector = OblaRo.Spatial.Vector;
 using Color = OblaRo.Drawing.Color;
 using Colors = OblaRo.Drawing.Colors;
 using FontFamily = OblaRo.Media.FontFamily;
+using MouseButton = System.Windows.Input.MouseButton;
+using SolidColorBrush = System.Windows.Media.SolidColorBrush;
 using OblaRo.Controls;
 
 namespace OblaRo.Extensions;

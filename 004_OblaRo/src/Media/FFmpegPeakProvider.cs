@@ -4,21 +4,28 @@ using Collections;
 using Drawing;
 using IO;
 using Services;
+using Settings;
 using Spatial;
 using Threading;
 using SKBitmap = SkiaSharp.SKBitmap;
 using SKColor = SkiaSharp.SKColor;
 
-[ServiceRegistration(CreationPolicy.Shared, typeof(IFFmpegPeakProvider), typeof(IPeakProvider))]
-public class FFmpegPeakProvider : ServiceBase, IFFmpegPeakProvider
+[ServiceRegistration(CreationPolicy.Shared, typeof(IFFmpegPeakProvider), typeof(IPeakProvider), typeof(IFFmpegWaveformProvider))]
+public class FFmpegPeakProvider : ServiceBase, IFFmpegPeakProvider, IFFmpegWaveformProvider
 {
     public FFmpegPeakProvider(
         Func<IFFmpegAudiovisualEncoder> ffmpegFactory,
+        IMediaContext mediaContext,
         Lazy<IOblaRoContext> oblaRoContext)
         : base(oblaRoContext)
     {
         this.FFmpegEncoder = ffmpegFactory();
+        this.MediaContext = mediaContext;
     }
+
+    public WaveformSettings WaveformSettings { get; } = new();
+
+    public IMediaContext MediaContext { get; }
 
     public async Task<IReadOnlyArray<PeakInfo>> GetPeaks(string mediaPath, WaveformInfo info, CancellationToken token = default)
     {

@@ -311,6 +311,30 @@ public partial class WpfAudiovisualPlayer : ServiceBase, IWpfAudiovisualPlayer
         }
     }
 
+    /// <summary>
+    /// Takes a position reported by the clock: the pending seek is settled, a queued next seek is
+    /// started, and PositionChanged is raised.
+    /// </summary>
+    private void OnSourcePositionChanged(TimeSpan value)
+    {
+        TimeSpan previous;
+        TimeSpan? next;
+        using (var @lock = TimedLocker.Lock(SyncLock, true))
+        {
+            previous = _position;
+            _position = value;
+            next = NextRequestedPosition;
+            NextRequestedPosition = null;
+            PendingRequestedPosition = next;
+            if (next is null) _positionRequestCount = 0;
+        }
+
+        if (next is { } position)
+            _ = SeekToInternal(position);
+
+        RaisePositionChanged(value, previous);
+    }
+
     private void HandlePlayerMediaOpened(object? sender, EventArgs e)
     {
         // A null player means Unload ran before opening finished.

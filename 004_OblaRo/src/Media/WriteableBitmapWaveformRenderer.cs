@@ -259,7 +259,7 @@ public class WriteableBitmapWaveformRenderer(Lazy<IOblaRoContext> oblaRoContext)
         return autoRangeScale;
     }
 
-    private static int ToPeakColor(Brush brush) => brush switch
+    private static int ToPeakColor(Brush brush) => unchecked((int)(brush switch
     {
         Brush.SolidColor solid => solid.Color.Argb,
         // Approximation: use the first color stop
@@ -267,7 +267,7 @@ public class WriteableBitmapWaveformRenderer(Lazy<IOblaRoContext> oblaRoContext)
         Brush.Blur blur => blur.Tint.Argb,
         Brush.Pixelate pixelate => pixelate.Tint.Argb,
         _ => Colors.White.Argb,
-    };
+    }));
 
     private static void DrawFromCenter(WriteableBitmap bitmap, int x, PeakInfo peak, float adjustedAutoRangeScale, ref RenderState state)
     {

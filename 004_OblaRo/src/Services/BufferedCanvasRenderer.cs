@@ -16,6 +16,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Brush = System.Windows.Media.Brush;
+using ImageDrawing = System.Windows.Media.ImageDrawing;
 
 namespace OblaRo.Services
 {
@@ -68,13 +69,13 @@ namespace OblaRo.Services
                 // The clipboard calls run on the application dispatcher. The stream is closed only
                 // after SetDataObject, with copy set to true, has placed the data on the
                 // clipboard.
-                await Application.Current.Dispatcher.InvokeAsync(() =>
+                await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
                 {
-                    Clipboard.Clear();
+                    System.Windows.Clipboard.Clear();
                     var data = new DataObject();
                     data.SetImage(capture);
                     data.SetData("PNG", stream, false);
-                    Clipboard.SetDataObject(data, true);
+                    System.Windows.Clipboard.SetDataObject(data, true);
                     stream.Close();
                 });
             }
@@ -125,6 +126,14 @@ namespace OblaRo.Services
 
         protected abstract Task RefreshBrush();
 
+        /// <summary>
+        /// Refreshes the brush for the canvas context's new resolution.
+        /// </summary>
+        protected virtual void OnResolutionChanged()
+        {
+            RefreshBrush().HandleFaulted();
+        }
+
         protected abstract void CreateBuffer();
 
         protected abstract void DestroyBuffer();
@@ -147,6 +156,11 @@ namespace OblaRo.Services
             CanvasContext.ResolutionChanged -= HandleResolutionChanged;
 
             base.OnLastReferenceRemoved();
+        }
+
+        private void HandleResolutionChanged(object? sender, ValueChangeEventArgs<OblaRo.Spatial.SizeI> e)
+        {
+            OnResolutionChanged();
         }
 
         #endregion

@@ -78,8 +78,6 @@ public class GongDragDropListener : DragDropListener, IDropTarget, IDragSource
         var paths = new List<string>();
         // "C:\A.mp4" and "c:\a.mp4" count as one path, and the first spelling is the one kept.
         var seenPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        // path is passed by ref and reused across every call, so each call starts with whatever
-        // the previous call left in it.
         string path = null;
 
         foreach (var item in draggedItems)
@@ -96,7 +94,7 @@ public class GongDragDropListener : DragDropListener, IDropTarget, IDragSource
 
             foreach (var media in GetRawMediaRecords(mediaRecord))
             {
-                if (media.TryFindExistingMediaPath(ref path)
+                if (media.TryFindExistingMediaPath(out path)
                     && seenPaths.Add(path))
                     paths.Add(path);
             }
@@ -292,20 +290,20 @@ public class GongDragDropListener : DragDropListener, IDropTarget, IDragSource
         // ToMoveEffect returns Move.
         dropInfo.Effects = dragDrop.Operation switch
         {
-            DragDropOperation.Destination => DragDropEffects.Copy,
-            DragDropOperation.OpenWith => DragDropEffects.Link,
-            DragDropOperation.Move or DragDropOperation.Copy =>
+            DragDropOperation.Copy => DragDropEffects.Copy,
+            DragDropOperation.Link => DragDropEffects.Link,
+            DragDropOperation.Reparent or DragDropOperation.Reorder =>
                 ToMoveEffect(dropInfo.DragInfo?.Effects),
             _ => DragDropEffects.None
         };
-        // Inside wins over Before and After when the flags are combined. With none of them set,
-        // the adorner is cleared.
-        if (dragDrop.DropPosition.HasFlag(DropPosition.Inside))
+        // Onto the item wins over before and after it when the flags are combined. With none of
+        // them set, the adorner is cleared.
+        if (dragDrop.DropPosition.HasFlag(DropPosition.OnItem))
         {
             dropInfo.DropTargetAdorner = typeof(DropTargetHighlightAdorner);
         }
-        else if (dragDrop.DropPosition.HasFlag(DropPosition.Before) ||
-            dragDrop.DropPosition.HasFlag(DropPosition.After))
+        else if (dragDrop.DropPosition.HasFlag(DropPosition.BeforeItem) ||
+            dragDrop.DropPosition.HasFlag(DropPosition.AfterItem))
         {
             dropInfo.DropTargetAdorner = typeof(DropTargetInsertionAdorner);
         }

@@ -14,6 +14,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Colors = OblaRo.Drawing.Colors;
 using Point = OblaRo.Spatial.Point;
+using ImageDrawing = System.Windows.Media.ImageDrawing;
 using Rect = System.Windows.Rect;
 using Size = OblaRo.Spatial.Size;
 using SolidColorBrush = OblaRo.Drawing.SolidColorBrush;
@@ -158,7 +159,7 @@ namespace OblaRo.Services
                             // bounds.
                             var preScale = skaleBounds.Height / (float)destination.PixelHeight;
                             var preTranslate = -skaleBounds.TopLeft.ToVector();
-                            var m = new ScaleTranslateMatrix(preScale, preTranslate);
+                            var m = new ScaleTranslateMatrix(new OblaRo.Spatial.Vector(preScale), preTranslate);
                             surface.Canvas.SetMatrix(m);
 
                             surface.Canvas.Clear(Colors.White);

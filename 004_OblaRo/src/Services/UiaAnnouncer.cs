@@ -8,11 +8,12 @@ using System.Windows.Threading;
 using OblaRo.Logging;
 using OblaRo.Messaging;
 using OblaRo.ViewModels.Presentation;
-using Application = System.Windows.Application;
 using Window = System.Windows.Window;
 
 namespace OblaRo.Services
 {
+	using Application = System.Windows.Application;
+
 	/// <summary>A message to be spoken by the screen reader, and how urgent it is.</summary>
 	internal readonly record struct Announcement(string Text, AnnouncementPriority Priority);
 

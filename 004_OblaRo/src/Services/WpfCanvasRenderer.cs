@@ -12,6 +12,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Point = OblaRo.Spatial.Point;
+using ImageDrawing = System.Windows.Media.ImageDrawing;
 
 namespace OblaRo.Services
 {
@@ -189,12 +190,45 @@ namespace OblaRo.Services
 
         #region -- Protected Methods --
 
+        /// <summary>
+        /// The container visual is created on the canvas context's dispatcher, which owns it and
+        /// the brush built from it, and shows the owner's canvases.
+        /// </summary>
+        protected override void OnFirstReferenceAdded(System.Threading.CancellationToken token)
+        {
+            base.OnFirstReferenceAdded(token);
+
+            async Task CreateVisual()
+            {
+                await CanvasContext.Dispatcher.InvokeAsyncChecked(() =>
+                {
+                    _visual ??= new CanvasContainerVisual(CanvasContext) { CanvasList = Owner };
+                    _visual.RefreshContent(refreshAll: true);
+                });
+
+                await RefreshBrush();
+            }
+
+            CreateVisual().HandleFaulted();
+        }
+
+        protected override void OnLastReferenceRemoved()
+        {
+            // The visual lets go of the canvas list; a later first reference builds a new one.
+            if (_visual is { } visual)
+            {
+                _visual = null;
+                CanvasContext.Dispatcher.InvokeAsyncChecked(() => { visual.CanvasList = null; }).HandleFaulted();
+            }
+
+            base.OnLastReferenceRemoved();
+        }
+
         protected override void OnResolutionChanged()
         {
             // Skipped when there is no visual or the resolution is null or empty.
             if (Visual is not {} container ||
-                CanvasContext.Resolution is not {} newResolution ||
-                newResolution.IsEmpty)
+                CanvasContext.Resolution.IsEmpty)
             {
                 return;
             }

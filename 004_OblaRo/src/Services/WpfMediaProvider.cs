@@ -5,6 +5,7 @@ using OblaRo.Drawing.Shapes;
 using OblaRo.Extensions;
 using OblaRo.Graphics.Media;
 using OblaRo.Media;
+using OblaRo.Settings;
 using OblaRo.Spatial;
 using OblaRo.Threading;
 using System.ComponentModel;
@@ -60,6 +61,12 @@ public class WpfMediaProvider : MediaProvider, IWpfMediaProvider
     public override IAudiovisualEncoder GetAudiovisualEncoder() => _ffMpegEncoderFactory();
 
     public override IWaveformProvider GetWaveformProvider() => _pcmWaveformProviderFactory();
+
+    /// <summary>
+    /// Each call returns a new WPF media player on <paramref name="dispatcher"/>.
+    /// </summary>
+    public override IAudiovisualPlayer GetAudiovisualPlayer(IAudiovisualInfo info, IDispatcher dispatcher)
+        => new WpfAudiovisualPlayer(OblaRoContext.AppSettings.Audiovisuals.Player as NativePlayerSettings ?? new NativePlayerSettings(), dispatcher, new Lazy<IOblaRoContext>(() => OblaRoContext));
 
     /// <summary>
     /// Forwards to the explicit IWpfMediaProvider implementation, which returns the typed WPF
@@ -285,7 +292,7 @@ public class WpfMediaProvider : MediaProvider, IWpfMediaProvider
 
         MediaShape WarnUnsupportedShape(DrawingShape unsupported)
         {
-            Log.Warning($"Unsupported shape type: {unsupported.GetType().Name}", MediaAspect.Image);
+            Log.Warning($"Unsupported shape type: {unsupported.GetType().Name}", Logging.LogAspect.Media);
             return MediaGeometry.Empty;
         }
 
@@ -341,7 +348,7 @@ public class WpfMediaProvider : MediaProvider, IWpfMediaProvider
         }
         catch (Exception e)
         {
-            Log.Handle(e, MediaAspect.Image, false);
+            Log.Handle(e, Logging.LogAspect.Media, false);
         }
         finally
         {
@@ -483,7 +490,7 @@ public class WpfMediaProvider : MediaProvider, IWpfMediaProvider
         // that the owner's stroke keeps its own joint style.
         var pathPenStroke = baseStroke.JointStyle == StrokeJointStyle.Mitered
             ? baseStroke
-            : baseStroke.Clone(deep: true);
+            : baseStroke.Clone(deepCopy: true);
 
         pathPenStroke.JointStyle = StrokeJointStyle.Mitered;
 
@@ -514,7 +521,7 @@ public class WpfMediaProvider : MediaProvider, IWpfMediaProvider
         // An SVG without a size takes its size from the parsed geometry's bounds, which changes
         // the svg model itself.
         if (svg.Size.IsEmpty)
-            svg.FitWithinBounds(geometry.Bounds.ToExtent(), ensureAbsolute: false);
+            svg.FitWithinBounds(geometry.Bounds.ToExtent());
 
         return geometry;
     }

@@ -251,6 +251,9 @@ public partial class WpfOblaRoContext : OblaRoContext, IWpfOblaRoContext
             BindMainView(main);
         });
 
+        // Screen readers hear the app's notifications and announcements from here on.
+        UiaAnnouncer.Start(AppMessenger);
+
         // Restore main window position after it has been fully initialized...
         await RestoreMainViewPositionAsync();
     }

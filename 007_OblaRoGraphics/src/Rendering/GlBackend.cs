@@ -15,6 +15,8 @@ public enum GlBackend
 	Desktop = Native,
 	/// <summary>OpenGL ES, as ANGLE provides it.</summary>
 	OpenGLES = Angle,
+	/// <summary>ANGLE over Direct3D 11, whose textures Direct3D 9Ex can share.</summary>
+	AngleD3D11 = Angle,
 	/// <summary>ANGLE's WARP software rasterizer.</summary>
 	Warp = AngleWarp,
 }

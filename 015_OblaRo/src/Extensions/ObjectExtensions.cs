@@ -6,6 +6,9 @@ public static class ObjectExtensions
 {
     public static bool EqualsAny<T>(this T value, params T[] values) => values.Contains(value);
 
+    /// <summary>The object as a <typeparamref name="T"/>, or null when it is none.</summary>
+    public static T? As<T>(this object? o) where T : class => o as T;
+
     public static bool IsOfAnyType<T>(this object? o) => o is T;
 
     public static bool IsOfAnyType<T1, T2>(this object? o) => o is T1 or T2;

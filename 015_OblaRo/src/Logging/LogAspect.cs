@@ -429,7 +429,7 @@ public enum LogAspect
    License, Licensing, LifeCycle, Lifecycle, LogOnly, Media, MediaRegistration, MediaTree, Menu, Messaging,
    Notebooks, Placement, Platform, Playback, Plugin, Plugins, Preferences, Presentation, ProSync,
    RecordInsert, RecordUpdate, RecordsChanged, RecordsCreated, RecordsDeleted, Render, Rendering, Runtime,
-   Scene, Script, Search, Section, Session, Startup, SuppressedException, System, SystemInfo, SystemMessages,
+   Scene, Script, Search, Section, Session, Startup, SuppressedException, System, SystemGraphics, SystemInfo, SystemMessages,
    ThemeVisualStudio, ThreadPool, Threading, TranscriptHandling, Transcription, TreeView, UI, UISystemHost,
    Ui, Unexpected, Updates, User, UserInterface, View, ViewModel, Viewer, Windowing, Workspace, Wpf
 }

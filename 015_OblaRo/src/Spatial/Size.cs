@@ -201,6 +201,11 @@ public readonly struct Size : IHasWidthAndHeight, ICanBeEmpty, IEquivalence
     public static Size Empty { get; } = new Size(0, 0);
 
     /// <summary>
+    /// Device-independent units per inch, as WPF and print tickets measure (1/96 inch each).
+    /// </summary>
+    public const float Standard96DotsPerInch = 96f;
+
+    /// <summary>
     /// Multiplies the width and height by the specified factor.
     /// </summary>
     /// <param name="s1">The sizeto multiply.</param>

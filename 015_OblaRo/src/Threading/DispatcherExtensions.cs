@@ -29,21 +29,21 @@ public static class DispatcherExtensions
     /// <summary>
     /// Inline, the action runs before this returns and its exception reaches the caller.
     /// </summary>
-    public static Task InvokeAsyncChecked(this IDispatcher? d, Action action)
+    public static Task InvokeAsyncChecked(this IDispatcher? d, Action action, CancellationToken token = default)
     {
         if (!(d?.IsSynchronized ?? true))
-            return d.InvokeAsync(action);
+            return d.InvokeAsync(action, token);
 
         action();
         return Task.CompletedTask;
     }
 
-    public static Task<T> InvokeAsyncChecked<T>(this IDispatcher? d, Func<T> func)
-        => d?.IsSynchronized ?? true ? Task.FromResult(func()) : d.InvokeAsync(func);
+    public static Task<T> InvokeAsyncChecked<T>(this IDispatcher? d, Func<T> func, CancellationToken token = default)
+        => d?.IsSynchronized ?? true ? Task.FromResult(func()) : d.InvokeAsync(func, token);
 
-    public static Task InvokeAsyncChecked(this IDispatcher? d, Func<Task> asyncAction)
-        => d?.IsSynchronized ?? true ? asyncAction() : d.InvokeAsync(asyncAction);
+    public static Task InvokeAsyncChecked(this IDispatcher? d, Func<Task> asyncAction, CancellationToken token = default)
+        => d?.IsSynchronized ?? true ? asyncAction() : d.InvokeAsync(asyncAction, token);
 
-    public static Task<T> InvokeAsyncChecked<T>(this IDispatcher? d, Func<Task<T>> asyncFunc)
-        => d?.IsSynchronized ?? true ? asyncFunc() : d.InvokeAsync(asyncFunc);
+    public static Task<T> InvokeAsyncChecked<T>(this IDispatcher? d, Func<Task<T>> asyncFunc, CancellationToken token = default)
+        => d?.IsSynchronized ?? true ? asyncFunc() : d.InvokeAsync(asyncFunc, token);
 }

@@ -9,6 +9,7 @@ using OblaRo.Properties;
 using OblaRo.Services;
 using OblaRo.Spatial;
 using OblaRo.Threading;
+using Window = System.Windows.Window;
 
 namespace OblaRo.Drawing;
 
@@ -112,6 +113,6 @@ public class WindowedCanvasRenderer : WpfCanvasRenderer
 				_isDestroyingBuffer = false;
 			}
 
-		}, CancellationToken.None).HandleFaulted(Aspect.UserInterface);
+		}, CancellationToken.None).HandleFaulted(Logging.LogAspect.UserInterface);
 	}
 }

@@ -10,6 +10,7 @@ namespace OblaRo.IO;
 /// </summary>
 public class ShellFolder : DisposableObject
 {
+	private static readonly Guid IID_IShellFolder = typeof(IShellFolder).GUID;
 	private readonly Lazy<IShellFolder> _shell;
 
 	public ShellFolder()

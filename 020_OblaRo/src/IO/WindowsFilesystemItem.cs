@@ -347,7 +347,7 @@ public class WindowsFilesystemItem : FilesystemItem<WindowsFilesystemItem>, IWpf
 		}
 		else if (forceHasSubfolder || isFolder)
 		{
-			this.Type = FilesystemItemType.Directory;
+			this.Type = FilesystemItemType.Folder;
 			this.SortClass = 1100;
 		}
 		
@@ -377,7 +377,7 @@ public class WindowsFilesystemItem : FilesystemItem<WindowsFilesystemItem>, IWpf
 		// A drive root such as "C:\" trims to "C:", which is two characters with ':' second.
 		if (trimmedPath?.Length == 2 && trimmedPath[1] == ':')
 		{
-			this.Type = FilesystemItemType.Directory;
+			this.Type = FilesystemItemType.Folder;
 			this.SortClass = 1300;
 		}
 		else if (this.IsRoot || forceHasSubfolder)
@@ -389,7 +389,7 @@ public class WindowsFilesystemItem : FilesystemItem<WindowsFilesystemItem>, IWpf
 		}
 		else if (parentFilesystemItem?.IsSpecialFolder(CSIDL.NETWORK) == true)
 		{
-			this.Type = FilesystemItemType.Directory;
+			this.Type = FilesystemItemType.Folder;
 			// Network children get a UNC path built from the display name, for example "HOST"
 			// becomes \\HOST.
 			this.Path = @$"\\{this.DisplayName}";

@@ -15,12 +15,15 @@ using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Spatial;
 using OblaRo.Threading;
-using OblaRo.Tools.Services;
 using OblaRo.ViewModels.Printing;
 
 using Point = OblaRo.Spatial.Point;
 using Size = OblaRo.Spatial.Size;
 using Thickness = OblaRo.Spatial.Thickness;
+using FontFamily = System.Windows.Media.FontFamily;
+using Brushes = System.Windows.Media.Brushes;
+using ImageDrawing = System.Windows.Media.ImageDrawing;
+using PageOrientation = OblaRo.Models.PageOrientation;
 
 namespace OblaRo.Printing;
 
@@ -94,13 +97,21 @@ public class WindowsPrintService : ServiceBase, IWpfPrintService
 	{
 		async Task AsyncAction()
 		{
-			await SubmitPrintJob(
-					job: session.Job,
-					pages: session.Job.Pages,
-					session: session,
-					pageModel: session.PageModel,
-					status: status
-				);
+			// Each job is submitted on its own: the print context lays out its pages, and a page
+			// model takes the session's settings.
+			for( int jobIndex = 0 ; jobIndex < session.Jobs.Count ; jobIndex++ )
+			{
+				var pageModel = PageModelFactory();
+				session.Settings.CopyTo( pageModel.Settings );
+
+				await SubmitPrintJob(
+						job: session.Jobs[ jobIndex ],
+						pages: PrintContext.GetPageInfo( session, jobIndex, status ),
+						session: session,
+						pageModel: pageModel,
+						status: status
+					);
+			}
 		}
 
 		try
@@ -215,7 +226,7 @@ public class WindowsPrintService : ServiceBase, IWpfPrintService
 					// Cells after the last record on the page stay blank. They still take part in
 					// the progress split.
 					if( index < page.Records.Count )
-						_ = await DrawRecord( index, bounds, page, pageModel, drawingContext, pixelsPerDip, context, rasterizer, status.ToRange( progressEach ) );
+						await DrawRecord( index, bounds, page, pageModel, drawingContext, pixelsPerDip, context, rasterizer, status.ToRange( progressEach ) );
 				}
 			}
 		}
@@ -325,7 +336,7 @@ public class WindowsPrintService : ServiceBase, IWpfPrintService
 			return default;
 
 		var innerBounds = bounds;
-		var rotation = TransformationMatrix.Identity;
+		var rotation = Matrix.Identity;
 
 		// The label number is 1-based and counts across the whole job, not just this page.
 		int labelId = page.FirstRecordIndex + recordIndexOnPage + 1;
@@ -372,7 +383,7 @@ public class WindowsPrintService : ServiceBase, IWpfPrintService
 					var matrix = transform.Value;
 					// The same transform is stored as a matrix so that the returned bounds report
 					// where the image actually landed.
-					rotation = new TransformationMatrix(
+					rotation = new Matrix(
 							(float)matrix.M11, (float)matrix.M21, (float)matrix.OffsetX,
 							(float)matrix.M12, (float)matrix.M22, (float)matrix.OffsetY
 						);

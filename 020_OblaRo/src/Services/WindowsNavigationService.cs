@@ -12,18 +12,20 @@ using OblaRo.Printing;
 using OblaRo.Threading;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.Diagnostics;
-using OblaRo.ViewModels.Documents;
 using OblaRo.ViewModels.Presentation;
 using OblaRo.Views;
 using OblaRo.Views.Presentation;
 using OblaRo.Win32;
-using OblaRo.Win32.Extensions;
 using Autofac;
 using WinForms = System.Windows.Forms;
 using OpenFolderDialog = Microsoft.Win32.OpenFolderDialog;
 using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
 using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
 using OblaRo.IO;
+using Window = System.Windows.Window;
+using System.IO;
+using OblaRo.Collections;
+using OblaRo.Devices;
 
 namespace OblaRo.Services;
 
@@ -116,7 +118,7 @@ public class WindowsNavigationService : NavigationService, IWindowsNavigationSer
 		{
 			// Window collections and DataContext belong to the UI thread, so the scan runs on the
 			// main dispatcher.
-			return Application.Current.Windows.OfType<Window>()
+			return System.Windows.Application.Current.Windows.OfType<Window>()
 				.Select(w => w.DataContext as TViewModel)
 				.FirstOrDefault(vm => vm != null);
 		});
@@ -157,7 +159,7 @@ public class WindowsNavigationService : NavigationService, IWindowsNavigationSer
 	}
 
 	/// <inheritdoc />
-	public override async Task<bool> UpdateBindings(IViewModel viewModel, BindingUpdateDirection direction = BindingUpdateDirection.Source | BindingUpdateDirection.Target)
+	public override async Task<bool> UpdateBindings(IViewModel viewModel, BindingUpdateDirection direction = BindingUpdateDirection.Both)
 	{
 		// Returns false without touching the view when direction is None or the view is not a WPF
 		// dependency object.
@@ -175,7 +177,7 @@ public class WindowsNavigationService : NavigationService, IWindowsNavigationSer
 	}
 
 	/// <inheritdoc />
-	public override async Task<bool> UpdateAllBindings(BindingUpdateDirection direction = BindingUpdateDirection.Source | BindingUpdateDirection.Target)
+	public override async Task<bool> UpdateAllBindings(BindingUpdateDirection direction = BindingUpdateDirection.Both)
 	{
 		if (MainViewModel is not { } mainViewModel)
 			return false;
@@ -188,7 +190,7 @@ public class WindowsNavigationService : NavigationService, IWindowsNavigationSer
 	{
 		// The owner handle is read on the UI thread because the main window belongs to it; the
 		// dialog itself then runs on the print context's dispatcher.
-		var hwnd = await Application.Current.Dispatcher.InvokeAsyncChecked(() =>
+		var hwnd = await System.Windows.Application.Current.Dispatcher.InvokeAsyncChecked(() =>
 		{
 			var mainWindow = WindowHelper.FindMainWindow();
 			// Throws when no main window exists, so the properties dialog is never shown without
@@ -234,6 +236,23 @@ public class WindowsNavigationService : NavigationService, IWindowsNavigationSer
 		return ticket;
 	}
 	
+	/// <summary>
+	/// Redraws a shown view: the render pipeline is reset, then the view's bindings are pushed again
+	/// once the reset has run. False when the view model has no WPF view.
+	/// </summary>
+	public override async Task<bool> RefreshView(IViewModel viewModel)
+	{
+		if (viewModel.PlatformView is not DependencyObject)
+			return false;
+
+		const int msDelay = 200;
+		_ = ResetUIHardwareAcceleration(msDelay);
+		await Task.Delay(msDelay);
+
+		_ = UpdateBindings(viewModel, BindingUpdateDirection.Both);
+		return true;
+	}
+
 	/// <summary>
 	/// Resets the default hardware acceleration for UI rendering.
 	/// </summary>
@@ -281,9 +300,9 @@ public class WindowsNavigationService : NavigationService, IWindowsNavigationSer
 
 	protected override Task<bool> CheckApplicationFocused()
 	{
-		return Application.Current.Dispatcher.InvokeAsync(() =>
+		return System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
 		{
-			return Application.Current.Windows.OfType<Window>().Any(w => w.IsActive);
+			return System.Windows.Application.Current.Windows.OfType<Window>().Any(w => w.IsActive);
 		}).Task;
 	}
 

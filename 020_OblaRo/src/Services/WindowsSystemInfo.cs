@@ -5,7 +5,6 @@ using OblaRo.Devices;
 using OblaRo.Extensions;
 using OblaRo.Logging;
 using OblaRo.Printing;
-using OblaRo.Runtime.Interop;
 using OblaRo.Spatial;
 using OblaRo.Threading;
 using OblaRo.Utils;
@@ -177,7 +176,7 @@ public class WindowsSystemInfo
 			catch (Exception ex)
 			{
 				Log.Warning($"Failed to enumerate printers.",
-					aspects: LogAspect.Device,
+					feature: LogAspect.Device,
 					details: ex.ToString());
 
 				// empty sentinel
@@ -294,22 +293,22 @@ public class WindowsSystemInfo
 			// yields 0, 1 or 2.
 			var tier = WpfMediaCore.RenderCapability.Tier >> 16;
 
-			// With software-only rendering forced, a capable card reports Disabled instead of its
-			// tier; tier 0 still reports Unavailable.
+			// With software-only rendering forced, a capable card reports SupportedButDisabled instead
+			// of its tier; tier 0 still reports NotSupported.
 			if (WpfMediaCore.RenderOptions.ProcessRenderMode == WpfMediaInterop.RenderMode.SoftwareOnly)
 			{
 				GpuAccelerationStatus = tier == 0
-					? GpuAccelerationStatus.Unavailable
-					: GpuAccelerationStatus.Disabled;
+					? GpuAccelerationStatus.NotSupported
+					: GpuAccelerationStatus.SupportedButDisabled;
 				return;
 			}
 
 			GpuAccelerationStatus = tier switch
 			{
-				0 => GpuAccelerationStatus.Unavailable,
-				1 => GpuAccelerationStatus.Software,
-				2 => GpuAccelerationStatus.Hardware,
-				_ => GpuAccelerationStatus.Fail,
+				0 => GpuAccelerationStatus.NotSupported,
+				1 => GpuAccelerationStatus.SupportedAndPartiallyEnabled,
+				2 => GpuAccelerationStatus.SupportedAndFullyEnabled,
+				_ => GpuAccelerationStatus.Unknown,
 			};
 		}
 	}
@@ -392,8 +391,8 @@ public class WindowsSystemInfo
 									 ref uFileSystemFlag,
 									 FileSystemNameBuff, (uint)FileSystemNameBuff.Capacity);
 
-		// The result is treated as failing when nonzero; only zero goes on to use the serial.
-		if (hr != 0)
+		// GetVolumeInformation gives zero when it fails; only a nonzero result goes on to use the serial.
+		if (hr == 0)
 			return false;
 
 		// X8 pads to eight hex digits, so a serial of 0 gives "00000000" rather than an empty
@@ -485,7 +484,7 @@ public class WindowsSystemInfo
 				adapters.Add(new DisplayAdapterInfo(
 					name,
 					driverVersion,
-					adapterId: WindowsGpuPreferenceStore.AdapterIdFromPnpDeviceId(pnpDeviceId)));
+					AdapterId: WindowsGpuPreferenceStore.AdapterIdFromPnpDeviceId(pnpDeviceId)));
 			}
 		}
 		catch { }

@@ -45,4 +45,50 @@ public static class Kernel32
 
 	[DllImport(Dll)]
 	public static extern uint SetThreadExecutionState(uint esFlags);
+
+	public enum LOGICAL_PROCESSOR_RELATIONSHIP
+	{
+		RelationProcessorCore = 0,
+		RelationAll = 0xffff,
+	}
+
+	/// <summary>The head of each record; Size is the record's whole length.</summary>
+	[StructLayout(LayoutKind.Sequential)]
+	public struct SYSTEM_LOGICAL_PROCESSOR_INFORMATION_EX
+	{
+		public LOGICAL_PROCESSOR_RELATIONSHIP Relationship;
+		public int Size;
+	}
+
+	[StructLayout(LayoutKind.Sequential)]
+	public class MEMORYSTATUSEX
+	{
+		public uint dwLength = (uint)Marshal.SizeOf<MEMORYSTATUSEX>();
+		public uint dwMemoryLoad;
+		public ulong ullTotalPhys;
+		public ulong ullAvailPhys;
+		public ulong ullTotalPageFile;
+		public ulong ullAvailPageFile;
+		public ulong ullTotalVirtual;
+		public ulong ullAvailVirtual;
+		public ulong ullAvailExtendedVirtual;
+	}
+
+	[DllImport(Dll, SetLastError = true)]
+	[return: MarshalAs(UnmanagedType.Bool)]
+	public static extern bool GetLogicalProcessorInformationEx(LOGICAL_PROCESSOR_RELATIONSHIP relationshipType, nint buffer, ref int returnedLength);
+
+	[DllImport(Dll, SetLastError = true)]
+	[return: MarshalAs(UnmanagedType.Bool)]
+	public static extern bool GlobalMemoryStatusEx([In, Out] MEMORYSTATUSEX lpBuffer);
+
+	[DllImport(Dll, SetLastError = true)]
+	[return: MarshalAs(UnmanagedType.Bool)]
+	public static extern bool GetPhysicallyInstalledSystemMemory(out ulong totalMemoryInKilobytes);
+
+	/// <summary>Gives nonzero on success.</summary>
+	[DllImport(Dll, SetLastError = true, CharSet = CharSet.Unicode)]
+	public static extern int GetVolumeInformation(string rootPathName, StringBuilder volumeNameBuffer, uint volumeNameSize,
+		ref uint volumeSerialNumber, ref uint maximumComponentLength, ref uint fileSystemFlags,
+		StringBuilder fileSystemNameBuffer, uint fileSystemNameSize);
 }

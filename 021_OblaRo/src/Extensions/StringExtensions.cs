@@ -126,4 +126,13 @@ public static class StringExtensions
 
     /// <summary>True when the text has no capital letter: "exhibit 12" is, "Exhibit 12" is not.</summary>
     public static bool IsLowercase(this string value) => !value.Any(char.IsUpper);
+
+    /// <summary>True when the text is null or has no characters.</summary>
+    public static bool IsEmpty(this string? value) => string.IsNullOrEmpty(value);
+
+    /// <summary>True when the text is null or has no characters.</summary>
+    public static bool IsNullOrEmpty(this string? value) => string.IsNullOrEmpty(value);
+
+    /// <summary>True when the path ends with the extension, as <see cref="IO.PathHelper.HasExtension(string, string, string[])"/> tells.</summary>
+    public static bool HasExtension(this string path, string extension) => IO.PathHelper.HasExtension(path, extension);
 }

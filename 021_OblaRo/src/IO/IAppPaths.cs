@@ -17,6 +17,7 @@ namespace OblaRo.IO
 		string Log { get; }
 		string LogFolder { get; }
 		string AssetsFolder { get; }
+		string GetLibraryPath(string name);
 		string UpdatesFolder { get; }
 		string ShowcaseCacheFolder { get; }
 		string PluginsFolder { get; }

@@ -246,6 +246,12 @@ namespace OblaRo.IO
         }
 
         /// <summary>
+        /// Gets the folder of a bundled library under the install folder's "Libraries" folder, where
+        /// the program searches for libraries.
+        /// </summary>
+        public string GetLibraryPath(string name) => System.IO.Path.Combine(InstallFolder, "Libraries", name);
+
+        /// <summary>
         /// Gets an absolute path to the updates cache folder.
         /// </summary>
         /// <returns>The updates cache folder.</returns>

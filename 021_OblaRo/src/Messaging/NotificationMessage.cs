@@ -45,6 +45,11 @@ public class NotificationMessage : ObservableMessage
 
     public bool IsExpired => _state.Current == ExpireState.Expired;
 
+    /// <summary>
+    /// Whether the message tells of an error; screen readers announce such messages first.
+    /// </summary>
+    public bool IsError { get; init; }
+
     public string Message
     {
         get => _message;

@@ -1,4 +1,5 @@
 using OblaRo.Logging;
+using Sentry;
 
 namespace OblaRo.Services;
 
@@ -16,6 +17,20 @@ public static class DiagnosticsBootstrapper
 
     /// <summary>Tells, when asked, whether errors may be reported without asking the user.</summary>
     public static Func<bool>? AutomaticErrorReportingProvider { get; set; }
+
+    /// <summary>
+    /// Starts Sentry with the DSN of the SENTRY_DSN environment variable, which the SDK reads; without
+    /// one it stays off. Each report goes only when <see cref="AutomaticErrorReportingProvider"/> allows.
+    /// </summary>
+    public static void InitSentry()
+    {
+        if (IsInitialized || string.IsNullOrEmpty(Environment.GetEnvironmentVariable("SENTRY_DSN")))
+            return;
+
+        SentrySdk.Init(o => o.SetBeforeSend((e, _) =>
+            AutomaticErrorReportingProvider?.Invoke() == true ? e : null));
+        IsInitialized = SentrySdk.IsEnabled;
+    }
 
     /// <summary>
     /// Logs the exception of each task that faulted and was never awaited, and marks it observed.

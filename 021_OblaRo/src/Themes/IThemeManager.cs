@@ -20,6 +20,10 @@ public interface IThemeManager : INotifyPropertyChanged
     /// </summary>
     string CurrentThemeId { get; set; }
     /// <summary>
+    /// Whether the current theme is a dark one.
+    /// </summary>
+    bool IsDark { get; }
+    /// <summary>
     /// Window control button offsets, used to keep content clear of them.
     /// </summary>
     double Window_TrafficLightOffsetX { get; }

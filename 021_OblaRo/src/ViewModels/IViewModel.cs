@@ -47,6 +47,21 @@ namespace OblaRo.ViewModels
         /// </summary>
         object PlatformView { get; }
 
+        /// <summary>
+        /// How the view is presented, read from the presentation attribute of its type; None while
+        /// there is no view.
+        /// </summary>
+        ViewType ViewType => PlatformView switch
+        {
+            null => ViewType.None,
+            var view => System.Reflection.CustomAttributeExtensions.GetCustomAttribute<OblaRo.Views.PresentationAttribute>(view.GetType(), true) switch
+            {
+                OblaRo.Views.WindowPresentationAttribute => ViewType.Window,
+                OblaRo.Views.DockablePresentationAttribute => ViewType.Dockable,
+                _ => ViewType.Content,
+            },
+        };
+
         string DisplayName { get; }
 
         bool HasInputFocus { get; set; }

@@ -9,7 +9,7 @@ namespace OblaRo.ViewModels;
 /// the duration text) and the thumbnail loading state, so the page's code
 /// behind stays display-mechanics-free.
 /// </summary>
-public class ShowcaseTile : ObservableObject
+public class ShowcaseTile : ObservableObject, IShowcaseTile
 {
     private readonly IShowcaseService _showcase;
     private readonly Action<ShowcaseItem> _play;

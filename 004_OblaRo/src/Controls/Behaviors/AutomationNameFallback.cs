@@ -118,7 +118,7 @@ public static class AutomationNameFallback
     private static void ApplyTo(object sender)
     {
         // Split buttons are passed over here and never get a name from this fallback.
-        if (sender is FrameworkElement element and not SplitButton and not SplitToggleButton)
+        if (sender is FrameworkElement element and not SplitToggleButton)
         {
             Apply(element);
         }

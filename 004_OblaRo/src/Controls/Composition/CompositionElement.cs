@@ -184,7 +184,7 @@ public class CompositionElement : Grid, IHasDispatcher
 
         var dipSize = new Spatial.Size((float)ActualWidth, (float)ActualHeight);
         var hostSize = host.RenderTarget.Resolution;
-        var viewportOffset = host.GetTargetToSurfaceOffset();
+        var viewportOffset = HostCoordinates.GetTargetToSurfaceOffset(host);
 
         // Avoids dividing by zero. The known sizes stay unchanged, so a later non-empty size still
         // recomputes.
@@ -422,7 +422,7 @@ public class CompositionElement : Grid, IHasDispatcher
     {
         // Runs on the element's dispatcher because OnBoundsChanged reads layout properties. Faults
         // are logged.
-        Dispatcher.InvokeAsync(OnBoundsChanged).HandleFaulted(LogAspect.UISystemHost);
+        Dispatcher.InvokeAsync(OnBoundsChanged).Task.HandleFaulted(LogAspect.UISystemHost);
     }
 
     private void Host_StateChanged(object sender, EventArgs e)
@@ -437,7 +437,7 @@ public class CompositionElement : Grid, IHasDispatcher
             Interlocked.Exchange(ref _statePending, 0);
             OnHostStateChanged();
             InputTrace.Mark("UI state refresh applied (cursor + indicators)");
-        }).HandleFaulted(LogAspect.UISystemHost);
+        }).Task.HandleFaulted(LogAspect.UISystemHost);
     }
 
     public static readonly DependencyProperty HostProperty = DependencyProperty.Register(

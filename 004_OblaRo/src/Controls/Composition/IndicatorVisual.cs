@@ -1,6 +1,6 @@
 using System.Collections.Immutable;
 using OblaRo.Graphics;
-using OblaRo.Graphics.Brush;
+using static OblaRo.Graphics.Brush;
 using OblaRo.Graphics.Composition;
 using OblaRo.Presentation;
 using OblaRo.Spatial;

@@ -7,8 +7,8 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using OblaRo.Extensions;
 using OblaRo.Graphics;
-using OblaRo.Graphics.Geometry;
 using OblaRo.Graphics.Interaction;
+using OblaRo.Presentation.Commands;
 using OblaRo.Spatial;
 using Color = OblaRo.Graphics.Color;
 using Point = OblaRo.Spatial.Point;
@@ -65,9 +65,9 @@ public sealed class PaneLayoutIndicator : SelectionIndicator
         // Strips are added before the handles, so a handle drawn over a strip wins the hit test.
         Children.Add(_bandT); Children.Add(_bandR); Children.Add(_bandB); Children.Add(_bandL);
 
-        _handleT = CreatePaneHandle(IndicatorDragKind.LayoutEdge, (int)PaneEdge.Top, 8, outline);
+        _handleT = CreatePaneHandle(IndicatorDragKind.LayoutEdge, (int)PaneEdge.Above, 8, outline);
         _handleR = CreatePaneHandle(IndicatorDragKind.LayoutEdge, (int)PaneEdge.Right, 8, outline);
-        _handleB = CreatePaneHandle(IndicatorDragKind.LayoutEdge, (int)PaneEdge.Bottom, 8, outline);
+        _handleB = CreatePaneHandle(IndicatorDragKind.LayoutEdge, (int)PaneEdge.Below, 8, outline);
         _handleL = CreatePaneHandle(IndicatorDragKind.LayoutEdge, (int)PaneEdge.Left, 8, outline);
         Children.Add(_handleT); Children.Add(_handleR); Children.Add(_handleB); Children.Add(_handleL);
 

@@ -3,6 +3,7 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using OblaRo.Extensions;
 using OblaRo.Graphics;
+using OblaRo.Graphics.Interaction;
 using OblaRo.Spatial;
 
 namespace OblaRo.Controls.Composition;

@@ -6,7 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using OblaRo.Extensions;
-using OblaRo.Graphics.Geometry;
+using static OblaRo.Graphics.Geometry;
 using OblaRo.Graphics.Interaction;
 using OblaRo.Presentation.Interaction;
 using OblaRo.Spatial;
@@ -16,7 +16,7 @@ using Path = System.Windows.Shapes.Path;
 namespace OblaRo.Controls.Composition;
 
 using Color = Graphics.Color;
-using Geometry = Graphics.Geometry.Geometry;
+using Geometry = Graphics.Geometry;
 using Point = Spatial.Point;
 using Transform = System.Windows.Media.Transform;
 

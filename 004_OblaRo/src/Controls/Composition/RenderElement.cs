@@ -61,8 +61,8 @@ public class RenderElement : Border, IHasDispatcher
 
         // A writeable bitmap takes precedence over a D3D image; with neither, the background is
         // cleared.
-        if ((_target as IWriteableBitmapRenderTarget)?.Bitmap ??
-            (_target as ID3DImageRenderTarget)?.Image is { } source)
+        if (((ImageSource?) (_target as IWriteableBitmapRenderTarget)?.Bitmap ??
+            (_target as ID3DImageRenderTarget)?.Image) is { } source)
             Background = new ImageBrush (source) { Stretch = Stretch.Fill };
         else
             Background = null;

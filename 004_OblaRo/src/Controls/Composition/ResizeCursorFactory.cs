@@ -6,6 +6,8 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using OblaRo.Extensions;
 using OblaRo.Spatial;
+using Point = System.Windows.Point;
+using Thickness = System.Windows.Thickness;
 using Vector = System.Windows.Vector;
 
 namespace OblaRo.Controls.Composition;

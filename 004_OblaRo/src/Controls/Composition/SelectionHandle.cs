@@ -74,7 +74,7 @@ public sealed class SelectionHandle: WpfBorder
 
         // DIPs are converted to surface units before raising the drag.
         var surfaceDelta = new Vector((float)delta.X * _owner.SurfacePerDip, (float)delta.Y * _owner.SurfacePerDip);
-        _owner.RaiseDrag(_kind, _index, surfaceDelta, completed: false);
+        _owner.RaiseDrag(_kind, _index, surfaceDelta, isCommit: false);
         e.Handled = true;
     }
 
@@ -87,7 +87,7 @@ public sealed class SelectionHandle: WpfBorder
         _dragging = false;
         _reference = null;
         ReleaseMouseCapture();
-        _owner.RaiseDrag(_kind, _index, default, completed: true);
+        _owner.RaiseDrag(_kind, _index, default, isCommit: true);
         e.Handled = true;
     }
 
@@ -101,6 +101,6 @@ public sealed class SelectionHandle: WpfBorder
 
         _dragging = false;
         _reference = null;
-        _owner.RaiseDrag(_kind, _index, default, completed: true);
+        _owner.RaiseDrag(_kind, _index, default, isCommit: true);
     }
 }

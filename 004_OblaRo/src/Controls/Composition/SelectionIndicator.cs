@@ -8,10 +8,10 @@ using System.Windows.Media;
 using OblaRo.Extensions;
 using OblaRo.Graphics;
 using OblaRo.Graphics.Interaction;
-using OblaRo.Runtime;
 using OblaRo.Spatial;
 using Color = OblaRo.Graphics.Color;
 using Geometry = OblaRo.Graphics.Geometry;
+using Thickness = System.Windows.Thickness;
 using Vector = OblaRo.Spatial.Vector;
 using Visual = OblaRo.Graphics.Visual;
 
@@ -160,7 +160,7 @@ public abstract class SelectionIndicator : Indicator
 	///     A drag handle: kind and index tags drive the edit, the cursor shows the scaling
 	///     direction.
 	/// </summary>
-	protected SelectionHandle CreateHandle(IndicatorDragKind kind, int index, float size, float cornerRadius)
+	protected SelectionHandle CreateHandle(IndicatorDragKind kind, int index, float size, float cornerRadius = 0f)
 	{
 		var borderColor = new Color("#3366ff");
 		var fillColor = new Color("#fff");

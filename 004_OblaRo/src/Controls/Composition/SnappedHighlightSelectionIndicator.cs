@@ -2,7 +2,7 @@
 
 using Autofac;
 using OblaRo.Extensions;
-using OblaRo.Graphics.Geometry;
+using RectangleUnion = OblaRo.Graphics.Geometry.RectangleUnion;
 using OblaRo.Graphics.Interaction;
 using OblaRo.Spatial;
 using System.Collections.Immutable;

@@ -17,9 +17,10 @@ namespace OblaRo.Controls.Composition;
 
 using Color = Graphics.Color;
 using FontFamily = System.Windows.Media.FontFamily;
-using Geometry = Graphics.Geometry.Geometry;
+using Geometry = Graphics.Geometry;
 using ScaleTransform = System.Windows.Media.ScaleTransform;
 using SolidColorBrush = System.Windows.Media.SolidColorBrush;
+using Thickness = System.Windows.Thickness;
 using TransformGroup = System.Windows.Media.TransformGroup;
 using TranslateTransform = System.Windows.Media.TranslateTransform;
 

@@ -263,7 +263,7 @@ namespace OblaRo.Controls.Diagnostics {
                 double railY = plotTop - 6; // the late/GC marks live above the plot, on their own little lane
                 // The fault band covers the full plot height and is drawn before the bars, so a
                 // captured bar on the same frame shows on top of it.
-                if ( ( sample.Flags & FrameSampleFlags.Fault ) != 0 )
+                if ( ( sample.Flags & FrameSampleFlags.Faulted ) != 0 )
                     dc.DrawRectangle ( FaultBrush,
                                        null,
                                        new Rect ( x - barWidth / 2,
@@ -272,7 +272,7 @@ namespace OblaRo.Controls.Diagnostics {
                                                   plotHeight ) );
                 // Phases stack bottom-up from the axis in a fixed order: engine, prepare, render,
                 // present, then commit. Each call starts where the previous one ended.
-                if ( ( sample.Flags & FrameSampleFlags.HasCapture ) != 0 ) {
+                if ( ( sample.Flags & FrameSampleFlags.Rendered ) != 0 ) {
                     double bottom = plotBottom;
                     bottom = Stack ( dc,
                                      engineBrush,
@@ -324,16 +324,16 @@ namespace OblaRo.Controls.Diagnostics {
                                                   railY,
                                                   2,
                                                   4 ) );
-                // Heavy takes precedence, so a frame flagged both heavy and GcDurty gets only the
+                // Heavy takes precedence, so a frame flagged both Gc2 and Gc01 gets only the
                 // larger dot.
-                if ( ( sample.Flags & FrameSampleFlags.GcHeavy ) != 0 )
+                if ( ( sample.Flags & FrameSampleFlags.Gc2 ) != 0 )
                     dc.DrawEllipse ( GcBrush,
                                      null,
                                      new Point ( x,
                                                  railY + 2 ),
                                      3,
                                      3 );
-                else if ( ( sample.Flags & FrameSampleFlags.GcDurty ) != 0 )
+                else if ( ( sample.Flags & FrameSampleFlags.Gc01 ) != 0 )
                     dc.DrawEllipse ( GcBrush,
                                      null,
                                      new Point ( x,

@@ -7,6 +7,7 @@ using OblaRo.Collections;
 using OblaRo.Extensions;
 using OblaRo.Logging;
 using OblaRo.Spatial;
+using ImageDrawing = System.Windows.Media.ImageDrawing;
 
 namespace OblaRo.Controls.Drawing;
 
@@ -150,6 +151,25 @@ public partial class CacheContext<TSource> where TSource : Visual, ICachingVisua
         var source = FindSource(out var scale);
         return Capture(source, bounds, enhancementFactor * scale.LargestDimension);
     }
+    /// <summary>
+    /// Drops the cached image; with <paramref name="invalidateTexture"/> every source is invalidated
+    /// and asked to render again, so the cached image is rebuilt.
+    /// </summary>
+    public void InvalidateCache(bool invalidateTexture = false)
+    {
+        IsCacheValid = false;
+        if (!invalidateTexture) return;
+        foreach (var source in ReadOnlySources)
+        {
+            // Each source renders on its own dispatcher.
+            source.Dispatcher.InvokeAsyncChecked(() =>
+            {
+                source.InvalidateRender();
+                source.Render();
+            });
+        }
+    }
+
     public override string ToString()
     {
         return this.ToDiagnostic();
@@ -297,8 +317,8 @@ public partial class CacheContext<TSource> where TSource : Visual, ICachingVisua
         switch (e.PropertyName)
         {
             // these settings in-aggregate impact how we cache
-            case nameof(CanvasContextSettings.IsRenderCacheEnabled):
-            case nameof(CanvasContextSettings.RenderQuality):
+            case nameof(OblaRo.Settings.ICanvasSettings.IsRenderCacheEnabled):
+            case nameof(OblaRo.Settings.ICanvasSettings.RenderQuality):
                 // Only these two settings affect the cached image; other setting changes keep it.
                 InvalidateCache(true);
                 break;

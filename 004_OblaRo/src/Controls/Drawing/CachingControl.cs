@@ -6,6 +6,7 @@ using OblaRo.Spatial;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
 using OblaRo.Threading;
+using ImageDrawing = System.Windows.Media.ImageDrawing;
 
 namespace OblaRo.Controls.Drawing;
 

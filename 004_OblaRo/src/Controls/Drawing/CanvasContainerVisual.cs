@@ -1,4 +1,5 @@
 using OblaRo.Collections;
+using OblaRo.Collections.Specialized;
 using OblaRo.Drawing;
 using OblaRo.Drawing.Effects;
 using OblaRo.Extensions;
@@ -191,6 +192,19 @@ public partial class CanvasContainerVisual : CanvasVisual
         {
             ex.Handle(LogAspect.View);
         }
+    }
+
+    /// <summary>
+    /// Plays the transition from the visual of the outgoing canvas to a new visual of the incoming
+    /// one; without a visual for the outgoing canvas the list change alone swaps them.
+    /// </summary>
+    private void HandleListItemsTransitionBegin(object? sender, TransitionEventArgs e)
+    {
+        var from = Children.OfType<CanvasDrawingVisual>().FirstOrDefault(c => c.Item == e.From);
+        if (from is null || e.To is null)
+            return;
+
+        BeginContentTransition(from, new CanvasDrawingVisual(e.To, CanvasContext), e).HandleFaulted(LogAspect.View);
     }
 
     private void HandleListPresentationRendererChanged(object sender, ChangeEventArgs<object> e)

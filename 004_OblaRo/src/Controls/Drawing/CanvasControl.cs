@@ -1,6 +1,5 @@
 using OblaRo.Drawing;
 using OblaRo.Drawing.Annotations;
-using OblaRo.Drawing.Markers;
 using OblaRo.Drawing.Shapes;
 using OblaRo.Extensions;
 using OblaRo.Models;
@@ -8,6 +7,22 @@ using OblaRo.Presentation;
 using OblaRo.Spatial;
 using System.ComponentModel;
 using System.Windows.Threading;
+using System.Windows;
+using System.Windows.Input;
+using OblaRo.Controls.Drawing.Indicators;
+using OblaRo.Devices;
+using OblaRo.Services;
+using OblaRo.Settings;
+using System.Windows.Controls;
+using OblaRo.Windows.Controls;
+using System.Windows.Media;
+using Brush = System.Windows.Media.Brush;
+using Brushes = System.Windows.Media.Brushes;
+using MouseButton = System.Windows.Input.MouseButton;
+using OblaRo.ViewModels;
+using Point = OblaRo.Spatial.Point;
+using Size = OblaRo.Spatial.Size;
+using Vector = OblaRo.Spatial.Vector;
 
 namespace OblaRo.Controls.Drawing;
 
@@ -86,7 +101,7 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
         var scale = viewport.ToVector() / viewportBounds.Size.ToVector();
         var offset = -viewportBounds.TopLeft.ToVector() * scale;
 
-        return new(scale, offset);
+        return new ScaleTranslateMatrix(scale, offset);
     }
 
     #endregion
@@ -348,11 +363,11 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
         var zoomed = viewModel.UndoService.TryAppendToLastAction(
             () => zoomResult.ApplyInitial(canvasList),
             () => zoomResult.ApplyFinal(canvasList),
-            UserActionType.ContentMagnify);
+            UserActionType.TimelineZoomed);
 
         if (!zoomed)
         {
-            OnItemEdited(zoomResult, UserActionType.ContentMagnify);
+            OnItemEdited(zoomResult, UserActionType.TimelineZoomed);
         }
 
         return Task<bool>.FromResult(true);
@@ -388,10 +403,10 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
         var panned = viewModel.UndoService.TryAppendToLastAction(
             () => panResult.ApplyInitial(canvasList),
             () => panResult.ApplyFinal(canvasList),
-            UserActionType.ContentPan);
+            UserActionType.TranscriptScrolled);
         if (!panned)
         {
-            OnItemEdited(panResult, UserActionType.ContentPan);
+            OnItemEdited(panResult, UserActionType.TranscriptScrolled);
         }
 
         return Task<bool>.FromResult(true);
@@ -462,10 +477,10 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
                 var appended = viewModel.UndoService.TryAppendToLastAction(
                     () => panResult.ApplyInitial(canvasList),
                     () => panResult.ApplyFinal(canvasList),
-                    UserActionType.TimelinePan);
+                    UserActionType.PanesSmartPanned);
                 if (!appended)
                 {
-                    OnItemEdited(panResult, UserActionType.TimelinePan);
+                    OnItemEdited(panResult, UserActionType.PanesSmartPanned);
                 }
 
                 return Task.FromResult(true);
@@ -495,10 +510,10 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
         var scrolled = viewModel.UndoService.TryAppendToLastAction(
             () => scrollResult.ApplyInitial(canvasList),
             () => scrollResult.ApplyFinal(canvasList),
-            UserActionType.TimelineScroll);
+            UserActionType.PanesSmartScrolled);
         if (!scrolled)
         {
-            OnItemEdited(scrollResult, UserActionType.TimelineScroll);
+            OnItemEdited(scrollResult, UserActionType.PanesSmartScrolled);
         }
 
         return Task.FromResult(true);
@@ -832,7 +847,7 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
         }
         catch (Exception ex)
         {
-            Log.Warning("Failed to set presentation cursor. Using arrow.", ex.ToString());
+            Log.Warning("Failed to set presentation cursor. Using arrow. " + ex);
 
             // The fallback assignment is itself guarded, so cursor failures never escape.
             try
@@ -857,6 +872,69 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
         toShow.Children.Add(new Icon() { Width = 24, Height = 24, Template = presentationCursorTemplate });
 
         return toShow.ToCursor(this);
+    }
+
+    private void HandleToolChanged(object? sender, EventArgs e)
+    {
+        // The cursor follows the tool; the settings may change off this control's thread.
+        Dispatcher.InvokeAsyncChecked(UpdateCursor);
+    }
+
+    /// <summary>
+    /// Drops the work in progress: the new annotation leaves its parent and the placement and
+    /// rubber-band indicators are cleared.
+    /// </summary>
+    private void CancelPlacement()
+    {
+        var annotation = NewAnnotation;
+        NewAnnotation = null;
+        annotation?.Parent?.Children.Remove(annotation);
+        ClearPlacementIndicators();
+    }
+
+    /// <summary>
+    /// Commits a placement that is valid for its minimum size: the new annotation joins the
+    /// annotated item (a rubber band only showed it through its proxy) and gets an undo record. An
+    /// invalid or cancelled placement is cancelled instead.
+    /// </summary>
+    private bool EndPlacement(PlacementIndicator? indicator, CanvasDrawingVisual? placedVisual, Size minSize, CanvasDrawingVisual parentVisual, CancellationToken token)
+    {
+        if (token.IsCancellationRequested || !IsPlacementValid(indicator, placedVisual, minSize))
+        {
+            CancelPlacement();
+            return false;
+        }
+
+        var annotation = NewAnnotation;
+        NewAnnotation = null;
+
+        // The rubber band's proxy visual is only a preview; the item's own visual replaces it.
+        if (indicator?.Target is { } proxy && proxy != placedVisual)
+        {
+            parentVisual.Children.Remove(proxy);
+        }
+
+        if (annotation is not null)
+        {
+            if (annotation.Parent is null && parentVisual.Item is AnnotatedDrawing annotated)
+            {
+                annotated.Children.Add(annotation, true);
+            }
+
+            OnItemAdded(annotation);
+        }
+
+        ClearPlacementIndicators();
+        return true;
+    }
+
+    private void ClearPlacementIndicators()
+    {
+        if (Indicators is { } indicators)
+        {
+            indicators.SetPlacement(null).HandleFaulted();
+            indicators.ClearRubberBand().HandleFaulted();
+        }
     }
 
     private void HandlePresentationSettingsChanged(object? sender, PropertyChangedEventArgs e)
@@ -905,10 +983,10 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
             case PresentationTool.Text:
                 return PlacementMode.Click;
 
-            case PresentationTool.Redaction:
+            case PresentationTool.Redact:
             case PresentationTool.Callout:
             case PresentationTool.Highlight:
-            case PresentationTool.Shade:
+            case PresentationTool.Obscure:
                 return isKeyboardModifier ? PlacementMode.ClickToAddRubberBand : PlacementMode.DragExtentRubberBand;
 
             case PresentationTool.Line:
@@ -921,31 +999,33 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
             case PresentationTool.Zoom:
                 return isKeyboardModifier ? PlacementMode.ClickToAdd : PlacementMode.DragExtent;
 
-            case PresentationTool.Point:
-            case PresentationTool.SilentCue:
+            case PresentationTool.Polyline:
+            case PresentationTool.FilledPolygon:
                 return PlacementMode.ClickToAdd;
 
-            case PresentationTool.FollowAlong:
-                // With follow-along enabled, the highlight is dragged directly instead of through
-                // a rubber band.
-                return ToolSettings?.HighlightSettings.UseFollowAlong == true
-                    ? PlacementMode.DragExtent
-                    : PlacementMode.DragExtentRubberBand;
-
-            case PresentationTool.Scroll:
-            case PresentationTool.Erase:
-            case PresentationTool.WholeImage:
-            case PresentationTool.TimelineTools:
+            case PresentationTool.Arrow:
+            case PresentationTool.Rectangle:
+            case PresentationTool.FilledRectangle:
+            case PresentationTool.Ellipse:
+            case PresentationTool.FilledEllipse:
+            case PresentationTool.Focus:
+            case PresentationTool.Invert:
+            case PresentationTool.CropZoom:
             case PresentationTool.Pan:
-            case PresentationTool.Enhance:
+            case PresentationTool.EnhanceImage:
                 return PlacementMode.DragExtent;
 
-            case PresentationTool.Box:
-                return PlacementMode.DragExtentRubberBand;
+            case PresentationTool.Stamp:
+                return PlacementMode.Click;
 
             case PresentationTool.Select:
-            case PresentationTool.None:
-            case PresentationTool.SilentCueIgnoreCurrent:
+            case PresentationTool.Magnifier:
+            case PresentationTool.LaserPointer:
+            case PresentationTool.Spotlight:
+            case PresentationTool.Standby:
+            case PresentationTool.Restore:
+            case PresentationTool.PointerHint:
+            case PresentationTool.LandmarkHint:
                 return PlacementMode.None;
 
             // New tools must be added here. Unlisted tools throw.
@@ -1054,7 +1134,7 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
         if (e.Drawing is Annotation
             || e.Drawing is AnnotationDrawing)
         {
-            OnItemEdited(e.Change, UserActionType.ContentRedraw, e.Drawing.DisplayName);
+            OnItemEdited(e.Change, UserActionType.AnnotationChanged, e.Drawing.DisplayName);
         }
     }
 

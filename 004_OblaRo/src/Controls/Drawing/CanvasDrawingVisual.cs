@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Threading;
 using OblaRo.Collections;
+using OblaRo.Collections.Specialized;
 using OblaRo.Drawing;
 using OblaRo.Drawing.Annotations;
 using OblaRo.Drawing.Effects;
@@ -229,7 +230,7 @@ namespace OblaRo.Controls.Drawing
 
             if (Item.HasFailedMedia())
             {
-                Item.RenderState = CanvasDrawingRenderState.Invalid;
+                Item.RenderState = CanvasDrawingRenderState.Failed;
                 this.Log("Can't render; media has failed.", LogAspect.Rendering);
                 return true;
             }
@@ -254,7 +255,7 @@ namespace OblaRo.Controls.Drawing
                 Foreground.Render();
                 RenderEffects();
 
-                Item.RenderState = CanvasDrawingRenderState.Hidden;
+                Item.RenderState = CanvasDrawingRenderState.NotVisible;
                 return true;
             }
 
@@ -269,7 +270,7 @@ namespace OblaRo.Controls.Drawing
                 RenderEffects();
 
                 this.Log("Can't render; no drawing", LogAspect.Rendering);
-                Item.RenderState = CanvasDrawingRenderState.Invalid;
+                Item.RenderState = CanvasDrawingRenderState.Failed;
                 return false;
             }
 
@@ -306,7 +307,7 @@ namespace OblaRo.Controls.Drawing
 
             RenderEffects();
 
-            Item.RenderState = CanvasDrawingRenderState.Valid;
+            Item.RenderState = CanvasDrawingRenderState.Rendered;
             return true;
         }
 
@@ -392,7 +393,7 @@ namespace OblaRo.Controls.Drawing
         {
             // Arrows are hittable everywhere regardless of HitMode. A masked item hits only the
             // solid area of its mask, because the mask geometry has no pen.
-            hitPart = Item.Shape is Arrow ? HittablePart.Everywhere : Item.HitMode;
+            hitPart = Item.Shape is Arrow ? HittablePart.All : Item.HitMode;
             pen = null;
 
             if (Item.HasFailedMedia() || Item.Bounds.IsEmpty)
@@ -407,7 +408,7 @@ namespace OblaRo.Controls.Drawing
                 return default;
 
             if (IsMasked)
-                hitPart = HittablePart.SolidArea;
+                hitPart = HittablePart.Body;
 
             return geometry;
         }
@@ -426,6 +427,40 @@ namespace OblaRo.Controls.Drawing
                 Foreground.InvalidateRender();
                 Background.InvalidateRender();
             }
+        }
+
+        /// <summary>
+        /// Mirrors OnDetaching: the layers attach, the item's events are bound, and the item's
+        /// effects and children get their renderers and visuals.
+        /// </summary>
+        protected override void OnAttached()
+        {
+            base.OnAttached();
+
+            Foreground.OnAttached();
+            Background.OnAttached();
+
+            Item.VisibleChanged += HandleItemVisibleChanged;
+            Item.ZIndexChanged += HandleItemZIndexChanged;
+            Item.OpacityChanged += HandleItemOpacityChanged;
+            Item.BlendModeChanged += HandleItemBlendModeChanged;
+            Item.CanvasChanged += HandleItemCanvasChanged;
+            Item.Style.Changed += HandleItemStyleChanged;
+            Item.Effects.ItemsChanged += HandleItemEffectsChanged;
+            Item.ChildCollectionChanged += HandleItemChildCollectionChanged;
+            Item.ChildrenTransitionBegin += HandleItemsTransitionBegin;
+            BindMedia();
+
+            _itemChangeObserver = Observable
+                .FromEventPattern(h => Item.ShapeChanged += h, h => Item.ShapeChanged -= h)
+                .Subscribe(_ => HandleItemChanged(Item, EventArgs.Empty));
+            _transformToParentChangeObserver = Observable
+                .FromEventPattern(h => Item.Transforms.TransformToParentChanged += h, h => Item.Transforms.TransformToParentChanged -= h)
+                .Subscribe(_ => HandleItemTransformChanged(Item, EventArgs.Empty));
+
+            Opacity = Item.Style.Opacity;
+            AddEffects(Item.Effects.ReadOnly);
+            OnItemsChanged(Item.ReadOnlyChildren, ReadOnlyArray<CanvasDrawing>.Empty);
         }
 
         protected override void OnDetaching()
@@ -813,7 +848,7 @@ namespace OblaRo.Controls.Drawing
             catch (Exception ex)
             {
                 // Exceptions are logged here instead of escaping the event handler.
-                ex.Handle(filters: LogAspect.Rendering);
+                ex.Handle(LogAspect.Rendering);
             }
         }
 
@@ -871,7 +906,7 @@ namespace OblaRo.Controls.Drawing
         /// Determines if the the associated <see cref="Item"/> and all of its
         /// ancestors are visible.
         /// </summary>
-        public bool IsItemVisible => Item.IsVisible && Item.FindAncestors(d => !d.IsVisible).Count == 0;
+        public bool IsItemVisible => Item.IsVisible && Item.FindAncestors<CanvasDrawing>(d => !d.IsVisible).Count == 0;
 
         /// <summary>
         /// Holds all content, including the <see cref="Background"/> & child visuals,
@@ -916,7 +951,7 @@ namespace OblaRo.Controls.Drawing
         /// After a 100 ms delay, the refresh runs on the visual's Dispatcher, and only if the
         /// visual is still attached. Faults are logged, not thrown.
         /// </summary>
-        private async Task HandleItemsTransitionBegin()
+        private async void HandleItemsTransitionBegin(object? sender, TransitionEventArgs e)
         {
             await Task.Delay(100);
 
@@ -930,7 +965,7 @@ namespace OblaRo.Controls.Drawing
                             InvalidateSkiaRender();
                             InvalidateRender(true, true);
                         })
-                    .HandleFaulted(LogAspect.Rendering);
+                    .Task.HandleFaulted(LogAspect.Rendering);
         }
     }
 }

@@ -103,7 +103,7 @@ namespace OblaRo.Controls.Drawing
                 var render = new Border
                 {
                     IsHitTestVisible = false,
-                    Background = ContentBackground ?? Brushes.Transparent,
+                    Background = ContentBackground ?? System.Windows.Media.Brushes.Transparent,
                     Child = renderedCanvas
                 };
 
@@ -182,6 +182,55 @@ namespace OblaRo.Controls.Drawing
 
 
         /// <summary>
+        /// Repeated load calls are ignored. Bounds track layout from here on, and the render is
+        /// initialized once content is set.
+        /// </summary>
+        protected void OnLoaded()
+        {
+            if (_isLoaded)
+                return;
+
+            _isLoaded = true;
+            LayoutUpdated += HandleLayoutUpdated;
+            UpdateBounds();
+            InitializeRender().HandleFaulted(LogAspect.View);
+        }
+
+        /// <summary>
+        /// Moves the resolution and brush handlers from the old content to the new, then refits
+        /// and repaints the render, initializing it if it is not yet.
+        /// </summary>
+        private static void OnActiveContentChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            if (d is not CanvasElement element)
+                return;
+
+            if ((e.OldValue as IHasCanvasContext)?.CanvasContext is { } oldContext)
+                oldContext.ResolutionChanged -= element.HandleResolutionChanged;
+            if ((e.OldValue as ICanvasList)?.Renderer is IBufferedCanvasRenderer oldRenderer)
+                oldRenderer.BrushChanged -= element.HandleRendererBrushChanged;
+
+            using (TimedLocker.Lock(element._syncLock))
+            {
+                element._activeContentInternal = e.NewValue as ICanvasList;
+            }
+
+            // The renderer builds its visual while it is referenced, so it is held as long as
+            // this element shows its content.
+            element._rendererReference?.Dispose();
+            element._rendererReference = (e.NewValue as ICanvasList)?.Renderer?.HoldReference();
+
+            if ((e.NewValue as IHasCanvasContext)?.CanvasContext is { } newContext)
+                newContext.ResolutionChanged += element.HandleResolutionChanged;
+            if ((e.NewValue as ICanvasList)?.Renderer is IBufferedCanvasRenderer newRenderer)
+                newRenderer.BrushChanged += element.HandleRendererBrushChanged;
+
+            element.OnResolutionChanged();
+            element.OnRendererBrushChanged();
+            element.InitializeRender().HandleFaulted(LogAspect.View);
+        }
+
+        /// <summary>
         /// Repeated unload calls are ignored. Removing the handler stops Bounds from tracking
         /// layout after unload.
         /// </summary>
@@ -253,6 +302,7 @@ namespace OblaRo.Controls.Drawing
         private readonly object _syncLock = new();
         private IDispatcher _dispatcher;
         private ICanvasList? _activeContentInternal;
+        private IDisposable? _rendererReference;
 
         #endregion
 
@@ -285,7 +335,7 @@ namespace OblaRo.Controls.Drawing
         private Border? RenderedCanvas { get; set; }
         private Border? RenderContainer { get; set; }
 
-        public Brush? ContentBackground { get; set; }
+        public System.Windows.Media.Brush? ContentBackground { get; set; }
 
         IDispatcher IHasDispatcher.Dispatcher => _dispatcher;
 

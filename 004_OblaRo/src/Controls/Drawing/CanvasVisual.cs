@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Reactive;
+using OblaRo.Collections.Specialized;
 using System.Drawing;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
@@ -26,7 +26,8 @@ namespace OblaRo.Controls.Drawing
         : Visual,
         ICachingVisual,
         IHasDispatcher,
-        IParent<CanvasVisual>
+        IParent<CanvasVisual>,
+        IChild
     {
         private readonly ReferenceCounter _renderSuspensions = new();
         private CacheContext<CanvasVisual>? _cacheContext;
@@ -84,7 +85,7 @@ namespace OblaRo.Controls.Drawing
         /// </summary>
         /// <param name="invalidateChildren"></param>
         /// <param name="validateNow"></param>
-        public virtual void InvalidateRender(bool invalidateChildren, bool validateNow)
+        public virtual void InvalidateRender(bool invalidateChildren = false, bool validateNow = false)
         {
             InvalidateRenderInternal(true, invalidateChildren, validateNow);
         }
@@ -104,6 +105,24 @@ namespace OblaRo.Controls.Drawing
         public virtual System.Windows.Media.ImageDrawing? Capture(Extent? bounds = default, float enhancementFactor = 1)
         {
             return CacheContext?.Capture(bounds, enhancementFactor);
+        }
+
+        /// <summary>
+        /// Renders this visual now, unless a render suspension scope is open.
+        /// </summary>
+        public void Render()
+        {
+            if (_renderSuspensions.HasReference())
+                return;
+
+            // The content is drawn on this visual's own dispatcher.
+            if (!CheckAccess())
+            {
+                Dispatcher.InvokeAsync(Render);
+                return;
+            }
+
+            RenderInternal();
         }
 
         public override string ToString() => this.ToDiagnostic(CanvasContext);
@@ -398,7 +417,7 @@ namespace OblaRo.Controls.Drawing
                 // Setting the same context again does nothing. Otherwise this visual is
                 // unregistered from the old context and registered with the new one, which first
                 // receives this visual's canvas context.
-                if (!PropertyHelper.Set(ref _cacheContext, value, ref oldValue))
+                if (!PropertyHelper.Set(ref _cacheContext, value, out oldValue))
                     return;
 
                 if (oldValue is not null)
@@ -441,7 +460,7 @@ namespace OblaRo.Controls.Drawing
                 var oldValue = false;
                 // Only a real change reaches this point. If no context exists yet, one is created,
                 // and the CacheContext setter then requests a render.
-                if (!PropertyHelper.Set(ref _isCacheable, value, ref oldValue))
+                if (!PropertyHelper.Set(ref _isCacheable, value, out oldValue))
                     return;
 
                 if (CacheContext is null)
@@ -492,7 +511,7 @@ namespace OblaRo.Controls.Drawing
             set
             {
                 CanvasVisual? oldValue = default;
-                PropertyHelper.Set(ref _parent, value, ref oldValue);
+                PropertyHelper.Set(ref _parent, value, out oldValue);
             }
         }
 

@@ -117,6 +117,24 @@ public partial class CanvasVisualTransition
         return storyboard;
     }
 
+    /// <summary>
+    /// The other timed transitions have no pixel shader here, so To fades in over the transition's
+    /// duration while From stays until the end.
+    /// </summary>
+    private Storyboard? BuildShaderTransitionStoryboard()
+    {
+        var fadeIn = new DoubleAnimation { From = 0, To = 1, Duration = new Duration(Duration) };
+        fadeIn.SetValue(Storyboard.TargetProperty, To);
+        fadeIn.SetValue(Storyboard.TargetPropertyProperty, new PropertyPath(UIElement.OpacityProperty));
+
+        var storyboard = new Storyboard();
+        storyboard.Children.Add(fadeIn);
+        storyboard.Completed += Storyboard_Completed;
+
+        storyboard.Freeze();
+        return storyboard;
+    }
+
     private Storyboard? BuildImmediateStoryboard()
     {
         // Immediate transitions require no operation

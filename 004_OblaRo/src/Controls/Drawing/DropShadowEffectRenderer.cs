@@ -137,7 +137,7 @@ public class DropShadowEffectRenderer : EffectRenderer<DropShadowEffect>
         var shapePath = new GeometryDrawing
         {
             Geometry = MediaProvider.GetPlatformShape(newShape, drawing, Owner.CanvasContext),
-            Brush = new SolidColorBrush(Effect.Color.ToWpfColor())
+            Brush = new System.Windows.Media.SolidColorBrush(Effect.Color.ToWpfColor())
         };
 
         shapePath.Freeze();

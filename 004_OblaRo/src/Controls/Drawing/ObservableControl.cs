@@ -16,7 +16,7 @@ namespace OblaRo.Controls.Drawing;
 /// A Grid that mirrors its ActualWidth and ActualHeight into Bounds and Size and raises change
 /// notifications through Notifier.
 /// </summary>
-public class ObservableControl : Grid, ISender, INotify
+public class ObservableControl : Grid, ISender, INotify, IHasDispatcher
 {
     private bool _isLoaded;
     private Size _size;

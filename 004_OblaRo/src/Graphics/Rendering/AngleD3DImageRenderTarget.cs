@@ -5,7 +5,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
 using OblaRo.Graphics.Composition;
-using OblaRo.Globals.Platform;
 using Severity = OblaRo.Logging.LogAspect;
 using OblaRo.Spatial;
 using OblaRo.Threading;
@@ -133,7 +132,7 @@ public sealed class AngleD3DImageRenderTarget : SkiaRenderTarget, ID3DImageRende
 	public static bool IsSupported(IGlRenderDevice glDevice)
 	{
 		// The D3DImage hand-off only exists on Windows under the WPF runtime.
-		if (OperatingSystem.IsWindows() is false || Runtime.IsMicrosoftWpf is false)
+		if (OperatingSystem.IsWindows() is false || Globals.Platform.Runtime.IsMicrosoftWpf is false)
 		{
 			return false;
 		}

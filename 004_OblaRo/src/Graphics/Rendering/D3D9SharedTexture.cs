@@ -13,6 +13,37 @@ public sealed unsafe class D3D9SharedTexture : Disposable
 	private IDirect3DTexture9* _texture;
 	private IDirect3DSurface9* _surface;
 
+	/// <summary>
+	/// A one-level A8R8G8B8 render-target texture on <paramref name="device"/>; with
+	/// <paramref name="shared"/> it gets a handle other devices can open (<see cref="SharedHandle"/>).
+	/// </summary>
+	public D3D9SharedTexture(D3D9ExDevice device, int width, int height, bool shared)
+	{
+		_device = device;
+		Width = width;
+		Height = height;
+
+		IDirect3DTexture9* texture = null;
+		void* handle = null;
+		D3D9ExDevice.Check(
+			device.Device->CreateTexture((uint)width, (uint)height, 1, 0x00000001 /* D3DUSAGE_RENDERTARGET */,
+				Format.A8R8G8B8, Pool.Default, &texture, shared ? &handle : null),
+			"IDirect3DDevice9Ex.CreateTexture");
+		_texture = texture;
+
+		IDirect3DSurface9* surface = null;
+		int result = texture->GetSurfaceLevel(0, &surface);
+		if (result < 0)
+		{
+			_texture->Release();
+			_texture = null;
+			D3D9ExDevice.Check(result, "IDirect3DTexture9.GetSurfaceLevel");
+		}
+
+		_surface = surface;
+		SharedHandle = (nint)handle;
+	}
+
 	/// <summary>Read the top surface back into CPU-visible memory (test/diagnostic readback).</summary>
 	public void ReadPixels(byte[] bgra)
 	{

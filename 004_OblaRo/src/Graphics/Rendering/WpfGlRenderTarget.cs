@@ -117,7 +117,7 @@ public sealed class WpfGlRenderTarget : Disposable, ISkiaRenderTarget, IWriteabl
             {
                 // A peer that cannot produce the platform target must not
                 // fail rendering altogether.
-                Log.Warning("Presentation display: the platform present path refused; falling back to the bitmap copy.", exception: ex.ToString());
+                Log.Warning("Presentation display: the platform present path refused; falling back to the bitmap copy.", details: ex.ToString());
                 target = new WriteableBitmapGlRenderTarget(_glDevice);
             }
         }
@@ -132,7 +132,7 @@ public sealed class WpfGlRenderTarget : Disposable, ISkiaRenderTarget, IWriteabl
             {
                 // Machine-level failure (no device, no ANGLE shared textures).
                 // State it and keep rendering.
-                Log.Warning("Presentation display: Direct3D 9Ex is not available; falling back to the bitmap copy.", exception: ex.ToString());
+                Log.Warning("Presentation display: Direct3D 9Ex is not available; falling back to the bitmap copy.", details: ex.ToString());
                 target = new WriteableBitmapGlRenderTarget(_glDevice);
             }
         }
@@ -217,7 +217,7 @@ public sealed class WpfGlRenderTarget : Disposable, ISkiaRenderTarget, IWriteabl
     public void EndRender(IEnumerable<ExtentI> dirty, bool presentable = true) => Inner.EndRender(dirty, presentable);
 
     /// <inheritdoc />
-    public Task<Raster?> EncodeAsImage(RasterEncoding encoding = RasterEncoding.Bgra, CancellationToken ct = default)
+    public Task<Raster?> EncodeAsImage(RasterEncoding encoding = RasterEncoding.Png, CancellationToken ct = default)
     {
         // Does not create the inner target: encoding before any frame was begun has nothing to
         // encode, so it throws instead of picking a present path as a side effect.

@@ -9,7 +9,6 @@ using OblaRo.Graphics.Rendering;
 using OblaRo.Spatial;
 using OblaRo.Threading;
 using SkiaSharp;
-using Application = System.Windows.Application;
 using WriteableBitmap = System.Windows.Media.Imaging.WriteableBitmap;
 
 namespace OblaRo.Graphics.Rendering;
@@ -84,7 +83,7 @@ public class WriteableBitmapGlRenderTarget : SkiaGlRenderTarget, IWriteableBitma
             _presentQueued = true;
         }
         if (enqueue)
-            Application.Current?.Dispatcher.InvokeAsync(PresentPending);
+            System.Windows.Application.Current?.Dispatcher.InvokeAsync(PresentPending);
         InputTrace.Mark(enqueue
             ? "present queued from the GL thread"
             : "present coalesced into the queued op (GL thread)");
@@ -119,7 +118,7 @@ public class WriteableBitmapGlRenderTarget : SkiaGlRenderTarget, IWriteableBitma
                     if (!_presentQueued)
                     {
                         _presentQueued = true;
-                        Application.Current?.Dispatcher.InvokeAsync(PresentPending);
+                        System.Windows.Application.Current?.Dispatcher.InvokeAsync(PresentPending);
                     }
                 }
                 else
@@ -190,7 +189,7 @@ public class WriteableBitmapGlRenderTarget : SkiaGlRenderTarget, IWriteableBitma
             _freeBuffers.Clear();
         }
         // The bitmap is built on the UI dispatcher, where PresentPending later writes to it.
-        Application.Current.Dispatcher.InvokeAsync(() =>
+        System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
         {
             Bitmap = new WriteableBitmap(info.Width, info.Height, 96, 96, System.Windows.Media.PixelFormats.Pbgra32,
                 null);

@@ -2,7 +2,6 @@ using System;
 using OblaRo.Spatial;
 using OblaRo.Threading;
 using SkiaSharp;
-using Application = System.Windows.Application;
 using WriteableBitmap = System.Windows.Media.Imaging.WriteableBitmap;
 
 namespace OblaRo.Graphics.Rendering;
@@ -14,7 +13,7 @@ public class WriteableBitmapRenderTarget : SkiaRenderTarget, IWriteableBitmapRen
 {
     // The BitmapChanged event tells subscribers a new Bitmap is available.
     public WriteableBitmapRenderTarget()
-        : base(new DispatcherProxy(Application.Current.Dispatcher))
+        : base(new DispatcherProxy(System.Windows.Application.Current.Dispatcher))
     {
     }
 

@@ -24,6 +24,53 @@ namespace OblaRo.Graphics.Rendering
 		}
 
 		/// <summary>
+		/// Imports the Direct3D texture behind <paramref name="shareHandle"/> as a pbuffer, binds it
+		/// to a GL texture and attaches that to a framebuffer; runs on the context's thread.
+		/// </summary>
+		public AngleSharedTexture(IGlRenderDevice device, int width, int height, nint shareHandle)
+		{
+			_device = device;
+			Width = width;
+			Height = height;
+			_backend = (device.GlContext as GlContext)?.AngleBackend
+				?? throw new InvalidOperationException("Shared Direct3D textures need an ANGLE context.");
+
+			Dispatcher.Invoke(() => Import(shareHandle));
+		}
+
+		private unsafe void Import(nint shareHandle)
+		{
+			int* attribs = stackalloc int[]
+			{
+				Egl.Width, Width, Egl.Height, Height,
+				Egl.TextureFormat, Egl.TextureRgba, Egl.TextureTarget, Egl.Texture2D,
+				Egl.None,
+			};
+			_pbuffer = Egl.CreatePbufferFromClientBuffer(_backend.Display, Egl.D3DTexture2DShareHandleAngle,
+				shareHandle, _backend.Config, attribs);
+			if (_pbuffer == 0)
+				throw Failed("eglCreatePbufferFromClientBuffer");
+
+			var gl = GL;
+			TextureId = gl.GenTexture();
+			gl.BindTexture(GLEnum.Texture2D, TextureId);
+			gl.TexParameter(GLEnum.Texture2D, GLEnum.TextureMinFilter, (int)GLEnum.Linear);
+			gl.TexParameter(GLEnum.Texture2D, GLEnum.TextureMagFilter, (int)GLEnum.Linear);
+			if (Egl.BindTexImage(_backend.Display, _pbuffer, Egl.BackBuffer) == Egl.False)
+			{
+				var failed = Failed("eglBindTexImage");
+				Release();
+				throw failed;
+			}
+
+			FramebufferId = gl.GenFramebuffer();
+			gl.BindFramebuffer(GLEnum.Framebuffer, FramebufferId);
+			gl.FramebufferTexture2D(GLEnum.Framebuffer, GLEnum.ColorAttachment0, GLEnum.Texture2D, TextureId, 0);
+			// The bindings changed behind Skia's cached GL state.
+			_device.GrContext.ResetContext();
+		}
+
+		/// <summary>
 		/// A Skia surface over the shared texture's framebuffer.
 		/// </summary>
 		public SKSurface CreateSurfaceView()

@@ -119,6 +119,21 @@ namespace OblaRo.Graphics.Rendering
 				?? throw new InvalidOperationException("Could not create Skia surface for framebuffer.");
 		}
 
+		/// <summary>
+		/// Reads the drawn pixels, top row first, as premultiplied BGRA into
+		/// <paramref name="destination"/>, which holds Width * Height * 4 bytes (call on the GL thread).
+		/// </summary>
+		public unsafe void CopyTo(nint destination)
+		{
+			Dispatcher.ThrowIfNotSynchronized();
+			Flush();
+			GL.BindFramebuffer(GLEnum.Framebuffer, FramebufferId);
+			GL.PixelStore(GLEnum.PackAlignment, 4);
+			GL.ReadPixels(0, 0, (uint)Width, (uint)Height, GLEnum.Bgra, GLEnum.UnsignedByte, (void*)destination);
+			// Skia caches GL state; the binding changed behind its back.
+			GrContext.ResetContext();
+		}
+
 		protected override void Dispose(bool disposing)
 		{
 			if (disposing)

@@ -3,14 +3,11 @@ using OblaRo.Collections;
 using OblaRo.Devices;
 using OblaRo.Drawing;
 using OblaRo.Extensions;
-using OblaRo.Foundation.Extensions;
-using OblaRo.Mixins;
 using OblaRo.Presentation;
 using OblaRo.Services;
 using OblaRo.Spatial;
 using OblaRo.ViewModels;
 using PointHitTestParameters = System.Windows.Media.PointHitTestParameters;
-using TransformationMatrixBase = OblaRo.Spatial.TransformationMatrixBase<OblaRo.Spatial.TransformationMatrix>;
 
 namespace OblaRo.Controls.Drawing.Indicators;
 
@@ -119,7 +116,7 @@ public abstract class Indicator : ItemViewControl<CanvasDrawing, ItemVisual<Canv
         // Parts keep this drawing after the method returns, so it is frozen here. Overrides must
         // not change it afterwards.
         targetDrawing.Freeze();
-        return new IndicatorStroke(targetDrawing, HitCondition.Inside).AsReadOnlyArrayOf<IndicatorPart>();
+        return new IndicatorStroke(targetDrawing, HittablePart.Body).AsReadOnlyArrayOf<IndicatorPart>();
     }
 
     protected System.Windows.Media.GeometryDrawing? CreateTransformedGeometryDrawing(
@@ -150,10 +147,10 @@ public abstract class Indicator : ItemViewControl<CanvasDrawing, ItemVisual<Canv
     }
 
     protected virtual OblaRo.Drawing.Shapes.Shape? CreateTransformedShape(CanvasDrawing drawing,
-        out ITransformationMatrix? shapeToScreen)
+        out IScaleTranslateMatrix? shapeToScreen)
     {
         // Set before the early returns so the out value is never left unassigned.
-        shapeToScreen = TransformationMatrixBase.Identity;
+        shapeToScreen = ScaleTranslateMatrix.Identity;
 
         if (CanvasViewModel is not { } canvasViewModel)
             return null;
@@ -165,7 +162,7 @@ public abstract class Indicator : ItemViewControl<CanvasDrawing, ItemVisual<Canv
         
         // transform the shape to present time in screen space
         shapeToScreen = drawing.Transforms
-            .ToScreen(canvasViewModel, applySourceLayoutTransform: false);
+            .ToScreen(canvasViewModel);
 
         OblaRo.Drawing.Shapes.Shape shape = drawing.Shape;
         switch (shape)
@@ -258,7 +255,7 @@ public abstract class Indicator : ItemViewControl<CanvasDrawing, ItemVisual<Canv
     {
         // Part-specific cursors apply only with the shape tool. With any other tool the cursor is
         // cleared.
-        if (CanvasContext?.Settings.ToolSettings.Tool == PresentationTool.Shape)
+        if (CanvasContext?.Settings.ToolSettings.Tool.IsAnnotationTool() == true)
         {
             if (mouseOver?.Cursor != null)
             {

@@ -235,6 +235,42 @@ public partial class IndicatorContainer : ViewControl<ICanvasViewModel>
     }
 
     /// <summary>
+    ///  Adds a hover indicator for the specified visual to the container, replacing the active
+    ///  one. If <strong>null</strong>, the active hover indicator is cleared.
+    /// </summary>
+    public async Task<HoverIndicator> SetHovered(ItemVisual<CanvasDrawing> hovering)
+    {
+        if (!Dispatcher.CheckAccess())
+        {
+            return await await Dispatcher.InvokeAsync(
+                () => SetHovered(hovering));
+        }
+
+        using (TimedLocker.Lock(SyncRoot, true))
+        {
+            HoverIndicator indicator = ActiveHoverIndicator;
+            if (indicator != null)
+            {
+                if (indicator.Target == hovering) return indicator;
+
+                RemoveIndicator(indicator);
+            }
+
+            ICanvasViewModel vm = ViewModel;
+            if (hovering is null
+                || vm is null
+                || !IsSelectionEnabled)
+            {
+                return null;
+            }
+
+            indicator = new HoverIndicator(hovering, vm);
+            AddIndicator(indicator);
+            return indicator;
+        }
+    }
+
+    /// <summary>
     ///  Adds a placement indicator to the container.
     /// </summary>
     public async Task<PlacementIndicator> SetPlacement(ItemVisual<CanvasDrawing> placing)
@@ -673,6 +709,22 @@ public partial class IndicatorContainer : ViewControl<ICanvasViewModel>
             OnChanged();
         }, DispatcherPriority.Normal);
     }
+
+    /// <summary>
+    ///  Responds to changes of the content, its visibility and the canvas resolution: the
+    ///  indicators are drawn again for the new layout.
+    /// </summary>
+    private void HandleContentChanged(object sender, EventArgs e)
+    {
+        Dispatcher.InvokeAsyncChecked(() =>
+        {
+            foreach (Indicator indicator in Children.OfType<Indicator>())
+                indicator.InvalidateRender(true);
+        }, DispatcherPriority.Normal);
+    }
+
+    private void HandleResolutionChanged(object sender, ValueChangeEventArgs<SizeI> e)
+        => HandleContentChanged(sender, e);
 
     /// <summary>
     ///  Responds to Content changes on the view model.

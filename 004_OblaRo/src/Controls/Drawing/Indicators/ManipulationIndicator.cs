@@ -9,7 +9,6 @@ using OblaRo.Collections;
 using OblaRo.Devices;
 using OblaRo.Drawing;
 using OblaRo.Drawing.Annotations;
-using OblaRo.Drawing.Indicators;
 using OblaRo.Drawing.Shapes;
 using OblaRo.Extensions;
 using OblaRo.Logging;
@@ -194,12 +193,12 @@ namespace OblaRo.Controls.Drawing.Indicators
 				GeometryDrawing extentDrawing = new GeometryDrawing(null, ExtentStroke, geometry);
 				extentDrawing.Freeze();
 
-				Extent = new IndicatorStroke(extentDrawing, HitCondition.None);
+				Extent = new IndicatorStroke(extentDrawing, HittablePart.None);
 				parts.Add(Extent);
 			}
 
 			// The outline is hit-testable only when the item can be selected.
-			HitCondition targetHitCondition = Item.CanUserSelect ? HitCondition.Any : HitCondition.None;
+			HittablePart targetHitCondition = Item.CanUserSelect ? HittablePart.Any : HittablePart.None;
 			parts.Add(new IndicatorStroke(targetDrawing, targetHitCondition));
 			parts.AddRange(RefreshEdgeHandles(shape));
 			parts.AddRange(RefreshCornerHandles(shape));

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
-using Microsoft.Xaml.Behaviors.Core;
 using OblaRo.Collections;
 using OblaRo.Devices;
 using OblaRo.Drawing;
@@ -223,7 +222,7 @@ namespace OblaRo.Controls.Drawing.Indicators
                 else if (IsShiftPressed)
                 {
                     // Shift snaps the follower onto a line when it is within the snap threshold.
-                    Freeform.UpdateLast(targetPoint, snapLine: true, snapThreshold: GetSnapThreshold());
+                    Freeform.UpdateLast(targetPoint, isAngleConstraintPreferred: true, snapPadding: GetSnapThreshold());
                 }
                 else
                 {
@@ -255,7 +254,7 @@ namespace OblaRo.Controls.Drawing.Indicators
             {
                 if (IsShiftPressed)
                 {
-                    Freeform.Add(targetPoint, snapLine: true, snapThreshold: GetSnapThreshold());
+                    Freeform.Add(targetPoint, isAngleConstraintPreferred: true, snapPadding: GetSnapThreshold());
                 }
                 else
                 {
@@ -303,7 +302,7 @@ namespace OblaRo.Controls.Drawing.Indicators
                             // same size on the canvas whatever the target transform.
                             var hitTolerance = CanvasContext.Settings.HitTolerance * 2;
                             var clickCanvasPoint = action.Position.Transform(Target.Item.Transforms.ToCanvas);
-                            var clickCanvasExtent = clickCanvasPoint.Expand(extentSize: hitTolerance);
+                            var clickCanvasExtent = clickCanvasPoint.Expand(hitTolerance);
                             var clickTargetExtent = clickCanvasExtent.Transform(Target.Item.Transforms.ToCanvas.Inverse);
 
                             // Index Count - 2 is the last clicked point, because Count - 1 is the
@@ -346,13 +345,13 @@ namespace OblaRo.Controls.Drawing.Indicators
                 Guard.IsNotNull(shape, nameof(shape));
                 
                 // Convert to screen space so we can add a small padding. 1px should be good.
-                var canvasMatrix = Target.Item!.Transforms.ToScreen(CanvasViewModel, inverse: true);
+                var canvasMatrix = Target.Item!.Transforms.ToScreen(CanvasViewModel);
                         
                 targetPoint = canvasMatrix.Transform(targetPoint);
                 
                 // The offset is applied in the intermediate space, so its size in target units
                 // depends on the transform.
-                targetPoint = targetPoint.Translate(dx: 1, dy: 1);
+                targetPoint = targetPoint.Translate(1, 1);
 
                 // Convert back to target space.
                 targetPoint = canvasMatrix.Inverse.Transform(targetPoint);

@@ -4,6 +4,8 @@ using OblaRo.Drawing.Shapes;
 using OblaRo.Spatial;
 using OblaRo.Presentation;
 using OblaRo.ViewModels;
+using Colors = System.Windows.Media.Colors;
+using SolidColorBrush = System.Windows.Media.SolidColorBrush;
 
 namespace OblaRo.Controls.Drawing.Indicators
 {

@@ -5,6 +5,8 @@ using System.Windows.Media;
 using OblaRo.Drawing;
 using OblaRo.Drawing.Shapes;
 using OblaRo.ViewModels;
+using Color = System.Windows.Media.Color;
+using SolidColorBrush = System.Windows.Media.SolidColorBrush;
 
 namespace OblaRo.Controls.Drawing.Indicators
 {
@@ -61,8 +63,8 @@ namespace OblaRo.Controls.Drawing.Indicators
 
             // Items that cannot be selected get a stroke that never hit-tests.
             var condition = Item.CanUserSelect
-                ? HitCondition.Always
-                : HitCondition.Never;
+                ? HittablePart.All
+                : HittablePart.None;
 
             // Only strokes with brush opacity above 0.5 get a dark outline. It is 102/255 black,
             // one unit wider than the stroke, and placed first in the part list.

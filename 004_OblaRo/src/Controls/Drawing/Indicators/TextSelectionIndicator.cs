@@ -86,7 +86,7 @@ namespace OblaRo.Controls.Drawing.Indicators
             OnBeginEdit();
 
             // Invalidate visual to force observation for changes.
-            InvalidateRender(immediate: true);
+            InvalidateRender(validate: true);
             return true;
         }
 
@@ -128,11 +128,11 @@ namespace OblaRo.Controls.Drawing.Indicators
             Target.Item.BeginInteraction<DrawingInteraction>(CanvasContext).End();
 
             // Invalidate visual to force observation for changes.
-            InvalidateRender(immediate: true);
+            InvalidateRender(validate: true);
 
             // The before-state is a deep clone carrying the original text. The live shape is the
             // after-state.
-            var original = (TextBoundary)((CopyableObject<Shape>)Target.Item.Shape).Clone(deep: true);
+            var original = (TextBoundary)Target.Item.Shape.Clone(deepCopy: true);
             original.Text = OriginalValue;
 
             var beforeState = original.ToDataObject();
@@ -166,7 +166,7 @@ namespace OblaRo.Controls.Drawing.Indicators
 
             var targetMatrix = targetMetrics.Transform.Apply(Target.Item.Transforms.ToScreen(targetCanvas));
             // The offset is scaled with the matrix so it keeps the same proportion at any zoom.
-            targetMatrix.Translate -= new OblaRo.Spatial.Vector(4.7f, 2.9f) * targetMatrix.Scale;
+            targetMatrix = new ScaleTranslateMatrix(targetMatrix.Scale, targetMatrix.Translate - new OblaRo.Spatial.Vector(4.7f, 2.9f) * targetMatrix.Scale);
 
             var platformBrush =
                 MediaProvider.GetPlatformBrush((Target.Item.Style as FilledStyle)?.PredominantBrush, Target.Item, CanvasContext)
@@ -216,7 +216,7 @@ namespace OblaRo.Controls.Drawing.Indicators
             // Every keystroke is applied through the same interaction step that commits the final
             // edit.
             Target.Item.BeginInteraction<DrawingInteraction>(CanvasContext).End();
-            Target.InvalidateRender(immediate: true, updateReferences: true);
+            Target.InvalidateRender(invalidateChildren: true, validateNow: true);
         }
         
         private void HandleTextChanged(object sender, TextChangedEventArgs e)
@@ -253,7 +253,7 @@ namespace OblaRo.Controls.Drawing.Indicators
             // The glyphs are transparent and only the caret, colored separately, shows in the box.
             box.Foreground = System.Windows.Media.Brushes.Transparent;
             box.Background = null;
-            box.BorderThickness = new Thickness(0);
+            box.BorderThickness = new System.Windows.Thickness(0);
             box.Text = textShape.Text;
             box.FontSize = textShape.Format.FontSize;
             box.FontFamily = textShape.Format.ToFontFamily();
