@@ -33,6 +33,9 @@ public enum UserActionType
     TranscriptScrolled,
     VideoPanned,
     VideoZoomed,
+    ContentMagnify,
+    ContentPan,
+    TimelinePan,
     /// <summary>
     /// Other covers tracked actions with no dedicated member; new members go above it.
     /// </summary>

@@ -40,19 +40,8 @@ public class CaptureHostTests
         {
             var drawn = ((Target)target).Drawn;
             drawn.Clear();
-            Draw(frame.Root, frame, renderContext, drawn);
+            SceneFrames.Record(frame.Root, frame, renderContext, drawn);
             return frame;
-        }
-
-        static void Draw(Visual visual, IRenderFrame frame, Context context, List<string> drawn)
-        {
-            var state = frame.GetRenderState(visual, context);
-            if (!visual.IsVisible || !state.CanRender)
-                return;
-            drawn.Add(visual.Key.Value);
-            frame.SetRenderResult(visual.Id, new RenderResult { HitGeometry = state.HitGeometry, IsValid = true });
-            foreach (var child in visual.Children)
-                Draw(child, frame, context, drawn);
         }
     }
 

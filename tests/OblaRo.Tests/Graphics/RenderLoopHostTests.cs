@@ -32,20 +32,9 @@ public class RenderLoopHostTests
         public override IRenderedFrame Render(IRenderFrame frame, IRenderTarget<Context> target, Context renderContext)
         {
             var drawn = new List<string>();
-            Draw(frame.Root, frame, renderContext, drawn);
+            Record(frame.Root, frame, renderContext, drawn);
             ((Target)target).Drawn = [.. drawn];
             return frame;
-        }
-
-        static void Draw(Visual visual, IRenderFrame frame, Context context, List<string> drawn)
-        {
-            var state = frame.GetRenderState(visual, context);
-            if (!visual.IsVisible || !state.CanRender)
-                return;
-            drawn.Add(visual.Key.Value);
-            frame.SetRenderResult(visual.Id, new RenderResult { HitGeometry = state.HitGeometry, IsValid = true });
-            foreach (var child in visual.Children)
-                Draw(child, frame, context, drawn);
         }
     }
 
@@ -71,10 +60,10 @@ public class RenderLoopHostTests
 
         host.Attach(composition);
 
-        await Until(() => target.Drawn.Contains(box.Key.Value));
+        // The pass's stats are recorded after its frame is drawn.
+        await Until(() => target.Drawn.Contains(box.Key.Value) && host.Stats.Count > 0);
         Assert.Same(composition, host.State.Composition);
         Assert.DoesNotContain(guide.Key.Value, target.Drawn);
-        Assert.True(host.Stats.Count > 0);
 
         await host.DetachAsync();
         await Until(() => !target.Drawn.Contains(box.Key.Value));

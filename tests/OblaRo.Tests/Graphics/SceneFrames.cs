@@ -52,6 +52,18 @@ static class SceneFrames
             Render(child, frame, context);
     }
 
+    /// <summary>Records the keys of the visuals a renderer would draw, marking each rendered as it does.</summary>
+    public static void Record(Visual visual, IRenderFrame frame, IFrameBindingContext context, List<string> drawn)
+    {
+        var state = frame.GetRenderState(visual, context);
+        if (!visual.IsVisible || !state.CanRender)
+            return;
+        drawn.Add(visual.Key.Value);
+        frame.SetRenderResult(visual.Id, new RenderResult { HitGeometry = state.HitGeometry, IsValid = true });
+        foreach (var child in visual.Children)
+            Record(child, frame, context, drawn);
+    }
+
     /// <summary>A frame context for scenes that bind no media.</summary>
     sealed class NoMediaContext : IFrameBindingContext
     {

@@ -363,11 +363,11 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
         var zoomed = viewModel.UndoService.TryAppendToLastAction(
             () => zoomResult.ApplyInitial(canvasList),
             () => zoomResult.ApplyFinal(canvasList),
-            UserActionType.TimelineZoomed);
+            UserActionType.ContentMagnify);
 
         if (!zoomed)
         {
-            OnItemEdited(zoomResult, UserActionType.TimelineZoomed);
+            OnItemEdited(zoomResult, UserActionType.ContentMagnify);
         }
 
         return Task<bool>.FromResult(true);
@@ -403,10 +403,10 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
         var panned = viewModel.UndoService.TryAppendToLastAction(
             () => panResult.ApplyInitial(canvasList),
             () => panResult.ApplyFinal(canvasList),
-            UserActionType.TranscriptScrolled);
+            UserActionType.ContentPan);
         if (!panned)
         {
-            OnItemEdited(panResult, UserActionType.TranscriptScrolled);
+            OnItemEdited(panResult, UserActionType.ContentPan);
         }
 
         return Task<bool>.FromResult(true);
@@ -477,10 +477,10 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
                 var appended = viewModel.UndoService.TryAppendToLastAction(
                     () => panResult.ApplyInitial(canvasList),
                     () => panResult.ApplyFinal(canvasList),
-                    UserActionType.PanesSmartPanned);
+                    UserActionType.TimelinePan);
                 if (!appended)
                 {
-                    OnItemEdited(panResult, UserActionType.PanesSmartPanned);
+                    OnItemEdited(panResult, UserActionType.TimelinePan);
                 }
 
                 return Task.FromResult(true);
@@ -510,10 +510,10 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
         var scrolled = viewModel.UndoService.TryAppendToLastAction(
             () => scrollResult.ApplyInitial(canvasList),
             () => scrollResult.ApplyFinal(canvasList),
-            UserActionType.PanesSmartScrolled);
+            UserActionType.TimelineScrolled);
         if (!scrolled)
         {
-            OnItemEdited(scrollResult, UserActionType.PanesSmartScrolled);
+            OnItemEdited(scrollResult, UserActionType.TimelineScrolled);
         }
 
         return Task.FromResult(true);

@@ -140,6 +140,14 @@ namespace OblaRo.Views.Designations
             AddLinkAndBeginEdit().HandleFaulted();
         }
 
+        private void HandleRemoveLinkClick(object sender, RoutedEventArgs e)
+        {
+            if ((sender as FrameworkElement)?.DataContext is ILinkViewModel link)
+            {
+                ViewModel?.DeleteLink(link).HandleFaulted();
+            }
+        }
+
         /// <summary>
         /// Insert adds a link and opens it for editing; Escape cancels an edit in progress.
         /// </summary>
@@ -448,9 +456,9 @@ namespace OblaRo.Views.Designations
             // Marking the event handled keeps the grid's own mouse-down handling from running for
             // this cell.
             e.Handled = true;
-            // The warp-shape request is deferred until the current input event finishes, after
+            // The page-line edit is deferred until the current input event finishes, after
             // SelectedLink is set. viewModel can still be null here.
-            Dispatcher.InvokeAsync(() => viewModel?.RequestWarpShapeEdit());
+            Dispatcher.InvokeAsync(() => viewModel?.SelectedLink?.EditPageLine().HandleFaulted());
         }
     }
 }
