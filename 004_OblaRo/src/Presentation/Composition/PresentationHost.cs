@@ -12,7 +12,7 @@ using Spatial;
 /// <summary>
 /// A presentation UI host.
 /// </summary>
-[ServiceRegistration(CreationPolicy.Shared, typeof(IPresentationHost))]
+[ServiceRegistration(CreationPolicy.NonShared, typeof(IPresentationHost))]
 public class PresentationHost : WpfCompositionHost, IPresentationHost
 {
     public PresentationHost(IGlRenderDevice glDevice, IPresentationComposer composer, IPresentationInteractionController interaction,
