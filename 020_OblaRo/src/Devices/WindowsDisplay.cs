@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using OblaRo.Collections;
 using OblaRo.Services;
 using OblaRo.Spatial;
+using OblaRo.Win32;
 using OblaRo.Windows.Devices;
 
 namespace OblaRo.Devices;
@@ -86,24 +87,18 @@ public class WindowsDisplay : Display, IWindowsDisplay, IWpfDisplay
 		return new ReadOnlyArray<WindowsDisplay>(result.ToArray(), true);
 	}
 
-	private static ExtentI ToExtent(Rect r) => new(r.Left, r.Top, r.Right - r.Left, r.Bottom - r.Top);
+	private static ExtentI ToExtent(User32.Rect r) => new(r.Left, r.Top, r.Right - r.Left, r.Bottom - r.Top);
 
 	private const uint MonitorInfoPrimary = 1;
 
 	private delegate bool MonitorEnumProc(nint monitor, nint hdc, nint rect, nint data);
 
-	[StructLayout(LayoutKind.Sequential)]
-	private struct Rect
-	{
-		public int Left, Top, Right, Bottom;
-	}
-
 	[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
 	private struct MonitorInfoEx
 	{
 		public int Size;
-		public Rect Monitor;
-		public Rect Work;
+		public User32.Rect Monitor;
+		public User32.Rect Work;
 		public uint Flags;
 		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
 		public string Device;
