@@ -93,6 +93,8 @@ public abstract class SetupBase<TAppContext> : MvxWpfSetup<App<TAppContext>>
         var builder = new ContainerBuilder();
         RegisterServices(builder);
         var container = builder.Build();
+        // Published for what resolves outside the IoC provider (panes restored from a saved layout).
+        AppContainer.Current = container;
         return new AutofacMvxIocProvider(container);
     }
 

@@ -24,11 +24,14 @@ namespace OblaRo
         public static CaseFolder ToCaseFolder(this MediaType mediaType) => mediaType switch
         {
             MediaType.Document or
-            MediaType.DocumentOcr => CaseFolder.Documents,
+            MediaType.DocumentOcr or
+            MediaType.Page => CaseFolder.Documents,
             MediaType.Audiovisual or
-            MediaType.AudiovisualPartial => CaseFolder.Audiovisuals,
+            MediaType.AudiovisualPartial or
+            MediaType.AudiovisualSegment => CaseFolder.Audiovisuals,
             MediaType.SynchedVideo or
-            MediaType.SynchedVideoPartial => CaseFolder.SynchedVideos,
+            MediaType.SynchedVideoPartial or
+            MediaType.DepositionSegment => CaseFolder.SynchedVideos,
             MediaType.SpatialRaw or
             MediaType.SpatialDerivative or
             MediaType.SpatialPoseDerivative or

@@ -47,6 +47,9 @@ public static class Program
             }
         }
 
+        // The edition, started as the program's App starts it: it names the app and the settings folder.
+        Globals.Init(new OblaRo.Sku.SkuInfo(), true);
+
         // The core, registered as the program registers it, with its image library and a PDF rasterizer (a case's
         // media context needs both), and what a shell supplies.
         var builder = new ContainerBuilder();

@@ -12,7 +12,7 @@ namespace OblaRo.Services;
 /// Provides a service for sharing application-wide information and services, specific
 /// to macOS.
 /// </summary>
-[ServiceRegistration(CreationPolicy.Instanced, typeof(IMacOblaRoContext), typeof(IOblaRoContext), typeof(IAppContext))]
+[ServiceRegistration(CreationPolicy.Singleton, typeof(IMacOblaRoContext), typeof(IOblaRoContext), typeof(IAppContext))]
 public class MacOblaRoContext : WpfOblaRoContext, IMacOblaRoContext
 {
     public MacOblaRoContext(

@@ -36,7 +36,7 @@ public class MacUpdatesService : UpdatesService
 
     protected override string GetDownloadUri( string filename )
     {
-        return Path.Combine( Resources.App_UpdatesRoot, "mac", filename );
+        return Path.Combine( Web.WebServiceAddress.Rebase( Resources.App_UpdatesRoot ), "mac", filename );
     }
 
     /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Automation.Peers;
@@ -28,6 +29,9 @@ public class SplitToggleButton : ToggleButton
     public static readonly DependencyProperty MainButtonCommandParameterProperty = DependencyProperty.Register("MainButtonCommandParameter", typeof(object), typeof(SplitToggleButton), new FrameworkPropertyMetadata(null));
     public static readonly DependencyProperty MainButtonCommandProperty = DependencyProperty.Register("MainButtonCommand", typeof(ICommand), typeof(SplitToggleButton), new FrameworkPropertyMetadata(null));
     public static readonly DependencyProperty DropDownButtonCommandProperty = DependencyProperty.Register("DropDownButtonCommand", typeof(ICommand), typeof(SplitToggleButton), new FrameworkPropertyMetadata(null));
+    public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register("ItemsSource", typeof(IEnumerable), typeof(SplitToggleButton));
+    public static readonly DependencyProperty MenuItemTemplateProperty = DependencyProperty.Register("MenuItemTemplate", typeof(DataTemplate), typeof(SplitToggleButton));
+    public static readonly DependencyProperty ToggleButtonTemplateProperty = DependencyProperty.Register("ToggleButtonTemplate", typeof(ControlTemplate), typeof(SplitToggleButton), new UIPropertyMetadata(null, OnToggleButtonTemplateChanged));
 
     #endregion
 
@@ -94,6 +98,32 @@ public class SplitToggleButton : ToggleButton
         set => SetValue(DropDownButtonCommandProperty, value);
     }
 
+    public IEnumerable? ItemsSource
+    {
+        get => GetValue(ItemsSourceProperty) as IEnumerable;
+        set => SetValue(ItemsSourceProperty, value);
+    }
+
+    public DataTemplate? MenuItemTemplate
+    {
+        get => GetValue(MenuItemTemplateProperty) as DataTemplate;
+        set => SetValue(MenuItemTemplateProperty, value);
+    }
+
+    /// <summary>
+    /// The template of the toggle part; setting it makes it the button's own template.
+    /// </summary>
+    public ControlTemplate? ToggleButtonTemplate
+    {
+        get => GetValue(ToggleButtonTemplateProperty) as ControlTemplate;
+        set => SetValue(ToggleButtonTemplateProperty, value);
+    }
+
+    /// <summary>
+    /// The element whose context menu holds the menu items: the button itself.
+    /// </summary>
+    public FrameworkElement MenuItemContainer => this;
+
     public bool IsCheckable
     {
         get => ((bool)GetValue(IsCheckableProperty));
@@ -121,6 +151,12 @@ public class SplitToggleButton : ToggleButton
     #endregion
 
     #region '' Private Methods ''
+
+    private static void OnToggleButtonTemplateChanged(DependencyObject sender, DependencyPropertyChangedEventArgs ev)
+    {
+        if (sender is SplitToggleButton self && ev.NewValue is ControlTemplate template)
+            self.Template = template;
+    }
 
     private static void OnDropDownMenuChanged(DependencyObject sender, DependencyPropertyChangedEventArgs ev)
     {

@@ -273,7 +273,7 @@ public class ViewPresenter : IViewPresenter
         // when not yet hosted in a window ie. when it hasn't been added to the docking infrastructure, we need to add it
         if (pane.FindVisualAncestor<Window>() == null)
         {
-            AddContentPane(pane, attribute.Position, attribute.InsertAtBeginning);
+            AddContentPane(pane, attribute.Position.ToDockedGroup(), attribute.InsertAtBeginning);
         }
 
         var dockableGroup =  pane.FindVisualAncestor<ContentPane>()?.Parent as TabGroupPane;

@@ -256,6 +256,27 @@ public partial class WpfOblaRoContext : OblaRoContext, IWpfOblaRoContext
 
         // Restore main window position after it has been fully initialized...
         await RestoreMainViewPositionAsync();
+
+        await OpenStartupWorkspaceAsync();
+    }
+
+    /// <summary>Opens the user's workspace (or the default one) within <see cref="StartupWorkspaceLoadTimeout" />; shows the default panes when none loaded.</summary>
+    /// <returns>A <see cref="Task" />.</returns>
+    private async Task OpenStartupWorkspaceAsync()
+    {
+        var open = CommandManager.Commands.OpenUserWorkspace.Execute();
+
+        if (await Task.WhenAny(open, Task.Delay(StartupWorkspaceLoadTimeout)) != open)
+        {
+            Log.Warning($"The user workspace did not load within {StartupWorkspaceLoadTimeout.TotalSeconds:0} s.");
+        }
+
+        // A workspace that loaded is the current one.
+        if (string.IsNullOrEmpty(NavigationService.Workspaces.Current))
+        {
+            NavigationService.Show(NavigationService.MediaBar).HandleFaulted();
+            NavigationService.Show(NavigationService.Presentation.Viewer).HandleFaulted();
+        }
     }
 
     /// <summary>Restores the main view's saved maximized state once it is fully initialized; the platform contexts place its bounds as they bind it.</summary>
@@ -318,7 +339,23 @@ public partial class WpfOblaRoContext : OblaRoContext, IWpfOblaRoContext
     /// <returns>A <see cref="Task" />.</returns>
     protected override async Task OnStartingUp()
     {
+        // Registered before the base start-up, which builds the main view and its dock splitters.
+        EnableLiveDockSplitters();
+
+        AppDomain.CurrentDomain.UnhandledException += HandleAppDomainUnhandledException;
+
+        Application.Current.Dispatcher.Invoke(() =>
+        {
+            Application.Current.DispatcherUnhandledException += HandleDispatcherUnhandledException;
+
+            ResetMenuAlignment();
+        });
+
         await base.OnStartingUp();
+
+        // The settings are loaded now: follow their hardware acceleration and apply it once.
+        AppSettings.UserInterface.HardwareAccelerationChanged += HandleSettingsHardwareAccelerationChanged;
+        Application.Current.Dispatcher.Invoke(UpdateProcessRenderMode);
 
         // Warm the PDF toolkit and the Skia rasterization path off the UI thread, then load the file browser
         // and the default fonts.

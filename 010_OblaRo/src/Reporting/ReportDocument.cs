@@ -5,6 +5,7 @@ using OblaRo.Collections;
 using OblaRo.Drawing;
 using OblaRo.Media;
 using OblaRo.Models;
+using OblaRo.Settings;
 using QuestPDF.Fluent;
 using QuestPDF.Infrastructure;
 using SkiaSharp;
@@ -15,7 +16,8 @@ namespace OblaRo.Reporting;
 /// The PDF layout of the reports <see cref="Services.QuestPdfReportingEngine"/> writes. An
 /// objection report gets a cover page with its title and highlighter colours, then its table on
 /// landscape Letter pages: the column headers repeated at the top of each page, and the rows its
-/// elements fill, placed as the Word and Excel reports place them.
+/// elements fill, placed as the Word and Excel reports place them. Designation and transcript
+/// reports get the cover when they have one, then their lines a row each on the same pages.
 /// </summary>
 public sealed class ReportDocument : IDocument
 {
@@ -48,6 +50,12 @@ public sealed class ReportDocument : IDocument
                 case ObjectionReport objectionReport:
                     ComposeObjectionReport(container, objectionReport);
                     break;
+                case DesignationReport designationReport:
+                    ComposeDesignationReport(container, designationReport);
+                    break;
+                case TranscriptReport transcriptReport:
+                    ComposeTranscriptReport(container, transcriptReport);
+                    break;
                 default:
                     throw new ArgumentOutOfRangeException(nameof(report), $"Report type '{report.GetType().Name}' is not supported");
             }
@@ -60,7 +68,7 @@ public sealed class ReportDocument : IDocument
         container.Page(page =>
         {
             page.Size(PageWidth, PageHeight);
-            page.Content().Canvas((canvas, size) => DrawCover(canvas, size, report, title));
+            page.Content().Canvas((canvas, size) => DrawCover(canvas, size, report, report.Highlighters, title));
         });
 
         var table = new Table(report);
@@ -84,7 +92,140 @@ public sealed class ReportDocument : IDocument
         }
     }
 
-    private static void DrawCover(SKCanvas canvas, SKSize size, ObjectionReport report, string title)
+    /// <summary>
+    /// A designation list's report: its depositions, then each designation's heading (range, ID,
+    /// deposition, length) and lines in its highlighter's colour, each with the media linked to
+    /// it; then the colour key and the linked media.
+    /// </summary>
+    private static void ComposeDesignationReport(IDocumentContainer container, DesignationReport report)
+    {
+        var rows = report.Depositions.Select(d => new TextRow(d.PageLineRange.ToString(), $"{d.Name} {d.Date:yyyy-MM-dd}".Trim(), Colors.Black, true)).ToList();
+        foreach (var scene in report.Scenes)
+        {
+            rows.Add(new TextRow($"{scene.PageLineRange.Begin} - {scene.PageLineRange.End}", $"{scene.SceneId}   {scene.DepositionId}   {scene.Duration:hh\\:mm\\:ss}", Colors.Black, true));
+            if (report.ShowOnlyPageLines)
+                continue;
+            var color = scene.Highlighter?.Color.ConstrainPerceivedBrightness(report.MaxPerceivedTextLightness) ?? Colors.Black;
+            foreach (var line in scene.Lines)
+            {
+                var links = line.LinkedMedia.Count == 0 ? string.Empty : " [" + string.Join(", ", line.LinkedMedia.Select(l => l.IsClear ? "Clear" : l.MediaId.ToString())) + "]";
+                rows.Add(new TextRow(line.Line.PageLine.ToString(), line.Line.PrefixedText + links, color));
+            }
+        }
+
+        if (report.PrintColorKey)
+            AddColorKey(rows, report.Highlighters, report.MaxPerceivedTextLightness);
+        if (report.LinkedMedia.Count > 0)
+            rows.Add(new TextRow(string.Empty, "Linked media", Colors.Black, true));
+        rows.AddRange(report.LinkedMedia.Select(m => new TextRow(m.Barcode.ToString(), m.Name ?? string.Empty, Colors.Black)));
+        ComposeRows(container, report, report.PageHeader, rows);
+    }
+
+    /// <summary>
+    /// A transcript report: each deposition's heading, then its lines, designated ones in their
+    /// primary highlighter's colour or, highlighted, on a light shade of it. The standard report
+    /// starts each transcript page on a new page; the condensed ones run on.
+    /// </summary>
+    private static void ComposeTranscriptReport(IDocumentContainer container, TranscriptReport report)
+    {
+        var rows = new List<TextRow>();
+        foreach (var deposition in report.Depositions)
+        {
+            rows.Add(new TextRow(deposition.PageLineRange.ToString(), $"{deposition.Name} {deposition.Date:yyyy-MM-dd}".Trim(), Colors.Black, true, NewPage: rows.Count > 0));
+            for (var i = 0; i < deposition.Lines.Count; i++)
+            {
+                var line = deposition.Lines[i];
+                var highlighter = line.PrimaryHighlighter;
+                var color = highlighter is null || report.HighlightDesignationText ? Colors.Black : highlighter.Color.ConstrainPerceivedBrightness(report.MaxPerceivedTextLightness);
+                Color? shade = highlighter is not null && report.HighlightDesignationText
+                    ? new Color((byte)(255 * (1 - report.MinHighlightLightness)), highlighter.Color.R, highlighter.Color.G, highlighter.Color.B) : null;
+                var newPage = report.ReportType == TranscriptReportType.Standard && i > 0 && deposition.Lines[i - 1].Line.Page != line.Line.Page;
+                rows.Add(new TextRow(line.Line.PageLine.ToString(), line.Line.PrefixedText, color, Shade: shade, NewPage: newPage));
+            }
+        }
+
+        if (report.PrintColorKey)
+            AddColorKey(rows, report.Highlighters, report.MaxPerceivedTextLightness);
+        ComposeRows(container, report, null, rows);
+    }
+
+    private static void AddColorKey(List<TextRow> rows, List<ReportHighlighterSummary> highlighters, float maxLightness)
+    {
+        rows.Add(new TextRow(string.Empty, "Colors", Colors.Black, true));
+        rows.AddRange(highlighters.Select(h => new TextRow($"{h.Duration:hh\\:mm\\:ss}", h.Name, h.Color.ConstrainPerceivedBrightness(maxLightness), true)));
+    }
+
+    /// <summary>The cover when the report has one, then the rows on as many pages as they fill, under the page header if any.</summary>
+    private static void ComposeRows(IDocumentContainer container, Report report, string header, List<TextRow> rows)
+    {
+        var title = report.CoverPage?.Title ?? report.ReportName ?? string.Empty;
+        if (report.CoverPage != null)
+        {
+            container.Page(page =>
+            {
+                page.Size(PageWidth, PageHeight);
+                page.Content().Canvas((canvas, size) => DrawCover(canvas, size, report, new List<ReportHighlighterSummary>(), title));
+            });
+        }
+
+        using var fonts = new Fonts(FontSize);
+        var perPage = (int)((PageHeight - 2 * Margin - FooterHeight) / fonts.LineHeight) - (header is null ? 0 : 2);
+        var pages = new List<List<TextRow>> { new() };
+        foreach (var row in rows)
+        {
+            if (pages[^1].Count == perPage || (row.NewPage && pages[^1].Count > 0))
+                pages.Add(new());
+            pages[^1].Add(row);
+        }
+
+        var first = report.CoverPage is null ? 1 : 2;
+        for (var i = 0; i < pages.Count; i++)
+        {
+            var pageRows = pages[i];
+            var number = first + i;
+            container.Page(page =>
+            {
+                page.Size(PageWidth, PageHeight);
+                page.Content().Canvas((canvas, size) =>
+                {
+                    using var pageFonts = new Fonts(FontSize);
+                    DrawRows(canvas, pageFonts, header, pageRows);
+                    DrawFooter(canvas, pageFonts, title, number);
+                });
+            });
+        }
+    }
+
+    private static void DrawRows(SKCanvas canvas, Fonts fonts, string header, List<TextRow> rows)
+    {
+        using var paint = new SKPaint { IsAntialias = true, Color = SKColors.Black };
+        var ascent = fonts.Regular.Metrics.Ascent;
+        var y = Margin - ascent;
+        if (header is not null)
+        {
+            canvas.DrawText(header, Margin, y, SKTextAlign.Left, fonts.Bold, paint);
+            y += 2 * fonts.LineHeight;
+        }
+
+        // Headings' ranges need about twice a page/line cell.
+        var textLeft = Margin + 2 * PageLineWidth;
+        foreach (var row in rows)
+        {
+            if (row.Shade is { } shade)
+            {
+                paint.Color = shade.ToSKColor();
+                canvas.DrawRect(textLeft, y + ascent, PageWidth - Margin - textLeft, fonts.LineHeight, paint);
+            }
+
+            var font = row.Bold ? fonts.Bold : fonts.Regular;
+            paint.Color = row.Color.ToSKColor();
+            canvas.DrawText(row.PageLine, Margin, y, SKTextAlign.Left, font, paint);
+            canvas.DrawText(row.Text ?? string.Empty, textLeft, y, SKTextAlign.Left, font, paint);
+            y += fonts.LineHeight;
+        }
+    }
+
+    private static void DrawCover(SKCanvas canvas, SKSize size, Report report, List<ReportHighlighterSummary> highlighters, string title)
     {
         using var titleFonts = new Fonts(28);
         using var headingFonts = new Fonts(16);
@@ -101,12 +242,14 @@ public sealed class ReportDocument : IDocument
             DrawCentered(canvas, line, headingFonts.Regular, paint, size.Width, y);
         }
 
+        if (highlighters.Count == 0)
+            return;
         y += 48;
         DrawCentered(canvas, "Colors", headingFonts.Regular, paint, size.Width, y);
 
         // Legend colours are capped like the transcript text, so each name matches how its
         // designations look in the table.
-        var key = new HighlighterColorKeyInfo(report.Highlighters.AsReadOnlyArray(), 12f);
+        var key = new HighlighterColorKeyInfo(highlighters.AsReadOnlyArray(), 12f);
         foreach (var item in key.Highlighters)
         {
             y += key.RowHeight;
@@ -125,6 +268,9 @@ public sealed class ReportDocument : IDocument
 
     private static void DrawCentered(SKCanvas canvas, string text, SKFont font, SKPaint paint, float width, float y)
         => canvas.DrawText(text, width / 2, y, SKTextAlign.Center, font, paint);
+
+    /// <summary>A line of a designation or transcript report: its page/line, text, colour, weight, shade, and whether it starts a page.</summary>
+    private sealed record TextRow(string PageLine, string Text, Color Color, bool Bold = false, Color? Shade = null, bool NewPage = false);
 
     /// <summary>A piece of cell text with its weight and colour.</summary>
     private sealed record Run(string Text, bool Bold, Color Color);

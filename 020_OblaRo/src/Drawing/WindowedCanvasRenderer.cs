@@ -18,7 +18,7 @@ namespace OblaRo.Drawing;
 /// one if present.
 /// </summary>
 [ServiceRegistration(CreationPolicy.Singleton, typeof(IWpfCanvasRenderer), typeof(IPrintCanvasRenderer), typeof(ICanvasRenderer))]
-public class WindowedCanvasRenderer : WpfCanvasRenderer
+public class WindowedCanvasRenderer : WpfCanvasRenderer, IPrintCanvasRenderer
 {
 	private bool _isCreatingBuffer = false;
 	private bool _isDestroyingBuffer = false;

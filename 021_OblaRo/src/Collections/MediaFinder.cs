@@ -60,7 +60,7 @@ public class MediaFinder : IMediaFinder
         if (ids.Length == 0)
             return ReadOnlyArray<IMediaRecord>.Empty;
 
-        var l1s = await L1MediaFinder(new RecordRange(new L1BarcodeInFilter(ids))).ConfigureAwait(false);
+        var l1s = await L1MediaFinder(new RecordRange(new L1BarcodeInFilter(ids.Select(i => i.Id).Distinct().ToArray()))).ConfigureAwait(false);
         foreach (var id in ids)
         {
             token.ThrowIfCancellationRequested();

@@ -364,6 +364,11 @@ public class Commands : ObservableObject, ICommands
     get { return Get<IEditRecordsCommand>(); }
   }
 
+  public IAddNewRecordCommand AddNewRecord
+  {
+    get { return Get<IAddNewRecordCommand>(); }
+  }
+
   public IRenumberIdsCommand RenumberIds
   {
     get { return Get<IRenumberIdsCommand>(); }

@@ -76,6 +76,7 @@ public interface ICommands
 	IUnmarkMediaAsAdmittedCommand UnmarkMediaAsAdmitted { get; }
 	IRemapMediaFilesCommand RemapMediaFiles { get; }
 	IEditRecordsCommand EditRecords { get; }
+	IAddNewRecordCommand AddNewRecord { get; }
 	IRenumberIdsCommand RenumberIds { get; }
 	IResetSettingsCommand ResetSettings { get; }
 	IImageExportCommand ImageExport { get; }

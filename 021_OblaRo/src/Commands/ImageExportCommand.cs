@@ -129,7 +129,7 @@ namespace OblaRo.Commands
 			// command.
 			var selectedRecords = GetRecords<IMediaRecord>(param, getAttachmentsIfPossible: false);
 
-			var allowableMediaTypes = new[] { MediaType.Image, MediaType.MdcImage, MediaType.PdfImage, MediaType.Document, MediaType.DocMdcImage, MediaType.Song, MediaType.Html };
+			var allowableMediaTypes = new[] { MediaType.Image, MediaType.MdcImage, MediaType.Page, MediaType.Document, MediaType.DocMdcImage, MediaType.Song, MediaType.Html };
 			var mediaRecords = selectedRecords.Where(m => m.MediaType.EqualsAny(allowableMediaTypes)).ToReadOnly();
 			// If no selected media record has an allowed type, selected notebooks are exported
 			// instead.

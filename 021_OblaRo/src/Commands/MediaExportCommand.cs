@@ -128,8 +128,8 @@ namespace OblaRo.Commands
 			var mediaRecords = GetRecords<IMediaRecord>(param, true, true);
 			// Media of any other type is left out without notice.
 			var allowedTypes = new[] {
-				MediaType.PDF, MediaType.Audio, MediaType.Video,
-				MediaType.Evidonium, MediaType.Image, MediaType.HDImage
+				MediaType.Document, MediaType.Audio, MediaType.Audiovisual,
+				MediaType.Evidonium, MediaType.Page, MediaType.HDImage
 			};
 			var mediaRecordsFiltered = mediaRecords.Where(m => allowedTypes.Contains(m.MediaType));
 			caseRecords.AddRange(mediaRecordsFiltered);

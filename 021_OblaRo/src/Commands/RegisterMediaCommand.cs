@@ -71,6 +71,10 @@ public class RegisterMediaCommand :
 				.OrderBy(f => f.L1Media.Id, BarcodeComparer.Default)
 				.ToReadOnly();
 
+			// Each candidate gets its pages or segments, as CreateDocumentCommand prepares its document.
+			foreach (var registration in registrations)
+				caseContext.MediaRegistrar.PrepareRegistration(registration, registrationStatus.ToRange(0.5f / registrations.Count));
+
 			if (registrations.Any())
 			{
 				var model = _mediaRegistrationModelFactory(caseContext);

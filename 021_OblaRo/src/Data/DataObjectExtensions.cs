@@ -247,12 +247,12 @@ public static class DataObjectExtensions
             case DataObjectType.Viewport:
                 return typeof(Viewport);
 
-            // Enum values not listed above throw.
+            // None (an untagged object) and the kinds that name no class of their own (RealOnly, ...).
             default:
-                throw new ArgumentOutOfRangeException();
+                break;
         }
 
-        // A null source or Unknown type yields null.
-        return null;
+        // A null source, Unknown and the above are read as the known type (null when none is given).
+        return knownType;
     }
 }

@@ -78,8 +78,12 @@ internal abstract class RepositoryReadContextBase : RepositoryContext, IReposito
         return await Count(source, new PrimaryKeyFilter(record.PrimaryKey)).ConfigureAwait(false) > 0;
     }
 
-    public Task<IReadOnlyArray<IRecord>> FindRecords(IReadOnlyArray<DatabaseId> databaseIds, CancellationToken token = default)
-        => Run(s => Database.Select(Transaction, databaseIds, s.CancellationToken), token);
+    public async Task<IReadOnlyArray<IRecord>> FindRecords(IReadOnlyArray<DatabaseId> databaseIds, CancellationToken token = default)
+    {
+        var records = await Run(s => Database.Select(Transaction, databaseIds, s.CancellationToken), token).ConfigureAwait(false);
+        await LoadAssociatedRecords(records).ConfigureAwait(false);
+        return records;
+    }
 
     public Task<IReadOnlyArray<IRecord>> FindRecords(IRecordSearchOptions options, CancellationToken token = default)
         => Run(s =>
@@ -161,23 +165,29 @@ internal abstract class RepositoryReadContextBase : RepositoryContext, IReposito
     #region Load
 
     /// <summary>
-    /// Loads what the records show or are timed by: the attachments of scenes, links and notebooks,
-    /// the limits of segments, designations and clips, and the transcripts of depositions.
+    /// Loads what the records and their ancestors show or are timed by: the attachments of scenes, links
+    /// and notebooks, the limits of segments, designations and clips, and the transcripts of depositions.
     /// </summary>
     public async Task LoadAssociatedRecords(IReadOnlyList<IRecord> records)
     {
-        var withAttachment = records.OfType<IRecordWithAttachment>().Where(r => r.Attachment is null && !r.AttachmentDatabaseId.IsEmpty).ToReadOnly();
+        // A media notebook names its attachment by its key alone; the database gives the key's type.
+        var notebooks = records.OfType<Notebook>().Where(n => n.Attachment is null && n.IsAttachmentRequired).ToReadOnly();
+        var notebookAttachmentIds = notebooks.Count == 0 ? ReadOnlyArray<MediaDatabaseKey>.Empty
+            : await FindAttachmentDatabaseIds(notebooks.Select(n => new DatabaseId(typeof(Notebook), n.AutoId)).ToReadOnly()).ConfigureAwait(false);
+        var withAttachment = records.OfType<IRecordWithAttachment>().Where(r => r.Attachment is null && (!r.AttachmentDatabaseId.IsEmpty || r is Notebook { IsAttachmentRequired: true })).ToReadOnly();
         if (withAttachment.Count > 0)
         {
-            var attachmentIds = withAttachment.Select(r => r.AttachmentDatabaseId).Distinct().ToReadOnly();
+            var attachmentIds = withAttachment.Select(r => r.AttachmentDatabaseId).Concat(notebookAttachmentIds.Select(k => k.DatabaseId)).Where(i => !i.IsEmpty).Distinct().ToReadOnly();
             var attachments = (await FindRecords(attachmentIds).ConfigureAwait(false)).OfType<IMediaRecord>().ToReadOnly();
             foreach (var record in withAttachment)
             {
-                var attachment = attachments.FirstOrDefault(a => a.DatabaseId == record.AttachmentDatabaseId);
+                var attachment = attachments.FirstOrDefault(a => record is Notebook n ? a.DatabaseId.ToString() == n.Name : a.DatabaseId == record.AttachmentDatabaseId);
                 if (attachment is not null)
                     record.Attachment = attachment;
             }
         }
+
+        records = records.SelectMany(r => Lineage(r)).Distinct().ToReadOnly();
 
         var withLimit = records.OfType<IHasLimit>().Where(r => r.Limit is null && !r.IsPhantom).ToReadOnly();
         if (withLimit.Count > 0)
@@ -206,6 +216,12 @@ internal abstract class RepositoryReadContextBase : RepositoryContext, IReposito
                     deposition.Transcript = transcript;
             }
         }
+    }
+
+    private static IEnumerable<IRecord> Lineage(IRecord record)
+    {
+        for (IRecord? r = record; r is not null; r = (r as IChildRecord)?.Parent)
+            yield return r;
     }
 
     /// <summary>
@@ -278,10 +294,26 @@ internal abstract class RepositoryReadContextBase : RepositoryContext, IReposito
     #region Select
 
     public async Task<IReadOnlyArray<TRecord>> Select<TRecord>(IRecordRange? range = null) where TRecord : class, IRecord
-        => (await Select(GetSource<TRecord>(), range ?? new RecordRange()).ConfigureAwait(false)).OfType<TRecord>().ToReadOnly();
+        => await LoadWhole((await Select(GetSource<TRecord>(), range ?? new RecordRange()).ConfigureAwait(false)).OfType<TRecord>().ToReadOnly()).ConfigureAwait(false);
 
     public async Task<IReadOnlyArray<TRecord>> Select<TRecord>(IRecordRange range, IExecutionStatus status) where TRecord : class, IRecord
-        => (await Select(GetSource<TRecord>(), range, status).ConfigureAwait(false)).OfType<TRecord>().ToReadOnly();
+        => await LoadWhole((await Select(GetSource<TRecord>(), range, status).ConfigureAwait(false)).OfType<TRecord>().ToReadOnly()).ConfigureAwait(false);
+
+    /// <summary>
+    /// The records as the program's readers read them: media below L1 with their ancestors, all with their associated records.
+    /// </summary>
+    private async Task<IReadOnlyArray<TRecord>> LoadWhole<TRecord>(IReadOnlyArray<TRecord> records) where TRecord : class, IRecord
+    {
+        var orphans = records.Where(r => r is IMediaRecord and IChildRecord { Parent: null, IsParentRequired: true }).Select(r => r.PrimaryKey).ToReadOnly();
+        if (orphans.Count > 0)
+        {
+            var whole = (await FindRecords(await FindDatabaseIds(GetSource<TRecord>(), orphans).ConfigureAwait(false)).ConfigureAwait(false)).ToDictionary(r => r.PrimaryKey);
+            records = records.Select(r => whole.GetValueOrDefault(r.PrimaryKey) as TRecord ?? r).ToReadOnly();
+        }
+
+        await LoadAssociatedRecords(records).ConfigureAwait(false);
+        return records;
+    }
 
     public async Task Select<TRecord>(RecordList<TRecord> results, IRecordRange? range = null) where TRecord : class, IRecord
         => results.SetItems(await Select<TRecord>(range).ConfigureAwait(false));

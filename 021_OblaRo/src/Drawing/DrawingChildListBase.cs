@@ -17,11 +17,11 @@ namespace OblaRo.Drawing;
 public abstract class DrawingChildListBase<TChild> : CanvasDrawing.DrawingChildListInternal<TChild>, ITimelineSource, IHasTimeline
     where TChild : CanvasDrawing
 {
-    private IReadOnlyArray<MediaRecordSet> _descendantMediaRecords;
-    private IReadOnlyArray<MediaDrawing> _descendantMediaDrawings;
+    private IReadOnlyArray<MediaRecordSet> _descendantMediaRecords = ReadOnlyArray<MediaRecordSet>.Empty;
+    private IReadOnlyArray<MediaDrawing> _descendantMediaDrawings = ReadOnlyArray<MediaDrawing>.Empty;
     private IReadOnlyArray<Annotations.Annotation> _descendantAnnotations;
     private IReadOnlyArray<AnnotatedDrawing> _annotatableDescendants;
-    private IReadOnlyArray<IMedia> _descendantMedia;
+    private IReadOnlyArray<IMedia> _descendantMedia = ReadOnlyArray<IMedia>.Empty;
     private MediaStatus _mediaStatus;
 
     protected DrawingChildListBase(CanvasDrawing owner)

@@ -155,7 +155,7 @@ public sealed class PluginHostBridge
             {
                 if (options.RootElement.TryGetProperty("mediaType", out var type) && type.ValueKind == JsonValueKind.String)
                     mediaType = type.GetString();
-                if (options.RootElement.TryGetProperty("limit", out var max) && max.TryGetInt32(out var n))
+                if (options.RootElement.TryGetProperty("limit", out var max) && max.ValueKind == JsonValueKind.Number && max.TryGetInt32(out var n))
                     limit = Math.Max(1, n);
             }
         }
@@ -200,7 +200,11 @@ public sealed class PluginHostBridge
         Require(PluginPermissionNames.FFmpegRun);
         var ffmpeg = _ffmpeg ?? throw new InvalidOperationException("FFmpeg is not available here.");
         var arguments = JsonSerializer.Deserialize<string[]>(argumentsJson ?? "[]") ?? [];
-        var result = ffmpeg.Run(id, arguments, outputFilename, _progressSink, _cancellationToken);
+        // The one file goes into the extension's output folder, as a save does; a taken name gets " (2)".
+        var folder = _outputFolders?.GetFolder(_kind) ?? throw new InvalidOperationException("Saving files is not available here.");
+        var path = Path.Combine(folder, PluginZipBuilder.CleanEntryName(outputFilename));
+        _fileManager.EnsureFolder(Path.GetDirectoryName(path)!);
+        var result = ffmpeg.Run(id, arguments, _fileManager.GetFirstAvailableFilePath(path), _progressSink, _cancellationToken);
         return JsonSerializer.Serialize(result, CamelCase);
     }
 

@@ -81,7 +81,7 @@ namespace OblaRo.Plugins
 				{ InputMediaTypes = new[] { MediaType.Deposition } },
 			new PluginSample("Deponent Time Estimate Report", "A report of each deponent's designated time by highlighter, for the selected depositions or designation lists, as an Excel workbook", "Deponent Time Estimate Report",
 				"Deponent Time Estimate Report", "generateReport", ReadAndWrite, "Plugins.Samples.deponent-time-estimate-xlsx.js")
-				{ InputMediaTypes = new[] { MediaType.Deposition, MediaType.DesignationList } },
+				{ InputMediaTypes = new[] { MediaType.Deposition, MediaType.DesignationScript } },
 			new PluginSample("Transcript to SubRip Captions", "An export that writes a synced transcript as SubRip (.srt) closed captions, one file per video segment",
 				"Transcript to SubRip Captions", "Transcript to SubRip Captions", "exportCaptions", ReadMediaAndWrite, "Plugins.Samples.transcript-srt.js")
 				{ Kind = ExtensionKind.Export, InputMediaTypes = new[] { MediaType.Deposition } },
@@ -90,7 +90,7 @@ namespace OblaRo.Plugins
 				{ Kind = ExtensionKind.Export, InputMediaTypes = new[] { MediaType.Clip } },
 			new PluginSample("Document to PowerPoint Deck", "An export that puts each selected page on a slide of a PowerPoint deck (.pptx), with its ID, name and Bates number",
 				"Document to PowerPoint Deck", "Document to PowerPoint Deck", "exportDeck", ReadMediaAndWrite, "Plugins.Samples.pages-pptx.js")
-				{ Kind = ExtensionKind.Export, InputMediaTypes = new[] { MediaType.Document, MediaType.Image } },
+				{ Kind = ExtensionKind.Export, InputMediaTypes = new[] { MediaType.Document, MediaType.Page, MediaType.Image } },
 		};
 	}
 }

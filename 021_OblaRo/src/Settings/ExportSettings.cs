@@ -513,7 +513,7 @@ public class ExportSettings : Settings<ExportSettings>
 		(
 			MediaType.Audiovisual,
 			MediaType.Document,
-			MediaType.Still
+			MediaType.Page
 		);
 		this.OnlyIncludeFirstPageOfFullDocumentsInImageExport = false;
 		this.IncludeNestedAnnotationsInImageExport = true;

@@ -63,9 +63,9 @@ public class JackcessMdbReader : Disposable, IMdbReader
         {
             _process!.WaitForExit();
 
-            // As for 020's MdbReader, exit codes 0 and 1 both count as success.
-            if (_process.ExitCode is not (0 or 1))
-                throw new IOException($"{ExportTool} failed with code {_process.ExitCode} on table {TableName} of {Path}.");
+            // mdb-export exits with 1 when it can't open the file or the table.
+            if (_process.ExitCode != 0)
+                throw new IOException($"{Path} could not be read: {ExportTool} failed with code {_process.ExitCode} on table {TableName}.");
 
             return false;
         }

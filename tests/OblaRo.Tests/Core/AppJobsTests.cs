@@ -10,10 +10,10 @@ namespace OblaRo.Tests.Core;
 public class AppJobsTests
 {
     /// <summary>The product the program starts as, with its licence providers; what the program's SkuInfo gives.</summary>
-    private sealed class ShellSku : ISkuInfo
+    internal sealed class ShellSku : ISkuInfo
     {
         public void SetSkuDefaults(IAppSettings appSettings) { }
-        public Sku Sku { get; } = new("Test", 0);
+        public Settings.Sku Sku { get; } = new("Test", 0);
         public IReadOnlyList<Feature> Features { get; } = [Feature.Licensing_Provider_SoloOnline, Feature.Licensing_Provider_SoloOffline];
         public IReadOnlyList<Feature> UserGrantableFeatures => [];
         public string DefaultThemeId => "";
@@ -22,7 +22,7 @@ public class AppJobsTests
     }
 
     /// <summary>The installation check of a shell whose builds are unsigned, as the macOS shell's: no file is refused.</summary>
-    private sealed class UnsignedShell : ISignatureValidator
+    internal sealed class UnsignedShell : ISignatureValidator
     {
         public bool Validate(params string[] paths) => true;
     }

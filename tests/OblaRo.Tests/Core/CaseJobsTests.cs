@@ -113,7 +113,7 @@ public class CaseJobsTests
     }
 
     /// <summary>A 25-line transcript of page 7 (text, or synced XML) imported as ImportCommand imports it behind its licence gate, the user naming the deponent John Doe.</summary>
-    private static async Task<(Deposition Depo, IReadOnlyList<TranscriptLine> Lines)> ImportTranscript(CoreApp app, ICaseContext held, bool synced = false)
+    internal static async Task<(Deposition Depo, IReadOnlyList<TranscriptLine> Lines)> ImportTranscript(CoreApp app, ICaseContext held, bool synced = false)
     {
         app.Navigation.Answer = dialog => dialog is IEditTranscriptInfoViewModel info
             ? (info.IsNonDepoTranscript = false, info.DeponentFirstName = "John", info.DeponentLastName = "Doe", DialogResult.Yes).Item4 : null;
@@ -142,7 +142,7 @@ public class CaseJobsTests
     }
 
     /// <summary>A designation list holding the range, as the transcript viewer makes one from a selection with the first highlighter.</summary>
-    private static async Task<IScriptRecord> Designate(CoreApp app, ICaseContext held, Deposition depo, IReadOnlyList<TranscriptLine> lines, PageLine first, PageLine last)
+    internal static async Task<IScriptRecord> Designate(CoreApp app, ICaseContext held, Deposition depo, IReadOnlyList<TranscriptLine> lines, PageLine first, PageLine last)
     {
         var toolkit = app.Get<ITranscriptToolkit>();
         var script = held.Repository.CreateRecord<DesignationScript>();
@@ -158,7 +158,7 @@ public class CaseJobsTests
     }
 
     /// <summary>The steps ExportCommand takes behind its licence gate once its dialog is answered; gives the files written.</summary>
-    private static async Task<string[]> Export(CoreApp app, ICaseContext held, ExportFormat format, IRecord record)
+    internal static async Task<string[]> Export(CoreApp app, ICaseContext held, ExportFormat format, IRecord record)
     {
         var export = app.Get<Func<ExportSettings, ICaseContext, IExportContext>>()(app.Get<IAppSettings>().Export.Clone(true), held);
         var status = new ExecutionStatus();

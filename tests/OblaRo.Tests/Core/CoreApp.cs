@@ -87,6 +87,8 @@ public sealed class CoreApp : IDisposable
             builder.RegisterInstance(DispatchProxy.Create(absent, typeof(ConsoleShell.Absent))).As(absent).ExternallyOwned();
         shell?.Invoke(builder);
         Container = builder.Build();
+        // The user's settings and recent cases go to this app's folder, not the user's own.
+        ((Paths)Get<IPaths>()).UserStorageFolder = Folder;
     }
 
     public T Get<T>() where T : notnull => Container.Resolve<T>();

@@ -131,7 +131,7 @@ public sealed class ExportRulesTests : IDisposable
     [Fact]
     public async Task AnOnlineActivationIsRefusedWithItsReason()
     {
-        Globals.Init(Fake.Of<ISkuInfo>(("Sku", _ => new Sku("Test", 0)), ("AppName", _ => "OblaRo"),
+        Globals.Init(Fake.Of<ISkuInfo>(("Sku", _ => new Settings.Sku("Test", 0)), ("AppName", _ => "OblaRo"),
             ("Features", _ => new[] { Feature.Licensing_Provider_SoloOnline, Feature.Licensing_Provider_SoloOffline })), true);
         using var app = new CoreApp();
         var licence = app.Get<ILicenseService>();

@@ -63,8 +63,8 @@ public class OblaRoToolsMcpTests
         public static async Task<Host> StartAsync(string consent = "yes")
         {
             var home = Directory.CreateTempSubdirectory("oblaro-host-");
-            // The example starts no product edition (Globals.Init), so its settings folder has no app name in it.
-            var settings = Path.Combine(home.FullName, Resources.Path_StorageFolderPath, Resources.Path_SettingsFilename);
+            // The settings folder is named for the edition the example starts.
+            var settings = Path.Combine(home.FullName, Resources.Path_StorageFolderPath, new OblaRo.Sku.SkuInfo().AppName, Resources.Path_SettingsFilename);
             Directory.CreateDirectory(Path.GetDirectoryName(settings)!);
             await File.WriteAllTextAsync(settings, "<OblaRoSettings><FeatureFlags>Extensions Extensions.Mcp</FeatureFlags></OblaRoSettings>");
             await File.WriteAllTextAsync(Path.Combine(home.FullName, "Smith.txt"),
@@ -112,7 +112,7 @@ public class OblaRoToolsMcpTests
         var (exitCode, output) = await ProbeAsync(host.PipeName);
 
         Assert.Equal(0, exitCode);
-        Assert.Matches(@"^Connected to .* API 1\.\d+, case: Smith v\. Jones, \d+ tools\.$", output.Trim());
+        Assert.Matches(@"^Connected to OblaRo \S+, API 1\.\d+, case: Smith v\. Jones, \d+ tools\.$", output.Trim());
     }
 
     [Fact]
@@ -124,9 +124,12 @@ public class OblaRoToolsMcpTests
         var summary = await client.CallToolAsync("case_summary");
         var transcript = await client.CallToolAsync("get_transcript", new Dictionary<string, object?> { ["id"] = "Smith", ["limit"] = 3 });
         var depositions = await client.CallToolAsync("list_depositions");
+        var found = await client.CallToolAsync("find_records", new Dictionary<string, object?> { ["query"] = "Smith" });
 
         Assert.Contains("\"depositions\": 1,", TextOf(summary));
         Assert.Contains("\"deponent\": \"Smith\"", TextOf(depositions));
+        Assert.NotEqual(true, found.IsError);
+        Assert.Contains("\"mediaType\": \"Deposition\"", TextOf(found));
         Assert.StartsWith("1:01 Q Where were you on the night of May 4th?\n1:02 A At home.\n1:03 Q Alone?\n", TextOf(transcript));
     }
 

@@ -151,7 +151,7 @@ public sealed class FFmpegTests : IDisposable
     }
 
     /// <summary>The shell's media provider, as far as these jobs use it: the ffmpeg encoder.</summary>
-    private sealed class ShellMediaProvider(Func<string, ITiffPage> tiffPage, Func<IPdfDocument, int, IEditablePdfPage> editablePdfPage,
+    internal sealed class ShellMediaProvider(Func<string, ITiffPage> tiffPage, Func<IPdfDocument, int, IEditablePdfPage> editablePdfPage,
         Func<IPdfDocument, int, IImageablePdfPage> imageablePdfPage, Func<string, IEditablePdfDocument> editablePdfDocument,
         Func<string, IImageablePdfDocument> imageablePdfDocument, Func<string, IWordDocument> wordDocument,
         Func<string, IAudiovisualFile> audiovisualFile, Func<string, IImageFile> imageFile, Func<IImageParameters, IImageMedia> image,

@@ -50,10 +50,10 @@ namespace OblaRo.Views.Presentation
 			// re-sending the display and size.
 			if (CanvasViewModelContext.LiveHostsFollowDisplayResolution &&
 				CompositionEl.TryGetRenderBounds(out var renderBounds) &&
-				!renderBounds.IsEquivalent(_previousRenderBounds, tolerance: Tolerance.Offset(1f)))
+				(_previousRenderBounds is not { } previous || !renderBounds.IsEquivalent(previous, tolerance: Tolerance.Offset(1f))))
 			{
 				_previousRenderBounds = renderBounds;
-				vm.ShownOn = (NavigationService as IWpfNavigationService)?.GetDisplay(this);
+				vm.ShownOn = (vm.NavigationService as IWpfNavigationService)?.GetDisplay(this);
 				vm.AvailableSize = renderBounds.Size;
 			}
 		}
@@ -87,7 +87,7 @@ namespace OblaRo.Views.Presentation
 		{
 			await Task.Delay(500);
 
-			await Dispatcher.InvokeAsync(action: () =>
+			await Dispatcher.InvokeAsync(() =>
 			{
 				// Starts playback only if the same press is still held after 500 ms; a release
 				// clears the timestamp.
@@ -176,6 +176,26 @@ namespace OblaRo.Views.Presentation
 			e.Handled = true;
 
 			SetGoToActive(true, false);
+		}
+
+		/// <summary>
+		/// A press on a transport button that is still held after 500 ms plays until it is released.
+		/// </summary>
+		void HandleSeekForwardSmallPreviewMouseDown(object sender, MouseButtonEventArgs e)
+		{
+			var time = DateTime.Now;
+			_mouseDownTime = time;
+			_playingByLongPress = false;
+			PlayWhileLongPressed(time).HandleFaulted();
+		}
+
+		/// <summary>
+		/// Clicking a "Needs Optimizing" problem optimizes its document.
+		/// </summary>
+		void TextBlock_MouseDown(object sender, MouseButtonEventArgs e)
+		{
+			if ((sender as FrameworkElement)?.DataContext is MediaProblemViewModel { IsSlow: true } problem)
+				problem.OptimizePdf().HandleFaulted();
 		}
 
 		void Border_MouseDown(object sender, MouseButtonEventArgs e)

@@ -378,6 +378,8 @@ public static class DesignationWizardHelperExtensions
 			if (found2 is not null)
 			{
 				found2.CopyTo(designation, true, true);
+				// CopyTo leaves the range behind: the copy takes the matched designation's, tuning and all.
+				designation.Limit = found2.Limit?.Clone(true, true);
 			}
 
 			if (found2?.HasChildren == true)
@@ -386,10 +388,8 @@ public static class DesignationWizardHelperExtensions
 				designation.Children.SetItems(toAdd);
 			}
 		}
-		else
-		{
-			designation.Limit = designation.CreateLimit();
-		}
+
+		designation.Limit ??= designation.CreateLimit();
 
 		designation.Parent = found;
 		scene.Attachment = designation;

@@ -105,6 +105,12 @@ public class DatabaseFirstAidViewModel : DatabaseToolViewModelBase, IDatabaseFir
             AddMessageToLog("Unable to load the database.");
             return false;
         }
+        catch (DatabaseException ex)
+        {
+            Status = "Unable to load the database. Be sure the path is set to a valid case database file.";
+            AddMessageToLog(ex.Message);
+            return false;
+        }
         catch (IOException ex)
         {
             Status = "Unable to copy the database.";

@@ -3,7 +3,7 @@ namespace OblaRo.ViewModels.IO;
 /// <summary>
 /// Confirms the export for .oblaro files.
 /// </summary>
-public interface IImportExportSettingsViewModel : IDialogViewModel
+public interface IImportExportSettingsViewModel : IDialogViewModel, IOkCancelCaptionConfig
 {
 	/// <summary>
 	/// Gets or sets whether to include preferences.

@@ -5,7 +5,7 @@ namespace OblaRo.ViewModels.MediaRegistration;
 
 /// <summary>
 /// The media registration dialog: the register media command fills the candidates, and the
-/// candidates left checked are the registrations it goes on to register.
+/// candidates left checked and free of errors are the registrations it goes on to register.
 /// </summary>
 [ServiceRegistration(CreationPolicy.PerDependency, typeof(IMediaRegistrationViewModel))]
 public class MediaRegistrationViewModel : CaseScopedDialogViewModel, IMediaRegistrationViewModel
@@ -16,7 +16,7 @@ public class MediaRegistrationViewModel : CaseScopedDialogViewModel, IMediaRegis
     }
 
     public IReadOnlyArray<OblaRo.Models.MediaRegistration> Registrations =>
-        RegistrationCandidates.Where(r => r.IsSelected).ToReadOnly();
+        RegistrationCandidates.Where(r => r.IsSelected && !r.HasError).ToReadOnly();
 
     public ObservableList<OblaRo.Models.MediaRegistration> SelectedRegistrationCandidates { get; } = new();
 

@@ -23,7 +23,7 @@ public class PreferencesViewModel : DialogViewModelBase, IPreferencesViewModel
     #region Fields
 
     private readonly IReadOnlyCollection<IPreferencesSettingsViewModel> _models;
-    private readonly Func<IImportExportSettingsViewModel> _importExportModelFactory;
+    private readonly Func<IO.IImportExportSettingsViewModel> _importExportModelFactory;
     private readonly IReadOnlyList<PreferencesPane> _panes;
     private PreferencesPane _selectedPane;
     private bool _isReady;
@@ -50,7 +50,7 @@ public class PreferencesViewModel : DialogViewModelBase, IPreferencesViewModel
         IKeyboardPreferencesViewModel keyboardModel,
         IDiagnosticsPreferencesViewModel diagnosticsModel,
         IMediaBarPreferencesViewModel mediaBarModel,
-        Func<IImportExportSettingsViewModel> importExportModelFactory,
+        Func<IO.IImportExportSettingsViewModel> importExportModelFactory,
         ITranscriptToolkit transcriptToolkit, IPreferencesViewModelContext viewModelContext) :
         base(viewModelContext)
     {

@@ -1,7 +1,8 @@
 namespace OblaRo.Views;
 
 /// <summary>
-/// The About window that the application menu's "About OblaRo" shows for <see cref="ViewModels.IAboutViewModel"/>.
+/// The About window that Help, About (on macOS the application menu's "About OblaRo") shows for
+/// <see cref="ViewModels.IAboutViewModel"/>.
 /// </summary>
 [ServiceRegistration]
 [WindowPresentation]
