@@ -594,7 +594,12 @@ public abstract class CommandBase : ObservableObject, ICommandBase
 
 public static class CommandExtensions
 {
-	public static bool TrySetHotkey(this ICommand c, string hotkey, bool isDefault = true, bool forceUnsetReadOnly = false)
+	/// <summary>
+	/// The command manager's default hotkey: it becomes the command's default and its hotkey, which users may then change.
+	/// </summary>
+	public static bool TrySetHotkey(this ICommand c, string hotkey) => c.TrySetHotkey(hotkey, true, true);
+
+	public static bool TrySetHotkey(this ICommand c, string hotkey, bool isDefault, bool forceUnsetReadOnly = false)
 	{
 		try
 		{
