@@ -89,6 +89,7 @@ public static class Program
         if (!Globals.CanGrantFeature_Extensions_Mcp || !Globals.HasFeature_Extensions_Mcp)
         {
             Console.WriteLine("The MCP server is off: the settings' feature flags must name Extensions and Extensions.Mcp.");
+            await cases.CloseCase();
             return 1;
         }
         var server = container.Resolve<Lazy<IPluginRemoteServer>>().Value;
