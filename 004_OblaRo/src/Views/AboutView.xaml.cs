@@ -1,3 +1,6 @@
+using OblaRo.Extensions;
+using OblaRo.Logging;
+
 namespace OblaRo.Views;
 
 /// <summary>
@@ -12,4 +15,10 @@ public partial class AboutView : AboutViewBase
     {
         InitializeComponent();
     }
+
+    private ViewModels.SplashScreenViewModelBase? Model => ViewModel as ViewModels.SplashScreenViewModelBase;
+
+    private void HandleSupportSiteClick(object sender, System.Windows.RoutedEventArgs e) => Model?.OpenSupportSite().HandleFaulted(LogAspect.View);
+
+    private void HandleTrainingSiteClick(object sender, System.Windows.RoutedEventArgs e) => Model?.OpenTrainingSite().HandleFaulted(LogAspect.View);
 }

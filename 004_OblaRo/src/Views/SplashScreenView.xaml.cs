@@ -1,5 +1,8 @@
 using static OblaRo.Globals;
+using OblaRo.Extensions;
 using OblaRo.Graphics;
+using OblaRo.Logging;
+using OblaRo.ViewModels;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using System.Windows.Shell;
@@ -100,6 +103,22 @@ public partial class SplashScreenView : SplashScreenViewBase
         PART_Loading.Visibility = Visibility.Collapsed;
         PART_Loading.Template = null;
     }
+
+    private SplashScreenViewModelBase? Model => ViewModel as SplashScreenViewModelBase;
+
+    private void HandleBrowseForCaseFolderClick(object sender, RoutedEventArgs e) => ViewModel?.BrowseForCaseFolder().HandleFaulted(LogAspect.View);
+
+    private void HandleCreateCaseClick(object sender, RoutedEventArgs e) => Model?.CreateCase().HandleFaulted(LogAspect.View);
+
+    private void HandleNewCaseClick(object sender, RoutedEventArgs e) => Model?.ShowNewCaseView().HandleFaulted(LogAspect.View);
+
+    private void HandleSupportClick(object sender, RoutedEventArgs e) => Model?.ShowSupportPane();
+
+    private void HandleSupportSiteClick(object sender, RoutedEventArgs e) => Model?.OpenSupportSite().HandleFaulted(LogAspect.View);
+
+    private void HandleTrainingSiteClick(object sender, RoutedEventArgs e) => Model?.OpenTrainingSite().HandleFaulted(LogAspect.View);
+
+    private void HandleCloseShowcasePlayerClick(object sender, RoutedEventArgs e) => Model?.CloseShowcasePlayer();
 
     /// <summary>
     /// Gets or sets whether the splash is shown as the app's startup window.

@@ -1,4 +1,6 @@
+using OblaRo.Extensions;
 using OblaRo.Graphics;
+using OblaRo.Logging;
 using OblaRo.ViewModels;
 using System.ComponentModel;
 using System.Windows.Automation.Peers;
@@ -57,6 +59,11 @@ public partial class StatusBarView : ViewBase<IStatusBarViewModel>, INotifyPrope
         // Closing the centre also marks its notifications as read.
         ViewModel?.MarkNotificationsRead();
     }
+
+    private void HandleClearNotificationsClick(object sender, System.Windows.RoutedEventArgs e) => ViewModel?.ClearNotifications();
+
+    private void HandleCaseUnavailableClick(object sender, System.Windows.RoutedEventArgs e)
+        => (ViewModel as StatusBarViewModel)?.ShowCaseUnavailable().HandleFaulted(LogAspect.View);
 
     private void TextBox_KeyDown(
         object sender,

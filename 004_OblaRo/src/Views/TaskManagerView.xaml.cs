@@ -1,4 +1,6 @@
+using System.Windows;
 using OblaRo.Graphics;
+using OblaRo.ViewModels;
 
 namespace OblaRo.Views;
 
@@ -11,5 +13,15 @@ public partial class TaskManagerView : TaskManagerViewBase
     public TaskManagerView()
     {
         InitializeComponent();
+    }
+
+    private void HandleStopClick(object sender, RoutedEventArgs e)
+    {
+        (ViewModel as TaskManagerViewModel)?.StopSelectedWork();
+    }
+
+    private void HandleStopAllClick(object sender, RoutedEventArgs e)
+    {
+        (ViewModel as TaskManagerViewModel)?.StopAllWork();
     }
 }

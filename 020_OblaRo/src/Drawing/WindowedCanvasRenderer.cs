@@ -17,7 +17,7 @@ namespace OblaRo.Drawing;
 /// CreateBuffer always throws, so this class never assigns a buffer. The other members still handle
 /// one if present.
 /// </summary>
-[ServiceRegistration(CreationPolicy.Singleton, typeof(IWpfCanvasRenderer), typeof(IPrintCanvasRenderer), typeof(ICanvasRenderer))]
+[ServiceRegistration(CreationPolicy.NonShared, typeof(IWpfCanvasRenderer), typeof(IPrintCanvasRenderer), typeof(ICanvasRenderer))]
 public class WindowedCanvasRenderer : WpfCanvasRenderer, IPrintCanvasRenderer
 {
 	private bool _isCreatingBuffer = false;

@@ -259,6 +259,8 @@ internal abstract class RepositoryReadContextBase : RepositoryContext, IReposito
                 .OfType<IParentRecord>());
         }
 
+        // The last level (a clip, a designation, a treatment) has no child source.
+        next.RemoveAll(r => r is IParentMediaRecord m && m.MediaType.GetChildMediaType() == MediaType.None);
         if (next.Count > 0)
             await LoadDescendants(next.Distinct().ToReadOnly(), includeAttachmentDescendants, token).ConfigureAwait(false);
     }

@@ -386,18 +386,18 @@ WHERE
 
                 if (l2MediaNoSync.Count > 0)
                 {
-                    var mediaTypeNumber = (int)MediaType.NoSync;
+                    var mediaTypeNumber = string.Join(",", (int)MediaType.NoSync, (int)MediaType.AudiovisualSegment);
                     var ids2 = string.Join(",", l2MediaNoSync.Select(i => i.PrimaryKey));
 
-                    // Only rows with MediaType NoSync are read here, and the FilenameNoSync
-                    // filename is excluded.
+                    // Audiovisual segments are stored as NoSync or AudiovisualSegment rows, and
+                    // the FilenameNoSync filename is excluded.
                     segments.Add($"""
 SELECT
   '{l2Folder}/' || iif (RelativePath is not null and RelativePath <> '', RelativePath || '/' || Filename, Filename) RelativePath
 FROM
   l2Media 
 WHERE
-  MediaType = {mediaTypeNumber} 
+  MediaType IN ({mediaTypeNumber}) 
   AND AutoId IN ({ids2}) 
   AND filename is not null and filename <> '{Constants.FilenameNoSync}'
 """);

@@ -7,7 +7,7 @@ namespace OblaRo.Models;
 /// <summary>
 /// A deposition: its video segments (children) and its transcript.
 /// </summary>
-public class Deposition : L1MediaWithFile<Deposition, DepositionAttributes, DepositionSegment>, IHasTranscript
+public class Deposition : L1MediaWithFile<Deposition, DepositionAttributes, DepositionSegment>, IHasTranscript, IAudiovisualRecord
 {
     private Transcript? _transcript;
 

@@ -57,6 +57,14 @@ public class Designation : L3MediaWithFile<Designation, DesignationAttributes, D
 
     public Limit CreateLimit() => new(DataContext);
 
+    /// <summary>A deep copy carries a copy of the limit, so a cloned designation keeps its lines and time apart from the source's.</summary>
+    public override void CopyTo(Designation destination, bool doNotCopyPrimaryKey, bool deepCopy)
+    {
+        base.CopyTo(destination, doNotCopyPrimaryKey, deepCopy);
+        if (deepCopy && destination.Limit is null && Limit is { } limit)
+            destination.Limit = limit.Clone(doNotCopyPrimaryKey, true);
+    }
+
     public TimeRange TimeRange => Limit?.TimeRange ?? TimeRange.Empty;
 
     public TimeSpan Duration => Limit?.Duration ?? TimeSpan.Zero;

@@ -6,12 +6,17 @@ namespace OblaRo.Models;
 /// <summary>
 /// A document file (PDF or image) registered in the case; its children are its pages.
 /// </summary>
-public class Document : L1MediaWithFile<Document, DocumentAttributes, Page>
+public class Document : L1MediaWithFile<Document, DocumentAttributes, Page>, IDocumentRecord
 {
     public Document(IDataContext dataContext)
         : base(MediaType.Document, dataContext)
     {
     }
+
+    /// <summary>
+    /// True when the pages share the document's one file.
+    /// </summary>
+    public bool IsMultiPageFile => IsFileShared;
 
     /// <summary>
     /// True when the file is a PDF.

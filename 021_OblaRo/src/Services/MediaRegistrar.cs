@@ -77,7 +77,7 @@ public class MediaRegistrar : CaseScopedService, IMediaRegistrar
         // Create a clone
         var clone = destination.CreateChild() as T;
         Guard.IsNotNull(clone);
-        source.CopyTo(clone);
+        source.CopyTo(clone, true, false);
         clone.Parent = destination;
         // The clone gets a fresh identity: barcode and order are reassigned, and the file name is
         // derived again on save.
@@ -666,6 +666,7 @@ public class MediaRegistrar : CaseScopedService, IMediaRegistrar
                     {
                         Log.Handle(ex);
                         status.Exceptions.Add(ex);
+                        registration.Status |= MediaRegistrationStatus.FileInvalid;
                     }
                 }
 
@@ -676,9 +677,11 @@ public class MediaRegistrar : CaseScopedService, IMediaRegistrar
                 using (var repo = await caseContext.Repository.OpenReadWrite())
                 {
                     // Only records still marked phantom are inserted here; records handled by the
-                    // replace path do not need inserting again.
-                    var l1sToInsert = registrations.Select(r => r.L1Media).Where(a => a.IsPhantom).ToReadOnly();
-                    var l2sToInsert = registrations.SelectMany(r => r.L2Media.ReadOnly).Where(a => a.IsPhantom).ToReadOnly();
+                    // replace path do not need inserting again, and a registration whose file step
+                    // failed is not inserted.
+                    var added = registrations.Where(r => !r.HasError).ToReadOnly();
+                    var l1sToInsert = added.Select(r => r.L1Media).Where(a => a.IsPhantom).ToReadOnly();
+                    var l2sToInsert = added.SelectMany(r => r.L2Media.ReadOnly).Where(a => a.IsPhantom).ToReadOnly();
                     var limitsToInsert = l2sToInsert.OfType<ISegmentRecord>().Select(s => s.Limit).WhereNotNull().ToReadOnly();
 
                     // L1s are inserted first so their AutoIds exist before being copied into the

@@ -69,7 +69,7 @@ public class BatchEditViewModel : CaseScopedDialogViewModel, IBatchEditViewModel
         foreach( var item in items )
         {
             // Dictionary.Add throws if two items share a DatabaseId.
-            idMap.Add( item.DatabaseId, new MediaId( EditValue( Field?.GetValue( item )?.ToString(), ref sn ) ) );
+            idMap.Add( item.DatabaseId, new MediaId( EditValue( FieldOf( item )?.GetValue( item )?.ToString(), ref sn ) ) );
         }
 
         // Ensure all IDs are valid
@@ -149,8 +149,9 @@ public class BatchEditViewModel : CaseScopedDialogViewModel, IBatchEditViewModel
             {
                 foreach( var t in items )
                 {
-                    var newValue = EditValue(Field?.GetValue( t )?.ToString(), ref i);
-                    Field?.SetValue( t, newValue );
+                    var field = FieldOf( t );
+                    var newValue = EditValue(field?.GetValue( t )?.ToString(), ref i);
+                    field?.SetValue( t, newValue );
                 }
             } );
         }
@@ -172,7 +173,7 @@ public class BatchEditViewModel : CaseScopedDialogViewModel, IBatchEditViewModel
         var exText = string.Empty;
         // Blank results are dropped before joining, so Clear All shows an empty preview with no
         // "...". For example, Format with "Ex-" from 1 over 5 items gives "Ex-1, Ex-2, Ex-3...".
-        exText = string.Join( ", ", exampleItems.Select( t => EditValue(Field?.GetValue( t )?.ToString(), ref i) )
+        exText = string.Join( ", ", exampleItems.Select( t => EditValue(FieldOf( t )?.GetValue( t )?.ToString(), ref i) )
             .Where( t => !string.IsNullOrWhiteSpace( t ) ) );
         if( ( Items?.Count ?? 0 ) > 3 && !string.IsNullOrWhiteSpace( exText ) )
             exText += "...";
@@ -218,6 +219,11 @@ public class BatchEditViewModel : CaseScopedDialogViewModel, IBatchEditViewModel
         }
         return value;
     }
+
+    // Records of different types have different fields: each item is read and written through
+    // its own field of the chosen field's name.
+    private IValueProvider<string> FieldOf( object item ) =>
+        item is ISerializable record ? record.DataFields.Find( Field?.Name ) as IValueProvider<string> : Field;
 
     // A field named "ID" in any letter case turns on ID validation and the "Edit IDs" title.
     private bool IsFieldId => Field?.Name?.Equals( "ID", StringComparison.OrdinalIgnoreCase ) ?? false;

@@ -252,7 +252,7 @@ namespace OblaRo.ViewModels
                         {
                             transcript.Deponent = TranscriptToolkit.JoinName(
                                 DeponentFirstName,
-                                DeponentLastName);
+                                DeponentLastName, true);
                         }
 
                         transcript.Date = TranscriptDate;
@@ -376,7 +376,7 @@ namespace OblaRo.ViewModels
                     {
                         // The result is read at indexes 0 and 1, so the split must return at least
                         // two elements.
-                        string[] name = TranscriptToolkit.SplitToFirstLastName(deposition.Transcript?.Deponent);
+                        string[] name = TranscriptToolkit.SplitToFirstLastName(deposition.Transcript?.Deponent, true);
                         DeponentFirstName = name[0];
                         DeponentLastName = name[1];
                     }

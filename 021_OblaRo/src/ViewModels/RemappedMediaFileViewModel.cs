@@ -190,7 +190,7 @@ public class RemappedMediaFileViewModel : ViewModelBase
         }
 
         // Check for sibling files in the same folder
-        string copyFolderPath = path[..path.LastIndexOf('\\')];
+        string copyFolderPath = System.IO.Path.GetDirectoryName(path)!;
         var foundSiblings = await FindExistingSiblings(Record, copyFolderPath, CaseContext);
         if (foundSiblings.Count > 0)
         {

@@ -132,7 +132,8 @@ public sealed class ExportRulesTests : IDisposable
     public async Task AnOnlineActivationIsRefusedWithItsReason()
     {
         Globals.Init(Fake.Of<ISkuInfo>(("Sku", _ => new Settings.Sku("Test", 0)), ("AppName", _ => "OblaRo"),
-            ("Features", _ => new[] { Feature.Licensing_Provider_SoloOnline, Feature.Licensing_Provider_SoloOffline })), true);
+            ("Features", _ => new[] { Feature.Licensing_Provider_SoloOnline, Feature.Licensing_Provider_SoloOffline }),
+            ("UserGrantableFeatures", _ => Array.Empty<Feature>())), true);
         using var app = new CoreApp();
         var licence = app.Get<ILicenseService>();
 

@@ -1,14 +1,25 @@
+using Autofac;
 using OblaRo.Collections;
 using OblaRo.Commands;
 using OblaRo.Data;
 using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Threading;
+using OblaRo.IO;
+using OblaRo.Media;
+using OblaRo.Transcripts;
 using OblaRo.ViewModels;
+using OblaRo.ViewModels.Designations;
+using OblaRo.ViewModels.MediaTrees;
 
 namespace OblaRo.Tests.Core;
 
-/// <summary>The media tree's contextual menu, through the commands its view binds, behind their licence gate.</summary>
+[CollectionDefinition(nameof(MediaTreeMenuJobs), DisableParallelization = true)]
+public sealed class MediaTreeMenuJobs;
+
+/// <summary>The media tree's contextual menu, through the commands its view binds, behind their licence gate.
+/// The trees load and select on their own threads, so these run alone.</summary>
+[Collection(nameof(MediaTreeMenuJobs))]
 public sealed class MediaTreeMenuJobsTests
 {
     private sealed class AddNew(Func<ICaseContext, IEditRecordViewModel> factory, ICommandContext context) : AddNewRecordCommand(factory, context)
@@ -31,5 +42,227 @@ public sealed class MediaTreeMenuJobsTests
         Assert.True(result.IsCompleted, result.HandledException?.ToString());
         Assert.Equal("Exhibits for trial", edited);
         Assert.Contains(await held.Repository.Read(r => r.Select<Notebook>()), n => n.Name == "Exhibits for trial");
+    }
+
+    /// <summary>The tab shown and opened, as the media bar shows it; its file system items are the shell's, and no job here reads one.</summary>
+    internal static async Task<(CoreApp App, ICaseContext Held, T Tab)> OpenTab<T>(Action<ContainerBuilder>? shell = null) where T : IMediaTreeViewModel
+    {
+        var app = new CoreApp(builder => { builder.Register<IFilesystemItem>((_, _) => throw new NotSupportedException()); shell?.Invoke(builder); });
+        var held = await app.OpenNewCase("Smith v Jones");
+        var tab = app.Get<T>();
+        tab.ViewAttached(new object());
+        tab.ViewAppearing();
+        tab.ViewAppeared();
+        // The right-clicks below load the tree; a load of its own, started as it opens, would race them.
+        tab.AutoLoad = false;
+        tab.IsOpened = true;
+        return (app, held, tab);
+    }
+
+    /// <summary>The tree's right-click menu as it opens on the records the user selected.</summary>
+    internal static async Task<MediaTreeContextualMenuViewModel> RightClick(IMediaTreeViewModel tab, params ICaseRecord[] records)
+    {
+        await tab.Reload(true);
+        await Select(tab, records);
+        var menu = (MediaTreeContextualMenuViewModel)tab.ContextualMenuModel!;
+        Assert.True(menu.PrepareForShow());
+        return menu;
+    }
+
+    /// <summary>The tree's selection reaches the tab's selected items a moment after the user's click.</summary>
+    private static async Task Select(IMediaTreeViewModel tab, params ICaseRecord[] records)
+    {
+        // A reload the last change started may still replace the nodes: the click is made again until it holds.
+        var i = 0;
+        do
+        {
+            tab.TreeItems.SetItemSelection(records.AsReadOnlyArray());
+            await Task.Delay(50);
+        } while (++i < 200 && !records.All(r => tab.SelectedItems.Any(s => s.IsEquivalent(r))));
+    }
+
+    /// <summary>The root notebooks in their order, with their children.</summary>
+    private static async Task<IReadOnlyArray<Notebook>> Notebooks(ICaseContext held) => await held.Repository.Read(async r =>
+    {
+        var all = await r.Select<Notebook>(new RecordRange(new NotebookParentKeyFilter(0)) { Order = RecordOrder.ByDisplayOrder() });
+        await r.LoadChildren(all);
+        return all;
+    });
+
+    [Fact]
+    public async Task ScriptsAreAddedToTheSelectedNotebookAndTheNotebookFiledInANewOneFromTheMenu()
+    {
+        var (app, held, tab) = await OpenTab<INotebooksTabViewModel>();
+        using var _ = app;
+        using var __ = held;
+        app.Navigation.Answer = dialog => dialog is IEditRecordViewModel ? DialogResult.Yes : null;
+        var trial = held.Repository.CreateRecord<Notebook>();
+        trial.Name = "Trial";
+        await held.Repository.Write(w => w.InsertRootNotebooks(-1, trial.AsReadOnlyArrayOf()));
+
+        await (await RightClick(tab, trial)).AddMediaScriptToSelected();
+        await (await RightClick(tab, trial)).AddDesignationScriptToSelected();
+        // Each list is filed in the notebook as an entry attached to it.
+        Assert.Equal(2, (await Notebooks(held)).Single().ChildCount);
+        Assert.Equal(2, (await held.Repository.Read(r => r.Select<DesignationScript>())).Count + (await held.Repository.Read(r => r.Select<MediaScript>())).Count);
+
+        await (await RightClick(tab, trial)).AddSelectedToNewNotebook();
+        Assert.Equal("Trial", Assert.Single((await Notebooks(held)).Single(n => n.Name == "New Notebook").Children).Name);
+
+        await (await RightClick(tab, trial)).InsertNotebookAtSelected(false);
+        Assert.Equal(["New Notebook", "Trial", "New Notebook"], (await Notebooks(held)).Select(n => n.Name));
+    }
+
+    [Fact]
+    public async Task ADesignationListIsSortedByPageLineFromTheMenu()
+    {
+        var (app, held, tab) = await OpenTab<IDesignationsTabViewModel>();
+        using var _ = app;
+        using var __ = held;
+        var (depo, lines) = await CaseJobsTests.ImportTranscript(app, held, synced: true);
+        var script = await CaseJobsTests.Designate(app, held, depo, lines, new PageLine(7, 10), new PageLine(7, 14));
+        var toolkit = app.Get<ITranscriptToolkit>();
+        using (var repo = await held.Repository.OpenReadWrite())
+        {
+            await toolkit.InsertDesignationScenes(1, script, depo, toolkit.Highlighters[0], lines.Where(l => l.PageLine.Page == 7 && l.PageLine.Line <= 5).ToReadOnly(), repo);
+            await repo.CommitChanges();
+        }
+
+        await (await RightClick(tab, script)).SortChildDesignationScenes(false, false, true);
+
+        var scenes = await held.Repository.Read(async r =>
+        {
+            var all = await r.Select<DesignationScene>(new RecordRange { Order = RecordOrder.ByDisplayOrder() });
+            await r.LoadAssociatedRecords(all);
+            return all;
+        });
+        Assert.Equal(["7:1-7:5", "7:10-7:14"], scenes.Select(s => ((Designation)s.Attachment!).Limit!.PageLineRange.ToString()));
+    }
+
+    [Fact]
+    public async Task AnnotationsAreCopiedFromOneDocumentsPageAndPastedOnAnothersFromTheMenu()
+    {
+        using var app = await RecordLoadingTests.MediaApp(builder =>
+        {
+            builder.Register<IFilesystemItem>((_, _) => throw new NotSupportedException());
+            builder.RegisterType<DiagnosticsDialogJobsTests.ShellClipboard>().As<IClipboard>().SingleInstance();
+        });
+        using var held = await app.OpenNewCase("Smith v Jones");
+        var media = RecordLoadingTests.MakeMedia(app);
+        File.Copy(Path.Combine(media, "Contract.pdf"), Path.Combine(media, "Lease.pdf"));
+        Assert.True((await RecordLoadingTests.AddMediaToNotebooks(app, held, media)).IsCompleted);
+        var pages = await held.Repository.Read(r => r.Select<Page>());
+        var (from, to) = (pages.First(p => p.MediaId.ToString() == "Contract.1"), pages.First(p => p.MediaId.ToString() == "Lease.1"));
+        // A mark on the Contract's first page, filed as the viewer's Save Annotation files one.
+        using (var repo = await held.Repository.OpenReadWrite())
+        {
+            await from.LoadChildren(repo);
+            var mark = (Treatment)from.CreateChild();
+            mark.L2Id = from.AutoId;
+            from.Children.Add(mark);
+            await repo.Save(mark);
+            await repo.Update(from.AsReadOnlyArrayOf<IRecord>());
+            await repo.CommitChanges();
+        }
+        var tab = app.Get<IDocumentsTabViewModel>();
+        tab.ViewAttached(new object());
+        tab.ViewAppearing();
+        tab.ViewAppeared();
+        tab.AutoLoad = false;
+        tab.IsOpened = true;
+
+        // The user opens both documents and right-clicks a page of each in turn.
+        await tab.Reload(true);
+        for (var i = 0; i < 200 && tab.TreeItems.OfType<ITreeRecordViewModel>().Count(n => n.Item is Document) < 2; i++)
+            await Task.Delay(50);
+        foreach (var (document, page) in new[] { ("Contract", from), ("Lease", to) })
+            await tab.TreeItems.OfType<ITreeRecordViewModel>().First(n => n.Item is Document d && d.Id == document).ExpandToRecord(page);
+        var menu = (MediaTreeContextualMenuViewModel)tab.ContextualMenuModel!;
+        foreach (var page in new[] { from, to })
+        {
+            await Select(tab, page);
+            Assert.True(menu.PrepareForShow());
+            await (page == from ? menu.Target.CopyAnnotations() : menu.Target.PasteAnnotations());
+        }
+
+        var marks = await held.Repository.Read(r => r.Select<Treatment>());
+        Assert.Equal([from.AutoId, to.AutoId], marks.Select(t => t.L2Id).Order());
+    }
+
+    [Fact]
+    public async Task OverlappingDesignationsOfAListAreTrimmedFromTheMenu()
+    {
+        var (app, held, tab) = await OpenTab<IDesignationsTabViewModel>();
+        using var _ = app;
+        using var __ = held;
+        var (depo, lines) = await CaseJobsTests.ImportTranscript(app, held, synced: true);
+        var script = await CaseJobsTests.Designate(app, held, depo, lines, new PageLine(7, 3), new PageLine(7, 11));
+        var toolkit = app.Get<ITranscriptToolkit>();
+        using (var repo = await held.Repository.OpenReadWrite())
+        {
+            await toolkit.InsertDesignationScenes(1, script, depo, toolkit.Highlighters[0], lines.Where(l => l.PageLine.Page == 7 && l.PageLine.Line is >= 10 and <= 14).ToReadOnly(), repo);
+            await repo.CommitChanges();
+        }
+        // The user looks the dialog over and accepts it.
+        app.Navigation.Answer = dialog =>
+        {
+            if (dialog is not RemoveDesignationOverlapsViewModel remove) return null;
+            remove.ViewAttached(new object());
+            remove.ViewAppearing();
+            remove.ViewAppeared();
+            SpinWait.SpinUntil(() => remove.HighlighterPriorities.Count > 0, 5000);
+            return remove.TryClose(DialogResult.Yes).Result ? DialogResult.Yes : DialogResult.Cancel;
+        };
+
+        await (await RightClick(tab, script)).RemoveDesignationOverlaps();
+
+        // The later designation gives up the lines the earlier one holds.
+        var lists = await held.Repository.Read(async r =>
+        {
+            var all = await r.Select<DesignationScript>();
+            await r.LoadChildren(all.ToReadOnlyWhereOfType<IParentRecord>());
+            foreach (var list in all)
+                await r.LoadAssociatedRecords(list.Children.ReadOnly);
+            return all.Select(l => string.Join(", ", l.Children.ReadOnly.Select(s => ((Designation)s.Attachment!).Limit!.PageLineRange)));
+        });
+        Assert.Equal(["7:3-7:11, 7:12-7:14"], lists);
+    }
+
+    /// <summary>The delete the menu asks for, run behind the licence gate as the command's own steps.</summary>
+    private sealed class GatedDelete(IMediaProvider media, IMediaContext mediaContext, ICommandContext context) : DeleteRecordsCommand(media, mediaContext, context), IDeleteRecordsCommand
+    {
+        public IDeleteRecordsCommandParameter? Asked;
+        Task<CommandResult> ICommand<IDeleteRecordsCommandParameter>.Execute(IDeleteRecordsCommandParameter parameter) { Asked = parameter; return Task.FromResult(CommandResult.Completed); }
+        public Task<CommandResult> Run(ICaseContext c) => ExecuteOverride(Asked, c, new ExecutionStatus());
+    }
+
+    [Fact]
+    public async Task TheLaterEntriesOfTheSameListInANotebookAreRemovedAsDuplicatesFromTheMenu()
+    {
+        var navigation = (ViewActionJobsTests.UserNavigation)System.Reflection.DispatchProxy.Create(typeof(INavigationService), typeof(ViewActionJobsTests.UserNavigation));
+        var (app, held, tab) = await OpenTab<INotebooksTabViewModel>(b =>
+        {
+            b.RegisterInstance((INavigationService)navigation).ExternallyOwned();
+            b.RegisterType<GatedDelete>().As<IDeleteRecordsCommand>().AsSelf().SingleInstance();
+        });
+        using var _ = app;
+        using var __ = held;
+        navigation.Messages = app.Get<Func<IMessageBoxViewModel>>();
+        navigation.Answer = dialog => dialog is IMessageBoxViewModel ? DialogResult.Yes : null;
+        var (trial, script) = (held.Repository.CreateRecord<Notebook>(), held.Repository.CreateRecord<DesignationScript>());
+        trial.Name = "Trial";
+        await held.Repository.Write(async w =>
+        {
+            await w.Save(script);
+            await w.InsertRootNotebooks(-1, trial.AsReadOnlyArrayOf());
+            await w.InsertNotebooks(new ICaseRecord[] { script, script, script }.AsReadOnlyArray(), trial);
+        });
+
+        await (await RightClick(tab, trial)).RemoveDuplicates();
+        var delete = app.Get<GatedDelete>();
+        Assert.True((await delete.Run(held)).IsCompleted);
+
+        Assert.Equal(2, delete.Asked!.Records!.Count);
+        Assert.Equal(1, (await Notebooks(held)).Single().ChildCount);
     }
 }

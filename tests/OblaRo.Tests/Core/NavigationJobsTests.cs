@@ -16,7 +16,7 @@ namespace OblaRo.Tests.Core;
 /// <summary>The core's own navigation, headless: the presenter stands for the user, who answers each message box it shows.</summary>
 public sealed class NavigationJobsTests
 {
-    sealed class UserNavigation(Func<IMessageBoxViewModel> messageDialogFactory, Func<ViewModels.Diagnostics.IErrorViewModel> errorDialogFactory,
+    internal sealed class UserNavigation(Func<IMessageBoxViewModel> messageDialogFactory, Func<ViewModels.Diagnostics.IErrorViewModel> errorDialogFactory,
         Func<IEditColorViewModel> editColorDialogFactory, IViewPresenter presenter, Lazy<IMainViewModel> mainModel, Lazy<IMediaBarViewModel> mediaBarModel,
         Lazy<IPresentationContext> presentation, Lazy<IWorkspaceManager> dock, Lazy<ICommandManager> commandManager, Lazy<IOblaRoContext> oblaRoContext,
         ILifetimeScope lifetimeScope)
@@ -49,7 +49,7 @@ public sealed class NavigationJobsTests
     }
 
     /// <summary>The shell's presentation thread: work sent to it runs on the caller's thread.</summary>
-    sealed class ShellPresentationThread : SynchronousDispatcher, IPresentationDispatcher;
+    internal sealed class ShellPresentationThread : SynchronousDispatcher, IPresentationDispatcher;
 
     [Fact]
     public async Task WarningDialogComesBackWithTheUsersAnswer()

@@ -76,37 +76,57 @@ public class RecordLoadingTests
         public Task<CommandResult> Run(RegisterMediaParameter p, ICaseContext c) => ExecuteOverride(p, c, new ExecutionStatus());
     }
 
-    [Fact]
-    public async Task AddMediaBringsAPdfAnImageAVideoAndAnAudioFileWithTheirFilesCopied()
+    /// <summary>The core with the ffmpeg integration and the shell's media provider, as the ffmpeg jobs give it, its install folder holding ffmpeg.</summary>
+    internal static async Task<CoreApp> MediaApp(Action<ContainerBuilder>? shell = null)
     {
-        // The shell's part with the ffmpeg integration and the shell's media provider, as the ffmpeg jobs give it.
-        using var app = new CoreApp(builder =>
+        var app = new CoreApp(builder =>
         {
             builder.Register(new[] { typeof(FFprobe).Assembly }.AsReadOnlyArray());
             builder.RegisterType<FFmpegTests.ShellMediaProvider>().As<IMediaProvider>().As<IDrawingProvider>().As<IDocumentProvider>().As<IAudiovisualProvider>().SingleInstance();
             foreach (var absent in new[] { typeof(IImageablePdfPage), typeof(IImageablePdfDocument), typeof(IWordDocument), typeof(OblaRo.Presentation.Composition.IBackgroundPresentationHost) })
                 builder.Register<object>(_ => throw new NotSupportedException(absent.Name)).As(absent).PreserveExistingDefaults();
+            shell?.Invoke(builder);
         });
         await app.Get<IAppSettings>().LoadDefaults();
-        using var held = await app.OpenNewCase("Smith v Jones");
         var install = Directory.CreateDirectory(Path.Combine(app.Folder, "install", "ffmpeg")).Parent!.FullName;
         foreach (var program in new[] { "ffmpeg", "ffprobe" })
             File.CreateSymbolicLink(Path.Combine(install, "ffmpeg", program), "/usr/bin/" + program);
         ((Paths)app.Get<IPaths>()).InstallFolder = install;
+        return app;
+    }
+
+    /// <summary>A media folder holding a 2-page PDF, an image, a video and an audio file.</summary>
+    internal static string MakeMedia(CoreApp app)
+    {
         var media = Directory.CreateDirectory(Path.Combine(app.Folder, "media")).FullName;
         using (var stream = File.Create(Path.Combine(media, "Contract.pdf")))
         using (var pdf = SKDocument.CreatePdf(stream))
             for (var i = 0; i < 2; i++) { pdf.BeginPage(612, 792).DrawRect(72, 72, 100 + i, 50, new SKPaint()); pdf.EndPage(); }
-        // A harmless mistake: a file named as a PDF that is none. The dialog flags it, and the rest come in.
-        File.WriteAllText(Path.Combine(media, "Broken.pdf"), "not a PDF");
         using (var bitmap = new SKBitmap(64, 48))
             File.WriteAllBytes(Path.Combine(media, "Photo.png"), bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray());
         foreach (var (name, input) in new[] { ("Scene.mp4", "testsrc=duration=2:size=160x120:rate=10 -pix_fmt yuv420p"), ("Call.wav", "sine=duration=2") })
             Process.Start("/usr/bin/ffmpeg", $"-loglevel error -f lavfi -i {input} {Path.Combine(media, name)}")!.WaitForExit();
+        return media;
+    }
+
+    /// <summary>Add Media of the folder's files into notebooks, the user accepting the dialog.</summary>
+    internal static Task<CommandResult> AddMediaToNotebooks(CoreApp app, ICaseContext held, string media)
+    {
         app.Navigation.Answer = dialog => dialog is IMediaRegistrationViewModel ? DialogResult.Yes : null;
         var command = new AddMedia(app.Get<Func<ICaseContext, IMediaRegistrationViewModel>>(), app.Get<Lazy<IDataContext>>(), app.Get<ICommandContext>());
+        return command.Run(new RegisterMediaParameter(Directory.GetFiles(media).AsReadOnlyArray()) { CreateNotebooks = true }, held);
+    }
 
-        var result = await command.Run(new RegisterMediaParameter(Directory.GetFiles(media).AsReadOnlyArray()) { CreateNotebooks = true }, held);
+    [Fact]
+    public async Task AddMediaBringsAPdfAnImageAVideoAndAnAudioFileWithTheirFilesCopied()
+    {
+        using var app = await MediaApp();
+        using var held = await app.OpenNewCase("Smith v Jones");
+        var media = MakeMedia(app);
+        // A harmless mistake: a file named as a PDF that is none. The dialog flags it, and the rest come in.
+        File.WriteAllText(Path.Combine(media, "Broken.pdf"), "not a PDF");
+
+        var result = await AddMediaToNotebooks(app, held, media);
 
         Assert.True(result.IsCompleted, result.HandledException?.ToString());
         var added = await held.Repository.Read(r => r.Select<IL1Media>());

@@ -1,3 +1,6 @@
+using System.Windows;
+using OblaRo.Extensions;
+using OblaRo.Logging;
 using OblaRo.ViewModels.Designations;
 
 namespace OblaRo.Views.Designations;
@@ -13,6 +16,9 @@ public partial class AutoSyncCreditLicenseView : AutoSyncCreditLicenseViewBase
     /// </summary>
     public AutoSyncCreditLicenseView()
         => InitializeComponent();
+
+    private void HandleUseActiveLicenseKeyClick(object sender, RoutedEventArgs e)
+        => (ViewModel as AutoSyncCreditLicenseViewModel)?.UseActiveLicenseKey().HandleFaulted(LogAspect.View);
 }
 
 /// <summary>

@@ -29,6 +29,8 @@ public partial class EditTranscriptTextView : EditTranscriptTextViewBase
 
     private void HandleReplaceClick(object sender, RoutedEventArgs e) => Model?.Replace();
 
+    private void HandleReplaceAndFindNextClick(object sender, RoutedEventArgs e) => Model?.ReplaceAndFindNext();
+
     private void HandleReplaceAllClick(object sender, RoutedEventArgs e) => Model?.ReplaceAll();
 
     private void HandleRevertClick(object sender, RoutedEventArgs e) => Model?.RevertText();

@@ -1,4 +1,8 @@
+using System.Windows;
 using System.Windows.Controls;
+using OblaRo.Extensions;
+using OblaRo.Logging;
+using OblaRo.ViewModels.Designations;
 
 namespace OblaRo.Views.Designations;
 
@@ -16,4 +20,12 @@ public partial class ProSyncAddCreditsView : UserControl
         // this view is touched.
         this.InitializeComponent();
     }
+
+    private AutoSyncStoreViewModel? Model => DataContext as AutoSyncStoreViewModel;
+
+    private void HandleBeginCheckoutClick(object sender, RoutedEventArgs e) => Model?.BeginAddToWalletCheckout().HandleFaulted(LogAspect.View);
+
+    private void HandleOpenCheckoutClick(object sender, RoutedEventArgs e) => Model?.OpenAddToWalletCheckoutInBrowser().HandleFaulted(LogAspect.View);
+
+    private void HandleCancelCheckoutClick(object sender, RoutedEventArgs e) => Model?.CancelAddToWalletCheckout().HandleFaulted(LogAspect.View);
 }

@@ -4,6 +4,8 @@ using System.Windows.Input;
 
 using OblaRo.Controls;
 using OblaRo.Extensions;
+using OblaRo.Logging;
+using OblaRo.ViewModels.Designations;
 
 namespace OblaRo.Views.Designations;
 
@@ -17,6 +19,22 @@ public partial class ProSyncQueueView : ProSyncQueueViewBase
     #endregion
 
     #region Event Handlers
+
+    private ProSyncQueueViewModel? Model => ViewModel as ProSyncQueueViewModel;
+
+    private void HandleImportClick(object sender, RoutedEventArgs e) => Model?.ImportTranscripts().HandleFaulted(LogAspect.View);
+
+    private void HandleRemoveClick(object sender, RoutedEventArgs e) => Model?.RemoveSelectedItem();
+
+    private void HandleMoveUpClick(object sender, RoutedEventArgs e) => Model?.MoveSelectedItemUp();
+
+    private void HandleMoveDownClick(object sender, RoutedEventArgs e) => Model?.MoveSelectedItemDown();
+
+    private void HandlePauseClick(object sender, RoutedEventArgs e) => Model?.PauseSyncNow().HandleFaulted(LogAspect.View);
+
+    private void HandleStopClick(object sender, RoutedEventArgs e) => Model?.StopSyncNow().HandleFaulted(LogAspect.View);
+
+    private void HandleStopAfterCurrentClick(object sender, RoutedEventArgs e) => Model?.StopSyncAfterCurrent();
 
     /// <summary>
     /// Enter selects the first deposition still shown by the filter, then closes the drop-down menu

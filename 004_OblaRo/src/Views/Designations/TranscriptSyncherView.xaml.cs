@@ -155,6 +155,10 @@ public partial class TranscriptSyncherView : TranscriptSyncherViewBase {
         }
     }
 
+    private void HandleProSyncClick(object sender, RoutedEventArgs e) {
+        (ViewModel as TranscriptSyncherViewModel)?.ShowProSync();
+    }
+
     private void Scrubber_DragStarted(object sender, DragStartedEventArgs e) {
         ViewModel?.TimelineModel.BeginScrub();
     }

@@ -1,4 +1,8 @@
+using System.Windows;
 using System.Windows.Controls;
+using OblaRo.Extensions;
+using OblaRo.Logging;
+using OblaRo.ViewModels.Diagnostics;
 
 namespace OblaRo.Views.Diagnostics
 {
@@ -10,5 +14,11 @@ namespace OblaRo.Views.Diagnostics
          // Runs first in the constructor because it creates the XAML-declared elements.
          InitializeComponent();
       }
+
+      private DatabaseFirstAidViewModel? Model => ViewModel as DatabaseFirstAidViewModel;
+
+      private void HandleBrowseClick(object sender, RoutedEventArgs e) => Model?.BrowseForDatabase().HandleFaulted(LogAspect.View);
+
+      private void HandleRunClick(object sender, RoutedEventArgs e) => Model?.RunFirstAid().HandleFaulted(LogAspect.View);
    }
 }

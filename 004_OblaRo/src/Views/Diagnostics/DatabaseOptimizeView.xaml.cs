@@ -1,4 +1,8 @@
+using System.Windows;
 using System.Windows.Controls;
+using OblaRo.Extensions;
+using OblaRo.Logging;
+using OblaRo.ViewModels.Diagnostics;
 
 namespace OblaRo.Views.Diagnostics
 {
@@ -9,5 +13,11 @@ namespace OblaRo.Views.Diagnostics
       {
          InitializeComponent();
       }
+
+      private DatabaseOptimizeViewModel? Model => ViewModel as DatabaseOptimizeViewModel;
+
+      private void HandleBrowseClick(object sender, RoutedEventArgs e) => Model?.BrowseForDatabase().HandleFaulted(LogAspect.View);
+
+      private void HandleOptimizeClick(object sender, RoutedEventArgs e) => Model?.OptimizeDatabase().HandleFaulted(LogAspect.View);
    }
 }

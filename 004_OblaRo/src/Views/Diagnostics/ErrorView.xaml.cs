@@ -11,6 +11,16 @@ namespace OblaRo.Views.Diagnostics
       {
          InitializeComponent();
       }
+
+      private void HandleSendReportClick(object sender, RoutedEventArgs e)
+      {
+         (ViewModel as ErrorViewModel)?.SendErrorReport();
+      }
+
+      private void HandleCopyAllClick(object sender, RoutedEventArgs e)
+      {
+         (ViewModel as ErrorViewModel)?.CopyAllToClipboard();
+      }
    }
 
    public abstract class ErrorViewBase : DialogViewBase<IErrorViewModel>

@@ -1,3 +1,4 @@
+using System.Windows;
 using System.Windows.Controls;
 using OblaRo.ViewModels.Diagnostics;
 
@@ -9,6 +10,11 @@ namespace OblaRo.Views.Diagnostics
       public FileStatusView()
       {
          InitializeComponent();
+      }
+
+      private void HandleSaveClick(object sender, RoutedEventArgs e)
+      {
+         (ViewModel as FileStatusViewModel)?.SaveErrors();
       }
    }
 

@@ -1,7 +1,11 @@
 using System;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using OblaRo.Extensions;
+using OblaRo.Settings;
+using OblaRo.Spatial;
+using OblaRo.ViewModels.Presentation;
 using OblaRo.ViewModels.Diagnostics;
 
 namespace OblaRo.Views.Diagnostics
@@ -17,7 +21,42 @@ namespace OblaRo.Views.Diagnostics
       public FloatingPresentationDisplayView()
       {
          InitializeComponent();
+
+         // One item a side, captioned with its name.
+         foreach (var side in Enum.GetValues<Side>())
+         {
+            ToolbarSideMenu.Items.Add(new MenuItem { Header = side.ToString(), Tag = side });
+         }
       }
+
+      private PresentationViewModelBase? Model => DataContext as PresentationViewModelBase;
+
+      /// <summary>A click on one of the three style options bubbles here; the item carries its option.</summary>
+      private void HandleCalloutStyleClick(object sender, RoutedEventArgs e)
+      {
+         if (e.OriginalSource is FrameworkElement { Tag: Option<CalloutAnnotationSettings> style })
+         {
+            Model?.SetCalloutStyle(style);
+         }
+      }
+
+      private void HandleToolbarScaleClick(object sender, RoutedEventArgs e)
+      {
+         if (e.OriginalSource is FrameworkElement { Tag: string scale })
+         {
+            Model?.SetToolbarScale(float.Parse(scale, CultureInfo.InvariantCulture));
+         }
+      }
+
+      private void HandleToolbarSideClick(object sender, RoutedEventArgs e)
+      {
+         if (e.OriginalSource is FrameworkElement { Tag: Side side })
+         {
+            Model?.SetToolbarPosition(side);
+         }
+      }
+
+      private void HandleResetToolbarClick(object sender, RoutedEventArgs e) => Model?.ResetToolbarToDefault();
 
       /// <summary>
       /// LayoutUpdated is raised for layout passes anywhere on the dispatcher, so the size is

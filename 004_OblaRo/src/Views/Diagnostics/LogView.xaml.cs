@@ -1,4 +1,6 @@
+using System.Windows;
 using System.Windows.Controls;
+using OblaRo.Logging;
 using OblaRo.ViewModels.Diagnostics;
 
 namespace OblaRo.Views.Diagnostics
@@ -12,6 +14,34 @@ namespace OblaRo.Views.Diagnostics
          // Docking position and the 250 pane height come from the class attribute, not from this
          // code.
          InitializeComponent();
+      }
+
+      // The filters' visibility has no public setter: a click toggles it through the view model.
+      private void HandleDiagnosticFilterClick(object sender, RoutedEventArgs e) => ViewModel?.ToggleFilter(LogLevel.Diagnostic);
+
+      private void HandleWarningFilterClick(object sender, RoutedEventArgs e) => ViewModel?.ToggleFilter(LogLevel.Warning);
+
+      private void HandleErrorFilterClick(object sender, RoutedEventArgs e) => ViewModel?.ToggleFilter(LogLevel.Error);
+
+      /// <summary>
+      /// The list's selection is not bound, so the view model is given it before it copies.
+      /// </summary>
+      private void HandleCopyClick(object sender, RoutedEventArgs e)
+      {
+         if (ViewModel is not LogViewModel vm)
+            return;
+         vm.SelectedMessages.SetItems(MessageList.SelectedItems.Cast<LogMessage>().ToArray());
+         vm.CopyMessage();
+      }
+
+      private void HandleCopyAllClick(object sender, RoutedEventArgs e)
+      {
+         (ViewModel as LogViewModel)?.CopyAllMessages();
+      }
+
+      private void HandleClearClick(object sender, RoutedEventArgs e)
+      {
+         (ViewModel as LogViewModel)?.ClearMessages();
       }
    }
 }

@@ -1,3 +1,4 @@
+using System.Windows;
 using System.Windows.Controls;
 using OblaRo.Extensions;
 using OblaRo.ViewModels.Diagnostics;
@@ -15,6 +16,20 @@ public partial class MonkeyView : MonkeyViewBase
     }
 
     #endregion Constructors
+
+    #region Event Handlers
+
+    private void HandleStartClick(object sender, RoutedEventArgs e)
+    {
+        (ViewModel as MonkeyViewModel)?.StartMonkey();
+    }
+
+    private void HandleStopClick(object sender, RoutedEventArgs e)
+    {
+        (ViewModel as MonkeyViewModel)?.StopMonkey();
+    }
+
+    #endregion Event Handlers
 }
 
 /// <summary>

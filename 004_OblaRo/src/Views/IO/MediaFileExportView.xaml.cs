@@ -1,4 +1,7 @@
+using System.Windows;
 using System.Windows.Controls;
+using OblaRo.Extensions;
+using OblaRo.Logging;
 using OblaRo.ViewModels.IO;
 
 namespace OblaRo.Views.IO
@@ -10,6 +13,9 @@ namespace OblaRo.Views.IO
       {
          InitializeComponent();
       }
+
+      private void HandleBrowseForFolderClick(object sender, RoutedEventArgs e)
+         => (ViewModel as ExportViewModelBase)?.BrowseForFolder().HandleFaulted(LogAspect.View);
    }
 
    /// <summary>

@@ -1,4 +1,7 @@
+using System.Windows;
 using System.Windows.Controls;
+using OblaRo.Extensions;
+using OblaRo.Logging;
 using OblaRo.ViewModels.IO;
 
 namespace OblaRo.Views.IO
@@ -10,6 +13,12 @@ namespace OblaRo.Views.IO
       {
          InitializeComponent();
       }
+
+      private VideoExportViewModel? Model => ViewModel as VideoExportViewModel;
+
+      private void HandleManageProfilesClick(object sender, RoutedEventArgs e) => Model?.ManageProfiles().HandleFaulted(LogAspect.View);
+
+      private void HandleBrowseForFolderClick(object sender, RoutedEventArgs e) => Model?.BrowseForFolder().HandleFaulted(LogAspect.View);
    }
 
    /// <summary>

@@ -3,6 +3,8 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 
 using OblaRo.Commands;
+using OblaRo.Extensions;
+using OblaRo.Logging;
 using OblaRo.ViewModels.MediaTrees;
 
 namespace OblaRo.Views.MediaTrees;
@@ -110,6 +112,97 @@ public partial class MediaTreeContextualMenuView : ContextualMenuViewBase<IMedia
             viewModel.Commands.RunPluginReport.Execute(extension);
         }
     }
+
+    private MediaTreeContextualMenuViewModel? Model => DataContext as MediaTreeContextualMenuViewModel;
+
+    /// <summary>The items under Insert after are tagged "After"; those under Insert before are not.</summary>
+    private static bool IsAfter(object sender) => sender is FrameworkElement { Tag: "After" };
+
+    private void HandleEditSelectedClipClick(object sender, RoutedEventArgs e) => Model?.EditSelectedClip().HandleFaulted(LogAspect.View);
+
+    private void HandleEditSelectedDesignationClick(object sender, RoutedEventArgs e) => Model?.EditSelectedDesignation().HandleFaulted(LogAspect.View);
+
+    private void HandleAddPagesClick(object sender, RoutedEventArgs e) => Model?.AddPagesToSelected().HandleFaulted(LogAspect.View);
+
+    private void HandleAddSegmentsClick(object sender, RoutedEventArgs e) => Model?.AddSegmentsToSelected().HandleFaulted(LogAspect.View);
+
+    private void HandleAddNotebookClick(object sender, RoutedEventArgs e) => Model?.AddNotebookToSelected().HandleFaulted(LogAspect.View);
+
+    private void HandleAddDesignationScriptClick(object sender, RoutedEventArgs e) => Model?.AddDesignationScriptToSelected().HandleFaulted(LogAspect.View);
+
+    private void HandleAddMediaScriptClick(object sender, RoutedEventArgs e) => Model?.AddMediaScriptToSelected().HandleFaulted(LogAspect.View);
+
+    private void HandleAddTimelineScriptClick(object sender, RoutedEventArgs e) => Model?.AddTimelineScriptToSelected().HandleFaulted(LogAspect.View);
+
+    private void HandleAddDesignationsClick(object sender, RoutedEventArgs e) => Model?.AddDesignationsToSelected().HandleFaulted(LogAspect.View);
+
+    private void HandleAddClipsClick(object sender, RoutedEventArgs e) => Model?.AddClipsToSelected().HandleFaulted(LogAspect.View);
+
+    private void HandleAddMediaIdsClick(object sender, RoutedEventArgs e) => Model?.AddMediaIdsToSelected().HandleFaulted(LogAspect.View);
+
+    private void HandleInsertDesignationsClick(object sender, RoutedEventArgs e) => Model?.InsertDesignationsAtSelected(IsAfter(sender)).HandleFaulted(LogAspect.View);
+
+    private void HandleInsertClipsClick(object sender, RoutedEventArgs e) => Model?.InsertClipsAtSelected(IsAfter(sender)).HandleFaulted(LogAspect.View);
+
+    private void HandleInsertMediaIdsClick(object sender, RoutedEventArgs e) => Model?.InsertMediaIdsAtSelected(IsAfter(sender)).HandleFaulted(LogAspect.View);
+
+    private void HandleInsertNotebookClick(object sender, RoutedEventArgs e) => Model?.InsertNotebookAtSelected(IsAfter(sender)).HandleFaulted(LogAspect.View);
+
+    private void HandleInsertDesignationScriptClick(object sender, RoutedEventArgs e) => Model?.InsertDesignationScriptAtSelected(IsAfter(sender)).HandleFaulted(LogAspect.View);
+
+    private void HandleInsertMediaScriptClick(object sender, RoutedEventArgs e) => Model?.InsertMediaScriptAtSelected(IsAfter(sender)).HandleFaulted(LogAspect.View);
+
+    private void HandleInsertTimelineScriptClick(object sender, RoutedEventArgs e) => Model?.InsertTimelineScriptAtSelected(IsAfter(sender)).HandleFaulted(LogAspect.View);
+
+    private void HandleNotebooksSubmenuOpened(object sender, RoutedEventArgs e) => Model?.LoadNotebooks().HandleFaulted(LogAspect.View);
+
+    /// <summary>A click on any notebook of the submenu bubbles here; the clicked item's notebook takes the selection.</summary>
+    private void HandleAddToNotebookClick(object sender, RoutedEventArgs e)
+    {
+        if (e.OriginalSource is FrameworkElement { DataContext: NotebookMenuItemViewModel { Item: { } notebook } })
+        {
+            e.Handled = true;
+            Model?.AddSelectedToNotebook(notebook).HandleFaulted(LogAspect.View);
+        }
+    }
+
+    private void HandleAddToNewNotebookClick(object sender, RoutedEventArgs e) => Model?.AddSelectedToNewNotebook().HandleFaulted(LogAspect.View);
+
+    private void HandleCreateNewDesignationScriptClick(object sender, RoutedEventArgs e) => Model?.CreateNewDesignationScriptFromSelected().HandleFaulted(LogAspect.View);
+
+    private void HandleMergePageToPageClick(object sender, RoutedEventArgs e) => Model?.MergeSelectedPageToPage().HandleFaulted(LogAspect.View);
+
+    private void HandleRemoveDesignationOverlapsClick(object sender, RoutedEventArgs e) => Model?.RemoveDesignationOverlaps().HandleFaulted(LogAspect.View);
+
+    private void HandleRemoveDuplicatesClick(object sender, RoutedEventArgs e) => Model?.RemoveDuplicates().HandleFaulted(LogAspect.View);
+
+    private void HandleSortByNameClick(object sender, RoutedEventArgs e) => Model?.SortChildrenByName().HandleFaulted(LogAspect.View);
+
+    private void HandleSortByDateClick(object sender, RoutedEventArgs e) => Model?.SortChildrenByDate().HandleFaulted(LogAspect.View);
+
+    private void HandleSortByHighlighterClick(object sender, RoutedEventArgs e) => Model?.SortChildrenByHighlighter().HandleFaulted(LogAspect.View);
+
+    private void HandleSortByDepositionClick(object sender, RoutedEventArgs e) => Model?.SortChildDesignationScenes(true, false, true).HandleFaulted(LogAspect.View);
+
+    private void HandleSortByPageLineClick(object sender, RoutedEventArgs e) => Model?.SortChildDesignationScenes(false, false, true).HandleFaulted(LogAspect.View);
+
+    private void HandleSortClipsByTimecodeClick(object sender, RoutedEventArgs e) => Model?.SortClipsByTimecode().HandleFaulted(LogAspect.View);
+
+    private void HandleShowScrollingTextClick(object sender, RoutedEventArgs e) => Model?.ShowScrollingText().HandleFaulted(LogAspect.View);
+
+    private void HandleHideScrollingTextClick(object sender, RoutedEventArgs e) => Model?.HideScrollingText().HandleFaulted(LogAspect.View);
+
+    private void HandleCopyZoomClick(object sender, RoutedEventArgs e) => Model?.CopyZoom().HandleFaulted(LogAspect.View);
+
+    private void HandlePasteZoomClick(object sender, RoutedEventArgs e) => Model?.PasteZoom().HandleFaulted(LogAspect.View);
+
+    private void HandleCopyAnnotationsClick(object sender, RoutedEventArgs e) => Model?.Target.CopyAnnotations().HandleFaulted(LogAspect.View);
+
+    private void HandlePasteAnnotationsClick(object sender, RoutedEventArgs e) => Model?.Target.PasteAnnotations().HandleFaulted(LogAspect.View);
+
+    private void HandleCopyClipsClick(object sender, RoutedEventArgs e) => Model?.Target.CopyClips().HandleFaulted(LogAspect.View);
+
+    private void HandlePasteClipsClick(object sender, RoutedEventArgs e) => Model?.Target.PasteClips().HandleFaulted(LogAspect.View);
 
     #endregion
 }

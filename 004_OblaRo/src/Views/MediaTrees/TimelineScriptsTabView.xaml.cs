@@ -1,3 +1,6 @@
+using System.Windows;
+using OblaRo.Extensions;
+using OblaRo.Logging;
 using OblaRo.ViewModels.MediaTrees;
 
 namespace OblaRo.Views.MediaTrees;
@@ -15,4 +18,11 @@ public partial class TimelineScriptsTabView : TabItemViewBase<ITimelineScriptsTa
         InitializeComponent();
     }
     #endregion
+
+    /// <summary>Each item of the Show in sidebar menu carries its option; a click on one bubbles here.</summary>
+    private void HandleShowInSidebarClick(object sender, RoutedEventArgs e)
+    {
+        if (e.OriginalSource is FrameworkElement { Tag: MediaSidebarOptions option } && DataContext is TimelineScriptsTabViewModel model)
+            model.ShowInSidebar(option).HandleFaulted(LogAspect.View);
+    }
 }

@@ -132,6 +132,28 @@ public partial class ExtensionComposerPane : UserControl
         Model?.NewPlugin();
     }
 
+    private void HandleSaveClick(object sender, RoutedEventArgs e) => Model?.Save();
+
+    private void HandleRunClick(object sender, RoutedEventArgs e) => Model?.Run();
+
+    private void HandleClearOutputClick(object sender, RoutedEventArgs e) => Model?.ClearOutput();
+
+    private void HandleLoadSelectedClick(object sender, RoutedEventArgs e) => Model?.LoadSelected();
+
+    private void HandleExportSelectedClick(object sender, RoutedEventArgs e) => Model?.ExportSelected();
+
+    private void HandleDeleteSelectedClick(object sender, RoutedEventArgs e) => Model?.DeleteSelected();
+
+    private void HandleAddLibraryClick(object sender, RoutedEventArgs e) => Model?.AddLibrary();
+
+    private void HandleRemoveLibraryClick(object sender, RoutedEventArgs e)
+    {
+        if (LibraryList.SelectedItem is ExtensionLibraryItem library)
+            Model?.RemoveLibrary(library);
+    }
+
+    private void HandleRefreshLibrariesClick(object sender, RoutedEventArgs e) => Model?.RefreshLibraries();
+
     /// <summary>
     /// Builds the template menu from the view-model's sample catalogue, grouped by kind.
     /// </summary>

@@ -31,6 +31,10 @@ public partial class ExtensionConsolePane : UserControl
 
     private IExtensionConsoleViewModel? Model => DataContext as IExtensionConsoleViewModel;
 
+    private void HandleResetSessionClick(object sender, RoutedEventArgs e) => Model?.ResetSession();
+
+    private void HandleClearOutputClick(object sender, RoutedEventArgs e) => Model?.ClearOutput();
+
     private void HandleOutputChanged(object? sender, NotifyCollectionChangedEventArgs e)
     {
         // New output scrolls itself into view.

@@ -1,5 +1,7 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Windows;
+using OblaRo.Extensions;
+using OblaRo.Logging;
 
 namespace OblaRo.Views.Preferences;
 
@@ -14,4 +16,8 @@ public partial class AudiovisualPreferencesView : ScrollingViewBase<ViewModels.P
     {
         InitializeComponent();
     }
+
+    private ViewModels.Preferences.AudiovisualPreferencesViewModel? Model => ViewModel as ViewModels.Preferences.AudiovisualPreferencesViewModel;
+
+    private void HandlePlaybackDefaultClick(object sender, RoutedEventArgs e) => Model?.HandlePlaybackDefaultClick().HandleFaulted(LogAspect.View);
 }

@@ -1,3 +1,6 @@
+using System.Windows;
+using OblaRo.Extensions;
+using OblaRo.Logging;
 using OblaRo.Models;
 using OblaRo.ViewModels.Preferences;
 
@@ -10,6 +13,10 @@ namespace OblaRo.Views.Preferences
 		{
 			InitializeComponent();
 		}
+
+		private void HandleResetToDefaultClick(object sender, RoutedEventArgs e) => ViewModel?.ResetToDefault();
+
+		private void HandleResetAllToDefaultClick(object sender, RoutedEventArgs e) => ViewModel?.ResetAllToDefault().HandleFaulted(LogAspect.View);
 	}
 
 

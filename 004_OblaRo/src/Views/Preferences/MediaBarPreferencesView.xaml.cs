@@ -1,4 +1,7 @@
+using System.Windows;
 using System.Windows.Controls;
+using OblaRo.Extensions;
+using OblaRo.Logging;
 using OblaRo.ViewModels.Preferences;
 
 namespace OblaRo.Views.Preferences;
@@ -17,4 +20,18 @@ public partial class MediaBarPreferencesView : ScrollingViewBase<IMediaBarPrefer
     }
 
     #endregion Constructors
+
+    #region Event Handlers
+
+    private MediaBarPreferencesViewModel? Model => ViewModel as MediaBarPreferencesViewModel;
+
+    private void HandleNavigationAndSearchDefaultClick(object sender, RoutedEventArgs e) => Model?.HandleNavigationAndSearchDefaultClick().HandleFaulted(LogAspect.View);
+
+    private void HandleMediaScriptsDefaultClick(object sender, RoutedEventArgs e) => Model?.HandleMediaScriptsDefaultClick().HandleFaulted(LogAspect.View);
+
+    private void HandleNotebooksDefaultClick(object sender, RoutedEventArgs e) => Model?.HandleNotebooksDefaultClick().HandleFaulted(LogAspect.View);
+
+    private void HandleDocumentsDefaultClick(object sender, RoutedEventArgs e) => Model?.HandleDocumentsDefaultClick().HandleFaulted(LogAspect.View);
+
+    #endregion Event Handlers
 }

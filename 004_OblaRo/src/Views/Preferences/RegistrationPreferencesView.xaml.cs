@@ -1,3 +1,6 @@
+using System.Windows;
+using OblaRo.Extensions;
+using OblaRo.Logging;
 using OblaRo.ViewModels.Preferences;
 
 namespace OblaRo.Views.Preferences;
@@ -19,4 +22,14 @@ public partial class RegistrationPreferencesView : ScrollingViewBase<IRegistrati
     }
 
     #endregion Constructors
+
+    #region Event Handlers
+
+    private RegistrationPreferencesViewModel? Model => ViewModel as RegistrationPreferencesViewModel;
+
+    private void HandleFileExtensionsDefaultClick(object sender, RoutedEventArgs e) => Model?.HandleFileExtensionsDefaultClick().HandleFaulted(LogAspect.View);
+
+    private void HandleStorageLocationsDefaultClick(object sender, RoutedEventArgs e) => Model?.HandleStorageLocationsDefaultClick().HandleFaulted(LogAspect.View);
+
+    #endregion Event Handlers
 }

@@ -1,3 +1,5 @@
+using OblaRo.Drawing;
+using OblaRo.Drawing.Effects;
 using OblaRo.Extensions;
 using OblaRo.ViewModels.Presentation;
 using System;
@@ -16,6 +18,12 @@ public partial class PresentationContextualMenuView : ContextualMenuViewBase<IPr
     public PresentationContextualMenuView()
     {
         InitializeComponent();
+
+        // One item a blend mode, captioned with its name.
+        foreach (var mode in Enum.GetValues<BlendMode>())
+        {
+            BlendModeMenu.Items.Add(new MenuItem { Header = mode.ToString(), Tag = mode });
+        }
 
         Closed += HandleClosed;
     }
@@ -68,6 +76,27 @@ public partial class PresentationContextualMenuView : ContextualMenuViewBase<IPr
         // model.
         slider.Value = vm.PlaybackSpeed;
     }
+
+    private PresentationContextualMenuViewModel? Model => DataContext as PresentationContextualMenuViewModel;
+
+    /// <summary>A click on a blend mode's item bubbles here; the item carries its mode.</summary>
+    private void HandleBlendModeClick(object sender, RoutedEventArgs e)
+    {
+        if (e.OriginalSource is FrameworkElement { Tag: BlendMode mode })
+        {
+            Model?.SetBlendMode(mode);
+        }
+    }
+
+    private void HandleAddBlurEffectClick(object sender, RoutedEventArgs e) => Model?.AddEffect(new BlurEffect(10));
+
+    private void HandleAddDropShadowEffectClick(object sender, RoutedEventArgs e) => Model?.AddEffect(new DropShadowEffect());
+
+    private void HandleClearEffectsClick(object sender, RoutedEventArgs e) => Model?.ClearEffects();
+
+    private void HandleAddPointClick(object sender, RoutedEventArgs e) => Model?.AddPoint();
+
+    private void HandleRemovePointClick(object sender, RoutedEventArgs e) => Model?.RemovePoint();
 
     #endregion
 }

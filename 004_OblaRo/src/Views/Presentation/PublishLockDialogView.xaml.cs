@@ -1,3 +1,5 @@
+using OblaRo.Extensions;
+using OblaRo.Logging;
 using OblaRo.ViewModels.Presentation;
 using System.Windows;
 using System.Windows.Controls;
@@ -18,4 +20,10 @@ public partial class PublishLockDialogView : PublishLockDialogViewBase
     }
 
     #endregion
+
+    private PublishLockDialogViewModel? Model => DataContext as PublishLockDialogViewModel;
+
+    private void HandleContinueClick(object sender, RoutedEventArgs e) => Model?.Continue().HandleFaulted(LogAspect.View);
+
+    private void HandleAdmitL1AndContinueClick(object sender, RoutedEventArgs e) => Model?.AdmitL1AndContinue().HandleFaulted(LogAspect.View);
 }

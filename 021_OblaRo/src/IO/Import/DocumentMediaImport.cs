@@ -76,6 +76,7 @@ public class DocumentMediaImport : IMediaImport
 		newDoc.Id = docEntry.Id;
 		var fileName = Path.GetFileName(docEntry.RelativePath);
 		newDoc.Filename = fileName;
+		newDoc.IsFileShared = true;
 		var relPath = Path.GetDirectoryName(docEntry.RelativePath);
 		if (relPath.StartsWith(Constants.DefaultDocumentsFolder))
 		{
@@ -149,8 +150,8 @@ public class DocumentMediaImport : IMediaImport
 				newpage.Filename = Path.GetFileName(imagePageEntry.RelativePath);
 				newpage.Parent = newDoc;
 				newpage.L1Id = newDoc.AutoId;
-				newpage.RelativePath = imagePageEntry.RelativePath;
-				inBranchFiles.Add(Path.Combine(ManifestRootPath, newpage.RelativePath));
+				newpage.RelativePath = newDoc.RelativePath;
+				inBranchFiles.Add(Path.Combine(ManifestRootPath, imagePageEntry.RelativePath));
 
 				pages.Add(newpage);
 			}
@@ -321,7 +322,7 @@ public class DocumentMediaImport : IMediaImport
 
 		// Import Completed. Build list of database keys.
 		List<MediaDatabaseKey> keysImported = new();
-		foreach (var (_, _, imported, mediaId, _) in docsToAddAndKeepId.Concat(docsToAddAndIncrementId))
+		foreach (var (_, _, imported, mediaId, _) in docsToAddAndKeepId.Concat(docsToAddAndIncrementId).Where(d => !d.ImportedRecord.HasError))
 		{
 			keysImported.Add(new MediaDatabaseKey(imported.L1Media.DatabaseId, mediaId));
 

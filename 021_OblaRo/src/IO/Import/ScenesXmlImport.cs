@@ -163,9 +163,9 @@ namespace OblaRo.IO.Import
 
             foreach (var sceneDto in sceneDtos)
             {
-                // Only video and additional-source scenes carry clip records. Other attachment
+                // Only designation and additional-source scenes carry clip records. Other attachment
                 // types are skipped.
-                if (sceneDto.AttachmentType != MediaType.Video.ToString() && sceneDto.AttachmentType != MediaType.AdditionalSource.ToString())
+                if (sceneDto.AttachmentType != MediaType.Designation.ToString() && sceneDto.AttachmentType != MediaType.AdditionalSource.ToString())
                     continue;
 
                 ISegmentRecord segment = null;
@@ -511,14 +511,14 @@ namespace OblaRo.IO.Import
 
             await ImportHighlighters(scriptDto, status);
 
-            // Non-video scenes go through clip and treatment import first. Video scenes follow as
-            // designations, after the media keys include what the first pass created.
-            var importResult = await ImportClipsAndTreatments(scriptDto.ClipRecords, scriptDto.Treatments, scriptDto.Scenes.Where(c => c.AttachmentType != MediaType.Video.ToString()).ToArray(), mediaKeys, status);
+            // Non-designation scenes go through clip and treatment import first. Designation scenes follow
+            // after the media keys include what the first pass created.
+            var importResult = await ImportClipsAndTreatments(scriptDto.ClipRecords, scriptDto.Treatments, scriptDto.Scenes.Where(c => c.AttachmentType != MediaType.Designation.ToString()).ToArray(), mediaKeys, status);
 
             mediaKeys.AddRange(importResult.ImportedMediaKeys);
             ImportedMediaKeys = ImportedMediaKeys.Concat(importResult.ImportedMediaKeys);
             ImportedMedia = ImportedMedia.Concat(importResult.ImportedMedia);
-            importResult = await ImportClipRecords(scriptDto.ClipRecords, scriptDto.Treatments, scriptDto.Scenes.Where(c => c.AttachmentType == MediaType.Video.ToString()).ToArray(), mediaKeys, status);
+            importResult = await ImportClipRecords(scriptDto.ClipRecords, scriptDto.Treatments, scriptDto.Scenes.Where(c => c.AttachmentType == MediaType.Designation.ToString()).ToArray(), mediaKeys, status);
             ImportedMediaKeys = ImportedMediaKeys.Concat(importResult.ImportedMediaKeys);
             ImportedMedia = ImportedMedia.Concat(importResult.ImportedMedia);
 
@@ -724,7 +724,7 @@ namespace OblaRo.IO.Import
                     // scenes built so far are still returned.
                     var sceneAttachType = (MediaType)Enum.Parse(typeof(MediaType), dto.AttachmentType, true);
 
-                    if (sceneAttachType != MediaType.Video && scene is DesignationScene)
+                    if (sceneAttachType != MediaType.Designation && scene is DesignationScene)
                     {
                         status.Exceptions.Add(new ImportException($"Can't import non-designation media: '{dto.AttachmentMediaId}'", this));
                         continue;

@@ -254,8 +254,9 @@ public sealed class DatabaseBackupViewModel : DatabaseToolViewModelBase, IDataba
                     // has been moved at this point, so returning leaves the case as it was.
                     if (!isHealthy)
                     {
-                        var problemMessage =
-                            $"The backup \"{backup.Filename}\" can't be restored because it has problems." + Str.Nl2 +
+                        Status = $"The backup \"{backup.Filename}\" can't be restored because it has problems.";
+                        PercentComplete = 1;
+                        var problemMessage = Status + Str.Nl2 +
                             "Please choose a different backup, or perform Database First Aid on the selected backup and try again.";
                         dialog.Configure(problemMessage, "Unable to Restore");
                         dialog.Icon = MessageBoxIcon.Warning;

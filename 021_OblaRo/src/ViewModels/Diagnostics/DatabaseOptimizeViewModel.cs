@@ -152,6 +152,11 @@ namespace OblaRo.ViewModels.Diagnostics {
                 Status = "Unable to load the database. Be sure the path is set to a valid case database file.";
                 AddMessageToLog("Unable to load the database.");
             }
+            catch (DatabaseException ex) {
+
+                Status = "Unable to load the database. Be sure the path is set to a valid case database file.";
+                AddMessageToLog(ex.Message);
+            }
             finally {
                 // IsWorking is cleared in finally, so any exception, caught or not, still allows
                 // the next run.

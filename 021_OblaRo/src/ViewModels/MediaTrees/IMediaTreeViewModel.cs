@@ -15,6 +15,14 @@ namespace OblaRo.ViewModels.MediaTrees
         /// <returns>Returns awaitable task.</returns>
         Task CopySelected();
 
+        /// <summary>Copies the selected page's annotations, or pastes copied ones into the selection.</summary>
+        Task CopyAnnotations();
+        Task PasteAnnotations();
+
+        /// <summary>Copies the selected segment's clips, or pastes copied ones into the selection.</summary>
+        Task CopyClips();
+        Task PasteClips();
+
         /// <summary>
         /// Pastes the selected record from the clipboard.
         /// </summary>

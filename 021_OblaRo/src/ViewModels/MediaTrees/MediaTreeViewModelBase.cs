@@ -566,6 +566,10 @@ public abstract class MediaTreeViewModelBase<TRootData> : TreeViewModelBase<ITre
       OnPropertyChanged(nameof(CanPaste));
       OnPropertyChanged(nameof(CanPasteBeforeSelection));
       OnPropertyChanged(nameof(CanPasteAfterSelection));
+      OnPropertyChanged(nameof(CanCopyAnnotations));
+      OnPropertyChanged(nameof(CanPasteAnnotations));
+      OnPropertyChanged(nameof(CanCopyClips));
+      OnPropertyChanged(nameof(CanPasteClips));
    }
 
    protected override async Task OnCaseClosed(CaseClosedMessage msg)

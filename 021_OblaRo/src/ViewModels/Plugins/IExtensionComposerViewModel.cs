@@ -33,5 +33,7 @@ namespace OblaRo.ViewModels.Plugins
 		/// Removes a library item previously added through AddLibrary.
 		/// </summary>
 		void RemoveLibrary(ExtensionLibraryItem library);
+		void RefreshLibraries();
+		void ClearOutput();
 	}
 }

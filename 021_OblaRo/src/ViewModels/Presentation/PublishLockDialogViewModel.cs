@@ -175,8 +175,9 @@ namespace OblaRo.ViewModels.Presentation
             }
 
             {
-                var l2Type = l2Types[0].GetLabel().ToLower();
-                var l2Barcode = allPublishableL2ds[0].Barcode;
+                // With every page or segment admitted (or none among the records) both lists are empty.
+                var l2Type = l2Types.Select(t => t.GetLabel().ToLower()).FirstOrDefault();
+                var l2Barcode = allPublishableL2ds.FirstOrDefault()?.Barcode;
 
                 if (CanAdmitL2 == false)
                 {

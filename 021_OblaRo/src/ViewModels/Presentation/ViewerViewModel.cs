@@ -1,3 +1,6 @@
+using CommunityToolkit.Mvvm.Input;
+using OblaRo.Commands;
+using OblaRo.Commands.Playback;
 using OblaRo.Commands.Presentation;
 using OblaRo.Drawing;
 using OblaRo.IO;
@@ -21,6 +24,45 @@ public class ViewerViewModel : PresentationViewModelBase, IViewerViewModel
         : base(presentationContext.ViewerContent, presentationContext.ViewerHost, presentationContext)
     {
         TuningModel = CanvasContext.CreateTuningModel();
+        // The transport buttons run the playback commands on this viewer, as their hotkeys do.
+        TogglePlaybackShuttle = new AsyncRelayCommand(() => RunPlayback(CanPause ? Commands.Presentation.Pause : Commands.Presentation.Play));
+        ToggleReverse = new AsyncRelayCommand(() => RunPlayback(PlaybackState == ViewerPlaybackState.PlayingBackward
+            ? Commands.Presentation.Pause : Commands.Presentation.FastReverse));
+        ToggleMute = new RelayCommand(() => IsMuted = !IsMuted);
+        PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(SelectedPlaybackRate))
+                OnPropertyChanged(nameof(HasPlaybackRateVariance));
+            else if (e.PropertyName == nameof(CanPause))
+            {
+                OnPropertyChanged(nameof(IsPlaying));
+                OnPropertyChanged(nameof(PlaybackState));
+            }
+        };
+    }
+
+    public IAsyncRelayCommand TogglePlaybackShuttle { get; }
+
+    public IAsyncRelayCommand ToggleReverse { get; }
+
+    public IRelayCommand ToggleMute { get; }
+
+    public bool IsPlaying => CanPause;
+
+    public bool HasPlaybackRateVariance => SelectedPlaybackRate != 1f;
+
+    /// <summary>Playing backward when the driving media shuttles at a negative rate.</summary>
+    public ViewerPlaybackState PlaybackState
+        => !CanPause ? ViewerPlaybackState.Paused
+            : (Globals.HasFeature_Obsidian ? ContentHost is not null && ObsidianPlayback.GetShuttleRate(this) < 0f : Content?.Timeline?.Speed < 0f)
+                ? ViewerPlaybackState.PlayingBackward
+                : ViewerPlaybackState.Playing;
+
+    private async Task RunPlayback(ICommand<ICanvasViewModel> command)
+    {
+        await command.Execute(this);
+        OnPropertyChanged(nameof(CanPlay));
+        OnPropertyChanged(nameof(CanPause));
     }
 
     protected override ScrubPreviewSize ScrubPreviewSetting => Settings.ViewerScrubPreview;

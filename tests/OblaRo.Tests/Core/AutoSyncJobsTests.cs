@@ -1,0 +1,155 @@
+using System.Diagnostics;
+using System.Reflection;
+using Autofac;
+using OblaRo.Collections;
+using OblaRo.Data;
+using OblaRo.IO;
+using OblaRo.IO.Import;
+using OblaRo.Media;
+using OblaRo.Models;
+using OblaRo.Services;
+using OblaRo.Settings;
+using OblaRo.Tests.Media;
+using OblaRo.Threading;
+using OblaRo.ViewModels;
+using OblaRo.ViewModels.Designations;
+
+namespace OblaRo.Tests.Core;
+
+/// <summary>
+/// ProSync's auto-sync of a transcript to its spoken video, behind the licence gate (the transcript imported as
+/// ImportCommand imports it there) and the ProSync activation gate (which holds: the billing stand-in activates no
+/// deposition), from Sync &amp; Edit Transcripts: the media added, the lines selected and Start pressed. The aligner's
+/// programs are the build's stand-ins in the install folder's aligner/, ffmpeg the system's.
+/// </summary>
+public sealed class AutoSyncJobsTests : IDisposable
+{
+    /// <summary>
+    /// The shell's navigation with its message dialogs (configured by their callers or not) and a presentation that is
+    /// not showing, which also answers the open-file dialog with <see cref="OpenFile"/>.
+    /// </summary>
+    public class Navigation : UpdateJobsTests.MessageNavigation
+    {
+        public string? OpenFile;
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name == nameof(INavigationService.ShowOpenFileDialog)
+            ? Task.FromResult(new FileDialogResult(true, [OpenFile!]))
+            : method.Name == nameof(INavigationService.CreateMessageDialog) && args![0] is null ? Messages!()
+            : method.Name == "get_Presentation" ? DispatchProxy.Create(method.ReturnType, typeof(CoreApp.Quiet)) : base.Invoke(method, args);
+    }
+
+    static readonly string[] Said = ["the witness signed the lease in march", "she paid the rent on time every month"];
+    readonly Navigation _navigation = (Navigation)DispatchProxy.Create(typeof(INavigationService), typeof(Navigation));
+    readonly CoreApp _app;
+    readonly List<string> _messages = [];
+
+    public AutoSyncJobsTests()
+    {
+        _app = new CoreApp(builder =>
+        {
+            builder.Register(new[] { typeof(FFprobe).Assembly }.AsReadOnlyArray());
+            builder.RegisterType<FFmpegTests.ShellMediaProvider>().As<IMediaProvider>().As<IDrawingProvider>().As<IDocumentProvider>()
+                .As<IAudiovisualProvider>().SingleInstance();
+            foreach (var absent in new[] { typeof(IImageablePdfPage), typeof(IImageablePdfDocument), typeof(IWordDocument), typeof(Presentation.Composition.IBackgroundPresentationHost) })
+                builder.Register<object>(_ => throw new NotSupportedException(absent.Name)).As(absent).PreserveExistingDefaults();
+            // The syncher's canvas draws on screen: here it is absent.
+            foreach (var absent in new[] { typeof(Drawing.ICanvasRenderer), typeof(Presentation.Composition.IPresentationHost) })
+                builder.Register(_ => DispatchProxy.Create(absent, typeof(Examples.McpHost.ConsoleShell.Absent))).As(absent).ExternallyOwned();
+            builder.RegisterInstance((INavigationService)_navigation).ExternallyOwned();
+        });
+        _navigation.Messages = _app.Get<Func<IMessageBoxViewModel>>();
+        // The install folder: the build's folders (the aligner's among them), and the system's ffmpeg in ffmpeg/.
+        var install = Path.Combine(_app.Folder, "install");
+        Directory.CreateDirectory(Path.Combine(install, "ffmpeg"));
+        foreach (var folder in Directory.GetDirectories(AppContext.BaseDirectory))
+            Directory.CreateSymbolicLink(Path.Combine(install, Path.GetFileName(folder)), folder);
+        foreach (var program in new[] { "ffmpeg", "ffprobe" })
+            File.CreateSymbolicLink(Path.Combine(install, "ffmpeg", program), "/usr/bin/" + program);
+        ((Paths)_app.Get<IPaths>()).InstallFolder = install;
+        Directory.CreateDirectory(_app.Get<IPaths>().LogFolder);
+    }
+
+    public void Dispose() => _app.Dispose();
+
+    static void Run(string program, string arguments)
+    {
+        using var process = Process.Start(new ProcessStartInfo(program, arguments) { RedirectStandardError = true })!;
+        var errors = process.StandardError.ReadToEnd();
+        process.WaitForExit();
+        Assert.True(process.ExitCode == 0, errors);
+    }
+
+    /// <summary>
+    /// A case with a two-line transcript imported, its lines spoken in an MP4 in the case's video folder, and the
+    /// syncher open on it with that video added as its media.
+    /// </summary>
+    async Task<(ICaseContext Held, TranscriptSyncherViewModel Syncher, string Video)> Open()
+    {
+        await _app.Get<IAppSettings>().LoadDefaults();
+        _navigation.Answer = dialog => dialog is IEditTranscriptInfoViewModel info
+            ? (info.IsNonDepoTranscript = false, info.DeponentFirstName = "John", info.DeponentLastName = "Doe", DialogResult.Yes).Item4
+            : dialog is IMessageBoxViewModel message ? Shown(message) : null;
+        DialogResult Shown(IMessageBoxViewModel message) { _messages.Add(message.Message); return DialogResult.Ok; }
+        var held = await _app.OpenNewCase("Smith v Jones");
+        Assert.Empty(_messages);
+        var transcript = Path.Combine(_app.Folder, "doe.txt");
+        File.WriteAllLines(transcript, Said.Select((text, i) => $"3:{i + 1}      A.   {text}"));
+        var import = _app.Get<Func<ImportSettings, ICaseContext, IImportContext>>()(_app.Get<IAppSettings>().Import.Clone(true), held);
+        var status = new ExecutionStatus();
+        await import.Import(import.CreateImports(ImportFormat.Transcripts, new[] { transcript }.AsReadOnlyArray(), null), status);
+        Assert.False(status.HasErrors, string.Join("; ", status.Exceptions));
+
+        var video = Path.Combine(held.CasePaths.GetAbsoluteFolderPath(CaseFolder.SynchedVideos), "doe.mp4");
+        Directory.CreateDirectory(Path.GetDirectoryName(video)!);
+        var speech = Path.Combine(_app.Folder, "doe.wav");
+        Run("/usr/bin/espeak-ng", $"-w \"{speech}\" \"{string.Join(". ", Said)}.\"");
+        Run("/usr/bin/ffmpeg", $"-v error -y -f lavfi -i color=size=320x240:rate=25 -i \"{speech}\" -c:v libx264 -pix_fmt yuv420p -c:a aac -shortest \"{video}\"");
+
+        var syncher = (TranscriptSyncherViewModel)_app.Get<Func<ICaseContext, ITranscriptSyncherViewModel>>()(held);
+        var depo = Assert.Single(await held.Repository.Read(r => r.Select<Deposition>()));
+        await syncher.SetDeposition(depo);
+        _navigation.OpenFile = video;
+        await syncher.AddSegment();
+        return (held, syncher, video);
+    }
+
+    static async Task<List<TranscriptLine>> SpokenLines(ICaseContext held)
+    {
+        var depo = Assert.Single(await held.Repository.Read(r => r.Select<Deposition>()));
+        Assert.True(depo.TryGetTranscriptLines(out var lines));
+        return lines.Where(line => line.Text.Length > 0).ToList();
+    }
+
+    [Fact]
+    public async Task StartSyncingTheSelectedLinesSavesThemWithTheirTimesInTheVideo()
+    {
+        var (held, syncher, _) = await Open();
+        using var _held = held;
+        var autoSync = (AutoSyncViewModel)syncher.AutoSyncModel;
+        // The activation gate holds: the transcript is offered the store, and the try begins behind it.
+        await autoSync.Refresh();
+        Assert.Equal(AutoSyncStatus.ReadyForActivation, autoSync.Status);
+
+        syncher.SelectedTranscriptLines.SetItems(syncher.TranscriptLines.ToReadOnly());
+        await autoSync.StartSyncSelected();
+
+        var lines = await SpokenLines(held);
+        Assert.All(lines, line => Assert.True(line.IsSynced && line.VideoStart < line.VideoStop, $"{line.PageLine} {line.VideoStart}-{line.VideoStop}"));
+        Assert.All(lines.Zip(lines.Skip(1)), pair => Assert.True(pair.First.VideoStop <= pair.Second.VideoStart));
+        Assert.InRange(lines[^1].VideoStop, 2, 6);
+    }
+
+    [Fact]
+    public async Task AVideoMovedAwayAfterItWasAddedStopsTheSyncWithAWarning()
+    {
+        var (held, syncher, video) = await Open();
+        using var _held = held;
+        File.Move(video, video + ".moved");
+
+        syncher.SelectedTranscriptLines.SetItems(syncher.TranscriptLines.ToReadOnly());
+        await ((AutoSyncViewModel)syncher.AutoSyncModel).StartSyncSelected();
+
+        Assert.Equal("Media not found:" + Str.Nl2 + video, Assert.Single(_messages));
+        Assert.DoesNotContain(await SpokenLines(held), line => line.IsSynced);
+    }
+}

@@ -1,0 +1,97 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
+using Autofac;
+using OblaRo.Data;
+using OblaRo.Drawing;
+using OblaRo.Examples.McpHost;
+using OblaRo.Models;
+using OblaRo.Services;
+using OblaRo.Threading;
+using OblaRo.Transcripts;
+using OblaRo.ViewModels.Designations;
+using OblaRo.ViewModels.Presentation;
+
+namespace OblaRo.Tests.Core;
+
+/// <summary>The viewer's transport buttons and the designation editor's links grid, on the models the views bind.</summary>
+[Collection(nameof(RecordLoading))]
+public class ViewerAndLinkJobsTests
+{
+    /// <summary>The shell's presentation thread: work sent to it runs on the caller's thread.</summary>
+    sealed class ShellPresentationThread : SynchronousDispatcher, IPresentationDispatcher;
+
+    [Fact]
+    public void TheViewersMuteButtonMutesAndUnmutesAndItsRateLabelShowsForARateOtherThanOne()
+    {
+        using var app = new CoreApp(shell =>
+        {
+            shell.RegisterType<ShellPresentationThread>().As<IPresentationDispatcher>().SingleInstance();
+            // The shell's canvases and their hosts draw on screen: here they are absent.
+            foreach (var absent in new[] { typeof(ICanvasRenderer), typeof(Presentation.Composition.IPresentationHost) })
+                shell.Register(_ => DispatchProxy.Create(absent, typeof(ConsoleShell.Absent))).As(absent).ExternallyOwned();
+        });
+        var viewer = (ViewerViewModel)app.Get<IViewerViewModel>();
+        var changed = new List<string?>();
+        viewer.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+
+        viewer.ToggleMute.Execute(null);
+        Assert.True(viewer.IsMuted);
+        viewer.ToggleMute.Execute(null);
+        Assert.False(viewer.IsMuted);
+
+        Assert.False(viewer.HasPlaybackRateVariance);
+        viewer.SelectPlaybackRate(2f);
+        Assert.True(viewer.HasPlaybackRateVariance);
+        Assert.Contains(nameof(viewer.HasPlaybackRateVariance), changed);
+    }
+
+    [Fact]
+    public async Task AnExhibitIdTypedIntoANewLinksLabelCellLinksTheExhibit()
+    {
+        using var app = new CoreApp();
+        using var held = await app.OpenNewCase("Smith v Jones");
+        var (depo, lines) = await CaseJobsTests.ImportTranscript(app, held, synced: true);
+        await CaseJobsTests.Designate(app, held, depo, lines, new PageLine(7, 3), new PageLine(7, 5));
+        var exhibit = held.Repository.CreateRecord<Document>();
+        exhibit.Id = "EX1";
+        Link link;
+        using (var repo = await held.Repository.OpenReadWrite())
+        {
+            await repo.Save(exhibit);
+            await repo.InsertChild(exhibit, 0, held.Repository.CreateRecord<Page>());
+            var designation = Assert.Single(await repo.Select<Designation>());
+            // Add Link's steps: a link at the designation's first line.
+            link = await app.Get<ITranscriptToolkit>().InsertLink(designation, designation.GetDesignationLines()[0], null, false, false, false, false,
+                designation.TimeRange.Begin, repo);
+            await repo.CommitChanges();
+        }
+        // The editor's row for the link, and its Label cell's binding as the view writes it.
+        var row = app.Get<ILinkViewModel>();
+        row.Item = link;
+
+        row.GetType().GetProperty(LabelCellPath())!.SetValue(row, "EX1");
+
+        await WaitFor(() => link.Attachment is not null);
+        // An exhibit's ID links its first page, as the editor's workaround says.
+        var page = Assert.IsType<Page>(link.Attachment);
+        Assert.Equal("EX1.1", page.Barcode);
+        var saved = await held.Repository.Read(r => r.Select<Link>());
+        Assert.Equal(page.DatabaseId.ToString(), Assert.Single(saved).SourceId);
+    }
+
+    /// <summary>The path the designation editor's links grid binds its Label column to.</summary>
+    private static string LabelCellPath([CallerFilePath] string source = "")
+    {
+        var view = XDocument.Load(Path.Combine(Path.GetDirectoryName(source)!, "../../../004_OblaRo/src/Views/Designations/DesignationEditorView.xaml"));
+        var column = view.Descendants().Single(e => e.Name.LocalName == "DataGridTextColumn" && (string?)e.Attribute("Header") == "Label");
+        return Regex.Match((string)column.Attribute("Binding")!, @"\{Binding (?:Path=)?([\w.]+)").Groups[1].Value;
+    }
+
+    private static async Task WaitFor(Func<bool> condition)
+    {
+        for (var i = 0; i < 100 && !condition(); i++)
+            await Task.Delay(50);
+    }
+}
