@@ -190,6 +190,39 @@ public sealed class MediaTreeMenuJobsTests
     }
 
     [Fact]
+    public async Task ADesignationSelectedUnderItsListIsEditedFromTheMenu()
+    {
+        var (app, held, tab) = await OpenTab<IDesignationsTabViewModel>();
+        using var _ = app;
+        using var __ = held;
+        var (depo, lines) = await CaseJobsTests.ImportTranscript(app, held, synced: true);
+        await CaseJobsTests.Designate(app, held, depo, lines, new PageLine(7, 3), new PageLine(7, 11));
+        var scene = (await held.Repository.Read(r => r.Select<DesignationScene>())).Single();
+        app.Navigation.Answer = dialog =>
+        {
+            if (dialog is not AddMediaRecordViewModel edit) return null;
+            edit.ViewAttached(new object());
+            edit.ViewAppearing();
+            edit.ViewAppeared();
+            edit.EditRecord!.Name = "Doe re-direct";
+            return edit.TryClose(DialogResult.Yes).Result ? DialogResult.Yes : DialogResult.Cancel;
+        };
+
+        // The user opens the list and right-clicks the designation under it.
+        await tab.Reload(true);
+        for (var i = 0; i < 200 && !tab.TreeItems.OfType<ITreeRecordViewModel>().Any(n => n.Item is DesignationScript); i++)
+            await Task.Delay(50);
+        await tab.TreeItems.OfType<ITreeRecordViewModel>().First(n => n.Item is DesignationScript).ExpandToRecord(scene);
+        await Select(tab, scene);
+        var menu = (MediaTreeContextualMenuViewModel)tab.ContextualMenuModel!;
+        Assert.True(menu.PrepareForShow());
+        Assert.True(menu.CanEditDesignation);
+        await menu.EditSelectedDesignation();
+
+        Assert.Equal("Doe re-direct", Assert.Single(await held.Repository.Read(r => r.Select<Designation>())).Name);
+    }
+
+    [Fact]
     public async Task OverlappingDesignationsOfAListAreTrimmedFromTheMenu()
     {
         var (app, held, tab) = await OpenTab<IDesignationsTabViewModel>();

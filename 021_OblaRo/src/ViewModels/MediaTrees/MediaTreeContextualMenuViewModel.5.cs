@@ -147,9 +147,9 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
                 break;
 
             case MediaType.Scene:
-            case MediaType.DesignatedScene:
+            case MediaType.DesignationScene:
             case MediaType.TimelineScene:
-                var isDesignated = mediaType == MediaType.DesignatedScene;
+                var isDesignated = mediaType == MediaType.DesignationScene;
                 var sceneRecords = records.Cast<ISceneRecord>();
 
                 if (!isInNotebook)
