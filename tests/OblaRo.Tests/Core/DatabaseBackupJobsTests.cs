@@ -14,14 +14,6 @@ namespace OblaRo.Tests.Core;
 /// <summary>Database Tools' Backups tab, through the view model its buttons call, on the user's own case.</summary>
 public sealed class DatabaseBackupJobsTests
 {
-    /// <summary>The shell's navigation with its message dialogs (configured after they are made, too), and a presentation that isn't presenting.</summary>
-    public class BackupNavigation : UpdateJobsTests.MessageNavigation
-    {
-        protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name == "get_Presentation"
-            ? DispatchProxy.Create(typeof(IPresentationContext), typeof(CoreApp.Quiet))
-            : method.Name == nameof(INavigationService.CreateMessageDialog) && args![0] is null ? Messages!() : base.Invoke(method, args);
-    }
-
     [Fact]
     public async Task ABackupIsMadeCheckedRestoredAndDeleted()
     {
@@ -72,7 +64,7 @@ public sealed class DatabaseBackupJobsTests
     /// <summary>A case opened in the core, and its Database Tools' Backups tab as the Tools menu shows it.</summary>
     sealed class Tab : IDisposable
     {
-        public readonly BackupNavigation Navigation = (BackupNavigation)DispatchProxy.Create(typeof(INavigationService), typeof(BackupNavigation));
+        public readonly ViewActionJobsTests.UserNavigation Navigation = (ViewActionJobsTests.UserNavigation)DispatchProxy.Create(typeof(INavigationService), typeof(ViewActionJobsTests.UserNavigation));
         public CoreApp App = null!;
         public ICaseContext Held = null!;
         public DatabaseBackupViewModel Backups = null!;
