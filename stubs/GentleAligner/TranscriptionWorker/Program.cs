@@ -1,8 +1,9 @@
 // Stand-in for "OblaRo Transcription Worker", the aligner's speech decoder (a Kaldi program, not rebuilt here).
 // Run as KaldiWorker runs it, `MODEL [GRAPH]`, it speaks KaldiWorker's protocol on stdin/stdout. It recognizes no
-// speech: it answers with the words of its graph (the language processor stand-in writes them, in the text's
-// order) laid over the stretches of the pushed audio loud enough to be speech, each word taking a share of that
-// time as long as its letters.
+// speech: with its start-up graph (the whole transcript's, decoded chunk by chunk) it finds no words; with a graph
+// given by hclg-reset (the words of just the audio pushed next, the aligner's second pass) it answers with that
+// graph's words (the language processor stand-in writes them, in the text's order) laid over the stretches of the
+// pushed audio loud enough to be speech, each word taking a share of that time as long as its letters.
 using System.Globalization;
 using System.Text;
 
@@ -13,7 +14,9 @@ int rate = File.ReadLines(Path.Combine(args[0], "conf", "mfcc.conf"))
     .Where(l => l.StartsWith("--sample-frequency=", StringComparison.Ordinal))
     .Select(l => int.Parse(l["--sample-frequency=".Length..], CultureInfo.InvariantCulture)).FirstOrDefault(16000);
 
-string[] words = args.Length > 1 ? ReadGraph(args[1]) : [];
+if (args.Length > 1)
+    ReadGraph(args[1]);
+string[] words = [];
 var audio = new List<short>();
 var input = Console.OpenStandardInput();
 var output = new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false)) { NewLine = "\n", AutoFlush = true };

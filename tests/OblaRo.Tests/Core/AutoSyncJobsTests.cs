@@ -80,10 +80,11 @@ public sealed class AutoSyncJobsTests : IDisposable
     }
 
     /// <summary>
-    /// A case with a two-line transcript imported, its lines spoken in an MP4 in the case's video folder, and the
-    /// syncher open on it with that video added as its media.
+    /// A case with a transcript of the lines said imported (16 lines a page), its lines spoken in an MP4 in the case's
+    /// video folder (in one breath, or the given recording of them), and the syncher open on it with that video added
+    /// as its media.
     /// </summary>
-    async Task<(ICaseContext Held, TranscriptSyncherViewModel Syncher, string Video)> Open()
+    async Task<(ICaseContext Held, TranscriptSyncherViewModel Syncher, string Video)> Open(string[] said, string? speech = null)
     {
         await _app.Get<IAppSettings>().LoadDefaults();
         _navigation.Answer = dialog => dialog is IEditTranscriptInfoViewModel info
@@ -93,7 +94,7 @@ public sealed class AutoSyncJobsTests : IDisposable
         var held = await _app.OpenNewCase("Smith v Jones");
         Assert.Empty(_messages);
         var transcript = Path.Combine(_app.Folder, "doe.txt");
-        File.WriteAllLines(transcript, Said.Select((text, i) => $"3:{i + 1}      A.   {text}"));
+        File.WriteAllLines(transcript, said.Select((text, i) => $"{3 + i / 16}:{i % 16 + 1}      A.   {text}"));
         var import = _app.Get<Func<ImportSettings, ICaseContext, IImportContext>>()(_app.Get<IAppSettings>().Import.Clone(true), held);
         var status = new ExecutionStatus();
         await import.Import(import.CreateImports(ImportFormat.Transcripts, new[] { transcript }.AsReadOnlyArray(), null), status);
@@ -101,8 +102,8 @@ public sealed class AutoSyncJobsTests : IDisposable
 
         var video = Path.Combine(held.CasePaths.GetAbsoluteFolderPath(CaseFolder.SynchedVideos), "doe.mp4");
         Directory.CreateDirectory(Path.GetDirectoryName(video)!);
-        var speech = Path.Combine(_app.Folder, "doe.wav");
-        Run("/usr/bin/espeak-ng", $"-w \"{speech}\" \"{string.Join(". ", Said)}.\"");
+        if (speech is null)
+            Run("/usr/bin/espeak-ng", $"-w \"{speech = Path.Combine(_app.Folder, "doe.wav")}\" \"{string.Join(". ", said)}.\"");
         Run("/usr/bin/ffmpeg", $"-v error -y -f lavfi -i color=size=320x240:rate=25 -i \"{speech}\" -c:v libx264 -pix_fmt yuv420p -c:a aac -shortest \"{video}\"");
 
         var syncher = (TranscriptSyncherViewModel)_app.Get<Func<ICaseContext, ITranscriptSyncherViewModel>>()(held);
@@ -123,7 +124,7 @@ public sealed class AutoSyncJobsTests : IDisposable
     [Fact]
     public async Task StartSyncingTheSelectedLinesSavesThemWithTheirTimesInTheVideo()
     {
-        var (held, syncher, _) = await Open();
+        var (held, syncher, _) = await Open(Said);
         using var _held = held;
         var autoSync = (AutoSyncViewModel)syncher.AutoSyncModel;
         // The activation gate holds: the transcript is offered the store, and the try begins behind it.
@@ -139,10 +140,53 @@ public sealed class AutoSyncJobsTests : IDisposable
         Assert.InRange(lines[^1].VideoStop, 2, 6);
     }
 
+    /// <summary>
+    /// A recording of 86 s over two pages, five of the aligner's 20 s chunks: each line is spoken alone, after a second
+    /// of silence, so it is known where each begins.
+    /// </summary>
+    [Fact]
+    public async Task ARecordingLongerThanAChunkHasEachLineSyncedWhereItIsSpoken()
+    {
+        string[] said = ["please state your full name for the record", "my name is john doe", "where do you live",
+            "i live on the north side of town", "how long have you lived there", "about twelve years now",
+            "do you know the defendant", "yes we worked together at the bank", "when did you first meet him",
+            "in the summer after i finished school", "did you sign the lease", "i signed it in march",
+            "who else was in the room", "his brother and a lawyer from the city", "what did the lawyer tell you",
+            "that the rent was due on the first of each month", "did you pay the rent on time", "every month until the fire",
+            "tell us about the fire", "it started in the kitchen late at night", "was anyone hurt",
+            "no but the whole floor was lost", "what happened after that", "we moved out and asked for our money back",
+            "did they pay you back", "only half of it", "did you call the police", "yes the next morning",
+            "what did they find", "a candle left on the table", "whose candle was it", "i do not know"];
+        var speech = Path.Combine(_app.Folder, "doe.wav");
+        var pcm = new List<byte>();
+        var starts = new List<double>();
+        foreach (var line in said)
+        {
+            Run("/usr/bin/espeak-ng", $"-w \"{speech}\" \"{line}\"");
+            pcm.AddRange(new byte[2 * 22050]);
+            starts.Add(pcm.Count / 2 / 22050.0);
+            pcm.AddRange(File.ReadAllBytes(speech)[44..]);
+        }
+
+        File.WriteAllBytes(speech + ".raw", pcm.ToArray());
+        Run("/usr/bin/ffmpeg", $"-v error -y -f s16le -ar 22050 -ac 1 -i \"{speech}.raw\" \"{speech}\"");
+        var (held, syncher, _) = await Open(said, speech);
+        using var _held = held;
+
+        syncher.SelectedTranscriptLines.SetItems(syncher.TranscriptLines.ToReadOnly());
+        await ((AutoSyncViewModel)syncher.AutoSyncModel).StartSyncSelected();
+
+        var lines = await SpokenLines(held);
+        Assert.Equal(said.Length, lines.Count);
+        Assert.All(lines.Zip(starts), pair => Assert.True(pair.First.IsSynced && Math.Abs(pair.First.VideoStart - pair.Second) <= 5,
+            $"{pair.First.PageLine} at {pair.First.VideoStart:0.0} s, spoken at {pair.Second:0.0} s"));
+        Assert.All(lines.Zip(lines.Skip(1)), pair => Assert.True(pair.First.VideoStop <= pair.Second.VideoStart));
+    }
+
     [Fact]
     public async Task AVideoMovedAwayAfterItWasAddedStopsTheSyncWithAWarning()
     {
-        var (held, syncher, video) = await Open();
+        var (held, syncher, video) = await Open(Said);
         using var _held = held;
         File.Move(video, video + ".moved");
 
