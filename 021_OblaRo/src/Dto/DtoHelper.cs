@@ -152,7 +152,7 @@ public static class DtoHelper
         }
         else
         {
-            transcript.Deponent = TranscriptToolkit.JoinName(transcriptInfo?.DeponentFirstName, transcriptInfo?.DeponentLastName);
+            transcript.Deponent = TranscriptToolkit.JoinName(transcriptInfo?.DeponentFirstName, transcriptInfo?.DeponentLastName, true);
 
             if (depo.Attributes?.IsNonDepoTranscript == true)
                 depo.Attributes.IsNonDepoTranscript = false;

@@ -206,7 +206,7 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
 
         var formatted = format!;
 
-        var nameParts = SplitToFirstLastName(transcript.Deponent ?? string.Empty);
+        var nameParts = SplitToFirstLastName(transcript.Deponent ?? string.Empty, true);
         var first = nameParts[0];
         var last = nameParts[1];
         var firstInitial = first.Length > 0 ? first[..1] : string.Empty;

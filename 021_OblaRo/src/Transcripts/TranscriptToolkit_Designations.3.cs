@@ -40,7 +40,7 @@ public partial class TranscriptToolkit
 
             // The name is the deponent's initials joined to the first page-line of the first
             // designation's limit; a null deponent falls back to an empty string.
-            var name = $"{TranscriptToolkit.GetLastFirstInitials(transcript.Deponent ?? string.Empty)}-{limit.FirstPgLn}";
+            var name = $"{TranscriptToolkit.GetLastFirstInitials(transcript.Deponent ?? string.Empty, null, true)}-{limit.FirstPgLn}";
             using (var repo = await @case.Repository.OpenReadWrite())
             {
                 // Swaps the name for the first free id in the repository, so two scripts made from

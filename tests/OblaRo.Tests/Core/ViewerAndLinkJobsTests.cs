@@ -3,6 +3,7 @@ using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Autofac;
+using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Drawing;
 using OblaRo.Examples.McpHost;
@@ -15,7 +16,8 @@ using OblaRo.ViewModels.Presentation;
 
 namespace OblaRo.Tests.Core;
 
-/// <summary>The viewer's transport buttons and the designation editor's links grid, on the models the views bind.</summary>
+/// <summary>The viewer's transport buttons, the designation editor's links grid and the transcript viewer's citation and new
+/// list, on the models the views bind.</summary>
 [Collection(nameof(RecordLoading))]
 public class ViewerAndLinkJobsTests
 {
@@ -79,6 +81,34 @@ public class ViewerAndLinkJobsTests
         Assert.Equal("EX1.1", page.Barcode);
         var saved = await held.Repository.Read(r => r.Select<Link>());
         Assert.Equal(page.DatabaseId.ToString(), Assert.Single(saved).SourceId);
+    }
+
+    [Fact]
+    public async Task TheTranscriptViewerCitesJohnDoeAsJDoeAndNamesAListMadeFromHisLinesDJ()
+    {
+        // The shell's navigation with its Media Bar, which the viewer reads its selection from, answering as the app's own does.
+        var navigation = (PluginSamplesTests.SelectingNavigation)DispatchProxy.Create(typeof(INavigationService), typeof(PluginSamplesTests.SelectingNavigation));
+        using var app = new CoreApp(shell =>
+        {
+            shell.RegisterInstance((INavigationService)navigation).ExternallyOwned();
+            shell.RegisterType<DiagnosticsDialogJobsTests.ShellClipboard>().As<IClipboard>().SingleInstance();
+        });
+        navigation.Answer = dialog => app.Navigation.Answer?.Invoke(dialog);
+        using var held = await app.OpenNewCase("Smith v Jones");
+        await CaseJobsTests.ImportTranscript(app, held, synced: true);
+        // The viewer shown: it loads the case's deposition on its own thread; the user selects 7:3 to 7:5.
+        var viewer = (TranscriptViewerViewModel)app.Get<ITranscriptViewerViewModel>();
+        viewer.ViewAttached(new object());
+        viewer.ViewAppearing();
+        viewer.ViewAppeared();
+        await WaitFor(() => viewer.TranscriptLines.Count > 0);
+        viewer.SelectedTranscriptLines.SetItems(viewer.TranscriptLines.Where(l => l.Item.Page == 7 && l.Item.Line is >= 3 and <= 5).ToReadOnly());
+
+        viewer.CopyCitation();
+        await viewer.CreateDesignationListFromSelection();
+
+        Assert.EndsWith(" J Doe Dep. Tr. 7:3-7:5", ((DiagnosticsDialogJobsTests.ShellClipboard)app.Get<IClipboard>()).Text);
+        Assert.Equal("DJ-703", Assert.Single(await held.Repository.Read(r => r.Select<DesignationScript>())).Id);
     }
 
     /// <summary>The path the designation editor's links grid binds its Label column to.</summary>

@@ -75,7 +75,7 @@ public class TranscriptsSanctionExport : FileBase, IExportToFile
         if (Record.Transcript is { } transcript)
         {
             // When this returns null, both name columns stay empty.
-            var nameParts = TranscriptToolkit.SplitToFirstLastName(transcript.Deponent);
+            var nameParts = TranscriptToolkit.SplitToFirstLastName(transcript.Deponent, true);
             string first = string.Empty, last = string.Empty, barcode = Record.Barcode ?? string.Empty;
 
             if (nameParts is not null)

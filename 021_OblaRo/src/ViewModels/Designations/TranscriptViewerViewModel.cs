@@ -551,7 +551,7 @@ public class TranscriptViewerViewModel
         }
         else
         {
-            var deponentName = TranscriptToolkit.GetFirstInitialLastName(transcript.Deponent);
+            var deponentName = TranscriptToolkit.GetFirstInitialLastName(transcript.Deponent, true);
             depositionDateText += $" {deponentName} Dep. Tr. {startingPageLine}-{endingPageLine}";
         }
 
@@ -924,7 +924,7 @@ public class TranscriptViewerViewModel
         using (caseContext)
         {
             var transcript = deposition.Transcript;
-            var firstLastInitials = TranscriptToolkit.GetLastFirstInitials(transcript.Deponent);
+            var firstLastInitials = TranscriptToolkit.GetLastFirstInitials(transcript.Deponent, null, true);
             var minPageLine = lines.Min(l => l.Item.PageLine);
             // The id is the deponent's last-first initials, a hyphen, then the first selected
             // PgLn.
@@ -955,7 +955,7 @@ public class TranscriptViewerViewModel
         {
             // Prompt only if no id was provided.
             var transcript = deposition.Transcript;
-            var firstLastInitials = TranscriptToolkit.GetLastFirstInitials(transcript.Deponent);
+            var firstLastInitials = TranscriptToolkit.GetLastFirstInitials(transcript.Deponent, null, true);
             var minPageLine = lines.Min(l => l.Item.PageLine);
             script.Id = $"{firstLastInitials}-{minPageLine.PgLn}";
 
