@@ -158,11 +158,11 @@ public class CaseJobsTests
     }
 
     /// <summary>The steps ExportCommand takes behind its licence gate once its dialog is answered; gives the files written.</summary>
-    internal static async Task<string[]> Export(CoreApp app, ICaseContext held, ExportFormat format, IRecord record)
+    internal static async Task<string[]> Export(CoreApp app, ICaseContext held, ExportFormat format, params IRecord[] records)
     {
         var export = app.Get<Func<ExportSettings, ICaseContext, IExportContext>>()(app.Get<IAppSettings>().Export.Clone(true), held);
         var status = new ExecutionStatus();
-        await export.Export(await export.CreateExports(format, record.AsReadOnlyArrayOf()), status);
+        await export.Export(await export.CreateExports(format, records.AsReadOnlyArray()), status);
         Assert.False(status.HasErrors, string.Join("; ", status.Exceptions));
         return Directory.GetFiles(held.CasePaths.ExportsFolder);
     }

@@ -18,7 +18,8 @@ namespace OblaRo.Tests.Core;
 
 /// <summary>
 /// Image, PowerPoint and media-file export of a document and its pages, as the export commands run them behind their
-/// licence gate once their dialogs are answered; and Replace for a designations text file.
+/// licence gate once their dialogs are answered; Replace for a designations text file; a transcript as text and as Sanction,
+/// and designation lists as one text map.
 /// </summary>
 public class ExportJobsTests
 {
@@ -134,6 +135,53 @@ public class ExportJobsTests
         var again = File.ReadAllText(Assert.Single(await CaseJobsTests.Export(app, held, ExportFormat.DesignationScriptsAsText, script)));
 
         Assert.Equal(first, again);
+    }
+
+    /// <summary>The shell's Jet writer (020, Windows only) as far as the Sanction export uses it: it keeps the tables it is handed.</summary>
+    sealed class ShellMdbWriter : IMdbWriter
+    {
+        public readonly List<MdbTableData> Tables = [];
+        public Task Write(string templateMdbPath, string outputMdbPath, IReadOnlyList<MdbTableData> tables, CancellationToken token = default)
+        {
+            Tables.AddRange(tables);
+            return Task.CompletedTask;
+        }
+    }
+
+    [Fact]
+    public async Task ATranscriptFromPageSevenExportsAsTextFromThatPagesHeaderAndAsSanctionWithTheDeponentsFirstAndLastName()
+    {
+        var mdb = new ShellMdbWriter();
+        using var app = new CoreApp(shell => shell.RegisterInstance(mdb).As<IMdbWriter>());
+        await app.Get<IAppSettings>().LoadDefaults();
+        using var held = await app.OpenNewCase("Smith v Jones");
+        var (depo, _) = await CaseJobsTests.ImportTranscript(app, held, synced: true);
+
+        // The media tree menu's Export Transcript as Text, then as Sanction.
+        var text = File.ReadAllLines(Assert.Single(await CaseJobsTests.Export(app, held, ExportFormat.TranscriptsAsText, depo)));
+        await CaseJobsTests.Export(app, held, ExportFormat.TranscriptsAsSanction, depo);
+
+        Assert.Equal(new string(' ', 72) + "7", text[0]);
+        var info = mdb.Tables.Single(t => t.TableName == "Info");
+        var row = info.ColumnNames.Zip(info.Rows.Single()).ToDictionary(c => c.First, c => c.Second);
+        Assert.Equal(("John", "Doe"), (row["FirstName"], row["LastName"]));
+    }
+
+    [Fact]
+    public async Task TwoDesignationListsExportAsOneTextMapUnderOneHeader()
+    {
+        using var app = new CoreApp();
+        using var held = await app.OpenNewCase("Smith v Jones");
+        var (depo, lines) = await CaseJobsTests.ImportTranscript(app, held);
+        var first = await CaseJobsTests.Designate(app, held, depo, lines, new PageLine(7, 3), new PageLine(7, 5));
+        var second = await CaseJobsTests.Designate(app, held, depo, lines, new PageLine(7, 10), new PageLine(7, 12));
+        // The user exports both lists into one file.
+        app.Get<IAppSettings>().Export.OutputSingleFile = true;
+
+        var map = File.ReadAllLines(Assert.Single(await CaseJobsTests.Export(app, held, ExportFormat.DesignationScriptsAsTextMap, first, second)));
+
+        Assert.Equal("Deponent,Page,Line,Page,Line,Notes,Linked Issues", map[0]);
+        Assert.Equal(["7,3,7,5", "7,10,7,12"], map[1..].Select(l => string.Join(",", l.Split(',')[1..5])));
     }
 
     /// <summary>A document of two page images: the document record as the registrar makes one, its pages added as the media bar adds pages.</summary>

@@ -236,8 +236,10 @@ public class ScenesTextMapExport : TextExport<IMediaRecord>
         FileManager.EnsureFolder(System.IO.Path.GetDirectoryName(Path)!);
 
         using StreamWriter writer = new(Path, true);
-        // The file is opened for append, so the header follows any existing content.
-        writer.WriteLine(String.Join(",", headerFunctions));
+        // The file is opened for append: the header is written only at its start, so the scenes export that
+        // follows the scripts' in one file adds its rows without one.
+        if (writer.BaseStream.Length == 0)
+            writer.WriteLine(String.Join(",", headerFunctions));
 
         foreach (var scene in scenes)
         {

@@ -51,7 +51,7 @@ public class TranscriptsTextExport(IReadOnlyArray<Deposition> records, string ou
                         page = linePage;
 
                         // New page
-                        if (linePage != 1)
+                        if (linePage != transcriptLines[0].Page)
                         {
                             // -- Add Footer ------------------
                             writer.WriteLine();
