@@ -42,6 +42,28 @@ public abstract class ContextualMenuViewBase<TViewModel>
 	{
 	}
 
+	/// <summary>
+	/// Each opening prepares the menu's view model while no view holds it (the binding attached it
+	/// before the menu opened, so it is detached for the call and attached again); a menu its view
+	/// model refuses closes before its items are shown.
+	/// </summary>
+	protected override void OnOpened(RoutedEventArgs e)
+	{
+		if (ViewModel is IContextualMenuViewModel menu)
+		{
+			ViewHelper.UnbindViewModel(menu, this);
+			bool show = menu.PrepareForShow();
+			ViewHelper.BindViewModel(menu, this);
+			if (!show)
+			{
+				IsOpen = false;
+				return;
+			}
+		}
+
+		base.OnOpened(e);
+	}
+
 	#region IWpfView implementation
 
 	IViewModel IView.ViewModel

@@ -49,6 +49,12 @@ public sealed class MediaTreeMenuJobsTests
     {
         var app = new CoreApp(builder => { builder.Register<IFilesystemItem>((_, _) => throw new NotSupportedException()); shell?.Invoke(builder); });
         var held = await app.OpenNewCase("Smith v Jones");
+        return (app, held, Show<T>(app));
+    }
+
+    /// <summary>Another tab of the media bar shown and opened.</summary>
+    internal static T Show<T>(CoreApp app) where T : IMediaTreeViewModel
+    {
         var tab = app.Get<T>();
         tab.ViewAttached(new object());
         tab.ViewAppearing();
@@ -56,7 +62,7 @@ public sealed class MediaTreeMenuJobsTests
         // The right-clicks below load the tree; a load of its own, started as it opens, would race them.
         tab.AutoLoad = false;
         tab.IsOpened = true;
-        return (app, held, tab);
+        return tab;
     }
 
     /// <summary>The tree's right-click menu as it opens on the records the user selected.</summary>
@@ -164,12 +170,7 @@ public sealed class MediaTreeMenuJobsTests
             await repo.Update(from.AsReadOnlyArrayOf<IRecord>());
             await repo.CommitChanges();
         }
-        var tab = app.Get<IDocumentsTabViewModel>();
-        tab.ViewAttached(new object());
-        tab.ViewAppearing();
-        tab.ViewAppeared();
-        tab.AutoLoad = false;
-        tab.IsOpened = true;
+        var tab = Show<IDocumentsTabViewModel>(app);
 
         // The user opens both documents and right-clicks a page of each in turn.
         await tab.Reload(true);
@@ -297,5 +298,62 @@ public sealed class MediaTreeMenuJobsTests
 
         Assert.Equal(2, delete.Asked!.Records!.Count);
         Assert.Equal(1, (await Notebooks(held)).Single().ChildCount);
+    }
+
+    [Fact]
+    public async Task ADepositionOpensItsMenuAndAListGetsADesignationListOrMediaScriptAddedFromIt()
+    {
+        var (app, held, transcripts) = await OpenTab<ITranscriptsTabViewModel>();
+        using var _ = app;
+        using var __ = held;
+        var (depo, lines) = await CaseJobsTests.ImportTranscript(app, held, synced: true);
+        var designations = await CaseJobsTests.Designate(app, held, depo, lines, new PageLine(7, 3), new PageLine(7, 11));
+        var media = held.Repository.CreateRecord<MediaScript>();
+        (media.Id, media.Name) = ("MS1", "Openings");
+        await held.Repository.Write(w => w.Save(media));
+
+        app.Navigation.Answer = dialog => dialog is IEditRecordViewModel ? DialogResult.Yes : null;
+
+        Assert.True((await RightClick(transcripts, depo)).IsDeposition);
+        var menu = await RightClick(Show<IDesignationsTabViewModel>(app), designations);
+        Assert.True(menu.HasDesignationScriptOptions && menu.CanAddDesignationScript);
+        await menu.AddDesignationScriptToSelected();
+        menu = await RightClick(Show<IMediaScriptsTabViewModel>(app), media);
+        Assert.True(menu.HasMediaScriptOptions && menu.CanAddMediaScript);
+        await menu.AddMediaScriptToSelected();
+
+        Assert.Equal(2, (await held.Repository.Read(r => r.Select<DesignationScript>())).Count);
+        Assert.Equal(2, (await held.Repository.Read(r => r.Select<MediaScript>())).Count);
+    }
+
+    [Fact]
+    public async Task AHighlighterChosenInAListsMenuIsSavedWhenTheMenuCloses()
+    {
+        var (app, held, tab) = await OpenTab<IDesignationsTabViewModel>();
+        using var _ = app;
+        using var __ = held;
+        var (depo, lines) = await CaseJobsTests.ImportTranscript(app, held, synced: true);
+        var script = await CaseJobsTests.Designate(app, held, depo, lines, new PageLine(7, 3), new PageLine(7, 11));
+        var other = app.Get<ITranscriptToolkit>().Highlighters[1];
+
+        // The menu's view: it opens prepared, shows, the user checks another highlighter, and it closes.
+        var menu = await RightClick(tab, script);
+        menu.ViewAttached(new object());
+        menu.ViewAppearing();
+        menu.ViewAppeared();
+        menu.Highlighters.Single(h => h.Value.Id == other.Id).IsSelected = true;
+        menu.ViewDisappearing();
+        menu.ViewDisappeared();
+
+        // The menu saves as it closes, on its own thread.
+        Task<int> Saved() => held.Repository.Read(async r =>
+        {
+            var designation = (await r.Select<Designation>()).Single();
+            await r.LoadAssociatedRecords(designation.AsReadOnlyArrayOf<IRecord>());
+            return designation.Limit!.HighlighterId;
+        });
+        for (var i = 0; i < 100 && await Saved() != other.Id; i++)
+            await Task.Delay(50);
+        Assert.Equal(other.Id, await Saved());
     }
 }

@@ -101,7 +101,7 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
                 break;
             }
 
-            case MediaType.AudiovisualClip:
+            case MediaType.Clip:
                 CanInsertClips = true;
                 CanOptimizeVideo = false;
                 CanOptimizeAudio = false;
@@ -111,9 +111,9 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
                 CanPasteZoom = _zoomClipboard.HasZoom;
                 break;
 
-            case MediaType.Deposition:
-            case MediaType.Statement:
-            case MediaType.VariousScript:
+            case MediaType.MediaScript:
+            case MediaType.TimelineScript:
+            case MediaType.DesignationScript:
                 var scenes = records
                     .Cast<IScriptRecord>()
                     .SelectMany(d => d.Children.ToReadOnly<ISceneRecord>())
@@ -124,7 +124,7 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
                     .WhereNotNull()
                     .ToReadOnly();
                 
-                var isDesignation = mediaType == MediaType.VariousScript;
+                var isDesignation = mediaType == MediaType.DesignationScript;
                 // Counts match only when every scene has a Designation attachment. Zero scenes
                 // count as converted.
                 var isConverted = isDesignation || scenes.Count == attachments.Count;
@@ -136,9 +136,9 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
                 HasDesignationOptions = isDesignation;
                 CanAddVarious = true;
 
-                CanAddDesignationScript = !isInNotebook && mediaType == MediaType.VariousScript;
-                CanAddMediaScript = !isInNotebook && mediaType == MediaType.Deposition;
-                CanAddTimelineScript = !isInNotebook && mediaType == MediaType.Statement;
+                CanAddDesignationScript = !isInNotebook && mediaType == MediaType.DesignationScript;
+                CanAddMediaScript = !isInNotebook && mediaType == MediaType.MediaScript;
+                CanAddTimelineScript = !isInNotebook && mediaType == MediaType.TimelineScript;
                 CanPublishAsText = records.Count == 1 & isConverted;
                 CanAutoAdvance = true;
 
@@ -146,7 +146,7 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
                 PrepareDesignationOptions(attachments.Select(a => a as Designation).WhereNotNull());
                 break;
 
-            case MediaType.Scene:
+            case MediaType.MediaScene:
             case MediaType.DesignationScene:
             case MediaType.TimelineScene:
                 var isDesignated = mediaType == MediaType.DesignationScene;

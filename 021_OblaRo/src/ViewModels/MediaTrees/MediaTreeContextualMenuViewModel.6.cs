@@ -437,7 +437,7 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
 		=> SelectedMediaType == MediaType.Treatment;
 
 	public bool IsAudiovisual
-		=> SelectedMediaType == MediaType.Media;
+		=> SelectedMediaType == MediaType.Audiovisual;
 
 	public bool IsAudiovisualSegment
 		=> SelectedMediaType == MediaType.AudiovisualSegment;
@@ -462,10 +462,10 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
 	/// IsMediaOrTimelineScript and IsMediaOrTimelineScene follow from this.
 	/// </summary>
 	public bool IsTimelineScript
-		=> SelectedMediaType == MediaType.Timeline && Globals.HasFeature_Timelines;
+		=> SelectedMediaType == MediaType.TimelineScript && Globals.HasFeature_Timelines;
 
 	public bool IsTimelineScene
-		=> SelectedMediaType == MediaType.TimelineEvent && Globals.HasFeature_Timelines;
+		=> SelectedMediaType == MediaType.TimelineScene && Globals.HasFeature_Timelines;
 
 	public bool IsPage
 		=> SelectedMediaType == MediaType.Page;
@@ -861,7 +861,7 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
 		return mediaType switch
 		{
 			MediaType.Document or
-			MediaType.Media or
+			MediaType.Audiovisual or
 			MediaType.MediaScript or
 			MediaType.Page or
 			MediaType.AudiovisualSegment or
@@ -870,8 +870,8 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
 			MediaType.DepositionAnnotation or
 			MediaType.DesignationScript or
 			MediaType.DesignationScene or
-			MediaType.Timeline or
-			MediaType.TimelineEvent => true,
+			MediaType.TimelineScript or
+			MediaType.TimelineScene => true,
 			_ => false,
 		};
 	}
