@@ -356,4 +356,106 @@ public sealed class MediaTreeMenuJobsTests
             await Task.Delay(50);
         Assert.Equal(other.Id, await Saved());
     }
+
+    /// <summary>The document items' commands, run behind their licence gate with the parameter the items pass.</summary>
+    private sealed class Admit(ICommandContext c) : MarkMediaAsAdmittedCommand(c)
+    {
+        public Task<CommandResult> Run(IRecordCommandParameter p, ICaseContext h) => ExecuteOverride(p, h, new ExecutionStatus());
+    }
+
+    private sealed class Unadmit(ICommandContext c) : UnmarkMediaAsAdmittedCommand(c)
+    {
+        public Task<CommandResult> Run(IRecordCommandParameter p, ICaseContext h) => ExecuteOverride(p, h, new ExecutionStatus());
+    }
+
+    private sealed class Bates(Func<IAddBatesNumbersViewModel> dialog, IBatesNumberingService bates, ICommandContext c) : AddBatesNumbersCommand(dialog, bates, c)
+    {
+        public Task<CommandResult> Run(IRecordCommandParameter p, ICaseContext h) => ExecuteOverride(p, h, new ExecutionStatus());
+    }
+
+    private sealed class Optimize(Func<IOptimizeMediaViewModel> dialog, Func<IPdfOptimizer> optimizer, IMediaContext media, ICommandContext c) : OptimizeMediaCommand(dialog, optimizer, media, c)
+    {
+        public async Task<CommandResult> Run(IRecordCommandParameter p, ICaseContext h)
+        {
+            // A file it could not optimize is reported in the status, and the command still completes.
+            var status = new ExecutionStatus();
+            var result = await ExecuteOverride(p, h, status);
+            Assert.False(status.HasErrors, string.Join("; ", status.Exceptions));
+            return result;
+        }
+    }
+
+    [Fact]
+    public async Task ADocumentIsMarkedAdmittedAndUnmarkedBatesNumberedAndOptimizedFromTheMenu()
+    {
+        // The optimizer unloads the file from a presentation that shows nothing.
+        var navigation = (RecordEditJobsTests.FileNavigation)System.Reflection.DispatchProxy.Create(typeof(INavigationService), typeof(RecordEditJobsTests.FileNavigation));
+        using var app = await RecordLoadingTests.MediaApp(b =>
+        {
+            b.Register<IFilesystemItem>((_, _) => throw new NotSupportedException());
+            b.RegisterInstance((INavigationService)navigation).ExternallyOwned();
+            foreach (var command in new[] { typeof(Admit), typeof(Unadmit), typeof(Bates), typeof(Optimize) })
+                b.RegisterType(command);
+        });
+        navigation.Answer = dialog => app.Navigation.Answer?.Invoke(dialog);
+        navigation.Messages = app.Get<Func<IMessageBoxViewModel>>();
+        using var held = await app.OpenNewCase("Smith v Jones");
+        Assert.True((await RecordLoadingTests.AddMediaToNotebooks(app, held, RecordLoadingTests.MakeMedia(app))).IsCompleted);
+        var qpdf = Directory.CreateDirectory(Path.Combine(((Paths)app.Get<IPaths>()).InstallFolder, "qpdf-" + Globals.Platform.Runtime.GetArchitectureName())).FullName;
+        File.CreateSymbolicLink(Path.Combine(qpdf, "qpdf"), "/usr/bin/qpdf");
+        app.Navigation.Answer = dialog => dialog is AddBatesNumbersViewModel bates ? RecordEditJobsTests.Accept(bates, () => bates.FirstBatesNumber = "SMITH000001")
+            : dialog is IOptimizeMediaViewModel ? DialogResult.Yes : null;
+        var contract = (await held.Repository.Read(r => r.Select<Document>())).Single(d => d.Id == "Contract");
+        var tab = Show<IDocumentsTabViewModel>(app);
+        Task<Document> Read() => held.Repository.Read(async r => (await r.Select<Document>()).Single(d => d.Id == "Contract"));
+
+        var menu = await RightClick(tab, contract);
+        Assert.True(menu.CanMarkAsAdmitted && menu.CanAddBatesNumbers && menu.CanOptimizePdf);
+        // The admitted commands end as Cancelled whatever they did; what they saved is read back.
+        await app.Get<Admit>().Run(menu.RecordCommandParameter, held);
+        Assert.True((await Read()).IsAdmitted);
+        menu = await RightClick(tab, contract);
+        Assert.True(menu.CanUnmarkAsAdmitted);
+        await app.Get<Unadmit>().Run(menu.RecordCommandParameter, held);
+        Assert.False((await Read()).IsAdmitted);
+        Assert.True((await app.Get<Bates>().Run(menu.RecordCommandParameter, held)).IsCompleted);
+        Assert.True((await app.Get<Optimize>().Run(menu.RecordCommandParameter, held)).IsCompleted);
+
+        var pages = (await held.Repository.Read(r => r.Select<Page>())).Where(p => p.MediaId.ToString().StartsWith("Contract."));
+        Assert.Equal(["SMITH000001", "SMITH000002"], pages.Select(p => p.BatesNumber).Order());
+        Assert.Contains("/Linearized", File.ReadAllText(contract.GetAbsoluteFilePath())[..1000]);
+    }
+
+    [Fact]
+    public async Task AVideoOpensItsMenuWithItsOptionsAndItsClipIsEditedFromIt()
+    {
+        using var app = await RecordLoadingTests.MediaApp(b => b.Register<IFilesystemItem>((_, _) => throw new NotSupportedException()));
+        using var held = await app.OpenNewCase("Smith v Jones");
+        Assert.True((await RecordLoadingTests.AddMediaToNotebooks(app, held, RecordLoadingTests.MakeMedia(app))).IsCompleted);
+        var video = (await held.Repository.Read(r => r.Select<Audiovisual>())).Single(v => v.Id == "Scene");
+        var clip = held.Repository.CreateRecord<Clip>();
+        clip.Name = "Intro";
+        using (var repo = await held.Repository.OpenReadWrite())
+        {
+            await repo.InsertChild((await video.GetChildren(repo)).Single(), 0, clip);
+            await repo.CommitChanges();
+        }
+        app.Navigation.Answer = dialog =>
+        {
+            if (dialog is not AddMediaRecordViewModel edit) return null;
+            return RecordEditJobsTests.Accept(edit, () => edit.EditRecord!.Name = "Opening");
+        };
+        var tab = Show<IAudiovisualsTabViewModel>(app);
+
+        var menu = await RightClick(tab, video);
+        Assert.True(menu.IsAudiovisual && menu.CanAddToNotebook);
+        // The user opens the video and right-clicks the clip under its segment.
+        await tab.TreeItems.OfType<ITreeRecordViewModel>().First(n => n.Item is Audiovisual a && a.Id == "Scene").ExpandToRecord(clip);
+        await Select(tab, clip);
+        Assert.True(menu.PrepareForShow());
+        Assert.True(menu.CanEditClip);
+        await menu.EditSelectedClip();
+
+        Assert.Equal("Opening", (await held.Repository.Read(r => r.Select<Clip>())).Single().Name);
+    }
 }
