@@ -164,8 +164,10 @@ public abstract class CaseRecord<TOwner, TChild> : CaseRecord<TOwner>, IParentRe
   /// <inheritdoc />
   public async Task<IReadOnlyArray<TChild>> GetChildren(IRepositoryReadContext repo, Boolean doNotUseChildCollection = false) {
     if (doNotUseChildCollection) {
-      // This reads straight from the repository and neither fills nor touches Children.
+      // This reads straight from the repository and neither fills nor touches Children; the
+      // children read have this record as their parent, as LoadChildren gives them.
       var children = await repo.SelectChildren(this);
+      foreach (var child in children) child.Parent = this;
       return children.ToReadOnly<TChild>();
     }
     await LoadChildren(repo);

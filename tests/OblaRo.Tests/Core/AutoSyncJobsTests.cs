@@ -20,7 +20,9 @@ namespace OblaRo.Tests.Core;
 /// ProSync's auto-sync of a transcript to its spoken video, behind the licence gate (the transcript imported as
 /// ImportCommand imports it there) and the ProSync activation gate (which holds: the billing stand-in activates no
 /// deposition), from Sync &amp; Edit Transcripts: the media added, the lines selected and Start pressed. The aligner's
-/// programs are the build's stand-ins in the install folder's aligner/, ffmpeg the system's.
+/// programs are the build's stand-ins in the install folder's aligner/, ffmpeg the system's. On the same case, a
+/// transcript synced by hand in Sync &amp; Edit Transcripts, designation lists made in the transcript viewer, and
+/// the sync status list's history, each through the call its view's button makes.
 /// </summary>
 public sealed class AutoSyncJobsTests : IDisposable
 {
@@ -35,10 +37,13 @@ public sealed class AutoSyncJobsTests : IDisposable
         protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name == nameof(INavigationService.ShowOpenFileDialog)
             ? Task.FromResult(new FileDialogResult(true, [OpenFile!]))
             : method.Name == nameof(INavigationService.CreateMessageDialog) && args![0] is null ? Messages!()
-            : method.Name == "get_Presentation" ? DispatchProxy.Create(method.ReturnType, typeof(CoreApp.Quiet)) : base.Invoke(method, args);
+            : method.Name is "get_Presentation" or "get_MediaBar" ? DispatchProxy.Create(method.ReturnType, typeof(CoreApp.Quiet)) : base.Invoke(method, args);
     }
 
     static readonly string[] Said = ["the witness signed the lease in march", "she paid the rent on time every month"];
+    /// <summary>A transcript of pages 3 and 4, 25 lines each, its first two lines those said in the video.</summary>
+    static readonly IEnumerable<string> TwoPages = new[] { 3, 4 }.SelectMany(page => new[] { (page == 4 ? "\f" : "") + $"                    Page {page}" }
+        .Concat(Enumerable.Range(1, 25).Select(line => $"{line,2}      A.   " + (page == 3 && line <= 2 ? Said[line - 1] : $"line {line} of page {page}"))));
     readonly Navigation _navigation = (Navigation)DispatchProxy.Create(typeof(INavigationService), typeof(Navigation));
     readonly CoreApp _app;
     readonly List<string> _messages = [];
@@ -56,6 +61,9 @@ public sealed class AutoSyncJobsTests : IDisposable
             foreach (var absent in new[] { typeof(Drawing.ICanvasRenderer), typeof(Presentation.Composition.IPresentationHost) })
                 builder.Register(_ => DispatchProxy.Create(absent, typeof(Examples.McpHost.ConsoleShell.Absent))).As(absent).ExternallyOwned();
             builder.RegisterInstance((INavigationService)_navigation).ExternallyOwned();
+            builder.RegisterType<DiagnosticsDialogJobsTests.ShellClipboard>().As<IClipboard>().SingleInstance();
+            // The segments a save drops are deleted as the command's own steps, behind its licence gate.
+            builder.RegisterType<MediaTreeMenuJobsTests.GatedDelete>().As<OblaRo.Commands.IDeleteRecordsCommand>().AsSelf().SingleInstance();
         });
         _navigation.Messages = _app.Get<Func<IMessageBoxViewModel>>();
         // The install folder: the build's folders (the aligner's among them), and the system's ffmpeg in ffmpeg/.
@@ -80,10 +88,10 @@ public sealed class AutoSyncJobsTests : IDisposable
     }
 
     /// <summary>
-    /// A case with a two-line transcript imported, its lines spoken in an MP4 in the case's video folder, and the
+    /// A case with a two-line transcript (or the text given) imported, its lines spoken in an MP4 in the case's video folder, and the
     /// syncher open on it with that video added as its media.
     /// </summary>
-    async Task<(ICaseContext Held, TranscriptSyncherViewModel Syncher, string Video)> Open()
+    async Task<(ICaseContext Held, TranscriptSyncherViewModel Syncher, string Video)> Open(IEnumerable<string>? text = null)
     {
         await _app.Get<IAppSettings>().LoadDefaults();
         _navigation.Answer = dialog => dialog is IEditTranscriptInfoViewModel info
@@ -93,7 +101,7 @@ public sealed class AutoSyncJobsTests : IDisposable
         var held = await _app.OpenNewCase("Smith v Jones");
         Assert.Empty(_messages);
         var transcript = Path.Combine(_app.Folder, "doe.txt");
-        File.WriteAllLines(transcript, Said.Select((text, i) => $"3:{i + 1}      A.   {text}"));
+        File.WriteAllLines(transcript, text ?? Said.Select((text, i) => $"3:{i + 1}      A.   {text}"));
         var import = _app.Get<Func<ImportSettings, ICaseContext, IImportContext>>()(_app.Get<IAppSettings>().Import.Clone(true), held);
         var status = new ExecutionStatus();
         await import.Import(import.CreateImports(ImportFormat.Transcripts, new[] { transcript }.AsReadOnlyArray(), null), status);
@@ -151,5 +159,129 @@ public sealed class AutoSyncJobsTests : IDisposable
 
         Assert.Equal("Media not found:" + Str.Nl2 + video, Assert.Single(_messages));
         Assert.DoesNotContain(await SpokenLines(held), line => line.IsSynced);
+    }
+
+    /// <summary>The first three lines' times set by hand: the playhead moved to each time, the line chosen, Set Timecode.</summary>
+    static async Task SetByHand(TranscriptSyncherViewModel syncher)
+    {
+        await ViewActionJobsTests.Until(() => syncher.HasLoadedMedia && syncher.SelectedSegment!.IsDurationSet);
+        foreach (var (line, at) in new[] { (0, 0.5), (1, 2.0), (2, 3.5) })
+        {
+            syncher.TimelineModel.Position = TimeSpan.FromSeconds(at);
+            syncher.SelectLine(syncher.TranscriptLines[line]);
+            await syncher.SetTimecode();
+        }
+    }
+
+    static string Times(IEnumerable<TranscriptLine> lines) => string.Join(" ", lines.Take(4).Select(l => $"{l.PageLine}={(l.IsSynced ? $"{l.VideoStart:0.0}" : "-")}"));
+
+    [Fact]
+    public async Task TimesSetByHandAreSavedAndReadBackWhenTheCaseIsReopened()
+    {
+        var (held, syncher, _) = await Open(TwoPages);
+        await SetByHand(syncher);
+        await syncher.SaveTranscript();
+        // The save drops the import's placeholder segment for the video.
+        Assert.True((await _app.Get<MediaTreeMenuJobsTests.GatedDelete>().Run(held)).IsCompleted);
+        var cases = _app.Get<ICaseProvider>();
+        var folder = held.CasePaths.CaseFolder;
+        held.Dispose();
+        await cases.CloseCase();
+        Assert.True(await cases.OpenCase(folder, ExecutionStatus.None));
+        Assert.True(cases.TryHold(out var reopened));
+        using var _reopened = reopened;
+
+        var again = (TranscriptSyncherViewModel)_app.Get<Func<ICaseContext, ITranscriptSyncherViewModel>>()(reopened);
+        await again.SetDeposition(Assert.Single(await reopened.Repository.Read(r => r.Select<Deposition>())));
+        Assert.Equal("3:1=0.5 3:2=2.0 3:3=3.5 3:4=-", Times(again.TranscriptLines.Select(l => l.Item)));
+        Assert.Equal("doe.mp4", Assert.Single(again.Segments).Item.Filename);
+        // Save pressed with no change made saves the same.
+        await again.SaveTranscript();
+        Assert.Empty(_messages);
+        Assert.Equal("3:1=0.5 3:2=2.0 3:3=3.5 3:4=-", Times(await SpokenLines(reopened)));
+    }
+
+    [Fact]
+    public async Task TimecodesAreShiftedAndASegmentIsAddedAndRemoved()
+    {
+        var (held, syncher, video) = await Open(TwoPages);
+        using var _held = held;
+        await SetByHand(syncher);
+        _navigation.Answer = dialog => dialog is ITimecodeOffsetPromptDialogViewModel offset ? (offset.OffsetValue = TimeSpan.FromSeconds(0.3), DialogResult.Yes).Item2
+            : dialog is IMessageBoxViewModel ? DialogResult.Yes : null;
+        syncher.SelectedTranscriptLines.SetItems(syncher.TranscriptLines.Take(3).ToReadOnly());
+
+        await syncher.ShiftTimecodes();
+        _navigation.OpenFile = Path.Combine(_app.Folder, "doe-2.mp4");
+        File.Copy(video, _navigation.OpenFile);
+        await syncher.AddSegment();
+        Assert.Equal(["doe.mp4", "doe-2.mp4"], syncher.Segments.Select(s => s.Item.Filename));
+        await syncher.SetSelectedSegment(syncher.Segments[1]);
+        await syncher.RemoveSelectedSegment();
+        await syncher.SaveTranscript();
+
+        Assert.Equal("doe.mp4", Assert.Single(syncher.Segments).Item.Filename);
+        Assert.Equal("3:1=0.8 3:2=2.3 3:3=3.8 3:4=-", Times(await SpokenLines(held)));
+    }
+
+    [Fact]
+    public async Task ASelectionInTheTranscriptViewerMakesAListAnotherIsInsertedBelowAndSplitAndACitationIsCopied()
+    {
+        var (held, _, _) = await Open(TwoPages);
+        using var _held = held;
+        var viewer = (TranscriptViewerViewModel)_app.Get<ITranscriptViewerViewModel>();
+        viewer.ViewAttached(new object());
+        viewer.ViewAppearing();
+        viewer.ViewAppeared();
+        await ViewActionJobsTests.Until(() => viewer.TranscriptLines.Count == 50);
+        var lines = viewer.TranscriptLines.ToReadOnly();
+
+        viewer.SelectedTranscriptLines.SetItems(lines.Skip(1).Take(2).ToReadOnly());
+        await viewer.CreateDesignationListFromSelection();
+        viewer.SelectedTranscriptLines.SetItems(lines.Skip(24).Take(4).ToReadOnly());
+        await viewer.InsertSelectionBelow();
+        viewer.SelectedTranscriptLines.SetItems(lines[26]);
+        await viewer.SplitBeforeSelection();
+        viewer.SelectedTranscriptLines.SetItems(lines.Skip(1).Take(2).ToReadOnly());
+        viewer.CopyCitation();
+
+        var list = Assert.Single(await held.Repository.Read(async r =>
+        {
+            var all = await r.Select<DesignationScript>();
+            await r.LoadChildren(all.ToReadOnlyWhereOfType<IParentRecord>());
+            await r.LoadAssociatedRecords(all[0].Children.ReadOnly);
+            return all;
+        }));
+        Assert.Equal(["3:2-3:3", "3:25-4:1", "4:2-4:3"], list.Children.ReadOnly.Select(s => ((Designation)s.Attachment!).Limit!.PageLineRange.ToString()));
+        Assert.EndsWith(" Dep. Tr. 3:2-3:3", ((DiagnosticsDialogJobsTests.ShellClipboard)_app.Get<IClipboard>()).Text);
+    }
+
+    [Fact]
+    public async Task TheSyncStatusListLoadsAndDeletesADepositionsHistory()
+    {
+        var (held, syncher, _) = await Open();
+        using var _held = held;
+        // Synced twice, the transcript keeps the first sync in its history.
+        var autoSync = (AutoSyncViewModel)syncher.AutoSyncModel;
+        await autoSync.Refresh();
+        for (var i = 0; i < 2; i++)
+        {
+            syncher.SelectedTranscriptLines.SetItems(syncher.TranscriptLines.ToReadOnly());
+            await autoSync.StartSyncSelected();
+        }
+        var status = (TranscriptSyncStatusViewModel)_app.Get<ITranscriptSyncStatusViewModel>();
+        status.ViewAttached(new object());
+        status.ViewAppearing();
+        status.ViewAppeared();
+        await ViewActionJobsTests.Until(() => status.Depositions.Count == 1);
+        status.SelectedDepositions.SetItems(status.Depositions[0]);
+
+        await status.LoadHistoryForSelected();
+        Assert.Single(status.Depositions[0].SyncHistory!);
+        await status.DeleteHistoryForSelected();
+
+        Assert.Empty(status.Depositions[0].SyncHistory!);
+        await status.LoadHistoryForSelected();
+        Assert.Empty(status.Depositions[0].SyncHistory!);
     }
 }

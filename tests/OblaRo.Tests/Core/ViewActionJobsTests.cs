@@ -50,7 +50,7 @@ public class ViewActionJobsTests
         return (app, navigation);
     }
 
-    static async Task Until(Func<bool> done)
+    internal static async Task Until(Func<bool> done)
     {
         for (var i = 0; i < 200 && !done(); i++) await Task.Delay(50);
         Assert.True(done());
