@@ -9,6 +9,7 @@ using OblaRo.Collections;
 using OblaRo.Controls;
 using OblaRo.Controls.Drawing;
 using OblaRo.Extensions;
+using OblaRo.Logging;
 using OblaRo.Models;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.Designations;
@@ -158,6 +159,71 @@ public partial class TranscriptSyncherView : TranscriptSyncherViewBase {
     private void HandleProSyncClick(object sender, RoutedEventArgs e) {
         (ViewModel as TranscriptSyncherViewModel)?.ShowProSync();
     }
+
+    private TranscriptSyncherViewModel? Model => ViewModel as TranscriptSyncherViewModel;
+
+    /// <summary>
+    /// The grid's selection is not bound, so the view model is given it as the user changes it.
+    /// </summary>
+    private void TranscriptGrid_SelectionChanged(object sender, SelectionChangedEventArgs e) {
+        if (TranscriptGrid.SelectedItems.Count > 0) {
+            Model?.SelectedTranscriptLines.SetItems(TranscriptGrid.SelectedItems.OfType<ITranscriptLineViewModel>().ToArray());
+        }
+    }
+
+    private void HandleProSyncMoreInfoClick(object sender, RoutedEventArgs e) => Model?.ShowProSyncMoreInfo().HandleFaulted(LogAspect.View);
+
+    private void HandleImportTranscriptsClick(object sender, RoutedEventArgs e) => Model?.ImportTranscripts().HandleFaulted(LogAspect.View);
+
+    private void HandleSetTimecodeClick(object sender, RoutedEventArgs e) => Model?.SetTimecode().HandleFaulted(LogAspect.View);
+
+    private void HandleClearTimecodeClick(object sender, RoutedEventArgs e) => Model?.ClearTimecode().HandleFaulted(LogAspect.View);
+
+    private void HandleShiftTimecodesClick(object sender, RoutedEventArgs e) => Model?.ShiftTimecodes().HandleFaulted(LogAspect.View);
+
+    private void HandleValidateSyncClick(object sender, RoutedEventArgs e) => Model?.ValidateSync().HandleFaulted(LogAspect.View);
+
+    private void HandleTogglePlayPauseClick(object sender, RoutedEventArgs e) => Model?.TogglePlayPause().HandleFaulted(LogAspect.View);
+
+    private void HandleSeekToStartClick(object sender, RoutedEventArgs e) => Model?.SeekToStart().HandleFaulted(LogAspect.View);
+
+    private void HandlePreviousLineClick(object sender, RoutedEventArgs e) => Model?.SelectPreviousTranscriptLine();
+
+    private void HandleNextLineClick(object sender, RoutedEventArgs e) => Model?.SelectNextTranscriptLine();
+
+    private void HandleDecreasePlaybackSpeedClick(object sender, RoutedEventArgs e) => Model?.DecreasePlaybackSpeed();
+
+    private void HandleIncreasePlaybackSpeedClick(object sender, RoutedEventArgs e) => Model?.IncreasePlaybackSpeed();
+
+    private void HandleEditTextClick(object sender, RoutedEventArgs e) => Model?.EditText().HandleFaulted(LogAspect.View);
+
+    private void HandleZoomInClick(object sender, RoutedEventArgs e) => Model?.ZoomIn();
+
+    private void HandleZoomOutClick(object sender, RoutedEventArgs e) => Model?.ZoomOut();
+
+    private void HandleResetTextSizeClick(object sender, RoutedEventArgs e) => Model?.ResetTextSize();
+
+    private void HandleSaveClick(object sender, RoutedEventArgs e) => Model?.SaveTranscript().HandleFaulted(LogAspect.View);
+
+    private void HandleSaveAndCloseClick(object sender, RoutedEventArgs e) => Model?.SaveTranscriptAndClose().HandleFaulted(LogAspect.View);
+
+    private void HandleAddSegmentClick(object sender, RoutedEventArgs e) => Model?.AddSegment().HandleFaulted(LogAspect.View);
+
+    private void HandleMoveSegmentUpClick(object sender, RoutedEventArgs e) => Model?.MoveSelectedSegmentUp().HandleFaulted(LogAspect.View);
+
+    private void HandleMoveSegmentDownClick(object sender, RoutedEventArgs e) => Model?.MoveSelectedSegmentDown().HandleFaulted(LogAspect.View);
+
+    private void HandleRemoveSegmentClick(object sender, RoutedEventArgs e) => Model?.RemoveSelectedSegment().HandleFaulted(LogAspect.View);
+
+    private void HandleHideInstructionsClick(object sender, RoutedEventArgs e) => Model?.HideInstructions();
+
+    private void HandleFindPreviousClick(object sender, RoutedEventArgs e) => Model?.FindPrevious();
+
+    private void HandleFindNextClick(object sender, RoutedEventArgs e) => Model?.FindNext();
+
+    private void HandleFindAllClick(object sender, RoutedEventArgs e) => Model?.FindAll();
+
+    private void HandleClearSearchClick(object sender, RoutedEventArgs e) => Model?.ClearSearch();
 
     private void Scrubber_DragStarted(object sender, DragStartedEventArgs e) {
         ViewModel?.TimelineModel.BeginScrub();

@@ -1,4 +1,5 @@
 using OblaRo.Extensions;
+using OblaRo.Logging;
 using OblaRo.ViewModels.Designations;
 
 using System.Diagnostics.CodeAnalysis;
@@ -129,6 +130,52 @@ public partial class TranscriptViewerView : TranscriptViewerViewBase
         await Task.Delay(100);
         (sender as TextBox)?.SelectAll();
     }
+
+    private TranscriptViewerViewModel? Model => ViewModel as TranscriptViewerViewModel;
+
+    /// <summary>
+    /// The grid's selection is not bound, so the view model is given it as it changes.
+    /// </summary>
+    private void TranscriptGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        => Model?.SelectedTranscriptLines.SetItems(TranscriptGrid.SelectedItems.OfType<ITranscriptLineViewModel>().ToArray());
+
+    private void HandleNewListFromSelectionClick(object sender, RoutedEventArgs e) => Model?.CreateDesignationListFromSelection().HandleFaulted(LogAspect.View);
+
+    private void HandleAddAllAsNewListClick(object sender, RoutedEventArgs e) => Model?.AddAllAsNewList().HandleFaulted(LogAspect.View);
+
+    private void HandleInsertAboveClick(object sender, RoutedEventArgs e) => Model?.InsertSelectionAbove().HandleFaulted(LogAspect.View);
+
+    private void HandleInsertBelowClick(object sender, RoutedEventArgs e) => Model?.InsertSelectionBelow().HandleFaulted(LogAspect.View);
+
+    private void HandleSplitBeforeClick(object sender, RoutedEventArgs e) => Model?.SplitBeforeSelection().HandleFaulted(LogAspect.View);
+
+    private void HandleSplitAfterClick(object sender, RoutedEventArgs e) => Model?.SplitAfterSelection().HandleFaulted(LogAspect.View);
+
+    private void HandleSetLimitClick(object sender, RoutedEventArgs e) => Model?.SetLimitToSelection().HandleFaulted(LogAspect.View);
+
+    private void HandleRemoveSelectionClick(object sender, RoutedEventArgs e) => Model?.RemoveSelection().HandleFaulted(LogAspect.View);
+
+    private void HandlePreviewClick(object sender, RoutedEventArgs e) => Model?.PreviewSelection().HandleFaulted(LogAspect.View);
+
+    private void HandleCopyCitationClick(object sender, RoutedEventArgs e) => Model?.CopyCitation();
+
+    private void HandleAddLinkClick(object sender, RoutedEventArgs e) => Model?.AddLinkAtSelection().HandleFaulted(LogAspect.View);
+
+    private void HandleClearLinkClick(object sender, RoutedEventArgs e) => Model?.ClearLinkedAtSelection().HandleFaulted(LogAspect.View);
+
+    private void HandleZoomInClick(object sender, RoutedEventArgs e) => Model?.ZoomIn();
+
+    private void HandleZoomOutClick(object sender, RoutedEventArgs e) => Model?.ZoomOut();
+
+    private void HandleResetTextSizeClick(object sender, RoutedEventArgs e) => Model?.ResetTextSize();
+
+    private void HandleFindPreviousClick(object sender, RoutedEventArgs e) => Model?.FindPrevious();
+
+    private void HandleFindNextClick(object sender, RoutedEventArgs e) => Model?.FindNext();
+
+    private void HandleFindAllClick(object sender, RoutedEventArgs e) => Model?.FindAll();
+
+    private void HandleClearSearchClick(object sender, RoutedEventArgs e) => Model?.ClearSearch();
 
     private void TranscriptGrid_ScrollChanged(object sender, ScrollChangedEventArgs e)
     {
