@@ -41,6 +41,13 @@ namespace OblaRo.Settings
         }
 
         /// <summary>
+        /// An empty instance of the same type on the same serializer and context: settings are made with both, and
+        /// have no constructor without them.
+        /// </summary>
+        public override AppSettings? CloneEmpty()
+            => (AppSettings?)Activator.CreateInstance(GetType(), Serializer, OblaRoContext);
+
+        /// <summary>
         /// Gets the <see cref="AudiovisualSettings"/> object for the application.
         /// </summary>
         public AudiovisualSettings Audiovisuals { get; } = new AudiovisualSettings();

@@ -40,6 +40,7 @@ public sealed class CoreApp : IDisposable
             method!.Name == "Show" && method.IsGenericMethod && Answer?.Invoke(args![0]) is { } answer
                 ? typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(method.ReturnType.GetGenericArguments()[0]).Invoke(null, [answer])
                 : method.Name == "SetViewSynchronizationEnabled" ? null
+                : method.Name == "UpdateBindings" ? Task.FromResult(true)
                 : method.Name == "get_Workspaces" ? DispatchProxy.Create(method.ReturnType, typeof(Quiet))
                 : method.Name == "Show" && args![0] is OblaRo.ViewModels.IWindowViewModel ? Task.CompletedTask
                 : base.Invoke(method, args);

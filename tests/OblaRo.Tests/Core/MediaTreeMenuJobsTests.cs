@@ -262,7 +262,7 @@ public sealed class MediaTreeMenuJobsTests
     }
 
     /// <summary>The delete the menu asks for, run behind the licence gate as the command's own steps.</summary>
-    private sealed class GatedDelete(IMediaProvider media, IMediaContext mediaContext, ICommandContext context) : DeleteRecordsCommand(media, mediaContext, context), IDeleteRecordsCommand
+    internal sealed class GatedDelete(IMediaProvider media, IMediaContext mediaContext, ICommandContext context) : DeleteRecordsCommand(media, mediaContext, context), IDeleteRecordsCommand
     {
         public IDeleteRecordsCommandParameter? Asked;
         Task<CommandResult> ICommand<IDeleteRecordsCommandParameter>.Execute(IDeleteRecordsCommandParameter parameter) { Asked = parameter; return Task.FromResult(CommandResult.Completed); }

@@ -70,7 +70,7 @@ public class RecordLoadingTests
     }
 
     /// <summary>RegisterMediaCommand run behind its licence gate.</summary>
-    private sealed class AddMedia(Func<ICaseContext, IMediaRegistrationViewModel> factory, Lazy<IDataContext> data, ICommandContext context)
+    internal sealed class AddMedia(Func<ICaseContext, IMediaRegistrationViewModel> factory, Lazy<IDataContext> data, ICommandContext context)
         : RegisterMediaCommand(factory, data, context)
     {
         public Task<CommandResult> Run(RegisterMediaParameter p, ICaseContext c) => ExecuteOverride(p, c, new ExecutionStatus());

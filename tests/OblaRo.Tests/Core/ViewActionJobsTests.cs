@@ -41,10 +41,14 @@ public class ViewActionJobsTests
     }
 
     /// <summary>The job tests' core with the user answering its dialogs.</summary>
-    static (CoreApp, UserNavigation) App()
+    internal static (CoreApp, UserNavigation) App(Action<ContainerBuilder>? more = null)
     {
         var navigation = (UserNavigation)DispatchProxy.Create(typeof(INavigationService), typeof(UserNavigation));
-        var app = new CoreApp(shell => shell.RegisterInstance((INavigationService)navigation).ExternallyOwned());
+        var app = new CoreApp(shell =>
+        {
+            shell.RegisterInstance((INavigationService)navigation).ExternallyOwned();
+            more?.Invoke(shell);
+        });
         navigation.Messages = app.Get<Func<IMessageBoxViewModel>>();
         navigation.Answer = dialog => dialog is IMessageBoxViewModel ? DialogResult.Yes : null;
         return (app, navigation);

@@ -1,4 +1,5 @@
 using OblaRo.Collections;
+using OblaRo.Models;
 using OblaRo.Services;
 
 namespace OblaRo.ViewModels.MediaRegistration;
@@ -10,9 +11,12 @@ namespace OblaRo.ViewModels.MediaRegistration;
 [ServiceRegistration(CreationPolicy.PerDependency, typeof(IMediaRegistrationViewModel))]
 public class MediaRegistrationViewModel : CaseScopedDialogViewModel, IMediaRegistrationViewModel
 {
-    public MediaRegistrationViewModel(ICaseContext caseContext, IViewModelContext viewModelContext)
+    private readonly Func<IIdConflictDialogViewModel> _idConflictDialogFactory;
+
+    public MediaRegistrationViewModel(Func<IIdConflictDialogViewModel> idConflictDialogFactory, ICaseContext caseContext, IViewModelContext viewModelContext)
         : base(caseContext, viewModelContext)
     {
+        _idConflictDialogFactory = idConflictDialogFactory;
     }
 
     public IReadOnlyArray<OblaRo.Models.MediaRegistration> Registrations =>
@@ -21,4 +25,41 @@ public class MediaRegistrationViewModel : CaseScopedDialogViewModel, IMediaRegis
     public ObservableList<OblaRo.Models.MediaRegistration> SelectedRegistrationCandidates { get; } = new();
 
     public ObservableList<OblaRo.Models.MediaRegistration> RegistrationCandidates { get; } = new();
+
+    /// <summary>
+    /// The registrar refuses a registration whose ID an existing record holds until it says how to settle it, so
+    /// each one asks the ID conflict dialog (Keep Both, Replace); cancelling it keeps this dialog open.
+    /// </summary>
+    protected override async Task<bool> ValidateYesResult()
+    {
+        var registrar = CaseContext.MediaRegistrar;
+        // The registrar caches which IDs the case holds, and media added since the last check holds some.
+        registrar.ClearIdCache();
+        await registrar.ValidateL1Ids(Registrations);
+
+        IdConflictAlertConflictResult? forAll = null;
+        foreach (var registration in Registrations.Where(r => r.Status.HasFlag(MediaRegistrationStatus.IdConflictWithExisting)))
+        {
+            var result = forAll;
+            if (result is null)
+            {
+                var dialog = _idConflictDialogFactory();
+                dialog.Barcode = registration.L1Media.Id;
+                if (await dialog.ShowDialog() != DialogResult.Yes)
+                    return false;
+                result = dialog.ConflictResult;
+                if (dialog.ApplyToAll)
+                    forAll = result;
+            }
+
+            registration.ConflictResolutionMethod = result switch
+            {
+                IdConflictAlertConflictResult.KeepBoth => MediaRegistrationConflictResolutionMethod.AddAndAutoUpdateId,
+                IdConflictAlertConflictResult.ReplaceAndDiscardAssociatedRecords => MediaRegistrationConflictResolutionMethod.ReplaceAndDeleteAssociatedRecords,
+                _ => MediaRegistrationConflictResolutionMethod.ReplaceAndUpdateAssociatedRecords,
+            };
+        }
+
+        return await base.ValidateYesResult();
+    }
 }
