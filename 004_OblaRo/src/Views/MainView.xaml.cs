@@ -1,3 +1,4 @@
+using System.Windows;
 using OblaRo.ViewModels;
 
 namespace OblaRo.Views;
@@ -13,4 +14,8 @@ public partial class MainView : WindowViewBase<IMainViewModel>
     {
         InitializeComponent();
     }
+
+    private void HandleShowWorkspaceRibbonClick(object sender, RoutedEventArgs e) => (ViewModel as MainViewModel)?.ShowWorkspaceRibbon();
+
+    private void HandleHideWorkspaceRibbonClick(object sender, RoutedEventArgs e) => (ViewModel as MainViewModel)?.HideWorkspaceRibbon();
 }

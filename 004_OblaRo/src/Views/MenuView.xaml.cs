@@ -44,6 +44,8 @@ public partial class MenuView : ViewBase<IMenuViewModel>
         _window = null;
     }
 
+    void HandleOpenLogFileLocationClick( object sender, RoutedEventArgs e ) => ( ViewModel as MenuViewModel )?.OpenLogFileLocation( );
+
     MenuItem[] EditCommandItems => [ EditUndo, EditRedo, EditCut, EditCopy, EditPaste ];
 
     void HandleGotKeyboardFocus( object sender, KeyboardFocusChangedEventArgs e )

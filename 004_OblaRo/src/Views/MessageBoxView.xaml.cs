@@ -1,3 +1,4 @@
+using System.Windows;
 using OblaRo.Extensions;
 using OblaRo.ViewModels;
 
@@ -11,6 +12,8 @@ public partial class MessageBoxView : MessageBoxViewBase
         InitializeComponent( );
         this.AutoFocusChild( Message, 250 );
     }
+
+    private void HandleLinkClick( object sender, RoutedEventArgs e ) => ( ViewModel as MessageBoxViewModel )?.HandleLink( );
 }
 
 /// <summary>

@@ -1,3 +1,4 @@
+using System.Windows;
 using OblaRo.ViewModels;
 
 namespace OblaRo.Views;
@@ -9,6 +10,16 @@ public partial class NotificationView : NotificationViewBase
     {
         InitializeComponent( );
     }
+
+    private NotificationViewModel? Model => ViewModel as NotificationViewModel;
+
+    private void HandleOpenOutputFolderClick( object sender, RoutedEventArgs e ) => Model?.OpenOutputFolder( );
+
+    private void HandleCancelClick( object sender, RoutedEventArgs e ) => ViewModel?.Cancel( );
+
+    private void HandleMarkAsReadClick( object sender, RoutedEventArgs e ) => ViewModel?.MarkAsRead( );
+
+    private void HandleDismissClick( object sender, RoutedEventArgs e ) => Model?.Dismiss( );
 }
 
 /// <summary>

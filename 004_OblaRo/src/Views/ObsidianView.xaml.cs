@@ -1,3 +1,6 @@
+using System.Windows;
+using OblaRo.Extensions;
+using OblaRo.Logging;
 using OblaRo.ViewModels;
 
 namespace OblaRo.Views;
@@ -9,6 +12,14 @@ public partial class ObsidianView : ObsidianViewBase
     {
         InitializeComponent( );
     }
+
+    private ObsidianViewModel? Model => ViewModel as ObsidianViewModel;
+
+    private void HandleBeginPdfRunClick( object sender, RoutedEventArgs e ) => Model?.BeginPdfRun( ).HandleFaulted( LogAspect.View );
+
+    private void HandleStopPdfRunClick( object sender, RoutedEventArgs e ) => Model?.StopPdfRun( );
+
+    private void HandlePlayVideoClick( object sender, RoutedEventArgs e ) => Model?.PlayVideo( ).HandleFaulted( LogAspect.View );
 }
 
 /// <summary>

@@ -1,6 +1,9 @@
 using System.Windows.Input;
 using System.Windows;
 using System.Windows.Controls;
+using OblaRo.Extensions;
+using OblaRo.Logging;
+using OblaRo.ViewModels;
 
 namespace OblaRo.Views;
 
@@ -52,6 +55,12 @@ public partial class PropertiesView : PropertiesViewBase
             }
         );
     }
+
+    /// <summary>
+    /// A value with a popup editor (an admitted date, a file to browse for) is changed through it.
+    /// </summary>
+    private void HandleShowPopupEditorClick(object sender, RoutedEventArgs e)
+        => ((sender as FrameworkElement)?.DataContext as WriteablePropertyValue)?.ShowPopupEditor().HandleFaulted(LogAspect.View);
 
     private void ScrollViewer_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
     {

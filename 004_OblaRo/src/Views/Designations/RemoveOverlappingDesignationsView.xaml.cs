@@ -1,5 +1,6 @@
 namespace OblaRo.Views.Designations;
 
+using System.Windows;
 using ViewModels.Designations;
 
 [ServiceRegistration(CreationPolicy.Isolated)]
@@ -13,4 +14,12 @@ public partial class RemoveDesignationOverlapsView : RemoveDesignationOverlapsVi
     public RemoveDesignationOverlapsView() => InitializeComponent();
 
     #endregion
+
+    private RemoveDesignationOverlapsViewModel? Model => ViewModel as RemoveDesignationOverlapsViewModel;
+
+    private void HandleMoveSelectedHighlighterUpClick(object sender, RoutedEventArgs e) => Model?.MoveSelectedHighlighterUp();
+
+    private void HandleMoveSelectedHighlighterDownClick(object sender, RoutedEventArgs e) => Model?.MoveSelectedHighlighterDown();
+
+    private void HandleResetHighlighterPriorityClick(object sender, RoutedEventArgs e) => Model?.ResetHighlighterPriority();
 }

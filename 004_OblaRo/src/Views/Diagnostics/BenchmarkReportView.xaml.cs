@@ -1,4 +1,7 @@
 using System.Windows;
+using OblaRo.Extensions;
+using OblaRo.Logging;
+using OblaRo.ViewModels.Diagnostics;
 
 namespace OblaRo.Views.Diagnostics;
 
@@ -15,4 +18,6 @@ public partial class BenchmarkReportView : BenchmarkReportViewBase
         // this runs.
         InitializeComponent();
     }
+
+    private void HandleCopyToClipboardClick(object sender, RoutedEventArgs e) => ViewModel?.CopyToClipboard().HandleFaulted(LogAspect.View);
 }

@@ -34,6 +34,10 @@ namespace OblaRo.Views.Diagnostics
          vm.CopyMessage();
       }
 
+      private void HandleShowAllClick(object sender, RoutedEventArgs e) => (ViewModel as LogViewModel)?.ShowAll();
+
+      private void HandleShowErrorsClick(object sender, RoutedEventArgs e) => (ViewModel as LogViewModel)?.ShowErrors();
+
       private void HandleCopyAllClick(object sender, RoutedEventArgs e)
       {
          (ViewModel as LogViewModel)?.CopyAllMessages();

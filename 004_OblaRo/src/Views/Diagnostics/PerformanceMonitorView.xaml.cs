@@ -1,6 +1,9 @@
 namespace OblaRo.Views.Diagnostics;
 
+using System.Windows;
 using System.Windows.Controls;
+using OblaRo.Extensions;
+using OblaRo.Logging;
 using OblaRo.ViewModels.Diagnostics;
 
 [DockablePresentation( Position = DockPosition.Bottom, InsertAtBeginning = true, DesiredPaneHeight = 280 )]
@@ -15,4 +18,12 @@ public partial class PerformanceMonitorView : DockableViewBase<IPerformanceMonit
         // Loads the XAML markup; lbl_Host is null until this runs.
         InitializeComponent();
     }
+
+    private PerformanceMonitorViewModel? Model => ViewModel as PerformanceMonitorViewModel;
+
+    private void HandleRunBenchmarkClick(object sender, RoutedEventArgs e) => Model?.RunBenchmark().HandleFaulted(LogAspect.View);
+
+    private void HandleCancelBenchmarkClick(object sender, RoutedEventArgs e) => Model?.CancelBenchmark();
+
+    private void HandleCopyReportClick(object sender, RoutedEventArgs e) => Model?.CopyReport();
 }

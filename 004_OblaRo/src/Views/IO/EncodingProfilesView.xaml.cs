@@ -1,3 +1,6 @@
+using System.Windows;
+using OblaRo.Extensions;
+using OblaRo.Logging;
 using OblaRo.ViewModels.IO;
 
 namespace OblaRo.Views.IO;
@@ -14,6 +17,20 @@ public partial class EncodingProfilesView : EncodingProfilesViewBase
         // this runs.
         InitializeComponent();
     }
+
+    private EncodingProfilesViewModel? Model => ViewModel as EncodingProfilesViewModel;
+
+    private void HandleAddProfileClick(object sender, RoutedEventArgs e) => Model?.AddProfile();
+
+    private void HandleDuplicateSelectedClick(object sender, RoutedEventArgs e) => Model?.DuplicateSelected();
+
+    private void HandleMoveSelectedUpClick(object sender, RoutedEventArgs e) => Model?.MoveSelectedUp();
+
+    private void HandleMoveSelectedDownClick(object sender, RoutedEventArgs e) => Model?.MoveSelectedDown();
+
+    private void HandleRemoveClick(object sender, RoutedEventArgs e) => Model?.Remove().HandleFaulted(LogAspect.View);
+
+    private void HandleResetToDefaultProfilesClick(object sender, RoutedEventArgs e) => Model?.ResetToDefaultProfiles().HandleFaulted(LogAspect.View);
 }
 
 /// <summary>

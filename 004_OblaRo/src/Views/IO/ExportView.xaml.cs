@@ -18,6 +18,12 @@ namespace OblaRo.Views.IO
             // must resolve on this class or its base.
             InitializeComponent();
         }
+
+        private ExportViewModel? Model => ViewModel as ExportViewModel;
+
+        private void HandleShowAdvancedOptionsClick(object sender, RoutedEventArgs e) => Model?.ShowAdvancedOptions();
+
+        private void HandleHideAdvancedOptionsClick(object sender, RoutedEventArgs e) => Model?.HideAdvancedOptions();
     }
 
     /// <summary>

@@ -1,6 +1,8 @@
 using System.Windows;
 
 using OblaRo;
+using OblaRo.Extensions;
+using OblaRo.Logging;
 using OblaRo.ViewModels.IO;
 
 namespace OblaRo.Views.IO
@@ -18,6 +20,10 @@ namespace OblaRo.Views.IO
             // them only afterwards.
             InitializeComponent();
         }
+
+        private ImageExportViewModel? Model => ViewModel as ImageExportViewModel;
+
+        private void HandleEditSelectedLabelClick(object sender, RoutedEventArgs e) => Model?.EditSelectedLabel().HandleFaulted(LogAspect.View);
     }
 
     /// <summary>

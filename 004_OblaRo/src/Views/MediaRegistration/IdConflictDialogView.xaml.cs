@@ -1,6 +1,8 @@
 using System.Windows;
 
 using OblaRo;
+using OblaRo.Extensions;
+using OblaRo.Logging;
 using OblaRo.ViewModels.MediaRegistration;
 
 namespace OblaRo.Views.MediaRegistration
@@ -13,10 +15,14 @@ namespace OblaRo.Views.MediaRegistration
     {
         public IdConflictDialogView()
         {
-            // The XAML declares only a Cancel button, so this dialog offers no confirm action;
-            // this call attaches that one handler.
             InitializeComponent();
         }
+
+        private IdConflictDialogViewModel? Model => ViewModel as IdConflictDialogViewModel;
+
+        private void HandleKeepBothClick(object sender, RoutedEventArgs e) => Model?.HandleKeepBothClick().HandleFaulted(LogAspect.View);
+
+        private void HandleReplaceClick(object sender, RoutedEventArgs e) => Model?.HandleReplaceClick().HandleFaulted(LogAspect.View);
     }
 
     /// <summary>

@@ -22,5 +22,7 @@ namespace OblaRo.Views.MediaTrees
 			// nothing.
 			this.InitializeComponent();
 		}
+
+		private void HandleClearClick(object sender, RoutedEventArgs e) => this.ViewModel?.Clear();
 	} // class MediaSummaryView
 } // namespace OblaRo.Views.MediaTrees

@@ -14,6 +14,10 @@ namespace OblaRo.Views.Preferences
             InitializeComponent();
         }
 
+        private void HandleClearClick(object sender, RoutedEventArgs e) => (ViewModel as EditHotkeyViewModel)?.Clear();
+
+        private void HandleResetClick(object sender, RoutedEventArgs e) => ViewModel?.Reset();
+
         /// <summary>
         /// Preview event tunnels, so keys arrive here before the focused button can act on them.
         /// </summary>

@@ -10,6 +10,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
 using OblaRo.Extensions;
+using OblaRo.Logging;
 using OblaRo.ViewModels.Preferences;
 
 namespace OblaRo.Views.Preferences;
@@ -675,6 +676,16 @@ public partial class PreferencesView : PreferencesViewBase
                 break;
         }
     }
+
+    private PreferencesViewModel? Model => ViewModel as PreferencesViewModel;
+
+    private void HandleClearSearchClick(object sender, RoutedEventArgs e) => Model?.ClearSearch();
+
+    private void HandleImportClick(object sender, RoutedEventArgs e) => Model?.Import().HandleFaulted(LogAspect.View);
+
+    private void HandleExportClick(object sender, RoutedEventArgs e) => Model?.Export().HandleFaulted(LogAspect.View);
+
+    private void HandleResetClick(object sender, RoutedEventArgs e) => ViewModel?.Reset();
 
     /// <summary>An element focused inside a pane is kept clear of the pinned title.</summary>
     private void HandlePanesGotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)

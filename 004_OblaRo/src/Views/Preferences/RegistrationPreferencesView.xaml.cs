@@ -31,5 +31,9 @@ public partial class RegistrationPreferencesView : ScrollingViewBase<IRegistrati
 
     private void HandleStorageLocationsDefaultClick(object sender, RoutedEventArgs e) => Model?.HandleStorageLocationsDefaultClick().HandleFaulted(LogAspect.View);
 
+    private void HandleTempFolderDefaultClick(object sender, RoutedEventArgs e) => Model?.HandleTempFolderDefaultClick().HandleFaulted(LogAspect.View);
+
+    private void HandleSettingsFilePathDefaultClick(object sender, RoutedEventArgs e) => Model?.HandleSettingsFilePathDefaultClick().HandleFaulted(LogAspect.View);
+
     #endregion Event Handlers
 }
