@@ -185,7 +185,7 @@ public sealed class RecordEditJobsTests : IDisposable
     }
 
     /// <summary>The user accepts a dialog: it appears, the user fills it in, then it closes with Yes when its checks pass.</summary>
-    private static DialogResult Accept(IDialogViewModel dialog, Action user)
+    internal static DialogResult Accept(IDialogViewModel dialog, Action user)
     {
         dialog.ViewAttached(new object());
         dialog.ViewAppearing();

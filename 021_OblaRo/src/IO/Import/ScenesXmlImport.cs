@@ -103,15 +103,14 @@ namespace OblaRo.IO.Import
                 return result;
 
             var sceneDtosWithoutTreatment = new List<SceneDto>();
-            var dtosSceneClip = sceneDtos?.Where(c => c.AttachmentType == MediaType.AdditionalSource.ToString()).ToList();
+            var dtosSceneClip = sceneDtos?.Where(c => c.AttachmentType == MediaType.Clip.ToString()).ToList();
 
             if ((clipDtos != null))
             {
                 foreach (var dsceneClip in dtosSceneClip)
                 {
-                    // An additional-source scene with no matching treatment and a valid index is
-                    // imported as a clip record. Scenes that have a treatment are left to the
-                    // treatment import.
+                    // A clip scene with no matching treatment and a valid index is imported as a
+                    // clip record. Scenes that have a treatment are left to the treatment import.
                     var dclip = treatmentDtos?.FirstOrDefault(d => d.MediaId == dsceneClip.AttachmentMediaId);
 
                     if (dclip == null && int.TryParse(dsceneClip.Index, out var itemIndex) && itemIndex >= 0 && itemIndex < clipDtos.Length)
@@ -163,9 +162,9 @@ namespace OblaRo.IO.Import
 
             foreach (var sceneDto in sceneDtos)
             {
-                // Only designation and additional-source scenes carry clip records. Other attachment
-                // types are skipped.
-                if (sceneDto.AttachmentType != MediaType.Designation.ToString() && sceneDto.AttachmentType != MediaType.AdditionalSource.ToString())
+                // Only designation and clip scenes carry clip records. Other attachment types
+                // are skipped.
+                if (sceneDto.AttachmentType != MediaType.Designation.ToString() && sceneDto.AttachmentType != MediaType.Clip.ToString())
                     continue;
 
                 ISegmentRecord segment = null;
@@ -280,10 +279,10 @@ namespace OblaRo.IO.Import
                             continue;
                         }
 
-                        // An additional-source clip that matches an existing clip within 0.01 of
-                        // its time range is reused, not duplicated. A clip with the same barcode
-                        // is preferred, otherwise the first match is taken.
-                        if (clipMediaType == MediaType.AdditionalSource)
+                        // A clip that matches an existing clip within 0.01 of its time range is
+                        // reused, not duplicated. A clip with the same barcode is preferred,
+                        // otherwise the first match is taken.
+                        if (clipMediaType == MediaType.Clip)
                         {
                             await segment.LoadChildren(roRepo);
 

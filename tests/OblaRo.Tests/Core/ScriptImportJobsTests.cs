@@ -1,0 +1,132 @@
+using System.Reflection;
+using Autofac;
+using OblaRo.Collections;
+using OblaRo.Commands;
+using OblaRo.Data;
+using OblaRo.IO;
+using OblaRo.IO.Export;
+using OblaRo.IO.Import;
+using OblaRo.Models;
+using OblaRo.Services;
+using OblaRo.Settings;
+using OblaRo.Threading;
+using OblaRo.ViewModels.Diagnostics;
+using OblaRo.ViewModels.IO;
+using IMediaBarViewModel = OblaRo.ViewModels.IMediaBarViewModel;
+using IMessageBoxViewModel = OblaRo.ViewModels.IMessageBoxViewModel;
+
+namespace OblaRo.Tests.Core;
+
+/// <summary>
+/// Scripts and notebooks taken out of one case and brought into another by the Export and Import commands behind their
+/// licence gate, with the formats the media tree's Export and Import menus give them: the user answers the export dialog
+/// as its view does, picks the file in the open-file dialog and reads the errors the import lists.
+/// </summary>
+[Collection(nameof(RecordLoading))]
+public class ScriptImportJobsTests
+{
+    sealed class Export(Func<ICaseContext, IExportViewModel> models, Func<ExportSettings, ICaseContext, IExportContext> contexts, ICommandContext context)
+        : ExportCommand(models, contexts, context)
+    {
+        public Task<CommandResult> Run(IExportCommandParameter p, ICaseContext c) => ExecuteOverride(p, c, new ExecutionStatus());
+    }
+
+    sealed class Import(Func<IImportMediaNameBatesViewModel> names, Func<IFileStatusViewModel> errors, Func<ImportSettings, ICaseContext, IImportContext> contexts, ICommandContext context)
+        : ImportCommand(names, errors, contexts, context)
+    {
+        public Task<CommandResult> Run(IImportCommandParameter p, ICaseContext c) => ExecuteOverride(p, c, new ExecutionStatus());
+    }
+
+    /// <summary>The shell's navigation with its open-file dialog, and a media bar showing no tree, so the menu's commands find no selection.</summary>
+    public class MenuNavigation : RecordEditJobsTests.FileNavigation
+    {
+        protected override object? Invoke(MethodInfo? method, object?[]? args) =>
+            method!.Name == "get_MediaBar" ? DispatchProxy.Create<IMediaBarViewModel, CoreApp.Quiet>() : base.Invoke(method, args);
+    }
+
+    /// <summary>A case of its own app holding the media folder's PDF, image, video and audio file, added by Add Media, and the video's clips imported from text.</summary>
+    sealed class Case : IDisposable
+    {
+        public readonly MenuNavigation User = (MenuNavigation)DispatchProxy.Create(typeof(INavigationService), typeof(MenuNavigation));
+        public CoreApp App = null!;
+        public ICaseContext Held = null!;
+
+        public static async Task<Case> Open(string name, params string[] clips)
+        {
+            var c = new Case();
+            c.App = await RecordLoadingTests.MediaApp(shell =>
+            {
+                shell.RegisterInstance((INavigationService)c.User).ExternallyOwned();
+                shell.RegisterType<Export>();
+                shell.RegisterType<Import>();
+            });
+            c.User.Answer = dialog => c.App.Navigation.Answer?.Invoke(dialog);
+            c.User.Messages = c.App.Get<Func<IMessageBoxViewModel>>();
+            c.Held = await c.App.OpenNewCase(name);
+            Assert.True((await RecordLoadingTests.AddMediaToNotebooks(c.App, c.Held, RecordLoadingTests.MakeMedia(c.App))).IsCompleted);
+            if (clips.Length > 0)
+                Assert.Empty(await c.ImportFile(ImportFormat.ClipsAsText, "clips.txt", ["[SEGMENT=Scene.1]", .. clips]));
+            return c;
+        }
+
+        /// <summary>Import from the menu in the format given, the user picking the file of these lines; gives the errors listed.</summary>
+        public async Task<List<IFileStatus>> ImportFile(ImportFormat format, string name, string[] lines)
+        {
+            File.WriteAllLines(User.Chosen = Path.Combine(App.Folder, name), lines);
+            return await ImportFile(format);
+        }
+
+        public async Task<List<IFileStatus>> ImportFile(ImportFormat format)
+        {
+            List<IFileStatus> errors = [];
+            App.Navigation.Answer = dialog => dialog is IFileStatusViewModel listed ? (errors = [.. listed.Items], DialogResult.Yes).Item2 : null;
+            var result = await App.Get<Import>().Run(new ImportCommandParameter { Format = format }, Held);
+            Assert.True(result.IsCompleted, result.HandledException?.ToString());
+            return errors;
+        }
+
+        /// <summary>Export from the menu in the format given, the user choosing the file type named; gives the file written.</summary>
+        public async Task<string> ExportFile(ExportFormat format, string fileType, IRecord record)
+        {
+            App.Navigation.Answer = dialog => dialog is ExportViewModel export
+                ? RecordEditJobsTests.Accept(export, () => export.SelectedFormat = export.Formats.Single(f => f.Name == fileType)) : null;
+            Assert.True((await App.Get<Export>().Run(new ExportCommandParameter { Format = format, Records = record.AsReadOnlyArrayOf<IRecord>() }, Held)).IsCompleted);
+            return Assert.Single(Directory.GetFiles(Held.CasePaths.ExportsFolder));
+        }
+
+        public Task<IReadOnlyArray<TScene>> Scenes<TScript, TScene>() where TScript : class, IScriptRecord where TScene : class, ISceneRecord => Held.Repository.Read(async r =>
+        {
+            var script = Assert.Single(await r.Select<TScript>());
+            await r.LoadChildren(script.AsReadOnlyArrayOf());
+            var scenes = script.Children.ReadOnly.OfType<TScene>().OrderBy(s => s.DisplayOrder).ToReadOnly();
+            await r.LoadAssociatedRecords(scenes);
+            return scenes;
+        });
+
+        public void Dispose()
+        {
+            Held.Dispose();
+            App.Dispose();
+        }
+    }
+
+    [Theory]
+    [InlineData]
+    [InlineData("0:00:00 - 0:00:01", "0:00:00.5 - 0:00:01.5")]
+    public async Task AMediaScriptsClipComesBackWithItsOwnRangeWhereThatClipIsMissingOrDiffers(params string[] clipsThere)
+    {
+        using var from = await Case.Open("Smith v Jones", "0:00:00 - 0:00:01", "0:00:01 - 0:00:02");
+        Assert.Empty(await from.ImportFile(ImportFormat.MediaScripts, "script.txt", ["[ID=MS1 Opening]", "Contract.1", "Scene.1.2"]));
+        var script = Assert.Single(await from.Held.Repository.Read(r => r.Select<MediaScript>()));
+        using var to = await Case.Open("Smith v Roe", clipsThere);
+        to.User.Chosen = await from.ExportFile(ExportFormat.MediaScripts, "Media Script XML File", script);
+
+        Assert.Empty(await to.ImportFile(ImportFormat.MediaScripts));
+
+        var scenes = await to.Scenes<MediaScript, MediaScene>();
+        Assert.Equal("Contract.1", scenes[0].Attachment!.Barcode);
+        var clip = Assert.IsType<Clip>(scenes[1].Attachment);
+        Assert.Equal("Scene.1", clip.Parent!.Barcode);
+        Assert.Equal(new TimeRange(TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(2)), clip.TimeRange);
+    }
+}
