@@ -103,6 +103,25 @@ public class ScriptImportJobsTests
             return scenes;
         });
 
+        /// <summary>A timeline of the media of these IDs in this order, as the media tree's Add Timeline Script makes one behind the Timelines feature and the media dropped on it add their scenes.</summary>
+        public async Task<TimelineScript> Timeline(params string[] ids)
+        {
+            var timeline = Held.Repository.CreateRecord<TimelineScript>();
+            (timeline.Id, timeline.Name) = ("TL1", "New Timeline");
+            using var repo = await Held.Repository.OpenReadWrite();
+            await repo.Save(timeline);
+            List<IChildRecord> scenes = [];
+            foreach (var id in ids)
+            {
+                var scene = (TimelineScene)timeline.CreateChild();
+                scene.Attachment = Assert.Single(await repo.FindByMediaId(id));
+                scenes.Add(scene);
+            }
+            await repo.InsertChildren(timeline, 0, scenes.AsReadOnlyArray());
+            await repo.CommitChanges();
+            return timeline;
+        }
+
         public void Dispose()
         {
             Held.Dispose();
@@ -128,5 +147,18 @@ public class ScriptImportJobsTests
         var clip = Assert.IsType<Clip>(scenes[1].Attachment);
         Assert.Equal("Scene.1", clip.Parent!.Barcode);
         Assert.Equal(new TimeRange(TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(2)), clip.TimeRange);
+    }
+
+    [Fact]
+    public async Task ATimelineScriptExportsToXmlAndComesBackWithItsScenesInOrder()
+    {
+        using var from = await Case.Open("Smith v Jones");
+        var timeline = await from.Timeline("Contract.2", "Photo.1", "Contract.1");
+        using var to = await Case.Open("Smith v Roe");
+        to.User.Chosen = await from.ExportFile(ExportFormat.TimelineScripts, "Timeline Script XML File", timeline);
+
+        Assert.Empty(await to.ImportFile(ImportFormat.TimelineScripts));
+
+        Assert.Equal(["Contract.2", "Photo.1", "Contract.1"], (await to.Scenes<TimelineScript, TimelineScene>()).Select(s => s.Attachment!.Barcode));
     }
 }

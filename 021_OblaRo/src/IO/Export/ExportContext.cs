@@ -249,6 +249,7 @@ namespace OblaRo.IO.Export
 				// through and return an empty array.
 				case ExportFormat.DesignationScriptsAsXml when isSingleOutputFile:
 				case ExportFormat.MediaScriptsAsXml when isSingleOutputFile:
+				case ExportFormat.TimelineScriptsAsXml when isSingleOutputFile:
 					var scenesToXmlExport = new List<IExport> (records.Count);
 					var scriptsForXmlExport = records.OfType<IScriptRecord> ().ToReadOnly();
 					// Duplicate media IDs are resolved before any output path is confirmed. A

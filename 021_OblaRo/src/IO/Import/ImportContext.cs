@@ -434,6 +434,8 @@ namespace OblaRo.IO.Import
 					return imports.AsReadOnlyArray();
 				}
 
+				// Timeline scripts are read from XML only.
+				case ImportFormat.TimelineScripts:
 				case ImportFormat.TimelineScriptsAsXml:
 				{
 					var timelineScriptsAsXmlParent = parent as TimelineScript ?? (parent as TimelineScene)?.Parent;

@@ -110,6 +110,16 @@ namespace OblaRo.ViewModels.IO
                     }
                     break;
 
+                case ExportFormat.TimelineScripts:
+                    DisplayName = "Export Timeline Scripts";
+                    UpdateDesignationOptions<TimelineScript>(resetFormats, format);
+                    if (resetFormats)
+                    {
+                        HelpTopicParameter.Topic = HelpTopic.ExportTimelineScripts;
+                        Commands.ShowHelpTopic.Invalidate();
+                    }
+                    break;
+
                 case ExportFormat.ExhibitList:
                     DisplayName = "Export Exhibit List";
                     HasExhibitListOptions = true;
@@ -234,6 +244,14 @@ namespace OblaRo.ViewModels.IO
                             value: ExportFormat.DesignationScriptsAsTextMap,
                             isSelected: format == ExportFormat.DesignationScriptsAsTextMap)));
                 }
+                // Timeline scripts are written as XML only.
+                else if (format.IsTimelineScript())
+                {
+                    Formats.SetItems(Option.Create(
+                            name: "Timeline Script XML File",
+                            value: ExportFormat.TimelineScriptsAsXml,
+                            isSelected: format == ExportFormat.TimelineScriptsAsXml));
+                }
                 else
                 {
                     Formats.SetItems(ReadOnlyArray.AsReadOnlyArray(
@@ -349,6 +367,8 @@ namespace OblaRo.ViewModels.IO
                     Settings.MediaScriptFormat = 
                         SelectedFormat?.Value ??
                         Settings.MediaScriptFormat;
+                if (formatValue.IsTimelineScript())
+                    Settings.TimelineScriptFormat = formatValue;
                 if (formatValue.IsNotebook())
                     Settings.NotebookFormat = 
                         SelectedFormat?.Value ??
@@ -414,6 +434,8 @@ namespace OblaRo.ViewModels.IO
                 currentFormat = Formats.FirstOrDefault(f => f?.Value == Settings.DesignationScriptFormat);
             if (Format.IsMediaScript())
                 currentFormat = Formats.FirstOrDefault(f => f?.Value == Settings.MediaScriptFormat);
+            if (Format.IsTimelineScript())
+                currentFormat = Formats.FirstOrDefault(f => f?.Value == Settings.TimelineScriptFormat);
             if (Format.IsNotebook())
                 currentFormat = Formats.FirstOrDefault(f => f?.Value == Settings.NotebookFormat);
             SelectedFormat = currentFormat ?? Formats.FirstOrDefault();
