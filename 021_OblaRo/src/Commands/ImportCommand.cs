@@ -96,8 +96,8 @@ namespace OblaRo.Commands
 					return CommandResult.Cancelled;
 				}
 
-				// Names, Bates numbers and notebooks need a dialog, which may change the format,
-				// the paths and the parent.
+				// Names and Bates numbers need a dialog, which may change the format, the paths and
+				// the parent.
 				if (IsDialogNeeded(format))
 				{
 					var importModel = _importModel();
@@ -176,7 +176,8 @@ namespace OblaRo.Commands
 
 		protected bool IsDialogNeeded(ImportFormat format)
 		{
-			if (format == ImportFormat.Notebooks || format == ImportFormat.MediaNames || format == ImportFormat.MediaBatesNumbers) return true;
+			// Notebooks need none: CreateImports picks text, XML or package by the file.
+			if (format == ImportFormat.MediaNames || format == ImportFormat.MediaBatesNumbers) return true;
 			return false;
 		}
 

@@ -161,4 +161,17 @@ public class ScriptImportJobsTests
 
         Assert.Equal(["Contract.2", "Photo.1", "Contract.1"], (await to.Scenes<TimelineScript, TimelineScene>()).Select(s => s.Attachment!.Barcode));
     }
+
+    [Fact]
+    public async Task ImportNotebooksBringsANotebooksTextFileInAsNotebooksOfTheirOwnNames()
+    {
+        using var c = await Case.Open("Smith v Jones");
+
+        Assert.Empty(await c.ImportFile(ImportFormat.Notebooks, "notebooks.txt", ["[ID=Exhibits]", "Contract", "Scene", "[ID=Pages]", "Contract.1", "Contract.2"]));
+
+        var notebooks = await c.Held.Repository.Read(async r => { var n = await r.FindNotebooks(null!); await r.LoadChildren(n); return n; });
+        string?[] Items(string name) => notebooks.Single(n => n.Name == name).Children.ReadOnly.OfType<Notebook>().Select(n => n.Attachment?.Barcode).ToArray();
+        Assert.Equal(["Contract", "Scene"], Items("Exhibits"));
+        Assert.Equal(["Contract.1", "Contract.2"], Items("Pages"));
+    }
 }

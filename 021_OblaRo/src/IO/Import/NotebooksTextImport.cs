@@ -28,6 +28,12 @@ public class NotebooksTextImport : TextMediaIdImport<Notebook, Notebook>
         : base(path, parent, importContext)
     { }
 
+    /// <summary>
+    /// The notebook gathered under the previous ID is committed before the next ID becomes current,
+    /// so it is named after its own ID, as the scripts' text import does.
+    /// </summary>
+    protected override Task OnMediaIdChanging(IExecutionStatus status) => CommitChanges(status);
+
     /// <inheritdoc/>
     protected override Notebook CreateParent()
     {
