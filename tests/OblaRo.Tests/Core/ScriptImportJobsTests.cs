@@ -10,6 +10,7 @@ using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Threading;
+using OblaRo.Transcripts;
 using OblaRo.ViewModels.Diagnostics;
 using OblaRo.ViewModels.IO;
 using IMediaBarViewModel = OblaRo.ViewModels.IMediaBarViewModel;
@@ -173,5 +174,32 @@ public class ScriptImportJobsTests
         string?[] Items(string name) => notebooks.Single(n => n.Name == name).Children.ReadOnly.OfType<Notebook>().Select(n => n.Attachment?.Barcode).ToArray();
         Assert.Equal(["Contract", "Scene"], Items("Exhibits"));
         Assert.Equal(["Contract.1", "Contract.2"], Items("Pages"));
+    }
+
+    [Fact]
+    public async Task AnAnnotatedDesignationInAListComesBackWithItsAnnotation()
+    {
+        using var from = await Case.Open("Smith v Jones");
+        var (depo, lines) = await CaseJobsTests.ImportTranscript(from.App, from.Held, synced: true);
+        var list = await CaseJobsTests.Designate(from.App, from.Held, depo, lines, new PageLine(7, 3), new PageLine(7, 5));
+        // An annotation on Contract.1 from a saved-annotations file, as a package brings its annotations; then linked at the designation's first line by Add Link's steps.
+        XmlUtil.Save(new[] { new OblaRo.Dto.Drawing.TreatmentDto { MediaId = "Contract.1.1" } }, from.User.Chosen = Path.Combine(from.App.Folder, "annotations.xml"), from.App.Get<IFileManager>());
+        Assert.Empty(await from.ImportFile(ImportFormat.Treatments));
+        using (var repo = await from.Held.Repository.OpenReadWrite())
+        {
+            var designation = Assert.Single(await repo.Select<Designation>());
+            await from.App.Get<ITranscriptToolkit>().InsertLink(designation, designation.GetDesignationLines()[0], Assert.Single(await repo.Select<Treatment>()),
+                false, false, false, false, designation.TimeRange.Begin, repo);
+            await repo.CommitChanges();
+        }
+        using var to = await Case.Open("Smith v Roe");
+        to.User.Chosen = await from.ExportFile(ExportFormat.DesignationScripts, "Designation XML File", list);
+
+        Assert.Empty(await to.ImportFile(ImportFormat.DesignationScripts));
+
+        var link = Assert.Single(await to.Held.Repository.Read(async r => { var links = await r.Select<Link>(); await r.LoadAssociatedRecords(links); return links; }));
+        var annotation = Assert.IsType<Treatment>(link.Attachment);
+        Assert.Equal("Contract.1", annotation.Parent!.Barcode);
+        Assert.True(File.Exists(annotation.GetAbsoluteFilePath()));
     }
 }
