@@ -32,10 +32,9 @@ namespace OblaRo
             MediaType.SynchedVideo or
             MediaType.SynchedVideoPartial or
             MediaType.DepositionSegment => CaseFolder.SynchedVideos,
-            MediaType.SpatialRaw or
-            MediaType.SpatialDerivative or
-            MediaType.SpatialPoseDerivative or
-            MediaType.SpatialPanoramicDerivative => CaseFolder.Treatments,
+            MediaType.Treatment or
+            MediaType.Clip or
+            MediaType.ModelTreatment => CaseFolder.Treatments,
             MediaType.Model or
             MediaType.ModelDerivative => CaseFolder.Models,
             _ => CaseFolder.Unknown
