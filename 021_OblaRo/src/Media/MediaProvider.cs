@@ -679,7 +679,7 @@ public abstract class MediaProvider : ServiceBase, IMediaProvider, ITextMetricsP
         return (await MediaRecordSet.Create((IMediaRecord)record, repo)).ToReadOnly();
     }
 
-    protected Task<ReferenceHoldingList<MediaDrawing>> GetMediaDrawingsInternal(
+    protected async Task<ReferenceHoldingList<MediaDrawing>> GetMediaDrawingsInternal(
         IReadOnlyArray<MediaRecordSet> records,
         bool doNotRemoveFromCache,
         ICanvasContext canvasContext,
@@ -706,13 +706,14 @@ public abstract class MediaProvider : ServiceBase, IMediaProvider, ITextMetricsP
                 var drawingI = CreateMediaDrawing(r, canvasContext);
                 if (drawingI is not null)
                 {
-                    media.Add(drawingI);
+                    // The new media is held while the list takes its reference on the drawing, whose
+                    // brush joins a reference the media already has (as the prefetch does).
+                    await drawingI.DoWithReferences(media.Add, token);
                 }
             }
         }
 
-        // All work here is synchronous, so the task is already complete when returned.
-        return Task.FromResult(media);
+        return media;
     }
 
     protected MediaDrawing? CreateMediaDrawing(MediaRecordSet record, ICanvasContext canvasContext, float enhancement = 1f)
