@@ -135,6 +135,9 @@ public class Clip : L3MediaWithFile<Clip, ClipAttributes, AudiovisualSegment, IN
             if (L2Id > 0)
                 limit.L2Id = L2Id;
         }
+
+        // As a treatment's: a file name that is already set is kept.
+        SetDefaultFilename();
     }
 
     private void HandleSharedAnnotationItemsChanging(object? sender, CollectionChangeEventArgs<IAnnotationRecord> e)
