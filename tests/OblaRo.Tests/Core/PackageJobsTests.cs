@@ -97,7 +97,7 @@ public class PackageJobsTests
     }
 
     /// <summary>The steps ImportCommand takes behind its licence gate, the user accepting the package dialog as it comes; gives the errors.</summary>
-    private static async Task<IReadOnlyArray<Exception>> Import(CoreApp app, ICaseContext held, ImportFormat format, string path)
+    internal static async Task<IReadOnlyArray<Exception>> Import(CoreApp app, ICaseContext held, ImportFormat format, string path)
     {
         app.Navigation.Answer = dialog => dialog is IImportPackageViewModel ? DialogResult.Yes : null;
         var import = app.Get<Func<ImportSettings, ICaseContext, IImportContext>>()(app.Get<IAppSettings>().Import.Clone(true), held);

@@ -150,7 +150,7 @@ public sealed class FFmpegTests : IDisposable
         public override string GetAbsoluteFilePath() => path;
     }
 
-    /// <summary>The shell's media provider, as far as these jobs use it: the ffmpeg encoder.</summary>
+    /// <summary>The shell's media provider, as far as these jobs use it: the ffmpeg encoder; a console draws nothing on screen.</summary>
     internal sealed class ShellMediaProvider(Func<string, ITiffPage> tiffPage, Func<IPdfDocument, int, IEditablePdfPage> editablePdfPage,
         Func<IPdfDocument, int, IImageablePdfPage> imageablePdfPage, Func<string, IEditablePdfDocument> editablePdfDocument,
         Func<string, IImageablePdfDocument> imageablePdfDocument, Func<string, IWordDocument> wordDocument,
@@ -165,6 +165,6 @@ public sealed class FFmpegTests : IDisposable
         public override IAudiovisualPlayer GetAudiovisualPlayer(IAudiovisualInfo info, IDispatcher dispatcher) => throw new NotSupportedException();
         public override IWaveformProvider GetWaveformProvider() => throw new NotSupportedException();
         public override TextMetrics GetTextMetrics(string text, ITextFormat format) => throw new NotSupportedException();
-        public override object GetPlatformDrawing(CanvasDrawing drawing, ICanvasContext canvasContext) => throw new NotSupportedException();
+        public override object GetPlatformDrawing(CanvasDrawing drawing, ICanvasContext canvasContext) => null!;
     }
 }
