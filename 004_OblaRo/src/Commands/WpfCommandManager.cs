@@ -157,6 +157,7 @@ namespace OblaRo.Commands
 			oblaRoCommands.ShowDesignationsSidebarWithSelected.TrySetHotkey("Alt+Shift+1");
 			oblaRoCommands.ShowMediaScriptsSidebarWithSelected.TrySetHotkey("Alt+Shift+2");
 			oblaRoCommands.ShowNotebooksSidebarWithSelected.TrySetHotkey("Alt+Shift+3");
+			oblaRoCommands.ShowTimelineScriptsSidebarWithSelected.TrySetHotkey("Alt+Shift+4");
 
 			//	Options
 			oblaRoCommands.ShowPreferencesView.TrySetHotkey($"{CmdOrCtrl}+Comma");

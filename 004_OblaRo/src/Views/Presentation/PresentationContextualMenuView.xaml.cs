@@ -7,6 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Action = System.Action;
+using Color = OblaRo.Drawing.Color;
 
 namespace OblaRo.Views.Presentation;
 
@@ -85,6 +86,15 @@ public partial class PresentationContextualMenuView : ContextualMenuViewBase<IPr
         if (e.OriginalSource is FrameworkElement { Tag: BlendMode mode })
         {
             Model?.SetBlendMode(mode);
+        }
+    }
+
+    /// <summary>A click on a colour's item bubbles here; the item's data is the colour.</summary>
+    private void HandleColorClick(object sender, RoutedEventArgs e)
+    {
+        if (Model is { } model && e.OriginalSource is FrameworkElement { DataContext: Color color })
+        {
+            model.ActiveColor = color;
         }
     }
 

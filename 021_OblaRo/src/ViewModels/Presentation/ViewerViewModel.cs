@@ -6,6 +6,7 @@ using OblaRo.Drawing;
 using OblaRo.IO;
 using OblaRo.Presentation.Composition;
 using OblaRo.Services;
+using OblaRo.Settings;
 
 namespace OblaRo.ViewModels.Presentation;
 
@@ -64,6 +65,9 @@ public class ViewerViewModel : PresentationViewModelBase, IViewerViewModel
         OnPropertyChanged(nameof(CanPlay));
         OnPropertyChanged(nameof(CanPause));
     }
+
+    /// <summary>The viewer's tool bar shows the buttons its own settings name.</summary>
+    public override IPresentationToolbarSettings ToolbarSettings => Settings.ViewerToolbarSettings;
 
     protected override ScrubPreviewSize ScrubPreviewSetting => Settings.ViewerScrubPreview;
 
