@@ -114,7 +114,7 @@ public partial class TranscriptToolkit
                 // Update would save a partial child list.
                 await addedSegment.LoadChildren(repo);
 
-                var newDesignation = oldDesignation!.Clone(true);
+                var newDesignation = oldDesignation!.Clone(true, true);
                 // Zeroing the barcode and order keeps the clone from carrying the source's
                 // numbering into its segment.
                 newDesignation.BarcodeId = 0;
@@ -195,7 +195,7 @@ public partial class TranscriptToolkit
             // Each scene and limit is pointed at its designation's ids before the limits and
             // scenes are inserted.
             scene.SourceId = designation.DatabaseId.ToString();
-            scene.SourceType = MediaType.DesignationScript;
+            scene.SourceType = MediaType.Designation;
             limit.L2Id = designation.L2Id;
             limit.L3Id = designation.AutoId;
         }

@@ -1,6 +1,7 @@
 using Autofac;
 using OblaRo.Collections;
 using OblaRo.Commands;
+using OblaRo.Commands.Designations;
 using OblaRo.Data;
 using OblaRo.Models;
 using OblaRo.Services;
@@ -259,6 +260,59 @@ public sealed class MediaTreeMenuJobsTests
             return all.Select(l => string.Join(", ", l.Children.ReadOnly.Select(s => ((Designation)s.Attachment!).Limit!.PageLineRange)));
         });
         Assert.Equal(["7:3-7:11, 7:12-7:14"], lists);
+    }
+
+    /// <summary>Split Designation List behind its licence gate.</summary>
+    private sealed class Split(Func<ICaseContext, ISplitDesignationListViewModel> dialogs, ITranscriptToolkit toolkit, ICommandContext context)
+        : SplitDesignationListCommand(dialogs, toolkit, context)
+    {
+        public bool CanRun(IRecordCommandParameter p, ICaseContext c) => CanExecuteOverride(p, c);
+        public Task<CommandResult> Run(IRecordCommandParameter p, ICaseContext c) => ExecuteOverride(p, c, new ExecutionStatus());
+    }
+
+    [Fact]
+    public async Task ADesignationListIsSplitFromTheMenu()
+    {
+        var (app, held, tab) = await OpenTab<IDesignationsTabViewModel>();
+        using var _ = app;
+        using var __ = held;
+        var (depo, lines) = await CaseJobsTests.ImportTranscript(app, held, synced: true);
+        var script = await CaseJobsTests.Designate(app, held, depo, lines, new PageLine(7, 3), new PageLine(7, 5));
+        var toolkit = app.Get<ITranscriptToolkit>();
+        using (var repo = await held.Repository.OpenReadWrite())
+        {
+            await toolkit.InsertDesignationScenes(1, script, depo, toolkit.Highlighters[0], lines.Where(l => l.PageLine.Page == 7 && l.PageLine.Line is >= 10 and <= 12).ToReadOnly(), repo);
+            await repo.CommitChanges();
+        }
+        // The user gives the first new list's ID and accepts the dialog.
+        app.Navigation.Answer = dialog =>
+        {
+            if (dialog is not SplitDesignationListViewModel split) return null;
+            split.ViewAttached(new object());
+            split.ViewAppearing();
+            split.ViewAppeared();
+            split.MediaId = "DX1";
+            return split.TryClose(DialogResult.Yes).Result ? DialogResult.Yes : DialogResult.Cancel;
+        };
+
+        var (command, parameter) = PresentationToolbarJobsTests.Bound(await RightClick(tab, script), "MediaTrees/MediaTreeContextualMenuView.xaml", "Header", "Split designation list");
+        Assert.IsAssignableFrom<ISplitDesignationListCommand>(command);
+        var split = new Split(app.Get<Func<ICaseContext, ISplitDesignationListViewModel>>(), toolkit, app.Get<ICommandContext>());
+        Assert.True(split.CanRun((IRecordCommandParameter)parameter!, held));
+        var result = await split.Run((IRecordCommandParameter)parameter!, held);
+
+        Assert.True(result.IsCompleted, result.HandledException?.ToString());
+        // One new list a designation, each with its own copy; the list split stays as it was.
+        var lists = await held.Repository.Read(async r =>
+        {
+            var all = await r.Select<DesignationScript>();
+            await r.LoadChildren(all.ToReadOnlyWhereOfType<IParentRecord>());
+            foreach (var list in all)
+                await r.LoadAssociatedRecords(list.Children.ReadOnly);
+            return all.Select(l => $"{l.Id}: " + string.Join(", ", l.Children.ReadOnly.Select(s => ((Designation)s.Attachment!).Limit!.PageLineRange)));
+        });
+        Assert.Equal(["DL1: 7:3-7:5, 7:10-7:12", "DX1: 7:3-7:5", "DX2: 7:10-7:12"], lists.Order());
+        Assert.Equal(4, (await held.Repository.Read(r => r.Select<Designation>())).Count);
     }
 
     /// <summary>The delete the menu asks for, run behind the licence gate as the command's own steps.</summary>
