@@ -20,7 +20,7 @@ public class CanvasDrawing :
 	PlatformBase<CanvasDrawing>,
 	ICanvasDrawing,
 	IParent<CanvasDrawing>,
-	IChild,
+	IChild<CanvasDrawing>,
 	IHasDescendants,
 	IReferenceCounter,
 	ISerializable

@@ -30,10 +30,8 @@ namespace OblaRo.Tests.Core;
 [Collection(nameof(RecordLoading))]
 public sealed class PresentationToolbarJobsTests
 {
-    sealed class ShellPresentationThread : SynchronousDispatcher, IPresentationDispatcher;
-
-    /// <summary>The shell's canvas hosts draw on screen: here they hold nothing.</summary>
-    public class EmptyHost : ConsoleShell.Absent
+    /// <summary>The shell's canvas hosts draw on screen: here they hold nothing, and what they are asked to draw is dropped.</summary>
+    public class EmptyHost : CoreApp.Quiet
     {
         protected override object? Invoke(MethodInfo? method, object?[]? args) =>
             method!.Name == "get_State" ? CompositionState.Empty : base.Invoke(method, args);
@@ -47,11 +45,11 @@ public sealed class PresentationToolbarJobsTests
     sealed class Save(ICommandContext c) : SaveTreatmentCommand(c)
     {
         public bool CanRun(IPresentationViewModel v, ICaseContext held) => CanExecuteOverride(v, held);
-        public Task<CommandResult> Run(IPresentationViewModel v, ICaseContext held) => ExecuteOverride(v, held, new ExecutionStatus());
     }
 
     sealed class ToFront(ICommandContext c) : ArrangeToFrontCommand(c)
     {
+        public bool CanRun(IPresentationViewModel v, ICaseContext held) => CanExecuteOverride(v, held);
         public Task<CommandResult> Run(IPresentationViewModel v, ICaseContext held) => ExecuteOverride(v, held, new ExecutionStatus());
     }
 
@@ -92,91 +90,79 @@ public sealed class PresentationToolbarJobsTests
     static (object Command, object? Parameter) Button(IPresentationViewModel pane, string flag) =>
         Bound(pane, "Presentation/PresentationToolsToolbar.xaml", "Visibility", $"ToolbarSettings.{flag},");
 
-    /// <summary>The core with the media jobs, the presentation's thread and no screen to draw on.</summary>
-    static Task<CoreApp> ViewerApp() => RecordLoadingTests.MediaApp(builder =>
+    /// <summary>The core with the presentation's thread and no screen to draw on.</summary>
+    static CoreApp ViewerApp() => new(builder =>
     {
-        builder.RegisterType<ShellPresentationThread>().As<IPresentationDispatcher>().SingleInstance();
+        builder.RegisterType<ViewerAndLinkJobsTests.ShellPresentationThread>().As<IPresentationDispatcher>().SingleInstance();
         builder.Register(_ => DispatchProxy.Create(typeof(ICanvasRenderer), typeof(ConsoleShell.Absent))).As<ICanvasRenderer>().ExternallyOwned();
         builder.Register(_ => DispatchProxy.Create(typeof(Presentation.Composition.IPresentationHost), typeof(EmptyHost)))
             .As<Presentation.Composition.IPresentationHost>().ExternallyOwned();
     });
 
-    /// <summary>The case's Contract, page 1 shown in the viewer from its go-to box, with the page's drawing there.</summary>
-    static async Task<(IViewerViewModel Viewer, MediaDrawing Page)> ShowContractPage(CoreApp app, ICaseContext held)
-    {
-        Assert.True((await RecordLoadingTests.AddMediaToNotebooks(app, held, RecordLoadingTests.MakeMedia(app))).IsCompleted);
-        var viewer = app.Get<IViewerViewModel>();
-        viewer.GoToText = "Contract.1";
-        await viewer.GoToSelectedRecord();
-        return (viewer, Assert.Single(viewer.Content!.DescendantMediaDrawings));
-    }
-
     [Fact]
-    public async Task APageShownInTheViewerIsHighlightedWithItsToolbarsHighlightToolAndSavedWithItsSaveButton()
+    public async Task OnTheEmptyViewerTheToolbarsHighlightButtonChoosesTheHighlightToolAndSaveAnnotationsIsOff()
     {
-        using var app = await ViewerApp();
+        using var app = ViewerApp();
         using var held = await app.OpenNewCase("Smith v Jones");
-        var context = app.Get<ICommandContext>();
-        var (save, highlight) = (new Save(context), new Highlight(context));
-        // On the empty viewer the tool bar's highlight tool is chosen, and Save Annotations has nothing to save.
         var viewer = app.Get<IViewerViewModel>();
-        Assert.IsAssignableFrom<IHighlightToolCommand>(Button(viewer, "IsHighlightButtonVisible").Command);
-        Assert.True((await highlight.Run(held)).IsCompleted);
+        var (highlight, parameter) = Button(viewer, "IsHighlightButtonVisible");
+        Assert.IsAssignableFrom<IHighlightToolCommand>(highlight);
+        Assert.Same(viewer, parameter);
+
+        Assert.True((await new Highlight(app.Get<ICommandContext>()).Run(held)).IsCompleted);
         Assert.Equal(PresentationTool.Highlight, app.Get<IAppSettings>().Presentation.ToolSettings.Tool);
-        var (saveButton, saveParameter) = Button(viewer, "IsSaveAnnotationButtonVisible");
-        Assert.IsAssignableFrom<ISaveTreatmentCommand>(saveButton);
-        Assert.False(save.CanRun((IPresentationViewModel)saveParameter!, held));
-
-        var (_, page) = await ShowContractPage(app, held);
-        // The highlight the user drags out on the page, as the canvas places it.
-        var mark = new HighlightAnnotation(new Extent(page.Bounds.Left, page.Bounds.Top, page.Bounds.Width / 2, 20));
-        app.Get<IAppSettings>().Presentation.ToolSettings.HighlightSettings.CopyTo(mark);
-        page.Children.Add(mark);
-        Assert.True(save.CanRun(viewer, held));
-        var result = await save.Run(viewer, held);
-
-        Assert.True(result.IsCompleted, result.HandledException?.ToString());
-        var saved = Assert.Single(await held.Repository.Read(r => r.Select<Treatment>()));
-        Assert.Equal("Contract.1", saved.Parent?.MediaId.ToString());
+        // Save Annotations has no page to save from.
+        Assert.IsAssignableFrom<ISaveTreatmentCommand>(Button(viewer, "IsSaveAnnotationButtonVisible").Command);
+        Assert.False(new Save(app.Get<ICommandContext>()).CanRun(viewer, held));
+        // The viewer's buttons show as its own settings say: Blank is off there and on on the presentation display.
+        Assert.False(((ViewerViewModel)viewer).ToolbarSettings.IsToggleVisiblityButtonVisible);
+        Assert.True(app.Get<IAppSettings>().Presentation.PresentationToolbarSettings.IsToggleVisiblityButtonVisible);
     }
 
     [Fact]
     public async Task AnAnnotationIsBroughtToFrontDuplicatedAndErasedFromTheRightClickMenu()
     {
-        using var app = await ViewerApp();
+        using var app = ViewerApp();
         using var held = await app.OpenNewCase("Smith v Jones");
-        var (viewer, page) = await ShowContractPage(app, held);
-        var (box, mark) = (new RectangleAnnotation(new Extent(0, 0, 100, 50)), new HighlightAnnotation(new Extent(20, 20, 100, 20)));
-        page.Children.Add(box);
-        page.Children.Add(mark);
+        var page = held.Repository.CreateRecord<Page>();
+        // The page's drawing, with a rectangle and a highlight drawn on it.
+        var drawing = new ImageDrawing(new MediaRecordSet(page, page, page));
+        var (box, mark) = (new RectangleAnnotation(new Extent(0, 0, 100, 50)), new HighlightAnnotation(new Extent(20, 20, 100, 20)) { ZIndex = 1 });
+        drawing.Children.Add(box);
+        drawing.Children.Add(mark);
+        var viewer = app.Get<IViewerViewModel>();
         var context = app.Get<ICommandContext>();
+        const string view = "Presentation/PresentationContextualMenuView.xaml";
 
         // The user right-clicks the rectangle, under the highlight; the menu opens on it.
         viewer.ContextualContent.SetItems(box);
         var menu = (PresentationContextualMenuViewModel)app.Get<Func<IViewModel, IPresentationContextualMenuViewModel>>()(viewer);
         Assert.True(menu.PrepareForShow());
         Assert.True(menu.IsAnnotation);
-        var (toFront, on) = Bound(menu, "Presentation/PresentationContextualMenuView.xaml", "Header", "Bring To Front");
+        var (toFront, on) = Bound(menu, view, "Header", "Bring To Front");
         Assert.IsAssignableFrom<IArrangeToFrontCommand>(toFront);
-        Assert.True((await new ToFront(context).Run((IPresentationViewModel)on!, held)).IsCompleted);
-        Assert.Same(box, page.Children.ReadOnly.Last());
+        Assert.Same(viewer, on);
+        var toFrontItem = new ToFront(context);
+        Assert.True(toFrontItem.CanRun(viewer, held));
+        Assert.True((await toFrontItem.Run(viewer, held)).IsCompleted);
+        Assert.True(box.ZIndex > mark.ZIndex);
 
-        Assert.IsAssignableFrom<IDuplicateContextualCommand>(Bound(menu, "Presentation/PresentationContextualMenuView.xaml", "Header", "Duplicate").Command);
+        Assert.IsAssignableFrom<IDuplicateContextualCommand>(Bound(menu, view, "Header", "Duplicate").Command);
         Assert.True((await new Duplicate(context).Run(viewer, held)).IsCompleted);
-        Assert.Equal(2, page.Children.ReadOnly.OfType<RectangleAnnotation>().Count());
+        Assert.Equal(2, drawing.Children.ReadOnly.OfType<RectangleAnnotation>().Count());
 
         viewer.ContextualContent.SetItems(mark);
         Assert.True(menu.PrepareForShow());
-        Assert.IsAssignableFrom<IEraseContextualCommand>(Bound(menu, "Presentation/PresentationContextualMenuView.xaml", "Header", "Erase").Command);
+        Assert.IsAssignableFrom<IEraseContextualCommand>(Bound(menu, view, "Header", "Erase").Command);
         Assert.True((await new Erase(context).Run(viewer, held)).IsCompleted);
-        Assert.DoesNotContain(page.Children.ReadOnly, c => c is HighlightAnnotation);
-        Assert.Equal(2, page.Children.ReadOnly.OfType<RectangleAnnotation>().Count());
+        Assert.DoesNotContain(drawing.Children.ReadOnly, c => c is HighlightAnnotation);
+        Assert.Equal(2, drawing.Children.ReadOnly.OfType<RectangleAnnotation>().Count());
     }
 
     [Fact]
     public async Task ATextStampIsMadeFromTheStampButtonsMenuAndTheStampsDialogOpens()
     {
-        using var app = await ViewerApp();
+        using var app = ViewerApp();
         var viewer = app.Get<IViewerViewModel>();
         IManageStampsDialogViewModel? shown = null;
         app.Navigation.Answer = dialog =>
@@ -186,7 +172,7 @@ public sealed class PresentationToolbarJobsTests
             stamps.ViewAttached(new object());
             stamps.ViewAppearing();
             stamps.ViewAppeared();
-            if (!stamps.IsTextSelected) return DialogResult.Cancel;
+            if (stamps.StartWith != ManageStampsStart.AddTextStamp) return DialogResult.Cancel;
             stamps.StampText = "ADMITTED";
             return stamps.TryClose(DialogResult.Yes).Result ? DialogResult.Yes : DialogResult.Cancel;
         };

@@ -20,7 +20,7 @@ namespace OblaRo.Tests.Core;
 public class ViewerAndLinkJobsTests
 {
     /// <summary>The shell's presentation thread: work sent to it runs on the caller's thread.</summary>
-    sealed class ShellPresentationThread : SynchronousDispatcher, IPresentationDispatcher;
+    internal sealed class ShellPresentationThread : SynchronousDispatcher, IPresentationDispatcher;
 
     [Fact]
     public void TheViewersMuteButtonMutesAndUnmutesAndItsRateLabelShowsForARateOtherThanOne()
