@@ -6,6 +6,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using OblaRo.Extensions;
@@ -20,6 +21,7 @@ using OblaRo.Spatial;
 using OblaRo.Threading;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.Presentation;
+using OblaRo.Views.Presentation;
 using IDispatcher = OblaRo.Threading.IDispatcher;
 
 namespace OblaRo.Controls.Composition;
@@ -155,6 +157,12 @@ public class CompositionElement : Grid, IHasDispatcher
         if (DataContext is ICanvasViewModel canvas)
             canvas.PendingIndicatorHandle = (e.OriginalSource as DependencyObject)
                 ?.FindVisualAncestor<SelectionHandle>()?.ToHandleContext();
+        // A presentation pane opens its own menu, bound through PlacementTarget as the media tree binds its menu.
+        if (ContextMenu is not PresentationContextualMenuView && DataContext is IPresentationViewModel)
+        {
+            ContextMenu = new PresentationContextualMenuView();
+            BindingOperations.SetBinding(ContextMenu, DataContextProperty, new Binding("PlacementTarget.DataContext.ContextualMenuModel") { RelativeSource = RelativeSource.Self });
+        }
         base.OnContextMenuOpening(e);
     }
 
