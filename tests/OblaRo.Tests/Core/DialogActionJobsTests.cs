@@ -85,6 +85,28 @@ public class DialogActionJobsTests
         Assert.Equal(first.Id, after[1].Id);
     }
 
+    [Fact]
+    public async Task TheAddMediaListsMenuOpensOnTheSelectedCandidates()
+    {
+        using var app = await RecordLoadingTests.MediaApp(b => b.RegisterType<RecordLoadingTests.AddMedia>());
+        using var held = await app.OpenNewCase("Smith v Jones");
+        var media = Contract(app);
+        MediaRegistrationContextualMenuViewModel? menu = null;
+        // The user selects the listed candidate and right-clicks it; the list's menu prepares itself as it opens.
+        app.Navigation.Answer = dialog => dialog is IMediaRegistrationViewModel add ? RecordEditJobsTests.Accept(add, () =>
+        {
+            add.SelectedRegistrationCandidates.SetItems(add.RegistrationCandidates.ToList());
+            menu = (MediaRegistrationContextualMenuViewModel)add.ContextualMenuModel;
+            Assert.True(menu.PrepareForShow());
+        }) : null;
+
+        Assert.True((await app.Get<RecordLoadingTests.AddMedia>().Run(new RegisterMediaParameter(Directory.GetFiles(media).AsReadOnlyArray()), held)).IsCompleted);
+
+        // The candidate is included, so Exclude is on and Include off.
+        Assert.True(menu!.AnyChecked);
+        Assert.False(menu.AnyUnchecked);
+    }
+
     /// <summary>The platform's file manager; its shell opens nothing here, it keeps what it is asked to show.</summary>
     sealed class ShellFiles(IWorkList work, Lazy<INavigationService> navigation, Lazy<IMediaContext> media, Lazy<IOblaRoContext> context)
         : FileManager(work, navigation, media, context)

@@ -3,6 +3,7 @@ using System.Windows;
 using OblaRo;
 using OblaRo.ViewModels.MediaRegistration;
 using System.Windows.Controls;
+using System.Windows.Data;
 
 namespace OblaRo.Views.MediaRegistration
 {
@@ -15,7 +16,15 @@ namespace OblaRo.Views.MediaRegistration
         public MediaRegistrationView()
         {
             InitializeComponent();
+            // As the media tree binds its menu: the menu is outside the visual tree and reaches the dialog's
+            // ContextualMenuModel through PlacementTarget.
+            CandidateList.ContextMenu = new MediaRegistrationContextualMenuView();
+            BindingOperations.SetBinding(CandidateList.ContextMenu, DataContextProperty, new Binding("PlacementTarget.DataContext.ContextualMenuModel") { RelativeSource = RelativeSource.Self });
         }
+
+        /// <summary>The menu acts on the candidates selected in the list.</summary>
+        private void HandleCandidateListSelectionChanged(object sender, SelectionChangedEventArgs e)
+            => ViewModel?.SelectedRegistrationCandidates.SetItems(CandidateList.SelectedItems.OfType<OblaRo.Models.MediaRegistration>().ToList());
 
         /// <summary>
         /// Disabling the container disables the Yes button inside it, so the grid cannot be

@@ -13,11 +13,17 @@ public class MediaRegistrationViewModel : CaseScopedDialogViewModel, IMediaRegis
 {
     private readonly Func<IIdConflictDialogViewModel> _idConflictDialogFactory;
 
-    public MediaRegistrationViewModel(Func<IIdConflictDialogViewModel> idConflictDialogFactory, ICaseContext caseContext, IViewModelContext viewModelContext)
+    private readonly Func<IViewModel, IMediaRegistrationContextualMenuViewModel> _contextualMenuModelFactory;
+
+    public MediaRegistrationViewModel(Func<IIdConflictDialogViewModel> idConflictDialogFactory, Func<IViewModel, IMediaRegistrationContextualMenuViewModel> contextualMenuModelFactory, ICaseContext caseContext, IViewModelContext viewModelContext)
         : base(caseContext, viewModelContext)
     {
         _idConflictDialogFactory = idConflictDialogFactory;
+        _contextualMenuModelFactory = contextualMenuModelFactory;
     }
+
+    /// <summary>The candidate list's menu, which the shared view model context has none of.</summary>
+    protected override IContextualMenuViewModel? CreateContextualMenuModel() => _contextualMenuModelFactory(this);
 
     public IReadOnlyArray<OblaRo.Models.MediaRegistration> Registrations =>
         RegistrationCandidates.Where(r => r.IsSelected && !r.HasError).ToReadOnly();
