@@ -45,6 +45,7 @@ public sealed class PresentationToolbarJobsTests
     sealed class Save(ICommandContext c) : SaveTreatmentCommand(c)
     {
         public bool CanRun(IPresentationViewModel v, ICaseContext held) => CanExecuteOverride(v, held);
+        public Task<CommandResult> Run(IPresentationViewModel v, ICaseContext held) => ExecuteOverride(v, held, new ExecutionStatus());
     }
 
     sealed class ToFront(ICommandContext c) : ArrangeToFrontCommand(c)
@@ -117,6 +118,41 @@ public sealed class PresentationToolbarJobsTests
         // The viewer's buttons show as its own settings say: Blank is off there and on on the presentation display.
         Assert.False(((ViewerViewModel)viewer).ToolbarSettings.IsToggleVisiblityButtonVisible);
         Assert.True(app.Get<IAppSettings>().Presentation.PresentationToolbarSettings.IsToggleVisiblityButtonVisible);
+    }
+
+    [Fact]
+    public async Task AHighlightDrawnWithTheToolbarsHighlightToolOnAShownPageIsSavedWithItsSaveButton()
+    {
+        var (app, held) = await AnnotationSaveJobsTests.ViewerApp();
+        using var _ = app;
+        using var __ = held;
+        var page = Assert.IsType<Page>(Assert.Single(await held.Repository.Read(r => r.FindByMediaId("PX1.1"))));
+        var drawing = await AnnotationSaveJobsTests.ShowAndDraw(app, page, null);
+        var viewer = (IViewerViewModel)app.Get<IPresentationContext>().Viewer;
+        var context = app.Get<ICommandContext>();
+        var (highlight, on) = Button(viewer, "IsHighlightButtonVisible");
+        Assert.IsAssignableFrom<IHighlightToolCommand>(highlight);
+        Assert.Same(viewer, on);
+        Assert.True((await new Highlight(context).Run(held)).IsCompleted);
+
+        // The canvas places the chosen tool's annotation as a child of the page's drawing, in the tool's settings, over the extent dragged.
+        var tools = app.Get<IAppSettings>().Presentation.ToolSettings;
+        Assert.Equal(PresentationTool.Highlight, tools.Tool);
+        var mark = drawing.CreateChild<HighlightAnnotation>();
+        ((Drawing.Shapes.RectangularShape)mark.Shape).SetPoints(new Extent(120, 200, 300, 36).ToPoints());
+        tools.HighlightSettings.CopyTo(mark, true);
+        Assert.True(drawing.CanHaveAnnotation(mark));
+        drawing.Children.Add(mark, true);
+
+        var (save, with) = Button(viewer, "IsSaveAnnotationButtonVisible");
+        Assert.IsAssignableFrom<ISaveTreatmentCommand>(save);
+        Assert.Same(viewer, with);
+        var saving = new Save(context);
+        Assert.True(saving.CanRun(viewer, held));
+        Assert.True((await saving.Run(viewer, held)).IsCompleted);
+        var saved = Assert.Single(await held.Repository.Read(r => r.Select<Treatment>()));
+        Assert.True(saved.TryFindExistingMediaPath(out var file));
+        Assert.Contains("<Path>120,200 420,200 420,236 120,236</Path>", File.ReadAllText(file));
     }
 
     [Fact]
