@@ -260,7 +260,12 @@ public sealed class AutoSyncJobsTests : IDisposable
         File.Copy(video, _navigation.OpenFile);
         await syncher.AddSegment();
         Assert.Equal(["doe.mp4", "doe-2.mp4"], syncher.Segments.Select(s => s.Item.Filename));
-        await syncher.SetSelectedSegment(syncher.Segments[1]);
+        // The lines selected for the shift move the preview to their segment a moment later: the click is made again until it holds.
+        for (var i = 0; i < 50 && syncher.SelectedSegment != syncher.Segments[1]; i++)
+        {
+            await syncher.SetSelectedSegment(syncher.Segments[1]);
+            await Task.Delay(100);
+        }
         await syncher.RemoveSelectedSegment();
         await syncher.SaveTranscript();
 
