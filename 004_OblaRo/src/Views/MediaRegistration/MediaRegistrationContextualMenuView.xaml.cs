@@ -13,13 +13,15 @@ namespace OblaRo.Views.MediaRegistration
     {
         public MediaRegistrationContextualMenuView()
         {
-            // The XAML sets only the base's type argument and declares no content or events, so
-            // nothing else is attached here.
             InitializeComponent();
         }
 
         private void MenuItem_Click(object sender, RoutedEventArgs e)
         {
+            // Include (Tag True) or Exclude (Tag False) the selected candidates.
+            if (sender is FrameworkElement { Tag: string include } && ViewModel is { } menu)
+                foreach (var candidate in menu.Target.SelectedRegistrationCandidates.ReadOnly)
+                    candidate.IsSelected = bool.Parse(include);
         }
     }
 }
