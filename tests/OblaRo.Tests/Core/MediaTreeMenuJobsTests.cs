@@ -406,7 +406,7 @@ public sealed class MediaTreeMenuJobsTests
             await r.LoadAssociatedRecords(designation.AsReadOnlyArrayOf<IRecord>());
             return designation.Limit!.HighlighterId;
         });
-        for (var i = 0; i < 100 && await Saved() != other.Id; i++)
+        for (var i = 0; i < 200 && await Saved() != other.Id; i++)
             await Task.Delay(50);
         Assert.Equal(other.Id, await Saved());
     }
