@@ -34,6 +34,7 @@ namespace OblaRo
             MediaType.DepositionSegment => CaseFolder.SynchedVideos,
             MediaType.Treatment or
             MediaType.Clip or
+            MediaType.Designation or
             MediaType.ModelTreatment => CaseFolder.Treatments,
             MediaType.Model or
             MediaType.ModelDerivative => CaseFolder.Models,

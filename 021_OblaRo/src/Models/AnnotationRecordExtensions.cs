@@ -24,13 +24,14 @@ namespace OblaRo.Models {
             => treatment is Treatment || treatment is ModelTreatment || treatment is Clip c && c.HasSharedAnnotations();
 
         /// <summary>
-        /// Only Clip, Treatment and ModelTreatment are handled. Any other IAnnotationRecord throws
+        /// Only Clip, Treatment, ModelTreatment and Designation are handled. Any other IAnnotationRecord throws
         /// ArgumentException.
         /// </summary>
         public static IAnnotationAttributes GetAttributes(this IAnnotationRecord r) => r switch {
             Clip       c => c.GetAttributes(),
             Treatment  t => t.GetAttributes(),
             ModelTreatment m => m.GetAttributes(),
+            Designation d => d.GetAttributes(),
             _ => throw new ArgumentException(nameof(r))
         };
 

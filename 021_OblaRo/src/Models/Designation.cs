@@ -8,14 +8,40 @@ namespace OblaRo.Models;
 /// A designation: a run of transcript lines of a deposition segment, with the video time they
 /// play (its limit) and its links to exhibits.
 /// </summary>
-public class Designation : L3MediaWithFile<Designation, DesignationAttributes, DepositionSegment, Link>, IClipRecord
+public class Designation : L3MediaWithFile<Designation, DesignationAttributes, DepositionSegment, Link>, IClipRecord, IAnnotationRecord
 {
     private Limit? _limit;
 
     public Designation(IDataContext dataContext)
         : base(MediaType.Designation, dataContext)
     {
+        // As a clip's: the designation is the first entry of its own shared annotation list.
+        SharedAnnotations = new RecordList<IAnnotationRecord>();
+        SharedAnnotations.SetItems(this);
     }
+
+    public IRecordList<IAnnotationRecord> SharedAnnotations { get; }
+
+    /// <summary>
+    /// A designation has a treatment file once its zoom or drawing is saved (Save Zoom deletes it again).
+    /// </summary>
+    public bool HasTreatmentFile => FileExists;
+
+    public override string GetRelativeFolderPath()
+        => this.GetDefaultRelativeFolderPath();
+
+    public void SetDefaultFilename()
+    {
+        if (!string.IsNullOrWhiteSpace(Filename))
+            return;
+
+        if (this.TryGetDefaultFilename(out string? filename))
+            Filename = filename;
+    }
+
+    IAnnotationAttributes? IMediaRecord<IAnnotationAttributes>.GetAttributes() => GetAttributes();
+
+    IAnnotationAttributes? IMediaRecord<IAnnotationAttributes>.Attributes => Attributes;
 
     /// <summary>
     /// When set, the designation's text is its edited lines alone rather than the transcript's.
@@ -193,5 +219,8 @@ public class Designation : L3MediaWithFile<Designation, DesignationAttributes, D
             if (L2Id > 0)
                 limit.L2Id = L2Id;
         }
+
+        // As a clip's: a file name that is already set is kept.
+        SetDefaultFilename();
     }
 }

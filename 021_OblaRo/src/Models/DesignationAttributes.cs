@@ -5,7 +5,7 @@ namespace OblaRo.Models;
 /// <summary>
 /// The attributes of a designation: how it plays and the transcript text edited for it.
 /// </summary>
-public sealed class DesignationAttributes : MediaAttributes<DesignationAttributes>, IPlaybackAttributes
+public sealed class DesignationAttributes : AudiovisualAnnotationAttributes<DesignationAttributes>
 {
     private bool _scrollText;
     private bool _hideVideo;
@@ -20,10 +20,7 @@ public sealed class DesignationAttributes : MediaAttributes<DesignationAttribute
             .Add(nameof(ScrollText), r => r.ScrollText, (r, v) => r.ScrollText = v)
             .Add(nameof(HideVideo), r => r.HideVideo, (r, v) => r.HideVideo = v)
             .Add(nameof(IsReadOnly), r => r.IsReadOnly, (r, v) => r.IsReadOnly = v)
-            .Add(nameof(EditedLines), r => r.EditedLines, (r, v) => r.EditedLines = v)
-            .Add(nameof(PlaybackRate), r => r.PlaybackRate, (r, v) => r.PlaybackRate = v)
-            .Add(nameof(PlaybackVolume), r => r.PlaybackVolume, (r, v) => r.PlaybackVolume = v)
-            .Add(nameof(PlaybackMuted), r => r.PlaybackMuted, (r, v) => r.PlaybackMuted = v);
+            .Add(nameof(EditedLines), r => r.EditedLines, (r, v) => r.EditedLines = v);
     }
 
     /// <summary>
@@ -61,10 +58,4 @@ public sealed class DesignationAttributes : MediaAttributes<DesignationAttribute
         get => _editedLines;
         set => Notifier.SetProperty(ref _editedLines, value);
     }
-
-    public float? PlaybackRate { get; set; }
-
-    public float? PlaybackVolume { get; set; }
-
-    public bool? PlaybackMuted { get; set; }
 }

@@ -11,6 +11,7 @@ using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Threading;
 using OblaRo.Transcripts;
+using OblaRo.ViewModels.Designations;
 using OblaRo.ViewModels.Diagnostics;
 using OblaRo.ViewModels.IO;
 using IMediaBarViewModel = OblaRo.ViewModels.IMediaBarViewModel;
@@ -60,6 +61,10 @@ public class ScriptImportJobsTests
                 shell.RegisterInstance((INavigationService)c.User).ExternallyOwned();
                 shell.RegisterType<Export>();
                 shell.RegisterType<Import>();
+                // The designation editor's canvas, as the viewer's in the annotation saves.
+                shell.RegisterType<NavigationJobsTests.ShellPresentationThread>().As<Threading.IPresentationDispatcher>().SingleInstance();
+                shell.Register(_ => DispatchProxy.Create<Drawing.ICanvasRenderer, Examples.McpHost.ConsoleShell.Absent>()).ExternallyOwned();
+                shell.Register(_ => DispatchProxy.Create<Presentation.Composition.IPresentationHost, AnnotationSaveJobsTests.IdleHost>()).ExternallyOwned();
             });
             c.User.Answer = dialog => c.App.Navigation.Answer?.Invoke(dialog);
             c.User.Messages = c.App.Get<Func<IMessageBoxViewModel>>();
@@ -201,5 +206,32 @@ public class ScriptImportJobsTests
         var annotation = Assert.IsType<Treatment>(link.Attachment);
         Assert.Equal("Contract.1", annotation.Parent!.Barcode);
         Assert.True(File.Exists(annotation.GetAbsoluteFilePath()));
+    }
+
+    [Fact]
+    public async Task ADesignationsSavedZoomInAListComesBackWithItsFile()
+    {
+        using var from = await Case.Open("Smith v Jones");
+        var (depo, lines) = await CaseJobsTests.ImportTranscript(from.App, from.Held, synced: true);
+        var list = await CaseJobsTests.Designate(from.App, from.Held, depo, lines, new PageLine(7, 3), new PageLine(7, 5));
+        var editor = (DesignationEditorViewModel)from.App.Get<IDesignationEditorViewModel>();
+        await list.LoadChildren(from.Held.Repository);
+        // The media tree's selection of the list's scene, which the editor shows.
+        from.App.Get<IOblaRoContext>().AppMessenger.Send(new OblaRo.Messaging.RecordSelectionChangedMessage(list.Children.ReadOnly.First().AsReadOnlyArrayOf<IRecord>()));
+        for (var i = 0; i < 100 && (editor.ActiveRecordSet.Designation is null || editor.IsBusy); i++)
+            await Task.Delay(50);
+        Assert.NotNull(editor.ActiveRecordSet.Designation);
+        editor.VideoZoom = 2;
+        // Saved as the editor of the Obsidian feature saves the zoom it composes (the feature's own task-local override).
+        using ((IDisposable)typeof(Globals).GetMethod("OverrideObsidianFeature", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [true])!)
+            await editor.SaveZoom();
+        Assert.True(File.Exists(editor.ActiveRecordSet.Designation!.GetAbsoluteFilePath()));
+        using var to = await Case.Open("Smith v Roe");
+        to.User.Chosen = await from.ExportFile(ExportFormat.DesignationScripts, "Designation XML File", list);
+
+        Assert.Empty(await to.ImportFile(ImportFormat.DesignationScripts));
+
+        var designation = Assert.Single(await to.Held.Repository.Read(r => r.Select<Designation>()));
+        Assert.Equal("Fit", XmlUtil.Load<OblaRo.Dto.Drawing.TreatmentDto>(designation.GetAbsoluteFilePath())!.Media!.Layout!.Type);
     }
 }

@@ -132,9 +132,9 @@ namespace OblaRo.IO.Import
             {
                 try
                 {
-                    // Only non-video treatments are imported here. Video treatments are written
+                    // Only non-designation treatments are imported here. Designation treatments are written
                     // after their designations exist.
-                    var dtosWithTreatment = treatmentDtos.Select(d => d.Treatment).WhereNotNull().Where(t => t != null && t.MediaType.TryGetValue(out var mediaType) && mediaType != MediaType.Video).ToReadOnly();
+                    var dtosWithTreatment = treatmentDtos.Select(d => d.Treatment).WhereNotNull().Where(t => t != null && t.MediaType.TryGetValue(out var mediaType) && mediaType != MediaType.Designation).ToReadOnly();
                     var import = new TreatmentMediaImport(dtosWithTreatment, this);
 
                     await import.Import(mediaKeys.ToReadOnly(), status);
@@ -524,7 +524,7 @@ namespace OblaRo.IO.Import
             // Re-serialize treatment dtos for the newly imported media...
             var importedTreatments = scriptDto.Treatments?
                 .Select(d => d.Treatment)
-                .Where(t => t != null && t.MediaType.TryGetValue(out var mediaType) && mediaType == MediaType.Video)
+                .Where(t => t != null && t.MediaType.TryGetValue(out var mediaType) && mediaType == MediaType.Designation)
                 .ToReadOnly() ?? ReadOnlyArray<TreatmentDto>.Empty;
 
             foreach (var treatmentDto in importedTreatments)

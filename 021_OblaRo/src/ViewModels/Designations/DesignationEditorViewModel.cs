@@ -1558,7 +1558,7 @@ public class DesignationEditorViewModel : CanvasViewModel, IDesignationEditorVie
                 else
                 {
                     var drawing = Content.DescendantMediaDrawings.OfType<AudiovisualDrawing>().FirstOrDefault();
-                    dto = new TreatmentDto { MediaId = designation.MediaId.ToString(), Media = new DrawingDto(drawing) };
+                    dto = new TreatmentDto(designation, drawing);
                 }
 
                 OblaRoContext.FileManager.EnsureFolder(Path.GetDirectoryName(path));

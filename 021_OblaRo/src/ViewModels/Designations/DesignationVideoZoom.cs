@@ -168,6 +168,6 @@ internal static class DesignationVideoZoom
         layout.FitRange.NormalizedBounds = ComputeBounds(zoom, centerX, centerY);
         drawing.Layout = layout;
 
-        return new TreatmentDto { MediaId = designation.MediaId.ToString(), Media = new DrawingDto(drawing) };
+        return new TreatmentDto(designation, drawing);
     }
 }
