@@ -114,6 +114,8 @@ public sealed class FFmpegTests : IDisposable
     [Fact]
     public async Task ADesignationClipExportsToAPlayableVideoOfItsLength()
     {
+        // The case open, where the composer looks for the designation's own treatment file.
+        using var held = await _app.OpenNewCase("Smith v Jones");
         var data = Get<IDataContext>();
         var segment = new SegmentFile(data, _video) { Parent = new Deposition(data) { Name = "Witness" } };
         var designation = new Designation(data) { Parent = segment };
