@@ -307,7 +307,8 @@ public class DialogActionJobsTests
         pane.ViewAppearing();
         pane.ViewAppeared();
         app.Get<IOblaRoContext>().AppMessenger.Send(new RecordSelectionChangedMessage(document.AsReadOnlyArrayOf<IRecord>()));
-        await Until(() => pane.MediaPropertyValues.ReadOnly.Any(v => v.Name == "Admitted"));
+        // The pane takes the record as its active one only after its rows are filled.
+        await Until(() => pane.ActiveRecord is not null && pane.MediaPropertyValues.ReadOnly.Any(v => v.Name == "Admitted"));
 
         var row = (WriteablePropertyValue)pane.MediaPropertyValues.ReadOnly.Single(v => v.Name == "Admitted");
         Assert.True(row.HasPopupEditor && !row.CanEditAsText);
