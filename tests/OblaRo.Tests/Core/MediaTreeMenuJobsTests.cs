@@ -390,8 +390,16 @@ public sealed class MediaTreeMenuJobsTests
         var script = await CaseJobsTests.Designate(app, held, depo, lines, new PageLine(7, 3), new PageLine(7, 11));
         var other = app.Get<ITranscriptToolkit>().Highlighters[1];
 
-        // The menu's view: it opens prepared, shows, the user checks another highlighter, and it closes.
+        // The user opens the list to see its designations (the tree loads a list's children as it opens); the menu's view: it
+        // opens prepared, shows the list's highlighter once the tree holds them, the user checks another one, and it closes.
+        await tab.Reload(true);
+        tab.TreeItems.ReadOnly.Single(n => n.Item?.IsEquivalent(script) == true).IsExpanded = true;
         var menu = await RightClick(tab, script);
+        for (var i = 0; i < 100 && !menu.Highlighters.Any(h => h.IsSelected); i++)
+        {
+            await Task.Delay(50);
+            Assert.True(menu.PrepareForShow());
+        }
         menu.ViewAttached(new object());
         menu.ViewAppearing();
         menu.ViewAppeared();
