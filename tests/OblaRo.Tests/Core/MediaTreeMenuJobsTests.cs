@@ -393,7 +393,8 @@ public sealed class MediaTreeMenuJobsTests
         // The user opens the list to see its designations (the tree loads a list's children as it opens); the menu's view: it
         // opens prepared, shows the list's highlighter once the tree holds them, the user checks another one, and it closes.
         await tab.Reload(true);
-        tab.TreeItems.ReadOnly.Single(n => n.Item?.IsEquivalent(script) == true).IsExpanded = true;
+        await ViewActionJobsTests.Until(() => tab.TreeItems.ReadOnly.Any(n => n.Item?.IsEquivalent(script) == true));
+        tab.TreeItems.ReadOnly.First(n => n.Item?.IsEquivalent(script) == true).IsExpanded = true;
         var menu = await RightClick(tab, script);
         for (var i = 0; i < 100 && !menu.Highlighters.Any(h => h.IsSelected); i++)
         {
