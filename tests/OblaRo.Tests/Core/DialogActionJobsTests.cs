@@ -249,14 +249,28 @@ public class DialogActionJobsTests
         var settings = app.Get<IOblaRoContext>().AppSettings;
         var package = Path.Combine(app.Folder, "Smith preferences.ocp");
         navigation.Picks = title => title is "Export Settings to Package" or "Select Package to Import" ? package : null;
-        navigation.Answer = dialog => dialog is IDialogViewModel ? DialogResult.Yes : null;
+        var reset = false;
+        navigation.Answer = dialog =>
+        {
+            // The reset's wait notice appears, as its view shows it, and the reset closes it itself.
+            if (dialog is IMessageBoxViewModel { ProgressBarVisible: true } wait)
+            {
+                wait.ViewAttached(new object());
+                wait.ViewAppearing();
+                wait.ViewAppeared();
+            }
+            reset |= dialog is IMessageBoxViewModel { Message: "All settings have been reset." };
+            return dialog is IDialogViewModel ? DialogResult.Yes : null;
+        };
         var preferences = await ShowPreferences(app);
         // The user changes a value on a page, then exports: Export saves it first.
         ((MediaBarPreferencesViewModel)app.Get<IMediaBarPreferencesViewModel>()).SearchMaxResultCount = 7;
 
         await preferences.Export();
         preferences.Reset();
-        await Until(() => settings.MediaBar.SearchMaxResultCount == 100);
+        // The reset saves its defaults before it tells the user so; the import waits for that, as the user does.
+        await Until(() => reset);
+        Assert.Equal(100, settings.MediaBar.SearchMaxResultCount);
         await preferences.Import();
 
         Assert.Equal(7, settings.MediaBar.SearchMaxResultCount);
