@@ -79,10 +79,13 @@ public sealed class MediaTreeMenuJobsTests
     /// <summary>The tree's selection reaches the tab's selected items a moment after the user's click.</summary>
     private static async Task Select(IMediaTreeViewModel tab, params ICaseRecord[] records)
     {
-        // A reload the last change started may still replace the nodes: the click is made again until it holds.
+        // A reload the last change started may still replace the nodes: the click is made again until it holds,
+        // now and then after a click elsewhere, as a click on the selected row changes nothing the tree would announce.
         var i = 0;
         do
         {
+            if (i % 20 == 19)
+                tab.TreeItems.SetItemSelection(ReadOnlyArray<ICaseRecord>.Empty);
             tab.TreeItems.SetItemSelection(records.AsReadOnlyArray());
             await Task.Delay(50);
         } while (++i < 200 && !records.All(r => tab.SelectedItems.Any(s => s.IsEquivalent(r))));
