@@ -14,8 +14,7 @@ int rate = File.ReadLines(Path.Combine(args[0], "conf", "mfcc.conf"))
     .Where(l => l.StartsWith("--sample-frequency=", StringComparison.Ordinal))
     .Select(l => int.Parse(l["--sample-frequency=".Length..], CultureInfo.InvariantCulture)).FirstOrDefault(16000);
 
-if (args.Length > 1)
-    ReadGraph(args[1]);
+// The start-up graph (args[1]) finds no words, so only a graph given by hclg-reset is read.
 string[] words = [];
 var audio = new List<short>();
 var input = Console.OpenStandardInput();
