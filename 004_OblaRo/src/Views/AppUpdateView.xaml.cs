@@ -1,3 +1,6 @@
+using System.Windows;
+using OblaRo.Extensions;
+using OblaRo.Logging;
 using OblaRo.ViewModels;
 
 namespace OblaRo.Views;
@@ -11,4 +14,10 @@ public partial class AppUpdateView
 		// Ok.
 		InitializeComponent();
 	}
+
+	private AppUpdateViewModel? Model => ViewModel as AppUpdateViewModel;
+
+	private void HandleSkipClick(object sender, RoutedEventArgs e) => Model?.SuppressSelected();
+
+	private void HandleReleaseNotesClick(object sender, RoutedEventArgs e) => Model?.ShowSelectedReleaseNotes().HandleFaulted(LogAspect.View);
 }
