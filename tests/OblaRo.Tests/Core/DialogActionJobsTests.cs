@@ -29,7 +29,7 @@ namespace OblaRo.Tests.Core;
 public class DialogActionJobsTests
 {
     /// <summary>A media folder holding a one-page PDF, Contract.pdf.</summary>
-    static string Contract(CoreApp app)
+    internal static string Contract(CoreApp app)
     {
         var media = Directory.CreateDirectory(Path.Combine(app.Folder, "media")).FullName;
         using var stream = File.Create(Path.Combine(media, "Contract.pdf"));
