@@ -149,7 +149,7 @@ public class DialogActionJobsTests
     }
 
     /// <summary>The program after its start, the user answering its dialogs; its commands run and its hotkeys are the user's to edit.</summary>
-    static async Task<(CoreApp, ViewActionJobsTests.UserNavigation)> Started()
+    internal static async Task<(CoreApp, ViewActionJobsTests.UserNavigation)> Started()
     {
         Globals.Init(new AppJobsTests.ShellSku(), true);
         var (app, navigation) = ViewActionJobsTests.App(b =>
@@ -231,7 +231,7 @@ public class DialogActionJobsTests
     }
 
     /// <summary>Preferences as the user opens them: the dialog appears, its pages loaded from the settings.</summary>
-    static async Task<PreferencesViewModel> ShowPreferences(CoreApp app)
+    internal static async Task<PreferencesViewModel> ShowPreferences(CoreApp app)
     {
         var preferences = (PreferencesViewModel)app.Get<IPreferencesViewModel>();
         preferences.ViewAttached(new object());

@@ -1,5 +1,8 @@
+using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Windows;
+using OblaRo.Extensions;
+using OblaRo.Logging;
 
 namespace OblaRo.Views.Preferences;
 
@@ -14,4 +17,10 @@ public partial class CasePreferencesView : ScrollingViewBase<ViewModels.Preferen
     {
         InitializeComponent();
     }
+
+    private ViewModels.Preferences.CasePreferencesViewModel? Model => ViewModel as ViewModels.Preferences.CasePreferencesViewModel;
+
+    private void HandleResetFolderPathClick(object sender, RoutedEventArgs e) => Model?.ResetFolderPath(Enum.Parse<CaseFolder>((string)((FrameworkElement)sender).Tag));
+
+    private void HandleExportCaseLogToFileClick(object sender, RoutedEventArgs e) => Model?.ExportCaseLogToFile().HandleFaulted(LogAspect.View);
 }

@@ -28,4 +28,18 @@ public partial class DesignationsPreferencesView : ScrollingViewBase<ViewModels.
     private void HandleDesignationTextWithVideoDefaultClick(object sender, RoutedEventArgs e) => Model?.HandleDesignationTextWithVideoDefaultClick().HandleFaulted(LogAspect.View);
 
     private void HandleTranscriptTextPublishedAsTextOnlyDefaultClick(object sender, RoutedEventArgs e) => Model?.HandleTranscriptTextPublishedAsTextOnlyDefaultClick().HandleFaulted(LogAspect.View);
+
+    private void HandleUnsynchedTextOpacityDefaultClick(object sender, RoutedEventArgs e) => Model?.ResetUnsynchedTextOpacity().HandleFaulted(LogAspect.View);
+
+    private void HandleScrollingTextNormalColorsDefaultClick(object sender, RoutedEventArgs e) => Model?.ResetScrollingTextNormalColors().HandleFaulted(LogAspect.View);
+
+    private void HandleScrollingTextEmphasizedColorsDefaultClick(object sender, RoutedEventArgs e) => Model?.ResetScrollingTextEmphasizedColors().HandleFaulted(LogAspect.View);
+
+    private void HandleScrollingTextLineSpacingDefaultClick(object sender, RoutedEventArgs e) => Model?.ResetScrollingTextLineSpacing().HandleFaulted(LogAspect.View);
+
+    private void HandleScrollingTextLineCountDefaultClick(object sender, RoutedEventArgs e) => Model?.ResetScrollingTextLineCount().HandleFaulted(LogAspect.View);
+
+    private void HandleScrollingTextEmphasizedLineCountDefaultClick(object sender, RoutedEventArgs e) => Model?.ResetScrollingTextEmphasizedLineCount().HandleFaulted(LogAspect.View);
+
+    private void HandleTranscriptTextNormalColorsDefaultClick(object sender, RoutedEventArgs e) => Model?.ResetTranscriptTextNormalColors().HandleFaulted(LogAspect.View);
 }

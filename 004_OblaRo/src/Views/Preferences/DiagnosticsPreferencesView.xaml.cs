@@ -1,5 +1,7 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Windows;
+using OblaRo.Extensions;
+using OblaRo.Logging;
 
 namespace OblaRo.Views.Preferences;
 
@@ -14,4 +16,7 @@ public partial class DiagnosticsPreferencesView : ScrollingViewBase<ViewModels.P
     {
         InitializeComponent();
     }
+
+    private void HandleLogFileMaxSizeDefaultClick(object sender, RoutedEventArgs e)
+        => (ViewModel as ViewModels.Preferences.DiagnosticsPreferencesViewModel)?.SetLogFileMaxSizeDefault().HandleFaulted(LogAspect.View);
 }

@@ -3,6 +3,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Effects;
+using OblaRo.Extensions;
+using OblaRo.Logging;
 
 namespace OblaRo.Views.Preferences;
 
@@ -53,6 +55,9 @@ public partial class GeneralPreferencesView : ScrollingViewBase<ViewModels.Prefe
         UIScalePreview.ReleaseMouseCapture();
     }
     
+    private void HandleUIScaleDefaultClick(object sender, RoutedEventArgs e)
+        => (ViewModel as ViewModels.Preferences.GeneralPreferencesViewModel)?.SetUIScaleDefault().HandleFaulted(LogAspect.View);
+
     private void ScrollViewer1_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
     {
     }

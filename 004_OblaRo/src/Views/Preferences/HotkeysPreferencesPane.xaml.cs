@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -42,6 +43,9 @@ namespace OblaRo.Views.Preferences
         /// Keeps at most one hotkey selected across all the pane's lists: selecting in one list
         /// clears the selection in every other list.
         /// </summary>
+        private void HandleResetCategoryClick(object sender, RoutedEventArgs e)
+            => (OwnerOf(sender) as KeyboardPreferencesViewModel)?.ResetCategory(Enum.Parse<OblaRo.Commands.CommandCategory>((string)((FrameworkElement)sender).Tag));
+
         private void HandleHotkeySelectionChanged(object sender, SelectionChangedEventArgs e) {
             // Ignore a change that leaves this list with no selection; otherwise clearing the
             // other lists would re-enter here and recurse.

@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Windows;
 using System.Windows.Controls;
@@ -40,4 +41,7 @@ public partial class KeyboardPreferencesView : ScrollingViewBase<ViewModels.Pref
             _ = viewModel.EditHotkey(hotkey);
         }
     }
+
+    private void HandleResetCategoryClick(object sender, RoutedEventArgs e)
+        => (ViewModel as ViewModels.Preferences.KeyboardPreferencesViewModel)?.ResetCategory(Enum.Parse<OblaRo.Commands.CommandCategory>((string)((FrameworkElement)sender).Tag));
 }

@@ -1,6 +1,8 @@
 #region
 
 using System.Windows;
+using OblaRo.Extensions;
+using OblaRo.Logging;
 using OblaRo.ViewModels.Presentation;
 
 #endregion
@@ -26,6 +28,22 @@ public partial class ManageStampsDialogView
     }
 
     #endregion
+
+    private void HandleAddSvgStampClick(object sender, RoutedEventArgs e) => ViewModel?.AddSvgStamp();
+
+    private void HandleAddTextStampClick(object sender, RoutedEventArgs e) => ViewModel?.AddTextStamp();
+
+    private void HandleDuplicateSelectedClick(object sender, RoutedEventArgs e) => ViewModel?.DuplicateSelected();
+
+    private void HandleMoveSelectedUpClick(object sender, RoutedEventArgs e) => ViewModel?.MoveSelectedUp();
+
+    private void HandleMoveSelectedDownClick(object sender, RoutedEventArgs e) => ViewModel?.MoveSelectedDown();
+
+    private void HandleRemoveClick(object sender, RoutedEventArgs e) => ViewModel?.Remove().HandleFaulted(LogAspect.View);
+
+    private void HandleImportSvgFileClick(object sender, RoutedEventArgs e) => ViewModel?.ImportSvgFile().HandleFaulted(LogAspect.View);
+
+    private void HandleResetToDefaultStampsClick(object sender, RoutedEventArgs e) => ViewModel?.ResetToDefaultStamps().HandleFaulted(LogAspect.View);
 }
 
 /// <summary>
