@@ -1,6 +1,10 @@
 namespace OblaRo.Views.Preferences
 {
+    using System.Windows;
     using System.Windows.Controls;
+    using OblaRo.Extensions;
+    using OblaRo.Logging;
+    using OblaRo.ViewModels.Preferences;
 
     /// <summary>
     /// Advanced Preferences Pane.
@@ -27,5 +31,22 @@ namespace OblaRo.Views.Preferences
         }
 
         #endregion
+
+        private PresentationPreferencesViewModel? PresentationModel => (DataContext as PreferencesViewModel)?.PresentationModel as PresentationPreferencesViewModel;
+
+        private void HandlePresentationUndoHistoryDefaultClick(object sender, RoutedEventArgs e) => PresentationModel?.HandlePresentationUndoHistoryDefaultClick();
+
+        private void HandlePresentationMaxVerticalResolutionDefaultClick(object sender, RoutedEventArgs e) => PresentationModel?.HandlePresentationMaxVerticalResolutionDefaultClick();
+
+        private void HandleCaptureVerticalResolutionDefaultClick(object sender, RoutedEventArgs e) => PresentationModel?.HandleCaptureVerticalResolutionDefaultClick();
+
+        private void HandleMediaMaxPixelCountDefaultClick(object sender, RoutedEventArgs e) => PresentationModel?.HandleMediaMaxPixelCountDefaultClick();
+
+        private void HandlePresentationBorderDefaultClick(object sender, RoutedEventArgs e) => PresentationModel?.HandlePresentationBorderDefaultClick();
+
+        private void HandleFramesPerSecondDefaultClick(object sender, RoutedEventArgs e) => PresentationModel?.HandleFramesPerSecondDefaultClick();
+
+        private void HandleLogFileMaxSizeDefaultClick(object sender, RoutedEventArgs e)
+            => ((DataContext as PreferencesViewModel)?.DiagnosticsModel as DiagnosticsPreferencesViewModel)?.SetLogFileMaxSizeDefault().HandleFaulted(LogAspect.View);
     }
 }

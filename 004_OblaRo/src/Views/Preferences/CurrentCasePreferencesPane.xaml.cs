@@ -1,6 +1,11 @@
 namespace OblaRo.Views.Preferences
 {
+    using System;
+    using System.Windows;
     using System.Windows.Controls;
+    using OblaRo.Extensions;
+    using OblaRo.Logging;
+    using OblaRo.ViewModels.Preferences;
 
     /// <summary>
     /// Case Preferences Pane.
@@ -27,5 +32,11 @@ namespace OblaRo.Views.Preferences
         }
 
         #endregion
+
+        private CasePreferencesViewModel? Model => (DataContext as PreferencesViewModel)?.CaseModel as CasePreferencesViewModel;
+
+        private void HandleResetFolderPathClick(object sender, RoutedEventArgs e) => Model?.ResetFolderPath(Enum.Parse<CaseFolder>((string)((FrameworkElement)sender).Tag));
+
+        private void HandleExportCaseLogToFileClick(object sender, RoutedEventArgs e) => Model?.ExportCaseLogToFile().HandleFaulted(LogAspect.View);
     }
 }

@@ -1,6 +1,10 @@
 namespace OblaRo.Views.Preferences
 {
+    using System.Windows;
     using System.Windows.Controls;
+    using OblaRo.Extensions;
+    using OblaRo.Logging;
+    using OblaRo.ViewModels.Preferences;
 
     /// <summary>
     /// Designation Preferences Pane.
@@ -26,5 +30,21 @@ namespace OblaRo.Views.Preferences
         }
 
         #endregion
+
+        private DesignationsPreferencesViewModel? Model => (DataContext as PreferencesViewModel)?.DesignationsModel as DesignationsPreferencesViewModel;
+
+        private void HandleDocumentLinksDefaultClick(object sender, RoutedEventArgs e) => Model?.HandleDocumentLinksDefaultClick().HandleFaulted(LogAspect.View);
+
+        private void HandleScrollingTextLineCountDefaultClick(object sender, RoutedEventArgs e) => Model?.ResetScrollingTextLineCount().HandleFaulted(LogAspect.View);
+
+        private void HandleScrollingTextEmphasizedLineCountDefaultClick(object sender, RoutedEventArgs e) => Model?.ResetScrollingTextEmphasizedLineCount().HandleFaulted(LogAspect.View);
+
+        private void HandleScrollingTextNormalColorsDefaultClick(object sender, RoutedEventArgs e) => Model?.ResetScrollingTextNormalColors().HandleFaulted(LogAspect.View);
+
+        private void HandleScrollingTextEmphasizedColorsDefaultClick(object sender, RoutedEventArgs e) => Model?.ResetScrollingTextEmphasizedColors().HandleFaulted(LogAspect.View);
+
+        private void HandleScrollingTextLineSpacingDefaultClick(object sender, RoutedEventArgs e) => Model?.ResetScrollingTextLineSpacing().HandleFaulted(LogAspect.View);
+
+        private void HandleDesignationTextWithVideoDefaultClick(object sender, RoutedEventArgs e) => Model?.HandleDesignationTextWithVideoDefaultClick().HandleFaulted(LogAspect.View);
     }
 }

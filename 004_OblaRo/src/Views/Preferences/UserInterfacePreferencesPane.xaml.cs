@@ -1,6 +1,9 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using OblaRo.Extensions;
+using OblaRo.Logging;
+using OblaRo.ViewModels.Preferences;
 
 namespace OblaRo.Views.Preferences
 {
@@ -48,6 +51,9 @@ namespace OblaRo.Views.Preferences
 		{
 			this.UIScalePreview.ReleaseMouseCapture();
 		}
+
+		private void HandleUIScaleDefaultClick(object sender, RoutedEventArgs e)
+			=> ((DataContext as PreferencesViewModel)?.GeneralModel as GeneralPreferencesViewModel)?.SetUIScaleDefault().HandleFaulted(LogAspect.View);
 
 		private void ScrollViewer1_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
 		{
