@@ -120,6 +120,40 @@ namespace OblaRo.Views.Designations
             ViewModel?.EditStopPageLine().HandleFaulted();
         }
 
+        private void HandlePlayDesignationClick(object sender, RoutedEventArgs e) => Model?.PlayDesignation();
+
+        private void HandlePreviewStartClick(object sender, RoutedEventArgs e) => Model?.PreviewDesignationStart().HandleFaulted(LogAspect.View);
+
+        private void HandlePreviewStopClick(object sender, RoutedEventArgs e) => Model?.PreviewDesignationStop().HandleFaulted(LogAspect.View);
+
+        private void HandlePreviousSceneClick(object sender, RoutedEventArgs e) => Model?.SelectPreviousScene().HandleFaulted(LogAspect.View);
+
+        /// <summary>
+        /// The check boxes show the view model's state one way; a click turns it on or off through its actions.
+        /// </summary>
+        private void HandleScrollingTextClick(object sender, RoutedEventArgs e)
+        {
+            if ((sender as CheckBox)?.IsChecked == true)
+            {
+                Model?.EnableScrollingText();
+            }
+            else
+            {
+                Model?.DisableScrollingText();
+            }
+        }
+
+        private void HandleDesignationVideoClick(object sender, RoutedEventArgs e)
+            => ((sender as CheckBox)?.IsChecked == true ? Model?.ShowDesignationVideo() : Model?.HideDesignationVideo())?.HandleFaulted(LogAspect.View);
+
+        private void HandleSaveTextClick(object sender, RoutedEventArgs e) => Model?.SaveText().HandleFaulted(LogAspect.View);
+
+        private void HandleAddClearLinkClick(object sender, RoutedEventArgs e) => Model?.AddClearLink().HandleFaulted(LogAspect.View);
+
+        private void HandleRemapMediaClick(object sender, RoutedEventArgs e) => Model?.RemapMedia().HandleFaulted(LogAspect.View);
+
+        private DesignationEditorViewModel? Model => ViewModel as DesignationEditorViewModel;
+
         private void SaveZoomButton_Click(object sender, RoutedEventArgs e)
         {
             ViewModel?.SaveZoom().HandleFaulted();

@@ -37,6 +37,37 @@ public partial class ProSyncQueueView : ProSyncQueueViewBase
     private void HandleStopAfterCurrentClick(object sender, RoutedEventArgs e) => Model?.StopSyncAfterCurrent();
 
     /// <summary>
+    /// The video buttons sit in each queued deposition's row, so they act on that row's item and its chosen video.
+    /// </summary>
+    private static IProSyncQueueItemViewModel? ItemOf(object sender) => (sender as FrameworkElement)?.DataContext as IProSyncQueueItemViewModel;
+
+    private void HandleAddVideosClick(object sender, RoutedEventArgs e) => ItemOf(sender)?.AddVideos().HandleFaulted(LogAspect.View);
+
+    private void HandleRemoveVideoClick(object sender, RoutedEventArgs e)
+    {
+        if (ItemOf(sender) is { SelectedSegment: { } segment } item)
+        {
+            item.RemoveVideo(segment).HandleFaulted(LogAspect.View);
+        }
+    }
+
+    private void HandleMoveVideoUpClick(object sender, RoutedEventArgs e)
+    {
+        if (ItemOf(sender) is { SelectedSegment: { } segment } item)
+        {
+            item.MoveVideoUp(segment);
+        }
+    }
+
+    private void HandleMoveVideoDownClick(object sender, RoutedEventArgs e)
+    {
+        if (ItemOf(sender) is { SelectedSegment: { } segment } item)
+        {
+            item.MoveVideoDown(segment);
+        }
+    }
+
+    /// <summary>
     /// Enter selects the first deposition still shown by the filter, then closes the drop-down menu
     /// that hosts the filter box, so one keystroke picks and dismisses.
     /// </summary>

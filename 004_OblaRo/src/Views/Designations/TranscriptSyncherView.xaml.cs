@@ -179,6 +179,16 @@ public partial class TranscriptSyncherView : TranscriptSyncherViewBase {
 
     private void HandleClearTimecodeClick(object sender, RoutedEventArgs e) => Model?.ClearTimecode().HandleFaulted(LogAspect.View);
 
+    private void HandleEditTimecodeClick(object sender, RoutedEventArgs e) {
+        if (Model?.SelectedTranscriptLines.FirstOrDefault() is { } line) {
+            Model.EditTimecode(line).HandleFaulted(LogAspect.View);
+        }
+    }
+
+    private void HandleStepTimecodeBackClick(object sender, RoutedEventArgs e) => Model?.StepTimecode(TimeSpan.FromSeconds(-0.1)).HandleFaulted(LogAspect.View);
+
+    private void HandleStepTimecodeForwardClick(object sender, RoutedEventArgs e) => Model?.StepTimecode(TimeSpan.FromSeconds(0.1)).HandleFaulted(LogAspect.View);
+
     private void HandleShiftTimecodesClick(object sender, RoutedEventArgs e) => Model?.ShiftTimecodes().HandleFaulted(LogAspect.View);
 
     private void HandleValidateSyncClick(object sender, RoutedEventArgs e) => Model?.ValidateSync().HandleFaulted(LogAspect.View);

@@ -988,7 +988,8 @@ public class DesignationEditorViewModel : CanvasViewModel, IDesignationEditorVie
             return;
         }
 
-        if (!timeline.CanPlay || start == null || stop == null || origin == null)
+        // A playing timeline can't play (CanPlay is off while it plays), so it is let through to be paused.
+        if (!timeline.IsPlaying && (!timeline.CanPlay || start == null || stop == null || origin == null))
         {
             return;
         }
@@ -1114,7 +1115,7 @@ public class DesignationEditorViewModel : CanvasViewModel, IDesignationEditorVie
         }
 
         var timeline = TimelineModel.Timeline;
-        if (!TuningModel.CanTuneClip || !timeline.CanPlay)
+        if (!TuningModel.CanTuneClip || (!timeline.CanPlay && !timeline.IsPlaying))
         {
             return;
         }
