@@ -46,9 +46,15 @@ public class DesignationViewJobsTests
     {
         using var app = await App();
         using var held = await app.OpenNewCase("Smith v Jones");
-        var (depo, _) = await CaseJobsTests.ImportTranscript(app, held);
+        await CaseJobsTests.ImportTranscript(app, held);
+        // Sync & Edit Transcripts shown, the deposition picked from its drop-down.
         var syncher = (TranscriptSyncherViewModel)app.Get<Func<ICaseContext, ITranscriptSyncherViewModel>>()(held);
-        await syncher.SetDeposition(depo);
+        syncher.ViewAttached(new object());
+        syncher.ViewAppearing();
+        syncher.ViewAppeared();
+        await ViewActionJobsTests.Until(() => syncher.Depositions.Count == 1);
+        syncher.Depositions[0].IsSelected = true;
+        await ViewActionJobsTests.Until(() => syncher.TranscriptLines.Count == 25 && !syncher.IsLoading);
         const string view = "Designations/TranscriptSyncherView.xaml";
 
         Type(syncher, view, "SearchText", "question 12");
