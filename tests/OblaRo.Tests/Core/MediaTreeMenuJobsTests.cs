@@ -77,7 +77,7 @@ public sealed class MediaTreeMenuJobsTests
     }
 
     /// <summary>The tree's selection reaches the tab's selected items a moment after the user's click.</summary>
-    private static async Task Select(IMediaTreeViewModel tab, params ICaseRecord[] records)
+    internal static async Task Select(IMediaTreeViewModel tab, params ICaseRecord[] records)
     {
         // A reload the last change started may still replace the nodes: the click is made again until it holds,
         // now and then after a click elsewhere, as a click on the selected row changes nothing the tree would announce.

@@ -5,6 +5,8 @@ using System.Windows.Input;
 
 using OblaRo.Collections;
 using OblaRo.Controls;
+using OblaRo.Extensions;
+using OblaRo.Logging;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.MediaTrees;
 
@@ -124,6 +126,31 @@ public partial class MediaTree : TreeListBox
     #endregion
 
     #region Non-Public Methods
+
+    private IMediaTreeViewModel? Tree => DataContext as IMediaTreeViewModel;
+
+    /// <summary>Copy and Paste (Ctrl+C, Ctrl+V and the Edit menu's items) copy the selected records and paste them into the selection.</summary>
+    private void CanCopy(object sender, CanExecuteRoutedEventArgs e) => e.CanExecute = Tree?.CanCopy == true;
+
+    private void HandleCopy(object sender, ExecutedRoutedEventArgs e) => Tree?.CopySelected().HandleFaulted(LogAspect.View);
+
+    private void CanPaste(object sender, CanExecuteRoutedEventArgs e) => e.CanExecute = Tree?.CanPaste == true;
+
+    private void HandlePaste(object sender, ExecutedRoutedEventArgs e) => Tree?.PasteIntoSelection().HandleFaulted(LogAspect.View);
+
+    /// <summary>A double click on a record shows the view for it.</summary>
+    private void HandleMouseDoubleClick(object sender, MouseButtonEventArgs e)
+    {
+        if (FindItem(e) is ITreeRecordViewModel)
+            Tree?.ShowViewForSelectedItem().HandleFaulted(LogAspect.View);
+    }
+
+    /// <summary>A scene's auto-advance box turns its auto-advance on or off.</summary>
+    private void HandleAutoAdvanceClick(object sender, RoutedEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.DataContext is ITreeRecordViewModel node)
+            Tree?.ToggleSceneAutoAdvance(node).HandleFaulted(LogAspect.View);
+    }
 
     /// <summary>
     /// Content elements such as text runs are not FrameworkElements, so both kinds are checked.

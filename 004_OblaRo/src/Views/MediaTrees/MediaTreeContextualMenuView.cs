@@ -196,6 +196,16 @@ public partial class MediaTreeContextualMenuView : ContextualMenuViewBase<IMedia
 
     private void HandlePasteZoomClick(object sender, RoutedEventArgs e) => Model?.PasteZoom().HandleFaulted(LogAspect.View);
 
+    private void HandleShowViewClick(object sender, RoutedEventArgs e) => Model?.Target.ShowViewForSelectedItem().HandleFaulted(LogAspect.View);
+
+    private void HandleCopySelectedClick(object sender, RoutedEventArgs e) => Model?.Target.CopySelected().HandleFaulted(LogAspect.View);
+
+    private void HandlePasteIntoSelectionClick(object sender, RoutedEventArgs e) => Model?.Target.PasteIntoSelection().HandleFaulted(LogAspect.View);
+
+    private void HandlePasteBeforeSelectionClick(object sender, RoutedEventArgs e) => Model?.Target.PasteBeforeSelection().HandleFaulted(LogAspect.View);
+
+    private void HandlePasteAfterSelectionClick(object sender, RoutedEventArgs e) => Model?.Target.PasteAfterSelection().HandleFaulted(LogAspect.View);
+
     private void HandleCopyAnnotationsClick(object sender, RoutedEventArgs e) => Model?.Target.CopyAnnotations().HandleFaulted(LogAspect.View);
 
     private void HandlePasteAnnotationsClick(object sender, RoutedEventArgs e) => Model?.Target.PasteAnnotations().HandleFaulted(LogAspect.View);
