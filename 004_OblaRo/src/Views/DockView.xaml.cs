@@ -1,5 +1,8 @@
+using System.Windows;
 using System.Windows.Automation.Peers;
 using System.Windows.Input;
+using OblaRo.Extensions;
+using OblaRo.Logging;
 
 namespace OblaRo.Views;
 
@@ -15,6 +18,8 @@ public partial class DockView
 	{
 		return new ViewAutomationPeer(this, AutomationControlType.Group);
 	}
+
+	private void HandleOpenDefaultWorkspaceClick(object sender, RoutedEventArgs e) => ViewModel?.OpenDefaultWorkspace().HandleFaulted(LogAspect.View);
 
 	private void DockManager_KeyDown(object sender, KeyEventArgs e)
 	{

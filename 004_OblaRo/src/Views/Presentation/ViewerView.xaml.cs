@@ -198,6 +198,12 @@ namespace OblaRo.Views.Presentation
 				problem.OptimizePdf().HandleFaulted();
 		}
 
+		void HandleTurnOffAutoOptimizeClick(object sender, RoutedEventArgs e)
+		{
+			if ((sender as FrameworkElement)?.DataContext is MediaProblemViewModel problem)
+				problem.TurnOffAutoOptimize();
+		}
+
 		void Border_MouseDown(object sender, MouseButtonEventArgs e)
 		{
 			var vm = ViewModel;
