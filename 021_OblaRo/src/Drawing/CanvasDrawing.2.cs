@@ -19,9 +19,8 @@ namespace OblaRo.Drawing;
 public class CanvasDrawing :
 	PlatformBase<CanvasDrawing>,
 	ICanvasDrawing,
-	IParent<CanvasDrawing>,
+	IAncestor<CanvasDrawing>,
 	IChild<CanvasDrawing>,
-	IHasDescendants,
 	IReferenceCounter,
 	ISerializable
 {

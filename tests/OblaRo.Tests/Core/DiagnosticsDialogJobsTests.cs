@@ -150,7 +150,8 @@ public sealed class DiagnosticsDialogJobsTests
         finally
         {
             Globals.ShowFeedbackOptions = false;
-            Globals.SetFeatureFlags([]);
+            // The edition presents through the composition; the other collections' viewers keep the drawing path.
+            Globals.Init(new AppJobsTests.ShellSku(), true);
         }
         Assert.NotNull(report);
         Assert.True(report.IsBugReport);

@@ -130,6 +130,8 @@ public class UpdateJobsTests
         {
             _listener.Close();
             App.Dispose();
+            // The edition presents through the composition; the other collections' viewers keep the drawing path.
+            Globals.Init(new AppJobsTests.ShellSku(), true);
             return ValueTask.CompletedTask;
         }
     }

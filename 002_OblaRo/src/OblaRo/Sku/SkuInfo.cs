@@ -5,7 +5,7 @@ namespace OblaRo.Sku;
 /// <summary>
 /// The edition the Windows program starts as: the retail SKU, licensed through the Solo online and
 /// offline providers (the licence service's default and offline providers), with the choice of the
-/// UI themes the program ships.
+/// UI themes the program ships, presenting through the Obsidian composition its views are built for.
 /// </summary>
 public sealed class SkuInfo : ISkuInfo
 {
@@ -20,6 +20,7 @@ public sealed class SkuInfo : ISkuInfo
 
     public IReadOnlyList<Feature> Features { get; } =
     [
+        Feature.Obsidian,
         Feature.Licensing_Provider_SoloOnline,
         Feature.Licensing_Provider_SoloOffline,
         Feature.UI_Themes

@@ -84,11 +84,10 @@ internal sealed class AnnotationPlacer(IComposer composer)
     {
         var shape = _shape;
         var parent = _parent;
-        var placing = IsActive;
+        var visual = IsActive && shape is not null && HasExtent(shape) ? Build(shape) : null;
         Cancel();
-        if (!placing || shape is null || !HasExtent(shape)) return null;
+        if (visual is null) return null;
 
-        var visual = Build(shape);
         var working = ModelViewportFreeze.Apply(composer, state.Composition, state.Frame, parent);
         if (!composer.TryApply(working, new AddVisualCommand(visual, parent), out var attached)) return null;
         _pending = new AdditionalVisual(visual, parent);
