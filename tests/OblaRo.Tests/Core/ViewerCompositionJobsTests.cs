@@ -6,6 +6,7 @@ using OblaRo.Commands.Annotations;
 using OblaRo.Commands.Presentation;
 using OblaRo.Data;
 using OblaRo.Drawing;
+using OblaRo.Drawing.Annotations;
 using OblaRo.Graphics;
 using OblaRo.Graphics.Composition;
 using OblaRo.Graphics.Interaction;
@@ -243,7 +244,7 @@ public sealed class ViewerCompositionJobsTests
     }
 
     [Fact]
-    public async Task WithTheCompositionSwitchedOffInPreferencesThePageShownInTheViewerIsAmongItsMediaDrawings()
+    public async Task WithTheCompositionSwitchedOffInPreferencesTheToolbarsEraseAndFullWidthActOnTheImageTheViewerShows()
     {
         var (app, held) = await WindowsApp();
         try
@@ -253,13 +254,22 @@ public sealed class ViewerCompositionJobsTests
             app.Get<IAppSettings>().General.FeatureFlags = new[] { "-Obsidian" }.AsReadOnlyArray();
             Assert.False(Globals.HasFeature_Obsidian);
             var viewer = app.Get<IPresentationContext>().Viewer;
-            var page = Assert.IsType<Page>(Assert.Single(await held.Repository.Read(r => r.FindByMediaId("Contract.1"))));
-            app.Get<IOblaRoContext>().AppMessenger.Send(new RecordSelectionChangedMessage(page.AsReadOnlyArrayOf<IRecord>(), isShowInViewerRequested: true));
-            await Until(() => viewer.ActiveCanvas?.MediaContainer?.ActivePane?.ActiveMedia is MediaDrawing);
+            var context = app.Get<ICommandContext>();
+            var photo = Assert.Single(await held.Repository.Read(r => r.FindByMediaId("Photo.1")));
+            app.Get<IOblaRoContext>().AppMessenger.Send(new RecordSelectionChangedMessage(photo.AsReadOnlyArrayOf<IRecord>(), isShowInViewerRequested: true));
+            // The viewer's media is loaded once the image drawing in its canvas, container and pane is.
+            await Until(() => viewer.IsMediaLoaded);
+            var drawing = Assert.IsType<ImageDrawing>(viewer.ActiveCanvas.MediaContainer.ActivePane.ActiveMedia);
+            drawing.Children.Add(new HighlightAnnotation(new Extent(4, 4, 20, 10)));
 
-            // The media drawings under the canvas, its container and pane are what the loaded-media flag, Erase All, Full
-            // Width, Publish and the designation editor's Save Zoom read.
-            Assert.Same(viewer.ActiveCanvas.MediaContainer.ActivePane.ActiveMedia, Assert.Single(viewer.Content.DescendantMediaDrawings));
+            var eraseAll = new EraseAll(context);
+            Assert.True(eraseAll.CanRun(viewer, held));
+            Assert.True((await eraseAll.Run(viewer, held)).IsCompleted);
+            Assert.Empty(drawing.Children.ReadOnly);
+            var fullWidth = new FullWidth(context);
+            Assert.True(fullWidth.CanRun(viewer, held));
+            Assert.True((await fullWidth.Run(viewer, held)).IsCompleted);
+            Assert.True(Assert.IsType<FitLayout>(drawing.Layout).FitRange.NormalizedBounds.IsEquivalent(FitLayout.FullWidthAtTop));
         }
         finally
         {
@@ -269,4 +279,3 @@ public sealed class ViewerCompositionJobsTests
         }
     }
 }
-
