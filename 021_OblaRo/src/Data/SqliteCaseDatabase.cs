@@ -145,8 +145,14 @@ public partial class SqliteCaseDatabase : SqliteDatabase, ISqliteCaseDatabase
         var recordSource = sources[0];
         var records = new List<IRecord>();
 
+        // Notebooks, such as the entries filed with a media record, are read from their own table:
+        // the bulk select reads media, limits and transcripts only.
+        var notebookKeys = sortedKeys.Where(k => k.IsNotebook()).Select(k => k.PrimaryKey).ToArray();
+        if (notebookKeys.Length > 0)
+            records.AddRange(Select(txn, DataContext.RecordSources.Notebooks, new RecordRange(new PrimaryKeyInFilter(notebookKeys)), token));
+
         // Each query carries at most MaxInArgumentCount keys.
-        foreach (var chunk in sortedKeys.Chunk(MaxInArgumentCount))
+        foreach (var chunk in sortedKeys.Where(k => !k.IsNotebook()).Chunk(MaxInArgumentCount))
         {
             var sql = CreateBulkSelectSql(chunk, locationColumn);
 

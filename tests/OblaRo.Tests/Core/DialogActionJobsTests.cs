@@ -86,6 +86,37 @@ public class DialogActionJobsTests
     }
 
     [Fact]
+    public async Task ReplaceOfARecordFiledInANotebookPointsItsEntryAtTheNewRecord()
+    {
+        using var app = await RecordLoadingTests.MediaApp(b =>
+        {
+            b.RegisterType<MediaTreeMenuJobsTests.GatedDelete>().As<IDeleteRecordsCommand>().AsSelf().SingleInstance();
+            b.RegisterType<RecordLoadingTests.AddMedia>();
+        });
+        using var held = await app.OpenNewCase("Smith v Jones");
+        var files = Directory.GetFiles(Contract(app)).AsReadOnlyArray();
+        app.Navigation.Answer = dialog => dialog switch
+        {
+            IMediaRegistrationViewModel add => RecordEditJobsTests.Accept(add, () => { }),
+            IdConflictDialogViewModel conflict => RecordEditJobsTests.Accept(conflict, () => conflict.HandleReplaceClick().Wait()),
+            _ => null,
+        };
+        var command = app.Get<RecordLoadingTests.AddMedia>();
+        // Added into a notebook, then added again and the ID conflict answered Replace.
+        Assert.True((await command.Run(new RegisterMediaParameter(files) { CreateNotebooks = true }, held)).IsCompleted);
+        var first = Assert.Single(await held.Repository.Read(r => r.Select<Document>()));
+        var result = await command.Run(new RegisterMediaParameter(files), held);
+        Assert.True(result.IsCompleted, result.HandledException?.ToString());
+        Assert.True((await app.Get<MediaTreeMenuJobsTests.GatedDelete>().Run(held)).IsCompleted);
+
+        var document = Assert.Single(await held.Repository.Read(r => r.Select<Document>()));
+        Assert.True(document.AutoId > first.AutoId);
+        var notebooks = await held.Repository.Read(async r => { var n = await r.FindNotebooks(null!); await r.LoadChildren(n); return n; });
+        var entry = Assert.Single(notebooks.SelectMany(n => n.Children.ReadOnly.OfType<Notebook>()));
+        Assert.Equal(document.DatabaseId, entry.Attachment?.DatabaseId);
+    }
+
+    [Fact]
     public async Task TheAddMediaListsMenuOpensOnTheSelectedCandidates()
     {
         using var app = await RecordLoadingTests.MediaApp(b => b.RegisterType<RecordLoadingTests.AddMedia>());
