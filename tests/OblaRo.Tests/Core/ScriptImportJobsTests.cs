@@ -209,14 +209,21 @@ public class ScriptImportJobsTests
     }
 
     [Fact]
-    public async Task ADesignationsSavedZoomInAListComesBackWithItsFile()
+    public async Task ADesignationsSavedZoomInAListComesBackWithItsFileOnItsDesignation()
     {
         using var from = await Case.Open("Smith v Jones");
         var (depo, lines) = await CaseJobsTests.ImportTranscript(from.App, from.Held, synced: true);
         var list = await CaseJobsTests.Designate(from.App, from.Held, depo, lines, new PageLine(7, 3), new PageLine(7, 5));
+        // A second designation below it, as the transcript viewer's Insert Selection Below adds one.
+        using (var repo = await from.Held.Repository.OpenReadWrite())
+        {
+            var toolkit = from.App.Get<ITranscriptToolkit>();
+            await toolkit.InsertDesignationScenes(1, list, depo, toolkit.Highlighters[0], lines.Where(l => l.PageLine.Line is >= 10 and <= 12).ToReadOnly(), repo);
+            await repo.CommitChanges();
+        }
         var editor = (DesignationEditorViewModel)from.App.Get<IDesignationEditorViewModel>();
         await list.LoadChildren(from.Held.Repository);
-        // The media tree's selection of the list's scene, which the editor shows.
+        // The media tree's selection of the list's first scene, which the editor shows.
         from.App.Get<IOblaRoContext>().AppMessenger.Send(new OblaRo.Messaging.RecordSelectionChangedMessage(list.Children.ReadOnly.First().AsReadOnlyArrayOf<IRecord>()));
         for (var i = 0; i < 100 && (editor.ActiveRecordSet.Designation is null || editor.IsBusy); i++)
             await Task.Delay(50);
@@ -227,11 +234,19 @@ public class ScriptImportJobsTests
             await editor.SaveZoom();
         Assert.True(File.Exists(editor.ActiveRecordSet.Designation!.GetAbsoluteFilePath()));
         using var to = await Case.Open("Smith v Roe");
+        // The case it comes into already holds a designation of the same transcript, in a list renamed, so the list's take new IDs.
+        var (toDepo, toLines) = await CaseJobsTests.ImportTranscript(to.App, to.Held, synced: true);
+        var other = await CaseJobsTests.Designate(to.App, to.Held, toDepo, toLines, new PageLine(7, 20), new PageLine(7, 22));
+        other.Id = "DL2";
+        await to.Held.Repository.Write(w => w.Update(other.AsReadOnlyArrayOf<IRecord>()));
         to.User.Chosen = await from.ExportFile(ExportFormat.DesignationScripts, "Designation XML File", list);
 
         Assert.Empty(await to.ImportFile(ImportFormat.DesignationScripts));
 
-        var designation = Assert.Single(await to.Held.Repository.Read(r => r.Select<Designation>()));
-        Assert.Equal("Fit", XmlUtil.Load<OblaRo.Dto.Drawing.TreatmentDto>(designation.GetAbsoluteFilePath())!.Media!.Layout!.Type);
+        var designations = await to.Held.Repository.Read(async r => { var all = await r.Select<Designation>(); await r.LoadAssociatedRecords(all); return all; });
+        Assert.Equal(3, designations.Count);
+        var zoomed = Assert.Single(designations, d => File.Exists(d.GetAbsoluteFilePath()));
+        Assert.Equal("7:3-7:5", zoomed.Limit!.PageLineRange.ToString());
+        Assert.Equal("Fit", XmlUtil.Load<OblaRo.Dto.Drawing.TreatmentDto>(zoomed.GetAbsoluteFilePath())!.Media!.Layout!.Type);
     }
 }

@@ -372,16 +372,18 @@ namespace OblaRo.IO.Import
 
             // New MediaIds exist only after the commit. Treatment, clip and scene DTOs that
             // pointed at the old attachment ID are rewritten, so scene creation and treatment
-            // re-serialization can find the new records.
+            // re-serialization can find the new records. Treatments are matched by the IDs they
+            // came with, so one renamed to a later scene's old ID is not renamed again.
+            var treatmentsByMediaId = treatmentDtos?.ToLookup(t => t.MediaId);
             foreach (var sceneClip in sceneDtosByClipRecord)
             {
                 // Update associated DTOs mediaIds after save/import
                 var originalSceneAttachmentMediaId = sceneClip.Value.AttachmentMediaId;
                 var mid = sceneClip.Key.MediaId;
 
-                if (treatmentDtos != null)
+                if (treatmentsByMediaId != null)
                 {
-                    foreach (var treatment in treatmentDtos.Where(t => t.MediaId == originalSceneAttachmentMediaId))
+                    foreach (var treatment in treatmentsByMediaId[originalSceneAttachmentMediaId])
                     {
                         treatment.MediaId = mid.ToString();
 
