@@ -274,6 +274,57 @@ public sealed class AutoSyncJobsTests : IDisposable
     }
 
     [Fact]
+    public async Task TimesSetBeforeEditTextAreSavedWithTheEditedText()
+    {
+        var (held, syncher, _) = await Open(Said, text: TwoPages);
+        using var _held = held;
+        await SetByHand(syncher);
+        // Edit Text before saving: the user replaces a line's text in the dialog and saves the changes.
+        _navigation.Answer = dialog => dialog is EditTranscriptTextViewModel edit ? RecordEditJobsTests.Accept(edit, () =>
+        {
+            (edit.Transcript.SearchText, edit.Transcript.ReplaceText) = ("line 4 of page 3", "line four of page 3");
+            edit.Find();
+            edit.ReplaceAndFindNext();
+        }) : null;
+
+        await syncher.EditText();
+        await syncher.SaveTranscript();
+
+        var lines = await SpokenLines(held);
+        Assert.Equal("line four of page 3", lines[3].Text);
+        Assert.Equal("3:1=0.5 3:2=2.0 3:3=3.5 3:4=-", Times(lines));
+    }
+
+    [Fact]
+    public async Task AfterAVideoIsMovedUpEachLineIsSavedOnTheVideoItWasSyncedTo()
+    {
+        var (held, syncher, video) = await Open(Said, text: TwoPages);
+        using var _held = held;
+        await SetByHand(syncher);
+        _navigation.OpenFile = Path.Combine(_app.Folder, "doe-2.mp4");
+        File.Copy(video, _navigation.OpenFile);
+        await syncher.AddSegment();
+        // The second video selected, a moment later as above, and moved up.
+        for (var i = 0; i < 50 && syncher.SelectedSegment != syncher.Segments[1]; i++)
+        {
+            await syncher.SetSelectedSegment(syncher.Segments[1]);
+            await Task.Delay(100);
+        }
+
+        await syncher.MoveSelectedSegmentUp();
+        // A harmless mistake: Move Up pressed again on the video now at the top changes nothing.
+        await syncher.MoveSelectedSegmentUp();
+        await syncher.SaveTranscript();
+        Assert.True((await _app.Get<MediaTreeMenuJobsTests.GatedDelete>().Run(held)).IsCompleted);
+
+        Assert.Equal(["doe-2.mp4", "doe.mp4"], syncher.Segments.Select(s => s.Item.Filename));
+        var videos = await held.Repository.Read(async r => { var all = await r.Select<DepositionSegment>(); await r.LoadAssociatedRecords(all); return all; });
+        var lines = await SpokenLines(held);
+        Assert.All(lines.Take(3), line => Assert.Equal("doe.mp4", videos.Single(v => v.Limit!.SegmentBarcodeId == line.VideoId).Filename));
+        Assert.Equal("3:1=0.5 3:2=2.0 3:3=3.5 3:4=-", Times(lines));
+    }
+
+    [Fact]
     public async Task ASelectionInTheTranscriptViewerMakesAListAnotherIsInsertedBelowAndSplitAndACitationIsCopied()
     {
         var (held, _, _) = await Open(Said, text: TwoPages);

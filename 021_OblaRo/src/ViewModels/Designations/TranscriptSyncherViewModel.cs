@@ -545,10 +545,9 @@ public class TranscriptSyncherViewModel
 
         var vm = _editTextFactory(CaseContext);
 
-        // It's a copy
-        var linesCopy = originalLines.Select((l, i) =>
-            TranscriptToolkit.CreateLineModel(
-                l.Item.Clone(true), depo, i))
+        // It's a copy of the lines as edited, with the times set, cleared or shifted but not yet
+        // saved, which are written back below.
+        var linesCopy = originalLines.Select(l => l.Clone(true, true))
             .ToReadOnly();
 
         vm.Lines.SetItems(linesCopy);
@@ -2160,6 +2159,8 @@ public class TranscriptSyncherViewModel
 
         if (segments.Count > 0 && transcript != null)
         {
+            // Each line follows its segment to the segment's new id.
+            var newIds = new Dictionary<int, int>();
             foreach (var segmentVM in segments)
             {
                 var segment = segmentVM.Item;
@@ -2167,10 +2168,18 @@ public class TranscriptSyncherViewModel
                 seconds++;
                 var dur = segment.Limit.Duration;
 
+                if (segment.Limit.SegmentBarcodeId > 0)
+                    newIds[segment.Limit.SegmentBarcodeId] = seconds;
                 segment.Limit.SegmentBarcodeId = seconds;
                 segment.Limit.StartTime = start;
                 segment.Limit.StopTime = start + dur;
                 start = segment.Limit.StopTime;
+            }
+
+            foreach (var line in TranscriptLines.ReadOnly)
+            {
+                if (newIds.TryGetValue(line.SyncInfo.SegmentBarcodeId, out var id))
+                    line.SyncInfo = line.SyncInfo.WithSegment(id, null);
             }
         }
 
