@@ -9,7 +9,7 @@ namespace OblaRo.Tests.Core;
 /// <summary>The application jobs that need no open case: the licence gate and preferences.</summary>
 public class AppJobsTests
 {
-    /// <summary>The product the program starts as, with its licence providers; what the program's SkuInfo gives.</summary>
+    /// <summary>The product the program starts as, with its licence providers, presenting without the composition (the program's SkuInfo holds it).</summary>
     internal sealed class ShellSku : ISkuInfo
     {
         public void SetSkuDefaults(IAppSettings appSettings) { }

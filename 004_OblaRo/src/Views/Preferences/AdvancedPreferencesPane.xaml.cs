@@ -48,5 +48,22 @@ namespace OblaRo.Views.Preferences
 
         private void HandleLogFileMaxSizeDefaultClick(object sender, RoutedEventArgs e)
             => ((DataContext as PreferencesViewModel)?.DiagnosticsModel as DiagnosticsPreferencesViewModel)?.SetLogFileMaxSizeDefault().HandleFaulted(LogAspect.View);
+
+        /// <summary>
+        /// An experimental check box (its Tag the flag) shows whether the General feature flags hold its flag when it
+        /// loads, and adds or removes the flag when clicked.
+        /// </summary>
+        private void HandleFeatureFlagCheckBox(object sender, RoutedEventArgs e)
+        {
+            if (sender is not CheckBox { Tag: string flag } box || (DataContext as PreferencesViewModel)?.GeneralModel is not GeneralPreferencesViewModel general)
+                return;
+
+            var flags = (general.FeatureFlags ?? string.Empty).Split([',', ';', ' '], StringSplitOptions.RemoveEmptyEntries).ToList();
+            var held = flags.RemoveAll(f => f.Equals(flag, StringComparison.OrdinalIgnoreCase)) > 0;
+            if (e.RoutedEvent == LoadedEvent)
+                box.IsChecked = held;
+            else
+                general.FeatureFlags = string.Join(", ", box.IsChecked == true ? flags.Append(flag) : flags);
+        }
     }
 }
