@@ -80,12 +80,16 @@ public sealed class MediaTreeMenuJobsTests
     internal static async Task Select(IMediaTreeViewModel tab, params ICaseRecord[] records)
     {
         // A reload the last change started may still replace the nodes: the click is made again until it holds,
-        // now and then after a click elsewhere, as a click on the selected row changes nothing the tree would announce.
+        // now and then after a click elsewhere, as a click on the selected row changes nothing the tree would announce,
+        // and after the tree is reloaded, as a load that read the case before the last change may have cancelled ours.
         var i = 0;
         do
         {
             if (i % 20 == 19)
+            {
+                await tab.Reload(true);
                 tab.TreeItems.SetItemSelection(ReadOnlyArray<ICaseRecord>.Empty);
+            }
             tab.TreeItems.SetItemSelection(records.AsReadOnlyArray());
             await Task.Delay(50);
         } while (++i < 200 && !records.All(r => tab.SelectedItems.Any(s => s.IsEquivalent(r))));

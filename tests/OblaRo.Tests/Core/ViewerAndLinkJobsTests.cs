@@ -79,8 +79,14 @@ public class ViewerAndLinkJobsTests
         // An exhibit's ID links its first page, as the editor's workaround says.
         var page = Assert.IsType<Page>(link.Attachment);
         Assert.Equal("EX1.1", page.Barcode);
-        var saved = await held.Repository.Read(r => r.Select<Link>());
-        Assert.Equal(page.DatabaseId.ToString(), Assert.Single(saved).SourceId);
+        // The row saves the link a moment after it attaches the page.
+        string? source = null;
+        for (var i = 0; i < 100 && source is null; i++)
+        {
+            source = Assert.Single(await held.Repository.Read(r => r.Select<Link>())).SourceId;
+            if (source is null) await Task.Delay(50);
+        }
+        Assert.Equal(page.DatabaseId.ToString(), source);
     }
 
     [Fact]
