@@ -2,7 +2,6 @@ using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using OblaRo.Commands;
-using OblaRo.Commands.Annotations;
 using OblaRo.Presentation.Stamps;
 using OblaRo.Services;
 using OblaRo.Settings;
@@ -19,12 +18,6 @@ namespace OblaRo.Tests.Core;
 /// </summary>
 public class PreferencesAndStampsJobsTests
 {
-    /// <summary>ManageStampsCommand behind its licence gate.</summary>
-    sealed class ManageStamps(Func<IManageStampsDialogViewModel> dialogs, ICommandContext c) : ManageStampsCommand(dialogs, c)
-    {
-        public Task<CommandResult> Run() => ExecuteOverride(new ExecutionStatus());
-    }
-
     /// <summary>
     /// The paths <paramref name="view"/>'s elements bind their <paramref name="attribute"/> to, each after the DataContext
     /// paths of the elements around it, as WPF resolves them from the model the view shows.
@@ -58,7 +51,7 @@ public class PreferencesAndStampsJobsTests
             Assert.Null(stamps.EditorError);
         }) : null;
 
-        Assert.True((await new ManageStamps(app.Get<Func<IManageStampsDialogViewModel>>(), app.Get<ICommandContext>()).Run()).IsCompleted);
+        Assert.True((await new PresentationToolbarJobsTests.ManageStamps(app.Get<Func<IManageStampsDialogViewModel>>(), app.Get<ICommandContext>()).Run()).IsCompleted);
 
         Assert.Equal("Type the stamp's text.", refused);
         // OK saved the settings: they are read back from their file.

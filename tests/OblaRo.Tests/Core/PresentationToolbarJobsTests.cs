@@ -37,12 +37,12 @@ public sealed class PresentationToolbarJobsTests
             method!.Name == "get_State" ? CompositionState.Empty : base.Invoke(method, args);
     }
 
-    sealed class Highlight(ICommandContext c) : HighlightToolCommand(c)
+    internal sealed class Highlight(ICommandContext c) : HighlightToolCommand(c)
     {
         public Task<CommandResult> Run(ICaseContext held) => ExecuteOverride(held, new ExecutionStatus());
     }
 
-    sealed class Save(ICommandContext c) : SaveTreatmentCommand(c)
+    internal sealed class Save(ICommandContext c) : SaveTreatmentCommand(c)
     {
         public bool CanRun(IPresentationViewModel v, ICaseContext held) => CanExecuteOverride(v, held);
         public Task<CommandResult> Run(IPresentationViewModel v, ICaseContext held) => ExecuteOverride(v, held, new ExecutionStatus());
@@ -59,8 +59,9 @@ public sealed class PresentationToolbarJobsTests
         public Task<CommandResult> Run(IPresentationViewModel v, ICaseContext held) => ExecuteOverride(v, held, new ExecutionStatus());
     }
 
-    sealed class Erase(ICommandContext c) : EraseContextualCommand(c)
+    internal sealed class Erase(ICommandContext c) : EraseContextualCommand(c)
     {
+        public bool CanRun(IPresentationViewModel v, ICaseContext held) => CanExecuteOverride(v, held);
         public Task<CommandResult> Run(IPresentationViewModel v, ICaseContext held) => ExecuteOverride(v, held, new ExecutionStatus());
     }
 
@@ -69,7 +70,7 @@ public sealed class PresentationToolbarJobsTests
         public Task<CommandResult> Run() => ExecuteOverride(new ExecutionStatus());
     }
 
-    sealed class ManageStamps(Func<IManageStampsDialogViewModel> dialogs, ICommandContext c) : ManageStampsCommand(dialogs, c)
+    internal sealed class ManageStamps(Func<IManageStampsDialogViewModel> dialogs, ICommandContext c) : ManageStampsCommand(dialogs, c)
     {
         public Task<CommandResult> Run() => ExecuteOverride(new ExecutionStatus());
     }

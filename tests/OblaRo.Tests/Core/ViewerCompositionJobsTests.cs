@@ -74,11 +74,6 @@ public sealed class ViewerCompositionJobsTests
         }
     }
 
-    sealed class Highlight(ICommandContext c) : HighlightToolCommand(c)
-    {
-        public Task<CommandResult> Run(ICaseContext held) => ExecuteOverride(held, new ExecutionStatus());
-    }
-
     sealed class Rectangle(ICommandContext c) : RectangleToolCommand(c)
     {
         public Task<CommandResult> Run(ICaseContext held) => ExecuteOverride(held, new ExecutionStatus());
@@ -87,17 +82,6 @@ public sealed class ViewerCompositionJobsTests
     sealed class Select(ICommandContext c) : SelectToolCommand(c)
     {
         public Task<CommandResult> Run(ICaseContext held) => ExecuteOverride(held, new ExecutionStatus());
-    }
-
-    sealed class Save(ICommandContext c) : SaveTreatmentCommand(c)
-    {
-        public Task<CommandResult> Run(IPresentationViewModel v, ICaseContext held) => ExecuteOverride(v, held, new ExecutionStatus());
-    }
-
-    sealed class Erase(ICommandContext c) : EraseContextualCommand(c)
-    {
-        public bool CanRun(IPresentationViewModel v, ICaseContext held) => CanExecuteOverride(v, held);
-        public Task<CommandResult> Run(IPresentationViewModel v, ICaseContext held) => ExecuteOverride(v, held, new ExecutionStatus());
     }
 
     sealed class EraseAll(ICommandContext c) : EraseAllCommand(c)
@@ -179,7 +163,7 @@ public sealed class ViewerCompositionJobsTests
             // The main window shows the viewer's view.
             viewer.ViewAttached(new object());
             var mouse = new Mouse(viewer.ContentHost);
-            Assert.True((await new Highlight(context).Run(held)).IsCompleted);
+            Assert.True((await new PresentationToolbarJobsTests.Highlight(context).Run(held)).IsCompleted);
             // A harmless mistake: a drag on the empty viewer, over no media, places nothing.
             await mouse.Drag(new Point(100, 100), new Point(400, 200));
             Assert.Empty(Annotations(viewer));
@@ -193,7 +177,7 @@ public sealed class ViewerCompositionJobsTests
             await mouse.Drag(At(0.2f, 0.4f), At(0.7f, 0.6f));
             await Until(() => Annotations(viewer).Count == 2);
 
-            Assert.True((await new Save(context).Run(viewer, held)).IsCompleted);
+            Assert.True((await new PresentationToolbarJobsTests.Save(context).Run(viewer, held)).IsCompleted);
             var saved = Assert.Single(await held.Repository.Read(r => r.Select<Treatment>()));
             Assert.True(saved.TryFindExistingMediaPath(out var file));
             var text = File.ReadAllText(file);
@@ -219,7 +203,7 @@ public sealed class ViewerCompositionJobsTests
             Assert.True(menu.PrepareForShow());
             Assert.True(menu.IsAnnotation);
             Assert.Equal("Rectangle", menu.AnnotationDisplayName);
-            var erase = new Erase(context);
+            var erase = new PresentationToolbarJobsTests.Erase(context);
             Assert.True(erase.CanRun(viewer, held));
             Assert.True((await erase.Run(viewer, held)).IsCompleted);
             await Until(() => Annotations(viewer).Count == 1);
