@@ -27,15 +27,6 @@ public sealed class MediaTreeCopyPasteJobsTests
         Assert.True(tab.ContextualMenuModel!.PrepareForShow());
     }
 
-    private static async Task<IReadOnlyArray<Notebook>> Notebooks(ICaseContext held) => await held.Repository.Read(async r =>
-    {
-        var all = await r.Select<Notebook>(new RecordRange(new NotebookParentKeyFilter(0)) { Order = RecordOrder.ByDisplayOrder() });
-        await r.LoadChildren(all);
-        foreach (var notebook in all)
-            await r.LoadAssociatedRecords(notebook.Children.ReadOnly);
-        return all;
-    });
-
     [Fact]
     public async Task AListFiledInOneNotebookIsCopiedAndPastedIntoAnotherButNothingIsPastedBeforeACopy()
     {
@@ -50,13 +41,13 @@ public sealed class MediaTreeCopyPasteJobsTests
             await w.InsertRootNotebooks(-1, new[] { trial, openings }.AsReadOnlyArray());
             await w.InsertNotebooks(script.AsReadOnlyArrayOf<ICaseRecord>(), trial);
         });
-        var entry = (await Notebooks(held)).Single(n => n.Name == "Trial").Children.Single();
+        var entry = (await MediaTreeMenuJobsTests.Notebooks(held)).Single(n => n.Name == "Trial").Children.Single();
 
         // Ctrl+V on a notebook with nothing copied pastes nothing.
         await MediaTreeMenuJobsTests.Select(tab, openings);
         Assert.False(tab.CanPaste);
         await tab.PasteIntoSelection();
-        Assert.Equal(0, (await Notebooks(held)).Single(n => n.Name == "Openings").ChildCount);
+        Assert.Equal(0, (await MediaTreeMenuJobsTests.Notebooks(held)).Single(n => n.Name == "Openings").ChildCount);
 
         // Copy on the list's entry in Trial, Paste on Openings.
         await Open(tab, trial, entry);
@@ -65,7 +56,7 @@ public sealed class MediaTreeCopyPasteJobsTests
         Assert.True(tab.CanPaste);
         await tab.PasteIntoSelection();
 
-        var notebooks = await Notebooks(held);
+        var notebooks = await MediaTreeMenuJobsTests.Notebooks(held);
         var copy = Assert.Single(notebooks.Single(n => n.Name == "Openings").Children);
         Assert.True(copy.Attachment?.IsEquivalent(script));
         Assert.Single(notebooks.Single(n => n.Name == "Trial").Children);

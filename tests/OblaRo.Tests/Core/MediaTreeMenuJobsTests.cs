@@ -95,11 +95,13 @@ public sealed class MediaTreeMenuJobsTests
         } while (++i < 200 && !records.All(r => tab.SelectedItems.Any(s => s.IsEquivalent(r))));
     }
 
-    /// <summary>The root notebooks in their order, with their children.</summary>
-    private static async Task<IReadOnlyArray<Notebook>> Notebooks(ICaseContext held) => await held.Repository.Read(async r =>
+    /// <summary>The root notebooks in their order, with their children and the records these are filed for.</summary>
+    internal static async Task<IReadOnlyArray<Notebook>> Notebooks(ICaseContext held) => await held.Repository.Read(async r =>
     {
         var all = await r.Select<Notebook>(new RecordRange(new NotebookParentKeyFilter(0)) { Order = RecordOrder.ByDisplayOrder() });
         await r.LoadChildren(all);
+        foreach (var notebook in all)
+            await r.LoadAssociatedRecords(notebook.Children.ReadOnly);
         return all;
     });
 
