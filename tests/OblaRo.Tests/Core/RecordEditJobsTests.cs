@@ -184,14 +184,14 @@ public sealed class RecordEditJobsTests : IDisposable
         Assert.Equal(3, optimized.NumberOfPages);
     }
 
-    /// <summary>The user accepts a dialog: it appears, the user fills it in, then it closes with Yes when its checks pass.</summary>
-    internal static DialogResult Accept(IDialogViewModel dialog, Action user)
+    /// <summary>The user accepts a dialog: it appears, the user fills it in, then it closes with Yes (or the button given) when its checks pass.</summary>
+    internal static DialogResult Accept(IDialogViewModel dialog, Action user, DialogResult button = DialogResult.Yes)
     {
         dialog.ViewAttached(new object());
         dialog.ViewAppearing();
         dialog.ViewAppeared();
         user();
-        return dialog.TryClose(DialogResult.Yes).Result ? DialogResult.Yes : DialogResult.Cancel;
+        return dialog.TryClose(button).Result ? button : DialogResult.Cancel;
     }
 
     /// <summary>A 3-page PDF and a 2-second MP4 brought in by Add Media (RegisterMediaCommand) behind its licence gate.</summary>

@@ -63,7 +63,8 @@ namespace OblaRo.IO.Import
                     vm.CanIncludeMediaScripts = manifest.Entries.Any(e => e is MediaScriptEntry);
                     vm.IncludeMediaScripts = vm.CanIncludeMediaScripts;
 
-                    await vm.ShowDialog();
+                    if (await vm.ShowDialog() != DialogResult.Yes)
+                        return;
 
                     // The choices are read once, after the dialog closes, so the step count and
                     // the steps below all use the same values.
