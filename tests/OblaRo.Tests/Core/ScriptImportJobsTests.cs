@@ -27,7 +27,7 @@ namespace OblaRo.Tests.Core;
 [Collection(nameof(RecordLoading))]
 public class ScriptImportJobsTests
 {
-    sealed class Export(Func<ICaseContext, IExportViewModel> models, Func<ExportSettings, ICaseContext, IExportContext> contexts, ICommandContext context)
+    internal sealed class Export(Func<ICaseContext, IExportViewModel> models, Func<ExportSettings, ICaseContext, IExportContext> contexts, ICommandContext context)
         : ExportCommand(models, contexts, context)
     {
         public Task<CommandResult> Run(IExportCommandParameter p, ICaseContext c) => ExecuteOverride(p, c, new ExecutionStatus());
@@ -47,7 +47,7 @@ public class ScriptImportJobsTests
     }
 
     /// <summary>A case of its own app holding the media folder's PDF, image, video and audio file, added by Add Media, and the video's clips imported from text.</summary>
-    sealed class Case : IDisposable
+    internal sealed class Case : IDisposable
     {
         public readonly MenuNavigation User = (MenuNavigation)DispatchProxy.Create(typeof(INavigationService), typeof(MenuNavigation));
         public CoreApp App = null!;

@@ -1,6 +1,8 @@
 using System.Windows;
 
 using OblaRo;
+using OblaRo.Extensions;
+using OblaRo.Logging;
 using OblaRo.ViewModels.IO;
 
 namespace OblaRo.Views.IO
@@ -24,6 +26,8 @@ namespace OblaRo.Views.IO
         private void HandleShowAdvancedOptionsClick(object sender, RoutedEventArgs e) => Model?.ShowAdvancedOptions();
 
         private void HandleHideAdvancedOptionsClick(object sender, RoutedEventArgs e) => Model?.HideAdvancedOptions();
+
+        private void HandleBrowseForFolderClick(object sender, RoutedEventArgs e) => Model?.BrowseForFolder().HandleFaulted(LogAspect.View);
     }
 
     /// <summary>

@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using System.Windows;
 
 using OblaRo;
@@ -24,6 +25,25 @@ namespace OblaRo.Views.IO
         private ImageExportViewModel? Model => ViewModel as ImageExportViewModel;
 
         private void HandleEditSelectedLabelClick(object sender, RoutedEventArgs e) => Model?.EditSelectedLabel().HandleFaulted(LogAspect.View);
+
+        private void HandleBrowseForFolderClick(object sender, RoutedEventArgs e) => Model?.BrowseForFolder().HandleFaulted(LogAspect.View);
+
+        private void HandleChooseBackgroundColorClick(object sender, RoutedEventArgs e) => ChooseBackgroundColor().HandleFaulted(LogAspect.View);
+
+        private void HandleChooseLabelColorClick(object sender, RoutedEventArgs e) => ChooseLabelColor().HandleFaulted(LogAspect.View);
+
+        // The program's color dialog; Cancel leaves the color as it was.
+        private async Task ChooseBackgroundColor()
+        {
+            if (Model is { } model && await model.NavigationService.ShowColorDialog(model.SelectedBackgroundColor, title: "Background Color") is { } color)
+                model.SelectedBackgroundColor = color;
+        }
+
+        private async Task ChooseLabelColor()
+        {
+            if (Model is { } model && await model.NavigationService.ShowColorDialog(model.SelectedLabelColor, title: "Label Color") is { } color)
+                model.SelectedLabelColor = color;
+        }
     }
 
     /// <summary>
