@@ -37,10 +37,11 @@ public class TimecodePromptDialogViewModel : PromptDialogViewModel, ITimecodePro
 
 #region PromptDialogViewModel members
 
-  // Runs on every assignment to Value. All flags are cleared first so errors from a previous entry
-  // never survive, and the text is always stored as typed.
+  // Runs on every assignment to Value. All flags and the caption are cleared first so neither an
+  // error nor the caption of a previous entry survives, and the text is always stored as typed.
   protected override string PrepareValue(string v)
   {
+    TimecodeCaption = string.Empty;
     IsOutOfRangeAbove = false;
     IsOutOfRangeBelow = false;
     IsBadFormat = false;
@@ -99,8 +100,9 @@ public class TimecodePromptDialogViewModel : PromptDialogViewModel, ITimecodePro
   {
     var timecodeString = s;
     var parts = timecodeString.Count(c => c == ':');
-    // A bare number is taken as seconds, so "90" becomes 0.00:01:30.000.
-    if (parts == 0 && double.TryParse(timecodeString, out var time))
+    // A bare number is taken as seconds, so "90" becomes 0.00:01:30.000. A negative one is left
+    // to the parse below, which refuses it, as the format drops its sign.
+    if (parts == 0 && double.TryParse(timecodeString, out var time) && time >= 0)
       timecodeString = TimeSpan.FromSeconds(time).ToString(@"d\.hh\:mm\:ss\.fff");
     else if (parts < 2)
     {
