@@ -49,6 +49,11 @@ namespace OblaRo.Views.Preferences
         private void HandleLogFileMaxSizeDefaultClick(object sender, RoutedEventArgs e)
             => ((DataContext as PreferencesViewModel)?.DiagnosticsModel as DiagnosticsPreferencesViewModel)?.SetLogFileMaxSizeDefault().HandleFaulted(LogAspect.View);
 
+        private void HandleOpenLogFileLocationClick(object sender, RoutedEventArgs e)
+            => ((DataContext as PreferencesViewModel)?.DiagnosticsModel as DiagnosticsPreferencesViewModel)?.HandleOpenLogFileLocationClick().HandleFaulted(LogAspect.View);
+
+        private void HandleColorClick(object sender, RoutedEventArgs e) => PreferencesColorButton.ChooseColor(sender).HandleFaulted(LogAspect.View);
+
         /// <summary>
         /// An experimental check box (its Tag the flag) shows whether the General feature flags hold its flag when it
         /// loads, and adds or removes the flag when clicked.

@@ -46,5 +46,7 @@ namespace OblaRo.Views.Preferences
         private void HandleScrollingTextLineSpacingDefaultClick(object sender, RoutedEventArgs e) => Model?.ResetScrollingTextLineSpacing().HandleFaulted(LogAspect.View);
 
         private void HandleDesignationTextWithVideoDefaultClick(object sender, RoutedEventArgs e) => Model?.HandleDesignationTextWithVideoDefaultClick().HandleFaulted(LogAspect.View);
+
+        private void HandleColorClick(object sender, RoutedEventArgs e) => PreferencesColorButton.ChooseColor(sender).HandleFaulted(LogAspect.View);
     }
 }

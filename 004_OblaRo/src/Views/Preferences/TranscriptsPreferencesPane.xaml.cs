@@ -1,5 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
+using OblaRo.Extensions;
+using OblaRo.Logging;
 
 namespace OblaRo.Views.Preferences
 {
@@ -13,5 +15,7 @@ namespace OblaRo.Views.Preferences
 			// Named elements from the XAML exist only after InitializeComponent runs.
 			this.InitializeComponent();
 		}
+
+		private void HandleColorClick(object sender, RoutedEventArgs e) => PreferencesColorButton.ChooseColor(sender).HandleFaulted(LogAspect.View);
 	}
 }
