@@ -169,6 +169,23 @@ public class ScriptImportJobsTests
     }
 
     [Fact]
+    public async Task CancelInTheImportScriptsDialogOfAScriptWhoseIdIsTakenImportsNothing()
+    {
+        using var from = await Case.Open("Smith v Jones");
+        var timeline = await from.Timeline("Contract.2", "Photo.1");
+        using var to = await Case.Open("Smith v Roe");
+        to.User.Chosen = await from.ExportFile(ExportFormat.TimelineScripts, "Timeline Script XML File", timeline);
+        Assert.Empty(await to.ImportFile(ImportFormat.TimelineScripts));
+
+        var asked = false;
+        to.App.Navigation.Answer = dialog => dialog is IImportScriptsViewModel scripts ? (asked = scripts.CreateNewList = true, DialogResult.Cancel).Item2 : dialog is IFileStatusViewModel ? DialogResult.Yes : null;
+        await to.App.Get<Import>().Run(new ImportCommandParameter { Format = ImportFormat.TimelineScripts }, to.Held);
+
+        Assert.True(asked);
+        Assert.Single(await to.Held.Repository.Read(r => r.Select<TimelineScript>()));
+    }
+
+    [Fact]
     public async Task ImportNotebooksBringsANotebooksTextFileInAsNotebooksOfTheirOwnNames()
     {
         using var c = await Case.Open("Smith v Jones");

@@ -132,7 +132,7 @@ namespace OblaRo.IO.Import
 
 			var result = await dialog.ShowDialog( );
 
-			if( result == DialogResult.No ) // Cancelled
+			if( result != DialogResult.Yes ) // Cancelled
 				return IdImportStatus.DoNotImport_UserCancelled;
 
 			if( dialog.CreateNewList ) // User has chosen to rename the script
