@@ -1,4 +1,3 @@
-using System.Threading.Tasks;
 using System.Windows;
 
 using OblaRo;
@@ -28,22 +27,7 @@ namespace OblaRo.Views.IO
 
         private void HandleBrowseForFolderClick(object sender, RoutedEventArgs e) => Model?.BrowseForFolder().HandleFaulted(LogAspect.View);
 
-        private void HandleChooseBackgroundColorClick(object sender, RoutedEventArgs e) => ChooseBackgroundColor().HandleFaulted(LogAspect.View);
-
-        private void HandleChooseLabelColorClick(object sender, RoutedEventArgs e) => ChooseLabelColor().HandleFaulted(LogAspect.View);
-
-        // The program's color dialog; Cancel leaves the color as it was.
-        private async Task ChooseBackgroundColor()
-        {
-            if (Model is { } model && await model.NavigationService.ShowColorDialog(model.SelectedBackgroundColor, title: "Background Color") is { } color)
-                model.SelectedBackgroundColor = color;
-        }
-
-        private async Task ChooseLabelColor()
-        {
-            if (Model is { } model && await model.NavigationService.ShowColorDialog(model.SelectedLabelColor, title: "Label Color") is { } color)
-                model.SelectedLabelColor = color;
-        }
+        private void HandleColorClick(object sender, RoutedEventArgs e) => Preferences.PreferencesColorButton.ChooseColor(sender).HandleFaulted(LogAspect.View);
     }
 
     /// <summary>

@@ -7,7 +7,7 @@ using OblaRo.ViewModels;
 namespace OblaRo.Views.Preferences;
 
 /// <summary>
-/// The colour buttons of the preferences panes. Such a button holds a swatch, a Border whose Background is bound two
+/// The colour buttons of the preferences panes and of Image Export. Such a button holds a swatch, a Border whose Background is bound two
 /// way to the colour (through ColorToBrushConverter, or straight to a hex text), and is named for its setting.
 /// </summary>
 internal static class PreferencesColorButton
