@@ -7,7 +7,7 @@ namespace OblaRo;
 /// A run of transcript lines from <see cref="Begin"/> to <see cref="End"/>, both included,
 /// written "page:line-page:line".
 /// </summary>
-public readonly struct PageLineRange : IEquatable<PageLineRange>
+public readonly struct PageLineRange : IEquatable<PageLineRange>, IComparable<PageLineRange>
 {
     private static readonly Regex _numbers = new(@"^\s*(\d+)\s*[:\s]\s*(\d+)\s*[-,\s]\s*(\d+)\s*[:\s]\s*(\d+)\s*$", RegexOptions.Compiled);
 
@@ -100,6 +100,12 @@ public readonly struct PageLineRange : IEquatable<PageLineRange>
     }
 
     public bool Equals(PageLineRange other) => Begin == other.Begin && End == other.End;
+
+    /// <summary>
+    /// Ranges sort by their first line, then by their last.
+    /// </summary>
+    public int CompareTo(PageLineRange other)
+        => Begin != other.Begin ? Begin.CompareTo(other.Begin) : End.CompareTo(other.End);
 
     public override bool Equals(object? obj) => obj is PageLineRange other && Equals(other);
 

@@ -40,13 +40,13 @@ public sealed class AutoSyncJobsTests : IDisposable
             : method.Name is "get_Presentation" or "get_MediaBar" ? DispatchProxy.Create(method.ReturnType, typeof(CoreApp.Quiet)) : base.Invoke(method, args);
     }
 
-    static readonly string[] Said = ["the witness signed the lease in march", "she paid the rent on time every month"];
+    internal static readonly string[] Said = ["the witness signed the lease in march", "she paid the rent on time every month"];
     /// <summary>A transcript of pages 3 and 4, 25 lines each, its first two lines those said in the video.</summary>
-    static readonly IEnumerable<string> TwoPages = new[] { 3, 4 }.SelectMany(page => new[] { (page == 4 ? "\f" : "") + $"                    Page {page}" }
+    internal static readonly IEnumerable<string> TwoPages = new[] { 3, 4 }.SelectMany(page => new[] { (page == 4 ? "\f" : "") + $"                    Page {page}" }
         .Concat(Enumerable.Range(1, 25).Select(line => $"{line,2}      A.   " + (page == 3 && line <= 2 ? Said[line - 1] : $"line {line} of page {page}"))));
-    readonly Navigation _navigation = (Navigation)DispatchProxy.Create(typeof(INavigationService), typeof(Navigation));
-    readonly CoreApp _app;
-    readonly List<string> _messages = [];
+    internal readonly Navigation _navigation = (Navigation)DispatchProxy.Create(typeof(INavigationService), typeof(Navigation));
+    internal readonly CoreApp _app;
+    internal readonly List<string> _messages = [];
 
     public AutoSyncJobsTests()
     {
@@ -92,7 +92,7 @@ public sealed class AutoSyncJobsTests : IDisposable
     /// MP4 in the case's video folder (in one breath, or the given recording of them), and the syncher open on it with that
     /// video added as its media.
     /// </summary>
-    async Task<(ICaseContext Held, TranscriptSyncherViewModel Syncher, string Video)> Open(string[] said, string? speech = null, IEnumerable<string>? text = null)
+    internal async Task<(ICaseContext Held, TranscriptSyncherViewModel Syncher, string Video)> Open(string[] said, string? speech = null, IEnumerable<string>? text = null)
     {
         await _app.Get<IAppSettings>().LoadDefaults();
         _navigation.Answer = dialog => dialog is IEditTranscriptInfoViewModel info
@@ -122,7 +122,7 @@ public sealed class AutoSyncJobsTests : IDisposable
         return (held, syncher, video);
     }
 
-    static async Task<List<TranscriptLine>> SpokenLines(ICaseContext held)
+    internal static async Task<List<TranscriptLine>> SpokenLines(ICaseContext held)
     {
         var depo = Assert.Single(await held.Repository.Read(r => r.Select<Deposition>()));
         Assert.True(depo.TryGetTranscriptLines(out var lines));
@@ -206,7 +206,7 @@ public sealed class AutoSyncJobsTests : IDisposable
     }
 
     /// <summary>The first three lines' times set by hand: the playhead moved to each time, the line chosen, Set Timecode.</summary>
-    static async Task SetByHand(TranscriptSyncherViewModel syncher)
+    internal static async Task SetByHand(TranscriptSyncherViewModel syncher)
     {
         await ViewActionJobsTests.Until(() => syncher.HasLoadedMedia && syncher.SelectedSegment!.IsDurationSet);
         foreach (var (line, at) in new[] { (0, 0.5), (1, 2.0), (2, 3.5) })
@@ -217,7 +217,7 @@ public sealed class AutoSyncJobsTests : IDisposable
         }
     }
 
-    static string Times(IEnumerable<TranscriptLine> lines) => string.Join(" ", lines.Take(4).Select(l => $"{l.PageLine}={(l.IsSynced ? $"{l.VideoStart:0.0}" : "-")}"));
+    internal static string Times(IEnumerable<TranscriptLine> lines) => string.Join(" ", lines.Take(4).Select(l => $"{l.PageLine}={(l.IsSynced ? $"{l.VideoStart:0.0}" : "-")}"));
 
     [Fact]
     public async Task TimesSetByHandAreSavedAndReadBackWhenTheCaseIsReopened()

@@ -255,6 +255,24 @@ public partial class TranscriptSyncherView : TranscriptSyncherViewBase {
         }
     }
 
+    public override void OnViewModelAttached(IViewModel viewModel) {
+        base.OnViewModelAttached(viewModel);
+
+        if (viewModel is ITranscriptSyncherViewModel syncher) {
+            syncher.Transcript.Navigated += HandleTranscriptNavigated;
+        }
+    }
+
+    /// <summary>
+    /// Go To and Find scroll the grid to the line they found, the top line as
+    /// TranscriptGrid_ScrollChanged reads it back from the offset.
+    /// </summary>
+    private void HandleTranscriptNavigated(object? sender, EventArgs e) {
+        if (ViewModel?.TranscriptTopLine is { } top && TranscriptGrid.TryFindVisualChild(out ScrollViewer sv)) {
+            sv.ScrollToVerticalOffset(top.LineIndex - 1);
+        }
+    }
+
     private void TranscriptGrid_ScrollChanged(object sender, ScrollChangedEventArgs e) {
         // An offset of 4.6 truncates to 4, so top is 5. An index at or past Count leaves
         // TranscriptTopLine unchanged.

@@ -1,5 +1,6 @@
 using OblaRo.Extensions;
 using OblaRo.Logging;
+using OblaRo.ViewModels;
 using OblaRo.ViewModels.Designations;
 
 using System.Diagnostics.CodeAnalysis;
@@ -176,6 +177,28 @@ public partial class TranscriptViewerView : TranscriptViewerViewBase
     private void HandleFindAllClick(object sender, RoutedEventArgs e) => Model?.FindAll();
 
     private void HandleClearSearchClick(object sender, RoutedEventArgs e) => Model?.ClearSearch();
+
+    public override void OnViewModelAttached(IViewModel viewModel)
+    {
+        base.OnViewModelAttached(viewModel);
+
+        if (viewModel is ITranscriptViewerViewModel viewer)
+        {
+            viewer.Transcript.Navigated += HandleTranscriptNavigated;
+        }
+    }
+
+    /// <summary>
+    /// Go To and Find scroll the grid to the line they found, the top line as
+    /// TranscriptGrid_ScrollChanged reads it back from the offset.
+    /// </summary>
+    private void HandleTranscriptNavigated(object? sender, EventArgs e)
+    {
+        if (ViewModel?.TranscriptTopLine is { } top && TranscriptGrid.TryFindVisualChild(out ScrollViewer sv))
+        {
+            sv.ScrollToVerticalOffset(top.LineIndex - 1);
+        }
+    }
 
     private void TranscriptGrid_ScrollChanged(object sender, ScrollChangedEventArgs e)
     {

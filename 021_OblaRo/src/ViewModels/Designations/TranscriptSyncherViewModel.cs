@@ -1920,6 +1920,11 @@ public class TranscriptSyncherViewModel
         {
             Segments.RemoveAll(sel);
 
+            // The removed video's lines lose their times, which no video left holds; otherwise
+            // they would keep its id, which the renumbering gives to the next video.
+            foreach (var line in TranscriptLines.ReadOnly.Where(l => l.IsSynced && l.SyncInfo.SegmentBarcodeId == sel.Item.Limit.SegmentBarcodeId))
+                line.SyncInfo = TranscriptLineSyncInfo.Unsynced(true);
+
             // The segment that moved into the removed index is selected, or the last one when the
             // removed segment was at the end.
             sel = Segments.Skip(index).FirstOrDefault()
