@@ -58,7 +58,7 @@ public abstract record Layout
 
         public Viewport FitRange { get; init; } = Viewport.Full;
 
-        public ScaleMode ScaleMode { get; init; } = ScaleMode.Fill;
+        public ScaleMode ScaleMode { get; init; } = ScaleMode.Proportional;
 
         public HorizontalAlign HorizontalAlign { get; init; } = HorizontalAlign.Fit;
 

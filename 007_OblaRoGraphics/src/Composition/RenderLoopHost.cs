@@ -465,17 +465,20 @@ public abstract class RenderLoopHost<TFrameContext> : CompositionHost<TFrameCont
 
 			try
 			{
-				var offset = binding.Descriptor is MediaDescriptor.Clip clip ? clip.TimeRange.Begin : TimeSpan.Zero;
 				if (clock.Duration is null)
 				{
-					if (binding.Descriptor is MediaDescriptor.Clip c)
-						clock.SetDuration(c.TimeRange.Duration);
+					if (clock.PlaybackRange is { } clipRange)
+						clock.SetDuration(clipRange.End);
 					else if (player.Duration is { } duration)
 						clock.SetDuration(duration);
 				}
 
+				// A clock held to a clip's range stops at the range's end.
+				if (clock.IsRunning && clock.PlaybackRange is { } range && clock.Position >= range.End)
+					Playback.PauseMedia(binding.VisualKey);
+
 				if (clock.ConsumeSeekPending(out var precision))
-					player.Seek(offset + clock.Position, precision);
+					player.Seek(clock.Position, precision);
 
 				var isPlaying = player.Status.State == PlaybackState.Playing;
 				if (clock.IsRunning && !isPlaying && !player.HasReachedEnd)
@@ -491,8 +494,8 @@ public abstract class RenderLoopHost<TFrameContext> : CompositionHost<TFrameCont
 				}
 
 				if (isPlaying && player.Position is { } position &&
-					clock.ShouldFollowSource(position - offset, SourceFollowTolerance))
-					clock.SyncPositionFromSource(position - offset);
+					clock.ShouldFollowSource(position, SourceFollowTolerance))
+					clock.SyncPositionFromSource(position);
 
 				playing |= isPlaying;
 			}

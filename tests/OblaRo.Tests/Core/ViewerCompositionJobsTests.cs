@@ -90,7 +90,7 @@ public sealed class ViewerCompositionJobsTests
         public Task<CommandResult> Run(IPresentationViewModel v, ICaseContext held) => ExecuteOverride(v, held, new ExecutionStatus());
     }
 
-    sealed class FullWidth(ICommandContext c) : ZoomFullWidthAtTopCommand(c)
+    internal sealed class FullWidth(ICommandContext c) : ZoomFullWidthAtTopCommand(c)
     {
         public bool CanRun(IPresentationViewModel v, ICaseContext held) => CanExecuteOverride(v, held);
         public Task<CommandResult> Run(IPresentationViewModel v, ICaseContext held) => ExecuteOverride(v, held, new ExecutionStatus());
@@ -118,7 +118,7 @@ public sealed class ViewerCompositionJobsTests
     /// host above; a case holding the media folder's PDF, image, video and audio file. The edition is the process's own,
     /// so the other tests' drawing path comes back when the app is disposed.
     /// </summary>
-    static async Task<(CoreApp App, ICaseContext Held)> WindowsApp()
+    internal static async Task<(CoreApp App, ICaseContext Held)> WindowsApp(Action<ContainerBuilder>? addToShell = null)
     {
         Globals.Init(new OblaRo.Sku.SkuInfo(), true);
         var navigation = (ViewerNavigation)DispatchProxy.Create(typeof(INavigationService), typeof(ViewerNavigation));
@@ -130,6 +130,7 @@ public sealed class ViewerCompositionJobsTests
             shell.RegisterType<NavigationJobsTests.ShellPresentationThread>().As<IPresentationDispatcher>().SingleInstance();
             shell.Register(_ => DispatchProxy.Create<ICanvasRenderer, Examples.McpHost.ConsoleShell.Absent>()).ExternallyOwned();
             shell.RegisterType<ScreenHost>().As<IPresentationHost>();
+            addToShell?.Invoke(shell);
         });
         var held = await app.OpenNewCase("Smith v Jones");
         Assert.True((await RecordLoadingTests.AddMediaToNotebooks(app, held, RecordLoadingTests.MakeMedia(app))).IsCompleted);
@@ -137,7 +138,7 @@ public sealed class ViewerCompositionJobsTests
     }
 
     /// <summary>The record clicked in the media tree, shown in the viewer; gives the media visual once the viewer's composition holds it.</summary>
-    static async Task<Visual> ShowFromMediaTree(CoreApp app, IMediaRecord record)
+    internal static async Task<Visual> ShowFromMediaTree(CoreApp app, IMediaRecord record)
     {
         var viewer = app.Get<IPresentationContext>().Viewer;
         app.Get<IOblaRoContext>().AppMessenger.Send(new MediaBarSelectionChangedMessage([record], isShowInViewerRequested: true));

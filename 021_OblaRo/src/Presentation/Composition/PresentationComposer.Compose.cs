@@ -443,7 +443,7 @@ public partial class PresentationComposer
         var composition = await Compose(scene, repository, context);
         var isMediaDriven = composition.MediaClockDriver is not null;
         SceneClock clock = composition.MediaClockDriver is { } driver
-            ? new SceneClock.Media(driver.TryGetMediaDescriptor(out var media) && media is MediaDescriptor.Clip clip ? clip.TimeRange.Duration : scene.TimeRange.Duration)
+            ? driver.TryGetMediaDescriptor(out var media) && media is MediaDescriptor.Clip clip ? new SceneClock.Media(clip.TimeRange.Duration, clip.TimeRange.End) : new SceneClock.Media(scene.TimeRange.Duration)
             : new SceneClock.Fixed(scene.WaitTime);
 
         return new PlaylistScene
