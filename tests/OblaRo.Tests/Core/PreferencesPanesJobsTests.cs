@@ -15,10 +15,13 @@ namespace OblaRo.Tests.Core;
 public class PreferencesPanesJobsTests
 {
     /// <summary>The keys of the panes' rows, <c>PreferencesSearch.Key="..."</c> in the <c>*Pane.xaml</c> files.</summary>
-    static HashSet<string> RowKeys([CallerFilePath] string source = "") =>
-        Directory.GetFiles(Path.Combine(Path.GetDirectoryName(source)!, "../../../004_OblaRo/src/Views/Preferences"), "*Pane.xaml")
-            .SelectMany(f => Regex.Matches(File.ReadAllText(f), @"PreferencesSearch\.Key=""([^""]+)""").Select(m => m.Groups[1].Value))
+    static HashSet<string> RowKeys() =>
+        Panes().SelectMany(f => Regex.Matches(File.ReadAllText(f), @"PreferencesSearch\.Key=""([^""]+)""").Select(m => m.Groups[1].Value))
             .ToHashSet();
+
+    /// <summary>The panes' XAML files, <c>*Pane.xaml</c> (each with its code-behind beside it).</summary>
+    internal static string[] Panes([CallerFilePath] string source = "") =>
+        Directory.GetFiles(Path.Combine(Path.GetDirectoryName(source)!, "../../../004_OblaRo/src/Views/Preferences"), "*Pane.xaml");
 
     [Fact]
     public async Task ATransitionAndAScrollingTextFontSizeSavedWithOkAreWhatThePreferencesShowWhenLoadedAgain()

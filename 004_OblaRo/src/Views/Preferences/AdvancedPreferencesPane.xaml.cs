@@ -46,6 +46,8 @@ namespace OblaRo.Views.Preferences
 
         private void HandleFramesPerSecondDefaultClick(object sender, RoutedEventArgs e) => PresentationModel?.HandleFramesPerSecondDefaultClick();
 
+        private void HandleRenderQualityDefaultClick(object sender, RoutedEventArgs e) => PresentationModel?.HandleRenderQualityDefaultClick();
+
         private void HandleLogFileMaxSizeDefaultClick(object sender, RoutedEventArgs e)
             => ((DataContext as PreferencesViewModel)?.DiagnosticsModel as DiagnosticsPreferencesViewModel)?.SetLogFileMaxSizeDefault().HandleFaulted(LogAspect.View);
 

@@ -47,6 +47,12 @@ namespace OblaRo.Views.Preferences
 
         private void HandleDesignationTextWithVideoDefaultClick(object sender, RoutedEventArgs e) => Model?.HandleDesignationTextWithVideoDefaultClick().HandleFaulted(LogAspect.View);
 
+        private void HandleScrollingTextDefaultClick(object sender, RoutedEventArgs e) => Model?.HandleScrollingTextDefaultClick().HandleFaulted(LogAspect.View);
+
+        private void HandleScrollingTextStyleDefaultClick(object sender, RoutedEventArgs e) => Model?.HandleScrollingTextStyleDefaultClick().HandleFaulted(LogAspect.View);
+
+        private void HandleSmoothScrollingDefaultClick(object sender, RoutedEventArgs e) => Model?.HandleSmoothScrollingDefaultClick().HandleFaulted(LogAspect.View);
+
         private void HandleColorClick(object sender, RoutedEventArgs e) => PreferencesColorButton.ChooseColor(sender).HandleFaulted(LogAspect.View);
     }
 }
