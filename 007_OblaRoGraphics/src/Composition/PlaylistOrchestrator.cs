@@ -31,6 +31,7 @@ public sealed class PlaylistOrchestrator : IDisposable
     private int _generation;
 
     private bool _isEntering;
+    private long _clocksResetPass;
     private long? _holdStart;
     private (int Index, PlaylistScene Scene)? _staged;
     private bool _isDisposed;
@@ -244,7 +245,6 @@ public sealed class PlaylistOrchestrator : IDisposable
                 return;
 
             CurrentScene = scene;
-            _isEntering = false;
         }
 
         transition ??= scene.EntranceTransition;
@@ -268,6 +268,13 @@ public sealed class PlaylistOrchestrator : IDisposable
 
         Send(new SeekMessage(startPosition ?? SceneTransitions.GetClockBegin(scene.Clock)));
         Send(playOnReady ?? (AutoPlay && scene.AutoPlayOnLoad) ? new PlayMessage() : new PauseMessage());
+        lock (_gate)
+        {
+            // The scene's end is checked once its clock is reset: a render loop resets it in a
+            // pass begun after the messages above, and until then shows the previous scene's.
+            if (generation == _generation)
+                (_isEntering, _clocksResetPass) = (false, _host is IRenderLoopHost loop ? loop.Stats.Total + 2 : 0);
+        }
         _timer.Change(PollInterval, PollInterval);
 
         if (StageAhead && index + 1 < Playlist.Entries.Length)
@@ -318,7 +325,7 @@ public sealed class PlaylistOrchestrator : IDisposable
     private void CheckSceneEnd()
     {
         var scene = CurrentScene;
-        if (!IsRunning || _isEntering || scene is null)
+        if (!IsRunning || _isEntering || scene is null || _host is IRenderLoopHost loop && loop.Stats.Total < _clocksResetPass)
             return;
 
         if (_holdStart is { } start)

@@ -63,7 +63,7 @@ public sealed class CompositionPlaybackJobsTests
         public Task<CommandResult> Run(ICanvasViewModel v) => ExecuteOverride(v, new ExecutionStatus());
     }
 
-    sealed class Publish(ICommandContext c) : PublishCommand(c)
+    internal sealed class Publish(ICommandContext c) : PublishCommand(c)
     {
         public Task<CommandResult> Run(IPublishCommandParameter p, ICaseContext held) => ExecuteOverride(p, held, new ExecutionStatus());
     }

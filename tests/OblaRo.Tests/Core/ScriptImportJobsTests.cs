@@ -110,22 +110,26 @@ public class ScriptImportJobsTests
         });
 
         /// <summary>A timeline of the media of these IDs in this order, as the media tree's Add Timeline Script makes one behind the Timelines feature and the media dropped on it add their scenes.</summary>
-        public async Task<TimelineScript> Timeline(params string[] ids)
+        public Task<TimelineScript> Timeline(params string[] ids) => Script<TimelineScript, TimelineScene>(Held, ("TL1", "New Timeline"), (s, m) => s.Attachment = m, ids);
+
+        /// <summary>A script of the media of these IDs in this order, each scene given its media by <paramref name="attach"/>.</summary>
+        internal static async Task<TScript> Script<TScript, TScene>(ICaseContext held, (string Id, string Name) named, Action<TScene, IMediaRecord> attach, params string[] ids)
+            where TScript : class, IScriptRecord where TScene : class, IChildRecord
         {
-            var timeline = Held.Repository.CreateRecord<TimelineScript>();
-            (timeline.Id, timeline.Name) = ("TL1", "New Timeline");
-            using var repo = await Held.Repository.OpenReadWrite();
-            await repo.Save(timeline);
+            var script = held.Repository.CreateRecord<TScript>();
+            (script.Id, script.Name) = named;
+            using var repo = await held.Repository.OpenReadWrite();
+            await repo.Save(script);
             List<IChildRecord> scenes = [];
             foreach (var id in ids)
             {
-                var scene = (TimelineScene)timeline.CreateChild();
-                scene.Attachment = Assert.Single(await repo.FindByMediaId(id));
+                var scene = (TScene)script.CreateChild();
+                attach(scene, Assert.Single(await repo.FindByMediaId(id)));
                 scenes.Add(scene);
             }
-            await repo.InsertChildren(timeline, 0, scenes.AsReadOnlyArray());
+            await repo.InsertChildren(script, 0, scenes.AsReadOnlyArray());
             await repo.CommitChanges();
-            return timeline;
+            return script;
         }
 
         public void Dispose()

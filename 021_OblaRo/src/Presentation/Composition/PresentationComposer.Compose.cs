@@ -171,13 +171,21 @@ public partial class PresentationComposer
     }
 
     public Composition ComposeTranscriptText(string contentId, IReadOnlyList<TranscriptLine> lines, ScrollingTextSettings settings, MediaDisplayInfo displayInfo = null)
+        => ComposeTranscriptText(contentId, lines, settings, displayInfo, 0f);
+
+    /// <summary>
+    /// The transcript text alone: published, it is scrolled by hand from its first line
+    /// (<paramref name="manualLineOffset"/>); a scene's follows the scene's clock (null).
+    /// </summary>
+    private Composition ComposeTranscriptText(string contentId, IReadOnlyList<TranscriptLine> lines, ScrollingTextSettings settings, MediaDisplayInfo displayInfo,
+        float? manualLineOffset)
     {
         if (lines.Count == 0)
         {
             return Composition.Empty;
         }
 
-        var text = CreateTranscriptText(contentId, lines, settings, ClockKeys.Cue);
+        var text = CreateTranscriptText(contentId, lines, settings, ClockKeys.Cue, manualLineOffset);
         var root = new VisualBuilder(SemanticKeys.Root()) { Layout = Layout.Root.Instance };
         var panes = new VisualBuilder(SemanticKeys.Panes()) { Layout = Anchored.Full };
         root.AddChild(panes);
@@ -428,7 +436,7 @@ public partial class PresentationComposer
         {
             var group = ScriptScenes.GetTextOnlyGroup(scenes, index);
             var lines = group.Select(s => s.Attachment).OfType<Designation>().SelectMany(d => d.GetDesignationLines(false)).ToList();
-            var composed = ComposeTranscriptText($"transcript-text/{scene.Barcode}", lines, Settings.TranscriptTextSettings, scene.ToDisplayInfo());
+            var composed = ComposeTranscriptText($"transcript-text/{scene.Barcode}", lines, Settings.TranscriptTextSettings, scene.ToDisplayInfo(), null);
             var span = lines.Count == 0 ? TimeSpan.Zero : lines.Max(l => l.VideoStopTime) - lines.Min(l => l.VideoStartTime);
 
             return new PlaylistScene
@@ -441,6 +449,12 @@ public partial class PresentationComposer
         }
 
         var composition = await Compose(scene, repository, context);
+        // A timeline's event shows with the timeline's band beneath it.
+        if (scene is TimelineScene { Parent: { } timeline })
+        {
+            composition = composition with { Root = TimelineBandComposer.WithBand(composition.Root, ComposeTimelineBand(timeline, scene.DatabaseId, context)) };
+        }
+
         var isMediaDriven = composition.MediaClockDriver is not null;
         SceneClock clock = composition.MediaClockDriver is { } driver
             ? driver.TryGetMediaDescriptor(out var media) && media is MediaDescriptor.Clip clip ? new SceneClock.Media(clip.TimeRange.Duration, clip.TimeRange.End) : new SceneClock.Media(scene.TimeRange.Duration)
@@ -450,7 +464,7 @@ public partial class PresentationComposer
         {
             Composition = composition,
             Clock = clock,
-            AutoAdvance = isMediaDriven || scene.WaitTime > TimeSpan.Zero,
+            AutoAdvance = scene.Attributes?.IsAutoAdvance != false && (isMediaDriven || scene.WaitTime > TimeSpan.Zero),
             AutoPlayOnLoad = PlaylistPolicies.AutoPlaysOnLoad(scene, isMediaDriven, settings.Designations, settings.Audiovisuals),
             HoldAfterEnd = scene.HoldAfterEnd,
         };
@@ -458,9 +472,11 @@ public partial class PresentationComposer
 
     /// <summary>
     /// A transcript text registered with the renderer under a new revision, styled as the
-    /// scrolling text settings ask and scrolled by <paramref name="clock"/>.
+    /// scrolling text settings ask and scrolled by <paramref name="clock"/>, or by hand from
+    /// <paramref name="manualLineOffset"/> when given.
     /// </summary>
-    private VisualBuilder CreateTranscriptText(string contentId, IReadOnlyList<TranscriptLine> lines, ScrollingTextSettings settings, SemanticKey clock)
+    private VisualBuilder CreateTranscriptText(string contentId, IReadOnlyList<TranscriptLine> lines, ScrollingTextSettings settings, SemanticKey clock,
+        float? manualLineOffset = null)
     {
         var revision = Interlocked.Increment(ref _transcriptRevision);
 
@@ -485,8 +501,9 @@ public partial class PresentationComposer
                     Format = settings.TextStyle.Format.ToObsidian(),
                     ScrollOffset = settings.LineTransitionOffset,
                     ScrollDuration = settings.LineTransitionDuration,
+                    ManualLineOffset = manualLineOffset,
                     Background = settings.BackgroundFill?.PredominantColor?.ToObsidian() ?? Colors.Transparent,
-                    Foreground = foreground,
+                    Foreground = settings.EmphasizedTextStyle.Fill?.PredominantColor?.ToObsidian() ?? foreground,
                     DimmedForeground = foreground,
                     EmphasizedBackground = settings.EmphasizedBackgroundFill?.PredominantColor?.ToObsidian() ?? Colors.Transparent,
                     EmphasizedLines = settings.EmphasizedLineCount,
