@@ -75,17 +75,17 @@ public class ScriptImportJobsTests
             return c;
         }
 
-        /// <summary>Import from the menu in the format given, the user picking the file of these lines; gives the errors listed.</summary>
-        public async Task<List<IFileStatus>> ImportFile(ImportFormat format, string name, string[] lines)
+        /// <summary>Import from the menu in the format given, the user picking the file of these lines (and answering the import's own dialog); gives the errors listed.</summary>
+        public async Task<List<IFileStatus>> ImportFile(ImportFormat format, string name, string[] lines, Func<object, object?>? answer = null)
         {
             File.WriteAllLines(User.Chosen = Path.Combine(App.Folder, name), lines);
-            return await ImportFile(format);
+            return await ImportFile(format, answer);
         }
 
-        public async Task<List<IFileStatus>> ImportFile(ImportFormat format)
+        public async Task<List<IFileStatus>> ImportFile(ImportFormat format, Func<object, object?>? answer = null)
         {
             List<IFileStatus> errors = [];
-            App.Navigation.Answer = dialog => dialog is IFileStatusViewModel listed ? (errors = [.. listed.Items], DialogResult.Yes).Item2 : null;
+            App.Navigation.Answer = dialog => dialog is IFileStatusViewModel listed ? (errors = [.. listed.Items], DialogResult.Yes).Item2 : answer?.Invoke(dialog);
             var result = await App.Get<Import>().Run(new ImportCommandParameter { Format = format }, Held);
             Assert.True(result.IsCompleted, result.HandledException?.ToString());
             return errors;

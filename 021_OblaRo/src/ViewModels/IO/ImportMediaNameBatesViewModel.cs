@@ -174,8 +174,8 @@ public class ImportMediaNameBatesViewModel : DialogViewModelBase, IImportMediaNa
 		// Friendly options
 		CustomDelimiter = Settings.CustomDelimiter;
 		// If the saved delimiter is not among the options, the first option is used. If the list
-		// is empty, the selection is null.
-		SelectedDelimiter = Settings.DelimiterOptions.FirstOrDefault(d => d?.Value == Settings.Delimiter) ?? Settings.DelimiterOptions.FirstOrDefault();
+		// is empty, the selection is null. The custom option stands for the saved custom text.
+		SelectedDelimiter = Settings.DelimiterOptions.FirstOrDefault(d => d != null && (d.Value ?? Settings.CustomDelimiter) == Settings.Delimiter) ?? Settings.DelimiterOptions.FirstOrDefault();
 
 		AssignBatesToEnd = Settings.AssignBatesNumbersToEnd;
 		SkipExistingBates = Settings.SkipExistingBatesNumbers;
@@ -188,9 +188,8 @@ public class ImportMediaNameBatesViewModel : DialogViewModelBase, IImportMediaNa
 	protected override Task OnYesResult() {
 		// Update settings
 		Settings.CustomDelimiter = CustomDelimiter ?? Settings.CustomDelimiter;
-		// Choosing the custom option (null Value) leaves the saved Delimiter unchanged; the custom
-		// text is stored separately above.
-		Settings.Delimiter = SelectedDelimiter?.Value ?? Settings.Delimiter;
+		// Choosing the custom option (null Value) imports with the custom text stored above.
+		Settings.Delimiter = SelectedDelimiter is null ? Settings.Delimiter : SelectedDelimiter.Value ?? Settings.CustomDelimiter;
 		Settings.AssignBatesNumbersToEnd = AssignBatesToEnd;
 		Settings.SkipExistingBatesNumbers = SkipExistingBates;
 		Settings.WarnOnDuplicateBatesNumbers = WarnOnDupeBates;

@@ -13,12 +13,15 @@ public class MediaRegistrationViewModel : CaseScopedDialogViewModel, IMediaRegis
 {
     private readonly Func<IIdConflictDialogViewModel> _idConflictDialogFactory;
 
+    private readonly Func<IBatesConflictDialogViewModel> _batesConflictDialogFactory;
+
     private readonly Func<IViewModel, IMediaRegistrationContextualMenuViewModel> _contextualMenuModelFactory;
 
-    public MediaRegistrationViewModel(Func<IIdConflictDialogViewModel> idConflictDialogFactory, Func<IViewModel, IMediaRegistrationContextualMenuViewModel> contextualMenuModelFactory, ICaseContext caseContext, IViewModelContext viewModelContext)
+    public MediaRegistrationViewModel(Func<IIdConflictDialogViewModel> idConflictDialogFactory, Func<IBatesConflictDialogViewModel> batesConflictDialogFactory, Func<IViewModel, IMediaRegistrationContextualMenuViewModel> contextualMenuModelFactory, ICaseContext caseContext, IViewModelContext viewModelContext)
         : base(caseContext, viewModelContext)
     {
         _idConflictDialogFactory = idConflictDialogFactory;
+        _batesConflictDialogFactory = batesConflictDialogFactory;
         _contextualMenuModelFactory = contextualMenuModelFactory;
     }
 
@@ -34,7 +37,8 @@ public class MediaRegistrationViewModel : CaseScopedDialogViewModel, IMediaRegis
 
     /// <summary>
     /// The registrar refuses a registration whose ID an existing record holds until it says how to settle it, so
-    /// each one asks the ID conflict dialog (Keep Both, Replace); cancelling it keeps this dialog open.
+    /// each one asks the ID conflict dialog (Keep Both, Replace); cancelling it keeps this dialog open, as does
+    /// cancelling the Bates number conflict dialog.
     /// </summary>
     protected override async Task<bool> ValidateYesResult()
     {
@@ -64,6 +68,16 @@ public class MediaRegistrationViewModel : CaseScopedDialogViewModel, IMediaRegis
                 IdConflictAlertConflictResult.ReplaceAndDiscardAssociatedRecords => MediaRegistrationConflictResolutionMethod.ReplaceAndDeleteAssociatedRecords,
                 _ => MediaRegistrationConflictResolutionMethod.ReplaceAndUpdateAssociatedRecords,
             };
+        }
+
+        // Bates numbers the case holds or two new pages share are listed for the user to accept.
+        var bates = await registrar.ValidateBatesNumbers(Registrations);
+        if (bates.Count > 0)
+        {
+            var dialog = _batesConflictDialogFactory();
+            dialog.BatesNumbers.SetItems(bates);
+            if (await dialog.ShowDialog() != DialogResult.Yes)
+                return false;
         }
 
         return await base.ValidateYesResult();
