@@ -507,13 +507,14 @@ public class ExportSettings : Settings<ExportSettings>
 		this.IncludePageBreaksInTranscriptTextExport = true;
 		this.IncludeTimestampsInTranscriptTextExport = false;
 		this.OpenOutputFolder = false;
-		// Image export covers these three media types by default. The array is built in one call,
-		// so the setter receives the finished set at once.
+		// Image export covers these media types by default, pages with their saved annotations
+		// (treatments). The array is built in one call, so the setter receives the finished set at once.
 		this.ImageMediaTypes = ReadOnlyArray.AsReadOnlyArray
 		(
 			MediaType.Audiovisual,
 			MediaType.Document,
-			MediaType.Page
+			MediaType.Page,
+			MediaType.Treatment
 		);
 		this.OnlyIncludeFirstPageOfFullDocumentsInImageExport = false;
 		this.IncludeNestedAnnotationsInImageExport = true;

@@ -33,7 +33,7 @@ public class AnnotationSaveJobsTests
             method!.Name == "get_State" ? OblaRo.Graphics.Composition.CompositionState.Empty : base.Invoke(method, args);
     }
 
-    sealed class SaveAnnotations(ICommandContext context) : SaveTreatmentCommand(context)
+    internal sealed class SaveAnnotations(ICommandContext context) : SaveTreatmentCommand(context)
     {
         public Task<CommandResult> Run(IPresentationViewModel viewer, ICaseContext held) => ExecuteOverride(viewer, held, new ExecutionStatus());
     }
@@ -44,13 +44,14 @@ public class AnnotationSaveJobsTests
     }
 
     /// <summary>The media app with the shell's presentation thread and an idle host and canvas renderer; a case holding exhibit PX1 (an image) and a video, Scene.</summary>
-    internal static async Task<(CoreApp App, ICaseContext Held)> ViewerApp()
+    internal static async Task<(CoreApp App, ICaseContext Held)> ViewerApp(Action<ContainerBuilder>? addToShell = null)
     {
         var app = await RecordLoadingTests.MediaApp(shell =>
         {
             shell.RegisterType<NavigationJobsTests.ShellPresentationThread>().As<IPresentationDispatcher>().SingleInstance();
             shell.Register(_ => DispatchProxy.Create<ICanvasRenderer, ConsoleShell.Absent>()).ExternallyOwned();
             shell.Register(_ => DispatchProxy.Create<Presentation.Composition.IPresentationHost, IdleHost>()).ExternallyOwned();
+            addToShell?.Invoke(shell);
         });
         var held = await app.OpenNewCase("Smith v Jones");
         var media = Directory.CreateDirectory(Path.Combine(app.Folder, "media")).FullName;

@@ -37,7 +37,7 @@ public class ExportJobsTests
         public ValueTask DisposeAsync() => ValueTask.CompletedTask;
     }
 
-    sealed class ExportImages(Func<ICaseContext, IImageExportViewModel> models, Func<ExportSettings, ICaseContext, IExportContext> contexts, IMediaProvider media, ICommandContext context)
+    internal sealed class ExportImages(Func<ICaseContext, IImageExportViewModel> models, Func<ExportSettings, ICaseContext, IExportContext> contexts, IMediaProvider media, ICommandContext context)
         : ImageExportCommand(models, contexts, media, context)
     {
         public bool CanRun(IRecordCommandParameter p, ICaseContext c) => CanExecuteOverride(p, c);

@@ -175,9 +175,9 @@ public class ImageExportViewModel : ExportViewModelBase, IImageExportViewModel
         SelectedLabelColor = Settings.ImageWriterSettings.LabelColor;
         PrefixFilenameWithOrder = Settings.PrefixFilenameWithOrder;
         IncludeNestedAnnotations = Settings.IncludeNestedAnnotationsInImageExport;
-        // "Annotations only" means the media type set is exactly {Annotation}. This assignment
-        // runs the setter, which rewrites Settings.ImageMediaTypes whenever the value changes.
-        IncludeAnnotationsOnly = Settings.ImageMediaTypes.Contains(MediaType.Annotation) && Settings.ImageMediaTypes.Count == 1;
+        // "Annotations only" means the media type set is exactly {Treatment}, the saved annotations.
+        // This assignment runs the setter, which rewrites Settings.ImageMediaTypes whenever the value changes.
+        IncludeAnnotationsOnly = Settings.ImageMediaTypes.Contains(MediaType.Treatment) && Settings.ImageMediaTypes.Count == 1;
         // This only sees top-level notebook containers. Nested notebooks set HasNotebooks during
         // traversal in GetDescendantRecordsToExport.
         HasNotebooks = Records.Where(r => r is Notebook nbook && nbook.IsContainer).Any();
@@ -529,7 +529,7 @@ public class ImageExportViewModel : ExportViewModelBase, IImageExportViewModel
             // Clearing the flag restores the default media types, not the set that was active
             // before.
             if (value)
-                Settings.ImageMediaTypes = ReadOnlyArray.AsReadOnlyArrayOf(MediaType.Annotation);
+                Settings.ImageMediaTypes = ReadOnlyArray.AsReadOnlyArrayOf(MediaType.Treatment);
             else
                 Settings.ImageMediaTypes = _defaultSettings.ImageMediaTypes;
 
