@@ -82,9 +82,11 @@ public sealed class ClipPlaybackSession
 		}
 
 		// Starts playback at the beginning of the trimmed range rather than at the start of the
-		// file.
+		// file. A player a host already commands is left where its scene has it: a clip staged
+		// ahead is sought by its host's clock when its scene is entered.
 		var timeRange = Descriptor.TimeRange;
-		Player?.Seek(timeRange.Begin);
+		if (Player is { } shared && !PlayerCommandRegistry.IsCommanded(shared))
+			shared.Seek(timeRange.Begin);
 	}
 
 	private void Player_Render(object? sender, EventArgs e)

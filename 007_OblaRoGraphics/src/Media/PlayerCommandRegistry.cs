@@ -26,6 +26,13 @@ public static class PlayerCommandRegistry
         }
     }
 
+    /// <summary>Whether some commander owns the player.</summary>
+    public static bool IsCommanded(IAudiovisualSessionPlayer player)
+    {
+        lock (Gate)
+            return Owners.TryGetValue(player, out _);
+    }
+
     /// <summary>
     /// Gives up the token's ownership; a player owned by another token is left alone.
     /// </summary>

@@ -63,7 +63,7 @@ public sealed class CompositionPlaybackJobsTests
         public Task<CommandResult> Run(ICanvasViewModel v) => ExecuteOverride(v, new ExecutionStatus());
     }
 
-    sealed class Publish(ICommandContext c) : PublishCommand(c)
+    internal sealed class Publish(ICommandContext c) : PublishCommand(c)
     {
         public Task<CommandResult> Run(IPublishCommandParameter p, ICaseContext held) => ExecuteOverride(p, held, new ExecutionStatus());
     }
@@ -127,7 +127,7 @@ public sealed class CompositionPlaybackJobsTests
     /// whose video is in the case's synched videos folder, and a designation list of page 7 lines 1-2, the designation
     /// tuned to 2.4-6.0 s as the editor's Tune Start leaves it. Gives the list's designation scene.
     /// </summary>
-    static async Task<(CoreApp App, ICaseContext Held, ISceneRecord Scene)> DesignationApp(List<Player> players)
+    internal static async Task<(CoreApp App, ICaseContext Held, ISceneRecord Scene)> DesignationApp(List<Player> players)
     {
         var (app, held) = await ViewerCompositionJobsTests.WindowsApp(shell => shell.Register<IAudiovisualSessionPlayer>(_ =>
         {
@@ -138,7 +138,7 @@ public sealed class CompositionPlaybackJobsTests
         var (depo, lines) = await CaseJobsTests.ImportTranscript(app, held, synced: true);
         var segment = Assert.IsType<DepositionSegment>(Assert.Single(await held.Repository.Read(r => depo.GetChildren(r))));
         Directory.CreateDirectory(Path.GetDirectoryName(segment.GetAbsoluteFilePath())!);
-        Process.Start("/usr/bin/ffmpeg", $"-loglevel error -f lavfi -i testsrc=duration=10:size=160x120:rate=25 -f mpeg \"{segment.GetAbsoluteFilePath()}\"")!.WaitForExit();
+        Process.Start("/usr/bin/ffmpeg", $"-loglevel error -f lavfi -i testsrc=duration=30:size=160x120:rate=25 -f mpeg \"{segment.GetAbsoluteFilePath()}\"")!.WaitForExit();
         var list = await CaseJobsTests.Designate(app, held, depo, lines, new PageLine(7, 1), new PageLine(7, 2));
         var designation = Assert.Single(await held.Repository.Read(async r =>
         {
@@ -157,7 +157,7 @@ public sealed class CompositionPlaybackJobsTests
     }
 
     /// <summary>From the player's call number <paramref name="from"/> on: where its first Play started it, and where the call after that Play found it.</summary>
-    static async Task<(TimeSpan Started, TimeSpan Stopped)> Played(Player player, int from)
+    internal static async Task<(TimeSpan Started, TimeSpan Stopped)> Played(Player player, int from)
     {
         (string Call, TimeSpan At, TimeSpan Was)[] given = [];
         await ViewActionJobsTests.Until(() =>

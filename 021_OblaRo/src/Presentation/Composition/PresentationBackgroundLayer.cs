@@ -97,8 +97,8 @@ public static class PresentationBackgroundLayer
     public static ScaleMode ToScaleMode( PresentationBackgroundFit fit ) => fit switch
     {
         PresentationBackgroundFit.Center => ScaleMode.Native,
-        PresentationBackgroundFit.Stretch => ScaleMode.Stretched,
-        _ => ScaleMode.Fill
+        PresentationBackgroundFit.Stretch => ScaleMode.Fill,
+        _ => ScaleMode.Proportional
     };
 
     /// <summary>

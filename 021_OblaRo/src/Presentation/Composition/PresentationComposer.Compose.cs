@@ -344,7 +344,7 @@ public partial class PresentationComposer
         var carry = sceneContext.LinkedMedia is null ? null : LinkedMediaCarry.From(sceneContext.LinkedMedia);
         designationVideo.IsVisible = carry is not { IsVideoHidden: true };
 
-        var text = Settings.TranscriptTextSettings;
+        var text = _oblaRoContext.AppSettings.Designations.ScrollingTextSettings;
         if (!sceneContext.SuppressTranscriptBand && text.IsVisible && carry is not { IsTextHidden: true }
             && designation.GetDesignationLines(false) is { Count: > 0 } lines)
         {
@@ -486,7 +486,7 @@ public partial class PresentationComposer
                     ScrollOffset = settings.LineTransitionOffset,
                     ScrollDuration = settings.LineTransitionDuration,
                     Background = settings.BackgroundFill?.PredominantColor?.ToObsidian() ?? Colors.Transparent,
-                    Foreground = foreground,
+                    Foreground = settings.EmphasizedLineCount > 0 ? settings.EmphasizedTextStyle.Fill?.PredominantColor?.ToObsidian() ?? foreground : foreground,
                     DimmedForeground = foreground,
                     EmphasizedBackground = settings.EmphasizedBackgroundFill?.PredominantColor?.ToObsidian() ?? Colors.Transparent,
                     EmphasizedLines = settings.EmphasizedLineCount,

@@ -113,6 +113,7 @@ public partial class PresentationContext
         ViewerHost.Name = "Viewer";
         PresentationHost = CreateHost();
         PresentationHost.Name = "Presentation";
+        PresentationHost.ShowsPresentationBackground = true;
         ViewerHost.StateChanged += HandleViewerHostStateChanged;
         PresentationHost.StateChanged += HandlePresentationHostStateChanged;
         PresentationHost.ClockTicked += HandlePresentationHostClockTicked;
