@@ -352,7 +352,7 @@ public partial class PresentationComposer
         var carry = sceneContext.LinkedMedia is null ? null : LinkedMediaCarry.From(sceneContext.LinkedMedia);
         designationVideo.IsVisible = carry is not { IsVideoHidden: true };
 
-        var text = Settings.TranscriptTextSettings;
+        var text = _oblaRoContext.AppSettings.Designations.ScrollingTextSettings;
         if (!sceneContext.SuppressTranscriptBand && text.IsVisible && carry is not { IsTextHidden: true }
             && designation.GetDesignationLines(false) is { Count: > 0 } lines)
         {
