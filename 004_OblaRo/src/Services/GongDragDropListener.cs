@@ -13,7 +13,7 @@ using IDataObject = System.Windows.IDataObject;
 
 namespace OblaRo.Services;
 
-[ServiceRegistration(CreationPolicy.Singleton, typeof(IDragDropListener))]
+[ServiceRegistration(CreationPolicy.PerDependency, typeof(IDragDropListener))]
 public class GongDragDropListener : DragDropListener, IDropTarget, IDragSource
 {
     // Data format through which a file drag advertises its preferred drop

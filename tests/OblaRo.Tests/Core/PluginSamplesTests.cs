@@ -32,7 +32,7 @@ public class PluginSamplesTests
             ? MediaBar.Of(this) : base.Invoke(method, args);
     }
 
-    /// <summary>The Media Bar: its selection is the navigation's.</summary>
+    /// <summary>The Media Bar: its selection is the navigation's; a sidebar shown joins its sidebars.</summary>
     public class MediaBar : DispatchProxy
     {
         private SelectingNavigation _navigation = null!;
@@ -45,7 +45,8 @@ public class PluginSamplesTests
         }
 
         protected override object? Invoke(MethodInfo? method, object?[]? args) =>
-            method!.Name == nameof(IMediaBarViewModel.GetSelectedRecords) ? _navigation.Selected : null;
+            method!.Name == nameof(IMediaBarViewModel.GetSelectedRecords) ? _navigation.Selected
+            : method.Name == "get_Sidebars" ? new ObservableList<ViewModels.MediaTrees.IMediaSidebarViewModel>() : null;
     }
 
     /// <summary>RegisterMediaCommand behind its licence gate.</summary>
