@@ -37,6 +37,7 @@ namespace OblaRo
             MediaType.Designation or
             MediaType.ModelTreatment => CaseFolder.Treatments,
             MediaType.Model or
+            MediaType.ModelScene or
             MediaType.ModelDerivative => CaseFolder.Models,
             _ => CaseFolder.Unknown
         };

@@ -23,9 +23,6 @@ public class FloatingPresentationDisplayViewModel : PresentationDisplayViewModel
     public FloatingPresentationDisplayViewModel(IKeyHookService keyHookService, IPresentationContext presentationContext)
         : base(CreateDummyDisplay(), keyHookService, presentationContext)
     {
-        // Pre-increment, so the first display created gets Id 1.
-        Id = _currentId += 1;
-
         Sizes.SetItems([
             new ItemViewModel(new Size(720, 480), "720x480 (3:2) 480p DVD", ViewModelContext),
 
@@ -70,7 +67,10 @@ public class FloatingPresentationDisplayViewModel : PresentationDisplayViewModel
     }
 
 
-    public int Id { get; }
+    /// <summary>
+    /// Pre-increment, so the first display created gets Id 1; taken before the base constructor names the display.
+    /// </summary>
+    public int Id { get; } = _currentId += 1;
 
     public ItemViewModel? SelectedSize
     {

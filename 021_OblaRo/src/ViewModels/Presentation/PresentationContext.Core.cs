@@ -132,6 +132,8 @@ public partial class PresentationContext
         messenger.Register<CaseCloseRequestedMessage>(this, HandleCaseCloseRequested);
         messenger.Register<RecordSelectionChangedMessage>(this, HandleRecordsSelectionChanged);
         messenger.Register<MediaBarSelectionChangedMessage>(this, HandleMediaBarSelectionChanged);
+        // Preferences > Advanced's resolutions and render quality size the canvas and the hosts anew.
+        Settings.PropertyChanged += (_, _) => TaskHelper.InvokeOnThreadPool(UpdateSize).HandleFaulted();
     }
 
     #region Properties
@@ -680,6 +682,28 @@ public partial class PresentationContext
     {
         viewModel.SelectedContent.ItemsChanging -= HandleSelectedContentChanging;
         base.OnViewModelUnregistered(viewModel);
+    }
+
+    /// <summary>
+    /// Each host renders as many lines as the largest pane shown on it needs, at the render quality and within the
+    /// vertical resolutions: a pane whose view reports its size (the viewer) by that size, an output whose view does
+    /// not by its display's bounds. A host with no such pane renders the engine's default within the limits.
+    /// </summary>
+    protected override void UpdateHostResolutions(IReadOnlyArray<ICanvasViewModel> items)
+    {
+        int min = Settings.MinVerticalResolution, max = Settings.MaxVerticalResolution;
+        foreach (var host in new[] { ViewerHost, PresentationHost })
+        {
+            var lines = items.Where(i => i.ContentHost == host).Select(i => (i.AvailableResolution.IsEmpty, (i as IPresentationViewModel)?.ShownOn) switch
+            {
+                (false, var display) => HostOutputHeight.ForViewer(i.AvailableResolution * (display?.DpiScale ?? new Spatial.Vector(1f)), host.Aspect,
+                    Settings.RenderQuality, Settings.ResolutionChangeThreshold, min, max),
+                (true, { } display) when i is IPresentationDisplayViewModelBase =>
+                    HostOutputHeight.ForDisplay(display.PixelBounds.Size.ToSize(), host.Aspect, Settings.RenderQuality, min, max),
+                _ => 0,
+            }).DefaultIfEmpty().Max();
+            host.OutputHeight = lines > 0 ? lines : HostOutputHeight.Clamp(HostOutputHeight.EngineDefault, min, max);
+        }
     }
 
     private static void LogE(Exception ex, string message) =>

@@ -27,7 +27,6 @@ public abstract class PresentationDisplayViewModelBase : PresentationViewModelBa
     {
         KeyHookService = keyHookService;
         TargetDisplay = target;
-        RefreshDisplayName();
     }
 
     /// <summary>
@@ -61,9 +60,13 @@ public abstract class PresentationDisplayViewModelBase : PresentationViewModelBa
         TryClose().HandleFaulted(LogAspect.Displays);
     }
 
+    /// <summary>
+    /// A name the output gave its display itself (as a floating display does) is not taken up again.
+    /// </summary>
     private void TargetDisplay_Changed(object? sender, EventArgs e)
     {
-        RefreshDisplayName();
+        if (TargetDisplay?.Name != DisplayName)
+            RefreshDisplayName();
     }
 
     public IKeyHookService KeyHookService { get; }
