@@ -17,11 +17,8 @@ public static class ContentRotation
     public static bool IsTipped(Angle rotation) => rotation.IsTransposed;
 
     /// <summary>
-    /// The box turned a quarter turn about its centre: width and height swap.
+    /// The box turned a quarter turn: width and height swap, and it keeps its top-left, as a fit
+    /// layout reads a box from its size.
     /// </summary>
-    public static Extent TipBounds(Extent bounds)
-    {
-        var center = bounds.Center;
-        return new Extent(center.X - bounds.Height / 2f, center.Y - bounds.Width / 2f, bounds.Height, bounds.Width);
-    }
+    public static Extent TipBounds(Extent bounds) => new(bounds.Left, bounds.Top, bounds.Height, bounds.Width);
 }

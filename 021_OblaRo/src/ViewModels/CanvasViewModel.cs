@@ -183,6 +183,9 @@ public abstract class CanvasViewModel : CloseableViewModelBase, ICanvasViewModel
     {
         host.StateChanged += Host_StateChanged;
         host.ClockTicked += Host_ClockTicked;
+        // What is drawn, moved or erased on the host is recorded in this pane's undo history.
+        if (host.InteractionController is { } interaction)
+            interaction.CommitApplied += Host_CommitApplied;
 
         if (Globals.HasFeature_Obsidian && TimelineModel is { } timelineModel)
         {
@@ -195,6 +198,8 @@ public abstract class CanvasViewModel : CloseableViewModelBase, ICanvasViewModel
     {
         host.StateChanged -= Host_StateChanged;
         host.ClockTicked -= Host_ClockTicked;
+        if (host.InteractionController is { } interaction)
+            interaction.CommitApplied -= Host_CommitApplied;
 
         if (TimelineModel is { } timelineModel && ReferenceEquals(timelineModel.PlaybackHost, host))
         {
@@ -213,6 +218,8 @@ public abstract class CanvasViewModel : CloseableViewModelBase, ICanvasViewModel
             Log.Handle(ex, LogAspect.Presentation);
         }
     }
+
+    private void Host_CommitApplied(object sender, InteractionCommit commit) => UndoService.RecordInteractionCommit(commit);
 
     private void Host_ClockTicked(object sender, ClockSnapshot clocks)
     {

@@ -75,7 +75,7 @@ public sealed class CompositionPlaybackJobsTests
     }
 
     /// <summary>How the renderer was given the shown media: its scale on each axis, its box on screen and the box of the viewer's pane it sits in.</summary>
-    static (float Across, float Down, Extent Shown, Extent Pane) Drawn(IPresentationViewModel viewer, Visual media)
+    internal static (float Across, float Down, Extent Shown, Extent Pane) Drawn(IPresentationViewModel viewer, Visual media)
     {
         var state = viewer.ContentHost.State;
         var root = state.Composition.Root;

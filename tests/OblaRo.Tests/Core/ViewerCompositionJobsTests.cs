@@ -47,7 +47,7 @@ public sealed class ViewerCompositionJobsTests
     }
 
     /// <summary>The viewer's CompositionElement under the mouse: each action posted to the host, in the host's surface, and drawn by its loop.</summary>
-    sealed class Mouse(IPresentationHost host)
+    internal sealed class Mouse(IPresentationHost host)
     {
         readonly Id<InteractionSource> _source = Id<InteractionSource>.NextId();
 
@@ -74,7 +74,7 @@ public sealed class ViewerCompositionJobsTests
         }
     }
 
-    sealed class Rectangle(ICommandContext c) : RectangleToolCommand(c)
+    internal sealed class Rectangle(ICommandContext c) : RectangleToolCommand(c)
     {
         public Task<CommandResult> Run(ICaseContext held) => ExecuteOverride(held, new ExecutionStatus());
     }
@@ -149,7 +149,7 @@ public sealed class ViewerCompositionJobsTests
         return media!;
     }
 
-    static IReadOnlyList<Visual> Annotations(IPresentationViewModel viewer) =>
+    internal static IReadOnlyList<Visual> Annotations(IPresentationViewModel viewer) =>
         viewer.ContentHost.State.Composition.Root.FindVisuals(v => v.IsAnnotation());
 
     [Fact]

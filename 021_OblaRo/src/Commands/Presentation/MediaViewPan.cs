@@ -57,13 +57,15 @@ internal static class MediaViewPan
             return CommandResult.Completed;
         }
 
+        // The view is aligned to the edge it moves to, as Full Width at Top and at Bottom align it.
         var panned = fit with
         {
             FitRange = new Viewport(new Extent(
                 view.X,
                 y,
                 view.Width,
-                view.Height))
+                view.Height)),
+            VerticalAlign = toTop ? VerticalAlign.Top : VerticalAlign.Bottom
         };
 
         var cropCommand = new CropVisualCommand(

@@ -92,7 +92,8 @@ public partial class PresentationContext
                contextualMenuModelFactory, dropListenerFactory, undoServiceFactory, clipboard, navigationService, mediaContext, dispatcher,
                commandManager, oblaRoContext)
     {
-        _viewer = viewer;
+        // The viewer's undo service gets the same limit as the context's own, once the viewer is built.
+        _viewer = new Lazy<IViewerViewModel>(() => { var v = viewer.Value; v.ViewerUndoService.MaxItems = Settings.UndoLimit; return v; });
         _dashboard = dashboard;
         _floatingDisplayFactory = floatingDisplayFactory;
         _liveDisplayFactory = liveDisplayFactory;
