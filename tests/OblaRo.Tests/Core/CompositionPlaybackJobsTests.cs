@@ -63,7 +63,7 @@ public sealed class CompositionPlaybackJobsTests
         public Task<CommandResult> Run(ICanvasViewModel v) => ExecuteOverride(v, new ExecutionStatus());
     }
 
-    sealed class Publish(ICommandContext c) : PublishCommand(c)
+    internal sealed class Publish(ICommandContext c) : PublishCommand(c)
     {
         public Task<CommandResult> Run(IPublishCommandParameter p, ICaseContext held) => ExecuteOverride(p, held, new ExecutionStatus());
     }
@@ -124,10 +124,12 @@ public sealed class CompositionPlaybackJobsTests
 
     /// <summary>
     /// The Windows program's core with the players <paramref name="players"/> collects; its case holds a synced deposition
-    /// whose video is in the case's synched videos folder, and a designation list of page 7 lines 1-2, the designation
-    /// tuned to 2.4-6.0 s as the editor's Tune Start leaves it. Gives the list's designation scene.
+    /// whose video is in the case's synched videos folder, and a designation list of page 7 lines <paramref name="first"/>-<paramref name="last"/>
+    /// (1-2 by default), the designation tuned to start at <paramref name="start"/> s as the editor's Tune Start leaves it.
+    /// Gives the list's designation scene.
     /// </summary>
-    static async Task<(CoreApp App, ICaseContext Held, ISceneRecord Scene)> DesignationApp(List<Player> players)
+    internal static async Task<(CoreApp App, ICaseContext Held, ISceneRecord Scene)> DesignationApp(List<Player> players, int first = 1, int last = 2,
+        double start = 2.4)
     {
         var (app, held) = await ViewerCompositionJobsTests.WindowsApp(shell => shell.Register<IAudiovisualSessionPlayer>(_ =>
         {
@@ -138,15 +140,15 @@ public sealed class CompositionPlaybackJobsTests
         var (depo, lines) = await CaseJobsTests.ImportTranscript(app, held, synced: true);
         var segment = Assert.IsType<DepositionSegment>(Assert.Single(await held.Repository.Read(r => depo.GetChildren(r))));
         Directory.CreateDirectory(Path.GetDirectoryName(segment.GetAbsoluteFilePath())!);
-        Process.Start("/usr/bin/ffmpeg", $"-loglevel error -f lavfi -i testsrc=duration=10:size=160x120:rate=25 -f mpeg \"{segment.GetAbsoluteFilePath()}\"")!.WaitForExit();
-        var list = await CaseJobsTests.Designate(app, held, depo, lines, new PageLine(7, 1), new PageLine(7, 2));
+        Process.Start("/usr/bin/ffmpeg", $"-loglevel error -f lavfi -i testsrc=duration=20:size=160x120:rate=25 -f mpeg \"{segment.GetAbsoluteFilePath()}\"")!.WaitForExit();
+        var list = await CaseJobsTests.Designate(app, held, depo, lines, new PageLine(7, first), new PageLine(7, last));
         var designation = Assert.Single(await held.Repository.Read(async r =>
         {
             var designations = await r.Select<Designation>();
             await r.LoadAssociatedRecords(designations);
             return designations;
         }));
-        designation.TuneBegin(TimeSpan.FromSeconds(2.4));
+        designation.TuneBegin(TimeSpan.FromSeconds(start));
         using (var repo = await held.Repository.OpenReadWrite())
         {
             await repo.Save(designation.Limit!);

@@ -89,6 +89,7 @@ public partial class PresentationComposer
             ItemDisplayInfo = parts.Infos.ToImmutable(),
             PrefetchHints = [.. parts.Prefetch],
             IsPaneContentLocked = Settings.IsPaneContentLockedOnSave && sets.Any(s => s.MediaRecord is IAnnotationRecord),
+            Tracks = [.. parts.Tracks],
         };
 
         return sceneContext.SuppressPresentationBackground
@@ -241,6 +242,12 @@ public partial class PresentationComposer
                 {
                     await parent.LoadChildren(r);
                 }
+
+                // A designation shows its stored links, with what they link to.
+                if (set.MediaRecord is Designation designation)
+                {
+                    await designation.LoadChildren(r);
+                }
             }
 
             return sets;
@@ -322,7 +329,8 @@ public partial class PresentationComposer
 
     /// <summary>
     /// A designation's scene: its video keyed as the designation video, the transcript band beside
-    /// it unless the scene suppresses it, and the linked media the scene carries.
+    /// it unless the scene suppresses it, its stored links each at its time, and the linked media
+    /// the scene carries.
     /// </summary>
     private void ComposeDesignation(VisualBuilder root, VisualBuilder panes, Designation designation, SceneComposeContext sceneContext, ComposedParts parts)
     {
@@ -360,6 +368,44 @@ public partial class PresentationComposer
             panes.Layout = DesignationLayouts.ContentAreaBeside(bandArea);
         }
 
+        // The stored links within the designation's range, in time order: each shows what it links to on the video's
+        // clock, with its own Hide Video and Hide Text, from its time until the next link, a clear link showing nothing.
+        var showsLinks = !sceneContext.SuppressAuthoredLinks && _oblaRoContext.AppSettings.Designations.EnableDocumentLinks;
+        var links = designation.Children.ReadOnly.Where(l => showsLinks && !l.IsDeleted && designation.TimeRange.Contains(l.StartTime)).OrderBy(l => l.StartTime).ToList();
+        var events = new List<TrackEvent>();
+        for (var i = 0; i < links.Count; i++)
+        {
+            if (links[i] is not { Attachment: IChildMediaRecord record, Attributes: var linked } || linked?.Unlink == true)
+            {
+                continue;
+            }
+
+            var shown = ComposeLinkedMedia(root, new LinkedMediaCarry(record, linked?.IsSplitScreen == true), parts);
+            shown.IsVisible = false;
+            During(shown, true);
+            During(linked?.HideVideo == true ? designationVideo : null, false);
+            During(linked?.HideText == true ? root.FindFirstVisual(v => v.Key.Head == SemanticKeys.Heads.TranscriptBand) : null, false);
+
+            void During(VisualBuilder? visual, bool isVisible)
+            {
+                if (visual is null)
+                {
+                    return;
+                }
+
+                events.Add(new TrackEvent(links[i].StartTime, new VisualPatch(visual.Id, IsVisible: isVisible)));
+                if (i + 1 < links.Count)
+                {
+                    events.Add(new TrackEvent(links[i + 1].StartTime, new VisualPatch(visual.Id, IsVisible: !isVisible)));
+                }
+            }
+        }
+
+        if (events.Count > 0)
+        {
+            parts.Tracks.Add(new Track { Clock = video.Key, Events = [.. events.OrderBy(e => e.Position)] });
+        }
+
         if (carry is not null && !sceneContext.SuppressAuthoredLinks)
         {
             ComposeLinkedMedia(root, carry, parts);
@@ -370,7 +416,7 @@ public partial class PresentationComposer
     /// The linked media over the designation: beside the video in split screen, otherwise over it,
     /// each of its parts in a linked pane of its own.
     /// </summary>
-    private void ComposeLinkedMedia(VisualBuilder root, LinkedMediaCarry carry, ComposedParts parts)
+    private VisualBuilder ComposeLinkedMedia(VisualBuilder root, LinkedMediaCarry carry, ComposedParts parts)
     {
         var contentKey = carry.Record.Barcode;
         var layout = carry.IsSplitScreen ? GetLinkSplitLayout(_oblaRoContext.AppSettings.Designations) ?? Anchored.Full : Anchored.Full;
@@ -403,6 +449,7 @@ public partial class PresentationComposer
 
         parts.Infos[container.Id] = carry.Record.ToDisplayInfo();
         root.AddChild(container);
+        return container;
     }
 
     /// <summary>
@@ -510,5 +557,7 @@ public partial class PresentationComposer
         public ImmutableDictionary<Id<Visual>, MediaDisplayInfo>.Builder Infos { get; } = ImmutableDictionary.CreateBuilder<Id<Visual>, MediaDisplayInfo>();
 
         public List<PrefetchHint> Prefetch { get; } = [];
+
+        public List<Track> Tracks { get; } = [];
     }
 }
