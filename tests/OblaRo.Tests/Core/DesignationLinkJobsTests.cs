@@ -37,6 +37,8 @@ public sealed class DesignationLinkJobsTests
                 await toolkit.InsertClearLink(designation, lines.First(l => l.PageLine == new PageLine(7, 7)), null, repo);
                 await repo.CommitChanges();
             }
+            // A moment later, as a user would publish it, the list's own copy of the designation counts its links.
+            await ViewActionJobsTests.Until(() => ((Designation)scene.Attachment!).ChildCount == 2);
 
             // The list published from the media tree plays on the presentation display; what it is given is read as the
             // designation's clock goes by, each frame at its own clocks.
