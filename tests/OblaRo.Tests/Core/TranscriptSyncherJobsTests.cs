@@ -32,7 +32,8 @@ public sealed class TranscriptSyncherJobsTests : IDisposable
             syncher.SelectLine(syncher.TranscriptLines[line]);
             await Task.Delay(300);
             await syncher.SetSelectedSegment(syncher.Segments[1]);
-            await ViewActionJobsTests.Until(() => syncher.HasLoadedMedia && syncher.Segments[1].IsDurationSet);
+            // Save enabled again: Add Media's preparation of the video, which renumbers and validates the lines, is over.
+            await ViewActionJobsTests.Until(() => syncher.HasLoadedMedia && syncher.Segments[1].IsDurationSet && syncher.CanSave);
             syncher.TimelineModel.Position = TimeSpan.FromSeconds(at);
             await syncher.SetTimecode();
         }
