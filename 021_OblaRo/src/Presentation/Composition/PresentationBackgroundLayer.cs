@@ -160,9 +160,11 @@ public static class PresentationBackgroundLayer
             builder.RemoveChild( bv );
         }
 
-        foreach ( var layer in layers )
+        // Inserted ahead of the other children, so the stable z-index order draws the slice under
+        // everything else at its z-index.
+        for ( var i = 0; i < layers.Length; i++ )
         {
-            builder.AddChild( VisualBuilder.FromVisual( layer ) );
+            builder.InsertChild( i, VisualBuilder.FromVisual( layers[i] ) );
         }
 
         // Every previous layer's image hint leaves, the new layers' follow,
