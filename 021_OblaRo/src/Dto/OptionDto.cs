@@ -125,8 +125,9 @@ namespace OblaRo.Dto
 
         /// <summary>
         /// Makes the option this DTO holds: a value that can create a <typeparamref name="TValueCreated"/>
-        /// is created, any other is taken as it is. False when there is no value or it is of another
-        /// type. An option saved without a name gets the name the value gives it.
+        /// is created, any other is taken as it is. False when the value is of another type or creates
+        /// nothing; an option saved without a value (as Custom, whose value comes from elsewhere) is
+        /// kept with none. An option saved without a name gets the name the value gives it.
         /// </summary>
         public bool TryCreate<TValueCreated>(
             out Option<TValueCreated> option,
@@ -135,7 +136,7 @@ namespace OblaRo.Dto
             where TValueCreated : class
         {
             var value = Value is ICanCreate<TValueCreated> creatable ? creatable.Create() : Value as TValueCreated;
-            option = value is null
+            option = value is null && Value is not null
                 ? null
                 : Name is null
                     ? new Option<TValueCreated>(value, isSelectedSetter, isSelectedGetter)

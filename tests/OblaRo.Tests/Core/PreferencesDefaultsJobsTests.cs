@@ -17,7 +17,7 @@ public class PreferencesDefaultsJobsTests
     /// <c>PreferencesSearch.SectionKey</c>) in the <c>*Pane.xaml</c> files, and the page-model reset that each one's Click
     /// handler in the pane's code-behind starts, on the page model the pane binds.
     /// </summary>
-    static async Task PressDefaults(object model, string section)
+    internal static async Task PressDefaults(object model, string section)
     {
         var pane = PreferencesPanesJobsTests.Panes().Single(f => File.ReadAllText(f).Contains($@"SectionKey=""{section}"""));
         var box = Regex.Match(File.ReadAllText(pane), $@"SectionKey=""{Regex.Escape(section)}"".*?</GroupBox>", RegexOptions.Singleline).Value;

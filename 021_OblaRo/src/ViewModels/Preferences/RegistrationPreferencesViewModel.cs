@@ -236,9 +236,9 @@ public sealed class RegistrationPreferencesViewModel : PreferencesSettingsViewMo
         get => _tempFolderPath;
         set
         {
-            // Only a non-empty string is stored. Whenever it is not, or SetProperty
-            // returns false, neither HasTempFolderPath nor TempFolderPath is announced.
-            if (string.IsNullOrEmpty(value) || !Notifier.SetProperty(ref _tempFolderPath, value))
+            // Any value is stored, null (the Default) and an emptied box included. Whenever
+            // SetProperty returns false, neither HasTempFolderPath nor TempFolderPath is announced.
+            if (!Notifier.SetProperty(ref _tempFolderPath, value))
             {
                 return;
             }
@@ -255,7 +255,7 @@ public sealed class RegistrationPreferencesViewModel : PreferencesSettingsViewMo
         {
             // Same rule as TempFolderPath. HasSettingsFilePath is re-raised only when SetProperty
             // returns true.
-            if (string.IsNullOrEmpty(value) || !Notifier.SetProperty(ref _settingsFilePath, value))
+            if (!Notifier.SetProperty(ref _settingsFilePath, value))
             {
                 return;
             }
@@ -265,7 +265,7 @@ public sealed class RegistrationPreferencesViewModel : PreferencesSettingsViewMo
         }
     }
 
-    // Whitespace-only text counts as no path here, even though the setter's condition accepts it.
+    // Whitespace-only text counts as no path here, even though the setter stores it.
     public bool HasTempFolderPath => !string.IsNullOrWhiteSpace(TempFolderPath);
 
     public bool HasSettingsFilePath => !string.IsNullOrWhiteSpace(SettingsFilePath);
