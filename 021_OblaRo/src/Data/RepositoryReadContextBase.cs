@@ -320,8 +320,8 @@ internal abstract class RepositoryReadContextBase : RepositoryContext, IReposito
     public async Task Select<TRecord>(RecordList<TRecord> results, IRecordRange? range = null) where TRecord : class, IRecord
         => results.SetItems(await Select<TRecord>(range).ConfigureAwait(false));
 
-    public Task<IReadOnlyArray<IRecord>> Select(IRecordSource source, IRecordRange range)
-        => Run(s => Database.Select(Transaction, source, WithDefaults(source, range), s));
+    public Task<IReadOnlyArray<IRecord>> Select(IRecordSource source, IRecordRange? range)
+        => Run(s => Database.Select(Transaction, source, WithDefaults(source, range ?? new RecordRange()), s));
 
     public Task<IReadOnlyArray<IRecord>> Select(IRecordSource source, IRecordRange range, IExecutionStatus status)
         => Run(_ => Database.Select(Transaction, source, WithDefaults(source, range), status));
