@@ -123,20 +123,20 @@ public sealed class CompositionPlaybackJobsTests
     }
 
     /// <summary>
-    /// The Windows program's core with the players <paramref name="players"/> collects; its case holds a synced deposition
-    /// whose video is in the case's synched videos folder, and a designation list of page 7 lines <paramref name="first"/>-<paramref name="last"/>
+    /// The Windows program's core with the players <paramref name="players"/> collects and what <paramref name="addToShell"/>
+    /// adds to its shell; its case holds a synced deposition whose video is in the case's synched videos folder, and a designation list of page 7 lines <paramref name="first"/>-<paramref name="last"/>
     /// (1-2 by default), the designation tuned to start at <paramref name="start"/> s as the editor's Tune Start leaves it.
     /// Gives the list's designation scene.
     /// </summary>
     internal static async Task<(CoreApp App, ICaseContext Held, ISceneRecord Scene)> DesignationApp(List<Player> players, int first = 1, int last = 2,
-        double start = 2.4)
+        double start = 2.4, Action<ContainerBuilder>? addToShell = null)
     {
-        var (app, held) = await ViewerCompositionJobsTests.WindowsApp(shell => shell.Register<IAudiovisualSessionPlayer>(_ =>
+        var (app, held) = await ViewerCompositionJobsTests.WindowsApp(addToShell + (shell => shell.Register<IAudiovisualSessionPlayer>(_ =>
         {
             var player = new Player();
             lock (players) players.Add(player);
             return player;
-        }));
+        })));
         var (depo, lines) = await CaseJobsTests.ImportTranscript(app, held, synced: true);
         var segment = Assert.IsType<DepositionSegment>(Assert.Single(await held.Repository.Read(r => depo.GetChildren(r))));
         Directory.CreateDirectory(Path.GetDirectoryName(segment.GetAbsoluteFilePath())!);

@@ -28,7 +28,7 @@ namespace OblaRo.Tests.Core;
 public class ImageExportAnnotationJobsTests
 {
     /// <summary>The program's BackgroundPresentationHost, drawing with Skia into memory in place of its OpenGL device.</summary>
-    sealed class BackgroundHost(IPresentationComposer composer, IPresentationInteractionController interaction, IPresentationBindingContext bindings)
+    internal sealed class BackgroundHost(IPresentationComposer composer, IPresentationInteractionController interaction, IPresentationBindingContext bindings)
         : CaptureCompositionHost<ISkiaFrameContext>(() => new SkiaRenderTarget { IsCapture = true, ExcludesChrome = true },
             new SkiaRenderer(SynchronousDispatcher.Default), interaction, bindings), IBackgroundPresentationHost
     {

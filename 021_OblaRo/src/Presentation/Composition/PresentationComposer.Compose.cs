@@ -368,10 +368,13 @@ public partial class PresentationComposer
             var fraction = DesignationLayouts.TextFraction(DesignationLayouts.LineHeight(format.FontSize, text.LineSpacing), text.LineCount,
                 text.Padding.Top, text.Padding.Bottom);
             var bandArea = DesignationLayouts.BandArea(text.Position, fraction);
-            var band = new VisualBuilder(SemanticKeys.TranscriptBand()) { Layout = bandArea, ClipToLayoutBounds = true };
 
-            // The transcript follows the designation video's own clock, on which its lines are synced.
-            band.AddChild(CreateTranscriptText($"designation/{designation.Barcode}", lines, text, video.Key));
+            // The band is the transcript text itself, which the video export pipes as a moving band; it follows the
+            // designation video's own clock, on which its lines are synced.
+            var band = CreateTranscriptText($"designation/{designation.Barcode}", lines, text, video.Key);
+            band.Key = SemanticKeys.TranscriptBand();
+            band.Layout = bandArea;
+            band.ClipToLayoutBounds = true;
             root.AddChild(band);
             panes.Layout = DesignationLayouts.ContentAreaBeside(bandArea);
         }
