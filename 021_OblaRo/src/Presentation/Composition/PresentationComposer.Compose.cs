@@ -376,6 +376,21 @@ public partial class PresentationComposer
             panes.Layout = DesignationLayouts.ContentAreaBeside(bandArea);
         }
 
+        // While a linked document shows, the video takes the designation settings' size and position (the Invisible size
+        // hiding it) in the area above the band, moved up for a middle or bottom position so that it stays above the band.
+        var settings = _oblaRoContext.AppSettings.Designations;
+        var hidesVideo = settings.VideoSize == VideoSizePreset.Invisible;
+        var area = (Anchored)panes.Layout;
+        var size = settings.VideoSize.ToScaleFactor();
+        var height = size / area.NormalizedBounds.Height;
+        var beside = new Anchored(new(settings.VideoPosition.ToNormalizedOffset(settings.VideoSize).X,
+            settings.VideoPosition.IsBottom() ? 1 - height : settings.VideoPosition.IsMiddle() ? (1 - height) / 2 : 0, size, height));
+        if (carry is not null && !sceneContext.SuppressAuthoredLinks)
+        {
+            designationVideo.Layout = beside;
+            designationVideo.IsVisible &= !hidesVideo;
+        }
+
         // The stored links within the designation's range, in time order: each shows what it links to on the video's
         // clock, with its own Hide Video and Hide Text, from its time until the next link, a clear link showing nothing.
         var showsLinks = !sceneContext.SuppressAuthoredLinks && _oblaRoContext.AppSettings.Designations.EnableDocumentLinks;
@@ -388,23 +403,23 @@ public partial class PresentationComposer
                 continue;
             }
 
-            var shown = ComposeLinkedMedia(root, new LinkedMediaCarry(record, linked?.IsSplitScreen == true), parts);
+            var shown = ComposeLinkedMedia(root, linked?.HideText == true ? Anchored.Full : area, new LinkedMediaCarry(record, linked?.IsSplitScreen == true), parts);
             shown.IsVisible = false;
             During(shown, true);
-            During(linked?.HideVideo == true ? designationVideo : null, false);
+            During(designationVideo, linked?.HideVideo == true || hidesVideo ? false : null, beside);
             During(linked?.HideText == true ? root.FindFirstVisual(v => v.Key.Head == SemanticKeys.Heads.TranscriptBand) : null, false);
 
-            void During(VisualBuilder? visual, bool isVisible)
+            void During(VisualBuilder? visual, bool? isVisible, Layout? layout = null)
             {
                 if (visual is null)
                 {
                     return;
                 }
 
-                events.Add(new TrackEvent(links[i].StartTime, new VisualPatch(visual.Id, IsVisible: isVisible)));
+                events.Add(new TrackEvent(links[i].StartTime, new VisualPatch(visual.Id, IsVisible: isVisible, Layout: layout)));
                 if (i + 1 < links.Count)
                 {
-                    events.Add(new TrackEvent(links[i + 1].StartTime, new VisualPatch(visual.Id, IsVisible: !isVisible)));
+                    events.Add(new TrackEvent(links[i + 1].StartTime, new VisualPatch(visual.Id, IsVisible: !isVisible, Layout: layout is null ? null : visual.Layout)));
                 }
             }
         }
@@ -416,20 +431,20 @@ public partial class PresentationComposer
 
         if (carry is not null && !sceneContext.SuppressAuthoredLinks)
         {
-            ComposeLinkedMedia(root, carry, parts);
+            ComposeLinkedMedia(root, area, carry, parts);
         }
     }
 
     /// <summary>
-    /// The linked media over the designation: beside the video in split screen, otherwise over it,
-    /// each of its parts in a linked pane of its own.
+    /// The linked media over the designation, within <paramref name="area"/> (above its band): beside
+    /// the video in split screen, otherwise over it, each of its parts in a linked pane of its own.
     /// </summary>
-    private VisualBuilder ComposeLinkedMedia(VisualBuilder root, LinkedMediaCarry carry, ComposedParts parts)
+    private VisualBuilder ComposeLinkedMedia(VisualBuilder root, Anchored area, LinkedMediaCarry carry, ComposedParts parts)
     {
         var contentKey = carry.Record.Barcode;
         var layout = carry.IsSplitScreen ? GetLinkSplitLayout(_oblaRoContext.AppSettings.Designations) ?? Anchored.Full : Anchored.Full;
         var container = new VisualBuilder(SemanticKeys.LinkedDocument(contentKey)) { Layout = layout, ClipToLayoutBounds = true };
-        var linkedPanes = new VisualBuilder(SemanticKeys.LinkedPanes(contentKey)) { Layout = Anchored.Full };
+        var linkedPanes = new VisualBuilder(SemanticKeys.LinkedPanes(contentKey)) { Layout = area };
         container.AddChild(linkedPanes);
 
         var recordParts = carry.Parts;
