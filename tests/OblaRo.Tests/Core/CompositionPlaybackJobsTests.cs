@@ -18,6 +18,7 @@ using OblaRo.Threading;
 using OblaRo.ViewModels;
 using OblaRo.ViewModels.Designations;
 using OblaRo.ViewModels.Presentation;
+using SkiaSharp;
 
 namespace OblaRo.Tests.Core;
 
@@ -28,9 +29,16 @@ namespace OblaRo.Tests.Core;
 [Collection(nameof(RecordLoading))]
 public sealed class CompositionPlaybackJobsTests
 {
-    /// <summary>The program's video player as far as the render loop drives it: it keeps what it is given, and plays on in real time from where it was sought.</summary>
-    internal sealed class Player : IAudiovisualSessionPlayer
+    /// <summary>The program's video player as far as the render loop drives it: it keeps what it is given, and plays on in real time from where it was sought, its picture lime green.</summary>
+    internal sealed class Player : OblaRo.Media.ISkiaAudiovisualSessionPlayer
     {
+        static readonly SKImage Picture;
+        static Player()
+        {
+            using var frame = new SKBitmap(160, 120);
+            frame.Erase(SKColors.Lime);
+            Picture = SKImage.FromBitmap(frame);
+        }
         readonly Stopwatch _since = new();
         TimeSpan _from;
         /// <summary>Each call with what it gave (a seek its position) and where it found the player.</summary>
@@ -55,6 +63,7 @@ public sealed class CompositionPlaybackJobsTests
         public PlaybackStatus Status => new(_since.IsRunning ? PlaybackState.Playing : PlaybackState.Paused, 1f);
         public TimeSpan? Position { get { lock (Given) return Now; } }
         public TimeSpan? Duration => TimeSpan.FromSeconds(60);
+        public SKImage CurrentFrameImage => Picture;
     }
 
     sealed class Play(ICommandContext c) : PlayCommand(c)

@@ -439,8 +439,8 @@ public partial class PresentationComposer
     }
 
     /// <summary>
-    /// The linked media over the designation, within <paramref name="area"/> (above its band): beside
-    /// the video in split screen, otherwise over it, each of its parts in a linked pane of its own.
+    /// The linked media of the designation, within <paramref name="area"/> (above its band): beside
+    /// the video in split screen, otherwise under it, each of its parts in a linked pane of its own.
     /// </summary>
     private VisualBuilder ComposeLinkedMedia(VisualBuilder root, Anchored area, LinkedMediaCarry carry, ComposedParts parts)
     {
@@ -474,7 +474,7 @@ public partial class PresentationComposer
         }
 
         parts.Infos[container.Id] = carry.Record.ToDisplayInfo();
-        root.AddChild(container);
+        root.InsertChild(root.Children.Count(v => v.IsLinkedDocument()), container);
         return container;
     }
 
