@@ -21,7 +21,7 @@ public static class TreeRecordRootSearchExtensions
     /// </summary>
     public static async Task<TreeSearchResultInfo> Search(this ITreeRecordRootViewModel vm, IRecordSearchOptions options, ICaseContext caseContext, IExecutionStatus status)
     {
-        var searchStatus = new ExecutionStatus(status);
+        var searchStatus = new ExecutionStatus(status, enableCancellationSupport: true, ExecutionHint.None);
         var hasMoreResults = false;
         if(searchStatus.CancellationToken.IsCancellationRequested)
             return new TreeSearchResultInfo(0, options.ResultRange, false, false);
