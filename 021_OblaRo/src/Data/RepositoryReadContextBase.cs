@@ -306,22 +306,29 @@ internal abstract class RepositoryReadContextBase : RepositoryContext, IReposito
     /// </summary>
     private async Task<IReadOnlyArray<TRecord>> LoadWhole<TRecord>(IReadOnlyArray<TRecord> records) where TRecord : class, IRecord
     {
-        var orphans = records.Where(r => r is IMediaRecord and IChildRecord { Parent: null, IsParentRequired: true }).Select(r => r.PrimaryKey).ToReadOnly();
-        if (orphans.Count > 0)
-        {
-            var whole = (await FindRecords(await FindDatabaseIds(GetSource<TRecord>(), orphans).ConfigureAwait(false)).ConfigureAwait(false)).ToDictionary(r => r.PrimaryKey);
-            records = records.Select(r => whole.GetValueOrDefault(r.PrimaryKey) as TRecord ?? r).ToReadOnly();
-        }
-
+        records = await WithAncestors(GetSource<TRecord>(), records).ConfigureAwait(false);
         await LoadAssociatedRecords(records).ConfigureAwait(false);
         return records;
+    }
+
+    /// <summary>
+    /// Media below L1 read without their parent are read again with their ancestors.
+    /// </summary>
+    private async Task<IReadOnlyArray<TRecord>> WithAncestors<TRecord>(IRecordSource source, IReadOnlyArray<TRecord> records) where TRecord : class, IRecord
+    {
+        var orphans = records.Where(r => r is IMediaRecord and IChildRecord { Parent: null, IsParentRequired: true }).Select(r => r.PrimaryKey).ToReadOnly();
+        if (orphans.Count == 0)
+            return records;
+
+        var whole = (await FindRecords(await FindDatabaseIds(source, orphans).ConfigureAwait(false)).ConfigureAwait(false)).ToDictionary(r => r.PrimaryKey);
+        return records.Select(r => whole.GetValueOrDefault(r.PrimaryKey) as TRecord ?? r).ToReadOnly();
     }
 
     public async Task Select<TRecord>(RecordList<TRecord> results, IRecordRange? range = null) where TRecord : class, IRecord
         => results.SetItems(await Select<TRecord>(range).ConfigureAwait(false));
 
-    public Task<IReadOnlyArray<IRecord>> Select(IRecordSource source, IRecordRange? range)
-        => Run(s => Database.Select(Transaction, source, WithDefaults(source, range ?? new RecordRange()), s));
+    public async Task<IReadOnlyArray<IRecord>> Select(IRecordSource source, IRecordRange? range)
+        => await WithAncestors(source, await Run(s => Database.Select(Transaction, source, WithDefaults(source, range ?? new RecordRange()), s)).ConfigureAwait(false)).ConfigureAwait(false);
 
     public Task<IReadOnlyArray<IRecord>> Select(IRecordSource source, IRecordRange range, IExecutionStatus status)
         => Run(_ => Database.Select(Transaction, source, WithDefaults(source, range), status));
@@ -345,9 +352,8 @@ internal abstract class RepositoryReadContextBase : RepositoryContext, IReposito
         childRange.Filter = childRange.Filter is null ? childFilter : new RecordFilterList(RecordFilterCombineMethod.And, childFilter, childRange.Filter);
         childRange.Order ??= RecordOrder.ByDisplayOrder();
 
-        var records = status is null
-            ? await Select(source, childRange).ConfigureAwait(false)
-            : await Select(source, childRange, status).ConfigureAwait(false);
+        // The caller holds the parent, so the children's ancestors are not read again.
+        var records = await Run(s => Database.Select(Transaction, source, WithDefaults(source, childRange), status ?? s)).ConfigureAwait(false);
         return records.OfType<IChildRecord>().ToReadOnly();
     }
 

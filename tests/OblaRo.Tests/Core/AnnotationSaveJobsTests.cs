@@ -38,7 +38,7 @@ public class AnnotationSaveJobsTests
         public Task<CommandResult> Run(IPresentationViewModel viewer, ICaseContext held) => ExecuteOverride(viewer, held, new ExecutionStatus());
     }
 
-    sealed class SaveClip(ICommandContext context) : SaveClipCommand(context)
+    internal sealed class SaveClip(ICommandContext context) : SaveClipCommand(context)
     {
         public Task<CommandResult> Run(IPresentationViewModel viewer, ICaseContext held) => ExecuteOverride(viewer, held, new ExecutionStatus());
     }

@@ -126,7 +126,7 @@ public sealed class MediaTreeDragDropJobsTests
     private static Task Settled(CoreApp app) => ViewActionJobsTests.Until(() => app.Get<IWorkList>().GetWork().Count == 0);
 
     /// <summary>The case closed, once the drop's work has ended, and opened in the program started again: what <paramref name="read"/> reads there.</summary>
-    private static async Task<T> Reopened<T>(CoreApp app, ICaseContext held, Func<ICaseContext, Task<T>> read)
+    internal static async Task<T> Reopened<T>(CoreApp app, ICaseContext held, Func<ICaseContext, Task<T>> read)
     {
         await Settled(app);
         var folder = held.CasePaths.CaseFolder;
