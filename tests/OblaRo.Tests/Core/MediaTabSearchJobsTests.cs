@@ -44,6 +44,9 @@ public sealed class MediaTabSearchJobsTests
             }
             var documents = MediaTreeMenuJobsTests.Show<IDocumentsTabViewModel>(app);
             var audiovisuals = MediaTreeMenuJobsTests.Show<IAudiovisualsTabViewModel>(app);
+            // Each tab lists its media, as the program loads a tab when it opens, before the user types.
+            await documents.Reload(true);
+            await audiovisuals.Reload(true);
 
             // The user types a name in the tab's search box; the tab lists what matches and says how many.
             foreach (var (tab, name, found, rows) in new (IMediaTabViewModel, string, string, string[])[]
