@@ -5,6 +5,7 @@ using OblaRo.Commands;
 using OblaRo.Commands.Presentation;
 using OblaRo.Graphics;
 using OblaRo.IO.Export;
+using OblaRo.Media;
 using OblaRo.Models;
 using OblaRo.Presentation;
 using OblaRo.Presentation.Composition;
@@ -67,7 +68,7 @@ public sealed class ScrollingTextExportJobsTests
                     && state.Frame.RenderInfo.Clocks?.Clocks.FirstOrDefault(c => c.Key == driver) is { } clock && clock.Position.TotalSeconds >= at);
                 var state = display.State;
                 band = state.Frame.LayoutResults[state.Composition.Root.FindFirstVisual(v => v.Key == SemanticKeys.TranscriptBand())!.Id].SurfaceBounds;
-                using var raster = await display.RenderTarget.EncodeAsImage();
+                using var raster = await display.Capture(RasterEncoding.Png);
                 using var frame = SKBitmap.Decode(raster.Stream);
                 shown.Add(Rows(frame, band));
             }
