@@ -204,6 +204,7 @@ namespace RENLAREL.OblaRo.App
                     }
 
                     oNewArgs = new COCCommandArgs(EOCCommands.eUpdate, EF_INITIALIZE_WORKSPACE_EX, oPresentation, null);
+                    OnCmdUpdate(this, oNewArgs);
                     bSuccessful = oNewArgs.Successful;
                 }
                 Args.Objects[0].State = EOCObjectStates.eObjectChanged;
