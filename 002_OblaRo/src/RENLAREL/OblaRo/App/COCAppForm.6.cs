@@ -716,7 +716,22 @@ namespace RENLAREL.OblaRo.App
 					rect = control1.RectangleToScreen(control1.ClientRectangle);
 					if (rect.IntersectsWith(rcScreen))
                     {
-						rcScreen.Intersect(rect);
+						if (rect.Contains(rcScreen))
+							return false;
+						if (rect.Left <= rcScreen.Left && rect.Right >= rcScreen.Right)
+						{
+							if (rect.Top <= rcScreen.Top)
+								rcScreen = Rectangle.FromLTRB(rcScreen.Left, rect.Bottom, rcScreen.Right, rcScreen.Bottom);
+							else if (rect.Bottom >= rcScreen.Bottom)
+								rcScreen = Rectangle.FromLTRB(rcScreen.Left, rcScreen.Top, rcScreen.Right, rect.Top);
+						}
+						else if (rect.Top <= rcScreen.Top && rect.Bottom >= rcScreen.Bottom)
+						{
+							if (rect.Left <= rcScreen.Left)
+								rcScreen = Rectangle.FromLTRB(rect.Right, rcScreen.Top, rcScreen.Right, rcScreen.Bottom);
+							else if (rect.Right >= rcScreen.Right)
+								rcScreen = Rectangle.FromLTRB(rcScreen.Left, rcScreen.Top, rect.Left, rcScreen.Bottom);
+						}
 					}	
 					if (rcScreen.Size.IsEmpty)
 						return false;
