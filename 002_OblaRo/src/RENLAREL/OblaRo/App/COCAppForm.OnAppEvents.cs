@@ -919,6 +919,7 @@ namespace RENLAREL.OblaRo.App
 						{
 							// Already a case?
 							bCreate = false;
+							strFolder = wndCreateCase.GetCaseFolderSpec();
 							// There is no break here: bCreate is now false, so the next pass of
 							// the loop shows the folder browser seeded from strFolder.
 							bSuccess = true;
