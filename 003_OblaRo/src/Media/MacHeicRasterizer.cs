@@ -112,8 +112,8 @@ public class MacHeicRasterizer : IHeicRasterizer
 			throw new Exception("Failed to open HEIC content.");
 
 		// The size reported here is the displayed size, with EXIF rotation applied.
-		// RasterizeSource uses the stored size, because the thumbnail call applies the transform
-		// itself.
+		// RasterizeSource uses the displayed size as well, because the thumbnail call applies the
+		// transform itself.
 		try { return GetPixelDimensions(source, applyOrientation: true); }
 		finally { CF.CFRelease(source); }
 	}
@@ -125,7 +125,7 @@ public class MacHeicRasterizer : IHeicRasterizer
 
 		try
 		{
-			var native = GetPixelDimensions(source);
+			var native = GetPixelDimensions(source, applyOrientation: true);
 			var bounds = maxResolution ?? new SizeI(int.MaxValue, int.MaxValue);
 			// The scale is capped at 1, so images are never enlarged. For example, 4000x3000
 			// within 1920x1080 gives min(0.48, 0.36) = 0.36, so the target long edge is 1440.
