@@ -285,6 +285,7 @@ public class MacPrintService : ServiceBase, IWpfPrintService
                 while (task == null)
                 {
                     if (token.IsCancellationRequested) return null;
+                    await System.Windows.Threading.Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Background);
                     task = renderer.Capture();
                 }
 
@@ -324,12 +325,12 @@ public class MacPrintService : ServiceBase, IWpfPrintService
                 // This compares how closely the image fits the area now against how closely it
                 // fits after a quarter turn. The turn is taken only when it brings the ratios
                 // closer together.
-                var deltaThisRotation = imageAspect / boundsAspect;
+                var deltaThisRotation = Math.Abs(Math.Log(imageAspect / boundsAspect));
 
                 var transImageAspect = imageSize.Transpose().Aspect.Ratio;
                 // This is the same value as boundsAspect, because only the image is transposed.
                 var transBoundsAspect = innerBounds.Aspect.Ratio;
-                var deltaRotated = transImageAspect / transBoundsAspect;
+                var deltaRotated = Math.Abs(Math.Log(transImageAspect / transBoundsAspect));
 
                 // rotate ccw if bounds are portrait and image is landscape; otherwise, don't rotate
                 var shouldRotateCcw = deltaRotated < deltaThisRotation;
