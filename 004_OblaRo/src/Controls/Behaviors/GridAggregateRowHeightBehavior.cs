@@ -66,6 +66,10 @@ public class GridAggregateRowHeightBehavior : Behavior<RowDefinition>
 
         if (row.Parent is System.Windows.Controls.Grid grid)
         {
+            // Recompute once layout gives the grid a size, and whenever it changes.
+            grid.SizeChanged -= this.HandleGridSizeChanged;
+            grid.SizeChanged += this.HandleGridSizeChanged;
+
             // Set first row to fill remainder of grid height
 
             var firstDef = grid.RowDefinitions.FirstOrDefault();
@@ -116,6 +120,21 @@ public class GridAggregateRowHeightBehavior : Behavior<RowDefinition>
         base.OnAttached();
         // Property values may be set before attaching. Changes before then return early because
         // there is no row.
+        this.UpdateHeight();
+    }
+
+    protected override void OnDetaching()
+    {
+        if (this.AssociatedObject?.Parent is System.Windows.Controls.Grid grid)
+        {
+            grid.SizeChanged -= this.HandleGridSizeChanged;
+        }
+
+        base.OnDetaching();
+    }
+
+    private void HandleGridSizeChanged (object sender, SizeChangedEventArgs e)
+    {
         this.UpdateHeight();
     }
 
