@@ -61,7 +61,7 @@ public sealed class PaneLayoutIndicator : SelectionIndicator
         Children.Add(_outline);
 
         // Invisible edge strips – separate from the cursor-bearing handles.
-        _bandT = CreateBand(); _bandR = CreateBand(); _bandB = CreateBand(); _bandL = CreateBand();
+        _bandT = CreateBand(PaneEdge.Above); _bandR = CreateBand(PaneEdge.Right); _bandB = CreateBand(PaneEdge.Below); _bandL = CreateBand(PaneEdge.Left);
         // Strips are added before the handles, so a handle drawn over a strip wins the hit test.
         Children.Add(_bandT); Children.Add(_bandR); Children.Add(_bandB); Children.Add(_bandL);
 
@@ -82,9 +82,9 @@ public sealed class PaneLayoutIndicator : SelectionIndicator
 
     public PaneIndicatorAppearance Appearance { get; }
 
-    private SelectionHandle CreateBand()
+    private SelectionHandle CreateBand(PaneEdge edge)
     {
-        var b = CreateHandle(IndicatorDragKind.LayoutScale, -1, size: BandThickness);
+        var b = CreateHandle(IndicatorDragKind.LayoutEdge, (int)edge, size: BandThickness);
         b.Background = Brushes.Transparent; 
         b.BorderBrush = null;
         return b;
