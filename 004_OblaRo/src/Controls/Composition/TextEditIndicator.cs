@@ -158,6 +158,12 @@ public sealed class TextEditIndicator : Indicator
             TextEdited = TextEdited,
             Completed = Completed
         };
+        // The replacement keeps the caret and selection; the old editor no longer reports
+        // completion.
+        var selectionStart = _textBox.SelectionStart;
+        var selectionLength = _textBox.SelectionLength;
+        updated._textBox.Loaded += (_, _) => updated._textBox.Select(selectionStart, selectionLength);
+        _completed = true;
         return updated;
     }
 }
