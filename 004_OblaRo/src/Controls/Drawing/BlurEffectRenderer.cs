@@ -58,7 +58,7 @@ public class BlurEffectRenderer : EffectRenderer<BlurEffect>
 
         // compare current effect properties with those set on the target
         var blurEffect = Target.Effect as PlatformBlurEffect;
-        if (ScaledEffect.BlurRadius.IsEquivalent(
+        if (!ScaledEffect.BlurRadius.IsEquivalent(
                 (float) (blurEffect?.Radius ?? 0d)))
         {
             blurEffect = null;
