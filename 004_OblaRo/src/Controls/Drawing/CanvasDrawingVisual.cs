@@ -245,6 +245,9 @@ namespace OblaRo.Controls.Drawing
             foreach (var child in Children)
                 child.Render();
 
+            HitDrawing = null;
+            AllContent.Clip = null;
+
             // Visibility includes every ancestor. The hidden layers are still rendered and effects
             // still updated before the item is marked Hidden.
             if (!IsItemVisible)
