@@ -312,7 +312,7 @@ namespace OblaRo.Controls.Drawing
                 // or possibly a visual that is cached due to expensive rendering operations).
                 // Ensure it is drawn along with the remainder of the cache.
 
-                var dc = GetCacheDrawingContext();
+                using var dc = GetCacheDrawingContext();
 
                 if (dc is not null)
                 {
@@ -344,7 +344,7 @@ namespace OblaRo.Controls.Drawing
                 cache is not null &&
                 cache.TryGetCache(true, out var cachedUpdatedImage))
             {
-                var dc = GetCacheDrawingContext();
+                using var dc = GetCacheDrawingContext();
 
                 if (dc is not null)
                 {
