@@ -48,6 +48,8 @@ public partial class CanvasVisualTransition
                 return;
             }
 
+            Storyboard.Begin();
+
             // IVisual transition completed via Storyboard.Completed event handler or effect state change
             await _completed.Task;
         }
