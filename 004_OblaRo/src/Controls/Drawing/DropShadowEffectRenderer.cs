@@ -62,8 +62,10 @@ public class DropShadowEffectRenderer : EffectRenderer<DropShadowEffect>
 
         Target = null;
         DropShadowVisual = null;
+        ShadowShape = null;
+        PlatformEffect = null;
 
-        Owner.AllContent.Children.Remove(visualizer);
+        Owner.ContentRoot.Children.Remove(visualizer);
 
         target.Effect = null;
 
