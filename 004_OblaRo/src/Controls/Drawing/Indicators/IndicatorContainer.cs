@@ -324,6 +324,7 @@ public partial class IndicatorContainer : ViewControl<ICanvasViewModel>
             || vm is null
             || !IsSelectionEnabled)
         {
+            await ClearRubberBand();
             return null;
         }
 
@@ -356,6 +357,7 @@ public partial class IndicatorContainer : ViewControl<ICanvasViewModel>
             || vm is null
             || !IsSelectionEnabled)
         {
+            await ClearRubberBand();
             return null;
         }
 
