@@ -402,6 +402,7 @@ namespace OblaRo.Controls.Drawing.Indicators
 			if (_mouseInteractionToken.IsCancellationRequested)
 			{
 				EndMouseInteraction(cancelInteraction: true);
+				DragEdgeIndex = DragCornerIndex = DragVertexIndex = null;
 				return false;
 			}
 
@@ -504,6 +505,7 @@ namespace OblaRo.Controls.Drawing.Indicators
 				if (_mouseInteractionToken.IsCancellationRequested)
 				{
 					EndMouseInteraction(cancelInteraction: true);
+					DragEdgeIndex = DragCornerIndex = DragVertexIndex = null;
 					return;
 				}
 
