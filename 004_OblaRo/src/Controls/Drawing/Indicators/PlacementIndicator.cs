@@ -175,7 +175,14 @@ namespace OblaRo.Controls.Drawing.Indicators
             var editingVisual = CreateVertexHandle(editingPoint.X.ToInt32(), editingPoint.Y.ToInt32());
 
             // The last item of the list is a pointer of where the new point will be placed.
-            VertexHandles.Add(new IndicatorVertexHandle(editingVisual, points.Count - 1));
+            if (VertexHandles.Count > lastIndex)
+            {
+                VertexHandles[lastIndex] = new IndicatorVertexHandle(editingVisual, points.Count - 1);
+            }
+            else
+            {
+                VertexHandles.Add(new IndicatorVertexHandle(editingVisual, points.Count - 1));
+            }
 
             // Null slots are dropped only from the returned array, so VertexHandles keeps its
             // index alignment with the points.
