@@ -235,7 +235,7 @@ namespace OblaRo.Controls.Drawing.Indicators
         private void TextBox_PreviewKeyDown(object sender, KeyEventArgs e)
         {
             // Return is marked handled so it does not reach the box as input. Escape also ends the
-            // edit with cancelChanges left false, keeping the typed text.
+            // edit with cancelChanges set, restoring the original text.
             if (e.Key == Key.Return && IsEditingText)
             {
                 EndEditingText();
@@ -244,7 +244,7 @@ namespace OblaRo.Controls.Drawing.Indicators
             
             if (e.Key == Key.Escape && IsEditingText)
             {
-                EndEditingText();
+                EndEditingText(cancelChanges: true);
             }
         }
 
