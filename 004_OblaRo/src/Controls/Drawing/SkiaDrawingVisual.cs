@@ -255,7 +255,7 @@ namespace OblaRo.Controls.Drawing
                 // Invalidate the callout visuals since the page has been re-rendered.
                 foreach (var callout in callouts)
                 {
-                    callout.Background.InvalidateRender();
+                    callout.Background.InvalidateRender(true);
                     callout.Background.Render();
                 }
             }
@@ -435,6 +435,7 @@ namespace OblaRo.Controls.Drawing
                         //       bitmap is double-buffered and need the entire image to be redrawn
                         if (!Owner.IsItemVisible)
                         {
+                            extent = new Extent(0, 0, info.ImageInfo.Width, info.ImageInfo.Height);
                             surface.Canvas.Clear();
                         }
                         else
