@@ -531,6 +531,9 @@ public partial class TreeListBox : ListView, IHasDispatcher
 
         IReadOnlyArray<ITreeNode> descendants = source.ExpandedDescendants;
         this.CompositeNodeList.SetItems(descendants);
+
+        if (this.ItemsSource is null)
+            this.ItemsSource = this.CompositeNodeList;
     }
 
     /// <summary>
