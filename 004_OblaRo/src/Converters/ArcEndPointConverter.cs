@@ -38,7 +38,7 @@ namespace OblaRo.Converters
 			{
 				double range = values[4].ExtractDouble();
 				if (!double.IsNaN(range) && range > 0)
-					level = (max - min) * range;
+					level = min + (max - min) * range;
 			}
 
 			// A zero or inverted span counts as a full circle. MidPoint halves the sweep.
