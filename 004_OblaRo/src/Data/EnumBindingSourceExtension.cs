@@ -77,8 +77,11 @@ public class EnumBindingSourceExtension : MarkupExtension
 
         // Values are copied from index 1, so the array is one longer than the value list; 3 values
         // give length 4.
-        var tempArray = Array.CreateInstance(actualEnumType, enumValues.Length + 1);
-        enumValues.CopyTo(tempArray, 1);
+        var tempArray = Array.CreateInstance(_enumType, enumValues.Length + 1);
+        for (int i = 0; i < enumValues.Length; i++)
+        {
+            tempArray.SetValue(enumValues.GetValue(i), i + 1);
+        }
         return tempArray;
     }
 }
