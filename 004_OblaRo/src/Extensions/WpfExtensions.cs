@@ -2074,12 +2074,12 @@ public static partial class WpfExtensions
 
         if (ofs.X < 0)
         {
-            ofs = new(ofs.X + (int) (Math.Abs(ofs.X) / ts) + 1, ofs.Y);
+            ofs = new(ofs.X + ((int) (Math.Abs(ofs.X) / ts) + 1) * ts, ofs.Y);
         }
 
         if (ofs.Y < 0)
         {
-            ofs = new(ofs.X, ofs.Y + (int) (Math.Abs(ofs.Y) / ts) + 1);
+            ofs = new(ofs.X, ofs.Y + ((int) (Math.Abs(ofs.Y) / ts) + 1) * ts);
         }
 
         // One tile is a single stroke plus its gap, one unit high. Example: thickness 4 and gap 6
