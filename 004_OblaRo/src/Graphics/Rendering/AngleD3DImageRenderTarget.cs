@@ -78,6 +78,11 @@ public sealed class AngleD3DImageRenderTarget : SkiaRenderTarget, ID3DImageRende
 	/// kept alive by DisposeRetired.
 	/// </summary>
 	private Generation? _imageGeneration;
+	/// <summary>
+	/// The generation snapshotted by a present in flight on the UI thread; kept alive by
+	/// DisposeRetired until that present ends. Read and written only under _swapLock.
+	/// </summary>
+	private Generation? _presentingGeneration;
 	private readonly Dispatcher? _uiDispatcher;
 	private D3DImage? _image;
 	/// <summary>
@@ -444,6 +449,7 @@ public sealed class AngleD3DImageRenderTarget : SkiaRenderTarget, ID3DImageRende
 
 			// Claimed: the render thread won't overwrite it while this present is in flight.
 			states[index] = BufferState.Presenting;
+			_presentingGeneration = snapshot;
 		}
 
 		// The 50 ms bound on the lock keeps the UI thread from stalling on the image.
@@ -454,6 +460,7 @@ public sealed class AngleD3DImageRenderTarget : SkiaRenderTarget, ID3DImageRende
 
 			lock (_swapLock)
 			{
+				_presentingGeneration = null;
 				// The reference check skips the write when a resize replaced the ring, since the
 				// old index would then point into the new array.
 				if (ReferenceEquals(_states, states))
@@ -542,6 +549,7 @@ public sealed class AngleD3DImageRenderTarget : SkiaRenderTarget, ID3DImageRende
 			// never stays Presenting and out of rotation.
 			lock (_swapLock)
 			{
+				_presentingGeneration = null;
 				if (ReferenceEquals(_states, states))
 				{
 					// This buffer becomes the displayed one; the previously displayed buffer
@@ -673,15 +681,17 @@ public sealed class AngleD3DImageRenderTarget : SkiaRenderTarget, ID3DImageRende
 		Dispatcher.ThrowIfNotSynchronized();
 
 		Generation? current;
+		Generation? presenting;
 		lock (_swapLock)
 		{
 			current = _imageGeneration;
+			presenting = _presentingGeneration;
 		}
 
 		// Iterates backwards so RemoveAt does not shift entries not yet visited.
 		for (var i = _retired.Count - 1; i >= 0; i--)
 		{
-			if (!ReferenceEquals(_retired[i], current))
+			if (!ReferenceEquals(_retired[i], current) && !ReferenceEquals(_retired[i], presenting))
 			{
 				_retired[i].Dispose();
 				_retired.RemoveAt(i);
