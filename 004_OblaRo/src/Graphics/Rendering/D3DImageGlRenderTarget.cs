@@ -503,7 +503,7 @@ public class D3DImageGlRenderTarget : SkiaRenderTarget, ID3DImageRenderTarget
                 _image = null;
 
                 // Detach the handler and blank the committed surface.
-                image.Dispatcher.BeginInvoke(() => {
+                image.Dispatcher.Invoke(() => {
                     image.IsFrontBufferAvailableChanged -=
                         OnFrontBufferAvailableChanged;
 
