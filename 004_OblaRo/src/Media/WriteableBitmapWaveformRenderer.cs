@@ -246,6 +246,8 @@ public class WriteableBitmapWaveformRenderer(Lazy<IOblaRoContext> oblaRoContext)
                     var excess = peakPercentileSorted.Count - collectionLength;
 
                     if (excess > 0) { peakPercentileSorted.RemoveRange(0, excess); }
+
+                    break;
                 }
             }
         }
