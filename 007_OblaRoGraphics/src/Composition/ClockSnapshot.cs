@@ -19,12 +19,36 @@ public sealed record ClockSnapshot(
         new(System.Collections.Immutable.ImmutableArray<PlaybackClockInfo>.Empty);
 
     // Single backing field for the three well-known lookups (PrimaryMedia,
-    // Timeline, Cue). Each value is nullable. Built once at construction so the
-    // per-tick property getters don't rescrape Clocks on every call.
+    // Timeline, Cue). Each value is nullable. Built at construction and rebuilt
+    // whenever Clocks or DriverMediaKey is re-initialised, so the per-tick
+    // property getters don't rescrape Clocks on every call.
     private readonly (
         PlaybackClockInfo? PrimaryMedia,
         PlaybackClockInfo? Timeline,
         PlaybackClockInfo? Cue) _wellKnown = ResolveWellKnown(Clocks, DriverMediaKey);
+
+    private readonly System.Collections.Immutable.ImmutableArray<PlaybackClockInfo> _clocks = Clocks;
+    private readonly SemanticKey? _driverMediaKey = DriverMediaKey;
+
+    public System.Collections.Immutable.ImmutableArray<PlaybackClockInfo> Clocks
+    {
+        get => _clocks;
+        init
+        {
+            _clocks = value;
+            _wellKnown = ResolveWellKnown(_clocks, _driverMediaKey);
+        }
+    }
+
+    public SemanticKey? DriverMediaKey
+    {
+        get => _driverMediaKey;
+        init
+        {
+            _driverMediaKey = value;
+            _wellKnown = ResolveWellKnown(_clocks, _driverMediaKey);
+        }
+    }
 
     /// <summary>
     /// Clock driving the cue timeline. Prefers the media element whose
