@@ -186,7 +186,7 @@ public abstract class CompositionHost<TFrameContext> : NotifyingDisposable, ICom
 	{
 		// Attach proceeds on this thread regardless of how long the existing-session probe takes;
 		// the eviction applies if and when the probe completes, bounded by a probe timeout.
-		var stale = await FindStaleMedia(incoming).ConfigureAwait(false);
+		var stale = await FindStaleMedia(incoming);
 		if (stale.Count > 0)
 			ApplyRetireStale(stale);
 	}
