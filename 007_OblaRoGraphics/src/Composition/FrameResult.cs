@@ -1,4 +1,5 @@
 using System.Collections.Immutable;
+using System.Runtime.CompilerServices;
 using OblaRo.Graphics.Rendering;
 
 namespace OblaRo.Graphics.Composition;
@@ -23,18 +24,18 @@ public sealed record FrameResult(
 	/// </summary>
 	public Visual? FindVisualById(Id<Visual> visualId)
 	{
-		// Built from Root on the first lookup, then reused for every later lookup on this
-		// instance.
-		if (_visualsById is null)
+		// Built from Root on the first lookup, then reused for every later lookup against the
+		// same Root.
+		var visualsById = VisualIndexes.GetValue(Root, static root =>
 		{
 			var index = new Dictionary<Id<Visual>, Visual>();
-			IndexVisuals(Root, index);
-			_visualsById = index;
-		}
-		return _visualsById.TryGetValue(visualId, out var visual) ? visual : null;
+			IndexVisuals(root, index);
+			return index;
+		});
+		return visualsById.TryGetValue(visualId, out var visual) ? visual : null;
 	}
 
-	private Dictionary<Id<Visual>, Visual>? _visualsById;
+	private static readonly ConditionalWeakTable<Visual, Dictionary<Id<Visual>, Visual>> VisualIndexes = new();
 
 	private static void IndexVisuals(Visual visual, Dictionary<Id<Visual>, Visual> index)
 	{
