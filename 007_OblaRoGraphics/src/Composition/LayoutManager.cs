@@ -134,7 +134,7 @@ public class LayoutManager : ILayoutManager
         {
             IsValid = true,
             LocalBounds = new Extent(parentLayout.LocalBounds.Size),
-            LocalTransform = Matrix.Identity,
+            LocalTransform = translate.ToMatrix(),
             SurfaceBounds = parentLayout.SurfaceBounds,
             SurfaceTransform = translate.Multiply(parentLayout.SurfaceTransform)
         };
