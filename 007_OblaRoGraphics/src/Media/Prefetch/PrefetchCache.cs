@@ -122,7 +122,14 @@ public class PrefetchCache : AsyncDisposable
         }
 
         // Cancel runs callbacks synchronously, so it is called outside the lock.
-        inFlightCts?.Cancel();
+        try
+        {
+            inFlightCts?.Cancel();
+        }
+        catch (ObjectDisposedException)
+        {
+            // The load already finished and its finally disposed the token source.
+        }
         inFlightCts?.Dispose();
         orphanedLease?.Dispose();
     }
