@@ -71,8 +71,11 @@ public sealed class BackdropGroups
       foreach (List<Visual> members in groups.Values)
       {
          // The last member in child order paints for the whole group and gets every member, itself
-         // included; a group of one still gets a painter entry.
-         painters.Add(members[^1].Id, [.. members]);
+         // included; a group of one gets no painter entry and stays standalone.
+         if (members.Count > 1)
+         {
+            painters.Add(members[^1].Id, [.. members]);
+         }
 
          // Every member except the last is marked subordinate, so its own draw can be skipped in
          // favour of the painter.
