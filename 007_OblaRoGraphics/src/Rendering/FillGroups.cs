@@ -85,6 +85,11 @@ public sealed class FillGroups
 
       foreach (List<Visual> members in groups.Values)
       {
+         if (members.Count < 2)
+         {
+            continue;
+         }
+
          // The painter is the last member in child order, and its array also contains itself.
          painters.Add(members[^1].Id, [.. members]);
 
