@@ -160,7 +160,8 @@ public readonly record struct SemanticKey : IEquatable<SemanticKey>
     /// <summary>
     /// Returns everything after the first segment, joining the remaining parts back with the delimiter.
     /// </summary>
-    public string GetValueWithoutHead() => Value.Substring(Head.Length + Delimiter.Length);
+    public string GetValueWithoutHead() =>
+        Head.Length >= Value.Length ? string.Empty : Value.Substring(Head.Length + Delimiter.Length);
 
     /// <summary>
     /// Returns all values of the semantic key, split at each <see cref="Delimiter"/>.
