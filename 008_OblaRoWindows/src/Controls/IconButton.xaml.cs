@@ -91,7 +91,7 @@ namespace OblaRo.Windows.Controls
             base.OnClick();
             // With no delay set a click opens the menu; with a delay only holding or hovering
             // does.
-            if (_timer == null || _timer.Interval == TimeSpan.Zero)
+            if (_timer == null || (MenuHoldDelay <= 0 && MenuHoverDelay <= 0))
                 ShowContextMenu();
         }
 
@@ -99,11 +99,12 @@ namespace OblaRo.Windows.Controls
         {
             base.OnMouseDown(e);
 
-            // A zero interval means no delay is set, so the press is left to OnClick.
-            if (_timer == null || _timer.Interval == TimeSpan.Zero)
+            // A zero hold delay means the press is left to OnClick.
+            if (_timer == null || MenuHoldDelay <= 0)
                 return;
 
             _isMouseHold = true;
+            _timer.Interval = TimeSpan.FromMilliseconds(MenuHoldDelay);
             _timer.Start();
         }
 
@@ -111,7 +112,7 @@ namespace OblaRo.Windows.Controls
         {
             base.OnMouseUp(e);
 
-            if (_timer == null || _timer.Interval == TimeSpan.Zero)
+            if (_timer == null || MenuHoldDelay <= 0)
                 return;
 
             _isMouseHold = false;
@@ -122,10 +123,11 @@ namespace OblaRo.Windows.Controls
         {
             base.OnMouseEnter(e);
 
-            if (_timer == null || _timer.Interval == TimeSpan.Zero)
+            if (_timer == null || MenuHoverDelay <= 0)
                 return;
 
             _isMouseHover = true;
+            _timer.Interval = TimeSpan.FromMilliseconds(MenuHoverDelay);
             _timer.Start();
         }
 
@@ -133,7 +135,7 @@ namespace OblaRo.Windows.Controls
         {
             base.OnMouseLeave(e);
 
-            if (_timer == null || _timer.Interval == TimeSpan.Zero)
+            if (_timer == null || (MenuHoldDelay <= 0 && MenuHoverDelay <= 0))
                 return;
 
             // Both flags are cleared so a tick still queued cannot open the menu.
@@ -151,20 +153,19 @@ namespace OblaRo.Windows.Controls
         
         void OnMenuTimeChanged(int newValue)
         {
-            // Values are milliseconds; a positive value creates the timer on first use, and zero
-            // removes the tick handler and sets a zero interval.
-            if (newValue > 0)
+            // Values are milliseconds; a positive delay creates the timer on first use, and when
+            // both delays are zero the tick handler is removed. Each wait sets its own interval.
+            if (MenuHoldDelay > 0 || MenuHoverDelay > 0)
             {
                 if (_timer == null) _timer = new System.Windows.Threading.DispatcherTimer();
+                _timer.Tick -= TimerTick;
                 _timer.Tick += TimerTick;
             }
             else if (_timer != null)
             {
                 _timer.Tick -= TimerTick;
+                _timer.Stop();
             }
-
-            if (_timer != null)
-                _timer.Interval = TimeSpan.FromMilliseconds(newValue);
         }
 
         static void OnMenuHoldDelayPropertyChanged(System.Windows.DependencyObject d, System.Windows.DependencyPropertyChangedEventArgs e)
