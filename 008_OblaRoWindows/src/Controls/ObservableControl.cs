@@ -61,11 +61,11 @@ namespace OblaRo.Windows.Controls
         /// </param>
         /// <returns>
         /// <see langword="true"/> if <paramref name="other"/> is the same instance as
-        /// <paramref name="tolerance"/>; otherwise, <see langword="false"/>.
+        /// the current instance; otherwise, <see langword="false"/>.
         /// </returns>
         public virtual bool IsEquivalent(object? other, Tolerance tolerance = default)
         {
-            return ReferenceEquals(other, tolerance);
+            return ReferenceEquals(other, this);
         }
 
         /// <inheritdoc />
