@@ -11,13 +11,15 @@ namespace OblaRo.Windows.Controls
 		{
 			// Subscribed only while open and removed on close, so the target does not keep calling
 			// into a closed popup.
-			PlacementTarget.QueryCursor += friend_QueryCursor;
+			if (PlacementTarget != null)
+				PlacementTarget.QueryCursor += friend_QueryCursor;
 			base.OnOpened(e);
 		}
 
 		protected override void OnClosed(EventArgs e)
 		{
-			PlacementTarget.QueryCursor -= friend_QueryCursor;
+			if (PlacementTarget != null)
+				PlacementTarget.QueryCursor -= friend_QueryCursor;
 			base.OnClosed(e);
 		}
 
