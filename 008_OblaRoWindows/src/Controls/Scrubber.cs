@@ -36,7 +36,7 @@ public class Scrubber : System.Windows.Controls.Slider {
 
     public static readonly DependencyProperty CurrentTimeProperty = DependencyProperty.Register(nameof(CurrentTime), typeof(TimeSpan), typeof(Scrubber), new UIPropertyMetadata(TimeSpan.Zero, HandleCurrentTimeChanged));
 
-    public static readonly DependencyProperty MediaOffsetProperty = DependencyProperty.Register(nameof(MediaOffset), typeof(TimeSpan), typeof(Scrubber), new UIPropertyMetadata(TimeSpan.Zero, HandleCurrentTimeChanged));
+    public static readonly DependencyProperty MediaOffsetProperty = DependencyProperty.Register(nameof(MediaOffset), typeof(TimeSpan), typeof(Scrubber), new UIPropertyMetadata(TimeSpan.Zero));
 
     public static readonly DependencyProperty PreviewTimeProperty = DependencyProperty.Register(nameof(PreviewTime), typeof(TimeSpan?), typeof(Scrubber), new UIPropertyMetadata(null, HandlePreviewTimeChanged));
 
@@ -422,7 +422,7 @@ protected override void OnRender(DrawingContext drawingContext) {
             if (endBorderVisible) {
                 bottomBorderW -= rangeBorderThickness.Right / 2;
             }
-            Rect bottomBorderRect = new Rect(bottomBorderX, actual_height - rangeBorderThickness.Bottom, bottomBorderW, actual_height);
+            Rect bottomBorderRect = new Rect(bottomBorderX, actual_height - rangeBorderThickness.Bottom, bottomBorderW, rangeBorderThickness.Bottom);
             context.DrawRectangle(rangeBorderBrush, null, bottomBorderRect);
         }
     }
@@ -522,6 +522,10 @@ private async Task BeginPan(Double fromX) {
         tcs.TrySetResult(didMove);
         e.Handled = didMove;
     };
+    MouseEventHandler lostCaptureHandler = (s, e) => {
+        // Losing capture means the release may never arrive here, so the pan ends now.
+        tcs.TrySetResult(didMove);
+    };
     // The flag and handlers are always restored even if the wait ends abnormally; the view is left
     // where the pan put it.
     try {
@@ -530,11 +534,13 @@ private async Task BeginPan(Double fromX) {
         MouseMove += mouseMoveHandler;
         MouseRightButtonUp += mouseUpHandler;
         MouseLeftButtonUp += mouseUpHandler;
+        LostMouseCapture += lostCaptureHandler;
         await tcs.Task.ConfigureAwait(true);
     } finally {
         this.MouseMove -= mouseMoveHandler;
         MouseRightButtonUp -= mouseUpHandler;
         MouseLeftButtonUp -= mouseUpHandler;
+        LostMouseCapture -= lostCaptureHandler;
         _isPanning = false;
     }
     ReleaseMouseCapture();
