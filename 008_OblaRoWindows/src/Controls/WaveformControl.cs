@@ -246,7 +246,17 @@ namespace OblaRo.Windows.Controls
 
         private static void HandleWaveformSettingsChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
         {
-            ((WaveformControl)sender).UpdateWaveform();
+            var control = (WaveformControl)sender;
+            if (e.OldValue is INotifyPropertyChanged oldSettings)
+                oldSettings.PropertyChanged -= control.WaveformSettings_PropertyChanged;
+            if (e.NewValue is INotifyPropertyChanged newSettings)
+                newSettings.PropertyChanged += control.WaveformSettings_PropertyChanged;
+            control.UpdateWaveform(true);
+        }
+
+        private static void HandleMediaOffsetChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
+        {
+            ((WaveformControl)sender).UpdateWaveform(true);
         }
 
         #endregion
@@ -255,7 +265,7 @@ namespace OblaRo.Windows.Controls
 
         public static readonly DependencyProperty MediaOffsetProperty =
             DependencyProperty.Register("MediaOffset", typeof(TimeSpan), typeof(WaveformControl),
-                new UIPropertyMetadata(TimeSpan.Zero, HandleSourceChanged)
+                new UIPropertyMetadata(TimeSpan.Zero, HandleMediaOffsetChanged)
             );
 
         public static readonly DependencyProperty RangeProperty =
