@@ -93,7 +93,8 @@ namespace OblaRo.Graphics.Rendering
 		{
 			Dispatcher.ThrowIfNotSynchronized();
 			// Reads GL, which can create the context if it is not there yet.
-			return _backend!.IsExtensionSupported(GL, name);
+			var gl = GL;
+			return _backend!.IsExtensionSupported(gl, name);
 		}
 
 		// Makes the context current on the calling thread and loads the GL entry points there.
