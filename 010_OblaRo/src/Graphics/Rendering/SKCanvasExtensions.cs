@@ -806,7 +806,7 @@ public static class SKCanvasExtensions
             ? new Spatial.Extent(center.X - bounds.Height / 2f, center.Y - bounds.Width / 2f,
                 bounds.Height, bounds.Width)
             : bounds;
-        var source = new SKRect(0, 0, fill.Content.Width, fill.Content.Height);
+        var source = fill.Source;
         canvas.DrawImage(fill.Content, source, contentBounds.ToSKRect(), sampling, paint);
     }
 
