@@ -27,8 +27,9 @@ namespace OblaRo.Drawing
         public static SKPaint ToSKPaintStroke(this Style style)
         {
             var paint     = new SKPaint { BlendMode = style.BlendMode.ToSKBlendMode() };
-            if (style is StrokedStyle stroked)
-                paint.SetStroke(stroked);
+            // Without a stroke the paint is transparent, so it draws nothing.
+            if (style is not StrokedStyle stroked || !paint.SetStroke(stroked))
+                paint.Color = SKColors.Transparent;
             return paint;
         }
         public static SKPaint ToSKPaintFill(this Style style)

@@ -70,9 +70,13 @@ public static class SKPaintExtensions
         }
         else
         {
-            // With neither stroke nor fill enabled the paint still ends up as Fill, with its
-            // default colour.
+            // With neither stroke nor fill enabled the paint still ends up as Fill, with a
+            // transparent colour.
             paint.Style = SKPaintStyle.Fill;
+            if (!enableFill)
+            {
+                paint.Color = SKColors.Transparent;
+            }
         }
 
         return paint;
