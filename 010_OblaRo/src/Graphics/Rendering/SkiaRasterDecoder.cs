@@ -38,7 +38,7 @@ public static class SkiaRasterDecoder
         {
             RasterPixelFormat.Bgra8888 => SKColorType.Bgra8888,
             RasterPixelFormat.Rgba8888 => SKColorType.Rgba8888,
-            RasterPixelFormat.A8 => SKColorType.Gray8,
+            RasterPixelFormat.A8 => SKColorType.Alpha8,
             _ => SKColorType.Unknown
         };
 
