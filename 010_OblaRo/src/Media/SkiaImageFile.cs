@@ -530,7 +530,7 @@ namespace OblaRo.Media
         private static void PasteRegion(SKBitmap target, SKBitmap patch, ExtentI region)
         {
             ReadOnlySpan<byte> src = patch.GetPixelSpan();
-            Span<byte> dst = target.GetPixelSpan();
+            Span<byte> dst = AsWritable(target.GetPixelSpan());
 
             for (int y = 0; y < region.Height; y++)
             {
