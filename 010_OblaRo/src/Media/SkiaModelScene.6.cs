@@ -196,8 +196,8 @@ public sealed partial class SkiaModelScene : Disposable, IModelScene
         // The colour write is silenced by the mask; only depth is kept.
         gl.Uniform1(_depthOnlyLocation, 1);
         gl.ColorMask(false, false, false, false);
-        // Unlike the floor search, hidden draws are not skipped here, so they still cast into the
-        // depth.
+        // As in the floor search, hidden draws cast nothing into the depth: drawDepthOnly draws
+        // nothing for them.
         for (int i = 0; i < _draws.Count; i++)
         {
             if (Array.IndexOf(_blendDraws, i) < 0 && Array.IndexOf(_additiveDraws, i) < 0)
