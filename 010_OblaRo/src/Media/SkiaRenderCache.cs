@@ -30,8 +30,8 @@ public class SkiaRenderCache: ObservableObject
     using (this.Lock())
     using (other.Lock())
     {
-      // Clear disposes the target's images before it receives entries that share this cache's
-      // image objects.
+      // Clear disposes the target's images before it receives entries holding copies of this
+      // cache's images.
       other.Clear();
 
       foreach (var entry in _cache)
@@ -120,7 +120,15 @@ public class SkiaRenderCache: ObservableObject
   {
     public SkiaRenderCacheEntry Clone()
     {
-      return new SkiaRenderCacheEntry(Image, NormalizedBounds, MediaResolution, Rotation);
+      return new SkiaRenderCacheEntry(CopyImage(Image), NormalizedBounds, MediaResolution, Rotation);
+    }
+
+    private static SKImage CopyImage(SKImage source)
+    {
+      using var bitmap = new SKBitmap(source.Info);
+      using var pixmap = bitmap.PeekPixels();
+      source.ReadPixels(pixmap, 0, 0);
+      return SKImage.FromBitmap(bitmap);
     }
 
     public bool Matches(Extent normalizedBounds, SizeI mediaResolution, float rotation, bool matchLargerEntries = false)
