@@ -396,6 +396,7 @@ public static class SvgStampFlattener {
         private readonly HashSet<string> _warned = new();
         private readonly Dictionary<string, XElement> _byId = new();
         private readonly Dictionary<string, Dictionary<string, string>> _classRules = new();
+        private int _usesFollowed;
 
         public void IndexIds(XElement root) {
             foreach (var element in root.DescendantsAndSelf()) {
@@ -463,6 +464,10 @@ public static class SvgStampFlattener {
             if (style.DisplayNone) {
                 return;
             }
+            // A fully transparent element hides its whole subtree, whatever the children say.
+            if (style.Opacity <= 0) {
+                return;
+            }
             if (element.Attribute("clip-path") is not null || element.Attribute("mask") is not null || style.HasClipOrMask) {
                 Warn("Clipping paths and masks were ignored.");
             }
@@ -521,6 +526,12 @@ public static class SvgStampFlattener {
                 Drop("use", "Reused symbols are nested too deeply.");
                 return;
             }
+            // Copies across the whole file are counted too, so repeated reuse cannot multiply
+            // beyond what a stamp could hold.
+            if (++_usesFollowed > MaxSegments) {
+                Drop("use", "Symbols are reused too many times.");
+                return;
+            }
 
             var href = use.Attributes().FirstOrDefault(a => a.Name.LocalName == "href")?.Value?.Trim();
             // Only same-document fragment references ("#id") resolve. References to other files,
@@ -538,7 +549,7 @@ public static class SvgStampFlattener {
                 // The viewBox, width and height of a referenced symbol are not applied; its
                 // content is drawn as-is under the symbol's own transform.
                 var symbolStyle = ResolveStyle(target, style);
-                if (!symbolStyle.DisplayNone) {
+                if (!symbolStyle.DisplayNone && symbolStyle.Opacity > 0) {
                     var symbolMatrix = SKMatrix.Concat(translated, ParseTransform(target.Attribute("transform")?.Value));
                     VisitChildren(target, symbolStyle, symbolMatrix, useDepth + 1);
                 }
