@@ -348,15 +348,15 @@ public class QuestPdfPrinter : IPdfPrinter
 						{
 							// Compare how far each orientation's aspect ratio is from the cell's;
 							// a ratio of 1 means the image already matches the cell shape.
-							// Rotation is chosen only when the transposed image gives the smaller
-							// ratio.
+							// Rotation is chosen only when the transposed image gives the ratio
+							// closer to 1, measured as a factor so 2 and 0.5 are equally far.
 							float unrotated_scale = image_size.Aspect.Ratio /
 								inner_bounds.Aspect.Ratio;
 
 							float rotated_scale = image_size.Transpose().Aspect.Ratio /
 								inner_bounds.Aspect.Ratio;
 
-							if (rotated_scale < unrotated_scale)
+							if (Math.Abs(MathF.Log(rotated_scale)) < Math.Abs(MathF.Log(unrotated_scale)))
 							{
 								// rotation will make the media more compatible with
 								// its bounds
