@@ -91,6 +91,11 @@ namespace OblaRo.Media
          // last one.
          using (heldDocxFile)
          {
+            if (_docx == null)
+            {
+               return ReadOnlyArray<IWordDocumentSection>.Empty;
+            }
+
             status.Message = "Reading document...";
             status.SetPercentComplete(0f, 1f);
 
@@ -127,6 +132,11 @@ namespace OblaRo.Media
 
          using (heldDocxFile)
          {
+            if (_docx == null)
+            {
+               return ReadOnlyArray<IWordDocumentTable>.Empty;
+            }
+
             status.Message = "Reading document...";
             status.SetPercentComplete(0f, 1f);
 
@@ -162,6 +172,11 @@ namespace OblaRo.Media
 
          using (heldDocxFile)
          {
+            if (_docx == null)
+            {
+               return ReadOnlyArray<IWordDocumentParagraph>.Empty;
+            }
+
             status.Message = "Reading document...";
             status.SetPercentComplete(0f, 1f);
 
@@ -197,6 +212,11 @@ namespace OblaRo.Media
 
          using (heldDocxFile)
          {
+            if (_docx == null)
+            {
+               return string.Empty;
+            }
+
             status.Message = "Reading document...";
             status.SetPercentComplete(0f, 1f);
 
