@@ -191,10 +191,9 @@ public class DocXReportingEngine : ServiceBase, IMsWordReportingEngine
             var color = des.Highlighter.Color.ConstrainPerceivedBrightness(report.MaxPerceivedTextLightness);
             var desRange = WriteTranscriptText(table, des, elementColumn, row, 0, color, findingsBolded);
 
-            // A designation with no lines returns an empty range and must not move the row, except
-            // for the last one. When the last one is empty, End + 1 on the empty range sets row,
-            // and the decrement below turns it into the block's last row.
-            if (!desRange.IsEmpty || des == el.Designations.Last())
+            // A designation with no lines returns an empty range and must not move the row, so row
+            // stays one past the last written row.
+            if (!desRange.IsEmpty)
             {
                 row = desRange.End + 1;
             }
@@ -1035,6 +1034,9 @@ public class DocXReportingEngine : ServiceBase, IMsWordReportingEngine
                                     </w:pPr>
                                     <w:r>
                                         <w:fldChar w:fldCharType=""begin""/>
+                                    </w:r>
+                                    <w:r>
+                                        <w:instrText>PAGE</w:instrText>
                                     </w:r>
                                     <w:r>
                                         <w:fldChar w:fldCharType=""separate""/>
