@@ -387,9 +387,9 @@ public class EPPlusReportingEngine : ServiceBase, IMsExcelReportingEngine
 		cell.Value = depo.Id;
 		cell.Style.HorizontalAlignment = ExcelHorizontalAlignment.Left;
 
-		// Whole minutes, then seconds; 125 seconds is shown as "2:05". N0 rounds, so a time like
-		// 2:45 can show as "3:45".
-		cell2.Value = $"{duration.TotalMinutes:N0}:{duration.Seconds:00}";
+		// Whole minutes, then seconds; 125 seconds is shown as "2:05". Minutes are truncated
+		// before formatting, so a time like 2:45 shows as "2:45".
+		cell2.Value = $"{Math.Truncate(duration.TotalMinutes):N0}:{duration.Seconds:00}";
 		cell2.Style.HorizontalAlignment = ExcelHorizontalAlignment.Right;
 
 		return new RangeI(row, row);
