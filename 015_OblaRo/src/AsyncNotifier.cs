@@ -669,8 +669,9 @@ public class AsyncNotifier
                     {
                         // Reuse existing throttler - just update its timing
                         notifier.Restart(buffer);
-                        // Returning here still runs the finally block, which awaits the shared
-                        // throttler and then notifies its operation again from this caller too.
+                        // Clearing the local keeps the finally block from notifying the shared
+                        // throttler's operation a second time from this caller.
+                        notifier = null;
                         return;
                     }
                 }
