@@ -8,8 +8,14 @@ public class AsyncReferenceHoldingList<T> where T : IReferenceCounterAsync
 {
     private readonly List<T> _items = [];
 
+    // Adds in progress and the task each one completes, guarded by the lock on _items.
+    private readonly Dictionary<T, Task> _pending = [];
+
     public async Task<bool> Add(T item)
     {
+        Task? adding;
+        TaskCompletionSource? mine = null;
+
         // The lock is released before awaiting AddReference because the lock cannot be held across
         // an await.
         using (TimedLocker.Lock(_items, false))
@@ -19,14 +25,41 @@ public class AsyncReferenceHoldingList<T> where T : IReferenceCounterAsync
             {
                 return false;
             }
+
+            if (!_pending.TryGetValue(item, out adding))
+            {
+                mine = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+                _pending.Add(item, mine.Task);
+            }
+        }
+
+        // Another caller is adding it: wait until it is loaded, then look again in case that add
+        // failed.
+        if (mine is null)
+        {
+            await adding!;
+            return await Add(item);
         }
 
         // Add it
-        await item.AddReference();
-
-        using (TimedLocker.Lock(_items, false))
+        var added = false;
+        try
         {
-            _items.Add(item);
+            await item.AddReference();
+            added = true;
+        }
+        finally
+        {
+            using (TimedLocker.Lock(_items, false))
+            {
+                _pending.Remove(item);
+                if (added)
+                {
+                    _items.Add(item);
+                }
+            }
+
+            mine.TrySetResult();
         }
 
         return true;
@@ -34,18 +67,46 @@ public class AsyncReferenceHoldingList<T> where T : IReferenceCounterAsync
 
     public async Task AddRange(IReadOnlyArray<T> items)
     {
+        var mine = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var others = new List<Task>();
+
         using (TimedLocker.Lock(_items, false))
         {
-            // Only ones new to the list
+            // Only ones new to the list; those another caller is adding are waited for
             items = items.Except(_items).ToReadOnly();
+            others.AddRange(items.Where(_pending.ContainsKey).Select(i => _pending[i]));
+            items = items.Where(i => !_pending.ContainsKey(i)).ToReadOnly();
+            foreach (var i in items)
+            {
+                _pending.Add(i, mine.Task);
+            }
         }
 
-        await Task.WhenAll(items.Select(i => i.AddReference()));
-
-        using (TimedLocker.Lock(_items, false))
+        var added = false;
+        try
         {
-            _items.AddRange(items);
+            await Task.WhenAll(items.Select(i => i.AddReference()));
+            added = true;
         }
+        finally
+        {
+            using (TimedLocker.Lock(_items, false))
+            {
+                foreach (var i in items)
+                {
+                    _pending.Remove(i);
+                }
+
+                if (added)
+                {
+                    _items.AddRange(items);
+                }
+            }
+
+            mine.TrySetResult();
+        }
+
+        await Task.WhenAll(others);
     }
 
     public async Task Remove(T item)
