@@ -479,6 +479,10 @@ public class KeyedIndex<T, TKey>: ListIndex<T>
 			return false;
 		}
 		entries.Remove(entry);
+		if (entries.Count == 0 && TryGetKey(item, out var key))
+		{
+			map.Remove(key);
+		}
 		if (ReferenceEquals(map, KeyMap))
 		{
 			OnRemoved(item);
