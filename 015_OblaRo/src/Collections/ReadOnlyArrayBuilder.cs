@@ -586,7 +586,7 @@ public class ReadOnlyArrayBuilder<T> : ICollectionBuilder<T>, IReadOnlyList<T>
     /// Reading Count through the frozen array avoids copying; without one, Items builds an empty
     /// list.
     /// </summary>
-    public int Count => _readOnlyItems?.Count ?? Items.Count;
+    public int Count => _items?.Count ?? _readOnlyItems?.Count ?? Items.Count;
 
     public bool IsSynchronized => false;
 
