@@ -80,14 +80,13 @@ public abstract class TreeNodeList<TTreeNode, TItem>
     {
         using (TimedLocker.Lock(SyncRoot, false))
         {
-            // One item can appear at several indices, and equivalent items in the input can hit
-            // the same index, so indices are made distinct to avoid returning a node twice.
-            var itemIndices = items.SelectMany(r => ItemsInternal.IndicesOf(r)).Distinct().ToList();
+            // Nodes are matched by their item, not by item index, since the nodes may not be
+            // rebuilt yet after items were added or inserted.
+            var list = new List<TTreeNode>();
 
-            var list = new List<TTreeNode>(itemIndices.Count);
-
-            foreach (var index in itemIndices)
-                list.Add(ReadOnly[index]);
+            foreach (var node in ReadOnly)
+                if (items.ContainsEquivalent(node.Item))
+                    list.Add(node);
 
             return list.AsReadOnlyArray();
         }
@@ -179,10 +178,10 @@ public abstract class TreeNodeList<TTreeNode, TItem>
         => SetSelection(ReadOnlyArray<TTreeNode>.Empty, CancellationToken.None);
 
     public bool HasSingleSelection
-        => _selectedDescendants?.Count is 1;
+        => SelectedDescendants.Count is 1;
 
     public bool HasSelection
-        => _selectedDescendants?.Count > 0;
+        => SelectedDescendants.Count > 0;
 
     public IReadOnlyArray<TTreeNode> ExpandedDescendants
         => _expandedDescendants ??= GetExpandedDescendants();
@@ -231,7 +230,14 @@ public abstract class TreeNodeList<TTreeNode, TItem>
 
             if (items.Count is 0)
             {
-                ClearAll();
+                using (TimedLocker.Lock(SyncRoot, false))
+                {
+                    if (!ReferenceEquals(items, ItemsInternal.ReadOnly))
+                        return;
+
+                    ClearAll();
+                }
+
                 timer.Mark("Cleared nodes and done");
                 return;
             }
