@@ -13,7 +13,7 @@ namespace OblaRo.Extensions
     public static class EnumerableExtensions
     {
         ///<summary>Returns everything in the enumeration <paramref name="t" /> except <paramref name="item" />.</summary>
-        public static IEnumerable<T> Except<T>(this IEnumerable<T> t, T item) { return t.Except<T>(item.Yield()); }
+        public static IEnumerable<T> Except<T>(this IEnumerable<T> t, T item) { return t.Where(i => !EqualityComparer<T>.Default.Equals(i, item)); }
 
         ///<summary>Returns the items of <paramref name="en" /> that lie within <paramref name="range" />, or nothing when the range is empty.</summary>
         public static IEnumerable<T> TakeRange<T>(this IEnumerable<T> en, RangeI range)
@@ -193,10 +193,10 @@ namespace OblaRo.Extensions
             if (allowDifferentOrder)
             {
                 // With allowDifferentOrder set, equal counts are checked first. After that, every
-                // element of other only has to appear somewhere in t.
+                // element of other must appear the same number of times in both lists.
                 foreach (var o in other)
                 {
-                    if (!t.Any(i => i == o))
+                    if (t.Count(i => i == o) != other.Count(j => j == o))
                         return false;
                 }
                 return true;
@@ -227,7 +227,7 @@ namespace OblaRo.Extensions
                 // string comparison for each match.
                 foreach (var o in other)
                 {
-                    if (!t.Any(i => string.Compare(i, o, comparison) == 0))
+                    if (t.Count(i => string.Compare(i, o, comparison) == 0) != other.Count(j => string.Compare(j, o, comparison) == 0))
                         return false;
                 }
                 return true;
@@ -469,9 +469,9 @@ namespace OblaRo.Extensions
         {
             if (a == null) return false;
 
-            // A single element counts as sequential. Otherwise each element must be exactly one
+            // An empty list or a single element counts as sequential. Otherwise each element must be exactly one
             // more than the one before it. For example, [3, 4, 5] is true and [3, 5] is false.
-            return a.Count == 1 ? true : Enumerable.Range(1, a.Count - 1).All(i => a[i] - 1 == a[i - 1]);
+            return a.Count <= 1 ? true : Enumerable.Range(1, a.Count - 1).All(i => a[i] - 1 == a[i - 1]);
         }
 
         ///<summary>Efficiently copies the items in the collection to an array.</summary>

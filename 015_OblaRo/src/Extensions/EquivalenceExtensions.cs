@@ -145,14 +145,13 @@ namespace OblaRo.Extensions
                 return false;
             }
 
-            // Unordered mode only asks that each element of other has some equivalent in t.
-            // Duplicates are not paired off, so [a, a, b] and [a, b, b] pass when the counts
-            // agree.
+            // Unordered mode asks that each element of other has as many equivalents in t as in
+            // other, so [a, a, b] and [a, b, b] do not pass.
             if (allowDifferentOrder)
             {
                 foreach (var o in otherArray)
                 {
-                    if (!t.Any(i => i.TryCheckEquivalence(o, tolerance, out var _isEquivalent) && _isEquivalent))
+                    if (t.Count(i => i.TryCheckEquivalence(o, tolerance, out var _isEquivalent) && _isEquivalent) != otherArray.Count(j => j.TryCheckEquivalence(o, tolerance, out var _isEquivalent) && _isEquivalent))
                     {
                         return false;
                     }
@@ -194,11 +193,11 @@ namespace OblaRo.Extensions
 
             if (allowDifferentOrder)
             {
-                // Elements are not paired off one to one here: with equal counts, [1, 1, 2] and
-                // [1, 2, 2] pass.
+                // Each element must have as many equivalents in both lists, so [1, 1, 2] and
+                // [1, 2, 2] do not pass.
                 foreach (var o in other)
                 {
-                    if (!t.Any(i => i.IsEquivalent(o, tolerance)))
+                    if (t.Count(i => i.IsEquivalent(o, tolerance)) != other.Count(j => j.IsEquivalent(o, tolerance)))
                     {
                         return false;
                     }
@@ -233,9 +232,8 @@ namespace OblaRo.Extensions
             {
                 foreach (var o in other)
                 {
-                    // Same unpaired matching as the float overload, so repeated elements can cover
-                    // each other.
-                    if (!t.Any(i => i.IsEquivalent(o, tolerance)))
+                    // Same counted matching as the float overload.
+                    if (t.Count(i => i.IsEquivalent(o, tolerance)) != other.Count(j => j.IsEquivalent(o, tolerance)))
                     {
                         return false;
                     }
