@@ -156,8 +156,8 @@ namespace OblaRo.Extensions
                         return false;
                     }
                 }
-                // isEquivalent is never set to true on this path or the ordered one; only the
-                // return value carries the result.
+                // isEquivalent is set to true on success here and on the ordered path.
+                isEquivalent = true;
                 return true;
             }
             else
@@ -170,6 +170,7 @@ namespace OblaRo.Extensions
                     }
                 }
             }
+            isEquivalent = true;
             return true;
         }
 
