@@ -42,7 +42,6 @@ public readonly struct Fraction
         Quotient = Numerator / denominator;
         // Tolerance absorbs rounding, e.g. 20001/20000 gives 1.00005 and still counts as unity.
         IsUnity = Math.Abs(Quotient - 1) < 1e-4;
-        IsZero = Math.Abs(Quotient) < 1e-4;
     }
 
     // -
@@ -78,7 +77,7 @@ public readonly struct Fraction
     // Properties
     // -
 
-    public bool IsZero { get; }
+    public bool IsZero => Math.Abs(Quotient) < 1e-4;
     public bool IsUnity { get; }
     public float Numerator { get; }
     public float Denominator 
@@ -124,7 +123,6 @@ public readonly struct FractionI
         // The cast makes the division floating-point, so 1/2 gives 0.5 instead of 0.
         Quotient = (float) Numerator / denominator;
         IsUnity = Math.Abs(Quotient - 1) < 1e-4;
-        IsZero = Math.Abs(Quotient) < 1e-4;
     }
 
     // -
@@ -189,7 +187,7 @@ public readonly struct FractionI
     // Properties
     // -
 
-    public bool IsZero { get; }
+    public bool IsZero => Math.Abs(Quotient) < 1e-4;
     public bool IsUnity { get; }
     public int Numerator { get; }
     public int Denominator 
