@@ -3,7 +3,7 @@ namespace OblaRo.IO;
 public class FileFilterList : List<FileFilter>, IFileFilter {
 	public override string ToString() => string.Join("|", this);
 
-	private string _defaultExtension = FileFilter.AllFilesExtension;
+	private string _defaultExtension;
 
 	/// <summary>
 	/// Falls back to "*.*" when no filter in the list has a non-empty default extension.
@@ -13,8 +13,8 @@ public class FileFilterList : List<FileFilter>, IFileFilter {
 	public bool HasDefaultExtension => !string.IsNullOrWhiteSpace(DefaultExtension?.Trim('.'));
 
 	public string DefaultExtension {
-		// The field starts as "*.*", so the fallback lookup only runs after the setter is given
-		// null.
+		// The field starts as null, so the fallback lookup runs until the setter is given a
+		// value.
 		get => _defaultExtension ?? GetDefaultExtension();
 		set => _defaultExtension = value;
 	}
