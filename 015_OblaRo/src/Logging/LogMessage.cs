@@ -19,23 +19,24 @@ public class LogMessage {
         if (details != null) {
             int index;
             bool found;
-            // Repeats until neither marker remains after position 0. Each pass cuts everything
-            // before the last match, and the re-added prefix sits at index 0, which is excluded,
-            // so the loop ends.
+            // Repeats until a pass changes nothing. Each pass cuts the part of every path before
+            // its marker and keeps the surrounding text, so a later pass finds nothing to cut.
             do {
                 found = false;
                 index = details.LastIndexOf(_stripPrefix1);
                 if (index > 0) {
-                    found = true;
                     // "C:/x/OblaRo/a/b.cs" becomes "/OblaRo/a/b.cs".
-                    details = "/OblaRo/" + details.Substring(index + _stripPrefix1.Length);
+                    string stripped = StripPathPrefixes(details, _stripPrefix1);
+                    found = stripped != details;
+                    details = stripped;
                 }
 
                 index = details.LastIndexOf(_stripPrefix2);
                 if (index > 0) {
-                    found = true;
-                    // The replacement prefix differs from the backslash marker it strips.
-                    details = "\\OblaRo\\" + details.Substring(index + _stripPrefix2.Length);
+                    // The same for paths with backslashes.
+                    string stripped = StripPathPrefixes(details, _stripPrefix2);
+                    found = found || stripped != details;
+                    details = stripped;
                 }
             } while (found);
         }
@@ -87,6 +88,17 @@ public class LogMessage {
 
     private static readonly string _stripPrefix1 = @"/OblaRo/";
     private static readonly string _stripPrefix2 = @"\OblaRo\";
+
+    private static string StripPathPrefixes(string details, string marker) {
+        int index = details.LastIndexOf(marker);
+        while (index >= 0) {
+            int start = details.LastIndexOfAny(new[] { ' ', '\t', '\r', '\n' }, index) + 1;
+            if (start < index)
+                details = details.Remove(start, index - start);
+            index = start > 0 ? details.LastIndexOf(marker, start - 1) : -1;
+        }
+        return details;
+    }
 
     #region functions
 
