@@ -162,7 +162,7 @@ public class Notifier
 	[MethodImpl(MethodImplOptions.AggressiveInlining)]
 	private bool SetPropertyInternal<T>(ref T field, T newValue, out T oldValue, bool suppressPropertyChanged, object? syncRoot, string? propertyName)
 	{
-		// Both change checks compare this snapshot with newValue rather than re-reading field.
+		// The first change check compares this snapshot with newValue; the locked check re-reads field.
 		oldValue = field;
 
 		// Check before acquiring potentially expensive lock
@@ -180,6 +180,7 @@ public class Notifier
 				lck = TimedLocker.Lock(syncRoot, false);
 
 				// Check again once the lock is held
+				oldValue = field;
 				if (!PropertyHelper.IsChanging(oldValue, newValue))
 				{
 					return false;
