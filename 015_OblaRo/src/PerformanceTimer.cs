@@ -53,7 +53,7 @@ public class PerformanceTimer
         // Optimization. If performance logging isn't enabled then we don't need any of the timers.
         if (isEnabled)
         {
-            _sw = Stopwatch.StartNew();
+            _sw = new Stopwatch();
             _runs = [];
         }
     }
