@@ -84,7 +84,7 @@ public readonly struct StringRange : IEquatable<StringRange>
         => Begin == other.Begin && End == other.End;
 
     public bool Contains(string value)
-        => Begin.CompareTo(value) <= 0 && End.CompareTo(value) >= 0;
+        => !IsEmpty && Begin.CompareTo(value) <= 0 && End.CompareTo(value) >= 0;
 
     public static bool operator ==(StringRange r1, StringRange r2) => r1.Equals(r2);
 
@@ -262,7 +262,10 @@ public readonly struct Range : IEquivalence
         if (!float.TryParse(parts[1].Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out float end))
             return false;
 
-        // A parsed begin above end throws instead of returning false.
+        // A parsed begin above end returns false.
+        if (begin > end)
+            return false;
+
         parsed = new Range(begin, end);
         return true;
     }
