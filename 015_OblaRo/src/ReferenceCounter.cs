@@ -270,6 +270,7 @@ public class ReferenceCounter : ObservableObject, IReferenceCounter
         // Set under the lock but acted on after it is released, so the chained teardown does not
         // run while SyncLock is held.
         bool retryAsRemove = false;
+        bool added = false;
         try
         {
             ThrowIfNoReferences();
@@ -279,6 +280,8 @@ public class ReferenceCounter : ObservableObject, IReferenceCounter
             {
                 OnFirstReferenceAdded(token);
             }
+
+            added = true;
         }
         finally
         {
@@ -290,7 +293,17 @@ public class ReferenceCounter : ObservableObject, IReferenceCounter
                 switch (_refState)
                 {
                     case RefState.AddingFirstReference:
-                        _refState = RefState.HasReference;
+                        if (added)
+                        {
+                            _refState = RefState.HasReference;
+                        }
+                        else
+                        {
+                            // The setup step threw, so the caller holds nothing and the count
+                            // returns to zero.
+                            _refState = RefState.NoReferences;
+                            _refCount--;
+                        }
                         break;
                     case RefState.AddingFirstReferenceWithPendingRemove:
                         _refState = RefState.RemovingLastReference;
