@@ -115,6 +115,7 @@ public class ReferenceCounterAsync : ObservableObject, IReferenceCounterAsync
         TaskCompletionSource? mine = null;
         Task? addFirstTask;
         Task? removeLastTask;
+        bool counted = false;
 
         using (_refLock.Lock())
         {
@@ -124,7 +125,7 @@ public class ReferenceCounterAsync : ObservableObject, IReferenceCounterAsync
             removeLastTask = _removeLastTcs?.Task;
             // Only one caller becomes the setup owner. A concurrent caller sees _addFirstTcs
             // already set and waits on it instead.
-            if (addFirstTask == null && _refCount == 0)
+            if (addFirstTask == null && (_refCount == 0 || removeLastTask is { IsCompleted: false }))
             {
                 // first ref
                 _addFirstTcs = mine = new TaskCompletionSource();
@@ -207,6 +208,7 @@ public class ReferenceCounterAsync : ObservableObject, IReferenceCounterAsync
                 {
                     _pendingAdds--;
                     _refCount++;
+                    counted = true;
                     // Clears the task only if it is still this call's task, so a newer owner's
                     // task is never removed.
                     if (_addFirstTcs == mine)
@@ -224,7 +226,7 @@ public class ReferenceCounterAsync : ObservableObject, IReferenceCounterAsync
             {
                 using (_refLock.Lock())
                 {
-                    _pendingAdds--;
+                    if (counted) { _refCount--; } else { _pendingAdds--; }
                     if (_addFirstTcs == mine)
                     {
                         _addFirstTcs = null;
@@ -238,7 +240,7 @@ public class ReferenceCounterAsync : ObservableObject, IReferenceCounterAsync
             {
                 using (_refLock.Lock())
                 {
-                    _pendingAdds--;
+                    if (counted) { _refCount--; } else { _pendingAdds--; }
                     if (_addFirstTcs == mine)
                     {
                         _addFirstTcs = null;
@@ -267,9 +269,9 @@ public class ReferenceCounterAsync : ObservableObject, IReferenceCounterAsync
             addFirstTask = _addFirstTcs?.Task;
             removeLastTask = _removeLastTcs?.Task;
 
-            // Only when the count is exactly one and no other remove is pending does this call
+            // Only when the count less the pending removes is exactly one does this call
             // become the teardown owner.
-            if (removeLastTask is null && _refCount == 1 && _pendingRemoves == 0)
+            if (removeLastTask is null && _refCount - _pendingRemoves == 1)
             {
                 // last ref
                 _removeLastTcs = mine = new TaskCompletionSource();
