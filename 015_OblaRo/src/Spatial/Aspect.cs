@@ -271,7 +271,7 @@ public readonly struct Aspect : IEquatable<Aspect>, IEquivalence, IComparable, I
         }
 
         // A bare number is a ratio over 1, so "1.85" gives 1.85:1.
-        if (float.TryParse(input, out float ratio))
+        if (float.TryParse(input, NumberStyles.Any, CultureInfo.InvariantCulture, out float ratio))
         {
             aspect = new Aspect(ratio);
             return true;
