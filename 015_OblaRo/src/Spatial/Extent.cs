@@ -598,20 +598,20 @@ public readonly struct Extent : IBounded, IHasWidthAndHeight, ICanBeEmpty, IEqui
         {
             var ratio = amount.Left / amount.Horizontal;
             var adjusted = Width - Tolerance.DefaultOffset.Value;
-            amount = new Thickness(adjusted * ratio, amount.Top, adjusted * (1 / ratio), amount.Bottom);
+            amount = new Thickness(adjusted * ratio, amount.Top, adjusted * (1 - ratio), amount.Bottom);
         }
 
         if (amount.Vertical > Height)
         {
             var ratio = amount.Top / amount.Vertical;
             var adjusted = Height - Tolerance.DefaultOffset.Value;
-            amount = new Thickness(amount.Left, adjusted * ratio, amount.Right, adjusted * (1 / ratio));
+            amount = new Thickness(amount.Left, adjusted * ratio, amount.Right, adjusted * (1 - ratio));
         }
 
-        var offset = new Vector(amount.Top, amount.Left);
+        var offset = new Vector(amount.Left, amount.Top);
         var t = Translate(offset);
         amount = new Thickness(offset.X, offset.Y, amount.Right, amount.Bottom);
-        return new Extent(t.X, t.Y, Width - amount.Right, Height - amount.Bottom);
+        return new Extent(t.X, t.Y, Width - amount.Horizontal, Height - amount.Vertical);
     }
 
     public Extent Translate(Vector offset)
