@@ -156,7 +156,7 @@ public readonly struct Angle : IEquatable<Angle>, IEquivalence, IComparable, ICo
     {
         // Parses in the current culture and always as degrees, so "-90" yields an angle of 270
         // degrees.
-        if (!float.TryParse(s, out var floatValue))
+        if (!float.TryParse(s, out var floatValue) || !float.IsFinite(floatValue))
         {
             value = default;
             return false;

@@ -261,7 +261,8 @@ public readonly struct Aspect : IEquatable<Aspect>, IEquivalence, IComparable, I
             }
 
             if (float.TryParse(splits[0], NumberStyles.Any, CultureInfo.InvariantCulture, out float w) &&
-                float.TryParse(splits[1], NumberStyles.Any, CultureInfo.InvariantCulture, out float h))
+                float.TryParse(splits[1], NumberStyles.Any, CultureInfo.InvariantCulture, out float h) &&
+                float.IsFinite(w) && float.IsFinite(h))
             {
                 aspect = new Aspect(w, h);
                 return true;
@@ -271,7 +272,7 @@ public readonly struct Aspect : IEquatable<Aspect>, IEquivalence, IComparable, I
         }
 
         // A bare number is a ratio over 1, so "1.85" gives 1.85:1.
-        if (float.TryParse(input, NumberStyles.Any, CultureInfo.InvariantCulture, out float ratio))
+        if (float.TryParse(input, NumberStyles.Any, CultureInfo.InvariantCulture, out float ratio) && float.IsFinite(ratio))
         {
             aspect = new Aspect(ratio);
             return true;

@@ -865,7 +865,8 @@ public readonly struct Extent : IBounded, IHasWidthAndHeight, ICanBeEmpty, IEqui
             float.TryParse(parts[0], NumberStyles.Any, CultureInfo.InvariantCulture, out var x1) &&
             float.TryParse(parts[1], NumberStyles.Any, CultureInfo.InvariantCulture, out var y1) &&
             float.TryParse(parts[2], NumberStyles.Any, CultureInfo.InvariantCulture, out var x2) &&
-            float.TryParse(parts[3], NumberStyles.Any, CultureInfo.InvariantCulture, out var y2))
+            float.TryParse(parts[3], NumberStyles.Any, CultureInfo.InvariantCulture, out var y2) &&
+            float.IsFinite(x1) && float.IsFinite(y1) && float.IsFinite(x2) && float.IsFinite(y2))
         {
             var xMin = Math.Min(x1, x2);
             var xMax = Math.Max(x1, x2);

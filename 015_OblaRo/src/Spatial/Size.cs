@@ -176,7 +176,9 @@ public readonly struct Size : IHasWidthAndHeight, ICanBeEmpty, IEquivalence
         if (parts != null 
             && parts.Length == 2 
             && float.TryParse(parts[0], NumberStyles.Any, CultureInfo.InvariantCulture, out float width) 
-            && float.TryParse(parts[1], NumberStyles.Any, CultureInfo.InvariantCulture, out float height))
+            && float.TryParse(parts[1], NumberStyles.Any, CultureInfo.InvariantCulture, out float height)
+            && float.IsFinite(width) && width >= 0
+            && float.IsFinite(height) && height >= 0)
         {
             size = new Size(width, height);
             return true;

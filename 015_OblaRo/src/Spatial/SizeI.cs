@@ -190,7 +190,8 @@ public readonly struct SizeI : IEquivalence
         if (parts != null 
             && parts.Length == 2 
             && int.TryParse(parts[0], out int width) 
-            && int.TryParse(parts[1], out int height))
+            && int.TryParse(parts[1], out int height)
+            && width >= 0 && height >= 0)
         {
             size = new SizeI(width, height);
             return true;

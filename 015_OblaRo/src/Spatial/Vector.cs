@@ -124,7 +124,8 @@ public readonly struct Vector : ICanTransform<Vector>, IEquivalence {
 
         if (splitted != null && 2 == splitted.Length
                              && float.TryParse(splitted[0], NumberStyles.Any, CultureInfo.InvariantCulture, out var x)
-                             && float.TryParse(splitted[1], NumberStyles.Any, CultureInfo.InvariantCulture, out var y)) {
+                             && float.TryParse(splitted[1], NumberStyles.Any, CultureInfo.InvariantCulture, out var y)
+                             && float.IsFinite(x) && float.IsFinite(y)) {
             vector = new Vector(x, y);
             return true;
         }
