@@ -270,7 +270,7 @@ public readonly struct SizeI : IEquivalence
     /// <param name="dividend">The dividend.</param>
     /// <param name="s">The size setting the width and height for the divisor.</param>
     /// <returns>The resulting size.</returns>
-    public static SizeI operator /(float dividend, SizeI s) => (s.IsEmpty) ? Empty : new SizeI((dividend / s.Width).ToInt32(), (dividend / s.Height).ToInt32());
+    public static SizeI operator /(float dividend, SizeI s) => (s.SmallestDimension == 0) ? Empty : new SizeI((dividend / s.Width).ToInt32(), (dividend / s.Height).ToInt32());
 
     /// <summary>
     /// Divides the width and height of the specified size by the specified divisor.
