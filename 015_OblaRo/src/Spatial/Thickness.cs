@@ -47,8 +47,8 @@ public readonly struct Thickness
     [Pure]
     public Thickness Transform(ITransform matrix)
     {
-        var leftTop = matrix.Transform(new Size(Top, Left));
-        var rightBottom = matrix.Transform(new Size(Bottom, Right));
+        var leftTop = matrix.Transform(new Size(Left, Top));
+        var rightBottom = matrix.Transform(new Size(Right, Bottom));
         return new Thickness(leftTop.Width, leftTop.Height, rightBottom.Width, rightBottom.Height);
     }
 
