@@ -217,7 +217,7 @@ public abstract class NotifierOperation : IEquivalence
 				// the token is not observed here.
 				if (CancellationToken.IsCancellationRequested)
 				{
-					_tcs.SetCanceled();
+					_tcs.TrySetCanceled();
 					return;
 				}
 				HasNotified = true;
