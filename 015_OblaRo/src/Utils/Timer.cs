@@ -66,7 +66,7 @@ namespace OblaRo.Utils
       }
       // Runs after both normal completion and cancellation, so the stopwatch is stopped and _task
       // cleared either way.
-      await Reset();
+      _ = Reset();
     }
 
     public Task Reset()
@@ -131,7 +131,7 @@ namespace OblaRo.Utils
         // Returns 0 when nothing remains in the interval, so there is never a division by zero.
         return ((float)RemainingInCurrentInterval.TotalMilliseconds).IsEquivalent(0f)
           ? 0f
-          : (((float)ElapsedInCurrentInterval.TotalMilliseconds / (float)RemainingInCurrentInterval.TotalMilliseconds).Constrain(0f, 1f));
+          : (((float)ElapsedInCurrentInterval.TotalMilliseconds / (float)Interval.TotalMilliseconds).Constrain(0f, 1f));
       }
     }
 
