@@ -318,8 +318,11 @@ internal partial class CommandBuilder
                 if (param.VideoFramesPerSecond is not null)
                     layerVideoFilters.Add($"fps='fps={param.VideoFramesPerSecond}'");
 
+                if (layerVideoFilters.Count == 0)
+                    layerVideoFilters.Add("null");
+
                 if (layerVideoFilters.Count > 0)
-                    filterList.Add($"[{layerIndex}:v] {layerVideoFilters.Join(", ")} [v{layerIndex}]");
+                    filterList.Add($"[{GetInputIndex(layers, layerIndex)}:v] {layerVideoFilters.Join(", ")} [v{layerIndex}]");
             }
 
             if (layer.HasAudio)
@@ -341,7 +344,7 @@ internal partial class CommandBuilder
                 if (layerAudioFilters.Count > 0)
                 {
                     var layerAudioOutputName = $"[a{layerIndex}]";
-                    filterList.Add($"[{layerIndex}:a] {layerAudioFilters.Join(", ")} {layerAudioOutputName}");
+                    filterList.Add($"[{GetInputIndex(layers, layerIndex)}:a] {layerAudioFilters.Join(", ")} {layerAudioOutputName}");
                     // Only the first filtered audio layer is mapped; audio from later layers is
                     // not mixed in.
                     audioOutput ??= layerAudioOutputName;
@@ -426,7 +429,7 @@ internal partial class CommandBuilder
         // inputs.
         if (!layers.Contains(videoBaseLayer))
         {
-            var baseLayerInputName = $"[{layers.Count}:v]";
+            var baseLayerInputName = $"[{GetInputIndex(layers, layers.Count)}:v]";
 
             var baseFilter = "setpts=PTS-STARTPTS";
 
@@ -440,7 +443,7 @@ internal partial class CommandBuilder
         {
             // The silent input follows the color input when there is one. For example, with 2
             // layers and no base layer, color is input 2 and anullsrc is input 3.
-            var layerIndexWithBaseLayer = layers.Count;
+            var layerIndexWithBaseLayer = GetInputIndex(layers, layers.Count);
 
             if (!layers.Contains(videoBaseLayer))
                 layerIndexWithBaseLayer++;
@@ -471,7 +474,7 @@ internal partial class CommandBuilder
 
                 var remaining = totalDuration - offset;
 
-                if (TryGetOverlayFilter(state, offset, remaining, out var overlayFilter))
+                if (!state.IsVideoHidden && TryGetOverlayFilter(state, offset, remaining, out var overlayFilter))
                 {
                     var videoStateInput = $"[v{layerIndex}-{stateIndex}]";
                     var baseOutputName = $"[vo{layerIndex}-{stateIndex}]";
@@ -489,6 +492,11 @@ internal partial class CommandBuilder
         videoOutput = currentBase;
 
         return filterList.Join("; ");
+    }
+
+    private static int GetInputIndex(IReadOnlyList<AudiovisualLayer> layers, int layerIndex)
+    {
+        return layers.Take(layerIndex).Count(l => l.SourcePath is not null);
     }
 
     private static bool TryGetOverlayFilter(AudiovisualLayerState state, TimeSpan offset, TimeSpan remaining, out string filter)
