@@ -15,7 +15,7 @@ internal static class FFmpegCodecNames
 			"mpeg1video" => VideoCodec.Mpeg1,
 			"msmpeg4v3" => VideoCodec.MsMpeg4V3,
 			"vc1" => VideoCodec.Vc1,
-			"wmv" => VideoCodec.Wmv2,
+			"wmv2" => VideoCodec.Wmv2,
 			"wmv3" => VideoCodec.Wmv3,
 			_ => VideoCodec.Unknown
 		};
