@@ -325,7 +325,7 @@ public static class TimelineCompiler
         {
             // wipeInput is set whenever EntranceWipe is set, so the Value access here holds.
             graph.Add(new FilterChain(["[" + wipeInput!.Value.ToStringInvariant() + ":v]"],
-                [Filter.SetPts(TimeSpan.Zero, 1f, TimeSpan.Zero), Filter.Scale(canvas.Resolution.Width, canvas.Resolution.Height, "decrease"), Filter.SetSar(), Filter.Format("yuv420p"), Filter.Fps(rate), Filter.SetTb()],
+                [Filter.SetPts(TimeSpan.Zero, 1f, TimeSpan.Zero), Filter.Scale(canvas.Resolution.Width, canvas.Resolution.Height, "decrease"), new Filter("pad", $"{canvas.Resolution.Width.ToStringInvariant()}:{canvas.Resolution.Height.ToStringInvariant()}:(ow-iw)/2:(oh-ih)/2"), Filter.SetSar(), Filter.Format("yuv420p"), Filter.Fps(rate), Filter.SetTb()],
                 "[wipea]"));
             graph.Add(new FilterChain([baseVideo],
                 [Filter.Format("yuv420p"), Filter.Fps(rate), Filter.SetTb()],
@@ -1279,8 +1279,8 @@ public static class TimelineCompiler
     {
         WipeDirection.WipeLeftToRight => "wiperight",
         WipeDirection.WipeRightToLeft => "wipeleft",
-        WipeDirection.WipeUpToDown => "wipeup",
-        WipeDirection.WipeDownToUp => "wipedown",
+        WipeDirection.WipeUpToDown => "wipedown",
+        WipeDirection.WipeDownToUp => "wipeup",
         _ => throw new NotSupportedException($"Unsupported wipe direction: {direction}."),
     };
 
