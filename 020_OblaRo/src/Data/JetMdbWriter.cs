@@ -76,7 +76,8 @@ public class JetMdbWriter : IMdbWriter
             {
                 using var process = Process.Start(startInfo);
 
-                process!.WaitForExit();
+                await process!.StandardOutput.ReadToEndAsync();
+                process.WaitForExit();
 
                 // Exit code 1 is accepted as success here as well as 0; any other code is logged
                 // and rethrown.
