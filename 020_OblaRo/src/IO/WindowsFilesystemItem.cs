@@ -216,15 +216,15 @@ public class WindowsFilesystemItem : FilesystemItem<WindowsFilesystemItem>, IWpf
 				}
 			}
 			
-			// The loop ends when Next yields no item or cancellation is requested. A failure on
+			// The loop ends when Next fails, yields no item or cancellation is requested. A failure on
 			// one item is swallowed and enumeration goes on.
 			do
 			{
 				try
 				{
 					result = enumIdList.Next(1, out pIdl, out countFetched);
-					if (result != (int)0)
-						Marshal.ThrowExceptionForHR(result);
+					if (result < 0)
+						break;
 
 					if (countFetched != 1 || pIdl == IntPtr.Zero)
 						break;
