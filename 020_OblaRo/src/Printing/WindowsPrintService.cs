@@ -366,7 +366,7 @@ public class WindowsPrintService : ServiceBase, IWpfPrintService
 				float mediaLandscapeRatio = mediaSize.Aspect.Ratio / innerBounds.Aspect.Ratio;
 				float mediaPortraitRatio = mediaSize.Transpose().Aspect.Ratio / innerBounds.Aspect.Ratio;
 
-				if( mediaPortraitRatio < mediaLandscapeRatio )
+				if( Math.Abs( Math.Log( mediaPortraitRatio ) ) < Math.Abs( Math.Log( mediaLandscapeRatio ) ) )
 				{
 					// After a -90 turn the cell's width and height swap. Scaling by height/width
 					// makes the rotated image fit the original cell. For example, a 100 x 200 cell
@@ -555,21 +555,29 @@ public class WindowsPrintService : ServiceBase, IWpfPrintService
 		int pageNumber = 1;
 		// One extra share is reserved, so progress does not reach 100% until the job is sent.
 		float progressEach = 1f / ( pages.Count + 1 );
-		foreach( var page in pages )
+		try
 		{
-			status.Message = $"Preparing page {pageNumber:N0} of {pages.Count:N0}...";
-			status.PercentComplete = ( pageNumber - 1f ) / pages.Count;
+			foreach( var page in pages )
+			{
+				status.Message = $"Preparing page {pageNumber:N0} of {pages.Count:N0}...";
+				status.PercentComplete = ( pageNumber - 1f ) / pages.Count;
 
-			status.ThrowIfCancellationRequested();
+				status.ThrowIfCancellationRequested();
 
-			var page2 = new DrawingVisual();
-			await DrawPage( page, pageModel, page2, dpiScale, status.ToRange( progressEach ) );
-			collator.Write( page2 );
+				var page2 = new DrawingVisual();
+				await DrawPage( page, pageModel, page2, dpiScale, status.ToRange( progressEach ) );
+				collator.Write( page2 );
 
-			pageNumber++;
-			// A forced collection runs every tenth page to limit memory from large page visuals.
-			if( pageNumber % 10 == 9 )
-				GC.Collect();
+				pageNumber++;
+				// A forced collection runs every tenth page to limit memory from large page visuals.
+				if( pageNumber % 10 == 9 )
+					GC.Collect();
+			}
+		}
+		catch
+		{
+			collator.Cancel();
+			throw;
 		}
 
 		GC.Collect();
