@@ -95,7 +95,7 @@ public class MacNavigationService : NavigationService, IMacNavigationService
 
 	/// <summary>
 	/// The last focused matching view model wins; otherwise the first loaded window whose
-	/// DataContext matches is returned. The predicate only applies to the focus lookup, not to the
+	/// DataContext matches is returned. The predicate applies to both the focus lookup and the
 	/// window scan.
 	/// </summary>
 	public override async Task<TViewModel?> Find<TViewModel>(Func<TViewModel, bool>? predicate = null) where TViewModel : class
@@ -109,7 +109,7 @@ public class MacNavigationService : NavigationService, IMacNavigationService
 			IEnumerable<Window> loadedWindows = System.Windows.Application.Current.Windows.OfType<Window>();
 			foreach (Window window in loadedWindows)
 			{
-				if (window.DataContext is TViewModel viewModel)
+				if (window.DataContext is TViewModel viewModel && (predicate == null || predicate(viewModel)))
 				{
 					return viewModel;
 				}

@@ -120,7 +120,7 @@ public class WindowsNavigationService : NavigationService, IWindowsNavigationSer
 			// main dispatcher.
 			return System.Windows.Application.Current.Windows.OfType<Window>()
 				.Select(w => w.DataContext as TViewModel)
-				.FirstOrDefault(vm => vm != null);
+				.FirstOrDefault(vm => vm != null && (predicate == null || predicate(vm)));
 		});
 	}
 
