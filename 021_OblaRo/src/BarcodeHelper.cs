@@ -445,7 +445,7 @@ namespace OblaRo {
 				bool notANumber = !int.TryParse(split[i], out int number), tooManyPaths = list.Count == maxPathLevels;
 				if(notANumber || tooManyPaths) {
 					found = true;
-					list.Add(JoinBarcode(split.Take(i + 1)));
+					list.Add(JoinBarcode(split.Take(i + 1), int.MaxValue));
 					break;
 				} else {
 					// Numeric levels are reparsed, so "A.007" splits into ["A", "7"].
