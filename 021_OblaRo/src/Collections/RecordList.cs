@@ -193,7 +193,7 @@ public class RecordList<TRecord> : ObservableList<TRecord>, IRecordList<TRecord>
         GetPrimaryKeyFilterValues(filter, keys);
         results = keys.ToReadOnly();
 
-        return true;
+        return keys.Count > 0 || filter is not IRecordFilterList;
     }
 
     private static void GetPrimaryKeyFilterValues(IRecordFilter? filter, List<int> results)
