@@ -33,7 +33,7 @@ public class EraseContextualCommand : EraseCommandBase, IEraseContextualCommand
 
         // A contextual AnnotationDrawing is mapped to its Owner, so the whole annotation is erased
         // rather than the drawing alone.
-        var annotations = ReadOnlyArray.ToReadOnly(viewModel.ContextualContent.ReadOnly.Select(r => r is AnnotationDrawing adrawing ? adrawing.Owner : r as Annotation)) ?? ReadOnlyArray<Annotation>.Empty;
+        var annotations = ReadOnlyArray.ToReadOnly(viewModel.ContextualContent.ReadOnly.Select(r => r is AnnotationDrawing adrawing ? adrawing.Owner : r as Annotation).OfType<Annotation>()) ?? ReadOnlyArray<Annotation>.Empty;
 
         var changes = new List<CanvasChange>();
         var parents = new List<AnnotatedDrawing>();
