@@ -48,6 +48,7 @@ public class EraseSelectedCommand : EraseCommandBase, IEraseSelectedCommand
         
         var undoActions = new List<CanvasChange>();
         var changedParents = new List<AnnotatedDrawing>();
+        var erasedAnnotations = new List<Annotation>();
 
         foreach (var annotation in selectedAnnotations)
         {
@@ -58,6 +59,7 @@ public class EraseSelectedCommand : EraseCommandBase, IEraseSelectedCommand
             if (parent is not null)
             {
                 changedParents.Add(parent);
+                erasedAnnotations.Add(annotation);
                 undoActions.Add(CanvasChange.Create(null, annotation, parent));
                 parent.Children.Remove(annotation);
             }
@@ -65,7 +67,7 @@ public class EraseSelectedCommand : EraseCommandBase, IEraseSelectedCommand
 
         if (undoActions.Count == 1)
         {
-            viewModel?.AddUndoAction(selectedAnnotations[0], changedParents[0]);
+            viewModel?.AddUndoAction(erasedAnnotations[0], changedParents[0]);
         }
         else
         {
