@@ -100,11 +100,11 @@ public class CheckForUpdatesCommand : Command<CheckForUpdatesCommandParameter>, 
             CommandContext.Messenger.Notify("Cancelled update.");
             return CommandResult.Cancelled;
         }
-        else if (result == DialogResult.No && vm.SuppressSelectedAppUpdate)
+        else if (result == DialogResult.No)
         {
-            // Records the version once; a null version is not recorded.
+            // When suppression is ticked, records the version once; a null version is not recorded.
             var ver = update.Version;
-            if (ver is not null && !CommandContext.AppSettings.Updater.SuppressedUpdateVersions.Contains(ver))
+            if (vm.SuppressSelectedAppUpdate && ver is not null && !CommandContext.AppSettings.Updater.SuppressedUpdateVersions.Contains(ver))
             {
                 CommandContext.AppSettings.Updater.SuppressedUpdateVersions.Add(ver);
             }
