@@ -179,8 +179,8 @@ public abstract class BatchMediaCommandBase<T>(ICommandContext commandContext) :
             message.Expire();
         }
 
-        // Only annotation parents are de-duplicated, so a page reached both through its document
-        // and directly can appear twice.
+        // A page reached more than once (through its document, directly or through an annotation)
+        // is de-duplicated before the update.
         l2s.AddRange(records.OfType<IL2MediaWithFile>());
 
         var l3s = records.ToReadOnlyWhereOfType<IAnnotationRecord>();
@@ -191,7 +191,7 @@ public abstract class BatchMediaCommandBase<T>(ICommandContext commandContext) :
             l2s.AddRange(pages);
         }
 
-        await Update(l2s.AsReadOnlyArray(), param, caseContext, status);
+        await Update(l2s.DistinctByEquivalence().ToReadOnly(), param, caseContext, status);
 
         return CommandResult.Completed;
     }
