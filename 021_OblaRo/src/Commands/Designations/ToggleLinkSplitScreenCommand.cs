@@ -46,14 +46,14 @@ public class ToggleLinkSplitScreenCommand : PresentationViewModelCommandBase, IT
         }
 
         // Undo reapplies the state from before the toggle and redo the state after it, both
-        // through SetVideoVisibility on the captured canvas.
+        // through ToggleLinkedSplitScreen on the captured canvas.
         viewModel.UndoService.AddAction(() =>
         {
-            canvas.SetVideoVisibility(change.PreviousValue);
+            canvas.ToggleLinkedSplitScreen();
         },
         () =>
         {
-            canvas.SetVideoVisibility(change.Value);
+            canvas.ToggleLinkedSplitScreen();
         },
         new UserAction(change.Value ? "Set link split-screen" : "Unset link split-screen"));
 
