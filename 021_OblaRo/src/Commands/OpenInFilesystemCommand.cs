@@ -100,6 +100,7 @@ public class OpenInFilesystemCommand : Command<object>, IOpenInFilesystemCommand
             CommandContext.FileManager.IsFolder(path) is false)
         {
             var pathFolder = Path.GetDirectoryName(path);
+            path = pathFolder;
             return CommandContext.FileManager.IsFolder(pathFolder);
         }
 
