@@ -89,7 +89,7 @@ namespace OblaRo.Commands.Playback
             // A parameter that is itself the focused canvas is used as it is.
             if (lastFocused == viewModel)
             {
-                return ((ITimelineSource)viewModel.Content).Timeline;
+                return (viewModel.Content as ITimelineSource)?.Timeline;
             }
             else if (lastFocused is IDesignationEditorViewModel)
             {
