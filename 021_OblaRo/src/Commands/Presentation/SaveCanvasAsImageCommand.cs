@@ -92,15 +92,20 @@ namespace OblaRo.Commands.Presentation
                 // below, so they load with it in effect.
                 this.CommandContext.AppSettings.Presentation.MinVerticalResolution = rez;
 
-                await Task.Delay(500);
+                try
+                {
+                    await Task.Delay(500);
 
-                // All media drawings load at once, and the save waits for every one. The status
-                // token cancels them.
-                await Task.WhenAll(media.Select(m => m.LoadSource(viewModel.PresentationContext, status.CancellationToken)));
+                    // All media drawings load at once, and the save waits for every one. The status
+                    // token cancels them.
+                    await Task.WhenAll(media.Select(m => m.LoadSource(viewModel.PresentationContext, status.CancellationToken)));
 
-                await renderer.SaveToFile(path, rez);
-
-                this.CommandContext.AppSettings.Presentation.MinVerticalResolution  = originalRez;
+                    await renderer.SaveToFile(path, rez);
+                }
+                finally
+                {
+                    this.CommandContext.AppSettings.Presentation.MinVerticalResolution  = originalRez;
+                }
             }
 
             // The notice wording depends on whether this view model is the same instance as the
