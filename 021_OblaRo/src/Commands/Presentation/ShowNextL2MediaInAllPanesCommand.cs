@@ -85,6 +85,11 @@ public class ShowNextL2MediaInAllPanesCommand : PresentationViewModelCommandBase
                         newMedia.Add(nextSibling as IMediaRecord ?? record);
                         hasMatch = true;
                         break;
+
+                    case not null:
+                        // Any other pane with a record keeps it, so positions stay aligned.
+                        newMedia.Add(record);
+                        break;
                 }
             }
         }
