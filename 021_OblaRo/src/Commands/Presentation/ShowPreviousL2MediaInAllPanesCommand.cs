@@ -61,8 +61,11 @@ public class ShowPreviousL2MediaInAllPanesCommand : PresentationViewModelCommand
 		bool advanced = false;
 		foreach (MediaPane pane in panes) {
 			IMediaRecord? record = pane.ActiveMedia?.RecordSet.MediaRecord;
-			// Panes without L2 media add no entry to the records list.
-			if (record?.FindL2Media() is not { } l2) continue;
+			// Panes with media but without L2 media keep their current record.
+			if (record?.FindL2Media() is not { } l2) {
+				if (record is not null) records.Add(record);
+				continue;
+			}
 			IChildRecord? previous = await caseContext.Repository.Read(r => l2.GetPreviousSibling(r));
 			// A pane whose previous sibling is missing or not media keeps its current record
 			// instead of being left out.
