@@ -383,9 +383,13 @@ public class RemapMediaFilesCommand : RecordCommandBase, IRemapMediaFilesCommand
   {
     List<IL2MediaWithFile> foundSiblings = [];
 
-    // The parent must be non-null here. Both callers reach this only when the filename is
+    // A record with no parent has no siblings. Both callers reach this only when the filename is
     // unchanged.
-    var parent = record.Parent!;
+    var parent = record.Parent;
+    if (parent == null)
+    {
+      return foundSiblings;
+    }
     await parent.LoadChildren(caseContext.Repository, default);
 
     var siblings = parent.Children
