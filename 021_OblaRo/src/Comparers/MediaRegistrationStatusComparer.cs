@@ -18,13 +18,13 @@ public class MediaRegistrationStatusComparer : System.Collections.IComparer
         var lvX = x as MediaRegistration;
         var lvY = y as MediaRegistration;
 
-        // Accepts either a registration or a boxed status; here priority comes from the status
-        // alone, ignoring selection.
+        // Accepts either a registration or a boxed status; a registration is ranked as in the
+        // typed overload, including selection.
         var statusX = x as MediaRegistrationStatus? ?? lvX?.Status;
         var statusY = y as MediaRegistrationStatus? ?? lvY?.Status;
 
-        var xPriority = GetPriority(statusX);
-        var yPriority = GetPriority(statusY);
+        var xPriority = lvX != null ? GetPriority(lvX) : GetPriority(statusX);
+        var yPriority = lvY != null ? GetPriority(lvY) : GetPriority(statusY);
 
         if (xPriority == yPriority)
         {
