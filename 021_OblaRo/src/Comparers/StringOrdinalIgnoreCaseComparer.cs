@@ -25,10 +25,10 @@ public class StringOrdinalIgnoreCaseComparer : IComparer<string>, IEqualityCompa
     }
 
     /// <summary>
-    /// Null hashes to -1; all other values hash by their lower-cased text.
+    /// Null hashes to -1; all other values hash by their text under an ordinal ignore-case comparison.
     /// </summary>
     public int GetHashCode(string obj)
     {
-        return obj?.ToLower().GetHashCode() ?? -1;
+        return obj == null ? -1 : StringComparer.OrdinalIgnoreCase.GetHashCode(obj);
     }
 }
