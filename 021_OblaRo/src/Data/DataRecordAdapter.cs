@@ -53,17 +53,17 @@ public class DataRecordAdapter : IDataRecordAdapter
 
     public void Clear()
     {
-        new InvalidOperationException();
+        throw new InvalidOperationException();
     }
 
     public void Remove(string name)
     {
-        new InvalidOperationException();
+        throw new InvalidOperationException();
     }
 
     public void Set(string name, object value)
     {
-        new InvalidOperationException();
+        throw new InvalidOperationException();
     }
 
     public bool TryGet(Type type, string name, out object value)
