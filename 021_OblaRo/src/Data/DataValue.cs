@@ -309,7 +309,9 @@ namespace OblaRo.Data
             // The item type is found by interface name. A type that implements IEnumerable only
             // non-generically gets false. A type with more than one IEnumerable<T> makes
             // GetInterface throw an AmbiguousMatchException.
-            var itemType = type.GetInterface("IEnumerable`1")?.GetGenericArguments()[0];
+            var itemType = (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(IEnumerable<>)
+                ? type
+                : type.GetInterface("IEnumerable`1"))?.GetGenericArguments()[0];
             if (itemType == null)
             {
                 return false;
