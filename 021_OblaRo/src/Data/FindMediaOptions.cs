@@ -47,6 +47,6 @@ namespace OblaRo.Data
         /// MaxCount 10 with three exact and two partial matches leaves 5. Without a Range this is
         /// int.MaxValue minus matches.
         /// </summary>
-        public int RemainingMatchCapacity => (Range?.MaxCount ?? int.MaxValue) - MatchCount;
+        public int RemainingMatchCapacity => (Range?.MaxCount is { } maxCount && maxCount >= 0 ? maxCount : int.MaxValue) - MatchCount;
     }
 }
