@@ -3,8 +3,7 @@ using OblaRo.Models;
 namespace OblaRo.Data;
 
 /// <summary>
-/// Tests the Flags field of L1 media. With hasFlag false the match is inverted, and the expression
-/// uses "&lt;&gt;" instead of "=".
+/// Tests the Flags field of L1 media for the flag's bit. With hasFlag false the match is inverted.
 /// </summary>
 public class L1FlagFilter(L1Flags flag, bool hasFlag = true) : IRecordFilter
 {
@@ -22,14 +21,14 @@ public class L1FlagFilter(L1Flags flag, bool hasFlag = true) : IRecordFilter
 
     public virtual bool IsValidForSource(IRecordSource source)
     {
-        return source.GetType().GetGenericTypeDefinition() == typeof(L1MediaSource<>);
+        return source.GetType().IsGenericType && source.GetType().GetGenericTypeDefinition() == typeof(L1MediaSource<>);
     }
 
     public bool TryGetRecordValue(IRecord record, out bool recordValue)
     {
         if (record is IL1Media media)
         {
-            recordValue = media.Flags == Flag;
+            recordValue = (media.Flags & Flag) == Flag;
             return true;
         }
 
@@ -40,9 +39,9 @@ public class L1FlagFilter(L1Flags flag, bool hasFlag = true) : IRecordFilter
     /// <inheritdoc />
     public string ToDataExpression(IDataExpressionProvider exp)
     {
-        // The flag's integer value goes straight into the text. For example, flag value 4 with
-        // HasFlag false gives "Flags<>4".
-        return $"Flags{(HasFlag ? "=" : "<>")}{(int)Flag}";
+        // Tests the flag's bit alone, as TryGetRecordValue does. For example, flag value 4 with
+        // HasFlag false gives "(Flags & 4)=0".
+        return exp.FilterNumericBitFlag("Flags", (int)Flag, HasFlag);
     }
 
     public bool ExcludesAllRecords => false;
