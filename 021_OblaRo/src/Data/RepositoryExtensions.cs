@@ -522,6 +522,8 @@ public static class RepositoryExtensions
                 await repo.Save(parent);
 
                 inserted.Add(nb);
+
+                insertIndex++;
             }
             else if (m is Notebook n && n.Attachment == null)
             {
@@ -530,11 +532,11 @@ public static class RepositoryExtensions
                 var clones = await repo.InsertClones([n], parent, insertIndex);
 
                 inserted.AddRange(clones);
-            }
 
-            // insertIndex advances once per content item, so new notebooks follow the order of
-            // content.
-            insertIndex++;
+                // insertIndex advances by the notebooks each content item adds, so new notebooks
+                // follow the order of content.
+                insertIndex += clones.Count;
+            }
         }
 
         return inserted.AsReadOnlyArray();
