@@ -202,7 +202,7 @@ public abstract class SqlExpressionProvider : IDataExpressionProvider
 
         // COLLATE NOCASE keeps the IN form case-insensitive for ASCII, like the LIKE form used for
         // one or two values.
-        var sb = values.Select(v => v is null ? Null() : Quote(EscapeQuote(v.ToLower())));
+        var sb = values.Select(v => v is null ? Null() : Quote(EscapeQuote(v.ToLowerInvariant())));
         return fieldName + " COLLATE NOCASE IN (" + sb.Join(",") + ")";
     }
 
@@ -261,8 +261,9 @@ public abstract class SqlExpressionProvider : IDataExpressionProvider
     private static string EscapeLike(string value, out string escapeExpr)
     {
         // Backslash is the escape character. The ESCAPE clause is added only when escaping
-        // lengthened the text, meaning a wildcard was present.
+        // lengthened the text, meaning a wildcard was present; a backslash is escaped only then.
         var interim = value
+            .Replace("\\", value.IndexOfAny(['_', '%']) >= 0 ? "\\\\" : "\\")
             .Replace("_", "\\_")
             .Replace("%", "\\%");
 
