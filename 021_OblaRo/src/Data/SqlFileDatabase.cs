@@ -14,7 +14,8 @@ public abstract class SqlFileDatabase : FileDatabase
 	/// <summary>
 	/// Record keys deleted through Delete in this instance, kept sorted and guarded by SyncLock.
 	/// Select and SelectAsync skip records whose key is listed here. Keys are added before the SQL
-	/// delete runs, and nothing in this class removes them.
+	/// delete runs, and are removed again if the SQL delete throws or its transaction ends
+	/// without a commit.
 	/// </summary>
 	private readonly List<RecordKey> _deleted = [];
 
@@ -516,6 +517,10 @@ public abstract class SqlFileDatabase : FileDatabase
 			_deleted.Sort();
 		}
 
+		// A transaction that ends without a commit rolls the delete back, so the rows are back.
+		if (transaction is Transaction tx)
+			tx.Ended += () => { if (!tx.IsAnyCommitted) RemoveDeleted(deletedKeys); };
+
 		using (var cmd = txn.CreateCommand())
 		{
 			// Convert keys to ranges and delete accordingly
@@ -536,6 +541,11 @@ public abstract class SqlFileDatabase : FileDatabase
 					cmd.ExecuteNonQuery();
 					success = 1;
 					return;
+				}
+				catch
+				{
+					RemoveDeleted(deletedKeys);
+					throw;
 				}
 				finally
 				{
@@ -560,9 +570,27 @@ public abstract class SqlFileDatabase : FileDatabase
 				}
 				return;
 			}
+			catch
+			{
+				RemoveDeleted(deletedKeys);
+				throw;
+			}
 			finally
 			{
 				LogPerformance(cmd, start2, success2.Of(batchCount));
+			}
+		}
+	}
+
+	private void RemoveDeleted(IEnumerable<RecordKey> keys)
+	{
+		using (TimedLocker.Lock(SyncLock, false))
+		{
+			foreach (var key in keys)
+			{
+				var index = _deleted.BinarySearch(key);
+				if (index >= 0)
+					_deleted.RemoveAt(index);
 			}
 		}
 	}

@@ -200,8 +200,14 @@ public sealed class Transaction : Disposable, ITransaction, IDisposable, IWorkSc
             _transaction = null;
             _connection?.Dispose();
             _ = DateTime.Now - _startTime;
+            Ended?.Invoke();
         }
     }
+
+    /// <summary>
+    /// Raised on dispose, after the database transaction was committed or rolled back.
+    /// </summary>
+    internal event Action Ended;
 
     // ITransaction
     public bool IsWriteable { get; }
