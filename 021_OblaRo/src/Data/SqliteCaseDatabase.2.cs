@@ -189,19 +189,26 @@ WHERE limits.HighlighterId IN({string.Join(",", batch)})
         try
         {
             var result = new List<DesignationSummary>();
+            var clauses = new List<string>();
 
             foreach (var group in scriptOrSceneIds.Batch(MaxInArgumentCount))
             {
                 // A batch for which no where clause can be built is skipped.
-                if (!TryGetWhereClauseForScriptOrScene("l1Id", "AutoId", group, out var where))
+                if (!TryGetWhereClauseForScriptOrScene("l1Id", "AutoId", group, out var clause))
                 {
                     continue;
                 }
 
+                clauses.Add($"({clause})");
+            }
+
+            if (clauses.Count > 0)
+            {
+                var where = string.Join(" OR ", clauses);
+
                 // SourceId is padded with '.0.0.0' so that missing fields parse as 0. "5" reads as
-                // third field 0, while "5.12.40" still reads 40. Each batch is grouped on its own,
-                // so a highlighter found in two batches yields two summaries rather than one
-                // merged total.
+                // third field 0, while "5.12.40" still reads 40. The where clauses of all batches
+                // are joined into one statement, so each highlighter yields one merged total.
                 var sql = $"""
  SELECT
    HighlighterId, count(1), sum(Stop - Start) Duration

@@ -259,13 +259,22 @@ namespace OblaRo.Data
       var duration = TimeSpan.Zero;
       var durations = new List<double>();
 
+      var clauses = new List<string>();
+
       foreach (var elements in scriptOrSceneIds.Batch(MaxInArgumentCount))
       {
         // A batch that yields no where clause adds nothing to the total.
-        if (!TryGetWhereClauseForScriptOrScene("l1Id", "AutoId", elements, out var ssWhere))
+        if (TryGetWhereClauseForScriptOrScene("l1Id", "AutoId", elements, out var clause))
         {
-          continue;
+          clauses.Add($"({clause})");
         }
+      }
+
+      // The where clauses of all batches are joined into one statement, so a limit that two
+      // batches share is summed once.
+      if (clauses.Count > 0)
+      {
+        var ssWhere = string.Join(" OR ", clauses);
 
         // Arguments
         // ssWhere - result from TryGetWhereClauseForScriptOrScene.
