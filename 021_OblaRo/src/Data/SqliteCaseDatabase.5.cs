@@ -594,8 +594,8 @@ public partial class SqliteCaseDatabase : SqliteDatabase, ISqliteCaseDatabase
                  """);
         }
 
-        // Replace unique branches with legacy placeholder if empty (when only has an id filter)
-        IEnumerable<(string, string?, string?, string?)> effectiveBranches = branches.Count > 0
+        // Replace unique branches with legacy placeholder if empty and no id select was added
+        IEnumerable<(string, string?, string?, string?)> effectiveBranches = branches.Count > 0 || needleSearchWhere != String.Empty
             ? branches
             : [(String.Empty, null, null, null)];
 
