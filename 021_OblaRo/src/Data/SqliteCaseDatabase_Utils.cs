@@ -483,6 +483,7 @@ FROM {SearchLogTable} ORDER BY Seq");
             }
             catch(Exception e)
             {
+              HandleBusy(e);
               issues.Add(e.Message);
               if(!silent)
                 status.Message = e.Message;
@@ -547,6 +548,7 @@ FROM {SearchLogTable} ORDER BY Seq");
                 }
                 catch(Exception e)
                 {
+                  HandleBusy(e);
                   tissues.Add(e.Message);
                   tpassed = false;
                   if(!silent)
@@ -563,6 +565,7 @@ FROM {SearchLogTable} ORDER BY Seq");
                 }
                 catch(Exception e)
                 {
+                  HandleBusy(e);
                   tissues.Add(e.Message);
                   tpassed = false;
                   if(!silent)
