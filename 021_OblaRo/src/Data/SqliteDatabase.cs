@@ -1,5 +1,6 @@
 using System.Data;
 using System.Diagnostics;
+using System.Runtime.CompilerServices;
 using Microsoft.Data.Sqlite;
 using OblaRo.Collections;
 using OblaRo.Extensions;
@@ -157,12 +158,35 @@ public class SqliteDatabase : SqlFileDatabase, ISqliteDatabase
 	{
 		try
 		{
-			return base.SelectAsync(txn, source, range, status);
+			return WrapSelectAsync(txn, source, base.SelectAsync(txn, source, range, status));
 		}
 		catch (Exception ex)
 		{
 			HandleError(ex, source, txn.IsRetryAllowed, false);
 			throw;
+		}
+	}
+
+	private async IAsyncEnumerable<IRecord> WrapSelectAsync(ITransaction txn, IRecordSource source, IAsyncEnumerable<IRecord> records, [EnumeratorCancellation] CancellationToken token = default)
+	{
+		await using var e = records.GetAsyncEnumerator(token);
+		while (true)
+		{
+			bool hasNext;
+			try
+			{
+				hasNext = await e.MoveNextAsync();
+			}
+			catch (Exception ex)
+			{
+				HandleError(ex, source, txn.IsRetryAllowed, false);
+				throw;
+			}
+
+			if (hasNext == false)
+				yield break;
+
+			yield return e.Current;
 		}
 	}
 
@@ -609,8 +633,8 @@ public class SqliteDatabase : SqlFileDatabase, ISqliteDatabase
 
 			// Standard output is drained and discarded. Standard error is kept as the failure
 			// message.
-			stdout.ReadToEnd();
-			error = stderr.ReadToEnd();
+			_ = stdout.ReadToEndAsync();
+			var errorTask = stderr.ReadToEndAsync();
 
 			// Cancellation is checked once per second and kills the pipeline.
 			while (p.WaitForExit(1000) == false)
@@ -618,6 +642,9 @@ public class SqliteDatabase : SqlFileDatabase, ISqliteDatabase
 				if (status.CancellationToken.IsCancellationRequested)
 					p.Kill();
 			}
+
+			if (status.CancellationToken.IsCancellationRequested == false)
+				error = errorTask.GetAwaiter().GetResult();
 		}
 		finally
 		{
