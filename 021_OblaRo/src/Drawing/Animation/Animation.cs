@@ -12,6 +12,10 @@ namespace OblaRo.Drawing.Animation
 
         protected Animation()
         {
+            // Subscribed here, not through BindTimeline: that is virtual and skips the default,
+            // still empty timeline.
+            _timeline.PositionChanged += Timeline_PositionChanged;
+            _timeline.EndCueRange += Timeline_EndCueRange;
         }
         
         public event EventHandler<ValueChangeEventArgs<TimeSpan>> TimelinePositionChanged;
