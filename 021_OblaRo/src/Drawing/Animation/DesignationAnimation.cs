@@ -188,8 +188,8 @@ public class DesignationAnimation: MediaAnimation, IDesignationAnimation
             
             LinkElement el = new LinkElement(offset, link, CanvasContext);
 
-            // As with the text elements, a reference is taken only for i == 0.
-            if (i == 0)
+            // As with the text elements, a reference is taken only on the first kept element.
+            if (linkEls.Count == 0)
             {
                 await el.AddReference();
             }
