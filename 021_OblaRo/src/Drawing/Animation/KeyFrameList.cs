@@ -55,7 +55,7 @@ public class KeyFrameList<TKeyFrame, TValue> : IndexedList<TKeyFrame>
             if (Count == 0)
                 return false;
             value = GetDefaultValue();
-            return true;
+            return value != null;
         }
 
         var current = values[i];
