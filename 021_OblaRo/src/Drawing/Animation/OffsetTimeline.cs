@@ -40,12 +40,12 @@ public class OffsetTimeline : TimelineProxy
 	{
 		// Scene times become source times by subtracting Offset. Example: offset −3s and Seek(1s)
 		// seeks the source to 4s.
-		return Source.Play(begin - Offset, end - Offset, seekToOnPause, seekToOnEnded, setCueRangeOnPause);
+		return Source.Play(begin - Offset, end - Offset, seekToOnPause - Offset, seekToOnEnded - Offset, setCueRangeOnPause?.Offset(Offset.Negate()));
 	}
 
 	public override Task<bool> Seek(TimeSpan offset, TimelineSeekOrigin origin = TimelineSeekOrigin.Begin)
 	{
-		return Source.Seek(offset - Offset, origin);
+		return Source.Seek(origin == TimelineSeekOrigin.Begin ? offset - Offset : offset, origin);
 	}
 
 	protected override void RaisePositionChanged(ValueChangeEventArgs<TimeSpan> e)
