@@ -41,7 +41,9 @@ namespace OblaRo.Drawing.Animation {
 
             // Re-applies the value at the current timeline position so the edited key frame takes
             // effect immediately.
-            OnPositionChanged(Timeline.Position);
+            if(Timeline is { } t) {
+                OnPositionChanged(t.Position);
+            }
 
             return true;
         }
