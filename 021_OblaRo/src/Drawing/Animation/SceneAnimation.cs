@@ -135,9 +135,16 @@ public class SceneAnimation : Animation {
 
             if(unloadTask is not null) {
                 await unloadTask;
+                // A failed unload leaves the scene in Error, and it is not retried here.
+                bool unloaded;
+                using (var l = TimedLocker.Lock(SyncLock)) {
+                    unloaded = _state != SceneState.Error;
+                }
                 // The retry goes through the switch again, in case another caller started loading
                 // first.
-                await Load(caseContext, token);
+                if(unloaded) {
+                    await Load(caseContext, token);
+                }
             } else {
                 token.ThrowIfCancellationRequested();
                 if(existingLoadTask is not null) {
