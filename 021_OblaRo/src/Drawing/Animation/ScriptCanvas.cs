@@ -985,7 +985,7 @@ public class ScriptCanvas : Canvas, IScriptCanvas
             }
             else
             {
-                videoCalm = new Extent(0, 0, 1 - calmHeight, yMax);
+                videoCalm = new Extent(0, 0, 1, yMax);
             }
         }
         if (isMediaVisible)
