@@ -175,7 +175,7 @@ namespace OblaRo.Drawing.Animation
         {
             if (rate.IsEquivalentToZero())
             {
-                await Pause();
+                return await Pause();
             }
 
             ContinuouslySeekInternal(rate);
@@ -512,8 +512,8 @@ namespace OblaRo.Drawing.Animation
                 CanPlay = !IsContinuouslySeeking;
             }
 
-            CanSeekForward = !isBegin && PlaybackState.IsInitialized;
-            CanSeekBackward = !isEnd && PlaybackState.IsInitialized;
+            CanSeekForward = !isEnd && PlaybackState.IsInitialized;
+            CanSeekBackward = !isBegin && PlaybackState.IsInitialized;
 
             return true;
         }
