@@ -327,12 +327,12 @@ public class CalloutAnnotation : AnnotatedAnnotation {
 		// Update effects
 		var effects = Effects.ReadOnly;
 		// Popup effects are the parent's effects minus overlay effects, followed by the callout's
-		// own. They are replaced only when the count differs.
+		// own. They are replaced only when the lists differ.
 		var source = Parent?.Effects.Where(e => e is not OverlayEffect).ToReadOnly() ?? ReadOnlyArray<Effect>.Empty;
 		var currentEffects = ReadOnlyArray.Create(source, effects);
 		var readOnlyPopupEffects = Popup.Effects.ReadOnly;
 
-		if (currentEffects.Count != readOnlyPopupEffects.Count) {
+		if (currentEffects.Count != readOnlyPopupEffects.Count || !currentEffects.SequenceEqual(readOnlyPopupEffects)) {
 			Popup.Effects.SetItems(currentEffects);
 		}
 	}
