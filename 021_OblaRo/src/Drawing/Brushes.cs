@@ -233,7 +233,7 @@ public static class Brushes
 					BlendColor = y,
 					IsColorReadOnly = true,
 					Thickness = 10 * s,
-					Gap = 430,
+					Gap = 430 * s,
 					Offset = new Spatial.Vector((400 * s) / 792, 0)
 				},
 				new StripeElement()
