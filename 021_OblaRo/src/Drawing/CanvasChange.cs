@@ -147,7 +147,7 @@ public class DrawingListChange<TDrawing> : CanvasChange where TDrawing : CanvasD
       AddedAttachedState = DrawingState.Create(Added);
     }
 
-    // When nothing was removed, undo makes no transition here.
+    // When nothing was removed, undo only takes the added drawing out.
     if (Removed is not null && RemovedAttachedState is {} removedPriorState)
     {
       using var _ = Removed.HoldReference();
@@ -155,6 +155,10 @@ public class DrawingListChange<TDrawing> : CanvasChange where TDrawing : CanvasD
       Removed.Children.SetItems(removedPriorState.Children);
       // The arguments swap between undo and redo.
       await List.Transition(Added, Removed, Transition);
+    }
+    else if (Removed is null && Added is not null)
+    {
+      await List.Transition(Added, null, Transition);
     }
   }
 
@@ -171,6 +175,10 @@ public class DrawingListChange<TDrawing> : CanvasChange where TDrawing : CanvasD
       using var __ = await addedPriorState.Children.HoldMediaReference();
       Added.Children.SetItems(addedPriorState.Children);
       await List.Transition(Removed, Added, Transition);
+    }
+    else if (Added is null && Removed is not null)
+    {
+      await List.Transition(Removed, null, Transition);
     }
   }
 }
