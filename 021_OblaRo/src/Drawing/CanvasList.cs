@@ -775,10 +775,8 @@ namespace OblaRo.Drawing
 
 		protected void RefreshActiveMedia()
 		{
-			var oldPane = ActivePane;
 			var newPane = ActiveCanvas?.ActivePane;
 			var newMedia = newPane?.ActiveMedia;
-			var oldMedia = oldPane?.ActiveMedia;
 			var newSet = newMedia?.RecordSet ?? MediaRecordSet.Empty;
 
 			//Changing this property first because consumers of events from the properties
@@ -786,14 +784,15 @@ namespace OblaRo.Drawing
 			ActivePane = newPane;
 			ActiveRecordSet = newSet;
 
-			// The ActivePane setter above re-enters this method, and that nested call sees the new
-			// pane as both old and new. So the RecordChanged handler is moved exactly once, here,
-			// and never attached twice to the same media.
-			if (!ReferenceEquals(oldMedia, newMedia))
+			// The RecordChanged handler is moved from the media it was last attached to, so it
+			// follows a pane that swaps its own media and the re-entry from the ActivePane setter
+			// above never attaches it twice to the same media.
+			if (!ReferenceEquals(_subscribedMedia, newMedia))
 			{
-				if (oldMedia is not null)
-					oldMedia.RecordChanged -= HandleMediaRecordChanged;
+				if (_subscribedMedia is not null)
+					_subscribedMedia.RecordChanged -= HandleMediaRecordChanged;
 
+				_subscribedMedia = newMedia;
 				if (newMedia is not null)
 					newMedia.RecordChanged += HandleMediaRecordChanged;
 			}
@@ -924,5 +923,6 @@ namespace OblaRo.Drawing
 		private Canvas _activeCanvas;
 		private MediaPane _activePane;
 		private MediaRecordSet _activeRecordSet;
+		private MediaDrawing _subscribedMedia;
 	}
 }
