@@ -258,10 +258,10 @@ public abstract class DrawingChildListBase<TChild> : CanvasDrawing.DrawingChildL
                 if (to is not null)
                 {
                     Add(to);
-
-                    if (from is not null)
-                        Remove(from);
                 }
+
+                if (from is not null)
+                    Remove(from);
             }
 
             await task;
@@ -452,14 +452,13 @@ public abstract class DrawingChildListBase<TChild> : CanvasDrawing.DrawingChildL
 
     private void HandleItemDescendantMediaChanged(object? sender, EventArgs e)
     {
-        // Only the direct children are passed here, not the full Descendants list used in
-        // OnDescendantCollectionChanged.
-        RebuildDescendantMedia(ReadOnly);
+        // The full Descendants list is passed here, as in OnDescendantCollectionChanged.
+        RebuildDescendantMedia(Descendants);
     }
 
     private void HandleItemMediaChanged(object? sender, EventArgs e)
     {
-        RebuildDescendantMedia(ReadOnly);
+        RebuildDescendantMedia(Descendants);
     }
 
     private void HandleMediaStatusChanged(object? sender, ValueChangeEventArgs<MediaStatus> e)
