@@ -33,7 +33,7 @@ public abstract class TimedTransition : Transition
     /// </summary>
     public override bool IsEquivalent(object other, Tolerance tolerance)
     {
-        if (other is not TimedTransition otherTimedTransition)
+        if (!base.IsEquivalent(other, tolerance) || other is not TimedTransition otherTimedTransition)
         {
             return false;
         }
