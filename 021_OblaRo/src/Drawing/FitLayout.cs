@@ -42,11 +42,12 @@ namespace OblaRo.Drawing {
     /// The object to interpolate with.
     /// If null, no interpolation will take place.
     /// </param>
-    /// <returns>The interpolated object, or null if the final object was null.</returns>
+    /// <returns>The interpolated object, or this object if the final object was null.</returns>
     public override FitLayout Interpolate(float percent, FitLayout final) {
       // Fit and alignment cannot blend, so a mismatch returns this unchanged, as do percent <= 0
       // and equivalent layouts. Only the viewport's normalized bounds are interpolated.
       if (percent <= 0 ||
+          final == null ||
           IsEquivalent(final) ||
           HorizontalAlign != final.HorizontalAlign ||
           VerticalAlign != final.VerticalAlign ||
