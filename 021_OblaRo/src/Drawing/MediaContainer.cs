@@ -194,6 +194,10 @@ namespace OblaRo.Drawing
                         paneToKeep = activePanes.FirstOrDefault(
                             a => a.ActiveMedia is not null) ?? paneToKeep;
                     }
+                    paneToKeep ??= new MediaPane()
+                    {
+                        Layout = new FullLayout(),
+                    };
                     if (paneToKeep.Layout is not FullLayout)
                     {
                         IDataObject previous = paneToKeep.Layout.ToDataObject();
