@@ -242,9 +242,9 @@ public class MediaPaneList : DrawingChildList
         removePanes = ReadOnlyArray<MediaPane>.Empty;
 
         List<CanvasChange> results = [];
-        // The orientation comes from the last pane. If that pane has no split layout, nothing is
-        // rearranged.
-        var firstOrientation = panes.Select(r => r.Layout as SplitLayout).LastOrDefault()?.Orientation;
+        // The orientation comes from the last pane that has a split layout. If no pane has one,
+        // nothing is rearranged.
+        var firstOrientation = panes.Select(r => r.Layout as SplitLayout).LastOrDefault(l => l is not null)?.Orientation;
         if (!firstOrientation.HasValue)
         {
             return CanvasChange.None;
