@@ -215,7 +215,7 @@ public class ScriptActiveMediaElementChange : CanvasChange
     InitialVideoLayout = canvas.VideoLayout.ToDataObject();
     InitialTextVisibility = canvas.TextElementContainer.IsVisible;
     
-    return base.BeforeApplyInitial(content);
+    return base.BeforeApplyFinal(content);
   }
   
   protected override async Task OnApplyFinal(ICanvasList content)
