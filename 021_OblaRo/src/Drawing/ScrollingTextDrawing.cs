@@ -221,6 +221,7 @@ public class ScrollingTextDrawing : DrawingContainer, ITimelineTarget, IHasTimel
 
     private void UpdateParts()
     {
+        var ownsUpdate = false;
         try
         {
             var canvasContext = CanvasContext;
@@ -232,6 +233,7 @@ public class ScrollingTextDrawing : DrawingContainer, ITimelineTarget, IHasTimel
                 // returns without updating.
                 if (_isUpdatingParts) return;
                 _isUpdatingParts = true;
+                ownsUpdate = true;
             }
 
             using (TextContainer.Layout.BeginNotifySuspensionScope())
@@ -271,6 +273,10 @@ public class ScrollingTextDrawing : DrawingContainer, ITimelineTarget, IHasTimel
                     var size = new Size(textClippingContainerWidth, lineCountHeight);
                     EmphasizedTextClippingContainer.Mask = new Rectangle(extent);
                 }
+                else
+                {
+                    EmphasizedTextClippingContainer.IsVisible = false;
+                }
 
                 var extent1 = new Extent(0.0f, 0.0f, textClippingContainerWidth, lineCountHeight);
                 var size1 = new Size(textClippingContainerWidth, lineCountHeight);
@@ -299,7 +305,8 @@ public class ScrollingTextDrawing : DrawingContainer, ITimelineTarget, IHasTimel
         {
             using (TimedLocker.Lock(SyncLock))
             {
-                _isUpdatingParts = false;
+                if (ownsUpdate)
+                    _isUpdatingParts = false;
             }
         }
     }
@@ -447,8 +454,8 @@ public class ScrollingTextDrawing : DrawingContainer, ITimelineTarget, IHasTimel
             positionY += 64.0f;
         }
 
-        // With no range marked for key frames, one frame at zero is only appended to the existing
-        // frames. Replacing the frames through SetItems happens only when such a range exists.
+        // With no range marked for key frames, the frames are replaced by one frame at zero.
+        // Otherwise the frames are replaced through SetItems after they are built.
         var any = firstRange != null;
         List<AnimatablePropertyKeyFrame<PositionedLayout, IBoxed<float>>> temp1 = null;
 
@@ -462,7 +469,10 @@ public class ScrollingTextDrawing : DrawingContainer, ITimelineTarget, IHasTimel
         }
         else
         {
-            ScrollAnimation.AddKeyFrame(positionY.Box(), TimeSpan.Zero);
+            ScrollAnimation.KeyFrames.SetItems(new List<AnimatablePropertyKeyFrame<PositionedLayout, IBoxed<float>>>
+            {
+                ScrollAnimation.CreateKeyFrame(positionY.Box(), TimeSpan.Zero)
+            }.AsReadOnlyArray());
         }
 
         var totalHeight = 0.0f;
