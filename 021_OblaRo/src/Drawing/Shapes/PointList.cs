@@ -517,7 +517,7 @@ public class PointList : ObservableList<Point>, ICanBeEmpty, ICanTransform<Point
             }
         }
 
-        if (tolerance.AreWithinTolerance(0f, maxDistance) && index != 0)
+        if (!tolerance.AreWithinTolerance(0f, maxDistance) && index != 0)
         {
             pointIndexsToKeep.Add(index);
             DouglasPeuckerReduction(points, firstPoint, index, tolerance, ref pointIndexsToKeep);
