@@ -57,7 +57,7 @@ public class Polygon : FreeformShape<Polygon>
         work.Remove(start);
         var previousAngle = 0f;
 
-        do
+        while (work.Count != 0)
         {
             float curX = convexHull[^1].X;
             float curY = convexHull[^1].Y;
@@ -88,7 +88,7 @@ public class Polygon : FreeformShape<Polygon>
             convexHull.Add(start);
             work.Remove(start);
             previousAngle = minAngle;
-        } while (work.Count != 0);
+        }
 
         return new Polygon(convexHull);
     }
