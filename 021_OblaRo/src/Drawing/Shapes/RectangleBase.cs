@@ -78,7 +78,7 @@ namespace OblaRo.Drawing.Shapes
                 if (strokeThickness > 0 && strokeStyle == StrokeJointStyle.Round)
                 {
                     // If it is rounded, we need x/y corner rounding to get the rest of the intermediate points between top/left, top/right, etc.
-                    return new Rectangle(bounds) { CornerRadius = new(halfThickness) }.ToFlattened(0, StrokeJointStyle.Angled, sectionSegments);
+                    return new Rectangle(bounds) { CornerRadius = new(halfThickness) }.ToFlattened(0, StrokeJointStyle.Angled, roundedShapeSegments);
                 }
 
                 return new(bounds.Points);
