@@ -131,13 +131,13 @@ public abstract class RectangularShape : Shape, IBounded
             amount = new Thickness(amount.Left, h * ratio, amount.Right, h * (1 - ratio));
         }
 
-        Vector a = new(amount.Top, amount.Left);
+        Vector a = new(amount.Left, amount.Top);
         if (!Translate(ref a, null))
             return false;
 
         amount = new Thickness(a.X, a.Y, amount.Right, amount.Bottom);
-        Width -= amount.Right;
-        Height -= amount.Bottom;
+        Width -= amount.Left + amount.Right;
+        Height -= amount.Top + amount.Bottom;
         return true;
     }
 
