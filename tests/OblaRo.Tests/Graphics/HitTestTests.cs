@@ -37,6 +37,19 @@ public class HitTestTests
     }
 
     [Fact]
+    public void AnOverlayFillingAFittedPictureIsHitWhereThePictureIs()
+    {
+        var overlay = Node(Layout.Inherited.Instance);
+        var picture = Node(new Layout.Fit { ScaleMode = ScaleMode.Proportional, HorizontalAlign = HorizontalAlign.Center, VerticalAlign = VerticalAlign.Middle },
+            new Geometry.Rectangle(new Extent(100, 100, 200, 100)), children: [overlay]);
+        var frame = Compose(Root(picture));
+        var toSurface = frame.GetLayout(picture.Id).SurfaceTransform;
+
+        // The picture's geometry starts at (100, 100); the overlay covers it, not the picture's origin.
+        Assert.Same(overlay, frame.HitTest(toSurface.Transform(new Point(250, 175))));
+    }
+
+    [Fact]
     public void TheInsetBandReachesChromeOnly()
     {
         var content = Node(Layout.Inherited.Instance);
