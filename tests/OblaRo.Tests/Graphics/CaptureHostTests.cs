@@ -7,6 +7,8 @@ using OblaRo.Media;
 using OblaRo.Spatial;
 using OblaRo.Threading;
 
+using static OblaRo.Tests.Graphics.SceneFrames;
+
 namespace OblaRo.Tests.Graphics;
 
 public class CaptureHostTests
@@ -106,5 +108,31 @@ public class CaptureHostTests
         Assert.Equal(240, bounds.Left, 0.5f);
         Assert.Equal(1440, bounds.Width, 0.5f);
         Assert.Equal(1080, bounds.Height, 0.5f);
+    }
+
+    /// <summary>The program's capture host, drawing with Skia into memory in place of its OpenGL device.</summary>
+    sealed class SkiaHost(IBindingContext bindings)
+        : CaptureCompositionHost<ISkiaFrameContext>(() => new SkiaRenderTarget { IsCapture = true },
+            new SkiaRenderer(SynchronousDispatcher.Default), new NonInteractiveController(), bindings);
+
+    /// <summary>
+    /// A shape whose stroke has a thickness but no brush, and no fill, draws nothing, beside a
+    /// white shape that draws.
+    /// </summary>
+    [Fact]
+    public async Task CapturingAShapeWithAnEmptyStrokeAndNoFillDrawsNothingOfIt()
+    {
+        var page = Node(new Layout.Anchored(new Extent(0, 0, 1, 1)), new Geometry.Rectangle(new Extent(100, 100, 400, 300)));
+        var outline = Node(new Layout.Anchored(new Extent(0, 0, 1, 1)), new Geometry.Rectangle(new Extent(600, 100, 400, 300)),
+            new Style { Stroke = new Stroke(Brush.Empty.Instance, 8) });
+        await using var bindings = new BindingContext(new SessionRegistry(new MediaContext()));
+        using var host = new SkiaHost(bindings);
+
+        host.Attach(new OblaRo.Graphics.Composition.Composition { Root = SceneFrames.Root(page, outline) });
+        using var raster = await host.Capture(RasterEncoding.Png);
+
+        using var bitmap = SkiaSharp.SKBitmap.Decode(raster.Stream);
+        Assert.Contains(bitmap.Pixels, p => p == SkiaSharp.SKColors.White);
+        Assert.DoesNotContain(bitmap.Pixels, p => p.Alpha > 0 && p.Red < 200);
     }
 }

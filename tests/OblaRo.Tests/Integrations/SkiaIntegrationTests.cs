@@ -192,6 +192,25 @@ public sealed class SkiaIntegrationTests : IDisposable
         Assert.Equal("text", Assert.Single(result.Dropped).Element);
     }
 
+    /// <summary>A group at opacity 0 hides its shapes, whatever their own opacity, so they are left out of the stamp.</summary>
+    [Fact]
+    public void LeavesTheShapesOfATransparentGroupOutOfAStamp()
+    {
+        var importer = Build().Resolve<IStampImporter>();
+
+        var result = importer.Import("""
+            <svg xmlns="http://www.w3.org/2000/svg" viewBox="0 0 400 200">
+              <rect x="0" y="0" width="200" height="200" fill="black"/>
+              <g opacity="0"><rect x="200" y="0" width="200" height="100" fill="black"/></g>
+            </svg>
+            """);
+
+        Assert.True(result.Succeeded, result.Error);
+        Assert.Equal(1, result.ShapesKept);
+        // Only the square is left, scaled into the stamp's box.
+        Assert.Equal(result.Path!.Bounds.Width, result.Path.Bounds.Height, 1f);
+    }
+
     /// <summary>A file that is no SVG, or SVG with nothing to fill, fails with a reason and no path.</summary>
     [Fact]
     public void RefusesFilesThatHoldNoStamp()
@@ -288,6 +307,45 @@ public sealed class SkiaIntegrationTests : IDisposable
         await Assert.ThrowsAsync<OperationCanceledException>(() =>
             closed.Resolve<IPdfPrinter>().Print(session, 0, Path.Combine(_folder, "closed.pdf"), new ExecutionStatus()));
         Assert.False(File.Exists(Path.Combine(_folder, "closed.pdf")));
+    }
+
+    /// <summary>
+    /// With auto-rotate on, an image is turned a quarter only where that fits it to its cell
+    /// better: on the landscape 1 x 1 template, wide images stay upright and a tall one is turned.
+    /// </summary>
+    [Fact]
+    public async Task AutoRotateTurnsOnlyImagesThatFitTheirCellBetterTurned()
+    {
+        var settings = new PrintSettings();
+        settings.SetDefaults();
+        settings.Template = new PrintTemplate(PageOrientation.Landscape, 1, 1);
+        settings.AutoRotate = true;
+        var session = Fake.Of<IPrintSession>(("Settings", _ => settings));
+        var record = Fake.Of<IMediaRecord>(("Barcode", _ => "DOC-001"), ("Name", _ => "Exhibit 1"));
+        var pages = new[] { new PrintJobPage([record], 1, 0, Fake.Of<IPrintJob>()) }.AsReadOnlyArray();
+        var openCase = Fake.Of<ICaseContext>(("CaseName", _ => "Smith v. Jones"));
+
+        async Task<double> Rotation(int width, int height)
+        {
+            var image = File.ReadAllBytes(CreateImage($"{width}x{height}.png", width, height, SKColors.Green));
+            var rasterizer = Fake.Of<IMediaContentRasterizer>(("RenderRecord", _ => Task.FromResult<Raster?>(
+                new Raster { Stream = new MemoryStream(image), Encoding = RasterEncoding.Png, Resolution = new SizeI(width, height) })));
+            using var container = Build(b =>
+            {
+                b.RegisterInstance(Context(openCase));
+                b.RegisterInstance(Fake.Of<IPrintContext>(("GetPageInfo", _ => pages)));
+                b.RegisterInstance(rasterizer);
+            });
+            var pdf = Path.Combine(_folder, $"{width}x{height}.pdf");
+            await container.Resolve<IPdfPrinter>().Print(session, 0, pdf, new ExecutionStatus());
+            using var document = PdfDocument.Open(pdf);
+            return Assert.Single(document.GetPage(1).GetImages()).Bounds.Rotation;
+        }
+
+        // 4:3 matches the cell's shape; 3:1 is wider still, and turned it would fit far smaller.
+        Assert.Equal(0, await Rotation(400, 300), 1);
+        Assert.Equal(0, await Rotation(300, 100), 1);
+        Assert.NotEqual(0, await Rotation(100, 300), 1);
     }
 
     /// <summary>
