@@ -146,6 +146,34 @@ public sealed class FFmpegTests : IDisposable
         FFmpeg($"-i \"{output}\" -f null -");
     }
 
+    [Fact]
+    public async Task AnEntranceWipeFromAPictureOfAnotherAspectWipesDownOntoTheCanvas()
+    {
+        // A red picture wider than the canvas, so it is fitted with bands above and below.
+        var picture = Path.Combine(_folder, "last.png");
+        FFmpeg($"-f lavfi -i color=c=red:s=320x200 -frames:v 1 \"{picture}\"");
+        var profile = EncodingProfile.Default with { Resolution = new SizeI(320, 240) };
+        var timeline = new Timeline
+        {
+            Canvas = new RenderCanvas(profile.Resolution, profile.FrameRate),
+            Duration = TimeSpan.FromSeconds(1),
+            BackgroundRgb = 0x0000FF,
+            EntranceWipe = new TimelineWipe(picture, WipeDirection.Down, TimeSpan.FromSeconds(0.8)),
+        };
+        var output = Path.Combine(_folder, "wipe.mp4");
+
+        await Get<ITimelineRenderer>().Render(timeline, profile, output, ExecutionStatus.None);
+
+        // Halfway through, the edge going down has uncovered the blue canvas above and left the
+        // red picture below.
+        var frame = Path.Combine(_folder, "half.rgb");
+        FFmpeg($"-ss 0.4 -i \"{output}\" -frames:v 1 -f rawvideo -pix_fmt rgb24 \"{frame}\"");
+        var pixels = File.ReadAllBytes(frame);
+        byte[] Pixel(int x, int y) => pixels.AsSpan((y * 320 + x) * 3, 3).ToArray();
+        Assert.True(Pixel(160, 40) is [< 60, < 60, > 190], "top " + string.Join(",", Pixel(160, 40)));
+        Assert.True(Pixel(160, 200) is [> 190, < 60, < 60], "bottom " + string.Join(",", Pixel(160, 200)));
+    }
+
     /// <summary>A deposition segment whose file is the one given, where a case would find it in its folders.</summary>
     private sealed class SegmentFile(IDataContext data, string path) : DepositionSegment(data)
     {
