@@ -43,6 +43,13 @@ public class ValueTypesTests
     }
 
     [Fact]
+    public void ABarcodeWhoseFirstLevelHasManyPartsKeepsItWhole()
+    {
+        Assert.Equal(["Smith.v.Jones.Ex.A", "2"], BarcodeHelper.SplitBarcode("Smith.v.Jones.Ex.A.2"));
+        Assert.Equal("Smith.v.Jones.Ex.A", BarcodeHelper.ReduceBarcode("Smith.v.Jones.Ex.A.2", 1));
+    }
+
+    [Fact]
     public void ColorsReadTheHexFormsTheyWrite()
     {
         Assert.True(Color.TryParse("#FF8000", out var opaque));
