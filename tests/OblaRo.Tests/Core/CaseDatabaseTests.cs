@@ -123,6 +123,52 @@ public sealed class CaseDatabaseTests : IDisposable
     }
 
     [Fact]
+    public void ADeleteRolledBackLeavesItsRecordsToLaterReads()
+    {
+        var db = Open(NewCase("Delta"));
+        Insert(db, "P", "Q");
+        var source = _data.RecordSources.L1Media;
+        var keys = Select(db, source, RecordRange.Default).Select(r => r.PrimaryKey).ToArray().AsReadOnlyArray();
+
+        // The transaction ends without a commit, so the delete is rolled back.
+        using (var t = db.BeginTransaction())
+            db.Delete(t, source, keys);
+
+        Assert.Equal(["P", "Q"], Select(db, source, RecordRange.Default).Cast<IL1Media>().Select(d => d.Id));
+    }
+
+    [Fact]
+    public void FiltersFindRecordsByOneFlagAndByTextWithABackslash()
+    {
+        var db = Open(NewCase("Epsilon"));
+        using (var t = db.BeginTransaction())
+        {
+            db.Insert(t, _data.RecordSources.Documents, new IRecord[]
+            {
+                new Document(_data) { Id = "H", Flags = L1Flags.IsHidden | L1Flags.IsFileShared },
+                new Document(_data) { Id = "S", Flags = L1Flags.IsFileShared },
+            }.AsReadOnlyArray());
+            db.Insert(t, _data.RecordSources.Notebooks, new IRecord[]
+            {
+                new Notebook(_data) { Name = @"Trial\Day_One" },
+                new Notebook(_data) { Name = @"Trial\DayXOne" },
+            }.AsReadOnlyArray());
+            db.CommitTransaction(t);
+        }
+        var source = _data.RecordSources.L1Media;
+
+        // A hidden record that shares its file is still hidden, read from the case or held in memory.
+        Assert.Equal(["S"], Select(db, source, new RecordRange(new L1IsHiddenFilter(false))).Cast<IL1Media>().Select(d => d.Id));
+        var hidden = Assert.Single(Select(db, source, new RecordRange(new L1IsHiddenFilter(true))));
+        Assert.Equal("H", ((IL1Media)hidden).Id);
+        Assert.False(new L1IsHiddenFilter(false).IsMatch(hidden));
+
+        // The backslash and the underscore are both taken as written.
+        var notebook = Assert.Single(Select(db, _data.RecordSources.Notebooks, new RecordRange(new NotebookNameContainsFilter(@"l\Day_O"))));
+        Assert.Equal(@"Trial\Day_One", ((Notebook)notebook).Name);
+    }
+
+    [Fact]
     public void UpgradingACaseOfTheVersionBeforeBuildsItsSearchIndex()
     {
         var caseFile = NewCase("Gamma");

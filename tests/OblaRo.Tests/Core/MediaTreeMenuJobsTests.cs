@@ -364,6 +364,29 @@ public sealed class MediaTreeMenuJobsTests
     }
 
     [Fact]
+    public async Task ASelectionHoldingTheNotebookItselfIsAddedToItWithoutTheNotebook()
+    {
+        var (app, held, _) = await OpenTab<INotebooksTabViewModel>();
+        using var __ = app;
+        using var ___ = held;
+        var (trial, script) = (held.Repository.CreateRecord<Notebook>(), held.Repository.CreateRecord<DesignationScript>());
+        trial.Name = "Trial";
+        await held.Repository.Write(async w =>
+        {
+            await w.Save(script);
+            await w.InsertRootNotebooks(-1, trial.AsReadOnlyArrayOf());
+            await w.InsertNotebooks(script.AsReadOnlyArrayOf<ICaseRecord>(), trial);
+        });
+
+        // Add to notebook, as the menu files the selected items: the notebook itself, then a list.
+        await held.Repository.Write(w => w.InsertNotebooks(new ICaseRecord[] { trial, script }.AsReadOnlyArray(), trial));
+
+        var children = (await Notebooks(held)).Single().Children.ReadOnly;
+        Assert.Equal(2, children.Count);
+        Assert.All(children, c => Assert.True(c.Attachment?.IsEquivalent(script)));
+    }
+
+    [Fact]
     public async Task ADepositionOpensItsMenuAndAListGetsADesignationListOrMediaScriptAddedFromIt()
     {
         var (app, held, transcripts) = await OpenTab<ITranscriptsTabViewModel>();
