@@ -1,8 +1,10 @@
 using Autofac;
 using DocumentFormat.OpenXml.Packaging;
 using OblaRo.Collections;
+using OblaRo.Data;
 using OblaRo.IO;
 using OblaRo.Media;
+using OblaRo.Models;
 using OblaRo.Reporting;
 using OblaRo.Threading;
 using OfficeOpenXml;
@@ -51,6 +53,27 @@ public sealed class MsOfficeIntegrationTests : IDisposable
     }
 
     /// <summary>
+    /// Arranged as a transcript, the Excel block's heading row shows the designation's running
+    /// time in whole minutes and seconds.
+    /// </summary>
+    [Fact]
+    public async Task WritesTheRunningTimeInTheExcelReportArrangedAsATranscript()
+    {
+        var report = DesignationListReport();
+        report.DesignationArrangement = DesignationArrangement.Transcript;
+        var designation = ((ObjectionReportDesignations)report.Elements[0]).Designations[0];
+        designation.Designation = new Designation(Fake.Of<IDataContext>());
+        designation.Designation.Limit = designation.Designation.CreateLimit();
+        designation.Designation.Limit.SetEndTime(TimeSpan.FromSeconds(165));
+
+        var path = await Build().Resolve<IMsExcelReportingEngine>().Generate(new Report[] { report }.AsReadOnlyArray(),
+            Path.Combine(_folder, "report.xlsx"), new ExecutionStatus());
+
+        using var package = new ExcelPackage(new FileInfo(path));
+        Assert.Equal("2:45", package.Workbook.Worksheets["Report"].Cells[2, 3].Text);
+    }
+
+    /// <summary>
     /// The Word report: a cover page with the title, then a table of the column headers, a heading
     /// row with the range and deposition, a row per transcript line, and the objection beside them.
     /// </summary>
@@ -68,6 +91,67 @@ public sealed class MsOfficeIntegrationTests : IDisposable
         Assert.Equal(
             ["Designations|Objections", "12:3 - 12:4|SMITHJOHN|Re: [12:3-12:4]Def Obj Hearsay", "12:3|Q.  Where were you?|", "12:4|A.  At home.|"],
             rows);
+    }
+
+    /// <summary>
+    /// A block whose last designation has no transcript lines still covers its own rows, so the
+    /// next block starts below them; each footer's page number is a PAGE field.
+    /// </summary>
+    [Fact]
+    public async Task WritesTheWordReportBlockAfterOneEndingInAnEmptyDesignation()
+    {
+        var report = DesignationListReport();
+        var first = (ObjectionReportDesignations)report.Elements[0];
+        var designation = first.Designations[0];
+        first.Designations.Add(new ObjectionReportDesignation { Column = first.Column, Deposition = first.Deposition, Highlighter = designation.Highlighter });
+        var next = new ObjectionReportDesignation { Column = first.Column, Deposition = first.Deposition, Highlighter = designation.Highlighter };
+        next.Lines.Add(new TranscriptLine { Page = 13, Line = 1, Prefix = "Q", Text = "And then?" });
+        var second = new ObjectionReportDesignations { Column = first.Column, Deposition = first.Deposition, PageLineRange = new PageLineRange(13, 1, 13, 1) };
+        second.Designations.Add(next);
+        report.Elements.Add(second);
+
+        var path = await Build().Resolve<IMsWordReportingEngine>().Generate(new Report[] { report }.AsReadOnlyArray(),
+            Path.Combine(_folder, "report.docx"), new ExecutionStatus());
+
+        using var document = WordprocessingDocument.Open(path, false);
+        var rows = document.MainDocumentPart!.Document!.Body!.Elements<W.Table>().Single().Elements<W.TableRow>()
+            .Select(r => string.Join("|", r.Elements<W.TableCell>().Select(c => c.InnerText)))
+            .ToArray();
+        Assert.Equal(
+            ["Designations|Objections", "12:3 - 12:4|SMITHJOHN|Re: [12:3-12:4]Def Obj Hearsay", "12:3|Q.  Where were you?|", "12:4|A.  At home.|",
+                "13:1 - 13:1|SMITHJOHN|", "13:1|Q.  And then?|"],
+            rows);
+        var footers = document.MainDocumentPart.FooterParts.Select(f => f.Footer!).Where(f => f.Descendants<W.FieldChar>().Any()).ToArray();
+        Assert.Equal(2, footers.Length);
+        Assert.All(footers, f => Assert.Equal("PAGE", f.Descendants<W.FieldCode>().Single().Text));
+    }
+
+    /// <summary>
+    /// A reference on a Word file that does not exist reads as an empty document, and a file that
+    /// failed to load is loaded by the next reference once it is readable.
+    /// </summary>
+    [Fact]
+    public void ReadsAMissingOrOnceUnreadableWordDocument()
+    {
+        var open = Build().Resolve<Func<string, IWordDocument>>();
+        var missing = open(Path.Combine(_folder, "missing.docx"));
+        using (missing.HoldReference(CancellationToken.None))
+        {
+            Assert.Empty(missing.GetSections(new ExecutionStatus()));
+            Assert.Empty(missing.GetParagraphs(new ExecutionStatus()));
+            Assert.Empty(missing.GetTables(new ExecutionStatus()));
+            Assert.Equal("", missing.GetText(new ExecutionStatus()));
+        }
+
+        var path = Path.Combine(_folder, "late.docx");
+        File.WriteAllText(path, "not yet a document");
+        var document = open(path);
+        Assert.ThrowsAny<Exception>(() => document.HoldReference(CancellationToken.None));
+        File.Delete(path);
+        using (var created = WordprocessingDocument.Create(path, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
+            created.AddMainDocumentPart().Document = new W.Document(new W.Body(new W.Paragraph(new W.Run(new W.Text("Caption")))));
+        using (document.HoldReference(CancellationToken.None))
+            Assert.Equal(["Caption"], document.GetParagraphs(new ExecutionStatus()).Select(p => p.Text));
     }
 
     /// <summary>
