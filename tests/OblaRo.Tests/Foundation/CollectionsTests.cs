@@ -85,6 +85,50 @@ public class CollectionsTests
         using (TimedLocker.Lock(target, 50, true)) { }
     }
 
+    /// <summary>
+    /// The same item added twice while its first reference is still being set up is held once:
+    /// the second add waits for the setup, and removing the item releases every reference it took.
+    /// </summary>
+    [Fact]
+    public async Task AReferenceHoldingListHoldsAnItemAddedTwiceDuringSetupOnce()
+    {
+        var setup = new TaskCompletionSource();
+        var item = new ReferenceCounterAsync(_ => setup.Task, null);
+        var list = new AsyncReferenceHoldingList<ReferenceCounterAsync>();
+
+        var first = list.Add(item);
+        var second = list.Add(item);
+        Assert.False(second.IsCompleted);
+        setup.SetResult();
+
+        Assert.True(await first);
+        Assert.False(await second);
+        await list.Remove(item);
+        Assert.False(item.TryHoldReferenceIfAny(out _));
+    }
+
+    /// <summary>
+    /// A reference added while the last one is being torn down waits for the teardown and then
+    /// sets the resources up again.
+    /// </summary>
+    [Fact]
+    public async Task AReferenceAddedDuringTeardownSetsUpAgain()
+    {
+        var setups = 0;
+        var teardown = new TaskCompletionSource();
+        var counter = new ReferenceCounterAsync(_ => { setups++; return Task.CompletedTask; }, () => teardown.Task);
+        await counter.AddReference();
+
+        var removing = counter.RemoveReference();
+        var adding = counter.AddReference();
+        teardown.SetResult();
+        await removing;
+        await adding;
+
+        Assert.Equal(2, setups);
+        Assert.True(counter.TryHoldReferenceIfAny(out _));
+    }
+
     [Fact]
     public void GuardNamesTheFailedExpression()
     {
