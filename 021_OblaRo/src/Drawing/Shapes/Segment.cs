@@ -59,6 +59,9 @@ public partial struct Segment(Point begin, Point end) : IEquivalence
         Vector e = End - Begin;
         Vector vd = p - Begin;
 
+        float t = vd.X * e.X + vd.Y * e.Y;
+        if (t < 0 || t > e.X * e.X + e.Y * e.Y) return false;
+
         // vertical
         if (vd.X == 0 && e.X == 0) return true;
         // horizontal
