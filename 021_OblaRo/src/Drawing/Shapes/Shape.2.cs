@@ -141,7 +141,7 @@ public abstract class Shape : PlatformBase<Shape>, ISerializable
       {
          return true;
       }
-      return PointsInternal.IsEquivalent(objShape.PointsInternal);
+      return PointsInternal.IsEquivalent(objShape.PointsInternal, tolerance);
    }
 
    /// <summary>
@@ -153,7 +153,7 @@ public abstract class Shape : PlatformBase<Shape>, ISerializable
    /// </returns>
    public virtual bool Contrain(ref int index, Point point, bool isAngleConstraintPreferred = false)
    {
-      Guard.IsBetween(MinCount, MaxCount, index, nameof(index));
+      Guard.IsBetween(0, Count - 1, index, nameof(index));
       // Notifications are suspended while the point is adjusted. The assignment and OnChanged are
       // then reported as one change.
       using (BeginNotifySuspensionScopeLocked(false))
@@ -210,7 +210,7 @@ public abstract class Shape : PlatformBase<Shape>, ISerializable
    /// </returns>
    public virtual bool SetPoint(ref int index, Point point, bool isAngleConstraintPreferred = false, Vector? snapPadding = null)
    {
-      Guard.IsBetween(MinCount, MaxCount, index, nameof(index));
+      Guard.IsBetween(0, Count - 1, index, nameof(index));
       using (BeginNotifySuspensionScopeLocked(false))
       {
          if (PointsInternal[index].IsEquivalent(point))
