@@ -148,6 +148,10 @@ public class Viewport : SerializableObject<Viewport>, ICanTransform<Viewport>
       set
       {
          Size full = FullSize;
+         if (full.IsEmpty || !full.IsValid)
+         {
+            return;
+         }
          // Pixel values are divided by the current FullSize. Example: (480, 0, 960, 1080) on
          // 1920x1080 gives normalized (0.25, 0, 0.5, 1).
          float normX = value.X / full.Width;
@@ -182,7 +186,7 @@ public class Viewport : SerializableObject<Viewport>, ICanTransform<Viewport>
       float normWidth = bounds.Width / fullSize.Width;
       float normHeight = bounds.Height / fullSize.Height;
 
-      Extent nbounds = new Extent(normX, normY, normWidth, normHeight);
+      Extent nbounds = fullSize.IsEmpty || !fullSize.IsValid ? _normalizedBounds : new Extent(normX, normY, normWidth, normHeight);
       // Both fields are assigned before any notification, so handlers never see a new size paired
       // with old bounds. Changed is raised once, not once per field.
       bool sizeChanged = Notifier.SetProperty(ref _fullSize, fullSize, true);
