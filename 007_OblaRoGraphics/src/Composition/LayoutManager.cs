@@ -401,7 +401,7 @@ public class LayoutManager : ILayoutManager
         var fromCanvasTransform = parentLayout.SurfaceTransform;
         fromCanvasTransform = fromCanvasTransform.Invert();
         float rawGap = fromCanvasTransform.Transform(layout.GapSize);
-        float uGap = rawGap / frame.RenderInfo.Size.Height;
+        float uGap = rawGap / (layout.Orientation == SplitterOrientation.Vertical ? frame.RenderInfo.Size.Width : frame.RenderInfo.Size.Height);
         float splitGap = (float)count / layout.Count * uGap;
         float linearSplit = 1f / layout.Count - splitGap;
         float tV = layout.Index * (linearSplit + uGap);

@@ -30,7 +30,9 @@ namespace OblaRo.Drawing
             Guard.IsBetween(0, count - 1, index, nameof(index));
             
             var visibleCount  = count - 1;
-            var normalizedGap = GapSize / parentTransforms.LayoutSize.Height;
+            var normalizedGap = GapSize / (Orientation == StackOrientation.Horizontal
+                                               ? parentTransforms.LayoutSize.Width
+                                               : parentTransforms.LayoutSize.Height);
             // The total gap of (count - 1) gaps is spread over the slots, so the last slot ends at
             // exactly 1. For example, height 400, gap 20 and count 3 give gap 0.05 and slot 0.3,
             // so index 2 covers 0.7..1.0.
