@@ -15,6 +15,7 @@ namespace OblaRo.Drawing
             // FillSerializableFields is virtual, so fields a subclass registers are copied and
             // serialized as well.
             _fieldProvider = DataFieldProvider.Create(GetType(), DataObjectType.Stroke, FillSerializableFields);
+            _brush.Changed += HandleBrushChanged;
         }
 
         public override void CopyTo(Stroke destination, bool copyPlatformInstanceReference, bool deepCopy = false)
@@ -31,6 +32,7 @@ namespace OblaRo.Drawing
                 return false;
 
             if (!Brush.IsEquivalent(rhs.Brush, tolerance) || 
+                JointStyle != rhs.JointStyle ||
                 !Thickness.IsEquivalent(rhs.Thickness, tolerance))
             {
                 return false;
