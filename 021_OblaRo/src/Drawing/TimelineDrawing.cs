@@ -184,12 +184,13 @@ public class TimelineDrawing : DrawingContainer
    }
 
    /// <summary>
-   /// DateAtContentOrigin keeps the Begin of the first valid range, so this does not move the
-   /// origin.
+   /// Moves DateAtContentOrigin to the Begin of the new range and returns the content offset to 0.
    /// </summary>
    public void SetVisibleRange(DateTimeRange range)
    {
+      DateAtContentOrigin = range.Begin;
       VisibleRange = range;
+      ContentContainer.Layout.X = 0;
       UpdateChildren();
    }
 
@@ -293,11 +294,11 @@ public class TimelineDrawing : DrawingContainer
 
       // Draws one line at the start of each bar. The hiDate > d1 check below is true only on the
       // last bar, which adds the closing line.
-      for (var d = beginTime; d <= d1; d += tickInterval)
+      for (var d = beginTime; d <= d1; d = NextTickDate(d, tickInterval))
       {
          ++tickBarCount;
          var loDate = d;
-         var hiDate = d + tickInterval;
+         var hiDate = NextTickDate(d, tickInterval);
          var loX = DateToX(loDate, true);
          var hiX = DateToX(hiDate, true);
 
@@ -447,6 +448,21 @@ public class TimelineDrawing : DrawingContainer
       }
 
       return tickInterval;
+   }
+
+   private static DateTime NextTickDate(DateTime d, TimeSpan tickInterval)
+   {
+      if(tickInterval >= TimeSpan.FromDays(360))
+      {
+         return d.AddYears((int)Math.Round(tickInterval.TotalDays / 365));
+      }
+
+      if(tickInterval >= TimeSpan.FromDays(30))
+      {
+         return d.AddMonths((int)Math.Round(tickInterval.TotalDays / 30));
+      }
+
+      return d + tickInterval;
    }
 
    private CanvasDrawing CreateTickDate(string dateText, Extent dateTextBounds, TextStyle dateTextStyle, List<CanvasDrawing> cache)
