@@ -58,6 +58,7 @@ namespace OblaRo.Dto
             Opacity = Dto.Create(opts.Opacity);
             RoundedCornerRadius = Dto.Create(opts.RoundedCornerRadius);
             UseRoundedCorners = Dto.Create(opts.UseRoundedCorners);
+            UseFollowAlong = Dto.Create(opts.UseFollowAlong);
             Colors = EnumerableExtensions.SelectToArray(opts.Colors, c => Dto.Create(c));
             RecentColors = EnumerableExtensions.SelectToArray(opts.RecentColors, c => Dto.Create(c));
         }
@@ -218,6 +219,9 @@ namespace OblaRo.Dto
 
             if (Scale.TryGetValue(out var scale))
                 s.Scale = scale;
+
+            if (ReferencePoint.TryGetValue(out var referencePoint))
+                s.ReferencePoint = referencePoint;
 
             if (Offset.TryGetValue(out var offset))
                 s.Offset = offset;

@@ -50,6 +50,7 @@ public class AnnotationSettingsDto :
         Opacity = Dto.Create(opts.Opacity);
         RoundedCornerRadius = Dto.Create(opts.RoundedCornerRadius);
         UseRoundedCorners = Dto.Create(opts.UseRoundedCorners);
+        UseFollowAlong = Dto.Create(opts.UseFollowAlong);
         SnapMode = Dto.Create(opts.SnapMode);
         LastSnapMode = Dto.Create(opts.LastSnapMode);
         SnapSource = Dto.Create(opts.SnapSource);
@@ -527,7 +528,7 @@ public class AnnotationSettingsDto :
     /// </summary>
     public ValueDto<Size>? RoundedCornerRadius { get; set; }
     /// <summary>
-    /// UseFollowAlong is applied to highlight settings, but none of the constructors fill it in.
+    /// UseFollowAlong is written from and applied to highlight settings.
     /// </summary>
     public ValueDto<bool>? UseFollowAlong { get; set; }
     public ValueDto<HighlightSnapMode>? SnapMode { get; set; }
