@@ -104,6 +104,7 @@ public class AppSettingsDto : RootDto<IAppSettings>
     this.Colors = settings.General.Colors.SelectToArray( c => c.Create() );
     this.TempFolderPath = settings.General.TempFolderPath;
     this.SettingsFilePath = settings.General.SettingsFilePath;
+    this.SharedCaseActivityNotifyThresholdSeconds = settings.General.SharedCaseActivityNofifyThreshold.TotalSeconds.Create();
     // The flags are joined with single spaces into one string, e.g. ["A","B"] becomes "A B".
     // CopyTo splits on spaces, so a flag that contains a space comes back as two flags.
     this.FeatureFlags = settings.General.FeatureFlags.Join( " " )!.Create( skipIfNull: true );
@@ -229,8 +230,7 @@ public class AppSettingsDto : RootDto<IAppSettings>
       if( this.SharedCaseActivityNotifyThresholdSeconds.TryGetValue( out var sharedCaseActivityNotifyThreshold ) )
       {
         // The threshold is stored as seconds, e.g. 90 restores as a TimeSpan of 1 minute 30
-        // seconds. The constructor never fills it, so it is applied only when the file already
-        // contains it.
+        // seconds. It is applied only when the file contains it.
         destination.General.SharedCaseActivityNofifyThreshold = TimeSpan.FromSeconds( sharedCaseActivityNotifyThreshold );
       }
     }
