@@ -14,9 +14,10 @@ namespace OblaRo.Dto.Drawing
         public PatternElementDto() : base("Element") { }
 
         public PatternElementDto( PatternElement p ) : base( p, "Element" ) {
+            BaseColor = Dto.Create( p.BaseColor );
+            BlendColor = Dto.Create( p.BlendColor );
+            IsColorReadOnly = Dto.Create( p.IsColorReadOnly );
             if ( p is StripeElement stripe ) {
-                BaseColor = Dto.Create( stripe.BaseColor );
-                BlendColor = Dto.Create( stripe.BlendColor );
                 Thickness = Dto.Create( stripe.Thickness );
                 Gap = Dto.Create( stripe.Gap );
                 // A zero angle and a zero offset are not written. On copy, a missing value leaves
@@ -26,7 +27,6 @@ namespace OblaRo.Dto.Drawing
                     Angle = Dto.Create( stripe.Angle );
                 if ( !stripe.Offset.IsEquivalentToZeroVector() )
                     Offset = Dto.Create( stripe.Offset );
-                IsColorReadOnly = Dto.Create( stripe.IsColorReadOnly );
             }
         }
 
