@@ -238,7 +238,7 @@ public static class TreatmentZoom
                 return new GeometryDto
                 {
                     Kind = "Ellipse",
-                    Bounds = ObsidianXml.FormatPoints(points),
+                    Bounds = ObsidianXml.Format(Extent.GetBounds(points)),
                 };
             }
             case "Polygon" or "Polyline" or "TriangleStrip":
