@@ -543,7 +543,7 @@ public static class DtoHelper
         if (sv < new Version("4.3.9"))
         {
             if (s.PrintSettings != null)
-                new PrintSettings().SetDefaults();
+                s.PrintSettings = default;
         }
 
         if (sv < new Version("4.3.10"))
