@@ -41,15 +41,16 @@ namespace OblaRo.Dto
             // Flags are stored as their integer value.
             this.Flags = (int)n.Flags;
 
-            // Name and children are written only for a notebook that needs no attachment, and only
+            // Name is written only for a notebook that needs no attachment, and its children only
             // when subnotebooks are requested. Every other case writes the attachment's media
             // fields instead and leaves Name null.
-            if (!n.IsAttachmentRequired && includeSubnotebooks)
+            if (!n.IsAttachmentRequired)
             {
                 Name = n.Name;
                 // Children are always exported with includeSubnotebooks true, so passing true at
                 // the top exports the whole subtree.
-                Notebooks = n.Children.SelectToArray((Notebook a) => new NotebookDto(a, true));
+                if (includeSubnotebooks)
+                    Notebooks = n.Children.SelectToArray((Notebook a) => new NotebookDto(a, true));
             }
             else
             {
