@@ -36,7 +36,7 @@ public class AnnotationSettingsDto :
         StrokeColor = Dto.Create(opts.StrokeColor);
         StrokePattern = Dto.Create(opts.StrokePattern);
         StrokeThickness = Dto.Create(opts.StrokeThickness);
-        // ReferencePoint is saved here, but CopyToExhibitSticker does not read it back.
+        // ReferencePoint is saved here, and CopyToExhibitSticker reads it back.
         ReferencePoint = Dto.Create(opts.ReferencePoint);
         Offset = Dto.Create(opts.Offset);
     }
@@ -259,6 +259,10 @@ public class AnnotationSettingsDto :
         if (Scale.TryGetValue(out var scale))
         {
             s.Scale = scale;
+        }
+        if (ReferencePoint.TryGetValue(out var refPoint))
+        {
+            s.ReferencePoint = refPoint;
         }
         if (Offset.TryGetValue(out var off))
         {
