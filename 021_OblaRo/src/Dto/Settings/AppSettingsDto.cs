@@ -84,6 +84,7 @@ public class AppSettingsDto : RootDto<IAppSettings>
       CustomColors = settings.General.Colors.CustomColors.SelectToArray(c => Dto.Create(c));
     TempFolderPath = settings.General.TempFolderPath;
     SettingsFilePath = settings.General.SettingsFilePath;
+    SharedCaseActivityNotifyThresholdSeconds = Dto.Create(settings.General.SharedCaseActivityNofifyThreshold.TotalSeconds);
     // Flags are joined with single spaces, and CopyTo splits them on spaces, so a flag that
     // contains a space would not survive a round trip.
     FeatureFlags = Dto.Create(settings.General.FeatureFlags.Join(" "));
