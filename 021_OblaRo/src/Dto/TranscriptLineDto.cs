@@ -36,7 +36,7 @@ public class TranscriptLineDto : CreateableDto<TranscriptLine>
         IsSynched = source.IsSynced.ToYesNull();
         IsRedacted = source.IsRedacted.ToYesNull();
         // Rounds to at most three decimals: 0.87654 gives 0.877 and 2 gives 2.
-        SyncScore = source.SyncScore.HasValue ? source.SyncScore.GetValueOrDefault().ToString("0.###") : null;
+        SyncScore = source.SyncScore.HasValue ? source.SyncScore.GetValueOrDefault().ToString("0.###", CultureInfo.InvariantCulture) : null;
     }
 
     /// <summary>
