@@ -142,7 +142,7 @@ namespace OblaRo.Extensions
                     image_tasks.Add(LoadSource(md, canvasContext, token));
                     mediaDrawings.Add(md);
                 }
-                else if (d!.HasChildren)
+                else if (d is not null && d.HasChildren)
                 {
                     // Descendants go back through this method, so each one is loaded as a
                     // MediaDrawing.
