@@ -39,7 +39,7 @@ public class CaseActivityCsvExport(IReadOnlyArray<CaseActivity> records, string 
 
 		fileManager.EnsureFolder(System.IO.Path.GetDirectoryName(outputPath));
 
-		using StreamWriter writer = new StreamWriter(outputPath, true);
+		using StreamWriter writer = new StreamWriter(outputPath, false);
 
 		writer.WriteLine(string.Join(',', headers));
 		// With no activity this is infinity, but the loop never adds it and the final assignment
