@@ -68,13 +68,13 @@ public abstract class ClosedCaptionSamiExport<TRecord> : ClosedCaptionExport<TRe
 		{
 			// Two uppercase hex digits per channel, so red 255, green 128, blue 0 gives FF8000.
 			string hex = $"{highlighter.Color.R:X2}{highlighter.Color.G:X2}{highlighter.Color.B:X2}";
-			writer.WriteLine("\t  <SYNC Start={0}><P Class=ENCC Style=\"color: {1};\"><FONT Color=\"#{2}\">{3}", range.Begin.TotalMilliseconds, hex, hex, line.Text);
+			writer.WriteLine("\t  <SYNC Start={0}><P Class=ENCC Style=\"color: {1};\"><FONT Color=\"#{2}\">{3}", (long)range.Begin.TotalMilliseconds, hex, hex, line.Text);
 		}
 		else
 		{
 			// SAMI cues carry only a start time. Each caption stays up until the next SYNC, so
 			// range.End is not written.
-			writer.WriteLine("\t  <SYNC Start={0}><P Class=ENCC>{1}", range.Begin.TotalMilliseconds, line.Text);
+			writer.WriteLine("\t  <SYNC Start={0}><P Class=ENCC>{1}", (long)range.Begin.TotalMilliseconds, line.Text);
 		}
 	}
 }
