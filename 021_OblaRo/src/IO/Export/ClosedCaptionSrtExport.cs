@@ -37,8 +37,8 @@ public abstract class ClosedCaptionSrtExport<TRecord> : ClosedCaptionExport<TRec
 		//sequence number, time range, text.
 		writer.WriteLine(lineNumber);
 		// hh is only the hours component, so ranges must stay under 24 hours. 1 min 2.5 s writes
-		// 00:01:02.500.
-		writer.WriteLine("{0:hh\\:mm\\:ss\\.fff} --> {1:hh\\:mm\\:ss\\.fff}", range.Begin, range.End);
+		// 00:01:02,500.
+		writer.WriteLine("{0:hh\\:mm\\:ss\\,fff} --> {1:hh\\:mm\\:ss\\,fff}", range.Begin, range.End);
 		if (highlighter != null)
 		{
 			// FONT tag supporting color
