@@ -329,9 +329,9 @@ namespace OblaRo.IO.Export
 			// When totalCount is zero no loop runs, so progressEach is never added.
 			Single progressEach = 1.0f / totalCount;
 
-			// The file is opened for appending, so any existing content at this path is kept and
-			// the list goes after it.
-			using (StreamWriter writer = new StreamWriter(this.Path, true))
+			// The file is opened for overwriting, so any existing content at this path is replaced
+			// by the list.
+			using (StreamWriter writer = new StreamWriter(this.Path, false))
 			{
 				Int32 count = 1;
 				if (documents.Count > 0)
