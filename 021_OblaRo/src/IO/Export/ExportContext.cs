@@ -119,7 +119,7 @@ namespace OblaRo.IO.Export
 		}
 		public async Task<bool> ConfirmUniqueBarcodes (IReadOnlyList<IScriptRecord> records)
 		{
-			var conflictsByBarcode = new Dictionary<string, IReadOnlyList<IL3Media>> ();
+			var conflictsByBarcode = new List<KeyValuePair<string, IReadOnlyList<IL3Media>>> ();
 			var treatmentConflictsByBarcode = new Dictionary<string, IReadOnlyList<IL3Media>> ();
 			// Scene children must be loaded before the scenes and their designation attachments
 			// can be read. Designation children are loaded next so their shared annotations can be
@@ -147,14 +147,14 @@ namespace OblaRo.IO.Export
 				var annotations = allAnnotations.GroupBy (t => t.Barcode, BarcodeComparer.Default).Where (g => g.Count() > 1);
 				foreach (var a in annotations)
 				{
-					conflictsByBarcode.Add (a.Key, a.ToReadOnly());
+					conflictsByBarcode.Add (new KeyValuePair<string, IReadOnlyList<IL3Media>> (a.Key, a.ToReadOnly()));
 					treatmentConflictsByBarcode.Add (a.Key, a.ToReadOnly());
 				}
 			}
 			{
 				var annotations = designations.GroupBy (t => t.Barcode, BarcodeComparer.Default).Where (g => g.Count() > 1);
 				foreach (var a in annotations)
-					conflictsByBarcode.Add (a.Key, a.ToReadOnly());
+					conflictsByBarcode.Add (new KeyValuePair<string, IReadOnlyList<IL3Media>> (a.Key, a.ToReadOnly()));
 			}
 			if (conflictsByBarcode.Count == 0)
 				return true;
