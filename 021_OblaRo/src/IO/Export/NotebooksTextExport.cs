@@ -29,8 +29,8 @@ public class NotebooksTextExport : TextExport<Notebook>
         FileManager.EnsureFolder(System.IO.Path.GetDirectoryName(outputPath)!);
 
         using var repo = await ExportContext.Repository.OpenRead();
-        // The file is opened for append, so exporting twice to the same path repeats the contents.
-        using var writer = new StreamWriter(outputPath, append: true);
+        // The file is overwritten, so exporting twice to the same path replaces the contents.
+        using var writer = new StreamWriter(outputPath, append: false);
         
         foreach (var r in notebooks) {
             // Each top-level notebook starts with a line such as "[ID=name]", followed by the
