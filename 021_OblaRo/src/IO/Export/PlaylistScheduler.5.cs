@@ -25,8 +25,8 @@ public partial class PlaylistScheduler : IPlaylistScheduler
     /// </summary>
     private static async System.Threading.Tasks.Task<TimelineWipe?> RasterizeSnapshotWipeAsync(Composition composition, TimeSpan duration, TimeSpan clipBegin, ImmutableArray<VisualElement>.Builder visuals, RenderCanvas canvas, ISceneRasterizer rasterizer, string workingFolder, IExecutionStatus status)
     {
-        // Only one wipe is returned, so when several snapshots qualify, the last one replaces any
-        // earlier one.
+        // Only one wipe is returned, so only the first snapshot that qualifies becomes it, and later
+        // ones are rasterised instead.
         TimelineWipe? wipe = null;
 
         foreach (var raster in composition.Root.FindVisuals(v => SceneTransitions.IsSceneSnapshot(v.Key)))
@@ -72,9 +72,11 @@ public partial class PlaylistScheduler : IPlaylistScheduler
                 _ => (WipeDirection?)null
             };
 
-            // A linear directional wipe that fits in the output is a single wipe layer. Anything else rasterises the wipe across the transition window with the sequence renderer instead.
-            if (direction is { } flat
+            // A linear directional wipe that starts at the output's start and fits in it is a single wipe layer, if no wipe is taken yet. Anything else rasterises the wipe across the transition window with the sequence renderer instead.
+            if (wipe is null
+                && direction is { } flat
                 && transition.Easing == Easing.Linear
+                && revealEvent.Position == clipBegin
                 && transition.Duration <= duration)
             {
                 // No layer is added for this snapshot, so the caller must draw it from the
