@@ -224,13 +224,13 @@ public class ScenesTextMapExport : TextExport<IMediaRecord>
         // id missing from the context aborts the export.
         var designationFunctions = new Func<Designation, string>[]
         {
-            (d) => $"\"{d.Parent!.Parent!.Id}\"",
+            (d) => $"\"{d.Parent!.Parent!.Id?.Replace("\"", "\"\"")}\"",
             (d) => d.Limit!.PageLineRange.BeginPage.ToString(),
             (d) => d.Limit!.PageLineRange.BeginLine.ToString(),
             (d) => d.Limit!.PageLineRange.EndPage.ToString(),
             (d) => d.Limit!.PageLineRange.EndLine.ToString(),
             (d) => string.Empty,
-            (d) => { if (!highlightersById.ContainsKey(d.Limit!.HighlighterId)) throw new Exception("Highlighter not found: " + d.Limit!.HighlighterId); return $"\"{highlightersById[d.Limit!.HighlighterId].Description}\""; }
+            (d) => { if (!highlightersById.ContainsKey(d.Limit!.HighlighterId)) throw new Exception("Highlighter not found: " + d.Limit!.HighlighterId); return $"\"{highlightersById[d.Limit!.HighlighterId].Description?.Replace("\"", "\"\"")}\""; }
         };
 
         FileManager.EnsureFolder(System.IO.Path.GetDirectoryName(Path)!);
