@@ -143,7 +143,7 @@ public class TranscriptsSanctionExport : FileBase, IExportToFile
                 // Duration and offset are written in seconds. Duration is empty when the segment
                 // has no limit.
                 string duration = segment.Limit?.TimeRange.Duration.TotalSeconds.ToString() ?? string.Empty;
-                string offset = segment.Limit.TimeRange.Begin.TotalSeconds.ToString();
+                string offset = segment.Limit?.TimeRange.Begin.TotalSeconds.ToString() ?? string.Empty;
 
                 rows.Add([index, barcode, mediaId, path, duration, offset, lineStart, lineEnd, syncState]);
                 index = i.ToString();
