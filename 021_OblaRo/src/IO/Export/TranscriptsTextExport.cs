@@ -22,6 +22,7 @@ public class TranscriptsTextExport(IReadOnlyArray<Deposition> records, string ou
         bool includePageNumbers = ExportContext.Settings.IncludePageNumbersInTranscriptTextExport;
         bool includePageBreaks = ExportContext.Settings.IncludePageBreaksInTranscriptTextExport;
         bool includeTimeStamps = ExportContext.Settings.IncludeTimestampsInTranscriptTextExport;
+        bool append = false;
 
         foreach (var deposition in Records)
         {
@@ -29,7 +30,8 @@ public class TranscriptsTextExport(IReadOnlyArray<Deposition> records, string ou
             if (!deposition.TryGetTranscriptLines(out var transcriptLines)) throw new Exception();
 
             FileManager.EnsureFolder(System.IO.Path.GetDirectoryName(Path)!);
-            using var writer = new System.IO.StreamWriter(Path);
+            using var writer = new System.IO.StreamWriter(Path, append);
+            append = true;
             {
                 int page = 0;
 
