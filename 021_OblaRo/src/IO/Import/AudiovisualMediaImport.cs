@@ -315,14 +315,12 @@ public class AudiovisualMediaImport : IMediaImport
                 // batch are not handed out twice.
                 var registration = item.ImportedRecord;
 
-                // Only items that collided with an existing record get a new id. Items with no
-                // existing record keep the id they came with.
-                if (item.ExistingRecord is IL1Media existing)
-                {
-                    var nextAvailableId = await BarcodeHelper.GetFirstAvailableId(existing.Id, db, true, newIds);
-                    registration.L1Media.Id = nextAvailableId;
-                    newIds.Add(nextAvailableId);
-                }
+                // Every item here collided with an id already in use. When the holder is not an
+                // audiovisual no existing record is carried, so the item's own id is the base.
+                var baseId = item.ExistingRecord is IL1Media existing ? existing.Id : registration.L1Media.Id;
+                var nextAvailableId = await BarcodeHelper.GetFirstAvailableId(baseId, db, true, newIds);
+                registration.L1Media.Id = nextAvailableId;
+                newIds.Add(nextAvailableId);
 
                 registrations.Add(registration);
             }
