@@ -1,6 +1,7 @@
 using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Models;
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace OblaRo.IO.Import;
@@ -57,9 +58,9 @@ public static class ClipTimeParser
 				/// intrpret begin
 				if (beginSplit.Length == 3)
 				{
-					double sec = double.Parse(beginSplit[2]);
-					double min = double.Parse(beginSplit[1]);
-					double hours = double.Parse(beginSplit[0]);
+					double sec = double.Parse(beginSplit[2], CultureInfo.InvariantCulture);
+					double min = double.Parse(beginSplit[1], CultureInfo.InvariantCulture);
+					double hours = double.Parse(beginSplit[0], CultureInfo.InvariantCulture);
 					// Minutes and seconds may equal 60 and still pass; only values above 60 or
 					// below zero are rejected.
 					if (hours < 0 || min < 0 || min > 60 || sec < 0 || sec > 60)
@@ -73,8 +74,8 @@ public static class ClipTimeParser
 				}
 				else if (beginSplit.Length == 2)
 				{
-					double sec = double.Parse(beginSplit[1]);
-					double min = double.Parse(beginSplit[0]);
+					double sec = double.Parse(beginSplit[1], CultureInfo.InvariantCulture);
+					double min = double.Parse(beginSplit[0], CultureInfo.InvariantCulture);
 					if(min < 0 || min > 60 || sec < 0 || sec > 60)
 					{
 						range = TimeRange.Empty;
@@ -84,7 +85,7 @@ public static class ClipTimeParser
 				}
 				else if (beginSplit.Length == 1)
 				{
-					double sec = double.Parse(beginSplit[0]);
+					double sec = double.Parse(beginSplit[0], CultureInfo.InvariantCulture);
 					if(sec < 0)
 					{
 						range = TimeRange.Empty;
@@ -98,9 +99,9 @@ public static class ClipTimeParser
 				/// interprer end
 				if (endSplit.Length == 3)
 				{
-					double sec = double.Parse(endSplit[2]);
-					double min = double.Parse(endSplit[1]);
-					double hours = double.Parse(endSplit[0]);
+					double sec = double.Parse(endSplit[2], CultureInfo.InvariantCulture);
+					double min = double.Parse(endSplit[1], CultureInfo.InvariantCulture);
+					double hours = double.Parse(endSplit[0], CultureInfo.InvariantCulture);
 					if (hours < 0 || min < 0 || min > 60 || sec < 0 || sec > 60)
 					{
 						range = TimeRange.Empty;
@@ -111,8 +112,8 @@ public static class ClipTimeParser
 				}
 				else if (endSplit.Length == 2)
 				{
-					double sec = double.Parse(endSplit[1]);
-					double min = double.Parse(endSplit[0]);
+					double sec = double.Parse(endSplit[1], CultureInfo.InvariantCulture);
+					double min = double.Parse(endSplit[0], CultureInfo.InvariantCulture);
 					if (min < 0 || min > 60 || sec < 0 || sec > 60)
 					{
 						range = TimeRange.Empty;
@@ -122,7 +123,7 @@ public static class ClipTimeParser
 				}
 				else if (endSplit.Length == 1)
 				{
-					double sec = double.Parse(endSplit[0]);
+					double sec = double.Parse(endSplit[0], CultureInfo.InvariantCulture);
 					if(sec < 0)
 					{
 						range = TimeRange.Empty;
@@ -173,9 +174,9 @@ public static class ClipTimeParser
 				/// intrpret begin
 				if (beginSplit.Length == 3)
 				{
-					double sec = double.Parse(beginSplit[2]);
-					double min = double.Parse(beginSplit[1]);
-					double hours = double.Parse(beginSplit[0]);
+					double sec = double.Parse(beginSplit[2], CultureInfo.InvariantCulture);
+					double min = double.Parse(beginSplit[1], CultureInfo.InvariantCulture);
+					double hours = double.Parse(beginSplit[0], CultureInfo.InvariantCulture);
 					if (hours < 0 || min < 0 || min > 60 || sec < 0 || sec > 60)
 					{
 						range = TimeRange.Empty;
@@ -186,8 +187,8 @@ public static class ClipTimeParser
 				}
 				else if (beginSplit.Length == 2)
 				{
-					double sec = double.Parse(beginSplit[1]);
-					double min = double.Parse(beginSplit[0]);
+					double sec = double.Parse(beginSplit[1], CultureInfo.InvariantCulture);
+					double min = double.Parse(beginSplit[0], CultureInfo.InvariantCulture);
 					if(min < 0 || min > 60 || sec < 0 || sec > 60)
 					{
 						range = TimeRange.Empty;
@@ -197,7 +198,7 @@ public static class ClipTimeParser
 				}
 				else if (beginSplit.Length == 1)
 				{
-					double sec = double.Parse(beginSplit[0]);
+					double sec = double.Parse(beginSplit[0], CultureInfo.InvariantCulture);
 					if(sec < 0)
 					{
 						range = TimeRange.Empty;
@@ -211,9 +212,9 @@ public static class ClipTimeParser
 				/// interprer end
 				if (endSplit.Length == 3)
 				{
-					double sec = double.Parse(endSplit[2]);
-					double min = double.Parse(endSplit[1]);
-					double hours = double.Parse(endSplit[0]);
+					double sec = double.Parse(endSplit[2], CultureInfo.InvariantCulture);
+					double min = double.Parse(endSplit[1], CultureInfo.InvariantCulture);
+					double hours = double.Parse(endSplit[0], CultureInfo.InvariantCulture);
 					if (hours < 0 || min < 0 || min > 60 || sec < 0 || sec > 60)
 					{
 						range = TimeRange.Empty;
@@ -224,8 +225,8 @@ public static class ClipTimeParser
 				}
 				else if (endSplit.Length == 2)
 				{
-					double sec = double.Parse(endSplit[1]);
-					double min = double.Parse(endSplit[0]);
+					double sec = double.Parse(endSplit[1], CultureInfo.InvariantCulture);
+					double min = double.Parse(endSplit[0], CultureInfo.InvariantCulture);
 					if (min < 0 || min > 60 || sec < 0 || sec > 60)
 					{
 						range = TimeRange.Empty;
@@ -235,7 +236,7 @@ public static class ClipTimeParser
 				}
 				else if (endSplit.Length == 1)
 				{
-					double sec = double.Parse(endSplit[0]);
+					double sec = double.Parse(endSplit[0], CultureInfo.InvariantCulture);
 					if(sec < 0)
 					{
 						range = TimeRange.Empty;
@@ -264,8 +265,8 @@ public static class ClipTimeParser
 			if ( match2.Success )
 			{
 				// they are in seconds
-				double b = double.Parse(match2.Groups["begin"].Value);
-				double e = double.Parse(match2.Groups["end"].Value);
+				double b = double.Parse(match2.Groups["begin"].Value, CultureInfo.InvariantCulture);
+				double e = double.Parse(match2.Groups["end"].Value, CultureInfo.InvariantCulture);
 
 				// Unlike the colon forms, equal begin and end pass here and give a zero-length
 				// range.
