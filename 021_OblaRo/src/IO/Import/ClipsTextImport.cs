@@ -25,9 +25,9 @@ public class ClipsTextImport : TaggedTextImport
 		if ( CurrentSegment is null )
 			throw new TextImportException("No segment found.", line.LineNumber, this);
 
-		// The parse result is not checked, so ignored or bad lines still yield a clip with an
-		// empty range.
-		ClipTimeParser.Parse(line.Text, out TimeRange range);
+		// Blank, ignored or bad lines yield no clip.
+		if ( ClipTimeParser.Parse(line.Text, out TimeRange range) != ClipLineResult.Clip )
+			return Task.CompletedTask;
 		var clip = ImportContext.Repository.CreateRecord<Clip>();
 		
 		clip.Parent = CurrentSegment;
