@@ -131,6 +131,7 @@ public class DocumentMediaImport : IMediaImport
 				if (string.IsNullOrEmpty(relativePath))
 				{
 					var path = Path.GetDirectoryName(imagePageEntry.RelativePath);
+					relativePath = path;
 					if (path.StartsWith(Constants.DefaultDocumentsFolder))
 					{
 						path = path.Substring(Constants.DefaultDocumentsFolder.Length);
@@ -164,7 +165,7 @@ public class DocumentMediaImport : IMediaImport
 		newDoc.Filename = pages[0].Filename;
 
 
-		MediaRegistration imageFileMedia = new MediaRegistration(newDoc, sourcePath, inBranchFiles.ToReadOnly(), relPath);
+		MediaRegistration imageFileMedia = new MediaRegistration(newDoc, absoluteSourcePath, inBranchFiles.ToReadOnly(), relativePath);
 		imageFileMedia.L2Media.AddRange(pages.ToReadOnly());
 		return imageFileMedia;
 	}
@@ -308,9 +309,9 @@ public class DocumentMediaImport : IMediaImport
 			var newIds = new List<string>();
 			foreach (var (_, existing, imported, _, _) in docsToAddAndIncrementId)
 			{
-				if (existing is not null)
+				if (imported.L1Media.Id is not null)
 				{
-					var newId = await BarcodeHelper.GetFirstAvailableId(existing.Id!, db, true, newIds);
+					var newId = await BarcodeHelper.GetFirstAvailableId(imported.L1Media.Id!, db, true, newIds);
 					imported.L1Media.Id = newId;
 					newIds.Add(newId);
 				}
@@ -436,7 +437,7 @@ public class DocumentMediaImport : IMediaImport
 		var (_, batesAndNamesEqual) = AreDocumentsEqual(existingDocument, reg);
 		if (batesAndNamesEqual)
 		{
-			return new ConflictedNameBatesImportResult(ConflictedNameBatesImportPolicy.DoNotUpdate, existingDocument, reg, true);
+			return new ConflictedNameBatesImportResult(ConflictedNameBatesImportPolicy.DoNotUpdate, existingDocument, reg, false);
 		}
 
 		var diag = ImportContext.NavigationService.CreateMessageDialog();
