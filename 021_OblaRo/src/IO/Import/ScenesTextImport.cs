@@ -448,6 +448,7 @@ public class ScenesTextImport<TScript, TScene> : TaggedTextImport<TScript, TScen
 
         SceneMedia.Clear();
         CreatedDesignations.Clear();
+        ReplacedScenesByOriginalParentId.Clear();
 
         await base.OnChangesCommitted();
     }
