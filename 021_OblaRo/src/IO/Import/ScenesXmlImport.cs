@@ -462,7 +462,7 @@ namespace OblaRo.IO.Import
             var newHighlighters = new List<Highlighter>();
             // New highlighters are ordered after the existing ones. For example, a highest display
             // order of 7 gives 8, 9 and so on, following ascending ID.
-            var displayOrder = currentHighlighters.Max(h => h.DisplayOrder) + 1;
+            var displayOrder = currentHighlighters.Select(h => h.DisplayOrder).DefaultIfEmpty().Max() + 1;
 
             foreach (var highlighterId in missingHighlighterIds)
             {
