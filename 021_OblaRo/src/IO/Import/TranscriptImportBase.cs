@@ -121,7 +121,7 @@ public abstract class TranscriptImportBase : FileBase, IFileImport
 	{
 		// Lines per page is passed as null so the user supplies it. Cancelling here throws instead
 		// of returning quietly.
-		TranscriptInfo? nullable = await ImportContext.TranscriptToolkit.GetTranscriptInfo(title.DeponentFirstName, title.DeponentLastName, title.Date, null, true, Path, null, ShowUserPrompt.Always) ?? throw new OperationCanceledException();
+		TranscriptInfo? nullable = await ImportContext.TranscriptToolkit.GetTranscriptInfo(title.DeponentFirstName, title.DeponentLastName, title.Date, null, title.IsNonDepoTranscript ? true : null, Path, null, ShowUserPrompt.Always) ?? throw new OperationCanceledException();
 		return nullable.Value;
 	}
 

@@ -272,7 +272,7 @@ public class TranscriptsTextImportLegacy : TextImport<TranscriptTextLine>
         var transcriptInfo = await this.ImportContext.TranscriptToolkit.GetTranscriptInfo(
             DeponentFirstName,
             DeponentLastNameOrTranscriptName,
-            TranscriptDate, null, true, Path, null, ShowUserPrompt.Always);
+            TranscriptDate, null, IsNonDepoTranscript ? true : null, Path, null, ShowUserPrompt.Always);
 
         if (!transcriptInfo.HasValue)
         {
