@@ -40,7 +40,7 @@ namespace OblaRo.IO.Import.Transcripts
     public static class TranscriptTitleScanner
     {
         // For example: (Complete) Deposition of: First Last August 17, 2021 Pages 1-25
-        private static readonly Regex DepoName = new Regex(@"((?i)deposition upon oral examination|deposition|examination|interview)\s+((?i)of:?)[.\s]*(?<first>[\p{L}\-]+)( (?<middle>[\p{L}\.\-]+))? (?<last>[\p{L}\-\.]+),?.*\r");
+        private static readonly Regex DepoName = new Regex(@"((?i)deposition upon oral examination|deposition|examination|interview)\s+((?i)of:?)[.\s]*(?<first>[\p{L}\-]+)( (?<middle>[\p{L}\.\-]+))? (?!(?i:january|february|march|april|may|june|july|august|september|october|november|december)\b,?\s*\d)(?<last>[\p{L}\-\.]+),?.*\r");
 
         // For example: Deposition of 30(b)(6) 
         //              Corporate Representative 
@@ -50,7 +50,7 @@ namespace OblaRo.IO.Import.Transcripts
         // For example: 30(b)(6) Deposition of
         //              Company, Inc.
         //              By First Last (taken September 12, 2023)
-        private static readonly Regex DepoName30b6_v2 = new Regex(@"(?i)30\(b\)\(6\)\s((?i)deposition|examination|interview)\s+((?i)of:?)[.\s]*(?<company>[\p{L}0-9\.,/ ]+)\r\s+((?i)by)\s+(?<first>[\p{L}\-]+)( (?<middle>[\p{L}\.\-]+))? (?<last>[\p{L}\-\.]+)?.*\r");
+        private static readonly Regex DepoName30b6_v2 = new Regex(@"(?i)30\(b\)\(6\)\s((?i)deposition|examination|interview)\s+((?i)of:?)[.\s]*(?<company>[\p{L}0-9\.,/ ]+)\r\s+((?i)by)\s+(?<first>[\p{L}\-]+)( (?<middle>[\p{L}\.\-]+))? (?<last>[\p{L}\-\.]+).*\r");
 
         // File names that start with the deposition date, for example:
         //   20211105 Dep. Tr. of First Last.txt
