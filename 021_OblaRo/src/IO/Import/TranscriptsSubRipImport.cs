@@ -38,8 +38,8 @@ public class TranscriptsSubRipImport : TranscriptsTextImportLegacy
         var i = 0;
         var lineSequence = 1;
         var lines = new List<TranscriptTextLine>(allLines.Length);
-        // Cues are found by expected number, starting at 1 and rising by one per cue read; lines
-        // before a matching number are skipped.
+        // Cues are found by a number no lower than the expected one, which starts at 1 and rises
+        // by one per cue read; lines before such a number are skipped.
         while (TryGetNextLine(allLines, lineSequence, ref i, out var line, status))
         {
             status.ThrowIfCancellationRequested();
@@ -95,7 +95,7 @@ public class TranscriptsSubRipImport : TranscriptsTextImportLegacy
                 {
                     if (int.TryParse(l, out var currentItem))
                     {
-                        if (lineSequence == currentItem)
+                        if (lineSequence <= currentItem)
                         {
                             isFirstLineDetected = true;
                         }
@@ -128,6 +128,13 @@ public class TranscriptsSubRipImport : TranscriptsTextImportLegacy
                     text += l + " ";
                 }
                 i++;
+            }
+
+            if (!isFirstLineDetected)
+            {
+                searchIndex = i;
+                line = null;
+                return false;
             }
 
             // The next search starts at the blank line that ended this cue.
