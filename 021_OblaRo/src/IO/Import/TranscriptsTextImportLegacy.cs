@@ -91,7 +91,7 @@ public class TranscriptsTextImportLegacy : TextImport<TranscriptTextLine>
         // 100 characters.
         if (PreviousImportedLine?.TranscriptLineNumber == line.TranscriptLineNumber)
         {
-            if (LinesPerPage > line.TranscriptPageNumber)
+            if (LinesPerPage >= line.TranscriptLineNumber)
             {
                 var last = Lines.LastOrDefault();
                 if (last?.Text != null && last.Text.Length < 100)
@@ -172,7 +172,7 @@ public class TranscriptsTextImportLegacy : TextImport<TranscriptTextLine>
 
             var pageMaxLineNo = pageKVP.Select(p => p.TranscriptLineNumber).DefaultIfEmpty(LinesPerPage).Max();
 
-            if (pageMaxLineNo < maxLinesPerPage)
+            if (pageMaxLineNo > maxLinesPerPage)
             {
                 maxLinesPerPage = pageMaxLineNo;
             }
@@ -723,7 +723,7 @@ public class TranscriptsTextImportLegacy : TextImport<TranscriptTextLine>
         var endSearchAt = beginIndex - 1;
         const int LinesToSearch = 5;
 
-        while (endSearchAt < lines.Count)
+        while (endSearchAt < lines.Count - 1)
         {
             endSearchAt++;
 
