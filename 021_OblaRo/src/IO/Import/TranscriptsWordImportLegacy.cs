@@ -43,7 +43,7 @@ public class TranscriptsWordImportLegacy : TranscriptsTextImportLegacy
         }
 
         // Runs after the tab and newline replacement, so those also collapse to single spaces.
-        while (line.Contains("  ", StringComparison.CurrentCulture))
+        while (line.Contains("  ", StringComparison.Ordinal))
         {
             line = line.Replace("  ", " ");
         }
