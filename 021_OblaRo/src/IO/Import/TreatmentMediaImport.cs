@@ -417,11 +417,11 @@ public class TreatmentMediaImport : MediaImportBase<TreatmentDto>
 		}
 
 		var withMatchingChildTreatments = new List<IAnnotationRecord>();
-		var existingChildTreatments = existingAnnotations;
+		var existingChildTreatments = withMatchingIds;
 		foreach (var ex in existingChildTreatments)
 		{
-			bool match = true;
-			for (int i = 0; i < children.Count && i <= ex.SharedAnnotations.Count; i++)
+			bool match = ex.SharedAnnotations.Count > children.Count;
+			for (int i = 0; i < children.Count && i + 1 < ex.SharedAnnotations.Count; i++)
 			{
 				if(!AreEquivalent(theirTreatments[i], childDrawings[i], ex.SharedAnnotations[i+1]))
 				{
@@ -441,9 +441,9 @@ public class TreatmentMediaImport : MediaImportBase<TreatmentDto>
 			return new FindAnnotationRecordResult(null, isBarcodeInUse);
 		}
 
-		var foundTreatment = withMatchingIds.FirstOrDefault(
+		var foundTreatment = withMatchingChildTreatments.FirstOrDefault(
 			e => MediaId.TryParse(dto.MediaId, out var id) && id == e.MediaId)
-			?? withMatchingIds.FirstOrDefault();
+			?? withMatchingChildTreatments.FirstOrDefault();
 
 		return new FindAnnotationRecordResult(foundTreatment, isBarcodeInUse);
 	}
@@ -492,14 +492,14 @@ public class TreatmentMediaImport : MediaImportBase<TreatmentDto>
 			// Compare shared IDs
 			var existingSharedIds = existing.GetSharedMediaIds()
 				.SelectDistinctToArray(i => i.Reduce(2));
-			var shareTreatmentIds = imported.SharedTreatmentMediaIds.Select(
+			var shareTreatmentIds = (imported.SharedTreatmentMediaIds ?? Enumerable.Empty<string>()).Select(
 				i => MediaId.TryParse(i, out var id)
 					? new MediaId?(id.Reduce(2))
 					: null)
 				.WhereHasValue()
 				.Distinct(MediaIdComparer.Default)
 				.ToArray();
-			var sharedClipIds = imported.SharedClipMediaIds.Select(
+			var sharedClipIds = (imported.SharedClipMediaIds ?? Enumerable.Empty<string>()).Select(
 				i => MediaId.TryParse(i, out var id)
 					? new MediaId?(id.Reduce(2))
 					: null)
@@ -540,7 +540,7 @@ public class TreatmentMediaImport : MediaImportBase<TreatmentDto>
 
 			// Compare locks
 			bool isPaneLocked = existingDto?.IsPaneContentLocked.TryGetValue(out bool isLocked) == true && isLocked;
-			if(isPaneLocked != existingDrawing.IsParentContentLocked)
+			if(isPaneLocked != importedDrawing.IsParentContentLocked)
 			{
 				return false;
 			}
