@@ -439,6 +439,9 @@ public abstract class AudiovisualMedia : MediaBase<IAudiovisualFile, IAudiovisua
 
 		using (var l = SyncLock.Lock(false))
 		{
+			_continuousSeekIntervalTimer?.Dispose();
+			_continuousSeekIntervalTimer = null;
+
 			player = Player;
 			if (player != null)
 				player.PositionChanged -= HandlePlayerPositionChanged;
