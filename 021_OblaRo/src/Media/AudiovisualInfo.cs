@@ -11,7 +11,7 @@ public class AudiovisualInfo : MediaInfo<AudiovisualInfo>, IAudiovisualInfo
         base.CopyTo(destination, deepCopy);
         destination.StartTime        = StartTime;
         destination.Duration         = Duration;
-        destination.IsDurationValid  = true;
+        destination.IsDurationValid  = IsDurationValid;
         destination.Format           = Format;
         // With deepCopy the stream list is cloned. Otherwise source and destination share the same
         // list.
