@@ -24,7 +24,7 @@ public class PeakCache
     {
         if (i2 - i1 <= 1)
         {
-            return IsPeakAtTime(time, i1) ? i1 : -1;
+            return IsPeakAtTime(time, i1) ? i1 : IsPeakAtTime(time, i2) ? i2 : -1;
         }
         var i = (i1 + i2) / 2;
         var peakTime = Peaks[i].Time;
