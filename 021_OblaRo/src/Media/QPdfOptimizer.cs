@@ -160,6 +160,9 @@ namespace OblaRo.Media {
 					}
 				}
 			}
+			catch(OperationCanceledException) {
+				throw;
+			}
 			catch(Exception e) when(e.Message.EndsWith("xref not found")) {
 				throw new Exception("Failed to locate the cross-reference table within the PDF.", e);
 			}
