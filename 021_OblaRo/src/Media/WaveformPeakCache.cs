@@ -81,7 +81,7 @@ namespace OblaRo.Media {
 						// A failed source is dropped and recomputed; the old source is disposed
 						// outside the cache lock.
 						_entries.Remove(sourcePath);
-						_accessOrder.Remove(sourcePath);
+						_accessOrder.RemoveAll(key => StringComparer.OrdinalIgnoreCase.Equals(key, sourcePath));
 						evicted.Add(existing);
 					}
 				}
@@ -136,7 +136,7 @@ namespace OblaRo.Media {
 
 		// Must be called with _gate held.
 		private void Touch(string sourcePath) {
-			_accessOrder.Remove(sourcePath);
+			_accessOrder.RemoveAll(key => StringComparer.OrdinalIgnoreCase.Equals(key, sourcePath));
 			_accessOrder.Add(sourcePath);
 		}
 
