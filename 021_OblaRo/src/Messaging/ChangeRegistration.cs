@@ -52,7 +52,7 @@ public class ChangeRegistration<TMessage> : ChangeRegistration
 			}
 			throw new InvalidOperationException("Unknown handler delegate type.");
 		}
-		catch (OperationCanceledException)
+		catch (OperationCanceledException) when (token.IsCancellationRequested)
 		{
 			return Task.FromCanceled(token);
 		}
