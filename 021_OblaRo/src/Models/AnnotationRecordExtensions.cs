@@ -396,9 +396,8 @@ namespace OblaRo.Models {
             var attribs = r.Attributes;
 
             if( attribs != null ) {
-                count = attribs.SharedTreatments?.Length
-                     ?? attribs.SharedClips?.Length
-                     ?? 0;
+                count = (attribs.SharedTreatments?.Length ?? 0)
+                      + (attribs.SharedClips?.Length ?? 0);
             }
 
             if( includeThis ) {
