@@ -202,6 +202,7 @@ public abstract class CaseRecord<TOwner, TChild> : CaseRecord<TOwner>, IParentRe
     // Since we already know the children are not loaded yet, we can safely assume we need to load them
     // If another thread is already loading the children, we await that task and return the same outcome.
     Task? existingTask = null;
+    var released = false;
     using (TimedLocker.Lock(SyncLock)) {
       // Only one loader runs at a time. Later callers await the running load's task and share its
       // result or exception.
@@ -248,6 +249,7 @@ public abstract class CaseRecord<TOwner, TChild> : CaseRecord<TOwner>, IParentRe
               // reset, must assume invalidated
               _loadChildren = new();
               IsLoadingChildren = false;
+              released = true;
             }
             task.TrySetResult();
             return;
@@ -267,6 +269,7 @@ public abstract class CaseRecord<TOwner, TChild> : CaseRecord<TOwner>, IParentRe
           }
           success = _loadChildren;
           IsLoadingChildren = false;
+          released = true;
         }
         success.TrySetResult();
         return;
@@ -281,12 +284,16 @@ public abstract class CaseRecord<TOwner, TChild> : CaseRecord<TOwner>, IParentRe
         // reset for retry
         _loadChildren = new();
         IsLoadingChildren = false;
+        released = true;
       }
       // consume task exception to avoid unhandled task exception
       _ = task.Task.Exception;
       throw;
     } finally {
-      IsLoadingChildren = false;
+      if (!released) {
+        using (TimedLocker.Lock(SyncLock))
+          IsLoadingChildren = false;
+      }
     } 
   }
 
@@ -403,7 +410,7 @@ public abstract class CaseRecord<TOwner, TChild> : CaseRecord<TOwner>, IParentRe
     else if (msg.IndexChanged is { } changed && changed.Any(i => i is IChildRecord childRecord && childRecord.Parent == this))
       clear = false;
     else if (msg.Removed?.Count > 0) {
-      clear = Children.Any(c => msg.Removed.Contains(c.RecordKey));
+      clear = Children.Any(c => c != null && msg.Removed.Contains(c.RecordKey));
     }
     InvalidateChildren(clear);
     // Event args are built only when a handler is attached. Raising is throttled by Notifier.
