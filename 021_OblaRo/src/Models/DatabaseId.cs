@@ -291,8 +291,8 @@ public readonly struct DatabaseId : IComparable<DatabaseId>, IEquatable<Database
             return false;
         }
 
-        // Only the immediate parent key is compared, so an ID counts as its own sibling.
-        var sibling = this[Count - 2] == other[ Count - 2];
+        // The whole parent chain is compared, so an ID counts as its own sibling.
+        var sibling = Parent == other.Parent;
         return sibling;
     }
 
@@ -317,9 +317,8 @@ public readonly struct DatabaseId : IComparable<DatabaseId>, IEquatable<Database
             return false;
         }
         
-        // Only the child's nearest ancestor key is compared against this key; higher levels are
-        // not checked.
-        var parent = PrimaryKey == child.AncestorPrimaryKeys[child.AncestorPrimaryKeys.Count - 1];
+        // The child's whole parent chain is compared against this ID.
+        var parent = this == child.Parent;
         return parent;
     }
 
