@@ -132,7 +132,13 @@ namespace OblaRo.Models {
 
         public bool IsEnabled {
             get => _isEnabled;
-            set => Notifier.SetProperty( ref _isEnabled, value );
+            set {
+                if ( !Notifier.SetProperty( ref _isEnabled, value, out bool oldValue ) ) {
+                    return;
+                }
+                OnChanged();
+                OnPropertyChanged( nameof( IsEnabled ) );
+            }
         }
 
         /// <summary>
