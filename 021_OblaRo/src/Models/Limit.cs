@@ -254,6 +254,7 @@ public class Limit : Record<Limit>, IHasDuration, ILimit
             if (doNotSetPrimaryKey && (fieldInfo.IsPrimaryKey || fieldInfo.Name == nameof(L2Id) || fieldInfo.Name == nameof(L3Id))) continue;
             fieldInfo.CopyValue(this, destination, deepCopy);
         }
+        destination.Flags = Flags;
 
         // The destination now carries this key, so its change registrations are rebuilt and
         // registered with the messenger.
