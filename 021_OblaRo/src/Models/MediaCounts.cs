@@ -29,7 +29,7 @@ public class MediaCounts : IReadOnlyDictionary<IL1Media, MediaCount>
 
         var mediaCount = new MediaCount();
         mediaCount.Add(l1.MediaType, 1);
-        _dict.Add(l1, new());
+        _dict.Add(l1, mediaCount);
         return true;
     }
 
