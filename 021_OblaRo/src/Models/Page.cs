@@ -83,7 +83,7 @@ namespace OblaRo.Models
 
         public bool IsMultiPageFile => IsFileShared;
 
-        public override bool OwnsFile => IsFileShared;
+        public override bool OwnsFile => !IsFileShared;
 
         /// <summary>
         /// Case-insensitive match for both ".tif" and ".tiff".
