@@ -36,10 +36,9 @@ namespace OblaRo.Models
             // If line number is 0, this is an unnumbered line.
             // Do not process prefix on unnumbered lines.
             if (LineNum == 0)
-                return string.Empty;
+                return Text ?? string.Empty;
 
-            // A LineNum of 0 returns an empty string rather than the line's own text; null Text
-            // does the same.
+            // A null Text returns an empty string.
             string text = Text;
             if (text == null)
                 return string.Empty;
