@@ -51,7 +51,10 @@ public class Workspace : SerializableObject<Workspace>
                           ( r, v ) => ( ( Workspace )r ).Name = v )
             .Add<string>( "Path",
                           r => ( ( Workspace )r ).Path,
-                          ( r, v ) => ( ( Workspace )r ).Path = v );
+                          ( r, v ) => ( ( Workspace )r ).Path = v )
+            .Add<WorkspacePresetKind>( "Preset",
+                          r => ( ( Workspace )r ).Preset,
+                          ( r, v ) => ( ( Workspace )r ).Preset = v );
     }
 
     #endregion
