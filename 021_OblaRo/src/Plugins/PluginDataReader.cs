@@ -527,7 +527,7 @@ public class PluginDataReader : IPluginDataReader
     {
         List<ISegmentRecord> segments = [];
         segments.AddRange(await repo.Select<DepositionSegment>(new RecordRange(new MediaTypeInFilter(MediaType.DepositionSegment))));
-        segments.AddRange(await repo.Select<AudiovisualSegment>(new RecordRange(new MediaTypeInFilter(MediaType.Audiovisual))));
+        segments.AddRange(await repo.Select<AudiovisualSegment>(new RecordRange(new MediaTypeInFilter(MediaType.AudiovisualSegment))));
         return segments
             .Where(s => MediaRecord.IsTranscriptSynched(s.Filename) && !s.TryFindExistingMediaPath(out _))
             .OrderBy(s => s.Barcode, StringComparer.OrdinalIgnoreCase).Select(ToMissingMediaDto);
