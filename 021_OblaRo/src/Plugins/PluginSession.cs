@@ -424,7 +424,7 @@ public sealed class PluginSession : IDisposable
     if (typeof global.crypto === 'undefined') { global.crypto = {}; }
     if (typeof global.crypto.getRandomValues === 'undefined') {
         global.crypto.getRandomValues = function (array) {
-            var view = new Uint8Array(array.buffer ? array.buffer : array);
+            var view = array.buffer ? new Uint8Array(array.buffer, array.byteOffset, array.byteLength) : new Uint8Array(array);
             var bytes = host.randomBytes(view.length);
             for (var i = 0; i < view.length; i++) { view[i] = bytes[i]; }
             return array;
