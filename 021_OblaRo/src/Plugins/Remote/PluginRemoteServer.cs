@@ -230,7 +230,7 @@ public sealed partial class PluginRemoteServer : IPluginRemoteServer, IDisposabl
 	}
 
 	/// <summary>
-	/// Returns whether the user allowed the client on the open case, asking once per case.
+	/// Returns whether the user allowed the client on the open case, asking once per client and case.
 	/// <para>
 	/// Held while the question is open, so an assistant making several calls at once is asked once
 	/// and gets the answer twice rather than being asked twice.
@@ -251,20 +251,23 @@ public sealed partial class PluginRemoteServer : IPluginRemoteServer, IDisposabl
 		// would miss the map and the user would be asked twice.
 		await _consentGate.WaitAsync(token);
 
+		var consentKey = $"{clientName.Length}:{clientName}\n{caseName}";
+
 		try
 		{
 			lock (_lock)
 			{
-				if (_consentByCase.TryGetValue(caseName, out var remembered))
+				if (_consentByCase.TryGetValue(consentKey, out var remembered))
 					return (remembered, caseName);
 			}
 
 			var allowed = await _consent.RequestAsync(clientName, caseName, token);
 
-			// An answer is kept per case name for as long as this server lives. A denial is
-			// remembered as firmly as a grant, so the same case is not asked about again.
+			// An answer is kept per client and case name for as long as this server lives. A denial
+			// is remembered as firmly as a grant, so the same client is not asked about the same
+			// case again.
 			lock (_lock)
-				_consentByCase[caseName] = allowed;
+				_consentByCase[consentKey] = allowed;
 
 			Log.Message(
 				$"MCP server: the user {(allowed ? "allowed" : "denied")} {clientName} for case '{caseName}'.",
