@@ -46,7 +46,7 @@ public static class ResolutionLadder {
 			var ratio  = threshold.Value;
 			// Number of ratio multiplications needed to reach the request from the minimum, e.g.
 			// min 480, ratio 1.5, desired 1000 gives 2 steps and height 1080.
-			var steps  = Math.Ceiling( Math.Log( (float) desiredLines / minVerticalResolution, ratio ) );
+			var steps  = Math.Max( 0, Math.Ceiling( Math.Log( (float) desiredLines / minVerticalResolution, ratio ) ) );
 			var height = minVerticalResolution * (float) Math.Pow( ratio, steps );
 
 			return (int) Math.Round( Math.Min( maxVerticalResolution, height ) );
