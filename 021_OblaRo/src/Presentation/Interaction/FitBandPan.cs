@@ -111,7 +111,7 @@ internal static class FitBandPan
         // With shownSize 0.4, end 0.9 and delta 0.3, moved is 1 and the offset is 0.1.
         float moved = Math.Clamp(end + delta, shownSize, 1f);
 
-        return (moved - size, moved - end);
+        return (moved - shownSize, moved - end);
     }
 
     internal enum Edge
