@@ -381,6 +381,7 @@ namespace OblaRo.Presentation.Interaction.HighlightSnap
             var writeTime = File.GetLastWriteTimeUtc(page.Path);
 
             PageWordsStatus? cached = null;
+            var slow = false;
             lock (_gate)
             {
                 // A cache hit is honoured even for a file now on the slow list, since reading it
@@ -393,10 +394,14 @@ namespace OblaRo.Presentation.Interaction.HighlightSnap
                 }
                 if (cached is null && _slowFiles.Contains(page.Path))
                 {
-                    Publish(page, writeTime, PageWordsStatus.Unavailable(
-                        "Reading this file takes too long on this machine."), words: null);
-                    return;
+                    slow = true;
                 }
+            }
+            if (slow)
+            {
+                Publish(page, writeTime, PageWordsStatus.Unavailable(
+                    "Reading this file takes too long on this machine."), words: null);
+                return;
             }
             if (cached is not null)
             {
