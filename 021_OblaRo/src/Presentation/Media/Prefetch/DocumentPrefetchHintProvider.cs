@@ -40,11 +40,17 @@ public sealed class DocumentPrefetchHintProvider : IPrefetchHintProvider {
 	}
 
 	private void AddHints(Page page, List<PrefetchHint> hints) {
-		var baseDescriptor = (MediaDescriptor.Image)page.ToDescriptor();
-		// Converts the one-based page number in the file to a zero-based sibling index.
-		int currentIndex = page.GetPageNumberInFile() - 1;
 		int totalPages = page.Parent.ChildCount;
 		var siblings = page.Parent.Children.ReadOnly;
+		// Uses the page's position among its loaded siblings, falling back to the one-based page
+		// number in the file converted to a zero-based index when the page is not found.
+		int currentIndex = page.GetPageNumberInFile() - 1;
+		for (int j = 0; j < siblings.Count; j++) {
+			if (ReferenceEquals(siblings[j], page)) {
+				currentIndex = j;
+				break;
+			}
+		}
 
 		// Calculate range
 		int startIndex = Math.Max(0, currentIndex - _pagesBehind);
@@ -72,9 +78,7 @@ public sealed class DocumentPrefetchHintProvider : IPrefetchHintProvider {
 						_ => PrefetchPriority.Low
 					};
 
-					var siblingDescriptor = baseDescriptor with {
-						PageNumber = sibling.GetPageNumberInFile()
-					};
+					var siblingDescriptor = (MediaDescriptor.Image)sibling.ToDescriptor();
 					hints.Add(new PrefetchHint(siblingDescriptor, priority, distance));
 				}
 			}
