@@ -54,7 +54,7 @@ public static class ObjectionReportHelper
         {
             if (scene.Attachment is Designation designation)
             {
-                if (highlighterIds.Contains(designation.Limit.HighlighterId))
+                if (designation.Limit is not null && highlighterIds.Contains(designation.Limit.HighlighterId))
                 {
                     var depo = ((Designation)scene.Attachment).Parent.Parent;
                     var columnsForScene = designationColumns.Where(c => c.HighlighterIds.Contains(designation.Limit.HighlighterId)).ToReadOnly();
@@ -94,7 +94,7 @@ public static class ObjectionReportHelper
                 var scns = scenes.Where(s =>
                     s.Attachment is Designation d
                     && d.Parent?.Parent?.Id == deposition.Id
-                    && highlighterIds.Contains(d.Limit.HighlighterId)
+                    && d.Limit is not null && highlighterIds.Contains(d.Limit.HighlighterId)
                 ).OrderBy(s => ((Designation)s.Attachment).Limit.FirstPageLine).ThenBy(s => s.DisplayOrder).ToList();
                 // No header is written for a deposition with no designations in this column or
                 // with no transcript lines.

@@ -192,7 +192,7 @@ public class ReportFactory : IReportFactory
 			.ToReadOnly();
 
 		var highlighters = ReportContext.TranscriptToolkit.Highlighters;
-		var durations = designations.GroupBy(d => d.Limit.HighlighterId)
+		var durations = designations.GroupBy(d => (d.Limit?.HighlighterId).GetValueOrDefault())
 			.OrderBy(i => i.Key)
 			.ToDictionary(g => g.Key, g => g.Sum(d => d.Duration));
 
@@ -278,11 +278,11 @@ public class ReportFactory : IReportFactory
 
 		// create highlighter summaries
 		var highlighters = ReportContext.TranscriptToolkit.Highlighters;
-		// Designations without a Limit fall into a null group, which is keyed by the id type's
-		// default value and shows in the summary only if a highlighter has that id.
-		var durations = designations.GroupBy(d => d.Limit?.HighlighterId)
+		// Designations without a Limit are counted under the id type's default value, which
+		// shows in the summary only if a highlighter has that id.
+		var durations = designations.GroupBy(d => (d.Limit?.HighlighterId).GetValueOrDefault())
 			.OrderBy(g => g.Key)
-			.ToDictionary(g => g.Key!.GetValueOrDefault(), g => g.Sum(d => d.Duration));
+			.ToDictionary(g => g.Key, g => g.Sum(d => d.Duration));
 
 		foreach (var pair in durations)
 		{
@@ -379,9 +379,9 @@ public class ReportFactory : IReportFactory
 			.ToReadOnly();
 
 		var highlighters = ReportContext.TranscriptToolkit.Highlighters;
-		var durations = designations.GroupBy(d => d.Limit?.HighlighterId)
+		var durations = designations.GroupBy(d => (d.Limit?.HighlighterId).GetValueOrDefault())
 			.OrderBy(i => i.Key)
-			.ToDictionary(g => g.Key!.GetValueOrDefault(), g => g.Sum(d => d.Duration));
+			.ToDictionary(g => g.Key, g => g.Sum(d => d.Duration));
 
 		var hKeys = durations.Keys.OrderBy(i => i).ToArray();
 
@@ -401,7 +401,7 @@ public class ReportFactory : IReportFactory
 			{
 				// A designation belongs to this deposition when its top-level media is equivalent
 				// to it.
-				var designationsForDeposition = designations.Where(i => i.FindL1Media()?.IsEquivalent(deposition) ?? false).ToReadOnly();
+				var designationsForDeposition = designations.Where(i => i.Limit is not null && (i.FindL1Media()?.IsEquivalent(deposition) ?? false)).ToReadOnly();
 				// Report lines have the same indexes as the transcript lines, so indexes from
 				// FindLineIndex address transcriptLines directly.
 				var transcriptLines = lines.SelectToReadOnly(l => new TranscriptReportLine(l, null, null));
