@@ -146,12 +146,14 @@ public class ImageStamper : ServiceBase, IImageStamper
                             destinationPath = MediaContext.FileManager.GetFirstAvailableFilePath(destinationPath);
                             await MediaContext.FileManager.CopyFile(pngPath, destinationPath);
                             var filename = Path.GetFileName(destinationPath);
+                            var originalDocFilename = doc.Filename;
+                            var originalPageFilename = page.Filename;
                             doc.Filename = filename;
                             page.Filename = filename;
                             onRollback.Add(() =>
                             {
-                                doc.Filename = originalDocPath;
-                                page.Filename = originalPagePath;
+                                doc.Filename = originalDocFilename;
+                                page.Filename = originalPageFilename;
                             });
                             updated.Add(doc);
                             updated.Add(page);
