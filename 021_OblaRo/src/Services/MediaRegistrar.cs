@@ -197,13 +197,13 @@ public class MediaRegistrar : CaseScopedService, IMediaRegistrar
         if (child.TryFindExistingMediaPath(out path))
         {
             findShared = XmlUtil.Load<TreatmentDto>(path);
-            findShared.MediaId = clone.MediaId.ToString();
+            findShared.MediaId = cloneParent.MediaId.ToString();
 
             // Update the reciprocated annotation
-            if (cloneParent is Treatment)
-                findShared.SharedTreatmentMediaIds = [cloneParent.MediaId.ToString()];
-            else if (cloneParent is Clip)
-                findShared.SharedClipMediaIds = [cloneParent.MediaId.ToString()];
+            if (clone is Treatment)
+                findShared.SharedTreatmentMediaIds = [clone.MediaId.ToString()];
+            else if (clone is Clip)
+                findShared.SharedClipMediaIds = [clone.MediaId.ToString()];
 
             // Saved at the partner copy's path, so the source partner's file stays unchanged.
             path = cloneParent.GetAbsoluteFilePath();
@@ -855,6 +855,7 @@ public class MediaRegistrar : CaseScopedService, IMediaRegistrar
 
             // Get the current filename
             var filename = newL1.Filename;
+            var l2Filenames = replacement.L2Media.Select(m => m.Filename).ToReadOnly();
 
             // Update the record based on changes that occur in the copy
             await CopyFiles(replacement, caseContext, status);
@@ -865,6 +866,11 @@ public class MediaRegistrar : CaseScopedService, IMediaRegistrar
 
             if (changed.Count > 0)
                 await caseContext.Repository.Write(w => w.Update(changed.AsReadOnlyArray()));
+
+            // Children renamed by the copy must be updated as well
+            var changedL2s = replacement.L2Media.Where((m, idx) => m.Filename != l2Filenames[idx]).ToReadOnly();
+            if (changedL2s.Count > 0)
+                await caseContext.Repository.Write(w => w.Update(changedL2s));
         }
     }
     // Moves annotations and attachments from the replaced record onto the replacement. Old L2s are
