@@ -170,7 +170,8 @@ public class OblaRoContext : ObservableObject, IOblaRoContext
 
             AppMessenger.Notify(Resources.Notification_StartupComplete);
 
-            _heartbeat!.Enabled = true;
+            if (_heartbeat is { } heartbeat)
+                heartbeat.Enabled = true;
 
             // Any state other than ApplicationLoading here is unexpected, except
             // ApplicationUnloading set by Shutdown, which is the only case that returns quietly.
