@@ -247,14 +247,14 @@ namespace OblaRo.Services
         {
             try
             {
-                Version version = OblaRoContext.Version;
+                Version version = ToFullVersion(OblaRoContext.Version);
 
                 // Both bounds are inclusive: with MinVersion "2.0" and MaxVersion "3.1", versions
                 // 2.0 through 3.1 pass.
                 if (item.MinVersion is not null && new Version(item.MinVersion) > version)
                     return false;
 
-                if (item.MaxVersion is not null && new Version(item.MaxVersion) < version)
+                if (item.MaxVersion is not null && ToFullVersion(new Version(item.MaxVersion)) < version)
                     return false;
 
                 return true;
@@ -264,6 +264,11 @@ namespace OblaRo.Services
                 // A malformed version string hides the item rather than failing the whole feed.
                 return false;
             }
+        }
+
+        static Version ToFullVersion(Version v)
+        {
+            return new Version(v.Major, v.Minor, Math.Max(v.Build, 0), Math.Max(v.Revision, 0));
         }
 
         ShowcaseItem SelectFeatured(IReadOnlyList<ShowcaseItem> items)
