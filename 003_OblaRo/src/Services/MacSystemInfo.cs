@@ -46,14 +46,13 @@ public class MacSystemInfo : MacSystemInfoBase, IMacSystemInfo
 
     /// <summary>
     /// Runs on the main thread so the display cache is cleared and read on the thread that owns it.
-    /// The base refresh task is discarded, so make and model may be set before that task finishes.
     /// </summary>
-    public sealed override Task Refresh( SystemInfoRefreshFlags flags ) => OblaRoContext.MainThreadDispatcher.InvokeAsync( () =>
+    public sealed override Task Refresh( SystemInfoRefreshFlags flags ) => OblaRoContext.MainThreadDispatcher.InvokeAsync( async () =>
     {
         // Clears cached display state before the base refresh runs, so displays are enumerated
         // again instead of reusing stale entries.
         MacDisplay.Invalidate();
-        _ = base.Refresh( flags );
+        await base.Refresh( flags );
         this.RefreshMakeAndModel();
     } );
 

@@ -61,7 +61,7 @@ public abstract class SystemInfo : ServiceBase, ISystemInfo
         => Task.FromResult((IReadOnlyList<IPrinter>)Array.Empty<IPrinter>());
 
     /// <inheritdoc />
-    public virtual Task Refresh(SystemInfoRefreshFlags flags = SystemInfoRefreshFlags.All)
+    public virtual async Task Refresh(SystemInfoRefreshFlags flags = SystemInfoRefreshFlags.All)
     {
         // Each flag is tested on its own, so any combination of flags runs every matching refresh,
         // in this fixed order.
@@ -76,15 +76,13 @@ public abstract class SystemInfo : ServiceBase, ISystemInfo
         if (flags.HasFlag(SystemInfoRefreshFlags.Displays))
             RefreshDisplays();
         if (flags.HasFlag(SystemInfoRefreshFlags.DisplayAdapters))
-            RefreshDisplayAdapters();
+            await RefreshDisplayAdapters();
         if (flags.HasFlag(SystemInfoRefreshFlags.BrowserName))
             RefreshBrowserName();
         if (flags.HasFlag(SystemInfoRefreshFlags.MemoryUsage))
             RefreshMemoryUsage();
         if (flags.HasFlag(SystemInfoRefreshFlags.UiSettings))
             RefreshUiSettings();
-
-        return Task.CompletedTask;
     }
 
     /// <inheritdoc />
