@@ -406,14 +406,14 @@ public class UndoService : ServiceBase, IUndoService
         else
         {
             // remove some items from each until diff = 0           
-            if (undoCnt > diff)
+            if (undoCnt > redoCnt)
             {
-                undoRem = (undoCnt - diff);
+                undoRem = (undoCnt - redoCnt);
                 diff -= undoRem;
             }
-            else if (diff > undoCnt)
+            else if (redoCnt > undoCnt)
             {
-                redoRem = diff - undoCnt;
+                redoRem = redoCnt - undoCnt;
                 diff -= redoRem;
             }
 
