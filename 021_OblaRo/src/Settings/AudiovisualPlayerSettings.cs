@@ -53,10 +53,11 @@ public class AudiovisualPlayerSettings : SettingsBase<AudiovisualPlayerSettings>
     protected override void FillSerializableFields(IDataFields fields)
     {
         base.FillSerializableFields(fields);
-        // Base fields are registered first. This type adds only the two renderer names.
+        // Base fields are registered first. This type adds the two renderer names and the hardware decoder.
         fields.ForType<AudiovisualPlayerSettings>()
             .Add<string>(nameof(VideoRenderer), r => r.VideoRenderer, (r, v) => r.VideoRenderer = v)
-            .Add<string>(nameof(AudioRenderer), r => r.AudioRenderer, (r, v) => r.AudioRenderer = v);
+            .Add<string>(nameof(AudioRenderer), r => r.AudioRenderer, (r, v) => r.AudioRenderer = v)
+            .Add<string>(nameof(HardwareDecoder), r => r.HardwareDecoder, (r, v) => r.HardwareDecoder = v);
     }
 
     /// <summary>
