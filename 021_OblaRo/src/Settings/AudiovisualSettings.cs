@@ -164,6 +164,16 @@ public class AudiovisualSettings : Settings<AudiovisualSettings>
             return false;
         }
 
+        if (value.BlankScreenWhenPresentedDesignationCompletes != BlankScreenWhenPresentedDesignationCompletes)
+        {
+            return false;
+        }
+
+        if (value.Encoder.HardwareDevice != Encoder.HardwareDevice)
+        {
+            return false;
+        }
+
         return true;
     }
 
