@@ -89,7 +89,7 @@ public abstract class CanvasSettingsBase<T> : SettingsBase<T>, ICanvasSettings, 
 		destination.NudgeDegrees = NudgeDegrees;
 		destination.UseDoubleClickToEraseAnnotations = UseDoubleClickToEraseAnnotations;
 		destination.IsToolRequiredToDoubleClickToErase = IsToolRequiredToDoubleClickToErase;
-		destination.ColorPresets = ColorPresets;
+		destination.ColorPresets = deepCopy ? ColorPresets?.ToArray() : ColorPresets;
 		destination.IsPaneContentLockedOnSave = IsPaneContentLockedOnSave;
 		destination.SelectionIndicatorStyle = deepCopy ? SelectionIndicatorStyle?.Clone(true) : SelectionIndicatorStyle;
 		destination.CaptureVerticalResolution = CaptureVerticalResolution;
@@ -130,7 +130,7 @@ public abstract class CanvasSettingsBase<T> : SettingsBase<T>, ICanvasSettings, 
 			return false;
 		if (that.UseDoubleClickToEraseAnnotations != UseDoubleClickToEraseAnnotations)
 			return false;
-		if (that.ColorPresets != ColorPresets)
+		if (!ReferenceEquals(that.ColorPresets, ColorPresets) && (that.ColorPresets == null || ColorPresets == null || !that.ColorPresets.SequenceEqual(ColorPresets)))
 			return false;
 		if (that.UseDoubleClickToEraseAnnotations != UseDoubleClickToEraseAnnotations)
 			return false;
