@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 
 using OblaRo.Drawing;
@@ -202,8 +203,9 @@ namespace OblaRo.Settings
         {
             OnPropertyChanged(nameof(ActiveToolColor));
 
-            // The tool is captured now, so the toggle returns to it even if Tool changes during
-            // the wait. Setting Select after 250 ms and the captured tool after another 250 ms,
+            // The tool is captured now, and each step of the toggle goes ahead only while Tool
+            // still holds the value the previous step left, so a tool chosen during the wait is
+            // kept. Setting Select after 250 ms and the captured tool after another 250 ms,
             // about 500 ms in all, makes every Tool listener run again with the new colour. Both
             // assignments go through the Tool setter. They are dropped while CanChangeTool is
             // false, and afterwards PreviousTool reads Select rather than the tool used before the
@@ -212,19 +214,30 @@ namespace OblaRo.Settings
             if (!currentTool.HasColor())
                 return;
 
+            TaskScheduler scheduler = SynchronizationContext.Current != null
+                ? TaskScheduler.FromCurrentSynchronizationContext()
+                : TaskScheduler.Current;
+
             // Toggle between select tool and current tool to refresh canvas settings after a delay
             Task.Delay(250).ContinueWith(
                                          t => {
-                                             // ContinueWith schedules on TaskScheduler.Current and
-                                             // does not return to the caller's synchronization
-                                             // context. These Tool changes and their notifications
-                                             // can therefore arrive on another thread. Nothing
-                                             // awaits this chain.
+                                             // The continuations run on the caller's
+                                             // synchronization context when there is one, so
+                                             // these Tool changes and their notifications arrive
+                                             // on the caller's thread. Nothing awaits this chain.
                                              const PresentationTool temp = PresentationTool.Select;
+                                             if (Tool != currentTool)
+                                                 return false;
                                              Tool = temp;
-                                             return temp;
-                                         }).ContinueWith(
-                    t => Task.Delay(250).ContinueWith(t2 => Tool = currentTool));
+                                             return Tool == temp;
+                                         }, scheduler).ContinueWith(
+                    t => {
+                        if (t.Result)
+                            Task.Delay(250).ContinueWith(t2 => {
+                                if (Tool == PresentationTool.Select && PreviousTool == currentTool)
+                                    Tool = currentTool;
+                            }, scheduler);
+                    }, scheduler);
         }
 
         /// <summary>
