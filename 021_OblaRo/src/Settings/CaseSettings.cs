@@ -182,7 +182,6 @@ public static class CaseSettingsExtensions
             if (fileManager.IsFolder(absolutePath))
             {
                 isRelative = true;
-                path = absolutePath;
             }
         }
 
