@@ -561,8 +561,7 @@ public class DesignationSettings : Settings<DesignationSettings>
     }
 
     /// <summary>
-    /// Copies only the members assigned here. RemoveOverlapsMethod, UseSplitScreenForDynamicLinks,
-    /// the waveform flags and TranscriptTextSizes are not copied.
+    /// Copies only the members assigned here. TranscriptTextSizes is not copied.
     /// </summary>
     public override void CopyTo(DesignationSettings destination, bool deepCopy = false)
     {
@@ -596,6 +595,10 @@ public class DesignationSettings : Settings<DesignationSettings>
         // Assigns the same read-only array reference whatever deepCopy is.
         destination.RemoveOverlapsHighlighterPriority = RemoveOverlapsHighlighterPriority;
         destination.RemoveOverlapsBackupBeforeSaving = RemoveOverlapsBackupBeforeSaving;
+        destination.RemoveOverlapsMethod = RemoveOverlapsMethod;
+        destination.UseSplitScreenForDynamicLinks = UseSplitScreenForDynamicLinks;
+        destination.IsDesignationEditorWaveformHidden = IsDesignationEditorWaveformHidden;
+        destination.IsTranscriptSyncherWaveformHidden = IsTranscriptSyncherWaveformHidden;
         destination.BeginPlaybackWhenPresenting = BeginPlaybackWhenPresenting;
         destination.MaxSyncBackupCount = MaxSyncBackupCount;
 
