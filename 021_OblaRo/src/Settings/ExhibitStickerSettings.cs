@@ -173,7 +173,7 @@ public class ExhibitStickerSettings : FilledAnnotationSettings
 	/// </summary>
 	/// <param name="destination">The destination to contain the cloned property values.</param>
 	/// <param name="deepCopy"><c>true</c> to make a copy of properties that contain reference items; otherwise, <c>false</c> to simply copy the reference.</param>
-	public sealed override void CopyTo(AnnotationSettings destination, bool deepCopy = false) => CopyTo(destination, false, false);
+	public sealed override void CopyTo(AnnotationSettings destination, bool deepCopy = false) => CopyTo(destination, false, deepCopy);
 
 	/// <summary>
 	/// Copies the values of each property to the specified destination.
