@@ -421,6 +421,12 @@ public class ExportSettings : Settings<ExportSettings>
 	/// </summary>
 	public sealed override void SetDefaults()
 	{
+		this.SetDelimiterOptions();
+		this.SetDefaultValues();
+	}
+
+	private void SetDelimiterOptions()
+	{
 		// Each preset counts as selected when its value equals Delimiter under an ordinal,
 		// case-insensitive comparison. Choosing a preset writes its value into Delimiter. The
 		// Custom entry carries a null value, so choosing it sets Delimiter to null, and it counts
@@ -457,7 +463,10 @@ public class ExportSettings : Settings<ExportSettings>
 				_ => Delimiter is null
 			)
 		]);
+	}
 
+	private void SetDefaultValues()
+	{
 		// Tab is the default and matches the first preset. CustomDelimiter is seeded with a comma
 		// on its own and does not affect which option is selected.
 		this.Delimiter = "\t";
@@ -527,7 +536,8 @@ public class ExportSettings : Settings<ExportSettings>
 	/// <summary>
 	/// Copies every export setting through the destination's public setters, so the destination's
 	/// notifier sees each assignment. The destination keeps its own DelimiterOptions and
-	/// ImageWriterSettings instances, and their contents are refilled from this one.
+	/// ImageWriterSettings instances: the options are rebuilt for the destination, and the image-writer
+	/// settings are refilled from this one.
 	/// </summary>
 	public override void CopyTo(ExportSettings destination, bool deepCopy = false)
 	{
@@ -569,8 +579,8 @@ public class ExportSettings : Settings<ExportSettings>
 		destination.Delimiter = this.Delimiter;
 		destination.OpenOutputFolder = this.OpenOutputFolder;
 
-		// The destination's option list is refilled from this instance's current entries.
-		destination.DelimiterOptions.SetItems(this.DelimiterOptions.ReadOnly);
+		// The destination's option list is rebuilt so its entries act on the destination.
+		destination.SetDelimiterOptions();
 		destination.FilenameFormat = this.FilenameFormat;
 		destination.IncludeClosedCaptionsInVideo = this.IncludeClosedCaptionsInVideo;
 		destination.UseHighlighterColorForClosedCaptions = this.UseHighlighterColorForClosedCaptions;
