@@ -26,6 +26,8 @@ namespace OblaRo.Settings
             AudioBlockCache = 192;
             UseParallelizedDecoding = false;
             UseParallelizedRendering = false;
+            IsFastDecodingEnabled = false;
+            IsLowDelayDecodingEnabled = false;
             IsAudioSyncEnabled = true;
             MaxResolution = 0;
             SkipH264LoopFilter = true;
