@@ -13,12 +13,7 @@ public class ImportSettings : Settings<ImportSettings>
 		// Delimiter. It reports selected whenever Delimiter equals CustomDelimiter, ignoring case.
 		// With the default custom "," and Delimiter set to ",", both Comma and Custom report
 		// selected.
-		DelimiterOptions.SetItems([
-			Option.Create("Tab", "\t", v => Delimiter = v, v => v.Equals(Delimiter, StringComparison.OrdinalIgnoreCase)),
-			Option.Create("Pipe", "|", v => Delimiter = v, v => v.Equals(Delimiter, StringComparison.OrdinalIgnoreCase)),
-			Option.Create("Comma", ",", v => Delimiter = v, v => v.Equals(Delimiter, StringComparison.OrdinalIgnoreCase)),
-			Option.Create("Custom", (string?)null, v => Delimiter = CustomDelimiter, v => Delimiter.Equals(CustomDelimiter, StringComparison.OrdinalIgnoreCase))
-		]);
+		SetDelimiterOptions();
 		// Default is tab, so no Custom match at start.
 		Delimiter = DelimiterDefault;
 		CustomDelimiter = CustomDelimiterDefault;
@@ -39,11 +34,21 @@ public class ImportSettings : Settings<ImportSettings>
 		destination.WarnOnDuplicateBatesNumbers = WarnOnDuplicateBatesNumbers;
 		destination.CustomDelimiter = CustomDelimiter;
 		destination.Delimiter = Delimiter;
-		// The destination takes the source's option list rather than building its own.
-		destination.DelimiterOptions.SetItems(DelimiterOptions.ReadOnly);
+		// The destination builds its own option list, bound to itself.
+		destination.SetDelimiterOptions();
 		destination.IncludePreferencesInSettings = IncludePreferencesInSettings;
 		destination.IncludeCaseHighlightersInSettings = IncludeCaseHighlightersInSettings;
 		destination.IncludeCasePathsInSettings = IncludeCasePathsInSettings;
+	}
+
+	private void SetDelimiterOptions()
+	{
+		DelimiterOptions.SetItems([
+			Option.Create("Tab", "\t", v => Delimiter = v, v => v.Equals(Delimiter, StringComparison.OrdinalIgnoreCase)),
+			Option.Create("Pipe", "|", v => Delimiter = v, v => v.Equals(Delimiter, StringComparison.OrdinalIgnoreCase)),
+			Option.Create("Comma", ",", v => Delimiter = v, v => v.Equals(Delimiter, StringComparison.OrdinalIgnoreCase)),
+			Option.Create("Custom", (string?)null, v => Delimiter = CustomDelimiter, v => Delimiter.Equals(CustomDelimiter, StringComparison.OrdinalIgnoreCase))
+		]);
 	}
 	
 	public bool CreateBackupWhenUpdating { get => _createBackupWhenUpdating; set => Notifier.SetProperty(ref _createBackupWhenUpdating, value); }
