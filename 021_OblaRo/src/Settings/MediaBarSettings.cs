@@ -90,7 +90,7 @@ namespace OblaRo.Settings
 		public override void CopyTo(MediaBarSettings destination, bool deepCopy = false)
 		{
 			destination.MediaTreeNodeInitialBatchSize = this.MediaTreeNodeInitialBatchSize;
-			destination.AddToTargetNotebookBehavior = MediaBarAddToTargetNotebookBehavior.ScrollToManuallyAddedItemsIfNotPresenting;
+			destination.AddToTargetNotebookBehavior = this.AddToTargetNotebookBehavior;
 			destination.MediaScriptAutoAdvanceDefault = this.MediaScriptAutoAdvanceDefault;
 			destination.MediaScriptWaitTimeDefault = this.MediaScriptWaitTimeDefault;
 			destination.SearchMaxResultCount = this.SearchMaxResultCount;
