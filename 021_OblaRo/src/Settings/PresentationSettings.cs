@@ -101,6 +101,16 @@ public override bool IsEquivalent(object other, Tolerance tolerance)
     return false;
     }
 
+    if (settings.IsViewerWaveformHidden != IsViewerWaveformHidden)
+    {
+    return false;
+    }
+
+    if (settings.IsPresentationWaveformHidden != IsPresentationWaveformHidden)
+    {
+    return false;
+    }
+
     if (settings.ConfirmWhenClosingPresentation != ConfirmWhenClosingPresentation)
     {
     return false;
