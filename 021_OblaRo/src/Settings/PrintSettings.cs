@@ -49,6 +49,7 @@ public class PrintSettings : Settings<PrintSettings>
 		IReadOnlyArray<PrintTemplate> templates = Templates.ReadOnly.SelectClonesToReadOnly(deepCopy);
 		destination.Templates.SetItems(templates);
 		destination.Template = Template.Clone(deepCopy);
+		destination.Fields.SetItems(Fields.ReadOnly.SelectClonesToReadOnly(deepCopy));
 
 		destination.Printer = Printer;
 		destination.PaperSizeInches = PaperSizeInches;
