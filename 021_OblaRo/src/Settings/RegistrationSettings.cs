@@ -50,6 +50,11 @@ public class RegistrationSettings : Settings<RegistrationSettings>
 		if (!registrationSettings.VideoFileExtensions.SequenceEqual(VideoFileExtensions, true, StringComparison.OrdinalIgnoreCase)) return false;
 		if (!registrationSettings.AudioFileExtensions.SequenceEqual(AudioFileExtensions, true, StringComparison.OrdinalIgnoreCase)) return false;
 		if (!registrationSettings.ModelFileExtensions.SequenceEqual(ModelFileExtensions, true, StringComparison.OrdinalIgnoreCase)) return false;
+		if (!registrationSettings.PdfFileExtensions.SequenceEqual(PdfFileExtensions, true, StringComparison.OrdinalIgnoreCase)) return false;
+		if (!registrationSettings.SvgFileExtensions.SequenceEqual(SvgFileExtensions, true, StringComparison.OrdinalIgnoreCase)) return false;
+		if (!registrationSettings.DepositionFileExtensions.SequenceEqual(DepositionFileExtensions, true, StringComparison.OrdinalIgnoreCase)) return false;
+		if (!registrationSettings.TextFileExtensions.SequenceEqual(TextFileExtensions, true, StringComparison.OrdinalIgnoreCase)) return false;
+		if (registrationSettings.FilenamesAreBates != FilenamesAreBates) return false;
 		if (registrationSettings.DelimiterOccurrence != DelimiterOccurrence) return false;
 		if (registrationSettings.DefaultCreateDocumentTreatmentHandling != DefaultCreateDocumentTreatmentHandling) return false;
 
