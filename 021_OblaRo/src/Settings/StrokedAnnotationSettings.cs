@@ -104,7 +104,7 @@ public class StrokedAnnotationSettings : AnnotationSettings
 	{
 		base.FillSerializableFields(fields);
 
-		fields.ForType<FilledAnnotationSettings>()
+		fields.ForType<StrokedAnnotationSettings>()
 			  .Add("StrokeColor", r => r.StrokeColor, (r, v) => r.StrokeColor = v)
 			  .Add("StrokeThickness", r => r.StrokeThickness, (r, v) => r.StrokeThickness = v);
 	}
