@@ -65,10 +65,11 @@ public class TextAnnotationSettings : FilledAnnotationSettings, ITextFormat
 		{
 			typedDest.FontSize = FontSize;
 			typedDest.FontFamily = FontFamily;
-			typedDest.IsBold = IsBold;
+			typedDest.Weight = Weight;
 			typedDest.IsItalic = IsItalic;
 			typedDest.IsUnderlined = IsUnderlined;
 			typedDest.IsStrikeThrough = IsStrikeThrough;
+			typedDest.Alignment = Alignment;
 		}
 	}
 
