@@ -327,6 +327,13 @@ public class Work
 					}
 				}
 			}
+			catch (OperationCanceledException) when (!this.IsRunning)
+			{
+				// Cancelled before OnWorkBegin registered the work...
+				//
+				this.FinishedTime = DateTime.Now;
+				this.SetWorkCancelled();
+			}
 			catch (Exception ex)
 			{
 				// Neat...
