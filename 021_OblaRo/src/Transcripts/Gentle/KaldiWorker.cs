@@ -338,7 +338,8 @@ public sealed class KaldiWorker : IKaldiWorker
 
     async Task CmdAsync(string command, CancellationToken ct)
     {
-        await _stdin.WriteLineAsync(command.AsMemory(), ct);
+        await _stdin.WriteAsync(command.AsMemory(), ct);
+        await _stdin.WriteAsync("\n".AsMemory(), ct);
         await _stdin.FlushAsync(ct);
     }
 
