@@ -104,7 +104,14 @@ public static class TranscriptLineExtensions
 
 		if (r.BeginPage == r.EndPage)
 		{
-			return r.EndLine - r.BeginLine + 1;
+			var pageBeginIndex = lines.FindLineIndex( r.Begin );
+
+			if ( pageBeginIndex < 0 )
+				return 0;
+
+			return lines.Skip( pageBeginIndex )
+									.TakeWhile( l => l.Item != null && l.Item.Page == r.BeginPage && l.Item.PageLine <= r.End )
+									.Count();
 		}
 
 		var beginIndex = lines.FindLineIndex( r.Begin );
