@@ -256,10 +256,15 @@ namespace OblaRo.Transcripts
                 $" removed highlighter IDs";
 
             vm.AssociatedScriptsCaption = affectedScripts.Select(d => d.Id).Join(Str.Nl, 5);
-            vm.AssignHighlighter = true;
-            // Preselects the first edited highlighter as the reassignment target, so the edited
-            // list must hold at least one highlighter when affected designations exist.
-            vm.SelectedHighlighter = editedHighlightersFactoryVms[0];
+            // With no highlighter left to assign, deleting the designations is preselected.
+            vm.AssignHighlighter = editedHighlightersFactoryVms.Count > 0;
+            vm.DeleteDesignations = !vm.AssignHighlighter;
+            // Preselects the first edited highlighter as the reassignment target when the edited
+            // list holds at least one highlighter.
+            if (editedHighlightersFactoryVms.Count > 0)
+            {
+                vm.SelectedHighlighter = editedHighlightersFactoryVms[0];
+            }
             if (captions is not null)
             {
                 vm.CancelCaption = captions.CancelCaption;
