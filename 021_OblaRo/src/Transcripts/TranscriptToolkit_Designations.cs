@@ -59,7 +59,7 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
                 continue;
             }
 
-            deposByScript.Add(s, [d[0]]);
+            deposByScript.Add(s, d.ToList());
         }
         return deposByScript;
     }
