@@ -57,7 +57,7 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
             toReplaceVm.SyncInfo = toReplaceVm.SyncInfo.WithVideoTimeRange(videoRange);
         }
 
-        endRange = nextVm.Item.PageLine;
+        endRange = endLineVm.Item.PageLine;
 
         return new PageLineRange(beginRange, endRange);
     }
