@@ -50,6 +50,12 @@ public partial class TranscriptToolkit
                     // Dictionary.Add throws if a group with the same range is already present.
                     problemRanges.Add(problemRange, linesInProblemRange);
                     rangeStart = l.Item.PageLine;
+
+                    if (lastLine && problem)
+                    {
+                        PageLineRange lastLineRange = new(l.Item.PageLine, l.Item.PageLine);
+                        problemRanges.Add(lastLineRange, linesInRange.FindRange(lastLineRange));
+                    }
                 }
 
                 if (l.SyncInfo.IsSynced && sameSegment)
