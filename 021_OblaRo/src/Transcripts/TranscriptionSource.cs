@@ -1534,8 +1534,8 @@ namespace OblaRo.Transcripts
 
 		/// <summary>
 		/// Finds where a partial sync lies on the transcript timeline. It starts just after the
-		/// nearest synced line before linesToSync and ends where the nearest synced line from its
-		/// last line on begins. Otherwise it falls back to the start of the first segment and the
+		/// nearest synced line before linesToSync and ends where the nearest synced line after its
+		/// last line begins. Otherwise it falls back to the start of the first segment and the
 		/// end of the last. Example: segments of 600, 900 and 300 s, with a synced line ending at
 		/// 550 s in the first and one beginning at 100 s in the third, give 550..1600 s. The first
 		/// segment's SyncInfo is 550..600, the second is whole and the third is 0..100.
@@ -1671,10 +1671,10 @@ namespace OblaRo.Transcripts
 			IReadOnlyList<ITranscriptSegmentViewModel> allSegments,
 			out TimeSpan syncEnd, out ITranscriptSegmentViewModel segment)
 		{
-			// This search includes the last line being synced, unlike the begin search, which
+			// This search starts after the last line being synced, like the begin search, which
 			// stops before the first line.
 			int unsynchedIndex = linesToSync[^1].LineIndex;
-			foreach (ITranscriptLineViewModel l in allLines.Skip(unsynchedIndex))
+			foreach (ITranscriptLineViewModel l in allLines.Skip(unsynchedIndex + 1))
 			{
 				if (!l.IsSynced)
 				{
