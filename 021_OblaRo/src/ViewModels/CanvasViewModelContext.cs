@@ -164,6 +164,7 @@ public partial class CanvasViewModelContext : ViewModelContext, ICanvasViewModel
     var aspect  = GetPreferredAspect(items);
     var size    = new Size(aspect.Ratio, 1);
     var dpiScale = new Vector(1f);
+    var hasResolution = false;
     foreach (var item in items)
     {
       var availableResolution = new Extent(item.AvailableResolution);
@@ -179,6 +180,7 @@ public partial class CanvasViewModelContext : ViewModelContext, ICanvasViewModel
 
       var newSize = new Extent(size).FitWithinBounds(availableResolution);
       size     = newSize.Size;
+      hasResolution = true;
       // Only the last item that is not skipped decides dpiScale. Items that are not presentation
       // view models, or have no ShownOn, reset it to 1.
       dpiScale = ((item as IPresentationViewModel)?.ShownOn)?.DpiScale ?? new Vector(1f);
@@ -191,6 +193,11 @@ public partial class CanvasViewModelContext : ViewModelContext, ICanvasViewModel
     if (Math.Max(dpiScale.Y, resolutionScale) < canvasDpiMin)
     {
       resolutionScale = canvasDpiMin;
+    }
+
+    if (!hasResolution)
+    {
+      return false;
     }
 
     size *= resolutionScale;
