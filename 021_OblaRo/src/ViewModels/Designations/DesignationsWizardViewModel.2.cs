@@ -498,11 +498,11 @@ public static class DesignationWizardHelperExtensions
 
 		return level switch
 		{
-			TreeItemMatchLevel.PageLineBegin             => scenes.FirstOrDefault(s => s.Attachment is Designation d && d.Limit?.PageLineRange.IsEquivalent(candidate.Range) == true),
+			TreeItemMatchLevel.PageLineBegin             => scenes.FirstOrDefault(s => s.Attachment is Designation d && d.Limit is not null && d.Limit.FirstPageLine == candidate.Range.Begin),
 			TreeItemMatchLevel.PageLineRange             => scenes.FirstOrDefault(s => s.Attachment is Designation d && d.Limit?.PageLineRange.IsEquivalent(candidate.Range) == true),
-			TreeItemMatchLevel.HighlighterAndPageLineRange => scenes.FirstOrDefault(s => s.Attachment is Designation d && d.Limit.HighlighterId == candidate.Highlighter?.Id && d.Limit.PageLineRange.IsEquivalent(candidate.Range)),
+			TreeItemMatchLevel.HighlighterAndPageLineRange => scenes.FirstOrDefault(s => s.Attachment is Designation d && d.Limit is not null && d.Limit.HighlighterId == candidate.Highlighter?.Id && d.Limit.PageLineRange.IsEquivalent(candidate.Range)),
 			TreeItemMatchLevel.Reference                 => scenes.FirstOrDefault(s => ReferenceEquals(s.Attachment as Designation, candidate.Line?.Designation)),
-			TreeItemMatchLevel.PageLineEnd               => scenes.FirstOrDefault(s => s.Attachment is Designation d && d.Limit?.PageLineRange.IsEquivalent(candidate.Range) == true),
+			TreeItemMatchLevel.PageLineEnd               => scenes.FirstOrDefault(s => s.Attachment is Designation d && d.Limit is not null && d.Limit.LastPageLine == candidate.Range.End),
 			_                                            => null,
 		};
 	}
