@@ -584,7 +584,7 @@ public class DesignationsWizardViewModel : CaseScopedDialogViewModel, IDesignati
             builder.AppendLine(File.ReadAllText(path).Trim());
         // Each file is trimmed and ended with a line break, so files follow one another without
         // blank lines between them.
-        var lines = builder.ToString().Split(new[] { "\r\n" }, StringSplitOptions.None).AsReadOnlyArray();
+        var lines = builder.ToString().Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None).AsReadOnlyArray();
         InsertLines(lines);
     }
 
