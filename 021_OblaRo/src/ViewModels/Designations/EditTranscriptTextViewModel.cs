@@ -277,12 +277,12 @@ public class EditTranscriptTextViewModel : CaseScopedDialogViewModel, IEditTrans
 
                 // Later pages move up first so the page numbers right after the first page are
                 // free for the split.
-                SimpleShiftPages(lines, secondPageFirstLineIndex, extraPageCount, lineCounts);
+                SimpleShiftPages(lines, secondPageFirstLineIndex, movePageCount, lineCounts);
 
                 var firstPageExistingLines = lines.TakeWhile(l => l.Item.Page == firstPageNumber).ToList();
 
                 // Move existing lines from last page of first page to a new last page
-                for (int forwardPageNumber = firstPageNumber + extraPageCount;
+                for (int forwardPageNumber = firstPageNumber + movePageCount;
                      forwardPageNumber > firstPageNumber;
                      forwardPageNumber--)
                 {
@@ -298,7 +298,7 @@ public class EditTranscriptTextViewModel : CaseScopedDialogViewModel, IEditTrans
                     firstPageExistingLines.RemoveRange(firstPageExistingLines.Count - linesPerPage, linesPerPage);
                 }
 
-                shiftPagesForwardBy -= extraPageCount;
+                shiftPagesForwardBy -= movePageCount;
             }
         }
 
