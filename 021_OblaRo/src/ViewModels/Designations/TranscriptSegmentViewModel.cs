@@ -178,7 +178,11 @@ public class TranscriptSegmentViewModel : ItemViewModel<DepositionSegment>, ITra
                 // Unsubscribed so the handler does not outlive this run.
                 status.Progress -= Status_Progress;
             }
-        }, token);
+        }, token).ContinueWith(t =>
+        {
+            if (t.IsCanceled)
+                _prepareTcs.TrySetCanceled(token);
+        }, TaskScheduler.Default);
 
     private void Status_Progress(object? sender, EventArgs e)
     {
