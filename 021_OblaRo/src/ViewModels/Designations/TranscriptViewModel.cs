@@ -309,9 +309,9 @@ public class TranscriptViewModel : ViewModelBase, ITranscriptViewModel
                 replaceWords.Remove(replaceWords.First());
             }
 
-            // The last replacement word always opens the second line, just as the first word
-            // always ends the first line.
-            middleText = middleText + " " + replaceWords.First();
+            // The last replacement word, if one remains, opens the second line, just as the first
+            // word always ends the first line.
+            middleText = middleText + " " + replaceWords.FirstOrDefault();
 
             firstSpan.Line.Item.Text = firstText.Trim();
 
