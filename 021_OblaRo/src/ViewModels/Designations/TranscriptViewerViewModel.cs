@@ -838,10 +838,10 @@ public class TranscriptViewerViewModel
             }
             _lastRecordKey = ((scene as IRecordWithAttachment)?.Attachment as Designation)?.RecordKey ?? RecordKey.Empty;
             SelectedScene = scene;
-            ViewModelContext.AppMessenger.Notify($"Saved '{scene.GetLabel()}'");
 
             if (scene is not null)
             {
+                ViewModelContext.AppMessenger.Notify($"Saved '{scene.GetLabel()}'");
                 await Task.Delay(1000);
                 ShowInMediaBarMessage msg2 = new(scene);
                 ViewModelContext.AppMessenger.SendAsync(msg2).HandleFaulted();
@@ -2476,12 +2476,11 @@ public class TranscriptViewerViewModel
                     {
                         transcriptLinesLoaded = true;
                         var originalLines = TranscriptLines.ReadOnly;
-                        if (originalLines.FirstOrDefault()?.Deposition.IsEquivalent(depo) is true)
+                        if (originalLines.FirstOrDefault()?.Deposition.IsEquivalent(depo) is true &&
+                            newLines.Count == originalLines.Count &&
+                            originalLines[0].Item.PageLine == newLines[0].PageLine &&
+                            originalLines[^1].Item.PageLine == newLines[^1].PageLine)
                         {
-                            if (newLines.Count == originalLines.Count &&
-                                originalLines[0].Item.PageLine == newLines[0].PageLine &&
-                                originalLines[^1].Item.PageLine == newLines[^1].PageLine)
-                            {
                                 // Optimization for reposting the same depo.
                                 await OblaRoContext.MainThreadDispatcher.InvokeAsync(() =>
                                 {
@@ -2495,17 +2494,16 @@ public class TranscriptViewerViewModel
                                         line.Item = newLines[i];
                                     }
                                 });
-                            }
                         }
                         else
                         {
-                            // Reached when the shown lines belong to another deposition, or when
-                            // none are shown.
+                            // Reached when the shown lines belong to another deposition, when
+                            // none are shown, or when their count or first/last page-line differs.
                             var models = newLines.Select(CreateLine).ToReadOnly();
                             using (BeginNotifySuspensionScope())
                             using (TranscriptLines.BeginNotifySuspensionScope())
                             {
-                                TranscriptTopLine = models[topLineIndex];
+                                TranscriptTopLine = topLineIndex < models.Count ? models[topLineIndex] : null;
                                 Transcript.SetLines(models);
                             }
                             // Selection is restored by index. Indices beyond the new line count
