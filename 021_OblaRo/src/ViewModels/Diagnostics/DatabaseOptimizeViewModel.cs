@@ -96,22 +96,26 @@ namespace OblaRo.ViewModels.Diagnostics {
                     if (purgeLogging) {
 
                         // A null path means the user chose to purge without exporting.
+                        bool exported = true;
                         if (exportActivityPath is not null) {
                             // The export runs before the purge, so the exported file includes the
                             // entries about to be deleted.
-                            await DoWithDatabase(db, (d, s) => DbActivityExportInternal(d, exportActivityPath, s));
+                            exported = await DoWithDatabase(db, (d, s) => DbActivityExportInternal(d, exportActivityPath, s));
                         }
 
-                        // The threshold is measured in UTC back from the moment of the run. With
-                        // the default of 10 days, activity from up to ten days ago is kept. A
-                        // value of 0 makes the threshold the current time.
-                        var threshold = DateTime.UtcNow.Subtract(TimeSpan.FromDays(thresholdDays));
-                        await DoWithDatabase(db, (d, s) => DbActivityPurgeInternal(d, threshold, s));
+                        // The purge is skipped when the requested export did not succeed.
+                        if (exported) {
+                            // The threshold is measured in UTC back from the moment of the run. With
+                            // the default of 10 days, activity from up to ten days ago is kept. A
+                            // value of 0 makes the threshold the current time.
+                            var threshold = DateTime.UtcNow.Subtract(TimeSpan.FromDays(thresholdDays));
+                            await DoWithDatabase(db, (d, s) => DbActivityPurgeInternal(d, threshold, s));
+                        }
                     }
 
                     // Rebuild indices, optimize (full), check (RecordCounts)
                     await DoWithDatabase(db, DbReindexInternal);
-                    // The bool results of export, purge, reindex and optimize are not checked. A
+                    // The bool results of purge, reindex and optimize are not checked. A
                     // failure in those steps is only logged, and the run continues.
                     await DoWithDatabase(db, DbOptimizeInternal);
                     healthInfo = await DoWithDatabase(db, DbCheckFull);
