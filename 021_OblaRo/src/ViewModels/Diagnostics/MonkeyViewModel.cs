@@ -221,7 +221,14 @@ public class MonkeyViewModel : DialogViewModelBase, IMonkeyViewModel
 
         var result = await vm.ShowDialog();
 
-        return result == DialogResult.Yes;
+        if (result != DialogResult.Yes)
+        {
+            return false;
+        }
+
+        await StopMonkey();
+
+        return true;
     }
 
     private async Task RunTimer()
