@@ -1252,7 +1252,7 @@ public class ExhibitStickerViewModel :
 			out var refPoint);
 
 		// Center the sticker on the drop point.
-		var halfStickerPagePoint = pdfPageStickerSize.ToVector() * Globals.UIScale / 2f;
+		var halfStickerPagePoint = pdfPageStickerSize.ToVector() / 2f;
 		// The offset and the page point are shifted by the same half size, so the sticker ends up
 		// centred on the drop point.
 		offset -= halfStickerPagePoint;
