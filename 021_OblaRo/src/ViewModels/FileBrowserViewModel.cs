@@ -168,8 +168,24 @@ public class FileBrowserViewModel: TreeViewModelBase<IFilesystemRootViewModel, I
 			return null;
 
 		// Waits for the latest reload so the path is looked up in the rebuilt tree. A reload that
-		// was superseded or failed makes this await throw.
-		await( _reloadTcs?.Task ?? Task.CompletedTask );
+		// was superseded is followed by waiting on the newer one, and a failed one does not block.
+		var reloadTask = _reloadTcs?.Task;
+		while( reloadTask is not null )
+		{
+			try
+			{
+				await reloadTask;
+			}
+			catch( Exception )
+			{
+			}
+
+			var latestTask = _reloadTcs?.Task;
+			if( latestTask == reloadTask )
+				break;
+
+			reloadTask = latestTask;
+		}
 
 		using( BeginLoad() )
 		{
