@@ -924,6 +924,7 @@ public class ExportViewModel : ExportViewModelBase, IExportViewModel
         // the stored value.
         SelectedDesignationLineFormat = DesignationLineFormats.FirstOrDefault(f => f?.Value == Settings.DesignationLineFormat);
         OpenOutputFolder = Settings.OpenOutputFolder;
+        SingleOutputFile = Settings.OutputSingleFile;
 
         base.OnViewAppearing();
 

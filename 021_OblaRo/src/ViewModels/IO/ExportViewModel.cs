@@ -417,6 +417,7 @@ namespace OblaRo.ViewModels.IO
             SelectedDesignationLineFormat = DesignationLineFormats.FirstOrDefault(
                 f => f?.Value == Settings.DesignationLineFormat);
             OpenOutputFolder = Settings.OpenOutputFolder;
+            SingleOutputFile = Settings.OutputSingleFile;
 
             // Update options and set the persisted selected dialog format, such that 
             //  when a user selects another file format option (e.g. you select 
