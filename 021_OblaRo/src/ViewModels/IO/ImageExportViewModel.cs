@@ -286,7 +286,7 @@ public class ImageExportViewModel : ExportViewModelBase, IImageExportViewModel
         // Scenes are filtered by their source type rather than their own media type.
         var mediaType = (printableRecord as ISceneRecord)?.SourceType ?? printableRecord.MediaType;
 
-        if (@record is ISceneRecord && mediaType == MediaType.Unknown)
+        if (printableRecord is ISceneRecord && mediaType == MediaType.Unknown)
         {
             // Default unknown source type to Photo media type.
             mediaType = MediaType.Photo;
