@@ -256,7 +256,8 @@ public class VideoExportViewModel : ExportViewModelBase, IVideoExportViewModel
 
         // A media script also counts when any of its children resolves to a designation.
         var hasDesignations = allRecordsAreScripts || allRecordsAreDesignations ||
-                              resolvedRecords.OfType<MediaScript>().Any(
+                              resolvedRecords.Where(r => r != null)
+                                  .Select(r => Record.GetAttachmentOrSelf(r!)).OfType<MediaScript>().Any(
                                   m => m.Children.Any(c =>
                                       c != null && Record.GetAttachmentOrSelf(c) is Designation));
 
@@ -287,6 +288,7 @@ public class VideoExportViewModel : ExportViewModelBase, IVideoExportViewModel
             HelpTopicParameter.Topic = HelpTopic.ExportClips;
             // Plain clip exports offer only the per-clip split.
             VideoSeparationMethods.RemoveAt(1);
+            SelectedVideoSeparationMethod = VideoSeparationMethods[0];
         }
 
         // The flags and help topic are set before the options refresh, because RefreshProfiles
