@@ -266,7 +266,7 @@ public class ImageExportViewModel : ExportViewModelBase, IImageExportViewModel
             ?? printableRecord.MediaType;
 
         // A scene with audiovisual source counts as Video when matched against the selected types.
-        if (record is ISceneRecord && mediaType == MediaType.Audiovisual)
+        if (printableRecord is ISceneRecord && mediaType == MediaType.Audiovisual)
         {
             mediaType = MediaType.Video;
         }
