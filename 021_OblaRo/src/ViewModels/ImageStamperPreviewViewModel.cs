@@ -78,8 +78,8 @@ public class ImageStamperPreviewViewModel
         }
         base.OnViewAppeared();
         ActiveCanvas?.Style.Fill = Brushes.SolidWhite;
-        // Re-applies the stored content size as available size once shown.
-        RefreshContent();
+        // Recomputes the page size and available size once shown.
+        RefreshPage();
     }
 
     protected override void OnViewDisappeared()
