@@ -81,8 +81,8 @@ public class ImportMediaNameBatesViewModel : DialogViewModelBase, IImportMediaNa
 
         CustomDelimiter = Settings.CustomDelimiter;
         // This selects the option matching the saved delimiter, else the first option, and stays
-        // null if there are no options. A null saved delimiter matches the custom entry.
-        SelectedDelimiter = Settings.DelimiterOptions.FirstOrDefault(d => d?.Value == Settings.Delimiter) ?? Settings.DelimiterOptions.FirstOrDefault();
+        // null if there are no options. The custom entry stands for the saved custom text.
+        SelectedDelimiter = Settings.DelimiterOptions.FirstOrDefault(d => d != null && (d.Value ?? Settings.CustomDelimiter) == Settings.Delimiter) ?? Settings.DelimiterOptions.FirstOrDefault();
         AssignBatesToEnd = Settings.AssignBatesNumbersToEnd;
         SkipExistingBates = Settings.SkipExistingBatesNumbers;
         WarnOnDupeBates = Settings.WarnOnDuplicateBatesNumbers;
@@ -94,9 +94,10 @@ public class ImportMediaNameBatesViewModel : DialogViewModelBase, IImportMediaNa
 
     protected override Task OnYesResult()
     {
-        // Null choices keep the previously saved values instead of clearing them.
+        // A null custom delimiter or no selection keeps the previously saved values instead of
+        // clearing them. The custom entry saves the custom text stored above.
         Settings.CustomDelimiter = CustomDelimiter ?? Settings.CustomDelimiter;
-        Settings.Delimiter = SelectedDelimiter?.Value ?? Settings.Delimiter;
+        Settings.Delimiter = SelectedDelimiter is null ? Settings.Delimiter : SelectedDelimiter.Value ?? Settings.CustomDelimiter;
         Settings.AssignBatesNumbersToEnd = AssignBatesToEnd;
         Settings.SkipExistingBatesNumbers = SkipExistingBates;
         Settings.WarnOnDuplicateBatesNumbers = WarnOnDupeBates;
