@@ -67,7 +67,7 @@ public abstract class ItemViewModelBase<TItem>
 
         // If the item can decide, its answer wins. Otherwise the items are compared with Equals,
         // so two null items count as equal.
-        if (Item.TryCheckEquivalence(other, tolerance, out var result))
+        if (Item.TryCheckEquivalence(that.Item, tolerance, out var result))
         {
             return result;
         }
