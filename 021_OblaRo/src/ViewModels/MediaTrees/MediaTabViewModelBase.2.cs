@@ -589,7 +589,7 @@ public abstract class MediaTabViewModelBase<TRoot> : MediaTreeViewModelBase<TRoo
 
 	private void LocalFilters_ItemsChanged(object sender, CollectionChangeEventArgs<Option<RecordSearchFilter>> e)
 	{
-		OnPropertyChanged(HasAnyLocalFilters);
+		OnPropertyChanged(nameof(HasAnyLocalFilters));
 	}
 	private static IReadOnlyArray<RecordSearchFilter> AllFilters => RecordSearchFilter.ForAllTabs();
 	// Search query is local:
