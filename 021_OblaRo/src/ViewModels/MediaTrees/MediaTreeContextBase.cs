@@ -211,38 +211,37 @@ public abstract class MediaTreeContextBase<TRoot, TRootData, TNode> :
     private MediaTreeSettings GetSettings()
     {
         var type = typeof(TRootData);
-        // The check runs in reverse, so a branch matches when TRootData is the listed type or one
-        // of its base types. The first match wins, so a shared base type gets the documents
-        // settings.
-        if (type.IsAssignableFrom(typeof(Document)))
+        // A branch matches when TRootData is the listed type or a type derived from it. The first
+        // match wins.
+        if (typeof(Document).IsAssignableFrom(type))
         {
             return OblaRoContext.AppSettings.MediaBar.DocumentsTreeSettings;
         }
-        if (type.IsAssignableFrom(typeof(Audiovisual)))
+        if (typeof(Audiovisual).IsAssignableFrom(type))
         {
             return OblaRoContext.AppSettings.MediaBar.AudiovisualsTreeSettings;
         }
-        if (type.IsAssignableFrom(typeof(Deposition)))
+        if (typeof(Deposition).IsAssignableFrom(type))
         {
             return OblaRoContext.AppSettings.MediaBar.TranscriptsTreeSettings;
         }
-        if (type.IsAssignableFrom(typeof(DesignationScript)))
+        if (typeof(DesignationScript).IsAssignableFrom(type))
         {
             return OblaRoContext.AppSettings.MediaBar.DesignationsTreeSettings;
         }
-        if (type.IsAssignableFrom(typeof(MediaScript)))
+        if (typeof(MediaScript).IsAssignableFrom(type))
         {
             return OblaRoContext.AppSettings.MediaBar.MediaScriptsTreeSettings;
         }
-        if (type.IsAssignableFrom(typeof(TimelineScript)))
+        if (typeof(TimelineScript).IsAssignableFrom(type))
         {
             return OblaRoContext.AppSettings.MediaBar.TimelinesTreeSettings;
         }
-        if (type.IsAssignableFrom(typeof(Notebook)))
+        if (typeof(Notebook).IsAssignableFrom(type))
         {
             return OblaRoContext.AppSettings.MediaBar.NotebooksTreeSettings;
         }
-        if (type.IsAssignableFrom(typeof(Model)))
+        if (typeof(Model).IsAssignableFrom(type))
         {
             return OblaRoContext.AppSettings.MediaBar.ModelsTreeSettings;
         }
