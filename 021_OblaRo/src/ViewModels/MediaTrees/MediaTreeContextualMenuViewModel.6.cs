@@ -303,25 +303,61 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
 	public bool CanAddNotebookOnly
 	{
 		get => _canAddNotebookOnly;
-		set => Notifier.SetProperty(ref _canAddNotebookOnly, value);
+		set
+		{
+			if (!Notifier.SetProperty(ref _canAddNotebookOnly, value))
+			{
+				return;
+			}
+
+			OnPropertyChanged(nameof(HasAddInsertOptions));
+			OnPropertyChanged(nameof(CanAddNotebookOnly));
+		}
 	}
 
 	public bool CanAddDesignationScriptOnly
 	{
 		get => _canAddDesignationScriptOnly;
-		set => Notifier.SetProperty(ref _canAddDesignationScriptOnly, value);
+		set
+		{
+			if (!Notifier.SetProperty(ref _canAddDesignationScriptOnly, value))
+			{
+				return;
+			}
+
+			OnPropertyChanged(nameof(HasAddInsertOptions));
+			OnPropertyChanged(nameof(CanAddDesignationScriptOnly));
+		}
 	}
 
 	public bool CanAddMediaScriptOnly
 	{
 		get => _canAddMediaScriptOnly;
-		set => Notifier.SetProperty(ref _canAddMediaScriptOnly, value);
+		set
+		{
+			if (!Notifier.SetProperty(ref _canAddMediaScriptOnly, value))
+			{
+				return;
+			}
+
+			OnPropertyChanged(nameof(HasAddInsertOptions));
+			OnPropertyChanged(nameof(CanAddMediaScriptOnly));
+		}
 	}
 
 	public bool CanAddTimelineScriptOnly
 	{
 		get => _canAddTimelineScriptOnly;
-		set => Notifier.SetProperty(ref _canAddTimelineScriptOnly, value);
+		set
+		{
+			if (!Notifier.SetProperty(ref _canAddTimelineScriptOnly, value))
+			{
+				return;
+			}
+
+			OnPropertyChanged(nameof(HasAddInsertOptions));
+			OnPropertyChanged(nameof(CanAddTimelineScriptOnly));
+		}
 	}
 
 	public bool CanStampDocuments
@@ -410,6 +446,8 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
 			OnPropertyChanged(nameof(IsDesignationScene));
 			OnPropertyChanged(nameof(IsMediaScript));
 			OnPropertyChanged(nameof(IsMediaScene));
+			OnPropertyChanged(nameof(IsTimelineScript));
+			OnPropertyChanged(nameof(IsTimelineScene));
 			OnPropertyChanged(nameof(IsScriptRecord));
 			OnPropertyChanged(nameof(IsDeposition));
 			OnPropertyChanged(nameof(IsPage));
