@@ -177,7 +177,7 @@ namespace OblaRo.ViewModels
 
       set
       {
-        if (Notifier.SetProperty(ref icon, value))
+        if (!Notifier.SetProperty(ref icon, value))
           return;
         
         OnPropertyChanged(nameof(IsInfoIconVisible));
