@@ -43,12 +43,10 @@ public class NumericPromptDialogViewModel : PromptDialogViewModel, INumericPromp
 
         if (decimals > 0)
         {
-            // Truncates toward zero. With 2 places, 3.4567 becomes 345.67, then 345, then 3.45;
+            // Truncates toward zero. With 2 places, 3.4567 becomes 3.45;
             // -3.4567 becomes -3.45. So with Maximum 3.45, an entry of 3.459 passes. With 0 places
             // no truncation happens and 3.9 is compared as is.
-            var multiplyBy = (decimal)Math.Pow(10, decimals);
-            // truncated the value. (whole part) (fractional part truncated)
-            d = ((long)(d * multiplyBy)) / multiplyBy;
+            d = Math.Round(d, decimals, MidpointRounding.ToZero);
         }
 
         if (d > Maximum)
