@@ -148,7 +148,7 @@ namespace OblaRo.ViewModels.Preferences
         public override bool Validate()
         {
             var playbackValid = true;
-            var transcodeValid = false;
+            var transcodeValid = true;
             var probeValid = true;
 
             IsPlaybackSettingsValid = playbackValid;
