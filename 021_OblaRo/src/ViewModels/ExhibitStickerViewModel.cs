@@ -129,11 +129,11 @@ public class ExhibitStickerViewModel :
 					{
 						if (entry is AppSettingsEntry app)
 						{
-							preferencesPath = Path.Combine(pkg.Path, app.RelativePath);
+							preferencesPath = Preferences.PreferencesViewModel.CombineWithinFolder(pkg.Path, app.RelativePath);
 						}
 						else if (entry is CaseSettingsEntry cse)
 						{
-							caseSettingsPath = Path.Combine(pkg.Path, cse.RelativePath);
+							caseSettingsPath = Preferences.PreferencesViewModel.CombineWithinFolder(pkg.Path, cse.RelativePath);
 						}
 					}
 				}

@@ -360,13 +360,13 @@ public class PreferencesViewModel : DialogViewModelBase, IPreferencesViewModel
                         switch (entry)
                         {
                             case AppSettingsEntry x:
-                                preferencesPath = Path.Combine(pkg.Path, x.RelativePath);
+                                preferencesPath = CombineWithinFolder(pkg.Path, x.RelativePath);
                                 break;
                             case CaseHighlighterEntry x:
-                                caseHighlightersPath = Path.Combine(pkg.Path, x.RelativePath);
+                                caseHighlightersPath = CombineWithinFolder(pkg.Path, x.RelativePath);
                                 break;
                             case CaseSettingsEntry x:
-                                caseSettingsPath = Path.Combine(pkg.Path, x.RelativePath);
+                                caseSettingsPath = CombineWithinFolder(pkg.Path, x.RelativePath);
                                 break;
                         }
                     }
@@ -834,6 +834,20 @@ public class PreferencesViewModel : DialogViewModelBase, IPreferencesViewModel
         {
             await model.Reload(reloadCaseSettings);
         }
+    }
+
+    internal static string CombineWithinFolder(string folderPath, string relativePath)
+    {
+        // Paths that resolve outside the folder are treated as missing.
+        var rootPath = Path.GetFullPath(folderPath);
+        var fullPath = Path.GetFullPath(Path.Combine(rootPath, relativePath));
+        var relative = Path.GetRelativePath(rootPath, fullPath);
+        if (relative == ".." || relative.StartsWith(".." + Path.DirectorySeparatorChar) || Path.IsPathRooted(relative))
+        {
+            return null;
+        }
+
+        return fullPath;
     }
 
     private void HidePanes()
