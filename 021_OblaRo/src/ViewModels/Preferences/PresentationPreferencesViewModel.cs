@@ -669,7 +669,8 @@ namespace OblaRo.ViewModels.Preferences
             // save color presets
             var presets = ColorPresets.ReadOnly;
 
-            var presetsInDefaults = ViewModelContext.AppSettings.Presentation.ColorPresets;
+            var presetsInDefaults = settings.ColorPresets;
+            var isStoredSettings = ReferenceEquals(settings, ViewModelContext.AppSettings.Presentation);
 
             // Colour presets and the stored colour array are paired by index, so both must have
             // the same length. The loop is still bounded by both counts.
@@ -680,6 +681,11 @@ namespace OblaRo.ViewModels.Preferences
             {
                 // save preset colors to settings
                 presetsInDefaults[i] = presets[i].Color;
+
+                if (!isStoredSettings)
+                {
+                    continue;
+                }
 
                 // save preset color hotkeys to user settings
 
@@ -735,7 +741,9 @@ namespace OblaRo.ViewModels.Preferences
             // compared by IsEquivalent against the stored copy.
             await SaveChangesInternal(currentSettings);
 
-            return !originalSettings.IsEquivalent(currentSettings);
+            // IsEquivalent leaves out the colour presets, so they are compared here.
+            return !originalSettings.IsEquivalent(currentSettings)
+                || !originalSettings.ColorPresets.SequenceEqual(currentSettings.ColorPresets);
         }
 
         public override IEnumerable<PreferencesSearchEntry> GetSearchEntries() =>
