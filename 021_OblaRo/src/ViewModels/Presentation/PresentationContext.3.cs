@@ -55,7 +55,7 @@ public partial class PresentationContext : CanvasViewModelContext, IPresentation
 
             // Undo restores the exact origin composition and range. Redo restores the composition
             // attached by the last move.
-            undoService.AddAction(
+            undoService?.AddAction(
                 () => RestoreTimelineVisibleRange(run, origin.Range, origin.Composition),
                 () => RestoreTimelineVisibleRange(run, current, attached),
                 action);
@@ -484,11 +484,13 @@ public partial class PresentationContext : CanvasViewModelContext, IPresentation
 		}
 		catch (OperationCanceledException)
 		{
-			promise.TrySetCanceled();
+			if (promise.TrySetCanceled())
+				target = null;
 		}
 		catch (Exception ex)
 		{
-			promise.TrySetException(ex);
+			if (promise.TrySetException(ex))
+				target = null;
 		}
 
 		return target;
