@@ -178,6 +178,7 @@ public class PresentationContextualMenuViewModel : ContextualMenuViewModel, IPre
     OnPropertyChanged(nameof(ActiveColor));
     OnPropertyChanged(nameof(ActiveOpacity));
     OnPropertyChanged(nameof(IsAnnotation));
+    OnPropertyChanged(nameof(IsCanvas));
     OnPropertyChanged(nameof(IsColorable));
     OnPropertyChanged(nameof(IsEditable));
     // Obsidian shape-handle menu state — derived from ObsidianContent.
