@@ -38,7 +38,6 @@ public abstract class PresentationViewModelBase : CanvasViewModel, IPresentation
                                                   ScrubPreviewSetting);
         if (Globals.HasFeature_Obsidian)
             _scrubPreview.Track(ContentHost);
-        Settings.PropertyChanged += Settings_ScrubPreviewChanged;
     }
 
     public IScrubPreviewViewModel ScrubPreview => _scrubPreview;
@@ -205,7 +204,9 @@ public abstract class PresentationViewModelBase : CanvasViewModel, IPresentation
             menuModel.IsEnabled = true;
         OnPropertyChanged(nameof(Aspect));
         // These subscriptions last only while a view is attached. OnViewDetached removes the same
-        // two handlers, so repeated attach and detach cycles add no duplicates.
+        // handlers, so repeated attach and detach cycles add no duplicates.
+        _scrubPreview.Size = ScrubPreviewSetting;
+        Settings.PropertyChanged += Settings_ScrubPreviewChanged;
         Settings.PropertyChanged += HandlePresentationSettingsChanged;
         Settings.ToolSettings.CalloutSettings.StyleOptions.ItemsChanged += HandleCalloutStyleOptionsChanged;
     }
@@ -213,6 +214,7 @@ public abstract class PresentationViewModelBase : CanvasViewModel, IPresentation
     protected override void OnViewDetached()
     {
         // Handlers are removed before base detach, mirroring the order in OnViewAttached.
+        Settings.PropertyChanged -= Settings_ScrubPreviewChanged;
         Settings.PropertyChanged -= HandlePresentationSettingsChanged;
         Settings.ToolSettings.CalloutSettings.StyleOptions.ItemsChanged -= HandleCalloutStyleOptionsChanged;
         base.OnViewDetached();
