@@ -22,10 +22,14 @@ namespace OblaRo.ViewModels.Presentation {
             }
 
             var kept = new List<IMediaRecord>(records.Count);
+            var fromDesignations = new List<ISceneRecord>();
 
             foreach (var record in records) {
                 if (record is not Designation designation) {
-                    kept.Add(record);
+                    if (!fromDesignations.Any(s => record.IsEquivalent(s))) {
+                        kept.Add(record);
+                    }
+
                     continue;
                 }
 
@@ -40,6 +44,7 @@ namespace OblaRo.ViewModels.Presentation {
                 // only once, at its first position.
                 if (!kept.Any(r => r.IsEquivalent(scene))) {
                     kept.Add(scene);
+                    fromDesignations.Add(scene);
                 }
             }
 
@@ -235,9 +240,9 @@ namespace OblaRo.ViewModels.Presentation {
             var repo = await repository.OpenReadWrite();
 
             try {
-                // Only the first row is checked: a phantom list behind it is saved first so its
-                // scenes can be filed as entries.
-                if (records.Count > 0 && records[0] is DesignationScene firstScene && firstScene.Parent is { IsPhantom: true } leftOver) {
+                // Every phantom list behind a scene row is saved first so its scenes can be filed
+                // as entries.
+                foreach (var leftOver in records.OfType<DesignationScene>().Select(s => s.Parent).Where(p => p is { IsPhantom: true }).Select(p => p!).Distinct().ToList()) {
                     // The list gets the first free id from its own, or from the base used when it
                     // has none.
                     leftOver.Id = await BarcodeHelper.GetFirstAvailableId(string.IsNullOrWhiteSpace(leftOver.Id) ? "IM1" : leftOver.Id, repo);
