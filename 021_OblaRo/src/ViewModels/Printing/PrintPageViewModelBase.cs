@@ -153,6 +153,7 @@ public abstract class PrintPageViewModelBase : CanvasViewModel, IPrintPageViewMo
             canvas.Style.Fill = Brushes.SolidWhite;
         }
 
+        RefreshPage(default);
         RefreshContent();
     }
 
