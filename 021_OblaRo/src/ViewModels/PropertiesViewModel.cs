@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Messaging;
@@ -27,6 +28,7 @@ namespace OblaRo.ViewModels
 
         private readonly Func<IDateTimePromptDialogViewModel> _dateTimePrompt;
         private readonly IRecordEditSaver _recordEditSaver;
+        private readonly SemaphoreSlim _refreshLock = new(1, 1);
 
         private bool _hasMediaProperties;
         private bool _hasDatabaseProperties;
@@ -199,10 +201,18 @@ namespace OblaRo.ViewModels
 
             // A message without a case record passes null, which falls back to the first item
             // selected in the active media bar. If that is also empty, the panel is cleared.
-            var newRecord = selected
-                            ?? NavigationService.MediaBar.ActiveContent?.SelectedItems?.FirstOrDefault();
+            await _refreshLock.WaitAsync();
+            try
+            {
+                var newRecord = selected
+                                ?? NavigationService.MediaBar.ActiveContent?.SelectedItems?.FirstOrDefault();
 
-            await SetActiveRecord(newRecord, discardChanges);
+                await SetActiveRecord(newRecord, discardChanges);
+            }
+            finally
+            {
+                _refreshLock.Release();
+            }
         }
 
         private Task ClearActiveRecord(bool discardChanges = false)
@@ -410,9 +420,9 @@ namespace OblaRo.ViewModels
             // "Modified On" 10:05 with the designation's user. A scene never modified compares
             // against DateTime.MinValue, so the designation wins.
             if (record is ISceneRecord { Attachment: Designation designation } &&
-                designation.ModifiedOn > (modifiedOn ?? DateTime.MinValue))
+                designation.ModifiedOn?.ToLocalTime() > (modifiedOn ?? DateTime.MinValue))
             {
-                modifiedOn = designation.ModifiedOn;
+                modifiedOn = designation.ModifiedOn?.ToLocalTime();
                 modifiedBy = await GetUser(designation.ModifiedBy, repo);
             }
 
