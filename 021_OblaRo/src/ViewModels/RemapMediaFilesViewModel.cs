@@ -88,12 +88,14 @@ public class RemapMediaFilesViewModel :
 
         foreach (var d in l1s.OfType<Deposition>())
         {
+            var siblings = new List<RemappedMediaFileViewModel>();
             foreach (var f in await d.GetChildren(repo))
             {
-                // Every row gets the same shared list, so once the loops finish each row's
-                // Segments holds all rows from every deposition. A segment with no limit gets
-                // number 0.
-                var vm = new RemappedMediaFileViewModel(f, d, vms, f.Limit?.SegmentBarcodeId ?? 0, this, CaseContext, ViewModelContext);
+                // Every row of a deposition gets that deposition's list, so once the loops finish
+                // each row's Segments holds the rows of its own deposition. A segment with no
+                // limit gets number 0.
+                var vm = new RemappedMediaFileViewModel(f, d, siblings, f.Limit?.SegmentBarcodeId ?? 0, this, CaseContext, ViewModelContext);
+                siblings.Add(vm);
                 vms.Add(vm);
             }
         }
