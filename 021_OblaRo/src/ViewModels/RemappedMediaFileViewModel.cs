@@ -228,7 +228,11 @@ public class RemappedMediaFileViewModel : ViewModelBase
                             // CopyFromPath is set before Path, as above, so each matched row
                             // becomes ReadyToCopy.
                             foundSibling.CopyFromPath = System.IO.Path.Combine(copyFolderPath, foundSiblings[i].Filename);
-                            foundSibling.Path = System.IO.Path.Combine(mediaFolder, foundSiblings[i].Filename);
+                            var target = System.IO.Path.Combine(mediaFolder, foundSiblings[i].Filename);
+                            // A sibling already in the media folder is the target itself, so it keeps its name.
+                            foundSibling.Path = OblaRoContext.Paths.Comparer.Equals(foundSibling.CopyFromPath, target)
+                                ? target
+                                : OblaRoContext.FileManager.GetFirstAvailableFilePath(target);
                         }
                     }
                 }
