@@ -193,6 +193,8 @@ public class ObjectionReportViewModel : ReportViewModelBase<ObjectionReportSetti
 
         var designatedDepoIds = new List<string>();
         var unused = new List<ObjectionReportUnusedRemark>();
+        // Usage counts restart with each record, so a remark any record used is remembered here.
+        var used = new List<Remark>();
 
         foreach (var rec in records)
         {
@@ -217,7 +219,11 @@ public class ObjectionReportViewModel : ReportViewModelBase<ObjectionReportSetti
                         unused.AddRange(GetUnusedRemarks(colRul, unused));
                 }
             }
+
+            used.AddRange(columns.OfType<ObjectionsColumnBase>().SelectMany(c => c.Content).Where(r => r.UsageCount > 0));
         }
+
+        unused.RemoveAll(u => used.Contains(u.Remark));
 
         if (unused.Count > 0)
         {
@@ -257,7 +263,7 @@ public class ObjectionReportViewModel : ReportViewModelBase<ObjectionReportSetti
 
             // Any answer other than Yes keeps the dialog open so the user can adjust columns or
             // input.
-            var errorResult = fileStatus.ShowDialog().Result;
+            var errorResult = await fileStatus.ShowDialog();
             if (errorResult != DialogResult.Yes)
                 return false;
         }
