@@ -99,7 +99,8 @@ namespace OblaRo.ViewModels
       if( offset >= TimeSpan.Zero )
         s = "+";
 
-      return s + TimecodePromptDialogViewModel.TimecodeToString( offset.Duration() );
+      return s + TimecodePromptDialogViewModel.TimecodeToString(
+          offset == TimeSpan.MinValue ? TimeSpan.MaxValue : offset.Duration() );
     }
 
     #endregion
