@@ -150,7 +150,7 @@ public abstract class TreeItemViewModel<TSelf, TItem> : ItemViewModelBase<TItem>
 
                 if (dropTarget.CanAcceptDropInto(insertAtIndex, dragging)) {
                     // get the new sibling parent for the target, being the node whose items we're dragging
-                    var siblingParent = dragging[0]?.Parent;
+                    var siblingParent = dragging.FirstOrDefault()?.Parent;
 
                     // When the dragged items' parent node holds an item equivalent to the
                     // target's, that node becomes the drop parent.
@@ -206,7 +206,7 @@ public abstract class TreeItemViewModel<TSelf, TItem> : ItemViewModelBase<TItem>
 
                 // After-item placement applies only beside the last child, e.g. index 2 of a
                 // parent with 3 children.
-                if (insertAtIndex == targetParent.ChildCount - 1 && targetParent.CanAcceptDropInto(insertAtIndex, dragging)) {
+                if (hasParent && insertAtIndex == targetParent.ChildCount - 1 && targetParent.CanAcceptDropInto(insertAtIndex, dragging)) {
                     if (dropOnto) {
                         dropParent = targetParent;
                         dragDrop.DroppedAtIndex = dropParent.ChildCount;
