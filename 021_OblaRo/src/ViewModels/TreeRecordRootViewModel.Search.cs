@@ -138,7 +138,7 @@ public static class TreeRecordRootSearchExtensions
             
             // Find notebooks that match our search criteria
             var matchingNotebookSearch = new RecordFilterList(RecordFilterCombineMethod.Or);
-            if(options.Filters.Any(s => s.IsNotebookContainer.GetValueOrDefault()))
+            if(options.Filters?.Any(s => s.IsNotebookContainer.GetValueOrDefault()) == true)
             {
                 if(string.IsNullOrWhiteSpace(options.Query) == false)
                 {
@@ -155,7 +155,7 @@ public static class TreeRecordRootSearchExtensions
                     matchingNotebookSearch.Add(new NotebookIsContainerFilter(true));
                 }
             }
-            if(options.Filters.Any(s => s.IsNotebookNativeFile.GetValueOrDefault()))
+            if(options.Filters?.Any(s => s.IsNotebookNativeFile.GetValueOrDefault()) == true)
             {
                 if(string.IsNullOrWhiteSpace(options.Query) == false)
                 {
@@ -215,7 +215,7 @@ public static class TreeRecordRootSearchExtensions
                 // Build media search
                 var batchRange = new RangeI(batchStart, batchStart + batchSize - 1);
                 batchStart = batchStart + batchSize;
-                var mediaFilters = options.Filters.Where(o => o.IsNotebookMedia.GetValueOrDefault()).ToList();
+                var mediaFilters = options.Filters?.Where(o => o.IsNotebookMedia.GetValueOrDefault()).ToList() ?? new List<RecordSearchFilter>();
                 // A notebook-media filter without a media type is widened to all media types.
                 if(mediaFilters.Any(q => q.IsNotebookMedia.GetValueOrDefault() && q.MediaType.HasValue == false))
                     mediaFilters.AddRange(RecordSearchFilter.AllMediaTypes);
