@@ -1,5 +1,6 @@
 namespace OblaRo.Web;
 
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -66,9 +67,11 @@ public sealed class TolerantJsonStringEnumConverter : JsonConverterFactory {
                     // Unknown or null strings read as default instead of throwing.
                     return default;
                 case JsonTokenType.Number when reader.TryGetInt64(out long numeric):
-                    TEnum candidate = (TEnum)(object)(int)numeric;
-                    // Numbers that match no declared member also read as default.
-                    return Enum.IsDefined(candidate) ? candidate : default;
+                    if (!Enum.TryParse(numeric.ToString(CultureInfo.InvariantCulture), out TEnum candidate)) {
+                        return default;
+                    }
+                    // Numbers that match no declared member also read as default, except for flags enums.
+                    return Enum.IsDefined(candidate) || typeof(TEnum).IsDefined(typeof(FlagsAttribute), false) ? candidate : default;
                 default:
                     // Any other token, such as a boolean or a non-integer number, reads as
                     // default.
