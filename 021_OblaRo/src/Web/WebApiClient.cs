@@ -38,6 +38,7 @@ public sealed partial class WebApiClient : ServiceBase, IWebApiClient
   private readonly JsonSerializerOptions _json;
   private ECDsa? _key;
   private string? _accessToken;
+  private readonly SemaphoreSlim _sessionLock = new(1, 1);
   private readonly string _authEndpoints = "/auth";
   private readonly string _catalogEndpoints = "/v1/catalog";
   private readonly string _commerceEndpoints = "/v1/commerce";
@@ -76,7 +77,7 @@ public sealed partial class WebApiClient : ServiceBase, IWebApiClient
     // Starts a session on first use; afterwards the cached token is returned until a rejected call
     // clears it.
     if (string.IsNullOrEmpty(_accessToken))
-      await StartSessionAsync(ct);
+      await EnsureSessionAsync(ct);
     var accessToken = _accessToken;
     Guard.IsTrue(!string.IsNullOrEmpty(accessToken), "hasToken");
     return accessToken;
@@ -247,10 +248,21 @@ public sealed partial class WebApiClient : ServiceBase, IWebApiClient
       new ChallengeProof(challenge.Nonce, challengeSig));
     var res = await PostApi<TokenResponse>($"{_authEndpoints}/token", request, options: ApiCallOptions.AllowAnonymous, ct: ct);
     _accessToken = res.AccessToken;
-    // Set on the shared client so every later request carries the bearer; a new session replaces
-    // it.
-    _http.DefaultRequestHeaders.Authorization =
-      new AuthenticationHeaderValue("Bearer", _accessToken);
+    // Each later request attaches this token as its bearer; a new session replaces it.
+  }
+
+  private async Task EnsureSessionAsync(CancellationToken ct)
+  {
+    await _sessionLock.WaitAsync(ct);
+    try
+    {
+      if (string.IsNullOrEmpty(_accessToken))
+        await StartSessionAsync(ct);
+    }
+    finally
+    {
+      _sessionLock.Release();
+    }
   }
 
   private static LicenseKeyDto GetLicenseKey(LicenseActivationParameters act)
@@ -276,7 +288,8 @@ public sealed partial class WebApiClient : ServiceBase, IWebApiClient
     var requireIdem = options.HasFlag(ApiCallOptions.Idempotent);
     var canReauth = !options.HasFlag(ApiCallOptions.DoNotReauth);
     if (requireAuth && string.IsNullOrEmpty(_accessToken))
-      await StartSessionAsync(ct);
+      await EnsureSessionAsync(ct);
+    var accessToken = _accessToken;
     HttpContent? content = null;
     try
     {
@@ -295,6 +308,8 @@ public sealed partial class WebApiClient : ServiceBase, IWebApiClient
       }
       if (walletToken != null)
         req.Headers.TryAddWithoutValidation(WalletTokenHeader, walletToken);
+      if (!string.IsNullOrEmpty(accessToken))
+        req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
       using var res = await _http.SendAsync(req, ct);
       // Non-success codes throw HttpRequestException with StatusCode set, which the filters below
       // match on.
@@ -313,8 +328,9 @@ public sealed partial class WebApiClient : ServiceBase, IWebApiClient
       && canReauth
       && ex.StatusCode.GetValueOrDefault() is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
     {
-      // Clearing the token makes the retry start a new session before sending.
-      _accessToken = null;
+      // Clearing the token, unless another call already replaced it, makes the retry start a new
+      // session before sending.
+      Interlocked.CompareExchange(ref _accessToken, null, accessToken);
       options |= ApiCallOptions.DoNotReauth;
       return await CallApi<TOut>(method, path, body, options, ct, walletToken, idempotencyKey);
     }
