@@ -44,7 +44,9 @@ namespace OblaRo.Converters
                 // Both radii come from TopLeft, so all four corners share one radius. For example,
                 // CornerRadius 8,0,0,0 rounds every corner by 8.
                 var clipGeometry = new RectangleGeometry(
-                    rect: new Rect(borderThickness.Left, borderThickness.Top, width, height),
+                    rect: new Rect(borderThickness.Left, borderThickness.Top,
+                        Math.Max(0, width - borderThickness.Left - borderThickness.Right),
+                        Math.Max(0, height - borderThickness.Top - borderThickness.Bottom)),
                     radiusX: cr.TopLeft,
                     radiusY: cr.TopLeft);
 
