@@ -1,3 +1,4 @@
+using System.Globalization;
 using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.Drawing;
@@ -126,6 +127,37 @@ public sealed class ExportRulesTests : IDisposable
         Assert.Equal("<SAMI>", sami[0]);
         Assert.Equal(["\t  <SYNC Start=0><P Class=ENCC>Line 2", "\t  <SYNC Start=3000><P Class=ENCC>Line 3", "  </BODY>", "</SAMI>"],
             sami[^4..]);
+    }
+
+    [Fact]
+    public void ACaseActivityLogExportedOverAnEarlierOneReplacesIt()
+    {
+        var path = Path.Combine(_folder, "log", "activity.csv");
+        var activity = new CaseActivity(_data) { ActivityOn = new DateTime(2024, 3, 1, 14, 5, 0), ActivityCode = CaseActivityType.RecordCreated };
+        for (int i = 0; i < 2; i++)
+            CaseActivityCsvExport.Export([activity], [], path, new FileManager(null!, null!, null!, null!), ExecutionStatus.None);
+
+        var lines = File.ReadAllLines(path);
+        Assert.Equal(2, lines.Length);
+        Assert.Equal("Time,Machine,User,Activity,Details", lines[0]);
+    }
+
+    [Fact]
+    public void ATranscriptLinesSyncScoreSavedUnderACommaCultureReadsBackTheSame()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+        try
+        {
+            var saved = new OblaRo.Dto.TranscriptLineDto(new TranscriptLine { Page = 1, Line = 1, Text = "Yes.", SyncScore = 0.875f });
+            var read = new TranscriptLine();
+            saved.CopyTo(read);
+            Assert.Equal(0.875f, read.SyncScore);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using OblaRo.Drawing;
 using OblaRo.Drawing.Annotations;
 using OblaRo.Drawing.Shapes;
 using OblaRo.Services;
@@ -49,6 +50,20 @@ public class PresentationRulesTests
         Assert.Equal(new Size(10), onScreen.CornerRadius);
         Assert.True(onScreen.Transform(toScreen.Inverse).IsEquivalent(rounded, Tolerance.DefaultOffset));
         Assert.True(toScreen.Apply(toScreen.Inverse).IsIdentity);
+    }
+
+    [Fact]
+    public void PanesSideBySideShareTheWidthLessTheGapBetweenThem()
+    {
+        // 800 x 400 split in two with a 20 point gap: each pane is 390 wide, the second starting at 410.
+        var second = SplitLayout.Create(StackOrientation.Horizontal, splitIndex: 1, gapSize: 20);
+        second.Count = 2;
+        var parent = OblaRo.Tests.Integrations.SkiaIntegrationTests.Fake.Of<ILayoutTransforms>(("LayoutSize", _ => new Size(800, 400)));
+
+        second.UpdateTransforms(parent, new LayoutTransforms(new CanvasDrawing()));
+
+        Assert.Equal(410f / 800, second.NormalizedRange.Begin, 0.0001f);
+        Assert.Equal(1f, second.NormalizedRange.End, 0.0001f);
     }
 
     [Fact]
