@@ -1,4 +1,7 @@
+using OblaRo.IO.Import;
 using OblaRo.IO.Import.Transcripts;
+using OblaRo.Services;
+using OblaRo.Settings;
 using OblaRo.Threading;
 
 namespace OblaRo.Tests.Core;
@@ -70,5 +73,31 @@ public class TranscriptImportTests
 
         Assert.True(best.StructureIsFabricated);
         Assert.NotNull(best.ReflowInputs);
+    }
+
+    [Fact]
+    public void TheDeponentsLastNameIsNotTheMonthOfTheDateAfterIt()
+    {
+        var title = TranscriptTitleScanner.Scan(
+            new TranscriptSourceDocument { Lines = TextTranscriptSourceReader.ToSourceLines(["Deposition of: John Smith August 17, 2021"]) },
+            "transcript.txt");
+
+        Assert.Equal(("John", "Smith"), (title.DeponentFirstName, title.DeponentLastName));
+    }
+
+    [Fact]
+    public async Task ASubRipFileMissingACueNumberKeepsTheCuesAfterItAndAddsNoEmptyLine()
+    {
+        using var app = new CoreApp();
+        using var held = await app.OpenNewCase("Smith v Jones");
+        var path = Path.Combine(app.Folder, "doe.srt");
+        File.WriteAllLines(path, ["1", "00:00:01,000 --> 00:00:02,000", "One", "", "2", "00:00:02,000 --> 00:00:03,000", "Two", "",
+            "4", "00:00:04,500 --> 00:00:05,000", "Four", ""]);
+        var context = app.Get<Func<ImportSettings, ICaseContext, IImportContext>>()(app.Get<IAppSettings>().Import.Clone(true), held);
+
+        var lines = new TranscriptsSubRipImport(path, context).LoadLines(ExecutionStatus.None);
+
+        Assert.Equal(["One", "Two", "Four"], lines.Select(l => l.Text.Trim()));
+        Assert.Equal(TimeSpan.FromSeconds(4.5), lines[^1].TranscriptVideoTime);
     }
 }
