@@ -336,6 +336,25 @@ public class DialogActionJobsTests
     }
 
     [Fact]
+    public async Task ThePropertiesPaneDescribesAPdfDocumentsFileWithItsPageCount()
+    {
+        using var app = await RecordLoadingTests.MediaApp();
+        using var held = await app.OpenNewCase("Smith v Jones");
+        Assert.True((await RecordLoadingTests.AddMediaToNotebooks(app, held, Contract(app))).IsCompleted);
+        var document = Assert.Single(await held.Repository.Read(r => r.Select<Document>()));
+        var pane = (PropertiesViewModel)app.Get<IPropertiesViewModel>();
+        pane.ViewAttached(new object());
+        pane.ViewAppearing();
+        pane.ViewAppeared();
+        app.Get<IOblaRoContext>().AppMessenger.Send(new RecordSelectionChangedMessage(document.AsReadOnlyArrayOf<IRecord>()));
+        await Until(() => pane.FilePropertyValues.ReadOnly.Any(v => v.Name == "File Type"));
+
+        // The pages share the PDF's file, so the pane reads the PDF rather than describing an image.
+        Assert.Equal("PDF Document", pane.FilePropertyValues.ReadOnly.Single(v => v.Name == "File Type").Value);
+        Assert.Equal("1", pane.FilePropertyValues.ReadOnly.Single(v => v.Name == "Pages").Value);
+    }
+
+    [Fact]
     public async Task AnAdmittedDocumentsDateIsChangedFromThePropertiesPane()
     {
         using var app = await RecordLoadingTests.MediaApp();

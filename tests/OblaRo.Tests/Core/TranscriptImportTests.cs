@@ -1,8 +1,12 @@
+using OblaRo.Collections;
+using OblaRo.Data;
 using OblaRo.IO.Import;
 using OblaRo.IO.Import.Transcripts;
+using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Threading;
+using OblaRo.ViewModels.Designations;
 
 namespace OblaRo.Tests.Core;
 
@@ -63,6 +67,30 @@ public class TranscriptImportTests
 
         Assert.Equal(2, best.Lines[25].Page);
         Assert.Equal(1, best.Lines[25].Line);
+    }
+
+    [Fact]
+    public async Task AShortLastPageKeepsTheTextTranscriptsLinesPerPage()
+    {
+        using var app = new CoreApp();
+        using var held = await app.OpenNewCase("Smith v Jones");
+        app.Navigation.Answer = dialog => dialog is IEditTranscriptInfoViewModel info
+            ? (info.IsNonDepoTranscript = false, info.DeponentFirstName = "John", info.DeponentLastName = "Doe", DialogResult.Yes).Item4 : null;
+        var path = Path.Combine(app.Folder, "transcript.txt");
+        // Page 7 holds 25 lines, the last page 8 only 20.
+        File.WriteAllLines(path, TwoPages(firstPage: 7).SkipLast(5));
+        var import = app.Get<Func<ImportSettings, ICaseContext, IImportContext>>()(app.Get<IAppSettings>().Import.Clone(true), held);
+        var status = new ExecutionStatus();
+        await import.Import(import.CreateImports(ImportFormat.Transcripts, new[] { path }.AsReadOnlyArray(), null), status);
+
+        Assert.False(status.HasErrors, string.Join("; ", status.Exceptions));
+        var depo = Assert.Single(await held.Repository.Read(async r =>
+        {
+            var depos = await r.Select<Deposition>();
+            await r.LoadAssociatedRecords(depos);
+            return depos;
+        }));
+        Assert.Equal(25, depo.Transcript!.LinesPerPage);
     }
 
     [Fact]
