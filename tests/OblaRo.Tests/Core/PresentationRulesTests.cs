@@ -129,4 +129,28 @@ public class PresentationRulesTests
 
         Assert.Equal([5, 4, 3], undone);
     }
+
+    [Fact]
+    public async Task LoweringMaxItemsWithRedosKeepsAsManyActionsAsItAllows()
+    {
+        using var app = new CoreApp();
+        var undo = app.Get<IUndoService>();
+        undo.MaxItems = 10;
+        var undone = new List<int>();
+        for (var i = 1; i <= 8; i++)
+        {
+            var n = i;
+            undo.AddAction(() => undone.Add(n), () => { }, new UserAction(UserActionType.AnnotationAdded));
+        }
+        for (var i = 0; i < 4; i++)
+            await undo.Undo();
+        undone.Clear();
+
+        // Four undos and four redos over a limit of seven: one redo goes, every undo stays.
+        undo.MaxItems = 7;
+        while (undo.CanUndo)
+            await undo.Undo();
+
+        Assert.Equal([4, 3, 2, 1], undone);
+    }
 }

@@ -69,6 +69,19 @@ public class RecordLoadingTests
         Assert.Contains("\"deponent\":\"Doe, John\"", record);
     }
 
+    [Fact]
+    public void APluginsRandomValuesFillOnlyTheViewItPasses()
+    {
+        using var app = new CoreApp();
+        using var session = app.Get<IPluginHost>().CreateSession(null);
+
+        var run = session.Evaluate("var b = new Uint8Array(64); crypto.getRandomValues(b.subarray(8, 16)); var outside = 0;"
+            + " for (var i = 0; i < 64; i++) { if (i < 8 || i >= 16) outside += b[i]; } String(outside)");
+
+        Assert.False(run.IsError, run.Output);
+        Assert.Equal("0", run.Output.Trim('"'));
+    }
+
     /// <summary>RegisterMediaCommand run behind its licence gate.</summary>
     internal sealed class AddMedia(Func<ICaseContext, IMediaRegistrationViewModel> factory, Lazy<IDataContext> data, ICommandContext context)
         : RegisterMediaCommand(factory, data, context)
@@ -142,6 +155,18 @@ public class RecordLoadingTests
         using var zip = System.IO.Compression.ZipFile.OpenRead(package);
         using var xml = new StreamReader(zip.GetEntry("_notebooks/Notebooks.xml")!.Open());
         Assert.Contains("MediaId=\"Contract\"", xml.ReadToEnd());
+    }
+
+    [Fact]
+    public async Task AVideoWhoseFileIsGoneIsListedAsMissingMedia()
+    {
+        using var app = await MediaApp();
+        using var held = await app.OpenNewCase("Smith v Jones");
+        Assert.True((await AddMediaToNotebooks(app, held, MakeMedia(app))).IsCompleted);
+
+        File.Delete(Assert.Single(Directory.GetFiles(held.CasePaths.CaseFolder, "Scene.mp4", SearchOption.AllDirectories)));
+
+        Assert.Contains("Scene.mp4", app.Get<IPluginDataReader>().MissingMediaJson());
     }
 
     /// <summary>ShowDesignationsWizardViewCommand run behind its licence gate.</summary>
