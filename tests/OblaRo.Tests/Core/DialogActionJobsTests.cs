@@ -312,6 +312,19 @@ public class DialogActionJobsTests
     }
 
     [Fact]
+    public async Task PreferencesLeftAsTheyAreShowNoUnsavedDesignationChangesWhenAWaveformIsHidden()
+    {
+        var (app, _) = await Started();
+        using var __ = app;
+        // The user hid the Designation Editor's waveform; Preferences are opened and nothing is changed there.
+        app.Get<IOblaRoContext>().AppSettings.Designations.IsDesignationEditorWaveformHidden = true;
+        var preferences = await ShowPreferences(app);
+
+        // Export asks to save "Some settings have changed" only when a page is dirty.
+        Assert.False(await preferences.DesignationsModel.IsDirty());
+    }
+
+    [Fact]
     public async Task AHotkeyClearedAndThenResetInItsEditorIsSavedAsTheUserLeftIt()
     {
         var (app, navigation) = await Started();
