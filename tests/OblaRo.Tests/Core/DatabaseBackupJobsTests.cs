@@ -61,6 +61,28 @@ public sealed class DatabaseBackupJobsTests
         Assert.True(File.Exists(notes));
     }
 
+    [Fact]
+    public async Task AnOptimizeWhoseActivityExportFailsKeepsTheActivityItWouldPurge()
+    {
+        using var tab = await Tab.Open();
+        await tab.Held.Repository.Write(w => w.Insert(new CaseActivity(tab.App.Get<IDataContext>())
+            { ActivityOn = DateTime.UtcNow.AddDays(-30), ActivityCode = CaseActivityType.Logging }.AsReadOnlyArrayOf<IRecord>()));
+        // Export then Purge, to a folder that is a file.
+        var notes = Path.Combine(tab.Held.CasePaths.CaseFolder, "notes.txt");
+        File.WriteAllText(notes, "These are my notes.");
+        tab.Navigation.Picks = _ => Path.Combine(notes, "activity.csv");
+        tab.Navigation.Answer = _ => DialogResult.Yes;
+        var optimize = (DatabaseOptimizeViewModel)tab.App.Get<IDatabaseToolsViewModel>().OptimizeModel;
+        optimize.ViewAttached(new object());
+        optimize.ViewAppearing();
+        optimize.ViewAppeared();
+        optimize.PurgeCaseActivityLog = true;
+
+        await optimize.OptimizeDatabase();
+
+        Assert.Single(await tab.Held.Repository.Read(r => r.Select<CaseActivity>()));
+    }
+
     /// <summary>A case opened in the core, and its Database Tools' Backups tab as the Tools menu shows it.</summary>
     sealed class Tab : IDisposable
     {

@@ -252,4 +252,40 @@ public class ViewActionJobsTests
         Assert.Same(edit.Lines[1], edit.Transcript.ActiveMatch.Lines[0]);
         Assert.Equal(4, edit.Transcript.SearchResults.Count);
     }
+
+    [Fact]
+    public async Task ReplacingAMatchThatRunsOnToTheNextLineWithOneWordEndsTheFirstLineWithIt()
+    {
+        using var app = new CoreApp();
+        using var held = await app.OpenNewCase("Smith v Jones");
+        var depo = await Import(app, held, "Doe");
+        Assert.True(depo.TryGetTranscriptLines(out var lines));
+        var toolkit = app.Get<ITranscriptToolkit>();
+        var edit = (EditTranscriptTextViewModel)app.Get<Func<ICaseContext, IEditTranscriptTextViewModel>>()(held);
+        edit.Lines.SetItems(lines.Select((l, i) => toolkit.CreateLineModel(l.Clone(true), depo, i)).ToReadOnly());
+        edit.Deposition = depo;
+        // The second line carries on the first's question, without a Q.
+        edit.Lines[1].Item.Prefix = null;
+        edit.Transcript.SearchText = "contract? Question";
+        edit.Transcript.ReplaceText = "deal";
+        edit.Find();
+
+        edit.ReplaceAndFindNext();
+
+        Assert.Equal(["Question 1 about the deal", "2 about the contract?"], edit.Lines.Take(2).Select(l => l.Item.Text));
+    }
+
+    [Fact]
+    public async Task AnEmptyDesignationListSortedByTranscriptHasNoTranscriptsToOrder()
+    {
+        using var app = new CoreApp();
+        using var held = await app.OpenNewCase("Smith v Jones");
+        var script = held.Repository.CreateRecord<DesignationScript>();
+        script.Name = script.Id = "DL1";
+        await held.Repository.Write(w => w.Save(script));
+
+        var orders = await app.Get<ITranscriptToolkit>().GetDepositionOrder([script], held);
+
+        Assert.Empty(orders[script]);
+    }
 }
