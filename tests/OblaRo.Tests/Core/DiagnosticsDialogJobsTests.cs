@@ -216,4 +216,23 @@ public sealed class DiagnosticsDialogJobsTests
         Assert.Same(run, await Task.WhenAny(run, Task.Delay(TimeSpan.FromSeconds(20))));
         Assert.True(monkey.TimerElapsed > TimeSpan.Zero);
     }
+
+    [Fact]
+    public async Task StopMonkeyAndCloseStopsTheRun()
+    {
+        var user = (RecordEditJobsTests.FileNavigation)DispatchProxy.Create(typeof(INavigationService), typeof(RecordEditJobsTests.FileNavigation));
+        using var app = new CoreApp(shell => shell.RegisterInstance((INavigationService)user).ExternallyOwned());
+        user.Messages = app.Get<Func<IMessageBoxViewModel>>();
+        user.Answer = dialog => dialog is IMessageBoxViewModel ? DialogResult.Yes : null;
+        (await app.OpenNewCase("Smith v Jones")).Dispose();
+        var monkey = (MonkeyViewModel)app.Get<IMonkeyViewModel>();
+        monkey.StopAtFirstError = false;
+        var run = monkey.StartMonkey();
+
+        // The dialog closed during the run, the user answering Stop Monkey and Close.
+        Assert.Equal(DialogResult.Yes, RecordEditJobsTests.Accept(monkey, () => { }));
+
+        Assert.False(monkey.IsMonkeyWorking);
+        Assert.Same(run, await Task.WhenAny(run, Task.Delay(TimeSpan.FromSeconds(20))));
+    }
 }

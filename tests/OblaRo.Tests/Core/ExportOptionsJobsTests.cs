@@ -3,6 +3,7 @@ using OblaRo.Commands;
 using OblaRo.Data;
 using OblaRo.IO.Export;
 using OblaRo.Models;
+using OblaRo.Settings;
 using OblaRo.ViewModels.IO;
 
 namespace OblaRo.Tests.Core;
@@ -46,5 +47,20 @@ public class ExportOptionsJobsTests
         var text = await Export(c, ExportFormat.TranscriptsAsText, export => export.IncludeLineNumbersInTranscriptTextExport = false, depo);
 
         Assert.Equal(lines.Select(l => new string(' ', 13) + l.PrefixedText), text.Where(t => t.Contains("Question")));
+    }
+
+    [Fact]
+    public async Task TwoDesignationListsExportedWithTheSingleFileChoiceSavedBeforeGoIntoOneFile()
+    {
+        using var c = await ScriptImportJobsTests.Case.Open("Smith v Jones");
+        var (depo, lines) = await CaseJobsTests.ImportTranscript(c.App, c.Held);
+        var first = await CaseJobsTests.Designate(c.App, c.Held, depo, lines, new PageLine(7, 3), new PageLine(7, 5));
+        var second = await CaseJobsTests.Designate(c.App, c.Held, depo, lines, new PageLine(7, 10), new PageLine(7, 12));
+        // Ticked at an earlier export; the user leaves the dialog as it opens.
+        c.App.Get<IAppSettings>().Export.OutputSingleFile = true;
+
+        var text = await Export(c, ExportFormat.DesignationScriptsAsText, _ => { }, first, second);
+
+        Assert.Equal(["7 3 7 5", "7 10 7 12"], text.Where(l => l.StartsWith("7 ")));
     }
 }
