@@ -54,6 +54,22 @@ public class PreferencesPanesJobsTests
     }
 
     [Fact]
+    public async Task AColourPresetChangedButNotSavedCountsAsUnsavedAndLeavesTheStoredColourAsItWas()
+    {
+        var (app, _) = await DialogActionJobsTests.Started();
+        using var __ = app;
+        var preferences = await DialogActionJobsTests.ShowPreferences(app);
+        var presentation = (PresentationPreferencesViewModel)preferences.PresentationModel;
+        var stored = app.Get<IOblaRoContext>().AppSettings.Presentation.ColorPresets;
+        var before = stored[0];
+        // The user picks another colour for the first preset; the dialog asks whether anything is unsaved, as on Cancel.
+        presentation.ColorPresets[0].Color = before == OblaRo.Drawing.Colors.Red ? OblaRo.Drawing.Colors.Blue : OblaRo.Drawing.Colors.Red;
+
+        Assert.True(await presentation.IsDirty());
+        Assert.Equal(before, stored[0]);
+    }
+
+    [Fact]
     public async Task TheSearchForToolbarListsSettingsThePanesHaveRowsForAndAWordNoSettingHasListsNone()
     {
         var (app, _) = await DialogActionJobsTests.Started();
