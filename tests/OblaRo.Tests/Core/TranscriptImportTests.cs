@@ -94,6 +94,22 @@ public class TranscriptImportTests
     }
 
     [Fact]
+    public async Task AnUnnumberedTextTranscriptIsOfferedAsADeposition()
+    {
+        using var app = new CoreApp();
+        using var held = await app.OpenNewCase("Smith v Jones");
+        bool? offeredAsNonDepo = null;
+        app.Navigation.Answer = dialog => dialog is IEditTranscriptInfoViewModel info
+            ? (offeredAsNonDepo ??= info.IsNonDepoTranscript, info.DeponentFirstName = "John", info.DeponentLastName = "Doe", DialogResult.Yes).Item4 : null;
+        var path = Path.Combine(app.Folder, "transcript.txt");
+        File.WriteAllLines(path, Enumerable.Range(1, 40).Select(i => $"Speaker {i % 2}: sentence number {i} of the hearing."));
+        var import = app.Get<Func<ImportSettings, ICaseContext, IImportContext>>()(app.Get<IAppSettings>().Import.Clone(true), held);
+        await import.Import(import.CreateImports(ImportFormat.Transcripts, new[] { path }.AsReadOnlyArray(), null), new ExecutionStatus());
+
+        Assert.False(offeredAsNonDepo);
+    }
+
+    [Fact]
     public void TextWithoutNumbersIsReflowedIntoMadeUpPages()
     {
         var raw = Enumerable.Range(1, 40).Select(i => $"Speaker {i % 2}: sentence number {i} of the hearing.");
