@@ -129,11 +129,11 @@ public class ExhibitStickerViewModel :
 					{
 						if (entry is AppSettingsEntry app)
 						{
-							preferencesPath = Path.Combine(pkg.Path, app.RelativePath);
+							preferencesPath = Preferences.PreferencesViewModel.CombineWithinFolder(pkg.Path, app.RelativePath);
 						}
 						else if (entry is CaseSettingsEntry cse)
 						{
-							caseSettingsPath = Path.Combine(pkg.Path, cse.RelativePath);
+							caseSettingsPath = Preferences.PreferencesViewModel.CombineWithinFolder(pkg.Path, cse.RelativePath);
 						}
 					}
 				}
@@ -1252,7 +1252,7 @@ public class ExhibitStickerViewModel :
 			out var refPoint);
 
 		// Center the sticker on the drop point.
-		var halfStickerPagePoint = pdfPageStickerSize.ToVector() * Globals.UIScale / 2f;
+		var halfStickerPagePoint = pdfPageStickerSize.ToVector() / 2f;
 		// The offset and the page point are shifted by the same half size, so the sticker ends up
 		// centred on the drop point.
 		offset -= halfStickerPagePoint;

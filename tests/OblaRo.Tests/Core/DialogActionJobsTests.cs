@@ -312,6 +312,19 @@ public class DialogActionJobsTests
     }
 
     [Fact]
+    public async Task PreferencesLeftAsTheyAreShowNoUnsavedDesignationChangesWhenAWaveformIsHidden()
+    {
+        var (app, _) = await Started();
+        using var __ = app;
+        // The user hid the Designation Editor's waveform; Preferences are opened and nothing is changed there.
+        app.Get<IOblaRoContext>().AppSettings.Designations.IsDesignationEditorWaveformHidden = true;
+        var preferences = await ShowPreferences(app);
+
+        // Export asks to save "Some settings have changed" only when a page is dirty.
+        Assert.False(await preferences.DesignationsModel.IsDirty());
+    }
+
+    [Fact]
     public async Task AHotkeyClearedAndThenResetInItsEditorIsSavedAsTheUserLeftIt()
     {
         var (app, navigation) = await Started();
@@ -333,6 +346,25 @@ public class DialogActionJobsTests
 
         Assert.True(row.Hotkey.IsEquivalent(row.Command.DefaultHotkey));
         Assert.Empty(settings.UserInterface.CustomHotkeys);
+    }
+
+    [Fact]
+    public async Task ThePropertiesPaneDescribesAPdfDocumentsFileWithItsPageCount()
+    {
+        using var app = await RecordLoadingTests.MediaApp();
+        using var held = await app.OpenNewCase("Smith v Jones");
+        Assert.True((await RecordLoadingTests.AddMediaToNotebooks(app, held, Contract(app))).IsCompleted);
+        var document = Assert.Single(await held.Repository.Read(r => r.Select<Document>()));
+        var pane = (PropertiesViewModel)app.Get<IPropertiesViewModel>();
+        pane.ViewAttached(new object());
+        pane.ViewAppearing();
+        pane.ViewAppeared();
+        app.Get<IOblaRoContext>().AppMessenger.Send(new RecordSelectionChangedMessage(document.AsReadOnlyArrayOf<IRecord>()));
+        await Until(() => pane.FilePropertyValues.ReadOnly.Any(v => v.Name == "File Type"));
+
+        // The pages share the PDF's file, so the pane reads the PDF rather than describing an image.
+        Assert.Equal("PDF Document", pane.FilePropertyValues.ReadOnly.Single(v => v.Name == "File Type").Value);
+        Assert.Equal("1", pane.FilePropertyValues.ReadOnly.Single(v => v.Name == "Pages").Value);
     }
 
     [Fact]

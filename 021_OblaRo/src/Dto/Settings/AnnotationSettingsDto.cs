@@ -36,7 +36,7 @@ public class AnnotationSettingsDto :
         StrokeColor = Dto.Create(opts.StrokeColor);
         StrokePattern = Dto.Create(opts.StrokePattern);
         StrokeThickness = Dto.Create(opts.StrokeThickness);
-        // ReferencePoint is saved here, but CopyToExhibitSticker does not read it back.
+        // ReferencePoint is saved here, and CopyToExhibitSticker reads it back.
         ReferencePoint = Dto.Create(opts.ReferencePoint);
         Offset = Dto.Create(opts.Offset);
     }
@@ -50,6 +50,7 @@ public class AnnotationSettingsDto :
         Opacity = Dto.Create(opts.Opacity);
         RoundedCornerRadius = Dto.Create(opts.RoundedCornerRadius);
         UseRoundedCorners = Dto.Create(opts.UseRoundedCorners);
+        UseFollowAlong = Dto.Create(opts.UseFollowAlong);
         SnapMode = Dto.Create(opts.SnapMode);
         LastSnapMode = Dto.Create(opts.LastSnapMode);
         SnapSource = Dto.Create(opts.SnapSource);
@@ -258,6 +259,10 @@ public class AnnotationSettingsDto :
         if (Scale.TryGetValue(out var scale))
         {
             s.Scale = scale;
+        }
+        if (ReferencePoint.TryGetValue(out var refPoint))
+        {
+            s.ReferencePoint = refPoint;
         }
         if (Offset.TryGetValue(out var off))
         {
@@ -527,7 +532,7 @@ public class AnnotationSettingsDto :
     /// </summary>
     public ValueDto<Size>? RoundedCornerRadius { get; set; }
     /// <summary>
-    /// UseFollowAlong is applied to highlight settings, but none of the constructors fill it in.
+    /// UseFollowAlong is written from and applied to highlight settings.
     /// </summary>
     public ValueDto<bool>? UseFollowAlong { get; set; }
     public ValueDto<HighlightSnapMode>? SnapMode { get; set; }
