@@ -129,11 +129,11 @@ public class ExhibitStickerViewModel :
 					{
 						if (entry is AppSettingsEntry app)
 						{
-							preferencesPath = Preferences.PreferencesViewModel.CombineWithinFolder(pkg.Path, app.RelativePath);
+							preferencesPath = Preferences.PreferencesViewModel.CombineWithinFolder(OblaRoContext.FileManager, pkg.Path, app.RelativePath);
 						}
 						else if (entry is CaseSettingsEntry cse)
 						{
-							caseSettingsPath = Preferences.PreferencesViewModel.CombineWithinFolder(pkg.Path, cse.RelativePath);
+							caseSettingsPath = Preferences.PreferencesViewModel.CombineWithinFolder(OblaRoContext.FileManager, pkg.Path, cse.RelativePath);
 						}
 					}
 				}

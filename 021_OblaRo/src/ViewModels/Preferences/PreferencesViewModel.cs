@@ -360,13 +360,13 @@ public class PreferencesViewModel : DialogViewModelBase, IPreferencesViewModel
                         switch (entry)
                         {
                             case AppSettingsEntry x:
-                                preferencesPath = CombineWithinFolder(pkg.Path, x.RelativePath);
+                                preferencesPath = CombineWithinFolder(OblaRoContext.FileManager, pkg.Path, x.RelativePath);
                                 break;
                             case CaseHighlighterEntry x:
-                                caseHighlightersPath = CombineWithinFolder(pkg.Path, x.RelativePath);
+                                caseHighlightersPath = CombineWithinFolder(OblaRoContext.FileManager, pkg.Path, x.RelativePath);
                                 break;
                             case CaseSettingsEntry x:
-                                caseSettingsPath = CombineWithinFolder(pkg.Path, x.RelativePath);
+                                caseSettingsPath = CombineWithinFolder(OblaRoContext.FileManager, pkg.Path, x.RelativePath);
                                 break;
                         }
                     }
@@ -836,18 +836,11 @@ public class PreferencesViewModel : DialogViewModelBase, IPreferencesViewModel
         }
     }
 
-    internal static string CombineWithinFolder(string folderPath, string relativePath)
+    internal static string CombineWithinFolder(IFileManager fileManager, string folderPath, string relativePath)
     {
         // Paths that resolve outside the folder are treated as missing.
-        var rootPath = Path.GetFullPath(folderPath);
-        var fullPath = Path.GetFullPath(Path.Combine(rootPath, relativePath));
-        var relative = Path.GetRelativePath(rootPath, fullPath);
-        if (relative == ".." || relative.StartsWith(".." + Path.DirectorySeparatorChar) || Path.IsPathRooted(relative))
-        {
-            return null;
-        }
-
-        return fullPath;
+        var fullPath = Path.GetFullPath(Path.Combine(folderPath, relativePath));
+        return fileManager.IsRelativePath(folderPath, fullPath) ? fullPath : null;
     }
 
     private void HidePanes()
