@@ -176,6 +176,18 @@ public class ViewActionJobsTests
     }
 
     /// <summary>A transcript of page 7 imported as ImportCommand imports it behind its licence gate, the deponent as the user gives it.</summary>
+    /// <summary>Doe's transcript text as the syncher opens it for editing: a copy of its lines.</summary>
+    static async Task<EditTranscriptTextViewModel> OpenForEditing(CoreApp app, ICaseContext held)
+    {
+        var depo = await Import(app, held, "Doe");
+        Assert.True(depo.TryGetTranscriptLines(out var lines));
+        var toolkit = app.Get<ITranscriptToolkit>();
+        var edit = (EditTranscriptTextViewModel)app.Get<Func<ICaseContext, IEditTranscriptTextViewModel>>()(held);
+        edit.Lines.SetItems(lines.Select((l, i) => toolkit.CreateLineModel(l.Clone(true), depo, i)).ToReadOnly());
+        edit.Deposition = depo;
+        return edit;
+    }
+
     static async Task<Deposition> Import(CoreApp app, ICaseContext held, string deponent)
     {
         app.Navigation.Answer = dialog => dialog is IEditTranscriptInfoViewModel info
@@ -235,13 +247,7 @@ public class ViewActionJobsTests
     {
         using var app = new CoreApp();
         using var held = await app.OpenNewCase("Smith v Jones");
-        var depo = await Import(app, held, "Doe");
-        Assert.True(depo.TryGetTranscriptLines(out var lines));
-        var toolkit = app.Get<ITranscriptToolkit>();
-        // The transcript's text as the syncher opens it for editing: a copy of its lines.
-        var edit = (EditTranscriptTextViewModel)app.Get<Func<ICaseContext, IEditTranscriptTextViewModel>>()(held);
-        edit.Lines.SetItems(lines.Select((l, i) => toolkit.CreateLineModel(l.Clone(true), depo, i)).ToReadOnly());
-        edit.Deposition = depo;
+        var edit = await OpenForEditing(app, held);
         edit.Transcript.SearchText = "contract";
         edit.Transcript.ReplaceText = "agreement";
         edit.Find();
@@ -258,12 +264,7 @@ public class ViewActionJobsTests
     {
         using var app = new CoreApp();
         using var held = await app.OpenNewCase("Smith v Jones");
-        var depo = await Import(app, held, "Doe");
-        Assert.True(depo.TryGetTranscriptLines(out var lines));
-        var toolkit = app.Get<ITranscriptToolkit>();
-        var edit = (EditTranscriptTextViewModel)app.Get<Func<ICaseContext, IEditTranscriptTextViewModel>>()(held);
-        edit.Lines.SetItems(lines.Select((l, i) => toolkit.CreateLineModel(l.Clone(true), depo, i)).ToReadOnly());
-        edit.Deposition = depo;
+        var edit = await OpenForEditing(app, held);
         // The second line carries on the first's question, without a Q.
         edit.Lines[1].Item.Prefix = null;
         edit.Transcript.SearchText = "contract? Question";
