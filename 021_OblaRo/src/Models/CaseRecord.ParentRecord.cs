@@ -67,12 +67,10 @@ public abstract class CaseRecord<TOwner, TChild> : CaseRecord<TOwner>, IParentRe
   }
 
   async Task<IChildRecord?> IParentRecord.GetChildAt(Int32 index, IRepository repo) {
-    var child = await GetChildAt(index, repo);
-    return child;
+    return await GetChildAt(index, repo);
   }
   async Task<IChildRecord?> IParentRecord.GetChildAt(Int32 index, IRepositoryReadContext repo) {
-    var child = await GetChildAt(index, repo);
-    return child;
+    return await GetChildAt(index, repo);
   }
 
   /// <inheritdoc />
@@ -104,8 +102,7 @@ public abstract class CaseRecord<TOwner, TChild> : CaseRecord<TOwner>, IParentRe
       // Exclude the children before it.
       Skip = index,
     };
-    var child = (await repo.Select<TChild>(range)).FirstOrDefault();
-    return child;
+    return (await repo.Select<TChild>(range)).FirstOrDefault();
   }
 
   bool TryGetLoadedChildAt(Int32 index, out TChild? child) {
@@ -151,8 +148,7 @@ public abstract class CaseRecord<TOwner, TChild> : CaseRecord<TOwner>, IParentRe
   IChildRecord IParentRecord.CreateChild() => CreateChild();
 
   async Task<IReadOnlyArray<IChildRecord>> IParentRecordBase.GetChildren(IRepositoryReadContext repo, bool doNotUseChildCollection) {
-    var children = await GetChildren(repo, doNotUseChildCollection);
-    return children;
+    return await GetChildren(repo, doNotUseChildCollection);
   }
 
   /// <inheritdoc />
@@ -328,9 +324,8 @@ public abstract class CaseRecord<TOwner, TChild> : CaseRecord<TOwner>, IParentRe
     // avoid creation of lazy child list
     if (_children.IsValueCreated) {
       // update parent key of children
-      var key = value;
       foreach (var child in Children) {
-        child.ParentPrimaryKey = key;
+        child.ParentPrimaryKey = value;
       }
     }
     base.OnPrimaryKeyChanged(value, previousValue);
@@ -509,7 +504,7 @@ public abstract class CaseRecord<TOwner, TChild> : CaseRecord<TOwner>, IParentRe
   /// </summary>
   public IChildRecordList<TChild> Children => _children.Value;
   IReadOnlyArray<TChild> IParent<TChild>.Children => this.Children.ReadOnly;
-  IChildRecordList IParentRecord.Children => (IChildRecordList)this.Children;
+  IChildRecordList IParentRecord.Children => this.Children;
   IReadOnlyArray<IChild> IHasChildren.Children => this.Children.ReadOnly;
   /// <inheritdoc />
   public override Boolean HasChildren => this.ChildCount > 0;
