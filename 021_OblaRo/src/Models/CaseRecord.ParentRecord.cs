@@ -486,12 +486,12 @@ public abstract class CaseRecord<TOwner, TChild> : CaseRecord<TOwner>, IParentRe
   public Int32 ChildCount {
     get => _childCount;
     set {
-      int temp = default;
-      // Nothing below runs when the value is unchanged. temp is the prior count.
-      if (!Notifier.SetProperty(ref _childCount, value, out temp))
+      int previousCount = default;
+      // Nothing below runs when the value is unchanged.
+      if (!Notifier.SetProperty(ref _childCount, value, out previousCount))
         return;
       // Children considered loaded while the count was zero are stale now.
-      if (temp == 0 && value > 0 && HasLoadedChildren) {
+      if (previousCount == 0 && value > 0 && HasLoadedChildren) {
         InvalidateChildren();
       }
       SetDirty();
