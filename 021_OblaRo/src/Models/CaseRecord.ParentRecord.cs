@@ -395,7 +395,7 @@ public abstract class CaseRecord<TOwner, TChild> : CaseRecord<TOwner>, IParentRe
   void RaiseDescendantsChanged() {
     DescendantsChanged?.Invoke(this, EventArgs.Empty);
   }
-  void HandleChildRecordsChangedMessage(Object a, CaseRecordChildCollectionChangedDataMessage msg) {
+  void HandleChildRecordsChangedMessage(Object recipient, CaseRecordChildCollectionChangedDataMessage msg) {
     // The loaded children are cleared unless the message adds or reorders a child already parented
     // here. For removals, they are cleared only if a loaded child was removed. A message with none
     // of these also clears.
@@ -414,13 +414,13 @@ public abstract class CaseRecord<TOwner, TChild> : CaseRecord<TOwner>, IParentRe
       Notifier.InvokeThrottled(eventArgs, RaiseChildCollectionChanged);
     }
   }
-  void HandleChildAssociatedDeletedMessage(Object a, CaseRecordChildAssociatedDeletedDataMessage msg) {
+  void HandleChildAssociatedDeletedMessage(Object recipient, CaseRecordChildAssociatedDeletedDataMessage msg) {
     if (ChildAssociatedDeleted is { } associatedDeleted) {
       var eventArgs = new RecordKeysEventArgs(msg.ChildKeys);
       Notifier.InvokeThrottled(eventArgs, RaiseChildAssociatedDeleted);
     }
   }
-  Task HandleDescendantsChangedMessage(Object a, CaseRecordDescendantsChangedDataMessage msg, CancellationToken token) {
+  Task HandleDescendantsChangedMessage(Object recipient, CaseRecordDescendantsChangedDataMessage msg, CancellationToken token) {
     if (DescendantsChanged is { } descendantsChanged) {
       return Notifier.InvokeThrottled(RaiseDescendantsChanged);
     }
