@@ -353,7 +353,7 @@ WHERE limits.HighlighterId IN({string.Join(",", batch)})
                 if (l1Media.Count > 0)
                 {
                     var mediaTypeNumber = (int)MediaType.Document;
-                    var ids2 = string.Join(",", l1Media.Select(i => i.PrimaryKey));
+                    var idList = string.Join(",", l1Media.Select(i => i.PrimaryKey));
 
                     segments.Add($"""
 SELECT
@@ -363,7 +363,7 @@ FROM
   l1Media 
 WHERE
   MediaType = {mediaTypeNumber} 
-  AND AutoId IN ({ids2}) 
+  AND AutoId IN ({idList}) 
   AND filename is not null 
   AND filename <> ''
 """);
@@ -372,7 +372,7 @@ WHERE
                 if (l2Media.Count > 0)
                 {
                     var mediaTypeNumber = (int)MediaType.Page;
-                    var ids2 = string.Join(",", l2Media.Select(i => i.PrimaryKey));
+                    var idList = string.Join(",", l2Media.Select(i => i.PrimaryKey));
 
                     // Pages resolve under the documents folder, as their documents do. Filenames
                     // starting with ':' are left out.
@@ -384,7 +384,7 @@ FROM
   l2Media 
 WHERE
   MediaType = {mediaTypeNumber} 
-  AND AutoId IN ({ids2}) 
+  AND AutoId IN ({idList}) 
   AND filename is not null 
   AND filename<> '' 
   AND instr(Filename, ':') <> 1
@@ -394,7 +394,7 @@ WHERE
                 if (l2MediaNoSync.Count > 0)
                 {
                     var mediaTypeNumber = string.Join(",", (int)MediaType.NoSync, (int)MediaType.AudiovisualSegment);
-                    var ids2 = string.Join(",", l2MediaNoSync.Select(i => i.PrimaryKey));
+                    var idList = string.Join(",", l2MediaNoSync.Select(i => i.PrimaryKey));
 
                     // Audiovisual segments are stored as NoSync or AudiovisualSegment rows, and
                     // the FilenameNoSync filename is excluded.
@@ -405,7 +405,7 @@ FROM
   l2Media 
 WHERE
   MediaType IN ({mediaTypeNumber}) 
-  AND AutoId IN ({ids2}) 
+  AND AutoId IN ({idList}) 
   AND filename is not null and filename <> '{Constants.FilenameNoSync}'
 """);
                 }
@@ -416,7 +416,7 @@ WHERE
                         (int)MediaType.L3Treatment,
                         (int)MediaType.L3Clip);
                     
-                    var ids2 = string.Join(",", l3Media.Select(i => i.PrimaryKey));
+                    var idList = string.Join(",", l3Media.Select(i => i.PrimaryKey));
 
                     // Treatment files are placed under the treatments folder in L1id and AutoId
                     // subfolders of the owning L2Media row, not under RelativePath.
@@ -429,7 +429,7 @@ INNER JOIN
   l2Media l2 ON l2.AutoId = l3.L2Id
 WHERE 
   l3.MediaType IN ({mediaTypeNumber}) 
-  AND l3.AutoId IN ({ids2}) 
+  AND l3.AutoId IN ({idList}) 
   AND l3.filename is not null 
   AND l3.filename<> ''
 """);
@@ -437,7 +437,7 @@ WHERE
 
                 if (transcriptMedia.Count > 0)
                 {
-                    var ids2 = string.Join(",", transcriptMedia.Select(i => i.PrimaryKey));
+                    var idList = string.Join(",", transcriptMedia.Select(i => i.PrimaryKey));
 
                     // substr from 0 with length(filename)-3 keeps all but the last four
                     // characters, so "depo.txt" with L1Id 12 gives "<transcripts folder>/depo
@@ -446,7 +446,7 @@ WHERE
 SELECT
   '{transcriptFolder}/' || substr(filename, 0, length(filename)-3) || ' (' || L1Id || ')/' || filename RelativePath
 FROM
-  Transcripts where AutoId IN ({ids2}) 
+  Transcripts where AutoId IN ({idList}) 
   AND filename is not null 
   AND filename<> ''
 """);
