@@ -459,48 +459,48 @@ FROM
 
                 // Each SELECT yields a single RelativePath column, which lets them join with UNION
                 // ALL into one statement per batch.
-                var collection = string.Join(" UNION ALL ", segments);
-                var records = SelectValue<string>(txn, collection, TryGetString, token: token)
+                var sql = string.Join(" UNION ALL ", segments);
+                var paths = SelectValue<string>(txn, sql, TryGetString, token: token)
                     .WhereNotNull()
                     .ToList();
 
                 // The same file can be reached through several ids, so paths are sorted and
                 // deduped here. They are sorted and deduped once more at the end, since batches
                 // can overlap too.
-                records.Sort();
-                records.Dedupe();
+                paths.Sort();
+                paths.Dedupe();
 
                 var absoluteDocuments = casePaths.GetAbsoluteFolderPath(CaseFolder.Documents);
                 var absoluteAudiovisuals = casePaths.GetAbsoluteFolderPath(CaseFolder.Audiovisuals);
                 var absoluteTreatments = casePaths.GetAbsoluteFolderPath(CaseFolder.Treatments);
                 var absoluteTranscripts = casePaths.GetAbsoluteFolderPath(CaseFolder.Transcripts);
 
-                for (var i = 0; i < records.Count; i++)
+                for (var i = 0; i < paths.Count; i++)
                 {
-                    var record = records[i];
+                    var path = paths[i];
 
                     // Each path still starts with the default relative folder added in SQL. Only
                     // that prefix is swapped for the case's absolute folder, keeping the '/' that
                     // follows. The checks run in this order and the first matching prefix wins.
-                    if (record.StartsWith(l1Folder))
+                    if (path.StartsWith(l1Folder))
                     {
-                        records[i] = string.Concat(absoluteDocuments.AsSpan(), record.AsSpan(l1Folder.Length));
+                        paths[i] = string.Concat(absoluteDocuments.AsSpan(), path.AsSpan(l1Folder.Length));
                     }
-                    else if (record.StartsWith(l2Folder))
+                    else if (path.StartsWith(l2Folder))
                     {
-                        records[i] = string.Concat(absoluteAudiovisuals.AsSpan(), record.AsSpan(l2Folder.Length));
+                        paths[i] = string.Concat(absoluteAudiovisuals.AsSpan(), path.AsSpan(l2Folder.Length));
                     }
-                    else if (record.StartsWith(treatmentFolder))
+                    else if (path.StartsWith(treatmentFolder))
                     {
-                        records[i] = string.Concat(absoluteTreatments.AsSpan(), record.AsSpan(treatmentFolder.Length));
+                        paths[i] = string.Concat(absoluteTreatments.AsSpan(), path.AsSpan(treatmentFolder.Length));
                     }
-                    else if (record.StartsWith(transcriptFolder))
+                    else if (path.StartsWith(transcriptFolder))
                     {
-                        records[i] = string.Concat(absoluteTranscripts.AsSpan(), record.AsSpan(transcriptFolder.Length));
+                        paths[i] = string.Concat(absoluteTranscripts.AsSpan(), path.AsSpan(transcriptFolder.Length));
                     }
                 }
 
-                result.AddRange(records);
+                result.AddRange(paths);
             }
 
             result.Sort();
