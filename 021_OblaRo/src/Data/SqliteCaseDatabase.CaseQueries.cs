@@ -274,12 +274,10 @@ WHERE limits.HighlighterId IN({string.Join(",", batch)})
 
             if (scriptOrSceneIds.Count > 0)
             {
-                var segments = SelectSegmentSummariesByScene(
+                result.AddRange(SelectSegmentSummariesByScene(
                     txn,
                     scriptOrSceneIds,
-                    token);
-
-                result.AddRange(segments);
+                    token));
             }
 
             var avIds = keys
@@ -289,12 +287,10 @@ WHERE limits.HighlighterId IN({string.Join(",", batch)})
 
             if (avIds.Count > 0)
             {
-                var segments = SelectSegmentSummariesByAudiovisual(
+                result.AddRange(SelectSegmentSummariesByAudiovisual(
                     txn,
                     avIds,
-                    token);
-
-                result.AddRange(segments);
+                    token));
             }
 
             return result.AsReadOnlyArray();
