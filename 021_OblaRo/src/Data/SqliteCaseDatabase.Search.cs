@@ -395,10 +395,10 @@ public partial class SqliteCaseDatabase : SqliteDatabase, ISqliteCaseDatabase
 					           GROUP BY scripts.AutoId
 					           """;
 
-					var temp = new List<IScriptRecord>();
-					SelectValue(txn, sql, TryGetScript, temp, token);
+					var scripts = new List<IScriptRecord>();
+					SelectValue(txn, sql, TryGetScript, scripts, token);
 
-					return ReadOnlyArray.AsReadOnlyArray(temp);
+					return ReadOnlyArray.AsReadOnlyArray(scripts);
 				}
 				catch (Exception ex)
 				{
