@@ -32,7 +32,7 @@ public partial class SqliteCaseDatabase : SqliteDatabase, ISqliteCaseDatabase
 		{
 			return Convert.ToInt32(index.ExecuteScalar()) == 0;
 		}
-		catch (Microsoft.Data.Sqlite.SqliteException ex) when (ex.SqliteErrorCode == 1)
+		catch (Microsoft.Data.Sqlite.SqliteException ex) when (ex.SqliteErrorCode == SQLitePCL.raw.SQLITE_ERROR)
 		{
 			return false;
 		}
@@ -56,7 +56,7 @@ public partial class SqliteCaseDatabase : SqliteDatabase, ISqliteCaseDatabase
 			{
 				return Convert.ToInt32(probe.ExecuteScalar()) != 0;
 			}
-			catch (Microsoft.Data.Sqlite.SqliteException ex) when (ex.SqliteErrorCode == 1)
+			catch (Microsoft.Data.Sqlite.SqliteException ex) when (ex.SqliteErrorCode == SQLitePCL.raw.SQLITE_ERROR)
 			{
 				return false;
 			}
@@ -75,7 +75,7 @@ public partial class SqliteCaseDatabase : SqliteDatabase, ISqliteCaseDatabase
 	/// </summary>
 	private static bool IsSearchStructureUnusable(Microsoft.Data.Sqlite.SqliteException ex) =>
 		ex.SqliteExtendedErrorCode == SqliteCorruptVirtualTable ||
-		(ex.SqliteErrorCode == 1 &&
+		(ex.SqliteErrorCode == SQLitePCL.raw.SQLITE_ERROR &&
 		 (ex.Message.Contains("no such index", StringComparison.OrdinalIgnoreCase) ||
 		  ex.Message.Contains("no such table: L2PageSearch", StringComparison.OrdinalIgnoreCase) ||
 		  ex.Message.Contains("no such module", StringComparison.OrdinalIgnoreCase) ||
