@@ -144,8 +144,8 @@ namespace OblaRo.Data
       // n2.ParentId.
       for (int n = 2; n <= maxGenerations; n++)
       {
-        selects.Add((string)$"n{n}.AutoId n{n}id");
-        leftJoins.Add((string)$"LEFT OUTER JOIN Notebooks n{n} on n{n}.AutoId = n{n - 1}.ParentId");
+        selects.Add($"n{n}.AutoId n{n}id");
+        leftJoins.Add($"LEFT OUTER JOIN Notebooks n{n} on n{n}.AutoId = n{n - 1}.ParentId");
       }
 
       // For notebooks, the attachment reference is read from Name and split the same way as
