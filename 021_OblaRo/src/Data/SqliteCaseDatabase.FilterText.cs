@@ -107,8 +107,7 @@ public partial class SqliteCaseDatabase : SqliteDatabase, ISqliteCaseDatabase
         // limit. The keys are ints, so they are written into the SQL as plain digits.
         foreach (var batch in keys.Batch(MaxInArgumentCount))
         {
-            var sql = $"DELETE FROM {location} WHERE AutoId IN ({string.Join(",", batch)})";
-            cmd.CommandText = sql;
+            cmd.CommandText = $"DELETE FROM {location} WHERE AutoId IN ({string.Join(",", batch)})";
             cmd.ExecuteNonQuery();
         }
     }
