@@ -94,35 +94,35 @@ public partial class SqliteCaseDatabase : SqliteDatabase, ISqliteCaseDatabase
     /// </summary>
     private int UpdateChildCounts(ITransaction txn, IRecordSource parentSource)
     {
-        IChildSource? cpSource = DataContext.RecordSources.GetChildSource(parentSource);
-        if (cpSource == null)
+        IChildSource? childSource = DataContext.RecordSources.GetChildSource(parentSource);
+        if (childSource == null)
         {
             return 0;
         }
 
-        string cpkName1 = parentSource.FieldInfo.PrimaryKeyField.Name;
-        string? cpkName2 = cpSource.FieldInfo.ParentForeignKeyField?.Name;
-        Guard.IsNotNull(cpkName2, "cpKey");
-        string tableName1 = parentSource.Location;
-        string tableName2 = cpSource.Location;
+        string parentKeyName = parentSource.FieldInfo.PrimaryKeyField.Name;
+        string? foreignKeyName = childSource.FieldInfo.ParentForeignKeyField?.Name;
+        Guard.IsNotNull(foreignKeyName, "cpKey");
+        string parentTable = parentSource.Location;
+        string childTable = childSource.Location;
 
         // The subquery left-joins children, so count(c.col) counts only non-null child keys. A
         // parent with no children therefore gets 0, and a stale nonzero count on it is reset. Only
         // parents whose stored Children differs from the real count are updated, and the return
         // value is the number of rows changed.
         string sqlUpdateCounts = $"""
-                                 UPDATE {tableName1}
+                                 UPDATE {parentTable}
                                  SET Children = (
                                    SELECT COUNT(*)
-                                   FROM {tableName2} c
-                                   WHERE c.{cpkName2} = {tableName1}.{cpkName1}
+                                   FROM {childTable} c
+                                   WHERE c.{foreignKeyName} = {parentTable}.{parentKeyName}
                                  )
-                                 WHERE {cpkName1} IN (
-                                   select p.{cpkName1}
-                                   from {tableName1} p
-                                   left outer join {tableName2} c on c.{cpkName2} = p.{cpkName1}
-                                   group by p.{cpkName1}
-                                   having p.Children <> count(c.{cpkName2})
+                                 WHERE {parentKeyName} IN (
+                                   select p.{parentKeyName}
+                                   from {parentTable} p
+                                   left outer join {childTable} c on c.{foreignKeyName} = p.{parentKeyName}
+                                   group by p.{parentKeyName}
+                                   having p.Children <> count(c.{foreignKeyName})
                                  )
                                  """;
         GetDb(txn, out _, out IDbTransaction sqlxn);
