@@ -128,8 +128,7 @@ public partial class SqliteCaseDatabase : SqliteDatabase, ISqliteCaseDatabase
         GetDb(txn, out _, out IDbTransaction sqlxn);
         using IDbCommand command = sqlxn.CreateCommand();
         command.CommandText = sqlUpdateCounts;
-        int changedCount = command.ExecuteNonQuery();
-        return changedCount;
+        return command.ExecuteNonQuery();
     }
 
     /// <summary>
@@ -500,7 +499,7 @@ public partial class SqliteCaseDatabase : SqliteDatabase, ISqliteCaseDatabase
 
         // The L2, L3 and L4 ids are selected as 0 so the rows have the same columns as the L2 and
         // L3 queries.
-        string sql =
+        return
             $"""
              SELECT 
                mediaType media_mediaType,
@@ -515,7 +514,6 @@ public partial class SqliteCaseDatabase : SqliteDatabase, ISqliteCaseDatabase
                {andAll}
              {limitClause}
              """;
-        return sql;
     }
 
     private string GetFilterWithSelectForL2(MediaType mediaType, RangeI? resultRange = null, MediaId? mediaIdSearch = null, string? nameSearch = null, string? batesSearch = null, RecordSearchQueryMatchLevel matchLevel = RecordSearchQueryMatchLevel.Exact, bool includeAdmittedOnly = false, bool useIndexHints = true, bool useSearchIndex = true)
@@ -755,7 +753,7 @@ public partial class SqliteCaseDatabase : SqliteDatabase, ISqliteCaseDatabase
         string limitClause = GetLimitClause(resultRange);
 
 
-        string sql =
+        return
             $"""
              SELECT
                l3.mediaType media_mediaType,
@@ -773,7 +771,6 @@ public partial class SqliteCaseDatabase : SqliteDatabase, ISqliteCaseDatabase
                {andAll}
              {limitClause}
              """;
-        return sql;
     }
 
     #endregion
