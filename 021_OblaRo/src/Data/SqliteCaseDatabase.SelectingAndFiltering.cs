@@ -599,11 +599,11 @@ public partial class SqliteCaseDatabase : SqliteDatabase, ISqliteCaseDatabase
 
         foreach ((string branchWhere, string? indexName, string? searchColumn, string? searchText) in effectiveBranches)
         {
-            List<string> branchWhere2 = [];
+            List<string> branchConditions = [];
 
             if (includeAdmittedOnly)
             {
-                branchWhere2.Add(admittedKeyWhere);
+                branchConditions.Add(admittedKeyWhere);
             }
 
             // The search-index path is used only for Contains searches on a name or Bates column
@@ -612,7 +612,7 @@ public partial class SqliteCaseDatabase : SqliteDatabase, ISqliteCaseDatabase
                 searchColumn != null && CanUseSearchIndex(searchText))
             {
                 // The search-index condition goes first, and any admitted filter follows it.
-                branchWhere2.Insert(0, FilterTextContains($"s.{searchColumn}", searchText));
+                branchConditions.Insert(0, FilterTextContains($"s.{searchColumn}", searchText));
                 // CROSS JOIN keeps the SQLite planner from reordering the tables, so the search
                 // table is scanned first and each hit is looked up in l2media by rowid.
                 selectStatements.Add(
@@ -629,7 +629,7 @@ public partial class SqliteCaseDatabase : SqliteDatabase, ISqliteCaseDatabase
                      {innerJoin}
                      WHERE
                        l2.MediaType={(int)mediaType}
-                       AND {branchWhere2.Join(" AND ")}
+                       AND {branchConditions.Join(" AND ")}
                      """);
             }
             else
@@ -640,10 +640,10 @@ public partial class SqliteCaseDatabase : SqliteDatabase, ISqliteCaseDatabase
                 string hint = useIndexHints && indexName != null ? $"INDEXED BY {indexName}" : String.Empty;
                 if (branchWhere.Length > 0)
                 {
-                    branchWhere2.Insert(0, $"({branchWhere})");
+                    branchConditions.Insert(0, $"({branchWhere})");
                 }
 
-                string andAll = branchWhere2.Count > 0 ? $"AND {branchWhere2.Join(" AND ")}" : String.Empty;
+                string andAll = branchConditions.Count > 0 ? $"AND {branchConditions.Join(" AND ")}" : String.Empty;
                 selectStatements.Add(
                     $"""
                      SELECT 
