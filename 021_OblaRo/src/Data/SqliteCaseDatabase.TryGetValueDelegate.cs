@@ -11,8 +11,8 @@ namespace OblaRo.Data
 		/// Attempts to read a value of type <typeparamref name="T"/> from a data record.
 		/// </summary>
 		/// <param name="record">The data record to read from.</param>
-		/// <param name="id">The value read from the record.</param>
+		/// <param name="value">The value read from the record.</param>
 		/// <returns><c>true</c> if a value was read; <c>false</c> otherwise.</returns>
-		protected delegate bool TryGetValueDelegate<T>(IDataRecord record, out T id);
+		protected delegate bool TryGetValueDelegate<T>(IDataRecord record, out T value);
 	}
 }
