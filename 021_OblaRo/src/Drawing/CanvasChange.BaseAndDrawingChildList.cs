@@ -124,9 +124,9 @@ public class CanvasChange
     {
         // Only when both sides are canvases is the canvas-list change used, and then the list
         // argument is ignored. A null or non-canvas on either side takes the generic path.
-        if (added is Canvas canvas1 && removed is Canvas canvas2)
+        if (added is Canvas addedCanvas && removed is Canvas removedCanvas)
         {
-            return Create(canvas1, canvas2, removedPriorState, transition);
+            return Create(addedCanvas, removedCanvas, removedPriorState, transition);
         }
 
         return new DrawingListChange<T>(
