@@ -165,16 +165,16 @@ namespace OblaRo.Drawing
                     //of the text to skip over any "empty" digits at the end of
                     //the entire page/line text, and put the rest to the text.
 
-                    var digitCount = DigitWidth * 2;
-                    var lineCount  = line.Page.CountDigits() * DigitWidth;
-                    var maxCount   = MaxPage.CountDigits() * DigitWidth;
+                    var twoDigitWidth      = DigitWidth * 2;
+                    var pageNumberWidth    = line.Page.CountDigits() * DigitWidth;
+                    var maxPageNumberWidth = MaxPage.CountDigits() * DigitWidth;
                     // For example, with DigitWidth 8, MaxPage 123 (24) and page 7 (8), xDiff is
                     // 16. This right-aligns page numbers, and the text moves past the widest page
                     // number, separator, two digits and gap.
-                    var xDiff      = maxCount - lineCount;
+                    var xDiff      = maxPageNumberWidth - pageNumberWidth;
                     var text       = $"{line.Page}:{line.Line:00}";
                     var xOrigin    = entry.LayoutOffset.X + xDiff;
-                    xOffset       += xDiff + lineCount + PgLnSeparatorWidth + digitCount + PageLineGapWidth;
+                    xOffset       += xDiff + pageNumberWidth + PgLnSeparatorWidth + twoDigitWidth + PageLineGapWidth;
 
                     pgLnDrwg = new TextDrawing(text)
                     {
