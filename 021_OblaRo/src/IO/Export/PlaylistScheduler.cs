@@ -13,7 +13,7 @@ using Composition = OblaRo.Graphics.Composition;
 namespace OblaRo.IO.Export
 {
     /// <summary>
-    /// Builds a project's export timeline (OPAL.md §9.4) and triggers renders.
+    /// Builds a project's export timeline and triggers renders.
     /// </summary>
     public partial class PlaylistScheduler : IPlaylistScheduler
     {
@@ -191,8 +191,8 @@ namespace OblaRo.IO.Export
         }
 
         /// <summary>
-        /// The container's own anchored band for <b>linked content</b> placement
-        /// (OPAL.md §Pane border inset): a <c>doc</c>-space band not relative to
+        /// The container's own anchored band for <b>linked content</b> placement:
+        /// a <c>doc</c>-space band not relative to
         /// another visual refines within the cue area; any other layout uses the
         /// cue area as-is.
         /// </summary>
@@ -222,7 +222,7 @@ namespace OblaRo.IO.Export
         /// <summary>
         /// The target's parent's composed content area, doc-space <c>0…1</c>-normalized:
         /// each pane's frame refined by its layout, less the pane's content inset
-        /// toward a non-chrome child (OPAL.md §Pane border inset).
+        /// toward a non-chrome child.
         /// </summary>
         private static Extent ParentContentArea(Visual root, Visual target, float canvasAspect)
         {
