@@ -338,13 +338,13 @@ public class CanvasDrawing :
 				if (parent?.Children.TryGetArrangedZIndexRange(out _, out int max) != true)
 					return CanvasChange.None;
 
-				int z = ZIndex;
+				int previousZIndex = ZIndex;
 
 				// Goes one above the highest ZIndex among the arranged siblings. If there is no
 				// parent, or no range can be found, nothing changes.
 				ZIndex = max.ConstrainedAdd(1, 0, 999999);
 
-				return CanvasChange.CreateZIndexChange(this, z);
+				return CanvasChange.CreateZIndexChange(this, previousZIndex);
 			}
 
 			int index = siblings.IndexOf(this);
@@ -402,12 +402,12 @@ public class CanvasDrawing :
 				if (parent?.Children.TryGetArrangedZIndexRange(out int min, out _) != true)
 					return CanvasChange.None;
 
-				int z = ZIndex;
+				int previousZIndex = ZIndex;
 
 				// Goes one below the lowest ZIndex among the arranged siblings.
 				ZIndex = min.ConstrainedAdd(-1, 0, 999999);
 
-				return CanvasChange.CreateZIndexChange(this, z);
+				return CanvasChange.CreateZIndexChange(this, previousZIndex);
 			}
 
 			int index = siblings.IndexOf(this);
