@@ -1338,20 +1338,20 @@ public class CanvasDrawing :
 			ReadOnlyArray<CanvasDrawing>.Empty;
 	}
 
-	private static bool CanArrangeForwardInternal(CanvasDrawing i, IReadOnlyArray<CanvasDrawing> arrangedSiblings)
+	private static bool CanArrangeForwardInternal(CanvasDrawing drawing, IReadOnlyArray<CanvasDrawing> arrangedSiblings)
 	{
-		if (!i.CanUserArrange || arrangedSiblings is null || arrangedSiblings.Count <= 1)
+		if (!drawing.CanUserArrange || arrangedSiblings is null || arrangedSiblings.Count <= 1)
 			return false;
 
-		return !ReferenceEquals(arrangedSiblings.Last(), i);
+		return !ReferenceEquals(arrangedSiblings.Last(), drawing);
 	}
 
-	private static bool CanArrangeBackwardInternal(CanvasDrawing i, IReadOnlyArray<CanvasDrawing> arrangedSiblings)
+	private static bool CanArrangeBackwardInternal(CanvasDrawing drawing, IReadOnlyArray<CanvasDrawing> arrangedSiblings)
 	{
-		if (!i.CanUserArrange || arrangedSiblings is null || arrangedSiblings.Count <= 1)
+		if (!drawing.CanUserArrange || arrangedSiblings is null || arrangedSiblings.Count <= 1)
 			return false;
 
-		return !ReferenceEquals(arrangedSiblings.First(), i);
+		return !ReferenceEquals(arrangedSiblings.First(), drawing);
 	}
 
 	#endregion
