@@ -801,9 +801,9 @@ public class CanvasDrawing :
 		return false;
 	}
 
-	private IScaleTranslateMatrix GetAlignmentTransform(CoordinateSpaceRounding c)
+	private IScaleTranslateMatrix GetAlignmentTransform(CoordinateSpaceRounding alignTo)
 	{
-		switch (c)
+		switch (alignTo)
 		{
 			case CoordinateSpaceRounding.None:
 			case CoordinateSpaceRounding.LocalPoints:
