@@ -472,7 +472,7 @@ public class CanvasDrawing :
 	{
 		var shape = Shape;
 
-		FreeformShape outline =
+		return
 			shape switch
 			{
 				Arrow arrow => arrow.ToOutline(this.GetStrokeThickness()),
@@ -481,8 +481,6 @@ public class CanvasDrawing :
 				FreeformShape freeform => (FreeformShape) freeform.Clone(),
 				_ => new Polygon(shape.Points)
 			};
-
-		return outline;
 	}
 
 	/// <summary>
