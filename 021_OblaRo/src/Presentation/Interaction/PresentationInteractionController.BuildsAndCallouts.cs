@@ -516,7 +516,7 @@ public partial class PresentationInteractionController : Notifying, IPresentatio
         if (textPlace)
         {
             // A double-click passes through only onto an annotation it can act on.
-            var hit = FrameHitTester.HitTest(state.Frame, mapped.Position, 9f,
+            var hit = FrameHitTester.HitTest(state.Frame, mapped.Position, HitPadding,
                 visual => !visual.IsPane() && !visual.IsLinkedPane()
                     && visual.Style.Fill is not OblaRo.Graphics.Brush.Portal
                     && visual.Id != _backoutIgnoredVisual);
@@ -528,7 +528,7 @@ public partial class PresentationInteractionController : Notifying, IPresentatio
         else if (!annotating)
         {
             // Other gestures pass through only onto content that is not media.
-            var hit = FrameHitTester.HitTest(state.Frame, mapped.Position, 9f,
+            var hit = FrameHitTester.HitTest(state.Frame, mapped.Position, HitPadding,
                 visual => !visual.IsPane() && !visual.IsLinkedPane()
                     && visual.Style.Fill is not OblaRo.Graphics.Brush.Portal);
             if (hit == null || hit.IsMedia())
@@ -666,7 +666,7 @@ public partial class PresentationInteractionController : Notifying, IPresentatio
             return false;
         }
 
-        if (FrameHitTester.HitTest(state.Frame, action.Position, 9f, null) is not { } target
+        if (FrameHitTester.HitTest(state.Frame, action.Position, HitPadding, null) is not { } target
             || !target.IsCalloutPopup()
             || !target.Key.TryGetOwnerId(out var source)
         )

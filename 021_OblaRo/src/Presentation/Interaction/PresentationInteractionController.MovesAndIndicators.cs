@@ -252,9 +252,9 @@ public partial class PresentationInteractionController : Notifying, IPresentatio
             //   app's own geometry; inside a portal, the portal's layer doesn't catch it either.
             Visual? hover = !(select || callout) ? null
                 : _actionPortal is null
-                    ? FrameHitTester.HitTest(state.Frame, action.Position, tolerance: 9,
+                    ? FrameHitTester.HitTest(state.Frame, action.Position, tolerance: HitPadding,
                         predicate: v => !v.IsPane() && !v.IsLinkedPane() && !v.IsTimelineBand())
-                    : FrameHitTester.HitTest(state.Frame, action.Position, tolerance: 9,
+                    : FrameHitTester.HitTest(state.Frame, action.Position, tolerance: HitPadding,
                         predicate: v => !v.IsPane() && !v.IsLinkedPane() && !v.IsTimelineBand() &&
                             v.Style.Fill is not OblaRo.Graphics.Brush.Portal);
             // the callout tool presses callout popups only; Select presses anything but them

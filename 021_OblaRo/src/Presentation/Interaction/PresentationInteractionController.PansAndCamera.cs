@@ -211,7 +211,7 @@ public partial class PresentationInteractionController : Notifying, IPresentatio
 
         // A press on an entry chip shows its scene; any press on the band is
         // absorbed and clears the pending selection gestures.
-        var entry = FrameHitTester.HitTest(state.Frame, action.Position, 9f,
+        var entry = FrameHitTester.HitTest(state.Frame, action.Position, HitPadding,
             v => v.IsTimelineEntry());
         if (entry?.TimelineEntrySceneId() is { } sceneId)
             TimelineBandGestureRequested?.Invoke(this,

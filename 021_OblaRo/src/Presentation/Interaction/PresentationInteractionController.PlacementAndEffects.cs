@@ -308,7 +308,7 @@ public partial class PresentationInteractionController : Notifying, IPresentatio
 
    private bool TryBeginTextEdit(PointerAction action, CompositionState state)
    {
-      Visual? hit = FrameHitTester.HitTest(state.Frame, action.Position, 9f, BackoutProbe);
+      Visual? hit = FrameHitTester.HitTest(state.Frame, action.Position, HitPadding, BackoutProbe);
       if (hit is null || !hit.IsTextAnnotation())
          return false;
 
