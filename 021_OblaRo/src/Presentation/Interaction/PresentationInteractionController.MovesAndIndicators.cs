@@ -353,12 +353,12 @@ public partial class PresentationInteractionController : Notifying, IPresentatio
         // a marquee inside a popup selects the popup's own visuals, inverse-transformed
         // by the portal — values crop to the layer, so stay inside it
         if (_regionSelectPortal is { } portal)
-            if (PopupRegionScope(state, portal) is { } scope && Intersect(region.Bounds, scope.Item1) is { } window)
+            if (PopupRegionScope(state, portal) is { } scope && Intersect(region.Bounds, scope.Screen) is { } window)
             {
                 // Only the part of the marquee inside the popup layer is mapped into the popup's
                 // local space, corner by corner.
-                var a = new Point(window.Left, window.Top).Transform(scope.Item2);
-                var b = new Point(window.Right, window.Bottom).Transform(scope.Item2);
+                var a = new Point(window.Left, window.Top).Transform(scope.ToRegion);
+                var b = new Point(window.Right, window.Bottom).Transform(scope.ToRegion);
                 var within = new Extent(a.X, a.Y, b.X - a.X, b.Y - a.Y);
                 UpdateSnapshot(_snapshot with
                 {
@@ -396,11 +396,11 @@ public partial class PresentationInteractionController : Notifying, IPresentatio
             {
                 // Each point is clamped to the layer before being mapped, so with a layer spanning
                 // x 100–300 a point at x 350 counts as 300.
-                var clip = scope.Item1;
+                var clip = scope.Screen;
                 var points = new Point[lasso.Points.Count];
                 for (var i = 0; i < points.Length; i++)
                     points[i] = new Point(lasso.Points[i].X.Constrain(clip.Left, clip.Right),
-                        lasso.Points[i].Y.Constrain(clip.Top, clip.Bottom)).Transform(scope.Item2);
+                        lasso.Points[i].Y.Constrain(clip.Top, clip.Bottom)).Transform(scope.ToRegion);
                 UpdateSnapshot(_snapshot with
                 {
                     Selected = [.. FrameHitTester.HitTestRegion(state.Frame, points, Selectable)],
@@ -433,7 +433,7 @@ public partial class PresentationInteractionController : Notifying, IPresentatio
         if (_placer.Indicator is not { } indicator) return null;
         // a placement inside a portal draws its preview back through the portal's transform
         if (_portalGesture is { } portal && PopupRegionScope(state, portal) is { } scope)
-            return indicator with { Geometry = indicator.Geometry.Transform(scope.Item2.Invert()) };
+            return indicator with { Geometry = indicator.Geometry.Transform(scope.ToRegion.Invert()) };
         return indicator;
     }
 
