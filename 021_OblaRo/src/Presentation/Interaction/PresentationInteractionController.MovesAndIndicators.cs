@@ -357,9 +357,9 @@ public partial class PresentationInteractionController : Notifying, IPresentatio
             {
                 // Only the part of the marquee inside the popup layer is mapped into the popup's
                 // local space, corner by corner.
-                var a = new Point(window.Left, window.Top).Transform(scope.ToRegion);
-                var b = new Point(window.Right, window.Bottom).Transform(scope.ToRegion);
-                var within = new Extent(a.X, a.Y, b.X - a.X, b.Y - a.Y);
+                var topLeft = new Point(window.Left, window.Top).Transform(scope.ToRegion);
+                var bottomRight = new Point(window.Right, window.Bottom).Transform(scope.ToRegion);
+                var within = new Extent(topLeft.X, topLeft.Y, bottomRight.X - topLeft.X, bottomRight.Y - topLeft.Y);
                 UpdateSnapshot(_snapshot with
                 {
                     Selected = [.. FrameHitTester.HitTestRegion(state.Frame, within, Selectable)],
