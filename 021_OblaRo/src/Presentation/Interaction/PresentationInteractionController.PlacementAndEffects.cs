@@ -90,19 +90,19 @@ public partial class PresentationInteractionController : Notifying, IPresentatio
       Matrix pageToSurface, int turn)
    {
       var rows = ImmutableArray.CreateBuilder<Extent>(result.Rows.Count);
-      foreach (TextRecognition.NormalizedBox visual in result.Rows)
+      foreach (TextRecognition.NormalizedBox row in result.Rows)
       {
          // This applies the turn that ToPageSpace removed, bringing rows back into the parent's
          // local layout.
-         TextRecognition.NormalizedBox page = visual.Rotate(turn);
-         float width = page.Width * local.Width;
-         float height = page.Height * local.Height;
+         TextRecognition.NormalizedBox localRow = row.Rotate(turn);
+         float width = localRow.Width * local.Width;
+         float height = localRow.Height * local.Height;
          // Degenerate rows are dropped. If every row drops, the result is null rather than an
          // empty union.
          if (width <= 0f || height <= 0f)
             continue;
 
-         var box = new Extent(local.X + page.X * local.Width, local.Y + page.Y * local.Height, width, height);
+         var box = new Extent(local.X + localRow.X * local.Width, local.Y + localRow.Y * local.Height, width, height);
          rows.Add(box.Transform(pageToSurface));
       }
 
