@@ -320,8 +320,7 @@ public partial class PresentationInteractionController : Notifying, IPresentatio
       if (parent is null)
          return false;
 
-      var replaced = _textMeasurer.MeasureText(boundary.Text, boundary.Format);
-      Size measured = replaced.Size;
+      Size measured = _textMeasurer.MeasureText(boundary.Text, boundary.Format).Size;
       // The scale is the stored bounds divided by the freshly measured text size, so editing keeps
       // the annotation's displayed stretch. An empty measurement falls back to 1.
       Vector scale = new Vector(
