@@ -283,7 +283,7 @@ public partial class PresentationInteractionController : Notifying, IPresentatio
         // Without an overlays visual or the media visual, no callout is made.
         if (state.Composition.Root.FindFirstVisual(
                 visual => visual.Key.Head == "overlays") is not { } overlay
-            || state.Composition.Root.FindVisual(mediaId) is not { } host0)
+            || state.Composition.Root.FindVisual(mediaId) is not { } mediaVisual)
         {
             return;
         }
@@ -343,7 +343,7 @@ public partial class PresentationInteractionController : Notifying, IPresentatio
                 final.Top - shapeBounds.Top * scale)).ToMatrix();
         var popupId = Id<Visual>.NextId();
         // The result is ignored, and descriptor is passed whether or not it was found.
-        host0.Key.TryGetMediaDescriptor(out var descriptor);
+        mediaVisual.Key.TryGetMediaDescriptor(out var descriptor);
         var anatomy = CalloutComposer.Create(
             settings,
             mediaId,
