@@ -310,15 +310,15 @@ public partial class PlaylistScheduler : IPlaylistScheduler
                                            workingFolder, stillCache, status);
 
         var rate = source.Rate;
-        var visit = source.SourceRange.Begin;
+        var sourceBegin = source.SourceRange.Begin;
         foreach (var interval in intervals)
         {
             // Maps output time to source time: the interval offset is scaled by the source rate
             // and added to the source range's start. For example, with rate 2, an interval
             // starting at 3s, and a source range starting at 10s, the source time is 10s + 6s =
             // 16s.
-            var t0 = visit + new TimeSpan((long)Math.Round(interval.Begin.Ticks * (double)rate));
-            var t1 = visit + new TimeSpan((long)Math.Round(interval.End.Ticks * (double)rate));
+            var t0 = sourceBegin + new TimeSpan((long)Math.Round(interval.Begin.Ticks * (double)rate));
+            var t1 = sourceBegin + new TimeSpan((long)Math.Round(interval.End.Ticks * (double)rate));
             // The end is capped at the source range's end, so a popup never asks for frames past
             // the clip. If capping leaves the span empty, the popup appears after the video has
             // stopped, and the next check rejects it.
