@@ -122,12 +122,12 @@ public partial class PlaylistScheduler : IPlaylistScheduler
         // excluded from the media passes.
         var spineDescendants = new HashSet<Id<Visual>>();
 
-        foreach (var vfd in clips)
+        foreach (var linkedDocument in clips)
         {
-            consumed.Add(vfd.Id);
+            consumed.Add(linkedDocument.Id);
 
-            foreach (var vd in vfd.FindVisuals(_ => true))
-                spineDescendants.Add(vd.Id);
+            foreach (var descendant in linkedDocument.FindVisuals(_ => true))
+                spineDescendants.Add(descendant.Id);
         }
 
         // Descendants count as lowered because their document draws them. The leftover check then
@@ -296,8 +296,8 @@ public partial class PlaylistScheduler : IPlaylistScheduler
         {
             planExcluded.Add(snapshot.Id);
 
-            foreach (var sd in snapshot.FindVisuals(_ => true))
-                planExcluded.Add(sd.Id);
+            foreach (var descendant in snapshot.FindVisuals(_ => true))
+                planExcluded.Add(descendant.Id);
         }
 
         foreach (var background in composition.Root.Children.Where(c => PresentationBackgroundLayer.IsPresentationBackground(c)))
