@@ -230,15 +230,15 @@ public partial class PlaylistScheduler : IPlaylistScheduler
             await segment.LowerPieces(segment.BeneathLayer, "/beneath");
             foreach (var clip in innerClips)
                 if (linkedRuns.TryGetValue(clip.Id, out var runs))
-                    foreach (var r in runs)
+                    foreach (var run in runs)
                         // A still has no frame sequence to flow through here.
-                        if (r.Info.HasMotionVideo())
+                        if (run.Info.HasMotionVideo())
                             foreach (var interval in intervals)
                             {
                                 // Clamps the run to the visible interval. For example, interval
                                 // 2s–10s and run 5s–12s give 5s–10s; an empty overlap is skipped.
-                                var begin = interval.Begin > r.Begin ? interval.Begin : r.Begin;
-                                var end = interval.End < r.End ? interval.End : r.End;
+                                var begin = interval.Begin > run.Begin ? interval.Begin : run.Begin;
+                                var end = interval.End < run.End ? interval.End : run.End;
                                 if (end <= begin)
                                     continue;
 
@@ -267,14 +267,14 @@ public partial class PlaylistScheduler : IPlaylistScheduler
 
                                 visuals.Add(new()
                                 {
-                                    Source = r.SourceFrom(begin),
+                                    Source = run.SourceFrom(begin),
                                     Lifetime = window,
                                     Bounds = new([.. areaPieces]),
                                     Opacity = GetOpacityProperty(
                                         composition, container, clipBegin,
                                         duration, window),
                                     Layout = LayoutMode.Fit,
-                                    RotationDegrees = r.RotationDegrees,
+                                    RotationDegrees = run.RotationDegrees,
                                     SourceViewport = GetSourceViewport(
                                         composition, clip.Key),
                                 });
