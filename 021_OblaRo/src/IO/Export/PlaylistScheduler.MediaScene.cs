@@ -554,7 +554,7 @@ public partial class PlaylistScheduler : IPlaylistScheduler
 
                 // Scales ModelHeight by the canvas aspect; on 1920x1080 that is ModelHeight ×
                 // about 1.778.
-                var noteHeight = ModelHeight * bandSize.Width / bandSize.Height;
+                var modelWidth = ModelHeight * bandSize.Width / bandSize.Height;
                 // The key is built from the current entry count. Dictionary.Add throws if that key
                 // is already present.
                 var masterPath = $"band/{pipeSources.Count}";
@@ -562,7 +562,7 @@ public partial class PlaylistScheduler : IPlaylistScheduler
                 // The band source covers the clock's duration plus the hold, starting at the
                 // clip's source offset.
                 pipeSources.Add(masterPath, new TranscriptBandPipeSource(
-                    transcript, new Extent(0f, 0f, bandArea.Width * noteHeight, bandArea.Height * ModelHeight), canvasAspect,
+                    transcript, new Extent(0f, 0f, bandArea.Width * modelWidth, bandArea.Height * ModelHeight), canvasAspect,
                     bandEncodeSize, new(clipBegin, clipBegin + clock.Duration + holdDuration)));
 
                 var masterSource = new MediaSource.PipeVideo(
