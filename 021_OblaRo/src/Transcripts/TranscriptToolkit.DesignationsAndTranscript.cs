@@ -392,7 +392,7 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
         mergeable = null;
         isMergeableBefore = false;
 
-        if (((IRecordWithAttachment)scene).Attachment is not Designation designation ||
+        if (scene.Attachment is not Designation designation ||
             designation.Limit is not Limit limit ||
             designation.Parent?.Parent?.Transcript is not Transcript transcript ||
             !designation.TryGetTranscriptLines(out var designationLines))
@@ -406,7 +406,7 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
             foreach (var potential in mergeCandidates)
             {
                 if (potential == scene ||
-                    ((IRecordWithAttachment)potential).Attachment is not Designation external ||
+                    potential.Attachment is not Designation external ||
                     limit.HighlighterId != external.Limit?.HighlighterId ||
                     !designation.Parent.IsEquivalent(external.Parent))
                 {
@@ -437,7 +437,7 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
                 foreach (var potential in mergeCandidates)
                 {
                     if (potential == scene ||
-                        ((IRecordWithAttachment)potential).Attachment is not Designation external ||
+                        potential.Attachment is not Designation external ||
                         limit.HighlighterId != external.Limit?.HighlighterId ||
                         !designation.Parent.IsEquivalent(external.Parent))
                     {
