@@ -31,8 +31,8 @@ namespace OblaRo.Transcripts
 			if (transcriptLine == null)
 				return false;
 
-			var t = transcriptLine.TrimStart();
-			if (t.Length > 2)
+			var trimmed = transcriptLine.TrimStart();
+			if (trimmed.Length > 2)
 			{
 				foreach (var p in Prefixes)
 					foreach (var sep in PrefixSeparators)
@@ -40,10 +40,10 @@ namespace OblaRo.Transcripts
 						// Each prefix is the letter, a separator and a space, such as "Q. ", "A: "
 						// or "Q" followed by two spaces.
 						var lookFor = new string([p, sep, ' ']);
-						if (t.StartsWith(lookFor))
+						if (trimmed.StartsWith(lookFor))
 						{
 							prefix = p.ToString();
-							textWithoutPrefix = t[lookFor.Length..].TrimStart();
+							textWithoutPrefix = trimmed[lookFor.Length..].TrimStart();
 							return true;
 						}
 					}
@@ -51,7 +51,7 @@ namespace OblaRo.Transcripts
 
 			// A line without a prefix still succeeds, with an empty prefix and the trimmed text;
 			// only null fails.
-			textWithoutPrefix = t;
+			textWithoutPrefix = trimmed;
 			return true;
 		}
 
