@@ -62,9 +62,7 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
             {
                 var videoLines = readAlongLines.Where(l => l.VideoId == videoId).ToReadOnly();
 
-                var segments = await GetFirstSegment(deposition, videoLines, repo);
-
-                var segment = segments;
+                var segment = await GetFirstSegment(deposition, videoLines, repo);
 
                 // A video with no segment or limit gets no clip and doesn't advance index.
                 if (segment?.Limit == null)
