@@ -29,9 +29,9 @@ public partial class TranscriptToolkit
 
         using (@case)
         {
-            var firstScene = scenesToClone.FirstOrDefault(s => s.Attachment is Designation)?.Attachment as Designation;
-            var limit = firstScene?.Limit;
-            var deposition = firstScene?.Parent?.Parent;
+            var firstDesignation = scenesToClone.FirstOrDefault(s => s.Attachment is Designation)?.Attachment as Designation;
+            var limit = firstDesignation?.Limit;
+            var deposition = firstDesignation?.Parent?.Parent;
             if (deposition is null || limit is null)
             { return null; }
 
@@ -77,11 +77,11 @@ public partial class TranscriptToolkit
         IRepositoryReadWriteContext repo,
         IExecutionStatus status)
     {
-        var firstScene = scenesToClone.Select(s => s.Attachment as Designation).WhereNotNull().FirstOrDefault();
-        if (firstScene is null)
+        var firstDesignation = scenesToClone.Select(s => s.Attachment as Designation).WhereNotNull().FirstOrDefault();
+        if (firstDesignation is null)
         { return null; }
 
-        var deposition = firstScene.Parent?.Parent;
+        var deposition = firstDesignation.Parent?.Parent;
         var transcript = deposition?.Transcript;
         var newScript = newScriptWithoutChildren;
         Guard.IsNotNull(transcript, nameof(transcript));
