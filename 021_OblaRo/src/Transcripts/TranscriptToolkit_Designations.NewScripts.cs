@@ -102,9 +102,9 @@ public partial class TranscriptToolkit
         status.ThrowIfCancellationRequested();
         try
         {
-            foreach (var sceneFunction in scenesToClone)
+            foreach (var sceneToClone in scenesToClone)
             {
-                var oldDesignation = sceneFunction.Attachment as Designation;
+                var oldDesignation = sceneToClone.Attachment as Designation;
                 var addedLimit = oldDesignation?.Limit;
                 var addedSegment = oldDesignation?.Parent;
                 if (addedLimit is null || addedSegment is null)
@@ -143,7 +143,7 @@ public partial class TranscriptToolkit
                 var newScene = newScript.CreateChild();
                 newScene.Attachment = newDesignation;
                 newScene.BarcodeId = barcodeId++;
-                sceneFunction.Attributes?.CopyTo(newScene.GetAttributes());
+                sceneToClone.Attributes?.CopyTo(newScene.GetAttributes());
                 newScript.Children.Add(newScene);
                 designationScenes.Add(newScene);
 
