@@ -268,7 +268,7 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
                     .Select(i => i.Key)
                     .ToList());
 
-            var shortestRangeLength = PageLineRange.Empty;
+            var shortestRange = PageLineRange.Empty;
             List<ITranscriptLineViewModel>? shortestRangeLines = null;
             var outOfOrderSegmentId = 0;
 
@@ -284,7 +284,7 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
                     // save the values for comparison in the next iteration
                     if (shortestRangeLines == null || lines_range.Count < shortestRangeLines.Count)
                     {
-                        shortestRangeLength = range;
+                        shortestRange = range;
                         shortestRangeLines = lines_range;
                         outOfOrderSegmentId = segmentId.Key;
                     }
@@ -295,7 +295,7 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
             // positive.
             Guard.IsTrue(shortestRangeLines is { Count: > 0 } &&
                           outOfOrderSegmentId > 0 &&
-                         !shortestRangeLength.IsEmpty,
+                         !shortestRange.IsEmpty,
                 "foundShortestRange");
 
             // Find the range with the most lines for the associated outOfOrderId
