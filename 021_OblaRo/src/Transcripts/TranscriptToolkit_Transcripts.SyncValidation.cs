@@ -299,7 +299,7 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
                 "foundShortestRange");
 
             // Find the range with the most lines for the associated outOfOrderId
-            var linesCountByRange = PageLineRange.Empty;
+            var longestRange = PageLineRange.Empty;
             var longestLinesCount = 0;
 
             foreach (var range in rangesBySegmentId[outOfOrderSegmentId])
@@ -309,15 +309,15 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
                 if (lineCount > longestLinesCount)
                 {
                     longestLinesCount = lineCount;
-                    linesCountByRange = range;
+                    longestRange = range;
                 }
             }
 
             // Store the problem message that includes the shortest range and what it
             // will be updated to
             var message = $"Media segment {outOfOrderSegmentId} is already " +
-                          $"synced to lines {linesCountByRange.Begin} through " +
-                          $"{linesCountByRange.End}.";
+                          $"synced to lines {longestRange.Begin} through " +
+                          $"{longestRange.End}.";
 
             AddProblems(TranscriptSyncProblem.SegmentOutOfRange,
                 message, shortestRangeLines, problems,
