@@ -374,17 +374,17 @@ public static class DesignationWizardHelperExtensions
 		if (match is not null)
 		{
 			match.CopyTo(scene, true, true);
-			var found2 = (Designation?)match.Attachment;
-			if (found2 is not null)
+			var matchedDesignation = (Designation?)match.Attachment;
+			if (matchedDesignation is not null)
 			{
-				found2.CopyTo(designation, true, true);
+				matchedDesignation.CopyTo(designation, true, true);
 				// CopyTo leaves the range behind: the copy takes the matched designation's, tuning and all.
-				designation.Limit = found2.Limit?.Clone(true, true);
+				designation.Limit = matchedDesignation.Limit?.Clone(true, true);
 			}
 
-			if (found2?.HasChildren == true)
+			if (matchedDesignation?.HasChildren == true)
 			{
-				var toAdd = found2.Children.SelectToArray(c => c.Clone(true, true)).AsReadOnlyArray();
+				var toAdd = matchedDesignation.Children.SelectToArray(c => c.Clone(true, true)).AsReadOnlyArray();
 				designation.Children.SetItems(toAdd);
 			}
 		}
