@@ -426,7 +426,7 @@ public abstract class MediaTabViewModelBase<TRoot> : MediaTreeViewModelBase<TRoo
 
 	private bool ClearSearchResults()
 	{
-		int r;
+		int clearStateId;
 
 		using (SyncLock.Lock())
 		{
@@ -454,7 +454,7 @@ public abstract class MediaTabViewModelBase<TRoot> : MediaTreeViewModelBase<TRoo
 			// reset outside the lock.
 			_searchState = SearchState.SearchClearing;
 			_searchStateId++;
-			r = _searchStateId;
+			clearStateId = _searchStateId;
 			_searchedFilterCriteriaKey = null;
 			UpdateSearchResultStatus(0);
 		}
@@ -473,11 +473,11 @@ public abstract class MediaTabViewModelBase<TRoot> : MediaTreeViewModelBase<TRoo
 			throw;
 		}
 
-		// The id saved in r shows whether anything changed the state while the lock was released;
+		// The id saved in clearStateId shows whether anything changed the state while the lock was released;
 		// only an unchanged clear is completed to NotSearching.
 		using (SyncLock.Lock())
 		{
-			if (_searchStateId != r)
+			if (_searchStateId != clearStateId)
 			{
 				// Search has been restarted; leave search state unmodified
 				return true;
