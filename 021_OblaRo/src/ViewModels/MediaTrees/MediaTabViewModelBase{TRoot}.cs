@@ -397,10 +397,10 @@ public abstract class MediaTabViewModelBase<TRoot> : MediaTreeViewModelBase<TRoo
 	{
 		// The tree is cleared before searching only when no search is active, so a search started
 		// from idle does not show the unfiltered tree.
-		var searchIfValidRequest = _searchState == SearchState.NotSearching;
+		var clearFirst = _searchState == SearchState.NotSearching;
 
 		OnPropertyChanged(nameof(HasSearchText));
-		Search(searchIfValidRequest).HandleFaulted();
+		Search(clearFirst).HandleFaulted();
 	}
 
 	protected override async Task OnCaseClosed(CaseClosedMessage msg)
