@@ -46,13 +46,13 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
         {
             var selected = await GetSelectedRecords<ICaseRecord>(false);
             var noteBook = selected.Count == 1 && selected[0] is Notebook { IsAttachmentRequired: false } notebook ? notebook : null;
-            var presentation = new MediaScript(DataContext)
+            var script = new MediaScript(DataContext)
             {
                 Id = "MS1",
                 Name = "New Media Script"
             };
-            await AddRecord(presentation, noteBook, null, caseContext);
-            ViewModelContext.AppMessenger.Notify($"Added '{presentation.GetLabel()}'");
+            await AddRecord(script, noteBook, null, caseContext);
+            ViewModelContext.AppMessenger.Notify($"Added '{script.GetLabel()}'");
         }
         finally
         {
