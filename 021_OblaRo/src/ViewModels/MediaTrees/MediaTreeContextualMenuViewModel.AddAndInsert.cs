@@ -243,10 +243,10 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
         if (selected.Count != 1) return;
         // A designation scene is edited through its attached Designation. The scene itself only
         // gives the parent and position.
-        var def = selected[0].Attachment as Designation;
+        var designation = selected[0].Attachment as Designation;
         var target = selected[0].Parent;
-        if (def is null || target is null) return;
-        await EditMediaInternal(def, target, selected[0], AddMediaBy.Designation);
+        if (designation is null || target is null) return;
+        await EditMediaInternal(designation, target, selected[0], AddMediaBy.Designation);
     }
 
     /// <summary>
