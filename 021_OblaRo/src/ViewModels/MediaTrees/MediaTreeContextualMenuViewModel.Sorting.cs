@@ -78,7 +78,7 @@ namespace OblaRo.ViewModels.MediaTrees
 						{
 							foreach (var mediaParent in parents)
 							{
-								var oldChildren = mediaParent.Children
+								var sortedChildren = mediaParent.Children
 									.ReadOnly.OfType<IChildRecord>()
 									.OrderBy(c => c.Name)
 									.ThenBy(s => s.DisplayOrder)
@@ -86,13 +86,13 @@ namespace OblaRo.ViewModels.MediaTrees
 
 								// SetItems must run before ReassignDisplayOrder so the new display
 								// order numbers follow the sorted sequence.
-								mediaParent.Children.SetItems(oldChildren);
+								mediaParent.Children.SetItems(sortedChildren);
 
 								var editedChildren = mediaParent.Children
 									.ReassignDisplayOrder()
 									.ToReadOnly();
 
-								await repo.Update(oldChildren);
+								await repo.Update(sortedChildren);
 							}
 
 							await repo.CommitChanges();
@@ -165,17 +165,17 @@ namespace OblaRo.ViewModels.MediaTrees
 					{
 						// The sort key falls back from the attachment's modified time to its
 						// created time, and then to the record's own created time.
-						var oldChildren = parent.Children
+						var sortedChildren = parent.Children
 							.ReadOnly.OfType<IChildRecord>()
 							.OrderBy(c => (c as Notebook)?.Attachment?.ModifiedOn ?? (c as Notebook)?.Attachment?.CreatedOn ?? c.CreatedOn)
 							.ThenBy(s => s.DisplayOrder)
 							.ToReadOnly();
 
-						parent.Children.SetItems(oldChildren);
+						parent.Children.SetItems(sortedChildren);
 
 						parent.Children.ReassignDisplayOrder();
 
-						await repo.Update(oldChildren);
+						await repo.Update(sortedChildren);
 					}
 
 					await repo.CommitChanges();
@@ -406,20 +406,20 @@ namespace OblaRo.ViewModels.MediaTrees
 				{
 					// Clips sort by start, then by end, and then by their previous display order
 					// for identical ranges.
-					var oldChildren = file.Children
+					var sortedChildren = file.Children
 						.ReadOnly
 						.OrderBy(c => c.TimeRange.Begin)
 						.ThenBy(c => c.TimeRange.End)
 						.ThenBy(s => s.DisplayOrder)
 						.ToReadOnly();
 
-					file.Children.SetItems(oldChildren);
+					file.Children.SetItems(sortedChildren);
 
 					file.Children
 						.ReassignDisplayOrder()
 						.ToReadOnly();
 
-					await repo.Update(oldChildren);
+					await repo.Update(sortedChildren);
 				}
 
 				await repo.CommitChanges();
