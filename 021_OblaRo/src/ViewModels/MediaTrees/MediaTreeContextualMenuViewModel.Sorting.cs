@@ -402,20 +402,20 @@ namespace OblaRo.ViewModels.MediaTrees
 			using (caseContext)
 			using (var repo = await caseContext.Repository.OpenReadWrite())
 			{
-				foreach (var file in segments)
+				foreach (var segment in segments)
 				{
 					// Clips sort by start, then by end, and then by their previous display order
 					// for identical ranges.
-					var sortedChildren = file.Children
+					var sortedChildren = segment.Children
 						.ReadOnly
 						.OrderBy(c => c.TimeRange.Begin)
 						.ThenBy(c => c.TimeRange.End)
 						.ThenBy(s => s.DisplayOrder)
 						.ToReadOnly();
 
-					file.Children.SetItems(sortedChildren);
+					segment.Children.SetItems(sortedChildren);
 
-					file.Children
+					segment.Children
 						.ReassignDisplayOrder()
 						.ToReadOnly();
 
