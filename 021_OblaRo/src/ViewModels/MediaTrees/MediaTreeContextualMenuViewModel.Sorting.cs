@@ -88,7 +88,7 @@ namespace OblaRo.ViewModels.MediaTrees
 								// order numbers follow the sorted sequence.
 								mediaParent.Children.SetItems(sortedChildren);
 
-								var editedChildren = mediaParent.Children
+								mediaParent.Children
 									.ReassignDisplayOrder()
 									.ToReadOnly();
 
@@ -133,7 +133,7 @@ namespace OblaRo.ViewModels.MediaTrees
 
 								parent.Children.SetItems(children);
 
-								var editedChildren = parent.Children
+								parent.Children
 									.ReassignDisplayOrder()
 									.ToReadOnly();
 
