@@ -359,11 +359,11 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
             
             if (doUpdateAutoAdvance)
             {
-                var scenes2 = FindSceneOptionChanges(isAutoAdvanceEdited, isWaitTimeEdited, true);
+                var updatedScenes = FindSceneOptionChanges(isAutoAdvanceEdited, isWaitTimeEdited, true);
                 
-                if (scenes2.Count > 0)
+                if (updatedScenes.Count > 0)
                 {
-                    await repo.Update(scenes2.AsReadOnlyArray());
+                    await repo.Update(updatedScenes.AsReadOnlyArray());
                     ViewModelContext.AppMessenger.Notify("Updated auto-advance settings.");
                 }
             }
