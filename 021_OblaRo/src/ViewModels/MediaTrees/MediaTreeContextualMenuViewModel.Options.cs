@@ -382,16 +382,16 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
             var doUpdateScene = isAutoAdvanceEdited && ((scene.Attributes?.IsAutoAdvance ?? false) != IsAutoAdvance);
             // Scenes sourced from a DepositionSegment keep their own wait time even when the wait
             // time is edited.
-            var doUpdateScene2 = isWaitTimeEdited && (scene.SourceType != MediaType.DepositionSegment) && (scene.WaitSeconds != AutoAdvanceWaitTime);
+            var doUpdateWaitTime = isWaitTimeEdited && (scene.SourceType != MediaType.DepositionSegment) && (scene.WaitSeconds != AutoAdvanceWaitTime);
 
-            if (doUpdateScene || doUpdateScene2)
+            if (doUpdateScene || doUpdateWaitTime)
             {
                 if (apply)
                 {
                     if (doUpdateScene)
                         scene.GetAttributes().IsAutoAdvance = IsAutoAdvance;
 
-                    if (doUpdateScene2)
+                    if (doUpdateWaitTime)
                         scene.WaitSeconds = AutoAdvanceWaitTime;
                 }
                 
