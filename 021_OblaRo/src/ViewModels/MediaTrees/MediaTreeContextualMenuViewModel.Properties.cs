@@ -854,11 +854,9 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
 	{
 		// An empty tag means the selected notebooks must have no tags at all. Records that are not
 		// notebooks are ignored. With no notebooks selected the result is true.
-		var isNotebookTagSet = tag.IsEmpty
+		return tag.IsEmpty
 				? SelectedRecords.OfType<Notebook>().All(n => (n.Attributes?.Tags.Count ?? 0) == 0)
 				: SelectedRecords.OfType<Notebook>().All(n => n.Attributes?.Tags.Contains(tag) == true);
-
-		return isNotebookTagSet;
 	}
 
 	protected void RebuildHighlighterOptions()
