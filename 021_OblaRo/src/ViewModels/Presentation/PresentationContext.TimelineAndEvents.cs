@@ -254,7 +254,6 @@ public partial class PresentationContext : CanvasViewModelContext, IPresentation
 
         var isOnAirRecord = records.Any(m => m.ReferringRecord is DesignationScene);
 
-        var viewerContent = this.ViewerContent!;
         if (content == PresentationContent)
         {
             if (isOnAirRecord)
