@@ -273,7 +273,7 @@ public partial class PresentationContext : CanvasViewModelContext, IPresentation
                     SetDashboardVisible(false).HandleFaulted(LogAspect.Presentation | LogAspect.User);
             }
 
-            var records2 = new List<IMediaRecord>();
+            var presentedRecordList = new List<IMediaRecord>();
 
             // Links contribute their attachment, or nothing when they have none. Records with no
             // referring record are skipped.
@@ -283,25 +283,25 @@ public partial class PresentationContext : CanvasViewModelContext, IPresentation
                 {
                     var attachment = link.Attachment;
                     if (attachment is not null)
-                        records2.Add(attachment);
+                        presentedRecordList.Add(attachment);
                 }
                 else if (record.ReferringRecord is not null)
                 {
-                    records2.Add(record.ReferringRecord);
+                    presentedRecordList.Add(record.ReferringRecord);
                 }
             }
 
-            if (records2.Count > 0)
+            if (presentedRecordList.Count > 0)
             {
-                var records3 = records2.AsReadOnlyArray();
+                var presentedRecords = presentedRecordList.AsReadOnlyArray();
                 // Appends only while history is not being browsed, and only when history's tail
                 // differs from these records. Example: history [A,B,C] with records [B,C] matches
                 // the last two entries and is skipped; records [C,D] give [A,B,C,C,D].
-                if (HistoryIndex < 0 && !History.ReadOnly.Reverse().Take(records3.Count).Reverse().ToReadOnly().IsSequenceEquivalent(records3))
-                    History.AddRange(records3);
+                if (HistoryIndex < 0 && !History.ReadOnly.Reverse().Take(presentedRecords.Count).Reverse().ToReadOnly().IsSequenceEquivalent(presentedRecords))
+                    History.AddRange(presentedRecords);
 
                 if (Settings?.AutoAddPresentedMediaToTargetNotebook ?? false)
-                    await AddToTargetNotebook(records3);
+                    await AddToTargetNotebook(presentedRecords);
             }
         }
 
