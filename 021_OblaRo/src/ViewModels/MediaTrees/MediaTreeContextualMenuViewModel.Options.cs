@@ -194,14 +194,14 @@ public partial class MediaTreeContextualMenuViewModel : ContextualMenuViewModel,
                     .WhereNotNull()
                     .Any(s => ViewModelContext.FileManager.IsVideoPath(s.GetAbsoluteFilePath()));
 
-                var anyIsVideo = records
+                var anyIsSynced = records
                     .Select(r => r.FindL1Media() as Deposition)
                     .Any(s => s.IsTranscriptSynced());
 
                 // Both options need a synced L1 deposition; the segment's path chooses video or
                 // audio.
-                CanOptimizeVideo = anyIsVideoSegment & anyIsVideo;
-                CanOptimizeAudio = !anyIsVideoSegment & anyIsVideo;
+                CanOptimizeVideo = anyIsVideoSegment & anyIsSynced;
+                CanOptimizeAudio = !anyIsVideoSegment & anyIsSynced;
                 break;
         }
     }
