@@ -2,7 +2,7 @@ using OblaRo.Graphics.Media;
  
 namespace OblaRo.Graphics.Composition {
  
-    // 03-01 — playback messages.
+    // Playback messages.
  
     public sealed record PauseMessage : PlaybackMessage;
  
