@@ -4,15 +4,15 @@ public sealed partial class SkiaModelScene: Disposable, IModelScene
 {
   private readonly partial record struct GpuPrimitive
   {
-    private readonly uint afe;
+    private readonly uint _specularTextureId;
     private readonly uint aff;
     private readonly bool afg;
 
     /// <summary>KHR_materials_specular specularTexture, or 0.</summary>
     public uint SpecularTextureId
     {
-      get => afe;
-      init => afe = value;
+      get => _specularTextureId;
+      init => _specularTextureId = value;
     }
 
     /// <summary>KHR_materials_specular specularColorTexture, or 0.</summary>
