@@ -5,7 +5,7 @@ public sealed partial class SkiaModelScene: Disposable, IModelScene
   private readonly partial record struct GpuPrimitive
   {
     private readonly uint _specularTextureId;
-    private readonly uint aff;
+    private readonly uint _specularColorTextureId;
     private readonly bool afg;
 
     /// <summary>KHR_materials_specular specularTexture, or 0.</summary>
@@ -18,8 +18,8 @@ public sealed partial class SkiaModelScene: Disposable, IModelScene
     /// <summary>KHR_materials_specular specularColorTexture, or 0.</summary>
     public uint SpecularColorTextureId
     {
-      get => aff;
-      init => aff = value;
+      get => _specularColorTextureId;
+      init => _specularColorTextureId = value;
     }
 
     public bool Skinned
