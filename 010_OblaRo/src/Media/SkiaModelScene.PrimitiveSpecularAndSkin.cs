@@ -6,7 +6,7 @@ public sealed partial class SkiaModelScene: Disposable, IModelScene
   {
     private readonly uint _specularTextureId;
     private readonly uint _specularColorTextureId;
-    private readonly bool afg;
+    private readonly bool _skinned;
 
     /// <summary>KHR_materials_specular specularTexture, or 0.</summary>
     public uint SpecularTextureId
@@ -24,8 +24,8 @@ public sealed partial class SkiaModelScene: Disposable, IModelScene
 
     public bool Skinned
     {
-      get => afg;
-      init => afg = value;
+      get => _skinned;
+      init => _skinned = value;
     }
   }
 }
