@@ -126,7 +126,7 @@ public sealed partial class SkiaModelScene : Disposable, IModelScene
     private void EvictStaleTarget()
     {
         // Below the cap nothing is evicted, and at most one target is removed per call.
-        if (_targets.Count < 8)
+        if (_targets.Count < MaxViewportTargets)
         {
             return;
         }
@@ -272,7 +272,7 @@ public sealed partial class SkiaModelScene : Disposable, IModelScene
         gl.Uniform3(_eyePosLocation, eye.X, eye.Y, eye.Z);
         // Sampler units are a fixed layout, set once per pass.
         gl.Uniform1(_textureLocation, 0);
-        gl.Uniform1(_envMapLocation, 1);
+        gl.Uniform1(_envMapLocation, EnvironmentUnit);
         gl.Uniform1(_mrTextureLocation, 2);
         gl.Uniform1(_brdfLutLocation, BrdfLutUnit);
         gl.Uniform1(_envIrradianceLocation, IrradianceUnit);
@@ -296,14 +296,14 @@ public sealed partial class SkiaModelScene : Disposable, IModelScene
         gl.BindTexture(TextureTarget.TextureCubeMap, rig.Irradiance);
         gl.ActiveTexture((TextureUnit)(TextureUnit.Texture0 + BrdfLutUnit));
         gl.BindTexture(GLEnum.Texture2D, EnsureBrdfLut(gl));
-        gl.ActiveTexture((TextureUnit)(TextureUnit.Texture0 + 1));
+        gl.ActiveTexture((TextureUnit)(TextureUnit.Texture0 + EnvironmentUnit));
         gl.BindTexture(TextureTarget.TextureCubeMap, rig.Specular);
         gl.Uniform1(_emissiveTextureLocation, 3);
         gl.Uniform1(_ccTextureLocation, 4);
         gl.Uniform1(_normalTextureLocation, 5);
-        gl.Uniform1(_sceneTexLocation, 6);
+        gl.Uniform1(_sceneTexLocation, SceneCopyUnit);
         gl.Uniform1(_sgTextureLocation, 7);
-        gl.Uniform1(_shadowMapLocation, 9);
+        gl.Uniform1(_shadowMapLocation, ShadowUnit);
         gl.Uniform1(_transmissionTextureLocation, 0);
         gl.Uniform1(_aoTexSamplerLocation, AoUnit);
         // The shadow map and ambient occlusion units stay unbound until
