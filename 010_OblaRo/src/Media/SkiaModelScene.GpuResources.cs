@@ -102,7 +102,7 @@ public sealed partial class SkiaModelScene : Disposable, IModelScene
         // cross product below would be zero, and normalizing it would give NaN.
         var pitch = Math.Clamp(camera.Pitch, -89f, 89f) * MathF.PI / 180f;
         var yaw = camera.Yaw * MathF.PI / 180f;
-        const float fieldOfView = 35f * MathF.PI / 180f;
+        const float fieldOfView = FieldOfViewDegrees * MathF.PI / 180f;
         // Each side is at least 1 pixel, so a zero-sized viewport does not divide by zero.
         var aspect = (float)Math.Max(viewportPixels.Width, 1) / Math.Max(viewportPixels.Height, 1);
         // Fits the subject sphere inside the narrower field of view, adds a 15% margin, then
@@ -138,8 +138,8 @@ public sealed partial class SkiaModelScene : Disposable, IModelScene
     /// </summary>
     private static Vector3 KeyLightDirection(Vector3 viewAxis, Vector3 viewUp, Vector3 right)
     {
-        const float Elevation = 45f * MathF.PI / 180f;
-        const float Azimuth = 35f * MathF.PI / 180f;
+        const float Elevation = KeyLightElevationDegrees * MathF.PI / 180f;
+        const float Azimuth = KeyLightAzimuthDegrees * MathF.PI / 180f;
         return Vector3.Normalize(
             viewAxis * (MathF.Cos(Elevation) * MathF.Cos(Azimuth))
             + right * (MathF.Cos(Elevation) * MathF.Sin(Azimuth))
