@@ -332,7 +332,7 @@ public sealed partial class SkiaModelScene : Disposable, IModelScene
     {
         // The shader arrays hold at most 4 lights; extra lights beyond the fourth are silently
         // dropped, and the stack buffers below are sized for exactly 4 (4×3 and 4×4 floats).
-        var count = Math.Min(_lights.Count, 4);
+        var count = Math.Min(_lights.Count, MaxLights);
         gl.Uniform1(_lightCountLocation, count);
         // The count uniform is still written when zero so the shader stops reading stale light
         // data from an earlier frame.
