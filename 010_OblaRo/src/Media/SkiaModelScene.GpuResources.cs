@@ -438,15 +438,15 @@ public sealed partial class SkiaModelScene : Disposable, IModelScene
 
         // Color-bearing textures (base, emissive, specular-gloss, specular color) are uploaded as
         // sRGB. Data textures stay linear so their values are not gamma-decoded.
-        var texture = (uint)(primitive.BaseColorTexture is null ? 0 : UploadTexture(gl, primitive.BaseColorTexture, decoded, uploaded, srgb: true, anisotropy));
-        var mrTexture = (uint)(primitive.MetallicRoughnessTexture is null ? 0 : UploadTexture(gl, primitive.MetallicRoughnessTexture, decoded, uploaded, srgb: false, anisotropy));
-        var emissiveTexture = (uint)(primitive.EmissiveTexture is null ? 0 : UploadTexture(gl, primitive.EmissiveTexture, decoded, uploaded, srgb: true, anisotropy));
-        var clearcoatTexture = (uint)(primitive.ClearcoatTexture is null ? 0 : UploadTexture(gl, primitive.ClearcoatTexture, decoded, uploaded, srgb: false, anisotropy));
-        var normalTexture = (uint)(primitive.NormalTexture is null ? 0 : UploadTexture(gl, primitive.NormalTexture, decoded, uploaded, srgb: false, anisotropy));
-        var sgTexture = (uint)(primitive.SpecularGlossinessTexture is null ? 0 : UploadTexture(gl, primitive.SpecularGlossinessTexture, decoded, uploaded, srgb: true, anisotropy));
-        var transmissionTexture = (uint)(primitive.TransmissionTexture is null ? 0 : UploadTexture(gl, primitive.TransmissionTexture, decoded, uploaded, srgb: false, anisotropy));
-        var specularTexture = (uint)(primitive.SpecularTexture is null ? 0 : UploadTexture(gl, primitive.SpecularTexture, decoded, uploaded, srgb: false, anisotropy));
-        var specularColorTexture = (uint)(primitive.SpecularColorTexture is null ? 0 : UploadTexture(gl, primitive.SpecularColorTexture, decoded, uploaded, srgb: true, anisotropy));
+        var texture = primitive.BaseColorTexture is null ? 0 : UploadTexture(gl, primitive.BaseColorTexture, decoded, uploaded, srgb: true, anisotropy);
+        var mrTexture = primitive.MetallicRoughnessTexture is null ? 0 : UploadTexture(gl, primitive.MetallicRoughnessTexture, decoded, uploaded, srgb: false, anisotropy);
+        var emissiveTexture = primitive.EmissiveTexture is null ? 0 : UploadTexture(gl, primitive.EmissiveTexture, decoded, uploaded, srgb: true, anisotropy);
+        var clearcoatTexture = primitive.ClearcoatTexture is null ? 0 : UploadTexture(gl, primitive.ClearcoatTexture, decoded, uploaded, srgb: false, anisotropy);
+        var normalTexture = primitive.NormalTexture is null ? 0 : UploadTexture(gl, primitive.NormalTexture, decoded, uploaded, srgb: false, anisotropy);
+        var sgTexture = primitive.SpecularGlossinessTexture is null ? 0 : UploadTexture(gl, primitive.SpecularGlossinessTexture, decoded, uploaded, srgb: true, anisotropy);
+        var transmissionTexture = primitive.TransmissionTexture is null ? 0 : UploadTexture(gl, primitive.TransmissionTexture, decoded, uploaded, srgb: false, anisotropy);
+        var specularTexture = primitive.SpecularTexture is null ? 0 : UploadTexture(gl, primitive.SpecularTexture, decoded, uploaded, srgb: false, anisotropy);
+        var specularColorTexture = primitive.SpecularColorTexture is null ? 0 : UploadTexture(gl, primitive.SpecularColorTexture, decoded, uploaded, srgb: true, anisotropy);
         return new GpuPrimitive(vertexArray, vertexBuffer, indexBuffer, (uint)primitive.Indices.Length, texture, mrTexture, emissiveTexture, clearcoatTexture, normalTexture, sgTexture, transmissionTexture, specularTexture, specularColorTexture, hasSkin);
     }
 
