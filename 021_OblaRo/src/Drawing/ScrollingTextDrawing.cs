@@ -278,10 +278,10 @@ public class ScrollingTextDrawing : DrawingContainer, ITimelineTarget, IHasTimel
                     EmphasizedTextClippingContainer.IsVisible = false;
                 }
 
-                var extent1 = new Extent(0.0f, 0.0f, textClippingContainerWidth, lineCountHeight);
-                var size1 = new Size(textClippingContainerWidth, lineCountHeight);
-                TextClippingContainerLayout.Range.SetBounds(extent1, size1);
-                EmphasizedTextClippingContainerLayout.Range.SetBounds(extent1, size1);
+                var clippingExtent = new Extent(0.0f, 0.0f, textClippingContainerWidth, lineCountHeight);
+                var clippingSize = new Size(textClippingContainerWidth, lineCountHeight);
+                TextClippingContainerLayout.Range.SetBounds(clippingExtent, clippingSize);
+                EmphasizedTextClippingContainerLayout.Range.SetBounds(clippingExtent, clippingSize);
 
                 var fill = Settings.EmphasizedBackgroundFill;
                 // A null setting leaves the current fill in place, and an equivalent fill is not
@@ -378,23 +378,23 @@ public class ScrollingTextDrawing : DrawingContainer, ITimelineTarget, IHasTimel
 
                 if (Settings.EmphasizedLineCount <= 0 || emphasizedContainers.Any(c => c.Range == range)) continue;
 
-                TextStyle style2 = Settings.EmphasizedTextStyle;
+                TextStyle emphasizedStyle = Settings.EmphasizedTextStyle;
                 Brush backgroundFill = null;
 
                 // With highlighter colours, emphasized text is drawn in black over a background of
                 // the highlighter colour. Otherwise the background fill stays null.
                 if (Settings.UseHighlighterColor && range.Highlighter != null)
                 {
-                    style2 = (TextStyle)style2.Clone(true);
-                    style2.Fill = new SolidColorBrush("#000");
+                    emphasizedStyle = (TextStyle)emphasizedStyle.Clone(true);
+                    emphasizedStyle.Fill = new SolidColorBrush("#000");
                     backgroundFill = new SolidColorBrush(range.Highlighter.Color);
                 }
 
-                var rangeContainer2 = new ScrollingTextRangeContainer(range, style2, Settings.IncludePageLines,
+                var emphasizedContainer = new ScrollingTextRangeContainer(range, emphasizedStyle, Settings.IncludePageLines,
                     lineSize, textPos, digitWidth, pgLnSeparatorWidth, Settings.PageLineGapWidth, Settings.SpeakerOutdent,
                     canvasContext);
-                rangeContainer2.Style.Fill = backgroundFill;
-                emphasizedContainers.Add(rangeContainer2);
+                emphasizedContainer.Style.Fill = backgroundFill;
+                emphasizedContainers.Add(emphasizedContainer);
                 updated = true;
             }
 
@@ -457,12 +457,12 @@ public class ScrollingTextDrawing : DrawingContainer, ITimelineTarget, IHasTimel
         // With no range marked for key frames, the frames are replaced by one frame at zero.
         // Otherwise the frames are replaced through SetItems after they are built.
         var any = firstRange != null;
-        List<AnimatablePropertyKeyFrame<PositionedLayout, IBoxed<float>>> temp1 = null;
+        List<AnimatablePropertyKeyFrame<PositionedLayout, IBoxed<float>>> keyFrames = null;
 
         if (any)
         {
             // Holds the start position from zero until the first keyframed range begins.
-            temp1 = [
+            keyFrames = [
                 ScrollAnimation.CreateKeyFrame(positionY.Box(), TimeSpan.Zero),
                 ScrollAnimation.CreateKeyFrame(positionY.Box(), firstRange!.TimeRange.Begin)
             ];
@@ -481,14 +481,14 @@ public class ScrollingTextDrawing : DrawingContainer, ITimelineTarget, IHasTimel
             var rangeContainer = normalContainers[i];
             // Indexing assumes the emphasized list is either empty or holds one container per
             // normal container, sorted in the same order.
-            var rangeContainer2 = emphasizedContainers.Count > 0 ? emphasizedContainers[i] : null;
+            var emphasizedContainer = emphasizedContainers.Count > 0 ? emphasizedContainers[i] : null;
             var range = rangeContainer.Range;
             // Ranges are stacked top to bottom by line count. The emphasized copy takes the same Y
             // so that the two layers line up.
             rangeContainer.Layout.Y = totalHeight;
-            if (rangeContainer2 != null)
+            if (emphasizedContainer != null)
             {
-                rangeContainer2.Layout.Y = totalHeight;
+                emphasizedContainer.Layout.Y = totalHeight;
             }
 
             totalHeight += range.Lines.Count * lineHeight;
@@ -501,30 +501,30 @@ public class ScrollingTextDrawing : DrawingContainer, ITimelineTarget, IHasTimel
             // ends the scroll onto this line, and the frame at stop minus 1 ms holds the line in
             // place. For example, start 1000, stop 3000, duration 300 and offset 100 give frames
             // at 1200 and 2899.
-            for (var i2 = 0; i2 < range.Lines.Count; i2++)
+            for (var lineIndex = 0; lineIndex < range.Lines.Count; lineIndex++)
             {
-                var current = range.Lines[i2];
-                var num = current.VideoStartTime.TotalMilliseconds + compensationMs;
-                var num2 = current.VideoStopTime.TotalMilliseconds - 1.0;
+                var current = range.Lines[lineIndex];
+                var easedFrameMs = current.VideoStartTime.TotalMilliseconds + compensationMs;
+                var holdFrameMs = current.VideoStopTime.TotalMilliseconds - 1.0;
                 // A negative duration cannot move the frame before the line's start. A duration
                 // that reaches the hold frame is clamped to 1 ms before it, so the two frames
                 // never meet.
-                if (num < current.VideoStartTime.TotalMilliseconds)
+                if (easedFrameMs < current.VideoStartTime.TotalMilliseconds)
                 {
-                    num = current.VideoStartTime.TotalMilliseconds;
+                    easedFrameMs = current.VideoStartTime.TotalMilliseconds;
                 }
-                else if (num >= num2)
+                else if (easedFrameMs >= holdFrameMs)
                 {
-                    num = num2 - 1.0;
+                    easedFrameMs = holdFrameMs - 1.0;
                 }
 
-                num -= compensationOffset;
-                num2 -= compensationOffset;
+                easedFrameMs -= compensationOffset;
+                holdFrameMs -= compensationOffset;
                 if (any)
                 {
-                    temp1.Add(ScrollAnimation.CreateKeyFrame(positionY.Box(), TimeSpan.FromMilliseconds(num), easing));
-                    temp1.Add(ScrollAnimation.CreateKeyFrame(positionY.Box(),
-                        TimeSpan.FromMilliseconds(num2)));
+                    keyFrames.Add(ScrollAnimation.CreateKeyFrame(positionY.Box(), TimeSpan.FromMilliseconds(easedFrameMs), easing));
+                    keyFrames.Add(ScrollAnimation.CreateKeyFrame(positionY.Box(),
+                        TimeSpan.FromMilliseconds(holdFrameMs)));
                 }
 
                 // Moves the target up by one line for the next line. Lines of ranges not used for
@@ -535,7 +535,7 @@ public class ScrollingTextDrawing : DrawingContainer, ITimelineTarget, IHasTimel
 
         if (any)
         {
-            ScrollAnimation.KeyFrames.SetItems(temp1.AsReadOnlyArray());
+            ScrollAnimation.KeyFrames.SetItems(keyFrames.AsReadOnlyArray());
         }
     }
 
@@ -553,14 +553,14 @@ public class ScrollingTextDrawing : DrawingContainer, ITimelineTarget, IHasTimel
         for (var i = 0; i < normalContainers.Count; i++)
         {
             var rangeContainer = normalContainers[i];
-            var rangeContainer2 = emphasizedContainers.Count > 0 ? emphasizedContainers[i] : null;
+            var emphasizedContainer = emphasizedContainers.Count > 0 ? emphasizedContainers[i] : null;
             var rangeHeight = lineHeight * rangeContainer.Range.Lines.Count;
-            var rangeHeight2 = lineHeight * rangeContainer2?.Range.Lines.Count ?? 0.0f;
+            var emphasizedRangeHeight = lineHeight * emphasizedContainer?.Range.Lines.Count ?? 0.0f;
             var containerVisible = rangeContainer.Layout.Y + rangeHeight >= visibleRange.Begin &&
                                    rangeContainer.Layout.Y < visibleRange.End;
-            var emphasizedContainerVisible = rangeContainer2 != null &&
-                                             rangeContainer2.Layout.Y + rangeHeight2 >= visibleRange.Begin &&
-                                             rangeContainer2.Layout.Y < visibleRange.End;
+            var emphasizedContainerVisible = emphasizedContainer != null &&
+                                             emphasizedContainer.Layout.Y + emphasizedRangeHeight >= visibleRange.Begin &&
+                                             emphasizedContainer.Layout.Y < visibleRange.End;
 
             // Ranges outside the window lose all child drawings, which keeps only visible lines in
             // the tree.
@@ -571,7 +571,7 @@ public class ScrollingTextDrawing : DrawingContainer, ITimelineTarget, IHasTimel
 
             if (!emphasizedContainerVisible)
             {
-                rangeContainer2?.Children.Clear();
+                emphasizedContainer?.Children.Clear();
             }
 
             if (!(containerVisible || emphasizedContainerVisible))
@@ -590,9 +590,9 @@ public class ScrollingTextDrawing : DrawingContainer, ITimelineTarget, IHasTimel
                 foreach (var textDrawing in rangeContainer.GetDrawings(range))
                 {
                     var layout = (PositionedLayout)textDrawing.Layout;
-                    var num4 = rangeContainer.Layout.Y + layout.Y;
-                    var range2 = new Range(num4, num4 + lineHeight + 10.0f);
-                    textDrawing.IsVisible = range2.Overlaps(visibleRange);
+                    var lineTop = rangeContainer.Layout.Y + layout.Y;
+                    var lineRange = new Range(lineTop, lineTop + lineHeight + 10.0f);
+                    textDrawing.IsVisible = lineRange.Overlaps(visibleRange);
                     if (textDrawing.IsVisible && textDrawing.Parent != rangeContainer)
                     {
                         addDrawings.Add(textDrawing);
@@ -613,24 +613,24 @@ public class ScrollingTextDrawing : DrawingContainer, ITimelineTarget, IHasTimel
             addDrawings.Clear();
             removeDrawings.Clear();
             var emphasizedRange = new Range(visibleRange.Begin - forSyncPadding, visibleRange.End + forSyncPadding);
-            foreach (var textDrawing in rangeContainer2!.GetDrawings(emphasizedRange))
+            foreach (var textDrawing in emphasizedContainer!.GetDrawings(emphasizedRange))
             {
                 var layout = (PositionedLayout)textDrawing.Layout;
-                var num4 = rangeContainer2.Layout.Y + layout.Y;
-                var range3 = new Range(num4, num4 + lineHeight);
-                textDrawing.IsVisible = range3.Overlaps(visibleRange);
-                if (textDrawing.IsVisible && textDrawing.Parent != rangeContainer2)
+                var lineTop = emphasizedContainer.Layout.Y + layout.Y;
+                var lineRange = new Range(lineTop, lineTop + lineHeight);
+                textDrawing.IsVisible = lineRange.Overlaps(visibleRange);
+                if (textDrawing.IsVisible && textDrawing.Parent != emphasizedContainer)
                 {
                     addDrawings.Add(textDrawing);
                 }
-                else if (!textDrawing.IsVisible && textDrawing.Parent == rangeContainer2)
+                else if (!textDrawing.IsVisible && textDrawing.Parent == emphasizedContainer)
                 {
                     removeDrawings.Add(textDrawing);
                 }
             }
 
-            rangeContainer2.Children.AddRange(addDrawings.ToReadOnly<CanvasDrawing>());
-            rangeContainer2.Children.RemoveRange(removeDrawings.ToReadOnly<CanvasDrawing>());
+            emphasizedContainer.Children.AddRange(addDrawings.ToReadOnly<CanvasDrawing>());
+            emphasizedContainer.Children.RemoveRange(removeDrawings.ToReadOnly<CanvasDrawing>());
         }
     }
 
