@@ -827,7 +827,7 @@ public class ScriptCanvas : Canvas, IScriptCanvas
     /// </summary>
     private void UpdateContainerLayouts()
     {
-        var videoCalm = this.VideoLayout.Range.NormalizedBounds;
+        var videoExtent = this.VideoLayout.Range.NormalizedBounds;
         var textExtent = TextLayout.Range.NormalizedBounds;
         var mediaExtent = MediaLayout.Range.NormalizedBounds;
         var timelineExtent = TimelineLayout.Range.NormalizedBounds;
@@ -918,12 +918,12 @@ public class ScriptCanvas : Canvas, IScriptCanvas
         // consistent layout.
         using var _ = BeginNotifySuspensionScope(true);
         
-        var calmHeight = 0f;
+        var timelineHeight = 0f;
         if (isTimelineVisible)
         {
             // The timeline takes the bottom 29% of the canvas, so its top edge is at 0.71.
-            calmHeight = 0.29f;
-            timelineExtent = new Extent(0, 1 - calmHeight, 1, calmHeight);
+            timelineHeight = 0.29f;
+            timelineExtent = new Extent(0, 1 - timelineHeight, 1, timelineHeight);
         }
         if (isTextVisible)
         {
@@ -939,12 +939,12 @@ public class ScriptCanvas : Canvas, IScriptCanvas
             // text top is 1 − 0.29 − 0.133 ≈ 0.577.
             var textNormalizedHeight = lineMetrics.NaturalLineHeight * textHeight / CanvasContext.Size.Height;
             var normalizedTextHeight = Math.Min(textNormalizedHeight, 0.9978f);
-            textExtent = new Extent(0, 1 - calmHeight - normalizedTextHeight, 1, normalizedTextHeight);
+            textExtent = new Extent(0, 1 - timelineHeight - normalizedTextHeight, 1, normalizedTextHeight);
         }
         if (isVideoVisible)
         {
             // Video stays above the text, or above the timeline when no text is shown.
-            var yMax = isTextVisible ? textExtent.Top : (1 - calmHeight);
+            var yMax = isTextVisible ? textExtent.Top : (1 - timelineHeight);
             if (isMediaVisible)
             {
                 if (isVideoVisible && hideVideo)
@@ -976,7 +976,7 @@ public class ScriptCanvas : Canvas, IScriptCanvas
                         }
                     }
 
-                    videoCalm = new Extent(
+                    videoExtent = new Extent(
                         offset.X, 
                         offset.Y, 
                         scaleFactor, 
@@ -985,12 +985,12 @@ public class ScriptCanvas : Canvas, IScriptCanvas
             }
             else
             {
-                videoCalm = new Extent(0, 0, 1, yMax);
+                videoExtent = new Extent(0, 0, 1, yMax);
             }
         }
         if (isMediaVisible)
         {
-            var yMax = isTextVisible ? textExtent.Top : (1 - calmHeight);
+            var yMax = isTextVisible ? textExtent.Top : (1 - timelineHeight);
             // In split screen the media takes the side opposite the video, from the canvas edge to
             // the video's edge. When the video position is neither left nor right, the media keeps
             // its previous bounds.
@@ -998,11 +998,11 @@ public class ScriptCanvas : Canvas, IScriptCanvas
             {
                 if (sceneDesignationSettings.VideoPosition.IsRight())
                 {
-                    mediaExtent = new Extent(0, 0, videoCalm.Left, yMax);
+                    mediaExtent = new Extent(0, 0, videoExtent.Left, yMax);
                 }
                 else if (sceneDesignationSettings.VideoPosition.IsLeft())
                 {
-                    mediaExtent = new Extent(videoCalm.Right, 0, 1 - videoCalm.Right, yMax);
+                    mediaExtent = new Extent(videoExtent.Right, 0, 1 - videoExtent.Right, yMax);
                 }
             }
             else
@@ -1012,7 +1012,7 @@ public class ScriptCanvas : Canvas, IScriptCanvas
         }
 
         this.TimelineLayout.Range.NormalizedBounds = timelineExtent;
-        this.VideoLayout.Range.NormalizedBounds = videoCalm;
+        this.VideoLayout.Range.NormalizedBounds = videoExtent;
         this.TextLayout.Range.NormalizedBounds = textExtent;
         this.MediaLayout.Range.NormalizedBounds = mediaExtent;
         
