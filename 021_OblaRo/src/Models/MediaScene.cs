@@ -47,8 +47,7 @@ namespace OblaRo.Models
             {
                 var children = (IChildRecordList<TChild>?)Children;
                 var firstChild = children?.FirstOrDefault();
-                var fc2 = ((IMediaRecord?)firstChild);
-                return fc2?.MediaSourceRecord;
+                return firstChild?.MediaSourceRecord;
             }
         }
     }
