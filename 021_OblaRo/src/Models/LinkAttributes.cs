@@ -79,9 +79,9 @@ public class Link : L4Media<Link, LinkAttributes, Designation>, ILinkRecord
                 {
                     if (AttachmentDatabaseId.IsEmpty)
                     {
-                        var value1 = Attachment?.MediaId ?? MediaId.EmptyL1;
-                        if (!value1.IsEmpty)
-                            Name = value1.ToString();
+                        var attachmentMediaId = Attachment?.MediaId ?? MediaId.EmptyL1;
+                        if (!attachmentMediaId.IsEmpty)
+                            Name = attachmentMediaId.ToString();
                     }
                 }
                 BindAssociatedRecord(value);
