@@ -47,20 +47,20 @@ public class UITheme : SerializableObject<UITheme>
         // written through these fields.
         fields.ForType<UITheme>()
             .Add<string>( "Id",
-                          r => ( ( UITheme )r ).Id,
-                          ( r, v ) => ( ( UITheme )r ).Id = v )
+                          r => r.Id,
+                          ( r, v ) => r.Id = v )
             .Add<string>( "DisplayName",
-                          r => ( ( UITheme )r ).DisplayName,
-                          ( r, v ) => ( ( UITheme )r ).DisplayName = v )
+                          r => r.DisplayName,
+                          ( r, v ) => r.DisplayName = v )
             .Add<Color>( "BackgroundColor",
-                         r => ( ( UITheme )r ).BackgroundColor,
-                         ( r, v ) => ( ( UITheme )r ).BackgroundColor = v )
+                         r => r.BackgroundColor,
+                         ( r, v ) => r.BackgroundColor = v )
             .Add<Color>( "ForegroundColor",
-                         r => ( ( UITheme )r ).ForegroundColor,
-                         ( r, v ) => ( ( UITheme )r ).ForegroundColor = v )
+                         r => r.ForegroundColor,
+                         ( r, v ) => r.ForegroundColor = v )
             .Add<Color>( "AccentColor",
-                         r => ( ( UITheme )r ).AccentColor,
-                         ( r, v ) => ( ( UITheme )r ).AccentColor = v );
+                         r => r.AccentColor,
+                         ( r, v ) => r.AccentColor = v );
     }
 
     public string DisplayName { get; set; } = string.Empty;

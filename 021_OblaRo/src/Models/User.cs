@@ -58,18 +58,18 @@ public class User : Record<User>
         // AutoId is registered as the primary key field, matching PrimaryKey below.
         fields.ForType<User>()
             .Add<int>( "AutoId",
-                       r => ( ( User )r ).AutoId,
-                       ( r, v ) => ( ( User )r ).AutoId = v,
+                       r => r.AutoId,
+                       ( r, v ) => r.AutoId = v,
                        DataKeyField.Primary )
             .Add<string?>( "Name",
-                           r => ( ( User )r ).Name,
-                           ( r, v ) => ( ( User )r ).Name = v )
+                           r => r.Name,
+                           ( r, v ) => r.Name = v )
             .Add<string?>( "Machine",
-                           r => ( ( User )r ).Machine,
-                           ( r, v ) => ( ( User )r ).Machine = v )
+                           r => r.Machine,
+                           ( r, v ) => r.Machine = v )
             .Add<DateTime?>( "LastTime",
-                             r => ( ( User )r ).LastTime,
-                             ( r, v ) => ( ( User )r ).LastTime = v );
+                             r => r.LastTime,
+                             ( r, v ) => r.LastTime = v );
     }
 
     //-------------------------------------------------------------------------

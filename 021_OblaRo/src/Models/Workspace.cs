@@ -47,14 +47,14 @@ public class Workspace : SerializableObject<Workspace>
         base.FillSerializableFields( fields );
         fields.ForType<Workspace>()
             .Add<string>( "Name",
-                          r => ( ( Workspace )r ).Name,
-                          ( r, v ) => ( ( Workspace )r ).Name = v )
+                          r => r.Name,
+                          ( r, v ) => r.Name = v )
             .Add<string>( "Path",
-                          r => ( ( Workspace )r ).Path,
-                          ( r, v ) => ( ( Workspace )r ).Path = v )
+                          r => r.Path,
+                          ( r, v ) => r.Path = v )
             .Add<WorkspacePresetKind>( "Preset",
-                          r => ( ( Workspace )r ).Preset,
-                          ( r, v ) => ( ( Workspace )r ).Preset = v );
+                          r => r.Preset,
+                          ( r, v ) => r.Preset = v );
     }
 
     #endregion
