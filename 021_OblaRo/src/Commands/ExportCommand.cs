@@ -43,7 +43,7 @@ namespace OblaRo.Commands
 		protected override async Task<CommandResult> ExecuteOverride(IExportCommandParameter param, ICaseContext caseContext, IExecutionStatus status)
 		{
 			var records = GetCompatibleRecords(param);
-			var format = (ExportFormat)(param?.Format ?? default);
+			var format = param?.Format ?? default;
 
 			var openFolderPath = string.Empty;
 
@@ -124,7 +124,7 @@ namespace OblaRo.Commands
 		/// </summary>
 		private IReadOnlyArray<ICaseRecord> GetCompatibleRecords(IExportCommandParameter param)
 		{
-			var format = (ExportFormat)(param?.Format ?? default);
+			var format = param?.Format ?? default;
 
 			// Check for same records of the compatible type first
 			var records = GetRecords<ICaseRecord>(param, getAttachmentsIfPossible: true);

@@ -59,7 +59,7 @@ namespace OblaRo.Commands
 
 		protected override async Task<CommandResult> ExecuteOverride(IImportCommandParameter param, ICaseContext caseContext, IExecutionStatus status)
 		{
-			var format = (ImportFormat)(param?.Format ?? default);
+			var format = param?.Format ?? default;
 			// An unknown format, including one from a null parameter, cancels without any message.
 			if (format == ImportFormat.Unknown) return CommandResult.Cancelled;
 
