@@ -55,8 +55,7 @@ public class EditRecordsCommand : RecordCommandBase<IEditRecordsCommandParameter
         // With no parameter the Name field is used. The field is looked up on the first record
         // only, so the rule assumes every record has it.
         var fieldName = parameter?.Field.ToString() ?? nameof(EditRecordCommandField.Name);
-        var isEditable = CanBulkEdit(selection, selection[0].DataFields.Find(fieldName));
-        return isEditable;
+        return CanBulkEdit(selection, selection[0].DataFields.Find(fieldName));
     }
 
     protected override async Task<CommandResult> ExecuteOverride(IEditRecordsCommandParameter? parameter,
