@@ -470,8 +470,7 @@ namespace OblaRo.Commands
 			if (l1.Count > 0)
 				return l1;
 
-			var l2 = GetRecords<IMediaRecord>(param, true).Where(r => r is IClipRecord || r is ISegmentRecord).Select(r => r.FindL2Media() as ISegmentRecord).WhereNotNull().DistinctByEquivalence().ToReadOnly();
-			return l2;
+			return GetRecords<IMediaRecord>(param, true).Where(r => r is IClipRecord || r is ISegmentRecord).Select(r => r.FindL2Media() as ISegmentRecord).WhereNotNull().DistinctByEquivalence().ToReadOnly();
 		}
 
 		private IMediaContext MediaContext { get; }
