@@ -24,8 +24,7 @@ namespace OblaRo.Data
         public IRecordFilter Clone()
         {
             // The new list holds the same filter instances, not copies of them.
-            RecordFilterList clone = new RecordFilterList(Method, ToArray());
-            return clone;
+            return new RecordFilterList(Method, ToArray());
         }
 
         public bool IsMatch(IRecord record)
