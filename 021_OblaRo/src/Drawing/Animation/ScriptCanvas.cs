@@ -1060,8 +1060,7 @@ public class ScriptCanvas : Canvas, IScriptCanvas
                  linkElement?.HideVideo != true &&
                  // For the link
                  !isHidingLinkVideo;
-        var isVisible = hideVideo && !isHidden;
-        return isVisible;
+        return hideVideo && !isHidden;
     }
     
     #endregion
