@@ -21,8 +21,7 @@ namespace OblaRo.Drawing
             }
 
             // This is an exact float comparison; the tolerance is not used.
-            bool isEquivalent = X == otherLayout.X && Y == otherLayout.Y;
-            return isEquivalent;
+            return X == otherLayout.X && Y == otherLayout.Y;
         }
 
         public override PositionedLayout Interpolate(float percent, PositionedLayout final)
