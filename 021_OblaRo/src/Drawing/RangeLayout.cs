@@ -68,8 +68,7 @@ namespace OblaRo.Drawing
             }
 
             // Only the normalized bounds are compared, within the tolerance.
-            bool isEquivalent = Range.NormalizedBounds.IsEquivalent(otherLayout.Range.NormalizedBounds, tolerance);
-            return isEquivalent;
+            return Range.NormalizedBounds.IsEquivalent(otherLayout.Range.NormalizedBounds, tolerance);
         }
 
         public override LayoutTransformChanges UpdateTransforms(ILayoutTransforms? parentTransforms, LayoutTransforms result)
