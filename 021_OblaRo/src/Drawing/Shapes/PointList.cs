@@ -543,8 +543,6 @@ public class PointList : ObservableList<Point>, ICanBeEmpty, ICanTransform<Point
                               ));
         float bottom = (float)Math.Sqrt(Math.Pow(lineStart.X - lineEnd.X, 2) +
                                         Math.Pow(lineStart.Y - lineEnd.Y, 2));
-        float height = area / bottom * 2;
-
-        return height;
+        return area / bottom * 2;
     }
 }
