@@ -640,8 +640,7 @@ namespace OblaRo.IO.Export
 				outputFilename = $"OblaRo-CaseActivity-{DateTime.Now:yyyy-MM-dd-HHmm}.csv";
 			}
 			var filePath = await ConfirmOutputFilePath (outputFilename, false);
-			var activityRecordsExport = new CaseActivityCsvExport (records, filePath, this).AsReadOnlyArrayOf();
-			return activityRecordsExport;
+			return new CaseActivityCsvExport (records, filePath, this).AsReadOnlyArrayOf();
 		}
 		private async Task<IReadOnlyArray<IExport>> GetTranscriptExports (IReadOnlyArray<Deposition> records, ExportFormat ef)
 		{
