@@ -93,8 +93,7 @@ namespace OblaRo.IO
             }
             sb.Append(']');
 
-            Regex regexInvalidCharset = new(sb.ToString());
-            return regexInvalidCharset;
+            return new(sb.ToString());
         }
 
         /// <summary>
