@@ -292,8 +292,7 @@ public readonly struct DatabaseId : IComparable<DatabaseId>, IEquatable<Database
         }
 
         // The whole parent chain is compared, so an ID counts as its own sibling.
-        var sibling = Parent == other.Parent;
-        return sibling;
+        return Parent == other.Parent;
     }
 
     /// <summary>
@@ -318,8 +317,7 @@ public readonly struct DatabaseId : IComparable<DatabaseId>, IEquatable<Database
         }
         
         // The child's whole parent chain is compared against this ID.
-        var parent = this == child.Parent;
-        return parent;
+        return this == child.Parent;
     }
 
     /// <summary>
@@ -344,8 +342,7 @@ public readonly struct DatabaseId : IComparable<DatabaseId>, IEquatable<Database
             return false;
         }
         var truncDescendant = new DatabaseId(RootType!, descendant.AncestorPrimaryKeys.Take( Count ).ToArray());
-        var isAncestor = this == truncDescendant;
-        return isAncestor;
+        return this == truncDescendant;
     }
 
     #region object's equality and comparison implmentation
