@@ -111,8 +111,7 @@ public abstract class L1Media<TSelf, TAttr, TChild>
     async Task<IReadOnlyArray<IL2Media>> IL1Media.GetChildren(IRepositoryReadContext repo, bool doNotUseChildCollection) {
         // Awaits the typed overload and returns its children as IL2Media. ConfigureAwait(false)
         // resumes without the caller's synchronization context.
-        IReadOnlyArray<TChild> ch = await GetChildren(repo, doNotUseChildCollection).ConfigureAwait(false);
-        return ch;
+        return await GetChildren(repo, doNotUseChildCollection).ConfigureAwait(false);
     }
 
     /// <summary>
