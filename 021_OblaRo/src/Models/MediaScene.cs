@@ -83,9 +83,7 @@ namespace OblaRo.Models
             var xscenes =
                 from c in s.Children.ReadOnly.OfType<ISceneRecord>()
                 select c;
-            var scenes = xscenes.ToList();
-
-            return scenes;
+            return xscenes.ToList();
         }
 
         public static async Task<List<T>> FindSceneAttachments<T>(this IScriptRecord s, IRepositoryReadContext repo)
@@ -98,9 +96,7 @@ namespace OblaRo.Models
             var xscenes =
                 from c in s.Children.ReadOnly
                 select (((c as ISceneRecord)?.Attachment as T)!);
-            var scenes = xscenes.WhereNotNull().ToList();
-
-            return scenes;
+            return xscenes.WhereNotNull().ToList();
         }
     }
 }
