@@ -79,7 +79,7 @@ namespace OblaRo.Commands.Presentation
 			CanvasChange showScriptChange = await prez.PresentationContent.ShowScript(toScript, sceneIndex, true);
 			string actionName = $"Publish '{firstMedia.Barcode}' without Linked Media";
 
-			//#4138 - Add Script-Only publish to "last published" tracking via undo service
+			//Add Script-Only publish to "last published" tracking via undo service
 			prez.AddUndoAction(showScriptChange, new UserAction(actionName));
 
 			await prez.StartPresenting(false);

@@ -41,7 +41,7 @@ namespace OblaRo.Commands.Presentation
 			Canvas? reversePublishCanvas = CommandContext.NavigationService.Presentation.PresentationContent.ActiveCanvas;
 			if (reversePublishCanvas is null) return CommandResult.Cancelled;
 
-			//#3297 - Ensure that traversers and audiovisual queues don't cross thread boundaries, so this needs to be a clone of the active canvas
+			//Ensure that traversers and audiovisual queues don't cross thread boundaries, so this needs to be a clone of the active canvas
 			ReferenceHoldingList<Canvas> presClones = await reversePublishCanvas.CloneWithReference();
 			try
 			{
