@@ -423,13 +423,13 @@ namespace OblaRo.Models
 
             foreach (var dep in sortedDepos)
             {
-                var foo = list.Where(s => s.Attachment is Designation d
+                var depositionScenes = list.Where(s => s.Attachment is Designation d
                                           && d.Parent.Parent?.IsEquivalent(dep) == true)
                               .ToArray();
-                newOrder.AddRange(foo);
+                newOrder.AddRange(depositionScenes);
                 // Removing the taken scenes means each scene appears once; scenes from unlisted
                 // depositions and non-designations go last.
-                list.RemoveEach(foo, false);
+                list.RemoveEach(depositionScenes, false);
             }
             newOrder.AddRange(list);
 
