@@ -140,7 +140,7 @@ public class VideoExportPipeline : IVideoExportPipeline
 
 			var plans = new List<string>(scenes.Count);
 			var renders = new List<RenderedScene>(scenes.Count);
-			var bodies = new List<SceneExportTiming>(scenes.Count);
+			var sceneTimings = new List<SceneExportTiming>(scenes.Count);
 			var elapsed = TimeSpan.Zero;
 			// The programme's own frame clock: every video scene's piece lands on frame boundaries.
 			var nextFrame = 0L;
@@ -197,7 +197,7 @@ public class VideoExportPipeline : IVideoExportPipeline
 				plans.Add(rendered);
 				renders.Add(new RenderedScene(rendered, timeline.Duration, sceneDuration));
 				var at = scenesAt[i];
-				bodies.Add(new SceneExportTiming(at + 1, playlist.Entries[at].Label,
+				sceneTimings.Add(new SceneExportTiming(at + 1, playlist.Entries[at].Label,
 					playlist.Entries[at].Tag, new TimeRange(elapsed, elapsed + timeline.Duration)));
 				// The timings advance by the timeline duration, not by the frame-snapped duration.
 				elapsed += timeline.Duration;
@@ -210,7 +210,7 @@ public class VideoExportPipeline : IVideoExportPipeline
 			return new VideoExportResult(outputPath, refused, refusedSlides)
 			{
 				Profile = profile,
-				Scenes = bodies
+				Scenes = sceneTimings
 			};
 		}
 		finally
