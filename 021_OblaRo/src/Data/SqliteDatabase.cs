@@ -700,12 +700,12 @@ public class SqliteDatabase : SqlFileDatabase, ISqliteDatabase
 				var pageSize = Convert.ToInt32(cmd.ExecuteScalar());
 				// The page size is only ever raised, never lowered. The new size takes effect
 				// through the following VACUUM and cannot change while the file is in WAL mode.
-				if (pageSize < 4096)
+				if (pageSize < Constants.CaseDatabasePageSize)
 				{
 					if (options.Silent == false)
-						status.Message = $"> PRAGMA page_size = {4096}; (was {pageSize})";
+						status.Message = $"> PRAGMA page_size = {Constants.CaseDatabasePageSize}; (was {pageSize})";
 
-					cmd.CommandText = $"PRAGMA page_size = {4096}";
+					cmd.CommandText = $"PRAGMA page_size = {Constants.CaseDatabasePageSize}";
 					cmd.ExecuteNonQuery();
 				}
 
@@ -870,7 +870,7 @@ public class SqliteDatabase : SqlFileDatabase, ISqliteDatabase
 			{
 				// 260 characters or more reaches the classic Windows limit of 260, which includes
 				// the terminator.
-				return Path?.Length > 259;
+				return Path?.Length > Constants.Windows.MaxPath;
 			}
 		}
 
