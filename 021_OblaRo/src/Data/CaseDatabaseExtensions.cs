@@ -124,7 +124,7 @@ public static class CaseDatabaseExtensions
         // Keeps the newest 1000 change keys, plus anything newer than the configured retention.
         PurgeChanges(db, dataContext,
           Constants.CaseDatabaseChangesRetention,
-          1000, t);
+          Constants.CaseDatabaseChangesKeepCount, t);
     }
 
     /// <summary>
