@@ -13,7 +13,7 @@ public class OverlayContainer : DrawingContainer
         IsConstrainedToLayoutBounds = false;
         Style.Fill = new SolidColorBrush(Colors.Transparent);
         // Keeps the overlay above the pane container, whose ZIndex is -1.
-        ZIndex = 999999;
+        ZIndex = Constants.ZIndexMax;
     }
     
     protected override void OnShapeChanging()
