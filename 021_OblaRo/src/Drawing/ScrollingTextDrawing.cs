@@ -334,7 +334,7 @@ public class ScrollingTextDrawing : DrawingContainer, ITimelineTarget, IHasTimel
             // left padding. For example, a 1600 container with 900-wide lines gives max(padding,
             // 220). When the column fills the container, the indent is 0 and the padding is
             // ignored.
-            var desiredTextRangeSize = Math.Min(textRangeSize, Math.Max(maxLineWidth, 1160.0f));
+            var desiredTextRangeSize = Math.Min(textRangeSize, Math.Max(maxLineWidth, Constants.TranscriptLineWidthDefault));
             leftIndent = textRangeSize > desiredTextRangeSize
                 ? Math.Max(leftIndent, (textRangeSize - desiredTextRangeSize) / 2.0f)
                 : 0.0f;
