@@ -392,7 +392,7 @@ public class CalloutAnnotation : AnnotatedAnnotation {
 		var connector = Connector!;
 		connector.UpdateTransforms();
 		// 64 segments are used when there is no canvas context.
-		var segments = CanvasContext?.Settings.RoundedShapeSegments ?? 64;
+		var segments = CanvasContext?.Settings.RoundedShapeSegments ?? Constants.RoundedShapeSegmentsDefault;
 
 		var overlayToParent = Popup!.Transforms.ToParent;
 		var overlayFromParent = Source!.Transforms.ToParent;
