@@ -14,7 +14,7 @@ public interface IImageableFile : IMediaFile<IImageMedia>
     /// Default is 4096 because a 4k monitor has a vertical height of 2160 pixels, so this
     /// choice includes natural monitor resolutions as of this writing.
     /// </summary>
-    Raster GetImage(IImageParameters parameters, int maxVerticalResolution = 4096, CancellationToken token = default);
+    Raster GetImage(IImageParameters parameters, int maxVerticalResolution = Constants.MediaMaxVerticalResolutionDefault, CancellationToken token = default);
     /// <summary>
     /// Returns a floating Size, while GetImage caps pixel height at maxVerticalResolution, which is
     /// 4096 by default.

@@ -5,7 +5,7 @@ public class ImageParameters : MediaParameters, IImageParameters
 {
     /// <param name="source">The file the image is made from.</param>
     /// <param name="desiredVerticalResolution">The vertical resolution wanted, 4096 when none is given.</param>
-    public ImageParameters(IImageableFile source, int desiredVerticalResolution = 4096)
+    public ImageParameters(IImageableFile source, int desiredVerticalResolution = Constants.MediaMaxVerticalResolutionDefault)
         : base(source, desiredVerticalResolution)
     {
     }

@@ -11,7 +11,7 @@ namespace OblaRo.Media;
 /// </summary>
 public abstract class MediaParameters:ConstructibleBase<MediaParameters>,IMediaParameters
 {
-    public MediaParameters(IMediaFile source,int desiredVerticalResolution=4096)
+    public MediaParameters(IMediaFile source,int desiredVerticalResolution=Constants.MediaMaxVerticalResolutionDefault)
     {
         // The resolution must be at least 1. The default of 4096 applies when none is given.
         Guard.IsBetween(1,int.MaxValue,desiredVerticalResolution);
@@ -31,7 +31,7 @@ public abstract class MediaParameters:ConstructibleBase<MediaParameters>,IMediaP
         return other is MediaParameters that && that.DesiredVerticalResolution.IsEquivalent(DesiredVerticalResolution,tolerance);
     }
     public IMediaFile Source{get;}
-    int _maxVerticalResolution=4096;
+    int _maxVerticalResolution=Constants.MediaMaxVerticalResolutionDefault;
     public int DesiredVerticalResolution
     {
         get=>_maxVerticalResolution;
