@@ -10,8 +10,8 @@ public readonly struct TranscriptInfo
         string? deponentFirstName,
         string? deponentLastName,
         DateTime? date,
-        int linesPerPage = 25,
-        int maxLineLength = 50,
+        int linesPerPage = Constants.TranscriptLinesPerPageDefault,
+        int maxLineLength = Constants.TranscriptMaxLineLengthDefault,
         bool isModified = false)
     {
         DeponentFirstName = deponentFirstName;
@@ -27,8 +27,8 @@ public readonly struct TranscriptInfo
     public TranscriptInfo(
         string? nonDepoTranscriptName,
         DateTime? date,
-        int linesPerPage = 25,
-        int maxLineLength = 50,
+        int linesPerPage = Constants.TranscriptLinesPerPageDefault,
+        int maxLineLength = Constants.TranscriptMaxLineLengthDefault,
         bool isModified = false)
     {
         DeponentFirstName = null;
