@@ -88,7 +88,7 @@ public class PageLineTranscriptInterpreter : ITranscriptInterpreter
             var threeDigit = fullText.Length > pageNumber.ToString().Length;
 
             // A line number is never larger than the page is long, and it sits in the line-number column.
-            var firstColumnMax = profile.DetectedLinesPerPage > 0 ? profile.DetectedLinesPerPage + 1 : 99;
+            var firstColumnMax = profile.DetectedLinesPerPage > 0 ? profile.DetectedLinesPerPage + 1 : TranscriptDocumentProfile.MaxLineNumber;
 
             var plausible = pageNumber >= 1 && pageNumber <= firstColumnMax
                 && profile.MatchesLineNumberPadding(fullText.Length, number.Length)
@@ -130,7 +130,7 @@ public class PageLineTranscriptInterpreter : ITranscriptInterpreter
         // through as unnumbered text.
         if (prefixed.Success
             && int.TryParse(prefixed.Groups["line"].Value, out var lineNumber)
-            && lineNumber >= 1 && lineNumber <= 99
+            && lineNumber >= 1 && lineNumber <= TranscriptDocumentProfile.MaxLineNumber
             && !profile.IsOffLineNumberColumn(prefixed)
             && profile.MatchesLineNumberPadding(prefixed, line.Text)
             && !IsClockTimeNotPageLine(prefixed, lineNumber, profile))
@@ -262,7 +262,7 @@ public class WordTableTranscriptInterpreter : ITranscriptInterpreter
             var m = TranscriptPatterns.LinePrefix.Match(cells[columns.LineNumberColumn]);
             if (m.Success
                 && int.TryParse(m.Groups["line"].Value, out var n)
-                && n >= 1 && n <= 99)
+                && n >= 1 && n <= TranscriptDocumentProfile.MaxLineNumber)
             {
                 candidate.LineNumber = n;
                 if (m.Groups["page"].Success && int.TryParse(m.Groups["page"].Value, out var explicitPage))
@@ -332,7 +332,7 @@ public class WordTableTranscriptInterpreter : ITranscriptInterpreter
                 // parse and never count.
                 if (TranscriptPatterns.BareNumber.IsMatch(cell)
                     && int.TryParse(cell.Trim().TrimStart('0'), out var n)
-                    && n >= 1 && n <= 99)
+                    && n >= 1 && n <= TranscriptDocumentProfile.MaxLineNumber)
                 {
                     score.Bare++;
                 }

@@ -22,7 +22,7 @@ namespace OblaRo.IO.Import.Transcripts
 
             // The fallback of 25 only bounds gap filling below. LinesPerPage is derived separately
             // after the loop.
-            int lpp = detectedLinesPerPage > 0 ? detectedLinesPerPage : 25;
+            int lpp = detectedLinesPerPage > 0 ? detectedLinesPerPage : TranscriptDocumentProfile.DefaultLinesPerPage;
             var cleaned = new List<TranscriptParsedLine>(lines.Count);
 
             int merged = 0, reassigned = 0, synthesized = 0;
@@ -153,7 +153,7 @@ namespace OblaRo.IO.Import.Transcripts
         {
             foreach (var line in result.Lines)
             {
-                if (line.Page < 1 || line.Line < 1 || line.Line > 99)
+                if (line.Page < 1 || line.Line < 1 || line.Line > TranscriptDocumentProfile.MaxLineNumber)
                 {
                     throw new TranscriptLineNumberException(line.Page, line.Line);
                 }
