@@ -132,7 +132,7 @@ public class TranscriptsTextImportLegacy : TextImport<TranscriptTextLine>
     }
 
     protected override async Task<IReadOnlyArray<TranscriptTextLine>> OnLinesLoaded(
-        IReadOnlyArray<TranscriptTextLine> lines, IExecutionStatus szd)
+        IReadOnlyArray<TranscriptTextLine> lines, IExecutionStatus status)
     {
         CleanLines(lines);
 
