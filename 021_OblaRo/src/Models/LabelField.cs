@@ -156,9 +156,9 @@ namespace OblaRo.Models
 					}
 
 				case LabelContent.BatesNumber:
-					if (record is IL2Media jmr && !string.IsNullOrWhiteSpace(jmr.BatesNumber))
+					if (record is IL2Media l2Media && !string.IsNullOrWhiteSpace(l2Media.BatesNumber))
 					{
-						return jmr.BatesNumber;
+						return l2Media.BatesNumber;
 					}
 
 					switch (record)
