@@ -1034,33 +1034,33 @@ public class ScriptCanvas : Canvas, IScriptCanvas
         // In designation scenes text is shown by default unless the active video hides it. If a
         // link is active and the video began at or before it, the link's HideText decides. Other
         // scenes hide text by default.
-        var isVisible = !hasScrollingText || textVideoElement?.HideText == true;
-        if (hasLinkElement && hasVideoElement && !isVisible && textVideoElement!.Begin <= textLinkElement!.Begin)
-            isVisible = textLinkElement.HideText;
+        var isHidden = !hasScrollingText || textVideoElement?.HideText == true;
+        if (hasLinkElement && hasVideoElement && !isHidden && textVideoElement!.Begin <= textLinkElement!.Begin)
+            isHidden = textLinkElement.HideText;
 
-        return !isVisible;
+        return !isHidden;
     }
     
     private bool GetDefaultVideoVisibility()
     {
-        var show = DesignationSettings;
+        var designationSettings = DesignationSettings;
         var linkElement = Elements.GetActiveElement(MediaElementContainer) as LinkedMediaElement;
         LinkElement? linkElementAsLink = linkElement as LinkElement; 
         // A link that is not unlinked, combined with the Invisible video preset, hides the video.
-        var isHidingLinkVideo = linkElementAsLink is { Unlink: false } && show.VideoSize == VideoSizePreset.Invisible;
+        var isHidingLinkVideo = linkElementAsLink is { Unlink: false } && designationSettings.VideoSize == VideoSizePreset.Invisible;
         var videoElement = Elements.GetActiveElement(VideoElementContainer) as MediaElement;
         var isHidden = videoElement is not null && videoElement.HideVideo;
         var hasScrollingVideo = CurrentScene is DesignationAnimation;
         // Video is shown by default only in designation scenes with an active media element. The
         // active link must not hide video, and the video element itself must not be hidden.
-        var hideVideo = 
+        var showVideo = 
             hasScrollingVideo &&
                  Elements.GetActiveElement(VideoElementContainer) is MediaElement &&
                  // For the video
                  linkElement?.HideVideo != true &&
                  // For the link
                  !isHidingLinkVideo;
-        return hideVideo && !isHidden;
+        return showVideo && !isHidden;
     }
     
     #endregion
