@@ -187,7 +187,7 @@ public class ShowPageCommand : PresentationCommandBase<IHotkey>, IShowPageComman
         var presentation = await GetActiveMediaRecordObsidian(viewModel, caseContext.Repository);
         var isMedia = presentation.MediaRecord?.FindL2Media() is Page;
         // The target is the page's parent, so the typed number resolves to a sibling page.
-        return isMedia ? (((IL2Media?)presentation.MediaSourceRecord)?.Parent, Label: "Go to Page") : (null, null);
+        return isMedia ? (presentation.MediaSourceRecord?.Parent, Label: "Go to Page") : (null, null);
     }
 
 
@@ -208,7 +208,7 @@ public class ShowPageCommand : PresentationCommandBase<IHotkey>, IShowPageComman
         if (presentation.MediaRecord?.FindL2Media() is Page)
         {
             label = "Go to Page";
-            return ((IL2Media?)presentation.MediaSourceRecord)?.Parent;
+            return presentation.MediaSourceRecord?.Parent;
         }
 
         label = default;
