@@ -379,10 +379,10 @@ namespace OblaRo.Commands.Presentation
 
             var isSplit = drawings.Any(d => d.Parent?.Layout is SplitLayout);
             var isLocked = drawings.Any(d => d.Parent is MediaPane h && h.IsContentLocked);
-            var wasSplit = CommandContext.AppSettings.Presentation.IsPaneContentLockedOnSave;
+            var lockOnSave = CommandContext.AppSettings.Presentation.IsPaneContentLockedOnSave;
             // Panes are locked when the view is split and either a pane is already locked or the
             // setting asks for locking on save.
-            var needsSplit = isSplit && (isLocked || wasSplit);
+            var needsSplit = isSplit && (isLocked || lockOnSave);
 
             List<IRecord> deleteRecords = [];
             Dictionary<string, TreatmentDto> dtosByFilePath = [];
@@ -969,9 +969,9 @@ namespace OblaRo.Commands.Presentation
 
             var isSplit = contents.Count > 1;
             var isLocked = state.Composition.IsPaneContentLocked;
-            var wasSplit = CommandContext.AppSettings.Presentation.IsPaneContentLockedOnSave;
+            var lockOnSave = CommandContext.AppSettings.Presentation.IsPaneContentLockedOnSave;
             // Here "split" only means that more than one pane resolved to a record.
-            var needsSplit = isSplit && (isLocked || wasSplit);
+            var needsSplit = isSplit && (isLocked || lockOnSave);
 
             if (needsSplit && !isLocked)
             {
