@@ -15,7 +15,7 @@ namespace OblaRo.Presentation.Composition;
 
 /// <summary>
 /// What an outcome consigns to a live screen: the composition to commit and the one-shot
-/// transition clock the host must arm behind it ([1.4.2] Q3) — on that single command,
+/// transition clock the host must arm behind it — on that single command,
 /// after the commit, so the clock starts at the commit instant.
 /// </summary>
 public readonly record struct LiveTransition(Graphics.Composition.Composition Composition, SemanticKey? Clock = null)
@@ -41,7 +41,7 @@ public readonly record struct LiveTransition(Graphics.Composition.Composition Co
 /// The application-side bridges (composition purity — the layering shift): the platform
 /// turns the <c>OblaRo.Graphics</c>/<c>OblaRo.Models</c>/<c>OblaRo.Settings</c> values a
 /// Decision answers by into the timeline hoists that consign transitions to a running
-/// screen. Every method is the [1.4.2] Q3 contract: <see cref="LiveTransition.Clock"/> is
+/// screen. Every method keeps one contract: <see cref="LiveTransition.Clock"/> is
 /// the armed one-shot's key, to be posted <b>behind</b> <see cref="LiveTransition.Composition"/>
 /// as an <c>ArmClockMessage</c>; firing a one-shot that is not live is a no-op.
 /// </summary>
@@ -135,10 +135,10 @@ public static class LiveTransitions
       new OutgoingContent(isPane.Id, wasPane.Children, null)
     };
 
-    // A pane's markup follows its document ([2.8]). A pane that still shows designated
+    // A pane's markup follows its document. A pane that still shows designated
     // content is not replaced here — only a pane whose set empties culls its own markup
     // (See TransitionPolicies) — so the markup that recedes beside it is the outgoing pane's
-    // tagged content alone, riding back above the markup half like any other layer ([2.7]).
+    // tagged content alone, riding back above the markup half like any other layer.
     var owners = wasPane.FindVisuals(v => v.IsAnnotationPart())
       .Select(v => v.Key.TryGetOwnerId(out var id) ? id : Id<Graphics.Visual>.Empty)
       .Where(id => id != Id<Graphics.Visual>.Empty)
@@ -163,8 +163,8 @@ public static class LiveTransitions
 
   /// <summary>
   /// A linked-media change on a running screen, both halves at once — the paired policy
-  /// question [2.7] names: the independent choice of crossfade ([1.4.2]) and container
-  /// glide ([2.6]). The composition is <b>both</b>: the handoff riders from the
+  /// question: the independent choice of crossfade and container
+  /// glide. The composition is <b>both</b>: the handoff riders from the
   /// crossfade, and a seek track gliding the designation video's layout from its shown
   /// layout to the incoming one; the diff starts a seek at the carried value, so the two
   /// stay consistent. Bundle off ⇒ <c>Decide</c> answers None and the bundle commits
@@ -293,10 +293,10 @@ public static class LiveTransitions
   }
 
   /// <summary>
-  /// [2.9] Stage 2 — a linked page turn that kept its container (the page-turn ruling): the
+  /// A linked page turn that kept its container (the page-turn ruling): the
   /// finishing pane's content rides above its own pane at rest and recedes by crossfade,
-  /// beneath the incoming pane's content entering above it. Host-wide like every rider
-  /// ([1.4.2] Q3); no armed clock ⇒ None and the bundle commits unchanged.
+  /// beneath the incoming pane's content entering above it. Host-wide like every rider;
+  /// no armed clock ⇒ None and the bundle commits unchanged.
   /// </summary>
   public static LiveTransition WithLinkedPaneTurn(
     this Graphics.Composition.Composition incoming,
