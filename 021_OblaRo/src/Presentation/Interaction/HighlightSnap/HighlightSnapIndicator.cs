@@ -5,8 +5,7 @@ using OblaRo.Settings;
 namespace OblaRo.Presentation.Interaction.HighlightSnap;
 
 /// <summary>
-/// What the highlight handler's passive "Snap To …" indicator should show next to the pointer
-/// (#2480 Part 2).
+/// What the highlight handler's passive "Snap To …" indicator should show next to the pointer.
 /// </summary>
 /// <remarks>
 /// Separate from <see cref="HighlightSnapResolution"/> on purpose: that type is a pure
