@@ -70,7 +70,7 @@ public class PluginDataReader : IPluginDataReader
         return JsonSerializer.Serialize(new { isOpen = true, name = caseContext.CaseName }, JsonOptions);
     }
 
-    /// <summary>Case record (§3.5.2): any case record, by Iris id or system barcode.</summary>
+    /// <summary>Case record: any case record, by Iris id or system barcode.</summary>
     /// <param name="idOrBarcode">The Iris id (an INT64) or the system barcode - the two /record members.</param>
     /// <returns>A UTF-8 JSON string - the id/barcode/name/media_type record plus the type's own facts, or <c>null</c> when absent.</returns>
     public string RecordJson(string idOrBarcode) => One(async repo =>
@@ -88,7 +88,7 @@ public class PluginDataReader : IPluginDataReader
             var other => (object?)ToRecordDto(other)
         });
 
-    /// <summary>Case depositions (§3.5.2), ordered by barcode.</summary>
+    /// <summary>Case depositions, ordered by barcode.</summary>
     /// <returns>A UTF-8 JSON string - the deposition list array, one record DTO each.</returns>
     public string DepositionsJson() => Many(async repo =>
     {
@@ -102,7 +102,7 @@ public class PluginDataReader : IPluginDataReader
         return depositions.Select(d => ToDepositionDto(d, withTranscript: false));
     });
 
-    /// <summary>Deposition record (§3.5.2): a deposition, by Iris id or system barcode.</summary>
+    /// <summary>Deposition record: a deposition, by Iris id or system barcode.</summary>
     /// <param name="idOrBarcode">The Iris id (an INT64) or the system barcode - the two /record members.</param>
     /// <returns>A UTF-8 JSON string - the deposition record with its transcript, or <c>null</c> when absent.</returns>
     public string DepositionJson(string idOrBarcode) => One(async repo =>
@@ -140,7 +140,7 @@ public class PluginDataReader : IPluginDataReader
             };
     }
 
-    /// <summary>Segment record (§3.5.2): an A/V segment or a deposition segment.</summary>
+    /// <summary>Segment record: an A/V segment or a deposition segment.</summary>
     /// <param name="idOrBarcode">The Iris id (an INT64) or the system barcode - the two /record members.</param>
     /// <returns>A UTF-8 JSON string - the segment record, or <c>null</c> when absent or not a segment.</returns>
     public string SegmentJson(string idOrBarcode) => One(async repo =>
@@ -179,24 +179,24 @@ public class PluginDataReader : IPluginDataReader
             };
     }
 
-    /// <summary>Case designations (§3.5.2), ordered by barcode; the invisible "none" entry is never stored.</summary>
+    /// <summary>Case designations, ordered by barcode; the invisible "none" entry is never stored.</summary>
     /// <returns>A UTF-8 JSON string - the designation list array, one record DTO each.</returns>
     public string DesignationsJson() => Many(async repo =>
         (await SelectDesignations(repo)).Select(ToDesignationDto));
 
-    /// <summary>Designation record (§3.5.2): a designation, by Iris id or system barcode.</summary>
+    /// <summary>Designation record: a designation, by Iris id or system barcode.</summary>
     /// <param name="idOrBarcode">The Iris id (an INT64) or the system barcode - the two /record members.</param>
     /// <returns>A UTF-8 JSON string - the designation record, or <c>null</c> when absent.</returns>
     public string DesignationJson(string idOrBarcode) => One(async repo =>
         (await PluginRecordResolver.Find<Designation>(repo, idOrBarcode)) is { } designation ? ToDesignationDto(designation) : null);
 
-    /// <summary>A deposition's designations (§3.5.2).</summary>
+    /// <summary>A deposition's designations.</summary>
     /// <param name="idOrBarcode">The Iris id (an INT64) or the system barcode - the two /record members.</param>
     /// <returns>A UTF-8 JSON string - the designation list array; throws when the deposition is unknown.</returns>
     public string DesignationsForDepositionJson(string idOrBarcode) => Many(async repo =>
         (await SelectDesignations(repo, await PluginRecordResolver.Require<Deposition>(repo, idOrBarcode, "deposition"))).Select(ToDesignationDto));
 
-    /// <summary>A designation list script's designations (§3.5.2), in scene barcode order (ascending), each once.</summary>
+    /// <summary>A designation list script's designations, in scene barcode order (ascending), each once.</summary>
     /// <param name="idOrBarcode">The Iris id (an INT64) or the system barcode - the two /record members.</param>
     /// <returns>A UTF-8 JSON string - the designation list array; throws when the script is unknown.</returns>
     public string DesignationsForScriptJson(string idOrBarcode) => Many(async repo =>
@@ -245,7 +245,7 @@ public class PluginDataReader : IPluginDataReader
             };
     }
 
-    /// <summary>Case scripts (§3.5.2): designation lists, media scripts and timelines, by barcode.</summary>
+    /// <summary>Case scripts: designation lists, media scripts and timelines, by barcode.</summary>
     /// <returns>A UTF-8 JSON string - the script list array, one record DTO each.</returns>
     public string ScriptsJson() => Many(async repo =>
     {
@@ -260,7 +260,7 @@ public class PluginDataReader : IPluginDataReader
             .Select(ToScriptDto);
     });
 
-    /// <summary>Script record (§3.5.2): a designation list, media script or timeline, by Iris id or system barcode.</summary>
+    /// <summary>Script record: a designation list, media script or timeline, by Iris id or system barcode.</summary>
     /// <param name="idOrBarcode">The Iris id (an INT64) or the system barcode - the two /record members.</param>
     /// <returns>A UTF-8 JSON string - the <c>sceneCount</c> record, or <c>null</c> when absent or not a script.</returns>
     public string ScriptJson(string idOrBarcode) => One(async repo =>
@@ -272,7 +272,7 @@ public class PluginDataReader : IPluginDataReader
         sceneCount = s.ChildCount,
     };
 
-    /// <summary>Scene record (§3.5.2): a designation list or media script scene, by Iris id or system barcode.</summary>
+    /// <summary>Scene record: a designation list or media script scene, by Iris id or system barcode.</summary>
     /// <param name="idOrBarcode">The Iris id (an INT64) or the system barcode - the two /record members.</param>
     /// <returns>A UTF-8 JSON string - the scene record, or <c>null</c> when absent or not a scene.</returns>
     public string SceneJson(string idOrBarcode) => One(async repo =>
@@ -284,7 +284,7 @@ public class PluginDataReader : IPluginDataReader
     public string ScenesForScriptJson(string idOrBarcode) => Many(async repo =>
     {
         IScriptRecord script = await PluginRecordResolver.Require<IScriptRecord>(repo, idOrBarcode, "script");
-        // A designation list scene's duration is its designation's (§3.5.2)
+        // A designation list scene's duration is its designation's
         if (script is DesignationScript designationScript)
         {
             // Designation list scenes carry their designation as the attachment, which is passed
@@ -297,7 +297,7 @@ public class PluginDataReader : IPluginDataReader
         return (await script.GetScenes(repo)).OrderBy(s => s.BarcodeId).Select(s => ToSceneDto(s, script, null));
     });
 
-    /// <summary>A deposition's scenes across all scripts (§3.5.2), in script-barcode-then-scene-barcode order - SP's order.</summary>
+    /// <summary>A deposition's scenes across all scripts, in script-barcode-then-scene-barcode order - SP's order.</summary>
     /// <param name="idOrBarcode">The Iris id (an INT64) or the system barcode - the two /record members.</param>
     /// <returns>A UTF-8 JSON string - the scene list array; throws when the deposition is unknown.</returns>
     public string ScenesForDepositionJson(string idOrBarcode) => Many(async repo =>
@@ -362,7 +362,7 @@ public class PluginDataReader : IPluginDataReader
         designation = designation is null ? null : ToDesignationDto(designation),
     };
 
-    /// <summary>A scene's duration in seconds, used when no designation is loaded (§3.5.2).</summary>
+    /// <summary>A scene's duration in seconds, used when no designation is loaded.</summary>
     /// <param name="scene">The scene whose duration to read.</param>
     /// <returns>The duration in seconds, or 0 when it cannot be read.</returns>
     private static double DurationOf(ISceneRecord scene)
@@ -379,7 +379,7 @@ public class PluginDataReader : IPluginDataReader
         }
     }
 
-    /// <summary>Case documents (§3.5.2), ordered by barcode.</summary>
+    /// <summary>Case documents, ordered by barcode.</summary>
     /// <returns>A UTF-8 JSON string - the document list array, one record DTO each.</returns>
     public string DocumentsJson() => Many(async repo =>
     {
@@ -391,7 +391,7 @@ public class PluginDataReader : IPluginDataReader
             .Select(ToDocumentDto);
     });
 
-    /// <summary>Document record (§3.5.2): a document, by Iris id or system barcode.</summary>
+    /// <summary>Document record: a document, by Iris id or system barcode.</summary>
     /// <param name="idOrBarcode">The Iris id (an INT64) or the system barcode - the two /record members.</param>
     /// <returns>A UTF-8 JSON string - the document record, or <c>null</c> when absent.</returns>
     public string DocumentJson(string idOrBarcode) => One(async repo =>
@@ -409,7 +409,7 @@ public class PluginDataReader : IPluginDataReader
         admittedOn = d.AdmittedOn,
     };
 
-    /// <summary>Page record (§3.5.2): a document page, by Iris id or system barcode.</summary>
+    /// <summary>Page record: a document page, by Iris id or system barcode.</summary>
     /// <param name="idOrBarcode">The Iris id (an INT64) or the system barcode - the two /record members.</param>
     /// <returns>A UTF-8 JSON string - the page record, or <c>null</c> when absent or not a page.</returns>
     public string PageJson(string idOrBarcode) => One(async repo =>
@@ -465,7 +465,7 @@ public class PluginDataReader : IPluginDataReader
         admittedOn = p.AdmittedOn,
     };
 
-    /// <summary>Case clips (§3.5.2).</summary>
+    /// <summary>Case clips.</summary>
     /// <returns>A UTF-8 JSON string - the clip list array, one record DTO each.</returns>
     public string ClipsJson() => Many(async repo =>
     {
@@ -474,7 +474,7 @@ public class PluginDataReader : IPluginDataReader
             .Select(ToClipDto);
     });
 
-    /// <summary>Clip record (§3.5.2): a clip, by Iris id or system barcode.</summary>
+    /// <summary>Clip record: a clip, by Iris id or system barcode.</summary>
     /// <param name="idOrBarcode">The Iris id (an INT64) or the system barcode - the two /record members.</param>
     /// <returns>A UTF-8 JSON string - the clip record, or <c>null</c> when absent.</returns>
     public string ClipJson(string idOrBarcode) => One(async repo =>
@@ -496,7 +496,7 @@ public class PluginDataReader : IPluginDataReader
     {
         // The audiovisual is the segment's parent. With no loaded segment, the audiovisual fields
         // are null while segmentId still comes from the clip's database id.
-        Audiovisual? audiovisual = segment?.Parent; // Both parents off the hydrated graph, no repository read (§3.5.2)
+        Audiovisual? audiovisual = segment?.Parent; // Both parents off the hydrated graph, no repository read
         return new
             {
                 id = PluginRecordResolver.IdOf(c), c.Barcode, c.Name, mediaType = c.MediaType.ToString(),
@@ -511,7 +511,7 @@ public class PluginDataReader : IPluginDataReader
             };
     }
 
-    /// <summary>Case highlighters (§3.5.2), ordered by id.</summary>
+    /// <summary>Case highlighters, ordered by id.</summary>
     /// <returns>A UTF-8 JSON string - the highlighter list array.</returns>
     public string HighlightersJson() => Many(async repo =>
         (await repo.Select<Highlighter>(null)) // the case-wide read yields every highlighter
@@ -521,7 +521,7 @@ public class PluginDataReader : IPluginDataReader
             color = h.Color.ToString(), h.DisplayOrder,
         }));
 
-    /// <summary>Case segments with transcript sync but no media file found (§3.5.2), ordered by barcode.</summary>
+    /// <summary>Case segments with transcript sync but no media file found, ordered by barcode.</summary>
     /// <returns>A UTF-8 JSON string - the missing-media record DTOs.</returns>
     public string MissingMediaJson() => Many(async repo =>
     {
@@ -555,7 +555,7 @@ public class PluginDataReader : IPluginDataReader
     /// Case-wide name search across depositions, documents, designation lists, media scripts, timelines, clips and
     /// designations - SP's list order; a record matches when its barcode, name, deponent or filename contains the query.
     /// </summary>
-    /// <param name="query">The user query (STP §7.5).</param>
+    /// <param name="query">The user query.</param>
     /// <param name="mediaType">The optional media-type restriction; <c>null</c> searches all types.</param>
     /// <param name="limit">The maximum number of hits to return.</param>
     /// <returns>A UTF-8 JSON string - the record DTOs of every match.</returns>
