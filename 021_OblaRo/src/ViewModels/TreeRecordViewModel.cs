@@ -251,11 +251,11 @@ namespace OblaRo.ViewModels
 				if ((allFromSameParent && !parentCanReorderChildren) || (!allSourcesCanTransfer && !isValidReorder))
 					return DragDropOperation.None;
 			}
-			else if (allSources.Any(n => n.Item is Notebook dd && !dd.IsContainer))
+			else if (allSources.Any(n => n.Item is Notebook notebook && !notebook.IsContainer))
 			{
 				return DragDropOperation.None;
 			}
-			bool allNotebooksAreContainers = allSources.All(r => r.Item is Notebook ddddd && ddddd.IsContainer);
+			bool allNotebooksAreContainers = allSources.All(r => r.Item is Notebook notebook && notebook.IsContainer);
 			bool allNotebooks = allSources.All(r => r?.Item is Notebook);
 			// A container notebook cannot be dropped into itself or into a notebook nested under
 			// it.
