@@ -211,9 +211,8 @@ public sealed class DesignationsPreferencesViewModel
         // Uses the no-cascade path so that moving between a beside and an above/below position
         // here does not also replace the font size. Only the style reset restores the font size.
         SetScrollingTextPositionWithoutCascade(sts.Position);
-        // The cast narrows the stored count to int.
-        ScrollingTextLineCount = (int) sts.LineCount;
-        ScrollingTextEmphasizedLineCount = (int) sts.EmphasizedLineCount;
+        ScrollingTextLineCount = sts.LineCount;
+        ScrollingTextEmphasizedLineCount = sts.EmphasizedLineCount;
         ScrollingTextShowPageLines = sts.IncludePageLines;
         PageLineGapWidth = (float) sts.PageLineGapWidth;
         SpeakerOutdent = (float) sts.SpeakerOutdent;
@@ -376,8 +375,8 @@ public sealed class DesignationsPreferencesViewModel
         // If the stored emphasized count exceeds the stored line count, the next line raises the
         // line count to match. For example, stored values of 4 lines and 6 emphasized load as 6
         // and 6.
-        ScrollingTextLineCount = (int) settings.ScrollingTextSettings.LineCount;
-        ScrollingTextEmphasizedLineCount = (int) settings.ScrollingTextSettings.EmphasizedLineCount;
+        ScrollingTextLineCount = settings.ScrollingTextSettings.LineCount;
+        ScrollingTextEmphasizedLineCount = settings.ScrollingTextSettings.EmphasizedLineCount;
         UseHighlighterColorForScrollingText = settings.ScrollingTextSettings.UseHighlighterColor;
         UseSplitScreenForDynamicLinks = settings.UseSplitScreenForDynamicLinks;
         ScrollingTextMergeAdjacent = settings.ScrollingTextSettings.ShowAdjacentDesignationText;
