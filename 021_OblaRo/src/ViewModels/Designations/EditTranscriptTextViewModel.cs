@@ -352,7 +352,7 @@ public class EditTranscriptTextViewModel : CaseScopedDialogViewModel, IEditTrans
     private async Task ShowMoveToFirstPagePrompt(string shiftPageOrLine, int shiftTotalAmount, int moveToFirstPage)
     {
         string shiftPageOrLineQuantity = shiftPageOrLine.ToQuantity(shiftTotalAmount);
-        string lines = ((string)"line").ToQuantity(moveToFirstPage);
+        string lines = "line".ToQuantity(moveToFirstPage);
         IMessageBoxViewModel dialog = NavigationService.CreateMessageDialog();
         dialog.Message = ($"To shift line numbers back by {shiftTotalAmount} {shiftPageOrLineQuantity}," +
                           $" {moveToFirstPage} {lines} from the second page must be moved to the end of the first page.") +
@@ -393,8 +393,8 @@ public class EditTranscriptTextViewModel : CaseScopedDialogViewModel, IEditTrans
 
     private async Task<DialogResult> ShowMoveToSecondPagePrompt(int firstPageExtraLineCount, int moveLineCount)
     {
-        string firstPageExtraLinesQuantity = ((string)"line").ToQuantity(firstPageExtraLineCount);
-        string moveLineCountString = ((string)"line").ToQuantity(moveLineCount);
+        string firstPageExtraLinesQuantity = "line".ToQuantity(firstPageExtraLineCount);
+        string moveLineCountString = "line".ToQuantity(moveLineCount);
         IMessageBoxViewModel dialog = NavigationService.CreateMessageDialog();
         dialog.Message =
             $"The first page of the transcript has {firstPageExtraLineCount} extra {firstPageExtraLinesQuantity}." +
@@ -423,8 +423,8 @@ public class EditTranscriptTextViewModel : CaseScopedDialogViewModel, IEditTrans
 
     private async Task<DialogResult> ShowMoveToNewPagesPrompt(int firstPageExtraLineCount, int movePageCount)
     {
-        string firstPageExtraLinesQuantity = ((string)"line").ToQuantity(firstPageExtraLineCount) ?? "";
-        string movePageCountQuantity = ((string)"page").ToQuantity(movePageCount) ?? "";
+        string firstPageExtraLinesQuantity = "line".ToQuantity(firstPageExtraLineCount) ?? "";
+        string movePageCountQuantity = "page".ToQuantity(movePageCount) ?? "";
         IMessageBoxViewModel dialog = NavigationService.CreateMessageDialog();
         dialog.Message = $"The first page of the transcript has {firstPageExtraLineCount} extra {firstPageExtraLinesQuantity}," +
                          $" which can be used to shift page numbers by inserting {movePageCount} additional {movePageCountQuantity}." +
