@@ -15,8 +15,8 @@ public readonly struct DesignationRecordSet
         Scene = scene;
         Link = link;
         Designation = scene.Attachment as Designation;
-        Segment = Designation?.Parent as DepositionSegment;
-        Deposition = Segment?.Parent as Deposition;
+        Segment = Designation?.Parent;
+        Deposition = Segment?.Parent;
     }
 
     public ISceneRecord? Scene { get; }
