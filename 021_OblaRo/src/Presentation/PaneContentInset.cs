@@ -75,8 +75,7 @@ public static class PaneContentInset
   /// </summary>
   public static float Thickness(ICanvasSettings settings)
   {
-    var thickness = settings.ActivePaneBackgroundStyle is StrokedStyle { Stroke: { Thickness: > 0f } stroke } ? stroke.Thickness : 0f;
-    return thickness;
+    return settings.ActivePaneBackgroundStyle is StrokedStyle { Stroke: { Thickness: > 0f } stroke } ? stroke.Thickness : 0f;
   }
 
   /// <summary>
