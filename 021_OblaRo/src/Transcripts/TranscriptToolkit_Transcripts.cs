@@ -418,7 +418,6 @@ public partial class TranscriptToolkit
             l.SyncInfo              = l.SyncInfo.WithVideoTimeRange(timeRange);
         }
 
-        var retval                  = new PageLineRange(firstLine.Item.PageLine, nextPgLn);
-        return retval;
+        return new PageLineRange(firstLine.Item.PageLine, nextPgLn);
     }
 }
