@@ -966,8 +966,7 @@ public class DesignationsWizardViewModel : CaseScopedDialogViewModel, IDesignati
             var isHighlighter = allLines[i].IsHighlighter;
             if (isHighlighter)
             {
-                var highlighter = allLines[i].Highlighter;
-                return highlighter;
+                return allLines[i].Highlighter;
             }
         }
 
