@@ -758,8 +758,8 @@ public class TranscriptViewerViewModel
                 // Waits one second before asking the media bar to show the scene. The message is
                 // not awaited, and HandleFaulted observes failures.
                 await Task.Delay(1000);
-                ShowInMediaBarMessage msg2 = new(scene);
-                ViewModelContext.AppMessenger.SendAsync(msg2).HandleFaulted();
+                ShowInMediaBarMessage message = new(scene);
+                ViewModelContext.AppMessenger.SendAsync(message).HandleFaulted();
             }
         }
     }
@@ -799,8 +799,8 @@ public class TranscriptViewerViewModel
             if (scene is not null)
             {
                 await Task.Delay(1000);
-                ShowInMediaBarMessage msg2 = new(scene);
-                ViewModelContext.AppMessenger.SendAsync(msg2).HandleFaulted();
+                ShowInMediaBarMessage message = new(scene);
+                ViewModelContext.AppMessenger.SendAsync(message).HandleFaulted();
             }
         }
     }
@@ -843,8 +843,8 @@ public class TranscriptViewerViewModel
             {
                 ViewModelContext.AppMessenger.Notify($"Saved '{scene.GetLabel()}'");
                 await Task.Delay(1000);
-                ShowInMediaBarMessage msg2 = new(scene);
-                ViewModelContext.AppMessenger.SendAsync(msg2).HandleFaulted();
+                ShowInMediaBarMessage message = new(scene);
+                ViewModelContext.AppMessenger.SendAsync(message).HandleFaulted();
             }
 
             return scene;
@@ -994,8 +994,8 @@ public class TranscriptViewerViewModel
         if (scene is not null)
         {
             await Task.Delay(1000);
-            ShowInMediaBarMessage msg2 = new(scene);
-            ViewModelContext.AppMessenger.SendAsync(msg2).HandleFaulted();
+            ShowInMediaBarMessage message = new(scene);
+            ViewModelContext.AppMessenger.SendAsync(message).HandleFaulted();
         }
 
         return script;
@@ -1115,8 +1115,8 @@ public class TranscriptViewerViewModel
             SelectedScene = newScene;
             if (newScene is not null)
             {
-                ShowInMediaBarMessage msg2 = new(newScene);
-                ViewModelContext.AppMessenger.SendAsync(msg2).HandleFaulted();
+                ShowInMediaBarMessage message = new(newScene);
+                ViewModelContext.AppMessenger.SendAsync(message).HandleFaulted();
             }
         }
     }
@@ -1163,8 +1163,8 @@ public class TranscriptViewerViewModel
             SelectedScene = newScene;
             if (newScene is not null)
             {
-                ShowInMediaBarMessage msg2 = new(newScene);
-                ViewModelContext.AppMessenger.SendAsync(msg2).HandleFaulted();
+                ShowInMediaBarMessage message = new(newScene);
+                ViewModelContext.AppMessenger.SendAsync(message).HandleFaulted();
             }
         }
     }
@@ -1207,8 +1207,8 @@ public class TranscriptViewerViewModel
             SelectedScene = newScene;
             if (newScene is not null)
             {
-                ShowInMediaBarMessage msg2 = new(newScene);
-                ViewModelContext.AppMessenger.SendAsync(msg2).HandleFaulted();
+                ShowInMediaBarMessage message = new(newScene);
+                ViewModelContext.AppMessenger.SendAsync(message).HandleFaulted();
             }
         }
     }
