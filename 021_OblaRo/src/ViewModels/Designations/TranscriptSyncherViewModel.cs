@@ -1982,19 +1982,19 @@ public class TranscriptSyncherViewModel
                 .OrderBy(c => c)
                 .ToArray();
 
-            var vm2 = NavigationService.CreateMessageDialog();
+            var dialog = NavigationService.CreateMessageDialog();
 
             var message = "The following media files will be copied into the case folder:"
                 + Str.Nl2 + names.Join(Str.Nl, 5)
                 + Str.Nl2 + "Do you want to continue adding these media files?";
 
-            vm2.Icon = MessageBoxIcon.Information;
-            vm2.ButtonOrder = MessageBoxButtonOrder.RightToLeft;
-            vm2.Configure(message,
+            dialog.Icon = MessageBoxIcon.Information;
+            dialog.ButtonOrder = MessageBoxButtonOrder.RightToLeft;
+            dialog.Configure(message,
                 title: "Add Media", yesCaption: "Continue",
                 noCaption: "Cancel");
 
-            if (await vm2.ShowDialog() != DialogResult.Yes)
+            if (await dialog.ShowDialog() != DialogResult.Yes)
                 return;
         }
 
