@@ -169,13 +169,13 @@ public static class ObjectionReportHelper
                 // Trailing text runs from the line after the last element to the end of the
                 // transcript. Example: 500 lines and a last end at index 450 give 49 lines.
                 var lineIndexStartAfter = transcriptLines.FindLineIndex(designationsEl?.PageLineRange.End) + 1;
-                var i2 = transcriptLines.Count - 1;
-                var count2 = (i2 - lineIndexStartAfter) + 1;
-                if (count2 > 0)
+                var lineIndexEndAfter = transcriptLines.Count - 1;
+                var countAfter = (lineIndexEndAfter - lineIndexStartAfter) + 1;
+                if (countAfter > 0)
                 {
                     var textAfterEl = new ObjectionReportTranscriptText {Column = dc, Deposition = deposition};
                     textAfterEl.Segments = await deposition.GetChildren(repo);
-                    textAfterEl.Lines.AddRange(transcriptLines.Skip(lineIndexStartAfter).Take(count2));
+                    textAfterEl.Lines.AddRange(transcriptLines.Skip(lineIndexStartAfter).Take(countAfter));
                     elements.Add(textAfterEl);
                 }
             }
