@@ -110,11 +110,11 @@ public static class TranscriptTimecodeShift
         for (int i = firstSynced.LineIndex; i <= lastSynced.LineIndex; i++)
         {
             ITranscriptLineViewModel line = lines[i];
-            TimeRange range2 = line.SyncInfo.VideoTimeRange;
+            TimeRange videoRange = line.SyncInfo.VideoTimeRange;
             // The last synced line keeps its end, so only its begin moves and it stretches or
             // shrinks.
-            TimeSpan end = ReferenceEquals(line, lastSynced) ? range2.End : range2.End + offset;
-            line.SyncInfo = line.SyncInfo.WithVideoTimeRange(new TimeRange(range2.Begin + offset, end), null, true);
+            TimeSpan end = ReferenceEquals(line, lastSynced) ? videoRange.End : videoRange.End + offset;
+            line.SyncInfo = line.SyncInfo.WithVideoTimeRange(new TimeRange(videoRange.Begin + offset, end), null, true);
         }
 
         // Walking back stops at another segment. Unsynced lines of the same segment collapse to
