@@ -139,7 +139,7 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
             return;
         }
 
-        CanvasChange? change1 = null;
+        CanvasChange? scriptChange = null;
         var script = await CreateImpeachmentScript(depo, lines, caseContext);
 
         if (script is null)
@@ -157,10 +157,10 @@ public partial class TranscriptToolkit : ContextBase, ITranscriptToolkit
 
         // Playback is paused before the script replaces the shown content.
         await content.Timeline.Pause();
-        change1 = await content.ShowScript(script);
+        scriptChange = await content.ShowScript(script);
 
         var actionName = $"Publish '{depo.Id}' from {lines[0].PageLine}";
-        NavigationService.Presentation.AddUndoAction(change1, new UserAction(actionName));
+        NavigationService.Presentation.AddUndoAction(scriptChange, new UserAction(actionName));
 
         //do we play the script?
         if (OblaRoContext.AppSettings.Designations.BeginPlaybackWhenPresenting)
