@@ -817,11 +817,11 @@ public class EditTranscriptTextViewModel : CaseScopedDialogViewModel, IEditTrans
 
         // Line indices start at indexRange.Begin, so each line keeps its position in the full
         // transcript.
-        var lines2 = designationLinesWithEdits.Select((l, i) =>
+        var lineModels = designationLinesWithEdits.Select((l, i) =>
                 TranscriptToolkit.CreateLineModel(l.Clone(true), Deposition, indexRange.Begin + i))
             .ToReadOnly();
-        lines2[0].ForcePageNumber = true;
-        Transcript.SetLines(lines2);
+        lineModels[0].ForcePageNumber = true;
+        Transcript.SetLines(lineModels);
         CheckShiftability();
         // Set after the lines are shown; OnYesResult compares against these unedited lines.
         OriginalLines = designationLines;
