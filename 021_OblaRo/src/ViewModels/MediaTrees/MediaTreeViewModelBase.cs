@@ -105,7 +105,7 @@ public abstract class MediaTreeViewModelBase<TRootData> : TreeViewModelBase<ITre
          return;
       }
 
-      ITreeRecordViewModel? targetNode1 = null;
+      ITreeRecordViewModel? foundNode = null;
       var triesLeft = 10;
       // The pre-decrement gives 9 tries, not 10. With the 250 ms delay that is about 2.25 seconds
       // of polling at most.
@@ -113,23 +113,23 @@ public abstract class MediaTreeViewModelBase<TRootData> : TreeViewModelBase<ITre
       {
          await Task.Delay(250);
          // A node matches if its record, or the record's attachment, is equivalent to the target.
-         targetNode1 = TreeRoot.FindDescendants<ITreeRecordViewModel>(n => (n.Item?.IsEquivalent(record) ?? false) || (n.Item is { } item && Record.GetAttachmentOrSelf(item, false).IsEquivalent(record))).FirstOrDefault();
+         foundNode = TreeRoot.FindDescendants<ITreeRecordViewModel>(n => (n.Item?.IsEquivalent(record) ?? false) || (n.Item is { } item && Record.GetAttachmentOrSelf(item, false).IsEquivalent(record))).FirstOrDefault();
          
          // Check that the children of the found node contain the record, so that a deleted record is not selected.
-         if (targetNode1?.Item is IParentRecord v && record is IChildRecord c && v.IsEquivalent(c.Parent) && !v.Children.Contains(c))
+         if (foundNode?.Item is IParentRecord v && record is IChildRecord c && v.IsEquivalent(c.Parent) && !v.Children.Contains(c))
             continue;
          
          // A match only ends the loop once it sits among the expanded descendants of the root. If
          // the tries run out, the last node found is still selected below.
-         var isInTree = TreeRoot.Children.ExpandedDescendants.Contains(targetNode1);
-         if (targetNode1 is not null && isInTree)
+         var isInTree = TreeRoot.Children.ExpandedDescendants.Contains(foundNode);
+         if (foundNode is not null && isInTree)
             break;
       }
 
-      if (targetNode1 is not null)
+      if (foundNode is not null)
       {
-         TreeItems.SetItemSelection(targetNode1.Item.AsReadOnlyArrayOfWhereNotNull());
-         targetNode1.BringIntoView(bringToTop);
+         TreeItems.SetItemSelection(foundNode.Item.AsReadOnlyArrayOfWhereNotNull());
+         foundNode.BringIntoView(bringToTop);
       }
    }
    
