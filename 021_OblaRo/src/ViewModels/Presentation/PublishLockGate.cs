@@ -106,11 +106,11 @@ public sealed class PublishLockGate : IPublishLockGate
 
         using (var repo = await caseContext.Repository.OpenRead())
         {
-            foreach (var media2 in toPublish)
+            foreach (var record in toPublish)
             {
                 // For a scene inside a script, every scene from this one to the end of the script
                 // is checked too, since publishing a scene leads on to the scenes after it.
-                if (media2 is ISceneRecord scene && scene.Parent is { } script)
+                if (record is ISceneRecord scene && scene.Parent is { } script)
                 {
                     await script.LoadChildren(repo);
                     var allScenes = script.Children.ToReadOnly<ISceneRecord>();
@@ -148,7 +148,7 @@ public sealed class PublishLockGate : IPublishLockGate
 
                 // The published record itself is checked even when it is a scene already covered
                 // by the loop above; the dedupe below removes the repeat.
-                var admMedia = media2.FindAdmittable();
+                var admMedia = record.FindAdmittable();
                 if (admMedia is not null)
                 {
                     admittables.Add(admMedia);
