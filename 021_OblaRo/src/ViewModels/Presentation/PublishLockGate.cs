@@ -120,15 +120,15 @@ public sealed class PublishLockGate : IPublishLockGate
                     Guard.IsBetween(0, allScenes.Count - 1, sceneIndex, nameof(sceneIndex));
                     allScenes = allScenes.Skip(sceneIndex).ToReadOnly();
 
-                    foreach (var script2Scene in allScenes)
+                    foreach (var scriptScene in allScenes)
                     {
-                        IAdmittableRecord? adm = script2Scene.FindAdmittable();
+                        IAdmittableRecord? adm = scriptScene.FindAdmittable();
                         if (adm is not null)
                         {
                             admittables.Add(adm);
                         }
 
-                        IMediaRecord? attach = script2Scene.Attachment;
+                        IMediaRecord? attach = scriptScene.Attachment;
                         // Only a designation that reports children is loaded, so the links it
                         // leads to are checked along with the scene.
                         if (attach is Designation designation && designation.HasChildren)
