@@ -157,8 +157,8 @@ public class DesignationsWizardViewModel : CaseScopedDialogViewModel, IDesignati
         RequestLines();
 
         DesignationTreeBuild tree;
-        using (var repo1 = await CaseContext.Repository.OpenRead())
-            tree = await TreeModel.CreateTreeItemsWithSources(Lines.ReadOnly, repo1);
+        using (var repo = await CaseContext.Repository.OpenRead())
+            tree = await TreeModel.CreateTreeItemsWithSources(Lines.ReadOnly, repo);
 
         if (!await ConfirmAllLinesPlaced(tree, "Designations were not merged"))
             return;
@@ -184,10 +184,10 @@ public class DesignationsWizardViewModel : CaseScopedDialogViewModel, IDesignati
             return;
 
         List<IDesignationsWizardLineViewModel> lines = [];
-        using (var repo2 = await CaseContext.Repository.OpenRead())
+        using (var repo = await CaseContext.Repository.OpenRead())
         {
             foreach (var script in scripts)
-                lines.AddRange(await CreateLines(script, repo2));
+                lines.AddRange(await CreateLines(script, repo));
         }
 
 
@@ -657,11 +657,11 @@ public class DesignationsWizardViewModel : CaseScopedDialogViewModel, IDesignati
         SuppressInstructions = true;
         PerformanceTimer.StartNew();
         // Designations are loaded before the clone so their children are available to copy below.
-        using (var repo1 = await CaseContext.Repository.OpenRead())
+        using (var repo = await CaseContext.Repository.OpenRead())
         {
-            var child = await script.GetChildren(repo1);
+            var child = await script.GetChildren(repo);
             var childDesignations = child.Select(s => s.Attachment as Designation).WhereNotNull().ToReadOnly();
-            await repo1.LoadChildren(childDesignations);
+            await repo.LoadChildren(childDesignations);
         }
  
         var availableId = await TranscriptToolkit.GetAvailableDesignationScriptId(script.Id, true);
