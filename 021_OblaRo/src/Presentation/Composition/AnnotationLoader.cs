@@ -1032,7 +1032,7 @@ public class AnnotationLoader(IAudiovisualProbe? probe = null)
                 ReferenceId = dto.Id,
                 Style = source.Style is { } sourceStyle ? CreateStyle(sourceStyle, dto) : Style.Empty,
                 Geometry = new Geometry.Content(),
-                ClippingMask = source.Shape is { } shape2 ? CreateGeometry(shape2, dto) : Geometry.Empty.Instance,
+                ClippingMask = source.Shape is { } sourceShape ? CreateGeometry(sourceShape, dto) : Geometry.Empty.Instance,
                 Layout = source.Layout is { } sourceLayout
                     ? CreateLayout(sourceLayout, annotationFigure.Id)
                     : Layout.Inherited.Instance,
@@ -1068,7 +1068,7 @@ public class AnnotationLoader(IAudiovisualProbe? probe = null)
             {
                 ReferenceId = dto.Id,
                 Style = connector.Style is { } connectorStyle ? CreateStyle(connectorStyle, dto) : Style.Empty,
-                Geometry = connector.Shape is { } shape2 ? CreateGeometry(shape2, dto) : Geometry.Empty.Instance,
+                Geometry = connector.Shape is { } connectorShape ? CreateGeometry(connectorShape, dto) : Geometry.Empty.Instance,
                 Layout = connector.Layout is { } connectorLayout
                     ? CreateLayout(connectorLayout)
                     : Layout.Inherited.Instance,
