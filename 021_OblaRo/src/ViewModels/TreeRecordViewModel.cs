@@ -1191,13 +1191,13 @@ namespace OblaRo.ViewModels
 						childSceneRecord.SourceId = attachmentRecord.DatabaseId.ToString();
 						childSceneRecord.SourceType = attachmentRecord.MediaType;
 					}
-					if (childEntity is Link childLinkRecord && childLinkRecord.Attachment is { } attachmentRecord2)
+					if (childEntity is Link childLinkRecord && childLinkRecord.Attachment is { } linkAttachment)
 					{
-						childLinkRecord.SourceId = attachmentRecord2.DatabaseId.ToString();
-						childLinkRecord.SourceType = attachmentRecord2.MediaType;
+						childLinkRecord.SourceId = linkAttachment.DatabaseId.ToString();
+						childLinkRecord.SourceType = linkAttachment.MediaType;
 					}
-					if (childEntity is Notebook childNotebookRecord && childNotebookRecord.Attachment is { } attachmentRecord3)
-						childNotebookRecord.Name = attachmentRecord3.DatabaseId.ToString();
+					if (childEntity is Notebook childNotebookRecord && childNotebookRecord.Attachment is { } notebookAttachment)
+						childNotebookRecord.Name = notebookAttachment.DatabaseId.ToString();
 				}
 				using (TimedLocker.Lock(target.Children.SyncRoot))
 				{
