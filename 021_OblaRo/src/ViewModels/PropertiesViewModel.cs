@@ -400,8 +400,8 @@ namespace OblaRo.ViewModels
             var values = new List<PropertyValue>();
             values.Add(new PropertyValue("Database ID", record.PrimaryKey));
 
-            if (record is IMediaRecord mediaRecord2)
-                values.Add(new PropertyValue("Case ID", mediaRecord2.DatabaseId.ToString()));
+            if (record is IMediaRecord mediaRecord)
+                values.Add(new PropertyValue("Case ID", mediaRecord.DatabaseId.ToString()));
             if (record is Notebook notebook)
             {
                 values.Add(new PropertyValue("Parent ID", notebook.ParentId));
