@@ -130,7 +130,7 @@ public static class LiveTransitions
       return None(incoming.WithoutOutgoingLayers());
     }
 
-    var outgoing1 = new List<OutgoingContent>
+    var outgoingLayers = new List<OutgoingContent>
     {
       new OutgoingContent(isPane.Id, wasPane.Children, null)
     };
@@ -154,11 +154,11 @@ public static class LiveTransitions
         .ToImmutableArray();
       if (!outgoingMarkup.IsEmpty)
       {
-        outgoing1.Add(new OutgoingContent(isMarkup.Id, outgoingMarkup, null));
+        outgoingLayers.Add(new OutgoingContent(isMarkup.Id, outgoingMarkup, null));
       }
     }
 
-    return WithLayers(incoming, outgoing1, decision.Duration);
+    return WithLayers(incoming, outgoingLayers, decision.Duration);
   }
 
   /// <summary>
