@@ -223,13 +223,13 @@ public static class TranscriptLineExtensions
 	{
 		// Ranges of at most four lines (an index difference of 3) are scanned linearly; larger
 		// ones are halved around the pivot.
-		const int b = 3;
+		const int lineBinarySearchIndexThreshhold = 3;
 
 		var count = endIndex - beginIndex;
 		if ( count < 0 )
 			return -1;
 
-		if ( count <= b )
+		if ( count <= lineBinarySearchIndexThreshhold )
 		{
 			for ( var i = beginIndex; i <= endIndex; i++ )
 			{
@@ -286,13 +286,13 @@ public static class TranscriptLineExtensions
 	/// <param name="endIndex">The last line index, inclusive.</param>
 	public static int FindLineIndex( this IReadOnlyList<ITranscriptLineViewModel> lines, PageLine pageLine, int beginIndex, int endIndex )
 	{
-		const int b = 3;
+		const int lineBinarySearchIndexThreshhold = 3;
 
 		var count = endIndex - beginIndex;
 		if ( count < 0 )
 			return -1;
 
-		if ( count <= b )
+		if ( count <= lineBinarySearchIndexThreshhold )
 		{
 			for ( var i = beginIndex; i <= endIndex; i++ )
 			{
@@ -443,13 +443,13 @@ public static class TranscriptLineExtensions
 	/// <param name="endIndex">The last line index, inclusive.</param>
 	public static int FindLineIndex( this IReadOnlyList<TranscriptLine> lines, PageLine pageLine, int beginIndex, int endIndex )
 	{
-		const int b = 3;
+		const int lineBinarySearchIndexThreshhold = 3;
 
 		var count = endIndex - beginIndex;
 		if ( count < 0 )
 			return -1;
 
-		if ( count <= b )
+		if ( count <= lineBinarySearchIndexThreshhold )
 		{
 			for ( var i = beginIndex; i <= endIndex; i++ )
 			{
