@@ -163,35 +163,35 @@ public abstract class CanvasSettingsBase<T> : SettingsBase<T>, ICanvasSettings, 
 
 	public override void SetDefaults()
 	{
-		SplitScreenGap = 5;
-		ScrollingPageGap = 3;
+		SplitScreenGap = Constants.PresentationSplitScreenGapDefault;
+		ScrollingPageGap = Constants.PresentationScrollingPageGapDefault;
 		NudgeDegrees = 0.25f;
 		Aspect = Constants.CanvasAspectDefault;
 		MediaPrefetchDelay = Constants.MediaPrefetchDelayDefault;
 		MediaPrefetchCacheCount = 5;
 		MediaTimeout = TimeSpan.FromSeconds(60d);
-		RenderQuality = 1.0f;
+		RenderQuality = Constants.PresentationRenderQualityDefault;
 		// Media and canvas height start from the same constant.
 		MediaHeight = kDefaultMediaHeight;
-		MediaMaxPixelCount = 12000000;
+		MediaMaxPixelCount = Constants.MediaMaxPixelCountDefault;
 		CanvasHeight = kDefaultMediaHeight;
-		HitTolerance = 4f;
-		MinVerticalResolution = 360;
-		MaxVerticalResolution = 1440;
+		HitTolerance = Constants.HitToleranceDefault;
+		MinVerticalResolution = Constants.CanvasMinVerticalResolutionDefault;
+		MaxVerticalResolution = Constants.CanvasMaxVerticalResolutionDefault;
 		ResolutionChangeThreshold = Constants.ResolutionChangeThresholdDefault;
-		RoundedShapeSegments = 64;
+		RoundedShapeSegments = Constants.RoundedShapeSegmentsDefault;
 		MinZoomSize = new Size(20);
-		UndoLimit = 100;
+		UndoLimit = Constants.UndoLimitDefault;
 		UseDoubleClickToEraseAnnotations = true;
 		IsToolRequiredToDoubleClickToErase = false;
-		VertexEditingThreshold = 25;
+		VertexEditingThreshold = Constants.VertexEditingThresholdDefault;
 		IsPerDisplayDpiScalingEnabled = true;
-		VertexEditingThreshold = 25;
+		VertexEditingThreshold = Constants.VertexEditingThresholdDefault;
 		UseDoubleClickToEraseAnnotations = false;
 		IsToolRequiredToDoubleClickToErase = false;
 		IsPaneContentLockedOnSave = false;
 		IsHotkeyRequiredForScrolling = true;
-		FramesPerSecond = 60;
+		FramesPerSecond = Constants.FramesPerSecondDefault;
 
 
 		UseSceneTransitions = true;
