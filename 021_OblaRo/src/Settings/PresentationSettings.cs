@@ -156,11 +156,11 @@ public sealed override void SetDefaults()
     AutoAddPresentedMediaToTargetNotebook = false;
     // Set to an empty list rather than null, so readers can enumerate it without a check.
     RecentDisplays = ReadOnlyArray<PresentationDisplayInfo>.Empty;
-    DisplayMatchThreshold = 0.9f;
+    DisplayMatchThreshold = Constants.DisplayMatchThresholdDefault;
     ReduceBackgroundIndicatorIntensity = false;
-    UndoLimit = 100;
+    UndoLimit = Constants.UndoLimitDefault;
     ConfirmWhenClosingPresentation = false;
-    VertexEditingThreshold = 25;
+    VertexEditingThreshold = Constants.VertexEditingThresholdDefault;
     UseDoubleClickToEraseAnnotations = true;
     IsToolRequiredToDoubleClickToErase = false;
     IsPaneContentLockedOnSave = true;
@@ -171,7 +171,7 @@ public sealed override void SetDefaults()
     PresentationBorderStyle.Stroke = new Stroke
                                        {
                                        Brush = new SolidColorBrush(Constants.PresentationBorderColorDefault),
-                                       Thickness = 2.0f,
+                                       Thickness = Constants.PresentationBorderThicknessDefault,
                                        JointStyle = StrokeJointStyle.Angled
                                        };
     TranscriptTextSettings.IncludePageLines = true;
