@@ -423,17 +423,17 @@ namespace OblaRo.ViewModels.Preferences
         {
             // Fixed values, not read from GetDefaults; the same holds for the other single-value
             // reset handlers.
-            SplitScreenGap = 5f;
+            SplitScreenGap = Constants.PresentationSplitScreenGapDefault;
         }
 
         public void HandleScrollingPageGapDefaultClick()
         {
-            ScrollingPageGap = 3f;
+            ScrollingPageGap = Constants.PresentationScrollingPageGapDefault;
         }
 
         public void HandlePresentationUndoHistoryDefaultClick()
         {
-            PresentationUndoHistory = 100;
+            PresentationUndoHistory = Constants.UndoLimitDefault;
         }
 
         /// <summary>
@@ -1366,18 +1366,18 @@ namespace OblaRo.ViewModels.Preferences
             set => Notifier.SetProperty(ref _showErrors, value);
         }
 
-        public void HandleRenderQualityDefaultClick() => RenderQuality = 1f;
+        public void HandleRenderQualityDefaultClick() => RenderQuality = Constants.PresentationRenderQualityDefault;
 
         public void HandlePresentationMaxVerticalResolutionDefaultClick()
-            => PresentationMaxVerticalResolution = 1440;
+            => PresentationMaxVerticalResolution = Constants.CanvasMaxVerticalResolutionDefault;
 
         public void HandleCaptureVerticalResolutionDefaultClick()
             => CaptureVerticalResolution = 1080;
 
         public void HandleMediaMaxPixelCountDefaultClick()
-            => MediaMaxPixelCount = 12_000_000;
+            => MediaMaxPixelCount = Constants.MediaMaxPixelCountDefault;
 
         public void HandleFramesPerSecondDefaultClick()
-            => FramesPerSecond = 60f;
+            => FramesPerSecond = Constants.FramesPerSecondDefault;
     }
 }
