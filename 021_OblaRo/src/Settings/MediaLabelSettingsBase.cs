@@ -54,7 +54,7 @@ namespace OblaRo.Settings
 			L3LabelFields = MediaLabelField.Barcode | MediaLabelField.Name;
 			L4LabelFields = MediaLabelField.Barcode | MediaLabelField.Name;
 			// 700 is bold on the usual 100–900 weight scale.
-			PageLineFontWeight = 700;
+			PageLineFontWeight = Constants.FontWeightBold;
 		}
 
 		public override void CopyTo(TSelf destination, bool deepCopy = false)
