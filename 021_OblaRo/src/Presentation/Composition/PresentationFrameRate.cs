@@ -11,8 +11,8 @@ public static class PresentationFrameRate
     /// </summary>
     public static float Resolve(float framesPerSecond) =>
         float.IsFinite(framesPerSecond) && framesPerSecond > 0f
-            ? Math.Clamp(framesPerSecond, 1f, 240f)
-            : 60f;
+            ? Math.Clamp(framesPerSecond, Constants.FramesPerSecondMinimum, Constants.FramesPerSecondMaximum)
+            : Constants.FramesPerSecondDefault;
 
     public static void Apply(float framesPerSecond, IRenderLoopHost viewerHost, IRenderLoopHost presentationHost)
     {
