@@ -1155,7 +1155,7 @@ namespace OblaRo.ViewModels.Preferences
         {
             get => _framesPerSecond;
             // Bounded to 1 through 240; zero is excluded.
-            set => Notifier.SetProperty(ref _framesPerSecond, value.Constrain(1f, 240f));
+            set => Notifier.SetProperty(ref _framesPerSecond, value.Constrain(Constants.FramesPerSecondMinimum, Constants.FramesPerSecondMaximum));
         }
 
         /// <summary>
