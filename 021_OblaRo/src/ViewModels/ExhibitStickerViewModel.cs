@@ -1276,8 +1276,7 @@ public class ExhibitStickerViewModel :
 			// An X and Y of -1 mark the position as unset (see HasValidPosition). Only the size is
 			// applied, and each sticker is placed from its own settings the next time its page is
 			// shown.
-			var siz = new Extent(-1, -1, pdfPageStickerSize.Width, pdfPageStickerSize.Height);
-			SetStickerBounds(p.Sticker, siz);
+			SetStickerBounds(p.Sticker, new Extent(-1, -1, pdfPageStickerSize.Width, pdfPageStickerSize.Height));
 		}
 
 		RefreshPreview().HandleFaulted();
