@@ -810,7 +810,7 @@ public abstract class TreeItemViewModel<TSelf, TItem> : ItemViewModelBase<TItem>
     /// <summary>
     /// A node without a parent is level -1, its children are 0, and grandchildren are 1.
     /// </summary>
-    public virtual int Level => (((TSelf)Parent)?.Level ?? -2) + 1;
+    public virtual int Level => (Parent?.Level ?? -2) + 1;
 
     public bool IsReadOnly { get => _isReadOnly; protected set => Notifier.SetProperty(ref _isReadOnly, value); }
 
