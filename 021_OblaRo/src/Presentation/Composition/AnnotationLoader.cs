@@ -1162,9 +1162,7 @@ public class AnnotationLoader(IAudiovisualProbe? probe = null)
             ? OblaRo.Graphics.StrokeJointStyle.Angled
             : OblaRo.Graphics.StrokeJointStyle.Rounded;
 
-        var stroke = new OblaRo.Graphics.Stroke(brush, thickness, jointStyle);
-
-        return stroke;
+        return new OblaRo.Graphics.Stroke(brush, thickness, jointStyle);
     }
 
     private Geometry CreateGeometry(
