@@ -264,7 +264,7 @@ public partial class TranscriptToolkit
         var lastPgLn    = lines?.Select(l => l.PageLine).DefaultIfEmpty(PageLine.MinValue).Max() ?? PageLine.MinValue;
         var lineDtos    = lines?.Select(l => new TranscriptLineDto(l)).ToArray();
 
-        var retval      = new DepositionSegmentDto()
+        return new DepositionSegmentDto()
         {
             Id              = 1,
             Filename        = Constants.FilenameNoSync,
@@ -276,8 +276,6 @@ public partial class TranscriptToolkit
 
             TranscriptLines = lineDtos,
         };
-
-        return retval;
     }
 
     bool ITranscriptToolkit.TryLoadTranscriptDto(Deposition depo, out TranscriptDto? dto, bool doNotCopyToRecords)
@@ -360,7 +358,7 @@ public partial class TranscriptToolkit
     public Task ClearTimecode(IReadOnlyList<ITranscriptLineViewModel> lines)
     {
         // Clear all synced lines to unsynced on the UI thread
-        var retval              = OblaRoContext.MainThreadDispatcher.InvokeAsync(() =>
+        return OblaRoContext.MainThreadDispatcher.InvokeAsync(() =>
         {
             foreach (var line in lines)
             {
@@ -369,8 +367,6 @@ public partial class TranscriptToolkit
                 line.SyncInfo   = TranscriptLineSyncInfo.Unsynced(videoRange, line.SyncInfo.SegmentBarcodeId, true);
             }
         });
-    
-        return retval;
     }
 
     public async Task SetTimecode(TimeSpan syncBegin, ITranscriptLineViewModel line, ITranscriptSegmentViewModel segment, IReadOnlyList<ITranscriptLineViewModel> allLines, IReadOnlyList<ITranscriptSegmentViewModel> allSegments)
