@@ -616,7 +616,7 @@ public static class PresentationExtensions
     }
     #endregion
 
-    #region Graphicss
+    #region Graphics
 
     /// <summary>
     /// Gets a value indicating whether the drawing has an assigned <see cref="PatternBrush" />.
