@@ -83,10 +83,10 @@ public class PathComparer : IPathComparer, IEqualityComparer<string>
 
 		// These hold file names, not extensions. Paths with different final names return false
 		// before any file is opened.
-		string ext1 = Path.GetFileName(path1);
-		string ext2 = Path.GetFileName(path2);
+		string fileName1 = Path.GetFileName(path1);
+		string fileName2 = Path.GetFileName(path2);
 
-		if (!string.Equals(ext1, ext2, StringComparison.OrdinalIgnoreCase))
+		if (!string.Equals(fileName1, fileName2, StringComparison.OrdinalIgnoreCase))
 			return false;
 
 		path1 = OblaRoContext.FileManager.PreparePath(path1);
