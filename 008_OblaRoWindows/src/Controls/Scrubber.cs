@@ -350,7 +350,7 @@ protected override void OnRender(DrawingContext drawingContext) {
             if (ms >= view.Begin.TotalMilliseconds && ms <= view.End.TotalMilliseconds) {
                 // duration is in seconds while ms is in milliseconds, hence the extra division by
                 // 1000.
-                Double tickX = (((Double)ms - view.Begin.TotalMilliseconds) / duration / 1000) * actual_width;
+                Double tickX = ((ms - view.Begin.TotalMilliseconds) / duration / 1000) * actual_width;
                 Point start = new Point(tickX, 0);
                 Point end2 = new Point(tickX, actual_height);
                 context.DrawLine(tickLinePen, start, end2);
