@@ -44,7 +44,7 @@ public class ShellFolder : DisposableObject
 			IShellFolder? shellFolder = null;
 			var result = Shell32.SHGetDesktopFolder(out shellFolder);
 
-			if (result != (int)0)
+			if (result != 0)
 				Marshal.ThrowExceptionForHR(result);
 
 			return shellFolder!;
@@ -68,7 +68,7 @@ public class ShellFolder : DisposableObject
 		this.ParentShell = parentItem.IsRoot ? new ShellFolder() : new ShellFolder(parentItem);
 		var result2 = this.ParentShell.Shell.BindToObject(childIdl, IntPtr.Zero, IID_IShellFolder, out var unk);
 		
-		if (result2 != (int)0)
+		if (result2 != 0)
 			Marshal.ThrowExceptionForHR(result2);
 
 		return (IShellFolder)unk!;

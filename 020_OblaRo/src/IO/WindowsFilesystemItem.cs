@@ -48,7 +48,7 @@ public class WindowsFilesystemItem : FilesystemItem<WindowsFilesystemItem>, IWpf
 		// The parsed absolute ID list becomes IdList and is owned by this item.
 		var result = Shell32.SHParseDisplayName(path, 0, ref childIdList, 0, out _);
 
-		if (result != (int)0)
+		if (result != 0)
 			Marshal.ThrowExceptionForHR(result);
 
 		this.IsRoot = false;
@@ -191,7 +191,7 @@ public class WindowsFilesystemItem : FilesystemItem<WindowsFilesystemItem>, IWpf
 		{
 			var result = shellFolder.Api.EnumObjects(IntPtr.Zero, flags, out var enumIdList);
 
-			if (result != (int)0)
+			if (result != 0)
 				Marshal.ThrowExceptionForHR(result);
 
 			if (enumIdList == null)
@@ -412,7 +412,7 @@ public class WindowsFilesystemItem : FilesystemItem<WindowsFilesystemItem>, IWpf
 
 		// The string from SHGetNameFromIDList is allocated with CoTaskMem and must be freed after
 		// copying.
-		if (Shell32.SHGetNameFromIDList(pIdl, sigdn, out var foldergetname) == (int)0 && foldergetname != IntPtr.Zero) // HRESULT.S_OK
+		if (Shell32.SHGetNameFromIDList(pIdl, sigdn, out var foldergetname) == 0 && foldergetname != IntPtr.Zero) // HRESULT.S_OK
 		{
 			try
 			{
@@ -481,7 +481,7 @@ public class WindowsFilesystemItem : FilesystemItem<WindowsFilesystemItem>, IWpf
 		var absolutePIdl = IntPtr.Zero;
 		var result = Shell32.SHGetSpecialFolderLocation(IntPtr.Zero, CSIDL.DESKTOP, ref absolutePIdl);
 
-		if (result != (int)0)
+		if (result != 0)
 			Marshal.ThrowExceptionForHR(result);
 
 		return new WindowsFilesystemItem(absolutePIdl, fileManager, null, true);
