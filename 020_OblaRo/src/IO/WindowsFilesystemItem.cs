@@ -412,15 +412,15 @@ public class WindowsFilesystemItem : FilesystemItem<WindowsFilesystemItem>, IWpf
 
 		// The string from SHGetNameFromIDList is allocated with CoTaskMem and must be freed after
 		// copying.
-		if (Shell32.SHGetNameFromIDList(pIdl, sigdn, out var foldergetname) == 0 && foldergetname != IntPtr.Zero) // HRESULT.S_OK
+		if (Shell32.SHGetNameFromIDList(pIdl, sigdn, out var pszName) == 0 && pszName != IntPtr.Zero) // HRESULT.S_OK
 		{
 			try
 			{
-				return Marshal.PtrToStringUni(foldergetname) ?? string.Empty;
+				return Marshal.PtrToStringUni(pszName) ?? string.Empty;
 			}
 			finally
 			{
-				Marshal.FreeCoTaskMem(foldergetname);
+				Marshal.FreeCoTaskMem(pszName);
 			}
 		}
 		else
