@@ -132,9 +132,9 @@ public partial class TranscriptSyncherView : TranscriptSyncherViewBase {
         }
 
         // Enter picks the first listed deposition, then closes the drop-down menu.
-        var deportion = ViewModel?.Depositions?.FirstOrDefault();
-        if (deportion != null) {
-            deportion.IsSelected = true;
+        var deposition = ViewModel?.Depositions?.FirstOrDefault();
+        if (deposition != null) {
+            deposition.IsSelected = true;
         }
 
         var parent = (sender as DependencyObject)?.FindVisualAncestor<ContextMenu>();
