@@ -12,18 +12,18 @@ namespace OblaRo.Windows.Controls
 			// Subscribed only while open and removed on close, so the target does not keep calling
 			// into a closed popup.
 			if (PlacementTarget != null)
-				PlacementTarget.QueryCursor += friend_QueryCursor;
+				PlacementTarget.QueryCursor += PlacementTarget_QueryCursor;
 			base.OnOpened(e);
 		}
 
 		protected override void OnClosed(EventArgs e)
 		{
 			if (PlacementTarget != null)
-				PlacementTarget.QueryCursor -= friend_QueryCursor;
+				PlacementTarget.QueryCursor -= PlacementTarget_QueryCursor;
 			base.OnClosed(e);
 		}
 
-		private void friend_QueryCursor(object sender, QueryCursorEventArgs e)
+		private void PlacementTarget_QueryCursor(object sender, QueryCursorEventArgs e)
 		{
 			// The two opposite steps make the popup recompute its placement while leaving the
 			// offset about where it was.
