@@ -564,9 +564,9 @@ public class WindowsPrintService : ServiceBase, IWpfPrintService
 
 				status.ThrowIfCancellationRequested();
 
-				var page2 = new DrawingVisual();
-				await DrawPage( page, pageModel, page2, dpiScale, status.ToRange( progressEach ) );
-				collator.Write( page2 );
+				var visual = new DrawingVisual();
+				await DrawPage( page, pageModel, visual, dpiScale, status.ToRange( progressEach ) );
+				collator.Write( visual );
 
 				pageNumber++;
 				// A forced collection runs every tenth page to limit memory from large page visuals.
