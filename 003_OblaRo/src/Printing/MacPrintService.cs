@@ -313,8 +313,8 @@ public class MacPrintService : ServiceBase, IWpfPrintService
         if (drawing != null)
         {
             Guard.IsNotNull(drawing);
-            var imagineSource = drawing.ImageSource;
-            var imageSize = new Size((float)imagineSource.Width, (float)imagineSource.Height);
+            var imageSource = drawing.ImageSource;
+            var imageSize = new Size((float)imageSource.Width, (float)imageSource.Height);
             Transform rotation = Transform.Identity;
 
             // Autorotation
