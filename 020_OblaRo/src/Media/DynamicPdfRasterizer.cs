@@ -12,9 +12,9 @@ namespace OblaRo.Media;
 /// when that call ends.
 /// </summary>
 [ServiceRegistration(CreationPolicy.Singleton, [typeof(IPdfRasterizer), typeof(IDynamicPdfRasterizer)])]
-public class DynamicPdfRasterizer(IImageRasterizer iamgeRasterizer) : IDynamicPdfRasterizer
+public class DynamicPdfRasterizer(IImageRasterizer imageRasterizer) : IDynamicPdfRasterizer
 {
-    private IImageRasterizer _imageRasterizer = iamgeRasterizer;
+    private IImageRasterizer _imageRasterizer = imageRasterizer;
 
     /// <inheritdoc />
     public IPdfRasterizerSession BeginSession(string pdfPath)
