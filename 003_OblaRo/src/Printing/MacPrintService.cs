@@ -359,9 +359,9 @@ public class MacPrintService : ServiceBase, IWpfPrintService
             // transform to fit into remaining image space
             if (innerBounds.Aspect.Ratio < imageSize.Aspect.Ratio)
             {
-                var width = innerBounds.Width / imageSize.Aspect.Ratio;
-                var offset = (innerBounds.Height - width) / 2;
-                innerBounds = new Extent(innerBounds.X, innerBounds.Y + offset, innerBounds.Width, width);
+                var height = innerBounds.Width / imageSize.Aspect.Ratio;
+                var offset = (innerBounds.Height - height) / 2;
+                innerBounds = new Extent(innerBounds.X, innerBounds.Y + offset, innerBounds.Width, height);
             }
             else
             {
