@@ -473,8 +473,8 @@ namespace OblaRo.Controls.Drawing
                     target.AddDirtyRect(new Int32Rect(
                         extent.Left.ToInt32(),
                         extent.Top.ToInt32(),
-                        (int)extent.Width.ToInt32(),
-                        (int)extent.Height.ToInt32()));
+                        extent.Width.ToInt32(),
+                        extent.Height.ToInt32()));
                 }
                 finally
                 {
@@ -563,8 +563,8 @@ namespace OblaRo.Controls.Drawing
                     target.AddDirtyRect(new Int32Rect(
                         extent.Left.ToInt32(),
                         extent.Top.ToInt32(),
-                        (int)extent.Width.ToInt32(),
-                        (int)extent.Height.ToInt32()));
+                        extent.Width.ToInt32(),
+                        extent.Height.ToInt32()));
                 }
                 finally
                 {
