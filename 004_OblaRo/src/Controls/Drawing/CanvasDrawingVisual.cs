@@ -342,7 +342,7 @@ namespace OblaRo.Controls.Drawing
 
             var gd = drawing as GeometryDrawing;
             var drawingGeometry = gd?.Geometry;
-            var shapeMask = (Item as CanvasDrawing)?.Mask;
+            var shapeMask = Item?.Mask;
 
             if (shapeMask is { })
                 clip = MediaProvider.GetPlatformShape(shapeMask, Item, CanvasContext);
