@@ -167,7 +167,7 @@ public class MediaTreeInlinesConverter : Freezable, IValueConverter
             {
                 // The page-line form needs the designation to sit under a DepositionSegment with a
                 // parent. Otherwise the generic label is used.
-                var deposition = (clip.Parent as DepositionSegment)?.Parent;
+                var deposition = clip.Parent?.Parent;
 
                 if (deposition != null)
                 {
