@@ -103,31 +103,31 @@ internal static class MachHost
         /// property.
         /// </summary>
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private readonly uint oh;
+        private readonly uint _freeCount;
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private readonly uint oi;
+        private readonly uint _activeCount;
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private readonly uint oj;
+        private readonly uint _inactiveCount;
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private readonly uint ok;
+        private readonly uint _wireCount;
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private readonly uint ol;
+        private readonly uint _purgeableCount;
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private readonly uint om;
+        private readonly uint _speculativeCount;
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private readonly uint oo;
+        private readonly uint _compressorPageCount;
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private readonly uint op;
+        private readonly uint _externalPageCount;
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private readonly uint oq;
+        private readonly uint _internalPageCount;
 
         public VmStatistics(
             uint FreeCount,
@@ -140,26 +140,26 @@ internal static class MachHost
             uint ExternalPageCount,
             uint InternalPageCount)
         {
-            this.oh = FreeCount;
-            this.oi = ActiveCount;
-            this.oj = InactiveCount;
-            this.ok = WireCount;
-            this.ol = PurgeableCount;
-            this.om = SpeculativeCount;
-            this.oo = CompressorPageCount;
-            this.op = ExternalPageCount;
-            this.oq = InternalPageCount;
+            this._freeCount = FreeCount;
+            this._activeCount = ActiveCount;
+            this._inactiveCount = InactiveCount;
+            this._wireCount = WireCount;
+            this._purgeableCount = PurgeableCount;
+            this._speculativeCount = SpeculativeCount;
+            this._compressorPageCount = CompressorPageCount;
+            this._externalPageCount = ExternalPageCount;
+            this._internalPageCount = InternalPageCount;
         }
 
-        public uint FreeCount { get => oh; init => oh = value; }
-        public uint ActiveCount { get => oi; init => oi = value; }
-        public uint InactiveCount { get => oj; init => oj = value; }
-        public uint WireCount { get => ok; init => ok = value; }
-        public uint PurgeableCount { get => ol; init => ol = value; }
-        public uint SpeculativeCount { get => om; init => om = value; }
-        public uint CompressorPageCount { get => oo; init => oo = value; }
-        public uint ExternalPageCount { get => op; init => op = value; }
-        public uint InternalPageCount { get => oq; init => oq = value; }
+        public uint FreeCount { get => _freeCount; init => _freeCount = value; }
+        public uint ActiveCount { get => _activeCount; init => _activeCount = value; }
+        public uint InactiveCount { get => _inactiveCount; init => _inactiveCount = value; }
+        public uint WireCount { get => _wireCount; init => _wireCount = value; }
+        public uint PurgeableCount { get => _purgeableCount; init => _purgeableCount = value; }
+        public uint SpeculativeCount { get => _speculativeCount; init => _speculativeCount = value; }
+        public uint CompressorPageCount { get => _compressorPageCount; init => _compressorPageCount = value; }
+        public uint ExternalPageCount { get => _externalPageCount; init => _externalPageCount = value; }
+        public uint InternalPageCount { get => _internalPageCount; init => _internalPageCount = value; }
 
         // Internal pages minus purgeable ones, plus wired and compressor pages.
         public ulong UsedPages => (ulong)InternalPageCount - PurgeableCount + WireCount + CompressorPageCount;
@@ -216,16 +216,16 @@ internal static class MachHost
         /// UsedPages is derived so it appears in neither.
         /// </summary>
         public override int GetHashCode() =>
-            (((((((EqualityComparer<uint>.Default.GetHashCode(oh) * -1521134295 + EqualityComparer<uint>.Default.GetHashCode(oi)) * -1521134295 + EqualityComparer<uint>.Default.GetHashCode(oj)) * -1521134295 +
-                EqualityComparer<uint>.Default.GetHashCode(ok)) * -1521134295 + EqualityComparer<uint>.Default.GetHashCode(ol)) * -1521134295 + EqualityComparer<uint>.Default.GetHashCode(om)) * -1521134295 +
-                EqualityComparer<uint>.Default.GetHashCode(oo)) * -1521134295 + EqualityComparer<uint>.Default.GetHashCode(op)) * -1521134295 + EqualityComparer<uint>.Default.GetHashCode(oq);
+            (((((((EqualityComparer<uint>.Default.GetHashCode(_freeCount) * -1521134295 + EqualityComparer<uint>.Default.GetHashCode(_activeCount)) * -1521134295 + EqualityComparer<uint>.Default.GetHashCode(_inactiveCount)) * -1521134295 +
+                EqualityComparer<uint>.Default.GetHashCode(_wireCount)) * -1521134295 + EqualityComparer<uint>.Default.GetHashCode(_purgeableCount)) * -1521134295 + EqualityComparer<uint>.Default.GetHashCode(_speculativeCount)) * -1521134295 +
+                EqualityComparer<uint>.Default.GetHashCode(_compressorPageCount)) * -1521134295 + EqualityComparer<uint>.Default.GetHashCode(_externalPageCount)) * -1521134295 + EqualityComparer<uint>.Default.GetHashCode(_internalPageCount);
 
         public override bool Equals(object obj) => obj is VmStatistics && Equals((VmStatistics)obj);
 
         public bool Equals(VmStatistics other) =>
-            EqualityComparer<uint>.Default.Equals(oh, other.oh) && EqualityComparer<uint>.Default.Equals(oi, other.oi) && EqualityComparer<uint>.Default.Equals(oj, other.oj) &&
-            EqualityComparer<uint>.Default.Equals(ok, other.ok) && EqualityComparer<uint>.Default.Equals(ol, other.ol) && EqualityComparer<uint>.Default.Equals(om, other.om) &&
-            EqualityComparer<uint>.Default.Equals(oo, other.oo) && EqualityComparer<uint>.Default.Equals(op, other.op) && EqualityComparer<uint>.Default.Equals(oq, other.oq);
+            EqualityComparer<uint>.Default.Equals(_freeCount, other._freeCount) && EqualityComparer<uint>.Default.Equals(_activeCount, other._activeCount) && EqualityComparer<uint>.Default.Equals(_inactiveCount, other._inactiveCount) &&
+            EqualityComparer<uint>.Default.Equals(_wireCount, other._wireCount) && EqualityComparer<uint>.Default.Equals(_purgeableCount, other._purgeableCount) && EqualityComparer<uint>.Default.Equals(_speculativeCount, other._speculativeCount) &&
+            EqualityComparer<uint>.Default.Equals(_compressorPageCount, other._compressorPageCount) && EqualityComparer<uint>.Default.Equals(_externalPageCount, other._externalPageCount) && EqualityComparer<uint>.Default.Equals(_internalPageCount, other._internalPageCount);
 
         public void Deconstruct(
             out uint FreeCount,
