@@ -10,9 +10,7 @@ public static class ViewModelExtensions
     {
         var o = viewModel.PlatformView as DependencyObject;
         // The view may itself be the window. Otherwise WindowHelper looks it up.
-        var w = o as Window ?? WindowHelper.FindWindow(o);
-
-        return w;
+        return o as Window ?? WindowHelper.FindWindow(o);
     }
 
     /// <summary>
