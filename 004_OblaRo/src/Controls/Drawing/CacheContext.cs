@@ -298,9 +298,7 @@ public partial class CacheContext<TSource> where TSource : Visual, ICachingVisua
 
             bitmap.Render(captureVisual);
             
-            var id = new ImageDrawing(bitmap, viewBox);
-
-            return id;
+            return new ImageDrawing(bitmap, viewBox);
         }
         catch (Exception ex)
         {
