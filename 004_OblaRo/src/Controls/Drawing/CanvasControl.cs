@@ -809,9 +809,7 @@ public partial class CanvasControl : ViewControl<ICanvasViewModel>
         var boundsAtScreen = boundsAtItem.Transform(toCanvas).Transform(vm.TransformToScreen);
         // Invalid only when both sides are under the minimum in screen pixels. With a 10x10
         // minimum, 4x30 is valid and 4x8 is not.
-        var result = !((boundsAtScreen.Width < minSize.Width) && (boundsAtScreen.Height < minSize.Height));
-
-        return result;
+        return !((boundsAtScreen.Width < minSize.Width) && (boundsAtScreen.Height < minSize.Height));
     }
     #endregion
 
