@@ -379,8 +379,7 @@ public class MacPrintService : ServiceBase, IWpfPrintService
 
         // The result is the image area, rotated if autorotation applied. For slip sheets or
         // records without media, it is just the space left after the fields.
-        var resultBounds = innerBounds.Transform(position);
-        return resultBounds;
+        return innerBounds.Transform(position);
     }
 
     /// <summary>
