@@ -230,8 +230,7 @@ public partial class CanvasContainerVisual : CanvasVisual
 
             // This returns null while the active canvas has no visual yet, for example before a
             // queued sync runs.
-            var activeCanvasVisual = Children.OfType<CanvasDrawingVisual>().FirstOrDefault(c => c.Item == activeCanvas);
-            return activeCanvasVisual;
+            return Children.OfType<CanvasDrawingVisual>().FirstOrDefault(c => c.Item == activeCanvas);
         }
     }
 
