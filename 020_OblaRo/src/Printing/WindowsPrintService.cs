@@ -415,8 +415,7 @@ public class WindowsPrintService : ServiceBase, IWpfPrintService
 
 		status.PercentComplete = 1f;
 
-		var transformedBounds = innerBounds.Transform( rotation );
-		return transformedBounds;
+		return innerBounds.Transform( rotation );
 	}
 
 	private void DrawField( string value, LabelPosition position, TextStyle textStyle, bool isBarcode, Extent printBounds, ref Extent innerBounds, DrawingContext drawingContext )
