@@ -214,12 +214,10 @@ public static class VisualPatcher
         // -200 on that axis.
         var bounds = Lerp(from, to, progress);
 
-        var lerpedOnXAxis = target.Transform(
+        return target.Transform(
             new ScaleTranslateMatrix(new Vector(bounds.Width / to.Width, bounds.Height / to.Height),
                                      new Vector(bounds.Left - (to.Left * (bounds.Width / to.Width)),
                                                 bounds.Top - (to.Top * (bounds.Height / to.Height)))).ToMatrix());
-
-        return lerpedOnXAxis;
     }
 
     /// <summary>
