@@ -53,8 +53,7 @@ public static class RenderedTextDrawingCache
 		surface.Canvas.Clear();
 		surface.Canvas.DrawText(drawing.Text, 0, origin, font, paint);
 
-		var image = surface.Snapshot();
-		return image;
+		return surface.Snapshot();
 	}
 
 	public class SKImageCacheEntry : DisposableObject, ICachedSKImage
