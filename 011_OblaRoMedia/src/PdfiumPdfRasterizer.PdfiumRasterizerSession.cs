@@ -81,8 +81,7 @@ partial class PdfiumPdfRasterizer
                 int GetPageCount()
                 {
                     using var stream = CreateReadStream();
-                    var pageCount = Conversion.GetPageCount(stream, true, null);
-                    return pageCount;
+                    return Conversion.GetPageCount(stream, true, null);
                 }
             }
         }
