@@ -422,7 +422,7 @@ namespace OblaRo.Drawing
                             // The fill is cleared on a clone, not on the drawing's own style, so
                             // the drawing keeps its media fill.
                             if(style is FilledStyle && ((FilledStyle)strokeStyle).Clone(true) is FilledStyle baseStyle){
-                                ((FilledStyle)baseStyle).Fill = null;
+                                baseStyle.Fill = null;
                                 strokeStyle = baseStyle;
                             }
 
