@@ -647,7 +647,7 @@ public sealed class ReportDocument : IDocument
 
                         while (w > width && text.Length > 1)
                         {
-                            var fit = Math.Max(1, (int)font.BreakText(text, width));
+                            var fit = Math.Max(1, font.BreakText(text, width));
                             lines[^1].Add((run, text[..fit]));
                             lines.Add(new());
                             text = text[fit..];
