@@ -59,7 +59,7 @@ namespace OblaRo.Collections
             // Changes are grouped by item using the item's own equality. Groups come out in order
             // of each item's first appearance, and each group keeps its input order. So the result
             // is ordered by item, not by the original interleaving.
-            foreach (var group in changes.GroupBy(c => (object)c.Item).ToList())
+            foreach (var group in changes.GroupBy(c => c.Item).ToList())
             {
                 // A lone change for an item has nothing to cancel against.
                 if (group.Count() == 1)
