@@ -319,9 +319,9 @@ Examples:
                                 // never insert an empty string.
                                 string val = (csvIndex < fields.Count) ? fields[csvIndex] : null;
                                 if (string.IsNullOrEmpty(val))
-                                    ((OleDbParameter)cmd.Parameters[i]).Value = DBNull.Value;
+                                    cmd.Parameters[i].Value = DBNull.Value;
                                 else
-                                    ((OleDbParameter)cmd.Parameters[i]).Value = val;
+                                    cmd.Parameters[i].Value = val;
                             }
 
                             // A failing row is reported and skipped so one bad line does not abort
