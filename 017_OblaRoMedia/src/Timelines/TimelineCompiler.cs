@@ -659,7 +659,7 @@ public static class TimelineCompiler
         IEnumerable<VisualElement> Constant(TimeSpan from, TimeSpan to)
         {
             var current = from;
-            var keyframes = ((Property<Spatial.Extent>)element.Bounds).Keyframes;
+            var keyframes = element.Bounds.Keyframes;
             foreach (var keyframe in keyframes)
             {
                 // Only stepped keyframes strictly inside the sub-range start a new slice; ramped
@@ -678,7 +678,7 @@ public static class TimelineCompiler
         }
 
         var active = new List<TimeRange>();
-        foreach (var keyframe in ((Property<Spatial.Extent>)element.Bounds).Keyframes)
+        foreach (var keyframe in element.Bounds.Keyframes)
         {
             if (keyframe.Ramp is { } ramp)
             {
