@@ -377,10 +377,9 @@ public class EPPlusReportingEngine : ServiceBase, IMsExcelReportingEngine
 	RangeI WriteDesignationHeader(ExcelWorksheet worksheet, Deposition depo, PageLineRange pgLnRange, TimeSpan duration,
 	                              int column, int row)
 	{
-		var worksheet1 = worksheet;
-		var cell0 = worksheet1.Cells[row, column];
-		var cell = worksheet1.Cells[row, column + 1];
-		var cell2 = worksheet1.Cells[row, column + 2];
+		var cell0 = worksheet.Cells[row, column];
+		var cell = worksheet.Cells[row, column + 1];
+		var cell2 = worksheet.Cells[row, column + 2];
 		cell0.Value = $"{pgLnRange.Begin} - {pgLnRange.End}";
 		cell0.Style.HorizontalAlignment = ExcelHorizontalAlignment.Center;
 
