@@ -232,7 +232,6 @@ public class EPPlusReportingEngine : ServiceBase, IMsExcelReportingEngine
 		if (tight) row -= 1;
 
 		int row1     = row;
-		int row1OOrg = orig;
 
 		if (el.Objections.Any())
 		{
@@ -255,7 +254,7 @@ public class EPPlusReportingEngine : ServiceBase, IMsExcelReportingEngine
 
 		// The range covers both the designation lines and the tallest objection column, so the
 		// next element starts below both of them.
-		return new RangeI(orig, Math.Max(row1OOrg, row1));
+		return new RangeI(orig, Math.Max(orig, row1));
 	}
 
 	protected RangeI WriteObjection(ExcelWorksheet worksheet, ObjectionReportObjection el, int row, int padAfter, ObjectionReport report)
