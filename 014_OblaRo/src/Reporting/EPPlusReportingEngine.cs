@@ -231,7 +231,7 @@ public class EPPlusReportingEngine : ServiceBase, IMsExcelReportingEngine
 		// spare row after the last designation line.
 		if (tight) row -= 1;
 
-		int row1     = row;
+		int lastRow = row;
 
 		if (el.Objections.Any())
 		{
@@ -248,13 +248,13 @@ public class EPPlusReportingEngine : ServiceBase, IMsExcelReportingEngine
 				}
 				var rng = WriteObjection(worksheet, obj, row, 1, report);
 				row = rng.End + 1;
-				if (rng.End > row1) row1 = rng.End;
+				if (rng.End > lastRow) lastRow = rng.End;
 			}
 		}
 
 		// The range covers both the designation lines and the tallest objection column, so the
 		// next element starts below both of them.
-		return new RangeI(orig, Math.Max(orig, row1));
+		return new RangeI(orig, Math.Max(orig, lastRow));
 	}
 
 	protected RangeI WriteObjection(ExcelWorksheet worksheet, ObjectionReportObjection el, int row, int padAfter, ObjectionReport report)
@@ -272,7 +272,7 @@ public class EPPlusReportingEngine : ServiceBase, IMsExcelReportingEngine
 		if (split != null) WriteSplit(split, ref cell, column, ref row, ref linePos, lineW, bold: true, color: color);
 		WriteSplit(el.Objection.Text, ref cell, column, ref row, ref linePos, lineW, color: color);
 
-		int row1 = row;
+		int lastRow = row;
 
 		if (el.Responses.Any())
 		{
@@ -286,9 +286,9 @@ public class EPPlusReportingEngine : ServiceBase, IMsExcelReportingEngine
 				}
 				var rng = WriteResponse(worksheet, resp, row, 1, report);
 				row = rng.End + 1;
-				// Responses and rulings use padAfter 1, so End - 1 is their last written row; row1
+				// Responses and rulings use padAfter 1, so End - 1 is their last written row; lastRow
 				// ends up as the lowest row used by any part of this objection.
-				if (rng.End - 1 > row1) row1 = rng.End - 1;
+				if (rng.End - 1 > lastRow) lastRow = rng.End - 1;
 			}
 		}
 
@@ -304,12 +304,12 @@ public class EPPlusReportingEngine : ServiceBase, IMsExcelReportingEngine
 				}
 				var rng = WriteRuling(worksheet, rul, row, 1, report);
 				row = rng.End + 1;
-				if (rng.End - 1 > row1) row1 = rng.End - 1;
+				if (rng.End - 1 > lastRow) lastRow = rng.End - 1;
 			}
 		}
 
 		// padAfter adds blank rows after the objection before the next one.
-		return new RangeI(startRow, row1 + padAfter);
+		return new RangeI(startRow, lastRow + padAfter);
 	}
 
 	protected RangeI WriteResponse(ExcelWorksheet worksheet, ObjectionReportResponse el, int row, int padAfter, ObjectionReport report)
