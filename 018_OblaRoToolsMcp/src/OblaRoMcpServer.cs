@@ -184,7 +184,7 @@ public sealed class OblaRoMcpServer : IAsyncDisposable
             try
             {
                 _app = await _pipe.DescribeAsync(cancellationToken);
-                // This must run before _parked is cleared on line 179, because the note reads it
+                // This must run before _parked is cleared below, because the note reads it
                 // to tell an idle release from any other reconnect. Comparing against _lastApp,
                 // not _app, keeps a description that was dropped on close or loss.
                 _reconnectNote = ReconnectNote(_lastApp, _app, _parked ? _idleTimeout : null);
@@ -220,8 +220,8 @@ public sealed class OblaRoMcpServer : IAsyncDisposable
                     $"oblaro-mcp: OblaRo answered on pipe '{_pipe.PipeName}' but the answer could not be read " +
                     $"({ex.GetType().Name}: {ex.Message}); trying again in {_backoff.TotalSeconds:0} s.");
                 // Doubles the wait for the next failure and caps it at MaxBackoff. The series runs
-                // 2, 4, 8, 16, 32, then 60 s for every later failure. A successful describe (line
-                // 180) resets it to FirstBackoff.
+                // 2, 4, 8, 16, 32, then 60 s for every later failure. A successful describe (above)
+                // resets it to FirstBackoff.
                 _backoff = TimeSpan.FromTicks(Math.Min(_backoff.Ticks * 2, MaxBackoff.Ticks));
                 return null;
             }
@@ -275,7 +275,7 @@ public sealed class OblaRoMcpServer : IAsyncDisposable
             catch (OperationCanceledException) { throw; }
             catch (Exception) { }
             // The delay sits outside the try, so cancellation raised here leaves the loop and is
-            // absorbed by the await on line 148.
+            // absorbed by RunAsync's await of the watcher.
             await Task.Delay(WatchInterval, cancellationToken);
         }
     }
