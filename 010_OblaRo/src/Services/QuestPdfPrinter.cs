@@ -134,8 +134,8 @@ public class QuestPdfPrinter : IPdfPrinter
 	{
 		// Paper size is converted from inches to 96 DPI pixels. For example, 8.5 x 11 inches
 		// becomes 816 x 1056.
-		Size paper_size = new Size(settings.PaperSizeInches.Width * 96f,
-			settings.PaperSizeInches.Height * 96f);
+		Size paper_size = new Size(settings.PaperSizeInches.Width * Size.Standard96DotsPerInch,
+			settings.PaperSizeInches.Height * Size.Standard96DotsPerInch);
 
 		PrintTemplate template = settings.Template;
 
