@@ -375,7 +375,7 @@ public class SkiaRenderer : Renderer<ISkiaFrameContext>
         }
 
         // Stage 1 provisional measurement frames get no valid render result; they
-        // exist only for desired-size negotiation (INV-2).
+        // exist only for desired-size negotiation.
         if (frame.GetLayoutResult(visual.Id) is { IsValid: true, IsProvisional: true })
         {
             if (visual.Style.Fill is Brush.Content)
