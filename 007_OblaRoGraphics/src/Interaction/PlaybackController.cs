@@ -397,7 +397,7 @@ public class PlaybackController : IPlaybackController
     void SeekCore(TimeSpan position, SeekPrecision precision)
     {
         // Scrubbing, speed control, and shuttle seek only the driver-primary
-        // media clock. In T032 cues own their positions and resync via the frame
+        // media clock. Cues own their positions and resync via the frame
         // coordinator, so seeking the driver media moves the rest of the tree;
         // for cue-driven presentations (no driver media) the cue clock is moved
         // directly instead.
