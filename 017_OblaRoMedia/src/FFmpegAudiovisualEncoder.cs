@@ -472,8 +472,7 @@ public sealed class FFmpegAudiovisualEncoder : ServiceBase, IFFmpegAudiovisualEn
 					// This is stored rather than thrown so the error branch below throws it.
 					if (ffmpeg.ExitCode == -1073740940) // 0xC0000374 - Heap corruption.
 					{
-						var heapCorrException = new FFmpegEncoderException("FFmpeg failed due to heap corruption.");
-						caughtException = heapCorrException;
+						caughtException = new FFmpegEncoderException("FFmpeg failed due to heap corruption.");
 					}
 
 					// Write the process ExitCode to the log file
