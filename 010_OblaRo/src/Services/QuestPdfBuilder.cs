@@ -73,10 +73,9 @@ namespace OblaRo.Services
       using var newPdfStream = new FileStream(outputPdfPath, FileMode.Create, FileAccess.Write, FileShare.None);
       var newPdfDoc = new iTextSharp.text.Document();
 
-      var copyV = new iTextSharp.text.pdf.PdfCopy(newPdfDoc, newPdfStream) {
+      var copy = new iTextSharp.text.pdf.PdfCopy(newPdfDoc, newPdfStream) {
         CloseStream = true
       };
-      var copy = copyV;
       var importedPages = new iTextSharp.text.pdf.PdfImportedPage[pages.Count];
       // Pages are keyed by their own equality, so a duplicate page entry would make ToDictionary
       // throw.
