@@ -233,14 +233,14 @@ public class SkiaRenderTarget : Disposable, ISkiaRenderTarget, IGpuTimingSource
         {
             // Raw output reads straight into a managed buffer as unpremultiplied BGRA8888; for
             // example, 1920x1080 gives 7,680 row bytes and 8,294,400 bytes in total.
-            var info2  = new SKImageInfo(info.Width, info.Height, SKColorType.Bgra8888, SKAlphaType.Unpremul);
-            var pixels = new byte[info2.BytesSize];
+            var rawInfo = new SKImageInfo(info.Width, info.Height, SKColorType.Bgra8888, SKAlphaType.Unpremul);
+            var pixels = new byte[rawInfo.BytesSize];
             // The array is pinned only for the read, since ReadPixels writes through a raw
             // pointer.
             unsafe
             {
                 fixed (byte* p = pixels)
-                    if (!surface.ReadPixels(info2, (IntPtr)p, info2.RowBytes, 0, 0))
+                    if (!surface.ReadPixels(rawInfo, (IntPtr)p, rawInfo.RowBytes, 0, 0))
                         throw new InvalidOperationException("Could not read pixels from SKSurface.");
             }
 
@@ -249,18 +249,18 @@ public class SkiaRenderTarget : Disposable, ISkiaRenderTarget, IGpuTimingSource
                        Encoding    = RasterEncoding.Raw,
                        PixelFormat = RasterPixelFormat.Bgra8888,
                        Resolution  = new SizeI(info.Width, info.Height),
-                       Stride      = info2.RowBytes,
+                       Stride      = rawInfo.RowBytes,
                        Stream      = new MemoryStream(pixels, false),    // owns the buffer; disposed with the stream
                        Quality     = 1,
                    };
         }
 
         // PNG
-        var info1  = new SKImageInfo(info.Width, info.Height, SKColorType.Rgba8888, SKAlphaType.Premul);
+        var pngInfo = new SKImageInfo(info.Width, info.Height, SKColorType.Rgba8888, SKAlphaType.Premul);
         // PNG goes through an RGBA premultiplied bitmap that is disposed once the encoded data is
         // copied out.
-        using var bmp    = new SKBitmap(info1);
-        if (!surface.ReadPixels(info1, bmp.GetPixels(), bmp.RowBytes, 0, 0))
+        using var bmp    = new SKBitmap(pngInfo);
+        if (!surface.ReadPixels(pngInfo, bmp.GetPixels(), bmp.RowBytes, 0, 0))
             throw new InvalidOperationException("Could not read pixels from SKSurface.");
 
         // A quality of 100 is passed to Encode.
