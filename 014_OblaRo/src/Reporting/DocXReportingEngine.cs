@@ -289,11 +289,11 @@ public class DocXReportingEngine : ServiceBase, IMsWordReportingEngine
         foreach (var resGroup in elements.GroupBy(e => e.Column))
         {
             var column = resGroup.Key;
-            var objCol = GetTableColumnIndex(column, report);
+            var respCol = GetTableColumnIndex(column, report);
 
             Color color = default;
 
-            var c = GetCell(t, row, objCol);
+            var c = GetCell(t, row, respCol);
             var first = true;
 
             foreach (var el1 in resGroup)
@@ -336,11 +336,11 @@ public class DocXReportingEngine : ServiceBase, IMsWordReportingEngine
         foreach (var resGroup in elements.GroupBy(e => e.Column))
         {
             var column = resGroup.Key;
-            var objCol = GetTableColumnIndex(column, report);
+            var rulingCol = GetTableColumnIndex(column, report);
 
             Color color = default;
 
-            var c = GetCell(t, row, objCol);
+            var c = GetCell(t, row, rulingCol);
             var first = true;
 
             foreach (var el1 in resGroup)
