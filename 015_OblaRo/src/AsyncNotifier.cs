@@ -1,4 +1,3 @@
-using System.Collections;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
@@ -289,7 +288,7 @@ public class AsyncNotifier
         sender ??= Sender;
         // The multicast delegate is split into its separate handlers, which are then combined into
         // one action.
-        var handlers = ((IEnumerable?)handler.GetInvocationList()).Cast<EventHandler>()
+        var handlers = handler.GetInvocationList().Cast<EventHandler>()
             .ToArray();
         if (handlers.Length == 0)
         {
@@ -315,7 +314,7 @@ public class AsyncNotifier
         }
 
         sender ??= Sender;
-        var handlers = ((IEnumerable?)handler.GetInvocationList()).Cast<EventHandler<TEventArgs>>()
+        var handlers = handler.GetInvocationList().Cast<EventHandler<TEventArgs>>()
             .ToArray();
         if (handlers.Length == 0)
         {
@@ -344,7 +343,7 @@ public class AsyncNotifier
         }
 
         sender ??= Sender;
-        var handlers = ((IEnumerable?)handler.GetInvocationList()).Cast<AsyncEventHandler>()
+        var handlers = handler.GetInvocationList().Cast<AsyncEventHandler>()
             .ToArray();
         if (handlers.Length == 0)
         {
@@ -370,7 +369,7 @@ public class AsyncNotifier
         }
 
         sender ??= Sender;
-        var handlers = ((IEnumerable?)handler.GetInvocationList()).Cast<AsyncEventHandler<TEventArgs>>()
+        var handlers = handler.GetInvocationList().Cast<AsyncEventHandler<TEventArgs>>()
             .ToArray();
         if (handlers.Length == 0)
         {
