@@ -24,7 +24,7 @@ namespace OblaRo.Media
 
         }
 
-        public Raster GetImage(IImageParameters parameters, int maxVerticalResolution = 4096, CancellationToken token = default)
+        public Raster GetImage(IImageParameters parameters, int maxVerticalResolution = Constants.MediaMaxVerticalResolutionDefault, CancellationToken token = default)
         {
             var path = Path ?? throw new Exception("No path specified.");
             var stampName = parameters?.SuppressStampsWithName;

@@ -59,7 +59,7 @@ public class TiffPage: MediaFile<IImageMedia>, ITiffPage, IStampableFile
   /// <summary>
   /// Gets an Image.
   /// </summary>
-  public Raster GetImage(IImageParameters parameters, int maxVerticalResolution = 4096, CancellationToken token = default)
+  public Raster GetImage(IImageParameters parameters, int maxVerticalResolution = Constants.MediaMaxVerticalResolutionDefault, CancellationToken token = default)
   {
     Raster? raster = null;
 

@@ -83,7 +83,7 @@ public class DynamicPdfPage : MediaFile<IImageMedia>, IImageablePdfPage
     }
 
     /// <inheritdoc />
-    public Raster GetImage(IImageParameters parameters, int maxVerticalResolution = 4096, CancellationToken token = default)
+    public Raster GetImage(IImageParameters parameters, int maxVerticalResolution = Constants.MediaMaxVerticalResolutionDefault, CancellationToken token = default)
     {
         VerifyFile(token);
         token.ThrowIfCancellationRequested();
