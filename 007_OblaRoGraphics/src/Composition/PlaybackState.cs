@@ -32,17 +32,17 @@ namespace OblaRo.Graphics.Composition {
 
         public bool SuppressPresentationBackground { get; init; }
 
-        // 03-11 — absolute media time of the source's first frame. Player
+        // Absolute media time of the source's first frame. Player
         // sources pre-seek input to this point so the graph's time zero is the
         // seekable file origin while scene TIMING stays slice-relative; 0 for
         // whole-file sources.
         public TimeSpan? LinkedMediaFrom { get; init; }
 
-        // 03-07 — the running scene's deck timing context for the per-scene
+        // The running scene's deck timing context for the per-scene
         // overlay raster.
         public object? RunState { get; init; }
 
-        // 03-07 — start a fullscreen scene video with a WHOLE-FILE key zone
+        // Start a fullscreen scene video with a WHOLE-FILE key zone
         // (decklink) instead of a slice-relative one: the switch needs the key
         // stream to match the fill from its first frame.
         public bool WholeFileVideoKey { get; init; }

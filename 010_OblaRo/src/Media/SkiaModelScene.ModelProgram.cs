@@ -313,7 +313,7 @@ public sealed partial class SkiaModelScene : OblaRo.Disposable, IModelScene
                 return (2.0 * f * n / (n - f)) / (zNdc + (f + n) / (n - f));
             }
 
-            // SCREEN-SPACE REFLECTION march (GLB_SUPPORT.md "Screen-space reflections"): the
+            // SCREEN-SPACE REFLECTION march: the
             // reflected ray in view space, its end clipped to the near plane, both ends
             // projected; the segment is walked in FBO pixels with a geometric stride that is
             // dense at contact and reaches across the frame in kSsrSteps, the depth along
@@ -406,7 +406,7 @@ public sealed partial class SkiaModelScene : OblaRo.Disposable, IModelScene
                 return vec4(Decode(c.rgb / max(c.a, 1e-3)), c.a);
             }
 
-            // LINEAR-LIGHT shading (since 2026-10-19; GLB_SUPPORT.md "HDR environment"):
+            // LINEAR-LIGHT shading (since 2026-10-19):
             // sRGB textures are declared by GL format and decode in the sampler, glTF
             // factors and vertex colours arrive linear, the environment is an HDR
             // prefiltered chain, and the composed colour is tone-mapped (PBR Neutral) and
