@@ -514,8 +514,7 @@ public partial class XamDockManager : Control
 	/// </summary>
 	internal static void RemoveFromLayout(FrameworkElement element, XamDockManager? dockManager)
 	{
-		var parent = element.Parent;
-		switch (parent)
+		switch (element.Parent)
 		{
 			case TabGroupPane group:
 				group.Items.Remove(element);
