@@ -113,7 +113,7 @@ public class AnnotationSaveJobsTests
         using var __ = held;
         var segment = Assert.IsType<AudiovisualSegment>(Assert.Single(await held.Repository.Read(r => r.FindByMediaId("Scene.1"))));
         await ShowAndDraw(app, segment, new Extent(10, 10, 50, 20));
-        var viewer = (IViewerViewModel)app.Get<IPresentationContext>().Viewer;
+        var viewer = app.Get<IPresentationContext>().Viewer;
         (viewer.TuningModel.ClipStartTime, viewer.TuningModel.ClipStopTime) = (TimeSpan.Zero, TimeSpan.FromSeconds(1));
 
         Assert.True((await new SaveClip(app.Get<ICommandContext>()).Run(viewer, held)).IsCompleted);
