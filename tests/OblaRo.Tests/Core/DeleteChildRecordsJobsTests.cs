@@ -82,7 +82,7 @@ public sealed class DeleteChildRecordsJobsTests
     {
         var (app, held) = await App();
         using var _ = app;
-        var viewer = (IViewerViewModel)app.Get<IPresentationContext>().Viewer;
+        var viewer = app.Get<IPresentationContext>().Viewer;
         await AnnotationSaveJobsTests.ShowAndDraw(app, Assert.Single(await held.Repository.Read(r => r.FindByMediaId("PX1.1"))), new Extent(10, 10, 100, 40));
         Assert.True((await new AnnotationSaveJobsTests.SaveAnnotations(app.Get<ICommandContext>()).Run(viewer, held)).IsCompleted);
         await AnnotationSaveJobsTests.ShowAndDraw(app, Assert.Single(await held.Repository.Read(r => r.FindByMediaId("Scene.1"))), null);
