@@ -129,7 +129,7 @@ public sealed class PresentationToolbarJobsTests
         using var __ = held;
         var page = Assert.IsType<Page>(Assert.Single(await held.Repository.Read(r => r.FindByMediaId("PX1.1"))));
         var drawing = await AnnotationSaveJobsTests.ShowAndDraw(app, page, null);
-        var viewer = (IViewerViewModel)app.Get<IPresentationContext>().Viewer;
+        var viewer = app.Get<IPresentationContext>().Viewer;
         var context = app.Get<ICommandContext>();
         var (highlight, on) = Button(viewer, "IsHighlightButtonVisible");
         Assert.IsAssignableFrom<IHighlightToolCommand>(highlight);
