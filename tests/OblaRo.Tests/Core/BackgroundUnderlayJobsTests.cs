@@ -75,7 +75,7 @@ public sealed class BackgroundUnderlayJobsTests
 
             // Presenting stopped, the page clicked in the media tree: the viewer.
             await presentation.StopPresenting();
-            await ViewerCompositionJobsTests.ShowFromMediaTree(app, (IMediaRecord)page);
+            await ViewerCompositionJobsTests.ShowFromMediaTree(app, page);
             Assert.Equal(expected, await Drawn(presentation.Viewer.ContentHost));
 
             // Image Export of the page, its background "Presentation background".
