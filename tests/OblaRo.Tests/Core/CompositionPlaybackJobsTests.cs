@@ -228,7 +228,7 @@ public sealed class CompositionPlaybackJobsTests
         {
             var viewer = app.Get<IPresentationContext>().Viewer;
             var context = app.Get<ICommandContext>();
-            await ViewerCompositionJobsTests.ShowFromMediaTree(app, (IMediaRecord)scene);
+            await ViewerCompositionJobsTests.ShowFromMediaTree(app, scene);
             await ViewActionJobsTests.Until(() => players.Count == 1);
             var player = players[0];
             var play = new Play(context);
