@@ -33,7 +33,7 @@ public sealed class DesignationDisplayJobsTests
         try
         {
             // The list's second designation, line 7:5 of the same video, tuned to 9.6-12.0 s.
-            var list = (IScriptRecord)scene.Parent!;
+            var list = scene.Parent!;
             var depo = Assert.Single(await held.Repository.Read(r => r.Select<Deposition>()));
             Assert.True(depo.TryGetTranscriptLines(out var lines));
             var toolkit = app.Get<ITranscriptToolkit>();
