@@ -173,7 +173,7 @@ public sealed class MediaTreeMenuJobsTests
         using (var repo = await held.Repository.OpenReadWrite())
         {
             await from.LoadChildren(repo);
-            var mark = (Treatment)from.CreateChild();
+            var mark = from.CreateChild();
             mark.L2Id = from.AutoId;
             from.Children.Add(mark);
             await repo.Save(mark);
