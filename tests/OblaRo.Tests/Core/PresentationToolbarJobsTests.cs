@@ -84,7 +84,7 @@ public sealed class PresentationToolbarJobsTests
         var element = XDocument.Load(Path.Combine(Path.GetDirectoryName(source)!, "../../../004_OblaRo/src/Views", view)).Descendants()
             .First(e => ((string?)e.Attribute(attribute))?.Contains(value) == true && e.Attribute("Command") is not null);
         object? Resolve(string? binding) => binding is null ? null : Regex.Match(binding, @"\{Binding ?([\w.]*)\}").Groups[1].Value
-            .Split('.', StringSplitOptions.RemoveEmptyEntries).Aggregate((object?)model, (o, name) => o!.GetType().GetProperty(name)!.GetValue(o));
+            .Split('.', StringSplitOptions.RemoveEmptyEntries).Aggregate(model, (o, name) => o!.GetType().GetProperty(name)!.GetValue(o));
         return (Resolve((string)element.Attribute("Command")!)!, Resolve((string?)element.Attribute("CommandParameter")));
     }
 
