@@ -313,8 +313,8 @@ public class MacPrintService : ServiceBase, IWpfPrintService
         if (drawing != null)
         {
             Guard.IsNotNull(drawing);
-            var imagineSource = drawing.ImageSource;
-            var imageSize = new Size((float)imagineSource.Width, (float)imagineSource.Height);
+            var imageSource = drawing.ImageSource;
+            var imageSize = new Size((float)imageSource.Width, (float)imageSource.Height);
             Transform rotation = Transform.Identity;
 
             // Autorotation
@@ -359,9 +359,9 @@ public class MacPrintService : ServiceBase, IWpfPrintService
             // transform to fit into remaining image space
             if (innerBounds.Aspect.Ratio < imageSize.Aspect.Ratio)
             {
-                var width = innerBounds.Width / imageSize.Aspect.Ratio;
-                var offset = (innerBounds.Height - width) / 2;
-                innerBounds = new Extent(innerBounds.X, innerBounds.Y + offset, innerBounds.Width, width);
+                var height = innerBounds.Width / imageSize.Aspect.Ratio;
+                var offset = (innerBounds.Height - height) / 2;
+                innerBounds = new Extent(innerBounds.X, innerBounds.Y + offset, innerBounds.Width, height);
             }
             else
             {
@@ -379,8 +379,7 @@ public class MacPrintService : ServiceBase, IWpfPrintService
 
         // The result is the image area, rotated if autorotation applied. For slip sheets or
         // records without media, it is just the space left after the fields.
-        var resultBounds = innerBounds.Transform(position);
-        return resultBounds;
+        return innerBounds.Transform(position);
     }
 
     /// <summary>

@@ -415,8 +415,7 @@ public class WindowsPrintService : ServiceBase, IWpfPrintService
 
 		status.PercentComplete = 1f;
 
-		var transformedBounds = innerBounds.Transform( rotation );
-		return transformedBounds;
+		return innerBounds.Transform( rotation );
 	}
 
 	private void DrawField( string value, LabelPosition position, TextStyle textStyle, bool isBarcode, Extent printBounds, ref Extent innerBounds, DrawingContext drawingContext )
@@ -564,9 +563,9 @@ public class WindowsPrintService : ServiceBase, IWpfPrintService
 
 				status.ThrowIfCancellationRequested();
 
-				var page2 = new DrawingVisual();
-				await DrawPage( page, pageModel, page2, dpiScale, status.ToRange( progressEach ) );
-				collator.Write( page2 );
+				var visual = new DrawingVisual();
+				await DrawPage( page, pageModel, visual, dpiScale, status.ToRange( progressEach ) );
+				collator.Write( visual );
 
 				pageNumber++;
 				// A forced collection runs every tenth page to limit memory from large page visuals.

@@ -47,8 +47,7 @@ namespace OblaRo.Models
             {
                 var children = (IChildRecordList<TChild>?)Children;
                 var firstChild = children?.FirstOrDefault();
-                var fc2 = ((IMediaRecord?)firstChild);
-                return fc2?.MediaSourceRecord;
+                return firstChild?.MediaSourceRecord;
             }
         }
     }
@@ -84,9 +83,7 @@ namespace OblaRo.Models
             var xscenes =
                 from c in s.Children.ReadOnly.OfType<ISceneRecord>()
                 select c;
-            var scenes = xscenes.ToList();
-
-            return scenes;
+            return xscenes.ToList();
         }
 
         public static async Task<List<T>> FindSceneAttachments<T>(this IScriptRecord s, IRepositoryReadContext repo)
@@ -99,9 +96,7 @@ namespace OblaRo.Models
             var xscenes =
                 from c in s.Children.ReadOnly
                 select (((c as ISceneRecord)?.Attachment as T)!);
-            var scenes = xscenes.WhereNotNull().ToList();
-
-            return scenes;
+            return xscenes.WhereNotNull().ToList();
         }
     }
 }

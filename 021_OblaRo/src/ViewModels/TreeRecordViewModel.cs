@@ -251,11 +251,11 @@ namespace OblaRo.ViewModels
 				if ((allFromSameParent && !parentCanReorderChildren) || (!allSourcesCanTransfer && !isValidReorder))
 					return DragDropOperation.None;
 			}
-			else if (allSources.Any(n => n.Item is Notebook dd && !dd.IsContainer))
+			else if (allSources.Any(n => n.Item is Notebook notebook && !notebook.IsContainer))
 			{
 				return DragDropOperation.None;
 			}
-			bool allNotebooksAreContainers = allSources.All(r => r.Item is Notebook ddddd && ddddd.IsContainer);
+			bool allNotebooksAreContainers = allSources.All(r => r.Item is Notebook notebook && notebook.IsContainer);
 			bool allNotebooks = allSources.All(r => r?.Item is Notebook);
 			// A container notebook cannot be dropped into itself or into a notebook nested under
 			// it.
@@ -1191,13 +1191,13 @@ namespace OblaRo.ViewModels
 						childSceneRecord.SourceId = attachmentRecord.DatabaseId.ToString();
 						childSceneRecord.SourceType = attachmentRecord.MediaType;
 					}
-					if (childEntity is Link childLinkRecord && childLinkRecord.Attachment is { } attachmentRecord2)
+					if (childEntity is Link childLinkRecord && childLinkRecord.Attachment is { } linkAttachment)
 					{
-						childLinkRecord.SourceId = attachmentRecord2.DatabaseId.ToString();
-						childLinkRecord.SourceType = attachmentRecord2.MediaType;
+						childLinkRecord.SourceId = linkAttachment.DatabaseId.ToString();
+						childLinkRecord.SourceType = linkAttachment.MediaType;
 					}
-					if (childEntity is Notebook childNotebookRecord && childNotebookRecord.Attachment is { } attachmentRecord3)
-						childNotebookRecord.Name = attachmentRecord3.DatabaseId.ToString();
+					if (childEntity is Notebook childNotebookRecord && childNotebookRecord.Attachment is { } notebookAttachment)
+						childNotebookRecord.Name = notebookAttachment.DatabaseId.ToString();
 				}
 				using (TimedLocker.Lock(target.Children.SyncRoot))
 				{
