@@ -86,9 +86,9 @@ public static class PluginFFmpegArguments
     }
 
     /// <summary>Refuses an argument list that could steer ffmpeg at a file or protocol of its own:
-    /// too many or empty or overlong arguments, backslashes, <c>..</c>, a protocol or a drive, the
-    /// <see cref="RefusedFragments"/>, the <see cref="RefusedOptions"/>, and the refused formats
-    /// after <c>-f</c>.</summary>
+    /// too many or empty or overlong arguments, backslashes, a leading slash, <c>..</c>, a protocol
+    /// or a drive, the <see cref="RefusedFragments"/>, the <see cref="RefusedOptions"/>, and the
+    /// refused formats after <c>-f</c>.</summary>
     public static void Validate(IReadOnlyList<string> arguments)
     {
         // The count is checked before any argument is scanned, so an oversized list costs nothing
@@ -123,6 +123,13 @@ public static class PluginFFmpegArguments
             if (argument.Contains('\\'))
             {
                 throw new ArgumentException($"ffmpeg argument '{Shorten(argument)}' is not allowed: backslashes are for paths.");
+            }
+
+            // A leading slash starts an absolute path, which ffmpeg would write as one more output;
+            // a bare name stays in the run's own working folder.
+            if (argument.StartsWith('/'))
+            {
+                throw new ArgumentException($"ffmpeg argument '{Shorten(argument)}' is not allowed: a leading '/' is for paths.");
             }
 
             // Refuses any "..", including one inside a plain value such as "a..b", not only path

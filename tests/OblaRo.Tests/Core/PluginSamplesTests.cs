@@ -96,6 +96,11 @@ public class PluginSamplesTests
         }
     }
 
+    /// <summary>An absolute path among an extension's ffmpeg arguments, which ffmpeg would write as one more output, is refused.</summary>
+    [Fact]
+    public void AnAbsolutePathAmongTheFFmpegArgumentsIsRefused() =>
+        Assert.Throws<ArgumentException>(() => PluginFFmpegArguments.Validate(["-an", "-vf", "fps=10", "/tmp/elsewhere.gif"]));
+
     /// <summary>A synced 25-line transcript of page 7 imported as ImportCommand imports it behind its licence gate.</summary>
     private static async Task<Deposition> ImportTranscript(CoreApp app, SelectingNavigation navigation, ICaseContext held)
     {
