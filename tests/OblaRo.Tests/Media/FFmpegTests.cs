@@ -87,6 +87,10 @@ public sealed class FFmpegTests : IDisposable
     }
 
     [Fact]
+    public void MediaFoundationEncodesNoWindowsMediaVideo() =>
+        Assert.False(FFmpegEncodeDevice.MediaFoundation.CanEncode(VideoCodec.Wmv2));
+
+    [Fact]
     public async Task AudioExtractedForARangeLastsTheRangeWithoutVideo()
     {
         var output = Path.Combine(_folder, "sound.m4a");
