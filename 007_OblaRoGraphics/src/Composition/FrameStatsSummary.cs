@@ -7,7 +7,7 @@ namespace OblaRo.Graphics.Composition;
 /// ring's most recent entries (<see cref="FrameStatsRing.Summarize"/>). Everything here
 /// restates a per-pass field: frame percentiles and maximum are the tiles' own
 /// first-tile-to-last semantics, stage means are averages over rendered passes in ms, and
-/// the GC counts are differences of the counters each pass sampled.
+/// the GC counts and pause are sums of those each pass recorded over itself.
 /// </summary>
 public sealed record FrameStatsSummary
 {
@@ -145,6 +145,10 @@ public sealed record FrameStatsSummary
         int faulted = 0;
         int late = 0;
         int idle = 0;
+        int gc0 = 0;
+        int gc1 = 0;
+        int gc2 = 0;
+        long gcPause = 0;
 
         Span<long> stageTicks = stackalloc long[8];
         long presentTicks = 0;
@@ -164,6 +168,10 @@ public sealed record FrameStatsSummary
             if (entry.IsLate) {
                 late++;
             }
+            gc0 += entry.Gc0;
+            gc1 += entry.Gc1;
+            gc2 += entry.Gc2;
+            gcPause += entry.GcPauseTicks100ns;
 
             switch (entry.Outcome) {
                 case PassOutcome.Rendered:
@@ -256,10 +264,10 @@ public sealed record FrameStatsSummary
             GpuFrames = gpuFrames,
             GpuMeanMs = gpuFrames > 0 ? gpuTicks / 1_000_000.0 / gpuFrames : double.NaN,
             GpuMaxMs = gpuFrames > 0 ? gpuMax / 1_000_000.0 : double.NaN,
-            Gc0 = last.Gc0 - firstEntry.Gc0,
-            Gc1 = last.Gc1 - firstEntry.Gc1,
-            Gc2 = last.Gc2 - firstEntry.Gc2,
-            GcPauseMs = (last.GcPauseTicks100ns - firstEntry.GcPauseTicks100ns) / 10_000.0,
+            Gc0 = gc0,
+            Gc1 = gc1,
+            Gc2 = gc2,
+            GcPauseMs = gcPause / 10_000.0,
             IdleNow = last.IdleAfter,
             HeldNow = last.Outcome == PassOutcome.Held,
         };

@@ -70,4 +70,14 @@ public class RenderLoopHostTests
         Assert.NotSame(composition, host.State.Composition);
         await host.StopRenderLoop();
     }
+
+    [Fact]
+    public void AWindowsGcCountsAndPauseAreTheSumsOfThoseEachPassRecorded()
+    {
+        // Each pass records the collections and the pause over that pass alone, as the loop takes them.
+        FrameStats[] passes = [.. Enumerable.Range(0, 3).Select(i => new FrameStats
+            { StartTimestamp = i, Outcome = PassOutcome.Rendered, Gc0 = 1, Gc2 = i == 1 ? 1 : 0, GcPauseTicks100ns = 10_000 })];
+        var summary = FrameStatsSummary.Compute(passes, passes.Length, TimeSpan.FromSeconds(10), new double[passes.Length]);
+        Assert.Equal((3, 1, 3.0), (summary.Gc0, summary.Gc2, summary.GcPauseMs));
+    }
 }

@@ -217,11 +217,6 @@ public sealed class PerformanceMonitorViewModel : DockableViewModelBase, IPerfor
         var n = new FrameSample[count - first];
         int i = 0;
 
-        // Seeded from the first shown pass, so that pass is never flagged for a collection that
-        // happened before the window.
-        int previousGc2 = _buffer[first].Gc2;
-        int previousGc01 = _buffer[first].Gc0 + _buffer[first].Gc1;
-
         for (int k = first; k < count; k++)
         {
             ref readonly var f = ref _buffer[k];
@@ -234,14 +229,11 @@ public sealed class PerformanceMonitorViewModel : DockableViewModelBase, IPerfor
             if (f.IsLate)                          flags |= FrameSampleFlags.Late;
 
             // A gen2 collection also moves the gen0/gen1 counts, so it is tested first and marks
-            // the pass only as Gc2.
-            if (f.Gc2 != previousGc2)
+            // the pass only as Gc2. The counts are those over the pass itself.
+            if (f.Gc2 != 0)
                 flags |= FrameSampleFlags.Gc2;
-            else if (f.Gc0 + f.Gc1 != previousGc01)
+            else if (f.Gc0 + f.Gc1 != 0)
                 flags |= FrameSampleFlags.Gc01;
-
-            previousGc2  = f.Gc2;
-            previousGc01 = f.Gc0 + f.Gc1;
 
             // The hand-off is counted inside the render time, so the render work left over never goes below zero.
             long handoff  = Math.Min(f.PresentTicks, f.RenderTicks);
