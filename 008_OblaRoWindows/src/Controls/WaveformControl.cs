@@ -170,7 +170,8 @@ namespace OblaRo.Windows.Controls
             }
 
             var bitmap = _waveform;
-            var parameters = Settings.Clone(false);
+            // With no Settings bound the default settings are drawn.
+            var parameters = Settings?.Clone(false) ?? new Settings.WaveformSettings();
 
             // Near-zero or invalid scales fall back to 1.
             if (dpiScale.X <= 0.01 || dpiScale.Y <= 0.01 || parameters.IgnoreDpiScaling)
