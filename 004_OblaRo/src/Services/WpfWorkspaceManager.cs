@@ -16,8 +16,8 @@ using OblaRo.Extensions;
 [ServiceRegistration(CreationPolicy.SingleInstance, new[] { typeof(IWorkspaceManager) })]
 public class WpfWorkspaceManager : WorkspaceManager
 {
-    // Rollback target for a failed load. Set when a layout is saved or captured before a load; a
-    // successful load leaves it unchanged, so it stays at the last saved or first captured layout.
+    // Rollback target for a failed load. Set when a layout is saved or loaded, or captured before
+    // the first load, so it is the layout shown before a load that fails.
     string? _mostRecentLayout;
 
     public WpfWorkspaceManager(
@@ -143,7 +143,8 @@ public class WpfWorkspaceManager : WorkspaceManager
         }, DispatcherPriority.Normal);
 
         // Reached only when the apply didn't throw, so Current never names a workspace that failed
-        // to load.
+        // to load, and a later failed load rolls back to this one.
+        _mostRecentLayout = layoutXml;
         Current = path;
     }
 
