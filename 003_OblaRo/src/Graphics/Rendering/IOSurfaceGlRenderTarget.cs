@@ -338,8 +338,14 @@ public sealed class IOSurfaceGlRenderTarget : SkiaRenderTarget, IPresenterRender
     {
         if (disposing)
         {
-            // GL resources are torn down on the GL dispatcher; presenters are released on the UI
-            // thread, asynchronously.
+            // Presenters are released on the UI thread first, so none is importing or showing a
+            // buffer when the GL resources are torn down on the GL dispatcher.
+            _uiDispatcher?.Invoke(() =>
+            {
+                foreach (IOSurfacePresenter presenter in _presenters)
+                    presenter.Release();
+                _presenters.Clear();
+            });
             Dispatcher.InvokeChecked(() =>
             {
                 // Clear Skia's reference first: the surfaces and their IOSurfaces are about to go.
@@ -349,12 +355,6 @@ public sealed class IOSurfaceGlRenderTarget : SkiaRenderTarget, IPresenterRender
                 _retired.Dispose();
                 _generation?.Dispose();
                 _generation = null;
-            });
-            _uiDispatcher?.InvokeAsync(() =>
-            {
-                foreach (IOSurfacePresenter presenter in _presenters)
-                    presenter.Release();
-                _presenters.Clear();
             });
         }
 
