@@ -28,8 +28,8 @@ public readonly struct Angle : IEquatable<Angle>, IEquivalence, IComparable, ICo
     /// <param name="units">The units in which the angle is expressed. Specify <see cref="AngleUnits.Degrees"/> or <see cref="AngleUnits.Radians"/>.</param>
     public Angle(float angle, AngleUnits units = AngleUnits.Degrees)
     {
-        // Infinity must be rejected here because the normalizing loops below would never finish on
-        // it. NaN would pass through them unchanged.
+        // Infinity must be rejected here because its remainder below is NaN. NaN would pass
+        // through the normalizing unchanged.
         Guard.IsNotNanOrInfinity(angle);
 
         // Radians are converted in double and narrowed once, so π/2 becomes 90 degrees before
@@ -37,11 +37,14 @@ public readonly struct Angle : IEquatable<Angle>, IEquivalence, IComparable, ICo
         var degrees = units == AngleUnits.Degrees ? angle : (float)(angle * (180.0 / Math.PI));
 
         // normalize (lots)
+        degrees %= 360;
+        // -360 leaves a remainder of -0, stored as 0 as the turn-by-turn loop stored it.
+        if (degrees == 0) degrees = 0;
         while (degrees < 0) degrees += 360;
         while (degrees >= 360) degrees -= 360;
 
-        // Degrees now lies in [0, 360): -90 stores 270, and both 720 and 360 store 0. Each loop
-        // pass moves one full turn, so the work grows with the magnitude of the input.
+        // Degrees now lies in [0, 360): -90 stores 270, and both 720 and 360 store 0. The
+        // remainder leaves each loop at most one full turn, however large the input.
         Degrees = degrees;
         // Radians is derived from the normalized degrees, so both properties describe the same
         // normalized angle.

@@ -94,4 +94,15 @@ public class ToleranceTests
         Assert.Equal("16:9", Aspect.Ratio16x9.ToString());
         Assert.Equal("8.5:11", new Aspect(8.5f, 11).ToString());
     }
+
+    [Fact]
+    public async Task AHugeAngleWrapsIntoOneTurnAtOnce()
+    {
+        // 1e10 is exact in float and leaves 280 over whole turns; -1e10 leaves 80.
+        var (huge, hugeNegative) = await Task.Run(() => (new Angle(1e10f), new Angle(-1e10f))).WaitAsync(TimeSpan.FromSeconds(5));
+
+        Assert.Equal(280f, huge.Degrees);
+        Assert.Equal(80f, hugeNegative.Degrees);
+        Assert.False(float.IsNegative(new Angle(-360).Degrees));
+    }
 }
