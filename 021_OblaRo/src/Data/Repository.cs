@@ -100,6 +100,10 @@ public class Repository : CaseScopedService, IRepository
         OblaRoContext.AppSettings.Database.PropertyChanged += DatabaseSettings_PropertyChanged;
         RefreshChangePollingInterval();
 
+        // The retry handlers come before the first read, so a busy case is retried from the start.
+        ReadTransactions.WorkErrored += Work_Errored;
+        WriteTransactions.WorkErrored += Work_Errored;
+
         // Changes already in the database are not reported again
         var repo = await OpenRead().ConfigureAwait(false);
         try
@@ -115,8 +119,6 @@ public class Repository : CaseScopedService, IRepository
             _changeWatermark.Reset(latestIds.LastOrDefault());
             _lastPollUtc = DateTime.UtcNow;
 
-            ReadTransactions.WorkErrored += Work_Errored;
-            WriteTransactions.WorkErrored += Work_Errored;
             WriteTransactions.Stalled += WriteTransactions_Stalled;
 
             AppMessenger.Register<CaseUnavailableMessage>(this, HandleCaseUnavailableMessage);

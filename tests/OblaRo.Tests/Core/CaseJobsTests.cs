@@ -1,3 +1,5 @@
+using Autofac;
+using Microsoft.Data.Sqlite;
 using OblaRo.Collections;
 using OblaRo.Data;
 using OblaRo.IO.Export;
@@ -27,6 +29,32 @@ public class CaseJobsTests
         Assert.Equal("Smith v Jones", held.CaseName);
         Assert.Equal(Constants.CaseDatabaseSchemaVersion, held.CaseProperties.Version);
         Assert.Equal(Path.Combine(app.Folder, "Smith v Jones", Constants.DefaultTranscriptsFolder), held.CasePaths.TranscriptsFolder);
+    }
+
+    [Fact]
+    public async Task ACaseThatAnotherSessionHoldsForAMomentAsItOpensStillOpens()
+    {
+        // The other session holds the case from just before the first read of its changes until
+        // four seconds later, well past the connection's own one-second wait.
+        string? caseFile = null;
+        using var app = new CoreApp(shell => shell.RegisterType<CaseActivityLogger>().As<ICaseActivityLogger>().OnActivated(activated =>
+        {
+            if (Interlocked.Exchange(ref caseFile, null) is not { } file)
+                return;
+            var other = new SqliteConnection($"Data Source={file};Pooling=False");
+            other.Open();
+            using (var begin = other.CreateCommand())
+            {
+                begin.CommandText = "BEGIN EXCLUSIVE";
+                begin.ExecuteNonQuery();
+            }
+            _ = Task.Delay(4000).ContinueWith(_ => other.Dispose());
+        }));
+        caseFile = Path.Combine(app.Folder, "Smith v Jones", "oc_dbase.sqlite");
+
+        using var held = await app.OpenNewCase("Smith v Jones");
+
+        Assert.True(held.IsOpen);
     }
 
     [Fact]
