@@ -78,13 +78,15 @@ public class MdbDatabase : FileDatabase, IMdbDatabase
 
     public override int Count(ITransaction? txn, IRecordSource source, IRecordFilter? filter, CancellationToken token)
     {
-        // Counts by stepping through every row of the table.
+        // Counts by stepping through every row of the table; with a filter, only the rows it
+        // matches count.
         using var reader = OpenReader(source);
 
         int count = 0;
 
         while (reader.Read())
-            count++;
+            if (filter?.IsMatch(source.CreateRecord(reader)) != false)
+                count++;
 
         return count;
     }
@@ -107,6 +109,8 @@ public class MdbDatabase : FileDatabase, IMdbDatabase
             // The source maps the reader's current row to a record, so field mapping is not done
             // here.
             var record = source.CreateRecord(reader);
+            if (range?.Filter?.IsMatch(record) == false)
+                continue;
 
             records.Add(record);
             count++;

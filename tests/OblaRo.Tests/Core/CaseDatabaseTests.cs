@@ -1,3 +1,5 @@
+using System.Data;
+using System.Reflection;
 using Autofac;
 using Microsoft.Data.Sqlite;
 using OblaRo.Collections;
@@ -166,6 +168,35 @@ public sealed class CaseDatabaseTests : IDisposable
         // The backslash and the underscore are both taken as written.
         var notebook = Assert.Single(Select(db, _data.RecordSources.Notebooks, new RecordRange(new NotebookNameContainsFilter(@"l\Day_O"))));
         Assert.Equal(@"Trial\Day_One", ((Notebook)notebook).Name);
+    }
+
+    /// <summary>An Access table as its reader gives it, here over a table in memory.</summary>
+    public class TableReader : DispatchProxy
+    {
+        public DataTableReader Rows = null!;
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args) =>
+            typeof(DataTableReader).GetMethod(method!.Name, method.GetParameters().Select(p => p.ParameterType).ToArray())?.Invoke(Rows, args);
+    }
+
+    [Fact]
+    public void AnAccessTableCountsAndSelectsOnlyTheRowsItsFilterKeeps()
+    {
+        var table = new DataTable();
+        table.Columns.Add("Index", typeof(double));
+        foreach (var index in new[] { 1, 2, 3 })
+            table.Rows.Add(index);
+        var db = new MdbDatabase("Smith.mdb", _data.AppSettings.Database.Clone(true), () =>
+        {
+            var reader = DispatchProxy.Create<IMdbReader, TableReader>();
+            ((TableReader)(object)reader).Rows = table.CreateDataReader();
+            return reader;
+        }, _data);
+        var main = new RecordSource<SanctionTranscriptPageLine>("Main", _data);
+        var filter = new PrimaryKeyInFilter(1, 3);
+
+        Assert.Equal(2, db.Count(null, main, filter, default));
+        Assert.Equal([1, 3], db.Select(null, main, new RecordRange(filter), null).Select(r => r.PrimaryKey));
     }
 
     [Fact]
