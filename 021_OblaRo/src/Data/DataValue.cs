@@ -443,6 +443,13 @@ namespace OblaRo.Data
                         value = TimeSpan.FromSeconds(s);
                         return true;
                     }
+
+                    // TryCreate stores an Angle as its degrees.
+                    if (type == typeof(Angle) && TryGetDouble(out var degrees))
+                    {
+                        value = new Angle((float)degrees);
+                        return true;
+                    }
                 }
             }
             else if (Type == DataValueType.Boolean)

@@ -1,4 +1,6 @@
+using OblaRo.Data;
 using OblaRo.Drawing;
+using OblaRo.Spatial;
 
 namespace OblaRo.Tests.Core;
 
@@ -64,5 +66,14 @@ public class ValueTypesTests
 
         Assert.False(Color.TryParse("#FF80F", out _));
         Assert.False(Color.TryParse("orange", out _));
+    }
+
+    [Fact]
+    public void AnAngleStoredAsADataValueReadsBackAsAnAngle()
+    {
+        Assert.True(DataValue.TryCreate(new Angle(90), out var stored));
+
+        Assert.True(stored.TryCreateInstanceAs(typeof(Angle), out var angle));
+        Assert.Equal(new Angle(90), angle);
     }
 }
