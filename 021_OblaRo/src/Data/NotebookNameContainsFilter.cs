@@ -19,11 +19,12 @@ namespace OblaRo.Data
 
 		/// <summary>
 		/// Notebooks that require an attachment never match by name; the attachment id filters
-		/// select those.
+		/// select those. Native notebooks, whose Flags equal IsNative, are left out as the query
+		/// leaves them out; the native file name filters select those.
 		/// </summary>
 		public override bool TryGetRecordValue(IRecord record, out string recordValue)
 		{
-			if(record is not Notebook notebook || notebook.IsAttachmentRequired)
+			if(record is not Notebook notebook || notebook.IsAttachmentRequired || notebook.Flags == NotebookFlags.IsNative)
 			{
 				recordValue = string.Empty;
 				return false;

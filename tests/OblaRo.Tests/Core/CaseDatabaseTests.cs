@@ -170,6 +170,25 @@ public sealed class CaseDatabaseTests : IDisposable
         Assert.Equal(@"Trial\Day_One", ((Notebook)notebook).Name);
     }
 
+    [Fact]
+    public void ANotebookNameSearchLeavesOutNativeFilesInTheCaseAndInMemoryAlike()
+    {
+        var db = Open(NewCase("Zeta"));
+        using (var t = db.BeginTransaction())
+        {
+            db.Insert(t, _data.RecordSources.Notebooks, new IRecord[]
+            {
+                new Notebook(_data) { Name = "Day One" },
+                new Notebook(_data) { Name = @"Natives\Day Two.pdf", IsNative = true },
+            }.AsReadOnlyArray());
+            db.CommitTransaction(t);
+        }
+        var filter = new NotebookNameContainsFilter("Day");
+
+        Assert.Equal(["Day One"], Select(db, _data.RecordSources.Notebooks, new RecordRange(filter)).Cast<Notebook>().Select(n => n.Name));
+        Assert.Equal(["Day One"], Select(db, _data.RecordSources.Notebooks, RecordRange.Default).Where(filter.IsMatch).Cast<Notebook>().Select(n => n.Name));
+    }
+
     /// <summary>An Access table as its reader gives it, here over a table in memory.</summary>
     public class TableReader : DispatchProxy
     {
