@@ -64,7 +64,7 @@ namespace OblaRo.Application
             {
                 printedDocText = BreakLessThanSymbols(printedDocText);
                 if (printedDocText.Contains("(“"))
-                    printedDocText = printedDocText.Replace("(“", "<”");
+                    printedDocText = printedDocText.Replace("(“", "<“");
 
                 if (printedDocText.Contains("”)"))
                     printedDocText = printedDocText.Replace("”)", "”>");
