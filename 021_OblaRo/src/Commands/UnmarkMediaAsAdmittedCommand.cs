@@ -81,6 +81,6 @@ public class UnmarkMediaAsAdmittedCommand : RecordCommandBase<IRecordCommandPara
             await repo.CommitChanges();
         }
 
-        return CommandResult.Cancelled;
+        return CommandResult.Completed;
     }
 }

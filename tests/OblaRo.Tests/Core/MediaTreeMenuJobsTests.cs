@@ -506,12 +506,12 @@ public sealed class MediaTreeMenuJobsTests
 
         var menu = await RightClick(tab, contract);
         Assert.True(menu.CanMarkAsAdmitted && menu.CanAddBatesNumbers && menu.CanOptimizePdf);
-        // The admitted commands end as Cancelled whatever they did; what they saved is read back.
+        // The admit command ends as Cancelled whatever it did; what it saved is read back.
         await app.Get<Admit>().Run(menu.RecordCommandParameter, held);
         Assert.True((await Read()).IsAdmitted);
         menu = await RightClick(tab, contract);
         Assert.True(menu.CanUnmarkAsAdmitted);
-        await app.Get<Unadmit>().Run(menu.RecordCommandParameter, held);
+        Assert.True((await app.Get<Unadmit>().Run(menu.RecordCommandParameter, held)).IsCompleted);
         Assert.False((await Read()).IsAdmitted);
         Assert.True((await app.Get<Bates>().Run(menu.RecordCommandParameter, held)).IsCompleted);
         Assert.True((await app.Get<Optimize>().Run(menu.RecordCommandParameter, held)).IsCompleted);
