@@ -281,9 +281,9 @@ public class CanvasDrawing :
 		if (other.Parent == Parent)
 		{
 			if (other.ZIndex == ZIndex)
-				return other.Id < Id;
+				return Id < other.Id;
 
-			return other.ZIndex < ZIndex;
+			return ZIndex < other.ZIndex;
 		}
 
 		var thisAncestors = this.FindAncestors();

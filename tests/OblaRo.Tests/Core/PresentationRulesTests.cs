@@ -67,6 +67,19 @@ public class PresentationRulesTests
     }
 
     [Fact]
+    public void OfTwoSiblingsTheOneWithTheLowerZIndexIsBehindTheOther()
+    {
+        var parent = new CanvasDrawing();
+        var back = new CanvasDrawing { ZIndex = 0 };
+        var front = new CanvasDrawing { ZIndex = 1 };
+        parent.Children.Add(back);
+        parent.Children.Add(front);
+
+        Assert.True(back.IsBehindOther(front));
+        Assert.False(front.IsBehindOther(back));
+    }
+
+    [Fact]
     public async Task UndoAndRedoMoveAnActionBetweenTheStacksAndANewActionDropsTheRedos()
     {
         using var app = new CoreApp();
