@@ -132,12 +132,16 @@ public class LayoutTransforms : ObservableObject, ILayoutTransforms
 			else
 				result = GetTransformToCanvas(out hasCanvasChanged, doNotRaise: true).Apply(CanvasToRoot);
 
+			// Reading CanvasToRoot marks ToCanvas stale too, although ToCanvas was just worked out.
+			_lastCanvasToRoot = new ScaleTranslateMatrix(CanvasToRoot);
+			_hasToResolutionChanged = false;
+			_hasToCanvasChanged = false;
+
 			// An equal result returns the cache from inside the lock, so no events are raised.
 			if (result.IsEquivalent(_lastToResolution))
 				return _lastToResolution;
 
 			_lastToResolution = result;
-			_hasToResolutionChanged = false;
 		}
 
 		if (didUpdate && !doNotRaise)
@@ -186,11 +190,13 @@ public class LayoutTransforms : ObservableObject, ILayoutTransforms
 				? ScaleTranslateMatrix.Identity
 				: ToParent.Apply(ParentToCanvas);
 
+			_lastParentToCanvas = new ScaleTranslateMatrix(ParentToCanvas);
+			_hasToCanvasChanged = false;
+
 			if (result.IsEquivalent(_lastToCanvas))
 				return _lastToCanvas;
 
 			_lastToCanvas = result;
-			_hasToCanvasChanged = false;
 		}
 
 		if (didUpdate && !doNotRaise)
@@ -295,8 +301,8 @@ public class LayoutTransforms : ObservableObject, ILayoutTransforms
 		}
 	}
 
-	private readonly ScaleTranslateMatrix _lastParentToCanvas = new();
-	private readonly ScaleTranslateMatrix _lastCanvasToRoot = new();
+	private ScaleTranslateMatrix _lastParentToCanvas = new();
+	private ScaleTranslateMatrix _lastCanvasToRoot = new();
 	private ScaleTranslateMatrix _lastToCanvas = new();
 	private ScaleTranslateMatrix _lastToResolution = new();
 	private ScaleTranslateMatrix _toParent = new();

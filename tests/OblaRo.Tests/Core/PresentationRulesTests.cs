@@ -80,6 +80,27 @@ public class PresentationRulesTests
     }
 
     [Fact]
+    public void ADrawingInAScaledParentAndAScaledCanvasReportTheirTransformsChangedOnlyUntilTheyAreRead()
+    {
+        var twice = new ScaleTranslateMatrix(new Vector(2));
+        var parent = new CanvasDrawing();
+        var child = new CanvasDrawing();
+        parent.Children.Add(child);
+        ((LayoutTransforms)parent.Transforms).Update(new Size(800, 400), twice);
+        var canvas = new Canvas(OblaRo.Tests.Integrations.SkiaIntegrationTests.Fake.Of<ICanvasContext>());
+
+        foreach (var (transforms, toParent) in new[] { ((LayoutTransforms)child.Transforms, ScaleTranslateMatrix.Identity), ((LayoutTransforms)canvas.Transforms, twice) })
+        {
+            Assert.True(transforms.Update(new Size(100, 50), toParent).DidTransformToCanvasChange);
+            _ = transforms.ToResolution;
+            var again = transforms.Update(new Size(100, 50), toParent);
+            Assert.False(again.DidTransformToCanvasChange);
+            Assert.False(again.DidTransformToResolutionChange);
+        }
+        Assert.True(child.Transforms.ToCanvas.IsEquivalent(twice));
+    }
+
+    [Fact]
     public async Task UndoAndRedoMoveAnActionBetweenTheStacksAndANewActionDropsTheRedos()
     {
         using var app = new CoreApp();
