@@ -1,7 +1,9 @@
 using OblaRo.Drawing;
+using OblaRo.Drawing.Animation;
 using OblaRo.Drawing.Annotations;
 using OblaRo.Drawing.Shapes;
 using OblaRo.Services;
+using OblaRo.Settings;
 using OblaRo.Spatial;
 
 namespace OblaRo.Tests.Core;
@@ -98,6 +100,18 @@ public class PresentationRulesTests
             Assert.False(again.DidTransformToResolutionChange);
         }
         Assert.True(child.Transforms.ToCanvas.IsEquivalent(twice));
+    }
+
+    [Fact]
+    public async Task ClearingAScriptsElementsTakesTheActiveContentOffItsContainer()
+    {
+        var canvas = new ScriptCanvas(null!, OblaRo.Tests.Integrations.SkiaIntegrationTests.Fake.Of<ICanvasContext>(), new DesignationSettings());
+        var content = new CanvasDrawing();
+        await canvas.Elements.Add(canvas.TimelineElementContainer, new ScriptElement(TimeSpan.Zero, content, null!));
+        await ViewActionJobsTests.Until(() => canvas.TimelineElementContainer.Children.Contains(content));
+
+        await canvas.Elements.Clear();
+        await ViewActionJobsTests.Until(() => !canvas.TimelineElementContainer.Children.Contains(content));
     }
 
     [Fact]

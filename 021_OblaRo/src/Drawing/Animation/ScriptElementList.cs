@@ -168,8 +168,6 @@ public class ScriptElementLayer : ObservableObject
         {
             Elements.Clear();
 
-            ActiveElement = null;
-
             UpdateActive();
         }
 
