@@ -263,4 +263,34 @@ public sealed class ViewerCompositionJobsTests
             Globals.Init(new AppJobsTests.ShellSku(), true);
         }
     }
+
+    [Fact]
+    public async Task WithTheCompositionSwitchedOffAVideoPublishedFromTheViewerAndCancelledAtThePublishLockStaysInTheViewer()
+    {
+        // The publish lock's dialog, the user pressing Cancel.
+        var (app, held) = await WindowsApp(shell => shell.Register(_ => Integrations.SkiaIntegrationTests.Fake.Of<IPublishLockDialogViewModel>(
+            ("ShowDialog", _ => Task.FromResult(default(PublishLockDialogResult))))));
+        try
+        {
+            await app.Get<IOblaRoContext>().Startup();
+            var settings = app.Get<IAppSettings>();
+            settings.General.FeatureFlags = new[] { "-Obsidian" }.AsReadOnlyArray();
+            settings.Presentation.IsPublishRestrictedToAdmittedOnly = true;
+            var prez = app.Get<IPresentationContext>();
+            prez.Viewer.ViewAttached(new object());
+            prez.Viewer.ViewAppeared();
+            var video = Assert.IsType<AudiovisualSegment>(Assert.Single(await held.Repository.Read(r => r.FindByMediaId("Scene.1"))));
+            await prez.Viewer.Content.ShowMedia(video);
+            var canvas = prez.ViewerContent.ActiveCanvas;
+
+            Assert.True((await new CompositionPlaybackJobsTests.Publish(app.Get<ICommandContext>()).Run(null!, held)).IsCancelled);
+            Assert.Same(canvas, prez.ViewerContent.ActiveCanvas);
+        }
+        finally
+        {
+            held.Dispose();
+            app.Dispose();
+            Globals.Init(new AppJobsTests.ShellSku(), true);
+        }
+    }
 }

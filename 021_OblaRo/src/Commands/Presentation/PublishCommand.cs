@@ -500,6 +500,9 @@ public class PublishCommand : RecordCommandBase<IPublishCommandParameter>, IPubl
                         cloneScript.AutoStartDesignations = false;
                     }
 
+                    if (!await prez.CanPublish(canvas))
+                        return CommandResult.Cancelled;
+
                     viewerContent.Remove(canvas);
 
                     if (canvas is ScriptCanvas originalScript)
@@ -508,9 +511,6 @@ public class PublishCommand : RecordCommandBase<IPublishCommandParameter>, IPubl
                         originalScript.AutoStartAudiovisuals = CommandContext.AppSettings.Audiovisuals.BeginPlaybackWhenPresenting;
                         originalScript.AutoStartDesignations = CommandContext.AppSettings.Designations.BeginPlaybackWhenPresenting;
                     }
-
-                    if (!await prez.CanPublish(canvas))
-                        return CommandResult.Cancelled;
 
                     isPublishingAv |= canvas.HasAudiovisualContent();
                     var add = await presentationContent.ShowCanvas(canvas);
