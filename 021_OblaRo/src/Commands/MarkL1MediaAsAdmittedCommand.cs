@@ -71,7 +71,7 @@ namespace OblaRo.Commands
 
 			Globals.HasAdmittedExhibits = true;
 
-			return CommandResult.Cancelled;
+			return CommandResult.Completed;
 		}
 	}
 }

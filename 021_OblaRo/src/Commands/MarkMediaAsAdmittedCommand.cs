@@ -72,7 +72,7 @@ namespace OblaRo.Commands
 
 			Globals.HasAdmittedExhibits = true;
 
-			return CommandResult.Cancelled;
+			return CommandResult.Completed;
 		}
 	}
 }

@@ -506,8 +506,7 @@ public sealed class MediaTreeMenuJobsTests
 
         var menu = await RightClick(tab, contract);
         Assert.True(menu.CanMarkAsAdmitted && menu.CanAddBatesNumbers && menu.CanOptimizePdf);
-        // The admit command ends as Cancelled whatever it did; what it saved is read back.
-        await app.Get<Admit>().Run(menu.RecordCommandParameter, held);
+        Assert.True((await app.Get<Admit>().Run(menu.RecordCommandParameter, held)).IsCompleted);
         Assert.True((await Read()).IsAdmitted);
         menu = await RightClick(tab, contract);
         Assert.True(menu.CanUnmarkAsAdmitted);
