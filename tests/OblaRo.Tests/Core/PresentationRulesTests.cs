@@ -1,7 +1,9 @@
 using OblaRo.Drawing;
+using OblaRo.Drawing.Animation;
 using OblaRo.Drawing.Annotations;
 using OblaRo.Drawing.Shapes;
 using OblaRo.Services;
+using OblaRo.Settings;
 using OblaRo.Spatial;
 
 namespace OblaRo.Tests.Core;
@@ -64,6 +66,52 @@ public class PresentationRulesTests
 
         Assert.Equal(410f / 800, second.NormalizedRange.Begin, 0.0001f);
         Assert.Equal(1f, second.NormalizedRange.End, 0.0001f);
+    }
+
+    [Fact]
+    public void OfTwoSiblingsTheOneWithTheLowerZIndexIsBehindTheOther()
+    {
+        var parent = new CanvasDrawing();
+        var back = new CanvasDrawing { ZIndex = 0 };
+        var front = new CanvasDrawing { ZIndex = 1 };
+        parent.Children.Add(back);
+        parent.Children.Add(front);
+
+        Assert.True(back.IsBehindOther(front));
+        Assert.False(front.IsBehindOther(back));
+    }
+
+    [Fact]
+    public void ADrawingInAScaledParentAndAScaledCanvasReportTheirTransformsChangedOnlyUntilTheyAreRead()
+    {
+        var twice = new ScaleTranslateMatrix(new Vector(2));
+        var parent = new CanvasDrawing();
+        var child = new CanvasDrawing();
+        parent.Children.Add(child);
+        ((LayoutTransforms)parent.Transforms).Update(new Size(800, 400), twice);
+        var canvas = new Canvas(OblaRo.Tests.Integrations.SkiaIntegrationTests.Fake.Of<ICanvasContext>());
+
+        foreach (var (transforms, toParent) in new[] { ((LayoutTransforms)child.Transforms, ScaleTranslateMatrix.Identity), ((LayoutTransforms)canvas.Transforms, twice) })
+        {
+            Assert.True(transforms.Update(new Size(100, 50), toParent).DidTransformToCanvasChange);
+            _ = transforms.ToResolution;
+            var again = transforms.Update(new Size(100, 50), toParent);
+            Assert.False(again.DidTransformToCanvasChange);
+            Assert.False(again.DidTransformToResolutionChange);
+        }
+        Assert.True(child.Transforms.ToCanvas.IsEquivalent(twice));
+    }
+
+    [Fact]
+    public async Task ClearingAScriptsElementsTakesTheActiveContentOffItsContainer()
+    {
+        var canvas = new ScriptCanvas(null!, OblaRo.Tests.Integrations.SkiaIntegrationTests.Fake.Of<ICanvasContext>(), new DesignationSettings());
+        var content = new CanvasDrawing();
+        await canvas.Elements.Add(canvas.TimelineElementContainer, new ScriptElement(TimeSpan.Zero, content, null!));
+        await ViewActionJobsTests.Until(() => canvas.TimelineElementContainer.Children.Contains(content));
+
+        await canvas.Elements.Clear();
+        await ViewActionJobsTests.Until(() => !canvas.TimelineElementContainer.Children.Contains(content));
     }
 
     [Fact]
