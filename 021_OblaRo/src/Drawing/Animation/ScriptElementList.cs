@@ -164,12 +164,18 @@ public class ScriptElementLayer : ObservableObject
 
     public async Task Clear()
     {
+        Task switchToNone;
+
         using (TimedLocker.Lock(SyncLock, true, nameof(Clear)))
         {
             Elements.Clear();
 
-            UpdateActive();
+            // The switch to no active element takes the active content off and gives its
+            // reference back; it is awaited, so none of it runs after the layer is cleared.
+            switchToNone = SetActiveElement(null);
         }
+
+        await switchToNone;
 
         // References are released outside the lock, after the layer is already empty.
         await LoadedElements.Clear();
