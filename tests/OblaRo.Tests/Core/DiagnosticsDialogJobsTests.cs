@@ -236,27 +236,19 @@ public sealed class DiagnosticsDialogJobsTests
         Assert.Same(run, await Task.WhenAny(run, Task.Delay(TimeSpan.FromSeconds(20))));
     }
 
-    /// <summary>A render loop host whose passes the test gives.</summary>
-    public class GivenHost : DispatchProxy
-    {
-        public readonly OblaRo.Graphics.Composition.FrameStatsRing Stats = new();
-
-        protected override object? Invoke(MethodInfo? method, object?[]? args) =>
-            method!.Name switch { "get_Stats" => Stats, "get_TargetFrameRate" => 60f, "get_Name" => "Viewer", _ => null };
-    }
-
     [Fact]
     public void ThePerformanceMonitorMarksThePassesInWhichAGarbageCollectionRan()
     {
         using var app = App(out _);
         var monitor = (PerformanceMonitorViewModel)app.Get<IPerformanceMonitorViewModel>();
-        var host = DispatchProxy.Create<OblaRo.Graphics.Composition.IRenderLoopHost, GivenHost>();
+        var stats = new OblaRo.Graphics.Composition.FrameStatsRing();
         // Each pass records the collections over that pass alone, as the render loop takes them.
         int[] gen0 = [1, 0, 1, 1];
         for (var i = 0; i < gen0.Length; i++)
-            ((GivenHost)(object)host).Stats.Add(new OblaRo.Graphics.Composition.FrameStats { StartTimestamp = i, Gc0 = gen0[i] });
+            stats.Add(new OblaRo.Graphics.Composition.FrameStats { StartTimestamp = i, Gc0 = gen0[i] });
 
-        monitor.SelectedHost = host;
+        monitor.SelectedHost = Integrations.SkiaIntegrationTests.Fake.Of<OblaRo.Graphics.Composition.IRenderLoopHost>(
+            ("Stats", _ => stats), ("TargetFrameRate", _ => 60f), ("Name", _ => "Viewer"));
 
         Assert.Equal([true, false, true, true], monitor.Series!.Samples.Select(s => s.Flags.HasFlag(FrameSampleFlags.Gc01)));
     }
