@@ -203,7 +203,8 @@ public sealed class CompositionPlaybackJobsTests
             Assert.Equal(2.4, started.TotalSeconds, 0.1);
             Assert.Equal(6.0, stopped.TotalSeconds, 0.3);
 
-            // Preview Start seeks to the designation's start and plays from there.
+            // Preview Start seeks to the designation's start and plays from there, once the editor shows the video stopped.
+            await ViewActionJobsTests.Until(() => editor.ContentHost.State.Clocks.PrimaryMedia is { IsRunning: false });
             from = player.Given.Count;
             await editor.PreviewDesignationStart();
             (started, _) = await Played(player, from);

@@ -25,11 +25,13 @@ public sealed class TranscriptSyncherJobsTests : IDisposable
         var (held, syncher, video) = await _sync.Open(AutoSyncJobsTests.Said, text: AutoSyncJobsTests.TwoPages);
         await AutoSyncJobsTests.SetByHand(syncher);
         await Add(syncher, video, "doe-2.mp4");
-        foreach (var (line, at) in new[] { (9, 1.0), (10, 2.5) })
+        foreach (var (line, at, moves) in new[] { (9, 1.0, true), (10, 2.5, false) })
         {
-            // The line clicked moves the preview to the video it is on; the added video is chosen again in the videos box.
+            // The line clicked moves the preview to the video it is on: 3:10, below 3:3, to doe.mp4; 3:11, below 3:10, stays on
+            // doe-2.mp4. Once the preview shows it, the added video is chosen again in the videos box.
             await syncher.Pause();
             syncher.SelectLine(syncher.TranscriptLines[line]);
+            if (moves) await ViewActionJobsTests.Until(() => syncher.ActiveCanvas?.ActivePane?.ActiveMedia?.RecordSet.MediaRecord == syncher.Segments[0].Item);
             await Task.Delay(300);
             await syncher.SetSelectedSegment(syncher.Segments[1]);
             // Save enabled again: Add Media's preparation of the video, which renumbers and validates the lines, is over.
