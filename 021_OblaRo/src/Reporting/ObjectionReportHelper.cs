@@ -28,10 +28,6 @@ public static class ObjectionReportHelper
         // Children must be loaded before Children is read.
         await rec.LoadChildren(repo);
         var scenes = rec.Children.Cast<ISceneRecord>().Where(s => s.Attachment is Designation).ToReadOnly();
-        if (arrangement is DesignationArrangement.Transcript)
-        {
-            return await CreateRootElementsWithTranscript(scenes, columns, highlighters, repo, transcriptToolkit);
-        }
         var elements = new List<ObjectionReportDeposition>();
         var countsByColumn = new Dictionary<DesignationsColumn, int>();
 
@@ -50,6 +46,10 @@ public static class ObjectionReportHelper
             }
         }
 
+        if (arrangement is DesignationArrangement.Transcript)
+        {
+            return await CreateRootElementsWithTranscript(scenes, columns, highlighters, repo, transcriptToolkit);
+        }
         foreach (var scene in scenes)
         {
             if (scene.Attachment is Designation designation)

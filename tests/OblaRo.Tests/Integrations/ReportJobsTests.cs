@@ -1,11 +1,13 @@
 using OblaRo.Collections;
 using OblaRo.Commands;
+using OblaRo.IO;
 using OblaRo.Models;
 using OblaRo.Reporting;
 using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.Tests.Core;
 using OblaRo.Threading;
+using OblaRo.Transcripts;
 using OblaRo.ViewModels.Reporting;
 using UglyToad.PdfPig;
 
@@ -61,6 +63,38 @@ public class ReportJobsTests
         // Designated lines take their highlighter's colour; the others stay black.
         Assert.NotEqual(Colour(letters, "Question 1 "), Colour(letters, "Question 4 "));
         Assert.Equal(Colour(letters, "Question 1 "), Colour(letters, "Question 9 "));
+    }
+
+    [Fact]
+    public async Task AnObjectionReportArrangedAsTheFullTranscriptListsTheObjectionsOfItsFile()
+    {
+        using var app = new CoreApp(builder => builder.Register(new[] { typeof(DocXReportingEngine).Assembly }.AsReadOnlyArray()));
+        using var held = await app.OpenNewCase("Smith v Jones");
+        var (depo, lines) = await CaseJobsTests.ImportTranscript(app, held);
+        var script = await CaseJobsTests.Designate(app, held, depo, lines, new PageLine(7, 3), new PageLine(7, 5));
+        var objections = Path.Combine(app.Folder, "objections.txt");
+        File.WriteAllText(objections, $"{depo.Id}\t7\t3\t7\t5\tHearsay\tD\n");
+        // The user's saved report: the designations of the first highlighter, the defendant's objections file against them,
+        // each objection listed once, arranged as the full transcript; the dialog shows them and the user clicks Create Report.
+        var settings = new ObjectionReportSettings();
+        settings.SetDefaults();
+        settings.FileType = FileType.Pdf;
+        settings.ShowInViewer = false;
+        settings.DesignationArrangement = DesignationArrangement.Transcript;
+        settings.Columns = new ObjectionReportColumn[] { new DesignationsColumn { Header = "Designations", HighlighterIds = [app.Get<ITranscriptToolkit>().Highlighters[0].Id] },
+            new ObjectionsColumn { Header = "Objections", ObjectingToColumnIndex = 0, FilePath = objections, AllowDuplicateObjections = false } }.AsReadOnlyArray();
+        app.Navigation.Answer = dialog => dialog is ObjectionReportViewModel vm
+            ? RecordEditJobsTests.Accept(vm, () => Assert.True(SpinWait.SpinUntil(() => vm.Columns.Count == 2 && vm.SelectedDesignationArrangement is not null, 10000)))
+            : null;
+        var command = new CreateReport(app.Get<Func<ReportTypeSettings, ICaseContext, IReportContext>>(), app.Get<Func<ICaseContext, IDesignationsReportViewModel>>(),
+            app.Get<Func<ICaseContext, IObjectionReportViewModel>>(), app.Get<ICommandContext>());
+
+        var result = await command.Run(new CreateReportCommandParameter { Records = script.AsReadOnlyArrayOf<IRecord>(), Settings = settings }, held);
+
+        Assert.True(result.IsCompleted, result.HandledException?.ToString());
+        var report = Text(Assert.Single(Directory.GetFiles(held.CasePaths.ReportsFolder, "*.pdf")));
+        Assert.Contains("Question 4 about the contract?", report);
+        Assert.Contains("Hearsay", report);
     }
 
     private static (double, double, double) Colour(IReadOnlyList<UglyToad.PdfPig.Content.Letter> letters, string text)
