@@ -338,6 +338,10 @@ namespace OblaRo.Services
                 {
                     Log.Info("Cancelled closing case.", LogAspect.Case);
 
+                    // Put our reference back and release the confirming hold, since we're not closing...
+                    currentContext.AddReference();
+                    userConfirmedCaseContext.Dispose();
+
                     return false;
                 }
 
@@ -349,8 +353,9 @@ namespace OblaRo.Services
 
             if (closingMessage.IsDenied)
             {
-                // Put our reference back, since we're not actually closing...
+                // Put our reference back and release the confirming hold, since we're not actually closing...
                 currentContext.AddReference();
+                userConfirmedCaseContext?.Dispose();
 
                 return false;
             }

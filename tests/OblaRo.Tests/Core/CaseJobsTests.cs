@@ -1,3 +1,4 @@
+using System.Reflection;
 using Autofac;
 using Microsoft.Data.Sqlite;
 using OblaRo.Collections;
@@ -11,7 +12,9 @@ using OblaRo.Services.UnifiedSearch;
 using OblaRo.Settings;
 using OblaRo.Threading;
 using OblaRo.Transcripts;
+using OblaRo.ViewModels;
 using OblaRo.ViewModels.Designations;
+using OblaRo.ViewModels.Presentation;
 
 namespace OblaRo.Tests.Core;
 
@@ -55,6 +58,35 @@ public class CaseJobsTests
         using var held = await app.OpenNewCase("Smith v Jones");
 
         Assert.True(held.IsOpen);
+    }
+
+    [Fact]
+    public async Task ACaseWhoseCloseTheUserDeclinedWhilePresentingClosesOnTheNextClose()
+    {
+        // The presentation's thread, with no screen to draw on.
+        var (app, navigation) = ViewActionJobsTests.App(shell =>
+        {
+            shell.RegisterType<ViewerAndLinkJobsTests.ShellPresentationThread>().As<IPresentationDispatcher>().SingleInstance();
+            shell.Register(_ => DispatchProxy.Create(typeof(Drawing.ICanvasRenderer), typeof(Examples.McpHost.ConsoleShell.Absent))).As<Drawing.ICanvasRenderer>().ExternallyOwned();
+            shell.Register(_ => DispatchProxy.Create(typeof(Presentation.Composition.IPresentationHost), typeof(PresentationToolbarJobsTests.EmptyHost)))
+                .As<Presentation.Composition.IPresentationHost>().ExternallyOwned();
+        });
+        using var _ = app;
+        // Another part of the program holds the case while the user closes it during a presentation and answers Cancel to
+        // "stop presenting and close the case?"; then the presentation stops, the hold ends, and the user closes it again.
+        var held = await app.OpenNewCase("Smith v Jones");
+        var cases = app.Get<ICaseProvider>();
+        var presentation = app.Get<IPresentationContext>();
+        await presentation.StartPresenting();
+        navigation.Answer = dialog => dialog is IMessageBoxViewModel ? DialogResult.Cancel : null;
+
+        Assert.False(await cases.CloseCase());
+        Assert.True(held.IsOpen);
+        await presentation.StopPresenting();
+        held.Dispose();
+
+        Assert.True(await cases.CloseCase());
+        Assert.False(held.IsOpen);
     }
 
     [Fact]
