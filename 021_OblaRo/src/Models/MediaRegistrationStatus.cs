@@ -71,7 +71,7 @@ namespace OblaRo.Models
         /// <summary>
         /// The record bates number is invalid.
         /// </summary>
-        BatesInvalid = 1 << 23,
+        BatesInvalid = 1 << 13,
 
         /// <summary>
         /// The status bits mask.
