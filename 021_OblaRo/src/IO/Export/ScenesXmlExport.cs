@@ -15,7 +15,7 @@ public class ScenesXmlExport : XmlExport<IScriptRecord>
 
     public override IExportToFile Clone(string newOutputPath, bool deepCopy = false)
     {
-        return new ScenesXmlExport(Records, newOutputPath, ExportContext);
+        return new ScenesXmlExport(Records, newOutputPath, ExportContext) { AnnotationsFilter = AnnotationsFilter };
     }
 
     public override async Task Export(IExecutionStatus status)
