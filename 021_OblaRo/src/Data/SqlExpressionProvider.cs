@@ -151,8 +151,8 @@ public abstract class SqlExpressionProvider : IDataExpressionProvider
     /// </returns>
     public virtual string FilterNumericEqualsAny(string fieldName, IReadOnlyList<int?> values)
     {
-        // This has the same shape as the int overload. Values are rendered through Int, which
-        // writes null as NULL.
+        // This has the same shape as the int overload. A null value matches a NULL field through
+        // IS NULL, since neither "=NULL" nor an IN list holding NULL matches one.
         var valuesDistinct = values.Distinct().ToList();
         if (valuesDistinct.TryGetRanges(out var ranges))
         {
@@ -161,10 +161,11 @@ public abstract class SqlExpressionProvider : IDataExpressionProvider
 
         if (values.Count <= 2)
         {
-            return Or(valuesDistinct.Select(v => FilterNumeric(fieldName, v, ComparisonOperator.EqualTo)));
+            return Or(valuesDistinct.Select(v => v is null ? $"{fieldName} IS {Null()}" : FilterNumeric(fieldName, v, ComparisonOperator.EqualTo)));
         }
 
-        return fieldName + " IN (" + valuesDistinct.Select(Int).Join(",") + ")";
+        var inList = fieldName + " IN (" + valuesDistinct.Where(v => v is not null).Select(Int).Join(",") + ")";
+        return valuesDistinct.Contains(null) ? Or([inList, $"{fieldName} IS {Null()}"]) : inList;
     }
 
     public virtual string FilterNumericBetween(string fieldName, RangeI range)
