@@ -35,7 +35,7 @@ public abstract class CloseableViewModelInternal : ViewModelBase, ICloseableView
 
   protected async Task<bool> TryCloseInternal(object parameter = null)
   {
-    var isClosing = true;
+    var isClosing = false;
 
     try
     {
@@ -76,11 +76,15 @@ public abstract class CloseableViewModelInternal : ViewModelBase, ICloseableView
     }
     catch (OperationCanceledException)
     {
+      IsClosing        = false;
+      IsCloseRequested = false;
     }
     catch (Exception ex)
     {
-      // Exceptions are logged, not rethrown. The result is whatever isClosing held at that point.
+      // Exceptions are logged, not rethrown. The view stays open and a later attempt starts fresh.
       Log.Handle(ex, suppressDialog: false);
+      IsClosing        = false;
+      IsCloseRequested = false;
     }
 
     return isClosing;

@@ -30,7 +30,7 @@ public sealed class CoreApp : IDisposable
 
     /// <summary>
     /// The shell's navigation as far as the jobs need it: a dialog is answered by <see cref="Answer"/> (the user's
-    /// choice), if it gives one; the main window is shown with no view, its workspaces quiet; anything else as <see cref="ConsoleShell.Absent"/>.
+    /// choice), if it gives one; a view closed is closed; the main window is shown with no view, its workspaces quiet; anything else as <see cref="ConsoleShell.Absent"/>.
     /// </summary>
     public class ShellNavigation : ConsoleShell.Absent
     {
@@ -41,6 +41,7 @@ public sealed class CoreApp : IDisposable
                 ? typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(method.ReturnType.GetGenericArguments()[0]).Invoke(null, [answer])
                 : method.Name == "SetViewSynchronizationEnabled" ? null
                 : method.Name == "UpdateBindings" ? Task.FromResult(true)
+                : method.Name == "Close" ? Task.FromResult(true)
                 : method.Name == "get_Workspaces" ? DispatchProxy.Create(method.ReturnType, typeof(Quiet))
                 : method.Name == "Show" && args![0] is OblaRo.ViewModels.IWindowViewModel ? Task.CompletedTask
                 : base.Invoke(method, args);

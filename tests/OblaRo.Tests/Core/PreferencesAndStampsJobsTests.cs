@@ -64,6 +64,23 @@ public class PreferencesAndStampsJobsTests
     }
 
     [Fact]
+    public async Task ManageStampsWhoseChangesCannotBeSavedStaysOpenAndItsOkIsNotTakenForAClose()
+    {
+        using var app = new CoreApp();
+        var settings = app.Get<IAppSettings>();
+        await settings.LoadDefaults();
+        // The shared settings file the user named in Preferences is a folder: saving there fails.
+        settings.General.SettingsFilePath = Directory.CreateDirectory(Path.Combine(app.Folder, "Shared settings")).FullName;
+        ManageStampsDialogViewModel? shown = null;
+        app.Navigation.Answer = dialog => dialog is ManageStampsDialogViewModel stamps ? RecordEditJobsTests.Accept(shown = stamps, stamps.AddTextStamp) : null;
+
+        Assert.True((await new PresentationToolbarJobsTests.ManageStamps(app.Get<Func<IManageStampsDialogViewModel>>(), app.Get<ICommandContext>()).Run()).IsCancelled);
+        Assert.False(shown!.IsClosing);
+        Assert.False(shown.IsCloseRequested);
+        Assert.True(shown.IsViewReady);
+    }
+
+    [Fact]
     public async Task AHotkeyRowOpensItsEditorWhichFlagsAKeyInUseAndTheKeyChosenIsSavedWithThePreferences()
     {
         var (app, navigation) = await DialogActionJobsTests.Started();
