@@ -162,16 +162,16 @@ public abstract class ViewModelBase : ObservableObject, IViewModel
             // If we are currently showing the view (or in the middle of hiding) then finalize the hide
             wasShownAtTimeOfDetach = IsShown;
             // From Shown, TransitionToState(Hidden) runs only the disappearing half.
-            // OnViewDisappeared is called below, once the view is confirmed to match.
-            if (IsShown)
+            // OnViewDisappeared is called below; only the current view hides the model.
+            if (IsShown && PlatformView == view)
             {
                 // Detach "Shown" state (IsViewAttached flag must remain set)
                 TransitionToState(ViewModelState.Hidden);
                 wasShownAtTimeOfDetach = true;
             }
 
-            // A view other than the current one leaves the model Hidden but still attached, with
-            // no detach hooks. This case is checked against IItemViewModel at warning level.
+            // A view other than the current one leaves the model as it is, with no detach hooks.
+            // This case is checked against IItemViewModel at warning level.
             if (PlatformView != view)
             {
                 Guard.IsOfType<IItemViewModel>(this, GetType().Name, null, LogLevel.Warning);

@@ -7,6 +7,7 @@ using OblaRo.Models;
 using OblaRo.Services;
 using OblaRo.Settings;
 using OblaRo.ViewModels;
+using OblaRo.ViewModels.Designations;
 using OblaRo.ViewModels.IO;
 using IImportPackageViewModel = OblaRo.ViewModels.IO.IImportPackageViewModel;
 using OblaRo.ViewModels.MediaRegistration;
@@ -16,7 +17,7 @@ namespace OblaRo.Tests.Core;
 
 /// <summary>
 /// What the dialogs show and take, read and set through the members their views bind: the media ID conflict's message
-/// box when a package is imported, and the Import Package dialog's check boxes.
+/// box when a package is imported, the Import Package dialog's check boxes, and Edit Highlighters' rows.
 /// </summary>
 [Collection(nameof(RecordLoading))]
 public class DialogDisplayJobsTests
@@ -82,6 +83,32 @@ public class DialogDisplayJobsTests
             Assert.Equal(["Contract", "Lease"], (await held.Repository.Read(r => r.Select<Document>())).Select(d => d.Id!).Order());
             Assert.Empty(await held.Repository.Read(r => r.FindNotebooks(null!)));
         }
+    }
+
+    [Fact]
+    public async Task AHighlighterRowShownInARecycledRowViewStaysShownWhenItsOldRowViewLetsGoOfItLate()
+    {
+        using var app = new CoreApp();
+        using var held = await app.OpenNewCase("Smith v Jones");
+        var dialog = (EditHighlightersViewModel)app.Get<Func<ICaseContext, IEditHighlightersViewModel>>()(held);
+        dialog.ViewAttached(new object());
+        dialog.ViewAppearing();
+        dialog.ViewAppeared();
+        await ViewActionJobsTests.Until(() => dialog.Highlighters.Count > 0);
+        var row = (IViewModel)dialog.Highlighters.ReadOnly[0];
+        object first = new(), recycled = new();
+
+        // The list shows the row in one row view, then in a recycled one; the first lets go of it afterwards.
+        foreach (var view in new[] { first, recycled })
+        {
+            row.ViewAttached(view);
+            row.ViewAppearing();
+            row.ViewAppeared();
+        }
+        row.ViewDetached(first);
+
+        Assert.True(row.IsShown);
+        Assert.Same(recycled, row.PlatformView);
     }
 
     /// <summary>A media folder of <paramref name="name"/> holding Contract.pdf and Lease.pdf of <paramref name="pages"/> pages each.</summary>
