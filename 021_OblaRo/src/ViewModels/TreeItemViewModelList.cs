@@ -233,6 +233,8 @@ public class TreeRecordRootViewModel
         status.ThrowIfCancellationRequested();
         status.Message = $"Loading {TreeContext.DisplayName}...";
 
+        var selected = Children.SelectedDescendants.SelectToReadOnlyWhereNotNull(d => d.Item);
+
         // Children are cleared before the case is held. If the case cannot be held, the root is
         // left empty.
         Children.Clear();
@@ -243,8 +245,6 @@ public class TreeRecordRootViewModel
         }
 
         try {
-            var selected = Children.SelectedDescendants.SelectToReadOnlyWhereNotNull(d => d.Item);
-
             status.ThrowIfCancellationRequested();
 
             // Reading records and filling the children each report into a 0.45 share of the
