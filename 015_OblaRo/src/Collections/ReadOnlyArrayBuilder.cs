@@ -176,8 +176,7 @@ public class ReadOnlyArrayBuilder<T> : ICollectionBuilder<T>, IReadOnlyList<T>
 
         Guard.IsBetween(0, Count, endIndex, nameof(endIndex));
 
-        // A one-for-one replacement is skipped when ItemsMatch says the items are equal; the base
-        // ItemsMatch always returns true, so here it is always skipped.
+        // A one-for-one replacement is skipped when ItemsMatch says the items are equal.
         if (removeCount == insert.Count && removeCount == 1 && ItemsMatch(insert[0], Items[index]))
         {
             return false;
@@ -537,12 +536,12 @@ public class ReadOnlyArrayBuilder<T> : ICollectionBuilder<T>, IReadOnlyList<T>
     #region Implementations changes
 
     /// <summary>
-    /// Extension points for subclasses; the defaults treat every pair of items as matching and
-    /// allow every set, insert and item.
+    /// Extension points for subclasses; the defaults match equal items and allow every set,
+    /// insert and item.
     /// </summary>
     protected virtual bool ItemsMatch(T x, T y)
     {
-        return true;
+        return EqualityComparer<T>.Default.Equals(x, y);
     }
 
     protected virtual bool CanSetItem(T item, int index)

@@ -31,6 +31,20 @@ public class CollectionsTests
     }
 
     [Fact]
+    public void ABuilderTakesAnItemSetReplacedOrOverwrittenAndSkipsOnlyAnEqualOne()
+    {
+        var builder = new ReadOnlyArrayBuilder<string>(["a", "b", "c"]);
+
+        builder[0] = "x";
+        Assert.True(builder.ReplaceRange(1, 1, ["y"]));
+        builder.OverwriteRange(2, new[] { "z" }.AsReadOnlyArray());
+        Assert.False(builder.ReplaceRange(0, 1, ["x"]));
+
+        Assert.Equal(["x", "y", "z"], builder.ToReadOnly(out var changes));
+        Assert.Equal(["x", "y", "z"], changes.Added);
+    }
+
+    [Fact]
     public void OptionsForwardSelectionThroughTheWeakSubscription()
     {
         var options = new Options<int>();
