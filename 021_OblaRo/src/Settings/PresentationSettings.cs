@@ -58,6 +58,7 @@ public override void CopyTo(PresentationSettings destination, bool deepCopy = fa
     destination.PresentationScrubPreview = PresentationScrubPreview;
 
     PresentationBorderStyle.CopyTo(destination.PresentationBorderStyle, deepCopy);
+    TranscriptTextSettings.CopyTo(destination.TranscriptTextSettings, deepCopy);
     Background.CopyTo(destination.Background, deepCopy);
     ViewerToolbarSettings.CopyTo(destination.ViewerToolbarSettings, deepCopy);
     PresentationToolbarSettings.CopyTo(destination.PresentationToolbarSettings, deepCopy);

@@ -54,6 +54,24 @@ public class PreferencesPanesJobsTests
     }
 
     [Fact]
+    public async Task ACopyOfThePresentationSettingsCarriesThePublishedTranscriptTextStyleSavedWithOk()
+    {
+        var (app, _) = await DialogActionJobsTests.Started();
+        using var __ = app;
+        var preferences = await DialogActionJobsTests.ShowPreferences(app);
+        var designations = (DesignationsPreferencesViewModel)preferences.DesignationsModel;
+        designations.TranscriptTextFontSize = 28;
+        designations.TranscriptTextLineSpacing = 1.5f;
+        Assert.True(await preferences.TryClose(DialogResult.Yes));
+
+        // The copy the Presentation pane makes when it asks whether anything is unsaved.
+        var copy = app.Get<IOblaRoContext>().AppSettings.Presentation.Clone(true);
+
+        Assert.Equal(28, copy.TranscriptTextSettings.TextStyle.Format.FontSize);
+        Assert.Equal(1.5f, copy.TranscriptTextSettings.LineSpacing);
+    }
+
+    [Fact]
     public async Task AColourPresetChangedButNotSavedCountsAsUnsavedAndLeavesTheStoredColourAsItWas()
     {
         var (app, _) = await DialogActionJobsTests.Started();
