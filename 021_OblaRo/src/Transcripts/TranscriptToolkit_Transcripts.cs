@@ -338,10 +338,10 @@ public partial class TranscriptToolkit
             {
                 File.Delete(file.FullName);
             }
-
-            // Backup existing primary file, but using the backup pattern 
-            backupPath          = DataContext.FileManager.GetFirstAvailableFilePath(xmlPath.Replace(ext, "_" + bkType + ext));
         }
+
+        // Backup existing primary file, but using the backup pattern 
+        backupPath          = DataContext.FileManager.GetFirstAvailableFilePath(xmlPath.Replace(ext, "_" + bkType + ext));
 
         if (File.Exists(xmlPath) == true)
         {

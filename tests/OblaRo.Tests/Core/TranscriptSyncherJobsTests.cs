@@ -88,6 +88,22 @@ public sealed class TranscriptSyncherJobsTests : IDisposable
         Assert.Equal("3:1=doe.mp4@0.5 3:2=doe.mp4@2.0 3:3=doe.mp4@3.5 3:10=doe-2.mp4@1.0 3:11=doe-2.mp4@2.5", await Saved(held));
     }
 
+    [Fact]
+    public async Task SavingTheTranscriptKeepsTheFileItReplacesAsABackupBesideIt()
+    {
+        var (held, syncher, _) = await _sync.Open(AutoSyncJobsTests.Said);
+        using var _held = held;
+        var path = syncher.SelectedDeposition!.Transcript!.GetAbsoluteFilePath();
+        var before = File.ReadAllText(path);
+        await AutoSyncJobsTests.SetByHand(syncher);
+
+        await syncher.SaveTranscript();
+
+        NoErrors();
+        Assert.Equal(before, File.ReadAllText(Path.ChangeExtension(path, null) + "_backup" + Path.GetExtension(path)));
+        Assert.NotEqual(before, File.ReadAllText(path));
+    }
+
     /// <summary>What the sync-problem rows' text blocks show of <paramref name="problem"/>, each along the path its Text binding names.</summary>
     static string[] Row(ITranscriptSyncProblemViewModel problem, [CallerFilePath] string source = "")
     {
