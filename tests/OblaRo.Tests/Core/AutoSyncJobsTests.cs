@@ -205,6 +205,28 @@ public sealed class AutoSyncJobsTests : IDisposable
         Assert.DoesNotContain(await SpokenLines(held), line => line.IsSynced);
     }
 
+    [Fact]
+    public async Task TheProSyncQueuesTranscriptFilterStillHoldsAfterATranscriptIsAddedToTheQueue()
+    {
+        var (held, _, _) = await Open(Said);
+        using var _held = held;
+        var queue = (ProSyncQueueViewModel)_app.Get<Func<ICaseContext, IProSyncQueueViewModel>>()(held);
+        queue.ViewAttached(new object());
+        queue.ViewAppearing();
+        queue.ViewAppeared();
+        await ViewActionJobsTests.Until(() => queue.Depositions.Count == 1);
+        var depo = queue.Depositions[0].Value;
+        queue.DepositionFilter = "Roe";
+        Assert.Empty(queue.Depositions);
+
+        // Added as an import adds the transcripts it made: the option list is rebuilt.
+        await queue.AddDeposition(depo);
+
+        Assert.Empty(queue.Depositions);
+        queue.ResetFilters();
+        Assert.Equal(depo, Assert.Single(queue.Depositions).Value);
+    }
+
     /// <summary>The first three lines' times set by hand: the playhead moved to each time, the line chosen, Set Timecode.</summary>
     internal static async Task SetByHand(TranscriptSyncherViewModel syncher)
     {

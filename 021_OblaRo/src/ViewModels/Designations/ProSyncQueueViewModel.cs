@@ -212,8 +212,8 @@ public class ProSyncQueueViewModel : WindowViewModelBase, IProSyncQueueViewModel
 		set
 		{
 			if (!Notifier.SetProperty(ref _allDepositions, value)) { return; }
-			// Any filtered list is replaced with the full new list.
-			Depositions = value;
+			// The filtered list is rebuilt from the new list with the current filter.
+			OnDepositionFilterChanged();
 			OnPropertyChanged(nameof(HasDepositions));
 			OnPropertyChanged(nameof(AllDepositions));
 		}
