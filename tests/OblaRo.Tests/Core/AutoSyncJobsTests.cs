@@ -227,6 +227,30 @@ public sealed class AutoSyncJobsTests : IDisposable
         Assert.Equal(depo, Assert.Single(queue.Depositions).Value);
     }
 
+    [Fact]
+    public async Task ProSyncSettingsTheUserChangedAreKeptWhenTheirViewIsHiddenAndShownAgain()
+    {
+        var (held, syncher, _) = await Open(Said);
+        using var _held = held;
+        var status = (TranscriptSyncStatusViewModel)_app.Get<ITranscriptSyncStatusViewModel>();
+        var autoSync = (AutoSyncViewModel)syncher.AutoSyncModel;
+        foreach (var (view, settings) in new (ViewModelBase, IAutoSyncSettingsViewModel)[] { (status, status.SettingsModel), (autoSync, autoSync.SettingsModel) })
+        {
+            view.ViewAttached(new object());
+            view.ViewAppearing();
+            view.ViewAppeared();
+            Assert.Equal(40, settings.GetSettings().MfccCount);
+            ((AutoSyncSettingsViewModel)settings).IsTranscriptionSearchBeginEnabled = true;
+
+            view.ViewDisappearing();
+            view.ViewDisappeared();
+            view.ViewAppearing();
+            view.ViewAppeared();
+
+            Assert.True(settings.GetSettings().IsTranscriptionSearchBeginEnabled);
+        }
+    }
+
     /// <summary>The first three lines' times set by hand: the playhead moved to each time, the line chosen, Set Timecode.</summary>
     internal static async Task SetByHand(TranscriptSyncherViewModel syncher)
     {

@@ -475,14 +475,14 @@ namespace OblaRo.ViewModels.Designations
         protected override void OnViewAppeared()
         {
             base.OnViewAppeared();
-            // Settings are reset to defaults every time the view appears. Only the first showing
-            // expands the panel.
+            // Settings are set to defaults and the panel expanded on the first showing only, so
+            // the user's edits persist when the panel is shown again.
             var settings = new ForcedAlignerSettings();
             settings.SetDefaults();
-            SettingsModel.SetSettings(settings);
 
             if (_isFirstShown)
             {
+                SettingsModel.SetSettings(settings);
                 _isFirstShown = false;
                 IsExpanded = true;
             }

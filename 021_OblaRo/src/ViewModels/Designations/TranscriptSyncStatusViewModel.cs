@@ -40,6 +40,7 @@ public class TranscriptSyncStatusViewModel : DockableViewModelBase, ITranscriptS
 	private TimeSpan            _synchingDepositionTimeElapsed;
 	private ITranscriptSyncJob? _currentJob;
 	private IStoreClient        _store;
+	private bool                _isFirstShown       = true;
 
 	public TranscriptSyncStatusViewModel(ITranscriptSyncService syncService, IAutoSyncSettingsViewModel settingsModel, ITranscriptToolkit transcriptToolkit,
 	                                     IStoreClient store, IViewModelContext viewModelContext)
@@ -424,10 +425,11 @@ public class TranscriptSyncStatusViewModel : DockableViewModelBase, ITranscriptS
 			TranscriptToolkit.DepositionsChanged += TranscriptToolkit_DepositionsChanged;
 		}
 		base.OnViewAppeared();
-		// Each time the view appears, the sync settings are reset to defaults.
+		// The sync settings are set to defaults when the view first appears only, so the user's
+		// edits persist across later appearances.
 		var settings = new ForcedAlignerSettings();
 		settings.SetDefaults();
-		SettingsModel.SetSettings(settings);
+		if (_isFirstShown) { _isFirstShown = false; SettingsModel.SetSettings(settings); }
 		// The elapsed-time timer runs only while the view is visible.
 		_progressTimer.Start();
 		Refresh().HandleFaulted();
