@@ -63,9 +63,9 @@ namespace OblaRo.Settings
 
             // Both branches emit the option, so the value never falls back to the LibVLC default.
             if (DisableErrorResilience)
-                options.Add("--avcodec-error-resilience=4");
-            else
                 options.Add("--avcodec-error-resilience=0");
+            else
+                options.Add("--avcodec-error-resilience=4");
 
             // As with error resilience, one of the two values is always written.
             if (DisableDecoderBugWorkarounds)
