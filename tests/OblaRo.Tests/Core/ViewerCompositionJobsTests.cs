@@ -229,6 +229,45 @@ public sealed class ViewerCompositionJobsTests
     }
 
     [Fact]
+    public async Task AnArrowWithoutPointsInASavedFileOfAnOlderVersionIsSkippedAndTheOtherAnnotationsAreShown()
+    {
+        var (app, held) = await WindowsApp();
+        try
+        {
+            var viewer = app.Get<IPresentationContext>().Viewer;
+            var context = app.Get<ICommandContext>();
+            viewer.ViewAttached(new object());
+            var mouse = new Mouse(viewer.ContentHost);
+            // A highlight dragged on a page and saved gives the page its treatment file.
+            var page = Assert.IsType<Page>(Assert.Single(await held.Repository.Read(r => r.FindByMediaId("Contract.1"))));
+            var media = await ShowFromMediaTree(app, page);
+            var shown = viewer.ContentHost.State.Frame.LayoutResults[media.Id].SurfaceBounds;
+            Assert.True((await new PresentationToolbarJobsTests.Highlight(context).Run(held)).IsCompleted);
+            await mouse.Drag(new Point(shown.Left + shown.Width * 0.1f, shown.Top + shown.Height * 0.1f), new Point(shown.Left + shown.Width * 0.6f, shown.Top + shown.Height * 0.15f));
+            await Until(() => Annotations(viewer).Count == 1);
+            Assert.True((await new PresentationToolbarJobsTests.Save(context).Run(viewer, held)).IsCompleted);
+            var saved = Assert.Single(await held.Repository.Read(r => r.Select<Treatment>()));
+            Assert.True(saved.TryFindExistingMediaPath(out var file));
+            // The file as an older version saved it: no sidecar, a highlight and an arrow whose path is empty.
+            var dto = OblaRo.IO.XmlUtil.Load<OblaRo.Dto.Drawing.TreatmentDto>(file)!;
+            dto.Obsidian = null;
+            dto.Annotations = [new(new HighlightAnnotation(new Extent(10, 10, 100, 40))), new(new ArrowAnnotation(new Point(1, 1), new Point(5, 5))) { Shape = { Path = "" } }];
+            OblaRo.IO.XmlUtil.Save(dto, file, app.Get<OblaRo.IO.IFileManager>());
+
+            await ShowFromMediaTree(app, Assert.Single(await held.Repository.Read(r => r.FindByMediaId("Photo.1"))));
+            await Until(() => Annotations(viewer).Count == 0);
+            await ShowFromMediaTree(app, saved);
+            await Until(() => Annotations(viewer).Any(a => a.AnnotationKind() == "Highlight" && a.Geometry.Bounds.Equals(new Extent(10, 10, 100, 40))));
+        }
+        finally
+        {
+            held.Dispose();
+            app.Dispose();
+            Globals.Init(new AppJobsTests.ShellSku(), true);
+        }
+    }
+
+    [Fact]
     public async Task WithTheCompositionSwitchedOffInPreferencesTheToolbarsEraseAndFullWidthActOnTheImageTheViewerShows()
     {
         var (app, held) = await WindowsApp();

@@ -1177,13 +1177,13 @@ public class AnnotationLoader(IAudiovisualProbe? probe = null)
             ? dto.CornerRadius.Value
             : new Size();
 
-        // Ellipse and rectangle bounds come from the bounds of the path points. Unknown types
-        // become empty geometry.
+        // Ellipse and rectangle bounds come from the bounds of the path points. Unknown types,
+        // and an arrow or line without points, become empty geometry.
         Geometry geometry = dto.Type switch
         {
-            "Arrow" => new Geometry.Line(path[0], path[^1]),
+            "Arrow" when path.Length > 0 => new Geometry.Line(path[0], path[^1]),
             "Ellipse" => new Geometry.Ellipse(Extent.GetBounds(path)),
-            "Line" => new Geometry.Line(path[0], path[^1]),
+            "Line" when path.Length > 0 => new Geometry.Line(path[0], path[^1]),
             "Polygon" => new Geometry.Polygon(path),
             "Polyline" => new Geometry.Polyline(path),
             "Rectangle" => new Geometry.Rectangle(Extent.GetBounds(path), cornerRadius),
