@@ -624,7 +624,7 @@ public class CanvasDrawing :
 	public Interaction BeginInteraction(Interaction<CanvasDrawing> interaction,
 		ICanvasContext? canvasContext)
 	{
-		interaction?.Cancel();
+		CurrentInteraction?.Cancel();
 
 		CurrentInteraction = interaction;
 

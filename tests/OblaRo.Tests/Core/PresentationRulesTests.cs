@@ -55,6 +55,22 @@ public class PresentationRulesTests
     }
 
     [Fact]
+    public void AnInteractionBegunWhileAMoveRunsCancelsTheMoveAndPutsTheDrawingBack()
+    {
+        var rectangle = new RectangleAnnotation(new Extent(0, 0, 100, 50));
+        var move = rectangle.BeginInteraction<MoveInteraction>(null!);
+        var offset = new Vector(30, 20);
+        move.Translate(ref offset);
+
+        var next = rectangle.BeginInteraction<DrawingInteraction>(null!);
+
+        Assert.False(move.IsActive);
+        Assert.Equal(new Extent(0, 0, 100, 50), rectangle.Shape.Bounds);
+        Assert.Same(next, rectangle.CurrentInteraction);
+        Assert.True(next.IsActive);
+    }
+
+    [Fact]
     public void PanesSideBySideShareTheWidthLessTheGapBetweenThem()
     {
         // 800 x 400 split in two with a 20 point gap: each pane is 390 wide, the second starting at 410.
