@@ -71,6 +71,17 @@ public class PresentationRulesTests
     }
 
     [Fact]
+    public void GoingOnAirMovesTheSceneWithATransitionAsTheSceneTransitionsSettingSaysWhateverTheMediaTransitionsSay()
+    {
+        // The defaults: scene transitions on, media transitions off, on-air transitions on.
+        var settings = new PresentationSettings();
+        Assert.True(Presentation.Composition.TransitionPolicies.Decide(settings, Presentation.Composition.TransitionOccasion.OnAirBoundary).Runs);
+
+        (settings.UseSceneTransitions, settings.UseMediaTransitions) = (false, true);
+        Assert.False(Presentation.Composition.TransitionPolicies.Decide(settings, Presentation.Composition.TransitionOccasion.OnAirBoundary).Runs);
+    }
+
+    [Fact]
     public void PanesSideBySideShareTheWidthLessTheGapBetweenThem()
     {
         // 800 x 400 split in two with a 20 point gap: each pane is 390 wide, the second starting at 410.

@@ -102,7 +102,7 @@ public static class TransitionPolicies
             or TransitionOccasion.AuthoredCalloutGrow
             or TransitionOccasion.DrawnCalloutGrow => settings.UseMediaTransitions,
         TransitionOccasion.OnAirBoundary
-            => settings.UseOnAirTransitions && settings.UseMediaTransitions,
+            => settings.UseOnAirTransitions && settings.UseSceneTransitions,
         _ => throw new ArgumentOutOfRangeException(nameof(occasion), occasion, null)
     };
 
