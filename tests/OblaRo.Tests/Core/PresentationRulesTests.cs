@@ -55,6 +55,17 @@ public class PresentationRulesTests
     }
 
     [Fact]
+    public void ScalingADrawingScalesTheRadiusOfItsBlur()
+    {
+        var drawing = new CanvasDrawing { Shape = new Rectangle(10, 20, 100, 50) };
+        drawing.Effects.Add(new OblaRo.Drawing.Effects.BlurEffect(4));
+
+        var onScreen = drawing.Transform(new ScaleTranslateMatrix(new Vector(2), new Vector(30, 40)));
+
+        Assert.Equal(8, Assert.IsType<OblaRo.Drawing.Effects.BlurEffect>(Assert.Single(onScreen.Effects.ReadOnly)).BlurRadius);
+    }
+
+    [Fact]
     public void AnInteractionBegunWhileAMoveRunsCancelsTheMoveAndPutsTheDrawingBack()
     {
         var rectangle = new RectangleAnnotation(new Extent(0, 0, 100, 50));

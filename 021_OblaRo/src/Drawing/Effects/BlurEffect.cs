@@ -26,7 +26,9 @@ public class BlurEffect : Effect<BlurEffect>
 
    public override Effect Transform(ITransform matrix)
    {
-      return (BlurEffect)base.Transform(matrix);
+      var effect = (BlurEffect)base.Transform(matrix);
+      effect.BlurRadius = matrix.Transform(BlurRadius);
+      return effect;
    }
 
    public override void CopyTo(Effect destination, bool copyPlatformInstanceReference, bool deepCopy)
