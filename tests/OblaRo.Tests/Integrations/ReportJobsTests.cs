@@ -75,7 +75,8 @@ public class ReportJobsTests
         var objections = Path.Combine(app.Folder, "objections.txt");
         File.WriteAllText(objections, $"{depo.Id}\t7\t3\t7\t5\tHearsay\tD\n");
         // The user's saved report: the designations of the first highlighter, the defendant's objections file against them,
-        // each objection listed once, arranged as the full transcript; the dialog shows them and the user clicks Create Report.
+        // each objection listed once, arranged as the full transcript; the dialog shows them, the objections column linked to
+        // the designations (a change of the column list links them after it), and the user clicks Create Report.
         var settings = new ObjectionReportSettings();
         settings.SetDefaults();
         settings.FileType = FileType.Pdf;
@@ -84,7 +85,7 @@ public class ReportJobsTests
         settings.Columns = new ObjectionReportColumn[] { new DesignationsColumn { Header = "Designations", HighlighterIds = [app.Get<ITranscriptToolkit>().Highlighters[0].Id] },
             new ObjectionsColumn { Header = "Objections", ObjectingToColumnIndex = 0, FilePath = objections, AllowDuplicateObjections = false } }.AsReadOnlyArray();
         app.Navigation.Answer = dialog => dialog is ObjectionReportViewModel vm
-            ? RecordEditJobsTests.Accept(vm, () => Assert.True(SpinWait.SpinUntil(() => vm.Columns.Count == 2 && vm.SelectedDesignationArrangement is not null, 10000)))
+            ? RecordEditJobsTests.Accept(vm, () => Assert.True(SpinWait.SpinUntil(() => vm.Columns.Count == 2 && vm.SelectedDesignationArrangement is not null && vm.Columns[1].ObjectedTo is not null, 10000)))
             : null;
         var command = new CreateReport(app.Get<Func<ReportTypeSettings, ICaseContext, IReportContext>>(), app.Get<Func<ICaseContext, IDesignationsReportViewModel>>(),
             app.Get<Func<ICaseContext, IObjectionReportViewModel>>(), app.Get<ICommandContext>());
