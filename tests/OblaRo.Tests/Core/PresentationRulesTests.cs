@@ -153,6 +153,18 @@ public class PresentationRulesTests
     }
 
     [Fact]
+    public async Task FastForwardingASceneTimelineMovesItsPositionOn()
+    {
+        // A timeline with its own clock, as a scene's animation makes one.
+        var timeline = new Timeline(true, new TimeRange(TimeSpan.Zero, TimeSpan.FromSeconds(10)));
+
+        Assert.True(await timeline.ContinuouslySeek(4));
+
+        await ViewActionJobsTests.Until(() => timeline.Position > TimeSpan.FromSeconds(1));
+        await timeline.Pause();
+    }
+
+    [Fact]
     public async Task UndoAndRedoMoveAnActionBetweenTheStacksAndANewActionDropsTheRedos()
     {
         using var app = new CoreApp();

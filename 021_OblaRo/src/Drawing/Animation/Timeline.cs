@@ -17,7 +17,7 @@ namespace OblaRo.Drawing.Animation
         private bool _canPause;
         private bool _canSeekForward;
         private bool _canSeekBackward;
-        private float _continuousSeekInterval;
+        private float _continuousSeekInterval = 0.125f;
         private float _playbackRate = 1f;
         private IPlaybackState _playbackState = global::OblaRo.Drawing.Animation.PlaybackState.NotInitialized;
         private TimeRange _totalRange;
