@@ -165,15 +165,20 @@ namespace OblaRo.Controls.Drawing
         }
 
         /// <summary>
-        /// A false result means the visual is already under ContentRoot. The child list logs this
-        /// result rather than marking the visual attached.
+        /// Places the visual under ContentRoot at its index in Children. A false result means the
+        /// visual is already there. The child list logs this result rather than marking the visual
+        /// attached.
         /// </summary>
         protected virtual bool AttachVisual(CanvasVisual visual)
         {
-            if (ContentRoot.Children.Contains(visual))
+            var children = ContentRoot.Children;
+            var index = Children.ReadOnly.IndexOf(visual);
+
+            if (children.IndexOf(visual) == index)
                 return false;
 
-            ContentRoot.Children.Add(visual);
+            children.Remove(visual);
+            children.Insert(Math.Min(index, children.Count), visual);
             return true;
         }
 
@@ -682,8 +687,8 @@ namespace OblaRo.Controls.Drawing
                 {
                     owner.Log($"Updating child visual z-depth '{viz}'");
 
-                    // The base AttachVisual returns false for any visual already under
-                    // ContentRoot.
+                    // AttachVisual moves the visual to its place and returns false when it is
+                    // already there.
                     if (owner.AttachVisual(viz))
                     {
                         owner.Log($"Updated child z-depth: '{viz}'");
