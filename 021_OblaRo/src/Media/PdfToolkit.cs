@@ -101,6 +101,7 @@ public class PdfToolkit : ServiceBase, IPdfToolkit
             if (change == PdfFileChange.None)
                 return PdfPageCheckOutcome.Unchanged;
 
+            var marked = false;
             try
             {
                 using (TimedLocker.Lock(SyncLock, nameof(CheckPageCount)))
@@ -111,6 +112,7 @@ public class PdfToolkit : ServiceBase, IPdfToolkit
                     if (_checkingPageCount?.IsEquivalent(document) == true)
                         return PdfPageCheckOutcome.Unchanged;
                     else _checkingPageCount = document;
+                    marked = true;
                 }
                 var outcome = PdfPageCheckOutcome.ContentChanged;
                 // A content-only change needs no page reconciliation, but the attributes are still
@@ -134,9 +136,9 @@ public class PdfToolkit : ServiceBase, IPdfToolkit
             {
                 using (TimedLocker.Lock(SyncLock, nameof(CheckPageCount)))
                 {
-                    // Clears the marker only if it still holds this document, since another check
-                    // may have replaced it.
-                    if (_checkingPageCount?.IsEquivalent(document) == true)
+                    // Clears the marker only if this check set it and it still holds this document,
+                    // since another check may have replaced it.
+                    if (marked && _checkingPageCount?.IsEquivalent(document) == true)
                         _checkingPageCount = null;
                 }
             }

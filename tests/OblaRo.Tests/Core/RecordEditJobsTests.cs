@@ -51,7 +51,7 @@ public sealed class RecordEditJobsTests : IDisposable
         protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name switch
         {
             "get_ViewModels" => new ObservableList<ICanvasViewModel>(),
-            "get_ViewerHost" or "get_PresentationHost" => DispatchProxy.Create<IPresentationHost, CoreApp.Quiet>(),
+            "get_ViewerHost" or "get_PresentationHost" => DispatchProxy.Create<IPresentationHost, PresentationToolbarJobsTests.EmptyHost>(),
             _ => base.Invoke(method, args),
         };
     }

@@ -169,6 +169,43 @@ public class RecordLoadingTests
         Assert.Contains("Scene.mp4", app.Get<IPluginDataReader>().MissingMediaJson());
     }
 
+    [Fact]
+    public async Task APdfThatGainedAPageIsNotAskedAboutAgainByALaterCheckWhileTheUserAnswersTheFirst()
+    {
+        var navigation = (RecordEditJobsTests.FileNavigation)System.Reflection.DispatchProxy.Create(typeof(INavigationService), typeof(RecordEditJobsTests.FileNavigation));
+        // The shell's PDF reader counts the pages of the file written below.
+        using var app = await MediaApp(b =>
+        {
+            b.RegisterInstance((INavigationService)navigation).ExternallyOwned();
+            b.Register(_ => Integrations.SkiaIntegrationTests.Fake.Of<IImageablePdfDocument>(("GetPageCount", _ => 3)));
+        });
+        navigation.Answer = dialog => app.Navigation.Answer?.Invoke(dialog);
+        navigation.Messages = app.Get<Func<OblaRo.ViewModels.IMessageBoxViewModel>>();
+        using var held = await app.OpenNewCase("Smith v Jones");
+        Assert.True((await AddMediaToNotebooks(app, held, MakeMedia(app))).IsCompleted);
+        var contract = (await held.Repository.Read(r => r.Select<Document>())).Single(d => d.Id == "Contract");
+        using (var stream = File.Create(contract.GetAbsoluteFilePath()))
+        using (var pdf = SKDocument.CreatePdf(stream))
+            for (var i = 0; i < 3; i++) { pdf.BeginPage(612, 792).DrawRect(72, 72, 100 + i, 50, new SKPaint()); pdf.EndPage(); }
+        // The user takes a while to answer the first prompt, and declines the pages.
+        var asked = 0;
+        using var answered = new ManualResetEventSlim();
+        app.Navigation.Answer = dialog => dialog is OblaRo.ViewModels.IMessageBoxViewModel
+            ? (Interlocked.Increment(ref asked) == 1 && answered.Wait(10000), DialogResult.No).Item2 : null;
+        var toolkit = app.Get<IPdfToolkit>();
+
+        var first = Task.Run(() => toolkit.CheckPageCount(contract));
+        await ViewActionJobsTests.Until(() => asked == 1);
+        var second = await toolkit.CheckPageCount(contract);
+        var third = await toolkit.CheckPageCount(contract);
+        answered.Set();
+
+        Assert.Equal(PdfPageCheckOutcome.Unchanged, second);
+        Assert.Equal(PdfPageCheckOutcome.Unchanged, third);
+        Assert.Equal(1, asked);
+        Assert.Equal(PdfPageCheckOutcome.Declined, await first);
+    }
+
     /// <summary>ShowDesignationsWizardViewCommand run behind its licence gate.</summary>
     private sealed class Wizard(Func<ICaseContext, IDesignationsWizardViewModel> factory, ICommandContext context) : ShowDesignationsWizardViewCommand(factory, context)
     {
