@@ -91,6 +91,7 @@ public class TextAnnotationSettings : FilledAnnotationSettings, ITextFormat
 		destination.IsItalic              = IsItalic;
 		destination.IsUnderlined          = IsUnderlined;
 		destination.IsStrikeThrough       = IsStrikeThrough;
+		destination.Alignment             = Alignment;
 	}
 
 	private void InitializeOptions()

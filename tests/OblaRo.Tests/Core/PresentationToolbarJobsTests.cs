@@ -157,6 +157,20 @@ public sealed class PresentationToolbarJobsTests
     }
 
     [Fact]
+    public void TextPlacedWithTheTextToolIsAlignedAsTheToolsSettingsSay()
+    {
+        using var app = ViewerApp();
+        var text = app.Get<IAppSettings>().Presentation.ToolSettings.TextSettings;
+        text.Alignment = TextAlign.Center;
+
+        // The canvas places a text annotation in the text tool's settings.
+        var placed = new TextAnnotation();
+        text.CopyTo(placed, true);
+
+        Assert.Equal(TextAlign.Center, placed.Style.Format.Alignment);
+    }
+
+    [Fact]
     public async Task AnAnnotationIsBroughtToFrontDuplicatedAndErasedFromTheRightClickMenu()
     {
         using var app = ViewerApp();
