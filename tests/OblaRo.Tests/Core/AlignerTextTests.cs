@@ -1,4 +1,5 @@
 using OblaRo.Transcripts.Gentle;
+using static OblaRo.Tests.Integrations.SkiaIntegrationTests;
 
 namespace OblaRo.Tests.Core;
 
@@ -15,5 +16,16 @@ public class AlignerTextTests
         Assert.Equal(["The", "witness", "didn’t", "sign"], sentence.GetDisplaySequence());
         var (start, end) = sentence.GetTextOffsets()[2];
         Assert.Equal("didn’t", text[start..end]);
+    }
+
+    [Fact]
+    public void WhenTheLastWorkerIsRetiredAndItsReplacementDoesNotStartTheNextGetFailsInsteadOfWaiting()
+    {
+        using var queue = new KaldiWorkerQueue([Fake.Of<IKaldiWorker>()], () => throw new IOException("worker did not start"));
+
+        Assert.Throws<IOException>(() => queue.Retire(queue.Get(), new KaldiWorkerFaultedException("worker process exited unexpectedly", 1, null)));
+
+        using var waited = new CancellationTokenSource(5000);
+        Assert.Throws<InvalidOperationException>(() => queue.Get(waited.Token));
     }
 }

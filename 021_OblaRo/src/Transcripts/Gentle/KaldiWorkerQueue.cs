@@ -9,7 +9,8 @@ namespace OblaRo.Transcripts.Gentle;
 public sealed class KaldiWorkerQueue : IKaldiWorkerQueue
 {
     /// <summary>
-    /// The semaphore count tracks idle workers in _queue. Every Enqueue is paired with one Release.
+    /// The semaphore count tracks idle workers in _queue. Every Enqueue is paired with one Release;
+    /// the one Release without an Enqueue is that of a pool left empty by a failed replacement.
     /// </summary>
     private readonly SemaphoreSlim _sem;
     private readonly ConcurrentQueue<IKaldiWorker> _queue = new();
@@ -142,10 +143,17 @@ public sealed class KaldiWorkerQueue : IKaldiWorkerQueue
             // capacity is set back to 1.
             if (_capacity <= 0)
             {
-                // Keep at least one worker in the pool.
-                var replacement = _factory();
-                _queue.Enqueue(replacement);
-                _sem.Release();
+                // Keep at least one worker in the pool. If the factory throws, the slot is still
+                // released, with no worker behind it, so Get fails instead of waiting for ever.
+                try
+                {
+                    var replacement = _factory();
+                    _queue.Enqueue(replacement);
+                }
+                finally
+                {
+                    _sem.Release();
+                }
                 _capacity = 1;
             }
 
