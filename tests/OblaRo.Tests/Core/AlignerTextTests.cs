@@ -28,4 +28,19 @@ public class AlignerTextTests
         using var waited = new CancellationTokenSource(5000);
         Assert.Throws<InvalidOperationException>(() => queue.Get(waited.Token));
     }
+
+    [Fact]
+    public void AReplacementThatDoesNotStartShrinksThePoolSoItsLastWorkerRetiredIsStillReplaced()
+    {
+        var started = Fake.Of<IKaldiWorker>();
+        var starts = 0;
+        using var queue = new KaldiWorkerQueue([Fake.Of<IKaldiWorker>(), Fake.Of<IKaldiWorker>()],
+            () => ++starts == 1 ? throw new IOException("worker did not start") : started);
+
+        Assert.Throws<IOException>(() => queue.Replace(queue.Get(), new IOException("chunk failed")));
+        queue.Retire(queue.Get(), new KaldiWorkerFaultedException("worker process exited unexpectedly", 1, null));
+
+        using var waited = new CancellationTokenSource(5000);
+        Assert.Same(started, queue.Get(waited.Token));
+    }
 }

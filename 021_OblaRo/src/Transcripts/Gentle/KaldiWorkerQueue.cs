@@ -182,9 +182,21 @@ public sealed class KaldiWorkerQueue : IKaldiWorkerQueue
         int capacity;
         lock (_capacityLock)
         {
-            // Capacity and fault count are unchanged. The Release stands in for the slot the
-            // faulted worker took in Get.
-            var replacement = _factory();
+            // Capacity and fault count are unchanged once the replacement starts. The Release
+            // stands in for the slot the faulted worker took in Get.
+            IKaldiWorker replacement;
+            try
+            {
+                replacement = _factory();
+            }
+            catch
+            {
+                // Without a replacement the pool is one smaller, as after Retire; a pool left
+                // empty still gets the slot back, with no worker, so Get fails instead of waiting.
+                if (--_capacity == 0)
+                    _sem.Release();
+                throw;
+            }
             _queue.Enqueue(replacement);
             _sem.Release();
             capacity = _capacity;
