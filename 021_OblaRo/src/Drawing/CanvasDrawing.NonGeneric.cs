@@ -237,6 +237,10 @@ public class CanvasDrawing :
 			float right = Math.Min(bounds.Right, maskBounds.Right);
 			float bottom = Math.Min(bounds.Bottom, maskBounds.Bottom);
 
+			// A mask that misses the bounds leaves nothing of the drawing shown.
+			if (right <= left || bottom <= top)
+				return default;
+
 			bounds = new Extent(left, top, right - left, bottom - top);
 		}
 

@@ -66,6 +66,14 @@ public class PresentationRulesTests
     }
 
     [Fact]
+    public void ADrawingWhollyOutsideItsMaskHasNoForeground()
+    {
+        var drawing = new CanvasDrawing { Shape = new Rectangle(10, 20, 100, 50), Mask = new Rectangle(300, 300, 40, 40) };
+
+        Assert.True(drawing.GetForegroundBounds().IsEmpty);
+    }
+
+    [Fact]
     public void AnInteractionBegunWhileAMoveRunsCancelsTheMoveAndPutsTheDrawingBack()
     {
         var rectangle = new RectangleAnnotation(new Extent(0, 0, 100, 50));
